@@ -1,13 +1,9 @@
 using BepInEx;
-using CommunityUpgrade;
-using Discord;
 using HarmonyLib;
 using LiteEntitySystem;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using LiteNetLib.Utils;
-using Together.Apple;
-using Together.System;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using CasualtiesTogetherUtils;

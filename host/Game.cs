@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    /// <summary>
+    /// Does BepInEx's and the game's part: points the paths at a folder, loads the plugins of Together.dll
+    /// through the Chainloader, shows the main menu and enters a world with the local body.
+    /// </summary>
+    public static class Game
+    {
+        public static string Root { get; private set; }
+        static bool booted;
+
+        /// <summary>Boots once per process: paths, the game's start objects and the plugins.</summary>
+        public static void Boot(string root)
+        {
+            if (booted) return;
+            booted = true;
+            Root = Path.GetFullPath(root);
+            Paths.SetRoot(Root);
+            Application.persistentDataPath = Path.Combine(Root, "save");
+            Application.dataPath = Path.Combine(Root, "Game_Data");
+            Directory.CreateDirectory(Application.persistentDataPath);
+            PlayerPrefs.Reload();
+            Chainloader.LoadPlugins(typeof(Together.Plugin).Assembly);
+            MainMenu();
+            Frames.Step();
+        }
+
+        /// <summary>The game's first scene: the menu, before a world is generated.</summary>
+        public static void MainMenu()
+        {
+            SceneManager.LoadScene("PreGen");
+            new GameObject("SettingsMenu").AddComponent<SettingsMenu>();
+        }
+
+        /// <summary>Enters a world: the local body and the camera that follows it.</summary>
+        public static Body EnterWorld()
+        {
+            SceneManager.LoadScene("Game");
+            var bodyObject = new GameObject("Body");
+            Body body = bodyObject.AddComponent<Body>();
+            var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
+            cameraObject.AddComponent<Camera>();
+            PlayerCamera camera = cameraObject.AddComponent<PlayerCamera>();
+            camera.body = body;
+            Frames.Step();
+            return body;
+        }
+    }
+}

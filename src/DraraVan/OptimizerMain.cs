@@ -1,0 +1,26 @@
+using BepInEx.Configuration;
+using BepInEx.Logging;
+
+namespace DraraVan
+{
+    /// <summary>The optimiser and fix pack's plugin: its settings and its patches.</summary>
+    [BepInPlugin("draravan.optimizer", "DraraVan Optimizer", "1.0.0")]
+    [BepInDependency("together.multiplayer", BepInDependency.DependencyFlags.SoftDependency)]
+    public class OptimizerMain : BaseUnityPlugin
+    {
+        internal static ManualLogSource Log;
+        internal static ConfigEntry<bool> CompressPooling;
+        internal static Harmony harmony;
+
+        private void Awake()
+        {
+            Log = Logger;
+            CompressPooling = Config.Bind("Network", "CompressPooling", true,
+                "Sends world chunks to joining players deflated instead of in the stock format.");
+
+            harmony = new Harmony("draravan.optimizer");
+            int patched = Together.Plugin.PatchNamespace(harmony, ns => ns == "DraraVan", Log);
+            Log.LogInfo($"DraraVan Optimizer patched the game ({patched} patch classes).");
+        }
+    }
+}

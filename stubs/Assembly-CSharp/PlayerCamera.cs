@@ -1,0 +1,10 @@
+// Stand-in for the game's own classes (Assembly-CSharp): the player's camera, which knows the local body.
+using UnityEngine;
+
+public class PlayerCamera : MonoBehaviour
+{
+    public static PlayerCamera main;
+    public Body body;
+
+    protected virtual void Awake() { main = this; }
+}

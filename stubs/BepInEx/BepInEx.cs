@@ -1,0 +1,111 @@
+// Stand-in for BepInEx (the plugin loader): plugin attributes, BaseUnityPlugin, Paths and a Chainloader
+// that loads the [BepInPlugin] classes of an assembly onto a GameObject.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public string GUID { get; }
+        public string Name { get; }
+        public Version Version { get; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = System.Version.TryParse(Version, out var v) ? v : new Version(0, 0); }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public string DependencyGUID { get; }
+        public DependencyFlags Flags { get; }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; Flags = flags; }
+        public BepInDependency(string guid, string minimumVersion) { DependencyGUID = guid; Flags = DependencyFlags.HardDependency; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInProcess : Attribute { public string ProcessName { get; } public BepInProcess(string name) { ProcessName = name; } }
+
+    public class PluginInfo
+    {
+        public BepInPlugin Metadata { get; internal set; }
+        public BaseUnityPlugin Instance { get; internal set; }
+        public string Location { get; internal set; }
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        public PluginInfo Info { get; }
+        public ManualLogSource Logger { get; }
+        public ConfigFile Config { get; }
+
+        protected BaseUnityPlugin()
+        {
+            BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
+            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
+            Logger = BepInEx.Logging.Logger.CreateLogSource(meta?.Name ?? GetType().Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (meta?.GUID ?? GetType().FullName) + ".cfg"), true);
+        }
+    }
+
+    public static class Paths
+    {
+        /// <summary>The game's root folder; host/ and tests point it at a folder of their own.</summary>
+        public static string GameRootPath { get; private set; } = Path.Combine(Path.GetTempPath(), "bepinex-standin");
+        public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
+        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
+        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
+        public static string CachePath => Path.Combine(BepInExRootPath, "cache");
+        public static string PatcherPluginPath => Path.Combine(BepInExRootPath, "patchers");
+        public static string BepInExConfigPath => Path.Combine(BepInExRootPath, "BepInEx.cfg");
+        public static string ManagedPath => Path.Combine(GameRootPath, "Game_Data", "Managed");
+        public static string ExecutablePath => Path.Combine(GameRootPath, "Game.exe");
+        public static string ProcessName => "Game";
+        public static void SetRoot(string root)
+        {
+            GameRootPath = root;
+            Directory.CreateDirectory(ConfigPath);
+            Directory.CreateDirectory(PluginPath);
+        }
+    }
+}
+
+namespace BepInEx.Bootstrap
+{
+    public static class Chainloader
+    {
+        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+        public static List<BaseUnityPlugin> Plugins => PluginInfos.Values.Select(p => p.Instance).ToList();
+        public static GameObject ManagerObject { get; private set; }
+
+        /// <summary>Adds each [BepInPlugin] class of the assembly to the manager GameObject, so its Awake runs.</summary>
+        public static void LoadPlugins(Assembly assembly)
+        {
+            if (ManagerObject == null)
+            {
+                ManagerObject = new GameObject("BepInEx_Manager");
+                UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+            }
+            var pending = assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
+            while (pending.Count > 0)
+            {
+                // A plugin loads after the plugins of this assembly that it depends on.
+                Type t = pending.FirstOrDefault(p => !p.GetCustomAttributes<BepInDependency>().Any(d => pending.Any(o => o.GetCustomAttribute<BepInPlugin>().GUID == d.DependencyGUID))) ?? pending[0];
+                pending.Remove(t);
+                BepInPlugin meta = t.GetCustomAttribute<BepInPlugin>();
+                if (PluginInfos.ContainsKey(meta.GUID)) continue;
+                var info = new PluginInfo { Metadata = meta, Location = assembly.Location };
+                PluginInfos[meta.GUID] = info;
+                Logger.ChainloaderLog.LogInfo($"Loading [{meta.Name} {meta.Version}]");
+                info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(t);
+            }
+        }
+    }
+}

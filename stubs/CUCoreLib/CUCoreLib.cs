@@ -1,0 +1,4 @@
+// Replacement of the other mod's API (CUCoreLib) that the skin replacer calls.
+namespace CUCoreLib
+{
+}

@@ -1,0 +1,216 @@
+// Stand-in for the Unity engine's UI (uGUI), TextMesh Pro and the few other modules the mod names.
+// Nothing is drawn: the components keep their state so that what the mod sets can be read back.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class RectTransform : Transform
+    {
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchoredPosition { get; set; }
+        public Vector3 anchoredPosition3D { get => anchoredPosition; set => anchoredPosition = value; }
+        public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 offsetMin { get => anchoredPosition - Vector2.Scale(sizeDelta, pivot); set { Vector2 d = value - offsetMin; sizeDelta -= d; anchoredPosition += Vector2.Scale(d, Vector2.one - pivot); } }
+        public Vector2 offsetMax { get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot); set { Vector2 d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); } }
+        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
+        public enum Axis { Horizontal, Vertical }
+        public enum Edge { Left, Right, Top, Bottom }
+        public void SetSizeWithCurrentAnchors(Axis axis, float size) { Vector2 s = sizeDelta; s[(int)axis] = size; sizeDelta = s; }
+        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size) => SetSizeWithCurrentAnchors(edge == Edge.Left || edge == Edge.Right ? Axis.Horizontal : Axis.Vertical, size);
+        public void GetWorldCorners(Vector3[] corners)
+        {
+            Rect r = rect;
+            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
+            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax)); corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
+        }
+        public void GetLocalCorners(Vector3[] corners)
+        {
+            Rect r = rect;
+            corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax); corners[2] = new Vector3(r.xMax, r.yMax); corners[3] = new Vector3(r.xMax, r.yMin);
+        }
+        public void ForceUpdateRectTransforms() { }
+    }
+
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    public sealed class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+        public int sortingOrder { get; set; }
+        public bool overrideSorting { get; set; }
+        public float scaleFactor { get; set; } = 1f;
+        public Camera worldCamera { get; set; }
+        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
+        public Canvas rootCanvas { get { Canvas c = this; foreach (Canvas p in GetComponentsInParent<Canvas>(true)) c = p; return c; } }
+        public int sortingLayerID { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public static void ForceUpdateCanvases() { }
+    }
+
+    public class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
+        public bool ignoreParentGroups { get; set; }
+    }
+
+    public static class RectTransformUtility
+    {
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? (Vector2)worldPoint : (Vector2)cam.WorldToScreenPoint(worldPoint);
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = rect.InverseTransformPoint(cam == null ? (Vector3)screenPoint : cam.ScreenToWorldPoint(screenPoint));
+            return true;
+        }
+        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
+        {
+            worldPoint = cam == null ? (Vector3)screenPoint : cam.ScreenToWorldPoint(screenPoint);
+            return true;
+        }
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
+        {
+            ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 p);
+            return rect.rect.Contains(p);
+        }
+        public static Rect PixelAdjustRect(RectTransform rect, Canvas canvas) => rect.rect;
+        public static Vector2 PixelAdjustPoint(Vector2 point, Transform t, Canvas canvas) => point;
+    }
+
+    public class Font : Object { public Font() { } public Font(string name) { this.name = name; } public static string[] GetOSInstalledFontNames() => new string[0]; }
+}
+
+namespace UnityEngine.Rendering { public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly } }
+namespace UnityEngine.Rendering.Universal { public class UniversalAdditionalCameraData : Behaviour { } }
+namespace UnityEngine.EventSystems
+{
+    public class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive() => isActiveAndEnabled;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public abstract class Graphic : EventSystems.UIBehaviour
+    {
+        public virtual Color color { get; set; } = Color.white;
+        public virtual bool raycastTarget { get; set; } = true;
+        public virtual Material material { get; set; }
+        public RectTransform rectTransform => GetComponent<RectTransform>() ?? (RectTransform)transform;
+        public Canvas canvas => GetComponentInParent<Canvas>();
+        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { Color c = color; c.a = alpha; color = c; }
+        public void CrossFadeColor(Color target, float duration, bool ignoreTimeScale, bool useAlpha) => color = target;
+        public virtual void SetAllDirty() { }
+        public virtual void SetVerticesDirty() { }
+        public virtual void SetMaterialDirty() { }
+        public virtual void SetNativeSize() { }
+    }
+
+    public abstract class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
+
+    public class Image : MaskableGraphic
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum OriginHorizontal { Left, Right }
+        public enum OriginVertical { Bottom, Top }
+        public Sprite sprite { get; set; }
+        public Sprite overrideSprite { get => sprite; set => sprite = value; }
+        public Type type { get; set; }
+        public FillMethod fillMethod { get; set; }
+        public float fillAmount { get; set; } = 1f;
+        public int fillOrigin { get; set; }
+        public bool fillClockwise { get; set; } = true;
+        public bool preserveAspect { get; set; }
+        public bool fillCenter { get; set; } = true;
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        public Texture mainTexture => sprite?.texture;
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+        public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
+    }
+}
+
+namespace TMPro
+{
+    using UnityEngine;
+    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Midline = 4098, MidlineLeft = 4097, MidlineRight = 4100, CenterGeoAligned = 546, Justified = 520, Flush = 528 }
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+
+    public class TMP_FontAsset : ScriptableObject
+    {
+        public static TMP_FontAsset CreateFontAsset(Font font) => CreateInstance<TMP_FontAsset>();
+        public Material material { get; set; }
+    }
+
+    public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
+    {
+        string _text = "";
+        public virtual string text { get => _text; set => _text = value ?? ""; }
+        public TMP_FontAsset font { get; set; }
+        public Material fontSharedMaterial { get; set; }
+        public Material fontMaterial { get; set; }
+        public float fontSize { get; set; } = 36f;
+        public float fontSizeMin { get; set; }
+        public float fontSizeMax { get; set; }
+        public bool enableAutoSizing { get; set; }
+        public FontStyles fontStyle { get; set; }
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public bool enableWordWrapping { get; set; } = true;
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public TextOverflowModes overflowMode { get; set; }
+        public bool richText { get; set; } = true;
+        public float characterSpacing { get; set; }
+        public float lineSpacing { get; set; }
+        public float wordSpacing { get; set; }
+        public Vector4 margin { get; set; }
+        public Color faceColor { get; set; } = Color.white;
+        public Color outlineColor { get; set; }
+        public float outlineWidth { get; set; }
+        public bool isTextOverflowing => false;
+        public int maxVisibleCharacters { get; set; } = 99999;
+        public float preferredWidth => text.Length * fontSize * 0.5f;
+        public float preferredHeight => fontSize * (1 + text.Split('\n').Length - 1);
+        public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
+        public Vector2 GetPreferredValues(string t) => new Vector2(t.Length * fontSize * 0.5f, fontSize);
+        public Vector2 GetPreferredValues(float w, float h) => GetPreferredValues();
+        public Vector2 GetPreferredValues(string t, float w, float h) => GetPreferredValues(t);
+        public void SetText(string t) => text = t;
+        public void SetText(string format, float arg0) => text = string.Format(format.Replace("{0}", "{0:0.##}"), arg0);
+        public void ForceMeshUpdate() { }
+        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing) { }
+        public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
+        public TMP_TextInfo GetTextInfo(string t) => textInfo;
+    }
+
+    public struct TMP_CharacterInfo { public char character; public bool isVisible; public int index; }
+    public class TMP_TextInfo
+    {
+        public int characterCount;
+        public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+    public class TextMeshPro : TMP_Text { }
+
+    public static class TMP_Settings { public static TMP_FontAsset defaultFontAsset { get; set; } }
+}
+
+namespace Unity.VisualScripting
+{
+    using UnityEngine;
+    public static class ComponentHolderProtocol
+    {
+        public static GameObject GameObject(this UnityEngine.Object uo) => uo is GameObject go ? go : uo is Component c ? c.gameObject : null;
+    }
+}
