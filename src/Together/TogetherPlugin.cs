@@ -37,6 +37,7 @@ public class Plugin : BaseUnityPlugin
         harmony = new Harmony("together.multiplayer");
         int patched = PatchNamespace(harmony, ns => ns == "Together" || ns.StartsWith("Together.") || ns == "CasualtiesTogetherUtils", log);
         log.LogInfo($"Together {MOD_VERSION} patched the game ({patched} patch classes).");
+        Multiplayer.Init();
     }
 
     /// <summary>

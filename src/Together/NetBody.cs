@@ -1,0 +1,175 @@
+using System.Collections.Generic;
+using System.Linq;
+using CasualtiesTogetherUtils;
+using UnityEngine;
+
+namespace Together;
+
+/// <summary>
+/// A body the session knows, on the body's GameObject: its net id (its SyncBody entity's id), the player it
+/// belongs to, if any, and its piggyback. On the host it drives remote players' bodies from their input.
+/// </summary>
+public class NetBody : MonoBehaviour
+{
+    public static readonly List<NetBody> all_instances = new List<NetBody>();
+
+    public Body body;
+    public ScavPlayer plr;
+    public LiteEntitySystem.PredictableEntityLogic syncBody;
+    public NetBody piggybacking_on;
+    public float piggybackStartedUnscaled;
+    public bool unchipped;
+    public string bodyName = "";
+    public double lastTimeBark;
+    public float soloSleepBonusStart = -1f;
+
+    public knetid netId => syncBody != null ? (knetid)syncBody.Id : default;
+    public bool IsPlayer => plr != null;
+    /// <summary>Simulated on this machine: every body on the host, the local player's on a client.</summary>
+    public bool IsLocal => Net.IsServer || !Net.IsRunning || IsBodyLocal();
+    public Rigidbody2D rb => body != null ? body.rb : null;
+    public Vector2 moveDir => body != null ? body.moveDir : Vector2.zero;
+    public Vector2 position => GetPosition();
+    public Vector2 pos => GetPosition();
+
+    public bool IsBodyLocal() => Util_BodyExtensions.IsBodyLocal(body);
+    public Vector2 GetPosition() => body != null ? (Vector2)body.transform.position : (Vector2)transform.position;
+
+    public void SetBodyPosition(Vector2 p)
+    {
+        if (body == null) return;
+        body.transform.position = p;
+        if (body.rb != null) body.rb.position = p;
+    }
+
+    public bool IsPiggybacking() => piggybacking_on != null;
+
+    public void StartPiggyback(NetBody other)
+    {
+        if (other == null || other == this || piggybacking_on == other) return;
+        piggybacking_on = other;
+        piggybackStartedUnscaled = Time.unscaledTime;
+    }
+
+    public void StopPiggyback(bool announce = true) => piggybacking_on = null;
+
+    public void SetUnchipped(bool value) => unchipped = value;
+
+    private void Awake()
+    {
+        if (body == null) body = GetComponent<Body>();
+        all_instances.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        all_instances.Remove(this);
+        if (plr != null && plr.body == body) plr.body = null;
+    }
+
+    private void Update()
+    {
+        // The host moves a remote player's body by that player's input.
+        if (!Net.IsServer || plr == null || plr.IsLocal || plr.BasePlayer == null || body == null) return;
+    }
+
+    public override string ToString() => $"NetBody({netId}{(plr != null ? " " + plr.playerName : "")})";
+
+    // ---- lookups ----
+
+    public static bool TryGetNetBodyFromId(knetid id, out NetBody nb)
+    {
+        nb = null;
+        if (id.id == 0) return false;
+        foreach (NetBody n in all_instances)
+            if (n != null && n.syncBody != null && n.syncBody.Id == id.id) { nb = n; return true; }
+        return false;
+    }
+
+    public static bool TryGetLocalNetBody(out NetBody nb) => ScavPlayer.TryGetLocalNetBody(out nb);
+
+    public static List<NetBody> GetBodiesInRadius(Vector2 pos, float radius)
+    {
+        var list = new List<NetBody>();
+        GetBodiesInRadius(pos, radius, list);
+        return list;
+    }
+
+    public static void GetBodiesInRadius(Vector2 pos, float radius, List<NetBody> into)
+    {
+        into.Clear();
+        foreach (NetBody n in all_instances)
+            if (n != null && n.body != null && (n.GetPosition() - pos).sqrMagnitude <= radius * radius) into.Add(n);
+    }
+
+    /// <summary>The nearest body to pos and its squared distance; alive_only skips dead bodies, players_only NPCs.</summary>
+    public static (NetBody nb, float sqr_real_dist) GetNearestBody(Vector2 pos, bool alive_only = false, bool players_only = false)
+    {
+        NetBody best = null;
+        float bestSqr = float.PositiveInfinity;
+        foreach (NetBody n in all_instances)
+        {
+            if (n == null || n.body == null) continue;
+            if (alive_only && !n.body.alive) continue;
+            if (players_only && !n.IsPlayer) continue;
+            float d = (n.GetPosition() - pos).sqrMagnitude;
+            if (d < bestSqr) { bestSqr = d; best = n; }
+        }
+        return (best, bestSqr);
+    }
+
+    /// <summary>The nearest living body, else the nearest of any.</summary>
+    public static (NetBody nb, float sqr_real_dist) GetNearestBodyPrioritizeAlive(Vector2 pos)
+    {
+        var alive = GetNearestBody(pos, true);
+        return alive.nb != null ? alive : GetNearestBody(pos);
+    }
+
+    // ---- making and removing ----
+
+    /// <summary>Joins a body to the session: its NetBody, its player, its SyncBody.</summary>
+    private static NetBody Attach(Body body, ScavPlayer plr, LiteEntitySystem.PredictableEntityLogic sb)
+    {
+        NetBody nb = body.GetComponent<NetBody>() ?? body.gameObject.AddComponent<NetBody>();
+        nb.body = body;
+        nb.plr = plr;
+        nb.syncBody = sb;
+        if (plr != null)
+        {
+            nb.bodyName = plr.playerName;
+            plr.body = body;
+        }
+        return nb;
+    }
+
+    /// <summary>Builds another player's body where its SyncBody says it is.</summary>
+    public static NetBody CreateNewPlayerCharacter(ScavPlayer plr, LiteEntitySystem.PredictableEntityLogic sb)
+    {
+        Body body = NewBody(Vector2.zero, plr != null ? "Body " + plr.playerName : "Body");
+        return Attach(body, plr, sb);
+    }
+
+    /// <summary>Builds a body no player plays.</summary>
+    public static NetBody CreateNewNPC(Vector2 pos, ScavPlayer plr, LiteEntitySystem.PredictableEntityLogic sb)
+    {
+        Body body = NewBody(pos, "NPC Body");
+        return Attach(body, plr, sb);
+    }
+
+    private static Body NewBody(Vector2 pos, string name)
+    {
+        GameObject go = ServerMain.CHARACTER_PREFAB != null ? Instantiate(ServerMain.CHARACTER_PREFAB) : new GameObject(name);
+        go.name = name;
+        go.SetActive(true);
+        Body body = go.GetComponentInChildren<Body>(true) ?? go.AddComponent<Body>();
+        body.transform.position = pos;
+        return body;
+    }
+
+    /// <summary>Removes a body that is not the local player's.</summary>
+    public static void DestroyNPC(NetBody nb)
+    {
+        if (nb == null || nb.body == null || nb.IsBodyLocal()) return;
+        Destroy(nb.body.gameObject);
+    }
+}

@@ -1,0 +1,24 @@
+using LiteEntitySystem;
+using UnityEngine;
+
+namespace Together;
+
+/// <summary>The host's world state that every client follows (one entity for the session).</summary>
+public class ServerWorldStateSingleton : EntityLogic
+{
+    /// <summary>Where the host's shuttle door is, so clients open the same door.</summary>
+    public SyncVar<Vector2> shuttleDoorPosition;
+
+    public ServerWorldStateSingleton(EntityParams entityParams) : base(entityParams) { }
+
+    protected override void OnConstructed()
+    {
+        base.OnConstructed();
+        if (Net.IsClient) ClientMain.ServerWorldState = this;
+    }
+
+    protected override void OnDestroy()
+    {
+        if (ClientMain.ServerWorldState == this) ClientMain.ServerWorldState = null;
+    }
+}

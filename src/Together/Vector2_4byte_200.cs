@@ -1,0 +1,23 @@
+using System;
+using UnityEngine;
+
+namespace Together;
+
+/// <summary>A Vector2 in four bytes: each axis a short over -200..200 (steps of 200/32767).</summary>
+public struct Vector2_4byte_200 : INetSerializeByMemcpy
+{
+    public const float Range = 200f;
+    public short x;
+    public short y;
+
+    public static implicit operator Vector2_4byte_200(Vector2 v) => new Vector2_4byte_200 { x = Pack(v.x), y = Pack(v.y) };
+    public static implicit operator Vector2(Vector2_4byte_200 v) => new Vector2(v.x * Range / short.MaxValue, v.y * Range / short.MaxValue);
+
+    private static short Pack(float f)
+    {
+        if (float.IsNaN(f)) return 0;
+        return (short)Math.Round(Mathf.Clamp(f / Range, -1f, 1f) * short.MaxValue);
+    }
+
+    public override string ToString() => ((Vector2)this).ToString();
+}
