@@ -1,12 +1,54 @@
 // Stand-in for the game's own classes (Assembly-CSharp): the character's body.
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Skills
 {
     public int INT = 10, STR = 10, RES = 10;
     public float INTFrom10 => INT - 10;
+    public float expSTR, expRES, expINT;
+    public int maxSTR = 100, maxRES = 100, maxINT = 100;
+    public float STRGainMult = 1f, RESGainMult = 1f, INTGainMult = 1f;
+
+    public static int[] BaseSkills(int chr) => chr == 1 ? new[] { 9, 11, 10 } : chr == 2 ? new[] { 11, 10, 9 } : new[] { 10, 10, 10 };
+    public static float[] BaseMultipliers(int chr) => chr == 1 ? new[] { 0.9f, 1.1f, 1f } : chr == 2 ? new[] { 1.1f, 1f, 0.9f } : new[] { 1f, 1f, 1f };
+
+    public void Setup(int chr)
+    {
+        int[] b = BaseSkills(chr);
+        STR = b[0]; RES = b[1]; INT = b[2];
+        expSTR = expRES = expINT = 0f;
+        float[] m = BaseMultipliers(chr);
+        STRGainMult = m[0]; RESGainMult = m[1]; INTGainMult = m[2];
+        UpdateExpBoundaries();
+    }
+
+    /// <summary>Raises the level while the experience reaches the next boundary.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CheckForLevelUp(ref int level, ref float xp, ref int xpToLevel)
+    {
+        if (xp < xpToLevel) return false;
+        xp -= xpToLevel;
+        level++;
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateExpBoundaries()
+    {
+        maxSTR = 100 * STR; maxRES = 100 * RES; maxINT = 100 * INT;
+    }
+
+    /// <summary>Adds experience to a stat (0 strength, 1 resilience, 2 intelligence).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddExp(int stat, float xp)
+    {
+        if (stat == 0) { expSTR += xp * STRGainMult; CheckForLevelUp(ref STR, ref expSTR, ref maxSTR); }
+        else if (stat == 1) { expRES += xp * RESGainMult; CheckForLevelUp(ref RES, ref expRES, ref maxRES); }
+        else { expINT += xp * INTGainMult; CheckForLevelUp(ref INT, ref expINT, ref maxINT); }
+    }
 }
 
 public class Body : MonoBehaviour
@@ -18,4 +60,62 @@ public class Body : MonoBehaviour
 
     public Item GetItem(int slot) => slot >= 0 && slot < slots.Length ? slots[slot] : null;
     public IEnumerable<Item> GetAllWearables() => wearables.Where(w => w != null);
+
+    public int charType;
+    public Talker talker;
+    public bool alive = true;
+    public List<Limb> limbs = new List<Limb>();
+    public float shock, hearingLoss, consciousness = 100f, energy = 100f, strokeAmount, brainHealth = 100f;
+    public bool sleeping;
+    public bool ragdolled;
+    public bool mindwiped;
+
+    public void Ragdoll() { ragdolled = true; }
+    public bool IsMindwiped() => mindwiped;
+    public bool HasWearable(string id) => wearables.Any(w => w != null && w.id == id);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Jump()
+    {
+        if (PlayerCamera.main != null && PlayerCamera.main.body == this) PlayerCamera.main.wantsJumpInput = false;
+    }
+}
+
+/// <summary>One limb of a body.</summary>
+public class Limb : MonoBehaviour
+{
+    [System.Serializable]
+    public struct ProstheticInfo
+    {
+        public bool hasProsthetic;
+        public string itemId;
+        public float forceChange, armorChange;
+        public string destroyItem, appearancePath;
+        public int maxHoles;
+        public float r, g, b;
+    }
+
+    public Body body;
+    public Rigidbody2D rb;
+    public Material mat;
+    public float pain;
+    public bool broken;
+    public ProstheticInfo prostheticInfo;
+
+    public bool HasProsthetic() => prostheticInfo.hasProsthetic;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AttachProsthetic(ProstheticInfo info, bool silent) { prostheticInfo = info; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void MendBone() { broken = false; }
+}
+
+/// <summary>The panting and barking of a body.</summary>
+public class PantSound : MonoBehaviour
+{
+    public Body body;
+    public int barks;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Bark() { barks++; }
 }

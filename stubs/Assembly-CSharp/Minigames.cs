@@ -33,3 +33,8 @@ public class LockpingMinigame : Minigame
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void Start() { }
 }
+
+public class DislocationMinigame : Minigame
+{
+    public Vector2 FinishSpot => new Vector2(375f, 54.6f);
+}

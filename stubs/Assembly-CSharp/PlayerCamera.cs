@@ -7,4 +7,26 @@ public class PlayerCamera : MonoBehaviour
     public Body body;
 
     protected virtual void Awake() { main = this; }
+
+    public enum SpeedType { NORMAL, FAST, SUPERFAST }
+    public SpeedType curTimeScale = SpeedType.NORMAL;
+    public bool wantsJumpInput;
+    public float bonusAbber;
+    public Canvas mainCanvas;
+    public readonly System.Collections.Generic.List<string> alerts = new System.Collections.Generic.List<string>();
+
+    /// <summary>Changes the game's speed (normal 1x, fast 2x, superfast 4x).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetTimeScale(SpeedType speed, bool playSound, bool force)
+    {
+        curTimeScale = speed;
+        Time.timeScale = speed == SpeedType.SUPERFAST ? 4f : speed == SpeedType.FAST ? 2f : 1f;
+    }
+
+    /// <summary>Shows a message at the top of the screen.</summary>
+    public void DoAlert(string text, bool important)
+    {
+        alerts.Add(text);
+        Debug.Log("[alert] " + text);
+    }
 }

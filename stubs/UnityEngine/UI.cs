@@ -151,6 +151,10 @@ namespace TMPro
     {
         public static TMP_FontAsset CreateFontAsset(Font font) => CreateInstance<TMP_FontAsset>();
         public Material material { get; set; }
+        public System.Collections.Generic.List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new System.Collections.Generic.List<TMP_FontAsset>();
+        public string characters = "";
+        public bool HasCharacter(char c, bool searchFallbacks = false, bool tryAddCharacter = false) =>
+            characters.IndexOf(c) >= 0 || (searchFallbacks && fallbackFontAssetTable.Exists(f => f != null && f.HasCharacter(c)));
     }
 
     public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
@@ -212,5 +216,81 @@ namespace Unity.VisualScripting
     public static class ComponentHolderProtocol
     {
         public static GameObject GameObject(this UnityEngine.Object uo) => uo is GameObject go ? go : uo is Component c ? c.gameObject : null;
+        public static T GetOrAddComponent<T>(this UnityEngine.Object uo) where T : Component
+        {
+            GameObject go = uo.GameObject();
+            return go.GetComponent<T>() ?? go.AddComponent<T>();
+        }
     }
+}
+
+namespace UnityEngine
+{
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    using UnityEngine.Events;
+
+    public class Selectable : EventSystems.UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
+        public bool IsInteractable() => interactable && isActiveAndEnabled;
+    }
+
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : UnityEvent { }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        /// <summary>What a click does: the listeners run when the button is active and interactable.</summary>
+        public void Press() { if (IsInteractable()) onClick.Invoke(); }
+    }
+
+    public abstract class LayoutGroup : EventSystems.UIBehaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset();
+        public TextAnchor childAlignment { get; set; }
+    }
+
+    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing { get; set; }
+        public bool childControlWidth { get; set; }
+        public bool childControlHeight { get; set; }
+        public bool childForceExpandWidth { get; set; }
+        public bool childForceExpandHeight { get; set; }
+    }
+
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    public class LayoutElement : EventSystems.UIBehaviour
+    {
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
+    }
+
+    public class CanvasScaler : EventSystems.UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
+        public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
+        public float fallbackScreenDPI { get; set; } = 96f;
+        public float dynamicPixelsPerUnit { get; set; } = 1f;
+        public float referencePixelsPerUnit { get; set; } = 100f;
+        public Unit physicalUnit { get; set; } = Unit.Points;
+        public float scaleFactor { get; set; } = 1f;
+        public ScreenMatchMode screenMatchMode { get; set; }
+        public ScaleMode uiScaleMode { get; set; }
+    }
+
+    public class GraphicRaycaster : EventSystems.UIBehaviour { }
 }

@@ -1,0 +1,35 @@
+// Stand-in for the game's own classes (Assembly-CSharp): the developer console and its cheat check.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ConsoleScript : MonoBehaviour
+{
+    public static ConsoleScript instance;
+    public readonly List<string> lines = new List<string>();
+    /// <summary>Set when a cheat command was run in this run.</summary>
+    public bool usedCheats;
+
+    void Awake() { instance = this; }
+
+    public void LogToConsole(string text) { lines.Add(text); Debug.Log("[console] " + text); }
+
+    /// <summary>A run that used cheats loses its achievements.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CheckForCheats()
+    {
+        if (usedCheats) SteamManager.disableAchievements = true;
+    }
+}
+
+/// <summary>The console's commands.</summary>
+public static class Con
+{
+    public static bool cheatsEnabled = true;
+    /// <summary>Writes the console's notice when cheats are off.</summary>
+    public static void ConFailIfCheatsDisabled()
+    {
+        if (!cheatsEnabled && ConsoleScript.instance != null) ConsoleScript.instance.LogToConsole("Cheats are disabled.");
+    }
+    public static bool IsConsoleOpen() => false;
+}

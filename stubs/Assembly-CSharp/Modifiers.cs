@@ -1,0 +1,44 @@
+// Stand-in for the game's own classes (Assembly-CSharp): the run modifiers and the seasonal events.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class RichModifier
+{
+    public bool initialized;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Initialize() { initialized = true; }
+}
+
+public class TurbulentModifier
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Initialize() { Physics2D.gravity = new Vector2(0f, -30f); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Disable() { Physics2D.gravity = new Vector2(0f, -55f); }
+}
+
+public class StableModifier
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Initialize() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Disable() { }
+}
+
+public static class SeasonalManager
+{
+    public enum SeasonalEventType : byte { None, Halloween, Christmas }
+    public static SeasonalEventType current;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static SeasonalEventType GetSeasonalEvent() => current;
+}
+
+public class ExplosionParams
+{
+    public float dismemberChance;
+}
+
+public static class Constants
+{
+    public static ExplosionParams DefaultMineExplosionParams = new ExplosionParams();
+}

@@ -1,0 +1,17 @@
+// Stand-in for the game's own classes (Assembly-CSharp): the music player.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class MusicManager : MonoBehaviour
+{
+    public static MusicManager main;
+    public float cutsceneVolMult = 1f;
+    public string playing;
+
+    void Awake() { main = this; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlaySong(string song) { playing = song; }
+
+    public void StopSong() { playing = null; }
+}

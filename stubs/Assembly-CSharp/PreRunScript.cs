@@ -1,0 +1,140 @@
+// Stand-in for the game's own classes (Assembly-CSharp): the main menu's run setup (presets, character select)
+// whose Start button loads the run.
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+public class RunSettings
+{
+    public int seed;
+    public bool tutorial;
+}
+
+public class PreRunScript : MonoBehaviour
+{
+    public static PreRunScript instance;
+    public static int characterSelected;
+
+    public GameObject runSettingsScreen;
+    public GameObject contentWarning;
+    public GameObject tutorialWarning;
+    public List<GameObject> charImages = new List<GameObject>();
+    public TextMeshProUGUI charSelectName;
+    public Image cover;
+    public RunSettings runSettings = new RunSettings();
+    bool startedLoading;
+
+    static readonly string[] CharNames = { "Experiment", "Milky", "Dune" };
+
+    /// <summary>
+    /// Builds the menu as the game's scene holds it: RunSettings (Presets with Start/Cancel, CustomSettings,
+    /// CharSelect with the character images, Name and Bottom/Start, Bottom/Back), Credits and the cover.
+    /// </summary>
+    public static PreRunScript CreateInScene()
+    {
+        var root = new GameObject("PreRunScript");
+        root.AddComponent<Canvas>();
+        root.AddComponent<CanvasScaler>().referenceResolution = new Vector2(1920, 1080);
+        var prs = root.AddComponent<PreRunScript>();
+
+        prs.runSettingsScreen = Child(root, "RunSettings");
+        GameObject presets = Child(prs.runSettingsScreen, "Presets");
+        Button next = MakeButton(presets, "Start");
+        MakeButton(presets, "Cancel").onClick.AddPersistentListener((UnityEngine.Events.UnityAction)(() => prs.runSettingsScreen.SetActive(false)));
+        Child(prs.runSettingsScreen, "CustomSettings");
+        GameObject charSelect = Child(prs.runSettingsScreen, "CharSelect");
+        for (int i = 0; i < CharNames.Length; i++)
+        {
+            GameObject img = Child(charSelect, "Char" + i);
+            img.AddComponent<Image>();
+            int chr = i;
+            img.AddComponent<Button>().onClick.AddPersistentListener((UnityEngine.Events.UnityAction)(() => prs.SelectCharacter(chr)));
+            prs.charImages.Add(img);
+        }
+        prs.charSelectName = Child(charSelect, "Name").AddComponent<TextMeshProUGUI>();
+        GameObject bottom = Child(charSelect, "Bottom");
+        MakeButton(bottom, "Start").onClick.AddPersistentListener((UnityEngine.Events.UnityAction)prs.StartRun);
+        MakeButton(bottom, "Back").onClick.AddPersistentListener((UnityEngine.Events.UnityAction)(() => { charSelect.SetActive(false); presets.SetActive(true); }));
+        next.onClick.AddPersistentListener((UnityEngine.Events.UnityAction)(() => { presets.SetActive(false); charSelect.SetActive(true); }));
+        charSelect.SetActive(false);
+        prs.runSettingsScreen.SetActive(false);
+        Child(root, "Credits");
+        prs.contentWarning = Child(root, "ContentWarning");
+        prs.contentWarning.SetActive(false);
+        prs.tutorialWarning = Child(root, "TutorialWarning");
+        prs.cover = Child(root, "Cover").AddComponent<Image>();
+        prs.cover.color = new Color(0f, 0f, 0f, 0f);
+        return prs;
+    }
+
+    static GameObject Child(GameObject parent, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+
+    static Button MakeButton(GameObject parent, string name)
+    {
+        GameObject go = Child(parent, name);
+        go.AddComponent<Image>();
+        var b = go.AddComponent<Button>();
+        Child(go, "Text").AddComponent<TextMeshProUGUI>().text = name;
+        return b;
+    }
+
+    void Awake() { instance = this; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start() { UpdateCharacterText(); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Update() { }
+
+    /// <summary>Opens the run settings on the presets page (the main menu's descend button).</summary>
+    public void OpenRunSettings()
+    {
+        runSettingsScreen.SetActive(true);
+        runSettingsScreen.transform.Find("Presets").gameObject.SetActive(true);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SelectCharacter(int chr)
+    {
+        characterSelected = chr;
+        UpdateCharacterText();
+    }
+
+    void UpdateCharacterText()
+    {
+        if (charSelectName != null) charSelectName.text = CharNames[Mathf.Clamp(characterSelected, 0, CharNames.Length - 1)];
+    }
+
+    public void UpdateAllSettingDisplays() { UpdateCharacterText(); }
+
+    public void OpenURL(string url) { Application.OpenURL(url); }
+
+    /// <summary>The character select's Start button: the run begins loading.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartRun()
+    {
+        if (startedLoading) return;
+        StartCoroutine(WaitLoad());
+    }
+
+    /// <summary>Covers the menu, waits a frame and loads the game scene with its world.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    IEnumerator WaitLoad()
+    {
+        startedLoading = true;
+        if (cover != null) cover.color = Color.black;
+        yield return null;
+        WorldGeneration.runSettings = runSettings;
+        SceneManager.LoadScene("Game");
+        new GameObject("World").AddComponent<WorldGeneration>();
+    }
+}
