@@ -1,4 +1,3 @@
-using MonoMod.Cil;
 using LiteNetLib.Utils;
 using HarmonyLib;
 using System.Reflection.Emit;

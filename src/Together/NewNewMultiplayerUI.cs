@@ -1,6 +1,5 @@
 using System;
 using CasualtiesTogetherUtils;
-using DiscordRPC;
 using HarmonyLib;
 using HarmonyLib.Tools;
 using LiteNetLib;
@@ -10,7 +9,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Unity.VisualScripting;
-using M_UILib;
 
 namespace Together
 {

@@ -1,4 +1,3 @@
-using CasualtiesTogetherShared;
 using HarmonyLib;
 
 namespace Together

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using Steamworks;
 using UnityEngine.Events;
 using CasualtiesTogetherUtils;
-using CasualtiesTogetherMod;
+using CasualtiesTogether;
 using TMPro;
 using Unity.VisualScripting;
 

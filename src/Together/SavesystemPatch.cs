@@ -1,0 +1,22 @@
+using System.IO;
+
+namespace Together;
+
+/// <summary>Where a multiplayer run is saved: one folder per host, with the run's save and each player's save.</summary>
+public static class SavesystemPatch
+{
+    /// <summary>Set while the save must stay as it is (nothing reads or replaces it).</summary>
+    public static bool PreserveSave;
+    /// <summary>Set when the run about to load is the multiplayer save.</summary>
+    public static bool PendingLoadMpSave;
+
+    public static string mpsavefolder => Path.Combine(Application.persistentDataPath, "multiplayer");
+
+    /// <summary>Removes the multiplayer save (a new run begins).</summary>
+    public static void DeleteMPSave()
+    {
+        if (PreserveSave) return;
+        string run = Path.Combine(mpsavefolder, "save.sv");
+        if (File.Exists(run)) File.Delete(run);
+    }
+}
