@@ -53,7 +53,16 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
-            if (type == typeof(Transform) && components.Count > 0) return transform;
+            if (typeof(Transform).IsAssignableFrom(type) && components.Count > 0)
+            {
+                if (type.IsInstanceOfType(transform)) return transform;
+                // As in the engine, a RectTransform takes the place of the plain Transform.
+                var t = (Transform)Activator.CreateInstance(type, true);
+                t.go = this;
+                t.TakePlaceOf(transform);
+                components[0] = t;
+                return t;
+            }
             var c = (Component)Activator.CreateInstance(type, true);
             c.go = this;
             c.name = name;
@@ -138,7 +147,7 @@ namespace UnityEngine
 
         internal GameObject Clone(Transform parent)
         {
-            var copy = new GameObject(name + (parent == null ? "(Clone)" : ""));
+            var copy = new GameObject(name + (parent == null ? "(Clone)" : ""), transform.GetType() == typeof(Transform) ? Type.EmptyTypes : new[] { transform.GetType() });
             copy._activeSelf = _activeSelf;
             copy.tag = tag; copy.layer = layer;
             copy.transform.CopyFrom(transform);

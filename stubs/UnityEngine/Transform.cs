@@ -15,7 +15,18 @@ namespace UnityEngine
         Vector3 _localScale = Vector3.one;
         public bool hasChanged { get; set; }
 
-        internal void CopyFrom(Transform t) { _localPosition = t._localPosition; _localRotation = t._localRotation; _localScale = t._localScale; }
+        internal virtual void CopyFrom(Transform t) { _localPosition = t._localPosition; _localRotation = t._localRotation; _localScale = t._localScale; }
+
+        /// <summary>Takes the place of the object's first transform (a RectTransform replaces the plain one).</summary>
+        internal void TakePlaceOf(Transform old)
+        {
+            CopyFrom(old);
+            _parent = old._parent;
+            if (_parent != null) _parent.children[_parent.children.IndexOf(old)] = this;
+            foreach (Transform c in old.children) { c._parent = this; children.Add(c); }
+            old.children.Clear();
+            old._parent = null;
+        }
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t._parent != null) t = t._parent; return t; } }

@@ -32,6 +32,11 @@ namespace UnityEngine
             corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax); corners[2] = new Vector3(r.xMax, r.yMax); corners[3] = new Vector3(r.xMax, r.yMin);
         }
         public void ForceUpdateRectTransforms() { }
+        internal override void CopyFrom(Transform t)
+        {
+            base.CopyFrom(t);
+            if (t is RectTransform r) { anchorMin = r.anchorMin; anchorMax = r.anchorMax; anchoredPosition = r.anchoredPosition; sizeDelta = r.sizeDelta; pivot = r.pivot; }
+        }
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -137,10 +142,76 @@ namespace UnityEngine.UI
         public Texture texture { get; set; }
         public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
     }
+    /// <summary>A control the player can use; a copy made by Instantiate gets its own listeners (Awake copies them).</summary>
+    public class Selectable : EventSystems.UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+        public bool IsInteractable() => interactable;
+    }
+
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : Events.UnityEvent { }
+        Button owner;
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        void Awake()
+        {
+            if (owner != null && owner != this) { var e = new ButtonClickedEvent(); e.CopyFrom(onClick); onClick = e; }
+            owner = this;
+        }
+    }
+
+    public class Toggle : Selectable
+    {
+        public class ToggleEvent : Events.UnityEvent<bool> { }
+        Toggle owner;
+        bool _isOn;
+        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        public bool isOn { get => _isOn; set { if (_isOn == value) return; _isOn = value; onValueChanged.Invoke(value); } }
+        public void SetIsOnWithoutNotify(bool value) => _isOn = value;
+        void Awake()
+        {
+            if (owner != null && owner != this) { var e = new ToggleEvent(); e.CopyFrom(onValueChanged); onValueChanged = e; }
+            owner = this;
+        }
+    }
+
+    public class Slider : Selectable
+    {
+        public class SliderEvent : Events.UnityEvent<float> { }
+        Slider owner;
+        float _value;
+        public float minValue { get; set; }
+        public float maxValue { get; set; } = 1f;
+        public bool wholeNumbers { get; set; }
+        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        float Clamp(float v) { v = Mathf.Clamp(v, minValue, maxValue); return wholeNumbers ? Mathf.Round(v) : v; }
+        public float value { get => _value; set { float v = Clamp(value); if (v == _value) return; _value = v; onValueChanged.Invoke(v); } }
+        public void SetValueWithoutNotify(float value) => _value = Clamp(value);
+        void Awake()
+        {
+            if (owner != null && owner != this) { var e = new SliderEvent(); e.CopyFrom(onValueChanged); onValueChanged = e; }
+            owner = this;
+        }
+    }
+
+    public class ScrollRect : EventSystems.UIBehaviour
+    {
+        public bool vertical { get; set; } = true;
+        public bool horizontal { get; set; } = true;
+        public float scrollSensitivity { get; set; } = 1f;
+        public RectTransform viewport { get; set; }
+        public RectTransform content { get; set; }
+        public float verticalNormalizedPosition { get; set; } = 1f;
+    }
 }
+
 
 namespace TMPro
 {
+    using System.Collections.Generic;
     using UnityEngine;
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Midline = 4098, MidlineLeft = 4097, MidlineRight = 4100, CenterGeoAligned = 546, Justified = 520, Flush = 528 }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
@@ -202,6 +273,34 @@ namespace TMPro
 
     public class TextMeshProUGUI : TMP_Text { }
     public class TextMeshPro : TMP_Text { }
+
+    public class TMP_Dropdown : UnityEngine.UI.Selectable
+    {
+        public class OptionData
+        {
+            public string text { get; set; }
+            public Sprite image { get; set; }
+            public OptionData() { }
+            public OptionData(string text) { this.text = text; }
+        }
+        public class DropdownEvent : UnityEngine.Events.UnityEvent<int> { }
+        TMP_Dropdown owner;
+        int _value;
+        public List<OptionData> options { get; set; } = new List<OptionData>();
+        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+        public void AddOptions(List<OptionData> add) => options.AddRange(add);
+        public void AddOptions(List<string> add) { foreach (string s in add) options.Add(new OptionData(s)); }
+        public void ClearOptions() { options.Clear(); _value = 0; }
+        int Clamp(int v) => options.Count == 0 ? 0 : Math.Max(0, Math.Min(options.Count - 1, v));
+        public int value { get => _value; set { int v = Clamp(value); if (v == _value) return; _value = v; onValueChanged.Invoke(v); } }
+        public void SetValueWithoutNotify(int value) => _value = Clamp(value);
+        public void RefreshShownValue() { }
+        void Awake()
+        {
+            if (owner != null && owner != this) { var e = new DropdownEvent(); e.CopyFrom(onValueChanged); onValueChanged = e; options = new List<OptionData>(options); }
+            owner = this;
+        }
+    }
 
     public static class TMP_Settings { public static TMP_FontAsset defaultFontAsset { get; set; } }
 }

@@ -1,0 +1,28 @@
+// Stand-in for the game's own Utils: makes objects from the game's prefabs (Resources paths).
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public static class Utils
+{
+    /// <summary>A copy of the prefab at that path, placed in the world; null when the game has no such prefab.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static GameObject Create(string id, Vector2 pos, float rot)
+    {
+        GameObject prefab = Resources.Load<GameObject>(id);
+        if (prefab == null) return null;
+        GameObject go = Object.Instantiate(prefab, pos, Quaternion.Euler(0f, 0f, rot));
+        go.SetActive(true);
+        return go;
+    }
+
+    /// <summary>A copy of the prefab at that path under a parent; null when the game has no such prefab.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static GameObject Create(string id, Transform parent)
+    {
+        GameObject prefab = Resources.Load<GameObject>(id);
+        if (prefab == null) return null;
+        GameObject go = Object.Instantiate(prefab, parent, false);
+        go.SetActive(true);
+        return go;
+    }
+}
