@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's player loop: the frame driver that host/ and tests call. Each Step runs
-// FixedUpdate, Update, coroutines, LateUpdate, OnGUI and the custom player-loop systems once.
+// the systems of the player loop once: FixedUpdate, Update, coroutines, LateUpdate, OnGUI and custom systems.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -118,17 +118,36 @@ namespace UnityEngine
                 if (b && b.isActiveAndEnabled && Messages.Find(b.GetType(), message) != null) Messages.Call(b, message);
         }
 
-        /// <summary>Runs one frame.</summary>
-        public static void Step()
+        /// <summary>Runs one frame: the systems of the current player loop (UnityEngine.LowLevel.PlayerLoop).</summary>
+        public static void Step() => LowLevel.PlayerLoop.Run();
+
+        /// <summary>The engine's own phases of a frame, as the systems of the default player loop.</summary>
+        internal static LowLevel.PlayerLoopSystem DefaultLoop()
         {
-            Time.Advance();
-            foreach (Behaviour b in Live()) b.TryStart();
-            Send("FixedUpdate");
-            RunRoutines(r => r.fixedWait);
-            BeforeUpdate?.Invoke();
-            Input.BeginFrame();
-            Send("Update");
-            RunRoutines(r => !r.endOfFrame && !r.fixedWait && Ready(r));
+            LowLevel.PlayerLoopSystem Sys(Type type, LowLevel.PlayerLoopSystem.UpdateFunction run) => new LowLevel.PlayerLoopSystem { type = type, updateDelegate = run };
+            LowLevel.PlayerLoopSystem Phase(Type type, params LowLevel.PlayerLoopSystem[] subs) => new LowLevel.PlayerLoopSystem { type = type, subSystemList = subs };
+            return Phase(typeof(Frames),
+                Phase(typeof(PlayerLoop.Initialization),
+                    Sys(typeof(PlayerLoop.Initialization.PlayerUpdateTime), Time.Advance),
+                    Sys(typeof(PlayerLoop.Initialization.ScriptRunBehaviourStart), () => { foreach (Behaviour b in Live()) b.TryStart(); })),
+                Phase(typeof(PlayerLoop.FixedUpdate),
+                    Sys(typeof(PlayerLoop.FixedUpdate.ScriptRunBehaviourFixedUpdate), () => Send("FixedUpdate")),
+                    Sys(typeof(PlayerLoop.FixedUpdate.ScriptRunDelayedFixedFrameRate), () => RunRoutines(r => r.fixedWait))),
+                Phase(typeof(PlayerLoop.PreUpdate),
+                    Sys(typeof(PlayerLoop.PreUpdate.NewInputUpdate), () => { BeforeUpdate?.Invoke(); Input.BeginFrame(); })),
+                Phase(typeof(PlayerLoop.Update),
+                    Sys(typeof(PlayerLoop.Update.ScriptRunBehaviourUpdate), () => Send("Update")),
+                    Sys(typeof(PlayerLoop.Update.ScriptRunDelayedDynamicFrameRate), () => RunRoutines(r => !r.endOfFrame && !r.fixedWait && Ready(r))),
+                    Sys(typeof(PlayerLoop.Update.ScriptRunDelayedTasks), RunTimers)),
+                Phase(typeof(PlayerLoop.PreLateUpdate),
+                    Sys(typeof(PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate), () => Send("LateUpdate"))),
+                Phase(typeof(PlayerLoop.PostLateUpdate),
+                    Sys(typeof(PlayerLoop.PostLateUpdate.PlayerUpdateCanvases), () => Send("OnGUI")),
+                    Sys(typeof(PlayerLoop.PostLateUpdate.PlayerSendFrameComplete), () => { RunRoutines(r => r.endOfFrame); Input.EndFrame(); })));
+        }
+
+        static void RunTimers()
+        {
             foreach (Timer t in timers.ToArray())
             {
                 if (Time.time < t.at) continue;
@@ -145,10 +164,6 @@ namespace UnityEngine
                     try { t.action(); } catch (Exception e) { Debug.LogException(e); }
                 }
             }
-            Send("LateUpdate");
-            Send("OnGUI");
-            RunRoutines(r => r.endOfFrame);
-            Input.EndFrame();
         }
 
         public static void Run(int frames) { for (int i = 0; i < frames; i++) Step(); }
