@@ -21,6 +21,10 @@ namespace DraraVan
             harmony = new Harmony("draravan.optimizer");
             int patched = Together.Plugin.PatchNamespace(harmony, ns => ns == "DraraVan", Log);
             Log.LogInfo($"DraraVan Optimizer patched the game ({patched} patch classes).");
+
+            harmony.Patch(AccessTools.Method(typeof(UIBullshit), "OnGUI"), new HarmonyMethod(typeof(FixGuiLayout), nameof(FixGuiLayout.Allow)));
+            harmony.Patch(AccessTools.Method(typeof(UIChoicePrompt), "OnGUI"), new HarmonyMethod(typeof(FixChoicePrompt), nameof(FixChoicePrompt.Begin)),
+                new HarmonyMethod(typeof(FixChoicePrompt), nameof(FixChoicePrompt.End)));
         }
     }
 }

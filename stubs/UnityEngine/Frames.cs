@@ -142,7 +142,7 @@ namespace UnityEngine
                 Phase(typeof(PlayerLoop.PreLateUpdate),
                     Sys(typeof(PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate), () => Send("LateUpdate"))),
                 Phase(typeof(PlayerLoop.PostLateUpdate),
-                    Sys(typeof(PlayerLoop.PostLateUpdate.PlayerUpdateCanvases), () => Send("OnGUI")),
+                    Sys(typeof(PlayerLoop.PostLateUpdate.PlayerUpdateCanvases), () => { Event.current = new Event { type = EventType.Repaint }; Send("OnGUI"); Event.current = null; }),
                     Sys(typeof(PlayerLoop.PostLateUpdate.PlayerSendFrameComplete), () => { RunRoutines(r => r.endOfFrame); Input.EndFrame(); })));
         }
 

@@ -162,11 +162,15 @@ namespace UnityEngine
             return copy;
         }
 
+        internal bool dying;
         internal override void OnDestroyed()
         {
-            foreach (Transform child in transform.children.ToArray()) child.gameObject.OnDestroyed();
+            if (dying) return;
+            dying = true;
+            Transform t = transform;
+            foreach (Transform child in t.children.ToArray()) child.gameObject.OnDestroyed();
             foreach (Component c in Enumerable.Reverse(components.ToArray())) c.OnDestroyed();
-            transform.SetParent(null);
+            t.SetParent(null);
             base.OnDestroyed();
             All.Remove(this);
         }
@@ -212,7 +216,7 @@ namespace UnityEngine
         internal override void OnDestroyed()
         {
             if (destroyed) return;
-            if (this is Transform && go != null && !go.destroyed) { go.OnDestroyed(); return; }
+            if (this is Transform && go != null && !go.dying) { go.OnDestroyed(); return; }
             if (this is Behaviour b) b.Removed();
             base.OnDestroyed();
             go?.components.Remove(this);
