@@ -44,7 +44,7 @@ public class PreRunScript : MonoBehaviour
         prs.runSettingsScreen = Child(root, "RunSettings");
         GameObject presets = Child(prs.runSettingsScreen, "Presets");
         Button next = MakeButton(presets, "Start");
-        MakeButton(presets, "Cancel").onClick.AddPersistentListener((UnityEngine.Events.UnityAction)(() => prs.runSettingsScreen.SetActive(false)));
+        MakeButton(presets, "Cancel").onClick.AddListener(() => prs.runSettingsScreen.SetActive(false));
         Child(prs.runSettingsScreen, "CustomSettings");
         GameObject charSelect = Child(prs.runSettingsScreen, "CharSelect");
         for (int i = 0; i < CharNames.Length; i++)
@@ -52,14 +52,14 @@ public class PreRunScript : MonoBehaviour
             GameObject img = Child(charSelect, "Char" + i);
             img.AddComponent<Image>();
             int chr = i;
-            img.AddComponent<Button>().onClick.AddPersistentListener((UnityEngine.Events.UnityAction)(() => prs.SelectCharacter(chr)));
+            img.AddComponent<Button>().onClick.AddListener(() => prs.SelectCharacter(chr));
             prs.charImages.Add(img);
         }
         prs.charSelectName = Child(charSelect, "Name").AddComponent<TextMeshProUGUI>();
         GameObject bottom = Child(charSelect, "Bottom");
-        MakeButton(bottom, "Start").onClick.AddPersistentListener((UnityEngine.Events.UnityAction)prs.StartRun);
-        MakeButton(bottom, "Back").onClick.AddPersistentListener((UnityEngine.Events.UnityAction)(() => { charSelect.SetActive(false); presets.SetActive(true); }));
-        next.onClick.AddPersistentListener((UnityEngine.Events.UnityAction)(() => { presets.SetActive(false); charSelect.SetActive(true); }));
+        MakeButton(bottom, "Start").onClick.AddListener(prs.StartRun);
+        MakeButton(bottom, "Back").onClick.AddListener(() => { charSelect.SetActive(false); presets.SetActive(true); });
+        next.onClick.AddListener(() => { presets.SetActive(false); charSelect.SetActive(true); });
         charSelect.SetActive(false);
         prs.runSettingsScreen.SetActive(false);
         Child(root, "Credits");

@@ -1,9 +1,18 @@
-// Stand-in for the Unity engine's immediate-mode GUI (IMGUI): the calls return without drawing, buttons are
-// never pressed and text fields keep their text.
+// Stand-in for the Unity engine's immediate-mode GUI (IMGUI): the skin and its styles, the current event that the
+// frame driver sets while it sends OnGUI, and the drawing calls, which return without drawing (buttons are never
+// pressed, text fields keep their text).
 using System;
 
 namespace UnityEngine
 {
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
+
+    public sealed class Event
+    {
+        public EventType type;
+        public static Event current { get; set; }
+    }
+
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
@@ -17,7 +26,7 @@ namespace UnityEngine
 
     public class GUIStyleState
     {
-        public Color textColor = Color.black;
+        public Color textColor = Color.white;
         public Texture2D background;
     }
 
