@@ -37,6 +37,7 @@ namespace Host
         {
             SceneManager.LoadScene("PreGen");
             new GameObject("SettingsMenu").AddComponent<SettingsMenu>();
+            PreRunScript.CreateInScene();
         }
 
         /// <summary>Enters a world: the local body and the camera that follows it.</summary>
