@@ -1,7 +1,6 @@
 using HarmonyLib;
 using System.Collections.Generic;
 using UnityEngine;
-using Together.Simulation;
 
 namespace Together;
 

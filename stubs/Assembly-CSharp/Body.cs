@@ -84,6 +84,14 @@ public class Body : MonoBehaviour
     /// <summary>Where the player wants to walk (-1..1 on each axis).</summary>
     public Vector2 moveDir;
     public bool conscious = true;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void EmbedCargo() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RemoveCargo() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void FixedUpdate() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnCollisionEnter2D(Collision2D collision) { }
 }
 
 /// <summary>One limb of a body.</summary>
@@ -114,6 +122,8 @@ public class Limb : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MendBone() { broken = false; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnCollisionEnter2D(Collision2D col) { }
 }
 
 /// <summary>The panting and barking of a body.</summary>

@@ -4,6 +4,9 @@ using UnityEngine;
 
 public class CoUtils : MonoBehaviour
 {
-    public static CoUtils instance;
+    static CoUtils _instance;
+    public static CoUtils instance { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get => _instance; set => _instance = value; }
     void Awake() { if (instance == null) instance = this; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void DoTimedOp(string id, System.Action operation, float duration) { }
 }

@@ -23,7 +23,7 @@ public class ConsoleScript : MonoBehaviour
 }
 
 /// <summary>The console's commands.</summary>
-public static class Con
+public class Con : MonoBehaviour
 {
     public static bool cheatsEnabled = true;
     /// <summary>Writes the console's notice when cheats are off.</summary>
@@ -32,4 +32,12 @@ public static class Con
         if (!cheatsEnabled && ConsoleScript.instance != null) ConsoleScript.instance.LogToConsole("Cheats are disabled.");
     }
     public static bool IsConsoleOpen() => false;
+    public static bool _DEV_TELEKINESIS;
+    public static GameObject _DEV_TELEKINESIS_OBJECT;
+    public static Vector2 lastworldcursorpos;
+    public static bool CanCheat() => cheatsEnabled;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void FixedUpdate() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void LateUpdate() { }
 }

@@ -1,4 +1,5 @@
 // Stand-in for the game's own classes (Assembly-CSharp): the player's camera, which knows the local body.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class PlayerCamera : MonoBehaviour
@@ -29,4 +30,8 @@ public class PlayerCamera : MonoBehaviour
         alerts.Add(text);
         Debug.Log("[alert] " + text);
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void FlashBrief() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HandleBuildingHover(BuildingEntity build, out UsableObject usableObject) { usableObject = null; }
 }

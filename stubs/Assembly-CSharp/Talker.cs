@@ -8,6 +8,8 @@ public class Talker : MonoBehaviour
 {
     public Body body;
     public TextMeshPro text;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PromptTraderResponse(string textType) { }
 }
 
 public class SurvivorNote : MonoBehaviour

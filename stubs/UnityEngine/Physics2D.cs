@@ -31,4 +31,17 @@ namespace UnityEngine
         public JointAngleLimits2D limits { get; set; }
         public float referenceAngle { get; set; }
     }
+
+    public class Collider2D : Behaviour
+    {
+        public Rigidbody2D attachedRigidbody => GetComponent<Rigidbody2D>();
+    }
+
+    public class Collision2D
+    {
+        public Collider2D collider;
+        public GameObject gameObject => collider != null ? collider.gameObject : null;
+        public Transform transform => collider != null ? collider.transform : null;
+        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
+    }
 }
