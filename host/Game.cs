@@ -53,5 +53,19 @@ namespace Host
             Frames.Step();
             return body;
         }
+
+        /// <summary>What a player does in the mod's menu: types a name and hosts on "0.0.0.0:port" or joins "address:port".</summary>
+        public static bool Connect(string name, string ipport, bool host)
+        {
+            Together.UIMainMenu.USERINPUT_NAME = name;
+            Together.UIMainMenu.USERINPUT_IPPORT = ipport;
+            return Together.TransportLiteNetLib.OnWantToConnect(ipport, host ? Together.Net.NetType.Server : Together.Net.NetType.Client);
+        }
+
+        /// <summary>Leaves the game (the others are told).</summary>
+        public static void Leave()
+        {
+            if (Together.Net.IsRunning) Together.Net.ShutdownReset();
+        }
     }
 }

@@ -6,7 +6,9 @@ namespace Host
 {
     /// <summary>
     /// The start: boots the game with the plugins, enters a world and runs frames.
-    /// Arguments: --data DIR (the game's folder), --frames N (stop after N frames; default 100).
+    /// Arguments: --data DIR (the game's folder), --frames N (stop after N frames; default 100),
+    /// --name NAME (the player's name), --host PORT (host a game on the port, as the mod's menu does),
+    /// --join PORT with --address ADDR (join a game there). In a game, frames keep real time (one frame step each).
     /// </summary>
     public static class Program
     {
@@ -14,18 +16,40 @@ namespace Host
         {
             string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-host");
             int frames = 100;
+            string name = "Player", address = null;
+            int hostPort = 0, joinPort = 0;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
                 {
                     case "--data": data = args[i + 1]; break;
                     case "--frames": frames = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
+                    case "--name": name = args[i + 1]; break;
+                    case "--host": hostPort = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
+                    case "--join": joinPort = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
+                    case "--address": address = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
+            if (joinPort != 0 && address == null) { Console.Error.WriteLine("--join needs --address"); return 2; }
             Game.Boot(data);
+            bool online = hostPort != 0 || joinPort != 0;
+            if (online && !Game.Connect(name, hostPort != 0 ? "0.0.0.0:" + hostPort : address + ":" + joinPort, hostPort != 0))
+            {
+                Console.WriteLine("host: could not start the game");
+                return 1;
+            }
             Game.EnterWorld();
-            Frames.Run(frames);
+            if (!online) Frames.Run(frames);
+            else
+            {
+                for (int i = 0; i < frames; i++)
+                {
+                    Frames.Step();
+                    System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
+                }
+                Game.Leave();
+            }
             Console.WriteLine($"host: ran {Time.frameCount} frames");
             return 0;
         }

@@ -24,6 +24,9 @@ public static class ServerMain
     /// <summary>What players carried when they left, by persistent id, to give back when they return.</summary>
     public static readonly Dictionary<string, PlayerSavedState> Server_LastPlayerStates = new Dictionary<string, PlayerSavedState>();
 
+    /// <summary>The names connected clients gave, by id.</summary>
+    internal static readonly Dictionary<knetid, string> ClientNames = new Dictionary<knetid, string>();
+
     /// <summary>The body prefab characters are built from.</summary>
     public static GameObject CHARACTER_PREFAB;
 
@@ -45,8 +48,12 @@ public static class ServerMain
     /// <summary>A client was accepted: its player, then the welcome that tells it its id.</summary>
     internal static knetid OnClientConnected(string name, ulong steamId, Color24 color)
     {
-        knetid id = (ushort)(AllClientIdsExceptHost.Count + 1);
+        ushort next = 1;
+        while (AllClientIdsExceptHost.Contains(next)) next++;
+        knetid id = next;
         AllClientIdsExceptHost.Add(id);
+        ClientNames[id] = name;
+        Multiplayer.DoMultiplayerStatusMessageLog($"{name} joined (player {id})");
         return id;
     }
 
@@ -54,6 +61,8 @@ public static class ServerMain
     internal static void OnClientDisconnected(knetid id)
     {
         AllClientIdsExceptHost.Remove(id);
+        if (ClientNames.TryGetValue(id, out string name)) Multiplayer.DoMultiplayerStatusMessageLog($"{name} left (player {id})");
+        ClientNames.Remove(id);
         if (ScavPlayer.TryGetPlayerFromClientId(id, out ScavPlayer plr) && plr.BasePlayer != null)
             plr.BasePlayer.Destroy();
     }
