@@ -146,7 +146,7 @@ public static class ExtraNetBoolPacked
         var byteCount = (bitCount + 7) / 8;
         var packed = new byte[byteCount];
 
-        reader.Get(out packed);
+        reader.GetBytes(packed, byteCount);
 
         for (var i = 0; i < bitCount; i++) {
             // Same layout as the writer: bool i is bit i % 8 of byte i >> 3.
@@ -160,7 +160,7 @@ public static class ExtraNetBoolPacked
         var byteCount = (bitCount + 7) / 8;
         var packed    = new byte[byteCount];
 
-        reader.Get(out packed);
+        reader.GetBytes(packed, byteCount);
 
         for (var i = 0; i < bitCount; i++) {
             var value = (packed[i >> 3] & (1 << (i % 8))) != 0;

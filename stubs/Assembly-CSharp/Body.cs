@@ -55,10 +55,10 @@ public class Body : MonoBehaviour
 {
     public Skills skills = new Skills();
     /// <summary>The hand and belt slots; each holds one item or nothing.</summary>
-    public Item[] slots = new Item[2];
+    public Slot[] slots = new Slot[0];
     public List<Item> wearables = new List<Item>();
 
-    public Item GetItem(int slot) => slot >= 0 && slot < slots.Length ? slots[slot] : null;
+    public Item GetItem(int slot) => slot >= 0 && slot < slots.Length && slots[slot] != null ? slots[slot].item : null;
     public IEnumerable<Item> GetAllWearables() => wearables.Where(w => w != null);
 
     public int charType;
@@ -84,6 +84,36 @@ public class Body : MonoBehaviour
     /// <summary>Where the player wants to walk (-1..1 on each axis).</summary>
     public Vector2 moveDir;
     public bool conscious = true;
+
+    public bool HoldingItem(int slot) => GetItem(slot) != null;
+    public bool HoldingItem(Item item) => item != null && slots.Any(s => s != null && s.item == item);
+
+    /// <summary>The first hand that can pick up and holds nothing, or null.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int? FirstEmptySlot()
+    {
+        for (int i = 0; i < slots.Length; i++)
+            if (slots[i] != null && slots[i].canPickUp && slots[i].item == null) return i;
+        return null;
+    }
+
+    /// <summary>Puts an item into a hand.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PickUpItem(Item item, int slot)
+    {
+        if (item == null || slot < 0 || slot >= slots.Length || slots[slot] == null) return;
+        slots[slot].item = item;
+        item.transform.SetParent(slots[slot].transform);
+    }
+}
+
+/// <summary>A hand or belt slot of a body.</summary>
+public class Slot : MonoBehaviour
+{
+    public bool canPickUp = true;
+    public Limb limb;
+    /// <summary>The item the slot holds, or null.</summary>
+    public Item item;
 }
 
 /// <summary>One limb of a body.</summary>
