@@ -14,7 +14,7 @@ internal static class StaleIds
     internal const int FirstThreshold = 8;
 
     // Directly identifies every live instance of the requested Unity object type.
-    internal static HashSet<int> LiveIds<TObject>() where TObject : Object
+    internal static HashSet<int> LiveIds<TObject>() where TObject : UnityEngine.Object
     {
         HashSet<int> ids = new HashSet<int>();
         // FindObjectsOfTypeAll also returns inactive objects, so a disabled object keeps its
@@ -27,7 +27,7 @@ internal static class StaleIds
     }
 
     // Keeps normal lookups O(1) and fully reconciles changed object types or unknown growth.
-    internal static void Prune<TObject, TValue>(Dictionary<int, TValue> table, ref int threshold) where TObject : Object
+    internal static void Prune<TObject, TValue>(Dictionary<int, TValue> table, ref int threshold) where TObject : UnityEngine.Object
     {
         if (table.Count < threshold)
         {
@@ -39,7 +39,7 @@ internal static class StaleIds
         threshold = Mathf.Max(FirstThreshold, table.Count * 2);
     }
 
-    internal static void Prune<TObject>(HashSet<int> table, ref int threshold) where TObject : Object
+    internal static void Prune<TObject>(HashSet<int> table, ref int threshold) where TObject : UnityEngine.Object
     {
         if (table.Count < threshold)
         {
@@ -210,7 +210,7 @@ public sealed class BodySkinBinding : MonoBehaviour
             if (r != null)
             {
                 r.Restore();
-                Object.Destroy(r);
+                UnityEngine.Object.Destroy(r);
             }
         }
         _replacers.Clear();

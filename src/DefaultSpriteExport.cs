@@ -511,11 +511,11 @@ internal static class DefaultSpriteExport
             // behind.
             if (cropped != null)
             {
-                Object.Destroy(cropped);
+                UnityEngine.Object.Destroy(cropped);
             }
             if (whole != null)
             {
-                Object.Destroy(whole);
+                UnityEngine.Object.Destroy(whole);
             }
         }
     }

@@ -18,4 +18,38 @@ public class Body : MonoBehaviour
 
     public Item GetItem(int slot) => slot >= 0 && slot < slots.Length ? slots[slot] : null;
     public IEnumerable<Item> GetAllWearables() => wearables.Where(w => w != null);
+
+    /// <summary>The character's species: 0 Experiment, 1 Milky, 2 Dune.</summary>
+    public int charType;
+    /// <summary>True while the body faces right.</summary>
+    public bool isRight = true;
+    /// <summary>The body's limbs; limb 0 is the head, which carries the face.</summary>
+    public Limb[] limbs;
+
+    static Body()
+    {
+        // The species prefabs the game ships (Resources "Special/Characters/...").
+        string[] prefabs = { "Experiment", "Milky", "Dune" };
+        for (int i = 0; i < prefabs.Length; i++)
+        {
+            var prefab = new GameObject(prefabs[i]);
+            prefab.SetActive(false);
+            CharacterParts.Build(prefab, i);
+            Resources.Register("Special/Characters/" + prefabs[i], prefab);
+        }
+    }
+
+    void Awake()
+    {
+        if (limbs == null || limbs.Length == 0) limbs = CharacterParts.Build(gameObject, charType);
+    }
+
+    /// <summary>Turns the body round.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SwitchDir()
+    {
+        isRight = !isRight;
+        Vector3 s = transform.localScale;
+        transform.localScale = new Vector3(isRight ? Mathf.Abs(s.x) : -Mathf.Abs(s.x), s.y, s.z);
+    }
 }

@@ -7,4 +7,8 @@ public class PlayerCamera : MonoBehaviour
     public Body body;
 
     protected virtual void Awake() { main = this; }
+
+    /// <summary>The overlays that open over the game: the wound view, crafting, trading and the radial menu.</summary>
+    public GameObject woundView, craftingPanel, tradeMenu;
+    public bool radialOpen;
 }

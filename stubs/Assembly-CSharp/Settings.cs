@@ -96,12 +96,34 @@ public static class KeyBinds
 public class SettingsMenu : MonoBehaviour
 {
     public static SettingsMenu instance;
-    public Transform content;
+    public RectTransform content;
     public GameObject buttonOpen;
     public List<GameObject> spawnedSettings = new List<GameObject>();
     public Setting.SettingCategory currentTab;
 
     void Awake() { instance = this; }
+
+    static SettingsMenu()
+    {
+        // The settings window's prefab: a panel with the game's font and ink, and its buttons.
+        var prefab = new GameObject("SettingsMenu");
+        prefab.SetActive(false);
+        prefab.AddComponent<RectTransform>();
+        prefab.AddComponent<UnityEngine.UI.Image>().color = new Color32(0x20, 0x28, 0x40, 0xF0);
+        var font = ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>();
+        font.name = "GameFont";
+        var title = new GameObject("Title");
+        title.transform.SetParent(prefab.transform, false);
+        var text = title.AddComponent<TMPro.TextMeshProUGUI>();
+        text.font = font;
+        text.color = new Color32(0xF0, 0xE0, 0xC0, 0xFF);
+        var button = new GameObject("Button");
+        button.transform.SetParent(prefab.transform, false);
+        var image = button.AddComponent<UnityEngine.UI.Image>();
+        image.sprite = Sprite.Create(new Texture2D(16, 16) { name = "buttonFrame" }, new Rect(0, 0, 16, 16), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(4, 4, 4, 4));
+        button.AddComponent<UnityEngine.UI.Button>().targetGraphic = image;
+        Resources.Register("Special/SettingsMenu", prefab);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Start() => SelectTab(Setting.SettingCategory.GENERAL);
@@ -110,5 +132,5 @@ public class SettingsMenu : MonoBehaviour
     public void SelectTab(Setting.SettingCategory category) => currentTab = category;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SelectTab(int category) => SelectTab((Setting.SettingCategory)category);
+    public void SelectTab(int index) => SelectTab((Setting.SettingCategory)index);
 }

@@ -93,6 +93,12 @@ namespace BepInEx.Bootstrap
                 ManagerObject = new GameObject("BepInEx_Manager");
                 UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
             }
+            // BepInEx loads every assembly of the plugins folder before any plugin starts: the other mods the
+            // plugins reference are loaded here.
+            foreach (AssemblyName reference in assembly.GetReferencedAssemblies())
+            {
+                try { Assembly.Load(reference); } catch (Exception) { }
+            }
             var pending = assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
             while (pending.Count > 0)
             {

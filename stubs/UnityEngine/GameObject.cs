@@ -54,6 +54,22 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             if (type == typeof(Transform) && components.Count > 0) return transform;
+            if (typeof(Transform).IsAssignableFrom(type) && components.Count > 0)
+            {
+                // A RectTransform takes the place of the plain Transform, keeping its place in the hierarchy.
+                if (type.IsInstanceOfType(transform)) return transform;
+                Transform old = transform;
+                var rect = (Transform)Activator.CreateInstance(type, true);
+                rect.go = this;
+                rect.name = name;
+                rect.CopyFrom(old);
+                Transform parent = old.parent;
+                int index = old.GetSiblingIndex();
+                foreach (Transform child in old.children.ToArray()) child.SetParent(rect, false);
+                components[0] = rect;
+                if (parent != null) { parent.children.Remove(old); old.ReplaceParent(null); rect.ReplaceParent(parent); parent.children.Insert(index, rect); }
+                return rect;
+            }
             var c = (Component)Activator.CreateInstance(type, true);
             c.go = this;
             c.name = name;
@@ -164,9 +180,13 @@ namespace UnityEngine
 
         internal override void OnDestroyed()
         {
-            foreach (Transform child in transform.children.ToArray()) child.gameObject.OnDestroyed();
+            // Marked first: destroying its Transform would otherwise destroy the GameObject again.
+            if (destroyed) return;
+            destroyed = true;
+            Transform t = transform;
+            foreach (Transform child in t.children.ToArray()) child.gameObject.OnDestroyed();
             foreach (Component c in Enumerable.Reverse(components.ToArray())) c.OnDestroyed();
-            transform.SetParent(null);
+            t.SetParent(null);
             base.OnDestroyed();
             All.Remove(this);
         }

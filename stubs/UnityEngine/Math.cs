@@ -469,4 +469,24 @@ namespace UnityEngine
         public struct State { public int s0; }
         public static State state { get => new State(); set { } }
     }
+
+    public static class ColorUtility
+    {
+        /// <summary>Reads "#rgb", "#rgba", "#rrggbb" or "#rrggbbaa".</summary>
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = new Color(0, 0, 0, 1);
+            if (string.IsNullOrEmpty(htmlString)) return false;
+            if (htmlString[0] != '#') return false;
+            string hex = htmlString.Substring(1);
+            if (hex.Length == 3 || hex.Length == 4) hex = string.Concat(System.Linq.Enumerable.Select(hex, ch => new string(ch, 2)));
+            if (hex.Length != 6 && hex.Length != 8) return false;
+            if (!uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
+            if (hex.Length == 6) v = (v << 8) | 0xFF;
+            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+            return true;
+        }
+        public static string ToHtmlStringRGB(Color color) { Color32 c = color; return $"{c.r:X2}{c.g:X2}{c.b:X2}"; }
+        public static string ToHtmlStringRGBA(Color color) { Color32 c = color; return $"{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}"; }
+    }
 }

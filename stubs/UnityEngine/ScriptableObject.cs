@@ -32,5 +32,7 @@ namespace UnityEngine
         public static Object[] FindObjectsOfTypeAll(Type t) => Object.FindObjectsOfType(t, true);
         public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
         public static void UnloadAsset(Object o) { }
+        /// <summary>The engine's built-in assets (fonts): the stand-in has none.</summary>
+        public static T GetBuiltinResource<T>(string path) where T : Object => Load<T>(path);
     }
 }

@@ -15,6 +15,7 @@ namespace UnityEngine
         Vector3 _localScale = Vector3.one;
         public bool hasChanged { get; set; }
 
+        internal void ReplaceParent(Transform p) => _parent = p;
         internal void CopyFrom(Transform t) { _localPosition = t._localPosition; _localRotation = t._localRotation; _localScale = t._localScale; }
 
         public Transform parent { get => _parent; set => SetParent(value, true); }

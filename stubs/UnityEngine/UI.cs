@@ -137,6 +137,60 @@ namespace UnityEngine.UI
         public Texture texture { get; set; }
         public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
     }
+    /// <summary>A control the player can use; a copy made by Instantiate gets its own listeners (Awake copies them).</summary>
+    public class Selectable : EventSystems.UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+        public bool IsInteractable() => interactable;
+        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+    }
+
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : Events.UnityEvent { }
+        Button owner;
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        void Awake()
+        {
+            if (owner != null && owner != this) { var e = new ButtonClickedEvent(); e.CopyFrom(onClick); onClick = e; }
+            owner = this;
+        }
+    }
+
+    public struct ColorBlock
+    {
+        public Color normalColor { get; set; }
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
+        public Color selectedColor { get; set; }
+        public Color disabledColor { get; set; }
+        public float colorMultiplier { get; set; }
+        public float fadeDuration { get; set; }
+        public static ColorBlock defaultColorBlock => new ColorBlock
+        {
+            normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f), pressedColor = new Color(0.78f, 0.78f, 0.78f, 1f),
+            selectedColor = new Color(0.96f, 0.96f, 0.96f, 1f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f), colorMultiplier = 1f, fadeDuration = 0.1f
+        };
+    }
+
+    public class Shadow : EventSystems.UIBehaviour
+    {
+        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
+        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
+        public bool useGraphicAlpha { get; set; } = true;
+    }
+
+    public class Outline : Shadow { }
+
+    public class CanvasScaler : EventSystems.UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public ScaleMode uiScaleMode { get; set; }
+        public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
+        public float matchWidthOrHeight { get; set; }
+    }
 }
 
 namespace TMPro
@@ -147,8 +201,12 @@ namespace TMPro
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
 
+    public enum AtlasPopulationMode { Static, Dynamic }
+
     public class TMP_FontAsset : ScriptableObject
     {
+        public AtlasPopulationMode atlasPopulationMode { get; set; } = AtlasPopulationMode.Dynamic;
+        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) => atlasPopulationMode == AtlasPopulationMode.Dynamic;
         public static TMP_FontAsset CreateFontAsset(Font font) => CreateInstance<TMP_FontAsset>();
         public Material material { get; set; }
     }

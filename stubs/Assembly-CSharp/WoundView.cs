@@ -1,0 +1,24 @@
+// Stand-in for the game's own classes (Assembly-CSharp): the wound view, the panel that draws a body's limbs and
+// wounds as UI images.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class WoundView : MonoBehaviour
+{
+    public Body body;
+    /// <summary>The head outline and middle, one pair per species (Experiment, Milky, Dune).</summary>
+    public Sprite[] headCharSprites;
+    /// <summary>One image per limb; its first child is the wound overlay.</summary>
+    public Image[] limbImages;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Awake() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start() => UpdateView();
+
+    /// <summary>Redraws the panel for the body.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateView() { }
+}

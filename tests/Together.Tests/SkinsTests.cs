@@ -1,0 +1,227 @@
+using System;
+using System.IO;
+using System.Linq;
+using Host;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Together.Tests
+{
+    /// <summary>The skin replacer, run from the plugins' start: import, load and wear, export, and its menus.</summary>
+    public class SkinsTests : IDisposable
+    {
+        public SkinsTests() => TestGame.Boot();
+
+        public void Dispose()
+        {
+            SpriteReplacerPlugin.SelectSlot("default");
+        }
+
+        static readonly Color32 Red = new Color32(200, 10, 10, 255), Blue = new Color32(10, 10, 200, 255), Green = new Color32(10, 200, 10, 255);
+
+        /// <summary>A PNG of one colour; the left column is black so that mirroring shows.</summary>
+        static byte[] Png(int w, int h, Color32 c)
+        {
+            var t = new Texture2D(w, h);
+            t.SetPixels32(Enumerable.Range(0, w * h).Select(i => i % w == 0 ? new Color32(0, 0, 0, 255) : c).ToArray());
+            return t.EncodeToPNG();
+        }
+
+        static string Folder(string name)
+        {
+            string dir = Path.Combine(Game.Root, "made", name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        static void Write(string dir, string rel, byte[] bytes)
+        {
+            string path = Path.Combine(dir, rel);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, bytes);
+        }
+
+        static SpriteRenderer Part(Body body, string name) => body.GetComponentsInChildren<SpriteRenderer>(true).First(r => r.gameObject.name == name);
+        static Color32 Pixel(Sprite s, int x, int y) => s.texture.GetPixels32()[y * s.texture.width + x];
+
+        static string SkinFolder()
+        {
+            string src = Folder("skin");
+            Write(src, "Body/experimentUpTorso.png", Png(8, 8, Red));
+            Write(src, "Body/experimentUpTorso_left.png", Png(8, 8, Blue));
+            Write(src, "Head/experimentHeadBack.png", Png(8, 8, Green));
+            Write(src, "WoundView/thoraxMiddle.png", Png(8, 8, Red));
+            return src;
+        }
+
+        [Fact]
+        public void ImportChecksTheSkinAndCopiesItIntoTheSlotWithABackup()
+        {
+            string bad = Folder("bad");
+            Write(bad, "Body/experimentUpTorso.png", Png(16, 8, Red));
+            Write(bad, "Body/notASprite.png", Png(8, 8, Red));
+            Write(bad, "Head/experimentHeadBack.png", new byte[] { 1, 2, 3 });
+            string slot = SpriteReplacerPlugin.SlotDirectory("slot7", 0);
+            Write(slot, "Body/experimentUpTorso.png", Png(8, 8, Blue));
+
+            SkinCheckResult check = SkinImporter.Check(bad, "slot7", 0);
+            Assert.Contains(check.Warnings, w => w.Contains("notASprite"));
+            Assert.Contains(check.Warnings, w => w.Contains("Size differs for experimentUpTorso.png: 16x8, slot has 8x8"));
+            Assert.Contains(check.Errors, e => e.Contains("Cannot decode PNG: experimentHeadBack.png"));
+            Assert.False(SkinImporter.Import(bad, "slot7", out _, out string refused, 0));
+            Assert.Contains("Cannot decode", refused);
+
+            string good = SkinFolder();
+            Assert.True(SkinImporter.Check(good, "slot7", 0).Ok);
+            Assert.True(SkinImporter.Import(good, "slot7", out string backup, out string error, 0), error);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(good, "Body/experimentUpTorso.png")), File.ReadAllBytes(Path.Combine(slot, "Body/experimentUpTorso.png")));
+            Assert.True(File.Exists(Path.Combine(slot, "Body/experimentUpTorso_left.png")));
+            Assert.StartsWith(SpriteReplacerPlugin.BackupRootFor(0), backup);
+            Assert.Equal(Png(8, 8, Blue), File.ReadAllBytes(Path.Combine(backup, "Body/experimentUpTorso.png")));
+        }
+
+        [Fact]
+        public void AFailedImportPutsTheSlotBackFromItsBackup()
+        {
+            string slot = SpriteReplacerPlugin.SlotDirectory("slot8", 0);
+            Directory.CreateDirectory(slot);
+            File.WriteAllText(Path.Combine(slot, "skin.json"), "{\"old\":1}");
+            // A file where the Body folder goes makes the copy fail after the backup was taken.
+            File.WriteAllText(Path.Combine(slot, "Body"), "in the way");
+            Assert.False(SkinImporter.Import(SkinFolder(), "slot8", out string backup, out string error, 0));
+            Assert.NotNull(backup);
+            Assert.NotNull(error);
+            Assert.Equal("{\"old\":1}", File.ReadAllText(Path.Combine(slot, "skin.json")));
+        }
+
+        [Fact]
+        public void ASlotsPngsDressTheBodyFaceAndWoundViewAndTheDefaultSlotUndressesThem()
+        {
+            Body body = Game.EnterWorld();
+            var view = new GameObject("WoundView").AddComponent<WoundView>();
+            view.body = body;
+            var limb = new GameObject("thorax", typeof(RectTransform), typeof(Image));
+            limb.transform.SetParent(view.transform, false);
+            Image thorax = limb.GetComponent<Image>();
+            thorax.sprite = CharacterParts.StockSprite("thoraxMiddle");
+            Frames.Step();
+            FacialExpression face = body.limbs[0].GetComponent<FacialExpression>();
+            Sprite stockTorso = Part(body, "experimentUpTorso").sprite;
+
+            Assert.True(SkinImporter.Import(SkinFolder(), "slot1", out _, out string error, 0), error);
+            Assert.True(SpriteReplacerPlugin.SelectSlot("slot1"));
+
+            Sprite torso = Part(body, "experimentUpTorso").sprite;
+            Assert.Equal("experimentUpTorso", torso.name);
+            Assert.Equal(Red, Pixel(torso, 3, 3));
+            Assert.Equal(Green, Pixel(face.defaultHead, 3, 3));
+            Assert.Equal(Green, Pixel(face.head.sprite, 3, 3));
+            Assert.Equal(Red, Pixel(thorax.sprite, 3, 3));
+            Assert.Contains("thoraxMiddle", SpriteReplacerPlugin.ColoredWoundSprites);
+
+            body.SwitchDir();
+            Sprite left = Part(body, "experimentUpTorso").sprite;
+            Assert.Equal("experimentUpTorso_left", left.name);
+            // The left view is mirrored: its black column moved to the right edge.
+            Assert.Equal(new Color32(0, 0, 0, 255), Pixel(left, 7, 3));
+            Assert.Equal(Blue, Pixel(left, 0, 3));
+            body.SwitchDir();
+            Assert.Same(torso, Part(body, "experimentUpTorso").sprite);
+
+            Assert.True(SpriteReplacerPlugin.SelectSlot("default"));
+            Assert.Same(stockTorso, Part(body, "experimentUpTorso").sprite);
+            Assert.Same(CharacterParts.StockSprite("experimentHeadBack"), face.defaultHead);
+            Assert.Same(CharacterParts.StockSprite("thoraxMiddle"), thorax.sprite);
+        }
+
+        [Fact]
+        public void ASkinJsonSlotIsReadWithItsLeftViews()
+        {
+            string rows = "[" + string.Join(",", Enumerable.Repeat("[\"#ff0000\",\"#ff0000\",\"#00ff0080\"]", 2)) + "]";
+            string json = "{\"skinProtocol\":\"2\",\"skins\":{\"expie\":[[null," + rows + "],[],[],[" + rows + "]]},"
+                + "\"left\":{\"expie\":[[],[],[],[{\"w\":3,\"h\":2,\"c\":[[0,0,\"#0000ff\"],[2,1,\"bad\"]]}]]}}";
+            string src = Folder("json");
+            File.WriteAllText(Path.Combine(src, "skin.json"), json);
+            Assert.True(SkinImporter.Import(src, "slot2", out _, out string error, 0), error);
+            Body body = Game.EnterWorld();
+            Frames.Step();
+            Assert.True(SpriteReplacerPlugin.SelectSlot("slot2"));
+
+            Sprite torso = Part(body, "experimentUpTorso").sprite;
+            Assert.Equal(new Color32(255, 0, 0, 255), Pixel(torso, 0, 0));
+            Assert.Equal(new Color32(0, 255, 0, 128), Pixel(torso, 2, 1));
+            Assert.Equal(new Color32(255, 0, 0, 255), Pixel(body.limbs[0].GetComponent<FacialExpression>().defaultHead, 0, 1));
+            body.SwitchDir();
+            Sprite left = Part(body, "experimentUpTorso").sprite;
+            Assert.Equal("experimentUpTorso_left", left.name);
+            // Top-left blue in the file, mirrored to the top-right; texture rows run bottom-up.
+            Assert.Equal(new Color32(0, 0, 255, 255), Pixel(left, 2, 1));
+            Assert.Contains(TestGame.Log, l => l.Contains("1 colors that are not #rrggbb"));
+        }
+
+        [Fact]
+        public void EnteringAWorldExportsTheStockSpritesWithoutOverwriting()
+        {
+            string root = Path.Combine(SpriteReplacerPlugin.SpeciesRoot(0), "default");
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+            Write(root, "Body/experimentUpTorso.png", new byte[] { 7 });
+
+            Game.EnterWorld();
+
+            Assert.Equal(new byte[] { 7 }, File.ReadAllBytes(Path.Combine(root, "Body/experimentUpTorso.png")));
+            var exported = new Texture2D(2, 2);
+            Assert.True(exported.LoadImage(File.ReadAllBytes(Path.Combine(root, "Body/experimentDownTorso.png"))));
+            Assert.Equal(CharacterParts.StockSprite("experimentDownTorso").texture.GetPixels32(), exported.GetPixels32());
+            Assert.True(File.Exists(Path.Combine(root, "Head/experimentHeadBack.png")));
+            Assert.True(File.Exists(Path.Combine(SpriteReplacerPlugin.SpeciesRoot(2), "default/Body/duneUpTorso.png")));
+        }
+
+        [Fact]
+        public void TheBugReportRowShowsOnTheSkinReplacerTabInTheGamesTheme()
+        {
+            Game.MainMenu();
+            SettingsMenu menu = SettingsMenu.instance;
+            if (menu.content == null) menu.content = new GameObject("Content", typeof(RectTransform)).GetComponent<RectTransform>();
+            menu.SelectTab(CoreLibIntegration.BugReportCategoryIndex);
+
+            Transform row = menu.content.Cast<Transform>().Single(t => t.name == "SpriteReplacerBugReport");
+            Button[] buttons = row.GetComponentsInChildren<Button>();
+            Assert.Equal(2, buttons.Length);
+            Assert.Equal("GameFont", row.GetComponentInChildren<TMPro.TextMeshProUGUI>().font.name);
+            Assert.Equal("buttonFrame", buttons[0].GetComponent<Image>().sprite.texture.name);
+            buttons[0].onClick.Invoke();
+            Assert.Contains(Application.OpenedUrls, u => u.Contains("/issues"));
+
+            menu.SelectTab(0);
+            Assert.DoesNotContain(menu.content.Cast<Transform>(), t => t.name == "SpriteReplacerBugReport");
+        }
+
+        [Fact]
+        public void TheSkinsButtonShowsOnTheMainMenuAndItsPopupHoldsBackMenuClicks()
+        {
+            Game.MainMenu();
+            PreRunScript.didIntro = true;
+            Frames.Step();
+            GameObject skins = UnityEngine.Object.FindObjectsOfType<Button>(true).Select(b => b.gameObject).Single(g => g.name == "Skins");
+            Assert.True(skins.activeSelf);
+
+            var start = new GameObject("Start").AddComponent<AdaptiveButton>();
+            SkinMenuUI.OpenPopupForChoice();
+            Assert.True(SkinMenuUI.IsPopupOpen);
+            start.Clicked();
+            Assert.Equal(0, start.clicks);
+            skins.GetComponent<Button>().onClick.Invoke();
+            Assert.False(SkinMenuUI.IsPopupOpen);
+            start.Clicked();
+            Assert.Equal(1, start.clicks);
+
+            Game.EnterWorld();
+            Frames.Step();
+            Assert.False(skins.activeSelf);
+            // The folder picker is Windows-only.
+            Assert.False(NativeDialogs.TryPickFolder("pick", Game.Root, out _));
+            PreRunScript.didIntro = false;
+        }
+    }
+}
