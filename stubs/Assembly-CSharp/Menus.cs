@@ -1,4 +1,4 @@
-// Stand-in for the game's own classes (Assembly-CSharp): the main menu and pause menu pieces the mod looks at.
+// Stand-in for the game's own classes (Assembly-CSharp): the pause menu and the main menu's buttons.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -10,18 +10,6 @@ public class PauseHandler : MonoBehaviour
     public bool isPaused;
 
     void Awake() { main = this; }
-}
-
-/// <summary>The game's start: the intro has played once the main menu shows.</summary>
-public class PreRunScript : MonoBehaviour
-{
-    public static bool didIntro;
-}
-
-/// <summary>The scrolling intro text; null once it is gone.</summary>
-public class ScrollableText : MonoBehaviour
-{
-    public static GameObject textObj;
 }
 
 /// <summary>A main-menu button.</summary>

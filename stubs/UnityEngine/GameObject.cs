@@ -53,22 +53,15 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
-            if (type == typeof(Transform) && components.Count > 0) return transform;
             if (typeof(Transform).IsAssignableFrom(type) && components.Count > 0)
             {
-                // A RectTransform takes the place of the plain Transform, keeping its place in the hierarchy.
                 if (type.IsInstanceOfType(transform)) return transform;
-                Transform old = transform;
-                var rect = (Transform)Activator.CreateInstance(type, true);
-                rect.go = this;
-                rect.name = name;
-                rect.CopyFrom(old);
-                Transform parent = old.parent;
-                int index = old.GetSiblingIndex();
-                foreach (Transform child in old.children.ToArray()) child.SetParent(rect, false);
-                components[0] = rect;
-                if (parent != null) { parent.children.Remove(old); old.ReplaceParent(null); rect.ReplaceParent(parent); parent.children.Insert(index, rect); }
-                return rect;
+                // As in the engine, a RectTransform takes the place of the plain Transform.
+                var t = (Transform)Activator.CreateInstance(type, true);
+                t.go = this;
+                t.TakePlaceOf(transform);
+                components[0] = t;
+                return t;
             }
             var c = (Component)Activator.CreateInstance(type, true);
             c.go = this;
@@ -154,7 +147,7 @@ namespace UnityEngine
 
         internal GameObject Clone(Transform parent)
         {
-            var copy = new GameObject(name + (parent == null ? "(Clone)" : ""));
+            var copy = new GameObject(name + (parent == null ? "(Clone)" : ""), transform.GetType() == typeof(Transform) ? Type.EmptyTypes : new[] { transform.GetType() });
             copy._activeSelf = _activeSelf;
             copy.tag = tag; copy.layer = layer;
             copy.transform.CopyFrom(transform);
@@ -178,11 +171,11 @@ namespace UnityEngine
             return copy;
         }
 
+        internal bool dying;
         internal override void OnDestroyed()
         {
-            // Marked first: destroying its Transform would otherwise destroy the GameObject again.
-            if (destroyed) return;
-            destroyed = true;
+            if (dying) return;
+            dying = true;
             Transform t = transform;
             foreach (Transform child in t.children.ToArray()) child.gameObject.OnDestroyed();
             foreach (Component c in Enumerable.Reverse(components.ToArray())) c.OnDestroyed();
@@ -232,7 +225,7 @@ namespace UnityEngine
         internal override void OnDestroyed()
         {
             if (destroyed) return;
-            if (this is Transform && go != null && !go.destroyed) { go.OnDestroyed(); return; }
+            if (this is Transform && go != null && !go.dying) { go.OnDestroyed(); return; }
             if (this is Behaviour b) b.Removed();
             base.OnDestroyed();
             go?.components.Remove(this);

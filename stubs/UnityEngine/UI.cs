@@ -32,6 +32,11 @@ namespace UnityEngine
             corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax); corners[2] = new Vector3(r.xMax, r.yMax); corners[3] = new Vector3(r.xMax, r.yMin);
         }
         public void ForceUpdateRectTransforms() { }
+        internal override void CopyFrom(Transform t)
+        {
+            base.CopyFrom(t);
+            if (t is RectTransform r) { anchorMin = r.anchorMin; anchorMax = r.anchorMax; anchoredPosition = r.anchoredPosition; sizeDelta = r.sizeDelta; pivot = r.pivot; }
+        }
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -184,17 +189,55 @@ namespace UnityEngine.UI
 
     public class Outline : Shadow { }
 
-    public class CanvasScaler : EventSystems.UIBehaviour
+    public class Toggle : Selectable
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public ScaleMode uiScaleMode { get; set; }
-        public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
-        public float matchWidthOrHeight { get; set; }
+        public class ToggleEvent : Events.UnityEvent<bool> { }
+        Toggle owner;
+        bool _isOn;
+        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        public bool isOn { get => _isOn; set { if (_isOn == value) return; _isOn = value; onValueChanged.Invoke(value); } }
+        public void SetIsOnWithoutNotify(bool value) => _isOn = value;
+        void Awake()
+        {
+            if (owner != null && owner != this) { var e = new ToggleEvent(); e.CopyFrom(onValueChanged); onValueChanged = e; }
+            owner = this;
+        }
+    }
+
+    public class Slider : Selectable
+    {
+        public class SliderEvent : Events.UnityEvent<float> { }
+        Slider owner;
+        float _value;
+        public float minValue { get; set; }
+        public float maxValue { get; set; } = 1f;
+        public bool wholeNumbers { get; set; }
+        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        float Clamp(float v) { v = Mathf.Clamp(v, minValue, maxValue); return wholeNumbers ? Mathf.Round(v) : v; }
+        public float value { get => _value; set { float v = Clamp(value); if (v == _value) return; _value = v; onValueChanged.Invoke(v); } }
+        public void SetValueWithoutNotify(float value) => _value = Clamp(value);
+        void Awake()
+        {
+            if (owner != null && owner != this) { var e = new SliderEvent(); e.CopyFrom(onValueChanged); onValueChanged = e; }
+            owner = this;
+        }
+    }
+
+    public class ScrollRect : EventSystems.UIBehaviour
+    {
+        public bool vertical { get; set; } = true;
+        public bool horizontal { get; set; } = true;
+        public float scrollSensitivity { get; set; } = 1f;
+        public RectTransform viewport { get; set; }
+        public RectTransform content { get; set; }
+        public float verticalNormalizedPosition { get; set; } = 1f;
     }
 }
 
+
 namespace TMPro
 {
+    using System.Collections.Generic;
     using UnityEngine;
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Midline = 4098, MidlineLeft = 4097, MidlineRight = 4100, CenterGeoAligned = 546, Justified = 520, Flush = 528 }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
@@ -206,9 +249,12 @@ namespace TMPro
     public class TMP_FontAsset : ScriptableObject
     {
         public AtlasPopulationMode atlasPopulationMode { get; set; } = AtlasPopulationMode.Dynamic;
-        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) => atlasPopulationMode == AtlasPopulationMode.Dynamic;
         public static TMP_FontAsset CreateFontAsset(Font font) => CreateInstance<TMP_FontAsset>();
         public Material material { get; set; }
+        public System.Collections.Generic.List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new System.Collections.Generic.List<TMP_FontAsset>();
+        public string characters = "";
+        public bool HasCharacter(char c, bool searchFallbacks = false, bool tryAddCharacter = false) =>
+            characters.IndexOf(c) >= 0 || (searchFallbacks && fallbackFontAssetTable.Exists(f => f != null && f.HasCharacter(c)));
     }
 
     public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
@@ -261,6 +307,34 @@ namespace TMPro
     public class TextMeshProUGUI : TMP_Text { }
     public class TextMeshPro : TMP_Text { }
 
+    public class TMP_Dropdown : UnityEngine.UI.Selectable
+    {
+        public class OptionData
+        {
+            public string text { get; set; }
+            public Sprite image { get; set; }
+            public OptionData() { }
+            public OptionData(string text) { this.text = text; }
+        }
+        public class DropdownEvent : UnityEngine.Events.UnityEvent<int> { }
+        TMP_Dropdown owner;
+        int _value;
+        public List<OptionData> options { get; set; } = new List<OptionData>();
+        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+        public void AddOptions(List<OptionData> add) => options.AddRange(add);
+        public void AddOptions(List<string> add) { foreach (string s in add) options.Add(new OptionData(s)); }
+        public void ClearOptions() { options.Clear(); _value = 0; }
+        int Clamp(int v) => options.Count == 0 ? 0 : Math.Max(0, Math.Min(options.Count - 1, v));
+        public int value { get => _value; set { int v = Clamp(value); if (v == _value) return; _value = v; onValueChanged.Invoke(v); } }
+        public void SetValueWithoutNotify(int value) => _value = Clamp(value);
+        public void RefreshShownValue() { }
+        void Awake()
+        {
+            if (owner != null && owner != this) { var e = new DropdownEvent(); e.CopyFrom(onValueChanged); onValueChanged = e; options = new List<OptionData>(options); }
+            owner = this;
+        }
+    }
+
     public static class TMP_Settings { public static TMP_FontAsset defaultFontAsset { get; set; } }
 }
 
@@ -270,5 +344,65 @@ namespace Unity.VisualScripting
     public static class ComponentHolderProtocol
     {
         public static GameObject GameObject(this UnityEngine.Object uo) => uo is GameObject go ? go : uo is Component c ? c.gameObject : null;
+        public static T GetOrAddComponent<T>(this UnityEngine.Object uo) where T : Component
+        {
+            GameObject go = uo.GameObject();
+            return go.GetComponent<T>() ?? go.AddComponent<T>();
+        }
     }
+}
+
+namespace UnityEngine
+{
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public abstract class LayoutGroup : EventSystems.UIBehaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset();
+        public TextAnchor childAlignment { get; set; }
+    }
+
+    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing { get; set; }
+        public bool childControlWidth { get; set; }
+        public bool childControlHeight { get; set; }
+        public bool childForceExpandWidth { get; set; }
+        public bool childForceExpandHeight { get; set; }
+    }
+
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    public class LayoutElement : EventSystems.UIBehaviour
+    {
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
+    }
+
+    public class CanvasScaler : EventSystems.UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
+        public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
+        public float fallbackScreenDPI { get; set; } = 96f;
+        public float dynamicPixelsPerUnit { get; set; } = 1f;
+        public float referencePixelsPerUnit { get; set; } = 100f;
+        public Unit physicalUnit { get; set; } = Unit.Points;
+        public float scaleFactor { get; set; } = 1f;
+        public ScreenMatchMode screenMatchMode { get; set; }
+        public ScaleMode uiScaleMode { get; set; }
+        public float matchWidthOrHeight { get; set; }
+    }
+
+    public class GraphicRaycaster : EventSystems.UIBehaviour { }
 }

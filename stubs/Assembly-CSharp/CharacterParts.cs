@@ -1,16 +1,7 @@
-// Stand-in for the game's own classes (Assembly-CSharp): a body's limbs and tail, and the parts a character is
-// built of (its species' stock sprites on SpriteRenderers).
+// Stand-in for the game's own classes (Assembly-CSharp): a body's tail, and the parts a character is built of (its species' stock sprites on SpriteRenderers).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-
-public class Limb : MonoBehaviour
-{
-    public Body body;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    void Awake() { body = GetComponentInParent<Body>(); }
-}
 
 public class TailScript : MonoBehaviour
 {
