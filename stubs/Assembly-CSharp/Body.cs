@@ -78,6 +78,11 @@ public class Body : MonoBehaviour
         if (PlayerCamera.main != null && PlayerCamera.main.body == this) PlayerCamera.main.wantsJumpInput = false;
     }
 
+    public Rigidbody2D rb;
+    /// <summary>Where the player wants to walk (-1..1 on each axis).</summary>
+    public Vector2 moveDir;
+    public bool conscious = true;
+
     /// <summary>The character's species: 0 Experiment, 1 Milky, 2 Dune.</summary>
     public int charType;
     /// <summary>True while the body faces right.</summary>

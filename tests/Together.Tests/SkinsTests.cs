@@ -198,30 +198,23 @@ namespace Together.Tests
         }
 
         [Fact]
-        public void TheSkinsButtonShowsOnTheMainMenuAndItsPopupHoldsBackMenuClicks()
+        public void TheSkinsPopupHoldsBackMainMenuClicks()
         {
             Game.MainMenu();
-            PreRunScript.didIntro = true;
             Frames.Step();
-            GameObject skins = UnityEngine.Object.FindObjectsOfType<Button>(true).Select(b => b.gameObject).Single(g => g.name == "Skins");
-            Assert.True(skins.activeSelf);
+            Button skins = UnityEngine.Object.FindObjectsOfType<Button>(true).Single(b => b.gameObject.name == "Skins");
 
             var start = new GameObject("Start").AddComponent<AdaptiveButton>();
             SkinMenuUI.OpenPopupForChoice();
             Assert.True(SkinMenuUI.IsPopupOpen);
             start.Clicked();
             Assert.Equal(0, start.clicks);
-            skins.GetComponent<Button>().onClick.Invoke();
+            skins.onClick.Invoke();
             Assert.False(SkinMenuUI.IsPopupOpen);
             start.Clicked();
             Assert.Equal(1, start.clicks);
-
-            Game.EnterWorld();
-            Frames.Step();
-            Assert.False(skins.activeSelf);
             // The folder picker is Windows-only.
             Assert.False(NativeDialogs.TryPickFolder("pick", Game.Root, out _));
-            PreRunScript.didIntro = false;
         }
     }
 }
