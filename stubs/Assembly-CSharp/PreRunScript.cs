@@ -137,4 +137,7 @@ public class PreRunScript : MonoBehaviour
         SceneManager.LoadScene("Game");
         new GameObject("World").AddComponent<WorldGeneration>();
     }
+
+    /// <summary>The intro has played once the main menu shows.</summary>
+    public static bool didIntro;
 }

@@ -103,18 +103,4 @@ namespace UnityEngine
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void EndVertical() { }
     }
-
-    public static class ImageConversion
-    {
-        /// <summary>Reads a PNG's size from its header; the pixels stay blank.</summary>
-        public static bool LoadImage(Texture2D tex, byte[] data)
-        {
-            if (tex == null || data == null || data.Length < 24) return false;
-            int w = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
-            int h = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
-            if (w <= 0 || h <= 0) return false;
-            tex.Reinitialize(w, h);
-            return true;
-        }
-    }
 }
