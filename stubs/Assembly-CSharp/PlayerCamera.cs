@@ -34,4 +34,8 @@ public class PlayerCamera : MonoBehaviour
     public void FlashBrief() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleBuildingHover(BuildingEntity build, out UsableObject usableObject) { usableObject = null; }
+
+    /// <summary>The overlays that open over the game: the wound view, crafting, trading and the radial menu.</summary>
+    public GameObject woundView, craftingPanel, tradeMenu;
+    public bool radialOpen;
 }
