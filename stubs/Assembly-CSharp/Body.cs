@@ -145,6 +145,32 @@ public class Body : MonoBehaviour
         slots[slot].item = item;
         item.transform.SetParent(slots[slot].transform);
     }
+
+    public enum SleepQuality { Bad, Normal, Good }
+    public float adrenaline, bloodVolume = 100f, caffeinated, crouchAmount, eyePanicTime, eyeScareTime, fibrillationProgress;
+    public float focusedLevel, happiness = 50f, horrifiedLevel, hunger = 100f, internalBleeding, liquidSlipTime, radiationSickness;
+    public float respiratoryRate = 16f, septicShock, sicknessAmount, snowAmount, stamina = 100f, temperature = 37f, thirst = 100f;
+    public bool canTakeNap = true, grounded = true, standing = true, succesfullyRolledLastStand, triedRollingLastStand, screamed;
+    public SleepQuality forcedSleepQuality;
+    public Vector2 lastTimeStepVelocity;
+    public Climbable currentClimbable;
+    public int eyesRemoved, disfigured;
+    public void CreateCloudSmall(Vector2 pos, Vector2 vel) { }
+    public void Disfigure() { disfigured++; }
+    public void DoGoreSound() { }
+    public void RemoveEye() { eyesRemoved++; }
+    public void Scream() { screamed = true; }
+    public void StopClimbing() { currentClimbable = null; }
+    public void Stand(bool skipAnimation) { standing = true; ragdolled = false; }
+    public void SetLimbCollisionType(CollisionDetectionMode2D mode) { foreach (Limb l in limbs ?? new Limb[0]) if (l != null && l.rb != null) l.rb.collisionDetectionMode = mode; }
+    public Limb GetUpperTorso() => limbs != null && limbs.Length > 1 ? limbs[1] : null;
+    public Limb GetClosestLimb(Vector2 point)
+    {
+        Limb best = null; float bestD = float.MaxValue;
+        foreach (Limb l in limbs ?? new Limb[0]) { if (l == null) continue; float d = ((Vector2)l.transform.position - point).sqrMagnitude; if (d < bestD) { bestD = d; best = l; } }
+        return best;
+    }
+    public Item GetWearableBySlotID(string slot) => wearables.FirstOrDefault(w => w != null && w.Stats != null && w.Stats.wearSlotId == slot);
 }
 
 /// <summary>A hand or belt slot of a body.</summary>
@@ -189,6 +215,19 @@ public class Limb : MonoBehaviour
     public void MendBone() { broken = false; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnCollisionEnter2D(Collision2D col) { }
+
+    public float muscleHealth = 100f, skinHealth = 100f, bleedAmount, infectionAmount;
+    public bool isHead, isVital, dismembered, hasShrapnel, dislocated;
+    public int shrapnel;
+    public Limb[] connectedLimbs = new Limb[0];
+    public HingeJoint2D joint;
+    public float armorReduction = 1f;
+    public float GetArmorReduction() => armorReduction;
+    public void BreakBone() { broken = true; }
+    public void Dislocate() { dislocated = true; }
+    public void Dismember() { dismembered = true; }
+    public void DamageWearables(float amount) { }
+    public void CreateTemporarySprite(Sprite sprite, float angle, Transform parent, bool front, float time, System.Func<Limb, bool> keepWhile) { }
 }
 
 /// <summary>The panting and barking of a body.</summary>

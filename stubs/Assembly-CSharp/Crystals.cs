@@ -3,128 +3,187 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 
 public class CrystalBehaviour : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetColor(Color clr) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GenerationFinished() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCollisionEnter2D(Collision2D collision) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void BuildingHit(AttackInfo atk) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnUse() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetUpEffects() { }
+    /// <summary>Every effect a crystal can roll, with its weight.</summary>
+    public static List<(Func<CrystalEffect>, int)> possibleEffects = new List<(Func<CrystalEffect>, int)>
+    {
+    (() => new CrystalHealing(), 10), (() => new CrystalTeleport(), 10), (() => new CrystalFragile(), 10),
+    (() => new CrystalUnstable(), 10), (() => new CrystalBurning(), 10), (() => new CrystalElectric(), 10),
+    (() => new CrystalEMP(), 10), (() => new CrystalKinetic(), 10), (() => new CrystalMetamorphic(), 10),
+    (() => new CrystalMimic(), 10), (() => new CrystalSeptic(), 10), (() => new CrystalShy(), 10),
+    (() => new CrystalDripping(), 10), (() => new CrystalTemperature(), 10), (() => new CrystalGravity(), 10),
+    };
+    public List<CrystalEffect> effects;
+    public Light2D light;
+    public SpriteRenderer sprite;
+    public BuildingEntity build;
+    public float crystalSize = 1f;
+    public Color color;
+    public ChunkScript currentChunk;
+    /// <summary>Rolls one to three effects.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetUpEffects()
+    {
+    effects = new List<CrystalEffect>();
+    int count = UnityEngine.Random.Range(1, 4);
+    for (int i = 0; i < count; i++)
+    {
+    CrystalEffect effect = possibleEffects[UnityEngine.Random.Range(0, possibleEffects.Count)].Item1();
+    effect.crystal = this;
+    effects.Add(effect);
+    }
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetColor(Color clr)
+    {
+    color = clr;
+    if (sprite != null) sprite.color = clr;
+    if (light != null) light.color = clr;
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void GenerationFinished()
+    {
+    if (effects == null) SetUpEffects();
+    foreach (CrystalEffect effect in effects) effect.Start();
+    SetColor(UnityEngine.Random.ColorHSV());
+    }
+    /// <summary>A body or item touching the crystal sets off every effect.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnCollisionEnter2D(Collision2D collision)
+    {
+    if (effects == null || collision.gameObject == null) return;
+    foreach (CrystalEffect effect in effects) effect.Touched(collision.gameObject);
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void BuildingHit(AttackInfo atk) { foreach (CrystalEffect effect in effects ?? new List<CrystalEffect>()) effect.Hit(atk); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnUse() { }
+    public void CheckCurrentChunk(ChunkScript chunk) { currentChunk = chunk; }
+    public void ChunkUpdate() { if (effects != null) foreach (CrystalEffect effect in effects) effect.Update(); }
 }
 
 public class CrystalEffect
 {
+    public CrystalBehaviour crystal;
+    public float cooldown;
+    public virtual void Start() { }
+    public virtual void Update() { }
+    public virtual void Touched(GameObject touched) { }
+    public virtual void Hit(AttackInfo atk) { }
 }
 
 public class CrystalHealing : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Touched(GameObject touched) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    public int timesUsed;
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched)
+    {
+    if (cooldown > 0f || !Utils.GetBody(touched, out Body body)) return;
+    cooldown = 5f;
+    timesUsed++;
+    foreach (Limb limb in body.limbs) { if (limb == null) continue; limb.muscleHealth = 100f; limb.skinHealth = 100f; limb.bleedAmount = 0f; }
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Update() { if (cooldown > 0f) cooldown -= Time.deltaTime; }
 }
 
 public class CrystalTeleport : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Touched(GameObject touched) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched)
+    {
+    if (!Utils.GetBody(touched, out Body body)) return;
+    body.transform.position += new Vector3(UnityEngine.Random.Range(-20f, 20f), 0f, 0f);
+    }
 }
 
 public class CrystalFragile : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Touched(GameObject touched) { }
+    public bool broken;
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched)
+    {
+    if (broken) return;
+    broken = true;
+    if (crystal != null) UnityEngine.Object.Destroy(crystal.gameObject);
+    }
 }
 
 public class CrystalUnstable : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Touched(GameObject touched) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Hit() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    public bool armed;
+    public float fuse = 3f;
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched) { armed = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Hit(AttackInfo atk) { armed = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Hit() { armed = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Update()
+    {
+    if (!armed) return;
+    fuse -= Time.deltaTime;
+    if (fuse <= 0f && crystal != null)
+    {
+    armed = false;
+    WorldGeneration.CreateExplosion(new ExplosionParams { position = crystal.transform.position, range = 5f });
+    }
+    }
 }
 
 public class CrystalBurning : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Burn(Body body) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Burn(Body body) { if (body != null) body.temperature += 5f; }
 }
 
 public class CrystalElectric : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Shock(Body body) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Shock(Body body) { if (body != null) body.shock += 20f; }
 }
 
 public class CrystalEMP : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TryEMP() { }
+    public bool oneShot;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void TryEMP() { oneShot = true; }
 }
 
 public class CrystalKinetic : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Touched(GameObject touched) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched) { }
 }
 
 public class CrystalMetamorphic : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Touched(GameObject touched) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched) { }
 }
 
 public class CrystalMimic : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Touched(GameObject touched) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Hit(AttackInfo atk) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Hit(AttackInfo atk) { }
 }
 
 public class CrystalSeptic : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Update() { }
 }
 
 public class CrystalShy : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Touched(GameObject touched) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched) { }
 }
 
 public class CrystalDripping : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Update() { }
 }
 
 public class CrystalTemperature : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Start() { }
+}
+
+public class CrystalGravity : CrystalEffect
+{
+    public float forceMult = 1f;
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched) { }
 }
 
 public class CrystalEnemy : MonoBehaviour
 {
     public Body body { [MethodImpl(MethodImplOptions.NoInlining)] get => PlayerCamera.main != null ? PlayerCamera.main.body : null; }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void FixedUpdate() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Lunge() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void FixedUpdate() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Lunge() { }
 }

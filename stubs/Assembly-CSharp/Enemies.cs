@@ -3,76 +3,85 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 
 public class GuardScript : MonoBehaviour
 {
     public Body body { [MethodImpl(MethodImplOptions.NoInlining)] get => PlayerCamera.main != null ? PlayerCamera.main.body : null; }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    public SpriteRenderer armSprite, myBody, laserDot;
+    public Sprite armsNormal, armsStun, bodyStaySprite;
+    public Sprite[] bodyMoveSprites = new Sprite[0];
+    public Transform arms, head, barrel;
+    public LineRenderer laserLine;
+    public bool doingMelee;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
 }
 
 public class GuardSpawner : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Start() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    public float openProgress, minTimeBetweenSpawn = 5f, minDistanceToSpawn = 5f, maxDistanceToSpawn = 40f;
+    public int guardsToSpawn = 3;
+    public GameObject CreateGuard() { guardsToSpawn--; openProgress = 0f; GameObject guard = new GameObject("Guard"); guard.transform.position = transform.position; guard.AddComponent<GuardScript>(); return guard; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
 }
 
 public class CeilingTurret : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnWillRenderObject() { }
+    public bool alwaysSee;
+    public Light2D openLight;
+    public Behaviour lights;
+    public Transform upperGun, lowerGun;
+    public AnimationCurve barrelAnimCurve;
+    public AudioSource source;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnWillRenderObject() { }
 }
 
 public class LaserDroneScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void FixedUpdate() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void FireShot() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnWillRenderObject() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCollisionEnter2D(Collision2D collision) { }
+    public bool hidden, open;
+    public float openAmount, heat;
+    public Transform barrel;
+    public SpriteRenderer render;
+    public Sprite openSprite;
+    public void AddHeat(float amount) { heat += amount; }
+    public void Open() { open = true; hidden = false; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void FixedUpdate() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void FireShot() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnWillRenderObject() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnCollisionEnter2D(Collision2D collision) { }
 }
 
 public class SpiderHandler : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCollisionEnter2D(Collision2D collision) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlayThreatMusic() { }
+    public float maxHealth = 250f, seeDistance = 20f, stunTime;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnCollisionEnter2D(Collision2D collision) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PlayThreatMusic() { }
 }
 
 public class XalorisScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Start() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnWillRenderObject() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnWillRenderObject() { }
 }
 
 public class ElderThornbackBehaviour : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnDestroy() { }
+    public static float maxDistance = 30f;
+    public BuildingEntity build;
+    public int stage;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnDestroy() { }
 }
 
 public class TechballScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
 }
 
 public class MovementCourse : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
 }

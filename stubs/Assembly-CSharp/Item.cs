@@ -11,6 +11,13 @@ public class Item : MonoBehaviour
         hasProsthetic = true, itemId = "peglimb", forceChange = 0.1f, armorChange = 0.1f, destroyItem = "stick",
         appearancePath = "Sprites/peglimboverlay", maxHoles = 10, r = 0.6f, g = 0.45f, b = 0.3f
     };
+
+    public float condition = 1f;
+    public ItemInfo Stats = new ItemInfo();
+    public void SetCondition(float value) { condition = Mathf.Clamp01(value); }
+    /// <summary>The item kinds the game knows, by id.</summary>
+    public static readonly System.Collections.Generic.Dictionary<string, ItemInfo> GlobalItems = new System.Collections.Generic.Dictionary<string, ItemInfo>();
+    public static ItemInfo GetItem(string id) => id != null && GlobalItems.TryGetValue(id, out ItemInfo info) ? info : null;
 }
 
 public class Container : MonoBehaviour

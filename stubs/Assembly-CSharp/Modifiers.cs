@@ -36,6 +36,12 @@ public static class SeasonalManager
 public class ExplosionParams
 {
     public float dismemberChance;
+    public Vector2 position;
+    public float range = 5f, velocity = 10f;
+    public RangeF muscleDamage = new RangeF(20f, 40f), skinDamage = new RangeF(20f, 40f), bleedAmount = new RangeF(0f, 5f);
+    public float skinDamageChance = 1f, boneBreakChance = 0.2f, dislocationChance = 0.2f, disfigureChance = 0.1f, bleedChance = 0.5f, shrapnelChance = 0.2f;
+    public float structuralDamage = 50f;
+    public string sound = "explosion";
 }
 
 public static class Constants

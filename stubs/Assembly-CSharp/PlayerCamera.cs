@@ -38,4 +38,17 @@ public class PlayerCamera : MonoBehaviour
     /// <summary>The overlays that open over the game: the wound view, crafting, trading and the radial menu.</summary>
     public GameObject woundView, craftingPanel, tradeMenu;
     public bool radialOpen;
+
+    public enum UISoundType { MouseClick, Deny, doorDenied, Success2 }
+    public TraderScript currentTrader;
+    public GameObject traderInventory;
+    public bool tradeMenuOpen;
+    public int currentThreatTheme;
+    public float threatMusicTime;
+    public Shaker shaker;
+    public void PlayUISound(UISoundType type) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ToggleTradeMenu() { tradeMenuOpen = !tradeMenuOpen; }
+    public void RefreshTraderInventories() { }
+    public void UpdateTradeTexts() { }
 }

@@ -10,6 +10,9 @@ public class Talker : MonoBehaviour
     public TextMeshPro text;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PromptTraderResponse(string textType) { }
+    public string lastText;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Talk(string text, Limb limb = null, bool important = false, bool force = false) { lastText = text; }
 }
 
 public class SurvivorNote : MonoBehaviour

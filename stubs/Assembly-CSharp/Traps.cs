@@ -3,131 +3,157 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 
 public class SpikeStabberScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Stab() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CheckStab() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnTriggerEnter2D(Collider2D collision) { }
+    public bool activated;
+    public float damageMult = 1f;
+    public SpriteRenderer spikeRenderer;
+    public Sprite hitSpikeSprite;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Stab() { activated = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void CheckStab() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnTriggerEnter2D(Collider2D collision) { if (!activated && Utils.GetBody(collision.gameObject, out _)) Stab(); }
 }
 
 public class BearTrap : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnTriggerEnter2D(Collider2D other) { }
+    public bool activated;
+    public Sprite closeSprite;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnTriggerEnter2D(Collider2D other)
+    {
+    if (activated || other == null) return;
+    Limb limb = other.GetComponent<Limb>();
+    if (limb == null) return;
+    activated = true;
+    limb.muscleHealth -= 40f;
+    limb.BreakBone();
+    }
 }
 
 public class JumpPadScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCollisionEnter2D(Collision2D collision) { }
+    public float cooldown;
+    public bool disabled;
+    public Light2D light;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnCollisionEnter2D(Collision2D collision)
+    {
+    if (cooldown > 0f || disabled || collision.rigidbody == null) return;
+    cooldown = 2f;
+    collision.rigidbody.velocity += Vector2.up * 30f;
+    }
 }
 
 public class CoilScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Shock(Limb limb) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCollisionEnter2D(Collision2D collision) { }
+    public float cooldown;
+    public Light2D light;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Shock(Limb limb) { if (limb == null) return; cooldown = 3f; limb.body.shock += 30f; limb.skinHealth -= 10f; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnCollisionEnter2D(Collision2D collision) { if (cooldown > 0f || collision.gameObject == null) return; Limb limb = collision.gameObject.GetComponent<Limb>(); if (limb != null) Shock(limb); }
 }
 
 public class MineScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCollisionEnter2D(Collision2D collision) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    public bool pressed, exploded;
+    public float timeSincePressed;
+    public BuildingEntity build;
+    public Sprite pressedSprite;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnCollisionEnter2D(Collision2D collision) { if (!exploded && Utils.GetBody(collision.gameObject, out _)) pressed = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update()
+    {
+    if (!pressed || exploded) return;
+    timeSincePressed += Time.deltaTime;
+    if (timeSincePressed > 0.8f) { exploded = true; WorldGeneration.CreateExplosion(new ExplosionParams { position = transform.position }); }
+    }
 }
 
 public class GunmineScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnWillRenderObject() { }
+    public float cooldown;
+    public bool didReload;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnWillRenderObject() { if (cooldown > 0f) cooldown -= Time.deltaTime; }
 }
 
 public class GroundGlass : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCollisionEnter2D(Collision2D collision) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnCollisionEnter2D(Collision2D collision) { }
 }
 
 public class ColdPuffScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Blow() { }
+    public Sprite openSprite;
+    public bool blown;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Blow() { blown = true; }
 }
 
 public class FanTrap : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnWillRenderObject() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Start() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void BreakFan() { }
+    public SpriteRenderer fan1, fan2;
+    public bool[] front = new bool[2];
+    public AudioSource src;
+    public float spinSpeed, desiredSpinSpeed = 1f, speedMult = 1f, fanProgress;
+    public float SinForSpin(float prog) => Mathf.Sin(prog * Mathf.PI * 2f);
+    public float DepthForSpin(float prog) => Mathf.Cos(prog * Mathf.PI * 2f);
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { spinSpeed = Mathf.MoveTowards(spinSpeed, desiredSpinSpeed, Time.deltaTime); fanProgress += spinSpeed * speedMult * Time.deltaTime; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnWillRenderObject() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void BreakFan() { desiredSpinSpeed = 0f; if (fan1 != null) fan1.gameObject.SetActive(false); }
 }
 
 public class RadioactiveObject : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    public float radAtZero = 1f;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
 }
 
 public class Heater : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnWillRenderObject() { }
+    public bool isHeater = true;
+    public float desiredTemp = 40f, tempLerpStrength = 0.1f, maxDistance = 10f, lastTime;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnWillRenderObject() { }
 }
 
 public class OilPipeScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Start() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    public float coolTime = 10f, lastOilTime;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
 }
 
 public class GeyserScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnTriggerEnter2D(Collider2D collision) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void TryRumble() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnTriggerEnter2D(Collider2D collision) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
 }
 
 public class PistonScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
 }
 
 public class BloodSuckerScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnTriggerEnter2D(Collider2D collision) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void BeginSucc(Limb lm) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnWillRenderObject() { }
+    public int segments = 10;
+    public float waveSpeed = 1f, waveFrequency = 1f, pulseStrength = 0.2f;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnTriggerEnter2D(Collider2D collision) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void BeginSucc(Limb lm) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnWillRenderObject() { }
 }
 
 public class PusSackScript : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnWillRenderObject() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnWillRenderObject() { }
 }
 
 public class CaveTickSpawner : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnTriggerEnter2D(Collider2D other) { }
+    public bool started;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnTriggerEnter2D(Collider2D other) { started = true; }
 }
 
 public class Shaker : MonoBehaviour
 {
+    public Vector2 pos, velocity;
+    public void Shake(float amount) { velocity += UnityEngine.Random.insideUnitCircle * amount; }
 }

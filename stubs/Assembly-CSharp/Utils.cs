@@ -25,4 +25,14 @@ public static class Utils
         go.SetActive(true);
         return go;
     }
+
+    /// <summary>The body a game object belongs to: its own, a limb's, or one in its parents.</summary>
+    public static bool GetBody(GameObject go, out Body body)
+    {
+        body = null;
+        if (go == null) return false;
+        Limb limb = go.GetComponent<Limb>();
+        body = limb != null && limb.body != null ? limb.body : go.GetComponentInParent<Body>();
+        return body != null;
+    }
 }

@@ -1,5 +1,7 @@
 // Stand-in for the game's own classes (Assembly-CSharp): the world generator of a run (one per game scene).
+using System.Linq;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 
 public class WorldGeneration : MonoBehaviour
 {
@@ -16,4 +18,30 @@ public class WorldGeneration : MonoBehaviour
 
     void Awake() { world = this; }
     void OnDestroy() { if (world == this) world = null; }
+
+    public const int CHUNKSIZE = 16;
+    public enum OverrideSceneType { None, BiomeCave }
+    public OverrideSceneType biomeOverride;
+    public bool worldExists = true, generatingWorld;
+    public float halfWidth = 100f;
+    public GameObject loadingObject;
+    public string loadingText;
+    public Light2D ambientLight;
+    public Body body => PlayerCamera.main != null ? PlayerCamera.main.body : null;
+    /// <summary>Solid blocks by block position; a missing entry is air (0).</summary>
+    public readonly System.Collections.Generic.Dictionary<Vector2Int, int> blocks = new System.Collections.Generic.Dictionary<Vector2Int, int>();
+    public readonly System.Collections.Generic.List<ChunkScript> chunks = new System.Collections.Generic.List<ChunkScript>();
+    public static readonly System.Collections.Generic.List<ExplosionParams> explosions = new System.Collections.Generic.List<ExplosionParams>();
+    public Vector2Int WorldToBlockPos(Vector2 pos) => new Vector2Int(Mathf.FloorToInt(pos.x), Mathf.FloorToInt(pos.y));
+    public Vector2Int BlockToChunkPos(Vector2Int block) => new Vector2Int(Mathf.FloorToInt(block.x / (float)CHUNKSIZE), Mathf.FloorToInt(block.y / (float)CHUNKSIZE));
+    public int GetBlock(Vector2 pos) => blocks.TryGetValue(WorldToBlockPos(pos), out int b) ? b : 0;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void DamageBlock(Vector2 pos, float damage, bool createParticles, bool fromExplosion) { }
+    public ChunkScript GetClosestChunkScript(Vector2 pos) => chunks.OrderBy(c => ((Vector2)c.transform.position - pos).sqrMagnitude).FirstOrDefault();
+    public void SetLoadingTextNoLocale(string text) { loadingText = text; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void UpdateAmbientLight() { }
+    public static void CreateDamageNumber(Vector2 pos, int amount) { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void CreateExplosion(ExplosionParams param) { explosions.Add(param); }
 }

@@ -191,6 +191,9 @@ namespace UnityEngine
         public Color startColor { get; set; }
         public Color endColor { get; set; }
         public bool useWorldSpace { get; set; } = true;
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public AnimationCurve widthCurve { get; set; }
         public void SetPosition(int i, Vector3 p) => points[i] = p;
         public Vector3 GetPosition(int i) => points[i];
         public void SetPositions(Vector3[] p) { points = (Vector3[])p.Clone(); }
@@ -202,6 +205,8 @@ namespace UnityEngine
     {
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.tag == "MainCamera") ?? Object.FindObjectOfType<Camera>();
         public static Camera current => main;
+        public delegate void CameraCallback(Camera cam);
+        public static CameraCallback onPostRender;
         public static Camera[] allCameras => Object.FindObjectsOfType<Camera>();
         public float orthographicSize { get; set; } = 5f;
         public bool orthographic { get; set; } = true;
@@ -253,5 +258,12 @@ namespace UnityEngine
         public static Rect safeArea => new Rect(0, 0, width, height);
         public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
         public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
+    }
+
+    public class ParticleSystem : Component
+    {
+        public bool isPlaying { get; private set; }
+        public void Play() => isPlaying = true;
+        public void Stop() => isPlaying = false;
     }
 }
