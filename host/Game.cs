@@ -67,5 +67,17 @@ namespace Host
         {
             if (Together.Net.IsRunning) Together.Net.ShutdownReset();
         }
+
+        /// <summary>Clicks the button of that name (shown or not, as a player reaches it through its menu).</summary>
+        public static bool Click(string name)
+        {
+            foreach (UnityEngine.UI.Button button in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>(true))
+            {
+                if (button.gameObject.name != name) continue;
+                button.onClick.Invoke();
+                return true;
+            }
+            return false;
+        }
     }
 }

@@ -8,7 +8,8 @@ namespace Host
     /// The start: boots the game with the plugins, enters a world and runs frames.
     /// Arguments: --data DIR (the game's folder), --frames N (stop after N frames; default 100),
     /// --name NAME (the player's name), --host PORT (host a game on the port, as the mod's menu does),
-    /// --join PORT with --address ADDR (join a game there). In a game, frames keep real time (one frame step each).
+    /// --join PORT with --address ADDR (join a game there), --skin-lock on (the host locks the players' skins
+    /// from the skin menu). In a game, frames keep real time (one frame step each).
     /// </summary>
     public static class Program
     {
@@ -18,6 +19,7 @@ namespace Host
             int frames = 100;
             string name = "Player", address = null;
             int hostPort = 0, joinPort = 0;
+            bool skinLock = false;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -28,6 +30,7 @@ namespace Host
                     case "--host": hostPort = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--join": joinPort = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--address": address = args[i + 1]; break;
+                    case "--skin-lock": skinLock = args[i + 1] == "on"; break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
@@ -46,6 +49,7 @@ namespace Host
                 for (int i = 0; i < frames; i++)
                 {
                     Frames.Step();
+                    if (skinLock && i == 1) Game.Click("Lock skins");
                     System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
                 }
                 Game.Leave();

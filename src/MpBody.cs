@@ -363,7 +363,7 @@ internal static class MpBody
                                       ?? MultiplayerApi.FindGallanixMpMember(playerType, "PlayerId"),
                                       value);
             playerId = KnetToUInt(playerIdValue);
-            return lookup != null || value != null;
+            return networkClientId != 0 || playerId != 0;
         }
         catch (Exception ex)
         {

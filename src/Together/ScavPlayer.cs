@@ -188,4 +188,10 @@ public class ScavPlayer : MonoBehaviour
             if (p != null) Destroy(p.gameObject);
         LocalPlayer = null;
     }
+
+    /// <summary>The client id of the player whose body this is (default when no player plays it).</summary>
+    public static knetid GetClientIdFromBody(Body body) => body != null && BodyToPlayerDict.TryGetValue(body, out ScavPlayer plr) && plr != null ? plr.playerId : default;
+
+    /// <summary>The body of the player with that client id, or null.</summary>
+    public static Body GetBodyFromClientId(knetid id) => TryGetPlayerFromClientId(id, out ScavPlayer plr) ? plr.body : null;
 }

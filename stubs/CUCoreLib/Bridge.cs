@@ -14,9 +14,9 @@ using Newtonsoft.Json.Linq;
 namespace CUCoreLib.Networking
 {
     /// <summary>
-    /// Wire: a client sends the custom command "cucorelib &lt;channel&gt; &lt;request id&gt; &lt;base64 JSON&gt;"; the host
-    /// answers or broadcasts the custom command "cucorelib" followed by the channel, the request id (0 for a
-    /// broadcast) and the JSON as UTF-8 bytes.
+    /// Wire: a client sends the custom command line "cucorelib &lt;channel&gt; &lt;request id&gt; &lt;base64 JSON&gt;"; the
+    /// host answers or broadcasts the custom command line "cucorelib" followed by the channel, the request id (0
+    /// for a broadcast) and the JSON as UTF-8 bytes.
     /// </summary>
     public static class MultiplayerBridge
     {
@@ -47,6 +47,9 @@ namespace CUCoreLib.Networking
             if (p != null) return p.GetValue(null);
             return t.GetField(member, Any)?.GetValue(null);
         }
+
+        /// <summary>A session is running once the transport is connected (a client is accepted by its host).</summary>
+        internal static bool Running => NetFlag("IsConnected");
 
         internal static bool NetFlag(string name)
         {
@@ -111,6 +114,7 @@ namespace CUCoreLib.Networking
         {
             NetDataWriter w = Writer();
             if (w == null || receivers == null) return;
+            w.Put(Command);
             w.Put(channel);
             w.Put(request);
             w.PutBytesWithLength(Encoding.UTF8.GetBytes(payload == null ? "null" : payload.ToString(Formatting.None)));
@@ -119,7 +123,9 @@ namespace CUCoreLib.Networking
 
         static bool Send(string name, object[] args)
         {
-            MethodInfo send = T("Net")?.GetMethods(Any).FirstOrDefault(m => m.Name == name && m.GetParameters().Length == args.Length);
+            // The overload whose parameters take these arguments ("in" parameters are by-reference types).
+            MethodInfo send = T("Net")?.GetMethods(Any).FirstOrDefault(m => m.Name == name && m.GetParameters().Length == args.Length
+                && m.GetParameters().Select((p, i) => (p.ParameterType.IsByRef ? p.ParameterType.GetElementType() : p.ParameterType).IsInstanceOfType(args[i])).All(ok => ok));
             if (send == null) return false;
             send.Invoke(null, args);
             return true;
