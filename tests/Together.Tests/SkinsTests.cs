@@ -216,5 +216,50 @@ namespace Together.Tests
             // The folder picker is Windows-only.
             Assert.False(NativeDialogs.TryPickFolder("pick", Game.Root, out _));
         }
+
+        [Fact]
+        public void UploadFloodsAreBlockedForLongerEachTime()
+        {
+            var limiter = new MpRateLimiter(8, 10f);
+            for (int i = 0; i < 8; i++) Assert.True(limiter.Check(3, 0f).Allowed);
+            MpRateLimiter.Result first = limiter.Check(3, 1f);
+            Assert.True(first.AcceptOnce);
+            Assert.Equal((10f, 1), (first.RetryIn, first.Strikes));
+            Assert.False(limiter.Check(3, 5f).Allowed);
+            for (int i = 0; i < 8; i++) limiter.Check(3, 11f);
+            Assert.Equal((60f, 2), (limiter.Check(3, 11f).RetryIn, limiter.Check(3, 11f).Strikes));
+            Assert.True(limiter.Check(4, 11f).Allowed);
+        }
+
+        [Fact]
+        public void ASharedSkinTravelsAsAZipNamedByItsHash()
+        {
+            string src = Folder("pack");
+            Write(src, "Body/experimentUpTorso.png", Png(8, 8, Red));
+            Write(src, "Body/experimentUpTorso_left.png", Png(8, 8, Blue));
+            Write(src, "WoundView/thoraxMiddle.png", Png(4, 4, Green));
+            Assert.True(SkinImporter.Import(src, "slot9", out _, out string error, 0), error);
+            MpSkinPackage package = MpSkinPackage.FromSlot("slot9");
+            MpSkinPackage again = MpSkinPackage.FromZip(package.Zip, package.Hash, "Slot 9");
+
+            Assert.Equal(package.Hash, MpSkinPackage.FromSlot("slot9").Hash);
+            Assert.Equal(package.ContentHash, again.ContentHash);
+            Assert.Equal(new[] { "experimentUpTorso", "thoraxMiddle" }, again.Sprites.Keys.OrderBy(k => k));
+            Assert.Contains("thoraxMiddle", again.ColoredWoundSprites);
+            Assert.Equal(Red, Pixel(again.Sprites["experimentUpTorso"], 3, 3));
+            Assert.Null(MpSkinPackage.FromZip(package.Zip, new string('0', 64), "Slot 9"));
+            again.Dispose();
+            package.Dispose();
+        }
+
+        [Theory]
+        [InlineData("{\"skinProtocol\":\"9\",\"skins\":{\"expie\":[[null,[[\"#ffffff\"]]]]}}", "protocol '9'")]
+        [InlineData("{\"skins\":{\"milky\":[[[[\"#ffffff\"]]]]}}", "no sprites for expie")]
+        [InlineData("{\"skins\":", "not valid JSON")]
+        public void ASkinJsonThatCannotBeWornIsRefusedWithTheReason(string json, string reason)
+        {
+            Assert.False(Casualties.Together.SkinJson.TryParse(json, 0, out _, out string error));
+            Assert.Contains(reason, error);
+        }
     }
 }
