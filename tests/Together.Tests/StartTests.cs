@@ -37,5 +37,27 @@ namespace Together.Tests
             keypad.CheckForMegalovania();
             Assert.False(keypad.megalovaniaPlayed);
         }
+
+        [Fact]
+        public void AJustFilledHandIsNotOfferedAgainForAFifthOfASecond()
+        {
+            Body body = Game.EnterWorld();
+            body.slots = new[] { Hand(body, "left"), Hand(body, "right") };
+            Item item = new GameObject("item").AddComponent<Item>();
+
+            body.PickUpItem(item, 0);
+            body.slots[0].item = null;
+            Assert.Equal(1, body.FirstEmptySlot());
+
+            System.Threading.Thread.Sleep(250);
+            Assert.Equal(0, body.FirstEmptySlot());
+        }
+
+        static Slot Hand(Body body, string name)
+        {
+            var hand = new GameObject(name).AddComponent<Slot>();
+            hand.transform.SetParent(body.transform);
+            return hand;
+        }
     }
 }
