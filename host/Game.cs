@@ -27,6 +27,7 @@ namespace Host
             Application.dataPath = Path.Combine(Root, "Game_Data");
             Directory.CreateDirectory(Application.persistentDataPath);
             PlayerPrefs.Reload();
+            UnityEngine.Object.DontDestroyOnLoad(new GameObject("Console").AddComponent<ConsoleScript>().gameObject);
             Chainloader.LoadPlugins(typeof(Together.Plugin).Assembly);
             MainMenu();
             Frames.Step();
@@ -61,6 +62,12 @@ namespace Host
             Together.UIMainMenu.USERINPUT_IPPORT = ipport;
             return Together.TransportLiteNetLib.OnWantToConnect(ipport, host ? Together.Net.NetType.Server : Together.Net.NetType.Client);
         }
+
+        /// <summary>The player presses the game's fast-forward.</summary>
+        public static void FastForward() => PlayerCamera.main.SetTimeScale(PlayerCamera.SpeedType.FAST, true, false);
+
+        /// <summary>The player types a cheat into the game's console.</summary>
+        public static void Cheat() => ConsoleScript.instance.RunCommand("god");
 
         /// <summary>Leaves the game (the others are told).</summary>
         public static void Leave()

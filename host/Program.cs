@@ -9,6 +9,8 @@ namespace Host
     /// Arguments: --data DIR (the game's folder), --frames N (stop after N frames; default 100),
     /// --name NAME (the player's name), --host PORT (host a game on the port, as the mod's menu does),
     /// --join PORT with --address ADDR (join a game there). In a game, frames keep real time (one frame step each).
+    /// What the player does at a frame of the world: --fast-forward N (presses the game's fast-forward), --cheat N
+    /// (types a cheat into the console).
     /// </summary>
     public static class Program
     {
@@ -18,6 +20,7 @@ namespace Host
             int frames = 100;
             string name = "Player", address = null;
             int hostPort = 0, joinPort = 0;
+            var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -28,6 +31,8 @@ namespace Host
                     case "--host": hostPort = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--join": joinPort = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--address": address = args[i + 1]; break;
+                    case "--fast-forward": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FastForward)); break;
+                    case "--cheat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Cheat)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
@@ -45,12 +50,14 @@ namespace Host
             {
                 for (int i = 0; i < frames; i++)
                 {
+                    foreach (var a in actions) if (a.frame == i) a.act();
                     Frames.Step();
                     System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
                 }
                 Game.Leave();
             }
             Console.WriteLine($"host: ran {Time.frameCount} frames");
+            Console.WriteLine($"host: time scale {Time.timeScale.ToString(CultureInfo.InvariantCulture)}");
             return 0;
         }
     }

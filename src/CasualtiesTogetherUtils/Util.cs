@@ -13,5 +13,23 @@ namespace CasualtiesTogetherUtils
 
         /// <summary>The game scene is loaded.</summary>
         public static bool IsInWorld() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Game";
+
+        /// <summary>A world is loaded and generated (the game scene with its world).</summary>
+        public static bool IsWorldGenerated() => IsInWorld() && WorldGeneration.world != null;
+
+        /// <summary>The main menu, or the pause menu in a world.</summary>
+        public static bool IsInPauseMenuOrMainMenu() => IsInMainMenu() || PauseHandler.paused;
+
+        /// <summary>The demo build of the game lacks members of the full game (e.g. explosions' dismember chance).</summary>
+        public static bool GameIsDemo() => CasualtiesTogether.ReflectionHelp.Field(typeof(ExplosionParams), "dismemberChance") == null;
+
+        public static bool TryGetLocalBody(out Body body)
+        {
+            body = GetLocalBody();
+            return body != null;
+        }
+
+        /// <summary>Runs a coroutine on the mod's own object, which lives for the whole game.</summary>
+        public static Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Together.Plugin.main.StartCoroutine(routine);
     }
 }

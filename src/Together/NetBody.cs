@@ -19,6 +19,7 @@ public class NetBody : MonoBehaviour
     public NetBody piggybacking_on;
     public float piggybackStartedUnscaled;
     public bool unchipped;
+    public NetBodyVisual visual;
     public string bodyName = "";
     public double lastTimeBark;
     public float soloSleepBonusStart = -1f;
@@ -59,6 +60,8 @@ public class NetBody : MonoBehaviour
     {
         if (body == null) body = GetComponent<Body>();
         all_instances.Add(this);
+        visual = gameObject.AddComponent<NetBodyVisual>();
+        visual.netBody = this;
     }
 
     private void OnDestroy()

@@ -1,7 +1,6 @@
 using System;
 using CasualtiesTogetherUtils;
 using HarmonyLib;
-using HarmonyLib.Tools;
 using LiteNetLib;
 using Newtonsoft.Json;
 using TMPro;

@@ -254,7 +254,7 @@ namespace Together
                         if (sprite == null)
                         {
                             if (log.verbose)
-                                Plugin.Logger.LogWarning($"\"{spritename}\" wasnt found !!!!!!!!!!!!");
+                                Plugin.log.LogWarning($"\"{spritename}\" wasnt found !!!!!!!!!!!!");
                             // A sprite that is not found gets no entry in ui_sprites, so readers
                             // must use TryGetValue.
                             continue;
@@ -262,13 +262,13 @@ namespace Together
                         else
                         {
                             if (log.verbose)
-                                Plugin.Logger.LogWarning($"\"{spritename}\" was found through Contains: \"{sprite.name}\"");
+                                Plugin.log.LogWarning($"\"{spritename}\" was found through Contains: \"{sprite.name}\"");
                         }
                     }
                     else
                     {
                         if (log.verbose)
-                            Plugin.Logger.LogInfo($"SPRITE SEARCH: \"{spritename}\" was found.");
+                            Plugin.log.LogInfo($"SPRITE SEARCH: \"{spritename}\" was found.");
                     }
                     ui_sprites[spritename] = sprite;
                 }

@@ -14,6 +14,14 @@ public class ConsoleScript : MonoBehaviour
 
     public void LogToConsole(string text) { lines.Add(text); Debug.Log("[console] " + text); }
 
+    /// <summary>Runs a command typed into the console: each command is a cheat, and the check follows.</summary>
+    public void RunCommand(string command)
+    {
+        LogToConsole("> " + command);
+        usedCheats = true;
+        CheckForCheats();
+    }
+
     /// <summary>A run that used cheats loses its achievements.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckForCheats()

@@ -40,6 +40,7 @@ namespace UnityEngine
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    [Flags] public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
 
     public sealed class Canvas : Behaviour
     {
@@ -53,6 +54,7 @@ namespace UnityEngine
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public static void ForceUpdateCanvases() { }
+        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
     }
 
     public class CanvasGroup : Behaviour
@@ -114,6 +116,7 @@ namespace UnityEngine.UI
         public virtual void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
         public virtual void SetNativeSize() { }
+        public Vector4 raycastPadding { get; set; }
     }
 
     public abstract class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
