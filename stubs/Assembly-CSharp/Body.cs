@@ -55,16 +55,14 @@ public class Body : MonoBehaviour
 {
     public Skills skills = new Skills();
     /// <summary>The hand and belt slots; each holds one item or nothing.</summary>
-    public Item[] slots = new Item[2];
+    public Slot[] slots = new Slot[0];
     public List<Item> wearables = new List<Item>();
 
-    public Item GetItem(int slot) => slot >= 0 && slot < slots.Length ? slots[slot] : null;
+    public Item GetItem(int slot) => slot >= 0 && slot < slots.Length && slots[slot] != null ? slots[slot].item : null;
     public IEnumerable<Item> GetAllWearables() => wearables.Where(w => w != null);
 
-    public int charType;
     public Talker talker;
     public bool alive = true;
-    public List<Limb> limbs = new List<Limb>();
     public float shock, hearingLoss, consciousness = 100f, energy = 100f, strokeAmount, brainHealth = 100f;
     public bool sleeping;
     public bool ragdolled;
@@ -84,6 +82,70 @@ public class Body : MonoBehaviour
     /// <summary>Where the player wants to walk (-1..1 on each axis).</summary>
     public Vector2 moveDir;
     public bool conscious = true;
+
+    /// <summary>The character's species: 0 Experiment, 1 Milky, 2 Dune.</summary>
+    public int charType;
+    /// <summary>True while the body faces right.</summary>
+    public bool isRight = true;
+    /// <summary>The body's limbs; limb 0 is the head, which carries the face.</summary>
+    public Limb[] limbs;
+
+    static Body()
+    {
+        // The species prefabs the game ships (Resources "Special/Characters/...").
+        string[] prefabs = { "Experiment", "Milky", "Dune" };
+        for (int i = 0; i < prefabs.Length; i++)
+        {
+            var prefab = new GameObject(prefabs[i]);
+            prefab.SetActive(false);
+            CharacterParts.Build(prefab, i);
+            Resources.Register("Special/Characters/" + prefabs[i], prefab);
+        }
+    }
+
+    void Awake()
+    {
+        if (limbs == null || limbs.Length == 0) limbs = CharacterParts.Build(gameObject, charType);
+    }
+
+    /// <summary>Turns the body round.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SwitchDir()
+    {
+        isRight = !isRight;
+        Vector3 s = transform.localScale;
+        transform.localScale = new Vector3(isRight ? Mathf.Abs(s.x) : -Mathf.Abs(s.x), s.y, s.z);
+    }
+
+    public bool HoldingItem(int slot) => GetItem(slot) != null;
+    public bool HoldingItem(Item item) => item != null && slots.Any(s => s != null && s.item == item);
+
+    /// <summary>The first hand that can pick up and holds nothing, or null.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int? FirstEmptySlot()
+    {
+        for (int i = 0; i < slots.Length; i++)
+            if (slots[i] != null && slots[i].canPickUp && slots[i].item == null) return i;
+        return null;
+    }
+
+    /// <summary>Puts an item into a hand.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PickUpItem(Item item, int slot)
+    {
+        if (item == null || slot < 0 || slot >= slots.Length || slots[slot] == null) return;
+        slots[slot].item = item;
+        item.transform.SetParent(slots[slot].transform);
+    }
+}
+
+/// <summary>A hand or belt slot of a body.</summary>
+public class Slot : MonoBehaviour
+{
+    public bool canPickUp = true;
+    public Limb limb;
+    /// <summary>The item the slot holds, or null.</summary>
+    public Item item;
 }
 
 /// <summary>One limb of a body.</summary>
@@ -106,6 +168,9 @@ public class Limb : MonoBehaviour
     public float pain;
     public bool broken;
     public ProstheticInfo prostheticInfo;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Awake() { body = GetComponentInParent<Body>(); }
 
     public bool HasProsthetic() => prostheticInfo.hasProsthetic;
 

@@ -135,6 +135,24 @@ public class SettingsMenu : MonoBehaviour
         language.AddComponent<Image>();
         language.AddComponent<Button>();
         Resources.Register("Special/GameSettingLanguage", language);
+        // The settings window's prefab: a panel with the game's font and ink, and its buttons.
+        var prefab = new GameObject("SettingsMenu");
+        prefab.SetActive(false);
+        prefab.AddComponent<RectTransform>();
+        prefab.AddComponent<UnityEngine.UI.Image>().color = new Color32(0x20, 0x28, 0x40, 0xF0);
+        var font = ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>();
+        font.name = "GameFont";
+        var title = new GameObject("Title");
+        title.transform.SetParent(prefab.transform, false);
+        var text = title.AddComponent<TMPro.TextMeshProUGUI>();
+        text.font = font;
+        text.color = new Color32(0xF0, 0xE0, 0xC0, 0xFF);
+        var button = new GameObject("Button");
+        button.transform.SetParent(prefab.transform, false);
+        var image = button.AddComponent<UnityEngine.UI.Image>();
+        image.sprite = Sprite.Create(new Texture2D(16, 16) { name = "buttonFrame" }, new Rect(0, 0, 16, 16), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(4, 4, 4, 4));
+        button.AddComponent<UnityEngine.UI.Button>().targetGraphic = image;
+        Resources.Register("Special/SettingsMenu", prefab);
     }
 
     /// <summary>A row prefab: the name label first, then the control, then (for sliders) the value label.</summary>
@@ -189,6 +207,7 @@ public class SettingsMenu : MonoBehaviour
         content.SetParent(transform, false);
     }
 
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() => SelectTab(Setting.SettingCategory.GENERAL);
 
@@ -211,7 +230,7 @@ public class SettingsMenu : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SelectTab(int category) => SelectTab((Setting.SettingCategory)category);
+    public void SelectTab(int index) => SelectTab((Setting.SettingCategory)index);
 
     /// <summary>Puts the settings of the open tab back to their defaults, saves them and shows the tab again.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
