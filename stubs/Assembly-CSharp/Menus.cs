@@ -10,6 +10,8 @@ public class PauseHandler : MonoBehaviour
     public bool isPaused;
 
     void Awake() { main = this; }
+    /// <summary>The game is paused (the pause menu is open).</summary>
+    public static bool paused;
 }
 
 /// <summary>A main-menu button.</summary>
