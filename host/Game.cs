@@ -27,6 +27,7 @@ namespace Host
             Application.dataPath = Path.Combine(Root, "Game_Data");
             Directory.CreateDirectory(Application.persistentDataPath);
             PlayerPrefs.Reload();
+            UnityEngine.Object.DontDestroyOnLoad(new GameObject("Console").AddComponent<ConsoleScript>().gameObject);
             Chainloader.LoadPlugins(typeof(Together.Plugin).Assembly);
             MainMenu();
             Frames.Step();
@@ -62,10 +63,28 @@ namespace Host
             return Together.TransportLiteNetLib.OnWantToConnect(ipport, host ? Together.Net.NetType.Server : Together.Net.NetType.Client);
         }
 
+        /// <summary>The player presses the game's fast-forward.</summary>
+        public static void FastForward() => PlayerCamera.main.SetTimeScale(PlayerCamera.SpeedType.FAST, true, false);
+
+        /// <summary>The player types a cheat into the game's console.</summary>
+        public static void Cheat() => ConsoleScript.instance.RunCommand("god");
+
         /// <summary>Leaves the game (the others are told).</summary>
         public static void Leave()
         {
             if (Together.Net.IsRunning) Together.Net.ShutdownReset();
+        }
+
+        /// <summary>Clicks the button of that name (shown or not, as a player reaches it through its menu).</summary>
+        public static bool Click(string name)
+        {
+            foreach (UnityEngine.UI.Button button in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>(true))
+            {
+                if (button.gameObject.name != name) continue;
+                button.onClick.Invoke();
+                return true;
+            }
+            return false;
         }
     }
 }
