@@ -29,6 +29,29 @@ namespace CasualtiesTogetherUtils
             return body != null;
         }
 
+        public static bool IsBodyLocal(Body body) => Util_BodyExtensions.IsBodyLocal(body);
+
+        /// <summary>A limb's place in its body's limbs, or -1.</summary>
+        public static int GetLimbIndex(Limb limb) =>
+            limb == null || limb.body == null || limb.body.limbs == null ? -1 : System.Array.IndexOf(limb.body.limbs, limb);
+
+        /// <summary>The body a game object or component belongs to (a limb's body, or a body in its parents).</summary>
+        public static bool TryGetBodyFromObject(UnityEngine.Object obj, out Body body)
+        {
+            body = null;
+            GameObject go = obj is GameObject g ? g : obj is Component c && c != null ? c.gameObject : null;
+            return go != null && Utils.GetBody(go, out body);
+        }
+
+        /// <summary>The local player has a trader's menu open.</summary>
+        public static bool IsInTradingMenu() => PlayerCamera.main != null && PlayerCamera.main.currentTrader != null && PlayerCamera.main.tradeMenuOpen;
+
+        /// <summary>Where the mouse points, in world space.</summary>
+        public static Vector2 GetCursorWorldPos() => Camera.main != null ? (Vector2)Camera.main.ScreenToWorldPoint(Input.mousePosition) : Vector2.zero;
+
+        /// <summary>The local world is being generated.</summary>
+        public static bool IsGeneratingWorld() => WorldGeneration.world != null && WorldGeneration.world.generatingWorld;
+
         /// <summary>Runs a coroutine on the mod's own object, which lives for the whole game.</summary>
         public static Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Together.Plugin.main.StartCoroutine(routine);
     }

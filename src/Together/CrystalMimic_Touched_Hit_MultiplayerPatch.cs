@@ -59,7 +59,7 @@ internal static class CrystalMimic_Hit_MultiplayerPatch
 
 		// Hit has no touched object, so the victim is the current crystal trigger body, falling
 		// back to the last attacker.
-		Body victim = CrystalLocalFx.TriggerBody ?? Body_Attack_MultiplayerPatch.LastAttacker;
+		Body victim = CrystalLocalFx.TriggerBody ?? Body_Attack_CantHitPatch.LastAttacker;
 		if (victim != null && CasualtiesTogetherUtils.Util.IsBodyLocal(victim))
 		{
 			Sound.Play("observerlaugh", Vector2.zero, true, false, null, 1f, 1f, true, true);

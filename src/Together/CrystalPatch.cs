@@ -255,7 +255,7 @@ namespace Together
 
     /// <summary>
     /// Same flow as the collision patch, with the body taken from the last attacker recorded by
-    /// Body_Attack_MultiplayerPatch.
+    /// Body_Attack_CantHitPatch.
     /// </summary>
     [HarmonyPatch(typeof(CrystalBehaviour), "BuildingHit")]
     internal static class CrystalBehaviour_BuildingHit_MultiplayerPatch
@@ -266,7 +266,7 @@ namespace Together
             if (SharedMain.LocalWorldIsGenerated && SharedMain.WorldInSimRange(__instance.transform.position))
             {
                 var compHolder = __instance.GetOrAddComponent<BodyGetterOverrider>();
-                var attacker = Body_Attack_MultiplayerPatch.LastAttacker;
+                var attacker = Body_Attack_CantHitPatch.LastAttacker;
                 if (attacker != null)
                 {
                     compHolder.body = attacker;

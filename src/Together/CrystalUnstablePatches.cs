@@ -28,7 +28,7 @@ internal static class CrystalUnstable_Hit_HostSim_MultiplayerPatch
 		if (CrystalMpGates.HostSimOnly(__instance))
 			return true;
 		// Prefer the body that triggered the effect, falling back to the last attacker.
-		Body body = CrystalLocalFx.TriggerBody ?? Body_Attack_MultiplayerPatch.LastAttacker;
+		Body body = CrystalLocalFx.TriggerBody ?? Body_Attack_CantHitPatch.LastAttacker;
 		if (body != null && Util.IsBodyLocal(body) && __instance.crystal != null)
 			Sound.Play("crystaltick", __instance.crystal.transform.position, true, false, __instance.crystal.transform, 1f, 1f, false, false);
 		return false;

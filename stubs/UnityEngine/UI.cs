@@ -352,6 +352,22 @@ namespace Unity.VisualScripting
             GameObject go = uo.GameObject();
             return go.GetComponent<T>() ?? go.AddComponent<T>();
         }
+        public static T AddComponent<T>(this UnityEngine.Object uo) where T : Component => uo.GameObject().AddComponent<T>();
+    }
+
+    public static class StringUtility
+    {
+        /// <summary>The object's text, or "(null)"; a destroyed engine object reads as null too.</summary>
+        public static string ToSafeString(this object o)
+        {
+            if (o == null || (o is UnityEngine.Object uo && uo == null)) return "(null)";
+            try { return o.ToString(); } catch (System.Exception e) { return "(" + e.GetType().Name + ")"; }
+        }
+    }
+
+    public class InvalidTypeException : System.Exception
+    {
+        public InvalidTypeException(string message) : base(message) { }
     }
 }
 
