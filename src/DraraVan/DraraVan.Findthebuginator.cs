@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -48,6 +49,7 @@ namespace DraraVan
             }
             _armed = true;
             EvidenceCache.Arm(_harmony);
+            EvidenceTmpMemoryLeak.Arm(_harmony);
         }
 
         internal static void Write(string line)
@@ -57,6 +59,103 @@ namespace DraraVan
                 return;
             }
             Together.log.l("[findthebuginator] " + line, false);
+        }
+
+        // Event reports: lines tagged by what they saw, and one summary of the counters every 10 s.
+        private const float SummarySeconds = 10f;
+        private static float _nextSummary = -1f;
+        private static int _decays;
+        private static int _pours;
+        /// <summary>
+        /// Last dead state logged per item instance id, so a light is logged when it dies or
+        /// comes back, not every frame.
+        /// </summary>
+        private static readonly Dictionary<int, bool> _flash = new Dictionary<int, bool>();
+
+        internal static void Say(string tag, string message)
+        {
+            Write(tag + " " + message);
+        }
+
+        internal static void Tick()
+        {
+            if (!On)
+            {
+                return;
+            }
+            float now = Time.unscaledTime;
+            if (_nextSummary < 0f)
+            {
+                _nextSummary = now + SummarySeconds;
+                return;
+            }
+            if (now < _nextSummary)
+            {
+                return;
+            }
+            _nextSummary = now + SummarySeconds;
+            Write("evidence " + FixGuiLayout.Evidence() + " " + EvidenceTmpMemoryLeak.Evidence() + " " + EvidenceCache.Evidence() +
+                  " decay=" + _decays + " pours=" + _pours);
+            _decays = 0;
+        }
+
+        internal static void NotePourStart(WaterContainerItem from, WaterContainerItem to)
+        {
+            if (!On)
+            {
+                return;
+            }
+            _pours++;
+            Write("pour start from=" + Liquid(from) + " to=" + Liquid(to));
+        }
+
+        internal static void NotePourDone(WaterContainerItem to, WaterContainerItem from, float ml)
+        {
+            if (!On)
+            {
+                return;
+            }
+            Write("pour done ml=" + ml.ToString("0.#") + " from=" + Liquid(from) + " to=" + Liquid(to));
+        }
+
+        internal static void NoteDecay(Item item)
+        {
+            if (!On || item == null)
+            {
+                return;
+            }
+            _decays++;
+        }
+
+        internal static void NoteFlash(Item item, string where)
+        {
+            if (!On || item == null)
+            {
+                return;
+            }
+            bool dead = item.condition <= 0.05f || (item.battery != null && !item.battery.hasCharge);
+            int key = item.GetInstanceID();
+            bool was;
+            if (_flash.TryGetValue(key, out was) && was == dead)
+            {
+                return;
+            }
+            if (_flash.Count > 500)
+            {
+                _flash.Clear();
+            }
+            _flash[key] = dead;
+            Write("flash " + where + " res=" + item.id + " cond=" + item.condition.ToString("0.###") + " dead=" + (dead ? 1 : 0));
+        }
+
+        private static string Liquid(WaterContainerItem container)
+        {
+            if (container == null)
+            {
+                return "null";
+            }
+            Item item = container.GetComponent<Item>();
+            return (item != null ? item.id : container.name) + "@" + container.GetInstanceID();
         }
     }
 }

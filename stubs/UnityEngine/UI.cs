@@ -187,8 +187,18 @@ namespace TMPro
         public Vector2 GetPreferredValues(string t, float w, float h) => GetPreferredValues(t);
         public void SetText(string t) => text = t;
         public void SetText(string format, float arg0) => text = string.Format(format.Replace("{0}", "{0:0.##}"), arg0);
-        public void ForceMeshUpdate() { }
-        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing) { }
+        public void ForceMeshUpdate() => SetArraySizes(text);
+        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing) => SetArraySizes(text);
+        /// <summary>Sizes the character info for the text being laid out: grown to the next power of two, never shrunk.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        internal virtual int SetArraySizes(string chars)
+        {
+            int count = chars.Length;
+            textInfo.characterCount = count;
+            if (textInfo.characterInfo.Length <= count)
+                System.Array.Resize(ref textInfo.characterInfo, Mathf.NextPowerOfTwo(count + 1));
+            return count;
+        }
         public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
         public TMP_TextInfo GetTextInfo(string t) => textInfo;
     }
@@ -200,8 +210,16 @@ namespace TMPro
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
     }
 
-    public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
+    public class TextMeshProUGUI : TMP_Text
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        internal override int SetArraySizes(string chars) => base.SetArraySizes(chars);
+    }
+    public class TextMeshPro : TMP_Text
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        internal override int SetArraySizes(string chars) => base.SetArraySizes(chars);
+    }
 
     public static class TMP_Settings { public static TMP_FontAsset defaultFontAsset { get; set; } }
 }
