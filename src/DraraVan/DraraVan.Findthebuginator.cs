@@ -148,6 +148,34 @@ namespace DraraVan
             Write("flash " + where + " res=" + item.id + " cond=" + item.condition.ToString("0.###") + " dead=" + (dead ? 1 : 0));
         }
 
+        internal static void NoteLiquidHold(WaterContainerItem container, int parts)
+        {
+            if (!On)
+            {
+                return;
+            }
+            Write("liquid hold " + Liquid(container) + " parts=" + parts);
+        }
+
+        internal static void NoteLiquidApply(WaterContainerItem container, float ml, int parts)
+        {
+            if (!On)
+            {
+                return;
+            }
+            Write("liquid apply " + Liquid(container) + " ml=" + ml.ToString("0.#") + " parts=" + parts);
+        }
+
+        internal static void NoteTurretMiss(ushort syncId, Vector2 pos, bool seeing, bool fired)
+        {
+            if (!On)
+            {
+                return;
+            }
+            Write("turret miss sync=" + syncId + " pos=" + pos.x.ToString("0.0") + "," + pos.y.ToString("0.0") +
+                  " seeing=" + (seeing ? 1 : 0) + " fired=" + (fired ? 1 : 0));
+        }
+
         private static string Liquid(WaterContainerItem container)
         {
             if (container == null)

@@ -39,7 +39,7 @@ static class BlueHeart_MultiplayerPatch {
         if (pulsed) {
             // The serial counts pulses, while _sendSeq counts packets.
             _pulseSerial++;
-            FindTheBugReports.Say("pulse", $"host-bang serial={_pulseSerial} t={timeSincePulsed:0.00} rate={rate:0.00} pos={heartPos.x:0.0},{heartPos.y:0.0}");
+            DraraVan.FindTheBug.Say("pulse", $"host-bang serial={_pulseSerial} t={timeSincePulsed:0.00} rate={rate:0.00} pos={heartPos.x:0.0},{heartPos.y:0.0}");
         }
         else if (Time.time < _nextPulseSend) return;
         // Regular updates go out at most every 0.1 s. A pulse skips this wait, so clients learn of
@@ -91,9 +91,9 @@ static class BlueHeart_MultiplayerPatch {
         // The flag makes Update play one beat sound.
         if (_clientHasPulse && serial != _clientSerial) {
             _clientHeartbeat = true;
-            FindTheBugReports.Say("pulse", $"client-bang serial={serial} seq={seq} t={timeSincePulsed:0.00} pos={hx:0.0},{hy:0.0}");
+            DraraVan.FindTheBug.Say("pulse", $"client-bang serial={serial} seq={seq} t={timeSincePulsed:0.00} pos={hx:0.0},{hy:0.0}");
         }
-        if (!_clientHasPulse) FindTheBugReports.Say("pulse", $"client-first serial={serial} seq={seq} t={timeSincePulsed:0.00} pos={hx:0.0},{hy:0.0}");
+        if (!_clientHasPulse) DraraVan.FindTheBug.Say("pulse", $"client-first serial={serial} seq={seq} t={timeSincePulsed:0.00} pos={hx:0.0},{hy:0.0}");
         _clientHasPulse = true;
         _clientTime = timeSincePulsed;
         _clientRate = rate;

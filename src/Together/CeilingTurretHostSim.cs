@@ -262,7 +262,7 @@ namespace Together
             if (turret == null)
                 turret = FindNear(pos);
             if (turret == null)
-                FindTheBugReports.NoteTurretMiss(syncId, pos, seeing, fired);
+                DraraVan.FindTheBug.NoteTurretMiss(syncId, pos, seeing, fired);
 
             if (turret != null)
             {
@@ -288,7 +288,7 @@ namespace Together
             if (shotDir.sqrMagnitude < 0.01f)
                 shotDir = Vector2.down;
 
-            FindTheBugReports.NoteTurretBang(turret, shotPos, seeing);
+            DraraVan.FindTheBug.NoteTurretBang(turret, shotPos, seeing);
             Sound.Play("rifleshot", shotPos);
             if (WorldGeneration.world != null && WorldGeneration.world.biomeDepth == 11 && PlayerCamera.main != null)
                 PlayerCamera.main.threatMusicTime = 2f;

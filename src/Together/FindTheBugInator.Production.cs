@@ -12,7 +12,7 @@ internal static class FindTheBug_StartPour
 {
     static void Postfix(WaterContainerItem wat1, WaterContainerItem wat2)
     {
-        FindTheBugReports.NotePourStart(wat1, wat2);
+        DraraVan.FindTheBug.NotePourStart(wat1, wat2);
     }
 }
 
@@ -22,7 +22,7 @@ internal static class FindTheBug_PourDone
     static void Postfix(LiquidTransfer __instance)
     {
         if (__instance == null) return;
-        FindTheBugReports.NotePourDone(__instance.transferTo,
+        DraraVan.FindTheBug.NotePourDone(__instance.transferTo,
             __instance.transferFrom, __instance.ml);
     }
 }
@@ -35,7 +35,7 @@ internal static class FindTheBug_Decay
 {
     static void Postfix(Item __instance)
     {
-        FindTheBugReports.NoteDecay(__instance);
+        DraraVan.FindTheBug.NoteDecay(__instance);
     }
 }
 
@@ -45,7 +45,7 @@ internal static class FindTheBug_Battery
     static void Postfix(BatteryItem __instance)
     {
         if (__instance == null) return;
-        FindTheBugReports.NoteFlash(__instance.GetComponent<Item>(), "battery-update");
+        DraraVan.FindTheBug.NoteFlash(__instance.GetComponent<Item>(), "battery-update");
     }
 }
 

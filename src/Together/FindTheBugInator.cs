@@ -76,7 +76,7 @@ internal static class FindTheBugInator
 
     internal static void NoteMove(string why, NetBody nb, Vector2 pos, string detail) { }
 
-    internal static void Tick() { FindTheBugReports.Tick(); }
+    internal static void Tick() { DraraVan.FindTheBug.Tick(); }
 
     internal static Scope Time(int id) => new Scope(id);
 

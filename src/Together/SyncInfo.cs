@@ -1401,7 +1401,7 @@ namespace Together
             // left as it is.
             if (CraftCommit.SkipSeenLiquids(syncId))
             {
-                FindTheBugReports.NoteLiquidHold(
+                DraraVan.FindTheBug.NoteLiquidHold(
                     wci, _liquidStack.Count);
                 return;
             }
@@ -1410,7 +1410,7 @@ namespace Together
             {
                 packedMl += _liquidStack[mi].LiquidMl;
             }
-            FindTheBugReports.NoteLiquidApply(
+            DraraVan.FindTheBug.NoteLiquidApply(
                 wci, packedMl, _liquidStack.Count);
             // The local stack is rebuilt wholly from the synced list, one entry per liquid id.
             wci.stack.Clear();
@@ -1793,7 +1793,7 @@ namespace Together
                     (_item.condition <= 0.05f ||
                         (_item.battery != null && !_item.battery.hasCharge)))
                 {
-                    FindTheBugReports.NoteFlash(_item, "sync-apply");
+                    DraraVan.FindTheBug.NoteFlash(_item, "sync-apply");
                 }
             }
             EnemyMoveProbe.NoteObject(this, pos, physPos, owned);

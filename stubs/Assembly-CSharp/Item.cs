@@ -4,8 +4,44 @@ using UnityEngine;
 public class Item : MonoBehaviour
 {
     public string id = "";
+    /// <summary>0 (spent) to 1 (new).</summary>
+    public float condition = 1f;
+    /// <summary>Condition lost per second.</summary>
+    public float decayRate;
+    public BatteryItem battery;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void HandleDecay()
+    {
+        if (decayRate > 0f) condition = Mathf.Max(0f, condition - decayRate * Time.deltaTime);
+    }
 }
 
 public class Container : MonoBehaviour
 {
+}
+
+public class BatteryItem : MonoBehaviour
+{
+    public bool hasBattery = true;
+    public string batteryType = "smallbattery";
+    public float charge = 1f;
+    public bool hasCharge => hasBattery && charge > 0f;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Update() { }
+}
+
+public class WaterContainerItem : MonoBehaviour
+{
+}
+
+/// <summary>A pour from one liquid container into another, finished after its time.</summary>
+public class LiquidTransfer : MonoBehaviour
+{
+    public WaterContainerItem transferFrom, transferTo;
+    public float ml;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Finish() { Destroy(this); }
 }

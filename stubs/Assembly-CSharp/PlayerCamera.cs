@@ -7,4 +7,12 @@ public class PlayerCamera : MonoBehaviour
     public Body body;
 
     protected virtual void Awake() { main = this; }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void StartLiquidTransfer(WaterContainerItem wat1, WaterContainerItem wat2)
+    {
+        LiquidTransfer transfer = gameObject.AddComponent<LiquidTransfer>();
+        transfer.transferFrom = wat1;
+        transfer.transferTo = wat2;
+    }
 }
