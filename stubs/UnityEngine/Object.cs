@@ -65,8 +65,11 @@ namespace UnityEngine
             return copy;
         }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+            => (T)Instantiate((Object)original, position, rotation, parent);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
         {
-            T copy = Instantiate(original, parent);
+            Object copy = Instantiate(original, parent);
             Transform t = copy is GameObject g ? g.transform : (copy as Component)?.transform;
             if (t != null) { t.position = position; t.rotation = rotation; }
             return copy;
