@@ -15,6 +15,13 @@ public class Item : MonoBehaviour
     {
         if (decayRate > 0f) condition = Mathf.Max(0f, condition - decayRate * Time.deltaTime);
     }
+
+    /// <summary>The prosthesis a peg limb gives.</summary>
+    public static Limb.ProstheticInfo PegLimbInfo() => new Limb.ProstheticInfo
+    {
+        hasProsthetic = true, itemId = "peglimb", forceChange = 0.1f, armorChange = 0.1f, destroyItem = "stick",
+        appearancePath = "Sprites/peglimboverlay", maxHoles = 10, r = 0.6f, g = 0.45f, b = 0.3f
+    };
 }
 
 public class Container : MonoBehaviour

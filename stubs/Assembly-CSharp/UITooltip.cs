@@ -8,6 +8,7 @@ public class UITooltip : MonoBehaviour
     public bool skipLocale;
     public string tipName;
     public string tipDesc;
+    public string localeDesc;
 }
 
 public class UILocalizer : MonoBehaviour
