@@ -16,4 +16,14 @@ public class WorldGeneration : MonoBehaviour
 
     void Awake() { world = this; }
     void OnDestroy() { if (world == this) world = null; }
+
+    /// <summary>Blocks along a chunk's side.</summary>
+    public static int CHUNKSIZE = 32;
+    public float halfWidth = 100f;
+    public bool generatingWorld;
+    public bool worldExists = true;
+
+    /// <summary>The block under a world position: world (0,0) is the block (halfWidth, halfHeight).</summary>
+    public Vector2Int WorldToBlockPos(Vector2 pos) => new Vector2Int(Mathf.FloorToInt(pos.x + halfWidth), Mathf.FloorToInt(pos.y + halfHeight));
+    public Vector2Int BlockToChunkPos(Vector2Int block) => new Vector2Int(Mathf.FloorToInt(block.x / (float)CHUNKSIZE), Mathf.FloorToInt(block.y / (float)CHUNKSIZE));
 }
