@@ -61,10 +61,8 @@ public class Body : MonoBehaviour
     public Item GetItem(int slot) => slot >= 0 && slot < slots.Length ? slots[slot] : null;
     public IEnumerable<Item> GetAllWearables() => wearables.Where(w => w != null);
 
-    public int charType;
     public Talker talker;
     public bool alive = true;
-    public List<Limb> limbs = new List<Limb>();
     public float shock, hearingLoss, consciousness = 100f, energy = 100f, strokeAmount, brainHealth = 100f;
     public bool sleeping;
     public bool ragdolled;
@@ -78,6 +76,45 @@ public class Body : MonoBehaviour
     public void Jump()
     {
         if (PlayerCamera.main != null && PlayerCamera.main.body == this) PlayerCamera.main.wantsJumpInput = false;
+    }
+
+    public Rigidbody2D rb;
+    /// <summary>Where the player wants to walk (-1..1 on each axis).</summary>
+    public Vector2 moveDir;
+    public bool conscious = true;
+
+    /// <summary>The character's species: 0 Experiment, 1 Milky, 2 Dune.</summary>
+    public int charType;
+    /// <summary>True while the body faces right.</summary>
+    public bool isRight = true;
+    /// <summary>The body's limbs; limb 0 is the head, which carries the face.</summary>
+    public Limb[] limbs;
+
+    static Body()
+    {
+        // The species prefabs the game ships (Resources "Special/Characters/...").
+        string[] prefabs = { "Experiment", "Milky", "Dune" };
+        for (int i = 0; i < prefabs.Length; i++)
+        {
+            var prefab = new GameObject(prefabs[i]);
+            prefab.SetActive(false);
+            CharacterParts.Build(prefab, i);
+            Resources.Register("Special/Characters/" + prefabs[i], prefab);
+        }
+    }
+
+    void Awake()
+    {
+        if (limbs == null || limbs.Length == 0) limbs = CharacterParts.Build(gameObject, charType);
+    }
+
+    /// <summary>Turns the body round.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SwitchDir()
+    {
+        isRight = !isRight;
+        Vector3 s = transform.localScale;
+        transform.localScale = new Vector3(isRight ? Mathf.Abs(s.x) : -Mathf.Abs(s.x), s.y, s.z);
     }
 }
 
@@ -101,6 +138,9 @@ public class Limb : MonoBehaviour
     public float pain;
     public bool broken;
     public ProstheticInfo prostheticInfo;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Awake() { body = GetComponentInParent<Body>(); }
 
     public bool HasProsthetic() => prostheticInfo.hasProsthetic;
 

@@ -37,4 +37,8 @@ public class PlayerCamera : MonoBehaviour
         alerts.Add(text);
         Debug.Log("[alert] " + text);
     }
+
+    /// <summary>The overlays that open over the game: the wound view, crafting, trading and the radial menu.</summary>
+    public GameObject woundView, craftingPanel, tradeMenu;
+    public bool radialOpen;
 }

@@ -11,6 +11,7 @@ namespace UnityEngine
         public Vector2 velocity { get; set; }
         public float angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
+        public Vector2 position { get => transform.position; set => transform.position = value; }
     }
 
     public struct JointAngleLimits2D

@@ -149,6 +149,7 @@ namespace UnityEngine.UI
         public Graphic targetGraphic { get; set; }
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public bool IsInteractable() => interactable;
+        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
     }
 
     public class Button : Selectable
@@ -162,6 +163,31 @@ namespace UnityEngine.UI
             owner = this;
         }
     }
+
+    public struct ColorBlock
+    {
+        public Color normalColor { get; set; }
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
+        public Color selectedColor { get; set; }
+        public Color disabledColor { get; set; }
+        public float colorMultiplier { get; set; }
+        public float fadeDuration { get; set; }
+        public static ColorBlock defaultColorBlock => new ColorBlock
+        {
+            normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f), pressedColor = new Color(0.78f, 0.78f, 0.78f, 1f),
+            selectedColor = new Color(0.96f, 0.96f, 0.96f, 1f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f), colorMultiplier = 1f, fadeDuration = 0.1f
+        };
+    }
+
+    public class Shadow : EventSystems.UIBehaviour
+    {
+        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
+        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
+        public bool useGraphicAlpha { get; set; } = true;
+    }
+
+    public class Outline : Shadow { }
 
     public class Toggle : Selectable
     {
@@ -218,8 +244,11 @@ namespace TMPro
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
 
+    public enum AtlasPopulationMode { Static, Dynamic }
+
     public class TMP_FontAsset : ScriptableObject
     {
+        public AtlasPopulationMode atlasPopulationMode { get; set; } = AtlasPopulationMode.Dynamic;
         public static TMP_FontAsset CreateFontAsset(Font font) => CreateInstance<TMP_FontAsset>();
         public Material material { get; set; }
         public System.Collections.Generic.List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new System.Collections.Generic.List<TMP_FontAsset>();
@@ -390,6 +419,7 @@ namespace UnityEngine.UI
         public float scaleFactor { get; set; } = 1f;
         public ScreenMatchMode screenMatchMode { get; set; }
         public ScaleMode uiScaleMode { get; set; }
+        public float matchWidthOrHeight { get; set; }
     }
 
     public class GraphicRaycaster : EventSystems.UIBehaviour { }
