@@ -75,13 +75,13 @@ namespace DraraVan
                 harmony.Patch(load, new HarmonyMethod(typeof(EvidenceCache), "BeforeLoad"),
                                     new HarmonyMethod(typeof(EvidenceCache), "AfterLoad"));
             MethodInfo loadAll = null;
-            // Takes the first public static generic LoadAll that reflection returns. Any other
-            // generic overload stays unpatched.
+            // Takes the first public static generic LoadAll that reflection returns, as LoadAll<Object>,
+            // whose code every reference type shares. Any other generic overload stays unpatched.
             MethodInfo[] all = typeof(Resources).GetMethods(BindingFlags.Public | BindingFlags.Static);
             for (int i = 0; i < all.Length; i++)
                 if (all[i].Name == "LoadAll" && all[i].IsGenericMethod)
                 {
-                    loadAll = all[i];
+                    loadAll = all[i].MakeGenericMethod(typeof(UnityEngine.Object));
                     break;
                 }
             if (loadAll != null)

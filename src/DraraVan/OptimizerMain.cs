@@ -25,6 +25,15 @@ namespace DraraVan
             harmony.Patch(AccessTools.Method(typeof(UIBullshit), "OnGUI"), new HarmonyMethod(typeof(FixGuiLayout), nameof(FixGuiLayout.Allow)));
             harmony.Patch(AccessTools.Method(typeof(UIChoicePrompt), "OnGUI"), new HarmonyMethod(typeof(FixChoicePrompt), nameof(FixChoicePrompt.Begin)),
                 new HarmonyMethod(typeof(FixChoicePrompt), nameof(FixChoicePrompt.End)));
+            FindTheBug.Install(harmony);
+        }
+
+        // The optimiser's and the evidence loggers' per-frame work.
+        private void Update()
+        {
+            // Arms the evidence hooks once they are switched on after the start.
+            FindTheBug.Arm();
+            FindTheBug.Tick();
         }
     }
 }

@@ -23,10 +23,12 @@ namespace UnityEngine
         /// <summary>Makes an asset loadable under a path (what the game's build would hold).</summary>
         public static void Register(string path, Object asset) => assets[path] = asset;
         public static Object Load(string path) => assets.TryGetValue(path, out Object o) && o ? o : null;
-        public static Object Load(string path, Type type) { Object o = Load(path); return type.IsInstanceOfType(o) ? o : null; }
-        public static T Load<T>(string path) where T : Object => Load(path) as T;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static Object Load(string path, Type systemTypeInstance) { Object o = Load(path); return systemTypeInstance.IsInstanceOfType(o) ? o : null; }
+        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static Object[] LoadAll(string path) => assets.Where(p => p.Key.StartsWith(path, StringComparison.OrdinalIgnoreCase) && p.Value).Select(p => p.Value).ToArray();
         public static Object[] LoadAll(string path, Type type) => LoadAll(path).Where(type.IsInstanceOfType).ToArray();
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path).OfType<T>().ToArray();
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
         public static Object[] FindObjectsOfTypeAll(Type t) => Object.FindObjectsOfType(t, true);

@@ -1,5 +1,7 @@
 using System.Linq;
+using BepInEx.Configuration;
 using Host;
+using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -30,6 +32,45 @@ namespace Together.Tests
             Object.Destroy(prompt.gameObject);
             Assert.Same(UIBullshit.promptButtonTexture, prompt.drawnButton);
             Assert.Same(UIBullshit.buttonTexture, GUI.skin.button.normal.background);
+        }
+    
+        static int Lines(string part) { lock (TestGame.Log) return TestGame.Log.Count(l => l.Contains(part)); }
+
+        [Fact]
+        public void EvidenceLoggersWriteOnlyWhileTheirConfigOrVerboseIsOn()
+        {
+            Assert.True(Plugin.main.Config.TryGetEntry("Probe", "FindTheBug", out ConfigEntry<bool> probe));
+            var label = new GameObject("evidence-label").AddComponent<TextMeshProUGUI>();
+            Resources.Register("evidence/probe", new GameObject("probe-asset"));
+            try
+            {
+                probe.Value = false;
+                Multiplayer.verbose = false;
+                label.text = new string('a', 200);
+                label.ForceMeshUpdate();
+                Resources.Load<GameObject>("evidence/probe");
+                Assert.Equal(0, Lines("tmp grow path=evidence-label"));
+                Assert.Equal(0, Lines("kind=Load path=evidence/probe"));
+
+                probe.Value = true;
+                label.text = new string('a', 300);
+                label.ForceMeshUpdate();
+                Resources.Load<GameObject>("evidence/probe");
+                Assert.Equal(1, Lines("tmp grow path=evidence-label old=256 new=512"));
+                Assert.Equal(1, Lines("load enter depth=1 kind=Load path=evidence/probe type=GameObject"));
+
+                probe.Value = false;
+                Multiplayer.verbose = true;
+                label.text = new string('a', 600);
+                label.ForceMeshUpdate();
+                Assert.Equal(1, Lines("tmp grow path=evidence-label old=512 new=1024"));
+            }
+            finally
+            {
+                probe.Value = true;
+                Multiplayer.verbose = false;
+                Object.Destroy(label.gameObject);
+            }
         }
     }
 }
