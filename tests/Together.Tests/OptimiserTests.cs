@@ -42,28 +42,30 @@ namespace Together.Tests
             Assert.True(Plugin.main.Config.TryGetEntry("Probe", "FindTheBug", out ConfigEntry<bool> probe));
             var label = new GameObject("evidence-label").AddComponent<TextMeshProUGUI>();
             Resources.Register("evidence/probe", new GameObject("probe-asset"));
+            void Draw(int chars)
+            {
+                label.text = new string('a', chars);
+                label.ForceMeshUpdate();
+                Resources.Load<GameObject>("evidence/probe");
+            }
             try
             {
                 probe.Value = false;
                 Multiplayer.verbose = false;
-                label.text = new string('a', 200);
-                label.ForceMeshUpdate();
-                Resources.Load<GameObject>("evidence/probe");
+                Draw(200);
                 Assert.Equal(0, Lines("tmp grow path=evidence-label"));
                 Assert.Equal(0, Lines("kind=Load path=evidence/probe"));
 
                 probe.Value = true;
-                label.text = new string('a', 300);
-                label.ForceMeshUpdate();
-                Resources.Load<GameObject>("evidence/probe");
+                Draw(300);
                 Assert.Equal(1, Lines("tmp grow path=evidence-label old=256 new=512"));
                 Assert.Equal(1, Lines("load enter depth=1 kind=Load path=evidence/probe type=GameObject"));
 
                 probe.Value = false;
                 Multiplayer.verbose = true;
-                label.text = new string('a', 600);
-                label.ForceMeshUpdate();
+                Draw(600);
                 Assert.Equal(1, Lines("tmp grow path=evidence-label old=512 new=1024"));
+                Assert.Equal(2, Lines("load enter depth=1 kind=Load path=evidence/probe type=GameObject"));
             }
             finally
             {
