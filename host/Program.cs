@@ -10,6 +10,8 @@ namespace Host
     /// --name NAME (the player's name), --host PORT (host a game on the port, as the mod's menu does),
     /// --join PORT with --address ADDR (join a game there), --skin-lock on (the host locks the players' skins
     /// from the skin menu). In a game, frames keep real time (one frame step each).
+    /// What the player does at a frame of the world: --fast-forward N (presses the game's fast-forward), --cheat N
+    /// (types a cheat into the console).
     /// </summary>
     public static class Program
     {
@@ -20,6 +22,7 @@ namespace Host
             string name = "Player", address = null;
             int hostPort = 0, joinPort = 0;
             bool skinLock = false;
+            var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -31,6 +34,8 @@ namespace Host
                     case "--join": joinPort = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--address": address = args[i + 1]; break;
                     case "--skin-lock": skinLock = args[i + 1] == "on"; break;
+                    case "--fast-forward": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FastForward)); break;
+                    case "--cheat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Cheat)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
@@ -48,6 +53,7 @@ namespace Host
             {
                 for (int i = 0; i < frames; i++)
                 {
+                    foreach (var a in actions) if (a.frame == i) a.act();
                     Frames.Step();
                     if (skinLock && i == 1) Game.Click("Lock skins");
                     System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
@@ -55,6 +61,7 @@ namespace Host
                 Game.Leave();
             }
             Console.WriteLine($"host: ran {Time.frameCount} frames");
+            Console.WriteLine($"host: time scale {Time.timeScale.ToString(CultureInfo.InvariantCulture)}");
             return 0;
         }
     }
