@@ -9,6 +9,14 @@ public class PlayerCamera : MonoBehaviour
 
     protected virtual void Awake() { main = this; }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void StartLiquidTransfer(WaterContainerItem wat1, WaterContainerItem wat2)
+    {
+        LiquidTransfer transfer = gameObject.AddComponent<LiquidTransfer>();
+        transfer.transferFrom = wat1;
+        transfer.transferTo = wat2;
+    }
+
     public enum SpeedType { NORMAL, FAST, SUPERFAST }
     public SpeedType curTimeScale = SpeedType.NORMAL;
     public bool wantsJumpInput;

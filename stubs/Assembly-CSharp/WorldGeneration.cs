@@ -19,11 +19,8 @@ public class WorldGeneration : MonoBehaviour
     void Awake() { world = this; }
     void OnDestroy() { if (world == this) world = null; }
 
-    public const int CHUNKSIZE = 16;
     public enum OverrideSceneType { None, BiomeCave }
     public OverrideSceneType biomeOverride;
-    public bool worldExists = true, generatingWorld;
-    public float halfWidth = 100f;
     public GameObject loadingObject;
     public string loadingText;
     public Light2D ambientLight;
@@ -32,8 +29,6 @@ public class WorldGeneration : MonoBehaviour
     public readonly System.Collections.Generic.Dictionary<Vector2Int, int> blocks = new System.Collections.Generic.Dictionary<Vector2Int, int>();
     public readonly System.Collections.Generic.List<ChunkScript> chunks = new System.Collections.Generic.List<ChunkScript>();
     public static readonly System.Collections.Generic.List<ExplosionParams> explosions = new System.Collections.Generic.List<ExplosionParams>();
-    public Vector2Int WorldToBlockPos(Vector2 pos) => new Vector2Int(Mathf.FloorToInt(pos.x), Mathf.FloorToInt(pos.y));
-    public Vector2Int BlockToChunkPos(Vector2Int block) => new Vector2Int(Mathf.FloorToInt(block.x / (float)CHUNKSIZE), Mathf.FloorToInt(block.y / (float)CHUNKSIZE));
     public int GetBlock(Vector2 pos) => blocks.TryGetValue(WorldToBlockPos(pos), out int b) ? b : 0;
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void DamageBlock(Vector2 pos, float damage, bool createParticles, bool fromExplosion) { }
@@ -44,4 +39,13 @@ public class WorldGeneration : MonoBehaviour
     public static void CreateDamageNumber(Vector2 pos, int amount) { }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void CreateExplosion(ExplosionParams param) { explosions.Add(param); }
+    /// <summary>Blocks along a chunk's side.</summary>
+    public static int CHUNKSIZE = 32;
+    public float halfWidth = 100f;
+    public bool generatingWorld;
+    public bool worldExists = true;
+
+    /// <summary>The block under a world position: world (0,0) is the block (halfWidth, halfHeight).</summary>
+    public Vector2Int WorldToBlockPos(Vector2 pos) => new Vector2Int(Mathf.FloorToInt(pos.x + halfWidth), Mathf.FloorToInt(pos.y + halfHeight));
+    public Vector2Int BlockToChunkPos(Vector2Int block) => new Vector2Int(Mathf.FloorToInt(block.x / (float)CHUNKSIZE), Mathf.FloorToInt(block.y / (float)CHUNKSIZE));
 }
