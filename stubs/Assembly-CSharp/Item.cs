@@ -23,7 +23,6 @@ public class Item : MonoBehaviour
         appearancePath = "Sprites/peglimboverlay", maxHoles = 10, r = 0.6f, g = 0.45f, b = 0.3f
     };
 
-    public float condition = 1f;
     public ItemInfo Stats = new ItemInfo();
     public void SetCondition(float value) { condition = Mathf.Clamp01(value); }
     /// <summary>The item kinds the game knows, by id.</summary>
