@@ -171,6 +171,15 @@ public class Body : MonoBehaviour
         return best;
     }
     public Item GetWearableBySlotID(string slot) => wearables.FirstOrDefault(w => w != null && w.Stats != null && w.Stats.wearSlotId == slot);
+    public bool bothEyesGone;
+    public float lastStandChance = 0.3f;
+    /// <summary>A dead body's one roll to get back up.</summary>
+    public void TryLastStand()
+    {
+        if (alive || triedRollingLastStand) return;
+        triedRollingLastStand = true;
+        if (UnityEngine.Random.value < lastStandChance) { succesfullyRolledLastStand = true; alive = true; }
+    }
 }
 
 /// <summary>A hand or belt slot of a body.</summary>
@@ -228,6 +237,8 @@ public class Limb : MonoBehaviour
     public void Dismember() { dismembered = true; }
     public void DamageWearables(float amount) { }
     public void CreateTemporarySprite(Sprite sprite, float angle, Transform parent, bool front, float time, System.Func<Limb, bool> keepWhile) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ImpactDamage(float force, Vector2 direction) { muscleHealth -= force * 0.1f; }
 }
 
 /// <summary>The panting and barking of a body.</summary>

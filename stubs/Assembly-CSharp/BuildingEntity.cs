@@ -8,4 +8,16 @@ public class BuildingEntity : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnCollisionEnter2D(Collision2D collision) { }
+    public string fullName = "";
+    public bool ignoreBodyOptimize, skipDescriptionSet;
+    public float GetHealth() => health;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetHealth(float value, bool createParticles) { health = value; }
+    public static void CreateBreakParticle(Component part) { }
+    public string id = "";
+    public string description = "";
+    public float health = 100f;
+    public bool animal;
+    /// <summary>Set while a swing already hit this building, so one swing hits it once.</summary>
+    public bool cantHit;
 }

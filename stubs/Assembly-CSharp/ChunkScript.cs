@@ -8,4 +8,7 @@ public class ChunkScript : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update() { }
+    public Vector2Int pos;
+    public Renderer renderer;
+    public List<ISimEntity> containedEntities = new List<ISimEntity>();
 }

@@ -28,6 +28,7 @@ public class ConsoleScript : MonoBehaviour
     {
         if (usedCheats) SteamManager.disableAchievements = true;
     }
+    public bool fullBright;
 }
 
 /// <summary>The console's commands.</summary>

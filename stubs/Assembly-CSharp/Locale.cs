@@ -20,4 +20,7 @@ public class Locale
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static string GetBuilding(string str) => currentLang != null && currentLang.buildings.TryGetValue(str, out string s) ? s : str;
+
+    /// <summary>The lines of a key for one species (the key's text when the table has no list).</summary>
+    public static List<string> GetCharacter(string str, int charType) => new List<string> { GetCharacter(str) };
 }

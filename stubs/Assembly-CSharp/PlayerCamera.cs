@@ -59,4 +59,9 @@ public class PlayerCamera : MonoBehaviour
     public void ToggleTradeMenu() { tradeMenuOpen = !tradeMenuOpen; }
     public void RefreshTraderInventories() { }
     public void UpdateTradeTexts() { }
+    public float irradiateIntensity;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetIrradiateIntensity(float intensity) { irradiateIntensity = intensity; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void HandleScreenShaders() { }
 }

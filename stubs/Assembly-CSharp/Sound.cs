@@ -7,6 +7,7 @@ public static class Sound
     /// <summary>The sounds played so far, by name.</summary>
     public static readonly List<string> played = new List<string>();
 
-    public static void Play(string name, Vector2 pos, bool loud = false, bool muffled = false, Transform parent = null, float volume = 1f, float pitch = 1f, bool a = false, bool b = false)
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void Play(string name, Vector2 pos, bool loud = false, bool reverbOverride = false, Transform parentTransform = null, float volumeOverride = 1f, float pitchOverride = 1f, bool isUi = false, bool muffleOverride = false)
         => played.Add(name);
 }

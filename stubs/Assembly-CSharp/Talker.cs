@@ -13,6 +13,11 @@ public class Talker : MonoBehaviour
     public string lastText;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Talk(string text, Limb limb = null, bool important = false, bool force = false) { lastText = text; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Talk(System.Collections.Generic.List<string> lines, Limb limb = null, bool important = false, bool force = false)
+    {
+        if (lines != null && lines.Count > 0) Talk(lines[UnityEngine.Random.Range(0, lines.Count)], limb, important, force);
+    }
 }
 
 public class SurvivorNote : MonoBehaviour

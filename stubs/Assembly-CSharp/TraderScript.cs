@@ -72,4 +72,10 @@ public class TraderScript : MonoBehaviour
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void DoRest() { Body b = body; if (b != null) { b.sleeping = true; b.consciousness = 30f; } }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnWillRenderObject() { hostile = hostility >= 100f; }
+
+    public bool recruited;
+    public void Recruit() { recruited = true; hostility = 0f; }
+    /// <summary>The trader greets the body it meets.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void MeetPlayer() { startedConvo = true; if (talker != null) talker.Talk("tradergreet"); }
 }

@@ -21,4 +21,6 @@ public class WoundView : MonoBehaviour
     /// <summary>Redraws the panel for the body.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateView() { }
+
+    public static WoundView view;
 }
