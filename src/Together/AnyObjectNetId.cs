@@ -27,6 +27,14 @@ public struct AnyObjectNetId : INetSerializeByMemcpy, System.IEquatable<AnyObjec
         return default;
     }
 
+    /// <summary>The GameObject the id names on this side, if it is here.</summary>
+    public bool TryGetGameObject(out GameObject go)
+    {
+        go = null;
+        if (kind == Kind.Body && NetBody.TryGetNetBodyFromId(netId, out NetBody nb) && nb.body != null) go = nb.body.gameObject;
+        return go != null;
+    }
+
     public bool Equals(AnyObjectNetId o) => kind == o.kind && netId.Equals(o.netId);
     public override bool Equals(object o) => o is AnyObjectNetId a && Equals(a);
     public override int GetHashCode() => (int)kind << 16 | netId.id;

@@ -3,6 +3,7 @@ namespace Together;
 using System.Collections.Generic;
 
 using LiteNetLib.Utils;
+using CasualtiesTogetherUtils;
 
 using UnityEngine;
 

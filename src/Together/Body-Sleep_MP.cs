@@ -1,4 +1,5 @@
 using HarmonyLib;
+using CasualtiesTogetherUtils;
 using UnityEngine;
 
 namespace Together;

@@ -1,8 +1,6 @@
-using BloodLoss;
 using CasualtiesTogetherUtils;
 using HarmonyLib;
 using Newtonsoft.Json;
-using SharedScripts.network;
 using System.Collections.Generic;
 using System.Reflection.Emit;
 using Unity.VisualScripting;
@@ -14,16 +12,51 @@ namespace Together
 {
     /*
      * Body.Attack reads the private cantHit field. The transpiler swaps each of those reads
-     * for a call to Body_Attack_MultiplayerPatch.CantHitForSwing.
+     * for a call to Body_Attack_CantHitPatch.CantHitForSwing.
      */
     [HarmonyPatch(typeof(Body), nameof(Body.Attack))]
     public static class Body_Attack_CantHitPatch
     {
+        /// <summary>The body whose Attack runs (or ran last).</summary>
+        public static Body LastAttacker;
+        /// <summary>One-shot flag for the next Attack; cleared once an Attack has run or been skipped.</summary>
+        public static bool ForceOnlyRetrieveAttackInfo;
+
+        /// <summary>Which body's swing set a building's cantHit.</summary>
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<BuildingEntity, Body> hitBy = new();
+
+        /// <summary>
+        /// The shared rule: in a session several bodies swing at the same buildings, and a building's
+        /// cantHit only stops the swing of the body that hit it, not another player's.
+        /// </summary>
+        public static bool CantHitForSwing(BuildingEntity building)
+        {
+            if (!building.cantHit)
+            {
+                // This swing is about to hit it and set the flag: remember whose swing it is.
+                hitBy.Remove(building);
+                if (LastAttacker != null) hitBy.Add(building, LastAttacker);
+                return false;
+            }
+            if (!Net.IsRunning || LastAttacker == null) return true;
+            if (hitBy.TryGetValue(building, out Body by) && by != null && by != LastAttacker)
+            {
+                hitBy.Remove(building);
+                hitBy.Add(building, LastAttacker);
+                return false;
+            }
+            return true;
+        }
+
+        private static void Prefix(Body __instance) => LastAttacker = __instance;
+
+        private static void Postfix() => ForceOnlyRetrieveAttackInfo = false;
+
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             // Each matching ldfld operand must be this exact field handle.
             var fCantHit = AccessTools.Field(typeof(BuildingEntity), "cantHit");
-            var mSwing = AccessTools.Method(typeof(Body_Attack_MultiplayerPatch), nameof(Body_Attack_MultiplayerPatch.CantHitForSwing));
+            var mSwing = AccessTools.Method(typeof(Body_Attack_CantHitPatch), nameof(CantHitForSwing));
             var list = new List<CodeInstruction>(instructions);
             int swapped = 0;
             // Instructions are edited in place, so labels and exception blocks attached to them

@@ -159,7 +159,7 @@ namespace Together
             // If the id does not resolve, the first CargoDrillPod found in the scene is used
             // instead.
             if (drill == null) {
-                drill = Object.FindObjectOfType<CargoDrillPod>();
+                drill = UnityEngine.Object.FindObjectOfType<CargoDrillPod>();
             }
             if (drill != null) {
                 RealOnUse(b, drill);

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
-using ctlib.CUEvents;
-using CUGameVerConstants;
 using HarmonyLib;
 using LiteNetLib;
 using LiteNetLib.Utils;
-using MonoMod.Cil;
 using UnityEngine;
 
 namespace Together

@@ -615,7 +615,7 @@ namespace Together
             {
                 if (!Blocks(__instance))
                     return true;
-                Body_Attack_MultiplayerPatch.ForceOnlyRetrieveAttackInfo = false;
+                Body_Attack_CantHitPatch.ForceOnlyRetrieveAttackInfo = false;
                 return false;
             }
         }

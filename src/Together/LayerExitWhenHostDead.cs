@@ -3,7 +3,6 @@ using HarmonyLib;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using UnityEngine;
-using Together.ShareChoice;
 
 namespace Together;
 

@@ -1,10 +1,6 @@
-using CUEvents;
-using CUVisualScripting;
 using HarmonyLib;
-using PIPMainMenu;
 using UnityEngine;
 using UnityEngine.UI;
-using Util = CasualtiesUnexpected.Util;
 
 namespace Together;
 

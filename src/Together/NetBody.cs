@@ -55,6 +55,29 @@ public class NetBody : MonoBehaviour
 
     public void SetUnchipped(bool value) => unchipped = value;
 
+    /// <summary>The host moved or changed this body itself: every client gets its place and health now.</summary>
+    public void Server_RemindPlayersCurrentState(bool force)
+    {
+        if (!Net.IsServer || body == null || netId.id == 0) return;
+        LiteNetLib.Utils.NetDataWriter w = Multiplayer.CreateNamedWriter("RemindBodyState");
+        w.Put(netId.id);
+        w.Put(GetPosition().x);
+        w.Put(GetPosition().y);
+        Net.Server_SendToClients(LiteNetLib.DeliveryMethod.ReliableOrdered, w, ServerMain.AllClientIdsExceptHost);
+        MedicalSync.Server_QueueSendCharacterHealth(this, force);
+    }
+
+    [CTPostInit]
+    private static void RegisterRemindBodyState()
+    {
+        Multiplayer.RegisterCustomClientReceiver("RemindBodyState", r =>
+        {
+            knetid id = r.GetUShort();
+            var p = new Vector2(r.GetFloat(), r.GetFloat());
+            if (TryGetNetBodyFromId(id, out NetBody nb)) nb.SetBodyPosition(p);
+        });
+    }
+
     private void Awake()
     {
         if (body == null) body = GetComponent<Body>();

@@ -6,7 +6,6 @@ using LiteNetLib.Utils;
 using UnityEngine;
 using CasualtiesTogetherUtils;
 
-using CasualtiesTogetherMP;
 
 namespace Together
 {

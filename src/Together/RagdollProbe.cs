@@ -158,7 +158,7 @@ internal static class RagdollProbe
     {
         if (!State.TryGetValue(id, out var p))
         {
-            StaleIds.Prune(State, ref _prunePendingAt);
+            StaleIds.Prune<Body, Prev>(State, ref _prunePendingAt);
             p = default;
         }
         return p;

@@ -1,6 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using CasualtiesTogetherShared;
 using CasualtiesTogetherUtils;
 
 namespace Together

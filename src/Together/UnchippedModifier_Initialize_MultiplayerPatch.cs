@@ -1,6 +1,5 @@
 using CasualtiesTogetherUtils;
 using HarmonyLib;
-using M;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,8 +1,6 @@
 using CasualtiesTogetherUtils;
 using HarmonyLib;
-using M;
 using UnityEngine;
-using static UnityEngine.Rendering.VirtualTexturing.Debugging;
 
 namespace Together
 {

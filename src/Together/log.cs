@@ -30,6 +30,8 @@ public static class log
         if (con) con.LogToConsole("<color=yellow>" + msg + "</color>");
     }
 
+    public static void error(Exception e) => error(e.ToString());
+
     public static void error(string msg)
     {
         Source.LogError(msg);

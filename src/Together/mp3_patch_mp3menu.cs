@@ -3,7 +3,6 @@ using System.Linq;
 using UnityEngine;
 using Unity.VisualScripting;
 using CasualtiesTogetherUtils;
-using ModData = CasualtiesTogetherUtils.ModData;
 using LiteNetLib.Utils;
 using LiteNetLib;
 

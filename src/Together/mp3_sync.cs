@@ -1,9 +1,7 @@
 using UnityEngine;
-using UnityEngine.Audio;
 using Multiplayer = Together.Multiplayer;
 using Unity.VisualScripting;
 using CasualtiesTogetherUtils;
-using Unity.VisualScripting.FullSerializer;
 
 namespace Together
 {

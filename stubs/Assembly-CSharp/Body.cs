@@ -8,6 +8,8 @@ public class Skills
 {
     public int INT = 10, STR = 10, RES = 10;
     public float INTFrom10 => INT - 10;
+    public float STRFrom10 => STR - 10;
+    public float RESFrom10 => RES - 10;
     public float expSTR, expRES, expINT;
     public int maxSTR = 100, maxRES = 100, maxINT = 100;
     public float STRGainMult = 1f, RESGainMult = 1f, INTGainMult = 1f;
@@ -68,7 +70,7 @@ public class Body : MonoBehaviour
     public bool ragdolled;
     public bool mindwiped;
 
-    public void Ragdoll() { ragdolled = true; }
+    public void Ragdoll() { ragdolled = true; standing = false; }
     public bool IsMindwiped() => mindwiped;
     public bool HasWearable(string id) => wearables.Any(w => w != null && w.id == id);
 
@@ -116,6 +118,125 @@ public class Body : MonoBehaviour
         Vector3 s = transform.localScale;
         transform.localScale = new Vector3(isRight ? Mathf.Abs(s.x) : -Mathf.Abs(s.x), s.y, s.z);
     }
+
+    // ---- standing, sleep, mood, the cargo and the endings ----
+    public enum SleepQuality { None, Low, Medium, High }
+    public SleepQuality curSleep;
+    /// <summary>How fast a sleep cycle runs; each cycle gives back energy.</summary>
+    public float sleepCycleSpeed = 1f;
+    public float sleepCycle;
+    public bool standing = true;
+    public bool grounded = true;
+    public Vector2 lastTimeStepVelocity;
+    public float maxSpeed = 10f;
+    public float jumpSpeed = 20f;
+    public BodyAffect bodyAffect = new BodyAffect();
+    public bool forceWalk, forceNoMovement;
+    public bool hasCargo;
+    public GameObject cargo;
+    public float internalBleeding, radiationSickness, bloodPressure = 100f;
+    public float eyePanicTime, eyeScareTime, eyeCloseTime;
+    public float traumaAmount, happiness;
+    public Climbable currentClimbable;
+    public Animator bodyAnimator, armsAnimator;
+    public float bodyAnimationSpeedAdd;
+    public int screams;
+
+    public float averagePain
+    {
+        get
+        {
+            if (limbs == null || limbs.Length == 0) return 0f;
+            float sum = 0f;
+            foreach (Limb l in limbs) if (l != null) sum += l.pain;
+            return sum / limbs.Length;
+        }
+    }
+
+    /// <summary>A swing of the held item or the fist: hits each building in reach once per swing.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Attack()
+    {
+        foreach (BuildingEntity b in FindObjectsOfType<BuildingEntity>())
+        {
+            if (b.cantHit || Vector2.Distance(b.transform.position, transform.position) > 3f) continue;
+            b.health -= 10f + skills.STRFrom10;
+            b.cantHit = true;
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DoUnarmedAttack() { Attack(); }
+
+    /// <summary>Health over time: sleep restores energy, wounds bleed.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HandleBody()
+    {
+        if (!alive) return;
+        float dt = Time.deltaTime;
+        if (sleeping)
+        {
+            sleepCycle += dt * sleepCycleSpeed;
+            energy = Mathf.Min(100f, energy + dt * sleepCycleSpeed);
+        }
+        if (limbs != null)
+            foreach (Limb l in limbs)
+                if (l != null && l.bleedAmount > 0f) bloodPressure = Mathf.Max(0f, bloodPressure - l.bleedAmount * 0.01f * dt);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HandleGroundedState()
+    {
+        curSleep = grounded ? SleepQuality.Medium : SleepQuality.Low;
+    }
+
+    /// <summary>The body's physics step: its health, its footing, and a fallen conscious body gets up when still.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void FixedUpdate()
+    {
+        HandleBody();
+        HandleGroundedState();
+        if (!standing && conscious && grounded && shock < 10f && (rb == null || rb.velocity.magnitude < maxSpeed * 0.1f)) Stand(false);
+    }
+
+    public void Stand(bool force) { standing = true; ragdolled = false; }
+
+    /// <summary>The heart trace's height at a time, for the defibrillator's screen.</summary>
+    public float GetECGHeight(float time) => alive ? Mathf.Sin(time * Mathf.PI * 2f) * bloodPressure * 0.01f : 0f;
+
+    /// <summary>Finds an item by id in the hands, worn, or inside what the body carries.</summary>
+    public bool FindByIdThorough(string itemId, out Item item)
+    {
+        item = GetComponentsInChildren<Item>(true).FirstOrDefault(i => i.id == itemId) ?? wearables.FirstOrDefault(w => w != null && w.id == itemId);
+        return item != null;
+    }
+
+    public void Scream() { screams++; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RemoveCargo()
+    {
+        hasCargo = false;
+        if (cargo != null) cargo.SetActive(false);
+    }
+
+    public System.Collections.IEnumerator Cry() { yield return new WaitForSeconds(3f); }
+
+    public Limb LimbByName(string limbName) =>
+        limbs?.FirstOrDefault(l => l != null && (l.name == limbName || l.name.EndsWith(limbName, System.StringComparison.OrdinalIgnoreCase)));
+
+    public FacialExpression GetFace() => GetComponentInChildren<FacialExpression>(true);
+}
+
+/// <summary>What the body's surroundings do to it (water, wind).</summary>
+public class BodyAffect
+{
+    public bool wasWater;
+}
+
+/// <summary>A ladder or rope a body can hold on to.</summary>
+public class Climbable : MonoBehaviour
+{
 }
 
 /// <summary>One limb of a body.</summary>
@@ -138,6 +259,12 @@ public class Limb : MonoBehaviour
     public float pain;
     public bool broken;
     public ProstheticInfo prostheticInfo;
+    public float bleedAmount;
+    public float muscleHealth = 100f, skinHealth = 100f;
+    public float forceMult = 1f;
+    public bool dismembered, dislocated;
+    /// <summary>Counts down while a broken bone heals.</summary>
+    public float boneHealTimer;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake() { body = GetComponentInParent<Body>(); }

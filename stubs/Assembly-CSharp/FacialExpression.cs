@@ -8,6 +8,7 @@ public struct Eye
 {
     public Sprite front;
     public Sprite back;
+    public float lightMult;
 }
 
 public class FacialExpression : MonoBehaviour
@@ -21,6 +22,8 @@ public class FacialExpression : MonoBehaviour
     public Sprite[] disfiguredHead;
     public Sprite[] disfiguredHeadHeal;
     public List<Eye> eyeList = new List<Eye>();
+    /// <summary>The eyes look back (the body faces away).</summary>
+    public bool doBackEye;
 
     /// <summary>Shows the default head and the first eyes.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

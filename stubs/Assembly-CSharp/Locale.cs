@@ -20,4 +20,8 @@ public class Locale
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static string GetBuilding(string str) => currentLang != null && currentLang.buildings.TryGetValue(str, out string s) ? s : str;
+
+    /// <summary>A character line's variants for one species (0 Experiment, 1 Milky, 2 Dune).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static List<string> GetCharacter(string str, int charType) => new List<string> { GetCharacter(str) };
 }

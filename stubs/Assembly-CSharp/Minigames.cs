@@ -9,11 +9,23 @@ public class Minigame : MonoBehaviour
     public Body body;
     public Item currentItem;
     protected virtual void Start() { }
+
+    /// <summary>The minigame shown in the panel (on the panel's own Minigame), or null.</summary>
+    public Minigame currentMinigame;
+    /// <summary>The frame the hand let go of the mouse button.</summary>
+    public bool handStoppedClicking;
+
+    /// <summary>One physics step of the minigame.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PhysicsUpdate(float deltaTime) { }
 }
 
 public class ManualDefibMinigame : Minigame
 {
     public float estimationRange;
+    public bool onTorso;
+    public Limb limb;
+    public ECG ecg = new ECG();
     /// <summary>How far the estimate of the heart's rhythm may be off.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetEstimationRange() => 40f;
@@ -37,4 +49,71 @@ public class LockpingMinigame : Minigame
 public class DislocationMinigame : Minigame
 {
     public Vector2 FinishSpot => new Vector2(375f, 54.6f);
+}
+
+/// <summary>The heart trace drawn in the defibrillator minigames.</summary>
+public class ECG
+{
+    public bool followBody = true;
+    public float writeHeight;
+    public float timeToUpdate;
+}
+
+/// <summary>The minigame panel: runs one minigame at a time for the local body.</summary>
+public class MinigameBase : Minigame
+{
+    public static MinigameBase main;
+
+    void Awake() { main = this; game = this; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartMinigame(Minigame minigame)
+    {
+        currentMinigame = minigame;
+        if (minigame != null && minigame.body == null) minigame.body = body;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void EndMinigame() { currentMinigame = null; }
+}
+
+/// <summary>The automatic defibrillator on a patient's limb.</summary>
+public class AEDMinigame : Minigame
+{
+    public Limb limb;
+}
+
+/// <summary>Chest compressions on a patient: each physics step pushes the patient's blood.</summary>
+public class CPRHandler : MonoBehaviour
+{
+    public Body pacient;
+    public int steps;
+    public void MG_PhysicsUpdate(float deltaTime)
+    {
+        if (pacient == null) return;
+        steps++;
+        pacient.bloodPressure = Mathf.Min(100f, pacient.bloodPressure + deltaTime * 10f);
+    }
+}
+
+/// <summary>Cutting the cargo out of the abdomen: stage 1 opens it, the cargo comes out after.</summary>
+public class CargoMinigame : Minigame
+{
+    public Limb limb;
+    public int stage;
+    public CargoMinigame(Limb limb) { this.limb = limb; body = limb != null ? limb.body : null; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Update() { }
+}
+
+/// <summary>Patching a prosthesis' holes with a repair kit: each patch mends muscle or bone.</summary>
+public class ProsthesisRepairMinigame : Minigame
+{
+    Limb limb;
+    public int holeCount;
+    public ProsthesisRepairMinigame(Limb limb, int holeCount) { this.limb = limb; this.holeCount = holeCount; body = limb != null ? limb.body : null; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Update() { }
 }

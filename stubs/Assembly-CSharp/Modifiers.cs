@@ -42,3 +42,13 @@ public static class Constants
 {
     public static ExplosionParams DefaultMineExplosionParams = new ExplosionParams();
 }
+
+/// <summary>The run modifier that starts every character without a chip.</summary>
+public class UnchippedModifier
+{
+    public bool active;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Initialize() { active = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Disable() { active = false; }
+}

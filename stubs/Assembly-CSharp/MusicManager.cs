@@ -14,4 +14,11 @@ public class MusicManager : MonoBehaviour
     public void PlaySong(string song) { playing = song; }
 
     public void StopSong() { playing = null; }
+
+    public bool specialLoop;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlaySong(AudioClip song) { playing = song != null ? song.name : null; }
+
+    public System.Collections.IEnumerator EscapeMusic() { playing = "escape"; yield break; }
 }

@@ -8,7 +8,7 @@ public class PlayerCamera : MonoBehaviour
 
     protected virtual void Awake() { main = this; }
 
-    public enum SpeedType { NORMAL, FAST, SUPERFAST }
+    public enum SpeedType { NORMAL, FAST, SUPERFAST, CUTSCENE }
     public SpeedType curTimeScale = SpeedType.NORMAL;
     public bool wantsJumpInput;
     public float bonusAbber;
@@ -33,4 +33,56 @@ public class PlayerCamera : MonoBehaviour
     /// <summary>The overlays that open over the game: the wound view, crafting, trading and the radial menu.</summary>
     public GameObject woundView, craftingPanel, tradeMenu;
     public bool radialOpen;
+
+    // ---- the endings, the death screen and the camera's own body ----
+    public bool blockItemUsage;
+    public GameObject endScreen;
+    public GameObject LOSHole;
+    public Vector2 customLookPos;
+    public float happiness;
+    public Talker talker;
+    public bool selfDestructStarted;
+    public bool wentToMainMenu;
+    /// <summary>The ending cards shown, by type (0 death, 1 biopod, 2 escape).</summary>
+    public readonly System.Collections.Generic.List<int> endSequences = new System.Collections.Generic.List<int>();
+
+    public enum UISoundType { click, doorDenied, doorOpen }
+    public UISoundType lastUISound;
+    public void PlayUISound(UISoundType type) { lastUISound = type; }
+
+    /// <summary>Leaves the run for the main menu.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ToMainMenu() { wentToMainMenu = true; }
+
+    /// <summary>The chip in the head goes off: the body dies after a few seconds.</summary>
+    public void StartSelfDestruct()
+    {
+        if (selfDestructStarted) return;
+        selfDestructStarted = true;
+        StartCoroutine(SelfDestruct());
+    }
+
+    System.Collections.IEnumerator SelfDestruct()
+    {
+        yield return new WaitForSeconds(3f);
+        if (body != null) body.alive = false;
+    }
+
+    /// <summary>The ending card of a type (0 the death screen, 1 the biopod, 2 the escape).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public System.Collections.IEnumerator EndSequence(int type)
+    {
+        endSequences.Add(type);
+        yield return new WaitForSecondsRealtime(1f);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    void HandleDeathScreen()
+    {
+        if (body != null && !body.alive && endScreen != null) endScreen.SetActive(true);
+    }
+
+    void LateUpdate() { HandleDeathScreen(); }
+
+    public System.Collections.IEnumerator CommenceBlinding() { yield return new WaitForSeconds(1f); }
 }

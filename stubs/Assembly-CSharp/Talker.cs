@@ -8,6 +8,27 @@ public class Talker : MonoBehaviour
 {
     public Body body;
     public TextMeshPro text;
+    /// <summary>What was said, in order.</summary>
+    public readonly System.Collections.Generic.List<string> said = new System.Collections.Generic.List<string>();
+
+    /// <summary>Says a line over the body (voice: a sound to play with it, or null).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Talk(string line, string voice = null, bool important = false, bool force = false)
+    {
+        said.Add(line);
+        if (text != null) text.text = line;
+    }
+
+    public void TalkDelayed(float delay, string line, string voice, bool important, bool force, int priority) =>
+        StartCoroutine(Delayed(delay, line, voice, important, force));
+
+    System.Collections.IEnumerator Delayed(float delay, string line, string voice, bool important, bool force)
+    {
+        yield return new WaitForSeconds(delay);
+        Talk(line, voice, important, force);
+    }
+
+    public void Skip() { if (text != null) text.text = ""; }
 }
 
 public class SurvivorNote : MonoBehaviour
@@ -24,4 +45,21 @@ public class ScrollableText : MonoBehaviour
     public void CreateText(string text, bool cover, TMP_FontAsset font) { lastFont = font; }
     /// <summary>The scrolling intro text; null once it is gone.</summary>
     public static GameObject textObj;
+
+    // ---- the full-screen story text of the cutscenes ----
+    public enum TextCloseType { itemUsed, dontClose }
+    public static TextCloseType closeType;
+    public static bool textExists;
+    public static bool onLastPanel;
+    public static string shownText;
+
+    /// <summary>Shows a story text over the screen until the player closes it (or it is forced closed).</summary>
+    public static void CreateText(string text, bool cover)
+    {
+        shownText = text;
+        textExists = true;
+        onLastPanel = true;
+    }
+
+    public static void ForceClose() { textExists = false; }
 }

@@ -283,6 +283,8 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => Frames.StartCoroutine(this, routine);
         public Coroutine StartCoroutine(string methodName) =>
             StartCoroutine((IEnumerator)GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(this, null));
+        public Coroutine StartCoroutine(string methodName, object value) =>
+            StartCoroutine((IEnumerator)GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(this, new[] { value }));
         public void StopCoroutine(Coroutine routine) => Frames.StopCoroutine(routine);
         public void StopCoroutine(IEnumerator routine) => Frames.StopCoroutine(this, routine);
         public void StopCoroutine(string methodName) { }

@@ -4,6 +4,20 @@ namespace UnityEngine
     public static class Physics2D
     {
         public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
+
+        /// <summary>The enabled colliders on the mask's layers whose box touches the area between the corners.</summary>
+        public static Collider2D[] OverlapAreaAll(Vector2 pointA, Vector2 pointB, int layerMask)
+        {
+            Vector2 min = Vector2.Min(pointA, pointB), max = Vector2.Max(pointA, pointB);
+            var list = new System.Collections.Generic.List<Collider2D>();
+            foreach (Collider2D c in Object.FindObjectsOfType<Collider2D>())
+            {
+                if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                Bounds b = c.bounds;
+                if (b.max.x >= min.x && b.min.x <= max.x && b.max.y >= min.y && b.min.y <= max.y) list.Add(c);
+            }
+            return list.ToArray();
+        }
     }
 
     public class Rigidbody2D : Component
@@ -12,6 +26,44 @@ namespace UnityEngine
         public float angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public Vector2 position { get => transform.position; set => transform.position = value; }
+        public bool isKinematic { get; set; }
+        public bool simulated { get; set; } = true;
+        public float gravityScale { get; set; } = 1f;
+        public RigidbodyType2D bodyType { get; set; }
+    }
+
+    public enum RigidbodyType2D { Dynamic, Kinematic, Static }
+
+    /// <summary>A 2D collider: the box of its GameObject, one unit around its position scaled by the transform.</summary>
+    public class Collider2D : Behaviour
+    {
+        public Vector2 size { get; set; } = Vector2.one;
+        public bool isTrigger { get; set; }
+        public Bounds bounds
+        {
+            get
+            {
+                Vector3 s = transform.lossyScale;
+                return new Bounds(transform.position, new Vector3(size.x * Mathf.Abs(s.x), size.y * Mathf.Abs(s.y), 0f));
+            }
+        }
+    }
+
+    public class BoxCollider2D : Collider2D { }
+
+    public struct LayerMask
+    {
+        public int value;
+        static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Ground", "Body", "Item" };
+        public static int NameToLayer(string name) => System.Array.IndexOf(names, name);
+        public static int GetMask(params string[] layerNames)
+        {
+            int m = 0;
+            foreach (string n in layerNames) { int i = NameToLayer(n); if (i >= 0) m |= 1 << i; }
+            return m;
+        }
+        public static implicit operator int(LayerMask m) => m.value;
+        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
     }
 
     public struct JointAngleLimits2D

@@ -1,0 +1,67 @@
+using UnityEngine;
+using CasualtiesTogetherUtils;
+
+namespace Together
+{
+    /// <summary>
+    /// Plays a stream of samples (a voice or music) at its GameObject's place: samples are pushed into a ring
+    /// buffer and drained at the stream's rate; the local body hears it within max_hear_distance.
+    /// TimeTheBufferEnded counts the seconds since the buffer ran dry.
+    /// </summary>
+    public class StreamedAudioOutput : MonoBehaviour
+    {
+        public float max_hear_distance = 40f;
+        public bool is_voice = true;
+        public int frequency = 48000;
+        public float TimeTheBufferEnded;
+
+        protected float[] buffer;
+        private int readPos;
+        private int buffered;
+
+        protected void Awake()
+        {
+            buffer = new float[frequency * 4];
+        }
+
+        /// <summary>Samples waiting to be played.</summary>
+        public int Buffered => buffered;
+
+        public void PushSamples(float[] samples, int count)
+        {
+            if (buffer == null) Awake();
+            for (int i = 0; i < count; i++)
+            {
+                // A full buffer drops the oldest sample.
+                buffer[(readPos + buffered) % buffer.Length] = samples[i];
+                if (buffered < buffer.Length) buffered++;
+                else readPos = (readPos + 1) % buffer.Length;
+            }
+            TimeTheBufferEnded = 0f;
+        }
+
+        /// <summary>0 (out of range) to 1 (at the listener), falling off linearly with the distance to the local body.</summary>
+        public float Volume
+        {
+            get
+            {
+                Body local = Util.GetLocalBody();
+                if (local == null) return 0f;
+                float d = Vector2.Distance(local.transform.position, transform.position);
+                return Mathf.Clamp01(1f - d / max_hear_distance);
+            }
+        }
+
+        protected virtual void Update()
+        {
+            if (buffered == 0)
+            {
+                TimeTheBufferEnded += Time.unscaledDeltaTime;
+                return;
+            }
+            int n = Mathf.Min(buffered, Mathf.CeilToInt(frequency * Time.unscaledDeltaTime));
+            readPos = (readPos + n) % buffer.Length;
+            buffered -= n;
+        }
+    }
+}
