@@ -16,6 +16,12 @@ namespace CasualtiesTogetherUtils
 
         public static bool IsBodyLocal(Body body) => Util_BodyExtensions.IsBodyLocal(body);
 
+        /// <summary>The main menu, or the pause menu in a world.</summary>
+        public static bool IsInPauseMenuOrMainMenu() => IsInMainMenu() || PauseHandler.paused;
+
+        /// <summary>The demo build of the game lacks members of the full game (e.g. explosions' dismember chance).</summary>
+        public static bool GameIsDemo() => CasualtiesTogether.ReflectionHelp.Field(typeof(ExplosionParams), "dismemberChance") == null;
+
         public static bool TryGetLocalBody(out Body body)
         {
             body = GetLocalBody();
@@ -51,5 +57,8 @@ namespace CasualtiesTogetherUtils
         /// <summary>A limb's place in its body's limbs, or -1.</summary>
         public static int GetLimbIndex(Limb limb) =>
             limb == null || limb.body == null || limb.body.limbs == null ? -1 : System.Array.IndexOf(limb.body.limbs, limb);
+
+        /// <summary>Runs a coroutine on the mod's own object, which lives for the whole game.</summary>
+        public static Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Together.Plugin.main.StartCoroutine(routine);
     }
 }
