@@ -38,11 +38,15 @@ static class Body_HandleBody_MpSleepSpeed
 			if (!ServerMain.CheckIfEveryoneIsSleeping())
 			{
 				float t = 0f;
+				if (nb.soloSleepBonusStart < 0f)
+					nb.soloSleepBonusStart = Time.realtimeSinceStartup;
 				if (nb.soloSleepBonusStart >= 0f)
 					t = Mathf.Clamp01((Time.realtimeSinceStartup - nb.soloSleepBonusStart) / 10f);
 				factor *= Mathf.Lerp(1f, 3f, t);
 			}
 		}
+		else
+			nb.soloSleepBonusStart = -1f;
 
 		if (factor != 1f)
 			__instance.sleepCycleSpeed = __state * factor;

@@ -25,6 +25,15 @@ public class FacialExpression : MonoBehaviour
     /// <summary>The eyes look back (the body faces away).</summary>
     public bool doBackEye;
 
+    /// <summary>Picks the eyes shown this frame from the eye list (blinking).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Update()
+    {
+        if (eyes == null || eyeList == null || eyeList.Count == 0) return;
+        Eye e = eyeList[Time.frameCount / 120 % 20 == 0 && eyeList.Count > 1 ? 1 : 0];
+        eyes.sprite = doBackEye ? e.back : e.front;
+    }
+
     /// <summary>Shows the default head and the first eyes.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Start()

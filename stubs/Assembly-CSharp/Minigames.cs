@@ -26,6 +26,12 @@ public class ManualDefibMinigame : Minigame
     public bool onTorso;
     public Limb limb;
     public ECG ecg = new ECG();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Update()
+    {
+        if (ecg.followBody && limb != null && limb.body != null) ecg.writeHeight = limb.body.GetECGHeight(Time.time);
+    }
     /// <summary>How far the estimate of the heart's rhythm may be off.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetEstimationRange() => 40f;

@@ -1,0 +1,105 @@
+using System;
+using System.Linq;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Together.Tests
+{
+    /// <summary>Players together (issue 7): health, interactions, layers and endings.</summary>
+    public class PlayersTests
+    {
+        public PlayersTests() => TestGame.Boot();
+
+        /// <summary>Hosts a game in this process for the duration of the action (the local player is the host).</summary>
+        static void Hosted(Action action)
+        {
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            try { action(); }
+            finally { Game.Leave(); }
+        }
+
+        /// <summary>A player of the session with a body of its own.</summary>
+        static NetBody Player(string name, ushort id, bool local)
+        {
+            var plr = new GameObject("Player " + name).AddComponent<ScavPlayer>();
+            plr.playerId = id;
+            plr.IsLocal = local;
+            plr.IsHost = local;
+            Body body = local && PlayerCamera.main != null ? PlayerCamera.main.body : new GameObject("Body " + name).AddComponent<Body>();
+            NetBody nb = body.GetComponent<NetBody>() ?? body.gameObject.AddComponent<NetBody>();
+            nb.plr = plr;
+            plr.body = body;
+            plr.ApplyNameAndColor(name, new Color24(255, 255, 255));
+            return nb;
+        }
+
+        static void Forget(params NetBody[] bodies)
+        {
+            foreach (NetBody nb in bodies) { UnityEngine.Object.DestroyImmediate(nb.plr.gameObject); if (!nb.IsBodyLocal()) UnityEngine.Object.DestroyImmediate(nb.body.gameObject); }
+        }
+
+        [Fact]
+        public void ASleeperWhoseGroupIsAwakeSleepsFasterThanWhenAllSleep()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), friend = Player("Bob", 1, false);
+                try
+                {
+                    Body b = me.body;
+
+                    b.sleeping = true; b.conscious = false; b.energy = friend.body.energy = 50f;
+                    // The bonus grows over ten seconds of sleeping while others are awake.
+                    b.HandleBody();
+                    System.Threading.Thread.Sleep(1000);
+                    b.sleepCycle = 0f; b.HandleBody();
+                    float alone = b.sleepCycle;
+                    foreach (ScavPlayer p in ScavPlayer.AllLivingPlayers) p.body.sleeping = true;
+                    b.sleepCycle = 0f; b.HandleBody();
+                    float together = b.sleepCycle;
+
+                    Assert.True(together > 0f);
+                    Assert.InRange(alone / together, 1.15f, 1.5f);
+                    Assert.Equal(1f, b.sleepCycleSpeed);
+                }
+                finally { Forget(me, friend); }
+            });
+        }
+
+        [Fact]
+        public void ASwingHitsABuildingOnceButAnotherPlayersSwingStillHitsIt()
+        {
+            Body mine = Game.EnterWorld();
+            var wall = new GameObject("wall").AddComponent<BuildingEntity>();
+            Hosted(() =>
+            {
+                Body other = new GameObject("other").AddComponent<Body>();
+                mine.Attack();
+                float afterMine = wall.health;
+                mine.Attack();
+                Assert.Equal(afterMine, wall.health);
+                other.Attack();
+                Assert.True(wall.health < afterMine);
+                UnityEngine.Object.DestroyImmediate(other.gameObject);
+            });
+            UnityEngine.Object.DestroyImmediate(wall.gameObject);
+        }
+
+        [Fact]
+        public void ADeadFaceKeepsTheEyesItDiedWith()
+        {
+            Body body = Game.EnterWorld();
+            FacialExpression face = body.GetFace();
+            Frames.Step();
+            body.alive = false;
+            Frames.Step();
+            Assert.True(face.eyeList.Count > 1);
+            Assert.All(face.eyeList, e => Assert.Equal(face.eyeList[0].front, e.front));
+            body.alive = true;
+            Frames.Step();
+            Assert.NotEqual(face.eyeList[0].front, face.eyeList[1].front);
+        }
+    }
+}
