@@ -81,4 +81,11 @@ public class WorldGeneration : MonoBehaviour
     public static readonly System.Collections.Generic.Dictionary<string, float> runSettingValues = new System.Collections.Generic.Dictionary<string, float>();
     public static bool GetRunSettingBool(string name) => runSettingValues.TryGetValue(name, out float v) && v != 0f;
     public static float GetRunSettingFloat(string name) => runSettingValues.TryGetValue(name, out float v) ? v : 1f;
+    /// <summary>Blocks along a chunk's side.</summary>
+    public static int CHUNKSIZE = 32;
+    public float halfWidth = 100f;
+
+    /// <summary>The block under a world position: world (0,0) is the block (halfWidth, halfHeight).</summary>
+    public Vector2Int WorldToBlockPos(Vector2 pos) => new Vector2Int(Mathf.FloorToInt(pos.x + halfWidth), Mathf.FloorToInt(pos.y + halfHeight));
+    public Vector2Int BlockToChunkPos(Vector2Int block) => new Vector2Int(Mathf.FloorToInt(block.x / (float)CHUNKSIZE), Mathf.FloorToInt(block.y / (float)CHUNKSIZE));
 }
