@@ -84,6 +84,8 @@ namespace Together
                 reader.Get(out float force);
                 HitLocal(force);
             };
+
+            ScavPlayer.OnPlayerLeft += plr => Forget(plr.playerId.id);
         }
 
         public static void Tick()

@@ -70,5 +70,9 @@ public class Plugin : BaseUnityPlugin
         Application.Quit();
     }
 
-    private void LateUpdate() { }
+    /// <summary>The mod's per-frame parts that belong to no object of their own.</summary>
+    private void LateUpdate()
+    {
+        FallCatch.Tick();
+    }
 }

@@ -11,21 +11,28 @@ public class Talker : MonoBehaviour
     /// <summary>What was said, in order.</summary>
     public readonly System.Collections.Generic.List<string> said = new System.Collections.Generic.List<string>();
 
-    /// <summary>Says a line over the body (voice: a sound to play with it, or null).</summary>
+    /// <summary>Says a line over the body (limb: the limb it comes from, or null for the head).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Talk(string line, string voice = null, bool important = false, bool force = false)
+    public void Talk(string line, Limb limb = null, bool important = false, bool force = false)
     {
         said.Add(line);
         if (text != null) text.text = line;
     }
 
-    public void TalkDelayed(float delay, string line, string voice, bool important, bool force, int priority) =>
-        StartCoroutine(Delayed(delay, line, voice, important, force));
+    /// <summary>Says one of the lines.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Talk(System.Collections.Generic.List<string> lines, Limb limb = null, bool important = false, bool force = false)
+    {
+        if (lines != null && lines.Count > 0) Talk(lines[Random.Range(0, lines.Count)], limb, important, force);
+    }
 
-    System.Collections.IEnumerator Delayed(float delay, string line, string voice, bool important, bool force)
+    public void TalkDelayed(float delay, string line, Limb limb, bool important, bool force, int priority) =>
+        StartCoroutine(Delayed(delay, line, limb, important, force));
+
+    System.Collections.IEnumerator Delayed(float delay, string line, Limb limb, bool important, bool force)
     {
         yield return new WaitForSeconds(delay);
-        Talk(line, voice, important, force);
+        Talk(line, limb, important, force);
     }
 
     public void Skip() { if (text != null) text.text = ""; }

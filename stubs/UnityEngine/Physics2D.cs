@@ -5,6 +5,25 @@ namespace UnityEngine
     {
         public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
 
+        static readonly System.Collections.Generic.HashSet<(Collider2D, Collider2D)> ignored = new System.Collections.Generic.HashSet<(Collider2D, Collider2D)>();
+
+        public static void IgnoreCollision(Collider2D a, Collider2D b, bool ignore = true)
+        {
+            if (ignore) { ignored.Add((a, b)); ignored.Add((b, a)); }
+            else { ignored.Remove((a, b)); ignored.Remove((b, a)); }
+        }
+
+        public static bool GetIgnoreCollision(Collider2D a, Collider2D b) => ignored.Contains((a, b));
+
+        /// <summary>How far apart two colliders' boxes are (negative: they overlap).</summary>
+        public static ColliderDistance2D Distance(Collider2D a, Collider2D b)
+        {
+            Bounds x = a.bounds, y = b.bounds;
+            float dx = Mathf.Max(x.min.x - y.max.x, y.min.x - x.max.x);
+            float dy = Mathf.Max(x.min.y - y.max.y, y.min.y - x.max.y);
+            return new ColliderDistance2D { distance = Mathf.Max(dx, dy), isValid = true };
+        }
+
         /// <summary>The enabled colliders on the mask's layers whose box touches the area between the corners.</summary>
         public static Collider2D[] OverlapAreaAll(Vector2 pointA, Vector2 pointB, int layerMask)
         {
@@ -30,6 +49,13 @@ namespace UnityEngine
         public bool simulated { get; set; } = true;
         public float gravityScale { get; set; } = 1f;
         public RigidbodyType2D bodyType { get; set; }
+    }
+
+    public struct ColliderDistance2D
+    {
+        public float distance { get; set; }
+        public bool isValid { get; set; }
+        public bool isOverlapped => distance < 0f;
     }
 
     public enum RigidbodyType2D { Dynamic, Kinematic, Static }

@@ -101,5 +101,39 @@ namespace Together.Tests
             Frames.Step();
             Assert.NotEqual(face.eyeList[0].front, face.eyeList[1].front);
         }
+    
+        [Fact]
+        public void ABracedTeammateCatchesAFastFallAndTheHostHurtsHisBelly()
+        {
+            Body me = Game.EnterWorld();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            Hosted(() =>
+            {
+                NetBody faller = Player("Alice", 0, true), catcher = Player("Bob", 1, false);
+                try
+                {
+                    Collider2D mine = Solid(me), his = Solid(catcher.body);
+                    Physics2D.IgnoreCollision(mine, his);
+                    ServerMain.ServerCustomCommandsDict["fall_arm"](catcher.plr, "fall_arm", new[] { "fall_arm", "1" });
+                    me.grounded = false;
+                    me.rb.velocity = new Vector2(0f, -60f);
+                    Limb belly = catcher.body.LimbByName("DownTorso");
+
+                    Frames.Step();
+
+                    Assert.Equal(-30f, me.rb.velocity.y, 1);
+                    Assert.Equal(15f, belly.pain, 1);
+                    Assert.False(catcher.body.standing);
+                }
+                finally { Forget(faller, catcher); }
+            });
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
+
+        static Collider2D Solid(Body body)
+        {
+            if (body.rb == null) body.rb = body.gameObject.AddComponent<Rigidbody2D>();
+            return body.gameObject.AddComponent<BoxCollider2D>();
+        }
     }
 }
