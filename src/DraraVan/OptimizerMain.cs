@@ -34,6 +34,7 @@ namespace DraraVan
             // Arms the evidence hooks once they are switched on after the start.
             FindTheBug.Arm();
             FindTheBug.Tick();
+            Together.WallholeZones.Tick();
         }
     }
 }

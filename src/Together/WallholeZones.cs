@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CasualtiesTHEGAME;
 using CasualtiesTogetherUtils;
 using HarmonyLib;
 using UnityEngine;

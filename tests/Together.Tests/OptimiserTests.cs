@@ -74,5 +74,25 @@ namespace Together.Tests
                 Object.Destroy(label.gameObject);
             }
         }
+    
+        [Fact]
+        public void OnlyWallHolesNearTheLocalBodyAreActive()
+        {
+            Body body = Game.EnterWorld();
+            if (WorldGeneration.world == null) new GameObject("World").AddComponent<WorldGeneration>();
+            var map = new GameObject("walls").AddComponent<UnityEngine.Tilemaps.Tilemap>();
+            var prefab = new GameObject("wallholes_small");
+            GameObject near = Object.Instantiate(prefab, new Vector3(10f, 10f, 0f), Quaternion.identity, map.transform);
+            GameObject far = Object.Instantiate(prefab, new Vector3(500f, 500f, 0f), Quaternion.identity, map.transform);
+            Frames.Step();
+            Assert.True(near.activeSelf);
+            Assert.False(far.activeSelf);
+
+            body.transform.position = new Vector3(500f, 500f, 0f);
+            Frames.Step();
+            Assert.False(near.activeSelf);
+            Assert.True(far.activeSelf);
+            Object.Destroy(map.gameObject);
+        }
     }
 }
