@@ -26,6 +26,7 @@ namespace DraraVan
             harmony.Patch(AccessTools.Method(typeof(UIChoicePrompt), "OnGUI"), new HarmonyMethod(typeof(FixChoicePrompt), nameof(FixChoicePrompt.Begin)),
                 new HarmonyMethod(typeof(FixChoicePrompt), nameof(FixChoicePrompt.End)));
             FindTheBug.Install(harmony);
+            Together.StateCatchUp.Arm(harmony);
         }
 
         // The optimiser's and the evidence loggers' per-frame work.

@@ -137,6 +137,27 @@ public class Body : MonoBehaviour
         slots[slot].item = item;
         item.transform.SetParent(slots[slot].transform);
     }
+
+    /// <summary>How much the body's painkillers dull its pain this frame (0 without them).</summary>
+    public float painRelief;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        // Through a local, so the lookup is a callvirt as in the game's build (on "this" the compiler emits call).
+        Body self = this;
+        Painkillers painkillers = self.GetComponent<Painkillers>();
+        painRelief = painkillers != null ? painkillers.strength : 0f;
+        HandlePeriodicChecks();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void HandlePeriodicChecks()
+    {
+        Body self = this;
+        MindwipeScript wipe = self.GetComponent<MindwipeScript>();
+        if (wipe != null) mindwiped = wipe.active;
+    }
 }
 
 /// <summary>A hand or belt slot of a body.</summary>
@@ -188,4 +209,10 @@ public class PantSound : MonoBehaviour
     public int barks;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Bark() { barks++; }
+}
+
+/// <summary>Painkillers taken by a body: they dull its pain while they last.</summary>
+public class Painkillers : MonoBehaviour
+{
+    public float strength = 0.5f;
 }

@@ -94,5 +94,25 @@ namespace Together.Tests
             Assert.True(far.activeSelf);
             Object.Destroy(map.gameObject);
         }
+    
+        [Fact]
+        public void BodyUpdateReadsPainkillersAndMindwipeThroughTheCache()
+        {
+            Body body = Game.EnterWorld();
+            Assert.DoesNotContain(TestGame.Log, l => l.Contains("body cache missed"));
+            body.gameObject.AddComponent<Painkillers>().strength = 0.7f;
+            body.gameObject.AddComponent<MindwipeScript>().active = true;
+            // The lookups of the body's first update missed: they are tried again 45 frames later.
+            Frames.Step();
+            Assert.Equal(0f, body.painRelief);
+            Assert.False(body.mindwiped);
+            Frames.Run(45);
+            Assert.Equal(0.7f, body.painRelief);
+            Assert.True(body.mindwiped);
+
+            Object.Destroy(body.GetComponent<Painkillers>());
+            Frames.Step();
+            Assert.Equal(0f, body.painRelief);
+        }
     }
 }
