@@ -46,5 +46,20 @@ internal static class LayerExitWhenHostDead
 
     private static void Accept(ScavPlayer plr, bool save)
     {
+        // The host checks what ClientAsk checked: its own body is dead, the sender is at the exit and
+        // enough players are there; a layer being built takes no command.
+        WorldGeneration world = WorldGeneration.world;
+        if (plr == null || world == null || world.doingRegen || world.generatingWorld || !world.worldExists)
+            return;
+        if (!ServerMain.HostBodyIsDead() || FullgameWorldCompat.IsAscentLayer())
+            return;
+        if (!plr.finishedLayer || !ServerMain.CheckIfEnoughPeopleAreAtLayerFinish())
+            return;
+        Multiplayer.DoMultiplayerStatusMessageLog($"{plr.playerName} chose to {(save ? "save and exit" : "continue")} for the dead host");
+        world.savePanel.SetActive(false);
+        if (save)
+            world.SaveAndExit();
+        else
+            world.ContinueRun();
     }
 }

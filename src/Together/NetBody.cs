@@ -17,6 +17,10 @@ public class NetBody : MonoBehaviour
     public ScavPlayer plr;
     public LiteEntitySystem.PredictableEntityLogic syncBody;
     public NetBody piggybacking_on;
+    /// <summary>The body riding this one piggyback, or null.</summary>
+    public NetBody carrying_person;
+    /// <summary>The mood the host last gave this body.</summary>
+    public float last_mood;
     public float piggybackStartedUnscaled;
     public bool unchipped;
     public NetBodyVisual visual;
@@ -48,11 +52,17 @@ public class NetBody : MonoBehaviour
     public void StartPiggyback(NetBody other)
     {
         if (other == null || other == this || piggybacking_on == other) return;
+        if (piggybacking_on != null) piggybacking_on.carrying_person = null;
         piggybacking_on = other;
+        other.carrying_person = this;
         piggybackStartedUnscaled = Time.unscaledTime;
     }
 
-    public void StopPiggyback(bool announce = true) => piggybacking_on = null;
+    public void StopPiggyback(bool announce = true)
+    {
+        if (piggybacking_on != null && piggybacking_on.carrying_person == this) piggybacking_on.carrying_person = null;
+        piggybacking_on = null;
+    }
 
     public void SetUnchipped(bool value) => unchipped = value;
 

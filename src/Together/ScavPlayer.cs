@@ -136,6 +136,13 @@ public class ScavPlayer : MonoBehaviour
 
     public override string ToString() => $"{playerName} ({playerId})";
 
+    /// <summary>Shows an alert to this player only (a locale tag such as "&lt;key:pat_far&gt;" is translated there).</summary>
+    public void Server_DoAlertSingle(string msg, bool important)
+    {
+        if (IsLocal) { PlayerCamera.main?.DoAlert(msg, important); return; }
+        ServerMain.Server_AnnounceAlert(msg, important, true, new List<knetid> { playerId });
+    }
+
     // ---- lookups ----
 
     public static bool TryGetPlayerFromClientId(knetid id, out ScavPlayer plr) => ClientIdToPlayerDict.TryGetValue(id, out plr) && plr != null;

@@ -47,6 +47,15 @@ internal static class WorldGeneration_Update_DeadHostExitPanel
         if (world.doingRegen || world.generatingWorld || !world.worldExists)
             return;
 
+        // The host keeps track of who is at the exit: a body at it has finished the layer until it
+        // has clearly left it again.
+        foreach (ScavPlayer p in ScavPlayer.AllPlayers)
+        {
+            if (p == null) continue;
+            if (FullgameWorldCompat.IsAtLayerExit(p.body)) p.finishedLayer = true;
+            else if (FullgameWorldCompat.HasLeftLayerExit(p.body)) p.finishedLayer = false;
+        }
+
         // Recomputed every frame, so the panel closes again if players leave the exit. It is never
         // shown on the ascent layer.
         bool shouldShow = ServerMain.CheckIfEnoughPeopleAreAtLayerFinish();

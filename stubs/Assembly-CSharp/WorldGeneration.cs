@@ -37,9 +37,27 @@ public class WorldGeneration : MonoBehaviour
         get => lineOfSight;
     }
 
-    /// <summary>Opens the layer-finish panel when the local body reaches the exit.</summary>
+    /// <summary>Opens the layer-finish panel when the local body reaches the exit (the bottom of the world; the top on the ascent).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    void Update() { }
+    public void Update()
+    {
+        Body body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
+        if (savePanel == null || savePanel.activeSelf || body == null || !worldExists || generatingWorld) return;
+        float y = body.transform.position.y;
+        if (biomeDepth == 10 ? y > halfHeight - 5f : y < -halfHeight + 3.1f)
+        {
+            savePanel.SetActive(true);
+            if (body != null) body.forceWalk = true;
+        }
+    }
+
+    /// <summary>The panel's Continue: on to the next layer.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ContinueRun()
+    {
+        if (savePanel != null) savePanel.SetActive(false);
+        StartCoroutine(RegenerateWorld(false));
+    }
 
     /// <summary>Saves the run and goes back to the menu.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

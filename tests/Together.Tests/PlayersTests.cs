@@ -135,5 +135,38 @@ namespace Together.Tests
             if (body.rb == null) body.rb = body.gameObject.AddComponent<Rigidbody2D>();
             return body.gameObject.AddComponent<BoxCollider2D>();
         }
+    
+        [Fact]
+        public void DefibAndAedWorkOnARemotePatientsOwnHeart()
+        {
+            Game.EnterWorld();
+            var panel = new GameObject("Minigames").AddComponent<MinigameBase>();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), patient = Player("Bob", 1, false);
+                try
+                {
+                    patient.body.bloodPressure = 20f;
+                    var aed = new GameObject("aed").AddComponent<AEDMinigame>();
+                    aed.limb = patient.body.limbs[1];
+                    aed.PhysicsUpdate(0.5f);
+                    CPRHandler cpr = panel.GetComponent<CPRHandler>();
+                    Assert.Same(patient.body, cpr.pacient);
+                    Assert.True(patient.body.bloodPressure > 20f);
+
+                    var defib = new GameObject("defib").AddComponent<ManualDefibMinigame>();
+                    defib.onTorso = true;
+                    defib.limb = patient.body.limbs[1];
+                    defib.ecg.timeToUpdate = 0.278f;
+                    Frames.Step();
+                    Assert.False(defib.ecg.followBody);
+                    Assert.Equal(patient.body.GetECGHeight(0.25f), defib.ecg.writeHeight, 4);
+                    UnityEngine.Object.DestroyImmediate(aed.gameObject);
+                    UnityEngine.Object.DestroyImmediate(defib.gameObject);
+                }
+                finally { Forget(me, patient); }
+            });
+            UnityEngine.Object.DestroyImmediate(panel.gameObject);
+        }
     }
 }
