@@ -137,6 +137,19 @@ public class Body : MonoBehaviour
         slots[slot].item = item;
         item.transform.SetParent(slots[slot].transform);
     }
+
+    // Vitals the mod's HUD reads (blood in the game's units: 100 is a full body).
+    public float bloodVolume = 100f, bloodScale = 1f, totalBleedSpeed, internalBleeding, bloodOxygen = 100f, bloodPressure = 120f;
+    public float heartRate = 80f, respiratoryRate = 16f, temperature = 37f, hunger = 100f, thirst = 100f, stamina = 100f;
+    public float averagePain, painShock, happiness, totalHappiness, septicShock, sicknessAmount, radiationSickness, venomCurrent;
+    public float fibrillationProgress, hemothorax, horrifiedLevel, focusedLevel, lastStandTime, wetness, dirtyness, clawHealth = 100f;
+    public float totalEncumberance, maxEncumberance = 40f, overEncumberance;
+    public bool breathing = true, inCardiacArrest, hasPulmonaryEmbolism, onHardStimulants;
+    public int overdoseIndex;
+    /// <summary>Blood units as litres: a full body (100) holds 5 L.</summary>
+    public float bloodToLiters(float amount) => amount * 0.05f;
+    /// <summary>Blood units as litres for this body's size.</summary>
+    public float bloodToLitersBody(float amount) => amount * 0.05f;
 }
 
 /// <summary>A hand or belt slot of a body.</summary>
@@ -179,6 +192,9 @@ public class Limb : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MendBone() { broken = false; }
+
+    public bool dislocated, dismembered;
+    public float dislocationTimer, boneHealTimer, infectionAmount, muscleHealth = 100f;
 }
 
 /// <summary>The panting and barking of a body.</summary>

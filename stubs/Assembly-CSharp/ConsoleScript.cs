@@ -20,6 +20,9 @@ public class ConsoleScript : MonoBehaviour
     {
         if (usedCheats) SteamManager.disableAchievements = true;
     }
+
+    /// <summary>True while the console is open.</summary>
+    public bool active;
 }
 
 /// <summary>The console's commands.</summary>

@@ -11,6 +11,9 @@ public class Item : MonoBehaviour
         hasProsthetic = true, itemId = "peglimb", forceChange = 0.1f, armorChange = 0.1f, destroyItem = "stick",
         appearancePath = "Sprites/peglimboverlay", maxHoles = 10, r = 0.6f, g = 0.45f, b = 0.3f
     };
+
+    /// <summary>The item's name as the game shows it.</summary>
+    public string fullName = "";
 }
 
 public class Container : MonoBehaviour

@@ -10,6 +10,9 @@ public class PauseHandler : MonoBehaviour
     public bool isPaused;
 
     void Awake() { main = this; }
+
+    /// <summary>True while the game is paused.</summary>
+    public static bool paused;
 }
 
 /// <summary>A main-menu button.</summary>

@@ -38,3 +38,13 @@ public class DislocationMinigame : Minigame
 {
     public Vector2 FinishSpot => new Vector2(375f, 54.6f);
 }
+
+public class HandCrankMinigame : Minigame
+{
+}
+
+/// <summary>The minigame window that is open, if any.</summary>
+public class MinigameBase : MonoBehaviour
+{
+    public static MinigameBase main;
+}

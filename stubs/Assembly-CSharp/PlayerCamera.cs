@@ -24,7 +24,7 @@ public class PlayerCamera : MonoBehaviour
     }
 
     /// <summary>Shows a message at the top of the screen.</summary>
-    public void DoAlert(string text, bool important)
+    public void DoAlert(string text, bool important = false)
     {
         alerts.Add(text);
         Debug.Log("[alert] " + text);
@@ -33,4 +33,17 @@ public class PlayerCamera : MonoBehaviour
     /// <summary>The overlays that open over the game: the wound view, crafting, trading and the radial menu.</summary>
     public GameObject woundView, craftingPanel, tradeMenu;
     public bool radialOpen;
+
+    /// <summary>The item being dragged with the mouse, the open container and the depth meter of the HUD.</summary>
+    public Item dragItem;
+    public Container currentContainer;
+    public GameObject containerMenu, depthMeter;
+    public void OpenCraftScreen() { if (craftingPanel != null) craftingPanel.SetActive(!craftingPanel.activeSelf); }
+    public void ToggleTradeMenu() { if (tradeMenu != null) tradeMenu.SetActive(!tradeMenu.activeSelf); }
+    public void CloseContainer() { currentContainer = null; if (containerMenu != null) containerMenu.SetActive(false); }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ToggleWoundView(bool open) { if (woundView != null) woundView.SetActive(open); }
+    public enum UISoundType { Success, Success2, Fail, Click }
+    /// <summary>The name and the description shown when the cursor is over an item.</summary>
+    public static (string, string) ItemHoverDescription(Item item) => (item != null ? item.fullName : "", "");
 }

@@ -21,4 +21,7 @@ public class WoundView : MonoBehaviour
     /// <summary>Redraws the panel for the body.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateView() { }
+
+    /// <summary>The wound view that is open, if any.</summary>
+    public static WoundView view;
 }
