@@ -10,8 +10,7 @@ public class PauseHandler : MonoBehaviour
     public bool isPaused;
 
     void Awake() { main = this; }
-
-    /// <summary>True while the game is paused.</summary>
+    /// <summary>The game is paused (the pause menu is open).</summary>
     public static bool paused;
 }
 
