@@ -31,5 +31,15 @@ namespace CasualtiesTogetherUtils
 
         /// <summary>Runs a coroutine on the mod's own object, which lives for the whole game.</summary>
         public static Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Together.Plugin.main.StartCoroutine(routine);
+
+        public static bool IsInTradingMenu() => PlayerCamera.main != null && PlayerCamera.main.tradeMenu != null && PlayerCamera.main.tradeMenu.activeSelf;
+
+        /// <summary>The tab of the game's settings menu opened last (the multiplayer tab has its own number).</summary>
+        public static Setting.SettingCategory GetSettingsPanelOpenedCategory() => (Setting.SettingCategory)SettingsMenu_SelectTab_Patch.currentSelectedTab;
+
+        public static void PlayUISound(PlayerCamera.UISoundType type, float volume)
+        {
+            if (PlayerCamera.main != null) PlayerCamera.main.PlayUISound(type, volume);
+        }
     }
 }

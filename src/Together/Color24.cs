@@ -20,4 +20,7 @@ public struct Color24 : INetSerializeByMemcpy
     public static implicit operator Color(Color24 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, 1f);
 
     public override string ToString() => $"#{r:X2}{g:X2}{b:X2}";
+
+    /// <summary>The colour as RRGGBB hex digits, for rich-text colour tags.</summary>
+    public string ToHexString() => $"{r:X2}{g:X2}{b:X2}";
 }

@@ -22,4 +22,6 @@ public static class KM
     public static Vector2 ClampLength(Vector2 v, float max) => Vector2.ClampMagnitude(v, max);
 
     public static int ToInt(float f) => (int)f;
+
+    public static Vector2Int ToInt(Vector2 v) => new Vector2Int((int)v.x, (int)v.y);
 }

@@ -54,7 +54,8 @@ public class NetBody : MonoBehaviour
 
     public void StopPiggyback(bool announce = true) => piggybacking_on = null;
 
-    public void SetUnchipped(bool value) => unchipped = value;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetUnchipped(bool unchipped) => this.unchipped = unchipped;
 
     private void Awake()
     {
@@ -149,7 +150,9 @@ public class NetBody : MonoBehaviour
     public static NetBody CreateNewPlayerCharacter(ScavPlayer plr, LiteEntitySystem.PredictableEntityLogic sb)
     {
         Body body = NewBody(Vector2.zero, plr != null ? "Body " + plr.playerName : "Body");
-        return Attach(body, plr, sb);
+        NetBody nb = Attach(body, plr, sb);
+        CharStatusVisuals.Attach(nb);
+        return nb;
     }
 
     /// <summary>Builds a body no player plays.</summary>
@@ -175,4 +178,7 @@ public class NetBody : MonoBehaviour
         if (nb == null || nb.body == null || nb.IsBodyLocal()) return;
         Destroy(nb.body.gameObject);
     }
+
+    /// <summary>The colour the body's name is shown in: its player's colour, white for others.</summary>
+    public Color color => plr != null ? (Color)plr.playerColor : Color.white;
 }

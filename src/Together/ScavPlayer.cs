@@ -194,4 +194,7 @@ public class ScavPlayer : MonoBehaviour
 
     /// <summary>The body of the player with that client id, or null.</summary>
     public static Body GetBodyFromClientId(knetid id) => TryGetPlayerFromClientId(id, out ScavPlayer plr) ? plr.body : null;
+
+    /// <summary>True while the player's body has no chip.</summary>
+    public bool IsUnchipped() => netBody != null && netBody.unchipped;
 }

@@ -14,8 +14,18 @@ public class Item : MonoBehaviour
 
     /// <summary>The item's name as the game shows it.</summary>
     public string fullName = "";
+
+    /// <summary>The item's kind as the game's item list describes it.</summary>
+    public ItemInfo Stats = new ItemInfo();
 }
 
 public class Container : MonoBehaviour
 {
+}
+
+/// <summary>An entry of the game's item list: the item's shown name and whether it is worn.</summary>
+public class ItemInfo
+{
+    public string fullName = "";
+    public bool wearable;
 }

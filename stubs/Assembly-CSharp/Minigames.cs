@@ -9,6 +9,8 @@ public class Minigame : MonoBehaviour
     public Body body;
     public Item currentItem;
     protected virtual void Start() { }
+
+    public virtual bool CanExit() => true;
 }
 
 public class ManualDefibMinigame : Minigame
@@ -47,4 +49,8 @@ public class HandCrankMinigame : Minigame
 public class MinigameBase : MonoBehaviour
 {
     public static MinigameBase main;
+
+    /// <summary>The minigame being played in the window, or null.</summary>
+    public Minigame currentMinigame;
+    public void EndMinigame() { currentMinigame = null; }
 }

@@ -44,6 +44,8 @@ public class PlayerCamera : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ToggleWoundView(bool open) { if (woundView != null) woundView.SetActive(open); }
     public enum UISoundType { Success, Success2, Fail, Click }
+    public UISoundType? lastUISound;
+    public void PlayUISound(UISoundType type, float volume) { lastUISound = type; }
     /// <summary>The name and the description shown when the cursor is over an item.</summary>
     public static (string, string) ItemHoverDescription(Item item) => (item != null ? item.fullName : "", "");
 }

@@ -8,6 +8,9 @@ public class Talker : MonoBehaviour
 {
     public Body body;
     public TextMeshPro text;
+
+    /// <summary>The line being said now ("" when silent).</summary>
+    public string currentString = "";
 }
 
 public class SurvivorNote : MonoBehaviour

@@ -13,4 +13,33 @@ public class UIChoicePrompt : MonoBehaviour
     {
         if (prompt_show_progress > 0f) drawnButton = GUI.skin.button.normal.background;
     }
+
+    public static UIChoicePrompt instance;
+    /// <summary>The prompt showing now, or null.</summary>
+    public static Prompt current;
+
+    public class Prompt
+    {
+        public class PromptChoice
+        {
+            public string text;
+            public System.Action action;
+        }
+        public string name, text;
+        public float timeout;
+        public bool defaultcanignore;
+        public Vector2 pos, size;
+        public PromptChoice[] choices;
+    }
+
+    void Awake() { instance = this; }
+
+    /// <summary>Shows a prompt with its choices (one at a time: a new one replaces the last).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void ShowPrompt(Prompt prompt)
+    {
+        current = prompt;
+        prompt_show_progress = 1f;
+        Debug.Log("[prompt] " + prompt.name + ": " + prompt.text);
+    }
 }

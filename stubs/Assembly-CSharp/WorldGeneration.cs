@@ -16,4 +16,9 @@ public class WorldGeneration : MonoBehaviour
 
     void Awake() { world = this; }
     void OnDestroy() { if (world == this) world = null; }
+
+    /// <summary>True while the local body has no chip (the HUD loses its readings).</summary>
+    public bool unchipped;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetUnchipped(bool unchipped) { this.unchipped = unchipped; }
 }

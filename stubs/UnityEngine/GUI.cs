@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine's immediate-mode GUI (IMGUI): the skin and its styles, the current event that the
-// frame driver sets while it sends OnGUI, and the drawing calls, which return without drawing (buttons are never
-// pressed, text fields keep their text).
+// frame driver sets while it sends OnGUI, and the drawing calls, which draw nothing but keep the texts shown in the
+// frame (GUI.Shown); a button is pressed when a caller named it with GUI.Press; text fields keep their text.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -11,10 +12,15 @@ namespace UnityEngine
     {
         public EventType type;
         public static Event current { get; set; }
+        public int button;
+        public Vector2 mousePosition;
+        public Vector2 delta;
+        public void Use() => type = EventType.Used;
     }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextClipping { Overflow, Clip }
 
     public class GUIContent
     {
@@ -39,11 +45,14 @@ namespace UnityEngine
         public FontStyle fontStyle { get; set; }
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
+        public Font font { get; set; }
+        public TextClipping clipping { get; set; }
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
             normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
+            font = other.font; clipping = other.clipping;
             alignment = other.alignment; fontSize = other.fontSize; fontStyle = other.fontStyle; wordWrap = other.wordWrap; richText = other.richText;
         }
         public Vector2 CalcSize(GUIContent content)
@@ -55,6 +64,7 @@ namespace UnityEngine
 
     public sealed class GUISkin : ScriptableObject
     {
+        public Font font { get; set; }
         public GUIStyle label { get; set; } = new GUIStyle();
         public GUIStyle button { get; set; } = new GUIStyle();
         public GUIStyle box { get; set; } = new GUIStyle();
@@ -73,15 +83,34 @@ namespace UnityEngine
         public static GUISkin skin { get; set; } = ScriptableObject.CreateInstance<GUISkin>();
         public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
-        public static bool Button(Rect r, string text) => false;
-        public static bool Button(Rect r, string text, GUIStyle style) => false;
+        static readonly List<string> shown = new List<string>();
+        static readonly HashSet<string> pressed = new HashSet<string>();
+        static int shownFrame = -1;
+
+        /// <summary>The texts drawn (labels, buttons, window titles) in the current or last run frame.</summary>
+        public static IReadOnlyList<string> Shown => shownFrame == Time.frameCount ? shown : (IReadOnlyList<string>)Array.Empty<string>();
+
+        /// <summary>The player clicks the button with that text the next time it is drawn.</summary>
+        public static void Press(string text) => pressed.Add(text);
+
+        internal static void Show(string text)
+        {
+            if (shownFrame != Time.frameCount) { shownFrame = Time.frameCount; shown.Clear(); }
+            if (!string.IsNullOrEmpty(text)) shown.Add(text);
+        }
+
+        internal static bool Clicked(string text) { Show(text); return text != null && pressed.Remove(text); }
+
+        public static bool Button(Rect r, string text) => Clicked(text);
+        public static bool Button(Rect r, string text, GUIStyle style) => Clicked(text);
         public static bool Button(Rect r, Texture image, GUIStyle style) => false;
-        public static bool Button(Rect r, GUIContent content, GUIStyle style) => false;
-        public static void Label(Rect r, string text) { }
-        public static void Label(Rect r, string text, GUIStyle style) { }
-        public static void Box(Rect r, string text) { }
+        public static bool Button(Rect r, GUIContent content, GUIStyle style) => Clicked(content?.text);
+        public static void Label(Rect r, string text) => Show(text);
+        public static void Label(Rect r, string text, GUIStyle style) => Show(text);
+        public static void Box(Rect r, string text) => Show(text);
         public static void DrawTexture(Rect r, Texture image) { }
-        public static Rect Window(int id, Rect r, WindowFunction func, string title) { func?.Invoke(id); return r; }
+        public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { }
+        public static Rect Window(int id, Rect r, WindowFunction func, string title) { Show(title); func?.Invoke(id); return r; }
         public static void DragWindow(Rect r) { }
         public static string TextField(Rect r, string text) => text;
         public static string TextField(Rect r, string text, int maxLength) => text;
@@ -92,10 +121,10 @@ namespace UnityEngine
         public static GUILayoutOption Width(float w) => new GUILayoutOption();
         public static GUILayoutOption Height(float h) => new GUILayoutOption();
         public static void Space(float pixels) { }
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.Show(text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(text);
+        public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(text);
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text);
         public static string TextField(string text, params GUILayoutOption[] options) => text;
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;
         public static void BeginHorizontal(params GUILayoutOption[] options) { }

@@ -93,6 +93,16 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering { public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly } }
 namespace UnityEngine.Rendering.Universal { public class UniversalAdditionalCameraData : Behaviour { } }
+namespace UnityEngine.Experimental.Rendering.Universal
+{
+    /// <summary>Keeps a 2D camera on whole pixels of a reference resolution.</summary>
+    public class PixelPerfectCamera : Behaviour
+    {
+        public int refResolutionX { get; set; } = 320;
+        public int refResolutionY { get; set; } = 180;
+        public int assetsPPU { get; set; } = 100;
+    }
+}
 namespace UnityEngine.EventSystems
 {
     public class UIBehaviour : MonoBehaviour
@@ -307,7 +317,12 @@ namespace TMPro
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
     }
 
-    public class TextMeshProUGUI : TMP_Text { }
+    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
+
+    public class TextMeshProUGUI : TMP_Text
+    {
+        public HorizontalAlignmentOptions horizontalAlignment { get; set; } = HorizontalAlignmentOptions.Left;
+    }
     public class TextMeshPro : TMP_Text { }
 
     public class TMP_Dropdown : UnityEngine.UI.Selectable
@@ -351,6 +366,41 @@ namespace Unity.VisualScripting
         {
             GameObject go = uo.GameObject();
             return go.GetComponent<T>() ?? go.AddComponent<T>();
+        }
+    }
+
+    public static class StringUtility
+    {
+        /// <summary>The text without the prefix, when it starts with it.</summary>
+        public static string TrimStart(this string source, string value) =>
+            value != null && value.Length > 0 && source.StartsWith(value, System.StringComparison.Ordinal) ? source.Substring(value.Length) : source;
+    }
+
+    public static class ColorUtility
+    {
+        /// <summary>The colour as RRGGBBAA hex digits, e.g. opaque red as "FF0000FF".</summary>
+        public static string ToHexString(this Color color)
+        {
+            Color32 c = color;
+            return $"{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}";
+        }
+    }
+
+    public static class XAttributeUtility
+    {
+        public static T GetAttribute<T>(this System.Reflection.MemberInfo member, bool inherit = true) where T : System.Attribute =>
+            (T)System.Attribute.GetCustomAttribute(member, typeof(T), inherit);
+    }
+
+    public static class ConversionUtility
+    {
+        public static T ConvertTo<T>(object value) => (T)ConvertTo(value, typeof(T));
+        public static object ConvertTo(object value, System.Type type)
+        {
+            if (value == null || type.IsInstanceOfType(value)) return value;
+            if (type.IsEnum) return System.Enum.ToObject(type, value);
+            if (value is System.Enum) value = System.Convert.ChangeType(value, System.Enum.GetUnderlyingType(value.GetType()));
+            return System.Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }

@@ -62,7 +62,7 @@ internal static class Bind
         {
             name = Id,
             value = ShownKey(),
-            category = Setting.SettingCategory.Input,
+            category = Setting.SettingCategory.KEYS,
         };
         added.apply = () => Push(added);
         list.Add(added);

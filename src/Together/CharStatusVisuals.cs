@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Together
+{
+    /// <summary>
+    /// The status icons over one networked player's body. Each kind of icon gets its own sprite over the head
+    /// while its condition holds; the icons shown sit side by side, centred.
+    /// </summary>
+    internal class CharStatusVisuals : MonoBehaviour
+    {
+        private const float HeadHeight = 2.2f;
+        private const float Spacing = 0.8f;
+
+        /// <summary>Every kind of icon, in the order they are laid out.</summary>
+        private static readonly Func<ICharacterStatusIcon>[] Kinds =
+        {
+            () => new LanrorexMP_CharacterStatusIcon_Textchat(),
+            () => new LanrorexMP_CharacterStatusIcon_Inventory(),
+            () => new LanrorexMP_CharacterStatusIcon_Crafting(),
+            () => new LanrorexMP_CharacterStatusIcon_Healing(),
+            () => new LanrorexMP_CharacterStatusIcon_HandCrank(),
+            () => new LanrorexMP_CharacterStatusIcon_Lockpick(),
+            () => new LanrorexMP_CharacterStatusIcon_Cmd(),
+            () => new LanrorexMP_CharacterStatusIcon_AltTab(),
+        };
+
+        public Body body;
+        public NetBody netbody;
+
+        private readonly ICharacterStatusIcon[] icons = new ICharacterStatusIcon[Kinds.Length];
+        private readonly SpriteRenderer[] shown = new SpriteRenderer[Kinds.Length];
+
+        /// <summary>Gives another player's body its icons (when the body is built).</summary>
+        internal static void Attach(NetBody nb)
+        {
+            if (nb == null || nb.body == null || nb.body.GetComponent<CharStatusVisuals>() != null) return;
+            var visuals = nb.body.gameObject.AddComponent<CharStatusVisuals>();
+            visuals.body = nb.body;
+            visuals.netbody = nb;
+        }
+
+        private void Awake()
+        {
+            for (int i = 0; i < Kinds.Length; i++) icons[i] = Kinds[i]();
+        }
+
+        private void LateUpdate()
+        {
+            bool on = Net.IsRunning && netbody != null && body != null && Multiplayer.rules.EnableStatusIcons;
+            int count = 0;
+            for (int i = 0; i < icons.Length; i++)
+            {
+                if (shown[i] == null)
+                {
+                    if (!on || !icons[i].AppearCondition()) continue;
+                    var go = new GameObject("MP_StatusIcon_" + icons[i].GetType().Name.Substring("LanrorexMP_CharacterStatusIcon_".Length));
+                    go.transform.SetParent(transform, false);
+                    shown[i] = go.AddComponent<SpriteRenderer>();
+                    shown[i].sortingOrder = 100;
+                    icons[i].Create(this, shown[i]);
+                }
+                else if (!on || icons[i].DisappearCondition())
+                {
+                    Destroy(shown[i].gameObject);
+                    shown[i] = null;
+                    continue;
+                }
+                icons[i].Update();
+                count++;
+            }
+
+            float x = -(count - 1) * Spacing * 0.5f;
+            foreach (SpriteRenderer spr in shown)
+            {
+                if (spr == null) continue;
+                spr.transform.position = body.transform.position + new Vector3(x, HeadHeight, 0f);
+                x += Spacing;
+            }
+        }
+    }
+}
