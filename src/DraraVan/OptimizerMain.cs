@@ -26,6 +26,7 @@ namespace DraraVan
             harmony.Patch(AccessTools.Method(typeof(UIChoicePrompt), "OnGUI"), new HarmonyMethod(typeof(FixChoicePrompt), nameof(FixChoicePrompt.Begin)),
                 new HarmonyMethod(typeof(FixChoicePrompt), nameof(FixChoicePrompt.End)));
             FindTheBug.Install(harmony);
+            Together.StateCatchUp.Arm(harmony);
         }
 
         // The optimiser's and the evidence loggers' per-frame work.
@@ -34,6 +35,7 @@ namespace DraraVan
             // Arms the evidence hooks once they are switched on after the start.
             FindTheBug.Arm();
             FindTheBug.Tick();
+            Together.WallholeZones.Tick();
         }
     }
 }

@@ -260,6 +260,26 @@ public class Body : MonoBehaviour
     public float bloodToLiters(float amount) => amount * 0.05f;
     /// <summary>Blood units as litres for this body's size.</summary>
     public float bloodToLitersBody(float amount) => amount * 0.05f;
+    /// <summary>How much the body's painkillers dull its pain this frame (0 without them).</summary>
+    public float painRelief;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        // Through a local, so the lookup is a callvirt as in the game's build (on "this" the compiler emits call).
+        Body self = this;
+        Painkillers painkillers = self.GetComponent<Painkillers>();
+        painRelief = painkillers != null ? painkillers.strength : 0f;
+        HandlePeriodicChecks();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void HandlePeriodicChecks()
+    {
+        Body self = this;
+        MindwipeScript wipe = self.GetComponent<MindwipeScript>();
+        if (wipe != null) mindwiped = wipe.active;
+    }
 }
 
 /// <summary>What the body's surroundings do to it (water, wind).</summary>
@@ -309,6 +329,15 @@ public class Limb : MonoBehaviour
     /// <summary>Counts down while a broken bone heals.</summary>
     public float boneHealTimer;
 
+    /// <summary>A hit from a fall or a blow: pain and wounds grow with the force; a hard one breaks the bone.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ImpactDamage(float force, Vector2 direction)
+    {
+        pain += force * 0.5f;
+        muscleHealth = Mathf.Max(0f, muscleHealth - force * 0.2f);
+        if (force > 60f && !broken) { broken = true; boneHealTimer = 100f; }
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake() { body = GetComponentInParent<Body>(); }
 
@@ -330,4 +359,12 @@ public class PantSound : MonoBehaviour
     public int barks;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Bark() { barks++; }
+}
+
+/// <summary>Painkillers taken by a body: they dull its pain while they last.</summary>
+public class Painkillers : MonoBehaviour
+{
+    public float strength = 0.5f;
+    /// <summary>How much opiate the body feels: above 0 while dosed, below 0 in withdrawal.</summary>
+    public float actualOpiateReception;
 }
