@@ -64,7 +64,8 @@ public class NetBody : MonoBehaviour
         piggybacking_on = null;
     }
 
-    public void SetUnchipped(bool value) => unchipped = value;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetUnchipped(bool unchipped) => this.unchipped = unchipped;
 
     /// <summary>The host moved or changed this body itself: every client gets its place and health now.</summary>
     public void Server_RemindPlayersCurrentState(bool force)
@@ -182,7 +183,9 @@ public class NetBody : MonoBehaviour
     public static NetBody CreateNewPlayerCharacter(ScavPlayer plr, LiteEntitySystem.PredictableEntityLogic sb)
     {
         Body body = NewBody(Vector2.zero, plr != null ? "Body " + plr.playerName : "Body");
-        return Attach(body, plr, sb);
+        NetBody nb = Attach(body, plr, sb);
+        CharStatusVisuals.Attach(nb);
+        return nb;
     }
 
     /// <summary>Builds a body no player plays.</summary>
@@ -208,4 +211,7 @@ public class NetBody : MonoBehaviour
         if (nb == null || nb.body == null || nb.IsBodyLocal()) return;
         Destroy(nb.body.gameObject);
     }
+
+    /// <summary>The colour the body's name is shown in: its player's colour, white for others.</summary>
+    public Color color => plr != null ? (Color)plr.playerColor : Color.white;
 }

@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine's audio module: clips with a name and a length; nothing is heard.
+// Stand-in for the Unity engine's audio module: clips with a name and a length, and the machine's microphones (none
+// on the stand-in); nothing is heard.
 namespace UnityEngine
 {
     public class AudioClip : Object
@@ -17,5 +18,11 @@ namespace UnityEngine
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, channels = channels, frequency = frequency, length = (float)lengthSamples / frequency };
+    }
+
+    public static class Microphone
+    {
+        /// <summary>The names of the recording devices; the stand-in machine has none.</summary>
+        public static string[] devices => new string[0];
     }
 }
