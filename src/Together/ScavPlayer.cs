@@ -136,6 +136,13 @@ public class ScavPlayer : MonoBehaviour
 
     public override string ToString() => $"{playerName} ({playerId})";
 
+    /// <summary>Shows an alert to this player only (a locale tag such as "&lt;key:pat_far&gt;" is translated there).</summary>
+    public void Server_DoAlertSingle(string msg, bool important)
+    {
+        if (IsLocal) { PlayerCamera.main?.DoAlert(msg, important); return; }
+        ServerMain.Server_AnnounceAlert(msg, important, true, new List<knetid> { playerId });
+    }
+
     // ---- lookups ----
 
     public static bool TryGetPlayerFromClientId(knetid id, out ScavPlayer plr) => ClientIdToPlayerDict.TryGetValue(id, out plr) && plr != null;
@@ -194,4 +201,7 @@ public class ScavPlayer : MonoBehaviour
 
     /// <summary>The body of the player with that client id, or null.</summary>
     public static Body GetBodyFromClientId(knetid id) => TryGetPlayerFromClientId(id, out ScavPlayer plr) ? plr.body : null;
+
+    /// <summary>True while the player's body has no chip.</summary>
+    public bool IsUnchipped() => netBody != null && netBody.unchipped;
 }

@@ -1,42 +1,14 @@
 using System.Collections.Generic;
-using CasualtiesTogetherUtils;
-using HarmonyLib;
 
 namespace Together;
 
-/// <summary>
-/// A talker picking one of several lines: a remote player's body says what its owner's game picked
-/// (the line comes over the network), so its own random pick is left out here unless forced.
-/// </summary>
-[HarmonyPatch(typeof(Talker), nameof(Talker.Talk), new[] { typeof(List<string>), typeof(Limb), typeof(bool), typeof(bool) })]
+/// <summary>A body's speech in a session.</summary>
 public static class Talker_Talk_MultiplayerPatch
 {
-    private static bool _force;
-
-    private static bool Prefix(Talker __instance)
-    {
-        if (!Net.IsRunning || _force || __instance == null || __instance.body == null)
-        {
-            return true;
-        }
-        return !__instance.body.TryGetNetPlayer(out ScavPlayer player) || player.IsLocal;
-    }
-
-    /// <summary>Says one of the lines on this talker whoever's body it is.</summary>
+    /// <summary>Says one of the lines over the body even where the session would keep it quiet (an effect the host sent).</summary>
     public static void Force(Talker talker, List<string> lines, Limb limb, bool important, bool force)
     {
-        if (talker == null || lines == null)
-        {
-            return;
-        }
-        _force = true;
-        try
-        {
-            talker.Talk(lines, limb, important, force);
-        }
-        finally
-        {
-            _force = false;
-        }
+        if (talker == null || lines == null || lines.Count == 0) return;
+        talker.Talk(lines, limb, important, force);
     }
 }

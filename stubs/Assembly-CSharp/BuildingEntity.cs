@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+// Stand-in for the game's own classes (Assembly-CSharp): a building, a block-sized thing placed in the world.
 using UnityEngine;
 
 public class BuildingEntity : MonoBehaviour

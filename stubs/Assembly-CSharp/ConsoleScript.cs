@@ -29,6 +29,9 @@ public class ConsoleScript : MonoBehaviour
         if (usedCheats) SteamManager.disableAchievements = true;
     }
     public bool fullBright;
+
+    /// <summary>True while the console is open.</summary>
+    public bool active;
 }
 
 /// <summary>The console's commands.</summary>

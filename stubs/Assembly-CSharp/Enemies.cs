@@ -17,15 +17,6 @@ public class GuardScript : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
 }
 
-public class GuardSpawner : MonoBehaviour
-{
-    public float openProgress, minTimeBetweenSpawn = 5f, minDistanceToSpawn = 5f, maxDistanceToSpawn = 40f;
-    public int guardsToSpawn = 3;
-    public GameObject CreateGuard() { guardsToSpawn--; openProgress = 0f; GameObject guard = new GameObject("Guard"); guard.transform.position = transform.position; guard.AddComponent<GuardScript>(); return guard; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
-}
-
 public class CeilingTurret : MonoBehaviour
 {
     public bool alwaysSee;

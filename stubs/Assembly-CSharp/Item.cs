@@ -23,15 +23,51 @@ public class Item : MonoBehaviour
         appearancePath = "Sprites/peglimboverlay", maxHoles = 10, r = 0.6f, g = 0.45f, b = 0.3f
     };
 
-    public ItemInfo Stats = new ItemInfo();
     public void SetCondition(float value) { condition = Mathf.Clamp01(value); }
     /// <summary>The item kinds the game knows, by id.</summary>
     public static readonly System.Collections.Generic.Dictionary<string, ItemInfo> GlobalItems = new System.Collections.Generic.Dictionary<string, ItemInfo>();
     public static ItemInfo GetItem(string id) => id != null && GlobalItems.TryGetValue(id, out ItemInfo info) ? info : null;
+    /// <summary>The item's name as the game shows it.</summary>
+    public string fullName = "";
+
+    /// <summary>The item's kind as the game's item list describes it.</summary>
+    public ItemInfo Stats = new ItemInfo();
+    /// <summary>Starts patching a prosthesis' holes with a repair kit (holeCount patches in the kit).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void TryProsthesisRepair(Limb limb, Item item, int holeCount)
+    {
+        if (limb == null || item == null || !limb.HasProsthetic() || MinigameBase.main == null) return;
+        MinigameBase.main.currentItem = item;
+        MinigameBase.main.StartMinigame(new ProsthesisRepairMinigame(limb, holeCount));
+    }
+}
+
+/// <summary>An item that holds liquids (bags, bottles, syringes).</summary>
+public class WaterContainerItem : MonoBehaviour
+{
+    public readonly System.Collections.Generic.Dictionary<string, float> liquids = new System.Collections.Generic.Dictionary<string, float>();
+    public void DrainAll() { liquids.Clear(); }
+    public void AddLiquid(string liquid, float ml) { liquids[liquid] = (liquids.TryGetValue(liquid, out float had) ? had : 0f) + ml; }
+}
+
+/// <summary>An item just dropped in the world; forceOn keeps it shown as new.</summary>
+public class FreshItemDrop : MonoBehaviour
+{
+    public bool forceOn;
 }
 
 public class Container : MonoBehaviour
 {
+}
+
+/// <summary>An entry of the game's item list: the item's shown name and whether it is worn.</summary>
+public class ItemInfo
+{
+    public string fullName = "";
+    public bool wearable;
+    public string wearSlotId = "";
+    public bool untradeable;
+    public float wearableHitDurabilityLossMultiplier = 1f;
 }
 
 public class BatteryItem : MonoBehaviour
@@ -43,10 +79,6 @@ public class BatteryItem : MonoBehaviour
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Update() { }
-}
-
-public class WaterContainerItem : MonoBehaviour
-{
 }
 
 /// <summary>A pour from one liquid container into another, finished after its time.</summary>

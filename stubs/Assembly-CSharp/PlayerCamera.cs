@@ -9,6 +9,7 @@ public class PlayerCamera : MonoBehaviour
 
     protected virtual void Awake() { main = this; }
 
+    public enum SpeedType { NORMAL, FAST, SUPERFAST, CUTSCENE }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void StartLiquidTransfer(WaterContainerItem wat1, WaterContainerItem wat2)
     {
@@ -17,7 +18,6 @@ public class PlayerCamera : MonoBehaviour
         transfer.transferTo = wat2;
     }
 
-    public enum SpeedType { NORMAL, FAST, SUPERFAST }
     public SpeedType curTimeScale = SpeedType.NORMAL;
     public bool wantsJumpInput;
     public float bonusAbber;
@@ -33,7 +33,7 @@ public class PlayerCamera : MonoBehaviour
     }
 
     /// <summary>Shows a message at the top of the screen.</summary>
-    public void DoAlert(string text, bool important)
+    public void DoAlert(string text, bool important = false)
     {
         alerts.Add(text);
         Debug.Log("[alert] " + text);
@@ -47,16 +47,11 @@ public class PlayerCamera : MonoBehaviour
     public GameObject woundView, craftingPanel, tradeMenu;
     public bool radialOpen;
 
-    public enum UISoundType { MouseClick, Deny, doorDenied, Success2 }
     public TraderScript currentTrader;
     public GameObject traderInventory;
-    public bool tradeMenuOpen;
     public int currentThreatTheme;
     public float threatMusicTime;
     public Shaker shaker;
-    public void PlayUISound(UISoundType type) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ToggleTradeMenu() { tradeMenuOpen = !tradeMenuOpen; }
     public void RefreshTraderInventories() { }
     public void UpdateTradeTexts() { }
     public float irradiateIntensity;
@@ -64,4 +59,67 @@ public class PlayerCamera : MonoBehaviour
     public void SetIrradiateIntensity(float intensity) { irradiateIntensity = intensity; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void HandleScreenShaders() { }
+    /// <summary>The item being dragged with the mouse, the open container and the depth meter of the HUD.</summary>
+    public Item dragItem;
+    public Container currentContainer;
+    public GameObject containerMenu, depthMeter;
+    public void OpenCraftScreen() { if (craftingPanel != null) craftingPanel.SetActive(!craftingPanel.activeSelf); }
+    public void ToggleTradeMenu() { if (tradeMenu != null) tradeMenu.SetActive(!tradeMenu.activeSelf); }
+    public void CloseContainer() { currentContainer = null; if (containerMenu != null) containerMenu.SetActive(false); }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ToggleWoundView(bool open) { if (woundView != null) woundView.SetActive(open); }
+    public void PlayUISound(UISoundType type, float volume) => PlayUISound(type);
+    /// <summary>The name and the description shown when the cursor is over an item.</summary>
+    public static (string, string) ItemHoverDescription(Item item) => (item != null ? item.fullName : "", "");
+    // ---- the endings, the death screen and the camera's own body ----
+    public bool blockItemUsage;
+    public GameObject endScreen;
+    public GameObject LOSHole;
+    public Vector2 customLookPos;
+    public float happiness;
+    public Talker talker;
+    public bool selfDestructStarted;
+    public bool wentToMainMenu;
+    /// <summary>The ending cards shown, by type (0 death, 1 biopod, 2 escape).</summary>
+    public readonly System.Collections.Generic.List<int> endSequences = new System.Collections.Generic.List<int>();
+
+    public enum UISoundType { click, doorDenied, doorOpen, Success2, MouseClick, Deny }
+    public UISoundType lastUISound;
+    public void PlayUISound(UISoundType type) { lastUISound = type; }
+
+    /// <summary>Leaves the run for the main menu.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ToMainMenu() { wentToMainMenu = true; }
+
+    /// <summary>The chip in the head goes off: the body dies after a few seconds.</summary>
+    public void StartSelfDestruct()
+    {
+        if (selfDestructStarted) return;
+        selfDestructStarted = true;
+        StartCoroutine(SelfDestruct());
+    }
+
+    System.Collections.IEnumerator SelfDestruct()
+    {
+        yield return new WaitForSeconds(3f);
+        if (body != null) body.alive = false;
+    }
+
+    /// <summary>The ending card of a type (0 the death screen, 1 the biopod, 2 the escape).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public System.Collections.IEnumerator EndSequence(int type)
+    {
+        endSequences.Add(type);
+        yield return new WaitForSecondsRealtime(1f);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    void HandleDeathScreen()
+    {
+        if (body != null && !body.alive && endScreen != null) endScreen.SetActive(true);
+    }
+
+    void LateUpdate() { HandleDeathScreen(); }
+
+    public System.Collections.IEnumerator CommenceBlinding() { yield return new WaitForSeconds(1f); }
 }

@@ -22,5 +22,6 @@ public class WoundView : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateView() { }
 
+    /// <summary>The wound view that is open, if any.</summary>
     public static WoundView view;
 }

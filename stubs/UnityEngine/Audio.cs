@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine's audio module: clips with a name and a length; nothing is heard.
+// Stand-in for the Unity engine's audio module: clips with a name and a length, and the machine's microphones (none
+// on the stand-in); nothing is heard.
 namespace UnityEngine
 {
     public class AudioClip : Object
@@ -19,11 +20,18 @@ namespace UnityEngine
             new AudioClip { name = name, channels = channels, frequency = frequency, length = (float)lengthSamples / frequency };
     }
 
+    public static class Microphone
+    {
+        /// <summary>The names of the recording devices; the stand-in machine has none.</summary>
+        public static string[] devices => new string[0];
+    }
+
     public class AudioSource : Behaviour
     {
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
+        public bool loop { get; set; }
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
