@@ -28,7 +28,6 @@ namespace CasualtiesTogetherUtils
             return body != null;
         }
 
-        public static bool IsBodyLocal(Body body) => Util_BodyExtensions.IsBodyLocal(body);
         /// <summary>A world is loaded and its generation has finished.</summary>
         public static bool IsWorldGenerated() =>
             IsInWorld() && WorldGeneration.world != null && WorldGeneration.world.worldExists && !WorldGeneration.world.generatingWorld;
