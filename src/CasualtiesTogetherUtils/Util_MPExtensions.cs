@@ -42,5 +42,13 @@ namespace CasualtiesTogetherUtils
         public static bool IsSimpleType(this Type t)
             => t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(Vector2) || t == typeof(Vector3)
                || t == typeof(knetid) || typeof(INetSerializeByMemcpy).IsAssignableFrom(t) && t.IsValueType;
-    }
+    
+        public static bool TryGetNetBody(this Limb limb, out NetBody nb)
+        {
+            nb = null;
+            return limb != null && limb.body != null && limb.body.TryGetNetBody(out nb);
+        }
+
+        public static NetBody GetNetBody(this Limb limb) => TryGetNetBody(limb, out NetBody nb) ? nb : null;
+}
 }

@@ -176,6 +176,16 @@ namespace DraraVan
                   " seeing=" + (seeing ? 1 : 0) + " fired=" + (fired ? 1 : 0));
         }
 
+        internal static void NoteTurretBang(CeilingTurret turret, Vector2 shotPos, bool seeing)
+        {
+            if (!On)
+            {
+                return;
+            }
+            Write("turret bang " + (turret != null ? turret.name + "@" + turret.GetInstanceID() : "null") + " pos=" +
+                  shotPos.x.ToString("0.0") + "," + shotPos.y.ToString("0.0") + " seeing=" + (seeing ? 1 : 0));
+        }
+
         private static string Liquid(WaterContainerItem container)
         {
             if (container == null)

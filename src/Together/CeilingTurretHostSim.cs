@@ -1,3 +1,4 @@
+using CasualtiesTogetherUtils;
 using System.Collections.Generic;
 using System.Reflection.Emit;
 using HarmonyLib;
@@ -373,7 +374,7 @@ namespace Together
             // skips them.
             if (_cached == null || Time.frameCount - _cachedFrame > 45)
             {
-                _cached = Object.FindObjectsByType<CeilingTurret>(FindObjectsSortMode.None);
+                _cached = UnityEngine.Object.FindObjectsByType<CeilingTurret>(FindObjectsSortMode.None);
                 _cachedFrame = Time.frameCount;
             }
             CeilingTurret best = null;

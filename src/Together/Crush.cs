@@ -175,7 +175,7 @@ internal static class Loose
                 DamagingCrate crate = loan.go.GetComponent<DamagingCrate>();
                 if (crate != null)
                 {
-                    Object.Destroy(crate);
+                    UnityEngine.Object.Destroy(crate);
                 }
                 loan.crateOwned = false;
             }
@@ -190,7 +190,7 @@ internal static class Loose
                 }
                 if (loan.rb != null)
                 {
-                    Object.Destroy(loan.rb);
+                    UnityEngine.Object.Destroy(loan.rb);
                 }
             }
             loans.RemoveAt(i);
@@ -888,11 +888,11 @@ internal static class PlayerCrush
         limb.skinHealth -= (speed * 0.6f) / armor;
         limb.bleedAmount += (speed * 0.05f) / armor;
         // Each roll is an even chance: dislocation above speed 25, a broken bone above 45.
-        if (Random.value < 0.5f && speed > 25f)
+        if (UnityEngine.Random.value < 0.5f && speed > 25f)
         {
             limb.Dislocate();
         }
-        if (Random.value < 0.5f && speed > 45f)
+        if (UnityEngine.Random.value < 0.5f && speed > 45f)
         {
             limb.BreakBone();
         }

@@ -1539,7 +1539,7 @@ public static class CrystalAuthority
             if (nowStarted && !wasStarted &&
                 effect is CrystalUnstable unstableFx)
             {
-                CrystalDelayedFx.OnUnstableArmed(unstableFx, local: true);
+                CrystalDelayedFx.OnUnstableArmed(unstableFx, playTick: true);
             }
         }
 

@@ -601,7 +601,7 @@ namespace Together
             if (local == null)
                 return false;
 
-            Plugin.StartCoroutine(DiscardReplicaNextFrame(si, replica, local));
+            Plugin.main.StartCoroutine(DiscardReplicaNextFrame(si, replica, local));
             return true;
         }
 

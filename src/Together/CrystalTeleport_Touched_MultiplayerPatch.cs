@@ -1,3 +1,4 @@
+using CasualtiesTogetherUtils;
 using HarmonyLib;
 using UnityEngine;
 
@@ -53,7 +54,7 @@ internal static class CrystalTeleport_Touched_MultiplayerPatch
 		// is.
 		for (int attempt = 0; attempt < 1000; attempt++)
 		{
-			Vector2 candidate = (Vector2)crystal.transform.position + Random.insideUnitCircle * 64f;
+			Vector2 candidate = (Vector2)crystal.transform.position + UnityEngine.Random.insideUnitCircle * 64f;
 			// Clamps x to at least 10 units inside each world edge.
 			if (candidate.x < -halfWidth + 10f)
 			{

@@ -34,7 +34,7 @@ internal static class CrystalUnstable_Touched_HostSim_MultiplayerPatch
 
 			// The client passes countdownTouchFx true. The host handler passes false and
 			// broadcasts the arm instead.
-			CrystalDelayedFx.OnUnstableArmed(__instance, countdownTouchFx: true);
+			CrystalDelayedFx.OnUnstableArmed(__instance, playTick: true);
 
 			if (NetObjectRegistry.TryGetSyncInfo(__instance.crystal.gameObject, out SyncInfo sync) && sync != null)
 			{
@@ -92,7 +92,7 @@ internal static class CrystalUnstable_Touched_HostSim_MultiplayerPatch
 					return;
 				}
 
-				CrystalDelayedFx.OnUnstableArmed(unstable, countdownTouchFx: false);
+				CrystalDelayedFx.OnUnstableArmed(unstable, playTick: false);
 				CrystalDelayedFx.HostBroadcastUnstableArm(unstable);
 				return;
 			}

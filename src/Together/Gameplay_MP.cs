@@ -1,3 +1,4 @@
+using CasualtiesTogetherUtils;
 using System;
 using HarmonyLib;
 using UnityEngine;

@@ -105,7 +105,7 @@ internal static class Beam
 
       GameObject plate = new GameObject("TelekinesisBeam");
       // Kept across scene loads, so the beam objects are built once.
-      Object.DontDestroyOnLoad(plate);
+      UnityEngine.Object.DontDestroyOnLoad(plate);
 
       // Same color for both lines; the core has alpha 0.95 and order 40, the haze alpha 0.28 and
       // order 39, which sorts it behind.

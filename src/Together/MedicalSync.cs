@@ -159,4 +159,7 @@ public class MedicalSync : CasualtiesTogetherSingleton
         r.Get(out CharacterSkillsStateSyncPacket skills);
         skills.Apply(b);
     }
+
+    /// <summary>Host: sends the body's health now, whatever changed.</summary>
+    public static void ForceHealth(NetBody nb) => Server_QueueSendCharacterHealth(nb, true);
 }

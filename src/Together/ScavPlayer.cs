@@ -204,4 +204,15 @@ public class ScavPlayer : MonoBehaviour
 
     /// <summary>True while the player's body has no chip.</summary>
     public bool IsUnchipped() => netBody != null && netBody.unchipped;
+
+    /// <summary>This player's own CoUtils when it has no body to carry one.</summary>
+    public CoUtils CoUtilsInstance;
+
+    /// <summary>Host: re-sends the player's body state (and its health when asked) to the clients.</summary>
+    public void Server_RemindPlayersCurrentState(bool force, bool health)
+    {
+        if (netBody == null) return;
+        netBody.Server_RemindPlayersCurrentState(force);
+        if (health) MedicalSync.Server_QueueSendCharacterHealth(netBody, true);
+    }
 }

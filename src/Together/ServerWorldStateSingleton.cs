@@ -15,10 +15,14 @@ public class ServerWorldStateSingleton : EntityLogic
     {
         base.OnConstructed();
         if (Net.IsClient) ClientMain.ServerWorldState = this;
+        else ambientLightIntensity.Value = WorldGeneration_UpdateAmbientLight_MultiplayerPatch.GetRunSettingsAmbientLightIntensity();
     }
 
     protected override void OnDestroy()
     {
         if (ClientMain.ServerWorldState == this) ClientMain.ServerWorldState = null;
     }
+
+    /// <summary>The ambient light of the host's run settings.</summary>
+    public SyncVar<float> ambientLightIntensity;
 }

@@ -1,3 +1,4 @@
+using CasualtiesTogetherUtils;
 using HarmonyLib;
 using UnityEngine;
 

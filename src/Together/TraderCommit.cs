@@ -326,6 +326,15 @@ internal static partial class TraderCommit
         trader.desiredPos = pos;
     }
 
+    // Client: a trader's swing as the host relayed it: the lunge toward the aim, the attack pose and
+    // the swing's sound. The damage is not dealt here; the victim's own game deals it.
+    private static void PlaySwingFx(TraderScript trader, Vector2 aim)
+    {
+        ApplySwingLunge(trader, aim);
+        if (trader.attackAnimation != null) trader.attackAnimation.SetActive(true);
+        Sound.Play("BSSwing1", trader.transform.position);
+    }
+
     [ClientReceiver(235, false)]
     private static void Client_Swing(knetid _, NetDataReader reader)
     {

@@ -1,3 +1,4 @@
+using CasualtiesTogetherUtils;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;

@@ -177,9 +177,9 @@ namespace Together
                     && body.TryGetNetBody(out NetBody nb))
                 {
                     nb.OnDamageEvent(new BodyDamageEvent(
-                        source: __instance.GetComponent<BuildingEntity>(),
-                        taker: nb,
-                        damage: 1f));
+                        evil: __instance.GetComponent<BuildingEntity>(),
+                        target: nb,
+                        dmg: 1f));
                 }
             }
             catch (Exception e)
@@ -240,9 +240,9 @@ namespace Together
                 if (__instance.cooldown <= 0f && limb.TryGetNetBody(out NetBody nb))
                 {
                     nb.OnDamageEvent(new BodyDamageEvent(
-                        source: __instance.GetComponent<BuildingEntity>(),
-                        taker: nb,
-                        damage: 1f));
+                        evil: __instance.GetComponent<BuildingEntity>(),
+                        target: nb,
+                        dmg: 1f));
                 }
             }
             catch (Exception e)
@@ -301,9 +301,9 @@ namespace Together
                     && limb.TryGetNetBody(out NetBody nb))
                 {
                     nb.OnDamageEvent(new BodyDamageEvent(
-                        source: __instance.GetComponent<BuildingEntity>(),
-                        taker: nb,
-                        damage: 1f));
+                        evil: __instance.GetComponent<BuildingEntity>(),
+                        target: nb,
+                        dmg: 1f));
                 }
             }
             catch (Exception e)
@@ -366,9 +366,9 @@ namespace Together
                                             .ToHashSet())
                 {
                     l.OnDamageEvent(new BodyDamageEvent(
-                        source: __instance.GetComponent<BuildingEntity>(),
-                        taker: l,
-                        damage: 1f));
+                        evil: __instance.GetComponent<BuildingEntity>(),
+                        target: l,
+                        dmg: 1f));
                 }
             }
             catch (Exception e)

@@ -42,4 +42,10 @@ public static class WorldMP
         c.a = 0f;
         prs.cover.color = c;
     }
+
+    /// <summary>Raised once the local world has finished generating.</summary>
+    public static event System.Action OnWorldgenFinish;
+
+    /// <summary>The run's settings by name (what the host chose for this run).</summary>
+    public static System.Collections.Generic.Dictionary<string, object> runSettings = new System.Collections.Generic.Dictionary<string, object>();
 }

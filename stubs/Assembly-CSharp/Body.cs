@@ -199,7 +199,7 @@ public class Body : MonoBehaviour
         if (!standing && conscious && grounded && shock < 10f && (rb == null || rb.velocity.magnitude < maxSpeed * 0.1f)) Stand(false);
     }
 
-    public void Stand(bool force) { standing = true; ragdolled = false; }
+    public void Stand(bool skipAnimation) { standing = true; ragdolled = false; }
 
     /// <summary>The heart trace's height at a time, for the defibrillator's screen.</summary>
     public float GetECGHeight(float time) => alive ? Mathf.Sin(time * Mathf.PI * 2f) * bloodPressure * 0.01f : 0f;
@@ -296,7 +296,8 @@ public class Body : MonoBehaviour
     public void RemoveEye() { eyesRemoved++; }
     public void StopClimbing() { currentClimbable = null; }
     public void SetLimbCollisionType(CollisionDetectionMode2D mode) { foreach (Limb l in limbs ?? new Limb[0]) if (l != null && l.rb != null) l.rb.collisionDetectionMode = mode; }
-    public Limb GetUpperTorso() => limbs != null && limbs.Length > 1 ? limbs[1] : null;
+    public Limb GetUpperTorso() => LimbByName("UpTorso");
+    public Limb GetLowerTorso() => LimbByName("DownTorso");
     public Limb GetClosestLimb(Vector2 point)
     {
         Limb best = null; float bestD = float.MaxValue;

@@ -4,19 +4,20 @@ using UnityEngine;
 
 public class CoUtils : MonoBehaviour
 {
-    static CoUtils _instance;
-    public static CoUtils instance { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get => _instance; set => _instance = value; }
+    public static CoUtils _inst;
+    public static CoUtils instance { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get => _inst; set => _inst = value; }
     void Awake() { if (instance == null) instance = this; }
 
     readonly System.Collections.Generic.Dictionary<string, float> opStarted = new System.Collections.Generic.Dictionary<string, float>();
     readonly System.Collections.Generic.Dictionary<string, float> opLength = new System.Collections.Generic.Dictionary<string, float>();
 
     /// <summary>Runs an action after a time under a tag; the tag's duration counts from its start.</summary>
-    public void DoTimedOp(string tag, System.Action action, float time)
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void DoTimedOp(string id, System.Action operation, float duration)
     {
-        opStarted[tag] = Time.time - time;
-        opLength[tag] = time;
-        StartCoroutine(After(time, action));
+        opStarted[id] = Time.time - duration;
+        opLength[id] = duration;
+        StartCoroutine(After(duration, operation));
     }
 
     System.Collections.IEnumerator After(float time, System.Action action)

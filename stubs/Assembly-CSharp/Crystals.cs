@@ -71,15 +71,16 @@ public class CrystalEffect
 
 public class CrystalHealing : CrystalEffect
 {
-    public int timesUsed;
+    public bool activated;
+    /// <summary>A body touching an unused crystal is healed once; the crystal goes dark.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched)
     {
-    if (cooldown > 0f || !Utils.GetBody(touched, out Body body)) return;
-    cooldown = 5f;
-    timesUsed++;
-    foreach (Limb limb in body.limbs) { if (limb == null) continue; limb.muscleHealth = 100f; limb.skinHealth = 100f; limb.bleedAmount = 0f; }
+        if (activated || !Utils.GetBody(touched, out Body body)) return;
+        activated = true;
+        foreach (Limb limb in body.limbs ?? new Limb[0]) { if (limb == null) continue; limb.muscleHealth = 100f; limb.skinHealth = 100f; limb.bleedAmount = 0f; }
+        if (crystal != null) crystal.SetColor(Color.black);
     }
-    [MethodImpl(MethodImplOptions.NoInlining)] public override void Update() { if (cooldown > 0f) cooldown -= Time.deltaTime; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Update() { }
 }
 
 public class CrystalTeleport : CrystalEffect
@@ -104,20 +105,20 @@ public class CrystalFragile : CrystalEffect
 
 public class CrystalUnstable : CrystalEffect
 {
-    public bool armed;
-    public float fuse = 3f;
-    [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched) { armed = true; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public override void Hit(AttackInfo atk) { armed = true; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Hit() { armed = true; }
+    public bool timerStarted;
+    public float timer = 3f;
+    public Vector2 origPos;
+    public bool exploded;
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched) { timerStarted = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Hit() { timerStarted = true; }
+    /// <summary>Once armed, the fuse burns down and the crystal blows up.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public override void Update()
     {
-    if (!armed) return;
-    fuse -= Time.deltaTime;
-    if (fuse <= 0f && crystal != null)
-    {
-    armed = false;
-    WorldGeneration.CreateExplosion(new ExplosionParams { position = crystal.transform.position, range = 5f });
-    }
+        if (!timerStarted || exploded || crystal == null) return;
+        timer -= Time.deltaTime;
+        if (timer > 0f) return;
+        exploded = true;
+        WorldGeneration.CreateExplosion(new ExplosionParams { position = crystal.transform.position, range = 5f });
     }
 }
 
@@ -186,4 +187,5 @@ public class CrystalEnemy : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void FixedUpdate() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Lunge() { }
+    public bool close;
 }

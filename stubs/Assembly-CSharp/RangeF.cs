@@ -4,5 +4,5 @@ public struct RangeF
 {
     public float min, max;
     public RangeF(float min, float max) { this.min = min; this.max = max; }
-    public float Random() => UnityEngine.Random.Range(min, max);
+    public float RandomFromRange() => UnityEngine.Random.Range(min, max);
 }

@@ -24,4 +24,6 @@ public class WoundView : MonoBehaviour
 
     /// <summary>The wound view that is open, if any.</summary>
     public static WoundView view;
+    /// <summary>Adds an image over a limb of the panel, kept while the condition holds.</summary>
+    public void AddImageToLimb(Limb limb, Sprite sprite, bool front, System.Func<Limb, bool> removeWhen) { }
 }

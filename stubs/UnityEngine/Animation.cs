@@ -27,6 +27,7 @@ namespace UnityEngine
         public string currentState { get; private set; }
 
         public void Play(string stateName) => currentState = stateName;
+        public void Play(string stateName, int layer, float normalizedTime) => currentState = stateName;
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) =>
             currentState == null ? new AnimatorClipInfo[0] : new[] { new AnimatorClipInfo { clip = new AnimationClip { name = currentState }, weight = 1f } };
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { speed = speed };

@@ -82,6 +82,13 @@ namespace UnityEngine
 
         public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = ~0) => RaycastAll(start, end - start, (end - start).magnitude, layerMask);
         public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = ~0) => Raycast(start, end - start, (end - start).magnitude, layerMask);
+        public static int Linecast(Vector2 start, Vector2 end, ContactFilter2D contactFilter, System.Collections.Generic.List<RaycastHit2D> results)
+        {
+            int mask = contactFilter.useLayerMask || contactFilter.layerMask.value != 0 ? contactFilter.layerMask.value : ~0;
+            results.Clear();
+            results.AddRange(LinecastAll(start, end, mask).Where(h => contactFilter.useTriggers || !h.collider.isTrigger));
+            return results.Count;
+        }
 
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = ~0) =>
             Colliders(layerMask).Where(c => ((Vector2)c.bounds.ClosestPoint(point) - point).magnitude <= radius).ToArray();

@@ -386,10 +386,6 @@ namespace Unity.VisualScripting
         public static T AddComponent<T>(this UnityEngine.Object uo) where T : Component => uo.GameObject().AddComponent<T>();
     }
 
-    public class InvalidTypeException : System.Exception
-    {
-        public InvalidTypeException(string message) : base(message) { }
-    }
 
     public static class StringUtility
     {
