@@ -13,5 +13,42 @@ namespace CasualtiesTogetherUtils
 
         /// <summary>The game scene is loaded.</summary>
         public static bool IsInWorld() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Game";
-    }
+    
+        public static bool TryGetLocalBody(out Body body) { body = GetLocalBody(); return body != null; }
+        public static bool IsBodyLocal(Body body) => Util_BodyExtensions.IsBodyLocal(body);
+
+        /// <summary>The body a GameObject belongs to (itself or a parent).</summary>
+        public static bool TryGetBodyFromObject(GameObject go, out Body body)
+        {
+            body = go != null ? go.GetComponentInParent<Body>() : null;
+            return body != null;
+        }
+
+        /// <summary>A world object exists in the scene.</summary>
+        public static bool IsWorldInstantiated() => WorldGeneration.world != null;
+        public static bool IsGeneratingWorld() => WorldGeneration.world != null && WorldGeneration.world.generatingWorld;
+        public static bool IsWorldGenerated() => WorldGeneration.world != null && WorldGeneration.world.worldExists && !WorldGeneration.world.generatingWorld;
+
+        /// <summary>The full game rather than the demo.</summary>
+        public static bool GameIsFull() => !Application.productName.Contains("Demo");
+
+        /// <summary>The first of the names that T declares as a field.</summary>
+        public static System.Reflection.FieldInfo GetField<T>(string[] names)
+        {
+            foreach (string n in names) { var f = HarmonyLib.AccessTools.Field(typeof(T), n); if (f != null) return f; }
+            return null;
+        }
+
+        public static System.Reflection.MethodInfo GetMethod<T>(string[] names)
+        {
+            foreach (string n in names) { var m = HarmonyLib.AccessTools.Method(typeof(T), n); if (m != null) return m; }
+            return null;
+        }
+
+        /// <summary>Shows a message at the top of the screen.</summary>
+        public static void DoAlert(in string text, in bool important)
+        {
+            if (PlayerCamera.main != null) PlayerCamera.main.DoAlert(text, important);
+        }
+}
 }

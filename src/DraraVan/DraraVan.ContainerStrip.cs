@@ -82,11 +82,11 @@ namespace DraraVan
                 }
                 if (immediate)
                 {
-                    Object.DestroyImmediate(go);
+                    UnityEngine.Object.DestroyImmediate(go);
                 }
                 else
                 {
-                    Object.Destroy(go);
+                    UnityEngine.Object.Destroy(go);
                 }
             }
         }

@@ -1,9 +1,6 @@
 using CasualtiesTogetherUtils;
 using HarmonyLib;
 using Newtonsoft.Json;
-using SharedScripts.network;
-using SharedScripts.network.packages;
-using SharedScripts.network.packages.entity;
 using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.SceneManagement;

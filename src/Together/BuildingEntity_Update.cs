@@ -41,7 +41,7 @@ namespace Together
             be.gameObject.AddComponent<ClientDeathFxPlayed>();
             if (be.TryGetComponent(out SpriteRenderer sr) && sr.sprite != null)
             {
-                if (Object.Instantiate(Resources.Load("BuildingBreakParticle"), be.transform.position, be.transform.rotation) is GameObject go
+                if (UnityEngine.Object.Instantiate(Resources.Load("BuildingBreakParticle"), be.transform.position, be.transform.rotation) is GameObject go
                     && go != null && go.TryGetComponent(out ParticleSystem ps))
                 {
                     ParticleSystem.ShapeModule sh = ps.shape;
@@ -51,7 +51,7 @@ namespace Together
                     ps.Play();
                 }
             }
-            Object.Instantiate(Resources.Load<GameObject>("DustBig"), be.transform.position, Quaternion.identity);
+            UnityEngine.Object.Instantiate(Resources.Load<GameObject>("DustBig"), be.transform.position, Quaternion.identity);
             PlayAnimalDeathFx(be);
             Sound.Play("footstep/Rock/11", be.transform.position, false, true);
         }
@@ -71,13 +71,13 @@ namespace Together
             {
                 Sound.Play("gore", be.transform.position, false, true);
                 if (spider.doDeathExplode)
-                    Object.Instantiate(Resources.Load("BloodExplosion"), be.transform.position, Quaternion.identity);
+                    UnityEngine.Object.Instantiate(Resources.Load("BloodExplosion"), be.transform.position, Quaternion.identity);
             }
             else if (be.TryGetComponent(out TraderScript trader))
             {
                 Vector3 pos = trader.torso != null ? trader.torso.position : be.transform.position;
                 Sound.Play("gore", pos, false, true);
-                Object.Instantiate(Resources.Load("BloodExplosion"), pos, Quaternion.identity);
+                UnityEngine.Object.Instantiate(Resources.Load("BloodExplosion"), pos, Quaternion.identity);
             }
         }
 

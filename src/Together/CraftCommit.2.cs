@@ -27,7 +27,7 @@ internal struct CraftSpawn
     public void Discard()
     {
         if (made == null) return;
-        for (var i = 0; i < made.Count; i++) if (made[i] != null) Object.Destroy(made[i]);
+        for (var i = 0; i < made.Count; i++) if (made[i] != null) UnityEngine.Object.Destroy(made[i]);
         made = null; item = null;
     }
 }

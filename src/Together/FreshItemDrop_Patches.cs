@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Together;
 
-[HarmonyPatch(typeof(FreshItemDrop), nameof(FreshItemDrop.Start))]
+[HarmonyPatch(typeof(FreshItemDrop), "Start")]
 internal static class FreshItemDrop_Start_MultiplayerPatch
 {
     private const float max_distance_to_keep = 8f;
@@ -17,7 +17,7 @@ internal static class FreshItemDrop_Start_MultiplayerPatch
             if (distanceToNearestLivingPlayerSqr > 64f)
             {
                 // Removes only the FreshItemDrop component; the item's GameObject stays.
-                Object.Destroy(__instance);
+                UnityEngine.Object.Destroy(__instance);
                 return;
             }
 
@@ -28,13 +28,13 @@ internal static class FreshItemDrop_Start_MultiplayerPatch
             Vector2 playerPosition = PlayerCamera.main.body.transform.position;
             // Offline, only the local player's body counts.
             if (!KM.DistanceCheck(position, playerPosition, max_distance_to_keep))
-                Object.Destroy(__instance);
+                UnityEngine.Object.Destroy(__instance);
         }
     }
 }
 
 
-[HarmonyPatch(typeof(FreshItemDrop), nameof(FreshItemDrop.OnDestroy))]
+[HarmonyPatch(typeof(FreshItemDrop), "OnDestroy")]
 internal static class FreshItemDrop_OnDestroy_ErrorfixPatch
 {
     /// <summary>
@@ -45,9 +45,9 @@ internal static class FreshItemDrop_OnDestroy_ErrorfixPatch
     {
         __instance.rb.gravityScale = 1;
         if (__instance.part != null)
-            Object.Destroy(__instance.part.gameObject);
+            UnityEngine.Object.Destroy(__instance.part.gameObject);
         if (__instance.outline != null)
-            Object.Destroy(__instance.outline.gameObject);
+            UnityEngine.Object.Destroy(__instance.outline.gameObject);
         return false;
     }
 }

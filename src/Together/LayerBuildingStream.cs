@@ -18,7 +18,7 @@ internal static class LayerBuildingStream
         if (world == null || !world.worldExists) return;
 
         // Give ceiling turrets without an ID one before registering them.
-        foreach (var turret in Object.FindObjectsOfType<CeilingTurret>(true))
+        foreach (var turret in UnityEngine.Object.FindObjectsOfType<CeilingTurret>(true))
         {
             if (turret == null) continue;
             var belt = turret.GetComponent<BuildingEntity>();
@@ -28,7 +28,7 @@ internal static class LayerBuildingStream
             Try(belt, true);
         }
 
-        foreach (var den in Object.FindObjectsOfType<BloodSuckerScript>(true))
+        foreach (var den in UnityEngine.Object.FindObjectsOfType<BloodSuckerScript>(true))
         {
             var build = BuildingOf(den);
             if (build != null && string.IsNullOrEmpty(build.id)) build.id = "bloodsuckerden";
@@ -36,7 +36,7 @@ internal static class LayerBuildingStream
         }
         // Blue hearts are not near-only: they are marked for joiners and registered wherever they
         // are.
-        foreach (var heart in Object.FindObjectsOfType<BlueHeart>(true))
+        foreach (var heart in UnityEngine.Object.FindObjectsOfType<BlueHeart>(true))
             Try(BuildingOf(heart), false);
     }
 

@@ -43,4 +43,7 @@ public static class MyLiteNetLibExtensions
     {
         value = large ? Encoding.UTF8.GetString(reader.GetBytesWithLength()) : reader.GetString();
     }
+
+    /// <summary>Empties the writer but keeps its first byte, the message id.</summary>
+    public static void ResetKeepMsgId(this NetDataWriter writer) => writer.SetPosition(1);
 }

@@ -172,4 +172,10 @@ public class NetBody : MonoBehaviour
         if (nb == null || nb.body == null || nb.IsBodyLocal()) return;
         Destroy(nb.body.gameObject);
     }
+
+    /// <summary>The recipes (by index) this body's player has crafted before.</summary>
+    public readonly List<int> RecipesHasCrafterBefore = new List<int>();
+
+    /// <summary>Forgets every recipe crafted before.</summary>
+    public void ResetMind() => RecipesHasCrafterBefore.Clear();
 }

@@ -1,9 +1,6 @@
 using UnityEngine;
 using Unity.VisualScripting;
 using HarmonyLib;
-using CUCore.Interfaces;
-using CUCore.Classes;
-using CUCore;
 namespace Together {
     [HarmonyPatch(typeof(PlayerCamera), nameof(PlayerCamera.TryPerformWorldActions))]
     static class PlayerCamera_TryPerformWorldActions_MultiplayerPatch {

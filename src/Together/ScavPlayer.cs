@@ -188,4 +188,20 @@ public class ScavPlayer : MonoBehaviour
             if (p != null) Destroy(p.gameObject);
         LocalPlayer = null;
     }
+
+    /// <summary>Seconds played on the current layer.</summary>
+    public float levelPlayTime;
+    /// <summary>How much the player's state drifted from the host's this layer.</summary>
+    public int entropy;
+
+    public bool IsAlive() => _body != null && _body.alive;
+    public void ResetEntropy() => entropy = 0;
+
+    /// <summary>The host drops everything the player's body holds and wears where the body lies.</summary>
+    public void Server_DropAllInventory()
+    {
+        if (!Net.IsServer || _body == null) return;
+        for (int i = 0; i < _body.slots.Length; i++) _body.DropItem(i);
+        foreach (Item w in new List<Item>(_body.GetAllWearables())) _body.DropWearable(w);
+    }
 }

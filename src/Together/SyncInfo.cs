@@ -2,9 +2,6 @@ using CasualtiesTogetherUtils;
 using HarmonyLib;
 using DraraVan;
 using LiteEntitySystem;
-using LiteEntitySystem.Extensions;
-using MoreDev9;
-using RootMotion.Dynamics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -1510,7 +1507,7 @@ namespace Together
                 _poseToAng = targetAng;
                 // Host ticks elapsed since the previous move: the host writes poses
                 // every tick, so the displacement was about that long in transit.
-                int gap = Utils.SequenceDiff(Net.ServerTick, _poseTick);
+                int gap = LiteEntitySystem.Utils.SequenceDiff(Net.ServerTick, _poseTick);
                 if (gap < 1)
                 {
                     gap = 1;

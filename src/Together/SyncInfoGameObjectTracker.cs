@@ -1,6 +1,5 @@
 using LiteEntitySystem.Internal;
 using UnityEngine;
-using CUCore;
 
 namespace Together;
 

@@ -1,20 +1,12 @@
 using System;
 using System.Collections;
 using System.Runtime.CompilerServices;
-using ContentUpdates.Generation;
 using HarmonyLib;
 using LiteNetLib;
 using LiteNetLib.Utils;
-using Unity.Collections;
 using UnityEngine;
-using CasualtiesTogehter.World;
 using CasualtiesTogether;
 using System.Collections.Generic;
-using CasualtiesTogether.Announcements;
-using CasualtiesTogether.NetObjects;
-using CasualtiesTogether.Patchers;
-using CasualtiesTogether.Scav;
-using CasualtiesTogether.World;
 using CasualtiesTogetherUtils;
 using System.Linq;
 
@@ -219,7 +211,7 @@ namespace Together
 		}
 	}
 	
-	[HarmonyPatch(typeof(WorldGeneration), nameof(WorldGeneration.Update))]
+	[HarmonyPatch(typeof(WorldGeneration), "Update")]
 	static class WorldGeneration_Update_EarthquakeBlocksPatch
 	{
 		const float DiscReachSqr = 60f * 60f;

@@ -16,7 +16,7 @@ internal static class WorldGeneration_Clear_InactiveBuildings
     /// </summary>
     private static void Prefix()
     {
-        var buildings = Object.FindObjectsOfType<BuildingEntity>(true);
+        var buildings = UnityEngine.Object.FindObjectsOfType<BuildingEntity>(true);
         for (var i = 0; i < buildings.Length; i++)
         {
             var building = buildings[i];
@@ -28,7 +28,7 @@ internal static class WorldGeneration_Clear_InactiveBuildings
 
             if (!building.gameObject.activeSelf)
             {
-                Object.Destroy(building.gameObject);
+                UnityEngine.Object.Destroy(building.gameObject);
             }
         }
     }

@@ -54,11 +54,11 @@ public class Skills
 public class Body : MonoBehaviour
 {
     public Skills skills = new Skills();
-    /// <summary>The hand and belt slots; each holds one item or nothing.</summary>
-    public Item[] slots = new Item[2];
+    /// <summary>The hand and belt slots; each holds one item (a child of the slot) or nothing.</summary>
+    public InventorySlot[] slots = new InventorySlot[0];
     public List<Item> wearables = new List<Item>();
 
-    public Item GetItem(int slot) => slot >= 0 && slot < slots.Length ? slots[slot] : null;
+    public Item GetItem(int slot) => slot >= 0 && slot < slots.Length && slots[slot] != null ? slots[slot].GetItem() : null;
     public IEnumerable<Item> GetAllWearables() => wearables.Where(w => w != null);
 
     public int charType;
@@ -84,6 +84,134 @@ public class Body : MonoBehaviour
     /// <summary>Where the player wants to walk (-1..1 on each axis).</summary>
     public Vector2 moveDir;
     public bool conscious = true;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void UseItemInHand() { }
+
+    /// <summary>The slot of the hand in use.</summary>
+    public int handSlot;
+    public float happiness;
+
+    /// <summary>Two hands, each a child slot, when the body has none yet.</summary>
+    protected virtual void Awake()
+    {
+        if (slots.Length > 0) return;
+        slots = new InventorySlot[2];
+        for (int i = 0; i < 2; i++)
+        {
+            var go = new GameObject(i == 0 ? "HandR" : "HandL");
+            go.transform.SetParent(transform);
+            InventorySlot s = go.AddComponent<InventorySlot>();
+            s.body = this; s.slot = i; s.isHand = true;
+            slots[i] = s;
+        }
+    }
+
+    public bool HoldingItem(int slot) => GetItem(slot) != null;
+    public bool HoldingItem(Item item) => item != null && slots.Any(s => s != null && s.GetItem() == item);
+
+    public bool DoPickupCheck(Item item, bool silent) => item != null && alive && conscious;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PickUpItem(Item item, int slot, bool silent = false)
+    {
+        if (item == null || slot < 0 || slot >= slots.Length || HoldingItem(slot)) return;
+        if (item.container != null) item.container.UnloadItem(item);
+        if (wearables.Remove(item)) item.limb = null;
+        foreach (InventorySlot s in slots) if (s != null && s.GetItem() == item) item.transform.SetParent(null);
+        item.gameObject.SetActive(true);
+        item.transform.SetParent(slots[slot].transform);
+        item.transform.localPosition = Vector3.zero;
+        if (item.rb != null) item.rb.simulated = false;
+    }
+
+    /// <summary>Takes the item in the first free hand, else into the first worn bag with room.</summary>
+    public void AutoPickUpItem(Item item)
+    {
+        for (int i = 0; i < slots.Length; i++)
+            if (!HoldingItem(i)) { PickUpItem(item, i, true); return; }
+        foreach (Item w in GetAllWearables())
+            if (w.TryGetComponent(out Container bag)) { bag.LoadItem(item); return; }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropItem(int slot) => DropItem(GetItem(slot));
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropItem(Item item)
+    {
+        if (item == null || !HoldingItem(item)) return;
+        item.transform.SetParent(null);
+        item.transform.position = transform.position;
+        if (item.rb != null) item.rb.simulated = true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ThrowItem(float force)
+    {
+        Item item = GetItem(handSlot);
+        if (item == null) return;
+        DropItem(item);
+        if (item.rb != null) item.rb.velocity = new Vector2(isRight ? force : -force, force * 0.5f);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SwitchHands()
+    {
+        if (slots.Length < 2) return;
+        Item a = GetItem(0), b = GetItem(1);
+        if (a != null) a.transform.SetParent(slots[1].transform);
+        if (b != null) b.transform.SetParent(slots[0].transform);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void WearWearable(Item item)
+    {
+        if (item == null || item.Stats == null || !item.Stats.wearable) return;
+        if (item.container != null) item.container.UnloadItem(item);
+        Item old = GetWearableBySlotID(item.Stats.wearSlotId);
+        if (old != null && old != item) DropWearable(old);
+        foreach (InventorySlot s in slots) if (s != null && s.GetItem() == item) item.transform.SetParent(null);
+        if (!wearables.Contains(item)) wearables.Add(item);
+        item.limb = LimbByName(item.Stats.desiredWearLimb);
+        item.transform.SetParent(item.limb != null ? item.limb.transform : transform);
+        item.transform.localPosition = Vector3.zero;
+        if (item.rb != null) item.rb.simulated = false;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropWearable(Item item)
+    {
+        if (item == null || !wearables.Remove(item)) return;
+        item.limb = null;
+        item.transform.SetParent(null);
+        item.transform.position = transform.position;
+        if (item.rb != null) item.rb.simulated = true;
+    }
+
+    public Item GetWearable(string id) => wearables.FirstOrDefault(w => w != null && w.id == id);
+    public Item GetWearableBySlotID(int slotId) => wearables.FirstOrDefault(w => w != null && w.Stats != null && w.Stats.wearSlotId == slotId);
+    public Limb LimbByName(string name) => limbs.FirstOrDefault(l => l != null && l.name == name);
+
+    /// <summary>The held and worn items and, under them, everything in their bags.</summary>
+    public List<Item> GetAllItemsThorough()
+    {
+        var all = new List<Item>();
+        foreach (Item i in GetSurfaceInventoryItems().Concat(GetAllWearables())) AddWithContents(i, all);
+        return all;
+    }
+
+    static void AddWithContents(Item item, List<Item> into)
+    {
+        if (item == null || into.Contains(item)) return;
+        into.Add(item);
+        if (item.TryGetComponent(out Container bag)) foreach (Item i in bag.items) AddWithContents(i, into);
+    }
+
+    /// <summary>The items in the hand and belt slots.</summary>
+    public List<Item> GetSurfaceInventoryItems() => slots.Where(s => s != null).Select(s => s.GetItem()).Where(i => i != null).ToList();
+
+    public bool isRight = true;
 }
 
 /// <summary>One limb of a body.</summary>
@@ -114,6 +242,8 @@ public class Limb : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MendBone() { broken = false; }
+
+    public bool dismembered;
 }
 
 /// <summary>The panting and barking of a body.</summary>
@@ -124,3 +254,20 @@ public class PantSound : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Bark() { barks++; }
 }
+
+/// <summary>A slot of a body (a hand or the belt): the held item is the slot's child.</summary>
+public class InventorySlot : MonoBehaviour
+{
+    public Body body;
+    public int slot;
+    public bool isHand;
+    public Limb limb;
+    public bool canPickUp = true;
+    public bool dropWhenUnconscious;
+    public int spriteSortOrder;
+
+    public Item GetItem() => transform.childCount > 0 ? transform.GetChild(0).GetComponent<Item>() : null;
+}
+
+/// <summary>The skills a body gains experience in.</summary>
+public enum SkillNames { Strength, Resilience, Intelligence, Scavenger }

@@ -20,6 +20,8 @@ public class ConsoleScript : MonoBehaviour
     {
         if (usedCheats) SteamManager.disableAchievements = true;
     }
+
+    public bool active;
 }
 
 /// <summary>The console's commands.</summary>
@@ -32,4 +34,7 @@ public static class Con
         if (!cheatsEnabled && ConsoleScript.instance != null) ConsoleScript.instance.LogToConsole("Cheats are disabled.");
     }
     public static bool IsConsoleOpen() => false;
+
+    public static bool noclip;
+    public static void UnNoclip() { noclip = false; }
 }

@@ -4,6 +4,9 @@ using UnityEngine;
 public class Item : MonoBehaviour
 {
     public string id = "";
+    /// <summary>0 (spent) to 1 (new).</summary>
+    public float condition = 1f;
+    public BatteryItem battery;
 
     /// <summary>The prosthesis a peg limb gives.</summary>
     public static Limb.ProstheticInfo PegLimbInfo() => new Limb.ProstheticInfo
@@ -11,8 +14,176 @@ public class Item : MonoBehaviour
         hasProsthetic = true, itemId = "peglimb", forceChange = 0.1f, armorChange = 0.1f, destroyItem = "stick",
         appearancePath = "Sprites/peglimboverlay", maxHoles = 10, r = 0.6f, g = 0.45f, b = 0.3f
     };
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void DoAmputate(Item item, Limb limb) { }
+
+    /// <summary>Every item kind by id (a battery kind is a BatteryInfo).</summary>
+    public static System.Collections.Generic.Dictionary<string, ItemInfo> GlobalItems = new System.Collections.Generic.Dictionary<string, ItemInfo>();
+    public ItemInfo Stats;
+    public Rigidbody2D rb;
+    /// <summary>The container (bag) this item is in, or null.</summary>
+    public Container container;
+    /// <summary>The limb a worn item sits on.</summary>
+    public Limb limb;
+    public bool favourited;
+    public string label = "";
+    public int colorSwatch;
+    public float wetTime;
+
+    protected virtual void Awake()
+    {
+        rb = GetComponent<Rigidbody2D>();
+        if (Stats == null && id != null) GlobalItems.TryGetValue(id, out Stats);
+    }
+
+    public bool IsAED() => id == "aed";
+    public bool IsManualDefibrillator() => id == "defibrillator";
+
+    /// <summary>The best quality of the item's that meets the criteria's, or null.</summary>
+    public static CraftingQuality GetQualityThatMeetsCriteria(CraftingQuality criteria, System.Collections.Generic.List<CraftingQuality> qualities)
+    {
+        if (criteria == null) return new CraftingQuality();
+        if (qualities == null) return null;
+        foreach (CraftingQuality q in qualities)
+            if (q != null && q.type == criteria.type && q.amount >= criteria.amount) return q;
+        return null;
+    }
 }
 
 public class Container : MonoBehaviour
 {
+
+    /// <summary>The items inside, each a child of the container kept inactive.</summary>
+    public System.Collections.Generic.List<Item> items = new System.Collections.Generic.List<Item>();
+    public float maxWeight = 20f;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void LoadItem(Item item)
+    {
+        if (item == null || items.Contains(item)) return;
+        items.Add(item);
+        item.container = this;
+        item.transform.SetParent(transform);
+        item.transform.localPosition = Vector3.zero;
+        if (item.rb != null) item.rb.simulated = false;
+        item.gameObject.SetActive(false);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void UnloadItem(Item item)
+    {
+        if (item == null || !items.Remove(item)) return;
+        item.container = null;
+        item.transform.SetParent(null);
+        item.transform.position = transform.position;
+        item.gameObject.SetActive(true);
+        if (item.rb != null) item.rb.simulated = true;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void ContainerBroke()
+    {
+        foreach (Item item in items.ToArray()) UnloadItem(item);
+    }
+
+    public bool CanHoldItem(Item item) => item != null && item.gameObject != gameObject && GetHoldingWeight() + (item.Stats != null ? item.Stats.weight : 1f) <= maxWeight;
+
+    public float GetHoldingWeight()
+    {
+        float w = 0f;
+        foreach (Item i in items) if (i != null) w += i.Stats != null ? i.Stats.weight : 1f;
+        return w;
+    }
+}
+
+/// <summary>What an item kind is: its use, wear and crafting properties.</summary>
+public class ItemInfo
+{
+    public string id = "";
+    public float weight = 1f;
+    public bool usable, usableWithLMB;
+    public bool wearable;
+    public int wearSlotId;
+    public string desiredWearLimb = "";
+    public float slotRotation;
+    /// <summary>What using the item on a limb does.</summary>
+    public System.Action<Item, Limb> useLimbAction;
+    public bool onlyHoldInHands;
+    public bool destroyAtZeroCondition;
+    public System.Collections.Generic.List<string> tags = new System.Collections.Generic.List<string>();
+    public System.Collections.Generic.List<CraftingQuality> qualities = new System.Collections.Generic.List<CraftingQuality>();
+
+    public bool HasTag(string tag) => tags.Contains(tag);
+}
+
+/// <summary>A battery kind: how much charge it holds.</summary>
+public class BatteryInfo : ItemInfo
+{
+    public float maxCharge = 100f;
+}
+
+/// <summary>A quality a recipe asks of an ingredient (e.g. sharp 2).</summary>
+public class CraftingQuality
+{
+    public string type = "";
+    public float amount;
+}
+
+public class BatteryItem : MonoBehaviour
+{
+    public bool hasBattery = true;
+    public string batteryType = "smallbattery";
+    public float charge = 1f;
+    public float maxCharge = 1f;
+    public bool hasCharge => hasBattery && charge > 0f;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Update() { }
+
+    public void UnloadBattery(bool silent) { hasBattery = false; charge = 0f; }
+}
+
+/// <summary>An item the trader sold: how long ago.</summary>
+public class BoughtItem : MonoBehaviour
+{
+    public float time;
+}
+
+/// <summary>A fresh item drop glows and floats until picked or timed out.</summary>
+public class FreshItemDrop : MonoBehaviour
+{
+    public float timeLeft = 60f;
+    public Rigidbody2D rb;
+    public ParticleSystem part;
+    public SpriteRenderer outline;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Start() { rb = GetComponent<Rigidbody2D>(); if (rb != null) rb.gravityScale = 0f; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void OnDestroy() { }
+}
+
+/// <summary>An item with a state machine of its own (e.g. a lamp on or off).</summary>
+public class CustomItemBehaviour : MonoBehaviour
+{
+    public int state;
+    public object[] data;
+}
+
+/// <summary>A plush toy: one of several looks and sounds.</summary>
+public class PlushScript : MonoBehaviour
+{
+    public int index = -1;
+    public Sprite[] possibleSprites = new Sprite[0];
+    public AudioClip[] possibleSounds = new AudioClip[0];
+    public AudioClip selectedSound;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Awake() { }
+}
+
+/// <summary>A worn item's look on the body.</summary>
+public class Wearable : MonoBehaviour
+{
+    public void ClearSprites() { }
 }

@@ -38,3 +38,27 @@ public class DislocationMinigame : Minigame
 {
     public Vector2 FinishSpot => new Vector2(375f, 54.6f);
 }
+
+/// <summary>Runs the minigames of items used on limbs.</summary>
+public class MinigameBase : MonoBehaviour
+{
+    public static MinigameBase main;
+    public MinigameGame current;
+    public Item currentItem;
+
+    void Awake() { main = this; }
+
+    public void StartMinigame(MinigameGame game, Item item) { current = game; currentItem = item; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void EndMinigame() { current = null; currentItem = null; }
+}
+
+/// <summary>The logic of one minigame.</summary>
+public abstract class MinigameGame { }
+
+public class AmputationMinigame : MinigameGame
+{
+    public Limb limb;
+    public AmputationMinigame(Limb limb) { this.limb = limb; }
+}

@@ -29,4 +29,40 @@ public class PlayerCamera : MonoBehaviour
         alerts.Add(text);
         Debug.Log("[alert] " + text);
     }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void TryPerformWorldActions() { }
+
+    /// <summary>The item being dragged with the mouse, and where the drag began.</summary>
+    public Item dragItem;
+    public Vector2 clickPos;
+    public GameObject woundView;
+    public GameObject craftingPanel;
+    public GameObject itemCustomizer;
+    public Item customizedItem;
+    /// <summary>The recipe picked in the crafting panel (-1 none).</summary>
+    public int selectedRecipe = -1;
+    public float caloriesConsumed;
+    public int recipeListRefreshes;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void RefreshRecipeList() { recipeListRefreshes++; }
+    public void PlayBackpackSound() { }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void CloseItemCustomizer() { customizedItem = null; if (itemCustomizer != null) itemCustomizer.SetActive(false); }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void HandleWhileDragging(System.Collections.Generic.List<UnityEngine.EventSystems.RaycastResult> uiCasts) { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void HandleReleaseDragging() { dragItem = null; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void TryPickupFromWorld() { }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void StartLiquidTransfer(WaterContainerItem wat1, WaterContainerItem wat2)
+    {
+        LiquidTransfer transfer = gameObject.AddComponent<LiquidTransfer>();
+        transfer.transferFrom = wat1;
+        transfer.transferTo = wat2;
+    }
 }

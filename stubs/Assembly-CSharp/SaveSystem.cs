@@ -27,4 +27,7 @@ public static class SaveSystem
             return output.ToArray();
         }
     }
+
+    /// <summary>Seconds played in the saved run.</summary>
+    public static float savedRunTime;
 }

@@ -16,4 +16,100 @@ public class WorldGeneration : MonoBehaviour
 
     void Awake() { world = this; }
     void OnDestroy() { if (world == this) world = null; }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void RegenerateWorld(bool newSeed) { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Update() { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void DamageBlock(Vector2Int pos, float dmg, bool hitSound = true, bool bonusMetal = false, bool ignoreLoot = false)
+    {
+        if (GetBlock(pos) == 0) return;
+        BlockDamage bd = GetBlockDamage(pos);
+        bd.damage += dmg;
+        if (bd.damage >= GetBlockInfo(GetBlock(pos)).health) SetBlock(pos, 0);
+    }
+
+    /// <summary>Blocks along a chunk's side.</summary>
+    public static int CHUNKSIZE = 32;
+    public float halfWidth = 100f;
+    public bool generatingWorld;
+    public bool worldExists = true;
+    /// <summary>Chunks across and down the world.</summary>
+    public int chunkWidth = 8, chunkHeight = 8;
+    /// <summary>Every block of the world by block position (0 is air).</summary>
+    public ushort[,] worldBlocks;
+    /// <summary>Damage taken by blocks not yet broken.</summary>
+    public System.Collections.Generic.Dictionary<Vector2Int, BlockDamage> blockDamage = new System.Collections.Generic.Dictionary<Vector2Int, BlockDamage>();
+    public GameObject worldGrid;
+    public bool doPod;
+    public float earthquakeIntensity;
+    public bool forceRain;
+    public OverrideSceneType biomeOverride;
+    public float lootRarityMultiplier = 1f, trapRarityMultiplier = 1f;
+    public float totalTraveled;
+    public bool unchippedMode;
+
+    public enum OverrideSceneType { None }
+
+    /// <summary>The block under a world position: world (0,0) is the block (halfWidth, halfHeight).</summary>
+    public Vector2Int WorldToBlockPos(Vector2 pos) => new Vector2Int(Mathf.FloorToInt(pos.x + halfWidth), Mathf.FloorToInt(pos.y + halfHeight));
+    public Vector2Int BlockToChunkPos(Vector2Int block) => new Vector2Int(Mathf.FloorToInt(block.x / (float)CHUNKSIZE), Mathf.FloorToInt(block.y / (float)CHUNKSIZE));
+
+    /// <summary>Makes an empty world of the given chunks.</summary>
+    public void CreateBlocks(int chunksWide, int chunksHigh)
+    {
+        chunkWidth = chunksWide; chunkHeight = chunksHigh;
+        worldBlocks = new ushort[chunksWide * CHUNKSIZE, chunksHigh * CHUNKSIZE];
+        halfWidth = chunksWide * CHUNKSIZE / 2f; halfHeight = chunksHigh * CHUNKSIZE / 2f;
+    }
+
+    public ushort GetBlock(Vector2Int pos) => worldBlocks != null && pos.x >= 0 && pos.y >= 0 && pos.x < worldBlocks.GetLength(0) && pos.y < worldBlocks.GetLength(1) ? worldBlocks[pos.x, pos.y] : (ushort)0;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetBlock(Vector2Int pos, ushort block)
+    {
+        if (worldBlocks == null || pos.x < 0 || pos.y < 0 || pos.x >= worldBlocks.GetLength(0) || pos.y >= worldBlocks.GetLength(1)) return;
+        worldBlocks[pos.x, pos.y] = block;
+        blockDamage.Remove(pos);
+    }
+
+    public BlockInfo GetBlockInfo(ushort block) => new BlockInfo { id = block, health = block == 0 ? 0f : 100f };
+
+    public BlockDamage GetBlockDamage(Vector2Int pos)
+    {
+        if (!blockDamage.TryGetValue(pos, out BlockDamage bd)) blockDamage[pos] = bd = new BlockDamage { pos = pos };
+        return bd;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void GenerateEntityAtPos(Vector2 pos, GameObject basObj) { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateWorld() { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void PlaceLiquids(float perChunk, byte type, int maxFill) { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private System.Collections.IEnumerator GeothermalLavaCool() { yield break; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private System.Collections.IEnumerator FinishWorldGeneration() { generatingWorld = false; yield break; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private System.Collections.IEnumerator WorldPlacePlayer() { yield break; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void IncreaseDepthByLayer() { biomeDepth++; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Clear() { }
+}
+
+/// <summary>What a block kind is.</summary>
+public class BlockInfo
+{
+    public ushort id;
+    public float health = 100f;
+}
+
+/// <summary>Damage a block has taken.</summary>
+public class BlockDamage
+{
+    public Vector2Int pos;
+    public float damage;
 }

@@ -98,6 +98,15 @@ namespace LiteEntitySystem
         public override bool Equals(object o) => o is FloatAngle a && Equals(a);
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        public float Degrees => Value;
+        /// <summary>Brings the angle into [-180, 180).</summary>
+        public void Normalize() { Value = ((Value + 180f) % 360f + 360f) % 360f - 180f; }
+    }
+
+    public static class Utils
+    {
+        /// <summary>How far newer is ahead of older, across the wrap of the 16-bit sequence.</summary>
+        public static int SequenceDiff(ushort newer, ushort older) => (short)(newer - older);
     }
 
     /// <summary>Anything an entity syncs besides its plain vars: written and read as bytes.</summary>

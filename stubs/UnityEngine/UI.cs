@@ -97,6 +97,12 @@ namespace UnityEngine.EventSystems
     {
         public virtual bool IsActive() => isActiveAndEnabled;
     }
+
+    /// <summary>One UI object under the pointer.</summary>
+    public struct RaycastResult
+    {
+        public GameObject gameObject { get; set; }
+    }
 }
 
 namespace UnityEngine.UI

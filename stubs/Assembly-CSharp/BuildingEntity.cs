@@ -1,0 +1,75 @@
+// Stand-in for the game's own classes (Assembly-CSharp): a building (a placed object with health) and the
+// traps, machines and creatures that sit on one.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class BuildingEntity : MonoBehaviour
+{
+    public string id = "";
+    public float health = 100f;
+    public bool ignoreBodyOptimize;
+    public bool backgroundified;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { CheckDamage(); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CheckDamage()
+    {
+        if (health <= 0f) Destroy(gameObject);
+    }
+
+    /// <summary>Puts the building behind the world: it no longer collides.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Backgroundify() { backgroundified = true; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CheckSeating() { }
+}
+
+public class SpikeStabberScript : MonoBehaviour
+{
+    public bool activated;
+    public void Stab() { activated = true; }
+}
+public class PistonScript : MonoBehaviour
+{
+    private bool up;
+}
+public class LaserDroneScript : MonoBehaviour
+{
+    public bool open;
+}
+public class JumpPadScript : MonoBehaviour
+{
+    public float cooldown;
+}
+public class GunmineScript : MonoBehaviour
+{
+    public float cooldown;
+}
+public class GrabberPlant : MonoBehaviour { }
+public class FanTrap : MonoBehaviour { }
+public class ColdPuffScript : MonoBehaviour
+{
+    private bool blown;
+}
+public class CoilScript : MonoBehaviour
+{
+    public float cooldown;
+}
+public class BearTrap : MonoBehaviour
+{
+    public bool activated;
+}
+public class SoundCannon : MonoBehaviour { }
+public class DamagingCrate : MonoBehaviour { }
+public class CeilingTurret : MonoBehaviour { }
+public class BloodSuckerScript : MonoBehaviour { }
+public class GeyserScript : MonoBehaviour
+{
+    public byte liquidType;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start() { }
+}
+public class DrillPod : MonoBehaviour { }
