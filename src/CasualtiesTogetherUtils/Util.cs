@@ -14,7 +14,6 @@ namespace CasualtiesTogetherUtils
         /// <summary>The game scene is loaded.</summary>
         public static bool IsInWorld() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Game";
     
-        public static bool TryGetLocalBody(out Body body) { body = GetLocalBody(); return body != null; }
         public static bool IsBodyLocal(Body body) => Util_BodyExtensions.IsBodyLocal(body);
 
         /// <summary>The body a GameObject belongs to (itself or a parent).</summary>
@@ -27,10 +26,9 @@ namespace CasualtiesTogetherUtils
         /// <summary>A world object exists in the scene.</summary>
         public static bool IsWorldInstantiated() => WorldGeneration.world != null;
         public static bool IsGeneratingWorld() => WorldGeneration.world != null && WorldGeneration.world.generatingWorld;
-        public static bool IsWorldGenerated() => WorldGeneration.world != null && WorldGeneration.world.worldExists && !WorldGeneration.world.generatingWorld;
 
         /// <summary>The full game rather than the demo.</summary>
-        public static bool GameIsFull() => !Application.productName.Contains("Demo");
+        public static bool GameIsFull() => !GameIsDemo();
 
         /// <summary>The first of the names that T declares as a field.</summary>
         public static System.Reflection.FieldInfo GetField<T>(string[] names)
@@ -50,5 +48,23 @@ namespace CasualtiesTogetherUtils
         {
             if (PlayerCamera.main != null) PlayerCamera.main.DoAlert(text, important);
         }
-}
+
+        /// <summary>A world is loaded and generated (the game scene with its world).</summary>
+        public static bool IsWorldGenerated() => IsInWorld() && WorldGeneration.world != null;
+
+        /// <summary>The main menu, or the pause menu in a world.</summary>
+        public static bool IsInPauseMenuOrMainMenu() => IsInMainMenu() || PauseHandler.paused;
+
+        /// <summary>The demo build of the game lacks members of the full game (e.g. explosions' dismember chance).</summary>
+        public static bool GameIsDemo() => CasualtiesTogether.ReflectionHelp.Field(typeof(ExplosionParams), "dismemberChance") == null;
+
+        public static bool TryGetLocalBody(out Body body)
+        {
+            body = GetLocalBody();
+            return body != null;
+        }
+
+        /// <summary>Runs a coroutine on the mod's own object, which lives for the whole game.</summary>
+        public static Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Together.Plugin.main.StartCoroutine(routine);
+    }
 }

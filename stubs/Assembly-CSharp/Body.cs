@@ -61,10 +61,8 @@ public class Body : MonoBehaviour
     public Item GetItem(int slot) => slot >= 0 && slot < slots.Length && slots[slot] != null ? slots[slot].GetItem() : null;
     public IEnumerable<Item> GetAllWearables() => wearables.Where(w => w != null);
 
-    public int charType;
     public Talker talker;
     public bool alive = true;
-    public List<Limb> limbs = new List<Limb>();
     public float shock, hearingLoss, consciousness = 100f, energy = 100f, strokeAmount, brainHealth = 100f;
     public bool sleeping;
     public bool ragdolled;
@@ -85,6 +83,45 @@ public class Body : MonoBehaviour
     public Vector2 moveDir;
     public bool conscious = true;
 
+    /// <summary>The character's species: 0 Experiment, 1 Milky, 2 Dune.</summary>
+    public int charType;
+    /// <summary>True while the body faces right.</summary>
+    public bool isRight = true;
+    /// <summary>The body's limbs; limb 0 is the head, which carries the face.</summary>
+    public Limb[] limbs;
+
+    static Body()
+    {
+        // The species prefabs the game ships (Resources "Special/Characters/...").
+        string[] prefabs = { "Experiment", "Milky", "Dune" };
+        for (int i = 0; i < prefabs.Length; i++)
+        {
+            var prefab = new GameObject(prefabs[i]);
+            prefab.SetActive(false);
+            CharacterParts.Build(prefab, i);
+            Resources.Register("Special/Characters/" + prefabs[i], prefab);
+        }
+    }
+
+
+    /// <summary>Turns the body round.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SwitchDir()
+    {
+        isRight = !isRight;
+        Vector3 s = transform.localScale;
+        transform.localScale = new Vector3(isRight ? Mathf.Abs(s.x) : -Mathf.Abs(s.x), s.y, s.z);
+    }
+
+
+    /// <summary>The first hand that can pick up and holds nothing, or null.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int? FirstEmptySlot()
+    {
+        for (int i = 0; i < slots.Length; i++)
+            if (slots[i] != null && slots[i].canPickUp && slots[i].item == null) return i;
+        return null;
+    }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UseItemInHand() { }
 
@@ -92,9 +129,10 @@ public class Body : MonoBehaviour
     public int handSlot;
     public float happiness;
 
-    /// <summary>Two hands, each a child slot, when the body has none yet.</summary>
-    protected virtual void Awake()
+    /// <summary>The limbs of the species and two hands, each a child slot, when the body has none yet.</summary>
+    void Awake()
     {
+        if (limbs == null || limbs.Length == 0) limbs = CharacterParts.Build(gameObject, charType);
         if (slots.Length > 0) return;
         slots = new InventorySlot[2];
         for (int i = 0; i < 2; i++)
@@ -113,7 +151,7 @@ public class Body : MonoBehaviour
     public bool DoPickupCheck(Item item, bool silent) => item != null && alive && conscious;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PickUpItem(Item item, int slot, bool silent = false)
+    public void PickUpItem(Item item, int slot, bool force = false)
     {
         if (item == null || slot < 0 || slot >= slots.Length || HoldingItem(slot)) return;
         if (item.container != null) item.container.UnloadItem(item);
@@ -211,7 +249,33 @@ public class Body : MonoBehaviour
     /// <summary>The items in the hand and belt slots.</summary>
     public List<Item> GetSurfaceInventoryItems() => slots.Where(s => s != null).Select(s => s.GetItem()).Where(i => i != null).ToList();
 
-    public bool isRight = true;
+}
+
+/// <summary>A hand or belt slot of a body: the held item is the slot's child.</summary>
+public class InventorySlot : MonoBehaviour
+{
+    public bool canPickUp = true;
+    public Limb limb;
+    public Body body;
+    public int slot;
+    public bool isHand;
+    public bool dropWhenUnconscious;
+    public int spriteSortOrder;
+
+    public Item GetItem() => transform.childCount > 0 ? transform.GetChild(0).GetComponent<Item>() : null;
+
+    /// <summary>The item the slot holds, or null; setting it seats the item or lets the held one go.</summary>
+    public Item item
+    {
+        get => GetItem();
+        set
+        {
+            Item held = GetItem();
+            if (held == value) return;
+            if (held != null) held.transform.SetParent(null);
+            if (value != null) value.transform.SetParent(transform);
+        }
+    }
 }
 
 /// <summary>One limb of a body.</summary>
@@ -235,6 +299,9 @@ public class Limb : MonoBehaviour
     public bool broken;
     public ProstheticInfo prostheticInfo;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Awake() { body = GetComponentInParent<Body>(); }
+
     public bool HasProsthetic() => prostheticInfo.hasProsthetic;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -255,19 +322,6 @@ public class PantSound : MonoBehaviour
     public void Bark() { barks++; }
 }
 
-/// <summary>A slot of a body (a hand or the belt): the held item is the slot's child.</summary>
-public class InventorySlot : MonoBehaviour
-{
-    public Body body;
-    public int slot;
-    public bool isHand;
-    public Limb limb;
-    public bool canPickUp = true;
-    public bool dropWhenUnconscious;
-    public int spriteSortOrder;
-
-    public Item GetItem() => transform.childCount > 0 ? transform.GetChild(0).GetComponent<Item>() : null;
-}
 
 /// <summary>The skills a body gains experience in.</summary>
 public enum SkillNames { Strength, Resilience, Intelligence, Scavenger }

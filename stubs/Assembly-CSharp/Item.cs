@@ -6,7 +6,15 @@ public class Item : MonoBehaviour
     public string id = "";
     /// <summary>0 (spent) to 1 (new).</summary>
     public float condition = 1f;
+    /// <summary>Condition lost per second.</summary>
+    public float decayRate;
     public BatteryItem battery;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void HandleDecay()
+    {
+        if (decayRate > 0f) condition = Mathf.Max(0f, condition - decayRate * Time.deltaTime);
+    }
 
     /// <summary>The prosthesis a peg limb gives.</summary>
     public static Limb.ProstheticInfo PegLimbInfo() => new Limb.ProstheticInfo

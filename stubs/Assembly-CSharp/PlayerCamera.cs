@@ -8,6 +8,14 @@ public class PlayerCamera : MonoBehaviour
 
     protected virtual void Awake() { main = this; }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void StartLiquidTransfer(WaterContainerItem wat1, WaterContainerItem wat2)
+    {
+        LiquidTransfer transfer = gameObject.AddComponent<LiquidTransfer>();
+        transfer.transferFrom = wat1;
+        transfer.transferTo = wat2;
+    }
+
     public enum SpeedType { NORMAL, FAST, SUPERFAST }
     public SpeedType curTimeScale = SpeedType.NORMAL;
     public bool wantsJumpInput;
@@ -36,8 +44,6 @@ public class PlayerCamera : MonoBehaviour
     /// <summary>The item being dragged with the mouse, and where the drag began.</summary>
     public Item dragItem;
     public Vector2 clickPos;
-    public GameObject woundView;
-    public GameObject craftingPanel;
     public GameObject itemCustomizer;
     public Item customizedItem;
     /// <summary>The recipe picked in the crafting panel (-1 none).</summary>
@@ -58,11 +64,7 @@ public class PlayerCamera : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void TryPickupFromWorld() { }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void StartLiquidTransfer(WaterContainerItem wat1, WaterContainerItem wat2)
-    {
-        LiquidTransfer transfer = gameObject.AddComponent<LiquidTransfer>();
-        transfer.transferFrom = wat1;
-        transfer.transferTo = wat2;
-    }
+    /// <summary>The overlays that open over the game: the wound view, crafting, trading and the radial menu.</summary>
+    public GameObject woundView, craftingPanel, tradeMenu;
+    public bool radialOpen;
 }

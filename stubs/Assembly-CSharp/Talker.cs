@@ -22,4 +22,6 @@ public class ScrollableText : MonoBehaviour
     public TMP_FontAsset lastFont;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateText(string text, bool cover, TMP_FontAsset font) { lastFont = font; }
+    /// <summary>The scrolling intro text; null once it is gone.</summary>
+    public static GameObject textObj;
 }

@@ -40,6 +40,7 @@ namespace UnityEngine
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    [Flags] public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
 
     public sealed class Canvas : Behaviour
     {
@@ -53,6 +54,7 @@ namespace UnityEngine
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public static void ForceUpdateCanvases() { }
+        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
     }
 
     public class CanvasGroup : Behaviour
@@ -120,6 +122,7 @@ namespace UnityEngine.UI
         public virtual void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
         public virtual void SetNativeSize() { }
+        public Vector4 raycastPadding { get; set; }
     }
 
     public abstract class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
@@ -155,6 +158,7 @@ namespace UnityEngine.UI
         public Graphic targetGraphic { get; set; }
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public bool IsInteractable() => interactable;
+        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
     }
 
     public class Button : Selectable
@@ -168,6 +172,31 @@ namespace UnityEngine.UI
             owner = this;
         }
     }
+
+    public struct ColorBlock
+    {
+        public Color normalColor { get; set; }
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
+        public Color selectedColor { get; set; }
+        public Color disabledColor { get; set; }
+        public float colorMultiplier { get; set; }
+        public float fadeDuration { get; set; }
+        public static ColorBlock defaultColorBlock => new ColorBlock
+        {
+            normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f), pressedColor = new Color(0.78f, 0.78f, 0.78f, 1f),
+            selectedColor = new Color(0.96f, 0.96f, 0.96f, 1f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f), colorMultiplier = 1f, fadeDuration = 0.1f
+        };
+    }
+
+    public class Shadow : EventSystems.UIBehaviour
+    {
+        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
+        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
+        public bool useGraphicAlpha { get; set; } = true;
+    }
+
+    public class Outline : Shadow { }
 
     public class Toggle : Selectable
     {
@@ -224,8 +253,11 @@ namespace TMPro
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
 
+    public enum AtlasPopulationMode { Static, Dynamic }
+
     public class TMP_FontAsset : ScriptableObject
     {
+        public AtlasPopulationMode atlasPopulationMode { get; set; } = AtlasPopulationMode.Dynamic;
         public static TMP_FontAsset CreateFontAsset(Font font) => CreateInstance<TMP_FontAsset>();
         public Material material { get; set; }
         public System.Collections.Generic.List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new System.Collections.Generic.List<TMP_FontAsset>();
@@ -268,8 +300,18 @@ namespace TMPro
         public Vector2 GetPreferredValues(string t, float w, float h) => GetPreferredValues(t);
         public void SetText(string t) => text = t;
         public void SetText(string format, float arg0) => text = string.Format(format.Replace("{0}", "{0:0.##}"), arg0);
-        public void ForceMeshUpdate() { }
-        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing) { }
+        public void ForceMeshUpdate() => SetArraySizes(text);
+        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing) => SetArraySizes(text);
+        /// <summary>Sizes the character info for the text being laid out: grown to the next power of two, never shrunk.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        internal virtual int SetArraySizes(string chars)
+        {
+            int count = chars.Length;
+            textInfo.characterCount = count;
+            if (textInfo.characterInfo.Length <= count)
+                System.Array.Resize(ref textInfo.characterInfo, Mathf.NextPowerOfTwo(count + 1));
+            return count;
+        }
         public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
         public TMP_TextInfo GetTextInfo(string t) => textInfo;
     }
@@ -281,8 +323,16 @@ namespace TMPro
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
     }
 
-    public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
+    public class TextMeshProUGUI : TMP_Text
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        internal override int SetArraySizes(string chars) => base.SetArraySizes(chars);
+    }
+    public class TextMeshPro : TMP_Text
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        internal override int SetArraySizes(string chars) => base.SetArraySizes(chars);
+    }
 
     public class TMP_Dropdown : UnityEngine.UI.Selectable
     {
@@ -378,6 +428,7 @@ namespace UnityEngine.UI
         public float scaleFactor { get; set; } = 1f;
         public ScreenMatchMode screenMatchMode { get; set; }
         public ScaleMode uiScaleMode { get; set; }
+        public float matchWidthOrHeight { get; set; }
     }
 
     public class GraphicRaycaster : EventSystems.UIBehaviour { }
