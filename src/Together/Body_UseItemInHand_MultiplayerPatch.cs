@@ -112,11 +112,30 @@ public static class Body_UseItemInHand_MultiplayerPatch
         // it.
         if (_pending.on) { AnnouncePredictedUse(_pending.item, _pending.body); _pending.on = false; }
         // Sent after the use so it carries the state the use produced.
-        if (_hostLight) { _hostLight = false; if (ItemSync.TryGetItemSyncInfo((knetid)_hostLightId, out SyncInfo hs) && Util_MPExtensions.TryGetNetBody(__instance, out NetBody hnb)) Body_UseItem_MultiplayerPatch.SendLightMode(hs, hnb); }
+        if (_hostLight) { _hostLight = false; if (ItemSync.TryGetItemSyncInfo((knetid)_hostLightId, out SyncInfo hs) && Util_MPExtensions.TryGetNetBody(__instance, out NetBody hnb)) SendLightMode(hs, hnb); }
         Body body = __instance;
         if (!Net.IsServer && Util.GetLocalBody() == body)
         {
             IsUsingItemInHand = false;
         }
+    }
+
+    /// <summary>The host writes the item's new state into its entity, held so a stale write cannot undo it.</summary>
+    internal static void SendLightMode(SyncInfo si, NetBody user)
+    {
+        if (!Net.IsServer || si == null || si.item == null || !si.item.TryGetComponent(out CustomItemBehaviour cib)) return;
+        si.specialdata1.Value = (byte)cib.state;
+        HoldState((ushort)si.syncId, (byte)cib.state);
+    }
+
+    /// <summary>A client used the item in its hand: the host plays the same use on that body, if it holds the item.</summary>
+    [ServerReceiver(NetmsgId.SERVER_UseItemInHand)]
+    static void Server_UseItemInHand(knetid clientId, LiteNetLib.Utils.NetDataReader reader)
+    {
+        ushort itemId = reader.GetUShort();
+        ushort bodyNet = reader.GetUShort();
+        if (!ScavPlayer.TryGetPlayerAndNetBodyFromClientId(clientId, out ScavPlayer plr, out NetBody nb) || nb == null || nb.netId.id != bodyNet) return;
+        if (!ItemSync.TryGetItem(itemId, out SyncInfo si, out Item item) || nb.body.GetItem(nb.body.handSlot) != item) return;
+        nb.body.UseItemInHand();
     }
 }

@@ -170,11 +170,12 @@ namespace Together
                 (code[ibodyIdx + 1].opcode == OpCodes.Brtrue || code[ibodyIdx + 1].opcode == OpCodes.Brtrue_S))
             {
                 int brIdx = ibodyIdx + 1;
-                Label target = (Label)code[brIdx].operand;
+                // Harmony's labels are read as a plain list: its net472 Label type is not the one this build sees.
+                object target = code[brIdx].operand;
                 int after = -1;
                 for (int k = brIdx + 1; k < code.Count; k++)
                 {
-                    if (code[k].labels.Contains(target)) { after = k; break; }
+                    if (Traverse.Create(code[k]).Field("labels").GetValue<System.Collections.IList>().Contains(target)) { after = k; break; }
                 }
                 if (after > brIdx) code.RemoveRange(brIdx + 1, after - brIdx - 1);
             }

@@ -265,7 +265,7 @@ public static class CharacterSpawn
     RebindLocalCamera(plr);
     if (plr.netBody != null) MedicalSync.ForceHealth(plr.netBody);
     PlayerCheckpoint.RememberSpecies(plr.GetPersistentId(), SaveSpeciesName(chr), 0);
-    PlayerCheckpoint.WriteOne(plr, pruneAbsent: false);
+    PlayerCheckpoint.WriteOne(plr, false);
     log.warn($"[Species] force-swap \"{plr.playerName}\" {oldChr}->{chr} wipeXp={wipeXp}");
     plr.Server_DoAlertSingle("<key:species_forced> " + SaveSpeciesName(chr), true);
   }

@@ -2477,7 +2477,7 @@ namespace Together
                 backlog = MaxIgnoreLead;
             }
             ushort tipE = (ushort)(Net.ServerTick + backlog);
-            if (Utils.SequenceDiff(tipE, lastUpdateTick) > 0)
+            if (LiteEntitySystem.Utils.SequenceDiff(tipE, lastUpdateTick) > 0)
             {
                 lastUpdateTick = tipE;
             }
@@ -2513,7 +2513,7 @@ namespace Together
             // * 30 = 12 ticks. The horizon only moves later, so an earlier tip leaves a longer
             // window in place.
             ushort tip = (ushort)(Net.ServerTick + ticks_to_ignore_update);
-            if (Utils.SequenceDiff(tip, lastUpdateTick) > 0)
+            if (LiteEntitySystem.Utils.SequenceDiff(tip, lastUpdateTick) > 0)
             {
                 lastUpdateTick = tip;
             }
@@ -2536,7 +2536,7 @@ namespace Together
             // current server tick. CheckIgnore and OnConstructed park it at ServerTick - 1, a diff
             // of -1, so the object is not ignored. Once the server tick passes the horizon the
             // diff turns negative and updates apply again.
-            int diff = Utils.SequenceDiff(lastUpdateTick, Net.ServerTick);
+            int diff = LiteEntitySystem.Utils.SequenceDiff(lastUpdateTick, Net.ServerTick);
             // Signed horizon so tick wrap never reads a small diff as ignored forever.
             return diff >= 0 && diff <= MaxIgnoreLead;
         }

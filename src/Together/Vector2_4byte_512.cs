@@ -20,4 +20,10 @@ public struct Vector2_4byte_512 : INetSerializeByMemcpy
     }
 
     public override string ToString() => ((Vector2)this).ToString();
+
+    public static implicit operator Vector2_4byte_512(Vector3 v) => (Vector2)v;
+    public static bool operator ==(Vector2_4byte_512 a, Vector2_4byte_512 b) => a.x == b.x && a.y == b.y;
+    public static bool operator !=(Vector2_4byte_512 a, Vector2_4byte_512 b) => !(a == b);
+    public override bool Equals(object o) => o is Vector2_4byte_512 v && v == this;
+    public override int GetHashCode() => x << 16 | (ushort)y;
 }

@@ -27,7 +27,7 @@ namespace Together
                 listen_to_limb_amount += amount;
             }
 
-            if (CasualtiesTogetherMP.NetObjectRegistry.TryGetSyncInfo(__instance.gameObject, out var sync))
+            if (NetObjectRegistry.TryGetSyncInfo(__instance.gameObject, out var sync))
             {
                 sync.SetIgnoreTimeForRoundTrip(0.3f);
             }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Newtonsoft.Json;
 
 namespace Together;
@@ -11,7 +12,7 @@ public static class WorldMP
     /// <summary>The run settings of the run about to start, as JSON (what clients and saves get).</summary>
     public static string CompileRunSettings()
     {
-        RunSettings settings = PreRunScript.instance != null ? PreRunScript.instance.runSettings : WorldGeneration.runSettings;
+        Dictionary<string, object> settings = PreRunScript.instance != null ? PreRunScript.instance.runSettings : WorldGeneration.runSettings;
         return JsonConvert.SerializeObject(settings);
     }
 
@@ -20,7 +21,7 @@ public static class WorldMP
     {
         PreRunScript prs = PreRunScript.instance;
         if (prs == null) return;
-        prs.runSettings.tutorial = false;
+        prs.runSettings["tutorial"] = false;
         prs.StartCoroutine("WaitLoad");
     }
 
@@ -29,7 +30,7 @@ public static class WorldMP
     {
         PreRunScript prs = PreRunScript.instance;
         if (prs == null) return;
-        prs.runSettings.tutorial = true;
+        prs.runSettings["tutorial"] = true;
         prs.StartCoroutine("WaitLoad");
     }
 
@@ -41,5 +42,45 @@ public static class WorldMP
         Color c = prs.cover.color;
         c.a = 0f;
         prs.cover.color = c;
+    }
+
+    /// <summary>Runs when this machine's world has finished generating (host and clients).</summary>
+    public static event System.Action OnWorldgenFinish;
+
+    /// <summary>The modifier of the layer being played, or null.</summary>
+    public static LayerModifier GetLayerModifier() => WorldGeneration.world != null ? WorldGeneration.world.layerModifier : null;
+
+    /// <summary>
+    /// Replaces the game's end of world generation: the world is marked generated for the session, every
+    /// player's known chunks start over (the new world is sent again), and the listeners run.
+    /// </summary>
+    public static System.Collections.IEnumerator Patched_FinishWorldGeneration()
+    {
+        WorldGeneration world = WorldGeneration.world;
+        if (world != null)
+        {
+            world.generatingWorld = false;
+            world.worldExists = true;
+        }
+        SharedMain.LocalWorldIsGenerating = false;
+        SharedMain.LocalWorldIsGenerated = true;
+        SharedMain.LastWorldgenFinishTime = Time.realtimeSinceStartupAsDouble;
+        ClientMain.ServerIsGeneratingWorld = false;
+        foreach (ScavPlayer plr in ScavPlayer.AllPlayers)
+            if (plr != null && plr.ServerPlayerState != null) plr.ServerPlayerState.known_chunks = null;
+        OnWorldgenFinish?.Invoke();
+        yield break;
+    }
+
+    /// <summary>
+    /// Replaces the game's placing of the player: the host places its body as the game does; a player whose
+    /// checkpoint the host keeps gets that body back once it has one.
+    /// </summary>
+    public static System.Collections.IEnumerator Patched_WorldPlacePlayer()
+    {
+        while (Net.IsServer && (PlayerCamera.main == null || PlayerCamera.main.body == null)) yield return null;
+        if (!Net.IsServer) yield break;
+        foreach (ScavPlayer plr in ScavPlayer.AllPlayers)
+            if (plr != null && !plr.IsLocal && plr.body != null) PlayerCheckpoint.TryLoadBodyOnly(plr);
     }
 }

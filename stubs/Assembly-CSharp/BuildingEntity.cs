@@ -48,7 +48,13 @@ public class GunmineScript : MonoBehaviour
 {
     public float cooldown;
 }
-public class GrabberPlant : MonoBehaviour { }
+public class GrabberPlant : MonoBehaviour
+{
+    /// <summary>The tip that reaches for bodies.</summary>
+    public Transform tip;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
+}
 public class FanTrap : MonoBehaviour { }
 public class ColdPuffScript : MonoBehaviour
 {
@@ -72,4 +78,11 @@ public class GeyserScript : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }
 }
-public class DrillPod : MonoBehaviour { }
+public class DrillPod : MonoBehaviour
+{
+    public bool working, broken;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnUse(Body user) { if (broken) { broken = false; working = true; } }
+}

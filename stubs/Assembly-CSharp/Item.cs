@@ -57,6 +57,10 @@ public class Item : MonoBehaviour
             if (q != null && q.type == criteria.type && q.amount >= criteria.amount) return q;
         return null;
     }
+
+    /// <summary>Fills the item and liquid tables (the game does it once at start).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void SetupItems() { }
 }
 
 public class Container : MonoBehaviour

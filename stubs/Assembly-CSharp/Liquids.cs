@@ -107,6 +107,10 @@ public class FluidManager : MonoBehaviour
 
     public void StartFill(Vector2Int pos, byte type, int maxFill) => SetLiquid(pos, type);
 
+    /// <summary>The liquid at a world position.</summary>
+    public byte GetLiquid(Vector2 worldPos) => WorldGeneration.world != null ? GetLiquid(WorldGeneration.world.WorldToBlockPos(worldPos)) : (byte)0;
+    public void SetLiquid(Vector2 worldPos, byte type) { if (WorldGeneration.world != null) SetLiquid(WorldGeneration.world.WorldToBlockPos(worldPos), type); }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DrinkLiquid(Vector2Int pos, Body body) => SetLiquid(pos, 0);
 }

@@ -42,3 +42,9 @@ public static class Constants
 {
     public static ExplosionParams DefaultMineExplosionParams = new ExplosionParams();
 }
+
+/// <summary>The modifier a layer is played with (by its index in the game's list; -1 none).</summary>
+public class LayerModifier
+{
+    public int modifierIndex = -1;
+}

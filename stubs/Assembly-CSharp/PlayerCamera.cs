@@ -48,7 +48,7 @@ public class PlayerCamera : MonoBehaviour
     public Item customizedItem;
     /// <summary>The recipe picked in the crafting panel (-1 none).</summary>
     public int selectedRecipe = -1;
-    public float caloriesConsumed;
+    public int caloriesConsumed;
     public int recipeListRefreshes;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -67,4 +67,9 @@ public class PlayerCamera : MonoBehaviour
     /// <summary>The overlays that open over the game: the wound view, crafting, trading and the radial menu.</summary>
     public GameObject woundView, craftingPanel, tradeMenu;
     public bool radialOpen;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void TryCraft() { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void ApplyWoundItem() { }
 }

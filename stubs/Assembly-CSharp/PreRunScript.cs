@@ -8,12 +8,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
-public class RunSettings
-{
-    public int seed;
-    public bool tutorial;
-}
-
 public class PreRunScript : MonoBehaviour
 {
     public static PreRunScript instance;
@@ -25,7 +19,8 @@ public class PreRunScript : MonoBehaviour
     public List<GameObject> charImages = new List<GameObject>();
     public TextMeshProUGUI charSelectName;
     public Image cover;
-    public RunSettings runSettings = new RunSettings();
+    /// <summary>The run's settings by name (seed, tutorial, ...).</summary>
+    public System.Collections.Generic.Dictionary<string, object> runSettings = new System.Collections.Generic.Dictionary<string, object>();
     bool startedLoading;
 
     static readonly string[] CharNames = { "Experiment", "Milky", "Dune" };

@@ -4,7 +4,7 @@ using UnityEngine;
 public class WorldGeneration : MonoBehaviour
 {
     public static WorldGeneration world;
-    public static RunSettings runSettings = new RunSettings();
+    public static System.Collections.Generic.Dictionary<string, object> runSettings = new System.Collections.Generic.Dictionary<string, object>();
 
     public int biomeDepth;
     public float halfHeight = 100f;
@@ -47,8 +47,9 @@ public class WorldGeneration : MonoBehaviour
     public bool forceRain;
     public OverrideSceneType biomeOverride;
     public float lootRarityMultiplier = 1f, trapRarityMultiplier = 1f;
-    public float totalTraveled;
+    public int totalTraveled;
     public bool unchippedMode;
+    public LayerModifier layerModifier;
 
     public enum OverrideSceneType { None }
 
@@ -74,6 +75,9 @@ public class WorldGeneration : MonoBehaviour
         blockDamage.Remove(pos);
     }
 
+    /// <summary>Sets the block at a world position.</summary>
+    public void SetBlock(Vector2 worldPos, ushort block) => SetBlock(WorldToBlockPos(worldPos), block);
+
     public BlockInfo GetBlockInfo(ushort block) => new BlockInfo { id = block, health = block == 0 ? 0f : 100f };
 
     public BlockDamage GetBlockDamage(Vector2Int pos)
@@ -98,6 +102,15 @@ public class WorldGeneration : MonoBehaviour
     private void IncreaseDepthByLayer() { biomeDepth++; }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Clear() { }
+
+    /// <summary>Sets the blocks in a circle (the game's own digging and chunk updates).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void GenerateBlockCircle(Vector2Int center, int radius, ushort block, bool autoUpdateChunk)
+    {
+        for (int x = -radius; x <= radius; x++)
+            for (int y = -radius; y <= radius; y++)
+                if (x * x + y * y <= radius * radius) SetBlock(new Vector2Int(center.x + x, center.y + y), block);
+    }
 }
 
 /// <summary>What a block kind is.</summary>

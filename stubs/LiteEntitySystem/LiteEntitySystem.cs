@@ -92,7 +92,7 @@ namespace LiteEntitySystem
     {
         public float Value;
         public FloatAngle(float value) { Value = value; }
-        public static explicit operator FloatAngle(float f) => new FloatAngle(f);
+        public static implicit operator FloatAngle(float f) => new FloatAngle(f);
         public static implicit operator float(FloatAngle a) => a.Value;
         public bool Equals(FloatAngle o) => Value.Equals(o.Value);
         public override bool Equals(object o) => o is FloatAngle a && Equals(a);

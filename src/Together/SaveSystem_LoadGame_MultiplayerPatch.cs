@@ -1,0 +1,20 @@
+using HarmonyLib;
+
+namespace Together
+{
+    /// <summary>A client never loads a save into the host's world; the host loads a player's checkpoint by ForceLoad.</summary>
+    [HarmonyPatch(typeof(SaveSystem), nameof(SaveSystem.LoadGame))]
+    public static class SaveSystem_LoadGame_MultiplayerPatch
+    {
+        static bool forcing;
+
+        static bool Prefix() => forcing || !Net.IsClient;
+
+        public static void ForceLoad()
+        {
+            forcing = true;
+            try { SaveSystem.LoadGame(); }
+            finally { forcing = false; }
+        }
+    }
+}
