@@ -8,6 +8,8 @@ public class Skills
 {
     public int INT = 10, STR = 10, RES = 10;
     public float INTFrom10 => INT - 10;
+    public float STRFrom10 => STR - 10;
+    public float RESFrom10 => RES - 10;
     public float expSTR, expRES, expINT;
     public int maxSTR = 100, maxRES = 100, maxINT = 100;
     public float STRGainMult = 1f, RESGainMult = 1f, INTGainMult = 1f;
@@ -68,7 +70,7 @@ public class Body : MonoBehaviour
     public bool ragdolled;
     public bool mindwiped;
 
-    public void Ragdoll() { ragdolled = true; }
+    public void Ragdoll() { ragdolled = true; standing = false; }
     public bool IsMindwiped() => mindwiped;
     public bool HasWearable(string id) => wearables.Any(w => w != null && w.id == id);
 
@@ -113,6 +115,116 @@ public class Body : MonoBehaviour
         transform.localScale = new Vector3(isRight ? Mathf.Abs(s.x) : -Mathf.Abs(s.x), s.y, s.z);
     }
 
+    // ---- standing, sleep, mood, the cargo and the endings ----
+    public enum SleepQuality { None, Low, Medium, High }
+    public SleepQuality curSleep;
+    /// <summary>How fast a sleep cycle runs; each cycle gives back energy.</summary>
+    public float sleepCycleSpeed = 1f;
+    public float sleepCycle;
+    public bool standing = true;
+    public bool grounded = true;
+    public Vector2 lastTimeStepVelocity;
+    public float maxSpeed = 10f;
+    public float jumpSpeed = 20f;
+    public BodyAffect bodyAffect = new BodyAffect();
+    public bool forceWalk, forceNoMovement;
+    public bool hasCargo;
+    public GameObject cargo;
+    public float internalBleeding, radiationSickness, bloodPressure = 100f;
+    public float eyePanicTime, eyeScareTime, eyeCloseTime;
+    public float traumaAmount, happiness;
+    public Climbable currentClimbable;
+    public Animator bodyAnimator, armsAnimator;
+    public float bodyAnimationSpeedAdd;
+    public int screams;
+
+    public float averagePain
+    {
+        get
+        {
+            if (limbs == null || limbs.Length == 0) return 0f;
+            float sum = 0f;
+            foreach (Limb l in limbs) if (l != null) sum += l.pain;
+            return sum / limbs.Length;
+        }
+    }
+
+    /// <summary>A swing of the held item or the fist: hits each building in reach once per swing.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Attack()
+    {
+        foreach (BuildingEntity b in FindObjectsOfType<BuildingEntity>())
+        {
+            if (b.cantHit || Vector2.Distance(b.transform.position, transform.position) > 3f) continue;
+            b.health -= 10f + skills.STRFrom10;
+            b.cantHit = true;
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DoUnarmedAttack() { Attack(); }
+
+    /// <summary>Health over time: sleep restores energy, wounds bleed.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HandleBody()
+    {
+        if (!alive) return;
+        float dt = Time.deltaTime;
+        if (sleeping)
+        {
+            sleepCycle += dt * sleepCycleSpeed;
+            energy = Mathf.Min(100f, energy + dt * sleepCycleSpeed);
+        }
+        if (limbs != null)
+            foreach (Limb l in limbs)
+                if (l != null && l.bleedAmount > 0f) bloodPressure = Mathf.Max(0f, bloodPressure - l.bleedAmount * 0.01f * dt);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HandleGroundedState()
+    {
+        curSleep = grounded ? SleepQuality.Medium : SleepQuality.Low;
+    }
+
+    /// <summary>The body's physics step: its health, its footing, and a fallen conscious body gets up when still.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void FixedUpdate()
+    {
+        HandleBody();
+        HandleGroundedState();
+        if (!standing && conscious && grounded && shock < 10f && (rb == null || rb.velocity.magnitude < maxSpeed * 0.1f)) Stand(false);
+    }
+
+    public void Stand(bool force) { standing = true; ragdolled = false; }
+
+    /// <summary>The heart trace's height at a time, for the defibrillator's screen.</summary>
+    public float GetECGHeight(float time) => alive ? Mathf.Sin(time * Mathf.PI * 2f) * bloodPressure * 0.01f : 0f;
+
+    /// <summary>Finds an item by id in the hands, worn, or inside what the body carries.</summary>
+    public bool FindByIdThorough(string itemId, out Item item)
+    {
+        item = GetComponentsInChildren<Item>(true).FirstOrDefault(i => i.id == itemId) ?? wearables.FirstOrDefault(w => w != null && w.id == itemId);
+        return item != null;
+    }
+
+    public void Scream() { screams++; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RemoveCargo()
+    {
+        hasCargo = false;
+        if (cargo != null) cargo.SetActive(false);
+    }
+
+    public System.Collections.IEnumerator Cry() { yield return new WaitForSeconds(3f); }
+
+    public Limb LimbByName(string limbName) =>
+        limbs?.FirstOrDefault(l => l != null && (l.name == limbName || l.name.EndsWith(limbName, System.StringComparison.OrdinalIgnoreCase)));
+
+    public FacialExpression GetFace() => GetComponentInChildren<FacialExpression>(true);
+
+    public bool HoldingItem(int slot) => GetItem(slot) != null;
+    public bool HoldingItem(Item item) => item != null && slots.Any(s => s != null && s.item == item);
 
     /// <summary>The first hand that can pick up and holds nothing, or null.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -127,7 +239,6 @@ public class Body : MonoBehaviour
 
     /// <summary>The slot of the hand in use.</summary>
     public int handSlot;
-    public float happiness;
 
     /// <summary>The limbs of the species and two hands, each a child slot, when the body has none yet.</summary>
     void Awake()
@@ -145,8 +256,6 @@ public class Body : MonoBehaviour
         }
     }
 
-    public bool HoldingItem(int slot) => GetItem(slot) != null;
-    public bool HoldingItem(Item item) => item != null && slots.Any(s => s != null && s.GetItem() == item);
 
     public bool DoPickupCheck(Item item, bool silent) => item != null && alive && conscious;
 
@@ -229,7 +338,6 @@ public class Body : MonoBehaviour
 
     public Item GetWearable(string id) => wearables.FirstOrDefault(w => w != null && w.id == id);
     public Item GetWearableBySlotID(int slotId) => wearables.FirstOrDefault(w => w != null && w.Stats != null && w.Stats.wearSlotId == slotId);
-    public Limb LimbByName(string name) => limbs.FirstOrDefault(l => l != null && l.name == name);
 
     /// <summary>The held and worn items and, under them, everything in their bags.</summary>
     public List<Item> GetAllItemsThorough()
@@ -249,6 +357,49 @@ public class Body : MonoBehaviour
     /// <summary>The items in the hand and belt slots.</summary>
     public List<Item> GetSurfaceInventoryItems() => slots.Where(s => s != null).Select(s => s.GetItem()).Where(i => i != null).ToList();
 
+    // Vitals the mod's HUD reads (blood in the game's units: 100 is a full body).
+    public float bloodVolume = 100f, bloodScale = 1f, totalBleedSpeed, bloodOxygen = 100f;
+    public float heartRate = 80f, respiratoryRate = 16f, temperature = 37f, hunger = 100f, thirst = 100f, stamina = 100f;
+    public float painShock, totalHappiness, septicShock, sicknessAmount, venomCurrent;
+    public float fibrillationProgress, hemothorax, horrifiedLevel, focusedLevel, lastStandTime, wetness, dirtyness, clawHealth = 100f;
+    public float totalEncumberance, maxEncumberance = 40f, overEncumberance;
+    public bool breathing = true, inCardiacArrest, hasPulmonaryEmbolism, onHardStimulants;
+    public int overdoseIndex;
+    /// <summary>Blood units as litres: a full body (100) holds 5 L.</summary>
+    public float bloodToLiters(float amount) => amount * 0.05f;
+    /// <summary>Blood units as litres for this body's size.</summary>
+    public float bloodToLitersBody(float amount) => amount * 0.05f;
+    /// <summary>How much the body's painkillers dull its pain this frame (0 without them).</summary>
+    public float painRelief;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        // Through a local, so the lookup is a callvirt as in the game's build (on "this" the compiler emits call).
+        Body self = this;
+        Painkillers painkillers = self.GetComponent<Painkillers>();
+        painRelief = painkillers != null ? painkillers.strength : 0f;
+        HandlePeriodicChecks();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void HandlePeriodicChecks()
+    {
+        Body self = this;
+        MindwipeScript wipe = self.GetComponent<MindwipeScript>();
+        if (wipe != null) mindwiped = wipe.active;
+    }
+}
+
+/// <summary>What the body's surroundings do to it (water, wind).</summary>
+public class BodyAffect
+{
+    public bool wasWater;
+}
+
+/// <summary>A ladder or rope a body can hold on to.</summary>
+public class Climbable : MonoBehaviour
+{
 }
 
 /// <summary>A hand or belt slot of a body: the held item is the slot's child.</summary>
@@ -298,6 +449,21 @@ public class Limb : MonoBehaviour
     public float pain;
     public bool broken;
     public ProstheticInfo prostheticInfo;
+    public float bleedAmount;
+    public float muscleHealth = 100f, skinHealth = 100f;
+    public float forceMult = 1f;
+    public bool dismembered, dislocated;
+    /// <summary>Counts down while a broken bone heals.</summary>
+    public float boneHealTimer;
+
+    /// <summary>A hit from a fall or a blow: pain and wounds grow with the force; a hard one breaks the bone.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ImpactDamage(float force, Vector2 direction)
+    {
+        pain += force * 0.5f;
+        muscleHealth = Mathf.Max(0f, muscleHealth - force * 0.2f);
+        if (force > 60f && !broken) { broken = true; boneHealTimer = 100f; }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake() { body = GetComponentInParent<Body>(); }
@@ -311,6 +477,7 @@ public class Limb : MonoBehaviour
     public void MendBone() { broken = false; }
 
     public bool dismembered;
+    public float dislocationTimer, infectionAmount;
 }
 
 /// <summary>The panting and barking of a body.</summary>
@@ -325,3 +492,10 @@ public class PantSound : MonoBehaviour
 
 /// <summary>The skills a body gains experience in.</summary>
 public enum SkillNames { Strength, Resilience, Intelligence, Scavenger }
+/// <summary>Painkillers taken by a body: they dull its pain while they last.</summary>
+public class Painkillers : MonoBehaviour
+{
+    public float strength = 0.5f;
+    /// <summary>How much opiate the body feels: above 0 while dosed, below 0 in withdrawal.</summary>
+    public float actualOpiateReception;
+}

@@ -6,7 +6,11 @@ using UnityEngine;
 public class BuildingEntity : MonoBehaviour
 {
     public string id = "";
+    public string description = "";
     public float health = 100f;
+    public bool animal;
+    /// <summary>Set while a swing already hit this building, so one swing hits it once.</summary>
+    public bool cantHit;
     public bool ignoreBodyOptimize;
     public bool backgroundified;
 

@@ -29,6 +29,7 @@ public class ConsoleScript : MonoBehaviour
         if (usedCheats) SteamManager.disableAchievements = true;
     }
 
+    /// <summary>True while the console is open.</summary>
     public bool active;
 }
 

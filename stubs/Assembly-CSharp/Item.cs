@@ -23,12 +23,25 @@ public class Item : MonoBehaviour
         appearancePath = "Sprites/peglimboverlay", maxHoles = 10, r = 0.6f, g = 0.45f, b = 0.3f
     };
 
+    /// <summary>The item's name as the game shows it.</summary>
+    public string fullName = "";
+
+    /// <summary>The item's kind as the game's item list describes it.</summary>
+    public ItemInfo Stats = new ItemInfo();
+    /// <summary>Starts patching a prosthesis' holes with a repair kit (holeCount patches in the kit).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void TryProsthesisRepair(Limb limb, Item item, int holeCount)
+    {
+        if (limb == null || item == null || !limb.HasProsthetic() || MinigameBase.main == null) return;
+        MinigameBase.main.currentItem = item;
+        MinigameBase.main.StartMinigame(new ProsthesisRepairMinigame(limb, holeCount));
+    }
+
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void DoAmputate(Item item, Limb limb) { }
 
     /// <summary>Every item kind by id (a battery kind is a BatteryInfo).</summary>
     public static System.Collections.Generic.Dictionary<string, ItemInfo> GlobalItems = new System.Collections.Generic.Dictionary<string, ItemInfo>();
-    public ItemInfo Stats;
     public Rigidbody2D rb;
     /// <summary>The container (bag) this item is in, or null.</summary>
     public Container container;
@@ -39,10 +52,12 @@ public class Item : MonoBehaviour
     public int colorSwatch;
     public float wetTime;
 
+    /// <summary>The item takes its kind from the item list by its id.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     protected virtual void Awake()
     {
         rb = GetComponent<Rigidbody2D>();
-        if (Stats == null && id != null) GlobalItems.TryGetValue(id, out Stats);
+        if (id != null && GlobalItems.TryGetValue(id, out ItemInfo info)) Stats = info;
     }
 
     public bool IsAED() => id == "aed";
@@ -63,6 +78,20 @@ public class Item : MonoBehaviour
     public static void SetupItems() { }
 }
 
+/// <summary>An item just dropped in the world: it floats and glows until picked or timed out; forceOn keeps it shown as new.</summary>
+public class FreshItemDrop : MonoBehaviour
+{
+    public bool forceOn;
+    public float timeLeft = 60f;
+    public Rigidbody2D rb;
+    public ParticleSystem part;
+    public SpriteRenderer outline;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Start() { rb = GetComponent<Rigidbody2D>(); if (rb != null) rb.gravityScale = 0f; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void OnDestroy() { }
+}
 public class Container : MonoBehaviour
 {
 
@@ -113,6 +142,7 @@ public class Container : MonoBehaviour
 public class ItemInfo
 {
     public string id = "";
+    public string fullName = "";
     public float weight = 1f;
     public bool usable, usableWithLMB;
     public bool wearable;
@@ -160,20 +190,6 @@ public class BatteryItem : MonoBehaviour
 public class BoughtItem : MonoBehaviour
 {
     public float time;
-}
-
-/// <summary>A fresh item drop glows and floats until picked or timed out.</summary>
-public class FreshItemDrop : MonoBehaviour
-{
-    public float timeLeft = 60f;
-    public Rigidbody2D rb;
-    public ParticleSystem part;
-    public SpriteRenderer outline;
-
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void Start() { rb = GetComponent<Rigidbody2D>(); if (rb != null) rb.gravityScale = 0f; }
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void OnDestroy() { }
 }
 
 /// <summary>An item with a state machine of its own (e.g. a lamp on or off).</summary>

@@ -45,6 +45,15 @@ public class WaterContainerItem : MonoBehaviour
     public List<LiquidStack> stack = new List<LiquidStack>();
     public float capacity = 500f;
 
+    public void DrainAll() { stack.Clear(); }
+
+    public void AddLiquid(string liquid, float ml)
+    {
+        LiquidStack s = stack.Find(x => x.liquidId == liquid);
+        if (s != null) s.amount += ml;
+        else stack.Add(new LiquidStack(liquid, ml));
+    }
+
     public float Total()
     {
         float t = 0f;

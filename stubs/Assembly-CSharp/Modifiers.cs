@@ -48,3 +48,13 @@ public class LayerModifier
 {
     public int modifierIndex = -1;
 }
+
+/// <summary>The run modifier that starts every character without a chip.</summary>
+public class UnchippedModifier
+{
+    public bool active;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Initialize() { active = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Disable() { active = false; }
+}
