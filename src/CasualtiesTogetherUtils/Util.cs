@@ -43,13 +43,7 @@ namespace CasualtiesTogetherUtils
             return null;
         }
 
-        /// <summary>Shows a message at the top of the screen.</summary>
-        public static void DoAlert(in string text, in bool important)
-        {
-            if (PlayerCamera.main != null) PlayerCamera.main.DoAlert(text, important);
-        }
 
-        public static bool IsBodyLocal(Body body) => Util_BodyExtensions.IsBodyLocal(body);
 
         /// <summary>The main menu, or the pause menu in a world.</summary>
         public static bool IsInPauseMenuOrMainMenu() => IsInMainMenu() || PauseHandler.paused;

@@ -80,7 +80,5 @@ public static class WorldMP
     {
         while (Net.IsServer && (PlayerCamera.main == null || PlayerCamera.main.body == null)) yield return null;
         if (!Net.IsServer) yield break;
-        foreach (ScavPlayer plr in ScavPlayer.AllPlayers)
-            if (plr != null && !plr.IsLocal && plr.body != null) PlayerCheckpoint.TryLoadBodyOnly(plr);
     }
 }

@@ -47,5 +47,4 @@ public static class log
         if (verbose) Source.LogInfo($"[event] {msg} at {pos}");
     }
 
-    public static void error(System.Exception e) => error(e.ToString());
 }

@@ -476,7 +476,6 @@ public class Limb : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MendBone() { broken = false; }
 
-    public bool dismembered;
     public float dislocationTimer, infectionAmount;
 }
 

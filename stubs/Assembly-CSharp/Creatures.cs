@@ -7,7 +7,6 @@ public class CrystalEnemy : MonoBehaviour
     private float timeBeforeAttack;
 }
 public class CrystalDeathAnimation : MonoBehaviour { }
-public class BlueHeart : MonoBehaviour { }
 public class TraderScript : MonoBehaviour
 {
     public Vector2 desiredPos;

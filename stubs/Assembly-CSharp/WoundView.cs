@@ -6,7 +6,6 @@ using UnityEngine.UI;
 
 public class WoundView : MonoBehaviour
 {
-    public static WoundView view;
     /// <summary>The view's numbers (the run's save id is the third).</summary>
     public int[] cInfo = new int[4];
     public Body body;
