@@ -8,6 +8,7 @@ namespace Together;
 
 internal static class LayerExitWhenHostDead
 {
+    [CTPostInit]
     public static void Register()
     {
         ServerMain.ServerCustomCommandsDict["layer_continue"] = (plr, _, __) => Accept(plr, false);
@@ -61,5 +62,18 @@ internal static class LayerExitWhenHostDead
             world.SaveAndExit();
         else
             world.ContinueRun();
+    }
+}
+
+/// <summary>On a client the panel's Continue never builds the layer itself: with the host dead it asks the host.</summary>
+[HarmonyPatch(typeof(WorldGeneration), nameof(WorldGeneration.ContinueRun))]
+internal static class WorldGeneration_ContinueRun_DeadHostPatch
+{
+    private static bool Prefix(WorldGeneration __instance)
+    {
+        if (!Net.IsClient)
+            return true;
+        LayerExitWhenHostDead.ClientAsk(__instance, false);
+        return false;
     }
 }

@@ -14,6 +14,8 @@ public static class WorldGenerationSaveAndExitPatch
         PlayerCamera.main.body.forceWalk = false;
         if (!Net.IsClient)
             return true;
+        if (LayerExitWhenHostDead.ClientAsk(__instance, true))
+            return false;
         __instance.savePanel.SetActive(false);
         PlayerCamera.main.DoAlert(Lang.Get("wait_for_host"), false);
         return false;

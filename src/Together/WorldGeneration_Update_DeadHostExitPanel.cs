@@ -17,6 +17,9 @@ internal static class WorldGeneration_Update_DeadHostExitPanel
             // at once.
             if (!__instance.savePanel.activeSelf)
                 return;
+            // With the host dead, a player already at the exit chooses on the panel (ClientAsk).
+            if (ServerMain.HostBodyIsDead() && ScavPlayer.LocalPlayer != null && ScavPlayer.LocalPlayer.finishedLayer)
+                return;
 
             __instance.savePanel.SetActive(false);
             if (PlayerCamera.main == null || PlayerCamera.main.body == null)

@@ -49,6 +49,27 @@ namespace Together
             audioStreamer.Play(audio);
         }
 
+        /// <summary>A client chose a song of the list on its MP3 player: the host plays it from that item.</summary>
+        [ServerReceiver(NetmsgId.SERVER_MP3PlayCustomMusic)]
+        private static void Server_MP3PlayCustomMusic(knetid clientId, NetDataReader reader)
+        {
+            int value = reader.GetInt();
+            knetid syncId = reader.GetUShort();
+            if (Multiplayer.rules.EnableMP3Sync == false) return;
+            if (MP3Menu.clips == null || value < 0 || value >= MP3Menu.clips.Count) return;
+            if (!NetObjectRegistry.TryGetSyncInfo(syncId, out var syncInfo) || syncInfo == null || syncInfo.item == null) return;
+            Server_PlayThisSongOnThisMp3Player(MP3Menu.clips[value], syncInfo.item);
+        }
+
+        /// <summary>A client opened its MP3 player: the host builds its own song list, which the client's index points into.</summary>
+        [ServerReceiver(NetmsgId.SERVER_MP3RequestMusicList)]
+        private static void Server_MP3RequestMusicList(knetid clientId, NetDataReader reader)
+        {
+            if (Multiplayer.rules.EnableMP3Sync == false || MP3Menu.clips != null) return;
+            MP3Menu menu = UnityEngine.Object.FindObjectOfType<MP3Menu>(true);
+            if (menu != null) menu.UpdateList();
+        }
+
         /// <summary>
         /// A client sends the dropdown index and the player's sync id, while the host plays the
         /// clip itself. The game's Play is skipped either way.
@@ -91,6 +112,16 @@ namespace Together
             return true;
         }
     }
+    /// <summary>The menu opened from an MP3 player item: that item is the one a song plays on.</summary>
+    [HarmonyPatch(typeof(MP3Menu), nameof(MP3Menu.Open))]
+    public static class MP3Menu_Open_MultiplayerPatch
+    {
+        public static void Postfix(Item mp3player)
+        {
+            MP3Menu_UpdateList_MultiplayerPatch.last_locally_used_mp3_player = mp3player;
+        }
+    }
+
     [HarmonyPatch(typeof(MP3Menu), nameof(MP3Menu.Exit))]
     public static class MP3Menu_Exit_MultiplayerPatch
     {

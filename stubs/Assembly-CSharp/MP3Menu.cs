@@ -13,6 +13,14 @@ public class MP3Menu : MonoBehaviour
     public TMP_Dropdown dropdown;
     public AudioClip playing;
 
+    /// <summary>Opened by using an MP3 player item.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Open(Item mp3player)
+    {
+        gameObject.SetActive(true);
+        UpdateList();
+    }
+
     /// <summary>Builds the song list from the player's music folder.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateList()

@@ -131,5 +131,8 @@ namespace UnityEngine
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void EndVertical() { }
+        public static void BeginArea(Rect screenRect) { }
+        public static void BeginArea(Rect screenRect, GUIStyle style) { }
+        public static void EndArea() { }
     }
 }
