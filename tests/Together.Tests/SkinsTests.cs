@@ -261,5 +261,61 @@ namespace Together.Tests
             Assert.False(Casualties.Together.SkinJson.TryParse(json, 0, out _, out string error));
             Assert.Contains(reason, error);
         }
+
+        /// <summary>A client's skin upload as its MpSkinSync sends it: the custom command line of the skin channel.</summary>
+        static string Upload(MpSkinPackage package, uint player) =>
+            "cucorelib spritereplacer.skin.full 1 " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(new Newtonsoft.Json.Linq.JObject
+            {
+                ["clientId"] = player, ["playerId"] = player, ["setName"] = package.SetName, ["species"] = package.Species,
+                ["hash"] = package.Hash, ["skinProtocol"] = package.Protocol, ["zip"] = Convert.ToBase64String(package.Zip),
+            }.ToString(Newtonsoft.Json.Formatting.None)));
+
+        [Fact]
+        public void TheHostChecksStoresAndShowsAClientsSkinAndItsLockStopsTheClientsChange()
+        {
+            foreach (string slot in new[] { "slot4", "slot5" })
+            {
+                string src = Folder(slot);
+                Write(src, "Body/experimentUpTorso.png", Png(8, 8, slot == "slot4" ? Red : Green));
+                Assert.True(SkinImporter.Import(src, slot, out _, out string error, 0), error);
+            }
+            MpSkinPackage red = MpSkinPackage.FromSlot("slot4"), green = MpSkinPackage.FromSlot("slot5");
+            Game.EnterWorld();
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            var bob = new GameObject("Player Bob").AddComponent<ScavPlayer>();
+            try
+            {
+                bob.playerId = 1;
+                bob.body = new GameObject("Body Bob").AddComponent<Body>();
+                bob.ApplyNameAndColor("Bob", new Color24(255, 255, 255));
+                Frames.Step();
+                Frames.Step();
+                SpriteRenderer torso = Part(bob.body, "experimentUpTorso");
+
+                // A line claiming another player's id is refused; Bob's own is checked, stored and shown.
+                ServerMain.Server_RunCustomCommand(bob, Upload(red, 2));
+                Assert.Same(CharacterParts.StockSprite("experimentUpTorso"), torso.sprite);
+                Assert.Contains(TestGame.Log, l => l.Contains("rejected skin: claimed player 2, sender 1"));
+                ServerMain.Server_RunCustomCommand(bob, Upload(red, 1));
+                Assert.Equal(Red, Pixel(torso.sprite, 3, 3));
+                Assert.True(MpSkinCache.IsHash(red.Hash) && new MpSkinCache(Path.Combine(SpriteReplacerPlugin.SpritesPath, "mp_cache"), 1 << 20).TryRead(red.Hash, out _));
+
+                // Under the host's lock the next skin is refused and Bob keeps his.
+                Assert.True(Game.Click("Lock skins"));
+                Assert.True(SkinLock.IsLocked);
+                ServerMain.Server_RunCustomCommand(bob, Upload(green, 1));
+                Assert.Contains(TestGame.Log, l => l.Contains("rejected locked skin from player 1"));
+                Assert.Equal(Red, Pixel(torso.sprite, 3, 3));
+            }
+            finally
+            {
+                SkinLock.SetLocked(false);
+                UnityEngine.Object.DestroyImmediate(bob.gameObject);
+                Game.Leave();
+                Frames.Step();
+                red.Dispose();
+                green.Dispose();
+            }
+        }
     }
 }
