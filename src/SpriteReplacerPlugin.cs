@@ -57,6 +57,9 @@ public partial class SpriteReplacerPlugin : BaseUnityPlugin
         _shareSkins = Config.Bind("Multiplayer", "ShareSkins", true, "Send your skin to the other players.");
         _downloadSkins = Config.Bind("Multiplayer", "DownloadSkins", true, "Show the other players' skins.");
         _maxSkinCacheMB = Config.Bind("Multiplayer", "MaxSkinCacheMB", 64, "Disk space for the other players' skins, in MB.");
+        _shareSkins.SettingChanged += (sender, args) => MpSkinSync.OnShareChanged();
+        _downloadSkins.SettingChanged += (sender, args) => MpSkinSync.OnDownloadChanged();
+        _backupCount.SettingChanged += (sender, args) => SkinImporter.PruneAllBackups();
 
         PatchLoader.Apply(harmony);
         KeybindRecovery.Apply();
