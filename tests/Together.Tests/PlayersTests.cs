@@ -168,5 +168,52 @@ namespace Together.Tests
             });
             UnityEngine.Object.DestroyImmediate(panel.gameObject);
         }
+    
+        [Fact]
+        public void AHealthPacketCarriesWoundsSleepMoodAndSkillsToTheOtherSide()
+        {
+            Body mine = Game.EnterWorld();
+            Body there = new GameObject("there").AddComponent<Body>();
+            NetBody nb = there.gameObject.AddComponent<NetBody>();
+            there.limbs[3].bleedAmount = 4f;
+            there.limbs[3].broken = true;
+            there.sleeping = true;
+            there.happiness = 33f;
+            there.skills.STR = 14;
+            there.skills.expSTR = 250f;
+
+            var write = typeof(MedicalSync).GetMethod("Write", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var read = typeof(MedicalSync).GetMethod("Read", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var w = (LiteNetLib.Utils.NetDataWriter)write.Invoke(null, new object[] { nb });
+            var r = new LiteNetLib.Utils.NetDataReader(w.Data, 0, w.Length);
+            Assert.Equal((byte)NetmsgId.NamedMessage, r.GetByte());
+            Assert.Equal("CharacterHealth", r.GetString());
+            r.GetUShort();
+            read.Invoke(null, new object[] { r, mine });
+
+            Assert.Equal(4f, mine.limbs[3].bleedAmount);
+            Assert.True(mine.limbs[3].broken);
+            Assert.True(mine.sleeping);
+            Assert.Equal(33f, mine.happiness);
+            Assert.Equal(14, mine.skills.STR);
+            Assert.Equal(250f, mine.skills.expSTR);
+            UnityEngine.Object.DestroyImmediate(there.gameObject);
+        }
+
+        [Fact]
+        public void ASkillGainFromTheOtherSideAlertsTheLocalPlayerButTheFirstSyncDoesNot()
+        {
+            Body mine = Game.EnterWorld();
+            var source = new Body { skills = new Skills { STR = 12 } };
+            PlayerCamera.main.alerts.Clear();
+            new CharacterSkillsStateSyncPacket(source).Apply(mine);
+            Assert.Equal(12, mine.skills.STR);
+            Assert.Empty(PlayerCamera.main.alerts);
+
+            source.skills.STR = 13;
+            new CharacterSkillsStateSyncPacket(source).Apply(mine);
+            Assert.Single(PlayerCamera.main.alerts);
+            Assert.Contains("music/levelup", Sound.played);
+        }
     }
 }
