@@ -44,6 +44,8 @@ public static class MyLiteNetLibExtensions
         value = large ? Encoding.UTF8.GetString(reader.GetBytesWithLength()) : reader.GetString();
     }
 
+    /// <summary>Empties the writer but keeps its first byte, the message id.</summary>
+    public static void ResetKeepMsgId(this NetDataWriter writer) => writer.SetPosition(1);
     /// <summary>Writes one value of a simple type (see Util_MPExtensions.IsSimpleType), as GetAny reads it back.</summary>
     public static void PutAny(this NetDataWriter writer, object value)
     {

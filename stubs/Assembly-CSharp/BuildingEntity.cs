@@ -1,8 +1,6 @@
-// Stand-in for the game's own classes (Assembly-CSharp): BuildingEntity.
-using System;
-using System.Collections.Generic;
+// Stand-in for the game's own classes (Assembly-CSharp): a building (a placed object with health) and the
+// traps, machines and creatures that sit on one.
 using System.Runtime.CompilerServices;
-// Stand-in for the game's own classes (Assembly-CSharp): a building, a block-sized thing placed in the world.
 using UnityEngine;
 
 public class BuildingEntity : MonoBehaviour
@@ -21,4 +19,42 @@ public class BuildingEntity : MonoBehaviour
     public bool animal;
     /// <summary>Set while a swing already hit this building, so one swing hits it once.</summary>
     public bool cantHit;
+    public bool backgroundified;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { CheckDamage(); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CheckDamage()
+    {
+        if (health <= 0f) Destroy(gameObject);
+    }
+
+    /// <summary>Puts the building behind the world: it no longer collides.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Backgroundify() { backgroundified = true; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CheckSeating() { }
+}
+
+public class GrabberPlant : MonoBehaviour
+{
+    /// <summary>The tip that reaches for bodies.</summary>
+    public Transform tip;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
+}
+public class SoundCannon : MonoBehaviour { }
+public class DamagingCrate : MonoBehaviour
+{
+    public int type;
+}
+public class DrillPod : MonoBehaviour
+{
+    public bool working, broken;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnUse(Body user) { if (broken) { broken = false; working = true; } }
 }

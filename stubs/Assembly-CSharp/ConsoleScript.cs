@@ -52,4 +52,7 @@ public class Con : MonoBehaviour
     void FixedUpdate() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void LateUpdate() { }
+
+    public static bool noclip;
+    public static void UnNoclip() { noclip = false; }
 }

@@ -182,6 +182,8 @@ public class CrystalGravity : CrystalEffect
 
 public class CrystalEnemy : MonoBehaviour
 {
+    private bool stuck;
+    private float timeBeforeAttack;
     public Body body { [MethodImpl(MethodImplOptions.NoInlining)] get => PlayerCamera.main != null ? PlayerCamera.main.body : null; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }

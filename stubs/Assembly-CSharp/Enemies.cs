@@ -47,6 +47,9 @@ public class LaserDroneScript : MonoBehaviour
 
 public class SpiderHandler : MonoBehaviour
 {
+    public Vector2 target;
+    public float biteCooldown;
+    public bool doDeathExplode;
     public float maxHealth = 250f, seeDistance = 20f, stunTime;
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnCollisionEnter2D(Collision2D collision) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void PlayThreatMusic() { }
@@ -75,4 +78,10 @@ public class TechballScript : MonoBehaviour
 public class MovementCourse : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
+}
+
+/// <summary>Turns its object toward a target while enabled.</summary>
+public class LookTarget : MonoBehaviour
+{
+    public Transform target;
 }

@@ -49,6 +49,12 @@ public static class Constants
     public static ExplosionParams DefaultMineExplosionParams = new ExplosionParams();
 }
 
+/// <summary>The modifier a layer is played with (by its index in the game's list; -1 none).</summary>
+public class LayerModifier
+{
+    public int modifierIndex = -1;
+}
+
 /// <summary>The run modifier that starts every character without a chip.</summary>
 public class UnchippedModifier
 {

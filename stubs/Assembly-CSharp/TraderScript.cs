@@ -32,6 +32,7 @@ public class TraderScript : MonoBehaviour
     public Talker talker;
     public BuildingEntity build;
     public GameObject attackAnimation;
+    public Transform torso;
 
     /// <summary>Rolls the character, the stock and the starting reputation.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public void Start()

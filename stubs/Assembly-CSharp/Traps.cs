@@ -122,6 +122,8 @@ public class OilPipeScript : MonoBehaviour
 
 public class GeyserScript : MonoBehaviour
 {
+    public byte liquidType;
+    [MethodImpl(MethodImplOptions.NoInlining)] private void Start() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void TryRumble() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnTriggerEnter2D(Collider2D collision) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
@@ -129,6 +131,7 @@ public class GeyserScript : MonoBehaviour
 
 public class PistonScript : MonoBehaviour
 {
+    private bool up;
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
 }
 

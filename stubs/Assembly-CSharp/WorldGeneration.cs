@@ -6,7 +6,7 @@ using UnityEngine.Rendering.Universal;
 public class WorldGeneration : MonoBehaviour
 {
     public static WorldGeneration world;
-    public static RunSettings runSettings = new RunSettings();
+    public static System.Collections.Generic.Dictionary<string, object> runSettings = new System.Collections.Generic.Dictionary<string, object>();
 
     public int biomeDepth;
     public float halfHeight = 100f;
@@ -128,8 +128,101 @@ public class WorldGeneration : MonoBehaviour
     /// <summary>Blocks along a chunk's side.</summary>
     public static int CHUNKSIZE = 32;
     public float halfWidth = 100f;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void DamageBlock(Vector2Int pos, float dmg, bool hitSound = true, bool bonusMetal = false, bool ignoreLoot = false)
+    {
+        if (GetBlock(pos) == 0) return;
+        BlockDamage bd = GetBlockDamage(pos);
+        bd.damage += dmg;
+        if (bd.damage >= GetBlockInfo(GetBlock(pos)).health) SetBlock(pos, 0);
+    }
+
+    /// <summary>Chunks across and down the world.</summary>
+    public int chunkWidth = 8, chunkHeight = 8;
+    /// <summary>Every block of the world by block position (0 is air).</summary>
+    public ushort[,] worldBlocks;
+    /// <summary>Damage taken by blocks not yet broken.</summary>
+    public System.Collections.Generic.Dictionary<Vector2Int, BlockDamage> blockDamage = new System.Collections.Generic.Dictionary<Vector2Int, BlockDamage>();
+    public GameObject worldGrid;
+    public bool doPod;
+    public float earthquakeIntensity;
+    public bool forceRain;
+    public float lootRarityMultiplier = 1f, trapRarityMultiplier = 1f;
+    public int totalTraveled;
+    public bool unchippedMode;
+    public LayerModifier layerModifier;
+
 
     /// <summary>The block under a world position: world (0,0) is the block (halfWidth, halfHeight).</summary>
     public Vector2Int WorldToBlockPos(Vector2 pos) => new Vector2Int(Mathf.FloorToInt(pos.x + halfWidth), Mathf.FloorToInt(pos.y + halfHeight));
     public Vector2Int BlockToChunkPos(Vector2Int block) => new Vector2Int(Mathf.FloorToInt(block.x / (float)CHUNKSIZE), Mathf.FloorToInt(block.y / (float)CHUNKSIZE));
+
+    /// <summary>Makes an empty world of the given chunks.</summary>
+    public void CreateBlocks(int chunksWide, int chunksHigh)
+    {
+        chunkWidth = chunksWide; chunkHeight = chunksHigh;
+        worldBlocks = new ushort[chunksWide * CHUNKSIZE, chunksHigh * CHUNKSIZE];
+        halfWidth = chunksWide * CHUNKSIZE / 2f; halfHeight = chunksHigh * CHUNKSIZE / 2f;
+    }
+
+    public ushort GetBlock(Vector2Int pos) => worldBlocks != null && pos.x >= 0 && pos.y >= 0 && pos.x < worldBlocks.GetLength(0) && pos.y < worldBlocks.GetLength(1) ? worldBlocks[pos.x, pos.y] : (ushort)0;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetBlock(Vector2Int pos, ushort block)
+    {
+        if (worldBlocks == null || pos.x < 0 || pos.y < 0 || pos.x >= worldBlocks.GetLength(0) || pos.y >= worldBlocks.GetLength(1)) return;
+        worldBlocks[pos.x, pos.y] = block;
+        blockDamage.Remove(pos);
+    }
+
+    /// <summary>Sets the block at a world position.</summary>
+    public void SetBlock(Vector2 worldPos, ushort block) => SetBlock(WorldToBlockPos(worldPos), block);
+
+    public BlockInfo GetBlockInfo(ushort block) => new BlockInfo { id = block, health = block == 0 ? 0f : 100f };
+
+    public BlockDamage GetBlockDamage(Vector2Int pos)
+    {
+        if (!blockDamage.TryGetValue(pos, out BlockDamage bd)) blockDamage[pos] = bd = new BlockDamage { pos = pos };
+        return bd;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void GenerateEntityAtPos(Vector2 pos, GameObject basObj) { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateWorld() { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void PlaceLiquids(float perChunk, byte type, int maxFill) { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private System.Collections.IEnumerator GeothermalLavaCool() { yield break; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private System.Collections.IEnumerator FinishWorldGeneration() { generatingWorld = false; yield break; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private System.Collections.IEnumerator WorldPlacePlayer() { yield break; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void IncreaseDepthByLayer() { biomeDepth++; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Clear() { }
+
+    /// <summary>Sets the blocks in a circle (the game's own digging and chunk updates).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void GenerateBlockCircle(Vector2Int center, int radius, ushort block, bool autoUpdateChunk)
+    {
+        for (int x = -radius; x <= radius; x++)
+            for (int y = -radius; y <= radius; y++)
+                if (x * x + y * y <= radius * radius) SetBlock(new Vector2Int(center.x + x, center.y + y), block);
+    }
+}
+
+/// <summary>What a block kind is.</summary>
+public class BlockInfo
+{
+    public ushort id;
+    public float health = 100f;
+}
+
+/// <summary>Damage a block has taken.</summary>
+public class BlockDamage
+{
+    public Vector2Int pos;
+    public float damage;
 }

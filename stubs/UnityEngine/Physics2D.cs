@@ -9,6 +9,28 @@ namespace UnityEngine
     {
         public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
 
+        /// <summary>The enabled colliders on the mask's layers whose box lies within the radius of the point.</summary>
+        public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = -1)
+        {
+            var hits = new System.Collections.Generic.List<Collider2D>();
+            foreach (Collider2D c in Object.FindObjectsOfType<Collider2D>())
+            {
+                if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                Bounds b = c.bounds;
+                float dx = Mathf.Max(0f, Mathf.Max(b.min.x - point.x, point.x - b.max.x));
+                float dy = Mathf.Max(0f, Mathf.Max(b.min.y - point.y, point.y - b.max.y));
+                if (dx * dx + dy * dy <= radius * radius) hits.Add(c);
+            }
+            return hits.ToArray();
+        }
+
+        public static Collider2D OverlapPoint(Vector2 point, int layerMask = -1)
+        {
+            Collider2D[] hits = OverlapCircleAll(point, 0f, layerMask);
+            return hits.Length > 0 ? hits[0] : null;
+        }
+
+
         static readonly System.Collections.Generic.HashSet<(Collider2D, Collider2D)> ignored = new System.Collections.Generic.HashSet<(Collider2D, Collider2D)>();
 
         public static void IgnoreCollision(Collider2D a, Collider2D b, bool ignore = true)
@@ -90,8 +112,6 @@ namespace UnityEngine
             return results.Count;
         }
 
-        public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = ~0) =>
-            Colliders(layerMask).Where(c => ((Vector2)c.bounds.ClosestPoint(point) - point).magnitude <= radius).ToArray();
 
         public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = ~0)
         {
@@ -101,8 +121,6 @@ namespace UnityEngine
             return n;
         }
 
-        public static Collider2D OverlapPoint(Vector2 point, int layerMask = ~0) =>
-            Colliders(layerMask).FirstOrDefault(c => c.bounds.Contains(new Vector3(point.x, point.y, c.bounds.center.z)));
 
         static readonly System.Collections.Generic.HashSet<(int, int)> ignoredLayers = new System.Collections.Generic.HashSet<(int, int)>();
         public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
@@ -119,6 +137,9 @@ namespace UnityEngine
         public float angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public Vector2 position { get => transform.position; set => transform.position = value; }
+        public RigidbodyInterpolation2D interpolation { get; set; }
+        /// <summary>No shapes are simulated: a cast hits nothing.</summary>
+        public int Cast(Vector2 direction, RaycastHit2D[] results, float distance) => 0;
         public bool isKinematic { get; set; }
         public bool simulated { get; set; } = true;
         public float gravityScale { get; set; } = 1f;
@@ -145,6 +166,7 @@ namespace UnityEngine
     public enum ForceMode2D { Force, Impulse }
     public enum CollisionDetectionMode2D { Discrete, Continuous }
     [Flags] public enum RigidbodyConstraints2D { None = 0, FreezePositionX = 1, FreezePositionY = 2, FreezePosition = 3, FreezeRotation = 4, FreezeAll = 7 }
+    public enum RigidbodyInterpolation2D { None, Interpolate, Extrapolate }
 
     public struct RaycastHit2D
     {
