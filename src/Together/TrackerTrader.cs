@@ -12,7 +12,12 @@ public class TrackerTrader : BaseComponentTracker<TraderScript>
     /// <summary>The trader whose menu the local player opened last.</summary>
     public static TraderScript currentTrader;
 
-    public Body focused_body;
+    /// <summary>The body the trader deals with: the one its body getter answers (vanilla checks read it).</summary>
+    public Body focused_body
+    {
+        get => bgo != null ? bgo.body : null;
+        set { if (bgo != null) bgo.body = value; }
+    }
     public bool received_their_inv;
     public BodyGetterOverrider bgo;
     public BuildingEntity build;

@@ -10,7 +10,8 @@ public class ConsoleScript : MonoBehaviour
     /// <summary>Set when a cheat command was run in this run.</summary>
     public bool usedCheats;
 
-    void Awake() { instance = this; }
+    // The console object carries the console's commands too (Con: its cheats and dev tools run per frame).
+    void Awake() { instance = this; if (GetComponent<Con>() == null) gameObject.AddComponent<Con>(); }
 
     public void LogToConsole(string text) { lines.Add(text); Debug.Log("[console] " + text); }
 

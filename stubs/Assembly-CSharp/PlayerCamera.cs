@@ -76,7 +76,9 @@ public class PlayerCamera : MonoBehaviour
     public GameObject traderInventory;
     public int currentThreatTheme;
     public float threatMusicTime;
-    public Shaker shaker;
+    Shaker _shaker;
+    /// <summary>The camera's screen shake.</summary>
+    public Shaker shaker => _shaker != null ? _shaker : (_shaker = GetComponent<Shaker>() ?? gameObject.AddComponent<Shaker>());
     public void RefreshTraderInventories() { }
     public void UpdateTradeTexts() { }
     public float irradiateIntensity;

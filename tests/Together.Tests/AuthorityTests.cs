@@ -1,0 +1,225 @@
+using System;
+using System.Linq;
+using CasualtiesTogetherUtils;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Together.Tests
+{
+    /// <summary>Host authority in the world (issue 6): traders, traps, crystals, enemies, host telekinesis.</summary>
+    public class AuthorityTests
+    {
+        public AuthorityTests() => TestGame.Boot();
+
+        /// <summary>Hosts a game in this process for the duration of the action (the local player is the host).</summary>
+        static void Hosted(Action action)
+        {
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            try { action(); }
+            finally { Game.Leave(); }
+        }
+
+        /// <summary>Another player of the session, with a body of its own.</summary>
+        static NetBody Remote(string name, ushort id)
+        {
+            var plr = new GameObject("Player " + name).AddComponent<ScavPlayer>();
+            plr.playerId = id;
+            Body body = new GameObject("Body " + name).AddComponent<Body>();
+            NetBody nb = body.gameObject.AddComponent<NetBody>();
+            nb.plr = plr;
+            plr.body = body;
+            return nb;
+        }
+
+        static NetBody Local()
+        {
+            Body body = PlayerCamera.main.body;
+            var plr = new GameObject("Player Alice").AddComponent<ScavPlayer>();
+            plr.IsLocal = true;
+            plr.IsHost = true;
+            NetBody nb = body.GetComponent<NetBody>() ?? body.gameObject.AddComponent<NetBody>();
+            nb.plr = plr;
+            plr.body = body;
+            return nb;
+        }
+
+        static void Forget(params NetBody[] bodies)
+        {
+            foreach (NetBody nb in bodies)
+            {
+                UnityEngine.Object.DestroyImmediate(nb.plr.gameObject);
+                if (!nb.body.IsBodyLocal()) UnityEngine.Object.DestroyImmediate(nb.body.gameObject);
+            }
+        }
+
+        static float Muscle(Body body) => body.limbs.Where(l => l != null).Sum(l => l.muscleHealth);
+
+        [Fact]
+        public void HostTelekinesisPullsTheHeldPropAndWhatItHitsIsHurt()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                var prop = new GameObject("crate");
+                Rigidbody2D rb = prop.AddComponent<Rigidbody2D>();
+                Collider2D box = prop.AddComponent<BoxCollider2D>();
+                Camera cam = Camera.main;
+                prop.transform.position = cam.transform.position + new Vector3(-5f, 0f, 0f);
+                Input.mousePosition = new Vector3(cam.pixelWidth / 2f, cam.pixelHeight / 2f, 0f);
+                try
+                {
+                    Con._DEV_TELEKINESIS = true;
+                    Con._DEV_TELEKINESIS_OBJECT = prop;
+                    Frames.Step();
+                    Assert.True(rb.velocity.x > 0f, "the prop is pulled toward the cursor");
+
+                    Limb arm = bob.body.limbs.First(l => l != null);
+                    float before = arm.muscleHealth;
+                    arm.OnCollisionEnter2D(new Collision2D { collider = box, otherCollider = arm.GetComponent<Collider2D>(), relativeVelocity = new Vector2(20f, 0f) });
+                    Assert.True(arm.muscleHealth < before, "the body the flung prop hits is hurt");
+                }
+                finally
+                {
+                    Con._DEV_TELEKINESIS = false;
+                    Con._DEV_TELEKINESIS_OBJECT = null;
+                    Frames.Step();
+                    UnityEngine.Object.DestroyImmediate(prop);
+                    Forget(me, bob);
+                }
+            });
+        }
+
+        [Fact]
+        public void ABearTrapHurtsOnlyTheBodyOfThePlayerWhoseGameItSprangIn()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                var trap = new GameObject("beartrap").AddComponent<BearTrap>();
+                try
+                {
+                    Limb hisLeg = bob.body.LimbByName("DownLegLeft") ?? bob.body.limbs.Last(l => l != null);
+                    float his = hisLeg.muscleHealth;
+                    trap.OnTriggerEnter2D(hisLeg.GetComponent<Collider2D>() ?? hisLeg.gameObject.AddComponent<BoxCollider2D>());
+                    Assert.Equal(his, hisLeg.muscleHealth);
+                    Assert.False(trap.activated, "another player's leg springs the trap in his own game");
+
+                    Limb myLeg = me.body.LimbByName("DownLegLeft") ?? me.body.limbs.Last(l => l != null);
+                    float mine = myLeg.muscleHealth;
+                    trap.OnTriggerEnter2D(myLeg.GetComponent<Collider2D>() ?? myLeg.gameObject.AddComponent<BoxCollider2D>());
+                    Assert.True(trap.activated);
+                    Assert.True(myLeg.muscleHealth < mine);
+                }
+                finally
+                {
+                    UnityEngine.Object.DestroyImmediate(trap.gameObject);
+                    Forget(me, bob);
+                }
+            });
+        }
+
+        [Fact]
+        public void AHealingCrystalHealsTheBodyThatTouchesItOnce()
+        {
+            Body body = Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local();
+                var crystal = new GameObject("crystal").AddComponent<CrystalBehaviour>();
+                var healing = new CrystalHealing { crystal = crystal };
+                crystal.effects = new System.Collections.Generic.List<CrystalEffect> { healing };
+                try
+                {
+                    Limb limb = body.limbs.First(l => l != null);
+                    SharedMain.LocalWorldIsGenerated = true;
+                    limb.muscleHealth = 20f;
+                    crystal.OnCollisionEnter2D(new Collision2D { collider = limb.GetComponent<Collider2D>() ?? limb.gameObject.AddComponent<BoxCollider2D>() });
+                    Assert.True(limb.muscleHealth > 20f);
+
+                    limb.muscleHealth = 20f;
+                    crystal.OnCollisionEnter2D(new Collision2D { collider = limb.GetComponent<Collider2D>() });
+                    Assert.Equal(20f, limb.muscleHealth);
+                }
+                finally
+                {
+                    SharedMain.LocalWorldIsGenerated = false;
+                    UnityEngine.Object.DestroyImmediate(crystal.gameObject);
+                    Forget(me);
+                }
+            });
+        }
+
+        [Fact]
+        public void ATradersSwingAtAnotherPlayerIsLeftToThatPlayersGame()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                var shop = new GameObject("trader");
+                shop.AddComponent<BuildingEntity>();
+                var trader = shop.AddComponent<TraderScript>();
+                Frames.Step();
+                try
+                {
+                    Assert.NotNull(trader.items);
+                    Assert.NotEmpty(trader.items);
+                    TrackerTrader tracker = trader.GetComponent<TrackerTrader>();
+                    Assert.NotNull(tracker);
+
+                    tracker.focused_body = bob.body;
+                    float his = Muscle(bob.body), mine = Muscle(me.body);
+                    trader.Swing();
+                    Assert.Equal(his, Muscle(bob.body));
+                    Assert.Equal(mine, Muscle(me.body));
+
+                    tracker.focused_body = me.body;
+                    trader.Swing();
+                    Assert.True(Muscle(me.body) < mine);
+                    Assert.Equal(his, Muscle(bob.body));
+                }
+                finally
+                {
+                    UnityEngine.Object.DestroyImmediate(trader.gameObject);
+                    Forget(me, bob);
+                }
+            });
+        }
+
+        [Fact]
+        public void TheHostSpawnsTheEscapeGuardsForThePlayerInRange()
+        {
+            Body body = Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local();
+                var lab = new GameObject("lab").AddComponent<EndLabScript>();
+                var spawner = new GameObject("guardspawner").AddComponent<GuardSpawner>();
+                spawner.transform.position = body.transform.position + new Vector3(10f, 0f, 0f);
+                Frames.Step();
+                try
+                {
+                    int guards = spawner.guardsToSpawn;
+                    Frames.Step();
+                    Assert.Equal(guards, spawner.guardsToSpawn);
+
+                    lab.doingEscape = true;
+                    spawner.openProgress = spawner.minTimeBetweenSpawn;
+                    Frames.Step();
+                    Assert.Equal(guards - 1, spawner.guardsToSpawn);
+                    Assert.NotNull(UnityEngine.Object.FindObjectOfType<GuardScript>());
+                }
+                finally
+                {
+                    foreach (GuardScript g in UnityEngine.Object.FindObjectsOfType<GuardScript>()) UnityEngine.Object.DestroyImmediate(g.gameObject);
+                    UnityEngine.Object.DestroyImmediate(spawner.gameObject);
+                    UnityEngine.Object.DestroyImmediate(lab.gameObject);
+                    Forget(me);
+                }
+            });
+        }
+    }
+}
