@@ -27,6 +27,8 @@ namespace Host
             Application.dataPath = Path.Combine(Root, "Game_Data");
             Directory.CreateDirectory(Application.persistentDataPath);
             PlayerPrefs.Reload();
+            // The game starts Steam before anything else (no Steam without a shared folder: --steam).
+            new GameObject("SteamManager").AddComponent<SteamManager>();
             UnityEngine.Object.DontDestroyOnLoad(new GameObject("Console").AddComponent<ConsoleScript>().gameObject);
             Chainloader.LoadPlugins(typeof(Together.Plugin).Assembly);
             MainMenu();
@@ -85,6 +87,50 @@ namespace Host
                 return true;
             }
             return false;
+        }
+    
+        /// <summary>What a player does in the mod's Steam menu to host: types a name and the lobby's name, hosts.</summary>
+        public static bool SteamHost(string name, string lobbyName)
+        {
+            Together.UIMainMenu.USERINPUT_NAME = name;
+            Together.Multiplayer.SetServerName(lobbyName);
+            return Together.KSteam.HostLobby();
+        }
+
+        /// <summary>Joins over Steam as the browser does: lists the lobbies until one has that name, then joins it.</summary>
+        public static bool SteamJoin(string name, string lobbyName)
+        {
+            Together.UIMainMenu.USERINPUT_NAME = name;
+            for (int tries = 0; tries < 20; tries++)
+            {
+                Together.KSteam.RequestLobbyList();
+                RunRealTime(10);
+                foreach (var info in Together.KSteam.LobbyBrowser)
+                    if (info.name == lobbyName) return Together.KSteam.JoinLobby(info.steam_lobby_info.lobby_steamID);
+            }
+            Console.WriteLine("host: no Steam lobby named " + lobbyName);
+            return false;
+        }
+
+        /// <summary>The lobby browser: lists the lobbies, runs frames while it pings their owners, then what it shows.</summary>
+        public static System.Collections.Generic.List<string> SteamBrowse(int frames)
+        {
+            Together.KSteam.RequestLobbyList();
+            RunRealTime(frames);
+            var lines = new System.Collections.Generic.List<string>();
+            foreach (var info in Together.KSteam.LobbyBrowser)
+                lines.Add($"{info.name} ({info.players}/{info.maxPlayers}) ping {Together.SteamLobbyMenu.PingText(info)}");
+            return lines;
+        }
+
+        /// <summary>Runs frames at real time (network games need the clock to move).</summary>
+        public static void RunRealTime(int frames)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                Frames.Step();
+                System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
+            }
         }
     }
 }

@@ -20,7 +20,8 @@ namespace Host
             string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-host");
             int frames = 100;
             string name = "Player", address = null;
-            int hostPort = 0, joinPort = 0;
+            int hostPort = 0, joinPort = 0, browseFrames = 0;
+            string steam = null, steamHost = null, steamJoin = null;
             bool skinLock = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             for (int i = 0; i + 1 < args.Length; i += 2)
@@ -33,6 +34,10 @@ namespace Host
                     case "--host": hostPort = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--join": joinPort = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--address": address = args[i + 1]; break;
+                    case "--steam": steam = args[i + 1]; break;
+                    case "--steam-host": steamHost = args[i + 1]; break;
+                    case "--steam-join": steamJoin = args[i + 1]; break;
+                    case "--steam-browse": browseFrames = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--skin-lock": skinLock = args[i + 1] == "on"; break;
                     case "--fast-forward": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FastForward)); break;
                     case "--cheat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Cheat)); break;
@@ -40,9 +45,24 @@ namespace Host
                 }
             }
             if (joinPort != 0 && address == null) { Console.Error.WriteLine("--join needs --address"); return 2; }
+            if (steam != null) Steamworks.SteamLoopback.Configure(steam, name);
             Game.Boot(data);
+            if (browseFrames > 0)
+            {
+                foreach (string line in Game.SteamBrowse(browseFrames)) Console.WriteLine("browser: " + line);
+                return 0;
+            }
+            if (steamHost != null || steamJoin != null)
+            {
+                if (!(steamHost != null ? Game.SteamHost(name, steamHost) : Game.SteamJoin(name, steamJoin)))
+                {
+                    Console.WriteLine("host: could not start the game");
+                    return 1;
+                }
+                hostPort = -1;
+            }
             bool online = hostPort != 0 || joinPort != 0;
-            if (online && !Game.Connect(name, hostPort != 0 ? "0.0.0.0:" + hostPort : address + ":" + joinPort, hostPort != 0))
+            if (online && hostPort != -1 && !Game.Connect(name, hostPort != 0 ? "0.0.0.0:" + hostPort : address + ":" + joinPort, hostPort != 0))
             {
                 Console.WriteLine("host: could not start the game");
                 return 1;

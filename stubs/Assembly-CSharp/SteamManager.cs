@@ -1,8 +1,9 @@
-// Stand-in for the game's own classes (Assembly-CSharp): the game's Steam achievements.
+// Stand-in for the game's own classes (Assembly-CSharp): the game's Steam start (SteamAPI.Init when the game
+// starts, callbacks run every frame) and its achievements.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
-public class SteamManager
+public class SteamManager : UnityEngine.MonoBehaviour
 {
     public static bool disableAchievements;
     public static readonly List<string> unlocked = new List<string>();
@@ -12,5 +13,19 @@ public class SteamManager
     {
         if (disableAchievements && !force) return;
         if (!unlocked.Contains(id)) unlocked.Add(id);
+    }
+
+    /// <summary>Steam started with the game.</summary>
+    public static bool Initialized { get; private set; }
+
+    private void Awake()
+    {
+        DontDestroyOnLoad(gameObject);
+        Initialized = Steamworks.SteamAPI.Init();
+    }
+
+    private void Update()
+    {
+        if (Initialized) Steamworks.SteamAPI.RunCallbacks();
     }
 }

@@ -88,4 +88,30 @@ public class WorldGeneration : MonoBehaviour
     /// <summary>The block under a world position: world (0,0) is the block (halfWidth, halfHeight).</summary>
     public Vector2Int WorldToBlockPos(Vector2 pos) => new Vector2Int(Mathf.FloorToInt(pos.x + halfWidth), Mathf.FloorToInt(pos.y + halfHeight));
     public Vector2Int BlockToChunkPos(Vector2Int block) => new Vector2Int(Mathf.FloorToInt(block.x / (float)CHUNKSIZE), Mathf.FloorToInt(block.y / (float)CHUNKSIZE));
+
+    /// <summary>The run ends at a pod on this layer (no next layer follows).</summary>
+    public bool doPod;
+
+    /// <summary>Tears the layer down before the next one (or the menu): the world stops existing.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public System.Collections.IEnumerator Clear()
+    {
+        yield return null;
+        worldExists = false;
+    }
+
+    /// <summary>The exit panel's Continue: the run goes on to the next layer.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ContinueRun()
+    {
+        if (savePanel != null) savePanel.SetActive(false);
+        StartCoroutine(ContinueRunRoutine());
+    }
+
+    System.Collections.IEnumerator ContinueRunRoutine()
+    {
+        yield return StartCoroutine(Clear());
+        yield return StartCoroutine(RegenerateWorld(false));
+        worldExists = true;
+    }
 }
