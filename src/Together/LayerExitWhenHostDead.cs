@@ -8,6 +8,7 @@ namespace Together;
 
 internal static class LayerExitWhenHostDead
 {
+    [CTPostInit]
     public static void Register()
     {
         ServerMain.ServerCustomCommandsDict["layer_continue"] = (plr, _, __) => Accept(plr, false);
@@ -46,5 +47,33 @@ internal static class LayerExitWhenHostDead
 
     private static void Accept(ScavPlayer plr, bool save)
     {
+        // The host checks what ClientAsk checked: its own body is dead, the sender is at the exit and
+        // enough players are there; a layer being built takes no command.
+        WorldGeneration world = WorldGeneration.world;
+        if (plr == null || world == null || world.doingRegen || world.generatingWorld || !world.worldExists)
+            return;
+        if (!ServerMain.HostBodyIsDead() || FullgameWorldCompat.IsAscentLayer())
+            return;
+        if (!plr.finishedLayer || !ServerMain.CheckIfEnoughPeopleAreAtLayerFinish())
+            return;
+        Multiplayer.DoMultiplayerStatusMessageLog($"{plr.playerName} chose to {(save ? "save and exit" : "continue")} for the dead host");
+        world.savePanel.SetActive(false);
+        if (save)
+            world.SaveAndExit();
+        else
+            world.ContinueRun();
+    }
+}
+
+/// <summary>On a client the panel's Continue never builds the layer itself: with the host dead it asks the host.</summary>
+[HarmonyPatch(typeof(WorldGeneration), nameof(WorldGeneration.ContinueRun))]
+internal static class WorldGeneration_ContinueRun_DeadHostPatch
+{
+    private static bool Prefix(WorldGeneration __instance)
+    {
+        if (!Net.IsClient)
+            return true;
+        LayerExitWhenHostDead.ClientAsk(__instance, false);
+        return false;
     }
 }

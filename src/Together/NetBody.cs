@@ -17,6 +17,10 @@ public class NetBody : MonoBehaviour
     public ScavPlayer plr;
     public LiteEntitySystem.PredictableEntityLogic syncBody;
     public NetBody piggybacking_on;
+    /// <summary>The body riding this one piggyback, or null.</summary>
+    public NetBody carrying_person;
+    /// <summary>The mood the host last gave this body.</summary>
+    public float last_mood;
     public float piggybackStartedUnscaled;
     public bool unchipped;
     public NetBodyVisual visual;
@@ -48,13 +52,20 @@ public class NetBody : MonoBehaviour
     public void StartPiggyback(NetBody other)
     {
         if (other == null || other == this || piggybacking_on == other) return;
+        if (piggybacking_on != null) piggybacking_on.carrying_person = null;
         piggybacking_on = other;
+        other.carrying_person = this;
         piggybackStartedUnscaled = Time.unscaledTime;
     }
 
-    public void StopPiggyback(bool announce = true) => piggybacking_on = null;
+    public void StopPiggyback(bool announce = true)
+    {
+        if (piggybacking_on != null && piggybacking_on.carrying_person == this) piggybacking_on.carrying_person = null;
+        piggybacking_on = null;
+    }
 
-    public void SetUnchipped(bool value) => unchipped = value;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetUnchipped(bool unchipped) => this.unchipped = unchipped;
 
     /// <summary>The host moved or changed this body itself: every client gets its place and health now.</summary>
     public void Server_RemindPlayersCurrentState(bool force)
@@ -172,7 +183,9 @@ public class NetBody : MonoBehaviour
     public static NetBody CreateNewPlayerCharacter(ScavPlayer plr, LiteEntitySystem.PredictableEntityLogic sb)
     {
         Body body = NewBody(Vector2.zero, plr != null ? "Body " + plr.playerName : "Body");
-        return Attach(body, plr, sb);
+        NetBody nb = Attach(body, plr, sb);
+        CharStatusVisuals.Attach(nb);
+        return nb;
     }
 
     /// <summary>Builds a body no player plays.</summary>
@@ -198,4 +211,7 @@ public class NetBody : MonoBehaviour
         if (nb == null || nb.body == null || nb.IsBodyLocal()) return;
         Destroy(nb.body.gameObject);
     }
+
+    /// <summary>The colour the body's name is shown in: its player's colour, white for others.</summary>
+    public Color color => plr != null ? (Color)plr.playerColor : Color.white;
 }

@@ -17,6 +17,9 @@ internal static class WorldGeneration_Update_DeadHostExitPanel
             // at once.
             if (!__instance.savePanel.activeSelf)
                 return;
+            // With the host dead, a player already at the exit chooses on the panel (ClientAsk).
+            if (ServerMain.HostBodyIsDead() && ScavPlayer.LocalPlayer != null && ScavPlayer.LocalPlayer.finishedLayer)
+                return;
 
             __instance.savePanel.SetActive(false);
             if (PlayerCamera.main == null || PlayerCamera.main.body == null)
@@ -46,6 +49,15 @@ internal static class WorldGeneration_Update_DeadHostExitPanel
             return;
         if (world.doingRegen || world.generatingWorld || !world.worldExists)
             return;
+
+        // The host keeps track of who is at the exit: a body at it has finished the layer until it
+        // has clearly left it again.
+        foreach (ScavPlayer p in ScavPlayer.AllPlayers)
+        {
+            if (p == null) continue;
+            if (FullgameWorldCompat.IsAtLayerExit(p.body)) p.finishedLayer = true;
+            else if (FullgameWorldCompat.HasLeftLayerExit(p.body)) p.finishedLayer = false;
+        }
 
         // Recomputed every frame, so the panel closes again if players leave the exit. It is never
         // shown on the ascent layer.

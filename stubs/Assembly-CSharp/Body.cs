@@ -248,6 +248,18 @@ public class Body : MonoBehaviour
         item.transform.SetParent(slots[slot].transform);
     }
 
+    // Vitals the mod's HUD reads (blood in the game's units: 100 is a full body).
+    public float bloodVolume = 100f, bloodScale = 1f, totalBleedSpeed, bloodOxygen = 100f;
+    public float heartRate = 80f, respiratoryRate = 16f, temperature = 37f, hunger = 100f, thirst = 100f, stamina = 100f;
+    public float painShock, totalHappiness, septicShock, sicknessAmount, venomCurrent;
+    public float fibrillationProgress, hemothorax, horrifiedLevel, focusedLevel, lastStandTime, wetness, dirtyness, clawHealth = 100f;
+    public float totalEncumberance, maxEncumberance = 40f, overEncumberance;
+    public bool breathing = true, inCardiacArrest, hasPulmonaryEmbolism, onHardStimulants;
+    public int overdoseIndex;
+    /// <summary>Blood units as litres: a full body (100) holds 5 L.</summary>
+    public float bloodToLiters(float amount) => amount * 0.05f;
+    /// <summary>Blood units as litres for this body's size.</summary>
+    public float bloodToLitersBody(float amount) => amount * 0.05f;
     /// <summary>How much the body's painkillers dull its pain this frame (0 without them).</summary>
     public float painRelief;
 
@@ -317,6 +329,15 @@ public class Limb : MonoBehaviour
     /// <summary>Counts down while a broken bone heals.</summary>
     public float boneHealTimer;
 
+    /// <summary>A hit from a fall or a blow: pain and wounds grow with the force; a hard one breaks the bone.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ImpactDamage(float force, Vector2 direction)
+    {
+        pain += force * 0.5f;
+        muscleHealth = Mathf.Max(0f, muscleHealth - force * 0.2f);
+        if (force > 60f && !broken) { broken = true; boneHealTimer = 100f; }
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake() { body = GetComponentInParent<Body>(); }
 
@@ -327,6 +348,8 @@ public class Limb : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MendBone() { broken = false; }
+
+    public float dislocationTimer, infectionAmount;
 }
 
 /// <summary>The panting and barking of a body.</summary>
@@ -342,4 +365,6 @@ public class PantSound : MonoBehaviour
 public class Painkillers : MonoBehaviour
 {
     public float strength = 0.5f;
+    /// <summary>How much opiate the body feels: above 0 while dosed, below 0 in withdrawal.</summary>
+    public float actualOpiateReception;
 }

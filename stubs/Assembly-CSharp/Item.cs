@@ -23,6 +23,11 @@ public class Item : MonoBehaviour
         appearancePath = "Sprites/peglimboverlay", maxHoles = 10, r = 0.6f, g = 0.45f, b = 0.3f
     };
 
+    /// <summary>The item's name as the game shows it.</summary>
+    public string fullName = "";
+
+    /// <summary>The item's kind as the game's item list describes it.</summary>
+    public ItemInfo Stats = new ItemInfo();
     /// <summary>Starts patching a prosthesis' holes with a repair kit (holeCount patches in the kit).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void TryProsthesisRepair(Limb limb, Item item, int holeCount)
@@ -49,6 +54,13 @@ public class FreshItemDrop : MonoBehaviour
 
 public class Container : MonoBehaviour
 {
+}
+
+/// <summary>An entry of the game's item list: the item's shown name and whether it is worn.</summary>
+public class ItemInfo
+{
+    public string fullName = "";
+    public bool wearable;
 }
 
 public class BatteryItem : MonoBehaviour

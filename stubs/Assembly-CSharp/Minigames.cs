@@ -10,6 +10,7 @@ public class Minigame : MonoBehaviour
     public Item currentItem;
     protected virtual void Start() { }
 
+    public virtual bool CanExit() => true;
     /// <summary>The minigame shown in the panel (on the panel's own Minigame), or null.</summary>
     public Minigame currentMinigame;
     /// <summary>The frame the hand let go of the mouse button.</summary>
@@ -55,6 +56,10 @@ public class LockpingMinigame : Minigame
 public class DislocationMinigame : Minigame
 {
     public Vector2 FinishSpot => new Vector2(375f, 54.6f);
+}
+
+public class HandCrankMinigame : Minigame
+{
 }
 
 /// <summary>The heart trace drawn in the defibrillator minigames.</summary>

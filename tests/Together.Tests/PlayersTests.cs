@@ -101,5 +101,72 @@ namespace Together.Tests
             Frames.Step();
             Assert.NotEqual(face.eyeList[0].front, face.eyeList[1].front);
         }
+    
+        [Fact]
+        public void ABracedTeammateCatchesAFastFallAndTheHostHurtsHisBelly()
+        {
+            Body me = Game.EnterWorld();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            Hosted(() =>
+            {
+                NetBody faller = Player("Alice", 0, true), catcher = Player("Bob", 1, false);
+                try
+                {
+                    Collider2D mine = Solid(me), his = Solid(catcher.body);
+                    Physics2D.IgnoreCollision(mine, his);
+                    ServerMain.ServerCustomCommandsDict["fall_arm"](catcher.plr, "fall_arm", new[] { "fall_arm", "1" });
+                    me.grounded = false;
+                    me.rb.velocity = new Vector2(0f, -60f);
+                    Limb belly = catcher.body.LimbByName("DownTorso");
+
+                    Frames.Step();
+
+                    Assert.Equal(-30f, me.rb.velocity.y, 1);
+                    Assert.Equal(15f, belly.pain, 1);
+                    Assert.False(catcher.body.standing);
+                }
+                finally { Forget(faller, catcher); }
+            });
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
+
+        static Collider2D Solid(Body body)
+        {
+            if (body.rb == null) body.rb = body.gameObject.AddComponent<Rigidbody2D>();
+            return body.gameObject.AddComponent<BoxCollider2D>();
+        }
+    
+        [Fact]
+        public void DefibAndAedWorkOnARemotePatientsOwnHeart()
+        {
+            Game.EnterWorld();
+            var panel = new GameObject("Minigames").AddComponent<MinigameBase>();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), patient = Player("Bob", 1, false);
+                try
+                {
+                    patient.body.bloodPressure = 20f;
+                    var aed = new GameObject("aed").AddComponent<AEDMinigame>();
+                    aed.limb = patient.body.limbs[1];
+                    aed.PhysicsUpdate(0.5f);
+                    CPRHandler cpr = panel.GetComponent<CPRHandler>();
+                    Assert.Same(patient.body, cpr.pacient);
+                    Assert.True(patient.body.bloodPressure > 20f);
+
+                    var defib = new GameObject("defib").AddComponent<ManualDefibMinigame>();
+                    defib.onTorso = true;
+                    defib.limb = patient.body.limbs[1];
+                    defib.ecg.timeToUpdate = 0.278f;
+                    Frames.Step();
+                    Assert.False(defib.ecg.followBody);
+                    Assert.Equal(patient.body.GetECGHeight(0.25f), defib.ecg.writeHeight, 4);
+                    UnityEngine.Object.DestroyImmediate(aed.gameObject);
+                    UnityEngine.Object.DestroyImmediate(defib.gameObject);
+                }
+                finally { Forget(me, patient); }
+            });
+            UnityEngine.Object.DestroyImmediate(panel.gameObject);
+        }
     }
 }
