@@ -121,19 +121,4 @@ public class WorldGeneration : MonoBehaviour
         yield return null;
         worldExists = false;
     }
-
-    /// <summary>The exit panel's Continue: the run goes on to the next layer.</summary>
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void ContinueRun()
-    {
-        if (savePanel != null) savePanel.SetActive(false);
-        StartCoroutine(ContinueRunRoutine());
-    }
-
-    System.Collections.IEnumerator ContinueRunRoutine()
-    {
-        yield return StartCoroutine(Clear());
-        yield return StartCoroutine(RegenerateWorld(false));
-        worldExists = true;
-    }
 }
