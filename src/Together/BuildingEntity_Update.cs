@@ -41,7 +41,7 @@ namespace Together
             be.gameObject.AddComponent<ClientDeathFxPlayed>();
             if (be.TryGetComponent(out SpriteRenderer sr) && sr.sprite != null)
             {
-                if (Object.Instantiate(Resources.Load("BuildingBreakParticle"), be.transform.position, be.transform.rotation) is GameObject go
+                if (UnityEngine.Object.Instantiate(Resources.Load("BuildingBreakParticle"), be.transform.position, be.transform.rotation) is GameObject go
                     && go != null && go.TryGetComponent(out ParticleSystem ps))
                 {
                     ParticleSystem.ShapeModule sh = ps.shape;
@@ -51,7 +51,7 @@ namespace Together
                     ps.Play();
                 }
             }
-            Object.Instantiate(Resources.Load<GameObject>("DustBig"), be.transform.position, Quaternion.identity);
+            UnityEngine.Object.Instantiate(Resources.Load<GameObject>("DustBig"), be.transform.position, Quaternion.identity);
             PlayAnimalDeathFx(be);
             Sound.Play("footstep/Rock/11", be.transform.position, false, true);
         }
@@ -71,13 +71,13 @@ namespace Together
             {
                 Sound.Play("gore", be.transform.position, false, true);
                 if (spider.doDeathExplode)
-                    Object.Instantiate(Resources.Load("BloodExplosion"), be.transform.position, Quaternion.identity);
+                    UnityEngine.Object.Instantiate(Resources.Load("BloodExplosion"), be.transform.position, Quaternion.identity);
             }
             else if (be.TryGetComponent(out TraderScript trader))
             {
                 Vector3 pos = trader.torso != null ? trader.torso.position : be.transform.position;
                 Sound.Play("gore", pos, false, true);
-                Object.Instantiate(Resources.Load("BloodExplosion"), pos, Quaternion.identity);
+                UnityEngine.Object.Instantiate(Resources.Load("BloodExplosion"), pos, Quaternion.identity);
             }
         }
 
@@ -170,11 +170,12 @@ namespace Together
                 (code[ibodyIdx + 1].opcode == OpCodes.Brtrue || code[ibodyIdx + 1].opcode == OpCodes.Brtrue_S))
             {
                 int brIdx = ibodyIdx + 1;
-                Label target = (Label)code[brIdx].operand;
+                // Harmony's labels are read as a plain list: its net472 Label type is not the one this build sees.
+                object target = code[brIdx].operand;
                 int after = -1;
                 for (int k = brIdx + 1; k < code.Count; k++)
                 {
-                    if (code[k].labels.Contains(target)) { after = k; break; }
+                    if (Traverse.Create(code[k]).Field("labels").GetValue<System.Collections.IList>().Contains(target)) { after = k; break; }
                 }
                 if (after > brIdx) code.RemoveRange(brIdx + 1, after - brIdx - 1);
             }

@@ -84,6 +84,13 @@ public class MinigameBase : Minigame
         if (minigame != null && minigame.body == null) minigame.body = body;
     }
 
+    /// <summary>Starts a minigame played with an item (e.g. the saw of an amputation).</summary>
+    public void StartMinigame(Minigame minigame, Item item)
+    {
+        StartMinigame(minigame);
+        if (minigame != null) minigame.currentItem = item;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EndMinigame() { currentMinigame = null; }
 }
@@ -127,4 +134,11 @@ public class ProsthesisRepairMinigame : Minigame
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update() { }
+}
+
+/// <summary>Cutting a limb off.</summary>
+public class AmputationMinigame : Minigame
+{
+    public Limb limb;
+    public AmputationMinigame(Limb limb) { this.limb = limb; body = limb != null ? limb.body : null; }
 }
