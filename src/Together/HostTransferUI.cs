@@ -316,7 +316,7 @@ namespace Together
             buttonSearches++;
             exitButton = AttachExitButton(world.savePanel);
             if (exitButton == null && buttonSearches == 20)
-                Plugin.Logger.LogWarning("[LobbyTransfer] Could not locate native save/continue buttons; layer-exit host transfer is unavailable.");
+                Plugin.log.LogWarning("[LobbyTransfer] Could not locate native save/continue buttons; layer-exit host transfer is unavailable.");
         }
 
         internal static Button AttachExitButton(GameObject savePanel)

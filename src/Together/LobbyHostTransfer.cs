@@ -89,7 +89,7 @@ internal sealed class LobbyHostTransfer : CasualtiesTogetherSingleton
 
     private static void Say(string text)
     {
-        Plugin.Logger?.LogInfo("[LobbyTransfer] " + text);
+        Plugin.log?.LogInfo("[LobbyTransfer] " + text);
         ConsoleScript.instance?.LogToConsole("[LobbyTransfer] " + text);
         Multiplayer.DoMultiplayerStatusMessageLog("[LobbyTransfer] " + text);
     }
@@ -260,7 +260,7 @@ internal sealed class LobbyHostTransfer : CasualtiesTogetherSingleton
             else if (msg == Message.CommitAck && phase == Phase.CommitApproved && members.Contains(p.SteamId) && positive) commitAcks.Add(p.SteamId);
             else if (msg == Message.Arrived && Switching && Local == target && members.Contains(p.SteamId) && positive) arrived.Add(p.SteamId);
         }
-        catch (Exception e) { Plugin.Logger?.LogWarning("[LobbyTransfer] Rejected reply: " + e.Message); }
+        catch (Exception e) { Plugin.log?.LogWarning("[LobbyTransfer] Rejected reply: " + e.Message); }
     }
 
     private void Update()

@@ -81,4 +81,24 @@ public static class WorldMP
         while (Net.IsServer && (PlayerCamera.main == null || PlayerCamera.main.body == null)) yield return null;
         if (!Net.IsServer) yield break;
     }
+
+    /// <summary>
+    /// Takes a run's settings as this game's own (what a new host got from the old one): the compiled JSON,
+    /// or a saved run's settings packed with gzip and base64.
+    /// </summary>
+    public static void ApplyRunSettings(in string runSettings)
+    {
+        if (string.IsNullOrEmpty(runSettings)) return;
+        string json = runSettings.TrimStart().StartsWith("{") ? runSettings : Unpack(runSettings);
+        if (!json.TrimStart().StartsWith("{")) return;
+        Dictionary<string, object> settings = PreRunScript.instance != null ? PreRunScript.instance.runSettings : WorldGeneration.runSettings;
+        foreach (var kv in JsonConvert.DeserializeObject<Dictionary<string, object>>(json)) settings[kv.Key] = kv.Value;
+    }
+
+    private static string Unpack(string packed)
+    {
+        using var gzip = new System.IO.Compression.GZipStream(new System.IO.MemoryStream(System.Convert.FromBase64String(packed)), System.IO.Compression.CompressionMode.Decompress);
+        using var reader = new System.IO.StreamReader(gzip);
+        return reader.ReadToEnd();
+    }
 }

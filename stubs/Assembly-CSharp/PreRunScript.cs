@@ -133,6 +133,20 @@ public class PreRunScript : MonoBehaviour
         new GameObject("World").AddComponent<WorldGeneration>();
     }
 
+    /// <summary>The menu's Resume Expedition: the saved run loads into the game scene.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LoadRun()
+    {
+        if (startedLoading || !SaveSystem.HasSave()) return;
+        StartCoroutine(WaitLoadSave());
+    }
+
+    IEnumerator WaitLoadSave()
+    {
+        yield return StartCoroutine(WaitLoad());
+        SaveSystem.TryLoadGame();
+    }
+
     /// <summary>The intro has played once the main menu shows.</summary>
     public static bool didIntro;
 }

@@ -15,6 +15,7 @@ namespace UnityEngine.Events
         readonly Dictionary<int, UnityEventCallState> persistentStates = new Dictionary<int, UnityEventCallState>();
         public void SetPersistentListenerState(int index, UnityEventCallState state) => persistentStates[index] = state;
         public int GetPersistentEventCount() => 0;
+        public string GetPersistentMethodName(int index) => "";
         public abstract void RemoveAllListeners();
     }
 
