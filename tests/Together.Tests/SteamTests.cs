@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.IO.Compression;
+using System.Text;
+using Newtonsoft.Json.Linq;
 using Steamworks;
 using Xunit;
 
@@ -26,6 +29,18 @@ namespace Together.Tests
         }
 
         [Fact]
+        public void ClientOfASteamGameWhoseHostLeavesIsToldSo()
+        {
+            string steam = SharedSteam();
+            using var host = new HostProcess("--steam", steam, "--steam-host", "AliceGame", "--name", "Alice", "--frames", "150");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--steam", steam, "--steam-join", "AliceGame", "--name", "Bobby", "--frames", "1500");
+            Assert.True(client.WaitFor("Joined the game as player 1", 20000), client.Output);
+            Assert.True(host.WaitForExit(20000), host.Output);
+            Assert.True(client.WaitFor("Disconnected: The host left.", 10000), client.Output);
+        }
+
+        [Fact]
         public void BrowserShowsAPingForALobbyWhoseOwnerAnswersAndNoneForOneThatDoesNot()
         {
             string steam = SharedSteam();
@@ -48,6 +63,59 @@ namespace Together.Tests
                 SteamAPI.Shutdown();
                 SteamLoopback.Configure(null, null);
             }
+        }
+
+        // ---- host transfer: the checkpoint archive ----
+
+        static string Expedition()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "together-transfer-" + Guid.NewGuid().ToString("N"), "mpsave");
+            Directory.CreateDirectory(root);
+            File.WriteAllText(Path.Combine(root, "mp_rules.json"), "{\"LEVEL\":true,\"RULES\":{},\"MODIFIER\":3,\"PLRPOS\":{\"1\":[0,0]}}");
+            foreach (ulong id in new ulong[] { 1, 2 })
+            {
+                Directory.CreateDirectory(Path.Combine(root, "STEAM_" + id));
+                File.WriteAllBytes(Path.Combine(root, "STEAM_" + id, "save.sv"), SaveSystem.Zip("{\"biome\":2,\"who\":" + id + "}"));
+            }
+            return root;
+        }
+
+        [Fact]
+        public void NextLayerCheckpointIsBuiltStagedCheckedAndInstalledKeepingThePreviousSave()
+        {
+            string root = Expedition(), id = Guid.NewGuid().ToString("N");
+            byte[] archive = TransferArchive.Build(root, 2, 3, new ulong[] { 1, 2 });
+            string stage = TransferArchive.Stage(archive, root, id);
+            TransferArchive.ValidateCheckpoint(stage, 2, 3, new ulong[] { 1, 2 });
+            Assert.Throws<InvalidDataException>(() => TransferArchive.ValidateCheckpoint(stage, 1, 3, new ulong[] { 1, 2 }));
+            TransferArchive.Install(stage, root, id);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(root, "STEAM_2", "save.sv")), File.ReadAllBytes(Path.Combine(root, "save.sv")));
+            Assert.Equal(3, TransferArchive.ReadSave(Path.Combine(root, "STEAM_1", "save.sv")).Value<int>("biome"));
+            Assert.False(JObject.Parse(File.ReadAllText(Path.Combine(root, "mp_rules.json"))).Value<bool>("LEVEL"));
+            string previous = Path.Combine(TransferArchive.RecoveryFolder(root, id), "previous-save", "mp_rules.json");
+            Assert.True(JObject.Parse(File.ReadAllText(previous)).Value<bool>("LEVEL"));
+        }
+
+        static byte[] Zip(string entry)
+        {
+            using var ms = new MemoryStream();
+            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+            using (var s = zip.CreateEntry(entry).Open()) s.Write(Encoding.UTF8.GetBytes("{}"));
+            return ms.ToArray();
+        }
+
+        [Fact]
+        public void StagingRefusesPathsOutsideTheCheckpointOversizedArchivesAndASecondStagingOfOneTransfer()
+        {
+            string root = Expedition();
+            Assert.Throws<InvalidDataException>(() => TransferArchive.Stage(Zip("../evil.txt"), root, Guid.NewGuid().ToString("N")));
+            Assert.Throws<InvalidDataException>(() => TransferArchive.Stage(Zip("STEAM_007/save.sv"), root, Guid.NewGuid().ToString("N")));
+            Assert.Throws<InvalidDataException>(() => TransferArchive.Stage(new byte[TransferArchive.MaxBytes + 1], root, Guid.NewGuid().ToString("N")));
+            Assert.Throws<InvalidDataException>(() => TransferArchive.Stage(Zip("mp_rules.json"), root, "not-a-transfer-id"));
+            string id = Guid.NewGuid().ToString("N");
+            byte[] archive = TransferArchive.Build(root, 1, 3, new ulong[] { 1, 2 });
+            TransferArchive.Stage(archive, root, id);
+            Assert.Throws<IOException>(() => TransferArchive.Stage(archive, root, id));
         }
     }
 }
