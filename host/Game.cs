@@ -69,6 +69,19 @@ namespace Host
         /// <summary>The player types a cheat into the game's console.</summary>
         public static void Cheat() => ConsoleScript.instance.RunCommand("god");
 
+        /// <summary>The player taps the teammate list's key (left Alt) in the next frame.</summary>
+        public static void HideTeammates()
+        {
+            Input.Press(KeyCode.LeftAlt);
+            Input.Release(KeyCode.LeftAlt);
+        }
+
+        /// <summary>Prints what the last frame showed on the screen (its IMGUI texts).</summary>
+        public static void PrintScreen()
+        {
+            foreach (string text in GUI.Shown) Console.WriteLine($"screen@{Time.frameCount}: {text}");
+        }
+
         /// <summary>Leaves the game (the others are told).</summary>
         public static void Leave()
         {

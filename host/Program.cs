@@ -11,7 +11,8 @@ namespace Host
     /// --join PORT with --address ADDR (join a game there), --skin-lock on (the host locks the players' skins
     /// from the skin menu). In a game, frames keep real time (one frame step each).
     /// What the player does at a frame of the world: --fast-forward N (presses the game's fast-forward), --cheat N
-    /// (types a cheat into the console).
+    /// (types a cheat into the console), --hide-teammates N (presses the teammate list's key), --screen N (prints the
+    /// texts shown on the screen, one "screen@N: text" line each).
     /// </summary>
     public static class Program
     {
@@ -36,6 +37,8 @@ namespace Host
                     case "--skin-lock": skinLock = args[i + 1] == "on"; break;
                     case "--fast-forward": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FastForward)); break;
                     case "--cheat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Cheat)); break;
+                    case "--hide-teammates": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.HideTeammates)); break;
+                    case "--screen": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PrintScreen)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }

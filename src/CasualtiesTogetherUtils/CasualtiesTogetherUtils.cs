@@ -28,6 +28,13 @@ namespace CasualtiesTogetherUtils
         /// </summary>
         public static System.Collections.Generic.Dictionary<string, KeyCode> custom_binds = new System.Collections.Generic.Dictionary<string, KeyCode>();
 
+        /// <summary>Adds a bind; settings the game already read get its row at once.</summary>
+        public static void AddCustomBind(string name, KeyCode key)
+        {
+            custom_binds[name] = key;
+            if (Settings.settings != null) Postfix(ref Settings.settings);
+        }
+
         private static void Postfix(ref System.Collections.Generic.List<Setting> __result)
         {
             foreach (System.Collections.Generic.KeyValuePair<string, KeyCode> keybind in custom_binds)

@@ -5,8 +5,8 @@ using UnityEngine;
 namespace Together
 {
     /// <summary>
-    /// The status icons over one networked player's body. Each kind of icon gets its own sprite over the head
-    /// while its condition holds; the icons shown sit side by side, centred.
+    /// The status icons over one networked player's body. Each kind of icon has its own sprite over the head,
+    /// shown while its condition holds; the icons shown sit side by side, centred.
     /// </summary>
     internal class CharStatusVisuals : MonoBehaviour
     {
@@ -30,7 +30,7 @@ namespace Together
         public NetBody netbody;
 
         private readonly ICharacterStatusIcon[] icons = new ICharacterStatusIcon[Kinds.Length];
-        private readonly SpriteRenderer[] shown = new SpriteRenderer[Kinds.Length];
+        private readonly SpriteRenderer[] sprites = new SpriteRenderer[Kinds.Length];
 
         /// <summary>Gives another player's body its icons (when the body is built).</summary>
         internal static void Attach(NetBody nb)
@@ -41,40 +41,48 @@ namespace Together
             visuals.netbody = nb;
         }
 
-        private void Awake()
+        /// <summary>Each icon gets its sprite over the head, hidden until its condition holds.</summary>
+        private void Start()
         {
-            for (int i = 0; i < Kinds.Length; i++) icons[i] = Kinds[i]();
+            for (int i = 0; i < Kinds.Length; i++)
+            {
+                icons[i] = Kinds[i]();
+                var go = new GameObject("MP_StatusIcon_" + icons[i].GetType().Name.Substring("LanrorexMP_CharacterStatusIcon_".Length));
+                go.transform.SetParent(transform, false);
+                sprites[i] = go.AddComponent<SpriteRenderer>();
+                sprites[i].sortingOrder = 100;
+                icons[i].Create(this, sprites[i]);
+                go.SetActive(false);
+            }
         }
 
         private void LateUpdate()
         {
+            if (sprites[0] == null) return;
             bool on = Net.IsRunning && netbody != null && body != null && Multiplayer.rules.EnableStatusIcons;
             int count = 0;
             for (int i = 0; i < icons.Length; i++)
             {
-                if (shown[i] == null)
+                GameObject go = sprites[i].gameObject;
+                if (!go.activeSelf)
                 {
                     if (!on || !icons[i].AppearCondition()) continue;
-                    var go = new GameObject("MP_StatusIcon_" + icons[i].GetType().Name.Substring("LanrorexMP_CharacterStatusIcon_".Length));
-                    go.transform.SetParent(transform, false);
-                    shown[i] = go.AddComponent<SpriteRenderer>();
-                    shown[i].sortingOrder = 100;
-                    icons[i].Create(this, shown[i]);
+                    go.SetActive(true);
                 }
                 else if (!on || icons[i].DisappearCondition())
                 {
-                    Destroy(shown[i].gameObject);
-                    shown[i] = null;
+                    go.SetActive(false);
                     continue;
                 }
                 icons[i].Update();
                 count++;
             }
 
+            // The icons shown sit side by side, centred over the head.
             float x = -(count - 1) * Spacing * 0.5f;
-            foreach (SpriteRenderer spr in shown)
+            foreach (SpriteRenderer spr in sprites)
             {
-                if (spr == null) continue;
+                if (!spr.gameObject.activeSelf) continue;
                 spr.transform.position = body.transform.position + new Vector3(x, HeadHeight, 0f);
                 x += Spacing;
             }

@@ -28,7 +28,7 @@ namespace Together
         /// <summary>Registers the chat key with the game's key binds (T unless the player changed it).</summary>
         internal static void RegisterKeybind()
         {
-            Settings_DefaultSettings_Patch.custom_binds[ChatKeybind] = KeyCode.T;
+            Settings_DefaultSettings_Patch.AddCustomBind(ChatKeybind, KeyCode.T);
         }
 
         /// <summary>Shows the box for the configured time.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 
@@ -13,9 +14,14 @@ namespace Together
     {
         /// <summary>The locale key of the row's name, also the key it is saved under; null builds one from the field.</summary>
         public readonly string n;
+        /// <summary>
+        /// The values the fields started with, by setting key. Kept here rather than on the attribute, since
+        /// reflection gives a new attribute object on every lookup.
+        /// </summary>
+        private static readonly Dictionary<string, object> defaults = new Dictionary<string, object>();
+
         /// <summary>The field's value before any saved value was read.</summary>
-        public object default_value;
-        internal bool loaded;
+        public object default_value => n != null && defaults.TryGetValue(n, out object value) ? value : null;
 
         protected SettingDeclarerThingyBaseAttribute(string n)
         {
@@ -36,10 +42,10 @@ namespace Together
         /// <summary>Reads the field's saved value once, keeping the value it started with as the default.</summary>
         internal void Load(FieldInfo field)
         {
-            if (loaded) return;
-            loaded = true;
-            default_value = field.GetValue(null);
-            if (SettingsJsonThing.json.TryGet(Key(field), field.FieldType, out object saved))
+            string key = Key(field);
+            if (defaults.ContainsKey(key)) return;
+            defaults[key] = field.GetValue(null);
+            if (SettingsJsonThing.json.TryGet(key, field.FieldType, out object saved))
                 field.SetValue(null, Convert(field.FieldType, saved));
         }
 

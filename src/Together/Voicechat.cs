@@ -15,7 +15,7 @@ namespace Together
         /// <summary>Registers the push-to-talk key with the game's key binds (V unless the player changed it).</summary>
         internal static void RegisterKeybind()
         {
-            CasualtiesTogetherUtils.Settings_DefaultSettings_Patch.custom_binds[VoicechatKeybind] = KeyCode.V;
+            CasualtiesTogetherUtils.Settings_DefaultSettings_Patch.AddCustomBind(VoicechatKeybind, KeyCode.V);
         }
 
         /// <summary>The saved microphone's name, or "" for the system's default one.</summary>

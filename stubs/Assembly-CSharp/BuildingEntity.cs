@@ -9,4 +9,7 @@ public class BuildingEntity : MonoBehaviour
     public bool animal;
     /// <summary>Set while a swing already hit this building, so one swing hits it once.</summary>
     public bool cantHit;
+
+    /// <summary>The building's name as the game shows it.</summary>
+    public string fullName = "";
 }

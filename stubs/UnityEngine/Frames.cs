@@ -142,8 +142,22 @@ namespace UnityEngine
                 Phase(typeof(PlayerLoop.PreLateUpdate),
                     Sys(typeof(PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate), () => Send("LateUpdate"))),
                 Phase(typeof(PlayerLoop.PostLateUpdate),
-                    Sys(typeof(PlayerLoop.PostLateUpdate.PlayerUpdateCanvases), () => { Event.current = new Event { type = EventType.Repaint }; Send("OnGUI"); Event.current = null; }),
+                    Sys(typeof(PlayerLoop.PostLateUpdate.PlayerUpdateCanvases), SendGUIEvents),
                     Sys(typeof(PlayerLoop.PostLateUpdate.PlayerSendFrameComplete), () => { RunRoutines(r => r.endOfFrame); Input.EndFrame(); })));
+        }
+
+        /// <summary>OnGUI gets a ScrollWheel event while the wheel turns, then the frame's Repaint (mouse in GUI space, y down).</summary>
+        static void SendGUIEvents()
+        {
+            var mouse = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
+            if (Input.mouseScrollDelta != Vector2.zero)
+            {
+                Event.current = new Event { type = EventType.ScrollWheel, mousePosition = mouse, delta = new Vector2(Input.mouseScrollDelta.x, -Input.mouseScrollDelta.y) };
+                Send("OnGUI");
+            }
+            Event.current = new Event { type = EventType.Repaint, mousePosition = mouse };
+            Send("OnGUI");
+            Event.current = null;
         }
 
         static void RunTimers()

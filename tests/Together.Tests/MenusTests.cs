@@ -1,7 +1,14 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using Host;
+using System.Linq;
 using Newtonsoft.Json.Linq;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace Together.Tests
 {
@@ -23,6 +30,99 @@ namespace Together.Tests
 
             SkinSettings.Remember(1, "default");
             Assert.Equal(0, (int)SavedSettings()["setting_skins_milky"]);
+        }
+
+        /// <summary>Hosts a game in this process with teammates who joined (their players and bodies), runs the body, then leaves.</summary>
+        static void InHostedGame(int teammates, Action<List<ScavPlayer>> body)
+        {
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            Game.EnterWorld();
+            var mates = new List<ScavPlayer>();
+            var bodies = new List<NetBody>();
+            try
+            {
+                for (int i = 1; i <= teammates; i++)
+                {
+                    var plr = new GameObject("Mate" + i).AddComponent<ScavPlayer>();
+                    plr.playerId = (knetid)(100 + i);
+                    plr.ApplyNameAndColor("Mate" + i, new Color24(0, 255, 0));
+                    bodies.Add(NetBody.CreateNewPlayerCharacter(plr, null));
+                    mates.Add(plr);
+                }
+                body(mates);
+            }
+            finally
+            {
+                Net.ShutdownReset();
+                foreach (NetBody nb in bodies) Object.Destroy(nb.body.gameObject);
+                foreach (ScavPlayer plr in mates) Object.Destroy(plr.gameObject);
+            }
+        }
+
+        [Fact]
+        public void TeammateListShowsTeammatesVitalsAndLastLinePagesAndCollapses()
+        {
+            InHostedGame(5, mates =>
+            {
+                mates[0].body.talker = mates[0].body.gameObject.AddComponent<Talker>();
+                mates[0].body.talker.currentString = "anyone got bandages";
+                Frames.Run(200);
+                IReadOnlyList<string> shown = GUI.Shown;
+                foreach (string text in new[] { "1/2", "Mate1", "Mate4", "Blood: 5L/5L", "Consciousness: 100%", "Mood: 0%", "anyone got bandages" })
+                    Assert.Contains(text, shown);
+                Assert.DoesNotContain("Mate5", shown);
+
+                // The wheel over the list turns to the second page.
+                Input.mousePosition = new Vector3(1700f, 580f);
+                Input.mouseScrollDelta = new Vector2(0f, -1f);
+                Frames.Step();
+                Input.mouseScrollDelta = Vector2.zero;
+                Frames.Step();
+                Assert.Contains("2/2", GUI.Shown);
+                Assert.Contains("Mate5", GUI.Shown);
+
+                // Its key hides it, and the choice is kept for the next game.
+                Input.Press(KeyCode.LeftAlt);
+                Input.Release(KeyCode.LeftAlt);
+                Frames.Step();
+                Frames.Step();
+                Assert.DoesNotContain(GUI.Shown, t => t.StartsWith("Blood:"));
+                Assert.Equal(1, PlayerPrefs.GetInt("Together_TeammateListCollapsed", 0));
+                Input.Press(KeyCode.LeftAlt);
+                Input.Release(KeyCode.LeftAlt);
+                Frames.Step();
+                Frames.Step();
+                Assert.Contains("Mate5", GUI.Shown);
+            });
+        }
+
+        [Fact]
+        public void StatusIconsShowOverAPlayerInTheirInventoryOrChat()
+        {
+            InHostedGame(1, mates =>
+            {
+                ScavPlayer bob = mates[0];
+                Transform Icon(string kind) { Transform t = bob.body.transform.Find("MP_StatusIcon_" + kind); return t != null && t.gameObject.activeSelf ? t : null; }
+                bob.body.totalEncumberance = 30f;
+                bob.body.maxEncumberance = 40f;
+                bob.IsInInventory = true;
+                Frames.Step();
+                Assert.Same(CoopModAssets.inventory[4], Icon("Inventory").GetComponent<SpriteRenderer>().sprite);
+
+                bob.IsChatFocused = true;
+                Frames.Step();
+                Assert.NotNull(Icon("Textchat"));
+                Assert.NotEqual(Icon("Textchat").position, Icon("Inventory").position);
+
+                bob.IsInInventory = false;
+                Frames.Step();
+                Assert.Null(Icon("Inventory"));
+
+                Multiplayer.rules.EnableStatusIcons = false;
+                Frames.Step();
+                Multiplayer.rules.EnableStatusIcons = true;
+                Assert.Null(Icon("Textchat"));
+            });
         }
     }
 }
