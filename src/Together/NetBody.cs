@@ -212,6 +212,11 @@ public class NetBody : MonoBehaviour
         Destroy(nb.body.gameObject);
     }
 
+    /// <summary>The recipes (by index) this body's player has crafted before.</summary>
+    public readonly List<int> RecipesHasCrafterBefore = new List<int>();
+
+    /// <summary>Forgets every recipe crafted before.</summary>
+    public void ResetMind() => RecipesHasCrafterBefore.Clear();
     /// <summary>The colour the body's name is shown in: its player's colour, white for others.</summary>
     public Color color => plr != null ? (Color)plr.playerColor : Color.white;
 }

@@ -2,9 +2,6 @@ using CasualtiesTogetherUtils;
 using HarmonyLib;
 using DraraVan;
 using LiteEntitySystem;
-using LiteEntitySystem.Extensions;
-using MoreDev9;
-using RootMotion.Dynamics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -1510,7 +1507,7 @@ namespace Together
                 _poseToAng = targetAng;
                 // Host ticks elapsed since the previous move: the host writes poses
                 // every tick, so the displacement was about that long in transit.
-                int gap = Utils.SequenceDiff(Net.ServerTick, _poseTick);
+                int gap = LiteEntitySystem.Utils.SequenceDiff(Net.ServerTick, _poseTick);
                 if (gap < 1)
                 {
                     gap = 1;
@@ -2480,7 +2477,7 @@ namespace Together
                 backlog = MaxIgnoreLead;
             }
             ushort tipE = (ushort)(Net.ServerTick + backlog);
-            if (Utils.SequenceDiff(tipE, lastUpdateTick) > 0)
+            if (LiteEntitySystem.Utils.SequenceDiff(tipE, lastUpdateTick) > 0)
             {
                 lastUpdateTick = tipE;
             }
@@ -2516,7 +2513,7 @@ namespace Together
             // * 30 = 12 ticks. The horizon only moves later, so an earlier tip leaves a longer
             // window in place.
             ushort tip = (ushort)(Net.ServerTick + ticks_to_ignore_update);
-            if (Utils.SequenceDiff(tip, lastUpdateTick) > 0)
+            if (LiteEntitySystem.Utils.SequenceDiff(tip, lastUpdateTick) > 0)
             {
                 lastUpdateTick = tip;
             }
@@ -2539,7 +2536,7 @@ namespace Together
             // current server tick. CheckIgnore and OnConstructed park it at ServerTick - 1, a diff
             // of -1, so the object is not ignored. Once the server tick passes the horizon the
             // diff turns negative and updates apply again.
-            int diff = Utils.SequenceDiff(lastUpdateTick, Net.ServerTick);
+            int diff = LiteEntitySystem.Utils.SequenceDiff(lastUpdateTick, Net.ServerTick);
             // Signed horizon so tick wrap never reads a small diff as ignored forever.
             return diff >= 0 && diff <= MaxIgnoreLead;
         }

@@ -30,5 +30,7 @@ namespace UnityEngine
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) =>
             currentState == null ? new AnimatorClipInfo[0] : new[] { new AnimatorClipInfo { clip = new AnimationClip { name = currentState }, weight = 1f } };
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { speed = speed };
+        public float normalizedTime;
+        public void Play(string stateName, int layer, float normalizedTime) { currentState = stateName; this.normalizedTime = normalizedTime; }
     }
 }
