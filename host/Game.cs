@@ -50,6 +50,7 @@ namespace Host
             var bodyObject = new GameObject("Body");
             Body body = bodyObject.AddComponent<Body>();
             var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
+            cameraObject.transform.position = new Vector3(0f, 0f, -10f);
             cameraObject.AddComponent<Camera>();
             PlayerCamera camera = cameraObject.AddComponent<PlayerCamera>();
             camera.body = body;

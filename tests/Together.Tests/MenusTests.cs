@@ -64,6 +64,8 @@ namespace Together.Tests
         {
             InHostedGame(5, mates =>
             {
+                // Far off screen, so the names shown are the list's, not the name tags over the bodies.
+                foreach (ScavPlayer mate in mates) mate.body.transform.position = new Vector3(5000f, 0f, 0f);
                 mates[0].body.talker = mates[0].body.gameObject.AddComponent<Talker>();
                 mates[0].body.talker.currentString = "anyone got bandages";
                 Frames.Run(200);
@@ -122,6 +124,32 @@ namespace Together.Tests
                 Frames.Step();
                 Multiplayer.rules.EnableStatusIcons = true;
                 Assert.Null(Icon("Textchat"));
+            });
+        }
+
+        [Fact]
+        public void NamesShowOverOtherPlayersOnScreen()
+        {
+            InHostedGame(1, mates =>
+            {
+                // With the teammate list hidden, only the name tag shows the name.
+                Input.Press(KeyCode.LeftAlt);
+                Input.Release(KeyCode.LeftAlt);
+                Frames.Run(2);
+                try
+                {
+                    Assert.DoesNotContain(GUI.Shown, t => t.StartsWith("Blood:"));
+                    Assert.Contains("Mate1", GUI.Shown);
+                    mates[0].body.transform.position = new Vector3(5000f, 0f, 0f);
+                    Frames.Step();
+                    Assert.DoesNotContain("Mate1", GUI.Shown);
+                }
+                finally
+                {
+                    Input.Press(KeyCode.LeftAlt);
+                    Input.Release(KeyCode.LeftAlt);
+                    Frames.Step();
+                }
             });
         }
     }
