@@ -8,10 +8,10 @@ namespace Together
     /// <summary>
     /// Items in the session: where an item sits (ground, bag, hand slot, worn), the host's rules for who may
     /// take or reach it, forced moves that skip the game's checks when the host's word is applied, and the
-    /// cosmetics and favourite mark a client changes. The plugin adds one to its object; FixedUpdate runs the
-    /// host's registration of new objects and the world's periodic work.
+    /// cosmetics and favourite mark a client changes. One runs for the whole game (a singleton); FixedUpdate
+    /// runs the host's registration of new objects, the item and craft commits and the checkpoints.
     /// </summary>
-    public class ItemSync : MonoBehaviour
+    public class ItemSync : CasualtiesTogetherSingleton
     {
         /// <summary>Where an item sits, as the SyncInfo container link encodes it (data1: 0 ground, 1 bag, 100 worn, 200+slot).</summary>
         public class ItemsContainerInfo
@@ -388,11 +388,15 @@ namespace Together
         /// </summary>
         void FixedUpdate()
         {
-            if (!Net.IsRunning) return;
+            MoveCommit.Tick();
+            CraftCommit.Tick();
+            if (!Net.IsRunning) { restoreChecked.Clear(); return; }
             if (Net.IsServer)
             {
                 NetObjectRegistry.Server_RegisterNewObjects();
+                LayerBuildingStream.HostRegister();
                 WorldGeneration_SetBlock_MultiplayerPatch.FlushChangedBlocks();
+                RestoreJoinedBodies();
                 PlayerCheckpoint.Tick();
             }
             if (ItemContainerChanged.Count > 0)
@@ -400,6 +404,40 @@ namespace Together
                 foreach (SyncInfo si in new List<SyncInfo>(ItemContainerChanged))
                     if (si == null || si.IsDestroyed) ItemContainerChanged.Remove(si);
             }
+        }
+    
+        /// <summary>Players whose body the host has already looked at for a checkpoint (by id).</summary>
+        static readonly HashSet<knetid> restoreChecked = new HashSet<knetid>();
+
+        /// <summary>
+        /// The first time the host sees a remote player's body, a checkpoint it keeps for that player (a player
+        /// joining again) is loaded into the body.
+        /// </summary>
+        static void RestoreJoinedBodies()
+        {
+            foreach (ScavPlayer plr in ScavPlayer.AllPlayers)
+            {
+                if (plr == null || plr.IsLocal || plr.body == null || !restoreChecked.Add(plr.playerId)) continue;
+                if (PlayerCheckpoint.HasPlayerFile(plr) && PlayerCheckpoint.TryLoadBodyOnly(plr))
+                {
+                    PlayerCheckpoint.ReclaimGear(plr.playerId);
+                    log.l($"Restored {plr} from the checkpoint");
+                }
+            }
+        }
+
+        /// <summary>A player who leaves is forgotten by the commits; their checkpoint stays for their return.</summary>
+        [CTPostInit]
+        static void HookPlayers()
+        {
+            ScavPlayer.OnPlayerLeft += plr =>
+            {
+                if (plr == null) return;
+                MoveCommit.Forget(plr.playerId);
+                CraftCommit.Forget(plr.playerId);
+                PlayerCheckpoint.ForgetGear(plr.playerId);
+                restoreChecked.Remove(plr.playerId);
+            };
         }
     }
 }

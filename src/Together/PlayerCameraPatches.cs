@@ -11,8 +11,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
 using static PlayerCamera;
-using static Together.NetDataWriterExtensions;
-using static Together.RoadToHarmony;
 using Object = UnityEngine.Object;
 using Util = CasualtiesTogetherUtils.Util;
 

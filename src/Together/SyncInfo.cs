@@ -10,8 +10,6 @@ using System.Text.RegularExpressions;
 using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.Tilemaps;
-using static Together.DebugVisuals;
-using static Together.GravityBagOnBreak_NotLocalPatch;
 using static Together.ItemSync;
 using static Together.NetObjectRegistry;
 using static UnityEngine.UI.Image;

@@ -12,7 +12,7 @@ namespace Together
     /// applies the block changes SetBlock sends. A chunk is its coordinates and 32x32 values, row by row; the
     /// optimiser's replacement sends the same values deflated (told apart by their length).
     /// </summary>
-    public class WorldChunkSync : MonoBehaviour
+    public class WorldChunkSync : CasualtiesTogetherSingleton
     {
         public static WorldChunkSync singleton;
         /// <summary>Off: no block changes or chunks are sent.</summary>
@@ -123,7 +123,7 @@ namespace Together
             return data.Length == rawSize ? data : FixUtilCompressDeflate.Inflate(data, rawSize);
         }
 
-        [ClientReceiver(NetmsgId.CLIENT_WorldTilemapChunk, writeSenderId: false)]
+        [ClientReceiver(NetmsgId.CLIENT_WorldTilemapChunk, needsToBeRegistered: false)]
         static void Client_WorldTilemapChunk(knetid _, NetDataReader reader)
         {
             byte cx = reader.GetByte(), cy = reader.GetByte();
@@ -141,7 +141,7 @@ namespace Together
             ChunksReceived++;
         }
 
-        [ClientReceiver(NetmsgId.CLIENT_WorldFluidTilemapChunk, writeSenderId: false)]
+        [ClientReceiver(NetmsgId.CLIENT_WorldFluidTilemapChunk, needsToBeRegistered: false)]
         static void Client_WorldFluidTilemapChunk(knetid _, NetDataReader reader)
         {
             byte cx = reader.GetByte(), cy = reader.GetByte();
@@ -155,7 +155,7 @@ namespace Together
         }
 
         /// <summary>The host's block changes: each a position and the new block.</summary>
-        [ClientReceiver(NetmsgId.SetBlock, writeSenderId: false)]
+        [ClientReceiver(NetmsgId.SetBlock, needsToBeRegistered: false)]
         static void Client_SetBlock(knetid _, NetDataReader reader)
         {
             WorldGeneration world = WorldGeneration.world;
@@ -165,6 +165,18 @@ namespace Together
                 reader.Get(out WorldGeneration_SetBlock_MultiplayerPatch.ChangedBlockInfo change);
                 world.SetBlock(new Vector2Int(change.pos.x, change.pos.y), change.block);
             }
+        }
+
+        /// <summary>The host's damage to a block (not yet broken), shown on the client.</summary>
+        [ClientReceiver(NetmsgId.PlayerDamageBlockRelay, needsToBeRegistered: false)]
+        static void Client_PlayerDamageBlockRelay(knetid _, NetDataReader reader)
+        {
+            reader.GetUShort();
+            reader.Get(out Vector2 pos);
+            float damage = reader.GetFloat();
+            WorldGeneration world = WorldGeneration.world;
+            if (world == null) return;
+            world.GetBlockDamage(Vector2Int.RoundToInt(pos)).damage = damage;
         }
 
         /// <summary>Chunks this client has received (a count for the log and tests).</summary>

@@ -6,7 +6,22 @@ public class PlayerCamera : MonoBehaviour
     public static PlayerCamera main;
     public Body body;
 
-    protected virtual void Awake() { main = this; }
+    protected virtual void Awake()
+    {
+        main = this;
+        // The camera's panels are part of the game's scene: closed until opened.
+        if (craftingPanel == null) craftingPanel = Panel("CraftingPanel");
+        if (woundView == null) woundView = Panel("WoundView");
+        if (itemCustomizer == null) itemCustomizer = Panel("ItemCustomizer");
+    }
+
+    GameObject Panel(string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(transform);
+        go.SetActive(false);
+        return go;
+    }
 
     public enum SpeedType { NORMAL, FAST, SUPERFAST, CUTSCENE }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
