@@ -477,6 +477,10 @@ public class Limb : MonoBehaviour
     public void MendBone() { broken = false; }
 
     public float dislocationTimer, infectionAmount;
+
+    /// <summary>The physics engine's message when the limb hits something.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnCollisionEnter2D(Collision2D col) { }
 }
 
 /// <summary>The panting and barking of a body.</summary>

@@ -29,6 +29,10 @@ public class BuildingEntity : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckSeating() { }
+
+    /// <summary>What a destroyed building may drop (each by chance), always drops, and how many rolls are sure to drop.</summary>
+    public ItemDrop[] itemsDropOnDestroy, alwaysDrop;
+    public int guaranteedDropAmount;
 }
 
 public class SpikeStabberScript : MonoBehaviour
@@ -89,4 +93,12 @@ public class DrillPod : MonoBehaviour
     private void Update() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnUse(Body user) { if (broken) { broken = false; working = true; } }
+}
+
+/// <summary>An item a building drops, with its chance.</summary>
+[System.Serializable]
+public class ItemDrop
+{
+    public string id = "";
+    public float chance = 1f;
 }

@@ -31,6 +31,10 @@ public class ConsoleScript : MonoBehaviour
 
     /// <summary>True while the console is open.</summary>
     public bool active;
+
+    /// <summary>The noclip cheat: the body floats where noClipPos says, through walls.</summary>
+    public bool noClip;
+    public Vector2 noClipPos;
 }
 
 /// <summary>The console's commands.</summary>

@@ -76,6 +76,19 @@ public class Item : MonoBehaviour
     /// <summary>Fills the item and liquid tables (the game does it once at start).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void SetupItems() { }
+
+    /// <summary>Whether the tile layer of the item's chunk is shown (the item's sprite follows it).</summary>
+    public bool inShownChunk;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        HandleDecay();
+        WorldGeneration world = WorldGeneration.world;
+        if (world == null) return;
+        UnityEngine.Tilemaps.TilemapRenderer chunk = world.GetClosestChunkRenderer(world.WorldToBlockPos(transform.position));
+        inShownChunk = chunk != null && chunk.enabled;
+    }
 }
 
 /// <summary>An item just dropped in the world: it floats and glows until picked or timed out; forceOn keeps it shown as new.</summary>
@@ -214,4 +227,20 @@ public class PlushScript : MonoBehaviour
 public class Wearable : MonoBehaviour
 {
     public void ClearSprites() { }
+}
+
+/// <summary>A torch, lamp or glowstick: its light goes out while it is stowed in a container.</summary>
+public class LightItem : MonoBehaviour
+{
+    public UnityEngine.Rendering.Universal.Light2D light;
+    public bool inContainer;
+    /// <summary>Whether the light is switched on.</summary>
+    public bool shouldEnable = true;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        inContainer = transform.parent != null && transform.parent.GetComponent<Container>() != null;
+        if (light != null) light.enabled = shouldEnable && !inContainer;
+    }
 }

@@ -77,6 +77,7 @@ public class PlayerCamera : MonoBehaviour
     public GameObject containerMenu, depthMeter;
     public void OpenCraftScreen() { if (craftingPanel != null) craftingPanel.SetActive(!craftingPanel.activeSelf); }
     public void ToggleTradeMenu() { if (tradeMenu != null) tradeMenu.SetActive(!tradeMenu.activeSelf); }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void CloseContainer() { currentContainer = null; if (containerMenu != null) containerMenu.SetActive(false); }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ToggleWoundView(bool open) { if (woundView != null) woundView.SetActive(open); }
@@ -134,4 +135,16 @@ public class PlayerCamera : MonoBehaviour
     void LateUpdate() { HandleDeathScreen(); }
 
     public System.Collections.IEnumerator CommenceBlinding() { yield return new WaitForSeconds(1f); }
+
+    /// <summary>Opens a container's menu with its contents.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OpenContainer(Container cont)
+    {
+        currentContainer = cont;
+        if (containerMenu != null) containerMenu.SetActive(true);
+        RepopulateContainer();
+    }
+
+    /// <summary>Redraws the open container's menu from its contents.</summary>
+    public void RepopulateContainer() { }
 }

@@ -177,7 +177,7 @@ public class WorldGeneration : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void GenerateEntityAtPos(Vector2 pos, GameObject basObj) { }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void UpdateWorld() { }
+    public void UpdateWorld() { }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void PlaceLiquids(float perChunk, byte type, int maxFill) { }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -197,6 +197,48 @@ public class WorldGeneration : MonoBehaviour
             for (int y = -radius; y <= radius; y++)
                 if (x * x + y * y <= radius * radius) SetBlock(new Vector2Int(center.x + x, center.y + y), block);
     }
+
+    /// <summary>The camera whose view decides which chunks are shown.</summary>
+    public Camera mainCam => Camera.main;
+    public TMPro.TextMeshProUGUI loadingText;
+    readonly System.Collections.Generic.Dictionary<Vector2Int, UnityEngine.Tilemaps.TilemapRenderer> chunkRenderers = new System.Collections.Generic.Dictionary<Vector2Int, UnityEngine.Tilemaps.TilemapRenderer>();
+
+    /// <summary>The tile layer of the chunk holding the block: shown while the main camera sees the chunk.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public UnityEngine.Tilemaps.TilemapRenderer GetClosestChunkRenderer(Vector2Int block)
+    {
+        Vector2Int chunk = BlockToChunkPos(block);
+        if (!chunkRenderers.TryGetValue(chunk, out UnityEngine.Tilemaps.TilemapRenderer tiles) || tiles == null)
+        {
+            var layer = new GameObject("Chunk " + chunk.x + "," + chunk.y);
+            layer.transform.SetParent(transform);
+            chunkRenderers[chunk] = tiles = layer.AddComponent<UnityEngine.Tilemaps.TilemapRenderer>();
+            tiles.enabled = InView(chunk);
+        }
+        return tiles;
+    }
+
+    /// <summary>Shows the tile layers of the chunks the main camera sees (its own and the eight around it), hides the rest.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void UpdateChunkVisibility()
+    {
+        foreach (var pair in chunkRenderers)
+            if (pair.Value != null) pair.Value.enabled = InView(pair.Key);
+    }
+
+    bool InView(Vector2Int chunk)
+    {
+        if (mainCam == null) return false;
+        Vector2Int seen = BlockToChunkPos(WorldToBlockPos(mainCam.transform.position));
+        return Mathf.Abs(chunk.x - seen.x) <= 1 && Mathf.Abs(chunk.y - seen.y) <= 1;
+    }
+
+    /// <summary>Redraws one chunk's tiles.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void UpdateChunk(Vector2Int chunk) { }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public System.Collections.IEnumerator WorldGenerateTerrain() { yield break; }
 }
 
 /// <summary>What a block kind is.</summary>

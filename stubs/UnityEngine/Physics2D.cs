@@ -68,6 +68,7 @@ namespace UnityEngine
         public Vector2 velocity { get; set; }
         public float angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
+        public float drag { get; set; }
         public Vector2 position { get => transform.position; set => transform.position = value; }
         public RigidbodyInterpolation2D interpolation { get; set; }
         public bool IsSleeping() => false;
@@ -94,6 +95,14 @@ namespace UnityEngine
         public Collider2D collider { get; set; }
         public Transform transform => collider != null ? collider.transform : null;
         public Vector2 point { get; set; }
+    }
+
+    /// <summary>A contact the physics engine reports to OnCollisionEnter2D.</summary>
+    public class Collision2D
+    {
+        public Collider2D collider;
+        public Vector2 relativeVelocity;
+        public int contactCount;
     }
 
     /// <summary>A 2D collider: the box of its GameObject, one unit around its position scaled by the transform.</summary>
