@@ -136,6 +136,7 @@ namespace UnityEngine
         public Vector2 velocity { get; set; }
         public float angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
+        public float drag { get; set; }
         public Vector2 position { get => transform.position; set => transform.position = value; }
         public RigidbodyInterpolation2D interpolation { get; set; }
         /// <summary>No shapes are simulated: a cast hits nothing.</summary>
