@@ -235,10 +235,13 @@ namespace Steamworks
 
         static void Connected(Conn c)
         {
-            byte[][] send;
-            lock (c) { send = c.waiting.ToArray(); c.waiting.Clear(); }
-            foreach (byte[] m in send) c.Send(Data, m);
-            c.SetState(ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connected);
+            // What waited goes first, and under the lock, so no message sent meanwhile is left waiting.
+            lock (c)
+            {
+                foreach (byte[] m in c.waiting) c.Send(Data, m);
+                c.waiting.Clear();
+                c.SetState(ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connected);
+            }
         }
 
         internal static EResult AcceptConnection(uint h)
