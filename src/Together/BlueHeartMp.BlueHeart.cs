@@ -11,6 +11,8 @@ using LiteNetLib.Utils;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
+using CasualtiesTogether;
+
 /// <summary>Host simulates the heart and pulse box; clients only render locally.</summary>
 [HarmonyPatch(typeof(BlueHeart))]
 static class BlueHeart_MultiplayerPatch {

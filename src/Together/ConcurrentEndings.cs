@@ -3,6 +3,7 @@ using HarmonyLib;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using UnityEngine;
+using CasualtiesTogetherUtils;
 
 namespace Together
 {

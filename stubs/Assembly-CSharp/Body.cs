@@ -108,6 +108,7 @@ public class Body : MonoBehaviour
     void Awake()
     {
         if (limbs == null || limbs.Length == 0) limbs = CharacterParts.Build(gameObject, charType);
+        if (talker == null) { talker = gameObject.AddComponent<Talker>(); talker.body = this; }
     }
 
     /// <summary>Turns the body round.</summary>
