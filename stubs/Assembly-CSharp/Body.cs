@@ -56,11 +56,11 @@ public class Skills
 public class Body : MonoBehaviour
 {
     public Skills skills = new Skills();
-    /// <summary>The hand and belt slots; each holds one item or nothing.</summary>
-    public Slot[] slots = new Slot[0];
+    /// <summary>The hand and belt slots; each holds one item (a child of the slot) or nothing.</summary>
+    public InventorySlot[] slots = new InventorySlot[0];
     public List<Item> wearables = new List<Item>();
 
-    public Item GetItem(int slot) => slot >= 0 && slot < slots.Length && slots[slot] != null ? slots[slot].item : null;
+    public Item GetItem(int slot) => slot >= 0 && slot < slots.Length && slots[slot] != null ? slots[slot].GetItem() : null;
     public IEnumerable<Item> GetAllWearables() => wearables.Where(w => w != null);
 
     public Talker talker;
@@ -103,12 +103,6 @@ public class Body : MonoBehaviour
             CharacterParts.Build(prefab, i);
             Resources.Register("Special/Characters/" + prefabs[i], prefab);
         }
-    }
-
-    void Awake()
-    {
-        if (limbs == null || limbs.Length == 0) limbs = CharacterParts.Build(gameObject, charType);
-        if (talker == null) { talker = gameObject.AddComponent<Talker>(); talker.body = this; }
     }
 
     /// <summary>Turns the body round.</summary>
@@ -239,15 +233,129 @@ public class Body : MonoBehaviour
             if (slots[i] != null && slots[i].canPickUp && slots[i].item == null) return i;
         return null;
     }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void UseItemInHand() { }
 
-    /// <summary>Puts an item into a hand.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PickUpItem(Item item, int slot)
+    /// <summary>The slot of the hand in use.</summary>
+    public int handSlot;
+
+    /// <summary>The limbs of the species and two hands, each a child slot, when the body has none yet.</summary>
+    void Awake()
     {
-        if (item == null || slot < 0 || slot >= slots.Length || slots[slot] == null) return;
-        slots[slot].item = item;
-        item.transform.SetParent(slots[slot].transform);
+        if (limbs == null || limbs.Length == 0) limbs = CharacterParts.Build(gameObject, charType);
+        if (talker == null) { talker = gameObject.AddComponent<Talker>(); talker.body = this; }
+        if (slots.Length > 0) return;
+        slots = new InventorySlot[2];
+        for (int i = 0; i < 2; i++)
+        {
+            var go = new GameObject(i == 0 ? "HandR" : "HandL");
+            go.transform.SetParent(transform);
+            InventorySlot s = go.AddComponent<InventorySlot>();
+            s.body = this; s.slot = i; s.isHand = true;
+            slots[i] = s;
+        }
     }
+
+
+    public bool DoPickupCheck(Item item, bool silent) => item != null && alive && conscious;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PickUpItem(Item item, int slot, bool force = false)
+    {
+        if (item == null || slot < 0 || slot >= slots.Length || HoldingItem(slot)) return;
+        if (item.container != null) item.container.UnloadItem(item);
+        if (wearables.Remove(item)) item.limb = null;
+        foreach (InventorySlot s in slots) if (s != null && s.GetItem() == item) item.transform.SetParent(null);
+        item.gameObject.SetActive(true);
+        item.transform.SetParent(slots[slot].transform);
+        item.transform.localPosition = Vector3.zero;
+        if (item.rb != null) item.rb.simulated = false;
+    }
+
+    /// <summary>Takes the item in the first free hand, else into the first worn bag with room.</summary>
+    public void AutoPickUpItem(Item item)
+    {
+        for (int i = 0; i < slots.Length; i++)
+            if (!HoldingItem(i)) { PickUpItem(item, i, true); return; }
+        foreach (Item w in GetAllWearables())
+            if (w.TryGetComponent(out Container bag)) { bag.LoadItem(item); return; }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropItem(int slot) => DropItem(GetItem(slot));
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropItem(Item item)
+    {
+        if (item == null || !HoldingItem(item)) return;
+        item.transform.SetParent(null);
+        item.transform.position = transform.position;
+        if (item.rb != null) item.rb.simulated = true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ThrowItem(float force)
+    {
+        Item item = GetItem(handSlot);
+        if (item == null) return;
+        DropItem(item);
+        if (item.rb != null) item.rb.velocity = new Vector2(isRight ? force : -force, force * 0.5f);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SwitchHands()
+    {
+        if (slots.Length < 2) return;
+        Item a = GetItem(0), b = GetItem(1);
+        if (a != null) a.transform.SetParent(slots[1].transform);
+        if (b != null) b.transform.SetParent(slots[0].transform);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void WearWearable(Item item)
+    {
+        if (item == null || item.Stats == null || !item.Stats.wearable) return;
+        if (item.container != null) item.container.UnloadItem(item);
+        Item old = GetWearableBySlotID(item.Stats.wearSlotId);
+        if (old != null && old != item) DropWearable(old);
+        foreach (InventorySlot s in slots) if (s != null && s.GetItem() == item) item.transform.SetParent(null);
+        if (!wearables.Contains(item)) wearables.Add(item);
+        item.limb = LimbByName(item.Stats.desiredWearLimb);
+        item.transform.SetParent(item.limb != null ? item.limb.transform : transform);
+        item.transform.localPosition = Vector3.zero;
+        if (item.rb != null) item.rb.simulated = false;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropWearable(Item item)
+    {
+        if (item == null || !wearables.Remove(item)) return;
+        item.limb = null;
+        item.transform.SetParent(null);
+        item.transform.position = transform.position;
+        if (item.rb != null) item.rb.simulated = true;
+    }
+
+    public Item GetWearable(string id) => wearables.FirstOrDefault(w => w != null && w.id == id);
+    public Item GetWearableBySlotID(int slotId) => wearables.FirstOrDefault(w => w != null && w.Stats != null && w.Stats.wearSlotId == slotId);
+
+    /// <summary>The held and worn items and, under them, everything in their bags.</summary>
+    public List<Item> GetAllItemsThorough()
+    {
+        var all = new List<Item>();
+        foreach (Item i in GetSurfaceInventoryItems().Concat(GetAllWearables())) AddWithContents(i, all);
+        return all;
+    }
+
+    static void AddWithContents(Item item, List<Item> into)
+    {
+        if (item == null || into.Contains(item)) return;
+        into.Add(item);
+        if (item.TryGetComponent(out Container bag)) foreach (Item i in bag.items) AddWithContents(i, into);
+    }
+
+    /// <summary>The items in the hand and belt slots.</summary>
+    public List<Item> GetSurfaceInventoryItems() => slots.Where(s => s != null).Select(s => s.GetItem()).Where(i => i != null).ToList();
 
     // Vitals the mod's HUD reads (blood in the game's units: 100 is a full body).
     public float bloodVolume = 100f, bloodScale = 1f, totalBleedSpeed, bloodOxygen = 100f;
@@ -294,13 +402,31 @@ public class Climbable : MonoBehaviour
 {
 }
 
-/// <summary>A hand or belt slot of a body.</summary>
-public class Slot : MonoBehaviour
+/// <summary>A hand or belt slot of a body: the held item is the slot's child.</summary>
+public class InventorySlot : MonoBehaviour
 {
     public bool canPickUp = true;
     public Limb limb;
-    /// <summary>The item the slot holds, or null.</summary>
-    public Item item;
+    public Body body;
+    public int slot;
+    public bool isHand;
+    public bool dropWhenUnconscious;
+    public int spriteSortOrder;
+
+    public Item GetItem() => transform.childCount > 0 ? transform.GetChild(0).GetComponent<Item>() : null;
+
+    /// <summary>The item the slot holds, or null; setting it seats the item or lets the held one go.</summary>
+    public Item item
+    {
+        get => GetItem();
+        set
+        {
+            Item held = GetItem();
+            if (held == value) return;
+            if (held != null) held.transform.SetParent(null);
+            if (value != null) value.transform.SetParent(transform);
+        }
+    }
 }
 
 /// <summary>One limb of a body.</summary>
@@ -362,6 +488,9 @@ public class PantSound : MonoBehaviour
     public void Bark() { barks++; }
 }
 
+
+/// <summary>The skills a body gains experience in.</summary>
+public enum SkillNames { Strength, Resilience, Intelligence, Scavenger }
 /// <summary>Painkillers taken by a body: they dull its pain while they last.</summary>
 public class Painkillers : MonoBehaviour
 {

@@ -1,4 +1,6 @@
-// Stand-in for the game's own classes (Assembly-CSharp): a building, a block-sized thing placed in the world.
+// Stand-in for the game's own classes (Assembly-CSharp): a building (a placed object with health) and the
+// traps, machines and creatures that sit on one.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class BuildingEntity : MonoBehaviour
@@ -9,4 +11,85 @@ public class BuildingEntity : MonoBehaviour
     public bool animal;
     /// <summary>Set while a swing already hit this building, so one swing hits it once.</summary>
     public bool cantHit;
+
+    /// <summary>The building's name as the game shows it.</summary>
+    public string fullName = "";
+    public bool ignoreBodyOptimize;
+    public bool backgroundified;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { CheckDamage(); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CheckDamage()
+    {
+        if (health <= 0f) Destroy(gameObject);
+    }
+
+    /// <summary>Puts the building behind the world: it no longer collides.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Backgroundify() { backgroundified = true; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CheckSeating() { }
+}
+
+public class SpikeStabberScript : MonoBehaviour
+{
+    public bool activated;
+    public void Stab() { activated = true; }
+}
+public class PistonScript : MonoBehaviour
+{
+    private bool up;
+}
+public class LaserDroneScript : MonoBehaviour
+{
+    public bool open;
+}
+public class JumpPadScript : MonoBehaviour
+{
+    public float cooldown;
+}
+public class GunmineScript : MonoBehaviour
+{
+    public float cooldown;
+}
+public class GrabberPlant : MonoBehaviour
+{
+    /// <summary>The tip that reaches for bodies.</summary>
+    public Transform tip;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
+}
+public class FanTrap : MonoBehaviour { }
+public class ColdPuffScript : MonoBehaviour
+{
+    private bool blown;
+}
+public class CoilScript : MonoBehaviour
+{
+    public float cooldown;
+}
+public class BearTrap : MonoBehaviour
+{
+    public bool activated;
+}
+public class SoundCannon : MonoBehaviour { }
+public class DamagingCrate : MonoBehaviour { }
+public class CeilingTurret : MonoBehaviour { }
+public class BloodSuckerScript : MonoBehaviour { }
+public class GeyserScript : MonoBehaviour
+{
+    public byte liquidType;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start() { }
+}
+public class DrillPod : MonoBehaviour
+{
+    public bool working, broken;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnUse(Body user) { if (broken) { broken = false; working = true; } }
 }

@@ -43,4 +43,7 @@ public static class Con
         if (!cheatsEnabled && ConsoleScript.instance != null) ConsoleScript.instance.LogToConsole("Cheats are disabled.");
     }
     public static bool IsConsoleOpen() => false;
+
+    public static bool noclip;
+    public static void UnNoclip() { noclip = false; }
 }

@@ -5,6 +5,7 @@ public class CorpseScript : MonoBehaviour
 {
     public string[] categories;
     public bool animalCorpse;
+    public Sprite[] startSprites = new Sprite[0];
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Start() { }

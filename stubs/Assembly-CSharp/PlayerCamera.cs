@@ -38,10 +38,39 @@ public class PlayerCamera : MonoBehaviour
         Debug.Log("[alert] " + text);
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void TryPerformWorldActions() { }
+
+    /// <summary>The item being dragged with the mouse, and where the drag began.</summary>
+    public Vector2 clickPos;
+    public GameObject itemCustomizer;
+    public Item customizedItem;
+    /// <summary>The recipe picked in the crafting panel (-1 none).</summary>
+    public int selectedRecipe = -1;
+    public int caloriesConsumed;
+    public int recipeListRefreshes;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void RefreshRecipeList() { recipeListRefreshes++; }
+    public void PlayBackpackSound() { }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void CloseItemCustomizer() { customizedItem = null; if (itemCustomizer != null) itemCustomizer.SetActive(false); }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void HandleWhileDragging(System.Collections.Generic.List<UnityEngine.EventSystems.RaycastResult> uiCasts) { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void HandleReleaseDragging() { dragItem = null; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void TryPickupFromWorld() { }
+
     /// <summary>The overlays that open over the game: the wound view, crafting, trading and the radial menu.</summary>
     public GameObject woundView, craftingPanel, tradeMenu;
     public bool radialOpen;
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void TryCraft() { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void ApplyWoundItem() { }
     /// <summary>The item being dragged with the mouse, the open container and the depth meter of the HUD.</summary>
     public Item dragItem;
     public Container currentContainer;

@@ -8,12 +8,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
-public class RunSettings
-{
-    public int seed;
-    public bool tutorial;
-}
-
 public class PreRunScript : MonoBehaviour
 {
     public static PreRunScript instance;
@@ -25,7 +19,8 @@ public class PreRunScript : MonoBehaviour
     public List<GameObject> charImages = new List<GameObject>();
     public TextMeshProUGUI charSelectName;
     public Image cover;
-    public RunSettings runSettings = new RunSettings();
+    /// <summary>The run's settings by name (seed, tutorial, ...).</summary>
+    public System.Collections.Generic.Dictionary<string, object> runSettings = new System.Collections.Generic.Dictionary<string, object>();
     bool startedLoading;
 
     static readonly string[] CharNames = { "Experiment", "Milky", "Dune" };
@@ -136,6 +131,20 @@ public class PreRunScript : MonoBehaviour
         WorldGeneration.runSettings = runSettings;
         SceneManager.LoadScene("Game");
         new GameObject("World").AddComponent<WorldGeneration>();
+    }
+
+    /// <summary>The menu's Resume Expedition: the saved run loads into the game scene.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LoadRun()
+    {
+        if (startedLoading || !SaveSystem.HasSave()) return;
+        StartCoroutine(WaitLoadSave());
+    }
+
+    IEnumerator WaitLoadSave()
+    {
+        yield return StartCoroutine(WaitLoad());
+        SaveSystem.TryLoadGame();
     }
 
     /// <summary>The intro has played once the main menu shows.</summary>

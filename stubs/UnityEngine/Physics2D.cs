@@ -5,6 +5,30 @@ namespace UnityEngine
     {
         public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
 
+        /// <summary>The enabled colliders on the mask's layers whose box lies within the radius of the point.</summary>
+        public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = -1)
+        {
+            var hits = new System.Collections.Generic.List<Collider2D>();
+            foreach (Collider2D c in Object.FindObjectsOfType<Collider2D>())
+            {
+                if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                Bounds b = c.bounds;
+                float dx = Mathf.Max(0f, Mathf.Max(b.min.x - point.x, point.x - b.max.x));
+                float dy = Mathf.Max(0f, Mathf.Max(b.min.y - point.y, point.y - b.max.y));
+                if (dx * dx + dy * dy <= radius * radius) hits.Add(c);
+            }
+            return hits.ToArray();
+        }
+
+        public static Collider2D OverlapPoint(Vector2 point, int layerMask = -1)
+        {
+            Collider2D[] hits = OverlapCircleAll(point, 0f, layerMask);
+            return hits.Length > 0 ? hits[0] : null;
+        }
+
+        /// <summary>No shapes are simulated: a ray hits nothing.</summary>
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask) => default;
+
         static readonly System.Collections.Generic.HashSet<(Collider2D, Collider2D)> ignored = new System.Collections.Generic.HashSet<(Collider2D, Collider2D)>();
 
         public static void IgnoreCollision(Collider2D a, Collider2D b, bool ignore = true)
@@ -45,6 +69,10 @@ namespace UnityEngine
         public float angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public Vector2 position { get => transform.position; set => transform.position = value; }
+        public RigidbodyInterpolation2D interpolation { get; set; }
+        public bool IsSleeping() => false;
+        /// <summary>No shapes are simulated: a cast hits nothing.</summary>
+        public int Cast(Vector2 direction, RaycastHit2D[] results, float distance) => 0;
         public bool isKinematic { get; set; }
         public bool simulated { get; set; } = true;
         public float gravityScale { get; set; } = 1f;
@@ -59,6 +87,14 @@ namespace UnityEngine
     }
 
     public enum RigidbodyType2D { Dynamic, Kinematic, Static }
+    public enum RigidbodyInterpolation2D { None, Interpolate, Extrapolate }
+
+    public struct RaycastHit2D
+    {
+        public Collider2D collider { get; set; }
+        public Transform transform => collider != null ? collider.transform : null;
+        public Vector2 point { get; set; }
+    }
 
     /// <summary>A 2D collider: the box of its GameObject, one unit around its position scaled by the transform.</summary>
     public class Collider2D : Behaviour
