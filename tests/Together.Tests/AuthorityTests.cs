@@ -123,5 +123,35 @@ namespace Together.Tests
                 }
             });
         }
+
+        [Fact]
+        public void TheHostTeleportsAnotherPlayersBodyThatTouchesATeleportCrystalOntoGround()
+        {
+            Game.EnterWorld();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            var ground = new GameObject("ground") { layer = LayerMask.NameToLayer("Ground") };
+            ground.transform.position = new Vector3(0f, -80f, 0f);
+            ground.AddComponent<BoxCollider2D>().size = new Vector2(400f, 2f);
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                var crystal = new GameObject("crystal").AddComponent<CrystalBehaviour>();
+                var teleport = new CrystalTeleport { crystal = crystal };
+                try
+                {
+                    Limb hand = bob.body.limbs.First(l => l != null);
+                    teleport.Touched(hand.gameObject);
+                    Assert.Equal(-79f + 3f, bob.body.transform.position.y, 1);
+                    Assert.True(bob.body.standing);
+                }
+                finally
+                {
+                    UnityEngine.Object.DestroyImmediate(crystal.gameObject);
+                    Forget(me, bob);
+                }
+            });
+            UnityEngine.Object.DestroyImmediate(ground);
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
     }
 }
