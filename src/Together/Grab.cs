@@ -41,7 +41,7 @@ internal static class Grab
       if (!body.TryGetNetBody(out nb) || nb == null) return false;
 
       // The local player's own body is never reported as remote.
-      return !nb.IsLocal;
+      return !nb.IsBodyLocal();
    }
 
    /// <summary>

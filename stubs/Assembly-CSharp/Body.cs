@@ -502,7 +502,7 @@ public class Limb : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Awake() { body = GetComponentInParent<Body>(); }
+    void Awake() { body = GetComponentInParent<Body>(); if (rb == null) rb = GetComponent<Rigidbody2D>() ?? gameObject.AddComponent<Rigidbody2D>(); }
 
     public bool HasProsthetic() => prostheticInfo.hasProsthetic;
 

@@ -153,5 +153,35 @@ namespace Together.Tests
             UnityEngine.Object.DestroyImmediate(ground);
             UnityEngine.Object.DestroyImmediate(world.gameObject);
         }
+
+        [Fact]
+        public void HostTelekinesisRagdollsAndPullsAHeldRemotePlayer()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                Camera cam = Camera.main;
+                bob.body.transform.position = cam.transform.position + new Vector3(-5f, 0f, 0f);
+                Input.mousePosition = new Vector3(cam.pixelWidth / 2f, cam.pixelHeight / 2f, 0f);
+                Limb held = bob.body.limbs.First(l => l != null);
+                try
+                {
+                    Con._DEV_TELEKINESIS = true;
+                    Con._DEV_TELEKINESIS_OBJECT = held.gameObject;
+                    Frames.Step();
+                    Assert.False(bob.body.standing);
+                    Assert.Equal(100f, bob.body.shock);
+                    Assert.True(held.rb.velocity.x > 0f, "the held limb is pulled toward the cursor");
+                }
+                finally
+                {
+                    Con._DEV_TELEKINESIS = false;
+                    Con._DEV_TELEKINESIS_OBJECT = null;
+                    Frames.Step();
+                    Forget(me, bob);
+                }
+            });
+        }
     }
 }
