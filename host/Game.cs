@@ -69,6 +69,20 @@ namespace Host
         /// <summary>The player types a cheat into the game's console.</summary>
         public static void Cheat() => ConsoleScript.instance.RunCommand("god");
 
+        /// <summary>On the main menu: goes to the run's character select (through the presets) and presses Start.</summary>
+        public static void CharacterSelectStart()
+        {
+            PreRunScript prs = PreRunScript.instance;
+            Transform settings = prs.runSettingsScreen.transform;
+            Transform charSelect = settings.Find("CharSelect");
+            if (!charSelect.gameObject.activeInHierarchy)
+            {
+                prs.OpenRunSettings();
+                settings.Find("Presets/Start").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            }
+            charSelect.Find("Bottom/Start").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        }
+
         /// <summary>Leaves the game (the others are told).</summary>
         public static void Leave()
         {

@@ -11,7 +11,9 @@ namespace Host
     /// --join PORT with --address ADDR (join a game there), --skin-lock on (the host locks the players' skins
     /// from the skin menu). In a game, frames keep real time (one frame step each).
     /// What the player does at a frame of the world: --fast-forward N (presses the game's fast-forward), --cheat N
-    /// (types a cheat into the console).
+    /// (types a cheat into the console); --charselect N instead stays on the main menu and at frame N goes to the
+    /// run's character select and presses Start (the run starts when the game loads it: "host: run started");
+    /// --menu on stays on the main menu.
     /// </summary>
     public static class Program
     {
@@ -23,6 +25,7 @@ namespace Host
             int hostPort = 0, joinPort = 0;
             bool skinLock = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
+            bool menu = false;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -36,6 +39,8 @@ namespace Host
                     case "--skin-lock": skinLock = args[i + 1] == "on"; break;
                     case "--fast-forward": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FastForward)); break;
                     case "--cheat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Cheat)); break;
+                    case "--menu": menu = args[i + 1] == "on"; break;
+                    case "--charselect": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.CharacterSelectStart)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
@@ -47,14 +52,16 @@ namespace Host
                 Console.WriteLine("host: could not start the game");
                 return 1;
             }
-            Game.EnterWorld();
+            if (!menu) Game.EnterWorld();
             if (!online) Frames.Run(frames);
             else
             {
+                bool started = false;
                 for (int i = 0; i < frames; i++)
                 {
                     foreach (var a in actions) if (a.frame == i) a.act();
                     Frames.Step();
+                    if (menu && !started && WorldGeneration.world != null) { started = true; Console.WriteLine("host: run started"); }
                     if (skinLock && i == 1) Game.Click("Lock skins");
                     System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
                 }
