@@ -13,7 +13,7 @@ namespace Host
     /// What the player does at a frame of the world: --fast-forward N (presses the game's fast-forward), --cheat N
     /// (types a cheat into the console); --charselect N instead stays on the main menu and at frame N goes to the
     /// run's character select and presses Start (the run starts when the game loads it: "host: run started");
-    /// --menu on stays on the main menu.
+    /// --continue N (on the main menu) presses Continue; --menu on stays on the main menu.
     /// </summary>
     public static class Program
     {
@@ -40,6 +40,7 @@ namespace Host
                     case "--fast-forward": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FastForward)); break;
                     case "--cheat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Cheat)); break;
                     case "--menu": menu = args[i + 1] == "on"; break;
+                    case "--continue": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => PreRunScript.instance.ContinueRun())); break;
                     case "--charselect": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.CharacterSelectStart)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }

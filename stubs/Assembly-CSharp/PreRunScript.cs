@@ -62,6 +62,7 @@ public class PreRunScript : MonoBehaviour
         next.onClick.AddListener(() => { presets.SetActive(false); charSelect.SetActive(true); });
         charSelect.SetActive(false);
         prs.runSettingsScreen.SetActive(false);
+        MakeButton(root, "Continue").onClick.AddListener(prs.ContinueRun);
         Child(root, "Credits");
         prs.contentWarning = Child(root, "ContentWarning");
         prs.contentWarning.SetActive(false);
@@ -123,6 +124,14 @@ public class PreRunScript : MonoBehaviour
     public void StartRun()
     {
         if (startedLoading) return;
+        StartCoroutine(WaitLoad());
+    }
+
+    /// <summary>The main menu's Continue button: the saved run begins loading.</summary>
+    public void ContinueRun()
+    {
+        if (startedLoading) return;
+        SaveSystem.loadedRun = true;
         StartCoroutine(WaitLoad());
     }
 

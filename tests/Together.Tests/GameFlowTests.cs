@@ -24,8 +24,9 @@ namespace Together.Tests
             int port = HostProcess.FreePort();
             using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "300", "--charselect", "120");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "300", "--charselect", "40");
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "300", "--charselect", "40", "--continue", "60");
             Assert.True(client.WaitForExit(30000), client.Output);
+            Assert.Contains("Only the host can start the game.", client.Output);
             Assert.True(host.WaitForExit(30000), host.Output);
             Assert.Contains("Waiting for host to pick a run", client.Output);
             Assert.Contains("Ready up to start", host.Output);
