@@ -8,6 +8,7 @@ public struct Eye
 {
     public Sprite front;
     public Sprite back;
+    public float lightMult;
 }
 
 public class FacialExpression : MonoBehaviour
@@ -21,6 +22,17 @@ public class FacialExpression : MonoBehaviour
     public Sprite[] disfiguredHead;
     public Sprite[] disfiguredHeadHeal;
     public List<Eye> eyeList = new List<Eye>();
+    /// <summary>The eyes look back (the body faces away).</summary>
+    public bool doBackEye;
+
+    /// <summary>Picks the eyes shown this frame from the eye list (blinking).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Update()
+    {
+        if (eyes == null || eyeList == null || eyeList.Count == 0) return;
+        Eye e = eyeList[Time.frameCount / 120 % 20 == 0 && eyeList.Count > 1 ? 1 : 0];
+        eyes.sprite = doBackEye ? e.back : e.front;
+    }
 
     /// <summary>Shows the default head and the first eyes.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
