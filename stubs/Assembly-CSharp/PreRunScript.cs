@@ -36,7 +36,7 @@ public class PreRunScript : MonoBehaviour
     /// </summary>
     public static PreRunScript CreateInScene()
     {
-        var root = new GameObject("PreRunScript");
+        var root = new GameObject("PreRunScript", typeof(RectTransform));
         root.AddComponent<Canvas>();
         root.AddComponent<CanvasScaler>().referenceResolution = new Vector2(1920, 1080);
         var prs = root.AddComponent<PreRunScript>();
@@ -74,7 +74,7 @@ public class PreRunScript : MonoBehaviour
 
     static GameObject Child(GameObject parent, string name)
     {
-        var go = new GameObject(name);
+        var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent.transform, false);
         return go;
     }
