@@ -198,4 +198,10 @@ public class NetBody : MonoBehaviour
         if (nb == null || nb.body == null || nb.IsBodyLocal()) return;
         Destroy(nb.body.gameObject);
     }
+
+    /// <summary>Until this time (unscaled) the host's health updates for this body are not applied to it.</summary>
+    public float netHealthSyncIgnoreUntil;
+
+    /// <summary>Ignores the host's health updates for this body for a while (e.g. while the body's own change lands).</summary>
+    public void SetNetHealthSyncIgnoreTime(float seconds) => netHealthSyncIgnoreUntil = Time.unscaledTime + seconds;
 }
