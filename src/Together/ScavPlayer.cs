@@ -136,6 +136,13 @@ public class ScavPlayer : MonoBehaviour
 
     public override string ToString() => $"{playerName} ({playerId})";
 
+    /// <summary>Shows an alert to this player only (a locale tag such as "&lt;key:pat_far&gt;" is translated there).</summary>
+    public void Server_DoAlertSingle(string msg, bool important)
+    {
+        if (IsLocal) { PlayerCamera.main?.DoAlert(msg, important); return; }
+        ServerMain.Server_AnnounceAlert(msg, important, true, new List<knetid> { playerId });
+    }
+
     // ---- lookups ----
 
     public static bool TryGetPlayerFromClientId(knetid id, out ScavPlayer plr) => ClientIdToPlayerDict.TryGetValue(id, out plr) && plr != null;
@@ -189,9 +196,27 @@ public class ScavPlayer : MonoBehaviour
         LocalPlayer = null;
     }
 
+    /// <summary>Seconds played on the current layer.</summary>
+    public float levelPlayTime;
+    /// <summary>How much the player's state drifted from the host's this layer.</summary>
+    public int entropy;
+
+    public bool IsAlive() => _body != null && _body.alive;
+    public void ResetEntropy() => entropy = 0;
+
+    /// <summary>The host drops everything the player's body holds and wears where the body lies.</summary>
+    public void Server_DropAllInventory()
+    {
+        if (!Net.IsServer || _body == null) return;
+        for (int i = 0; i < _body.slots.Length; i++) _body.DropItem(i);
+        foreach (Item w in new List<Item>(_body.GetAllWearables())) _body.DropWearable(w);
+    }
     /// <summary>The client id of the player whose body this is (default when no player plays it).</summary>
     public static knetid GetClientIdFromBody(Body body) => body != null && BodyToPlayerDict.TryGetValue(body, out ScavPlayer plr) && plr != null ? plr.playerId : default;
 
     /// <summary>The body of the player with that client id, or null.</summary>
     public static Body GetBodyFromClientId(knetid id) => TryGetPlayerFromClientId(id, out ScavPlayer plr) ? plr.body : null;
+
+    /// <summary>True while the player's body has no chip.</summary>
+    public bool IsUnchipped() => netBody != null && netBody.unchipped;
 }

@@ -46,4 +46,5 @@ public static class log
     {
         if (verbose) Source.LogInfo($"[event] {msg} at {pos}");
     }
+
 }

@@ -28,6 +28,9 @@ public class ConsoleScript : MonoBehaviour
     {
         if (usedCheats) SteamManager.disableAchievements = true;
     }
+
+    /// <summary>True while the console is open.</summary>
+    public bool active;
 }
 
 /// <summary>The console's commands.</summary>
@@ -40,4 +43,7 @@ public static class Con
         if (!cheatsEnabled && ConsoleScript.instance != null) ConsoleScript.instance.LogToConsole("Cheats are disabled.");
     }
     public static bool IsConsoleOpen() => false;
+
+    public static bool noclip;
+    public static void UnNoclip() { noclip = false; }
 }

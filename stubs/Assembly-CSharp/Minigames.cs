@@ -10,6 +10,7 @@ public class Minigame : MonoBehaviour
     public Item currentItem;
     protected virtual void Start() { }
 
+    public virtual bool CanExit() => true;
     /// <summary>The minigame shown in the panel (on the panel's own Minigame), or null.</summary>
     public Minigame currentMinigame;
     /// <summary>The frame the hand let go of the mouse button.</summary>
@@ -57,6 +58,10 @@ public class DislocationMinigame : Minigame
     public Vector2 FinishSpot => new Vector2(375f, 54.6f);
 }
 
+public class HandCrankMinigame : Minigame
+{
+}
+
 /// <summary>The heart trace drawn in the defibrillator minigames.</summary>
 public class ECG
 {
@@ -77,6 +82,13 @@ public class MinigameBase : Minigame
     {
         currentMinigame = minigame;
         if (minigame != null && minigame.body == null) minigame.body = body;
+    }
+
+    /// <summary>Starts a minigame played with an item (e.g. the saw of an amputation).</summary>
+    public void StartMinigame(Minigame minigame, Item item)
+    {
+        StartMinigame(minigame);
+        if (minigame != null) minigame.currentItem = item;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -122,4 +134,11 @@ public class ProsthesisRepairMinigame : Minigame
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update() { }
+}
+
+/// <summary>Cutting a limb off.</summary>
+public class AmputationMinigame : Minigame
+{
+    public Limb limb;
+    public AmputationMinigame(Limb limb) { this.limb = limb; body = limb != null ? limb.body : null; }
 }

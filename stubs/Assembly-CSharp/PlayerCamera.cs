@@ -32,16 +32,57 @@ public class PlayerCamera : MonoBehaviour
     }
 
     /// <summary>Shows a message at the top of the screen.</summary>
-    public void DoAlert(string text, bool important)
+    public void DoAlert(string text, bool important = false)
     {
         alerts.Add(text);
         Debug.Log("[alert] " + text);
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void TryPerformWorldActions() { }
+
+    /// <summary>The item being dragged with the mouse, and where the drag began.</summary>
+    public Vector2 clickPos;
+    public GameObject itemCustomizer;
+    public Item customizedItem;
+    /// <summary>The recipe picked in the crafting panel (-1 none).</summary>
+    public int selectedRecipe = -1;
+    public int caloriesConsumed;
+    public int recipeListRefreshes;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void RefreshRecipeList() { recipeListRefreshes++; }
+    public void PlayBackpackSound() { }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void CloseItemCustomizer() { customizedItem = null; if (itemCustomizer != null) itemCustomizer.SetActive(false); }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void HandleWhileDragging(System.Collections.Generic.List<UnityEngine.EventSystems.RaycastResult> uiCasts) { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void HandleReleaseDragging() { dragItem = null; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void TryPickupFromWorld() { }
+
     /// <summary>The overlays that open over the game: the wound view, crafting, trading and the radial menu.</summary>
     public GameObject woundView, craftingPanel, tradeMenu;
     public bool radialOpen;
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void TryCraft() { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void ApplyWoundItem() { }
+    /// <summary>The item being dragged with the mouse, the open container and the depth meter of the HUD.</summary>
+    public Item dragItem;
+    public Container currentContainer;
+    public GameObject containerMenu, depthMeter;
+    public void OpenCraftScreen() { if (craftingPanel != null) craftingPanel.SetActive(!craftingPanel.activeSelf); }
+    public void ToggleTradeMenu() { if (tradeMenu != null) tradeMenu.SetActive(!tradeMenu.activeSelf); }
+    public void CloseContainer() { currentContainer = null; if (containerMenu != null) containerMenu.SetActive(false); }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ToggleWoundView(bool open) { if (woundView != null) woundView.SetActive(open); }
+    public void PlayUISound(UISoundType type, float volume) => PlayUISound(type);
+    /// <summary>The name and the description shown when the cursor is over an item.</summary>
+    public static (string, string) ItemHoverDescription(Item item) => (item != null ? item.fullName : "", "");
     // ---- the endings, the death screen and the camera's own body ----
     public bool blockItemUsage;
     public GameObject endScreen;
@@ -54,7 +95,7 @@ public class PlayerCamera : MonoBehaviour
     /// <summary>The ending cards shown, by type (0 death, 1 biopod, 2 escape).</summary>
     public readonly System.Collections.Generic.List<int> endSequences = new System.Collections.Generic.List<int>();
 
-    public enum UISoundType { click, doorDenied, doorOpen }
+    public enum UISoundType { click, doorDenied, doorOpen, Success2 }
     public UISoundType lastUISound;
     public void PlayUISound(UISoundType type) { lastUISound = type; }
 

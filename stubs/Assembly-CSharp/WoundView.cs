@@ -6,6 +6,8 @@ using UnityEngine.UI;
 
 public class WoundView : MonoBehaviour
 {
+    /// <summary>The view's numbers (the run's save id is the third).</summary>
+    public int[] cInfo = new int[4];
     public Body body;
     /// <summary>The head outline and middle, one pair per species (Experiment, Milky, Dune).</summary>
     public Sprite[] headCharSprites;
@@ -13,7 +15,7 @@ public class WoundView : MonoBehaviour
     public Image[] limbImages;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Awake() { }
+    void Awake() { view = this; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Start() => UpdateView();
@@ -21,4 +23,7 @@ public class WoundView : MonoBehaviour
     /// <summary>Redraws the panel for the body.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateView() { }
+
+    /// <summary>The wound view that is open, if any.</summary>
+    public static WoundView view;
 }

@@ -53,9 +53,9 @@ namespace Together.Tests
             Assert.Equal(0, body.FirstEmptySlot());
         }
 
-        static Slot Hand(Body body, string name)
+        static InventorySlot Hand(Body body, string name)
         {
-            var hand = new GameObject(name).AddComponent<Slot>();
+            var hand = new GameObject(name).AddComponent<InventorySlot>();
             hand.transform.SetParent(body.transform);
             return hand;
         }
