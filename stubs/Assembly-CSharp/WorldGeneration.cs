@@ -137,6 +137,14 @@ public class WorldGeneration : MonoBehaviour
     public Vector2Int WorldToBlockPos(Vector2 pos) => new Vector2Int(Mathf.FloorToInt(pos.x + halfWidth), Mathf.FloorToInt(pos.y + halfHeight));
     public Vector2Int BlockToChunkPos(Vector2Int block) => new Vector2Int(Mathf.FloorToInt(block.x / (float)CHUNKSIZE), Mathf.FloorToInt(block.y / (float)CHUNKSIZE));
 
+    /// <summary>Tears the layer down before the next one (or the menu): the world stops existing.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public System.Collections.IEnumerator Clear()
+    {
+        yield return null;
+        worldExists = false;
+    }
+
     /// <summary>Makes an empty world of the given chunks.</summary>
     public void CreateBlocks(int chunksWide, int chunksHigh)
     {
@@ -180,8 +188,6 @@ public class WorldGeneration : MonoBehaviour
     private System.Collections.IEnumerator WorldPlacePlayer() { yield break; }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void IncreaseDepthByLayer() { biomeDepth++; }
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void Clear() { }
 
     /// <summary>Sets the blocks in a circle (the game's own digging and chunk updates).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
