@@ -6,7 +6,22 @@ public class PlayerCamera : MonoBehaviour
     public static PlayerCamera main;
     public Body body;
 
-    protected virtual void Awake() { main = this; }
+    protected virtual void Awake()
+    {
+        main = this;
+        // The camera's panels are part of the game's scene: closed until opened.
+        if (craftingPanel == null) craftingPanel = Panel("CraftingPanel");
+        if (woundView == null) woundView = Panel("WoundView");
+        if (itemCustomizer == null) itemCustomizer = Panel("ItemCustomizer");
+    }
+
+    GameObject Panel(string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(transform);
+        go.SetActive(false);
+        return go;
+    }
 
     public enum SpeedType { NORMAL, FAST, SUPERFAST, CUTSCENE }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -77,6 +92,7 @@ public class PlayerCamera : MonoBehaviour
     public GameObject containerMenu, depthMeter;
     public void OpenCraftScreen() { if (craftingPanel != null) craftingPanel.SetActive(!craftingPanel.activeSelf); }
     public void ToggleTradeMenu() { if (tradeMenu != null) tradeMenu.SetActive(!tradeMenu.activeSelf); }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void CloseContainer() { currentContainer = null; if (containerMenu != null) containerMenu.SetActive(false); }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ToggleWoundView(bool open) { if (woundView != null) woundView.SetActive(open); }
@@ -134,4 +150,16 @@ public class PlayerCamera : MonoBehaviour
     void LateUpdate() { HandleDeathScreen(); }
 
     public System.Collections.IEnumerator CommenceBlinding() { yield return new WaitForSeconds(1f); }
+
+    /// <summary>Opens a container's menu with its contents.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OpenContainer(Container cont)
+    {
+        currentContainer = cont;
+        if (containerMenu != null) containerMenu.SetActive(true);
+        RepopulateContainer();
+    }
+
+    /// <summary>Redraws the open container's menu from its contents.</summary>
+    public void RepopulateContainer() { }
 }
