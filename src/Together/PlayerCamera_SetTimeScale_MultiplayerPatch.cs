@@ -24,14 +24,14 @@ public static class PlayerCamera_SetTimeScale_MultiplayerPatch
     }
 
     /// <summary>A client's vote (message 88 with the speed).</summary>
-    [ServerReceiver(88)]
+    [ServerReceiver(NetmsgId.SERVER_TimeScaleVote)]
     private static void Server_FastForwardRequest(knetid clientId, NetDataReader reader)
     {
         FastForwardVote.ServerRequest(clientId, (PlayerCamera.SpeedType)reader.GetUShort());
     }
 
     /// <summary>The host applied the agreed speed (message 69 with the speed).</summary>
-    [ClientReceiver(69, true)]
+    [ClientReceiver(NetmsgId.CLIENT_TimeScaleRelay, true)]
     private static void Client_FastForwardApplied(knetid _, NetDataReader reader)
     {
         var speed = (PlayerCamera.SpeedType)reader.GetUShort();

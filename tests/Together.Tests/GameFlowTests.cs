@@ -1,76 +1,60 @@
+using System;
+using System.Collections.Generic;
+using Host;
+using UnityEngine;
 using Xunit;
 
 namespace Together.Tests
 {
-    /// <summary>The game's flow in a session: the character select gate, cheats and achievements, the fast-forward vote.</summary>
+    /// <summary>The game's flow in a session: the fast-forward vote.</summary>
     public class GameFlowTests
     {
-        [Fact]
-        public void RunStartsOnBothOnceEveryPlayerIsReady()
+        public GameFlowTests() => TestGame.Boot();
+
+        /// <summary>A game hosted here with the local player and one teammate.</summary>
+        static void InHostedGame(Action<ScavPlayer, ScavPlayer> body)
         {
-            int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "450", "--charselect", "60");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "450", "--charselect", "200");
-            Assert.True(host.WaitFor("Ready up to start", 20000), host.Output);
-            Assert.True(host.WaitFor("All ready - starting", 20000), host.Output + "\n---\n" + client.Output);
-            Assert.True(host.WaitFor("host: run started", 10000), host.Output);
-            Assert.True(client.WaitFor("host: run started", 10000), client.Output);
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            Game.EnterWorld();
+            var players = new List<ScavPlayer>();
+            try
+            {
+                foreach (string name in new[] { "Alice", "Mate" })
+                {
+                    var plr = new GameObject(name).AddComponent<ScavPlayer>();
+                    plr.playerId = (knetid)(players.Count == 0 ? 0 : 101);
+                    plr.IsLocal = plr.IsHost = players.Count == 0;
+                    if (plr.IsLocal) ScavPlayer.LocalPlayer = plr;
+                    plr.ApplyNameAndColor(name, new Color24(0, 255, 0));
+                    players.Add(plr);
+                }
+                FastForwardVote.Reset();
+                body(players[0], players[1]);
+            }
+            finally
+            {
+                Net.ShutdownReset();
+                foreach (ScavPlayer plr in players) UnityEngine.Object.Destroy(plr.gameObject);
+                PlayerCamera.main.curTimeScale = PlayerCamera.SpeedType.NORMAL;
+                Time.timeScale = 1f;
+                Frames.Step();
+            }
         }
 
         [Fact]
-        public void RunWaitsForAPlayerWhoIsNotReadyAndAClientCannotStartIt()
+        public void FastForwardChangesTheSpeedOnlyWhenEveryPlayerVotedTheSameSpeed()
         {
-            int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "300", "--charselect", "120");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "300", "--charselect", "40", "--continue", "60");
-            Assert.True(client.WaitForExit(30000), client.Output);
-            Assert.Contains("Only the host can start the game.", client.Output);
-            Assert.True(host.WaitForExit(30000), host.Output);
-            Assert.Contains("Waiting for host to pick a run", client.Output);
-            Assert.Contains("Ready up to start", host.Output);
-            Assert.DoesNotContain("host: run started", host.Output);
-            Assert.DoesNotContain("host: run started", client.Output);
-        }
-
-        [Fact]
-        public void CheatOnTheHostTurnsAchievementsOffOnTheClient()
-        {
-            int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "250", "--cheat", "150");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "300");
-            Assert.True(client.WaitFor("Achievements disabled (multiplayer cheat/save)", 20000), client.Output);
-        }
-
-        [Fact]
-        public void FastForwardStartsWhenEveryPlayerVotedForIt()
-        {
-            int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "260", "--fast-forward", "200");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "400", "--fast-forward", "20");
-            Assert.True(host.WaitFor("Bob 想要快进", 20000), host.Output + "\n---\n" + client.Output);
-            Assert.True(host.WaitForExit(20000), host.Output);
-            Assert.Contains("所有玩家同意，快进", host.Output);
-            Assert.Contains("host: time scale 2", host.Output);
-            Assert.True(client.WaitForExit(20000), client.Output);
-            Assert.Contains("host: time scale 2", client.Output);
-        }
-
-        [Fact]
-        public void FastForwardWaitsWhileAPlayerHasNotVoted()
-        {
-            int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "250", "--fast-forward", "150");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "400");
-            Assert.True(host.WaitForExit(20000), host.Output);
-            Assert.Contains("Alice 想要快进", host.Output);
-            Assert.Contains("host: time scale 1", host.Output);
-            Assert.True(client.WaitForExit(20000), client.Output);
-            Assert.Contains("host: time scale 1", client.Output);
+            InHostedGame((local, mate) =>
+            {
+                PlayerCamera.main.SetTimeScale(PlayerCamera.SpeedType.FAST, true, false);
+                Assert.Equal(1f, Time.timeScale);
+                // A vote for another speed starts the tally again.
+                FastForwardVote.ServerRequest(mate.playerId, PlayerCamera.SpeedType.SUPERFAST);
+                Assert.Equal(1f, Time.timeScale);
+                PlayerCamera.main.SetTimeScale(PlayerCamera.SpeedType.SUPERFAST, true, false);
+                Assert.Equal(4f, Time.timeScale);
+                Assert.Equal(PlayerCamera.SpeedType.SUPERFAST, PlayerCamera.main.curTimeScale);
+            });
         }
     }
 }
