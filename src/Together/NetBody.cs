@@ -220,9 +220,8 @@ public class NetBody : MonoBehaviour
     /// <summary>The colour the body's name is shown in: its player's colour, white for others.</summary>
     public Color color => plr != null ? (Color)plr.playerColor : Color.white;
 
-    /// <summary>Until this time (unscaled) the host's health updates for this body are not applied to it.</summary>
+    /// <summary>Until when health updates for this body from the network are ignored.</summary>
     public float netHealthSyncIgnoreUntil;
 
-    /// <summary>Ignores the host's health updates for this body for a while (e.g. while the body's own change lands).</summary>
-    public void SetNetHealthSyncIgnoreTime(float seconds) => netHealthSyncIgnoreUntil = Time.unscaledTime + seconds;
+    public void SetNetHealthSyncIgnoreTime(float seconds) => netHealthSyncIgnoreUntil = Time.time + seconds;
 }

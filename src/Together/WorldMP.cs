@@ -44,6 +44,8 @@ public static class WorldMP
         prs.cover.color = c;
     }
 
+    /// <summary>The run's settings by name (what the host chose for this run).</summary>
+    public static System.Collections.Generic.Dictionary<string, object> runSettings = new System.Collections.Generic.Dictionary<string, object>();
     /// <summary>Runs when this machine's world has finished generating (host and clients).</summary>
     public static event System.Action OnWorldgenFinish;
 

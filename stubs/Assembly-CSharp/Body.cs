@@ -115,7 +115,7 @@ public class Body : MonoBehaviour
     }
 
     // ---- standing, sleep, mood, the cargo and the endings ----
-    public enum SleepQuality { None, Low, Medium, High }
+    public enum SleepQuality { None, Low, Medium, High, Good }
     public SleepQuality curSleep;
     /// <summary>How fast a sleep cycle runs; each cycle gives back energy.</summary>
     public float sleepCycleSpeed = 1f;
@@ -194,7 +194,7 @@ public class Body : MonoBehaviour
         if (!standing && conscious && grounded && shock < 10f && (rb == null || rb.velocity.magnitude < maxSpeed * 0.1f)) Stand(false);
     }
 
-    public void Stand(bool force) { standing = true; ragdolled = false; }
+    public void Stand(bool skipAnimation) { standing = true; ragdolled = false; }
 
     /// <summary>The heart trace's height at a time, for the defibrillator's screen.</summary>
     public float GetECGHeight(float time) => alive ? Mathf.Sin(time * Mathf.PI * 2f) * bloodPressure * 0.01f : 0f;
@@ -389,6 +389,42 @@ public class Body : MonoBehaviour
         MindwipeScript wipe = self.GetComponent<MindwipeScript>();
         if (wipe != null) mindwiped = wipe.active;
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void EmbedCargo() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnCollisionEnter2D(Collision2D collision) { }
+    public float adrenaline, caffeinated, crouchAmount;
+    public float liquidSlipTime;
+    public float snowAmount;
+    public bool canTakeNap = true, succesfullyRolledLastStand, triedRollingLastStand;
+    public SleepQuality forcedSleepQuality;
+    public int eyesRemoved, disfigured;
+    public void CreateCloudSmall(Vector2 pos, Vector2 vel) { }
+    public void Disfigure() { disfigured++; }
+    public void DoGoreSound() { }
+    public void RemoveEye() { eyesRemoved++; }
+    public void StopClimbing() { currentClimbable = null; }
+    public void SetLimbCollisionType(CollisionDetectionMode2D mode) { foreach (Limb l in limbs ?? new Limb[0]) if (l != null && l.rb != null) l.rb.collisionDetectionMode = mode; }
+    public Limb GetUpperTorso() => LimbByName("UpTorso");
+    public Limb GetLowerTorso() => LimbByName("DownTorso");
+    public Limb GetClosestLimb(Vector2 point)
+    {
+        Limb best = null; float bestD = float.MaxValue;
+        foreach (Limb l in limbs ?? new Limb[0]) { if (l == null) continue; float d = ((Vector2)l.transform.position - point).sqrMagnitude; if (d < bestD) { bestD = d; best = l; } }
+        return best;
+    }
+    /// <summary>The wear slots by name, in the order of their ids.</summary>
+    public static readonly string[] WearSlotNames = { "head", "face", "torso", "back", "hands", "legs", "feet" };
+    public Item GetWearableBySlotID(string slot) => GetWearableBySlotID(System.Array.IndexOf(WearSlotNames, slot));
+    public bool bothEyesGone;
+    public float lastStandChance = 0.3f;
+    /// <summary>A dead body's one roll to get back up.</summary>
+    public void TryLastStand()
+    {
+        if (alive || triedRollingLastStand) return;
+        triedRollingLastStand = true;
+        if (UnityEngine.Random.value < lastStandChance) { succesfullyRolledLastStand = true; alive = true; }
+    }
 }
 
 /// <summary>What the body's surroundings do to it (water, wind).</summary>
@@ -477,10 +513,19 @@ public class Limb : MonoBehaviour
     public void MendBone() { broken = false; }
 
     public float dislocationTimer, infectionAmount;
-
-    /// <summary>The physics engine's message when the limb hits something.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnCollisionEnter2D(Collision2D col) { }
+    public void OnCollisionEnter2D(Collision2D col) { }
+    public bool isHead, isVital, hasShrapnel;
+    public int shrapnel;
+    public Limb[] connectedLimbs = new Limb[0];
+    public HingeJoint2D joint;
+    public float armorReduction = 1f;
+    public float GetArmorReduction() => armorReduction;
+    public void BreakBone() { broken = true; }
+    public void Dislocate() { dislocated = true; }
+    public void Dismember() { dismembered = true; }
+    public void DamageWearables(float amount) { }
+    public void CreateTemporarySprite(Sprite sprite, float angle, Transform parent, bool front, float time, System.Func<Limb, bool> keepWhile) { }
 }
 
 /// <summary>The panting and barking of a body.</summary>

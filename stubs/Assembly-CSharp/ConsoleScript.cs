@@ -10,7 +10,8 @@ public class ConsoleScript : MonoBehaviour
     /// <summary>Set when a cheat command was run in this run.</summary>
     public bool usedCheats;
 
-    void Awake() { instance = this; }
+    // The console object carries the console's commands too (Con: its cheats and dev tools run per frame).
+    void Awake() { instance = this; if (GetComponent<Con>() == null) gameObject.AddComponent<Con>(); }
 
     public void LogToConsole(string text) { lines.Add(text); Debug.Log("[console] " + text); }
 
@@ -28,6 +29,7 @@ public class ConsoleScript : MonoBehaviour
     {
         if (usedCheats) SteamManager.disableAchievements = true;
     }
+    public bool fullBright;
 
     /// <summary>True while the console is open.</summary>
     public bool active;
@@ -38,7 +40,7 @@ public class ConsoleScript : MonoBehaviour
 }
 
 /// <summary>The console's commands.</summary>
-public static class Con
+public class Con : MonoBehaviour
 {
     public static bool cheatsEnabled = true;
     /// <summary>Writes the console's notice when cheats are off.</summary>
@@ -47,6 +49,14 @@ public static class Con
         if (!cheatsEnabled && ConsoleScript.instance != null) ConsoleScript.instance.LogToConsole("Cheats are disabled.");
     }
     public static bool IsConsoleOpen() => false;
+    public static bool _DEV_TELEKINESIS;
+    public static GameObject _DEV_TELEKINESIS_OBJECT;
+    public static Vector2 lastworldcursorpos;
+    public static bool CanCheat() => cheatsEnabled;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void FixedUpdate() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void LateUpdate() { }
 
     public static bool noclip;
     public static void UnNoclip() { noclip = false; }

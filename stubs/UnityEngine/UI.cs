@@ -389,10 +389,18 @@ namespace Unity.VisualScripting
             GameObject go = uo.GameObject();
             return go.GetComponent<T>() ?? go.AddComponent<T>();
         }
+        public static T AddComponent<T>(this UnityEngine.Object uo) where T : Component => uo.GameObject().AddComponent<T>();
     }
+
 
     public static class StringUtility
     {
+        /// <summary>The object's text, or "(null)"; a destroyed engine object reads as null too.</summary>
+        public static string ToSafeString(this object o)
+        {
+            if (o == null || (o is UnityEngine.Object uo && uo == null)) return "(null)";
+            try { return o.ToString(); } catch (System.Exception e) { return "(" + e.GetType().Name + ")"; }
+        }
         /// <summary>The text without the prefix, when it starts with it.</summary>
         public static string TrimStart(this string source, string value) =>
             value != null && value.Length > 0 && source.StartsWith(value, System.StringComparison.Ordinal) ? source.Substring(value.Length) : source;
