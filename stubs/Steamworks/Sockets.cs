@@ -13,7 +13,7 @@ namespace Steamworks
 {
     internal static class Sockets
     {
-        const byte Hello = 1, Seen = 2, Accept = 3, Data = 4, Bye = 5, Reject = 6;
+        const byte Hello = 1, Seen = 2, Accept = 3, Data = 4, Bye = 5, Reject = 6, Ack = 7;
 
         internal sealed class Conn
         {
@@ -23,6 +23,8 @@ namespace Steamworks
             public uint listen;
             public ESteamNetworkingConnectionState state = ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting;
             public int ping = -1;
+            /// <summary>Bytes sent that the other end's game has not taken yet (it acknowledges what it takes).</summary>
+            public long unacked;
             public int endReason;
             public string endDebug = "";
             public double helloAt;
@@ -217,6 +219,9 @@ namespace Steamworks
                 case Accept:
                     Connected(c);
                     return true;
+                case Ack:
+                    Interlocked.Add(ref c.unacked, -BitConverter.ToInt32(f, at));
+                    return true;
                 case Data:
                 {
                     var msg = new byte[len];
@@ -238,7 +243,7 @@ namespace Steamworks
             // What waited goes first, and under the lock, so no message sent meanwhile is left waiting.
             lock (c)
             {
-                foreach (byte[] m in c.waiting) c.Send(Data, m);
+                foreach (byte[] m in c.waiting) { Interlocked.Add(ref c.unacked, m.Length); c.Send(Data, m); }
                 c.waiting.Clear();
                 c.SetState(ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connected);
             }
@@ -270,6 +275,7 @@ namespace Steamworks
                     default: return EResult.k_EResultNoConnection;
                 }
             }
+            Interlocked.Add(ref c.unacked, copy.Length);
             return c.Send(Data, copy) ? EResult.k_EResultOK : EResult.k_EResultNoConnection;
         }
 
@@ -277,7 +283,9 @@ namespace Steamworks
         {
             if (!All.TryGetValue(h, out Conn c)) return -1;
             int n = 0;
-            while (n < max && c.inbox.TryDequeue(out byte[] m)) into[n++] = m;
+            int bytes = 0;
+            while (n < max && c.inbox.TryDequeue(out byte[] m)) { into[n++] = m; bytes += m.Length; }
+            if (bytes > 0) c.Send(Ack, BitConverter.GetBytes(bytes));
             return n;
         }
 

@@ -262,8 +262,8 @@ namespace Steamworks
             if (!Sockets.All.TryGetValue(conn.m_HSteamNetConnection, out var c)) return EResult.k_EResultNoConnection;
             pStatus.m_eState = c.state;
             pStatus.m_nPing = c.ping;
-            pStatus.m_cbPendingReliable = 0;
-            pStatus.m_cbSentUnackedReliable = 0;
+            lock (c) pStatus.m_cbPendingReliable = c.waiting.Sum(m => m.Length);
+            pStatus.m_cbSentUnackedReliable = (int)System.Threading.Interlocked.Read(ref c.unacked);
             return EResult.k_EResultOK;
         }
 
