@@ -87,6 +87,17 @@ namespace CasualtiesTogetherUtils
         public static int GetLimbIndex(Limb limb) =>
             limb == null || limb.body == null || limb.body.limbs == null ? -1 : System.Array.IndexOf(limb.body.limbs, limb);
 
+        /// <summary>The body a game object or component belongs to (a limb's body, or a body in its parents).</summary>
+        public static bool TryGetBodyFromObject(UnityEngine.Object obj, out Body body)
+        {
+            body = null;
+            GameObject go = obj is GameObject g ? g : obj is Component c && c != null ? c.gameObject : null;
+            return go != null && Utils.GetBody(go, out body);
+        }
+
+        /// <summary>Where the mouse points, in world space.</summary>
+        public static Vector2 GetCursorWorldPos() => Camera.main != null ? (Vector2)Camera.main.ScreenToWorldPoint(Input.mousePosition) : Vector2.zero;
+
         /// <summary>Runs a coroutine on the mod's own object, which lives for the whole game.</summary>
         public static Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Together.Plugin.main.StartCoroutine(routine);
 

@@ -5,16 +5,20 @@ using UnityEngine;
 
 public class BuildingEntity : MonoBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnCollisionEnter2D(Collision2D collision) { }
+    public string fullName = "";
+    public bool ignoreBodyOptimize, skipDescriptionSet;
+    public float GetHealth() => health;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetHealth(float value, bool createParticles) { health = value; }
+    public static void CreateBreakParticle(Component part) { }
     public string id = "";
     public string description = "";
     public float health = 100f;
     public bool animal;
     /// <summary>Set while a swing already hit this building, so one swing hits it once.</summary>
     public bool cantHit;
-
-    /// <summary>The building's name as the game shows it.</summary>
-    public string fullName = "";
-    public bool ignoreBodyOptimize;
     public bool backgroundified;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -38,27 +42,6 @@ public class BuildingEntity : MonoBehaviour
     public int guaranteedDropAmount;
 }
 
-public class SpikeStabberScript : MonoBehaviour
-{
-    public bool activated;
-    public void Stab() { activated = true; }
-}
-public class PistonScript : MonoBehaviour
-{
-    private bool up;
-}
-public class LaserDroneScript : MonoBehaviour
-{
-    public bool open;
-}
-public class JumpPadScript : MonoBehaviour
-{
-    public float cooldown;
-}
-public class GunmineScript : MonoBehaviour
-{
-    public float cooldown;
-}
 public class GrabberPlant : MonoBehaviour
 {
     /// <summary>The tip that reaches for bodies.</summary>
@@ -66,28 +49,10 @@ public class GrabberPlant : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update() { }
 }
-public class FanTrap : MonoBehaviour { }
-public class ColdPuffScript : MonoBehaviour
-{
-    private bool blown;
-}
-public class CoilScript : MonoBehaviour
-{
-    public float cooldown;
-}
-public class BearTrap : MonoBehaviour
-{
-    public bool activated;
-}
 public class SoundCannon : MonoBehaviour { }
-public class DamagingCrate : MonoBehaviour { }
-public class CeilingTurret : MonoBehaviour { }
-public class BloodSuckerScript : MonoBehaviour { }
-public class GeyserScript : MonoBehaviour
+public class DamagingCrate : MonoBehaviour
 {
-    public byte liquidType;
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() { }
+    public int type;
 }
 public class DrillPod : MonoBehaviour
 {
