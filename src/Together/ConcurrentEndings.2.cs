@@ -386,3 +386,19 @@ internal static class EndingCredit_MultiplayerPatch
         ConcurrentEndings.GrantWoncharForLocalCharacter();
     }
 }
+
+/// <summary>
+/// The host's own return to the menu waits while a player's ending still plays; TryReturnLobbyIfReady
+/// takes everyone back once all have finished.
+/// </summary>
+[HarmonyPatch(typeof(PlayerCamera), nameof(PlayerCamera.ToMainMenu))]
+internal static class PlayerCamera_ToMainMenu_WaitForEndings_MultiplayerPatch
+{
+    private static bool Prefix()
+    {
+        if (!ConcurrentEndings.BlockHostReturn())
+            return true;
+        Multiplayer.DoMultiplayerStatusMessageLog("ConcurrentEndings: waiting for every player to finish their ending");
+        return false;
+    }
+}

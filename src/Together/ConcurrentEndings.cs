@@ -136,6 +136,7 @@ namespace Together
             _unchippedEscapeFinished = false;
             _lobbyReturnStarted = false;
             MacroFleshRebuilderMp.ResetLayer();
+            BlueHeartMp.ResetCargoEnsureState();
             ScientistGate.Reset();
             _ascentDone.Clear();
             _ascentCutsceneStarted = false;
