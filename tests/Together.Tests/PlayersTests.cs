@@ -215,5 +215,26 @@ namespace Together.Tests
             Assert.Single(PlayerCamera.main.alerts);
             Assert.Contains("music/levelup", Sound.played);
         }
+    
+        [Fact]
+        public void TheStartShuttlesDoorsGoOnceTheLocalPlayerHasBeenFarForFiveSeconds()
+        {
+            Body mine = Game.EnterWorld();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            var door = new GameObject("Door");
+            var shuttle = new GameObject("Shuttle").AddComponent<ShuttleStartOpen>();
+            shuttle.doors = new[] { door };
+            mine.transform.position = new Vector3(5f, 0f, 0f);
+            Frames.Run(300);
+            Assert.True(shuttle);
+
+            mine.transform.position = new Vector3(50f, 0f, 0f);
+            Frames.Run(200);
+            Assert.True(shuttle);
+            Frames.Run(80);
+            Assert.False(shuttle);
+            Assert.False(door);
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
     }
 }
