@@ -64,4 +64,11 @@ public class SurgicalDeviceBehavior : MonoBehaviour
 public class GuardSpawner : MonoBehaviour
 {
     public float openProgress;
+    public float minTimeBetweenSpawn = 5f, minDistanceToSpawn = 5f, maxDistanceToSpawn = 40f;
+    public int guardsToSpawn = 3;
+    public GameObject CreateGuard() { guardsToSpawn--; openProgress = 0f; GameObject guard = new GameObject("Guard"); guard.transform.position = transform.position; guard.AddComponent<GuardScript>(); return guard; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Start() { }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Update() { }
 }

@@ -23,6 +23,8 @@ public class Item : MonoBehaviour
         appearancePath = "Sprites/peglimboverlay", maxHoles = 10, r = 0.6f, g = 0.45f, b = 0.3f
     };
 
+    public void SetCondition(float value) { condition = Mathf.Clamp01(value); }
+    public static ItemInfo GetItem(string id) => id != null && GlobalItems.TryGetValue(id, out ItemInfo info) ? info : null;
     /// <summary>The item's name as the game shows it.</summary>
     public string fullName = "";
 
@@ -159,6 +161,8 @@ public class ItemInfo
     public float weight = 1f;
     public bool usable, usableWithLMB;
     public bool wearable;
+    public bool untradeable;
+    public float wearableHitDurabilityLossMultiplier = 1f;
     public int wearSlotId;
     public string desiredWearLimb = "";
     public float slotRotation;
@@ -210,6 +214,8 @@ public class CustomItemBehaviour : MonoBehaviour
 {
     public int state;
     public object[] data;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void CryoActivate() { }
 }
 
 /// <summary>A plush toy: one of several looks and sounds.</summary>

@@ -37,6 +37,10 @@ public class LiquidType
 public static class Liquids
 {
     public static Dictionary<string, LiquidType> Registry = new Dictionary<string, LiquidType>();
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void HighGradeStimulantStep(Limb limb) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void LowGradeStimulantStep(Limb limb) { }
 }
 
 /// <summary>An item that holds liquids (a bottle, a syringe).</summary>

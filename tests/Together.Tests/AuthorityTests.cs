@@ -1,0 +1,127 @@
+using System;
+using System.Linq;
+using CasualtiesTogetherUtils;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Together.Tests
+{
+    /// <summary>Host authority in the world (issue 6): traders, traps, crystals, enemies, host telekinesis.</summary>
+    public class AuthorityTests
+    {
+        public AuthorityTests() => TestGame.Boot();
+
+        /// <summary>Hosts a game in this process for the duration of the action (the local player is the host).</summary>
+        static void Hosted(Action action)
+        {
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            try { action(); }
+            finally { Game.Leave(); }
+        }
+
+        /// <summary>Another player of the session, with a body of its own.</summary>
+        static NetBody Remote(string name, ushort id)
+        {
+            var plr = new GameObject("Player " + name).AddComponent<ScavPlayer>();
+            plr.playerId = id;
+            Body body = new GameObject("Body " + name).AddComponent<Body>();
+            NetBody nb = body.gameObject.AddComponent<NetBody>();
+            nb.plr = plr;
+            plr.body = body;
+            return nb;
+        }
+
+        static NetBody Local()
+        {
+            Body body = PlayerCamera.main.body;
+            var plr = new GameObject("Player Alice").AddComponent<ScavPlayer>();
+            plr.IsLocal = true;
+            plr.IsHost = true;
+            NetBody nb = body.GetComponent<NetBody>() ?? body.gameObject.AddComponent<NetBody>();
+            nb.plr = plr;
+            plr.body = body;
+            return nb;
+        }
+
+        static void Forget(params NetBody[] bodies)
+        {
+            foreach (NetBody nb in bodies)
+            {
+                UnityEngine.Object.DestroyImmediate(nb.plr.gameObject);
+                if (!nb.body.IsBodyLocal()) UnityEngine.Object.DestroyImmediate(nb.body.gameObject);
+            }
+        }
+
+        static float Muscle(Body body) => body.limbs.Where(l => l != null).Sum(l => l.muscleHealth);
+
+        [Fact]
+        public void HostTelekinesisPullsTheHeldPropAndWhatItHitsIsHurt()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                var prop = new GameObject("crate");
+                Rigidbody2D rb = prop.AddComponent<Rigidbody2D>();
+                Collider2D box = prop.AddComponent<BoxCollider2D>();
+                Camera cam = Camera.main;
+                prop.transform.position = cam.transform.position + new Vector3(-5f, 0f, 0f);
+                Input.mousePosition = new Vector3(cam.pixelWidth / 2f, cam.pixelHeight / 2f, 0f);
+                try
+                {
+                    Con._DEV_TELEKINESIS = true;
+                    Con._DEV_TELEKINESIS_OBJECT = prop;
+                    Frames.Step();
+                    Assert.True(rb.velocity.x > 0f, "the prop is pulled toward the cursor");
+
+                    Limb arm = bob.body.limbs.First(l => l != null);
+                    float before = arm.muscleHealth;
+                    arm.OnCollisionEnter2D(new Collision2D { collider = box, otherCollider = arm.GetComponent<Collider2D>(), relativeVelocity = new Vector2(20f, 0f) });
+                    Assert.True(arm.muscleHealth < before, "the body the flung prop hits is hurt");
+                }
+                finally
+                {
+                    Con._DEV_TELEKINESIS = false;
+                    Con._DEV_TELEKINESIS_OBJECT = null;
+                    Frames.Step();
+                    UnityEngine.Object.DestroyImmediate(prop);
+                    Forget(me, bob);
+                }
+            });
+        }
+
+        [Fact]
+        public void TheHostSpawnsTheEscapeGuardsForThePlayerInRange()
+        {
+            Body body = Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local();
+                var lab = new GameObject("lab").AddComponent<EndLabScript>();
+                var spawner = new GameObject("guardspawner").AddComponent<GuardSpawner>();
+                spawner.transform.position = body.transform.position + new Vector3(10f, 0f, 0f);
+                Frames.Step();
+                try
+                {
+                    int guards = spawner.guardsToSpawn;
+                    Frames.Step();
+                    Assert.Equal(guards, spawner.guardsToSpawn);
+
+                    lab.doingEscape = true;
+                    spawner.openProgress = spawner.minTimeBetweenSpawn;
+                    Frames.Step();
+                    Assert.Equal(guards - 1, spawner.guardsToSpawn);
+                    Assert.NotNull(UnityEngine.Object.FindObjectOfType<GuardScript>());
+                }
+                finally
+                {
+                    foreach (GuardScript g in UnityEngine.Object.FindObjectsOfType<GuardScript>()) UnityEngine.Object.DestroyImmediate(g.gameObject);
+                    UnityEngine.Object.DestroyImmediate(spawner.gameObject);
+                    UnityEngine.Object.DestroyImmediate(lab.gameObject);
+                    Forget(me);
+                }
+            });
+        }
+    }
+}
