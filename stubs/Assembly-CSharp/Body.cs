@@ -242,6 +242,7 @@ public class Body : MonoBehaviour
     /// <summary>The limbs of the species and two hands, each a child slot, when the body has none yet.</summary>
     void Awake()
     {
+        if (rb == null) rb = GetComponent<Rigidbody2D>() ?? gameObject.AddComponent<Rigidbody2D>();
         if (limbs == null || limbs.Length == 0) limbs = CharacterParts.Build(gameObject, charType);
         if (talker == null) { talker = gameObject.AddComponent<Talker>(); talker.body = this; }
         if (slots.Length > 0) return;

@@ -140,7 +140,13 @@ public class CrystalEMP : CrystalEffect
 
 public class CrystalKinetic : CrystalEffect
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched) { }
+    /// <summary>Knocks the touching body away from the crystal; the screen shakes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Touched(GameObject touched)
+    {
+        if (crystal == null || !Utils.GetBody(touched, out Body body)) return;
+        if (body.rb != null) body.rb.velocity += ((Vector2)(body.transform.position - crystal.transform.position)).normalized * 20f;
+        if (PlayerCamera.main != null) PlayerCamera.main.shaker.Shake(10f);
+    }
 }
 
 public class CrystalMetamorphic : CrystalEffect

@@ -158,5 +158,6 @@ public class CaveTickSpawner : MonoBehaviour
 public class Shaker : MonoBehaviour
 {
     public Vector2 pos, velocity;
-    public void Shake(float amount) { velocity += UnityEngine.Random.insideUnitCircle * amount; }
+    public int shakes;
+    public void Shake(float amount) { shakes++; velocity += UnityEngine.Random.insideUnitCircle * amount; }
 }

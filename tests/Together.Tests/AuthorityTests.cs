@@ -183,5 +183,37 @@ namespace Together.Tests
                 }
             });
         }
+
+        [Fact]
+        public void AKineticCrystalShakesOnlyTheScreenOfThePlayerItKnocksBack()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                var crystal = new GameObject("crystal").AddComponent<CrystalBehaviour>();
+                var kinetic = new CrystalKinetic { crystal = crystal };
+                crystal.transform.position = new Vector3(-3f, 0f, 0f);
+                var who = crystal.gameObject.AddComponent<BodyGetterOverrider>();
+                Shaker shaker = PlayerCamera.main.shaker;
+                try
+                {
+                    int shakes = shaker.shakes;
+                    who.body = bob.body;
+                    kinetic.Touched(bob.body.limbs.First(l => l != null).gameObject);
+                    Assert.True(bob.body.rb.velocity.x > 0f, "the host knocks the other player back");
+                    Assert.Equal(shakes, shaker.shakes);
+
+                    who.body = me.body;
+                    kinetic.Touched(me.body.limbs.First(l => l != null).gameObject);
+                    Assert.Equal(shakes + 1, shaker.shakes);
+                }
+                finally
+                {
+                    UnityEngine.Object.DestroyImmediate(crystal.gameObject);
+                    Forget(me, bob);
+                }
+            });
+        }
     }
 }
