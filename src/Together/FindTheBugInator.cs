@@ -66,9 +66,9 @@ internal static class FindTheBugInator
 
     internal static void NoteBodyDestroy(SyncBody body) { }
 
-    internal static void NotePlayerCreate(global::BasePlayer player) { }
+    internal static void NotePlayerCreate(BasePlayer player) { }
 
-    internal static void NotePlayerDestroy(global::BasePlayer player) { }
+    internal static void NotePlayerDestroy(BasePlayer player) { }
 
     internal static void NoteCreateObject(SyncInfo si, bool ok) { }
 

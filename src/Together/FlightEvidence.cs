@@ -316,7 +316,7 @@ internal static class EvidenceBagUnload
     }
 }
 
-[HarmonyPatch(typeof(SyncInfo), nameof(SyncInfo.UpdateItemContainer))]
+[HarmonyPatch(typeof(SyncInfo), "UpdateItemContainer")]
 internal static class EvidenceBagLoose
 {
     private static void Postfix(SyncInfo __instance)

@@ -37,7 +37,7 @@ internal static class ItemTick
     static Item _current;
     static Slot _slot;
 
-    [HarmonyPatch(typeof(Item), nameof(Item.Update))]
+    [HarmonyPatch(typeof(Item), "Update")]
     [HarmonyPrefix]
     [HarmonyPriority(Priority.High)]
     static bool Prefix(Item __instance)
@@ -68,7 +68,7 @@ internal static class ItemTick
         return true;
     }
 
-    [HarmonyPatch(typeof(Item), nameof(Item.Update))]
+    [HarmonyPatch(typeof(Item), "Update")]
     [HarmonyPostfix]
     static void Postfix()
     {
@@ -117,7 +117,7 @@ internal static class ItemTick
 /// <summary>
 /// Records each updated item for the item-update dump.
 /// </summary>
-[HarmonyPatch(typeof(Item), nameof(Item.Update))]
+[HarmonyPatch(typeof(Item), "Update")]
 internal static class ItemUpdateInatorCollect
 {
     static void Postfix(Item __instance)
@@ -129,7 +129,7 @@ internal static class ItemUpdateInatorCollect
 /// <summary>
 /// Drives the item-update dump and the bug reports once per physics step.
 /// </summary>
-[HarmonyPatch(typeof(ItemSync), nameof(ItemSync.FixedUpdate))]
+[HarmonyPatch(typeof(ItemSync), "FixedUpdate")]
 internal static class ItemUpdateInatorTick
 {
     static void Postfix()
@@ -140,7 +140,7 @@ internal static class ItemUpdateInatorTick
 }
 
 // Creation and destruction of synced items, bodies and players.
-[HarmonyPatch(typeof(SyncInfo), nameof(SyncInfo.OnConstructed))]
+[HarmonyPatch(typeof(SyncInfo), "OnConstructed")]
 internal static class ItemUpdateInatorSyncCreate
 {
     static void Postfix(SyncInfo __instance) => ItemUpdateInator.SyncCreate(__instance);
@@ -155,7 +155,7 @@ internal static class ItemUpdateInatorSyncDestroy
     static void Prefix(SyncInfo __instance) => ItemUpdateInator.SyncDestroy(__instance);
 }
 
-[HarmonyPatch(typeof(SyncBody), nameof(SyncBody.OnConstructed))]
+[HarmonyPatch(typeof(SyncBody), "OnConstructed")]
 internal static class ItemUpdateInatorBodyCreate
 {
     static void Postfix(SyncBody __instance) => ItemUpdateInator.BodyCreate(__instance);
@@ -167,7 +167,7 @@ internal static class ItemUpdateInatorBodyDestroy
     static void Prefix(SyncBody __instance) => ItemUpdateInator.BodyDestroy(__instance);
 }
 
-[HarmonyPatch(typeof(BasePlayer), nameof(BasePlayer.OnConstructed))]
+[HarmonyPatch(typeof(BasePlayer), "OnConstructed")]
 internal static class ItemUpdateInatorPlayerCreate
 {
     static void Postfix(BasePlayer __instance) => ItemUpdateInator.PlayerCreate(__instance);
