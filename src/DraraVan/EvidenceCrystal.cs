@@ -120,7 +120,7 @@ namespace DraraVan
             if (total == 0) return;
             // Average writes per row in the window. 120 writes over 4 rows gives 30.0.
             float hz = (float)writes / total;
-            Together.Plugin.log.l("[findthebuginator] crystal side=" + (host ? "host" : "client") + " n=" + total +
+            Together.log.l("[findthebuginator] crystal side=" + (host ? "host" : "client") + " n=" + total +
                 " hz=" + hz.ToString("0.0") + " gap=" + worst.Gap.ToString("0.000") +
                 " err=" + worst.Err.ToString("0.00") + " age=" + worst.Age.ToString("0.00") +
                 " worst=" + worst.Id +

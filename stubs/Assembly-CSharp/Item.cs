@@ -60,7 +60,13 @@ public class Item : MonoBehaviour
     {
         rb = GetComponent<Rigidbody2D>();
         if (id != null && GlobalItems.TryGetValue(id, out ItemInfo info)) Stats = info;
+        allItems.Add(this);
     }
+
+    /// <summary>Every item in the world.</summary>
+    public static System.Collections.Generic.List<Item> allItems = new System.Collections.Generic.List<Item>();
+
+    private void OnDestroy() { allItems.Remove(this); }
 
     public bool IsAED() => id == "aed";
     public bool IsManualDefibrillator() => id == "defibrillator";
