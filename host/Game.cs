@@ -145,5 +145,43 @@ namespace Host
                 System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
             }
         }
+    
+        /// <summary>The block the world actions break and report (in the ground of the generated world).</summary>
+        public static readonly Vector2Int TestBlock = new Vector2Int(10, 5);
+
+        /// <summary>
+        /// The game's world of a run (two chunks square): ground below row 20 and a liquid pool, generated alike on
+        /// every side, then the game finishes the generation.
+        /// </summary>
+        public static WorldGeneration GenerateWorld()
+        {
+            var go = new GameObject("World");
+            WorldGeneration world = go.AddComponent<WorldGeneration>();
+            FluidManager fluid = go.AddComponent<FluidManager>();
+            world.CreateBlocks(2, 2);
+            fluid.fluid = new byte[world.worldBlocks.GetLength(0), world.worldBlocks.GetLength(1)];
+            for (int x = 0; x < world.worldBlocks.GetLength(0); x++)
+                for (int y = 0; y < 20; y++) world.worldBlocks[x, y] = (ushort)(y == 19 ? 3 : 1);
+            for (int x = 40; x < 50; x++) fluid.fluid[x, 20] = 6;
+            world.generatingWorld = true;
+            world.StartCoroutine("FinishWorldGeneration");
+            return world;
+        }
+
+        /// <summary>The player digs out the test block.</summary>
+        public static void BreakBlock()
+        {
+            WorldGeneration.world.DamageBlock(TestBlock, 1000f);
+            Console.WriteLine($"world: broke block {TestBlock}");
+        }
+
+        /// <summary>Prints the world's solid blocks and the test block.</summary>
+        public static void ReportWorld()
+        {
+            WorldGeneration world = WorldGeneration.world;
+            int solid = 0;
+            foreach (ushort b in world.worldBlocks) if (b != 0) solid++;
+            Console.WriteLine($"world: {solid} solid, block {TestBlock} is {world.GetBlock(TestBlock)}");
+        }
     }
 }

@@ -23,7 +23,7 @@ namespace Host
             string name = "Player", address = null;
             int hostPort = 0, joinPort = 0, browseFrames = 0;
             string steam = null, steamHost = null, steamJoin = null;
-            bool skinLock = false;
+            bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
@@ -44,6 +44,9 @@ namespace Host
                     case "--cheat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Cheat)); break;
                     case "--hide-teammates": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.HideTeammates)); break;
                     case "--screen": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PrintScreen)); break;
+                    case "--world": world = args[i + 1] == "on"; break;
+                    case "--break-block": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BreakBlock)); break;
+                    case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
@@ -71,6 +74,7 @@ namespace Host
                 return 1;
             }
             Game.EnterWorld();
+            if (world) Game.GenerateWorld();
             if (!online) Frames.Run(frames);
             else
             {

@@ -229,6 +229,17 @@ namespace Together
             return bagItem != null && bagItem.condition <= 0f;
         }
 
+        /// <summary>The host destroys an item worn down to nothing that the game destroys at zero condition.</summary>
+        public static void SpentDestroy(Item item)
+        {
+            if (!Net.IsServer || !TooSpentToUse(item)) return;
+            UnityEngine.Object.Destroy(item.gameObject);
+        }
+
+        /// <summary>A bag about to break: spent down to nothing.</summary>
+        public static bool DyingContainer(Item item)
+            => item != null && item.GetComponent<Container>() != null && item.condition <= 0f;
+
         /// <summary>An item worn down to nothing cannot be used.</summary>
         public static bool TooSpentToUse(Item item)
             => item != null && item.Stats != null && item.Stats.destroyAtZeroCondition && item.condition <= 0f;

@@ -45,6 +45,9 @@ namespace Together
         public static bool TryGetSyncInfoLive(GameObject go, out SyncInfo syncInfo)
             => TryGetSyncInfo(go, out syncInfo) && syncInfo.go != null;
 
+        public static bool TryGetSyncInfoLive(knetid id, out SyncInfo syncInfo)
+            => TryGetSyncInfo(id, out syncInfo) && syncInfo.go != null;
+
         /// <summary>The object's entity; on the host an unregistered object that should be synced is registered first.</summary>
         public static bool TryGetSyncInfoOrRegister(GameObject go, out SyncInfo syncInfo)
         {
@@ -54,10 +57,10 @@ namespace Together
             return syncInfo != null;
         }
 
-        public static bool TryGetSyncInfoOrRegister(Item item, out SyncInfo syncInfo)
+        public static bool TryGetSyncInfoOrRegister(Component c, out SyncInfo syncInfo)
         {
             syncInfo = null;
-            return item != null && TryGetSyncInfoOrRegister(item.gameObject, out syncInfo);
+            return c != null && TryGetSyncInfoOrRegister(c.gameObject, out syncInfo);
         }
 
         /// <summary>Items and buildings with an id are synced; other objects are the game's own scenery.</summary>
@@ -123,13 +126,14 @@ namespace Together
             if (Net.IsServer || !Net.IsRunning || go == null) return;
             if (IsRegistered(go) || go.GetComponent<SyncInfoGameObjectTracker>() != null) return;
             if (string.IsNullOrEmpty(SyncInfo.GetItemID(go))) return;
-            AlertObjectNotRegistered(go);
+            if (log.verbose) log.warn("Object is not registered: " + go);
             UnityEngine.Object.Destroy(go);
         }
 
-        public static void AlertObjectNotRegistered(GameObject go)
+        /// <summary>Tells the player that the object they used is not synced yet (the host has not registered it).</summary>
+        public static void AlertObjectNotRegistered(bool important)
         {
-            if (log.verbose) log.warn("Object is not registered: " + go);
+            CasualtiesTogetherUtils.Util.DoAlert("<key:object_not_registered>", important);
         }
 
         /// <summary>

@@ -85,5 +85,18 @@ namespace Together.Tests
             new System.Random(4).NextBytes(noise);
             Assert.False(FixUtilCompressDeflate.Try(noise, out _));
         }
+
+        /// <summary>Two host/ processes: the host breaks a block of the world both generated; the client's world loses it too.</summary>
+        [Fact(Skip = "The world sync hub (SyncInfo and the files that need it) is out of the build until the host authority, optimiser, players and Steam files it calls come in with it.")]
+        public void ABlockTheHostBreaksIsGoneAtTheClient()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "600", "--break-block", "350", "--report-world", "370");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "500", "--report-world", "10", "--report-world", "480");
+            Assert.True(client.WaitFor("world: 1280 solid, block (10, 5) is 1", 20000), client.Output);
+            Assert.True(host.WaitFor("world: 1279 solid, block (10, 5) is 0", 30000), host.Output);
+            Assert.True(client.WaitFor("world: 1279 solid, block (10, 5) is 0", 30000), client.Output);
+        }
     }
 }
