@@ -105,7 +105,6 @@ public class Body : MonoBehaviour
         }
     }
 
-
     /// <summary>Turns the body round.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void SwitchDir()
@@ -244,6 +243,7 @@ public class Body : MonoBehaviour
     void Awake()
     {
         if (limbs == null || limbs.Length == 0) limbs = CharacterParts.Build(gameObject, charType);
+        if (talker == null) { talker = gameObject.AddComponent<Talker>(); talker.body = this; }
         if (slots.Length > 0) return;
         slots = new InventorySlot[2];
         for (int i = 0; i < 2; i++)
