@@ -219,4 +219,9 @@ public class NetBody : MonoBehaviour
     public void ResetMind() => RecipesHasCrafterBefore.Clear();
     /// <summary>The colour the body's name is shown in: its player's colour, white for others.</summary>
     public Color color => plr != null ? (Color)plr.playerColor : Color.white;
+
+    /// <summary>Until when health updates for this body from the network are ignored.</summary>
+    public float netHealthSyncIgnoreUntil;
+
+    public void SetNetHealthSyncIgnoreTime(float seconds) => netHealthSyncIgnoreUntil = Time.time + seconds;
 }

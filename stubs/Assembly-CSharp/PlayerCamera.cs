@@ -1,4 +1,5 @@
 // Stand-in for the game's own classes (Assembly-CSharp): the player's camera, which knows the local body.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class PlayerCamera : MonoBehaviour
@@ -52,6 +53,10 @@ public class PlayerCamera : MonoBehaviour
         alerts.Add(text);
         Debug.Log("[alert] " + text);
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void FlashBrief() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HandleBuildingHover(BuildingEntity build, out UsableObject usableObject) { usableObject = null; }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void TryPerformWorldActions() { }
@@ -82,6 +87,20 @@ public class PlayerCamera : MonoBehaviour
     public GameObject woundView, craftingPanel, tradeMenu;
     public bool radialOpen;
 
+    public TraderScript currentTrader;
+    public GameObject traderInventory;
+    public int currentThreatTheme;
+    public float threatMusicTime;
+    Shaker _shaker;
+    /// <summary>The camera's screen shake.</summary>
+    public Shaker shaker => _shaker != null ? _shaker : (_shaker = GetComponent<Shaker>() ?? gameObject.AddComponent<Shaker>());
+    public void RefreshTraderInventories() { }
+    public void UpdateTradeTexts() { }
+    public float irradiateIntensity;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetIrradiateIntensity(float intensity) { irradiateIntensity = intensity; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void HandleScreenShaders() { }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void TryCraft() { }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -111,7 +130,7 @@ public class PlayerCamera : MonoBehaviour
     /// <summary>The ending cards shown, by type (0 death, 1 biopod, 2 escape).</summary>
     public readonly System.Collections.Generic.List<int> endSequences = new System.Collections.Generic.List<int>();
 
-    public enum UISoundType { click, doorDenied, doorOpen, Success2 }
+    public enum UISoundType { click, doorDenied, doorOpen, Success2, MouseClick, Deny }
     public UISoundType lastUISound;
     public void PlayUISound(UISoundType type) { lastUISound = type; }
 

@@ -25,4 +25,15 @@ namespace UnityEngine
         /// <summary>The names of the recording devices; the stand-in machine has none.</summary>
         public static string[] devices => new string[0];
     }
+
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool isPlaying { get; private set; }
+        public void Play() => isPlaying = true;
+        public void Stop() => isPlaying = false;
+    }
 }

@@ -6,5 +6,8 @@ namespace UnityEngine.Rendering.Universal
         public float intensity { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
         public float pointLightOuterRadius { get; set; } = 1f;
+        public float volumeIntensity { get; set; }
+        public bool volumeIntensityEnabled { get; set; }
+        public float falloffIntensity { get; set; } = 0.5f;
     }
 }
