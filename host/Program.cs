@@ -12,7 +12,9 @@ namespace Host
     /// from the skin menu). In a game, frames keep real time (one frame step each).
     /// What the player does at a frame of the world: --fast-forward N (presses the game's fast-forward), --cheat N
     /// (types a cheat into the console), --hide-teammates N (presses the teammate list's key), --screen N (prints the
-    /// texts shown on the screen, one "screen@N: text" line each).
+    /// texts shown on the screen, one "screen@N: text" line each); --charselect N instead stays on the main menu and
+    /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
+    /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu.
     /// </summary>
     public static class Program
     {
@@ -25,6 +27,7 @@ namespace Host
             string steam = null, steamHost = null, steamJoin = null;
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
+            bool menu = false;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -42,6 +45,9 @@ namespace Host
                     case "--skin-lock": skinLock = args[i + 1] == "on"; break;
                     case "--fast-forward": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FastForward)); break;
                     case "--cheat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Cheat)); break;
+                    case "--menu": menu = args[i + 1] == "on"; break;
+                    case "--continue": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => PreRunScript.instance.ContinueRun())); break;
+                    case "--charselect": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.CharacterSelectStart)); break;
                     case "--hide-teammates": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.HideTeammates)); break;
                     case "--screen": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PrintScreen)); break;
                     case "--world": world = args[i + 1] == "on"; break;
@@ -73,15 +79,17 @@ namespace Host
                 Console.WriteLine("host: could not start the game");
                 return 1;
             }
-            Game.EnterWorld();
+            if (!menu) Game.EnterWorld();
             if (world) Game.GenerateWorld();
             if (!online) Frames.Run(frames);
             else
             {
+                bool started = false;
                 for (int i = 0; i < frames; i++)
                 {
                     foreach (var a in actions) if (a.frame == i) a.act();
                     Frames.Step();
+                    if (menu && !started && WorldGeneration.world != null) { started = true; Console.WriteLine("host: run started"); }
                     if (skinLock && i == 1) Game.Click("Lock skins");
                     System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
                 }
