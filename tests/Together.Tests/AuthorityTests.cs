@@ -215,5 +215,31 @@ namespace Together.Tests
                 }
             });
         }
+
+        [Fact]
+        public void TheHostsCrystalEnemyHuntsTheNearestPlayerNotTheHost()
+        {
+            Body body = Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                body.transform.position = new Vector3(1050f, 0f, 0f);
+                bob.body.transform.position = new Vector3(1003f, 0f, 0f);
+                var enemy = new GameObject("crystalenemy").AddComponent<CrystalEnemy>();
+                enemy.transform.position = new Vector3(1000f, 0f, 0f);
+                try
+                {
+                    Frames.Step();
+                    Assert.NotNull(enemy.GetComponent<BodyGetterUpdater>());
+                    Assert.Same(bob.body, enemy.body);
+                }
+                finally
+                {
+                    UnityEngine.Object.DestroyImmediate(enemy.gameObject);
+                    body.transform.position = Vector3.zero;
+                    Forget(me, bob);
+                }
+            });
+        }
     }
 }
