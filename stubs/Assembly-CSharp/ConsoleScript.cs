@@ -21,6 +21,12 @@ public class ConsoleScript : MonoBehaviour
         LogToConsole("> " + command);
         usedCheats = true;
         CheckForCheats();
+        // The developer's telekinesis: on, the mouse takes hold of what it presses on.
+        if (command == "telekinesis")
+        {
+            if (!Con.CanCheat()) { Con.ConFailIfCheatsDisabled(); return; }
+            Con._DEV_TELEKINESIS = !Con._DEV_TELEKINESIS;
+        }
     }
 
     /// <summary>A run that used cheats loses its achievements.</summary>
@@ -53,6 +59,17 @@ public class Con : MonoBehaviour
     public static GameObject _DEV_TELEKINESIS_OBJECT;
     public static Vector2 lastworldcursorpos;
     public static bool CanCheat() => cheatsEnabled;
+    /// <summary>While telekinesis is on, a press of the mouse takes hold of the object under it; letting go drops it.</summary>
+    void Update()
+    {
+        if (!_DEV_TELEKINESIS) { _DEV_TELEKINESIS_OBJECT = null; return; }
+        if (Input.GetMouseButtonDown(0) && Camera.main != null)
+        {
+            Collider2D under = Physics2D.OverlapPoint(Camera.main.ScreenToWorldPoint(Input.mousePosition));
+            _DEV_TELEKINESIS_OBJECT = under != null ? under.gameObject : null;
+        }
+        if (Input.GetMouseButtonUp(0)) _DEV_TELEKINESIS_OBJECT = null;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void FixedUpdate() { }
     [MethodImpl(MethodImplOptions.NoInlining)]

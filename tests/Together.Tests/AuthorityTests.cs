@@ -70,8 +70,13 @@ namespace Together.Tests
                 Input.mousePosition = new Vector3(cam.pixelWidth / 2f, cam.pixelHeight / 2f, 0f);
                 try
                 {
-                    Con._DEV_TELEKINESIS = true;
-                    Con._DEV_TELEKINESIS_OBJECT = prop;
+                    // The developer turns telekinesis on in the console and presses the mouse on the prop.
+                    ConsoleScript.instance.RunCommand("telekinesis");
+                    Input.mousePosition = cam.WorldToScreenPoint(prop.transform.position);
+                    Input.Press(KeyCode.Mouse0);
+                    Frames.Step();
+                    Assert.Same(prop, Con._DEV_TELEKINESIS_OBJECT);
+                    Input.mousePosition = new Vector3(cam.pixelWidth / 2f, cam.pixelHeight / 2f, 0f);
                     Frames.Step();
                     Assert.True(rb.velocity.x > 0f, "the prop is pulled toward the cursor");
 
@@ -82,8 +87,11 @@ namespace Together.Tests
                 }
                 finally
                 {
+                    Input.Release(KeyCode.Mouse0);
                     Con._DEV_TELEKINESIS = false;
                     Con._DEV_TELEKINESIS_OBJECT = null;
+                    ConsoleScript.instance.usedCheats = false;
+                    SteamManager.disableAchievements = false;
                     Frames.Step();
                     UnityEngine.Object.DestroyImmediate(prop);
                     Forget(me, bob);
