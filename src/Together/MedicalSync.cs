@@ -12,7 +12,7 @@ namespace Together;
 /// limb's wounds and the skills. A send the host queues with force also goes to the body's owner, so a change
 /// the host made to a client's body (a head-pat, a catch, the cargo) reaches that client.
 /// </summary>
-public class MedicalSync : CasualtiesTogetherSingleton
+public partial class MedicalSync : CasualtiesTogetherSingleton
 {
     private const string HealthMessage = "CharacterHealth";
     private const float SendInterval = 1f;

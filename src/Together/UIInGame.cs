@@ -6,9 +6,9 @@ namespace Together;
 
 /// <summary>
 /// The mod's in-game overlay: spectator mode (the camera follows a living teammate while the local body is
-/// dead or out of the game) and the interaction menu opened on a teammate (head-pat).
+/// dead or out of the game), the interaction menu opened on a teammate, and the head-pat it starts.
 /// </summary>
-public class UIInGame : CasualtiesTogetherSingletonWorldOnly
+public partial class UIInGame : CasualtiesTogetherSingletonWorldOnly
 {
     public static bool SpectatorModeActive { get; private set; }
     /// <summary>The teammate the camera follows in spectator mode.</summary>

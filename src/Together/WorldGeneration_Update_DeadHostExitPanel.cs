@@ -8,6 +8,10 @@ internal static class WorldGeneration_Update_DeadHostExitPanel
 {
     private static void Postfix(WorldGeneration __instance)
     {
+        // The ascent layer's exit starts the group's ascent (host) or this client's own scroller.
+        ConcurrentEndings.Server_TryStartAscentCutscene();
+        ConcurrentEndings.TickLocalAscent();
+
         if (!Net.IsRunning || __instance == null || __instance.savePanel == null)
             return;
 

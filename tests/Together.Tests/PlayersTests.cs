@@ -7,7 +7,7 @@ using Xunit;
 namespace Together.Tests
 {
     /// <summary>Players together (issue 7): health, interactions, layers and endings.</summary>
-    public class PlayersTests
+    public partial class PlayersTests
     {
         public PlayersTests() => TestGame.Boot();
 

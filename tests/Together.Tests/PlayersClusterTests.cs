@@ -1,0 +1,285 @@
+#if PLAYERS_CLUSTER
+// These tests need classes of several areas that wait to come into the build together (SyncInfo, Lang,
+// HeadpatSession, the endings: the "Waiting" blocks of src/Together.csproj). Remove the #if with them.
+using System;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Together.Tests
+{
+    public partial class PlayersTests
+    {
+        [Fact]
+        public void AHeadPatRubbedForThreeSecondsLiftsTheFriendsMoodOnTheHostOncePerCooldown()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), friend = Player("Bob", 1, false);
+                try
+                {
+                    Body b = friend.body;
+                    b.traumaAmount = 10f; b.happiness = 0f;
+                    Assert.True(Rub(me, friend));
+                    Assert.Equal(7.5f, b.traumaAmount, 3);
+                    Assert.Equal(10f, b.happiness, 3);
+                    Assert.Equal(10f, friend.last_mood, 3);
+
+                    // A second pat within five minutes plays the effects but gives no more mood.
+                    Assert.True(Rub(me, friend));
+                    Assert.Equal(10f, b.happiness, 3);
+                }
+                finally { Forget(me, friend); Input.Release(KeyCode.Mouse0); Frames.Step(); }
+            });
+        }
+
+        /// <summary>Opens the head-pat on the friend and rubs the head, moving the mouse each frame, until the session closes.</summary>
+        static bool Rub(NetBody me, NetBody friend)
+        {
+            friend.body.transform.position = me.body.transform.position + new Vector3(1f, 0f, 0f);
+            HeadpatSession.Request(me, friend);
+            Assert.True(HeadpatSession.Open);
+            Input.Press(KeyCode.Mouse0);
+            int frames = 0;
+            for (; HeadpatSession.Open && frames < 600; frames++)
+            {
+                Input.mousePosition = new Vector3(Screen.width * 0.5f + (frames % 2 == 0 ? -30f : 30f), Screen.height * 0.45f, 0f);
+                Frames.Step();
+            }
+            Input.Release(KeyCode.Mouse0);
+            Frames.Step();
+            // At 50 frames a second the rub takes three seconds: about 150 frames.
+            return !HeadpatSession.Open && frames >= 140 && frames < 600;
+        }
+
+        [Fact]
+        public void TheLayerFinishPanelWaitsForEnoughPlayersAtTheExit()
+        {
+            Body mine = Game.EnterWorld();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            world.savePanel = new GameObject("SavePanel");
+            world.savePanel.SetActive(false);
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), friend = Player("Bob", 1, false);
+                try
+                {
+                    mine.transform.position = new Vector3(0f, -world.halfHeight + 1f, 0f);
+                    friend.body.transform.position = Vector3.zero;
+                    Frames.Step(); Frames.Step();
+                    Assert.False(world.savePanel.activeSelf);
+
+                    friend.body.transform.position = new Vector3(2f, -world.halfHeight + 1f, 0f);
+                    Frames.Step();
+                    Assert.True(world.savePanel.activeSelf);
+
+                    friend.body.transform.position = Vector3.zero;
+                    Frames.Step();
+                    Assert.False(world.savePanel.activeSelf);
+                }
+                finally { Forget(me, friend); }
+            });
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
+
+        [Fact]
+        public void WithTheHostDeadAPlayerAtTheExitContinuesOrSavesForTheGroup()
+        {
+            Body mine = Game.EnterWorld();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            world.savePanel = new GameObject("SavePanel");
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), friend = Player("Bob", 1, false);
+                try
+                {
+                    mine.transform.position = new Vector3(0f, -world.halfHeight + 1f, 0f);
+                    friend.body.transform.position = new Vector3(2f, -world.halfHeight + 1f, 0f);
+                    Frames.Step();
+
+                    // While the host lives, the command does nothing.
+                    ServerMain.ServerCustomCommandsDict["layer_continue"](friend.plr, "layer_continue", new[] { "layer_continue" });
+                    Frames.Step();
+                    Assert.Equal(0, world.biomeDepth);
+
+                    mine.alive = false;
+                    Frames.Step();
+                    ServerMain.ServerCustomCommandsDict["layer_continue"](friend.plr, "layer_continue", new[] { "layer_continue" });
+                    Frames.Step(); Frames.Step();
+                    Assert.Equal(1, world.biomeDepth);
+
+                    ServerMain.ServerCustomCommandsDict["layer_save"](friend.plr, "layer_save", new[] { "layer_save" });
+                    Assert.Equal(1, world.saves);
+                }
+                finally { mine.alive = true; Forget(me, friend); }
+            });
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
+
+        [Fact]
+        public void InMultiplayerTheTutorialSkipsItsCoursePicker()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                var picker = new GameObject("CourseSelect");
+                var tutorial = new GameObject("Tutorial").AddComponent<TutorialHandler>();
+                tutorial.courseSelectScreen = picker;
+                Frames.Step();
+                Assert.Equal(typeof(SandboxCourse), tutorial.currentCourse);
+                Assert.False(picker.activeSelf);
+                Frames.Run(60);
+                Assert.Contains(Lang.Get("tutorial_not_done_alert"), PlayerCamera.main.alerts);
+                UnityEngine.Object.DestroyImmediate(tutorial.gameObject);
+            });
+        }
+
+        [Fact]
+        public void TheHostReturnsEveryoneToTheMenuOnlyWhenAllHaveFinishedTheirEndings()
+        {
+            Game.EnterWorld();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), friend = Player("Bob", 1, false);
+                ScavPlayer.LocalPlayer = me.plr;
+                try
+                {
+                    ConcurrentEndings.ResetLayerLocalState();
+                    ConcurrentEndings.ScientistDead = true;
+                    PlayerCamera.main.wentToMainMenu = false;
+                    var flag = ServerMain.ServerCustomCommandsDict["ending_flag"];
+
+                    ConcurrentEndings.ReportEnding("done");
+                    Assert.False(PlayerCamera.main.wentToMainMenu);
+                    Assert.True(ConcurrentEndings.BlockHostReturn());
+                    flag(friend.plr, "ending_flag", new[] { "ending_flag", "recv" });
+                    Assert.False(PlayerCamera.main.wentToMainMenu);
+                    // The host's own exit waits too.
+                    PlayerCamera.main.ToMainMenu();
+                    Assert.False(PlayerCamera.main.wentToMainMenu);
+                    flag(friend.plr, "ending_flag", new[] { "ending_flag", "done" });
+                    Assert.True(PlayerCamera.main.wentToMainMenu);
+                    Assert.False(ConcurrentEndings.BlockHostReturn());
+                }
+                finally { ConcurrentEndings.ResetLayerLocalState(); ScavPlayer.LocalPlayer = null; Forget(me, friend); }
+            });
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
+
+        [Fact]
+        public void WhenTheScientistIsShotEachPlayerGetsTheirOwnEndingAtOnce()
+        {
+            Game.EnterWorld();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            world.biomeDepth = 11;
+            var lab = new GameObject("EndLab").AddComponent<EndLabScript>();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), gunman = Player("Bob", 1, false);
+                ScavPlayer.LocalPlayer = me.plr;
+                try
+                {
+                    ConcurrentEndings.ResetLayerLocalState();
+                    // A chipped shooter never starts it.
+                    TurretScript_Shoot_MultiplayerPatch.LastActiveShooter = me;
+                    lab.BeginEscapeSequence();
+                    Assert.False(ConcurrentEndings.ScientistDead);
+
+                    // The unchipped player shoots: the chipped host gets the dead finale, the escape is for the unchipped.
+                    gunman.SetUnchipped(true);
+                    TurretScript_Shoot_MultiplayerPatch.LastActiveShooter = gunman;
+                    lab.BeginEscapeSequence();
+                    Assert.True(ConcurrentEndings.ScientistDead);
+                    Assert.True(lab.doingEscape);
+                    Assert.True(ConcurrentEndings.FinaleLatched);
+                    Assert.True(ConcurrentEndings.SuppressDeathScreen);
+                    Assert.True(ConcurrentEndings.LocalChipDetonateStarted);
+                    Assert.Null(lab.escapeCoroutine);
+
+                    // Carrying a chipped player is over once she is dead.
+                    me.StartPiggyback(gunman);
+                    EndingCarry.DropIllegal();
+                    Assert.Null(me.piggybacking_on);
+                }
+                finally
+                {
+                    TurretScript_Shoot_MultiplayerPatch.LastActiveShooter = null;
+                    ConcurrentEndings.ResetLayerLocalState(); ScavPlayer.LocalPlayer = null; Forget(me, gunman);
+                    // The lab's chip detonation would go on into later tests.
+                    UnityEngine.Object.DestroyImmediate(lab.gameObject);
+                    UnityEngine.Object.DestroyImmediate(world.gameObject);
+                }
+            });
+        }
+
+        [Fact]
+        public void TheBlueHeartGathersTheWholeGroupAndEmbedsTheCargoInEveryone()
+        {
+            Body mine = Game.EnterWorld();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            var heart = new GameObject("BlueHeart").AddComponent<BlueHeart>();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), friend = Player("Bob", 1, false);
+                try
+                {
+                    mine.transform.position = heart.transform.position + new Vector3(4f, 0f, 0f);
+                    friend.body.transform.position = heart.transform.position + new Vector3(40f, 0f, 0f);
+                    Frames.Step();
+                    Assert.True(mine.forceNoMovement);
+                    // On a ring of 2.5 round the heart (which trembles by 0.1).
+                    Assert.InRange(Vector2.Distance(friend.body.transform.position, heart.transform.position), 2.35f, 2.65f);
+
+                    Frames.Run(300);
+                    Assert.True(mine.hasCargo);
+                    Assert.True(friend.body.hasCargo);
+                    Assert.False(friend.body.forceNoMovement);
+                    Assert.True(BlueHeartMp.CargoUnlocked);
+                }
+                finally { BlueHeartMp.CargoUnlocked = false; Forget(me, friend); }
+            });
+            if (heart) UnityEngine.Object.DestroyImmediate(heart.gameObject);
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
+
+        [Fact]
+        public void OnTheSurgeryLayerTheHostPullsTheUnchippedIntoSurgeryAndGrantsTheirEscape()
+        {
+            Body mine = Game.EnterWorld();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            world.biomeDepth = 11;
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), friend = Player("Bob", 1, false), chipped = Player("Cat", 2, false);
+                ScavPlayer.LocalPlayer = me.plr;
+                try
+                {
+                    ConcurrentEndings.ResetLayerLocalState();
+                    me.SetUnchipped(true);
+                    friend.SetUnchipped(true);
+                    ServerMain.ServerCustomCommandsDict["surgery_tp"](friend.plr, "surgery_tp", new[] { "surgery_tp" });
+                    var room = new Vector2(287f, 243f);
+                    Assert.Equal(room, (Vector2)mine.transform.position);
+                    Assert.Equal(room, (Vector2)friend.body.transform.position);
+                    Assert.NotEqual(room, (Vector2)chipped.body.transform.position);
+
+                    // The host's own cargo comes out: its escape is granted and the pit starts the escape ending once.
+                    mine.hasCargo = true;
+                    mine.RemoveCargo();
+                    MacroFleshRebuilderMp.NoteLocalCargoRemoved(mine);
+                    Assert.True(MacroFleshRebuilderMp.EscapeGranted);
+                    Assert.True(MacroFleshRebuilderMp.HasRemovedHeart(me.plr.playerId));
+                    mine.transform.position = new Vector3(300f, 280f, 0f);
+                    MacroFleshRebuilderMp.TryStartEscapeFromPit(mine);
+                    Assert.True(MacroFleshRebuilderMp.EscapeStarted);
+                    Assert.Equal("escape", world.lastEnding);
+                }
+                finally { ConcurrentEndings.ResetLayerLocalState(); ScavPlayer.LocalPlayer = null; Forget(me, friend, chipped); }
+            });
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
+    }
+}
+#endif
