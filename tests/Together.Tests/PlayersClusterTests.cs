@@ -280,6 +280,28 @@ namespace Together.Tests
             });
             UnityEngine.Object.DestroyImmediate(world.gameObject);
         }
+
+        [Fact]
+        public void ARemotePlayersFallenBodyGetsUpOnItsOwnInWater()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), friend = Player("Bob", 1, false);
+                try
+                {
+                    Body b = friend.body;
+                    Solid(b);
+                    b.Ragdoll();
+                    b.grounded = false;
+                    b.bodyAffect.wasWater = true;
+                    Frames.Step();
+                    Assert.True(b.standing);
+                    Assert.Contains(TestGame.Log, l => l.Contains("[ragdoll] getup") && l.Contains("water=1"));
+                }
+                finally { Forget(me, friend); }
+            });
+        }
     }
 }
 #endif
