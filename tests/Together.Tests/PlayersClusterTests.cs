@@ -302,6 +302,35 @@ namespace Together.Tests
                 finally { Forget(me, friend); }
             });
         }
+
+        [Fact]
+        public void ASongChosenOnAnMp3PlayerPlaysFromTheItemThroughTheHostWhenTheRuleAllowsIt()
+        {
+            Game.EnterWorld();
+            var menu = new GameObject("MP3Menu").AddComponent<MP3Menu>();
+            menu.dropdown = menu.gameObject.AddComponent<TMPro.TMP_Dropdown>();
+            Item player = new GameObject("mp3player").AddComponent<Item>();
+            bool rule = Multiplayer.rules.EnableMP3Sync;
+            Hosted(() =>
+            {
+                try
+                {
+                    menu.Open(player);
+                    var song = new AudioClip { name = "song", length = 1f };
+                    MP3Menu.clips.Add(song);
+                    menu.Play();
+                    Assert.Same(song, player.GetComponent<MP3PlayerServerAudioStreamer>().playing);
+                    Assert.Null(menu.playing);
+
+                    Multiplayer.rules.EnableMP3Sync = false;
+                    menu.Play();
+                    Assert.Same(song, menu.playing);
+                }
+                finally { Multiplayer.rules.EnableMP3Sync = rule; menu.Exit(); }
+            });
+            UnityEngine.Object.DestroyImmediate(menu.gameObject);
+            UnityEngine.Object.DestroyImmediate(player.gameObject);
+        }
     }
 }
 #endif
