@@ -31,6 +31,8 @@ namespace Host
             new GameObject("SteamManager").AddComponent<SteamManager>();
             UnityEngine.Object.DontDestroyOnLoad(new GameObject("Console").AddComponent<ConsoleScript>().gameObject);
             Chainloader.LoadPlugins(typeof(Together.Plugin).Assembly);
+            // The game fills its item and liquid tables once at start.
+            Item.SetupItems();
             MainMenu();
             Frames.Step();
         }

@@ -165,8 +165,12 @@ namespace Together
         internal static void Server_RegisterNewObjects()
         {
             if (!Net.IsServer || Net.ServerEntityManager == null || !SharedMain.LocalWorldIsGenerated) return;
-            foreach (Item item in UnityEngine.Object.FindObjectsOfType<Item>())
-                if (item != null && !IsRegistered(item.gameObject) && ShouldKeepRegistered(item.gameObject)) SafeNewGO(item.gameObject);
+            // Items in bags are switched off, so those are looked for too (a switched-off object without a parent is a prefab).
+            foreach (Item item in UnityEngine.Object.FindObjectsOfType<Item>(true))
+            {
+                if (item == null || (!item.gameObject.activeInHierarchy && item.transform.parent == null)) continue;
+                if (!IsRegistered(item.gameObject) && ShouldKeepRegistered(item.gameObject)) SafeNewGO(item.gameObject);
+            }
             foreach (BuildingEntity b in UnityEngine.Object.FindObjectsOfType<BuildingEntity>())
                 if (b != null && !IsRegistered(b.gameObject) && ShouldKeepRegistered(b.gameObject)) SafeNewGO(b.gameObject);
         }
