@@ -24,4 +24,5 @@ public static class KM
     public static int ToInt(float f) => (int)f;
 
     public static Vector2Int ToInt(Vector2 v) => new Vector2Int((int)v.x, (int)v.y);
+    public static bool DistanceCheck(in Body a, in SyncInfo b, float dist) => a != null && b != null && b.go != null && DistanceCheck((Vector2)a.transform.position, (Vector2)b.go.transform.position, dist);
 }

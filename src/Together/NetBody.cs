@@ -220,8 +220,17 @@ public class NetBody : MonoBehaviour
     /// <summary>The colour the body's name is shown in: its player's colour, white for others.</summary>
     public Color color => plr != null ? (Color)plr.playerColor : Color.white;
 
+    /// <summary>What hurt this body lately (for the death message), newest last; expired ones are dropped.</summary>
+    public readonly List<BodyDamageEvent> damageEvents = new List<BodyDamageEvent>();
     /// <summary>Until when health updates for this body from the network are ignored.</summary>
     public float netHealthSyncIgnoreUntil;
+
+    public void OnDamageEvent(BodyDamageEvent e)
+    {
+        if (e == null) return;
+        damageEvents.RemoveAll(x => x.expirationTime < System.DateTime.UtcNow);
+        damageEvents.Add(e);
+    }
 
     public void SetNetHealthSyncIgnoreTime(float seconds) => netHealthSyncIgnoreUntil = Time.time + seconds;
 }

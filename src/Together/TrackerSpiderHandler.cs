@@ -34,3 +34,16 @@ public class TrackerSpiderHandler : BaseComponentTracker<SpiderHandler>
         }
     }
 }
+
+/// <summary>In a session every spider carries its tracker, which registers it once in range.</summary>
+[HarmonyLib.HarmonyPatch(typeof(SpiderHandler), "Start")]
+internal static class SpiderHandler_Start_Tracker_MultiplayerPatch
+{
+    private static void Postfix(SpiderHandler __instance)
+    {
+        if (Net.IsRunning && __instance.GetComponent<TrackerSpiderHandler>() == null)
+        {
+            __instance.gameObject.AddComponent<TrackerSpiderHandler>();
+        }
+    }
+}

@@ -51,6 +51,7 @@ public class SpiderHandler : MonoBehaviour
     public float biteCooldown;
     public bool doDeathExplode;
     public float maxHealth = 250f, seeDistance = 20f, stunTime;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnCollisionEnter2D(Collision2D collision) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void PlayThreatMusic() { }
 }

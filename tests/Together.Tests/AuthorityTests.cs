@@ -92,6 +92,104 @@ namespace Together.Tests
         }
 
         [Fact]
+        public void ABearTrapHurtsOnlyTheBodyOfThePlayerWhoseGameItSprangIn()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                var trap = new GameObject("beartrap").AddComponent<BearTrap>();
+                try
+                {
+                    Limb hisLeg = bob.body.LimbByName("DownLegLeft") ?? bob.body.limbs.Last(l => l != null);
+                    float his = hisLeg.muscleHealth;
+                    trap.OnTriggerEnter2D(hisLeg.GetComponent<Collider2D>() ?? hisLeg.gameObject.AddComponent<BoxCollider2D>());
+                    Assert.Equal(his, hisLeg.muscleHealth);
+                    Assert.False(trap.activated, "another player's leg springs the trap in his own game");
+
+                    Limb myLeg = me.body.LimbByName("DownLegLeft") ?? me.body.limbs.Last(l => l != null);
+                    float mine = myLeg.muscleHealth;
+                    trap.OnTriggerEnter2D(myLeg.GetComponent<Collider2D>() ?? myLeg.gameObject.AddComponent<BoxCollider2D>());
+                    Assert.True(trap.activated);
+                    Assert.True(myLeg.muscleHealth < mine);
+                }
+                finally
+                {
+                    UnityEngine.Object.DestroyImmediate(trap.gameObject);
+                    Forget(me, bob);
+                }
+            });
+        }
+
+        [Fact]
+        public void AHealingCrystalHealsTheBodyThatTouchesItOnce()
+        {
+            Body body = Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local();
+                var crystal = new GameObject("crystal").AddComponent<CrystalBehaviour>();
+                var healing = new CrystalHealing { crystal = crystal };
+                crystal.effects = new System.Collections.Generic.List<CrystalEffect> { healing };
+                try
+                {
+                    Limb limb = body.limbs.First(l => l != null);
+                    SharedMain.LocalWorldIsGenerated = true;
+                    limb.muscleHealth = 20f;
+                    crystal.OnCollisionEnter2D(new Collision2D { collider = limb.GetComponent<Collider2D>() ?? limb.gameObject.AddComponent<BoxCollider2D>() });
+                    Assert.True(limb.muscleHealth > 20f);
+
+                    limb.muscleHealth = 20f;
+                    crystal.OnCollisionEnter2D(new Collision2D { collider = limb.GetComponent<Collider2D>() });
+                    Assert.Equal(20f, limb.muscleHealth);
+                }
+                finally
+                {
+                    SharedMain.LocalWorldIsGenerated = false;
+                    UnityEngine.Object.DestroyImmediate(crystal.gameObject);
+                    Forget(me);
+                }
+            });
+        }
+
+        [Fact]
+        public void ATradersSwingAtAnotherPlayerIsLeftToThatPlayersGame()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                var shop = new GameObject("trader");
+                shop.AddComponent<BuildingEntity>();
+                var trader = shop.AddComponent<TraderScript>();
+                Frames.Step();
+                try
+                {
+                    Assert.NotNull(trader.items);
+                    Assert.NotEmpty(trader.items);
+                    TrackerTrader tracker = trader.GetComponent<TrackerTrader>();
+                    Assert.NotNull(tracker);
+
+                    tracker.focused_body = bob.body;
+                    float his = Muscle(bob.body), mine = Muscle(me.body);
+                    trader.Swing();
+                    Assert.Equal(his, Muscle(bob.body));
+                    Assert.Equal(mine, Muscle(me.body));
+
+                    tracker.focused_body = me.body;
+                    trader.Swing();
+                    Assert.True(Muscle(me.body) < mine);
+                    Assert.Equal(his, Muscle(bob.body));
+                }
+                finally
+                {
+                    UnityEngine.Object.DestroyImmediate(trader.gameObject);
+                    Forget(me, bob);
+                }
+            });
+        }
+
+        [Fact]
         public void TheHostSpawnsTheEscapeGuardsForThePlayerInRange()
         {
             Body body = Game.EnterWorld();
