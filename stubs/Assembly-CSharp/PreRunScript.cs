@@ -31,7 +31,7 @@ public class PreRunScript : MonoBehaviour
     /// </summary>
     public static PreRunScript CreateInScene()
     {
-        var root = new GameObject("PreRunScript");
+        var root = new GameObject("PreRunScript", typeof(RectTransform));
         root.AddComponent<Canvas>();
         root.AddComponent<CanvasScaler>().referenceResolution = new Vector2(1920, 1080);
         var prs = root.AddComponent<PreRunScript>();
@@ -57,6 +57,7 @@ public class PreRunScript : MonoBehaviour
         next.onClick.AddListener(() => { presets.SetActive(false); charSelect.SetActive(true); });
         charSelect.SetActive(false);
         prs.runSettingsScreen.SetActive(false);
+        MakeButton(root, "Continue").onClick.AddListener(prs.ContinueRun);
         Child(root, "Credits");
         prs.contentWarning = Child(root, "ContentWarning");
         prs.contentWarning.SetActive(false);
@@ -68,7 +69,7 @@ public class PreRunScript : MonoBehaviour
 
     static GameObject Child(GameObject parent, string name)
     {
-        var go = new GameObject(name);
+        var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent.transform, false);
         return go;
     }
@@ -118,6 +119,14 @@ public class PreRunScript : MonoBehaviour
     public void StartRun()
     {
         if (startedLoading) return;
+        StartCoroutine(WaitLoad());
+    }
+
+    /// <summary>The main menu's Continue button: the saved run begins loading.</summary>
+    public void ContinueRun()
+    {
+        if (startedLoading) return;
+        SaveSystem.loadedRun = true;
         StartCoroutine(WaitLoad());
     }
 
