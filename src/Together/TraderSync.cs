@@ -44,12 +44,12 @@ namespace Together
                 return true;
             }
 
+            log.serverdeny($"trader {traderid} {interaction_name_for_log} for {plr}");
+
             // Out parameters need a value on every path, so the deny path returns null for both
             // trader outputs.
             trader_si = null;
             trader_tracker = null;
-
-            log.serverdeny($"trader {trader_si} {interaction_name_for_log} for {plr}");
             return false;
         }
 
