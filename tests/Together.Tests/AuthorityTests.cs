@@ -331,8 +331,9 @@ namespace Together.Tests
                 NetBody me = Local(), bob = Remote("Bob", 1);
                 body.transform.position = new Vector3(1050f, 0f, 0f);
                 bob.body.transform.position = new Vector3(1003f, 0f, 0f);
-                var enemy = new GameObject("crystalenemy").AddComponent<CrystalEnemy>();
-                enemy.transform.position = new Vector3(1000f, 0f, 0f);
+                var spot = new GameObject("crystalenemy");
+                spot.transform.position = new Vector3(1000f, 0f, 0f);
+                var enemy = spot.AddComponent<CrystalEnemy>();
                 try
                 {
                     Frames.Step();
