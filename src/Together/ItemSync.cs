@@ -16,6 +16,8 @@ namespace Together
         /// <summary>Where an item sits, as the SyncInfo container link encodes it (data1: 0 ground, 1 bag, 100 worn, 200+slot).</summary>
         public class ItemsContainerInfo
         {
+            /// <summary>The item this describes.</summary>
+            public Item item;
             public InventorySlot inv_slot;
             public byte inv_slot_number;
             public bool has_container;
@@ -76,7 +78,7 @@ namespace Together
         /// <summary>Where the item sits now.</summary>
         public static ItemsContainerInfo ItemGetContainerInfo(Item item)
         {
-            var ici = new ItemsContainerInfo();
+            var ici = new ItemsContainerInfo { item = item };
             if (item == null) return ici;
             Transform parent = item.transform.parent;
             Body local = Util.GetLocalBody();
@@ -130,15 +132,11 @@ namespace Together
         /// <summary>Takes the item out of wherever it sits, without the game's checks, so it lies loose.</summary>
         public static void SafeUnloadItem(Item item) => SafeUnloadItem(ItemGetContainerInfo(item), item);
 
-        public static void SafeUnloadItem(ItemsContainerInfo where) => SafeUnloadItem(where, null);
+        public static void SafeUnloadItem(ItemsContainerInfo where) => SafeUnloadItem(where, where?.item);
 
         static void SafeUnloadItem(ItemsContainerInfo where, Item item)
         {
             if (where == null) return;
-            if (item == null)
-            {
-                if (where.container != null) foreach (Item i in where.container.items) if (i != null && i.transform.parent == where.container.transform) { item = i; break; }
-            }
             if (where.has_container && where.container != null && item != null)
             {
                 where.container.UnloadItem(item);
