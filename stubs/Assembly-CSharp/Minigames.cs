@@ -93,6 +93,12 @@ public class MinigameBase : Minigame
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EndMinigame() { currentMinigame = null; }
+
+    /// <summary>The running minigame's physics step.</summary>
+    void FixedUpdate()
+    {
+        if (currentMinigame != null) currentMinigame.PhysicsUpdate(Time.fixedDeltaTime);
+    }
 }
 
 /// <summary>The automatic defibrillator on a patient's limb.</summary>

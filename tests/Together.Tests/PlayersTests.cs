@@ -149,7 +149,8 @@ namespace Together.Tests
                     patient.body.bloodPressure = 20f;
                     var aed = new GameObject("aed").AddComponent<AEDMinigame>();
                     aed.limb = patient.body.limbs[1];
-                    aed.PhysicsUpdate(0.5f);
+                    panel.StartMinigame(aed);
+                    Frames.Run(5);
                     CPRHandler cpr = panel.GetComponent<CPRHandler>();
                     Assert.Same(patient.body, cpr.pacient);
                     Assert.True(patient.body.bloodPressure > 20f);
@@ -161,6 +162,7 @@ namespace Together.Tests
                     Frames.Step();
                     Assert.False(defib.ecg.followBody);
                     Assert.Equal(patient.body.GetECGHeight(0.25f), defib.ecg.writeHeight, 4);
+                    panel.EndMinigame();
                     UnityEngine.Object.DestroyImmediate(aed.gameObject);
                     UnityEngine.Object.DestroyImmediate(defib.gameObject);
                 }
@@ -235,6 +237,28 @@ namespace Together.Tests
             Assert.False(shuttle);
             Assert.False(door);
             UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
+    
+        [Fact]
+        public void TheUnchippedModifierGivesEachPlayerBackTheirOwnChipStateWhenItEnds()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), friend = Player("Bob", 1, false);
+                try
+                {
+                    friend.SetUnchipped(true);
+                    var modifier = new UnchippedModifier();
+                    modifier.Initialize();
+                    me.SetUnchipped(true);
+                    friend.SetUnchipped(false);
+                    modifier.Disable();
+                    Assert.False(me.unchipped);
+                    Assert.True(friend.unchipped);
+                }
+                finally { Forget(me, friend); }
+            });
         }
     }
 }
