@@ -114,5 +114,21 @@ namespace Together.Tests
             Frames.Step();
             Assert.Equal(0f, body.painRelief);
         }
+    
+        [Fact]
+        public void EvidenceSummaryComesEveryTenSecondsWhileOn()
+        {
+            Assert.True(Plugin.main.Config.TryGetEntry("Probe", "FindTheBug", out ConfigEntry<bool> probe));
+            try
+            {
+                probe.Value = false;
+                int before = Lines("[findthebuginator] evidence guiHud=");
+                Frames.Run(600);
+                Assert.Equal(before, Lines("[findthebuginator] evidence guiHud="));
+                probe.Value = true;
+                Assert.True(Frames.RunUntil(() => Lines("[findthebuginator] evidence guiHud=") > before, 1100));
+            }
+            finally { probe.Value = true; }
+        }
     }
 }
