@@ -116,7 +116,7 @@ public class FreshItemDrop : MonoBehaviour
 public class Container : MonoBehaviour
 {
 
-    /// <summary>The items inside, each a child of the container kept inactive.</summary>
+    /// <summary>The items inside, each a child of the container (still active: their decay keeps running).</summary>
     public System.Collections.Generic.List<Item> items = new System.Collections.Generic.List<Item>();
     public float maxWeight = 20f;
 
@@ -129,7 +129,6 @@ public class Container : MonoBehaviour
         item.transform.SetParent(transform);
         item.transform.localPosition = Vector3.zero;
         if (item.rb != null) item.rb.simulated = false;
-        item.gameObject.SetActive(false);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -141,6 +140,13 @@ public class Container : MonoBehaviour
         item.transform.position = transform.position;
         item.gameObject.SetActive(true);
         if (item.rb != null) item.rb.simulated = true;
+    }
+
+    /// <summary>Empties the container onto the ground.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void UnloadAllItems()
+    {
+        foreach (Item item in items.ToArray()) UnloadItem(item);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
