@@ -8,10 +8,10 @@ using UnityEngine;
 namespace Together
 {
     /// <summary>
-    /// The mod's multiplayer main menu: its tabs, what the player typed to host or join, and the settings
-    /// tabs whose declared settings the game's settings menu shows.
+    /// The mod's multiplayer main menu (its window in UIMainMenu.Window.cs): its tabs, what the player typed to
+    /// host or join, and the settings tabs whose declared settings the game's settings menu shows.
     /// </summary>
-    public static class UIMainMenu
+    public static partial class UIMainMenu
     {
         public const int menutab_directconnect = 0;
         public const int menutab_about = 1;
@@ -97,6 +97,7 @@ namespace Together
 
         private static readonly List<SettingsTab> settingsTabs = new List<SettingsTab>();
         public static readonly SettingsTab _general_setting_tab = new SettingsTab("mmst_tab_general", null);
+        /// <summary>Resetting it goes back to the game's language (set at start).</summary>
         public static readonly SettingsTab _language_setting_tab = new SettingsTab("mmst_tab_language", null);
         public static readonly SettingsTab _skins_setting_tab = new SettingsTab("mmst_tab_skins", typeof(SkinSettings));
         public static readonly SettingsTab _chat_setting_tab = new SettingsTab("mmst_tab_chat", typeof(Chat));

@@ -63,6 +63,8 @@ namespace UnityEngine
                 components[0] = t;
                 return t;
             }
+            // UI components need a RectTransform, as in the engine.
+            if (type == typeof(Canvas) || typeof(EventSystems.UIBehaviour).IsAssignableFrom(type)) AddComponent(typeof(RectTransform));
             var c = (Component)Activator.CreateInstance(type, true);
             c.go = this;
             c.name = name;
