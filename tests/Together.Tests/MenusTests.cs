@@ -16,7 +16,7 @@ namespace Together.Tests
     {
         public MenusTests() => TestGame.Boot();
 
-        static JObject SavedSettings() => JObject.Parse(File.ReadAllText(Path.Combine(Application.persistentDataPath, "mp_settings.json")));
+        internal static JObject SavedSettings() => JObject.Parse(File.ReadAllText(Path.Combine(Application.persistentDataPath, "mp_settings.json")));
 
         [Fact]
         public void SkinChoiceIsSavedToTheSettingsFileAndUnknownFoldersAreIgnored()

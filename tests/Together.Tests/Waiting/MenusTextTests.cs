@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using Host;
-using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -14,8 +13,6 @@ namespace Together.Tests
     public class MenusTextTests
     {
         public MenusTextTests() => TestGame.Boot();
-
-        static JObject SavedSettings() => JObject.Parse(File.ReadAllText(Path.Combine(Application.persistentDataPath, "mp_settings.json")));
 
         [Fact]
         public void MainMenuShowsTheMultiplayerButtonWhichOpensTheMenuAndItsRules()
@@ -69,13 +66,13 @@ namespace Together.Tests
                 Assert.True(skins.isOn);
                 skins.isOn = false;
                 Assert.False(SkinSettings.skinsEnable);
-                Assert.False((bool)SavedSettings()["setting_skins_enable"]);
+                Assert.False((bool)MenusTests.SavedSettings()["setting_skins_enable"]);
 
                 Slider showtime = Row("setting_chat_showtime").transform.GetChild(1).GetComponent<Slider>();
                 showtime.value = 20f;
                 Assert.Equal(20f, Chat.CHAT_SHOW_SECONDS);
                 Assert.Equal("20", Row("setting_chat_showtime").transform.GetChild(2).GetComponent<TextMeshProUGUI>().text);
-                Assert.Equal(20f, (float)SavedSettings()["setting_chat_showtime"]);
+                Assert.Equal(20f, (float)MenusTests.SavedSettings()["setting_chat_showtime"]);
 
                 TMP_Dropdown dune = Row("setting_skins_dune").transform.GetChild(1).GetComponent<TMP_Dropdown>();
                 Assert.Equal("Slot 1", dune.options[1].text);
@@ -84,7 +81,7 @@ namespace Together.Tests
                 menu.ResetToDefault();
                 Assert.True(SkinSettings.skinsEnable);
                 Assert.Equal(8f, Chat.CHAT_SHOW_SECONDS);
-                Assert.True((bool)SavedSettings()["setting_skins_enable"]);
+                Assert.True((bool)MenusTests.SavedSettings()["setting_skins_enable"]);
                 Assert.True(Row("setting_skins_enable").transform.GetChild(1).GetComponent<Toggle>().isOn);
             }
             finally
