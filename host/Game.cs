@@ -117,6 +117,27 @@ namespace Host
             return false;
         }
     
+        /// <summary>
+        /// The host hands the game to a player, as in the lobby: Transfer host..., the save box when the save goes too, then Transfer to NAME (once
+        /// that player is in the dialog's list).
+        /// </summary>
+        public static void TransferHostTo(string name, bool withSave)
+        {
+            if (transferOffered) return;
+            if (withSave) Click("UI_BUTTON_[ ] Send your MP save file to them?");
+            if (Click("UI_BUTTON_Transfer to " + name)) { transferOffered = true; return; }
+            if (Time.frameCount % 25 == 0 && System.Linq.Enumerable.Contains(GUI.Shown, "Transfer host...")) GUI.Press("Transfer host...");
+        }
+        static bool transferOffered;
+
+        /// <summary>A player answers the host's offer to take over hosting (once).</summary>
+        public static void AnswerHostTransfer(bool accept)
+        {
+            if (transferAnswered) return;
+            transferAnswered = accept ? Click("UI_BUTTON_Accept hosting") || Click("UI_BUTTON_Accept hosting and replace active save") : Click("UI_BUTTON_Decline");
+        }
+        static bool transferAnswered;
+
         /// <summary>What a player does in the mod's Steam menu to host: types a name and the lobby's name, hosts.</summary>
         public static bool SteamHost(string name, string lobbyName)
         {

@@ -24,7 +24,8 @@ namespace Host
             int frames = 100;
             string name = "Player", address = null;
             int hostPort = 0, joinPort = 0, browseFrames = 0;
-            string steam = null, steamHost = null, steamJoin = null;
+            string steam = null, steamHost = null, steamJoin = null, transferTo = null, transferAnswer = null;
+            bool transferSave = false;
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
@@ -41,6 +42,9 @@ namespace Host
                     case "--steam": steam = args[i + 1]; break;
                     case "--steam-host": steamHost = args[i + 1]; break;
                     case "--steam-join": steamJoin = args[i + 1]; break;
+                    case "--transfer-to": transferTo = args[i + 1]; break;
+                    case "--transfer-with-save": transferTo = args[i + 1]; transferSave = true; break;
+                    case "--transfer-answer": transferAnswer = args[i + 1]; break;
                     case "--steam-browse": browseFrames = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--skin-lock": skinLock = args[i + 1] == "on"; break;
                     case "--fast-forward": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FastForward)); break;
@@ -79,6 +83,7 @@ namespace Host
                 Console.WriteLine("host: could not start the game");
                 return 1;
             }
+            if (transferTo != null || transferAnswer != null) menu = true;
             if (!menu) Game.EnterWorld();
             if (world) Game.GenerateWorld();
             if (!online) Frames.Run(frames);
@@ -91,6 +96,8 @@ namespace Host
                     Frames.Step();
                     if (menu && !started && WorldGeneration.world != null) { started = true; Console.WriteLine("host: run started"); }
                     if (skinLock && i == 1) Game.Click("Lock skins");
+                    if (transferTo != null) Game.TransferHostTo(transferTo, transferSave);
+                    if (transferAnswer != null) Game.AnswerHostTransfer(transferAnswer == "accept");
                     System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
                 }
                 Game.Leave();

@@ -9,7 +9,7 @@ using Xunit;
 namespace Together.Tests
 {
     /// <summary>Two or three host/ processes on one machine's Steam (a shared folder): lobbies, the Steam transport, pings.</summary>
-    public class SteamTests
+    public partial class SteamTests
     {
         static string SharedSteam() => Path.Combine(Path.GetTempPath(), "together-steam-" + Guid.NewGuid().ToString("N"));
 
