@@ -7,15 +7,17 @@ using UnityEngine.SceneManagement;
 namespace Together;
 
 /// <summary>
-/// A part of the mod that runs as one MonoBehaviour for the whole game: each non-abstract subclass gets its
-/// own GameObject at start (Multiplayer.Init), kept across scenes. Each scene change sends them
-/// "LanrorexSingletonEvent_OnSceneChange"; the main menu scene sends "UIManager_OnMainMenuLoad" through UIManager.
+/// A part of the mod that runs as one MonoBehaviour for the whole game: each non-abstract subclass is added at
+/// start (Multiplayer.Init) to one shared GameObject kept across scenes, so a message sent to one of them reaches
+/// all. Each scene change sends them "LanrorexSingletonEvent_OnSceneChange"; the main menu scene sends
+/// "UIManager_OnMainMenuLoad" through UIManager. World-only ones get their own object, with a world.
 /// </summary>
 public abstract class CasualtiesTogetherSingleton : MonoBehaviour
 {
     private static readonly List<CasualtiesTogetherSingleton> all = new List<CasualtiesTogetherSingleton>();
     private static readonly List<Type> worldOnly = new List<Type>();
     private static bool hooked;
+    private static GameObject holder;
 
     /// <summary>Creates one of each singleton (world-only ones wait for a world).</summary>
     internal static void CreateAll(Assembly assembly)
@@ -24,19 +26,19 @@ public abstract class CasualtiesTogetherSingleton : MonoBehaviour
         {
             if (t.IsAbstract || !typeof(CasualtiesTogetherSingleton).IsAssignableFrom(t)) continue;
             if (typeof(CasualtiesTogetherSingletonWorldOnly).IsAssignableFrom(t)) { worldOnly.Add(t); continue; }
-            Create(t);
+            if (holder == null) { holder = new GameObject("CasualtiesTogether"); DontDestroyOnLoad(holder); }
+            Create(t, holder);
         }
         if (hooked) return;
         hooked = true;
         SceneManager.activeSceneChanged += (_, __) => OnSceneChange();
     }
 
-    private static void Create(Type t)
+    private static void Create(Type t, GameObject go = null)
     {
         try
         {
-            var go = new GameObject(t.Name);
-            DontDestroyOnLoad(go);
+            if (go == null) { go = new GameObject(t.Name); DontDestroyOnLoad(go); }
             all.Add((CasualtiesTogetherSingleton)go.AddComponent(t));
         }
         catch (Exception e) { log.error($"Singleton {t.Name}: {e}"); }
@@ -53,7 +55,8 @@ public abstract class CasualtiesTogetherSingleton : MonoBehaviour
             else if (!inWorld && existing != null) { all.Remove(existing); Destroy(existing.gameObject); }
         }
         all.RemoveAll(s => s == null);
+        var told = new HashSet<GameObject>();
         foreach (CasualtiesTogetherSingleton s in all.ToArray())
-            s.SendMessage("LanrorexSingletonEvent_OnSceneChange", SendMessageOptions.DontRequireReceiver);
+            if (told.Add(s.gameObject)) s.SendMessage("LanrorexSingletonEvent_OnSceneChange", SendMessageOptions.DontRequireReceiver);
     }
 }
