@@ -70,8 +70,13 @@ namespace Together.Tests
                 Input.mousePosition = new Vector3(cam.pixelWidth / 2f, cam.pixelHeight / 2f, 0f);
                 try
                 {
-                    Con._DEV_TELEKINESIS = true;
-                    Con._DEV_TELEKINESIS_OBJECT = prop;
+                    // The developer turns telekinesis on in the console and presses the mouse on the prop.
+                    ConsoleScript.instance.RunCommand("telekinesis");
+                    Input.mousePosition = cam.WorldToScreenPoint(prop.transform.position);
+                    Input.Press(KeyCode.Mouse0);
+                    Frames.Step();
+                    Assert.Same(prop, Con._DEV_TELEKINESIS_OBJECT);
+                    Input.mousePosition = new Vector3(cam.pixelWidth / 2f, cam.pixelHeight / 2f, 0f);
                     Frames.Step();
                     Assert.True(rb.velocity.x > 0f, "the prop is pulled toward the cursor");
 
@@ -82,8 +87,11 @@ namespace Together.Tests
                 }
                 finally
                 {
+                    Input.Release(KeyCode.Mouse0);
                     Con._DEV_TELEKINESIS = false;
                     Con._DEV_TELEKINESIS_OBJECT = null;
+                    ConsoleScript.instance.usedCheats = false;
+                    SteamManager.disableAchievements = false;
                     Frames.Step();
                     UnityEngine.Object.DestroyImmediate(prop);
                     Forget(me, bob);
@@ -179,6 +187,64 @@ namespace Together.Tests
                     Con._DEV_TELEKINESIS = false;
                     Con._DEV_TELEKINESIS_OBJECT = null;
                     Frames.Step();
+                    Forget(me, bob);
+                }
+            });
+        }
+
+        [Fact]
+        public void AKineticCrystalShakesOnlyTheScreenOfThePlayerItKnocksBack()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                var crystal = new GameObject("crystal").AddComponent<CrystalBehaviour>();
+                var kinetic = new CrystalKinetic { crystal = crystal };
+                crystal.transform.position = new Vector3(-3f, 0f, 0f);
+                var who = crystal.gameObject.AddComponent<BodyGetterOverrider>();
+                Shaker shaker = PlayerCamera.main.shaker;
+                try
+                {
+                    int shakes = shaker.shakes;
+                    who.body = bob.body;
+                    kinetic.Touched(bob.body.limbs.First(l => l != null).gameObject);
+                    Assert.True(bob.body.rb.velocity.x > 0f, "the host knocks the other player back");
+                    Assert.Equal(shakes, shaker.shakes);
+
+                    who.body = me.body;
+                    kinetic.Touched(me.body.limbs.First(l => l != null).gameObject);
+                    Assert.Equal(shakes + 1, shaker.shakes);
+                }
+                finally
+                {
+                    UnityEngine.Object.DestroyImmediate(crystal.gameObject);
+                    Forget(me, bob);
+                }
+            });
+        }
+
+        [Fact]
+        public void TheHostsCrystalEnemyHuntsTheNearestPlayerNotTheHost()
+        {
+            Body body = Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                body.transform.position = new Vector3(1050f, 0f, 0f);
+                bob.body.transform.position = new Vector3(1003f, 0f, 0f);
+                var enemy = new GameObject("crystalenemy").AddComponent<CrystalEnemy>();
+                enemy.transform.position = new Vector3(1000f, 0f, 0f);
+                try
+                {
+                    Frames.Step();
+                    Assert.NotNull(enemy.GetComponent<BodyGetterUpdater>());
+                    Assert.Same(bob.body, enemy.body);
+                }
+                finally
+                {
+                    UnityEngine.Object.DestroyImmediate(enemy.gameObject);
+                    body.transform.position = Vector3.zero;
                     Forget(me, bob);
                 }
             });
