@@ -6,7 +6,10 @@ using Xunit;
 
 namespace Together.Tests
 {
-    /// <summary>The game's flow in a session: the fast-forward vote.</summary>
+    /// <summary>
+    /// The game's flow in a session: the fast-forward vote; behind GAME_FLOW_WAITING (until their files are in the
+    /// build) the character select gate, the host-only start, cheats turning achievements off and the main menu's launcher.
+    /// </summary>
     public class GameFlowTests
     {
         public GameFlowTests() => TestGame.Boot();
@@ -56,5 +59,73 @@ namespace Together.Tests
                 Assert.Equal(PlayerCamera.SpeedType.SUPERFAST, PlayerCamera.main.curTimeScale);
             });
         }
+
+#if GAME_FLOW_WAITING
+        [Fact]
+        public void RunStartsOnBothOnceEveryPlayerIsReady()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "450", "--charselect", "60");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "450", "--charselect", "200");
+            Assert.True(host.WaitFor("Ready up to start", 20000), host.Output);
+            Assert.True(host.WaitFor("All ready - starting", 20000), host.Output + "\n---\n" + client.Output);
+            Assert.True(host.WaitFor("host: run started", 10000), host.Output);
+            Assert.True(client.WaitFor("The host is starting the game...", 10000), client.Output);
+            Assert.True(client.WaitFor("host: run started", 10000), client.Output);
+        }
+
+        [Fact]
+        public void RunWaitsForAPlayerWhoIsNotReadyAndAClientCannotStartIt()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "300", "--charselect", "120");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "300", "--charselect", "40", "--continue", "60");
+            Assert.True(client.WaitForExit(30000), client.Output);
+            Assert.True(host.WaitForExit(30000), host.Output);
+            Assert.Contains("Waiting for host to pick a run", client.Output);
+            Assert.Contains("Only the host can start the game.", client.Output);
+            Assert.Contains("Ready up to start", host.Output);
+            Assert.DoesNotContain("host: run started", host.Output);
+            Assert.DoesNotContain("host: run started", client.Output);
+        }
+
+        [Fact]
+        public void CheatOnTheHostTurnsAchievementsOffOnTheClient()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "250", "--cheat", "150");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "300");
+            Assert.True(client.WaitFor("Achievements disabled (multiplayer cheat/save)", 20000), client.Output);
+        }
+
+        [Fact]
+        public void FastForwardStartsOnBothWhenEveryPlayerVotedForIt()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "260", "--fast-forward", "200");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "400", "--fast-forward", "20");
+            Assert.True(host.WaitFor("Bob 想要快进", 20000), host.Output + "\n---\n" + client.Output);
+            Assert.True(host.WaitForExit(20000), host.Output);
+            Assert.Contains("所有玩家同意，快进", host.Output);
+            Assert.Contains("host: time scale 2", host.Output);
+            Assert.True(client.WaitForExit(20000), client.Output);
+            Assert.Contains("host: time scale 2", client.Output);
+        }
+
+        [Fact]
+        public void MainMenuShowsTheModsLauncherInsteadOfTheGamesMultiplayerButton()
+        {
+            Game.MainMenu();
+            Assert.True(Frames.RunUntil(() => UIManager.MP_MENU_BUTTON != null, 200));
+            Frames.Step();
+            // CulMpMenu hides the game's button and draws its own; the menu's load built the pause notice.
+            Assert.False(UIManager.MP_MENU_BUTTON.activeSelf);
+            Assert.NotNull(UIManager.modPauseTextObj);
+        }
+#endif
     }
 }
