@@ -110,5 +110,38 @@ namespace CasualtiesTogetherUtils
         {
             if (PlayerCamera.main != null) PlayerCamera.main.PlayUISound(type, volume);
         }
+
+        /// <summary>Where the mouse is, in screen pixels.</summary>
+        public static Vector2 GetCursorPos() => Input.mousePosition;
+
+        /// <summary>The screen's size in pixels.</summary>
+        public static Vector2 GetResolution() => new Vector2(Screen.width, Screen.height);
+
+        public static bool IsInCraftingMenu() => PlayerCamera.main != null && PlayerCamera.main.craftingPanel != null && PlayerCamera.main.craftingPanel.activeSelf;
+
+        public static bool IsInPauseMenu() => PauseHandler.paused;
+
+        public static bool IsInWoundView() => PlayerCamera.main != null && PlayerCamera.main.woundView != null && PlayerCamera.main.woundView.activeSelf;
+
+        /// <summary>Stands a body up at once, without the getting-up animation.</summary>
+        public static void ForceStand(Body body)
+        {
+            if (body == null || body.standing) return;
+            body.Stand(true);
+        }
+
+        /// <summary>Turns a body to face right or left.</summary>
+        public static void ForceSwitchDir(Body body, bool isRight)
+        {
+            if (body != null && body.isRight != isRight) body.SwitchDir();
+        }
+
+        /// <summary>Drops every item the body holds, slot by slot.</summary>
+        public static void Body_DropAllItems(Body body)
+        {
+            if (body == null) return;
+            for (int i = 0; i < body.slots.Length; i++)
+                if (body.GetItem(i) != null) body.DropItem(i);
+        }
     }
 }

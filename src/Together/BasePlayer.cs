@@ -1,5 +1,4 @@
 using LiteEntitySystem;
-using LiteEntitySystem.Extensions;
 using LiteEntitySystem.Transport;
 using Steamworks;
 using System;

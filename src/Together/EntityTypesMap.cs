@@ -5,7 +5,7 @@ using LiteEntitySystem.Internal;
 
 namespace Together;
 
-public class LiteEntitySystemLogger : ILogger
+public class LiteEntitySystemLogger : LiteEntitySystem.ILogger
 {
     /// <summary>
     /// Errors always reach the log, while info and warnings only do when verbose is on.

@@ -15,7 +15,7 @@ public class NetBody : MonoBehaviour
 
     public Body body;
     public ScavPlayer plr;
-    public LiteEntitySystem.PredictableEntityLogic syncBody;
+    public SyncBody syncBody;
     public NetBody piggybacking_on;
     /// <summary>The body riding this one piggyback, or null.</summary>
     public NetBody carrying_person;
@@ -165,7 +165,7 @@ public class NetBody : MonoBehaviour
     // ---- making and removing ----
 
     /// <summary>Joins a body to the session: its NetBody, its player, its SyncBody.</summary>
-    private static NetBody Attach(Body body, ScavPlayer plr, LiteEntitySystem.PredictableEntityLogic sb)
+    private static NetBody Attach(Body body, ScavPlayer plr, SyncBody sb)
     {
         NetBody nb = body.GetComponent<NetBody>() ?? body.gameObject.AddComponent<NetBody>();
         nb.body = body;
@@ -179,8 +179,15 @@ public class NetBody : MonoBehaviour
         return nb;
     }
 
+    /// <summary>Joins an existing body (the local player's) to its player and its SyncBody.</summary>
+    public static void _Internal_RegisterLiteNetLib(NetBody nb, ScavPlayer plr, ref SyncBody sb)
+    {
+        if (nb == null || nb.body == null) return;
+        Attach(nb.body, plr, sb);
+    }
+
     /// <summary>Builds another player's body where its SyncBody says it is.</summary>
-    public static NetBody CreateNewPlayerCharacter(ScavPlayer plr, LiteEntitySystem.PredictableEntityLogic sb)
+    public static NetBody CreateNewPlayerCharacter(ScavPlayer plr, SyncBody sb)
     {
         Body body = NewBody(Vector2.zero, plr != null ? "Body " + plr.playerName : "Body");
         NetBody nb = Attach(body, plr, sb);
@@ -189,7 +196,7 @@ public class NetBody : MonoBehaviour
     }
 
     /// <summary>Builds a body no player plays.</summary>
-    public static NetBody CreateNewNPC(Vector2 pos, ScavPlayer plr, LiteEntitySystem.PredictableEntityLogic sb)
+    public static NetBody CreateNewNPC(Vector2 pos, ScavPlayer plr, SyncBody sb)
     {
         Body body = NewBody(pos, "NPC Body");
         return Attach(body, plr, sb);

@@ -41,7 +41,7 @@ public class ScavPlayer : MonoBehaviour
     public bool IsHost;
     public bool IsLocal;
     public ulong SteamId;
-    public LiteEntitySystem.PawnLogic BasePlayer;
+    public BasePlayer BasePlayer;
     public PlayerServerState ServerPlayerState = new PlayerServerState();
     public bool finishedLayer;
 

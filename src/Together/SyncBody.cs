@@ -1,14 +1,12 @@
 using System;
 using System.Linq;
 using LiteEntitySystem;
-using LiteEntitySystem.Extensions;
 using LiteNetLib.Utils;
 using UnityEngine;
 using CasualtiesTogetherUtils;
 using Util_LimbExtensions = CasualtiesTogetherUtils.Util_LimbExtensions;
 using Util_BodyExtensions = CasualtiesTogetherUtils.Util_BodyExtensions;
 using Util = CasualtiesTogetherUtils.Util;
-using CT_MP;
 
 
 
@@ -610,7 +608,7 @@ public class SyncBody : PredictableEntityLogic
         // its last value.
         if (nb.IsBodyLocal())
         {
-            this._moveDir.Value = nb.moveDir;
+            this._moveDir.Value = (SByteScalarVec2)nb.moveDir;
         }
         this._targetLookPos.Value = nb.body.targetLookPos;
         this._isRight.Value = nb.body.isRight;

@@ -103,4 +103,10 @@ public static class WorldMP
         using var reader = new System.IO.StreamReader(gzip);
         return reader.ReadToEnd();
     }
+
+    /// <summary>Set while a body's unchipped state is applied from the host's value rather than changed here.</summary>
+    public static class RunUnchippedLock
+    {
+        public static bool ApplyingSynced;
+    }
 }

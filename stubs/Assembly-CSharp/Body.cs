@@ -133,6 +133,9 @@ public class Body : MonoBehaviour
     public float eyePanicTime, eyeScareTime, eyeCloseTime;
     public float traumaAmount, happiness;
     public Climbable currentClimbable;
+    public float climbableProgress, climbVelocity;
+    public Vector2 targetLookPos;
+    public bool crouching;
     public Animator bodyAnimator, armsAnimator;
     public float bodyAnimationSpeedAdd;
     public int screams;
@@ -437,6 +440,14 @@ public class BodyAffect
 /// <summary>A ladder or rope a body can hold on to.</summary>
 public class Climbable : MonoBehaviour
 {
+    public struct GrabInfo { public float distanceToPlayer; public float pathDistance; }
+    public float totalLength = 1f;
+    /// <summary>How far a point is from the climbable and where along it that is.</summary>
+    public GrabInfo GetGrabInfo(Vector2 pos)
+    {
+        Vector2 d = pos - (Vector2)transform.position;
+        return new GrabInfo { distanceToPlayer = Mathf.Abs(d.x), pathDistance = totalLength > 0f ? d.y / totalLength : 0f };
+    }
 }
 
 /// <summary>A hand or belt slot of a body: the held item is the slot's child.</summary>

@@ -56,6 +56,7 @@ public class Con : MonoBehaviour
     }
     public static bool IsConsoleOpen() => false;
     public static bool _DEV_TELEKINESIS;
+    public static bool _DEV_FREECAM;
     public static GameObject _DEV_TELEKINESIS_OBJECT;
     public static Vector2 lastworldcursorpos;
     public static bool CanCheat() => cheatsEnabled;

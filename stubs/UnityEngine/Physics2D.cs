@@ -135,6 +135,7 @@ namespace UnityEngine
     {
         public Vector2 velocity { get; set; }
         public float angularVelocity { get; set; }
+        public float rotation { get => transform.eulerAngles.z; set => transform.eulerAngles = new Vector3(0f, 0f, value); }
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
         public Vector2 position { get => transform.position; set => transform.position = value; }

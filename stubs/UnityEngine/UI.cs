@@ -274,6 +274,17 @@ namespace TMPro
         public string characters = "";
         public bool HasCharacter(char c, bool searchFallbacks = false, bool tryAddCharacter = false) =>
             characters.IndexOf(c) >= 0 || (searchFallbacks && fallbackFontAssetTable.Exists(f => f != null && f.HasCharacter(c)));
+        public FaceInfo faceInfo { get; set; }
+    }
+
+    /// <summary>A font's metrics, in points.</summary>
+    public struct FaceInfo
+    {
+        public float pointSize { get; set; }
+        public float baseline { get; set; }
+        public float capLine { get; set; }
+        public float ascentLine { get; set; }
+        public float scale { get; set; }
     }
 
     public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
@@ -311,7 +322,7 @@ namespace TMPro
         public void SetText(string t) => text = t;
         public void SetText(string format, float arg0) => text = string.Format(format.Replace("{0}", "{0:0.##}"), arg0);
         public void ForceMeshUpdate() => SetArraySizes(text);
-        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing) => SetArraySizes(text);
+        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing = false) => SetArraySizes(text);
         /// <summary>Sizes the character info for the text being laid out: grown to the next power of two, never shrunk.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal virtual int SetArraySizes(string chars)
@@ -324,6 +335,8 @@ namespace TMPro
         }
         public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
         public TMP_TextInfo GetTextInfo(string t) => textInfo;
+        public bool extraPadding { get; set; }
+        public bool isOrthographic { get; set; } = true;
     }
 
     public struct TMP_CharacterInfo { public char character; public bool isVisible; public int index; }
@@ -343,6 +356,7 @@ namespace TMPro
     }
     public class TextMeshPro : TMP_Text
     {
+        public Renderer renderer => GetComponent<Renderer>();
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal override int SetArraySizes(string chars) => base.SetArraySizes(chars);
     }
