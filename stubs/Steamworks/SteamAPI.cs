@@ -29,7 +29,6 @@ namespace Steamworks
     public static class Constants
     {
         public const int k_nSteamNetworkingSend_Unreliable = 0;
-        public const int k_nSteamNetworkingSend_NoNagle = 1;
         public const int k_nSteamNetworkingSend_Reliable = 8;
     }
 
@@ -90,7 +89,6 @@ namespace Steamworks
         public ESteamNetworkingConnectionState m_eState;
         /// <summary>Round trip in ms; -1 while unknown.</summary>
         public int m_nPing;
-        public int m_cbPendingUnreliable;
         public int m_cbPendingReliable;
         public int m_cbSentUnackedReliable;
     }
@@ -265,14 +263,6 @@ namespace Steamworks
             lock (c) pStatus.m_cbPendingReliable = c.waiting.Sum(m => m.Length);
             pStatus.m_cbSentUnackedReliable = (int)System.Threading.Interlocked.Read(ref c.unacked);
             return EResult.k_EResultOK;
-        }
-
-        public static bool GetConnectionInfo(HSteamNetConnection conn, out SteamNetConnectionInfo_t info)
-        {
-            info = default;
-            if (!Sockets.All.TryGetValue(conn.m_HSteamNetConnection, out var c)) return false;
-            info = c.Info();
-            return true;
         }
     }
 }
