@@ -260,5 +260,23 @@ namespace Together.Tests
                 finally { Forget(me, friend); }
             });
         }
+    
+        [Fact]
+        public void LineOfSightIsOffAndItsMaskClearedWhileTheVisualsAreOverridden()
+        {
+            Game.EnterWorld();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            PlayerCamera.main.LOSHole = new GameObject("LOSHole");
+            VisionMask mask = PlayerCamera.main.LOSHole.AddComponent<VisionMask>();
+            try
+            {
+                Assert.True(world.lineOfSightEnabled);
+                PlayerCamera_HandleScreenShaders_MultiplayerPatch.CURRENTLY_OVERRIDING_VISUALS = true;
+                Assert.False(world.lineOfSightEnabled);
+                Assert.True(mask.cleared);
+            }
+            finally { PlayerCamera_HandleScreenShaders_MultiplayerPatch.CURRENTLY_OVERRIDING_VISUALS = false; }
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
     }
 }
