@@ -1,6 +1,3 @@
-#if PLAYERS_CLUSTER
-// These tests need classes of several areas that wait to come into the build together (SyncInfo, Lang,
-// HeadpatSession, the endings: the "Waiting" blocks of src/Together.csproj). Remove the #if with them.
 using System;
 using Host;
 using UnityEngine;
@@ -333,4 +330,3 @@ namespace Together.Tests
         }
     }
 }
-#endif
