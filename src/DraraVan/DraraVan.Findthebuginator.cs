@@ -50,6 +50,9 @@ namespace DraraVan
             _armed = true;
             EvidenceCache.Arm(_harmony);
             EvidenceTmpMemoryLeak.Arm(_harmony);
+#if OPTIMISER_CLUSTER
+            EvidenceBag.Arm(_harmony);
+#endif
         }
 
         internal static void Write(string line)

@@ -27,15 +27,39 @@ namespace DraraVan
                 new HarmonyMethod(typeof(FixChoicePrompt), nameof(FixChoicePrompt.End)));
             FindTheBug.Install(harmony);
             Together.StateCatchUp.Arm(harmony);
+#if OPTIMISER_CLUSTER
+            // Items put into a bag (and a bag's own contents) are tracked for bag sleep.
+            harmony.Patch(AccessTools.Method(typeof(Container), "LoadItem"), postfix: new HarmonyMethod(typeof(Together.BagSleep), nameof(Together.BagSleep.Note)));
+            Together.FindTheBugInator.Install();
+#endif
         }
 
         // The optimiser's and the evidence loggers' per-frame work.
         private void Update()
         {
-            // Arms the evidence hooks once they are switched on after the start.
-            FindTheBug.Arm();
-            FindTheBug.Tick();
-            Together.WallholeZones.Tick();
+#if OPTIMISER_CLUSTER
+            using (Together.FindTheBugInator.Time(Together.FindTheBugInator.Opt))
+#endif
+            {
+                // Arms the evidence hooks once they are switched on after the start.
+                FindTheBug.Arm();
+                FindTheBug.Tick();
+                Together.WallholeZones.Tick();
+#if OPTIMISER_CLUSTER
+                Together.ChunkSleep.Tick();
+                Together.BagSleep.Tick();
+                Together.BagSleep.WriteHost();
+                Together.BodyViewParticles.Tick();
+                Together.HostPhysProbe.Tick();
+#endif
+            }
         }
+#if OPTIMISER_CLUSTER
+
+        private void LateUpdate()
+        {
+            Together.ChunkSleep.LateFly();
+        }
+#endif
     }
 }

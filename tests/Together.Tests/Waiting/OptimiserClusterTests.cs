@@ -1,0 +1,103 @@
+using System.Linq;
+using Host;
+using UnityEngine;
+using UnityEngine.LowLevel;
+using Xunit;
+
+namespace Together.Tests
+{
+    /// <summary>
+    /// The optimiser's parts that wait for SyncInfo and SyncBody (src/Together.csproj, "Waiting" in the optimiser's
+    /// group): chunk sleep, bag sleep and the profiler. Compiled once they are in the build.
+    /// </summary>
+    public class OptimiserClusterTests
+    {
+        public OptimiserClusterTests() => TestGame.Boot();
+
+        static int Lines(string part) { lock (TestGame.Log) return TestGame.Log.Count(l => l.Contains(part)); }
+
+        /// <summary>A generated world with a new local body; the main camera goes back to its place afterwards.</summary>
+        static void InWorld(System.Action<Body> test)
+        {
+            Body body = Game.EnterWorld();
+            if (WorldGeneration.world == null) new GameObject("World").AddComponent<WorldGeneration>();
+            SharedMain.LocalWorldIsGenerated = true;
+            Vector3 camera = Camera.main.transform.position;
+            body.transform.position = camera;
+            try { test(body); }
+            finally
+            {
+                SharedMain.LocalWorldIsGenerated = false;
+                Camera.main.transform.position = camera;
+            }
+        }
+
+        [Fact]
+        public void FarBuildingsSleepAfterASecondAndWakeWhenTheBodyComesNear() => InWorld(body =>
+        {
+            var crate = new GameObject("crate").AddComponent<BuildingEntity>();
+            crate.transform.position = body.transform.position + new Vector3(500f, 500f, 0f);
+            Frames.Run(30);
+            Assert.True(crate.gameObject.activeSelf);
+            Frames.Run(40);
+            Assert.False(crate.gameObject.activeSelf);
+
+            body.transform.position = crate.transform.position;
+            Camera.main.transform.position = crate.transform.position;
+            Frames.Run(15);
+            Assert.True(crate.gameObject.activeSelf);
+            Object.Destroy(crate.gameObject);
+        });
+
+        [Fact]
+        public void ItemsInAClosedBagSleepWithTheirDecayTickingAndWakeWhenItOpens() => InWorld(body =>
+        {
+            var bag = new GameObject("bag");
+            bag.AddComponent<Item>().id = "backpack";
+            Container box = bag.AddComponent<Container>();
+            var apple = new GameObject("apple").AddComponent<Item>();
+            apple.decayRate = 0.01f;
+            box.LoadItem(apple);
+            Frames.Step();
+            Assert.False(apple.gameObject.activeSelf);
+            float condition = apple.condition;
+            Frames.Run(10);
+            Assert.True(apple.condition < condition);
+
+            PlayerCamera.main.OpenContainer(box);
+            Assert.True(apple.gameObject.activeSelf);
+            Frames.Step();
+            Assert.True(apple.gameObject.activeSelf);
+            PlayerCamera.main.CloseContainer();
+            Frames.Step();
+            Assert.False(apple.gameObject.activeSelf);
+            Object.Destroy(bag);
+        });
+    
+        sealed class SlowUpdate : MonoBehaviour
+        {
+            void Update() => System.Threading.Thread.Sleep(2);
+        }
+
+        [Fact]
+        public void ProfilerWrapsThePlayerLoopAndReportsEveryTenSeconds()
+        {
+            PlayerLoopSystem[] top = PlayerLoop.GetCurrentPlayerLoop().subSystemList;
+            Assert.Equal("FindTheBugInator", top[0].type.Name);
+            Assert.Equal("FrameEnd", top[top.Length - 1].type.Name);
+            PlayerLoopSystem update = top.First(s => s.type == typeof(UnityEngine.PlayerLoop.Update));
+            Assert.Equal(new[] { "PhaseBegin", "ScriptRunBehaviourUpdate", "PhaseEnd" }, update.subSystemList.Take(3).Select(s => s.type.Name));
+
+            var slow = new GameObject("slow").AddComponent<SlowUpdate>();
+            try
+            {
+                Assert.True(Frames.RunUntil(() => Lines("\nphase Update.ScriptRunBehaviourUpdate ") > 0, 8000));
+            }
+            finally { Object.Destroy(slow.gameObject); }
+            string report;
+            lock (TestGame.Log) report = TestGame.Log.Last(l => l.Contains("[findthebuginator] ") && l.Contains(" frames="));
+            Assert.Contains("\nopt ", report);
+            Assert.Contains("\ngame ", report);
+        }
+    }
+}
