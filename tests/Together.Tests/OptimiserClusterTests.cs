@@ -6,10 +6,7 @@ using Xunit;
 
 namespace Together.Tests
 {
-    /// <summary>
-    /// The optimiser's parts that wait for SyncInfo and SyncBody (src/Together.csproj, "Waiting" in the optimiser's
-    /// group): chunk sleep, bag sleep and the profiler. Compiled once they are in the build.
-    /// </summary>
+    /// <summary>Chunk sleep, bag sleep and the profiler, as the optimiser runs them.</summary>
     public class OptimiserClusterTests
     {
         public OptimiserClusterTests() => TestGame.Boot();
