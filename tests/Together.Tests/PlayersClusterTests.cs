@@ -1,6 +1,4 @@
-#if PLAYERS_CLUSTER
-// These tests need classes of several areas that wait to come into the build together (SyncInfo, Lang,
-// HeadpatSession, the endings: the "Waiting" blocks of src/Together.csproj). Remove the #if with them.
+// Tests of the parts that came in with the classes of several areas (SyncInfo, Lang, the endings).
 using System;
 using Host;
 using UnityEngine;
@@ -333,4 +331,3 @@ namespace Together.Tests
         }
     }
 }
-#endif
