@@ -1,3 +1,4 @@
+// Tests of the parts that came in with the classes of several areas (SyncInfo, Lang, the endings).
 using System;
 using Host;
 using UnityEngine;
