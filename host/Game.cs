@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -220,6 +221,19 @@ namespace Host
             int solid = 0;
             foreach (ushort b in world.worldBlocks) if (b != 0) solid++;
             Console.WriteLine($"world: {solid} solid, block {TestBlock} is {world.GetBlock(TestBlock)}");
+        }
+
+        /// <summary>The player holds the key that walks right.</summary>
+        public static void Walk() => PlayerCamera.main.body.moveDir = Vector2.right;
+
+        /// <summary>Prints each player the game knows and where its body stands, one "players: name x y" line each.</summary>
+        public static void ReportPlayers()
+        {
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+            {
+                Vector3 pos = p.body != null ? p.body.transform.position : Vector3.zero;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "players: {0}{1} {2:0.0} {3:0.0}", p.playerName, p.body != null ? "" : " (no body)", pos.x, pos.y));
+            }
         }
     }
 }

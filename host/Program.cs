@@ -12,7 +12,8 @@ namespace Host
     /// from the skin menu). In a game, frames keep real time (one frame step each).
     /// What the player does at a frame of the world: --fast-forward N (presses the game's fast-forward), --cheat N
     /// (types a cheat into the console), --hide-teammates N (presses the teammate list's key), --screen N (prints the
-    /// texts shown on the screen, one "screen@N: text" line each); --charselect N instead stays on the main menu and
+    /// texts shown on the screen, one "screen@N: text" line each), --walk N (holds the key that walks right),
+    /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu.
     /// </summary>
@@ -56,6 +57,8 @@ namespace Host
                     case "--screen": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PrintScreen)); break;
                     case "--world": world = args[i + 1] == "on"; break;
                     case "--break-block": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BreakBlock)); break;
+                    case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
+                    case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }

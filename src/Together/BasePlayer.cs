@@ -102,6 +102,7 @@ public class BasePlayer : PawnLogic {
         if (playerEntity.OwnerId == 0) {
             if (Net.IsServer) {
                 plr.IsLocal = true;
+                ScavPlayer.LocalPlayer = plr;
             }
             plr.IsHost = true;
         } else if (playerEntity.IsLocalControlled) {

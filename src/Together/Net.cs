@@ -123,12 +123,16 @@ public static class Net
     public static void OnTransportConnected()
     {
         IsRunning = true;
-        if (Type == NetType.Server) ServerMain.OnServerStarted();
+        LiteEntitySystem.Logger.LoggerImpl ??= new LiteEntitySystemLogger();
+        if (Type != NetType.Server) return;
+        ServerEntityManager = ServerEntityManager.Create(ScavEntityTypesMap.CreateTypesMap(), TickRate);
+        ServerMain.OnServerStarted();
     }
 
     /// <summary>The host accepted this client under an id: its entity manager starts.</summary>
     internal static void OnClientAccepted(byte playerId)
     {
+        ClientEntityManager = ClientEntityManager.Create(ScavEntityTypesMap.CreateTypesMap(), new LESGallanixNetClientPeer(), playerId, TickRate);
     }
 
     public static void RemoveServerPlayer(NetPlayer player)

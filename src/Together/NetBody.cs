@@ -108,6 +108,7 @@ public class NetBody : MonoBehaviour
     {
         // The host moves a remote player's body by that player's input.
         if (!Net.IsServer || plr == null || plr.IsLocal || plr.BasePlayer == null || body == null) return;
+        body.moveDir = plr.BasePlayer.Move.Value;
     }
 
     public override string ToString() => $"NetBody({netId}{(plr != null ? " " + plr.playerName : "")})";
@@ -182,8 +183,10 @@ public class NetBody : MonoBehaviour
     /// <summary>Joins an existing body (the local player's) to its player and its SyncBody.</summary>
     public static void _Internal_RegisterLiteNetLib(NetBody nb, ScavPlayer plr, ref SyncBody sb)
     {
-        if (nb == null || nb.body == null) return;
-        Attach(nb.body, plr, sb);
+        // The local body gets its NetBody here the first time; the SyncBody takes it up on its next call.
+        Body body = nb != null ? nb.body : Util.GetLocalBody();
+        if (body == null) return;
+        Attach(body, plr, sb);
     }
 
     /// <summary>Builds another player's body where its SyncBody says it is.</summary>

@@ -132,6 +132,10 @@ public class ScavPlayer : MonoBehaviour
     {
         if (!Net.IsServer || BasePlayer == null) return;
         if (netBody != null && netBody.syncBody != null && !netBody.syncBody.IsDestroyed) return;
+        foreach (var e in Net.ServerEntityManager.AllEntities)
+            if (e is SyncBody sb && sb.ParentId == BasePlayer.Id && !sb.IsDestroyed) return;
+        byte chr = selectedCharacter;
+        Net.ServerEntityManager.AddEntity<SyncBody>(BasePlayer, e => e.characterSelected.Value = chr);
     }
 
     public override string ToString() => $"{playerName} ({playerId})";

@@ -43,6 +43,8 @@ public static class ServerMain
         AllClientIdsExceptHost.Clear();
         string name = UIMainMenu.USERINPUT_NAME;
         Multiplayer.DoMultiplayerStatusMessageLog($"Hosting as {name}");
+        BasePlayer bp = BasePlayer.ServerCreatePlayer(name, KSteam.Loaded ? KSteam.GetLocalUserSteamID().m_SteamID : 0UL, ScavPlayer.LocalColor, true);
+        bp.player?.CreateCharacter();
     }
 
     /// <summary>A client was accepted: its player, then the welcome that tells it its id.</summary>
@@ -54,6 +56,8 @@ public static class ServerMain
         AllClientIdsExceptHost.Add(id);
         ClientNames[id] = name;
         Multiplayer.DoMultiplayerStatusMessageLog($"{name} joined (player {id})");
+        BasePlayer bp = BasePlayer.ServerCreatePlayer(name, steamId, color, false);
+        bp.player?.CreateCharacter();
         return id;
     }
 

@@ -194,6 +194,7 @@ public class Body : MonoBehaviour
     {
         HandleBody();
         HandleGroundedState();
+        if (standing && alive && moveDir != Vector2.zero) transform.position += (Vector3)(moveDir * maxSpeed * Time.fixedDeltaTime);
         if (!standing && conscious && grounded && shock < 10f && (rb == null || rb.velocity.magnitude < maxSpeed * 0.1f)) Stand(false);
     }
 

@@ -71,6 +71,9 @@ public static class CharacterParts
         face.eyeList.Add(new Eye { front = StockSprite(Eyes[species][2]), back = StockSprite(Eyes[species][3]) });
         foreach (string limb in Limbs[species])
             limbs.Add(Part(root.transform, limb, limb).AddComponent<Limb>());
+        // The back arm and leg (the hands are already front and back): the game's bodies have 15 limbs.
+        foreach (int i in new[] { 2, 3, 6, 7, 8 })
+            limbs.Add(Part(root.transform, Limbs[species][i], Limbs[species][i]).AddComponent<Limb>());
         Part(root.transform, "Tail", Tails[species]).AddComponent<TailScript>();
         return limbs.ToArray();
     }

@@ -18,6 +18,31 @@ namespace Together.Tests
         }
 
         [Fact]
+        public void EachPlayersBodyAppearsOnTheOtherSideAndFollowsItsMoves()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "360", "--walk", "30", "--report-players", "270");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "300", "--walk", "10", "--report-players", "200");
+            Assert.True(client.WaitFor("players: Bob", 30000), client.Output);
+            Assert.True(host.WaitFor("players: Bob", 30000), host.Output);
+            foreach (var side in new[] { host, client })
+            {
+                Assert.Contains("Player joined: Alice (id 0, host", side.Output);
+                Assert.Contains("Player joined: Bob (id 1", side.Output);
+            }
+            // Both walked right from 0: each side sees the other's body away from where it started.
+            Assert.True(X(client.Output, "Alice") > 1f, client.Output);
+            Assert.True(X(host.Output, "Bob") > 1f, host.Output);
+        }
+
+        private static float X(string output, string name)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(output, "players: " + name + " (\\S+) ");
+            return m.Success ? float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : float.NaN;
+        }
+
+        [Fact]
         public void JoiningAPortWithNoGameEndsWithTheDisconnectMessage()
         {
             using var client = new HostProcess("--join", HostProcess.FreePort().ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "500");
