@@ -62,10 +62,11 @@ public class WorldGeneration : MonoBehaviour
         get => lineOfSight;
     }
 
-    /// <summary>Opens the layer-finish panel when the local body reaches the exit (the bottom of the world; the top on the ascent).</summary>
+    /// <summary>Shows the chunks in the camera's view; opens the layer-finish panel when the local body reaches the exit (the bottom of the world; the top on the ascent).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Update()
     {
+        UpdateChunkVisibility();
         Body body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
         if (savePanel == null || savePanel.activeSelf || body == null || !worldExists || generatingWorld) return;
         float y = body.transform.position.y;

@@ -96,5 +96,42 @@ namespace Together.Tests
             Assert.Contains("\nopt ", report);
             Assert.Contains("\ngame ", report);
         }
+    
+        static int cachedLookups;
+        static void CountCached(bool __runOriginal) { if (!__runOriginal) cachedLookups++; }
+
+        [Fact]
+        public void HostedItemUpdatesSeeTheirChunkThroughTheCachedRenderer()
+        {
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            Game.EnterWorld();
+            if (WorldGeneration.world == null) new GameObject("World").AddComponent<WorldGeneration>();
+            var harmony = new HarmonyLib.Harmony("tests.optimiser.itemtick");
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(WorldGeneration), "GetClosestChunkRenderer"),
+                new HarmonyLib.HarmonyMethod(typeof(OptimiserClusterTests), nameof(CountCached)) { priority = HarmonyLib.Priority.Low });
+            var apple = new GameObject("apple").AddComponent<Item>();
+            apple.transform.position = Camera.main.transform.position;
+            try
+            {
+                Frames.Step();
+                Assert.True(apple.inShownChunk);
+                int cached = cachedLookups;
+                Frames.Run(5);
+                Assert.True(cachedLookups >= cached + 5);
+                Assert.True(apple.inShownChunk);
+
+                // In another chunk the world is asked again: out of the camera's view.
+                apple.transform.position += new Vector3(500f, 0f, 0f);
+                Frames.Step();
+                Assert.False(apple.inShownChunk);
+            }
+            finally
+            {
+                harmony.UnpatchAll("tests.optimiser.itemtick");
+                Net.ShutdownReset();
+                Object.Destroy(apple.gameObject);
+                Frames.Step();
+            }
+        }
     }
 }
