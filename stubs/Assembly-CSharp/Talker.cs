@@ -41,6 +41,15 @@ public class Talker : MonoBehaviour
     }
 
     public void Skip() { if (text != null) text.text = ""; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void LateUpdate() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void OnDestroy() { }
 }
 
 public class SurvivorNote : MonoBehaviour
@@ -52,9 +61,7 @@ public class SurvivorNote : MonoBehaviour
 
 public class ScrollableText : MonoBehaviour
 {
-    public TMP_FontAsset lastFont;
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CreateText(string text, bool cover, TMP_FontAsset font) { lastFont = font; }
+    public static TMP_FontAsset lastFont;
     /// <summary>The scrolling intro text; null once it is gone.</summary>
     public static GameObject textObj;
 
@@ -65,9 +72,11 @@ public class ScrollableText : MonoBehaviour
     public static bool onLastPanel;
     public static string shownText;
 
-    /// <summary>Shows a story text over the screen until the player closes it (or it is forced closed).</summary>
-    public static void CreateText(string text, bool cover)
+    /// <summary>Shows a story text over the screen (in a note font, or the default) until the player closes it (or it is forced closed).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void CreateText(string text, bool cover, TMP_FontAsset font = null)
     {
+        lastFont = font;
         shownText = text;
         textExists = true;
         onLastPanel = true;
