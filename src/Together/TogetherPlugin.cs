@@ -42,8 +42,7 @@ public class Plugin : BaseUnityPlugin
         Chat.RegisterKeybind();
         Voicechat.RegisterKeybind();
         UI.TeammateList.TeammateListHost.Create(gameObject, Config, Logger);
-        // The mod's own launcher on the main menu and the names over the other players in a world.
-        //ui3 gameObject.AddComponent<CulMpMenu>();
+        // The names over the other players in a world (the launcher on the main menu starts with the menu window).
         gameObject.AddComponent<CulMpOverlay>();
     }
 

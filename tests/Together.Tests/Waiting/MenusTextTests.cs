@@ -17,9 +17,15 @@ namespace Together.Tests
         [Fact]
         public void MainMenuShowsTheMultiplayerButtonWhichOpensTheMenuAndItsRules()
         {
+            // Back on the main menu, the menu button is made again for the new menu.
+            Game.MainMenu();
+            Frames.Step();
+            Assert.True(Frames.RunUntil(() => UIManager.MP_MENU_BUTTON != null, 100));
+            Frames.Step();
             GameObject button = UIManager.MP_MENU_BUTTON;
-            Assert.NotNull(button);
-            Assert.Equal("Multiplayer", button.GetComponentInChildren<TextMeshProUGUI>().text);
+            // The mod's launcher shows on the main menu until the menu window opens.
+            Assert.Contains("联机", GUI.Shown);
+            Assert.Equal("Multiplayer", button.GetComponentInChildren<TextMeshProUGUI>(true).text);
             Assert.True(button.GetComponent<Button>().interactable);
             try
             {
@@ -27,6 +33,7 @@ namespace Together.Tests
                 Frames.Step();
                 Assert.True(UIMainMenu.IsOpen());
                 Assert.Contains("Direct connect", GUI.Shown);
+                Assert.DoesNotContain("联机", GUI.Shown);
 
                 // The host's rules, by category: a title opens its rules, a click switches an on/off rule.
                 GUI.Press("Game rules");
