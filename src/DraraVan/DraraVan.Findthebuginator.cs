@@ -50,6 +50,7 @@ namespace DraraVan
             _armed = true;
             EvidenceCache.Arm(_harmony);
             EvidenceTmpMemoryLeak.Arm(_harmony);
+            EvidenceBag.Arm(_harmony);
         }
 
         internal static void Write(string line)
