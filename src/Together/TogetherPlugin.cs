@@ -42,7 +42,8 @@ public class Plugin : BaseUnityPlugin
         Chat.RegisterKeybind();
         Voicechat.RegisterKeybind();
         UI.TeammateList.TeammateListHost.Create(gameObject, Config, Logger);
-        // The names over the other players in a world (the launcher on the main menu starts with the menu window).
+        // The mod's own launcher on the main menu and the names over the other players in a world.
+        gameObject.AddComponent<CulMpMenu>();
         gameObject.AddComponent<CulMpOverlay>();
     }
 

@@ -11,7 +11,7 @@ namespace Together
         /// <summary>The lobby name the host's game is listed under (the player's name when empty).</summary>
         public static string USERINPUT_LOBBYNAME = "";
 
-        /// <summary>The mod's text in the chosen language, the window and the launcher, from the start.</summary>
+        /// <summary>The mod's text in the chosen language, and the window, from the start.</summary>
         [CTPostInit]
         private static void Init()
         {
@@ -19,8 +19,6 @@ namespace Together
             Lang.InitializeLanguageConfig(Plugin.main.Config);
             _language_setting_tab.on_reset = () => { Lang.SetSelectedLocale(null); Lang.SaveSelectedLocale(); };
             Plugin.main.gameObject.AddComponent<Window>();
-            // The mod's own launcher on the main menu.
-            Plugin.main.gameObject.AddComponent<CulMpMenu>();
         }
 
         /// <summary>Enables the main menu's multiplayer button, or greys it out and says why.</summary>
