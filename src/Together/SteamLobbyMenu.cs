@@ -39,6 +39,7 @@ public sealed class SteamLobbyMenu : CasualtiesTogetherSingleton
             GUILayout.Label("Steam lobby");
             foreach (var member in KSteam.CURRENT_LOBBY.members)
                 GUILayout.Label((member.Key == KSteam.CURRENT_LOBBY.ownerID ? "[host] " : "") + member.Value);
+            HostTransferUI.DrawLobbyAction();
             if (GUILayout.Button("Leave lobby")) KSteam.LeaveLobbyAndResetNet(true);
         }
         else if (KSteam.LobbyBrowser.Count > 0)

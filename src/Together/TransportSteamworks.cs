@@ -185,6 +185,8 @@ public class TransportSteamworks : NetTransport
                 SteamNetworkingSockets.CloseConnection(cb.m_hConn, 0, "", false);
                 if (isServer) { Lost(d); return; }
                 Lost(d);
+                // A host that closed on purpose during a host transfer: the transfer carries on.
+                if (LobbyHostTransfer.HandlePlannedDisconnect(d.steamId)) return;
                 string reason = string.IsNullOrEmpty(cb.m_info.m_szEndDebug) ? cb.m_info.m_eState.ToString() : cb.m_info.m_szEndDebug;
                 Multiplayer.DoMultiplayerStatusMessageError("Disconnected: " + reason);
                 KSteam.LeaveLobbyAndResetNet(false);

@@ -1,7 +1,8 @@
 #if STEAM_TRANSFER
-// The host transfer over two host/ processes: LobbyHostTransfer, HostTransferUI and TransferTransport wait to come
-// into the build with the classes of other areas they call (the "Waiting" note in the steam group of
-// src/Together.csproj). Remove the #if with them.
+// The host transfer over two host/ processes on one machine's Steam. They wait for the multiplayer core to make
+// the players of a session (ScavPlayer with its Steam id, local and remote: BasePlayer entities through the entity
+// managers) and for a joined client to count as connected (Net.IsConnected and the named messages need the
+// client's entity manager). With throwaway stand-ins for those two both pass. Remove the #if with them.
 using System;
 using System.IO;
 using Xunit;
