@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace Together.Tests
 {
-    /// <summary>The menus' tests of the parts that show the mod's text (Lang): built once Lang is (see the test project).</summary>
+    /// <summary>The menus' tests of the parts that show the mod's text (Lang).</summary>
     public class MenusTextTests
     {
         public MenusTextTests() => TestGame.Boot();
