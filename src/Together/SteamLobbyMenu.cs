@@ -21,9 +21,14 @@ public sealed class SteamLobbyMenu : CasualtiesTogetherSingleton
         if (!KSteam.Loaded) return;
         if (Net.IsRunningSteam && Net.IsHost) BrowserSteamPing.EnsureHostListen();
         else BrowserSteamPing.CloseHostListen();
-        probed.RemoveWhere(i => !KSteam.LobbyBrowser.Contains(i));
-        foreach (NetPublicServerInfo info in KSteam.LobbyBrowser)
-            if (info.pingMs < 0 && !probed.Contains(info) && BrowserSteamPing.TryBeginProbe(info)) probed.Add(info);
+        // In a lobby the browser is gone: its probes end.
+        if (KSteam.IS_IN_LOBBY) { if (BrowserSteamPing.InFlightCount > 0) BrowserSteamPing.CancelAll(); }
+        else
+        {
+            probed.RemoveWhere(i => !KSteam.LobbyBrowser.Contains(i));
+            foreach (NetPublicServerInfo info in KSteam.LobbyBrowser)
+                if (info.pingMs < 0 && !probed.Contains(info) && BrowserSteamPing.TryBeginProbe(info)) probed.Add(info);
+        }
         BrowserSteamPing.Tick();
     }
 
@@ -32,7 +37,8 @@ public sealed class SteamLobbyMenu : CasualtiesTogetherSingleton
 
     private void OnGUI()
     {
-        if (!KSteam.Loaded || !Util.IsInMainMenu()) return;
+        // The host transfer dialog is modal: nothing of the lobby under it takes a click.
+        if (!KSteam.Loaded || !Util.IsInMainMenu() || HostTransferUI.IsModalOpen) return;
         GUILayout.BeginVertical();
         if (KSteam.IS_IN_LOBBY)
         {
