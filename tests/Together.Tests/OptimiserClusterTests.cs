@@ -133,5 +133,44 @@ namespace Together.Tests
                 Frames.Step();
             }
         }
+    
+        [Fact]
+        public void BuildingAndPourEvidenceIsLoggedOnlyWhileOn()
+        {
+            Assert.True(Plugin.main.Config.TryGetEntry("Probe", "FindTheBug", out BepInEx.Configuration.ConfigEntry<bool> probe));
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            Game.EnterWorld();
+            var shed = new GameObject("shed").AddComponent<BuildingEntity>();
+            shed.id = "shed";
+            var jug = new GameObject("jug").AddComponent<WaterContainerItem>();
+            var cup = new GameObject("cup").AddComponent<WaterContainerItem>();
+            void Damage()
+            {
+                shed.health = 1f;
+                Frames.Step();
+                shed.health = 0.3f;
+                Frames.Step();
+                PlayerCamera.main.StartLiquidTransfer(jug, cup);
+            }
+            try
+            {
+                probe.Value = false;
+                Damage();
+                Assert.Equal(0, Lines("evidencebag update run host res=shed"));
+                Assert.Equal(0, Lines("pour start from=jug@"));
+
+                probe.Value = true;
+                Damage();
+                Assert.Equal(1, Lines("evidencebag update run host res=shed health=0.3"));
+                Assert.Equal(1, Lines("pour start from=jug@"));
+            }
+            finally
+            {
+                probe.Value = true;
+                Net.ShutdownReset();
+                Object.Destroy(shed.gameObject);
+                Frames.Step();
+            }
+        }
     }
 }
