@@ -44,6 +44,8 @@ namespace Host
             SceneManager.LoadScene("PreGen");
             new GameObject("SettingsMenu").AddComponent<SettingsMenu>();
             PreRunScript.CreateInScene();
+            // The menu scene's camera: the world takes it over.
+            if (Camera.main == null) new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         }
 
         /// <summary>Enters a world: the local body and the camera that follows it.</summary>
@@ -52,9 +54,9 @@ namespace Host
             SceneManager.LoadScene("Game");
             var bodyObject = new GameObject("Body");
             Body body = bodyObject.AddComponent<Body>();
-            var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
+            GameObject cameraObject = Camera.main != null ? Camera.main.gameObject : new GameObject("Main Camera") { tag = "MainCamera" };
             cameraObject.transform.position = new Vector3(0f, 0f, -10f);
-            cameraObject.AddComponent<Camera>();
+            if (cameraObject.GetComponent<Camera>() == null) cameraObject.AddComponent<Camera>();
             PlayerCamera camera = cameraObject.AddComponent<PlayerCamera>();
             camera.body = body;
             Frames.Step();

@@ -7,8 +7,9 @@ using Xunit;
 namespace Together.Tests
 {
     /// <summary>
-    /// The game's flow in a session: the fast-forward vote; behind GAME_FLOW_WAITING (until their files are in the
-    /// build) the character select gate, the host-only start, cheats turning achievements off and the main menu's launcher.
+    /// The game's flow in a session: the fast-forward vote, the character select gate, the host-only start, cheats turning
+    /// achievements off and the main menu's launcher; behind GAME_FLOW_WAITING the run starting on both once every player
+    /// is ready (the host starts alone when its select comes before the client has joined).
     /// </summary>
     public class GameFlowTests
     {
@@ -74,6 +75,7 @@ namespace Together.Tests
             Assert.True(client.WaitFor("The host is starting the game...", 10000), client.Output);
             Assert.True(client.WaitFor("host: run started", 10000), client.Output);
         }
+#endif
 
         [Fact]
         public void RunWaitsForAPlayerWhoIsNotReadyAndAClientCannotStartIt()
@@ -126,6 +128,5 @@ namespace Together.Tests
             Assert.False(UIManager.MP_MENU_BUTTON.activeSelf);
             Assert.NotNull(UIManager.modPauseTextObj);
         }
-#endif
     }
 }
