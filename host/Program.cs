@@ -85,6 +85,7 @@ namespace Host
             }
             if (transferTo != null || transferAnswer != null) menu = true;
             if (!menu) Game.EnterWorld();
+            else new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             if (world) Game.GenerateWorld();
             if (!online) Frames.Run(frames);
             else

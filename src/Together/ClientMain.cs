@@ -89,4 +89,22 @@ public static class ClientMain
     {
         ServerMain.WorldSeed = reader.GetInt();
     }
+
+    /// <summary>
+    /// The host started the run: this client takes the host's run settings and its cheat flag, and loads the run too
+    /// (ScavGameStartPatch lets this start through). A late joiner still picking a species holds it back.
+    /// </summary>
+    [ClientReceiver(NetmsgId.StartGameAnnouncement, true)]
+    private static void Client_StartGameAnnouncement(knetid _, NetDataReader reader)
+    {
+        if (CharacterSelectWait.ShouldBlockStartGameAnnouncement()) return;
+        if (!reader.EndOfData)
+        {
+            reader.Get(out string runSettings, true);
+            WorldMP.ApplyRunSettings(runSettings);
+        }
+        AchievementBreakSync.ReadAnnouncementFlag(reader);
+        ScavGameStartPatch.starting_game = true;
+        WorldMP.LoadVanillaGeneratedWorld(SaveSystem.loadedRun);
+    }
 }

@@ -123,12 +123,17 @@ public static class Net
     public static void OnTransportConnected()
     {
         IsRunning = true;
-        if (Type == NetType.Server) ServerMain.OnServerStarted();
+        if (Type == NetType.Server)
+        {
+            ServerEntityManager = ServerEntityManager.Create(ScavEntityTypesMap.CreateTypesMap(), TickRate);
+            ServerMain.OnServerStarted();
+        }
     }
 
     /// <summary>The host accepted this client under an id: its entity manager starts.</summary>
     internal static void OnClientAccepted(byte playerId)
     {
+        ClientEntityManager = ClientEntityManager.Create(ScavEntityTypesMap.CreateTypesMap(), new LESGallanixNetClientPeer(), playerId, TickRate);
     }
 
     public static void RemoveServerPlayer(NetPlayer player)

@@ -42,6 +42,7 @@ public static class ServerMain
     {
         AllClientIdsExceptHost.Clear();
         string name = UIMainMenu.USERINPUT_NAME;
+        ScavPlayer.LocalPlayer = BasePlayer.ServerCreatePlayer(name, KSteam.Loaded ? KSteam.GetLocalUserSteamID().m_SteamID : 0, ScavPlayer.LocalColor, true).player;
         Multiplayer.DoMultiplayerStatusMessageLog($"Hosting as {name}");
     }
 
@@ -53,6 +54,7 @@ public static class ServerMain
         knetid id = next;
         AllClientIdsExceptHost.Add(id);
         ClientNames[id] = name;
+        BasePlayer.ServerCreatePlayer(name, steamId, color, false);
         Multiplayer.DoMultiplayerStatusMessageLog($"{name} joined (player {id})");
         return id;
     }
@@ -113,6 +115,8 @@ public static class ServerMain
     {
         NetDataWriter w = Net.CreateWriter(NetmsgId.StartGameAnnouncement);
         w.Put(LastStartGameAnnouncementPacket);
+        w.Put(WorldMP.CompileRunSettings(), true);
+        AchievementBreakSync.WriteAnnouncementFlag(w);
         Net.Server_SendToClientsVeryReliable(w, AllClientIdsExceptHost);
         Server_AnnounceSeed(AllClientIdsExceptHost);
     }

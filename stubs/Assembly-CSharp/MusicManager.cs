@@ -10,9 +10,6 @@ public class MusicManager : MonoBehaviour
 
     void Awake() { main = this; }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlaySong(string song) { playing = song; }
-
     public void StopSong() { playing = null; }
 
     public bool specialLoop;

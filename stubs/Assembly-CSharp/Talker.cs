@@ -9,6 +9,12 @@ public class Talker : MonoBehaviour
     public Body body;
     public TextMeshPro text;
     [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void LateUpdate() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void OnDestroy() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PromptTraderResponse(string textType) { }
 
     /// <summary>The line being said now ("" when silent).</summary>
@@ -52,9 +58,8 @@ public class SurvivorNote : MonoBehaviour
 
 public class ScrollableText : MonoBehaviour
 {
-    public TMP_FontAsset lastFont;
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CreateText(string text, bool cover, TMP_FontAsset font) { lastFont = font; }
+    /// <summary>The font the last story text was shown in (null: the default).</summary>
+    public static TMP_FontAsset lastFont;
     /// <summary>The scrolling intro text; null once it is gone.</summary>
     public static GameObject textObj;
 
@@ -66,8 +71,10 @@ public class ScrollableText : MonoBehaviour
     public static string shownText;
 
     /// <summary>Shows a story text over the screen until the player closes it (or it is forced closed).</summary>
-    public static void CreateText(string text, bool cover)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void CreateText(string text, bool cover, TMP_FontAsset font = null)
     {
+        lastFont = font;
         shownText = text;
         textExists = true;
         onLastPanel = true;

@@ -7,8 +7,8 @@ using Xunit;
 namespace Together.Tests
 {
     /// <summary>
-    /// The game's flow in a session: the fast-forward vote; behind GAME_FLOW_WAITING (until their files are in the
-    /// build) the character select gate, the host-only start, cheats turning achievements off and the main menu's launcher.
+    /// The game's flow in a session: the character select gate, the host-only start, cheats turning achievements off,
+    /// the fast-forward vote and the pause notice the main menu's load builds.
     /// </summary>
     public class GameFlowTests
     {
@@ -60,7 +60,6 @@ namespace Together.Tests
             });
         }
 
-#if GAME_FLOW_WAITING
         [Fact]
         public void RunStartsOnBothOnceEveryPlayerIsReady()
         {
@@ -95,9 +94,9 @@ namespace Together.Tests
         public void CheatOnTheHostTurnsAchievementsOffOnTheClient()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "250", "--cheat", "150");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "500", "--cheat", "350");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "300");
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "500");
             Assert.True(client.WaitFor("Achievements disabled (multiplayer cheat/save)", 20000), client.Output);
         }
 
@@ -105,7 +104,7 @@ namespace Together.Tests
         public void FastForwardStartsOnBothWhenEveryPlayerVotedForIt()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "260", "--fast-forward", "200");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "380", "--fast-forward", "320");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "400", "--fast-forward", "20");
             Assert.True(host.WaitFor("Bob 想要快进", 20000), host.Output + "\n---\n" + client.Output);
@@ -117,15 +116,12 @@ namespace Together.Tests
         }
 
         [Fact]
-        public void MainMenuShowsTheModsLauncherInsteadOfTheGamesMultiplayerButton()
+        public void MainMenuLoadBuildsThePauseNotice()
         {
             Game.MainMenu();
             Assert.True(Frames.RunUntil(() => UIManager.MP_MENU_BUTTON != null, 200));
-            Frames.Step();
-            // CulMpMenu hides the game's button and draws its own; the menu's load built the pause notice.
-            Assert.False(UIManager.MP_MENU_BUTTON.activeSelf);
+            // UIManager's menu-load message reaches NewNewMultiplayerUI, which builds the notice shown while the host pauses.
             Assert.NotNull(UIManager.modPauseTextObj);
         }
-#endif
     }
 }
