@@ -10,6 +10,7 @@ public class MusicManager : MonoBehaviour
 
     void Awake() { main = this; }
 
+
     public void StopSong() { playing = null; }
 
     public bool specialLoop;

@@ -9,12 +9,6 @@ public class Talker : MonoBehaviour
     public Body body;
     public TextMeshPro text;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Start() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    void LateUpdate() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    void OnDestroy() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PromptTraderResponse(string textType) { }
 
     /// <summary>The line being said now ("" when silent).</summary>
@@ -47,6 +41,15 @@ public class Talker : MonoBehaviour
     }
 
     public void Skip() { if (text != null) text.text = ""; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void LateUpdate() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void OnDestroy() { }
 }
 
 public class SurvivorNote : MonoBehaviour
@@ -58,7 +61,6 @@ public class SurvivorNote : MonoBehaviour
 
 public class ScrollableText : MonoBehaviour
 {
-    /// <summary>The font the last story text was shown in (null: the default).</summary>
     public static TMP_FontAsset lastFont;
     /// <summary>The scrolling intro text; null once it is gone.</summary>
     public static GameObject textObj;
@@ -70,7 +72,7 @@ public class ScrollableText : MonoBehaviour
     public static bool onLastPanel;
     public static string shownText;
 
-    /// <summary>Shows a story text over the screen until the player closes it (or it is forced closed).</summary>
+    /// <summary>Shows a story text over the screen (in a note font, or the default) until the player closes it (or it is forced closed).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void CreateText(string text, bool cover, TMP_FontAsset font = null)
     {
