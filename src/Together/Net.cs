@@ -123,11 +123,10 @@ public static class Net
     public static void OnTransportConnected()
     {
         IsRunning = true;
-        if (Type == NetType.Server)
-        {
-            ServerEntityManager = ServerEntityManager.Create(ScavEntityTypesMap.CreateTypesMap(), TickRate);
-            ServerMain.OnServerStarted();
-        }
+        LiteEntitySystem.Logger.LoggerImpl ??= new LiteEntitySystemLogger();
+        if (Type != NetType.Server) return;
+        ServerEntityManager = ServerEntityManager.Create(ScavEntityTypesMap.CreateTypesMap(), TickRate);
+        ServerMain.OnServerStarted();
     }
 
     /// <summary>The host accepted this client under an id: its entity manager starts.</summary>

@@ -42,8 +42,9 @@ public static class ServerMain
     {
         AllClientIdsExceptHost.Clear();
         string name = UIMainMenu.USERINPUT_NAME;
-        ScavPlayer.LocalPlayer = BasePlayer.ServerCreatePlayer(name, KSteam.Loaded ? KSteam.GetLocalUserSteamID().m_SteamID : 0, ScavPlayer.LocalColor, true).player;
         Multiplayer.DoMultiplayerStatusMessageLog($"Hosting as {name}");
+        BasePlayer bp = BasePlayer.ServerCreatePlayer(name, KSteam.Loaded ? KSteam.GetLocalUserSteamID().m_SteamID : 0UL, ScavPlayer.LocalColor, true);
+        bp.player?.CreateCharacter();
     }
 
     /// <summary>A client was accepted: its player, then the welcome that tells it its id.</summary>
@@ -54,8 +55,9 @@ public static class ServerMain
         knetid id = next;
         AllClientIdsExceptHost.Add(id);
         ClientNames[id] = name;
-        BasePlayer.ServerCreatePlayer(name, steamId, color, false);
         Multiplayer.DoMultiplayerStatusMessageLog($"{name} joined (player {id})");
+        BasePlayer bp = BasePlayer.ServerCreatePlayer(name, steamId, color, false);
+        bp.player?.CreateCharacter();
         return id;
     }
 
