@@ -48,9 +48,6 @@ namespace CUCoreLib.Networking
             return t.GetField(member, Any)?.GetValue(null);
         }
 
-        /// <summary>A session is running once the transport is connected (a client is accepted by its host).</summary>
-        internal static bool Running => NetFlag("IsConnected");
-
         internal static bool NetFlag(string name)
         {
             bool value = Get("Net", name) is bool b && b;

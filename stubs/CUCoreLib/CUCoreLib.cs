@@ -70,7 +70,7 @@ namespace CUCoreLib.Networking
         /// <summary>The multiplayer mod's assembly, or null when it is not loaded.</summary>
         public static Assembly GallanixMpAssembly => MultiplayerBridge.Assembly;
         public static bool IsAvailable => MultiplayerBridge.Assembly != null;
-        public static bool IsRunning => MultiplayerBridge.Running;
+        public static bool IsRunning => MultiplayerBridge.NetFlag("IsRunning");
         public static bool IsHost => MultiplayerBridge.NetFlag("IsServer");
         public static bool IsClient => MultiplayerBridge.NetFlag("IsClient");
 

@@ -198,11 +198,14 @@ namespace Together.Tests
         }
 
         [Fact]
-        public void TheSkinsPopupHoldsBackMainMenuClicks()
+        public void TheSkinsButtonShowsOnTheMainMenuAndItsPopupHoldsBackMenuClicks()
         {
             Game.MainMenu();
+            PreRunScript.didIntro = true;
             Frames.Step();
             Button skins = UnityEngine.Object.FindObjectsOfType<Button>(true).Single(b => b.gameObject.name == "Skins");
+            // The menu gate shows the button on the main menu once the intro played, and not in a world.
+            Assert.True(skins.gameObject.activeSelf);
 
             var start = new GameObject("Start").AddComponent<AdaptiveButton>();
             SkinMenuUI.OpenPopupForChoice();
@@ -215,6 +218,25 @@ namespace Together.Tests
             Assert.Equal(1, start.clicks);
             // The folder picker is Windows-only.
             Assert.False(NativeDialogs.TryPickFolder("pick", Game.Root, out _));
+            PreRunScript.didIntro = false;
+            Game.EnterWorld();
+            GameObject mp = UIManager.MP_MENU_BUTTON;
+            mp?.SetActive(false);
+            Frames.Step();
+            Assert.False(skins.gameObject.activeSelf);
+            // In a world the button shows with the plain pause menu (the settings window closed).
+            SettingsMenu settings = SettingsMenu.instance;
+            SettingsMenu.instance = null;
+            var pause = PauseHandler.main ?? new GameObject("Pause").AddComponent<PauseHandler>();
+            pause.pauseContainer = pause.pauseContainer ?? new GameObject("PauseContainer");
+            pause.pauseContainer.SetActive(true);
+            pause.isPaused = true;
+            Frames.Step();
+            Assert.True(skins.gameObject.activeSelf);
+            pause.isPaused = false;
+            pause.pauseContainer.SetActive(false);
+            SettingsMenu.instance = settings;
+            mp?.SetActive(true);
         }
 
         [Fact]
