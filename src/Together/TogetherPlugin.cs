@@ -43,7 +43,7 @@ public class Plugin : BaseUnityPlugin
         Voicechat.RegisterKeybind();
         UI.TeammateList.TeammateListHost.Create(gameObject, Config, Logger);
         // The mod's own launcher on the main menu and the names over the other players in a world.
-        //ui3 gameObject.AddComponent<CulMpMenu>();
+        gameObject.AddComponent<CulMpMenu>();
         gameObject.AddComponent<CulMpOverlay>();
     }
 
