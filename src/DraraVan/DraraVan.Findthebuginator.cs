@@ -96,6 +96,7 @@ namespace DraraVan
             }
             _nextSummary = now + SummarySeconds;
             Write("evidence " + FixGuiLayout.Evidence() + " " + EvidenceTmpMemoryLeak.Evidence() + " " + EvidenceCache.Evidence() +
+                  " " + EvidenceBag.Evidence() + " " + FixChunkBlock.Evidence() + " " + FixChunkFluid.Evidence() +
                   " decay=" + _decays + " pours=" + _pours);
             _decays = 0;
         }
