@@ -117,6 +117,8 @@ public static class ServerMain
     {
         NetDataWriter w = Net.CreateWriter(NetmsgId.StartGameAnnouncement);
         w.Put(LastStartGameAnnouncementPacket);
+        w.Put(WorldMP.CompileRunSettings(), true);
+        AchievementBreakSync.WriteAnnouncementFlag(w);
         Net.Server_SendToClientsVeryReliable(w, AllClientIdsExceptHost);
         Server_AnnounceSeed(AllClientIdsExceptHost);
     }
