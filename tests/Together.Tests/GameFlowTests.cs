@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Host;
 using UnityEngine;
 using Xunit;
@@ -8,7 +7,7 @@ namespace Together.Tests
 {
     /// <summary>
     /// The game's flow in a session: the character select gate, the host-only start, cheats turning achievements off,
-    /// the fast-forward vote and the pause notice the main menu's load builds.
+    /// the fast-forward vote, the main menu's launcher and pause notice.
     /// </summary>
     public class GameFlowTests
     {
@@ -19,25 +18,18 @@ namespace Together.Tests
         {
             Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
             Game.EnterWorld();
-            var players = new List<ScavPlayer>();
+            var mate = new GameObject("Mate").AddComponent<ScavPlayer>();
             try
             {
-                foreach (string name in new[] { "Alice", "Mate" })
-                {
-                    var plr = new GameObject(name).AddComponent<ScavPlayer>();
-                    plr.playerId = (knetid)(players.Count == 0 ? 0 : 101);
-                    plr.IsLocal = plr.IsHost = players.Count == 0;
-                    if (plr.IsLocal) ScavPlayer.LocalPlayer = plr;
-                    plr.ApplyNameAndColor(name, new Color24(0, 255, 0));
-                    players.Add(plr);
-                }
+                mate.playerId = (knetid)101;
+                mate.ApplyNameAndColor("Mate", new Color24(0, 255, 0));
                 FastForwardVote.Reset();
-                body(players[0], players[1]);
+                body(ScavPlayer.LocalPlayer, mate);
             }
             finally
             {
                 Net.ShutdownReset();
-                foreach (ScavPlayer plr in players) UnityEngine.Object.Destroy(plr.gameObject);
+                UnityEngine.Object.Destroy(mate.gameObject);
                 PlayerCamera.main.curTimeScale = PlayerCamera.SpeedType.NORMAL;
                 Time.timeScale = 1f;
                 Frames.Step();
@@ -116,10 +108,13 @@ namespace Together.Tests
         }
 
         [Fact]
-        public void MainMenuLoadBuildsThePauseNotice()
+        public void MainMenuShowsTheModsLauncherAndBuildsThePauseNotice()
         {
             Game.MainMenu();
             Assert.True(Frames.RunUntil(() => UIManager.MP_MENU_BUTTON != null, 200));
+            Frames.Step();
+            // CulMpMenu, added at start, hides the menu's multiplayer button (it draws its own launcher instead).
+            Assert.False(UIManager.MP_MENU_BUTTON.activeSelf);
             // UIManager's menu-load message reaches NewNewMultiplayerUI, which builds the notice shown while the host pauses.
             Assert.NotNull(UIManager.modPauseTextObj);
         }
