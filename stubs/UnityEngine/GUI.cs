@@ -99,7 +99,8 @@ namespace UnityEngine
             if (!string.IsNullOrEmpty(text)) shown.Add(text);
         }
 
-        internal static bool Clicked(string text) { Show(text); return text != null && pressed.Remove(text); }
+        /// <summary>A disabled control shows, and a press on it is lost.</summary>
+        internal static bool Clicked(string text) { Show(text); return text != null && pressed.Remove(text) && enabled; }
 
         public static bool Button(Rect r, string text) => Clicked(text);
         public static bool Button(Rect r, string text, GUIStyle style) => Clicked(text);

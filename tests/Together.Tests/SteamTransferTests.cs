@@ -1,8 +1,4 @@
-#if STEAM_TRANSFER
-// The host transfer over two host/ processes on one machine's Steam. They wait for the multiplayer core to make
-// the players of a session (ScavPlayer with its Steam id, local and remote: BasePlayer entities through the entity
-// managers) and for a joined client to count as connected (Net.IsConnected and the named messages need the
-// client's entity manager). With throwaway stand-ins for those two both pass. Remove the #if with them.
+// The host transfer over two host/ processes on one machine's Steam.
 using System;
 using System.IO;
 using Xunit;
@@ -52,4 +48,3 @@ namespace Together.Tests
 
     }
 }
-#endif
