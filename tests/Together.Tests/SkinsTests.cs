@@ -339,5 +339,54 @@ namespace Together.Tests
                 green.Dispose();
             }
         }
+        /// <summary>Runs frames in real time until the condition holds (false at the time limit).</summary>
+        static bool RunUntil(Func<bool> condition, int milliseconds)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (clock.ElapsedMilliseconds > milliseconds) return false;
+                Frames.Step();
+                System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
+            }
+            return true;
+        }
+
+        [Fact]
+        public void AClientsSkinIsCheckedStoredAndShownAtTheHostWhoseLockStopsItsChanges()
+        {
+            foreach (string slot in new[] { "slot4", "slot5", "slot6" })
+            {
+                string src = Folder(slot);
+                Write(src, "Body/experimentUpTorso.png", Png(8, 8, slot == "slot4" ? Red : slot == "slot5" ? Green : Blue));
+                Assert.True(SkinImporter.Import(src, slot, out _, out string error, 0), error);
+            }
+            Assert.True(SpriteReplacerPlugin.SelectSlot("slot4"));
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--skin-lock", "on", "--frames", "800");
+            Assert.True(host.WaitFor("host set locked=True", 20000), host.Output);
+            try
+            {
+                Game.EnterWorld();
+                Assert.True(Game.Connect("Bob", "127.0.0.1:" + port, false));
+                // The upload is checked (sender, rate, lock: a first skin under the lock is let in) and stored.
+                Assert.True(RunUntil(() => SkinLock.IsLocked && SkinLock.CanChangeOnce, 20000),
+                    string.Join("\n", TestGame.Log.Where(l => l.Contains("[skin]") || l.Contains("MP ")).TakeLast(30)) + "\n----\n" + host.Output);
+                Assert.True(host.WaitFor("host-store", 5000), host.Output);
+                Assert.Matches("bind-result [0-9]+ set=Slot 4 covered=1", host.Output);
+
+                // The host grants one change under its lock; after it the lock holds the skin.
+                Assert.True(SpriteReplacerPlugin.SelectSlot("slot5"));
+                Assert.True(RunUntil(() => !SkinLock.CanChangeOnce, 10000));
+                Assert.True(host.WaitFor("set=Slot 5 covered=1", 10000), host.Output);
+                Assert.False(SpriteReplacerPlugin.SelectSlot("slot6"));
+                Assert.Equal("slot5", SpriteReplacerPlugin.ActiveSlot);
+            }
+            finally
+            {
+                Game.Leave();
+                RunUntil(() => !MpBody.IsActive, 2000);
+            }
+        }
     }
 }
