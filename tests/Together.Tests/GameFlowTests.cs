@@ -96,9 +96,9 @@ namespace Together.Tests
         public void FastForwardStartsOnBothWhenEveryPlayerVotedForIt()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "380", "--fast-forward", "320");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "560", "--fast-forward", "500");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "400", "--fast-forward", "20");
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "620", "--fast-forward", "20");
             Assert.True(host.WaitFor("Bob 想要快进", 20000), host.Output + "\n---\n" + client.Output);
             Assert.True(host.WaitForExit(20000), host.Output);
             Assert.Contains("所有玩家同意，快进", host.Output);
