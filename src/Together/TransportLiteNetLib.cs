@@ -183,7 +183,7 @@ public class TransportLiteNetLib : NetTransport
         {
             try { reason = info.AdditionalData.GetString(); } catch (Exception) { }
         }
-        Multiplayer.DoMultiplayerStatusMessageError("Disconnected: " + reason);
+        Multiplayer.DoMultiplayerStatusMessageError("Disconnected: " + Lang.ParseDisconnectReason(reason));
         Net.ShutdownReset();
     }
 }

@@ -188,7 +188,7 @@ public class TransportSteamworks : NetTransport
                 // A host that closed on purpose during a host transfer: the transfer carries on.
                 if (LobbyHostTransfer.HandlePlannedDisconnect(d.steamId)) return;
                 string reason = string.IsNullOrEmpty(cb.m_info.m_szEndDebug) ? cb.m_info.m_eState.ToString() : cb.m_info.m_szEndDebug;
-                Multiplayer.DoMultiplayerStatusMessageError("Disconnected: " + reason);
+                Multiplayer.DoMultiplayerStatusMessageError("Disconnected: " + Lang.ParseDisconnectReason(reason));
                 KSteam.LeaveLobbyAndResetNet(false);
                 return;
         }
