@@ -87,7 +87,7 @@ namespace Together.Tests
         }
 
         /// <summary>Two host/ processes: the host breaks a block of the world both generated; the client's world loses it too.</summary>
-        [Fact(Skip = WaitsForHub)]
+        [Fact]
         public void ABlockTheHostBreaksIsGoneAtTheClient()
         {
             int port = HostProcess.FreePort();
@@ -98,7 +98,5 @@ namespace Together.Tests
             Assert.True(host.WaitFor("world: 1279 solid, block (10, 5) is 0", 30000), host.Output);
             Assert.True(client.WaitFor("world: 1279 solid, block (10, 5) is 0", 30000), client.Output);
         }
-
-        const string WaitsForHub = "The world sync hub (SyncInfo and the files that need it) is out of the build until the host authority, optimiser, players and Steam files it calls come in with it.";
     }
 }
