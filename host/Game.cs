@@ -34,6 +34,7 @@ namespace Host
             Chainloader.LoadPlugins(typeof(Together.Plugin).Assembly);
             // The game fills its item and liquid tables once at start.
             Item.SetupItems();
+            GamePrefabs.Register();
             MainMenu();
             Frames.Step();
         }
@@ -235,6 +236,97 @@ namespace Host
             {
                 Vector3 pos = p.body != null ? p.body.transform.position : Vector3.zero;
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "players: {0}{1} {2:0.0} {3:0.0}", p.playerName, p.body != null ? "" : " (no body)", pos.x, pos.y));
+            }
+        }
+    
+        /// <summary>The host places a trader 8 units right of its body, from the game's prefab (as the world's generation does).</summary>
+        public static void PlaceTrader() => Console.WriteLine("trader: placed " + (Utils.Create("trader", (Vector2)PlayerCamera.main.body.transform.position + new Vector2(8f, 0f), 0f) != null));
+
+        /// <summary>The host places a bear trap 8 units right of its body, from the game's prefab.</summary>
+        public static void PlaceTrap() => Console.WriteLine("trap: placed " + (Utils.Create("beartrap", (Vector2)PlayerCamera.main.body.transform.position + new Vector2(8f, 0f), 0f) != null));
+
+        /// <summary>The player drops a rope at its feet (a thing to sell).</summary>
+        public static void DropItem() => Console.WriteLine("item: dropped " + (Utils.Create("rope", PlayerCamera.main.body.transform.position, 0f) != null));
+
+        static T Nearest<T>() where T : Component
+        {
+            Vector2 at = PlayerCamera.main.body.transform.position;
+            return System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(UnityEngine.Object.FindObjectsOfType<T>(), t => ((Vector2)t.transform.position - at).sqrMagnitude));
+        }
+
+        /// <summary>The player walks up to the trader (a step left of it) and opens its trade menu.</summary>
+        public static void Trade()
+        {
+            TraderScript trader = Nearest<TraderScript>();
+            if (trader == null) { Console.WriteLine("trader: none"); return; }
+            PlayerCamera.main.body.transform.position = trader.transform.position - new Vector3(1f, 0f, 0f);
+            trader.OnUse();
+            Console.WriteLine("trader: menu open");
+        }
+
+        /// <summary>What the player presses in the trade menu: hug, threaten, rest, buy (the cheapest offer) or sell (a loose item in reach).</summary>
+        public static void TraderMenu(string what)
+        {
+            TraderScript trader = Nearest<TraderScript>();
+            if (trader == null) { Console.WriteLine("trader: none"); return; }
+            switch (what)
+            {
+                case "hug": trader.TryHug(); break;
+                case "threaten": trader.Threaten(); break;
+                case "rest": trader.DoRest(); break;
+                case "buy":
+                    TraderItem offer = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(trader.items, i => !i.bought), i => i.value));
+                    if (offer != null) trader.TryPurchase(offer);
+                    break;
+                case "sell":
+                    Vector2 at = PlayerCamera.main.body.transform.position;
+                    Item item = System.Linq.Enumerable.FirstOrDefault(UnityEngine.Object.FindObjectsOfType<Item>(), i => i.transform.parent == null && ((Vector2)i.transform.position - at).magnitude < 20f);
+                    if (item != null) trader.GiveItem(item);
+                    break;
+            }
+            Console.WriteLine("trader: pressed " + what);
+        }
+
+        /// <summary>The hostile trader's blow (as its attack fires it) at the body it faces.</summary>
+        public static void TraderSwing()
+        {
+            TraderScript trader = Nearest<TraderScript>();
+            if (trader != null) trader.Swing();
+            Console.WriteLine("trader: swung");
+        }
+
+        /// <summary>Prints the nearest trader's state as this game sees it: one "trader: ..." line.</summary>
+        public static void ReportTrader()
+        {
+            TraderScript t = Nearest<TraderScript>();
+            if (t == null) { Console.WriteLine("trader: none"); return; }
+            string stock = string.Join(",", System.Linq.Enumerable.Select(t.items ?? new System.Collections.Generic.List<TraderItem>(), i => $"{i.id}:{i.value}:{(i.bought ? "bought" : "offered")}"));
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "trader: character {0} reputation {1:0.0} hostility {2:0.0} hug {3} given {4} stock {5}", t.character, t.reputation, t.hostility, t.didHug, t.valueGiven, stock));
+        }
+
+        /// <summary>The player's foot steps into the nearest bear trap (the physics' trigger).</summary>
+        public static void StepTrap()
+        {
+            BearTrap trap = Nearest<BearTrap>();
+            if (trap == null) { Console.WriteLine("trap: none"); return; }
+            Body body = PlayerCamera.main.body;
+            body.transform.position = trap.transform.position;
+            Limb foot = body.LimbByName("Foot") ?? System.Linq.Enumerable.Last(body.limbs, l => l != null);
+            trap.OnTriggerEnter2D(foot.GetComponent<Collider2D>() ?? foot.gameObject.AddComponent<BoxCollider2D>());
+            Console.WriteLine("trap: stepped");
+        }
+
+        /// <summary>Prints the nearest bear trap's state and each player's body health: "trap: ..." and "health: name ..." lines.</summary>
+        public static void ReportHealth()
+        {
+            BearTrap trap = Nearest<BearTrap>();
+            if (trap != null) Console.WriteLine("trap: activated " + trap.activated);
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+            {
+                if (p.body == null) continue;
+                float muscle = 0f;
+                foreach (Limb l in p.body.limbs) if (l != null) muscle += l.muscleHealth;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} muscle {1:0.0} sleeping {2} radiation {3:0.0}", p.playerName, muscle, p.body.sleeping, p.body.radiationSickness));
             }
         }
     }

@@ -16,6 +16,12 @@ namespace Host
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu.
+    /// Traders and traps (frame N of the world; "trader: ...", "trap: ...", "health: ..." lines): --trader N (the host
+    /// places a trader 8 units right of its body), --trade N (walks up to the nearest trader and opens its menu), --hug N,
+    /// --threaten N, --rest N, --buy N (the cheapest offer), --sell N (a loose item in reach), --drop N (drops a rope at
+    /// its feet), --trader-swing N (the trader's blow), --report-trader N (its reputation, hostility, hug, value given and
+    /// stock), --trap N (the host places a bear trap 8 units right of its body), --step-trap N (the player's foot steps
+    /// into it), --report-health N (the trap and each player's muscle, sleep and radiation).
     /// </summary>
     public static class Program
     {
@@ -60,6 +66,19 @@ namespace Host
                     case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
                     case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
+                    case "--trader": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceTrader)); break;
+                    case "--trade": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Trade)); break;
+                    case "--hug": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("hug"))); break;
+                    case "--threaten": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("threaten"))); break;
+                    case "--rest": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("rest"))); break;
+                    case "--buy": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("buy"))); break;
+                    case "--sell": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("sell"))); break;
+                    case "--drop": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.DropItem)); break;
+                    case "--trader-swing": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.TraderSwing)); break;
+                    case "--report-trader": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportTrader)); break;
+                    case "--trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceTrap)); break;
+                    case "--step-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.StepTrap)); break;
+                    case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }

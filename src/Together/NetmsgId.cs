@@ -58,6 +58,7 @@ public enum NetmsgId : byte
     SERVER_TraderTryHug = 198,
     SERVER_TraderHaggle = 199,
     SERVER_TraderSell = 200,
+    SERVER_TraderBuy = 201,
     SERVER_TraderRequest = 202,
     SERVER_TrapClaim = 214,
     CLIENT_TrapState = 215,

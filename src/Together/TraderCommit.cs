@@ -593,6 +593,7 @@ internal static partial class TraderCommit
         actor.sleeping = true;
         actor.consciousness = 30f;
         actor.forcedSleepQuality = Body.SleepQuality.Good;
+        if (actor.TryGetNetBody(out NetBody napper)) MedicalSync.ForceHealth(napper);
     }
 
     private static void Release(Job job)

@@ -44,6 +44,8 @@ namespace Together
                 return;
             }
 
+            // Traders act (hostility, swings) while a player is near, seen or not.
+            __instance.GetOrAddComponent<OnWillRenderObject_ForceForMPComponent>().target = __instance;
             // Keep the server state authoritative.
             __instance.farEnoughToMove = true;
             if (!Net.IsClient)

@@ -44,7 +44,7 @@ public class TraderScript : MonoBehaviour
         items = new List<TraderItem>();
         int count = UnityEngine.Random.Range(3, 6);
         for (int i = 0; i < count; i++)
-            items.Add(new TraderItem { id = Stock[UnityEngine.Random.Range(0, Stock.Length)], value = UnityEngine.Random.Range(5, 60), preference = (TraderItemPreference)UnityEngine.Random.Range(0, 3) });
+            items.Add(new TraderItem { id = Stock[UnityEngine.Random.Range(0, Stock.Length)], value = UnityEngine.Random.Range(5, 11), preference = (TraderItemPreference)UnityEngine.Random.Range(0, 3) });
     }
     /// <summary>Opens the trade menu on the local camera.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnUse() { if (PlayerCamera.main != null) { PlayerCamera.main.currentTrader = this; PlayerCamera.main.ToggleTradeMenu(); } }
@@ -76,6 +76,14 @@ public class TraderScript : MonoBehaviour
 
     public bool recruited;
     public void Recruit() { recruited = true; hostility = 0f; }
+    /// <summary>Buys an offer with the value the body gave: the item appears at the body.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void TryPurchase(TraderItem item)
+    {
+        if (item == null || item.bought || valueGiven < item.value || body == null) return;
+        if (Utils.Create(item.id, body.transform.position, 0f) == null) return;
+        valueGiven -= item.value;
+        item.bought = true;
+    }
     /// <summary>The trader greets the body it meets.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MeetPlayer() { startedConvo = true; if (talker != null) talker.Talk("tradergreet"); }

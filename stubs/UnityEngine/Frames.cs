@@ -143,6 +143,7 @@ namespace UnityEngine
                     Sys(typeof(PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate), () => Send("LateUpdate"))),
                 Phase(typeof(PlayerLoop.PostLateUpdate),
                     Sys(typeof(PlayerLoop.PostLateUpdate.PlayerUpdateCanvases), SendGUIEvents),
+                    Sys(typeof(PlayerLoop.PostLateUpdate.FinishFrameRendering), () => { Camera cam = Camera.main; if (cam != null) Camera.onPostRender?.Invoke(cam); }),
                     Sys(typeof(PlayerLoop.PostLateUpdate.PlayerSendFrameComplete), () => { RunRoutines(r => r.endOfFrame); Input.EndFrame(); })));
         }
 

@@ -151,7 +151,7 @@ namespace UnityEngine
         internal GameObject Clone(Transform parent)
         {
             var copy = new GameObject(name + (parent == null ? "(Clone)" : ""), transform.GetType() == typeof(Transform) ? Type.EmptyTypes : new[] { transform.GetType() });
-            copy._activeSelf = _activeSelf;
+            copy._activeSelf = _activeSelf || parent == null && Resources.IsAsset(this);
             copy.tag = tag; copy.layer = layer;
             copy.transform.CopyFrom(transform);
             var map = new Dictionary<object, object> { [this] = copy, [transform] = copy.transform };

@@ -44,5 +44,5 @@ namespace UnityEngine.PlayerLoop
     public struct PreUpdate { public struct NewInputUpdate { } }
     public struct Update { public struct ScriptRunBehaviourUpdate { } public struct ScriptRunDelayedDynamicFrameRate { } public struct ScriptRunDelayedTasks { } }
     public struct PreLateUpdate { public struct ScriptRunBehaviourLateUpdate { } }
-    public struct PostLateUpdate { public struct PlayerUpdateCanvases { } public struct PlayerSendFrameComplete { } }
+    public struct PostLateUpdate { public struct PlayerUpdateCanvases { } public struct PlayerSendFrameComplete { } public struct FinishFrameRendering { } }
 }

@@ -22,6 +22,8 @@ namespace UnityEngine
         static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Makes an asset loadable under a path (what the game's build would hold).</summary>
         public static void Register(string path, Object asset) => assets[path] = asset;
+        /// <summary>A registered asset: the stand-in keeps a prefab switched off to leave it out of the scene, but its copies start on, as the asset's are.</summary>
+        internal static bool IsAsset(Object o) => o != null && assets.ContainsValue(o);
         public static Object Load(string path) => assets.TryGetValue(path, out Object o) && o ? o : null;
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static Object Load(string path, Type systemTypeInstance) { Object o = Load(path); return systemTypeInstance.IsInstanceOfType(o) ? o : null; }
