@@ -237,5 +237,24 @@ namespace Host
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "players: {0}{1} {2:0.0} {3:0.0}", p.playerName, p.body != null ? "" : " (no body)", pos.x, pos.y));
             }
         }
+
+        /// <summary>The player opens the inventory (the game's radial menu).</summary>
+        public static void OpenInventory() => PlayerCamera.main.radialOpen = true;
+
+        /// <summary>The player clicks into the chat box to type.</summary>
+        public static void FocusChat() => Together.Chat.CHAT_textbox_input_focused = true;
+
+        /// <summary>Prints the status icons shown over each other player's body, one "icons: name kind..." line each.</summary>
+        public static void ReportIcons()
+        {
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+            {
+                if (p.IsLocal || p.body == null) continue;
+                string shown = "";
+                foreach (Transform child in p.body.transform)
+                    if (child.gameObject.activeSelf && child.name.StartsWith("MP_StatusIcon_") && child.GetComponent<SpriteRenderer>()?.sprite != null) shown += " " + child.name.Substring("MP_StatusIcon_".Length);
+                Console.WriteLine("icons: " + p.playerName + (shown == "" ? " none" : shown));
+            }
+        }
     }
 }

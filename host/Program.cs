@@ -15,7 +15,9 @@ namespace Host
     /// texts shown on the screen, one "screen@N: text" line each), --walk N (holds the key that walks right),
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
-    /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu.
+    /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
+    /// --open-inventory N (opens the inventory), --chat N (clicks into the chat box), --report-icons N (prints the status
+    /// icons shown over each other player, one "icons: name kind..." line each).
     /// </summary>
     public static class Program
     {
@@ -60,6 +62,9 @@ namespace Host
                     case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
                     case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
+                    case "--open-inventory": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.OpenInventory)); break;
+                    case "--chat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FocusChat)); break;
+                    case "--report-icons": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportIcons)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }

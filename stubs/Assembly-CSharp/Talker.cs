@@ -21,6 +21,7 @@ public class Talker : MonoBehaviour
     public void Talk(string line, Limb limb = null, bool important = false, bool force = false)
     {
         said.Add(line);
+        currentString = line;
         if (text != null) text.text = line;
     }
 

@@ -67,7 +67,7 @@ namespace Together.Tests
                 // Far off screen, so the names shown are the list's, not the name tags over the bodies.
                 foreach (ScavPlayer mate in mates) mate.body.transform.position = new Vector3(5000f, 0f, 0f);
                 mates[0].body.talker = mates[0].body.gameObject.AddComponent<Talker>();
-                mates[0].body.talker.currentString = "anyone got bandages";
+                mates[0].body.talker.Talk("anyone got bandages");
                 Frames.Run(200);
                 IReadOnlyList<string> shown = GUI.Shown;
                 foreach (string text in new[] { "1/2", "Mate1", "Mate4", "Blood: 5L/5L", "Consciousness: 100%", "Mood: 0%", "anyone got bandages" })
@@ -96,6 +96,34 @@ namespace Together.Tests
                 Frames.Step();
                 Assert.Contains("Mate5", GUI.Shown);
             });
+        }
+
+        /// <summary>The texts of each "screen@N: text" block a host/ process printed, in order.</summary>
+        static string[][] Screens(string output) => output.Split('\n').Where(l => l.StartsWith("screen@"))
+            .GroupBy(l => l.Substring(0, l.IndexOf(':'))).Select(g => g.Select(l => l.Substring(l.IndexOf(':') + 2)).ToArray()).ToArray();
+
+        [Fact]
+        public void InATwoPlayerGameEachSeesTheOtherInTheListWithIconsAndNameOverTheBody()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "560", "--open-inventory", "100",
+                "--screen", "440", "--report-icons", "440", "--hide-teammates", "480", "--screen", "500");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "500",
+                "--open-inventory", "60", "--chat", "60", "--screen", "200", "--report-icons", "200");
+            Assert.True(client.WaitForExit(40000), client.Output);
+            Assert.True(host.WaitForExit(40000), host.Output);
+
+            // Each lists the other with their vitals and shows the icons of what the other has open.
+            string[][] seen = Screens(host.Output), clientSeen = Screens(client.Output);
+            foreach (string text in new[] { "Bob", "Blood: 5L/5L", "Consciousness: 100%", "Mood: 0%" }) Assert.Contains(text, seen[0]);
+            foreach (string text in new[] { "Alice", "Blood: 5L/5L", "Consciousness: 100%", "Mood: 0%" }) Assert.Contains(text, clientSeen[0]);
+            Assert.Contains("icons: Bob Textchat Inventory", host.Output);
+            Assert.Contains("icons: Alice Inventory", client.Output);
+
+            // The list's key hides it; the name over Bob's body stays.
+            Assert.DoesNotContain(seen[1], t => t.StartsWith("Blood:"));
+            Assert.Contains("Bob", seen[1]);
         }
 
         [Fact]
