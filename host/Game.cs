@@ -238,7 +238,26 @@ namespace Host
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "players: {0}{1} {2:0.0} {3:0.0}", p.playerName, p.body != null ? "" : " (no body)", pos.x, pos.y));
             }
         }
-    
+
+        /// <summary>The player opens the inventory (the game's radial menu).</summary>
+        public static void OpenInventory() => PlayerCamera.main.radialOpen = true;
+
+        /// <summary>The player clicks into the chat box to type.</summary>
+        public static void FocusChat() => Together.Chat.CHAT_textbox_input_focused = true;
+
+        /// <summary>Prints the status icons shown over each other player's body, one "icons: name kind..." line each.</summary>
+        public static void ReportIcons()
+        {
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+            {
+                if (p.IsLocal || p.body == null) continue;
+                string shown = "";
+                foreach (Transform child in p.body.transform)
+                    if (child.gameObject.activeSelf && child.name.StartsWith("MP_StatusIcon_") && child.GetComponent<SpriteRenderer>()?.sprite != null) shown += " " + child.name.Substring("MP_StatusIcon_".Length);
+                Console.WriteLine("icons: " + p.playerName + (shown == "" ? " none" : shown));
+            }
+        }
+
         /// <summary>The host places a trader 8 units right of its body, from the game's prefab (as the world's generation does).</summary>
         public static void PlaceTrader() => Console.WriteLine("trader: placed " + (Utils.Create("trader", (Vector2)PlayerCamera.main.body.transform.position + new Vector2(8f, 0f), 0f) != null));
 

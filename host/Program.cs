@@ -15,7 +15,9 @@ namespace Host
     /// texts shown on the screen, one "screen@N: text" line each), --walk N (holds the key that walks right),
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
-    /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu.
+    /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
+    /// --open-inventory N (opens the inventory), --chat N (clicks into the chat box), --report-icons N (prints the status
+    /// icons shown over each other player, one "icons: name kind..." line each).
     /// Traders and traps (frame N of the world; "trader: ...", "trap: ...", "health: ..." lines): --trader N (the host
     /// places a trader 8 units right of its body), --trade N (walks up to the nearest trader and opens its menu), --hug N,
     /// --threaten N, --rest N, --buy N (the cheapest offer), --sell N (a loose item in reach), --drop N (drops a rope at
@@ -66,6 +68,9 @@ namespace Host
                     case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
                     case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
+                    case "--open-inventory": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.OpenInventory)); break;
+                    case "--chat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FocusChat)); break;
+                    case "--report-icons": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportIcons)); break;
                     case "--trader": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceTrader)); break;
                     case "--trade": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Trade)); break;
                     case "--hug": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("hug"))); break;
