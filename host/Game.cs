@@ -237,5 +237,36 @@ namespace Host
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "players: {0}{1} {2:0.0} {3:0.0}", p.playerName, p.body != null ? "" : " (no body)", pos.x, pos.y));
             }
         }
+
+        /// <summary>The player falls hard onto the left thigh: the bone breaks through the skin and the wound bleeds.</summary>
+        public static void Hurt()
+        {
+            PlayerCamera.main.body.LimbByName("Thigh").ImpactDamage(80f, Vector2.down);
+            Console.WriteLine("health: hurt");
+        }
+
+        /// <summary>The player trains strength up to its next level.</summary>
+        public static void Train()
+        {
+            Skills skills = PlayerCamera.main.body.skills;
+            skills.AddExp(0, skills.maxSTR / skills.STRGainMult);
+            Console.WriteLine("health: trained STR " + skills.STR);
+        }
+
+        /// <summary>Prints each player's body as this side has it: blood, bleeding, pain, broken bones, sleep, strength and whom it rides.</summary>
+        public static void ReportHealth()
+        {
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+            {
+                Body b = p.body;
+                if (b == null) continue;
+                float bleed = 0f, pain = 0f;
+                int broken = 0;
+                foreach (Limb l in b.limbs) { bleed += l.bleedAmount; pain += l.pain; if (l.broken) broken++; }
+                Together.NetBody ride = p.netBody != null ? p.netBody.piggybacking_on : null;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} blood {1:0} bleed {2:0.0} pain {3:0} broken {4} sleep {5} STR {6}{7}",
+                    p.playerName, b.bloodPressure, bleed, pain, broken, b.sleeping ? 1 : 0, b.skills.STR, ride != null && ride.plr != null ? " rides " + ride.plr.playerName : ""));
+            }
+        }
     }
 }

@@ -505,13 +505,13 @@ public class Limb : MonoBehaviour
     /// <summary>Counts down while a broken bone heals.</summary>
     public float boneHealTimer;
 
-    /// <summary>A hit from a fall or a blow: pain and wounds grow with the force; a hard one breaks the bone.</summary>
+    /// <summary>A hit from a fall or a blow: pain and wounds grow with the force; a hard one breaks the bone through the skin, which bleeds.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ImpactDamage(float force, Vector2 direction)
     {
         pain += force * 0.5f;
         muscleHealth = Mathf.Max(0f, muscleHealth - force * 0.2f);
-        if (force > 60f && !broken) { broken = true; boneHealTimer = 100f; }
+        if (force > 60f && !broken) { broken = true; boneHealTimer = 100f; bleedAmount += 2f; }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

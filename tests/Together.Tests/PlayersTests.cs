@@ -278,5 +278,18 @@ namespace Together.Tests
             finally { PlayerCamera_HandleScreenShaders_MultiplayerPatch.CURRENTLY_OVERRIDING_VISUALS = false; }
             UnityEngine.Object.DestroyImmediate(world.gameObject);
         }
+
+        /// <summary>Two host/ processes: each player's fall and the client's training show on the other side.</summary>
+        [Fact]
+        public void AFallAndATrainingOfOnePlayerShowOnTheOtherSide()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700", "--hurt", "100", "--report-health", "600");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "700",
+                "--hurt", "50", "--train", "60", "--report-health", "450");
+            Assert.True(client.WaitFor("health: Alice blood 100 bleed 2.0 pain 40 broken 1 sleep 0 STR 10", 30000), client.Output);
+            Assert.True(host.WaitFor("health: Bob blood 100 bleed 2.0 pain 40 broken 1 sleep 0 STR 11", 30000), host.Output);
+        }
     }
 }
