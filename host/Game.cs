@@ -253,6 +253,17 @@ namespace Host
             Console.WriteLine("health: trained STR " + skills.STR);
         }
 
+        /// <summary>The host's player climbs onto the back of the nearest teammate.</summary>
+        public static void Piggyback()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Together.NetBody carrier = null;
+            foreach (Together.NetBody nb in Together.NetBody.all_instances)
+                if (nb != me && nb.IsPlayer && (carrier == null || (nb.GetPosition() - me.GetPosition()).sqrMagnitude < (carrier.GetPosition() - me.GetPosition()).sqrMagnitude)) carrier = nb;
+            me.StartPiggyback(carrier);
+            Console.WriteLine("health: rides " + carrier.plr.playerName);
+        }
+
         /// <summary>Prints each player's body as this side has it: blood, bleeding, pain, broken bones, sleep, strength and whom it rides.</summary>
         public static void ReportHealth()
         {

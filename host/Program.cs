@@ -17,7 +17,7 @@ namespace Host
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu.
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
-    /// strength gains a level), --report-health N (prints each player's body as this
+    /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K sleep S STR N [rides NAME]" line each).
     /// </summary>
     public static class Program
@@ -65,6 +65,7 @@ namespace Host
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
                     case "--hurt": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Hurt)); break;
                     case "--train": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Train)); break;
+                    case "--piggyback": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Piggyback)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }

@@ -41,7 +41,7 @@ public partial class MedicalSync : CasualtiesTogetherSingleton
         Multiplayer.RegisterCustomClientReceiver(HealthMessage, reader =>
         {
             knetid id = reader.GetUShort();
-            if (!NetBody.TryGetNetBodyFromId(id, out NetBody nb) || nb.body == null) return;
+            if (!NetBody.TryGetNetBodyFromId(id, out NetBody nb) || nb.body == null || Time.time < nb.netHealthSyncIgnoreUntil) return;
             Read(reader, nb.body);
         });
     }

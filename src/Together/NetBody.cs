@@ -243,4 +243,13 @@ public class NetBody : MonoBehaviour
     }
 
     public void SetNetHealthSyncIgnoreTime(float seconds) => netHealthSyncIgnoreUntil = Time.time + seconds;
+
+    /// <summary>How far above the carrier's place a rider sits.</summary>
+    public const float PiggybackHeight = 1f;
+
+    private void LateUpdate()
+    {
+        // A rider sits on the carrier's back, so it goes wherever the carrier goes.
+        if (piggybacking_on != null && piggybacking_on.body != null) SetBodyPosition(piggybacking_on.GetPosition() + Vector2.up * PiggybackHeight);
+    }
 }
