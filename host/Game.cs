@@ -206,6 +206,7 @@ namespace Host
             for (int x = 40; x < 50; x++) fluid.fluid[x, 20] = 6;
             world.generatingWorld = true;
             world.StartCoroutine("FinishWorldGeneration");
+            world.savePanel = SavePanel(world);
             return world;
         }
 
@@ -237,5 +238,73 @@ namespace Host
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "players: {0}{1} {2:0.0} {3:0.0}", p.playerName, p.body != null ? "" : " (no body)", pos.x, pos.y));
             }
         }
+
+        // ---- layers, endings and the MP3 player ----
+
+        /// <summary>The scene's layer-finish panel (hidden until the game opens it): Continue and Save and exit.</summary>
+        static GameObject SavePanel(WorldGeneration world)
+        {
+            var panel = new GameObject("SavePanel");
+            panel.SetActive(false);
+            foreach (string name in new[] { "Continue", "Save and exit" })
+            {
+                var go = new GameObject(name);
+                go.transform.SetParent(panel.transform);
+                var button = go.AddComponent<UnityEngine.UI.Button>();
+                if (name == "Continue") button.onClick.AddListener(world.ContinueRun);
+                else button.onClick.AddListener(world.SaveAndExit);
+            }
+            return panel;
+        }
+
+        /// <summary>Runs a check each frame until it returns true (what a player keeps an eye on).</summary>
+        sealed class Watch : MonoBehaviour
+        {
+            public Func<bool> done;
+            void Update() { if (done()) Destroy(this); }
+        }
+
+        static void EachFrame(Func<bool> done) => new GameObject("Watch").AddComponent<Watch>().done = done;
+
+        /// <summary>The player holds the key that walks down, into the layer's exit (the bottom of the world), where the game opens the panel.</summary>
+        public static void ExitLayer()
+        {
+            Body body = PlayerCamera.main.body;
+            body.moveDir = Vector2.down;
+            EachFrame(() =>
+            {
+                if (!Together.FullgameWorldCompat.IsAtLayerExit(body)) return false;
+                Console.WriteLine("layer: at the exit");
+                return true;
+            });
+        }
+
+        /// <summary>From now on prints the layer's state whenever it changes: depth, the panel, who is at the exit, the alerts shown.</summary>
+        public static void ReportLayer()
+        {
+            string last = null;
+            int alerts = PlayerCamera.main.alerts.Count;
+            EachFrame(() =>
+            {
+                WorldGeneration world = WorldGeneration.world;
+                if (world == null) return false;
+                var at = new System.Collections.Generic.List<string>();
+                foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers) if (p.finishedLayer) at.Add(p.playerName);
+                string line = $"layer: depth {world.biomeDepth}, panel {(world.savePanel != null && world.savePanel.activeSelf ? "shown" : "hidden")}, at the exit: {string.Join(" ", at)}";
+                if (line != last) Console.WriteLine(last = line);
+                for (; alerts < PlayerCamera.main.alerts.Count; alerts++) Console.WriteLine("alert: " + PlayerCamera.main.alerts[alerts]);
+                return false;
+            });
+        }
+
+        /// <summary>The player waits at the layer-finish panel and presses its Continue once it shows.</summary>
+        public static void ContinueLayer() => EachFrame(() =>
+        {
+            GameObject panel = WorldGeneration.world != null ? WorldGeneration.world.savePanel : null;
+            if (panel == null || !panel.activeSelf) return false;
+            Console.WriteLine("layer: pressed Continue");
+            panel.transform.Find("Continue").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            return true;
+        });
     }
 }

@@ -16,6 +16,9 @@ namespace Host
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu.
+    /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
+    /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
+    /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows).
     /// </summary>
     public static class Program
     {
@@ -60,6 +63,9 @@ namespace Host
                     case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
                     case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
+                    case "--exit-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ExitLayer)); break;
+                    case "--report-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportLayer)); break;
+                    case "--layer-continue": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ContinueLayer)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }

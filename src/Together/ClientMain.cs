@@ -107,4 +107,14 @@ public static class ClientMain
         ScavGameStartPatch.starting_game = true;
         WorldMP.LoadVanillaGeneratedWorld(SaveSystem.loadedRun);
     }
+
+    /// <summary>The host moves on to the next layer: this client builds it too (with the pod when the host used one).</summary>
+    [ClientReceiver(NetmsgId.CLIENT_Announce_RegenerateWorld, true)]
+    private static void Client_AnnounceRegenerateWorld(knetid _, NetDataReader reader)
+    {
+        WorldGeneration world = WorldGeneration.world;
+        if (world == null) return;
+        world.doPod = reader.GetUShort() == 1;
+        world.StartCoroutine(world.RegenerateWorld(false));
+    }
 }

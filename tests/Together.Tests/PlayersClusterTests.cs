@@ -1,5 +1,6 @@
 // Tests of the parts that came in with the classes of several areas (SyncInfo, Lang, the endings).
 using System;
+using System.Linq;
 using Host;
 using UnityEngine;
 using Xunit;
@@ -328,6 +329,27 @@ namespace Together.Tests
             });
             UnityEngine.Object.DestroyImmediate(menu.gameObject);
             UnityEngine.Object.DestroyImmediate(player.gameObject);
+        }
+
+        /// <summary>
+        /// Two host/ processes in one world: the host reaches the layer's exit first and its panel stays shut while Bob
+        /// is on his way; when Bob is there too it opens, the host presses Continue and both build the next layer.
+        /// </summary>
+        [Fact]
+        public void TheLayerFinishPanelWaitsForTheSecondPlayerThenBothMoveToTheNextLayer()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "900", "--report-layer", "5", "--exit-layer", "350", "--layer-continue", "350");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "800", "--report-layer", "5", "--exit-layer", "350");
+            Assert.True(host.WaitFor("layer: depth 0, panel hidden, at the exit: Alice", 30000), host.Output);
+            Assert.True(client.WaitFor("alert: " + Lang.Get("layerfinish_wait_for_friends"), 30000), client.Output);
+            Assert.True(host.WaitFor("layer: pressed Continue", 30000), host.Output);
+            // The first time the panel opened, both were at the exit.
+            string shown = host.Output.Split('\n').First(l => l.Contains("panel shown"));
+            Assert.Equal("layer: depth 0, panel shown, at the exit: Alice Bob", shown);
+            Assert.True(host.WaitFor("layer: depth 1", 10000), host.Output);
+            Assert.True(client.WaitFor("layer: depth 1", 10000), client.Output);
         }
     }
 }
