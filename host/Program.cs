@@ -17,7 +17,10 @@ namespace Host
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
     /// --open-inventory N (opens the inventory), --chat N (clicks into the chat box), --report-icons N (prints the status
-    /// icons shown over each other player, one "icons: name kind..." line each);
+    /// icons shown over each other player, one "icons: name kind..." line each).
+    /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
+    /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
+    /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows);
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
     /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K sleep S STR N [rides NAME]" line each).
@@ -65,6 +68,9 @@ namespace Host
                     case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
                     case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
+                    case "--exit-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ExitLayer)); break;
+                    case "--report-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportLayer)); break;
+                    case "--layer-continue": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ContinueLayer)); break;
                     case "--open-inventory": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.OpenInventory)); break;
                     case "--chat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FocusChat)); break;
                     case "--report-icons": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportIcons)); break;
