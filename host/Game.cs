@@ -207,6 +207,7 @@ namespace Host
             for (int x = 40; x < 50; x++) fluid.fluid[x, 20] = 6;
             world.generatingWorld = true;
             world.StartCoroutine("FinishWorldGeneration");
+            world.savePanel = SavePanel(world);
             return world;
         }
 
@@ -239,6 +240,73 @@ namespace Host
             }
         }
 
+        // ---- layers, endings and the MP3 player ----
+
+        /// <summary>The scene's layer-finish panel (hidden until the game opens it): Continue and Save and exit.</summary>
+        static GameObject SavePanel(WorldGeneration world)
+        {
+            var panel = new GameObject("SavePanel");
+            panel.SetActive(false);
+            foreach (string name in new[] { "Continue", "Save and exit" })
+            {
+                var go = new GameObject(name);
+                go.transform.SetParent(panel.transform);
+                var button = go.AddComponent<UnityEngine.UI.Button>();
+                if (name == "Continue") button.onClick.AddListener(world.ContinueRun);
+                else button.onClick.AddListener(world.SaveAndExit);
+            }
+            return panel;
+        }
+
+        /// <summary>Runs a check each frame until it returns true (what a player keeps an eye on).</summary>
+        sealed class Watch : MonoBehaviour
+        {
+            public Func<bool> done;
+            void Update() { if (done()) Destroy(this); }
+        }
+
+        static void EachFrame(Func<bool> done) => new GameObject("Watch").AddComponent<Watch>().done = done;
+
+        /// <summary>The player holds the key that walks down, into the layer's exit (the bottom of the world), where the game opens the panel.</summary>
+        public static void ExitLayer()
+        {
+            Body body = PlayerCamera.main.body;
+            body.moveDir = Vector2.down;
+            EachFrame(() =>
+            {
+                if (!Together.FullgameWorldCompat.IsAtLayerExit(body)) return false;
+                Console.WriteLine("layer: at the exit");
+                return true;
+            });
+        }
+
+        /// <summary>From now on prints the layer's state whenever it changes: depth, the panel, who is at the exit, the alerts shown.</summary>
+        public static void ReportLayer()
+        {
+            string last = null;
+            int alerts = PlayerCamera.main.alerts.Count;
+            EachFrame(() =>
+            {
+                WorldGeneration world = WorldGeneration.world;
+                if (world == null) return false;
+                var at = new System.Collections.Generic.List<string>();
+                foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers) if (p.finishedLayer) at.Add(p.playerName);
+                string line = $"layer: depth {world.biomeDepth}, panel {(world.savePanel != null && world.savePanel.activeSelf ? "shown" : "hidden")}, at the exit: {string.Join(" ", at)}";
+                if (line != last) Console.WriteLine(last = line);
+                for (; alerts < PlayerCamera.main.alerts.Count; alerts++) Console.WriteLine("alert: " + PlayerCamera.main.alerts[alerts]);
+                return false;
+            });
+        }
+
+        /// <summary>The player waits at the layer-finish panel and presses its Continue once it shows.</summary>
+        public static void ContinueLayer() => EachFrame(() =>
+        {
+            GameObject panel = WorldGeneration.world != null ? WorldGeneration.world.savePanel : null;
+            if (panel == null || !panel.activeSelf) return false;
+            Console.WriteLine("layer: pressed Continue");
+            panel.transform.Find("Continue").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            return true;
+        });
         /// <summary>The player opens the inventory (the game's radial menu).</summary>
         public static void OpenInventory() => PlayerCamera.main.radialOpen = true;
 
@@ -255,6 +323,48 @@ namespace Host
                 foreach (Transform child in p.body.transform)
                     if (child.gameObject.activeSelf && child.name.StartsWith("MP_StatusIcon_") && child.GetComponent<SpriteRenderer>()?.sprite != null) shown += " " + child.name.Substring("MP_StatusIcon_".Length);
                 Console.WriteLine("icons: " + p.playerName + (shown == "" ? " none" : shown));
+            }
+        }
+
+        /// <summary>The player falls hard onto the left thigh: the bone breaks through the skin and the wound bleeds.</summary>
+        public static void Hurt()
+        {
+            PlayerCamera.main.body.LimbByName("Thigh").ImpactDamage(80f, Vector2.down);
+            Console.WriteLine("health: hurt");
+        }
+
+        /// <summary>The player trains strength up to its next level.</summary>
+        public static void Train()
+        {
+            Skills skills = PlayerCamera.main.body.skills;
+            skills.AddExp(0, skills.maxSTR / skills.STRGainMult);
+            Console.WriteLine("health: trained STR " + skills.STR);
+        }
+
+        /// <summary>The host's player climbs onto the back of the nearest teammate.</summary>
+        public static void Piggyback()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Together.NetBody carrier = null;
+            foreach (Together.NetBody nb in Together.NetBody.all_instances)
+                if (nb != me && nb.IsPlayer && (carrier == null || (nb.GetPosition() - me.GetPosition()).sqrMagnitude < (carrier.GetPosition() - me.GetPosition()).sqrMagnitude)) carrier = nb;
+            me.StartPiggyback(carrier);
+            Console.WriteLine("health: rides " + carrier.plr.playerName);
+        }
+
+        /// <summary>Prints each player's body as this side has it: blood, bleeding, pain, broken bones, sleep, strength and whom it rides.</summary>
+        public static void ReportHealth()
+        {
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+            {
+                Body b = p.body;
+                if (b == null) continue;
+                float bleed = 0f, pain = 0f;
+                int broken = 0;
+                foreach (Limb l in b.limbs) { bleed += l.bleedAmount; pain += l.pain; if (l.broken) broken++; }
+                Together.NetBody ride = p.netBody != null ? p.netBody.piggybacking_on : null;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} blood {1:0} bleed {2:0.0} pain {3:0} broken {4} sleep {5} STR {6}{7}",
+                    p.playerName, b.bloodPressure, bleed, pain, broken, b.sleeping ? 1 : 0, b.skills.STR, ride != null && ride.plr != null ? " rides " + ride.plr.playerName : ""));
             }
         }
 
@@ -335,8 +445,8 @@ namespace Host
             Console.WriteLine("trap: stepped");
         }
 
-        /// <summary>Prints the nearest bear trap's state and each player's body health: "trap: ..." and "health: name ..." lines.</summary>
-        public static void ReportHealth()
+        /// <summary>Prints the nearest bear trap's state and each player's muscle, sleep and radiation: "trap: ..." and "muscle: name ..." lines.</summary>
+        public static void ReportMuscle()
         {
             BearTrap trap = Nearest<BearTrap>();
             if (trap != null) Console.WriteLine("trap: activated " + trap.activated);
@@ -345,7 +455,7 @@ namespace Host
                 if (p.body == null) continue;
                 float muscle = 0f;
                 foreach (Limb l in p.body.limbs) if (l != null) muscle += l.muscleHealth;
-                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} muscle {1:0.0} sleeping {2} radiation {3:0.0}", p.playerName, muscle, p.body.sleeping, p.body.radiationSickness));
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "muscle: {0} {1:0.0} sleeping {2} radiation {3:0.0}", p.playerName, muscle, p.body.sleeping, p.body.radiationSickness));
             }
         }
     }

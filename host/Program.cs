@@ -18,12 +18,18 @@ namespace Host
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
     /// --open-inventory N (opens the inventory), --chat N (clicks into the chat box), --report-icons N (prints the status
     /// icons shown over each other player, one "icons: name kind..." line each).
-    /// Traders and traps (frame N of the world; "trader: ...", "trap: ...", "health: ..." lines): --trader N (the host
+    /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
+    /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
+    /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows);
+    /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
+    /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back), --report-health N (prints each player's body as this
+    /// side has it, one "health: name blood B bleed X pain P broken K sleep S STR N [rides NAME]" line each).
+    /// Traders and traps (frame N of the world; "trader: ...", "trap: ...", "muscle: ..." lines): --trader N (the host
     /// places a trader 8 units right of its body), --trade N (walks up to the nearest trader and opens its menu), --hug N,
     /// --threaten N, --rest N, --buy N (the cheapest offer), --sell N (a loose item in reach), --drop N (drops a rope at
     /// its feet), --trader-swing N (the trader's blow), --report-trader N (its reputation, hostility, hug, value given and
     /// stock), --trap N (the host places a bear trap 8 units right of its body), --step-trap N (the player's foot steps
-    /// into it), --report-health N (the trap and each player's muscle, sleep and radiation).
+    /// into it), --report-muscle N (the trap, then each player's muscle, sleep and radiation: "muscle: name M sleeping S radiation R").
     /// </summary>
     public static class Program
     {
@@ -68,9 +74,15 @@ namespace Host
                     case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
                     case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
+                    case "--exit-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ExitLayer)); break;
+                    case "--report-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportLayer)); break;
+                    case "--layer-continue": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ContinueLayer)); break;
                     case "--open-inventory": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.OpenInventory)); break;
                     case "--chat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FocusChat)); break;
                     case "--report-icons": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportIcons)); break;
+                    case "--hurt": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Hurt)); break;
+                    case "--train": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Train)); break;
+                    case "--piggyback": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Piggyback)); break;
                     case "--trader": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceTrader)); break;
                     case "--trade": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Trade)); break;
                     case "--hug": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("hug"))); break;
@@ -83,6 +95,7 @@ namespace Host
                     case "--report-trader": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportTrader)); break;
                     case "--trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceTrap)); break;
                     case "--step-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.StepTrap)); break;
+                    case "--report-muscle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMuscle)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
