@@ -34,6 +34,9 @@ namespace Host
             Chainloader.LoadPlugins(typeof(Together.Plugin).Assembly);
             // The game fills its item and liquid tables once at start.
             Item.SetupItems();
+            // The game's build holds the prefabs of the world's crystals and turrets from the start.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(CrystalBehaviour).TypeHandle);
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(CeilingTurret).TypeHandle);
             MainMenu();
             Frames.Step();
         }
@@ -237,5 +240,76 @@ namespace Host
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "players: {0}{1} {2:0.0} {3:0.0}", p.playerName, p.body != null ? "" : " (no body)", pos.x, pos.y));
             }
         }
-    }
+    
+        /// <summary>
+        /// The world generator places a crystal on the ground a few steps right of the player: made from the game's prefab,
+        /// its effects, colour and light rolled when the generation finishes (a healing one when pinned). Prints "crystal: spawned x y".
+        /// </summary>
+        public static void SpawnCrystal(bool healing)
+        {
+            Vector2 pos = (Vector2)PlayerCamera.main.body.transform.position + new Vector2(healing ? 2f : 20f, 0f);
+            CrystalBehaviour crystal = Utils.Create("crystal", pos, 0f).GetComponent<CrystalBehaviour>();
+            if (healing) crystal.effects = new System.Collections.Generic.List<CrystalEffect> { new CrystalHealing { crystal = crystal } };
+            crystal.GenerationFinished();
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "crystal: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
+        }
+
+        /// <summary>Prints each crystal in the world: where, its colour, its light and its effects, one "crystals: ..." line each.</summary>
+        public static void ReportCrystals()
+        {
+            foreach (CrystalBehaviour c in UnityEngine.Object.FindObjectsOfType<CrystalBehaviour>())
+            {
+                Color32 sprite = c.sprite != null ? (Color32)c.sprite.color : default;
+                Color32 light = c.light != null ? (Color32)c.light.color : default;
+                string effects = c.effects == null ? "-" : string.Join(",", System.Linq.Enumerable.Select(c.effects, e => e.GetType().Name));
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "crystals: {0:0.0} {1:0.0} colour {2:X2}{3:X2}{4:X2} light {5:X2}{6:X2}{7:X2} {8:0.00} {9:0.00} effects {10}",
+                    c.transform.position.x, c.transform.position.y, sprite.r, sprite.g, sprite.b, light.r, light.g, light.b,
+                    c.light != null ? c.light.intensity : 0f, c.light != null ? c.light.pointLightOuterRadius : 0f, effects));
+            }
+        }
+
+        /// <summary>The player's body bumps into the nearest crystal (twice, as a body rubbing against it does).</summary>
+        public static void TouchCrystal()
+        {
+            Body body = PlayerCamera.main.body;
+            CrystalBehaviour nearest = null;
+            foreach (CrystalBehaviour c in UnityEngine.Object.FindObjectsOfType<CrystalBehaviour>())
+                if (nearest == null || (c.transform.position - body.transform.position).sqrMagnitude < (nearest.transform.position - body.transform.position).sqrMagnitude) nearest = c;
+            if (nearest == null) { Console.WriteLine("crystal: none to touch"); return; }
+            Limb limb = System.Linq.Enumerable.First(body.limbs, l => l != null);
+            Collider2D col = limb.GetComponent<Collider2D>() ?? limb.gameObject.AddComponent<BoxCollider2D>();
+            for (int i = 0; i < 2; i++) nearest.OnCollisionEnter2D(new Collision2D { collider = col });
+            Console.WriteLine("crystal: touched");
+        }
+
+        /// <summary>Prints each player's body health (the sum of its limbs' muscle), one "health: name muscle" line each.</summary>
+        public static void ReportHealth()
+        {
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+            {
+                if (p.body == null || p.body.limbs == null) continue;
+                float muscle = 0f;
+                foreach (Limb l in p.body.limbs) if (l != null) muscle += l.muscleHealth;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} {1:0}", p.playerName, muscle));
+            }
+        }
+
+        /// <summary>The world generator hangs a ceiling turret from the cave's roof, 10 units above the player and a little left.</summary>
+        public static void SpawnTurret()
+        {
+            Vector2 pos = (Vector2)PlayerCamera.main.body.transform.position + new Vector2(-4f, 10f);
+            Utils.Create("ceilingturret", pos, 0f);
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "turret: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
+        }
+
+        /// <summary>Prints each ceiling turret: where it hangs and where its gun points, one "enemies: turret x y aim A" line each.</summary>
+        public static void ReportEnemies()
+        {
+            foreach (CeilingTurret t in UnityEngine.Object.FindObjectsOfType<CeilingTurret>())
+            {
+                float aim = t.upperGun != null ? Mathf.DeltaAngle(0f, t.upperGun.eulerAngles.z) : 0f;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "enemies: turret {0:0.0} {1:0.0} aim {2:0}", t.transform.position.x, t.transform.position.y, aim));
+            }
+        }
+}
 }

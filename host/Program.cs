@@ -16,6 +16,10 @@ namespace Host
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu.
+    /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
+    /// whose roll is healing), --turret N (a ceiling turret above the player); --report-crystals N ("crystals: x y colour light
+    /// effects" lines), --touch-crystal N (the body bumps into the nearest crystal), --report-health N ("health: name muscle" lines),
+    /// --report-enemies N ("enemies: turret x y aim A" lines).
     /// </summary>
     public static class Program
     {
@@ -60,6 +64,13 @@ namespace Host
                     case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
                     case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
+                    case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(false))); break;
+                    case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(true))); break;
+                    case "--report-crystals": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportCrystals)); break;
+                    case "--touch-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.TouchCrystal)); break;
+                    case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
+                    case "--turret": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnTurret)); break;
+                    case "--report-enemies": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportEnemies)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }

@@ -23,6 +23,26 @@ public class CrystalBehaviour : MonoBehaviour
     public float crystalSize = 1f;
     public Color color;
     public ChunkScript currentChunk;
+
+    static CrystalBehaviour()
+    {
+        // The crystal prefab the world generator places (Resources "crystal"): a building with a sprite and a light.
+        var prefab = new GameObject("crystal");
+        prefab.AddComponent<BuildingEntity>().id = "crystal";
+        prefab.AddComponent<SpriteRenderer>();
+        prefab.AddComponent<Light2D>();
+        prefab.AddComponent<BoxCollider2D>();
+        prefab.AddComponent<CrystalBehaviour>();
+        Resources.Register("crystal", prefab);
+    }
+
+    /// <summary>The prefab's parts.</summary>
+    private void Awake()
+    {
+        sprite = GetComponent<SpriteRenderer>();
+        light = GetComponent<Light2D>();
+        build = GetComponent<BuildingEntity>();
+    }
     /// <summary>Rolls one to three effects.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetUpEffects()
     {
@@ -46,6 +66,7 @@ public class CrystalBehaviour : MonoBehaviour
     if (effects == null) SetUpEffects();
     foreach (CrystalEffect effect in effects) effect.Start();
     SetColor(UnityEngine.Random.ColorHSV());
+    if (light != null) { light.intensity = UnityEngine.Random.Range(0.5f, 1.5f); light.pointLightOuterRadius = crystalSize * UnityEngine.Random.Range(3f, 6f); }
     }
     /// <summary>A body or item touching the crystal sets off every effect.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnCollisionEnter2D(Collision2D collision)

@@ -25,8 +25,31 @@ public class CeilingTurret : MonoBehaviour
     public Transform upperGun, lowerGun;
     public AnimationCurve barrelAnimCurve;
     public AudioSource source;
+    private float timeSinceShot, timeSawMovement, desiredAngle, gunVelocity, gunAngle;
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnWillRenderObject() { }
+
+    static CeilingTurret()
+    {
+        // The turret prefab hung from cave ceilings (Resources "ceilingturret"): a gun that sees still bodies too.
+        var prefab = new GameObject("ceilingturret");
+        prefab.AddComponent<BuildingEntity>().id = "ceilingturret";
+        prefab.AddComponent<AudioSource>();
+        var upper = new GameObject("UpperGun");
+        upper.transform.SetParent(prefab.transform, false);
+        new GameObject("LowerGun").transform.SetParent(upper.transform, false);
+        prefab.AddComponent<CeilingTurret>().alwaysSee = true;
+        Resources.Register("ceilingturret", prefab);
+    }
+
+    /// <summary>The prefab's parts: the turning upper gun, the recoiling barrel below it, the motor's sound.</summary>
+    private void Awake()
+    {
+        upperGun = transform.Find("UpperGun");
+        lowerGun = upperGun != null ? upperGun.Find("LowerGun") : null;
+        source = GetComponent<AudioSource>();
+        barrelAnimCurve = new AnimationCurve(new Keyframe(0f, -0.3f), new Keyframe(0.3f, 0f));
+    }
 }
 
 public class LaserDroneScript : MonoBehaviour

@@ -21,7 +21,17 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Makes an asset loadable under a path (what the game's build would hold).</summary>
-        public static void Register(string path, Object asset) => assets[path] = asset;
+        public static void Register(string path, Object asset)
+        {
+            assets[path] = asset;
+            if (asset is GameObject prefab) OutOfScene(prefab);
+        }
+        /// <summary>A prefab is an asset, not a scene object: finding objects of a type never returns it or its children.</summary>
+        static void OutOfScene(GameObject go)
+        {
+            GameObject.All.Remove(go);
+            foreach (Transform child in go.transform) OutOfScene(child.gameObject);
+        }
         public static Object Load(string path) => assets.TryGetValue(path, out Object o) && o ? o : null;
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static Object Load(string path, Type systemTypeInstance) { Object o = Load(path); return systemTypeInstance.IsInstanceOfType(o) ? o : null; }

@@ -348,5 +348,64 @@ namespace Together.Tests
                 }
             });
         }
-    }
+    
+        static string[] Lines(HostProcess p, string prefix) => p.Output.Split('\n').Select(l => l.Substring(Math.Max(0, l.IndexOf(prefix)))).Where(l => l.StartsWith(prefix)).ToArray();
+
+        /// <summary>
+        /// Two host/ processes: the host's world generator places a healing crystal and a rolled one; the client sees the same
+        /// colours, light and effects; its body bumps the healing crystal twice and is healed once, and the crystal goes dark on both.
+        /// </summary>
+        [Fact]
+        public void CrystalsRolledOnTheHostLookTheSameAtTheClientAndATouchHealsOnce()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "800",
+                "--healing-crystal", "50", "--crystal", "51", "--report-crystals", "60", "--report-crystals", "520", "--report-health", "520");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "550",
+                "--report-crystals", "200", "--report-health", "200", "--touch-crystal", "220", "--report-crystals", "400", "--report-health", "400");
+            Assert.True(client.WaitFor("host: ran", 40000), client.Output);
+            Assert.True(host.WaitFor("host: ran", 30000), host.Output);
+
+            string[] hosts = Lines(host, "crystals: "), clients = Lines(client, "crystals: ");
+            Assert.Equal(4, hosts.Length);
+            Assert.Equal(4, clients.Length);
+            Assert.Contains("effects CrystalHealing", hosts[0]);
+            Assert.DoesNotContain("colour 000000", hosts[0]);
+            Assert.Equal(hosts.Take(2), clients.Take(2));
+            Assert.Contains("colour 000000 light 000000", hosts[2]);
+            Assert.Equal(hosts.Skip(2), clients.Skip(2));
+
+            Assert.Contains("crystal: touched", client.Output);
+            Assert.Equal(new[] { "health: Alice 1500", "health: Bob 1500", "health: Alice 1500", "health: Bob 1875" }, Lines(client, "health: "));
+            Assert.Contains("health: Bob 1875", Lines(host, "health: "));
+        }
+
+        /// <summary>
+        /// Two host/ processes: a ceiling turret hangs in the host's world; the host aims and fires it, the client's copy only
+        /// follows the aim and the shots the host sends.
+        /// </summary>
+        [Fact]
+        public void TheHostSimulatesACeilingTurretAndTheClientFollowsIt()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700",
+                "--turret", "50", "--report-enemies", "600");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400",
+                "--report-enemies", "350");
+            Assert.True(client.WaitFor("host: ran", 40000), client.Output);
+            Assert.True(host.WaitFor("host: ran", 30000), host.Output);
+
+            string[] hosts = Lines(host, "enemies: turret "), clients = Lines(client, "enemies: turret ");
+            Assert.Single(hosts);
+            Assert.Single(clients);
+            float Aim(string line) => float.Parse(line.Substring(line.LastIndexOf(' ') + 1), System.Globalization.CultureInfo.InvariantCulture);
+            Assert.True(Math.Abs(Aim(hosts[0])) > 5f, hosts[0]);
+            Assert.True(Math.Abs(Aim(hosts[0]) - Aim(clients[0])) < 6f, hosts[0] + " / " + clients[0]);
+            Assert.Contains("[turret] FIRE", host.Output);
+            Assert.DoesNotContain("[turret] FIRE", client.Output);
+            Assert.Contains("turret bang", client.Output);
+        }
+}
 }
