@@ -328,6 +328,48 @@ namespace Host
             }
         }
 
+        /// <summary>The player falls hard onto the left thigh: the bone breaks through the skin and the wound bleeds.</summary>
+        public static void Hurt()
+        {
+            PlayerCamera.main.body.LimbByName("Thigh").ImpactDamage(80f, Vector2.down);
+            Console.WriteLine("health: hurt");
+        }
+
+        /// <summary>The player trains strength up to its next level.</summary>
+        public static void Train()
+        {
+            Skills skills = PlayerCamera.main.body.skills;
+            skills.AddExp(0, skills.maxSTR / skills.STRGainMult);
+            Console.WriteLine("health: trained STR " + skills.STR);
+        }
+
+        /// <summary>The host's player climbs onto the back of the nearest teammate.</summary>
+        public static void Piggyback()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Together.NetBody carrier = null;
+            foreach (Together.NetBody nb in Together.NetBody.all_instances)
+                if (nb != me && nb.IsPlayer && (carrier == null || (nb.GetPosition() - me.GetPosition()).sqrMagnitude < (carrier.GetPosition() - me.GetPosition()).sqrMagnitude)) carrier = nb;
+            me.StartPiggyback(carrier);
+            Console.WriteLine("health: rides " + carrier.plr.playerName);
+        }
+
+        /// <summary>Prints each player's body as this side has it: blood, bleeding, pain, broken bones, sleep, strength and whom it rides.</summary>
+        public static void ReportHealth()
+        {
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+            {
+                Body b = p.body;
+                if (b == null) continue;
+                float bleed = 0f, pain = 0f;
+                int broken = 0;
+                foreach (Limb l in b.limbs) { bleed += l.bleedAmount; pain += l.pain; if (l.broken) broken++; }
+                Together.NetBody ride = p.netBody != null ? p.netBody.piggybacking_on : null;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} blood {1:0} bleed {2:0.0} pain {3:0} broken {4} sleep {5} STR {6}{7}",
+                    p.playerName, b.bloodPressure, bleed, pain, broken, b.sleeping ? 1 : 0, b.skills.STR, ride != null && ride.plr != null ? " rides " + ride.plr.playerName : ""));
+            }
+        }
+
         /// <summary>
         /// The world generator places a crystal on the ground a few steps right of the player: made from the game's prefab,
         /// its effects, colour and light rolled when the generation finishes (a healing one when pinned). Prints "crystal: spawned x y".
@@ -369,15 +411,15 @@ namespace Host
             Console.WriteLine("crystal: touched");
         }
 
-        /// <summary>Prints each player's body health (the sum of its limbs' muscle), one "health: name muscle" line each.</summary>
-        public static void ReportHealth()
+        /// <summary>Prints each player's muscle (the sum of its limbs'), one "muscle: name total" line each.</summary>
+        public static void ReportMuscle()
         {
             foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
             {
                 if (p.body == null || p.body.limbs == null) continue;
                 float muscle = 0f;
                 foreach (Limb l in p.body.limbs) if (l != null) muscle += l.muscleHealth;
-                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} {1:0}", p.playerName, muscle));
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "muscle: {0} {1:0}", p.playerName, muscle));
             }
         }
 

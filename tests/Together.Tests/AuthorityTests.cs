@@ -360,10 +360,10 @@ namespace Together.Tests
         {
             int port = HostProcess.FreePort();
             using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "800",
-                "--healing-crystal", "50", "--crystal", "51", "--report-crystals", "60", "--report-crystals", "520", "--report-health", "520");
+                "--healing-crystal", "50", "--crystal", "51", "--report-crystals", "60", "--report-crystals", "520", "--report-muscle", "520");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "550",
-                "--report-crystals", "200", "--report-health", "200", "--touch-crystal", "220", "--report-crystals", "400", "--report-health", "400");
+                "--report-crystals", "200", "--report-muscle", "200", "--touch-crystal", "220", "--report-crystals", "400", "--report-muscle", "400");
             Assert.True(client.WaitFor("host: ran", 40000), client.Output);
             Assert.True(host.WaitFor("host: ran", 30000), host.Output);
 
@@ -377,8 +377,8 @@ namespace Together.Tests
             Assert.Equal(hosts.Skip(2), clients.Skip(2));
 
             Assert.Contains("crystal: touched", client.Output);
-            Assert.Equal(new[] { "health: Alice 1500", "health: Bob 1500", "health: Alice 1500", "health: Bob 1875" }, Lines(client, "health: "));
-            Assert.Contains("health: Bob 1875", Lines(host, "health: "));
+            Assert.Equal(new[] { "muscle: Alice 1500", "muscle: Bob 1500", "muscle: Alice 1500", "muscle: Bob 1875" }, Lines(client, "muscle: "));
+            Assert.Contains("muscle: Bob 1875", Lines(host, "muscle: "));
         }
 
         /// <summary>
