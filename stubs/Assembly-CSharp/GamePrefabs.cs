@@ -15,7 +15,6 @@ public static class GamePrefabs
         foreach (string id in new[] { "bandage", "painkillers", "water", "flashlight", "rope", "splint" })
         {
             var item = new GameObject(id);
-            item.SetActive(false);
             item.AddComponent<Item>().id = id;
             item.AddComponent<BoxCollider2D>();
             Resources.Register(id, item);
@@ -25,7 +24,6 @@ public static class GamePrefabs
     static GameObject Building(string id, float health)
     {
         var go = new GameObject(id);
-        go.SetActive(false);
         BuildingEntity build = go.AddComponent<BuildingEntity>();
         build.id = id;
         build.health = health;

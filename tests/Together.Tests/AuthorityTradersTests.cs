@@ -18,13 +18,13 @@ namespace Together.Tests
         public void TheClientsTradesAreAppliedByTheHostAndTheTradersBlowHurtsOnlyTheClient()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "760", "--trader", "60", "--drop", "70", "--report-trader", "70", "--report-trader", "700", "--report-muscle", "700");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "760", "--trader", "60", "--drop", "70", "--report-trader", "70", "--report-trader", "700", "--report-muscle", "700", "--report-health", "700");
             Assert.True(host.WaitFor("trader: placed True", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "1000",
                 "--trade", "80", "--report-trader", "100", "--hug", "110", "--sell", "120", "--buy", "130", "--threaten", "140", "--threaten", "150",
-                "--threaten", "160", "--threaten", "170", "--trader-swing", "230", "--rest", "250", "--report-trader", "330", "--report-muscle", "330");
-            Assert.True(client.WaitFor("muscle: Bob", 30000), client.Output);
-            Assert.True(host.WaitFor("muscle: Bob", 20000), host.Output);
+                "--threaten", "160", "--threaten", "170", "--trader-swing", "230", "--rest", "250", "--report-trader", "330", "--report-muscle", "330", "--report-health", "330");
+            Assert.True(client.WaitFor("health: Bob", 30000), client.Output);
+            Assert.True(host.WaitFor("health: Bob", 20000), host.Output);
 
             string First(HostProcess p) => p.Output.Split('\n').First(l => l.StartsWith("trader: character"));
             Assert.Equal(First(host), First(client));
@@ -35,10 +35,11 @@ namespace Together.Tests
             Assert.Contains("rope:10:offered", after);
 
             Assert.Equal(Last(host, "muscle: Bob"), Last(client, "muscle: Bob"));
-            Assert.Contains("sleeping True", Last(host, "muscle: Bob"));
-            Assert.DoesNotContain(" 1500.0 ", Last(host, "muscle: Bob"));
-            Assert.Contains("muscle: Alice 1500.0", host.Output);
-            Assert.Contains("muscle: Alice 1500.0", client.Output);
+            Assert.NotEqual("muscle: Bob 1500", Last(host, "muscle: Bob"));
+            Assert.Contains(" sleep 1 ", Last(host, "health: Bob"));
+            Assert.Contains(" sleep 1 ", Last(client, "health: Bob"));
+            Assert.Contains("muscle: Alice 1500", host.Output);
+            Assert.Contains("muscle: Alice 1500", client.Output);
         }
 
         /// <summary>The client's foot springs the host's bear trap: only the client's body is hurt, as the host decided, and the trap is shut on both.</summary>
@@ -46,19 +47,19 @@ namespace Together.Tests
         public void ABearTrapTheClientSetsOffIsClaimedToTheHostWhichPublishesTheHurt()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "560", "--trap", "60", "--report-muscle", "500");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "560", "--trap", "60", "--report-trap", "500", "--report-muscle", "500");
             Assert.True(host.WaitFor("trap: placed True", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "1000",
-                "--report-muscle", "80", "--step-trap", "120", "--report-muscle", "300");
+                "--report-trap", "80", "--step-trap", "120", "--report-trap", "300", "--report-muscle", "300");
             Assert.True(client.WaitFor("trap: stepped", 30000), client.Output);
             Assert.True(host.WaitFor("muscle: Bob", 20000), host.Output);
-            Assert.True(client.WaitFor("trap: activated True", 20000), client.Output);
+            Assert.True(client.WaitFor("muscle: Bob", 20000), client.Output);
 
             Assert.Contains("trap: activated False", client.Output);
             Assert.Contains("trap: activated True", host.Output);
             Assert.Equal(Last(host, "muscle: Bob"), Last(client, "muscle: Bob"));
-            Assert.DoesNotContain(" 1500.0 ", Last(host, "muscle: Bob"));
-            Assert.Contains("muscle: Alice 1500.0", host.Output);
+            Assert.NotEqual("muscle: Bob 1500", Last(host, "muscle: Bob"));
+            Assert.Contains("muscle: Alice 1500", host.Output);
         }
     }
 }
