@@ -237,5 +237,110 @@ namespace Host
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "players: {0}{1} {2:0.0} {3:0.0}", p.playerName, p.body != null ? "" : " (no body)", pos.x, pos.y));
             }
         }
-    }
+    
+        /// <summary>The player takes an item of that kind out of their pocket and drops it, dx units right of where they stand.</summary>
+        public static void DropItem(string id, float dx)
+        {
+            Body body = PlayerCamera.main.body;
+            Item item = Utils.Create(id, body.transform.position, 0f).GetComponent<Item>();
+            body.PickUpItem(item, body.handSlot);
+            body.DropItem(item);
+            item.transform.position = body.transform.position + new Vector3(dx, 0f, 0f);
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "items: dropped {0} at {1:0.0}", id, item.transform.position.x));
+        }
+
+        /// <summary>The nearest item of that kind lying loose in the world.</summary>
+        static Item Loose(string id)
+        {
+            Body body = PlayerCamera.main.body;
+            Item best = null;
+            foreach (Item item in UnityEngine.Object.FindObjectsOfType<Item>())
+                if (item.id == id && item.transform.parent == null
+                    && (best == null || (item.transform.position - body.transform.position).sqrMagnitude < (best.transform.position - body.transform.position).sqrMagnitude))
+                    best = item;
+            return best;
+        }
+
+        /// <summary>The player picks up the nearest loose item of that kind into a free hand.</summary>
+        public static void PickUp(string id)
+        {
+            Body body = PlayerCamera.main.body;
+            Item item = Loose(id);
+            int slot = body.GetItem(0) == null ? 0 : 1;
+            if (item != null) body.PickUpItem(item, slot);
+            Console.WriteLine($"items: picked up {item?.id ?? "nothing"} into slot {slot}");
+        }
+
+        /// <summary>The player drags an item with the mouse from where it is to a place in the world and lets go.</summary>
+        static void Drag(Item item, Vector2 to)
+        {
+            Input.mousePosition = Camera.main.WorldToScreenPoint(item.transform.position);
+            Input.Press(KeyCode.Mouse0);
+            RunRealTime(1);
+            Input.mousePosition = Camera.main.WorldToScreenPoint(to);
+            Input.Release(KeyCode.Mouse0);
+            RunRealTime(1);
+        }
+
+        static Item Held(string id)
+        {
+            foreach (Item item in PlayerCamera.main.body.GetSurfaceInventoryItems()) if (item.id == id) return item;
+            return null;
+        }
+
+        /// <summary>The player drags the rock they hold onto the nearest backpack on the ground.</summary>
+        public static void ToBag()
+        {
+            Item bag = Loose("backpack");
+            Drag(Held("rock"), bag.transform.position);
+            Console.WriteLine($"items: rock put in {Held("rock")?.id ?? "the bag"}");
+        }
+
+        /// <summary>The player drags the nearest backpack on the ground onto themselves: they wear it.</summary>
+        public static void Wear()
+        {
+            Body body = PlayerCamera.main.body;
+            Item bag = Loose("backpack");
+            Drag(bag, body.transform.position);
+            Console.WriteLine($"items: wearing {(body.wearables.Contains(bag) ? "backpack" : "nothing")}");
+        }
+
+        /// <summary>The player throws the rock they hold.</summary>
+        public static void Throw()
+        {
+            Body body = PlayerCamera.main.body;
+            Item rock = Held("rock");
+            body.handSlot = System.Array.FindIndex(body.slots, s => s.GetItem() == rock);
+            body.ThrowItem(10f);
+            Console.WriteLine($"items: threw {rock?.id}");
+        }
+
+        /// <summary>The player opens the item customizer on the rock they hold, marks it favourite and closes it.</summary>
+        public static void Favourite()
+        {
+            PlayerCamera.main.OpenItemCustomizer(Held("rock"));
+            Click("Favourite");
+            Click("CloseCustomizer");
+            Console.WriteLine($"items: marked rock favourite");
+        }
+
+        /// <summary>Prints every item in the world and where it is, one "items: id place" line each.</summary>
+        public static void ReportItems()
+        {
+            foreach (Item item in UnityEngine.Object.FindObjectsOfType<Item>(true))
+            {
+                if (!item.gameObject.activeInHierarchy && item.transform.parent == null) continue;
+                Console.WriteLine($"items@{Time.frameCount}: {item.id} {Place(item)}{(item.favourited ? " favourite" : "")}");
+            }
+        }
+
+        static string Place(Item item)
+        {
+            if (item.container != null) return "in " + item.container.GetComponent<Item>()?.id;
+            Body body = item.GetComponentInParent<Body>();
+            if (body == null) return string.Format(CultureInfo.InvariantCulture, "on the ground at {0:0}{1}", item.transform.position.x, item.rb != null && item.rb.velocity != Vector2.zero ? " flying" : "");
+            string who = body.TryGetComponent(out Together.NetBody nb) && nb.plr != null ? nb.plr.playerName : body.name;
+            return body.wearables.Contains(item) ? "worn by " + who : "held by " + who;
+        }
+}
 }

@@ -16,6 +16,10 @@ namespace Host
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu.
+    /// Items: --drop-item N / --drop-bag N / --drop-far N (drops a rock where the player stands, a backpack 4 units right,
+    /// a rock 40 units right), --pick-up N (picks up the nearest loose rock), --to-bag N (drags the held rock onto the
+    /// nearest backpack on the ground), --wear N (drags that backpack onto the player), --throw N (throws the held rock),
+    /// --favourite N (marks the held rock favourite in the item customizer), --report-items N (one "items@frame: id place" line per item).
     /// </summary>
     public static class Program
     {
@@ -60,6 +64,16 @@ namespace Host
                     case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
                     case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
+                    case "--drop-item": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("rock", 0f))); break;
+                    case "--drop-far": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("rock", 40f))); break;
+                    case "--drop-bag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("backpack", 4f))); break;
+                    case "--pick-up": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.PickUp("rock"))); break;
+                    case "--pick-up-bag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.PickUp("backpack"))); break;
+                    case "--to-bag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ToBag)); break;
+                    case "--wear": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Wear)); break;
+                    case "--throw": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Throw)); break;
+                    case "--favourite": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Favourite)); break;
+                    case "--report-items": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportItems)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }

@@ -289,6 +289,20 @@ namespace Together
             if (_item != null && _item.transform.parent == null)
                 SimKeep.Arm(_item.gameObject);
         }
+
+        /// <summary>The host throws the item a client threw, from that player's body, while the body still holds it.</summary>
+        [ServerReceiver(NetmsgId.SERVER_ThrowItem)]
+        static void Server_ThrowItem(knetid clientId, NetDataReader reader)
+        {
+            ushort id = reader.GetUShort();
+            float force = reader.GetFloat();
+            if (!ScavPlayer.TryGetPlayerAndBodyFromClientId(clientId, out _, out Body body) || body == null) return;
+            if (!ItemSync.TryGetItem(id, out _, out Item item) || !body.HoldingItem(item)) return;
+            int hand = body.handSlot;
+            body.handSlot = System.Array.FindIndex(body.slots, s => s != null && s.GetItem() == item);
+            body.ThrowItem(force);
+            body.handSlot = hand;
+        }
     }
 
     [HarmonyPatch(typeof(Body), "DropItem", new Type[] { typeof(Item) })]

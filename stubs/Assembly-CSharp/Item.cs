@@ -83,7 +83,25 @@ public class Item : MonoBehaviour
 
     /// <summary>Fills the item and liquid tables (the game does it once at start).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public static void SetupItems() { }
+    public static void SetupItems()
+    {
+        // A few of the game's item kinds (prefabs under their ids): a rock, and a backpack (a bag worn on the back).
+        Kind(new ItemInfo { id = "rock", fullName = "Rock" }, false);
+        Kind(new ItemInfo { id = "backpack", fullName = "Backpack", wearable = true, wearSlotId = 3, desiredWearLimb = "UpTorso" }, true);
+    }
+
+    static void Kind(ItemInfo info, bool bag)
+    {
+        if (Resources.Load<GameObject>(info.id) != null) return;
+        GlobalItems[info.id] = info;
+        var prefab = new GameObject(info.id) { layer = LayerMask.NameToLayer("Item") };
+        prefab.SetActive(false);
+        prefab.AddComponent<Rigidbody2D>();
+        prefab.AddComponent<BoxCollider2D>();
+        if (bag) prefab.AddComponent<Container>();
+        prefab.AddComponent<Item>().id = info.id;
+        Resources.Register(info.id, prefab);
+    }
 
     /// <summary>Whether the tile layer of the item's chunk is shown (the item's sprite follows it).</summary>
     public bool inShownChunk;
@@ -119,6 +137,9 @@ public class Container : MonoBehaviour
     /// <summary>The items inside, each a child of the container (still active: their decay keeps running).</summary>
     public System.Collections.Generic.List<Item> items = new System.Collections.Generic.List<Item>();
     public float maxWeight = 20f;
+
+    /// <summary>Each bag has its own list (a copy of a prefab does not share the prefab's).</summary>
+    private void Awake() { items = new System.Collections.Generic.List<Item>(items); }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void LoadItem(Item item)

@@ -79,7 +79,42 @@ public class PlayerCamera : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void HandleWhileDragging(System.Collections.Generic.List<UnityEngine.EventSystems.RaycastResult> uiCasts) { }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void HandleReleaseDragging() { dragItem = null; }
+    private void HandleReleaseDragging()
+    {
+        // Released over the player's own body a wearable is put on; anywhere else the item acts on the world.
+        Vector2 at = Camera.main.ScreenToWorldPoint(Input.mousePosition);
+        if (dragItem != null && dragItem.Stats.wearable && body != null && (at - (Vector2)body.transform.position).magnitude < 1f) body.WearWearable(dragItem);
+        else if (dragItem != null) TryPerformWorldActions();
+        dragItem = null;
+    }
+
+    /// <summary>Pressing the mouse button on an item begins a drag; letting go ends it.</summary>
+    void Update()
+    {
+        if (dragItem == null && Input.GetMouseButtonDown(0))
+        {
+            Collider2D hit = Physics2D.OverlapPoint(Camera.main.ScreenToWorldPoint(Input.mousePosition), LayerMask.GetMask("Item"));
+            if (hit != null && hit.TryGetComponent(out dragItem)) clickPos = Input.mousePosition;
+        }
+        if (dragItem != null && Input.GetMouseButtonUp(0)) HandleReleaseDragging();
+    }
+
+    /// <summary>Opens the item customizer on an item: its Favourite button marks it, CloseCustomizer closes it.</summary>
+    public void OpenItemCustomizer(Item item)
+    {
+        customizedItem = item;
+        itemCustomizer.SetActive(true);
+        if (itemCustomizer.transform.Find("Favourite") != null) return;
+        Customizer("Favourite", () => customizedItem.favourited = !customizedItem.favourited);
+        Customizer("CloseCustomizer", CloseItemCustomizer);
+    }
+
+    void Customizer(string name, UnityEngine.Events.UnityAction act)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(itemCustomizer.transform);
+        go.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(act);
+    }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void TryPickupFromWorld() { }
 

@@ -76,7 +76,7 @@ namespace UnityEngine
         }
         public static Object Instantiate(Object original)
         {
-            if (original is GameObject go) return go.Clone(null);
+            if (original is GameObject go) { GameObject made = go.Clone(null); if (Resources.IsPrefab(go)) made.SetActive(true); return made; }
             if (original is Component c) return c.gameObject.Clone(null).GetComponent(c.GetType());
             var copy = (Object)original.MemberwiseClone();
             copy.GetType();

@@ -21,7 +21,10 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Makes an asset loadable under a path (what the game's build would hold).</summary>
-        public static void Register(string path, Object asset) => assets[path] = asset;
+        public static void Register(string path, Object asset) { assets[path] = asset; if (asset is GameObject) prefabs.Add(asset); }
+        /// <summary>The registered prefabs: kept switched off here (out of the scene), their copies come out switched on.</summary>
+        static readonly HashSet<Object> prefabs = new HashSet<Object>();
+        internal static bool IsPrefab(Object o) => prefabs.Contains(o);
         public static Object Load(string path) => assets.TryGetValue(path, out Object o) && o ? o : null;
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static Object Load(string path, Type systemTypeInstance) { Object o = Load(path); return systemTypeInstance.IsInstanceOfType(o) ? o : null; }

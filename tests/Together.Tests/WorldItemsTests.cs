@@ -1,0 +1,74 @@
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace Together.Tests
+{
+    /// <summary>
+    /// Items between host and client (issue 4): a drop on the host reaches the client, the client's item moves go through
+    /// the host, a move the host refuses comes back and the client's view returns.
+    /// </summary>
+    public class WorldItemsTests
+    {
+        public WorldItemsTests() => TestGame.Boot();
+
+        /// <summary>The host, with its own actions and an item report every 25 frames while the client plays.</summary>
+        static HostProcess Host(int port, params string[] actions)
+        {
+            var args = new List<string> { "--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "900" };
+            args.AddRange(actions);
+            for (int f = 100; f < 900; f += 25) args.AddRange(new[] { "--report-items", f.ToString() });
+            return new HostProcess(args.ToArray());
+        }
+
+        static HostProcess Client(int port, params string[] actions)
+            => new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400" }.Concat(actions).ToArray());
+
+        /// <summary>
+        /// A rock the host drops lies at the client in its place; the client picks it up, drags it into a backpack and
+        /// drags the backpack onto itself: the host commits each move and shows the rock in the bag Bob wears.
+        /// </summary>
+        [Fact]
+        public void ADropReachesTheClientAndTheClientsPickUpBagAndWearAreCommittedByTheHost()
+        {
+            int port = HostProcess.FreePort();
+            using var host = Host(port, "--drop-item", "10", "--drop-bag", "12");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = Client(port, "--report-items", "60", "--pick-up", "70", "--to-bag", "100", "--wear", "130", "--report-items", "160");
+            Assert.True(client.WaitFor("items@62: rock on the ground at 0", 20000), client.Output);
+            Assert.True(client.WaitFor("items@62: backpack on the ground at 4", 1000), client.Output);
+            Assert.True(host.WaitFor("rock held by Bob", 20000), host.Output);
+            Assert.True(host.WaitFor("backpack worn by Bob", 20000), host.Output);
+            Assert.Contains("rock in backpack", host.Output);
+            Assert.True(client.WaitFor("backpack worn by Bob", 5000), client.Output);
+        }
+
+        /// <summary>The client marks the rock it holds favourite and throws it: the host marks it and throws it from Bob's hand.</summary>
+        [Fact]
+        public void TheClientsFavouriteMarkAndThrowReachTheHost()
+        {
+            int port = HostProcess.FreePort();
+            using var host = Host(port, "--drop-item", "10");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = Client(port, "--pick-up", "70", "--favourite", "100", "--throw", "200");
+            Assert.True(host.WaitFor("rock held by Bob favourite", 20000), host.Output);
+            Assert.True(host.WaitFor("rock on the ground at 0 flying favourite", 20000), host.Output);
+        }
+
+        /// <summary>
+        /// The client picks up a rock lying 40 units away, out of its reach at the host: the host refuses, its receipt
+        /// puts the rock back on the ground at the client.
+        /// </summary>
+        [Fact]
+        public void APickUpTheHostRefusesComesBackAndTheRockLiesWhereItWas()
+        {
+            int port = HostProcess.FreePort();
+            using var host = Host(port, "--drop-far", "10");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = Client(port, "--pick-up", "70", "--report-items", "71", "--report-items", "200");
+            Assert.True(client.WaitFor("items@73: rock held by Bob", 20000), client.Output);
+            Assert.True(client.WaitFor("items@202: rock on the ground at 40", 20000), client.Output);
+            Assert.DoesNotContain("rock held by Bob", host.Output);
+        }
+    }
+}
