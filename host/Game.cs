@@ -342,5 +342,24 @@ namespace Host
             string who = body.TryGetComponent(out Together.NetBody nb) && nb.plr != null ? nb.plr.playerName : body.name;
             return body.wearables.Contains(item) ? "worn by " + who : "held by " + who;
         }
-}
+
+        /// <summary>The player opens the inventory (the game's radial menu).</summary>
+        public static void OpenInventory() => PlayerCamera.main.radialOpen = true;
+
+        /// <summary>The player clicks into the chat box to type.</summary>
+        public static void FocusChat() => Together.Chat.CHAT_textbox_input_focused = true;
+
+        /// <summary>Prints the status icons shown over each other player's body, one "icons: name kind..." line each.</summary>
+        public static void ReportIcons()
+        {
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+            {
+                if (p.IsLocal || p.body == null) continue;
+                string shown = "";
+                foreach (Transform child in p.body.transform)
+                    if (child.gameObject.activeSelf && child.name.StartsWith("MP_StatusIcon_") && child.GetComponent<SpriteRenderer>()?.sprite != null) shown += " " + child.name.Substring("MP_StatusIcon_".Length);
+                Console.WriteLine("icons: " + p.playerName + (shown == "" ? " none" : shown));
+            }
+        }
+    }
 }

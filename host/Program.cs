@@ -15,11 +15,13 @@ namespace Host
     /// texts shown on the screen, one "screen@N: text" line each), --walk N (holds the key that walks right),
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
-    /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu.
+    /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
     /// Items: --drop-item N / --drop-bag N / --drop-far N (drops a rock where the player stands, a backpack 4 units right,
     /// a rock 40 units right), --pick-up N (picks up the nearest loose rock), --to-bag N (drags the held rock onto the
     /// nearest backpack on the ground), --wear N (drags that backpack onto the player), --throw N (throws the held rock),
-    /// --favourite N (marks the held rock favourite in the item customizer), --report-items N (one "items@frame: id place" line per item).
+    /// --favourite N (marks the held rock favourite in the item customizer), --report-items N (one "items@frame: id place" line per item);
+    /// --open-inventory N (opens the inventory), --chat N (clicks into the chat box), --report-icons N (prints the status
+    /// icons shown over each other player, one "icons: name kind..." line each).
     /// </summary>
     public static class Program
     {
@@ -68,12 +70,14 @@ namespace Host
                     case "--drop-far": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("rock", 40f))); break;
                     case "--drop-bag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("backpack", 4f))); break;
                     case "--pick-up": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.PickUp("rock"))); break;
-                    case "--pick-up-bag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.PickUp("backpack"))); break;
                     case "--to-bag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ToBag)); break;
                     case "--wear": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Wear)); break;
                     case "--throw": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Throw)); break;
                     case "--favourite": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Favourite)); break;
                     case "--report-items": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportItems)); break;
+                    case "--open-inventory": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.OpenInventory)); break;
+                    case "--chat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FocusChat)); break;
+                    case "--report-icons": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportIcons)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
