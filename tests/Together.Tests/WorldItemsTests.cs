@@ -12,17 +12,20 @@ namespace Together.Tests
     {
         public WorldItemsTests() => TestGame.Boot();
 
-        /// <summary>The host, with its own actions and an item report every 25 frames while the client plays.</summary>
-        static HostProcess Host(int port, params string[] actions)
+        /// <summary>
+        /// The host with its own actions (and an item report every 25 frames while the client plays), then, once it
+        /// hosts, the client Bob with his.
+        /// </summary>
+        static (HostProcess host, HostProcess client) Play(string[] hostActions, params string[] clientActions)
         {
+            int port = HostProcess.FreePort();
             var args = new List<string> { "--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "900" };
-            args.AddRange(actions);
+            args.AddRange(hostActions);
             for (int f = 100; f < 900; f += 25) args.AddRange(new[] { "--report-items", f.ToString() });
-            return new HostProcess(args.ToArray());
+            var host = new HostProcess(args.ToArray());
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            return (host, new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400" }.Concat(clientActions).ToArray()));
         }
-
-        static HostProcess Client(int port, params string[] actions)
-            => new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400" }.Concat(actions).ToArray());
 
         /// <summary>
         /// A rock the host drops lies at the client in its place; the client picks it up, drags it into a backpack and
@@ -31,10 +34,9 @@ namespace Together.Tests
         [Fact]
         public void ADropReachesTheClientAndTheClientsPickUpBagAndWearAreCommittedByTheHost()
         {
-            int port = HostProcess.FreePort();
-            using var host = Host(port, "--drop-item", "10", "--drop-bag", "12");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = Client(port, "--report-items", "60", "--pick-up", "70", "--to-bag", "100", "--wear", "130", "--report-items", "160");
+            var (host, client) = Play(new[] { "--drop-item", "10", "--drop-bag", "12" }, "--report-items", "60", "--pick-up", "70", "--to-bag", "100", "--wear", "130", "--report-items", "160");
+            using var _ = host;
+            using var __ = client;
             Assert.True(client.WaitFor("items@62: rock on the ground at 0", 20000), client.Output);
             Assert.True(client.WaitFor("items@62: backpack on the ground at 4", 1000), client.Output);
             Assert.True(host.WaitFor("rock held by Bob", 20000), host.Output);
@@ -47,10 +49,9 @@ namespace Together.Tests
         [Fact]
         public void TheClientsFavouriteMarkAndThrowReachTheHost()
         {
-            int port = HostProcess.FreePort();
-            using var host = Host(port, "--drop-item", "10");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = Client(port, "--pick-up", "70", "--favourite", "100", "--throw", "200");
+            var (host, client) = Play(new[] { "--drop-item", "10" }, "--pick-up", "70", "--favourite", "100", "--throw", "200");
+            using var _ = host;
+            using var __ = client;
             Assert.True(host.WaitFor("rock held by Bob favourite", 20000), host.Output);
             Assert.True(host.WaitFor("rock on the ground at 0 flying favourite", 20000), host.Output);
         }
@@ -62,10 +63,9 @@ namespace Together.Tests
         [Fact]
         public void APickUpTheHostRefusesComesBackAndTheRockLiesWhereItWas()
         {
-            int port = HostProcess.FreePort();
-            using var host = Host(port, "--drop-far", "10");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = Client(port, "--pick-up", "70", "--report-items", "71", "--report-items", "200");
+            var (host, client) = Play(new[] { "--drop-far", "10" }, "--pick-up", "70", "--report-items", "71", "--report-items", "200");
+            using var _ = host;
+            using var __ = client;
             Assert.True(client.WaitFor("items@73: rock held by Bob", 20000), client.Output);
             Assert.True(client.WaitFor("items@202: rock on the ground at 40", 20000), client.Output);
             Assert.DoesNotContain("rock held by Bob", host.Output);
