@@ -22,6 +22,9 @@ namespace Host
     /// --favourite N (marks the held rock favourite in the item customizer), --report-items N (one "items@frame: id place" line per item);
     /// --open-inventory N (opens the inventory), --chat N (clicks into the chat box), --report-icons N (prints the status
     /// icons shown over each other player, one "icons: name kind..." line each).
+    /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
+    /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
+    /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows).
     /// </summary>
     public static class Program
     {
@@ -75,6 +78,9 @@ namespace Host
                     case "--throw": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Throw)); break;
                     case "--favourite": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Favourite)); break;
                     case "--report-items": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportItems)); break;
+                    case "--exit-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ExitLayer)); break;
+                    case "--report-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportLayer)); break;
+                    case "--layer-continue": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ContinueLayer)); break;
                     case "--open-inventory": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.OpenInventory)); break;
                     case "--chat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FocusChat)); break;
                     case "--report-icons": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportIcons)); break;
