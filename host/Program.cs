@@ -24,7 +24,10 @@ namespace Host
     /// icons shown over each other player, one "icons: name kind..." line each).
     /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
     /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
-    /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows).
+    /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows);
+    /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
+    /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back), --report-health N (prints each player's body as this
+    /// side has it, one "health: name blood B bleed X pain P broken K sleep S STR N [rides NAME]" line each).
     /// </summary>
     public static class Program
     {
@@ -84,6 +87,10 @@ namespace Host
                     case "--open-inventory": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.OpenInventory)); break;
                     case "--chat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FocusChat)); break;
                     case "--report-icons": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportIcons)); break;
+                    case "--hurt": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Hurt)); break;
+                    case "--train": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Train)); break;
+                    case "--piggyback": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Piggyback)); break;
+                    case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
