@@ -21,8 +21,18 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Makes an asset loadable under a path (what the game's build would hold).</summary>
-        public static void Register(string path, Object asset) { assets[path] = asset; if (asset is GameObject) prefabs.Add(asset); }
-        /// <summary>The registered prefabs: kept switched off here (out of the scene), their copies come out switched on.</summary>
+        public static void Register(string path, Object asset)
+        {
+            assets[path] = asset;
+            if (asset is GameObject prefab) { prefabs.Add(prefab); OutOfScene(prefab); }
+        }
+        /// <summary>A prefab is an asset, not a scene object: finding objects of a type never returns it or its children.</summary>
+        static void OutOfScene(GameObject go)
+        {
+            GameObject.All.Remove(go);
+            foreach (Transform child in go.transform) OutOfScene(child.gameObject);
+        }
+        /// <summary>The registered prefabs: kept switched off here, their copies come out switched on.</summary>
         static readonly HashSet<Object> prefabs = new HashSet<Object>();
         internal static bool IsPrefab(Object o) => prefabs.Contains(o);
         public static Object Load(string path) => assets.TryGetValue(path, out Object o) && o ? o : null;
