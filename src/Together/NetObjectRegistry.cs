@@ -85,6 +85,7 @@ namespace Together
                 e.resourceId.Value = id ?? "";
             });
             if (si != null && si.go == go) SyncRegistry[go] = si;
+            CrystalAuthority.HostOnCrystalRegistered(go, si);
             return si;
         }
 

@@ -78,5 +78,6 @@ public class Plugin : BaseUnityPlugin
     private void LateUpdate()
     {
         FallCatch.Tick();
+        CrystalAuthority.ClientTickBlankResync();
     }
 }

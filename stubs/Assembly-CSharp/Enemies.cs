@@ -59,7 +59,16 @@ public class LaserDroneScript : MonoBehaviour
     public Transform barrel;
     public SpriteRenderer render;
     public Sprite openSprite;
+    private bool overheat;
     public void AddHeat(float amount) { heat += amount; }
+
+    static LaserDroneScript()
+    {
+        // The frost line a drone's shot leaves (Resources "Special/DroneCryoLine").
+        var line = new GameObject("DroneCryoLine");
+        line.AddComponent<LineRenderer>().positionCount = 2;
+        Resources.Register("Special/DroneCryoLine", line);
+    }
     public void Open() { open = true; hidden = false; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void FixedUpdate() { }

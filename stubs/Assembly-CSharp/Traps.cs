@@ -132,6 +132,8 @@ public class GeyserScript : MonoBehaviour
 public class PistonScript : MonoBehaviour
 {
     private bool up;
+    private Rigidbody2D piston;
+    private Collider2D overlap;
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
 }
 
