@@ -408,10 +408,30 @@ namespace Together.Tests
             Assert.Contains("turret bang", client.Output);
         }
 
+        /// <summary>In a world this process hosts, with Bob joined: the action gets the host's and Bob's bodies, and what it made to clean up.</summary>
+        static void WithBob(Action<NetBody, NetBody, System.Collections.Generic.List<GameObject>> action)
+        {
+            Body body = Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                var made = new System.Collections.Generic.List<GameObject>();
+                try { action(me, bob, made); }
+                finally
+                {
+                    foreach (GameObject go in made) if (go != null) UnityEngine.Object.DestroyImmediate(go);
+                    body.transform.position = Vector3.zero;
+                    SharedMain.LocalWorldIsGenerated = false;
+                    Forget(me, bob);
+                }
+            });
+        }
+
         /// <summary>A crystal the world generator placed, with the given effect, registered by the host.</summary>
-        static (CrystalBehaviour, SyncInfo) Crystal(CrystalEffect effect, Vector2 pos)
+        static (CrystalBehaviour, SyncInfo) Crystal(CrystalEffect effect, Vector2 pos, System.Collections.Generic.List<GameObject> made)
         {
             CrystalBehaviour crystal = Utils.Create("crystal", pos, 0f).GetComponent<CrystalBehaviour>();
+            made.Add(crystal.gameObject);
             effect.crystal = crystal;
             crystal.effects = new System.Collections.Generic.List<CrystalEffect> { effect };
             crystal.GenerationFinished();
@@ -419,136 +439,86 @@ namespace Together.Tests
         }
 
         [Fact]
-        public void AClientsRequestBreaksAFragileCrystalWithinReachOnlyOnce()
+        public void AClientsRequestBreaksAFragileCrystalWithinReachOnlyOnce() => WithBob((me, bob, made) =>
         {
-            Game.EnterWorld();
-            Hosted(() =>
-            {
-                NetBody me = Local(), bob = Remote("Bob", 1);
-                var fragile = new CrystalFragile();
-                var (crystal, si) = Crystal(fragile, new Vector2(20f, 0f));
-                SharedMain.LocalWorldIsGenerated = true;
-                try
-                {
-                    ServerMain.Server_RunCustomCommand(bob.plr, "fragile_break " + si.syncId.id);
-                    Assert.Equal(100f, crystal.build.health);
+            var fragile = new CrystalFragile();
+            var (crystal, si) = Crystal(fragile, new Vector2(20f, 0f), made);
+            SharedMain.LocalWorldIsGenerated = true;
+            ServerMain.Server_RunCustomCommand(bob.plr, "fragile_break " + si.syncId.id);
+            Assert.Equal(100f, crystal.build.health);
 
-                    bob.body.transform.position = new Vector3(14f, 0f, 0f);
-                    ServerMain.Server_RunCustomCommand(bob.plr, "fragile_break " + si.syncId.id);
-                    Assert.Equal(0f, crystal.build.health);
+            bob.body.transform.position = new Vector3(14f, 0f, 0f);
+            ServerMain.Server_RunCustomCommand(bob.plr, "fragile_break " + si.syncId.id);
+            Assert.Equal(0f, crystal.build.health);
 
-                    // The host's own body bumps it in the same frame: it is broken already.
-                    crystal.OnCollisionEnter2D(new Collision2D { collider = me.body.GetComponent<Collider2D>() ?? me.body.gameObject.AddComponent<BoxCollider2D>() });
-                    Assert.False(fragile.broken);
-                    Frames.Step();
-                    Assert.True(crystal == null, "the broken crystal is gone");
-                }
-                finally
-                {
-                    SharedMain.LocalWorldIsGenerated = false;
-                    if (crystal != null) UnityEngine.Object.DestroyImmediate(crystal.gameObject);
-                    Forget(me, bob);
-                }
-            });
-        }
+            // The host's own body bumps it in the same frame: it is broken already.
+            crystal.OnCollisionEnter2D(new Collision2D { collider = me.body.GetComponent<Collider2D>() ?? me.body.gameObject.AddComponent<BoxCollider2D>() });
+            Assert.False(fragile.broken);
+            Frames.Step();
+            Assert.True(crystal == null, "the broken crystal is gone");
+        });
 
         [Fact]
-        public void AClientsTouchArmsAnUnstableCrystalsFuseOnTheHostWhichBlowsItUpOnce()
+        public void AClientsTouchArmsAnUnstableCrystalsFuseOnTheHostWhichBlowsItUpOnce() => WithBob((me, bob, made) =>
         {
-            Game.EnterWorld();
-            Hosted(() =>
-            {
-                NetBody me = Local(), bob = Remote("Bob", 1);
-                var unstable = new CrystalUnstable();
-                var (crystal, si) = Crystal(unstable, new Vector2(20f, 0f));
-                int blasts = WorldGeneration.explosions.Count;
-                try
-                {
-                    ServerMain.Server_RunCustomCommand(bob.plr, "unstable_arm " + si.syncId.id);
-                    Assert.False(unstable.timerStarted);
+            var unstable = new CrystalUnstable();
+            var (crystal, si) = Crystal(unstable, new Vector2(20f, 0f), made);
+            int blasts = WorldGeneration.explosions.Count;
+            ServerMain.Server_RunCustomCommand(bob.plr, "unstable_arm " + si.syncId.id);
+            Assert.False(unstable.timerStarted);
 
-                    bob.body.transform.position = new Vector3(14f, 0f, 0f);
-                    ServerMain.Server_RunCustomCommand(bob.plr, "unstable_arm " + si.syncId.id);
-                    Assert.True(unstable.timerStarted);
-                    Assert.Equal(new Vector2(20f, 0f), unstable.origPos);
+            bob.body.transform.position = new Vector3(14f, 0f, 0f);
+            ServerMain.Server_RunCustomCommand(bob.plr, "unstable_arm " + si.syncId.id);
+            Assert.True(unstable.timerStarted);
+            Assert.Equal(new Vector2(20f, 0f), unstable.origPos);
 
-                    // The host's chunk ticks the crystal until the fuse burns down (3 s), and on.
-                    for (int i = 0; i < 200; i++) { crystal.ChunkUpdate(); Frames.Step(); }
-                    Assert.Equal(blasts + 1, WorldGeneration.explosions.Count);
-                    Assert.Equal(new Vector2(20f, 0f), WorldGeneration.explosions[^1].position);
-                }
-                finally
-                {
-                    UnityEngine.Object.DestroyImmediate(crystal.gameObject);
-                    Forget(me, bob);
-                }
-            });
-        }
+            // The host's chunk ticks the crystal until the fuse burns down (3 s), and on.
+            for (int i = 0; i < 200; i++) { crystal.ChunkUpdate(); Frames.Step(); }
+            Assert.Equal(blasts + 1, WorldGeneration.explosions.Count);
+            Assert.Equal(new Vector2(20f, 0f), WorldGeneration.explosions[^1].position);
+        });
 
         [Fact]
-        public void TheHostsCeilingTurretAimsAtThePlayerBelowAndShootsOnlyWhenTheyAreConscious()
+        public void TheHostsCeilingTurretAimsAtThePlayerBelowAndShootsOnlyWhenTheyAreConscious() => WithBob((me, bob, made) =>
         {
-            Body body = Game.EnterWorld();
-            Hosted(() =>
-            {
-                NetBody me = Local(), bob = Remote("Bob", 1);
-                bob.plr.ApplyNameAndColor("Bob", new Color24(255, 255, 255));
-                bob.body.transform.position = new Vector3(33f, -10f, 0f);
-                CeilingTurret turret = Utils.Create("ceilingturret", new Vector2(30f, 0f), 0f).GetComponent<CeilingTurret>();
-                int Shots() => TestGame.Log.Count(l => l.Contains("[turret] FIRE") && l.Contains("who=Body Bob"));
-                int shots = Shots();
-                try
-                {
-                    bob.body.conscious = false;
-                    Frames.Run(150);
-                    float aim = Mathf.DeltaAngle(0f, turret.upperGun.eulerAngles.z);
-                    Assert.InRange(aim, 16.7f - 8f, 16.7f + 8f);
-                    Assert.Equal(shots, Shots());
+            bob.plr.ApplyNameAndColor("Bob", new Color24(255, 255, 255));
+            bob.body.transform.position = new Vector3(33f, -10f, 0f);
+            CeilingTurret turret = Utils.Create("ceilingturret", new Vector2(30f, 0f), 0f).GetComponent<CeilingTurret>();
+            made.Add(turret.gameObject);
+            int Shots() => TestGame.Log.Count(l => l.Contains("[turret] FIRE") && l.Contains("who=Body Bob"));
+            int shots = Shots();
 
-                    bob.body.conscious = true;
-                    Frames.Step();
-                    Assert.Equal(shots + 1, Shots());
-                }
-                finally
-                {
-                    UnityEngine.Object.DestroyImmediate(turret.gameObject);
-                    Forget(me, bob);
-                }
-            });
-        }
+            bob.body.conscious = false;
+            Frames.Run(150);
+            Assert.InRange(Mathf.DeltaAngle(0f, turret.upperGun.eulerAngles.z), 16.7f - 8f, 16.7f + 8f);
+            Assert.Equal(shots, Shots());
+
+            bob.body.conscious = true;
+            Frames.Step();
+            Assert.Equal(shots + 1, Shots());
+        });
 
         [Fact]
-        public void TheHostOpensALaserDroneForTheNearestPlayerAndFiresItsOwnShot()
+        public void TheHostOpensALaserDroneForTheNearestPlayerAndFiresItsOwnShot() => WithBob((me, bob, made) =>
         {
-            Body body = Game.EnterWorld();
-            Hosted(() =>
-            {
-                NetBody me = Local(), bob = Remote("Bob", 1);
-                body.transform.position = new Vector3(2050f, 0f, 0f);
-                bob.body.transform.position = new Vector3(2005f, 0f, 0f);
-                var drone = new GameObject("laserdrone").AddComponent<LaserDroneScript>();
-                drone.transform.position = new Vector3(2000f, 0f, 0f);
-                drone.hidden = true;
-                drone.barrel = new GameObject("barrel").transform;
-                drone.barrel.SetParent(drone.transform, false);
-                try
-                {
-                    Frames.Step();
-                    Assert.Same(bob.body, drone.GetComponent<BodyGetterOverrider>().body);
-                    Assert.True(drone.open, "the host opens the drone for the player in reach");
+            me.body.transform.position = new Vector3(2050f, 0f, 0f);
+            bob.body.transform.position = new Vector3(2005f, 0f, 0f);
+            var drone = new GameObject("laserdrone").AddComponent<LaserDroneScript>();
+            made.Add(drone.gameObject);
+            drone.transform.position = new Vector3(2000f, 0f, 0f);
+            drone.hidden = true;
+            drone.barrel = new GameObject("barrel").transform;
+            drone.barrel.SetParent(drone.transform, false);
 
-                    drone.FireShot();
-                    Assert.Equal(30f, drone.heat);
-                    Assert.NotNull(UnityEngine.Object.FindObjectOfType<LaserDroneCryoLine>());
-                }
-                finally
-                {
-                    foreach (LaserDroneCryoLine line in UnityEngine.Object.FindObjectsOfType<LaserDroneCryoLine>()) UnityEngine.Object.DestroyImmediate(line.gameObject);
-                    UnityEngine.Object.DestroyImmediate(drone.gameObject);
-                    body.transform.position = Vector3.zero;
-                    Forget(me, bob);
-                }
-            });
-        }
-}
+            Frames.Step();
+            Assert.Same(bob.body, drone.GetComponent<BodyGetterOverrider>().body);
+            Assert.True(drone.open, "the host opens the drone for the player in reach");
+
+            drone.FireShot();
+            Assert.Equal(30f, drone.heat);
+            LaserDroneCryoLine line = UnityEngine.Object.FindObjectOfType<LaserDroneCryoLine>();
+            Assert.NotNull(line);
+            made.Add(line.gameObject);
+        });
+    }
 }
