@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using Host;
+using UnityEngine;
 using Xunit;
 
 namespace Together.Tests
@@ -70,5 +72,59 @@ namespace Together.Tests
             Assert.True(client.WaitFor("items@202: rock on the ground at 40", 20000), client.Output);
             Assert.DoesNotContain("rock held by Bob", host.Output);
         }
-    }
+    
+        /// <summary>
+        /// The host's checks of a client's move, through its receiver: a rock out of Bob's reach, one Alice holds, or one
+        /// asked into a spent bag stays where it is; a rock in reach goes into the bag.
+        /// </summary>
+        [Fact]
+        public void TheHostRefusesAMoveOutOfReachOfAHeldItemOrIntoASpentBagAndCommitsOneInReach()
+        {
+            Body alice = Game.EnterWorld();
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            var bob = new GameObject("Player Bob").AddComponent<ScavPlayer>();
+            Body bobBody = new GameObject("Body Bob").AddComponent<Body>();
+            try
+            {
+                bob.playerId = 7;
+                bobBody.gameObject.AddComponent<NetBody>();
+                bob.body = bobBody;
+                bob.ApplyNameAndColor("Bob", new Color24(0, 0, 255));
+                Item far = Make("rock", 40f), held = Make("rock", 0f), near = Make("rock", 2f), bag = Make("backpack", 3f), spent = Make("backpack", 4f);
+                alice.PickUpItem(held, 0);
+                spent.condition = 0f;
+                uint attempt = 0;
+                void Ask(Item item, Item into)
+                {
+                    var w = Net.CreateWriter(NetmsgId.SERVER_ItemMove);
+                    w.Put(1u);
+                    w.Put(++attempt);
+                    w.Put((byte)1);
+                    w.Put(NetObjectRegistry.SafeNewGO(item.gameObject).syncId.id);
+                    w.Put((byte)MoveKind.Bag);
+                    w.Put(NetObjectRegistry.SafeNewGO(into.gameObject).syncId.id);
+                    w.Put((byte)0);
+                    Net.ServerReceive(bob.playerId, w.Data, 0, w.Length);
+                }
+
+                Ask(far, bag);
+                Assert.Null(far.container);
+                Ask(held, bag);
+                Assert.True(alice.HoldingItem(held));
+                Ask(near, spent);
+                Assert.Null(near.container);
+                Ask(near, bag);
+                Assert.Same(bag.GetComponent<Container>(), near.container);
+            }
+            finally
+            {
+                Game.Leave();
+                foreach (Item item in Object.FindObjectsOfType<Item>()) Object.DestroyImmediate(item.gameObject);
+                Object.DestroyImmediate(bobBody.gameObject);
+                Object.DestroyImmediate(bob.gameObject);
+            }
+        }
+
+        static Item Make(string id, float x) => Utils.Create(id, new Vector2(x, 0f), 0f).GetComponent<Item>();
+}
 }
