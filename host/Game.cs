@@ -34,9 +34,10 @@ namespace Host
             Chainloader.LoadPlugins(typeof(Together.Plugin).Assembly);
             // The game fills its item and liquid tables once at start.
             Item.SetupItems();
-            // The game's build holds the prefabs of the world's crystals and turrets from the start.
+            // The game's build holds the prefabs of the world's crystals, turrets and drones from the start.
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(CrystalBehaviour).TypeHandle);
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(CeilingTurret).TypeHandle);
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(LaserDroneScript).TypeHandle);
             MainMenu();
             Frames.Step();
         }
@@ -536,9 +537,22 @@ namespace Host
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "turret: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
         }
 
-        /// <summary>Prints each ceiling turret: where it hangs and where its gun points, one "enemies: turret x y aim A" line each.</summary>
+        /// <summary>The world generator hides a laser drone in the wall 6 units right of the player.</summary>
+        public static void SpawnDrone()
+        {
+            Vector2 pos = (Vector2)PlayerCamera.main.body.transform.position + new Vector2(6f, 1f);
+            Utils.Create("laserdrone", pos, 0f);
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "drone: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
+        }
+
+        /// <summary>
+        /// Prints each ceiling turret and laser drone: where it is, where a turret's gun points, whether a drone is open, one
+        /// "enemies: turret x y aim A" or "enemies: drone x y open O" line each.
+        /// </summary>
         public static void ReportEnemies()
         {
+            foreach (LaserDroneScript d in UnityEngine.Object.FindObjectsOfType<LaserDroneScript>())
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "enemies: drone {0:0.0} {1:0.0} open {2}", d.transform.position.x, d.transform.position.y, d.open ? 1 : 0));
             foreach (CeilingTurret t in UnityEngine.Object.FindObjectsOfType<CeilingTurret>())
             {
                 float aim = t.upperGun != null ? Mathf.DeltaAngle(0f, t.upperGun.eulerAngles.z) : 0f;

@@ -29,9 +29,9 @@ namespace Host
     /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K sleep S STR N [rides NAME]" line each).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
-    /// whose roll is healing), --turret N (a ceiling turret above the player); --report-crystals N ("crystals: x y colour light
+    /// whose roll is healing), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player); --report-crystals N ("crystals: x y colour light
     /// effects" lines), --touch-crystal N (the body bumps into the nearest crystal), --report-muscle N ("muscle: name total" lines),
-    /// --report-enemies N ("enemies: turret x y aim A" lines).
+    /// --report-enemies N ("enemies: turret x y aim A" and "enemies: drone x y open O" lines).
     /// </summary>
     public static class Program
     {
@@ -101,6 +101,7 @@ namespace Host
                     case "--touch-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.TouchCrystal)); break;
                     case "--report-muscle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMuscle)); break;
                     case "--turret": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnTurret)); break;
+                    case "--drone": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnDrone)); break;
                     case "--report-enemies": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportEnemies)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }

@@ -68,6 +68,21 @@ public class LaserDroneScript : MonoBehaviour
         var line = new GameObject("DroneCryoLine");
         line.AddComponent<LineRenderer>().positionCount = 2;
         Resources.Register("Special/DroneCryoLine", line);
+        // The drone prefab (Resources "laserdrone"): hidden in the wall until a body comes near, its barrel in front.
+        var prefab = new GameObject("laserdrone");
+        prefab.AddComponent<BuildingEntity>().id = "laserdrone";
+        prefab.AddComponent<SpriteRenderer>();
+        prefab.AddComponent<Rigidbody2D>();
+        new GameObject("Barrel").transform.SetParent(prefab.transform, false);
+        prefab.AddComponent<LaserDroneScript>().hidden = true;
+        Resources.Register("laserdrone", prefab);
+    }
+
+    /// <summary>The prefab's parts.</summary>
+    private void Awake()
+    {
+        barrel = transform.Find("Barrel");
+        render = GetComponent<SpriteRenderer>();
     }
     public void Open() { open = true; hidden = false; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }

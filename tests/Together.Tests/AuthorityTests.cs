@@ -382,15 +382,15 @@ namespace Together.Tests
         }
 
         /// <summary>
-        /// Two host/ processes: a ceiling turret hangs in the host's world; the host aims and fires it, the client's copy only
-        /// follows the aim and the shots the host sends.
+        /// Two host/ processes: a ceiling turret and a laser drone are placed in the host's world; the host aims and fires the
+        /// turret and opens the drone for the player near it, the client's copies only follow what the host sends.
         /// </summary>
         [Fact]
-        public void TheHostSimulatesACeilingTurretAndTheClientFollowsIt()
+        public void TheHostSimulatesATurretAndADroneAndTheClientFollowsThem()
         {
             int port = HostProcess.FreePort();
             using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700",
-                "--turret", "50", "--report-enemies", "600");
+                "--turret", "50", "--drone", "50", "--report-enemies", "600");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400",
                 "--report-enemies", "350");
@@ -406,6 +406,8 @@ namespace Together.Tests
             Assert.Contains("[turret] FIRE", host.Output);
             Assert.DoesNotContain("[turret] FIRE", client.Output);
             Assert.Contains("turret bang", client.Output);
+            Assert.Equal(Lines(host, "enemies: drone "), Lines(client, "enemies: drone "));
+            Assert.Contains("enemies: drone 6.0 1.0 open 1", client.Output);
         }
 
         /// <summary>In a world this process hosts, with Bob joined: the action gets the host's and Bob's bodies, and what it made to clean up.</summary>
