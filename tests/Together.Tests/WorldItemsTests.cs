@@ -21,12 +21,12 @@ namespace Together.Tests
         static (HostProcess host, HostProcess client) Play(string[] hostActions, params string[] clientActions)
         {
             int port = HostProcess.FreePort();
-            var args = new List<string> { "--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "900" };
+            var args = new List<string> { "--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "1000" };
             args.AddRange(hostActions);
-            for (int f = 100; f < 900; f += 25) args.AddRange(new[] { "--report-items", f.ToString() });
+            for (int f = 100; f < 1000; f += 25) args.AddRange(new[] { "--report-items", f.ToString() });
             var host = new HostProcess(args.ToArray());
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            return (host, new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400" }.Concat(clientActions).ToArray()));
+            return (host, new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "450" }.Concat(clientActions).ToArray()));
         }
 
         /// <summary>
@@ -36,11 +36,11 @@ namespace Together.Tests
         [Fact]
         public void ADropReachesTheClientAndTheClientsPickUpBagAndWearAreCommittedByTheHost()
         {
-            var (host, client) = Play(new[] { "--drop-item", "10", "--drop-bag", "12" }, "--report-items", "60", "--pick-up", "70", "--to-bag", "100", "--wear", "130", "--report-items", "160");
+            var (host, client) = Play(new[] { "--drop-item", "10", "--drop-bag", "12" }, "--report-items", "150", "--pick-up", "160", "--to-bag", "190", "--wear", "220", "--report-items", "250");
             using var _ = host;
             using var __ = client;
-            Assert.True(client.WaitFor("items@62: rock on the ground at 0", 20000), client.Output);
-            Assert.True(client.WaitFor("items@62: backpack on the ground at 4", 1000), client.Output);
+            Assert.True(client.WaitFor("items@152: rock on the ground at 0", 20000), client.Output);
+            Assert.True(client.WaitFor("items@152: backpack on the ground at 4", 1000), client.Output);
             Assert.True(host.WaitFor("rock held by Bob", 20000), host.Output);
             Assert.True(host.WaitFor("backpack worn by Bob", 20000), host.Output);
             Assert.Contains("rock in backpack", host.Output);
@@ -51,7 +51,7 @@ namespace Together.Tests
         [Fact]
         public void TheClientsFavouriteMarkAndThrowReachTheHost()
         {
-            var (host, client) = Play(new[] { "--drop-item", "10" }, "--pick-up", "70", "--favourite", "100", "--throw", "200");
+            var (host, client) = Play(new[] { "--drop-item", "10" }, "--pick-up", "160", "--favourite", "190", "--throw", "290");
             using var _ = host;
             using var __ = client;
             Assert.True(host.WaitFor("rock held by Bob favourite", 20000), host.Output);
@@ -65,11 +65,11 @@ namespace Together.Tests
         [Fact]
         public void APickUpTheHostRefusesComesBackAndTheRockLiesWhereItWas()
         {
-            var (host, client) = Play(new[] { "--drop-far", "10" }, "--pick-up", "70", "--report-items", "71", "--report-items", "200");
+            var (host, client) = Play(new[] { "--drop-far", "10" }, "--pick-up", "160", "--report-items", "161", "--report-items", "290");
             using var _ = host;
             using var __ = client;
-            Assert.True(client.WaitFor("items@73: rock held by Bob", 20000), client.Output);
-            Assert.True(client.WaitFor("items@202: rock on the ground at 40", 20000), client.Output);
+            Assert.True(client.WaitFor("items@163: rock held by Bob", 20000), client.Output);
+            Assert.True(client.WaitFor("items@292: rock on the ground at 40", 20000), client.Output);
             Assert.DoesNotContain("rock held by Bob", host.Output);
         }
     
