@@ -576,12 +576,11 @@ namespace Host
             return System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(UnityEngine.Object.FindObjectsOfType<T>(), t => ((Vector2)t.transform.position - at).sqrMagnitude));
         }
 
-        /// <summary>The player walks up to the trader (a step left of it) and opens its trade menu.</summary>
+        /// <summary>The player uses the nearest trader: its trade menu opens.</summary>
         public static void Trade()
         {
             TraderScript trader = Nearest<TraderScript>();
             if (trader == null) { Console.WriteLine("trader: none"); return; }
-            PlayerCamera.main.body.transform.position = trader.transform.position - new Vector3(1f, 0f, 0f);
             trader.OnUse();
             Console.WriteLine("trader: menu open");
         }
@@ -626,16 +625,41 @@ namespace Host
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "trader: character {0} reputation {1:0.0} hostility {2:0.0} hug {3} given {4} stock {5}", t.character, t.reputation, t.hostility, t.didHug, t.valueGiven, stock));
         }
 
-        /// <summary>The player's foot steps into the nearest bear trap (the physics' trigger).</summary>
+        /// <summary>The player's foot steps into the nearest bear trap (the physics' trigger for its collider).</summary>
         public static void StepTrap()
         {
             BearTrap trap = Nearest<BearTrap>();
             if (trap == null) { Console.WriteLine("trap: none"); return; }
             Body body = PlayerCamera.main.body;
-            body.transform.position = trap.transform.position;
             Limb foot = body.LimbByName("Foot") ?? System.Linq.Enumerable.Last(body.limbs, l => l != null);
             trap.OnTriggerEnter2D(foot.GetComponent<Collider2D>() ?? foot.gameObject.AddComponent<BoxCollider2D>());
             Console.WriteLine("trap: stepped");
+        }
+
+        /// <summary>The host places a fan trap and a radioactive barrel 40 units right of its body (out of its own dose's reach).</summary>
+        public static void PlaceHazards()
+        {
+            Vector2 at = (Vector2)PlayerCamera.main.body.transform.position + new Vector2(40f, 0f);
+            Console.WriteLine("hazards: placed " + (Utils.Create("fantrap", at, 0f) != null && Utils.Create("radioactivebarrel", at + new Vector2(0f, 2f), 0f) != null));
+        }
+
+        /// <summary>The player smashes the nearest fan trap's blades.</summary>
+        public static void BreakFan()
+        {
+            FanTrap fan = Nearest<FanTrap>();
+            if (fan != null) fan.BreakFan();
+            Console.WriteLine("hazards: broke the fan");
+        }
+
+        /// <summary>Prints the nearest fan trap's state and each player's radiation dose: "fan: ..." and "radiation: name R" lines.</summary>
+        public static void ReportHazards()
+        {
+            FanTrap fan = Nearest<FanTrap>();
+            if (fan != null)
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "fan: desired {0:0.00} mult {1:0.00} blade1 {2} blade2 {3}", fan.desiredSpinSpeed, fan.speedMult,
+                    fan.fan1 != null && fan.fan1.gameObject.activeSelf ? "whole" : "broken", fan.fan2 != null && fan.fan2.gameObject.activeSelf ? "whole" : "broken"));
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+                if (p.body != null) Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "radiation: {0} {1}", p.playerName, p.body.radiationSickness > 0f ? "dosed" : "none"));
         }
 
         /// <summary>Prints whether the nearest bear trap is shut: one "trap: activated True|False" line.</summary>

@@ -33,11 +33,13 @@ namespace Host
     /// effects" lines), --touch-crystal N (the body bumps into the nearest crystal), --report-muscle N ("muscle: name total" lines),
     /// --report-enemies N ("enemies: turret x y aim A" and "enemies: drone x y open O" lines).
     /// Traders and traps (frame N of the world; "trader: ..." and "trap: ..." lines): --trader N (the host
-    /// places a trader 8 units right of its body), --trade N (walks up to the nearest trader and opens its menu), --hug N,
+    /// places a trader 8 units right of its body), --trade N (uses the nearest trader: its menu opens), --hug N,
     /// --threaten N, --rest N, --buy N (the cheapest offer), --sell N (a loose item in reach), --drop N (drops a rope at
     /// its feet), --trader-swing N (the trader's blow), --report-trader N (its reputation, hostility, hug, value given and
     /// stock), --trap N (the host places a bear trap 8 units right of its body), --step-trap N (the player's foot steps
-    /// into it), --report-trap N (whether the nearest bear trap is shut).
+    /// into it), --report-trap N (whether the nearest bear trap is shut); --hazards N (the host places a fan trap and a radioactive
+    /// barrel 40 units right of its body), --break-fan N (smashes the fan's blades),
+    /// --report-hazards N ("fan: desired D mult M blade1 B blade2 B" and "radiation: name dosed|none" lines).
     /// </summary>
     public static class Program
     {
@@ -113,6 +115,9 @@ namespace Host
                     case "--trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceTrap)); break;
                     case "--step-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.StepTrap)); break;
                     case "--report-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportTrap)); break;
+                    case "--hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceHazards)); break;
+                    case "--break-fan": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BreakFan)); break;
+                    case "--report-hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHazards)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(false))); break;
                     case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(true))); break;

@@ -44,6 +44,8 @@ namespace Together
                         // Scaled by frame time so the dose per second does not depend on frame
                         // rate. Only the host adds to radiationSickness.
                         b.radiationSickness += intensity * Time.deltaTime;
+                        // A player's own game keeps its body's health: the dose is sent to it.
+                        if (!nb.IsBodyLocal()) MedicalSync.Server_QueueSendCharacterHealth(nb, true);
                         PlayerCamera_SetIrradiateIntensity_MultiplayerPatch.RealSetIrradiateIntensity(nb, intensity * 0.5f);
                     }
                 }

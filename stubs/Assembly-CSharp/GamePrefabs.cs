@@ -7,11 +7,19 @@ public static class GamePrefabs
     /// <summary>Makes the prefabs loadable under their ids (the game loads them from its Resources).</summary>
     public static void Register()
     {
-        GameObject trader = Building("trader", 300f);
-        trader.AddComponent<TraderScript>();
-        Building("beartrap", 100f).AddComponent<BearTrap>();
-        Building("fantrap", 100f).AddComponent<FanTrap>();
-        Building("radioactivebarrel", 100f).AddComponent<RadioactiveObject>().radAtZero = 10f;
+        Building("trader", 300f, go => go.AddComponent<TraderScript>());
+        Building("beartrap", 100f, go => go.AddComponent<BearTrap>());
+        Building("fantrap", 100f, go =>
+        {
+            go.AddComponent<FanTrap>();
+            foreach (string blade in new[] { "Fan1", "Fan2" })
+            {
+                var part = new GameObject(blade);
+                part.transform.SetParent(go.transform, false);
+                part.AddComponent<SpriteRenderer>();
+            }
+        });
+        Building("radioactivebarrel", 100f, go => go.AddComponent<RadioactiveObject>().radAtZero = 10f);
         foreach (string id in new[] { "bandage", "painkillers", "water", "flashlight", "rope", "splint" })
         {
             var item = new GameObject(id);
@@ -21,7 +29,7 @@ public static class GamePrefabs
         }
     }
 
-    static GameObject Building(string id, float health)
+    static void Building(string id, float health, System.Action<GameObject> parts)
     {
         var go = new GameObject(id);
         BuildingEntity build = go.AddComponent<BuildingEntity>();
@@ -29,7 +37,7 @@ public static class GamePrefabs
         build.health = health;
         go.AddComponent<SpriteRenderer>();
         go.AddComponent<BoxCollider2D>();
+        parts(go);
         Resources.Register(id, go);
-        return go;
     }
 }

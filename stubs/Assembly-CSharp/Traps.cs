@@ -94,7 +94,8 @@ public class FanTrap : MonoBehaviour
     public float spinSpeed, desiredSpinSpeed = 1f, speedMult = 1f, fanProgress;
     public float SinForSpin(float prog) => Mathf.Sin(prog * Mathf.PI * 2f);
     public float DepthForSpin(float prog) => Mathf.Cos(prog * Mathf.PI * 2f);
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
+    /// <summary>Finds its two blades (children Fan1 and Fan2).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { if (fan1 == null) fan1 = transform.Find("Fan1")?.GetComponent<SpriteRenderer>(); if (fan2 == null) fan2 = transform.Find("Fan2")?.GetComponent<SpriteRenderer>(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { spinSpeed = Mathf.MoveTowards(spinSpeed, desiredSpinSpeed, Time.deltaTime); fanProgress += spinSpeed * speedMult * Time.deltaTime; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnWillRenderObject() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void BreakFan() { desiredSpinSpeed = 0f; if (fan1 != null) fan1.gameObject.SetActive(false); }

@@ -61,5 +61,25 @@ namespace Together.Tests
             Assert.NotEqual("muscle: Bob 1500", Last(host, "muscle: Bob"));
             Assert.Contains("muscle: Alice 1500", host.Output);
         }
+
+        /// <summary>The host's fan trap breaks and the client's copy follows; the client walks past the host's radioactive barrel and takes the dose the host gives.</summary>
+        [Fact]
+        public void TheFanTrapsStateAndTheRadiationDoseFollowTheHost()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "650", "--hazards", "60", "--break-fan", "400", "--report-hazards", "600");
+            Assert.True(host.WaitFor("hazards: placed True", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "1000",
+                "--report-hazards", "40", "--walk", "60", "--report-hazards", "400");
+            Assert.True(host.WaitFor("radiation: Bob", 30000), host.Output);
+            Assert.True(client.WaitFor("radiation: Bob dosed", 20000), client.Output);
+
+            Assert.Contains("fan: desired 1.00 mult 1.00 blade1 whole blade2 whole", client.Output);
+            Assert.Equal(Last(host, "fan: "), Last(client, "fan: "));
+            Assert.Contains("blade1 broken", Last(host, "fan: "));
+            Assert.Contains("radiation: Bob none", client.Output);
+            Assert.Contains("radiation: Bob dosed", host.Output);
+            Assert.Contains("radiation: Alice none", Last(host, "radiation: Alice"));
+        }
     }
 }
