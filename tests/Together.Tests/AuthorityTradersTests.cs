@@ -1,4 +1,9 @@
+using System;
 using System.Linq;
+using System.Reflection;
+using Host;
+using LiteNetLib.Utils;
+using UnityEngine;
 using Xunit;
 
 namespace Together.Tests
@@ -80,6 +85,110 @@ namespace Together.Tests
             Assert.Contains("radiation: Bob none", client.Output);
             Assert.Contains("radiation: Bob dosed", host.Output);
             Assert.Contains("radiation: Alice none", Last(host, "radiation: Alice"));
+        }
+
+        /// <summary>In this process: a hosted game with another player, Bob (id 1), and a building of the game's placed and synced.</summary>
+        static void HostedWithBob(string building, Action<ScavPlayer, GameObject, SyncInfo> action)
+        {
+            Game.EnterWorld();
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            var bob = new GameObject("Player Bob").AddComponent<ScavPlayer>();
+            bob.playerId = (knetid)1;
+            Body body = new GameObject("Body Bob").AddComponent<Body>();
+            body.gameObject.AddComponent<NetBody>().plr = bob;
+            bob.body = body;
+            bob.ApplyNameAndColor("Bob", new Color24(0, 0, 255));
+            GameObject go = Utils.Create(building, new Vector2(5f, 0f), 0f);
+            Frames.Step();
+            try { action(bob, go, NetObjectRegistry.NewGO(go)); }
+            finally
+            {
+                Game.Leave();
+                UnityEngine.Object.DestroyImmediate(go);
+                UnityEngine.Object.DestroyImmediate(body.gameObject);
+                UnityEngine.Object.DestroyImmediate(bob.gameObject);
+            }
+        }
+
+        /// <summary>What a client's message brings to the host's receiver (the message's own id already read).</summary>
+        static void Receive(Type type, string receiver, ScavPlayer from, Action<NetDataWriter> payload)
+        {
+            var w = new NetDataWriter();
+            payload(w);
+            type.GetMethod(receiver, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { from.playerId, new NetDataReader(w.CopyData()) });
+        }
+
+        static float Muscle(Body body) => body.limbs.Where(l => l != null).Sum(l => l.muscleHealth);
+
+        /// <summary>The host takes a bear trap claim only from a body in reach, once per player in the trap's window, and a shut trap opens no new window.</summary>
+        [Fact]
+        public void ATrapClaimIsTakenInReachOncePerWindowAndNotForAShutTrap()
+        {
+            HostedWithBob("beartrap", (bob, go, si) =>
+            {
+                var trap = go.GetComponent<BearTrap>();
+                void Claim() => Receive(typeof(TrapClaim), "Recv", bob, w => { w.Put((byte)1); w.Put((ushort)si.syncId); w.Put((ushort)(1 << 14)); w.Put(0f); });
+                Body body = bob.body;
+
+                body.transform.position = new Vector3(100f, 0f, 0f);
+                float whole = Muscle(body);
+                Claim();
+                Assert.Equal(whole, Muscle(body));
+                Assert.False(trap.activated);
+
+                body.transform.position = go.transform.position;
+                Claim();
+                float caught = Muscle(body);
+                Assert.True(caught < whole);
+                Assert.True(trap.activated);
+
+                Claim();
+                Assert.Equal(caught, Muscle(body));
+                Frames.Run(50);
+                Claim();
+                Assert.Equal(caught, Muscle(body));
+            });
+        }
+
+        /// <summary>
+        /// The host refuses a trader request from a player out of reach or knocked out, and a purchase whose offer no longer
+        /// matches or is already bought; the same requests in order are applied.
+        /// </summary>
+        [Fact]
+        public void TheHostRefusesTraderRequestsOutOfReachKnockedOutOrStale()
+        {
+            HostedWithBob("trader", (bob, go, si) =>
+            {
+                var trader = go.GetComponent<TraderScript>();
+                void Threaten() => Receive(typeof(TraderScript_Threaten_MultiplayerPatch), "Server_TraderThreaten", bob, w => w.Put((ushort)si.syncId));
+                void Buy(string id, int value) => Receive(typeof(TraderScript_TryPurchase_MultiplayerPatch), "Server_TraderBuy", bob, w =>
+                {
+                    w.Put((ushort)si.syncId); w.Put((byte)0); MyLiteNetLibExtensions.Put(w, id, true); w.Put((ushort)value);
+                });
+                Body body = bob.body;
+                float hostility = trader.hostility;
+
+                body.transform.position = new Vector3(60f, 0f, 0f);
+                Threaten();
+                body.transform.position = Vector3.zero;
+                body.conscious = false;
+                Threaten();
+                Assert.Equal(hostility, trader.hostility);
+                body.conscious = true;
+                Threaten();
+                Assert.Equal(hostility + 25f, trader.hostility);
+
+                TraderItem offer = trader.items[0];
+                trader.valueGiven = 100;
+                Buy(offer.id, offer.value + 1);
+                Buy("stick", offer.value);
+                Assert.False(offer.bought);
+                Assert.Equal(100, trader.valueGiven);
+                Buy(offer.id, offer.value);
+                Assert.True(offer.bought);
+                Buy(offer.id, offer.value);
+                Assert.Equal(100 - offer.value, trader.valueGiven);
+            });
         }
     }
 }
