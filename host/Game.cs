@@ -216,13 +216,23 @@ namespace Host
             Console.WriteLine($"world: broke block {TestBlock}");
         }
 
-        /// <summary>Prints the world's solid blocks and the test block.</summary>
+        /// <summary>Prints the world's solid blocks, the test block and the placed block.</summary>
         public static void ReportWorld()
         {
             WorldGeneration world = WorldGeneration.world;
             int solid = 0;
             foreach (ushort b in world.worldBlocks) if (b != 0) solid++;
-            Console.WriteLine($"world: {solid} solid, block {TestBlock} is {world.GetBlock(TestBlock)}");
+            Console.WriteLine($"world: {solid} solid, block {TestBlock} is {world.GetBlock(TestBlock)}, block {PlacedBlock} is {world.GetBlock(PlacedBlock)}");
+        }
+
+        /// <summary>The block the player places (in the air above the ground).</summary>
+        public static readonly Vector2Int PlacedBlock = new Vector2Int(12, 25);
+
+        /// <summary>The player places a block of ground (block 1) in the air.</summary>
+        public static void PlaceBlock()
+        {
+            WorldGeneration.world.SetBlock(PlacedBlock, 1);
+            Console.WriteLine($"world: placed block {PlacedBlock}");
         }
 
         /// <summary>The player holds the key that walks right.</summary>
@@ -235,6 +245,36 @@ namespace Host
             {
                 Vector3 pos = p.body != null ? p.body.transform.position : Vector3.zero;
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "players: {0}{1} {2:0.0} {3:0.0}", p.playerName, p.body != null ? "" : " (no body)", pos.x, pos.y));
+            }
+        }
+
+        /// <summary>The first recipe's ingredients turn up at the player's feet, as the world's loot does.</summary>
+        public static void Loot()
+        {
+            Vector2 at = PlayerCamera.main.body.transform.position;
+            foreach (RecipeItem ingredient in Recipes.recipes[0].items) Utils.Create(ingredient.specificId, at, 0f);
+            Console.WriteLine("items: loot at " + at);
+        }
+
+        /// <summary>The player opens the crafting panel, picks the first recipe and presses Craft (the button calls the camera's TryCraft).</summary>
+        public static void Craft()
+        {
+            PlayerCamera cam = PlayerCamera.main;
+            if (!cam.craftingPanel.activeSelf) cam.OpenCraftScreen();
+            cam.selectedRecipe = 0;
+            Console.WriteLine("craft: " + Recipes.recipes[0].result);
+            typeof(PlayerCamera).GetMethod("TryCraft", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(cam, null);
+        }
+
+        /// <summary>Prints every item in the world and who holds it, one "items: id held by NAME" or "items: id on the ground" line each.</summary>
+        public static void ReportItems()
+        {
+            foreach (Item item in UnityEngine.Object.FindObjectsOfType<Item>())
+            {
+                string holder = null;
+                if (item.transform.parent != null && Utils.GetBody(item.gameObject, out Body body))
+                    foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers) if (p.body == body) holder = p.playerName;
+                Console.WriteLine($"items: {item.id} " + (holder != null ? "held by " + holder : "on the ground"));
             }
         }
     }

@@ -16,6 +16,9 @@ namespace Host
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu.
+    /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
+    /// first recipe: "craft: result"), --report-items N (prints each item and its holder, "items: id held by NAME"),
+    /// --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// </summary>
     public static class Program
     {
@@ -60,6 +63,10 @@ namespace Host
                     case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
                     case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
+                    case "--loot": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Loot)); break;
+                    case "--craft": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Craft)); break;
+                    case "--place-block": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceBlock)); break;
+                    case "--report-items": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportItems)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }

@@ -81,9 +81,30 @@ public class Item : MonoBehaviour
         return null;
     }
 
-    /// <summary>Fills the item and liquid tables (the game does it once at start).</summary>
+    /// <summary>
+    /// Fills the item and liquid tables (the game does it once at start): each kind in GlobalItems and as a prefab
+    /// at its id (an item on the Item layer with a body and a box), then the recipes made of them.
+    /// </summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public static void SetupItems() { }
+    public static void SetupItems()
+    {
+        foreach (var (kind, name) in new[] { ("scrapmetal", "Scrap metal"), ("stick", "Stick"), ("scrapknife", "Scrap knife") })
+        {
+            GlobalItems[kind] = new ItemInfo { id = kind, fullName = name };
+            var prefab = new GameObject(kind) { layer = LayerMask.NameToLayer("Item") };
+            prefab.SetActive(false);
+            prefab.AddComponent<Rigidbody2D>();
+            prefab.AddComponent<BoxCollider2D>();
+            Item item = prefab.AddComponent<Item>();
+            item.id = kind;
+            item.fullName = name;
+            Resources.Register(kind, prefab);
+        }
+        Recipes.recipes = new System.Collections.Generic.List<Recipe>
+        {
+            new Recipe { index = 0, fullName = "Scrap knife", result = "scrapknife", items = { new RecipeItem { specific = true, specificId = "scrapmetal" }, new RecipeItem { specific = true, specificId = "stick" } } },
+        };
+    }
 
     /// <summary>Whether the tile layer of the item's chunk is shown (the item's sprite follows it).</summary>
     public bool inShownChunk;

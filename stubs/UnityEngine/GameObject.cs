@@ -151,7 +151,7 @@ namespace UnityEngine
         internal GameObject Clone(Transform parent)
         {
             var copy = new GameObject(name + (parent == null ? "(Clone)" : ""), transform.GetType() == typeof(Transform) ? Type.EmptyTypes : new[] { transform.GetType() });
-            copy._activeSelf = _activeSelf;
+            copy._activeSelf = _activeSelf || asset;
             copy.tag = tag; copy.layer = layer;
             copy.transform.CopyFrom(transform);
             var map = new Dictionary<object, object> { [this] = copy, [transform] = copy.transform };
@@ -173,6 +173,9 @@ namespace UnityEngine
             foreach (var (_, n) in pairs) if (n is Behaviour b) b.Cloned();
             return copy;
         }
+
+        /// <summary>A prefab in Resources: kept switched off here (its scripts never run), its copies come out switched on as the game's prefabs do.</summary>
+        internal bool asset;
 
         internal bool dying;
         internal override void OnDestroyed()

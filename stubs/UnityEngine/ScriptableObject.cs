@@ -21,7 +21,11 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Makes an asset loadable under a path (what the game's build would hold).</summary>
-        public static void Register(string path, Object asset) => assets[path] = asset;
+        public static void Register(string path, Object asset)
+        {
+            assets[path] = asset;
+            if (asset is GameObject go) go.asset = true;
+        }
         public static Object Load(string path) => assets.TryGetValue(path, out Object o) && o ? o : null;
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static Object Load(string path, Type systemTypeInstance) { Object o = Load(path); return systemTypeInstance.IsInstanceOfType(o) ? o : null; }

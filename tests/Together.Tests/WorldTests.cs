@@ -100,6 +100,26 @@ namespace Together.Tests
         }
     
 
+        /// <summary>
+        /// Two host/ processes: the ingredients lie by the client, which crafts; the host checks and commits it and the
+        /// knife is in the client's hand on both. The client's next craft is refused: nothing is left to make it of.
+        /// </summary>
+        [Fact]
+        public void ACraftTheClientAsksForIsMadeByTheHostAndOneWithoutIngredientsIsRefusedWithItsReason()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "500", "--loot", "20", "--report-items", "380");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400",
+                "--craft", "150", "--report-items", "250", "--craft", "300");
+            Assert.True(client.WaitFor("items: scrapknife held by Bob", 30000), client.Output);
+            Assert.DoesNotContain("[alert]", client.Output);
+            Assert.DoesNotContain("items: stick", client.Output);
+            Assert.True(client.WaitFor("[alert] Some ingredients are missing.", 30000), client.Output);
+            Assert.True(host.WaitFor("items: scrapknife held by Bob", 30000), host.Output);
+            Assert.DoesNotContain("items: stick", host.Output);
+        }
+
         [Fact]
         public void TheHostWritesAPlayersCheckpointAndLoadsItIntoTheBodyTheyComeBackWith()
         {
