@@ -248,7 +248,6 @@ namespace Host
             }
         }
 
-<<<<<<< HEAD
         /// <summary>The first recipe's ingredients turn up at the player's feet, as the world's loot does.</summary>
         public static void Loot()
         {
@@ -276,7 +275,9 @@ namespace Host
                 if (item.transform.parent != null && Utils.GetBody(item.gameObject, out Body body))
                     foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers) if (p.body == body) holder = p.playerName;
                 Console.WriteLine($"items: {item.id} " + (holder != null ? "held by " + holder : "on the ground"));
-=======
+            }
+        }
+
         /// <summary>The player opens the inventory (the game's radial menu).</summary>
         public static void OpenInventory() => PlayerCamera.main.radialOpen = true;
 
@@ -293,7 +294,6 @@ namespace Host
                 foreach (Transform child in p.body.transform)
                     if (child.gameObject.activeSelf && child.name.StartsWith("MP_StatusIcon_") && child.GetComponent<SpriteRenderer>()?.sprite != null) shown += " " + child.name.Substring("MP_StatusIcon_".Length);
                 Console.WriteLine("icons: " + p.playerName + (shown == "" ? " none" : shown));
->>>>>>> main
             }
         }
     }
