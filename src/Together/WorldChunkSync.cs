@@ -129,7 +129,7 @@ namespace Together
             byte cx = reader.GetByte(), cy = reader.GetByte();
             byte[] raw = ReadChunkBytes(reader, Size * Size * 2);
             WorldGeneration world = WorldGeneration.world;
-            if (world == null || world.worldBlocks == null) return;
+            if (world == null || world.worldBlocks == null) { missedChunks = true; return; }
             int i = 0;
             for (int y = cy * Size; y < cy * Size + Size; y++)
                 for (int x = cx * Size; x < cx * Size + Size; x++, i += 2)
@@ -181,5 +181,22 @@ namespace Together
 
         /// <summary>Chunks this client has received (a count for the log and tests).</summary>
         public static int ChunksReceived;
+
+        /// <summary>Set when chunks came before this client had a world: once it is generated the host sends them again.</summary>
+        static bool missedChunks;
+
+        [CTPostInit]
+        static void HookWorldgen()
+        {
+            ServerMain.ServerCustomCommandsDict["chunks_again"] = (plr, cmd, args) => { if (plr.ServerPlayerState != null) plr.ServerPlayerState.known_chunks = null; };
+            WorldMP.OnWorldgenFinish += () =>
+            {
+                if (!missedChunks || !Net.IsRunning || Net.IsServer) return;
+                missedChunks = false;
+                NetDataWriter w = Multiplayer.CreateNamedWriter(Multiplayer.CustomCommand);
+                w.Put("chunks_again");
+                Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
+            };
+        }
     }
 }

@@ -32,36 +32,14 @@ namespace Together.Tests
         }
 
         [Fact]
-        public void OnlineTheRunIsSavedInTheMultiplayerFolderAndAPlayersCheckpointFolderHoldsThatPlayersBody()
+        public void OnlineTheRunIsSavedInTheMultiplayerFolderAndOfflineInTheGamesOwn()
         {
-            Body host = Game.EnterWorld();
-            Body bob = new GameObject("Body Bob").AddComponent<Body>();
-            bob.PickUpItem(MakeItem("scrapknife"), 0);
-            string bobFolder = Path.Combine(SavesystemPatch.mpsavefolder, "name_Bob");
+            Game.EnterWorld();
             Hosted(() =>
             {
                 SaveSystem.SaveGame();
                 Assert.True(File.Exists(Path.Combine(SavesystemPatch.mpsavefolder, "save.sv")));
-
-                SavesystemPatch.savedatapathreplacement = bobFolder;
-                try
-                {
-                    SaveSystem_SaveGame_MultiplayerPatch.WriteForced(bob);
-                    Assert.Same(host, PlayerCamera.main.body);
-
-                    // Bob comes back with a new, empty body: the host loads his checkpoint into it.
-                    Body again = new GameObject("Body Bob again").AddComponent<Body>();
-                    PlayerCamera.main.body = again;
-                    SaveSystem_LoadGame_MultiplayerPatch.ForceLoad();
-                    Assert.Equal("scrapknife", again.GetItem(0)?.id);
-                }
-                finally
-                {
-                    SavesystemPatch.savedatapathreplacement = null;
-                    PlayerCamera.main.body = host;
-                }
             });
-            Assert.True(File.Exists(Path.Combine(bobFolder, "save.sv")));
             Assert.Equal(Path.Combine(Application.persistentDataPath, "save.sv"), SaveSystem.GetSavePath());
         }
 
@@ -86,20 +64,30 @@ namespace Together.Tests
             Assert.False(FixUtilCompressDeflate.Try(noise, out _));
         }
 
-        /// <summary>Two host/ processes: the host breaks a block of the world both generated; the client's world loses it too.</summary>
+        /// <summary>Two host/ processes: the host breaks a block of the world both generated and places one; the client's world changes too.</summary>
         [Fact]
-        public void ABlockTheHostBreaksIsGoneAtTheClient()
+        public void ABlockTheHostBreaksOrPlacesIsChangedAtTheClient()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "600", "--break-block", "350", "--report-world", "370");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "600", "--break-block", "350", "--place-block", "350", "--report-world", "370");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "500", "--report-world", "10", "--report-world", "480");
-            Assert.True(client.WaitFor("world: 1280 solid, block (10, 5) is 1", 20000), client.Output);
-            Assert.True(host.WaitFor("world: 1279 solid, block (10, 5) is 0", 30000), host.Output);
-            Assert.True(client.WaitFor("world: 1279 solid, block (10, 5) is 0", 30000), client.Output);
+            Assert.True(client.WaitFor("world: 1280 solid, block (10, 5) is 1, block (12, 25) is 0", 20000), client.Output);
+            Assert.True(host.WaitFor("world: 1280 solid, block (10, 5) is 0, block (12, 25) is 1", 30000), host.Output);
+            Assert.True(client.WaitFor("world: 1280 solid, block (10, 5) is 0, block (12, 25) is 1", 30000), client.Output);
+        }
+
+        /// <summary>Two host/ processes: the host changes its world before anyone joins; the joiner's world is the host's (its chunks, deflated).</summary>
+        [Fact]
+        public void AClientThatJoinsLaterGetsTheHostsWorld()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "400", "--break-block", "5", "--place-block", "5", "--report-world", "10");
+            Assert.True(host.WaitFor("world: 1280 solid, block (10, 5) is 0, block (12, 25) is 1", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "200", "--report-world", "150");
+            Assert.True(client.WaitFor("world: 1280 solid, block (10, 5) is 0, block (12, 25) is 1", 30000), client.Output);
         }
     
-
         /// <summary>
         /// Two host/ processes: the ingredients lie by the client, which crafts; the host checks and commits it and the
         /// knife is in the client's hand on both. The client's next craft is refused: nothing is left to make it of.
@@ -118,6 +106,46 @@ namespace Together.Tests
             Assert.True(client.WaitFor("[alert] Some ingredients are missing.", 30000), client.Output);
             Assert.True(host.WaitFor("items: scrapknife held by Bob", 30000), host.Output);
             Assert.DoesNotContain("items: stick", host.Output);
+        }
+
+        /// <summary>
+        /// The host's own crafts go through the same check and commit: unsynced ingredients, an unconscious crafter and a
+        /// result that cannot be made are each refused with their reason and spend nothing; then the knife is made.
+        /// </summary>
+        [Fact]
+        public void ACraftIsRefusedForItsReasonWithNothingSpentOrElseMadeIntoTheCraftersHand()
+        {
+            Body body = Game.EnterWorld();
+            WorldGeneration world = Game.GenerateWorld();
+            Recipe recipe = Recipes.recipes[0];
+            Hosted(() =>
+            {
+                Frames.Step();
+                var alerts = PlayerCamera.main.alerts;
+                Game.Loot();
+                Game.Craft();
+                Assert.Equal("Still syncing, try again in a moment.", alerts[^1]);
+                Frames.Step();
+                body.conscious = false;
+                Game.Craft();
+                Assert.Equal("You can't craft while unconscious.", alerts[^1]);
+                body.conscious = true;
+                recipe.result = "nothing";
+                Game.Craft();
+                Assert.Equal("The crafted item could not be made.", alerts[^1]);
+                Assert.Equal(2, Item.allItems.FindAll(i => i.id == "scrapmetal" || i.id == "stick").Count);
+                recipe.result = "scrapknife";
+                int said = alerts.Count;
+                Game.Craft();
+                Frames.Step();
+                Assert.Equal(said, alerts.Count);
+                Assert.Equal("scrapknife", body.GetItem(0)?.id);
+                Assert.Empty(Item.allItems.FindAll(i => i.id == "scrapmetal" || i.id == "stick"));
+                Assert.True(recipe.hasMadeBefore);
+            });
+            recipe.result = "scrapknife";
+            SharedMain.LocalWorldIsGenerated = false;
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
         }
 
         [Fact]
@@ -148,6 +176,55 @@ namespace Together.Tests
                 }
                 finally { UnityEngine.Object.DestroyImmediate(plr.gameObject); }
             });
+        }
+
+        /// <summary>
+        /// This process hosts and host/ joins as Bob, who holds a knife; the host writes his checkpoint in its turn. Bob
+        /// leaves and joins again with a new process: the host gives his new body the knife back, and he sees it.
+        /// </summary>
+        [Fact]
+        public void APlayerWhoLeavesAndJoinsAgainGetsTheirBodyBackFromTheirCheckpoint()
+        {
+            int port = HostProcess.FreePort();
+            string folder = Path.Combine(SavesystemPatch.mpsavefolder, "name_Bob");
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            Game.EnterWorld();
+            WorldGeneration world = Game.GenerateWorld();
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + port, true));
+            ScavPlayer Bob() => ScavPlayer.AllPlayers.Find(p => p.playerName == "Bob" && p.body != null);
+            try
+            {
+                using (var first = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300"))
+                {
+                    Assert.True(RunRealTime(() => Bob() != null, 20000), first.Output);
+                    Bob().body.PickUpItem(Utils.Create("scrapknife", Vector2.zero, 0f).GetComponent<Item>(), 0);
+                    // One player's checkpoint each 30 s of play, in turn.
+                    Assert.True(Frames.RunUntil(() => PlayerCheckpoint.HasPlayerFile(Bob()), 6000));
+                    Assert.True(RunRealTime(() => Bob() == null, 20000), first.Output);
+                }
+                using var again = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300", "--report-items", "150");
+                Assert.True(RunRealTime(() => again.Output.Contains("items: scrapknife held by Bob"), 30000), again.Output);
+                Assert.Equal("scrapknife", Bob().body.GetItem(0)?.id);
+            }
+            finally
+            {
+                Game.Leave();
+                SharedMain.LocalWorldIsGenerated = false;
+                UnityEngine.Object.DestroyImmediate(world.gameObject);
+            }
+        }
+
+        /// <summary>Runs frames in real time until the condition holds (false at the time limit).</summary>
+        static bool RunRealTime(Func<bool> condition, int milliseconds)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (clock.ElapsedMilliseconds > milliseconds) return false;
+                Frames.Step();
+                System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
+            }
+            return true;
         }
 
         [Fact]
