@@ -18,6 +18,12 @@ namespace Host
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
     /// --open-inventory N (opens the inventory), --chat N (clicks into the chat box), --report-icons N (prints the status
     /// icons shown over each other player, one "icons: name kind..." line each);
+    /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
+    /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
+    /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows);
+    /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
+    /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back), --report-health N (prints each player's body as this
+    /// side has it, one "health: name blood B bleed X pain P broken K sleep S STR N [rides NAME]" line each).
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --report-items N (prints each item and its holder, "items: id held by NAME"),
     /// --place-block N (places a block in the air; --report-world N prints it and the broken one).
@@ -69,9 +75,16 @@ namespace Host
                     case "--craft": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Craft)); break;
                     case "--place-block": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceBlock)); break;
                     case "--report-items": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportItems)); break;
+                    case "--exit-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ExitLayer)); break;
+                    case "--report-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportLayer)); break;
+                    case "--layer-continue": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ContinueLayer)); break;
                     case "--open-inventory": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.OpenInventory)); break;
                     case "--chat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FocusChat)); break;
                     case "--report-icons": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportIcons)); break;
+                    case "--hurt": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Hurt)); break;
+                    case "--train": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Train)); break;
+                    case "--piggyback": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Piggyback)); break;
+                    case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
