@@ -196,14 +196,14 @@ namespace Together.Tests
             {
                 using (var first = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300"))
                 {
-                    Assert.True(RunRealTime(() => Bob() != null, 20000), first.Output);
+                    Assert.True(RunRealTime(() => Bob() != null, 20), first.Output);
                     Bob().body.PickUpItem(Utils.Create("scrapknife", Vector2.zero, 0f).GetComponent<Item>(), 0);
                     // One player's checkpoint each 30 s of play, in turn.
                     Assert.True(Frames.RunUntil(() => PlayerCheckpoint.HasPlayerFile(Bob()), 6000));
-                    Assert.True(RunRealTime(() => Bob() == null, 20000), first.Output);
+                    Assert.True(RunRealTime(() => Bob() == null, 20), first.Output);
                 }
                 using var again = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300", "--report-items", "150");
-                Assert.True(RunRealTime(() => again.Output.Contains("items: scrapknife held by Bob"), 30000), again.Output);
+                Assert.True(RunRealTime(() => again.Output.Contains("items: scrapknife held by Bob"), 30), again.Output);
                 Assert.Equal("scrapknife", Bob().body.GetItem(0)?.id);
             }
             finally
@@ -214,17 +214,11 @@ namespace Together.Tests
             }
         }
 
-        /// <summary>Runs frames in real time until the condition holds (false at the time limit).</summary>
-        static bool RunRealTime(Func<bool> condition, int milliseconds)
+        /// <summary>Runs frames in real time until the condition holds (false after that many seconds).</summary>
+        static bool RunRealTime(Func<bool> condition, int seconds)
         {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (clock.ElapsedMilliseconds > milliseconds) return false;
-                Frames.Step();
-                System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
-            }
-            return true;
+            for (int i = 0; i < seconds * 50 && !condition(); i++) Game.RunRealTime(1);
+            return condition();
         }
 
         [Fact]
