@@ -24,7 +24,13 @@ namespace UnityEngine
         public static void Register(string path, Object asset)
         {
             assets[path] = asset;
-            if (asset is GameObject go) go.asset = true;
+            if (asset is GameObject prefab) { prefab.asset = true; OutOfScene(prefab); }
+        }
+        /// <summary>A prefab is an asset, not a scene object: finding objects of a type never returns it or its children.</summary>
+        static void OutOfScene(GameObject go)
+        {
+            GameObject.All.Remove(go);
+            foreach (Transform child in go.transform) OutOfScene(child.gameObject);
         }
         public static Object Load(string path) => assets.TryGetValue(path, out Object o) && o ? o : null;
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
