@@ -16,6 +16,10 @@ namespace Host
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
+    /// Items: --drop-item N / --drop-bag N / --drop-far N (drops a rock where the player stands, a backpack 4 units right,
+    /// a rock 40 units right), --pick-up N (picks up the nearest loose rock), --to-bag N (drags the held rock onto the
+    /// nearest backpack on the ground), --wear N (drags that backpack onto the player), --throw N (throws the held rock),
+    /// --favourite N (marks the held rock favourite in the item customizer), --report-items N (one "items@frame: id place" line per item);
     /// --open-inventory N (opens the inventory), --chat N (clicks into the chat box), --report-icons N (prints the status
     /// icons shown over each other player, one "icons: name kind..." line each);
     /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
@@ -25,8 +29,7 @@ namespace Host
     /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K sleep S STR N [rides NAME]" line each).
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
-    /// first recipe: "craft: result"), --report-items N (prints each item and its holder, "items: id held by NAME"),
-    /// --place-block N (places a block in the air; --report-world N prints it and the broken one).
+    /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
     /// whose roll is healing), --turret N (a ceiling turret above the player); --report-crystals N ("crystals: x y colour light
     /// effects" lines), --touch-crystal N (the body bumps into the nearest crystal), --report-muscle N ("muscle: name total" lines),
@@ -78,6 +81,14 @@ namespace Host
                     case "--loot": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Loot)); break;
                     case "--craft": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Craft)); break;
                     case "--place-block": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceBlock)); break;
+                    case "--drop-item": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("rock", 0f))); break;
+                    case "--drop-far": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("rock", 40f))); break;
+                    case "--drop-bag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("backpack", 4f))); break;
+                    case "--pick-up": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.PickUp("rock"))); break;
+                    case "--to-bag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ToBag)); break;
+                    case "--wear": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Wear)); break;
+                    case "--throw": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Throw)); break;
+                    case "--favourite": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Favourite)); break;
                     case "--report-items": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportItems)); break;
                     case "--exit-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ExitLayer)); break;
                     case "--report-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportLayer)); break;

@@ -24,7 +24,7 @@ namespace UnityEngine
         public static void Register(string path, Object asset)
         {
             assets[path] = asset;
-            if (asset is GameObject prefab) { prefab.asset = true; OutOfScene(prefab); }
+            if (asset is GameObject prefab) { prefabs.Add(prefab); OutOfScene(prefab); }
         }
         /// <summary>A prefab is an asset, not a scene object: finding objects of a type never returns it or its children.</summary>
         static void OutOfScene(GameObject go)
@@ -32,6 +32,9 @@ namespace UnityEngine
             GameObject.All.Remove(go);
             foreach (Transform child in go.transform) OutOfScene(child.gameObject);
         }
+        /// <summary>The registered prefabs: kept switched off here, their copies come out switched on.</summary>
+        static readonly HashSet<Object> prefabs = new HashSet<Object>();
+        internal static bool IsPrefab(Object o) => prefabs.Contains(o);
         public static Object Load(string path) => assets.TryGetValue(path, out Object o) && o ? o : null;
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static Object Load(string path, Type systemTypeInstance) { Object o = Load(path); return systemTypeInstance.IsInstanceOfType(o) ? o : null; }

@@ -100,12 +100,12 @@ namespace Together.Tests
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400",
                 "--craft", "150", "--report-items", "250", "--craft", "300");
-            Assert.True(client.WaitFor("items: scrapknife held by Bob", 30000), client.Output);
+            Assert.True(client.WaitFor(": scrapknife held by Bob", 30000), client.Output);
             Assert.DoesNotContain("[alert]", client.Output);
-            Assert.DoesNotContain("items: stick", client.Output);
+            Assert.DoesNotContain(": stick ", client.Output);
             Assert.True(client.WaitFor("[alert] Some ingredients are missing.", 30000), client.Output);
-            Assert.True(host.WaitFor("items: scrapknife held by Bob", 30000), host.Output);
-            Assert.DoesNotContain("items: stick", host.Output);
+            Assert.True(host.WaitFor(": scrapknife held by Bob", 30000), host.Output);
+            Assert.DoesNotContain(": stick ", host.Output);
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace Together.Tests
                     Assert.True(RunRealTime(() => Bob() == null, 20), first.Output);
                 }
                 using var again = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300", "--report-items", "150");
-                Assert.True(RunRealTime(() => again.Output.Contains("items: scrapknife held by Bob"), 30), again.Output);
+                Assert.True(RunRealTime(() => again.Output.Contains(": scrapknife held by Bob"), 30), again.Output);
                 Assert.Equal("scrapknife", Bob().body.GetItem(0)?.id);
             }
             finally
