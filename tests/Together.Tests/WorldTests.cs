@@ -194,14 +194,15 @@ namespace Together.Tests
             ScavPlayer Bob() => ScavPlayer.AllPlayers.Find(p => p.playerName == "Bob" && p.body != null);
             try
             {
-                using (var first = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300"))
+                using (var first = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "5000"))
                 {
                     Assert.True(RunRealTime(() => Bob() != null, 20), first.Output);
                     Bob().body.PickUpItem(Utils.Create("scrapknife", Vector2.zero, 0f).GetComponent<Item>(), 0);
                     // One player's checkpoint each 30 s of play, in turn.
                     Assert.True(Frames.RunUntil(() => PlayerCheckpoint.HasPlayerFile(Bob()), 6000));
-                    Assert.True(RunRealTime(() => Bob() == null, 20), first.Output);
                 }
+                // Bob's game is closed: the host drops him once his connection times out.
+                Assert.True(RunRealTime(() => Bob() == null, 30));
                 using var again = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300", "--report-items", "150");
                 Assert.True(RunRealTime(() => again.Output.Contains(": scrapknife held by Bob"), 30), again.Output);
                 Assert.Equal("scrapknife", Bob().body.GetItem(0)?.id);
