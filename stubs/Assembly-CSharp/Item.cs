@@ -81,13 +81,23 @@ public class Item : MonoBehaviour
         return null;
     }
 
-    /// <summary>Fills the item and liquid tables (the game does it once at start).</summary>
+    /// <summary>
+    /// Fills the item and liquid tables (the game does it once at start): each kind in GlobalItems and as a prefab
+    /// at its id (an item on the Item layer with a body and a box), then the recipes made of them.
+    /// </summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void SetupItems()
     {
         // A few of the game's item kinds (prefabs under their ids): a rock, and a backpack (a bag worn on the back).
         Kind(new ItemInfo { id = "rock", fullName = "Rock" }, false);
         Kind(new ItemInfo { id = "backpack", fullName = "Backpack", wearable = true, wearSlotId = 3, desiredWearLimb = "UpTorso" }, true);
+        // The first recipe: a scrap knife of scrap metal and a stick.
+        foreach (var (kind, name) in new[] { ("scrapmetal", "Scrap metal"), ("stick", "Stick"), ("scrapknife", "Scrap knife") })
+            Kind(new ItemInfo { id = kind, fullName = name }, false);
+        Recipes.recipes = new System.Collections.Generic.List<Recipe>
+        {
+            new Recipe { index = 0, fullName = "Scrap knife", result = "scrapknife", items = { new RecipeItem { specific = true, specificId = "scrapmetal" }, new RecipeItem { specific = true, specificId = "stick" } } },
+        };
     }
 
     static void Kind(ItemInfo info, bool bag)
