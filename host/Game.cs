@@ -63,6 +63,14 @@ namespace Host
             return body;
         }
 
+        /// <summary>What the game scene holds once a run has loaded from the menu: the local body and the camera that follows it.</summary>
+        public static void SpawnLocalPlayer()
+        {
+            GameObject cameraObject = Camera.main != null ? Camera.main.gameObject : new GameObject("Main Camera") { tag = "MainCamera" };
+            if (cameraObject.GetComponent<Camera>() == null) cameraObject.AddComponent<Camera>();
+            cameraObject.AddComponent<PlayerCamera>().body = new GameObject("Body").AddComponent<Body>();
+        }
+
         /// <summary>What a player does in the mod's menu: types a name and hosts on "0.0.0.0:port" or joins "address:port".</summary>
         public static bool Connect(string name, string ipport, bool host)
         {
@@ -237,5 +245,28 @@ namespace Host
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "players: {0}{1} {2:0.0} {3:0.0}", p.playerName, p.body != null ? "" : " (no body)", pos.x, pos.y));
             }
         }
+
+        /// <summary>Switches an on/off rule on, as the Game Rules panel does.</summary>
+        public static void SetRule(string name)
+        {
+            object rules = Together.Multiplayer.rules;
+            typeof(Together.MultiplayerGameRules).GetField(name).SetValue(rules, true);
+            Together.Multiplayer.rules = (Together.MultiplayerGameRules)rules;
+        }
+
+        /// <summary>The game's console has shown a line with this text.</summary>
+        public static bool ConsoleShows(string text) => System.Linq.Enumerable.Any(ConsoleScript.instance.lines, l => l.Contains(text));
+
+        /// <summary>Presses the menu's Resume Expedition once, a second (50 frames) after the console showed the text.</summary>
+        public static void ResumeExpeditionAfter(string text)
+        {
+            if (resumeAt < 0 || !ConsoleShows(text)) return;
+            if (resumeAt == 0) resumeAt = Time.frameCount + 50;
+            if (Time.frameCount < resumeAt) return;
+            resumeAt = -1;
+            Console.WriteLine("menu: resume expedition");
+            PreRunScript.instance.LoadRun();
+        }
+        static int resumeAt;
     }
 }

@@ -16,6 +16,8 @@ namespace Host
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu.
+    /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
+    /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT.
     /// </summary>
     public static class Program
     {
@@ -27,6 +29,7 @@ namespace Host
             int hostPort = 0, joinPort = 0, browseFrames = 0;
             string steam = null, steamHost = null, steamJoin = null, transferTo = null, transferAnswer = null;
             bool transferSave = false;
+            string quitOn = null, resumeOn = null;
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
@@ -60,6 +63,9 @@ namespace Host
                     case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
                     case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
+                    case "--rule": string rule = args[i + 1]; actions.Add((0, () => Game.SetRule(rule))); break;
+                    case "--quit-on": quitOn = args[i + 1]; break;
+                    case "--resume-on": resumeOn = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
@@ -98,10 +104,12 @@ namespace Host
                 {
                     foreach (var a in actions) if (a.frame == i) a.act();
                     Frames.Step();
-                    if (menu && !started && WorldGeneration.world != null) { started = true; Console.WriteLine("host: run started"); }
+                    if (menu && !started && WorldGeneration.world != null) { started = true; Game.SpawnLocalPlayer(); Console.WriteLine("host: run started"); }
                     if (skinLock && i == 1) Game.Click("Lock skins");
                     if (transferTo != null) Game.TransferHostTo(transferTo, transferSave);
                     if (transferAnswer != null) Game.AnswerHostTransfer(transferAnswer == "accept");
+                    if (quitOn != null && Game.ConsoleShows(quitOn)) break;
+                    if (resumeOn != null) Game.ResumeExpeditionAfter(resumeOn);
                     System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
                 }
                 Game.Leave();

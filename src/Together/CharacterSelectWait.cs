@@ -659,6 +659,14 @@ namespace Together
                 return;
             }
 
+            // An automatic host starts the lobby's run once enough players are in, unless a host transfer is under
+            // way or holds it, or the run is already loading.
+            if (Net.IsServer && !Waiting && Multiplayer.rules.AutoContinue && ScavPlayer.AllPlayers.Count >= Multiplayer.rules.AutoMinPlrsToStart && !LobbyHostTransfer.HoldLobbyAutoStart
+                && !LobbyHostTransfer.HasRequest && !LobbyHostTransfer.Busy && !Traverse.Create(prs).Field<bool>("startedLoading").Value)
+            {
+                HostBeginNewRun(SaveSystem.HasSave());
+                return;
+            }
             if (Net.IsServer && Waiting && Util.IsInMainMenu() && !IsSpeciesSelectPageVisible(prs))
             {
                 AbortLobbyGate();

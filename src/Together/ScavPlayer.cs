@@ -125,7 +125,7 @@ public class ScavPlayer : MonoBehaviour
     public bool IsConscious() => _body != null && _body.alive && _body.conscious;
 
     /// <summary>The id this player's saves are kept under: the Steam id, or the name off Steam.</summary>
-    public string GetPersistentId() => SteamId != 0 ? SteamId.ToString() : "name_" + playerName;
+    public string GetPersistentId() => SteamId != 0 ? "STEAM_" + SteamId : "name_" + playerName;
 
     /// <summary>The host builds this player's body: a synced body entity under the player's entity.</summary>
     public void CreateCharacter()

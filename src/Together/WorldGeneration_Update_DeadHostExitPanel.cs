@@ -75,5 +75,8 @@ internal static class WorldGeneration_Update_DeadHostExitPanel
 
         if (shouldShow && PlayerCamera.main != null && PlayerCamera.main.body != null)
             PlayerCamera.main.body.forceWalk = false;
+        // An automatic host continues the run by itself, unless a host transfer is being chosen or offered.
+        if (shouldShow && Multiplayer.rules.AutoContinue && !LobbyHostTransfer.PauseAutoContinue)
+            world.ContinueRun();
     }
 }

@@ -1,36 +1,63 @@
-// The host transfer over two host/ processes on one machine's Steam.
+// The host transfer over two host/ processes on one machine's Steam, and the automatic host it holds.
 using System;
 using System.IO;
+using System.Linq;
+using Host;
+using UnityEngine;
 using Xunit;
 
 namespace Together.Tests
 {
     public partial class SteamTests
     {
-        [Fact]
-        public void HostHandsTheLobbyAndItsSavedExpeditionToAClientWhoAcceptsAndReconnectsToIt()
+        /// <summary>
+        /// Alice's saved expedition (rules of an automatic host) with her own character in it, bigger than many chunks
+        /// and not compressible; Alice is the first Steam user of the folder, so her id is the first one.
+        /// </summary>
+        static string AliceExpedition(int noiseBytes)
         {
-            string steam = SharedSteam();
-            string aliceData = Path.Combine(Path.GetTempPath(), "together-mp-" + Guid.NewGuid().ToString("N"));
-            string saves = Path.Combine(aliceData, "save", "multiplayer");
-            Directory.CreateDirectory(saves);
-            // A saved expedition bigger than several chunks, that doesn't compress.
-            var noise = new byte[60000];
-            new Random(1).NextBytes(noise);
+            string data = Path.Combine(Path.GetTempPath(), "together-mp-" + Guid.NewGuid().ToString("N"));
+            string saves = Path.Combine(data, "save", "multiplayer");
+            Directory.CreateDirectory(Path.Combine(saves, "STEAM_76561197960265729"));
+            var noise = new byte[noiseBytes];
+            new System.Random(1).NextBytes(noise);
             File.WriteAllBytes(Path.Combine(saves, "save.sv"), SaveSystem.Zip("{\"biome\":4,\"runSettings\":[],\"noise\":\"" + Convert.ToBase64String(noise) + "\"}"));
-            File.WriteAllText(Path.Combine(saves, "mp_rules.json"), "{\"LEVEL\":true,\"RULES\":{\"PLAYER_COUNT_LIMIT\":6},\"MODIFIER\":-1,\"PLRPOS\":{}}");
+            File.WriteAllBytes(Path.Combine(saves, "STEAM_76561197960265729", "save.sv"), SaveSystem.Zip("{\"biome\":4,\"held\":[]}"));
+            File.WriteAllText(Path.Combine(saves, "mp_rules.json"), "{\"LEVEL\":true,\"RULES\":{\"PLAYER_COUNT_LIMIT\":6,\"AutoContinue\":true,\"AutoMinPlrsToStart\":2},\"MODIFIER\":-1,\"PLRPOS\":{}}");
+            return data;
+        }
+
+        /// <summary>Alice hosts her saved expedition and hands it to Bobby, who accepts and then does what bobbyDoes says.</summary>
+        static void HandOverTheSave(int noiseBytes, string[] bobbyDoes, Action<string, HostProcess, HostProcess> check)
+        {
+            string steam = SharedSteam(), aliceData = AliceExpedition(noiseBytes);
             try
             {
                 using var alice = new HostProcess("--data", aliceData, "--steam", steam, "--steam-host", "AliceGame", "--name", "Alice", "--transfer-with-save", "Bobby", "--frames", "1500");
                 Assert.True(alice.WaitFor("Hosting as Alice", 20000), alice.Output);
-                using var bobby = new HostProcess("--steam", steam, "--steam-join", "AliceGame", "--name", "Bobby", "--transfer-answer", "accept", "--frames", "1500");
+                using var bobby = new HostProcess(new[] { "--steam", steam, "--steam-join", "AliceGame", "--name", "Bobby", "--transfer-answer", "accept", "--frames", "1500" }.Concat(bobbyDoes).ToArray());
+                check(steam, alice, bobby);
+            }
+            finally { try { Directory.Delete(aliceData, true); } catch (IOException) { } }
+        }
+
+        [Fact]
+        public void HostHandsTheLobbyAndItsSavedExpeditionToAClientWhoAcceptsAndRunsItWithTheOldHostAsClient()
+        {
+            HandOverTheSave(60000, new[] { "--resume-on", "Select Resume Expedition" }, (steam, alice, bobby) =>
+            {
                 Assert.True(bobby.WaitFor("Checkpoint verified and staged", 30000), bobby.Output);
                 Assert.True(bobby.WaitFor("Hosting as Bobby", 20000), bobby.Output);
                 Assert.True(alice.WaitFor("Host transfer complete. Bobby is now hosting.", 20000), alice.Output);
                 Assert.True(bobby.WaitFor("Host transfer complete. You are hosting the transferred expedition.", 10000), bobby.Output);
                 Assert.Contains("Alice joined (player 1)", bobby.Output);
-            }
-            finally { try { Directory.Delete(aliceData, true); } catch (IOException) { } }
+                // The run goes on from the checkpoint at Bobby's, Alice in it as a client with her saved character.
+                Assert.True(bobby.WaitFor("Restored Alice (1) from the checkpoint", 20000), bobby.Output);
+                Assert.True(alice.WaitFor("host: run started", 10000), alice.Output);
+                // The expedition's rules start the lobby by themselves, but the transfer holds that until Bobby chooses.
+                Assert.DoesNotContain("Continuing saved run", bobby.Output);
+                Assert.True(bobby.Output.IndexOf("menu: resume expedition") < bobby.Output.IndexOf("host: run started"), bobby.Output);
+            });
         }
 
         [Fact]
@@ -46,5 +73,72 @@ namespace Together.Tests
             Assert.DoesNotContain("Hosting as Bobby", bobby.Output);
         }
 
+        [Fact]
+        public void AClientWhoQuitsWhileTheCheckpointIsSentLeavesTheOldHostInPlace()
+        {
+            HandOverTheSave(3000000, new[] { "--quit-on", "Transferring lobby hosting" }, (steam, alice, bobby) =>
+            {
+                Assert.True(bobby.WaitForExit(30000), bobby.Output);
+                Assert.True(alice.WaitFor("Bobby left (player 1)", 10000), alice.Output);
+                Assert.Matches("Host or target disconnected|recipient disconnected", alice.Output);
+                // Alice still hosts her lobby: another player joins her game there.
+                using var carol = new HostProcess("--steam", steam, "--steam-join", "AliceGame", "--name", "Carol", "--frames", "100");
+                Assert.True(alice.WaitFor("Carol joined", 20000), alice.Output + "\n---\n" + carol.Output);
+                Assert.Contains("Entered the Steam lobby of Alice", carol.Output);
+                Assert.DoesNotContain("Hosting as Bobby", bobby.Output);
+            });
+        }
+
+        [Fact]
+        public void AnAutomaticHostOpensTheLobbysRunOnceEnoughPlayersAreIn()
+        {
+            string steam = SharedSteam();
+            using var alice = new HostProcess("--steam", steam, "--steam-host", "AliceGame", "--name", "Alice", "--menu", "on", "--rule", "AutoContinue", "--frames", "800");
+            Assert.True(alice.WaitFor("open", 20000), alice.Output);
+            using var bobby = new HostProcess("--steam", steam, "--steam-join", "AliceGame", "--name", "Bobby", "--menu", "on", "--frames", "300");
+            Assert.True(alice.WaitFor("Ready up to start", 20000), alice.Output);
+            Assert.True(alice.Output.IndexOf("Bobby joined") < alice.Output.IndexOf("Ready up to start"), alice.Output);
+        }
+
+        [Fact]
+        public void AnAutomaticHostContinuesAtTheLayerExitButNotWhileChoosingTheNextHostThere()
+        {
+            TestGame.Boot();
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            Game.EnterWorld();
+            WorldGeneration world = Game.GenerateWorld();
+            world.savePanel = new GameObject("SavePanel");
+            world.savePanel.SetActive(false);
+            var rules = Multiplayer.rules;
+            try
+            {
+                Frames.RunUntil(() => !world.generatingWorld && ScavPlayer.LocalPlayer?.body != null, 20);
+                Multiplayer.rules.AutoContinue = true;
+                // The host stands at the layer's exit: the panel opens.
+                void AtExit()
+                {
+                    ScavPlayer.LocalPlayer.body.transform.position = new Vector3(0f, -world.halfHeight, 0f);
+                    WorldGeneration_Update_DeadHostExitPanel.ApplyHostExitPanel(world);
+                }
+                HostTransferUI.Open(true);
+                AtExit();
+                Assert.True(world.savePanel.activeSelf);
+                Assert.False(world.doingRegen);
+                // The list closes (no Steam lobby here), and the run goes on by itself.
+                Frames.Step();
+                Assert.False(HostTransferUI.SelectingAtExit);
+                AtExit();
+                Assert.True(world.doingRegen);
+            }
+            finally
+            {
+                Multiplayer.rules = rules;
+                Net.ShutdownReset();
+                SharedMain.LocalWorldIsGenerated = false;
+                UnityEngine.Object.DestroyImmediate(world.savePanel);
+                UnityEngine.Object.DestroyImmediate(world.gameObject);
+                Frames.Step();
+            }
+        }
     }
 }
