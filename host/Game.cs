@@ -34,6 +34,9 @@ namespace Host
             Chainloader.LoadPlugins(typeof(Together.Plugin).Assembly);
             // The game fills its item and liquid tables once at start.
             Item.SetupItems();
+            // The game's build holds the prefabs of the world's crystals and turrets from the start.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(CrystalBehaviour).TypeHandle);
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(CeilingTurret).TypeHandle);
             MainMenu();
             Frames.Step();
         }
@@ -214,6 +217,7 @@ namespace Host
             for (int x = 40; x < 50; x++) fluid.fluid[x, 20] = 6;
             world.generatingWorld = true;
             world.StartCoroutine("FinishWorldGeneration");
+            world.savePanel = SavePanel(world);
             return world;
         }
 
@@ -268,5 +272,204 @@ namespace Host
             PreRunScript.instance.LoadRun();
         }
         static int resumeAt;
+
+        // ---- layers, endings and the MP3 player ----
+
+        /// <summary>The scene's layer-finish panel (hidden until the game opens it): Continue and Save and exit.</summary>
+        static GameObject SavePanel(WorldGeneration world)
+        {
+            var panel = new GameObject("SavePanel");
+            panel.SetActive(false);
+            foreach (string name in new[] { "Continue", "Save and exit" })
+            {
+                var go = new GameObject(name);
+                go.transform.SetParent(panel.transform);
+                var button = go.AddComponent<UnityEngine.UI.Button>();
+                if (name == "Continue") button.onClick.AddListener(world.ContinueRun);
+                else button.onClick.AddListener(world.SaveAndExit);
+            }
+            return panel;
+        }
+
+        /// <summary>Runs a check each frame until it returns true (what a player keeps an eye on).</summary>
+        sealed class Watch : MonoBehaviour
+        {
+            public Func<bool> done;
+            void Update() { if (done()) Destroy(this); }
+        }
+
+        static void EachFrame(Func<bool> done) => new GameObject("Watch").AddComponent<Watch>().done = done;
+
+        /// <summary>The player holds the key that walks down, into the layer's exit (the bottom of the world), where the game opens the panel.</summary>
+        public static void ExitLayer()
+        {
+            Body body = PlayerCamera.main.body;
+            body.moveDir = Vector2.down;
+            EachFrame(() =>
+            {
+                if (!Together.FullgameWorldCompat.IsAtLayerExit(body)) return false;
+                Console.WriteLine("layer: at the exit");
+                return true;
+            });
+        }
+
+        /// <summary>From now on prints the layer's state whenever it changes: depth, the panel, who is at the exit, the alerts shown.</summary>
+        public static void ReportLayer()
+        {
+            string last = null;
+            int alerts = PlayerCamera.main.alerts.Count;
+            EachFrame(() =>
+            {
+                WorldGeneration world = WorldGeneration.world;
+                if (world == null) return false;
+                var at = new System.Collections.Generic.List<string>();
+                foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers) if (p.finishedLayer) at.Add(p.playerName);
+                string line = $"layer: depth {world.biomeDepth}, panel {(world.savePanel != null && world.savePanel.activeSelf ? "shown" : "hidden")}, at the exit: {string.Join(" ", at)}";
+                if (line != last) Console.WriteLine(last = line);
+                for (; alerts < PlayerCamera.main.alerts.Count; alerts++) Console.WriteLine("alert: " + PlayerCamera.main.alerts[alerts]);
+                return false;
+            });
+        }
+
+        /// <summary>The player waits at the layer-finish panel and presses its Continue once it shows.</summary>
+        public static void ContinueLayer() => EachFrame(() =>
+        {
+            GameObject panel = WorldGeneration.world != null ? WorldGeneration.world.savePanel : null;
+            if (panel == null || !panel.activeSelf) return false;
+            Console.WriteLine("layer: pressed Continue");
+            panel.transform.Find("Continue").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            return true;
+        });
+        /// <summary>The player opens the inventory (the game's radial menu).</summary>
+        public static void OpenInventory() => PlayerCamera.main.radialOpen = true;
+
+        /// <summary>The player clicks into the chat box to type.</summary>
+        public static void FocusChat() => Together.Chat.CHAT_textbox_input_focused = true;
+
+        /// <summary>Prints the status icons shown over each other player's body, one "icons: name kind..." line each.</summary>
+        public static void ReportIcons()
+        {
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+            {
+                if (p.IsLocal || p.body == null) continue;
+                string shown = "";
+                foreach (Transform child in p.body.transform)
+                    if (child.gameObject.activeSelf && child.name.StartsWith("MP_StatusIcon_") && child.GetComponent<SpriteRenderer>()?.sprite != null) shown += " " + child.name.Substring("MP_StatusIcon_".Length);
+                Console.WriteLine("icons: " + p.playerName + (shown == "" ? " none" : shown));
+            }
+        }
+
+        /// <summary>The player falls hard onto the left thigh: the bone breaks through the skin and the wound bleeds.</summary>
+        public static void Hurt()
+        {
+            PlayerCamera.main.body.LimbByName("Thigh").ImpactDamage(80f, Vector2.down);
+            Console.WriteLine("health: hurt");
+        }
+
+        /// <summary>The player trains strength up to its next level.</summary>
+        public static void Train()
+        {
+            Skills skills = PlayerCamera.main.body.skills;
+            skills.AddExp(0, skills.maxSTR / skills.STRGainMult);
+            Console.WriteLine("health: trained STR " + skills.STR);
+        }
+
+        /// <summary>The host's player climbs onto the back of the nearest teammate.</summary>
+        public static void Piggyback()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Together.NetBody carrier = null;
+            foreach (Together.NetBody nb in Together.NetBody.all_instances)
+                if (nb != me && nb.IsPlayer && (carrier == null || (nb.GetPosition() - me.GetPosition()).sqrMagnitude < (carrier.GetPosition() - me.GetPosition()).sqrMagnitude)) carrier = nb;
+            me.StartPiggyback(carrier);
+            Console.WriteLine("health: rides " + carrier.plr.playerName);
+        }
+
+        /// <summary>Prints each player's body as this side has it: blood, bleeding, pain, broken bones, sleep, strength and whom it rides.</summary>
+        public static void ReportHealth()
+        {
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+            {
+                Body b = p.body;
+                if (b == null) continue;
+                float bleed = 0f, pain = 0f;
+                int broken = 0;
+                foreach (Limb l in b.limbs) { bleed += l.bleedAmount; pain += l.pain; if (l.broken) broken++; }
+                Together.NetBody ride = p.netBody != null ? p.netBody.piggybacking_on : null;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} blood {1:0} bleed {2:0.0} pain {3:0} broken {4} sleep {5} STR {6}{7}",
+                    p.playerName, b.bloodPressure, bleed, pain, broken, b.sleeping ? 1 : 0, b.skills.STR, ride != null && ride.plr != null ? " rides " + ride.plr.playerName : ""));
+            }
+        }
+
+        /// <summary>
+        /// The world generator places a crystal on the ground a few steps right of the player: made from the game's prefab,
+        /// its effects, colour and light rolled when the generation finishes (a healing one when pinned). Prints "crystal: spawned x y".
+        /// </summary>
+        public static void SpawnCrystal(bool healing)
+        {
+            Vector2 pos = (Vector2)PlayerCamera.main.body.transform.position + new Vector2(healing ? 2f : 20f, 0f);
+            CrystalBehaviour crystal = Utils.Create("crystal", pos, 0f).GetComponent<CrystalBehaviour>();
+            if (healing) crystal.effects = new System.Collections.Generic.List<CrystalEffect> { new CrystalHealing { crystal = crystal } };
+            crystal.GenerationFinished();
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "crystal: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
+        }
+
+        /// <summary>Prints each crystal in the world: where, its colour, its light and its effects, one "crystals: ..." line each.</summary>
+        public static void ReportCrystals()
+        {
+            foreach (CrystalBehaviour c in UnityEngine.Object.FindObjectsOfType<CrystalBehaviour>())
+            {
+                Color32 sprite = c.sprite != null ? (Color32)c.sprite.color : default;
+                Color32 light = c.light != null ? (Color32)c.light.color : default;
+                string effects = c.effects == null ? "-" : string.Join(",", System.Linq.Enumerable.Select(c.effects, e => e.GetType().Name));
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "crystals: {0:0.0} {1:0.0} colour {2:X2}{3:X2}{4:X2} light {5:X2}{6:X2}{7:X2} {8:0.00} {9:0.00} effects {10}",
+                    c.transform.position.x, c.transform.position.y, sprite.r, sprite.g, sprite.b, light.r, light.g, light.b,
+                    c.light != null ? c.light.intensity : 0f, c.light != null ? c.light.pointLightOuterRadius : 0f, effects));
+            }
+        }
+
+        /// <summary>The player's body bumps into the nearest crystal (twice, as a body rubbing against it does).</summary>
+        public static void TouchCrystal()
+        {
+            Body body = PlayerCamera.main.body;
+            CrystalBehaviour nearest = null;
+            foreach (CrystalBehaviour c in UnityEngine.Object.FindObjectsOfType<CrystalBehaviour>())
+                if (nearest == null || (c.transform.position - body.transform.position).sqrMagnitude < (nearest.transform.position - body.transform.position).sqrMagnitude) nearest = c;
+            if (nearest == null) { Console.WriteLine("crystal: none to touch"); return; }
+            Limb limb = System.Linq.Enumerable.First(body.limbs, l => l != null);
+            Collider2D col = limb.GetComponent<Collider2D>() ?? limb.gameObject.AddComponent<BoxCollider2D>();
+            for (int i = 0; i < 2; i++) nearest.OnCollisionEnter2D(new Collision2D { collider = col });
+            Console.WriteLine("crystal: touched");
+        }
+
+        /// <summary>Prints each player's muscle (the sum of its limbs'), one "muscle: name total" line each.</summary>
+        public static void ReportMuscle()
+        {
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+            {
+                if (p.body == null || p.body.limbs == null) continue;
+                float muscle = 0f;
+                foreach (Limb l in p.body.limbs) if (l != null) muscle += l.muscleHealth;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "muscle: {0} {1:0}", p.playerName, muscle));
+            }
+        }
+
+        /// <summary>The world generator hangs a ceiling turret from the cave's roof, 10 units above the player and a little left.</summary>
+        public static void SpawnTurret()
+        {
+            Vector2 pos = (Vector2)PlayerCamera.main.body.transform.position + new Vector2(-4f, 10f);
+            Utils.Create("ceilingturret", pos, 0f);
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "turret: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
+        }
+
+        /// <summary>Prints each ceiling turret: where it hangs and where its gun points, one "enemies: turret x y aim A" line each.</summary>
+        public static void ReportEnemies()
+        {
+            foreach (CeilingTurret t in UnityEngine.Object.FindObjectsOfType<CeilingTurret>())
+            {
+                float aim = t.upperGun != null ? Mathf.DeltaAngle(0f, t.upperGun.eulerAngles.z) : 0f;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "enemies: turret {0:0.0} {1:0.0} aim {2:0}", t.transform.position.x, t.transform.position.y, aim));
+            }
+        }
     }
 }
