@@ -79,8 +79,8 @@ namespace Together.Tests
             HandOverTheSave(3000000, new[] { "--quit-on", "Transferring lobby hosting" }, (steam, alice, bobby) =>
             {
                 Assert.True(bobby.WaitForExit(30000), bobby.Output);
-                Assert.True(alice.WaitFor("Bobby left (player 1)", 10000), alice.Output);
-                Assert.Matches("Host or target disconnected|recipient disconnected", alice.Output);
+                Assert.True(alice.WaitFor(" disconnected.", 10000), alice.Output);
+                Assert.Matches(@"\[LobbyTransfer\] (Host or target disconnected|Transfer failed: Checkpoint recipient disconnected)", alice.Output);
                 // Alice still hosts her lobby: another player joins her game there.
                 using var carol = new HostProcess("--steam", steam, "--steam-join", "AliceGame", "--name", "Carol", "--frames", "100");
                 Assert.True(alice.WaitFor("Carol joined", 20000), alice.Output + "\n---\n" + carol.Output);
