@@ -382,15 +382,15 @@ namespace Together.Tests
         }
 
         /// <summary>
-        /// Two host/ processes: a ceiling turret hangs in the host's world; the host aims and fires it, the client's copy only
-        /// follows the aim and the shots the host sends.
+        /// Two host/ processes: a ceiling turret and a laser drone are placed in the host's world; the host aims and fires the
+        /// turret and opens the drone for the player near it, the client's copies only follow what the host sends.
         /// </summary>
         [Fact]
-        public void TheHostSimulatesACeilingTurretAndTheClientFollowsIt()
+        public void TheHostSimulatesATurretAndADroneAndTheClientFollowsThem()
         {
             int port = HostProcess.FreePort();
             using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700",
-                "--turret", "50", "--report-enemies", "600");
+                "--turret", "50", "--drone", "50", "--report-enemies", "600");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400",
                 "--report-enemies", "350");
@@ -406,6 +406,121 @@ namespace Together.Tests
             Assert.Contains("[turret] FIRE", host.Output);
             Assert.DoesNotContain("[turret] FIRE", client.Output);
             Assert.Contains("turret bang", client.Output);
+            Assert.Equal(Lines(host, "enemies: drone "), Lines(client, "enemies: drone "));
+            Assert.Contains("enemies: drone 6.0 1.0 open 1", client.Output);
         }
-}
+
+        /// <summary>In a world this process hosts, with Bob joined: the action gets the host's and Bob's bodies, and what it made to clean up.</summary>
+        static void WithBob(Action<NetBody, NetBody, System.Collections.Generic.List<GameObject>> action)
+        {
+            Body body = Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Local(), bob = Remote("Bob", 1);
+                var made = new System.Collections.Generic.List<GameObject>();
+                try { action(me, bob, made); }
+                finally
+                {
+                    foreach (GameObject go in made) if (go != null) UnityEngine.Object.DestroyImmediate(go);
+                    body.transform.position = Vector3.zero;
+                    SharedMain.LocalWorldIsGenerated = false;
+                    Forget(me, bob);
+                }
+            });
+        }
+
+        /// <summary>A crystal the world generator placed, with the given effect, registered by the host.</summary>
+        static (CrystalBehaviour, SyncInfo) Crystal(CrystalEffect effect, Vector2 pos, System.Collections.Generic.List<GameObject> made)
+        {
+            CrystalBehaviour crystal = Utils.Create("crystal", pos, 0f).GetComponent<CrystalBehaviour>();
+            made.Add(crystal.gameObject);
+            effect.crystal = crystal;
+            crystal.effects = new System.Collections.Generic.List<CrystalEffect> { effect };
+            crystal.GenerationFinished();
+            return (crystal, NetObjectRegistry.NewGO(crystal.gameObject));
+        }
+
+        [Fact]
+        public void AClientsRequestBreaksAFragileCrystalWithinReachOnlyOnce() => WithBob((me, bob, made) =>
+        {
+            var fragile = new CrystalFragile();
+            var (crystal, si) = Crystal(fragile, new Vector2(20f, 0f), made);
+            SharedMain.LocalWorldIsGenerated = true;
+            ServerMain.Server_RunCustomCommand(bob.plr, "fragile_break " + si.syncId.id);
+            Assert.Equal(100f, crystal.build.health);
+
+            bob.body.transform.position = new Vector3(14f, 0f, 0f);
+            ServerMain.Server_RunCustomCommand(bob.plr, "fragile_break " + si.syncId.id);
+            Assert.Equal(0f, crystal.build.health);
+
+            // The host's own body bumps it in the same frame: it is broken already.
+            crystal.OnCollisionEnter2D(new Collision2D { collider = me.body.GetComponent<Collider2D>() ?? me.body.gameObject.AddComponent<BoxCollider2D>() });
+            Assert.False(fragile.broken);
+            Frames.Step();
+            Assert.True(crystal == null, "the broken crystal is gone");
+        });
+
+        [Fact]
+        public void AClientsTouchArmsAnUnstableCrystalsFuseOnTheHostWhichBlowsItUpOnce() => WithBob((me, bob, made) =>
+        {
+            var unstable = new CrystalUnstable();
+            var (crystal, si) = Crystal(unstable, new Vector2(20f, 0f), made);
+            int blasts = WorldGeneration.explosions.Count;
+            ServerMain.Server_RunCustomCommand(bob.plr, "unstable_arm " + si.syncId.id);
+            Assert.False(unstable.timerStarted);
+
+            bob.body.transform.position = new Vector3(14f, 0f, 0f);
+            ServerMain.Server_RunCustomCommand(bob.plr, "unstable_arm " + si.syncId.id);
+            Assert.True(unstable.timerStarted);
+            Assert.Equal(new Vector2(20f, 0f), unstable.origPos);
+
+            // The host's chunk ticks the crystal until the fuse burns down (3 s), and on.
+            for (int i = 0; i < 200; i++) { crystal.ChunkUpdate(); Frames.Step(); }
+            Assert.Equal(blasts + 1, WorldGeneration.explosions.Count);
+            Assert.Equal(new Vector2(20f, 0f), WorldGeneration.explosions[^1].position);
+        });
+
+        [Fact]
+        public void TheHostsCeilingTurretAimsAtThePlayerBelowAndShootsOnlyWhenTheyAreConscious() => WithBob((me, bob, made) =>
+        {
+            bob.plr.ApplyNameAndColor("Bob", new Color24(255, 255, 255));
+            bob.body.transform.position = new Vector3(33f, -10f, 0f);
+            CeilingTurret turret = Utils.Create("ceilingturret", new Vector2(30f, 0f), 0f).GetComponent<CeilingTurret>();
+            made.Add(turret.gameObject);
+            int Shots() => TestGame.Log.Count(l => l.Contains("[turret] FIRE") && l.Contains("who=Body Bob"));
+            int shots = Shots();
+
+            bob.body.conscious = false;
+            Frames.Run(150);
+            Assert.InRange(Mathf.DeltaAngle(0f, turret.upperGun.eulerAngles.z), 16.7f - 8f, 16.7f + 8f);
+            Assert.Equal(shots, Shots());
+
+            bob.body.conscious = true;
+            Frames.Step();
+            Assert.Equal(shots + 1, Shots());
+        });
+
+        [Fact]
+        public void TheHostOpensALaserDroneForTheNearestPlayerAndFiresItsOwnShot() => WithBob((me, bob, made) =>
+        {
+            me.body.transform.position = new Vector3(2050f, 0f, 0f);
+            bob.body.transform.position = new Vector3(2005f, 0f, 0f);
+            var drone = new GameObject("laserdrone").AddComponent<LaserDroneScript>();
+            made.Add(drone.gameObject);
+            drone.transform.position = new Vector3(2000f, 0f, 0f);
+            drone.hidden = true;
+            drone.barrel = new GameObject("barrel").transform;
+            drone.barrel.SetParent(drone.transform, false);
+
+            Frames.Step();
+            Assert.Same(bob.body, drone.GetComponent<BodyGetterOverrider>().body);
+            Assert.True(drone.open, "the host opens the drone for the player in reach");
+
+            drone.FireShot();
+            Assert.Equal(30f, drone.heat);
+            LaserDroneCryoLine line = UnityEngine.Object.FindObjectOfType<LaserDroneCryoLine>();
+            Assert.NotNull(line);
+            made.Add(line.gameObject);
+        });
+    }
 }
