@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using Host;
+using UnityEngine;
 using Xunit;
 
 namespace Together.Tests
@@ -19,12 +21,12 @@ namespace Together.Tests
         static (HostProcess host, HostProcess client) Play(string[] hostActions, params string[] clientActions)
         {
             int port = HostProcess.FreePort();
-            var args = new List<string> { "--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "900" };
+            var args = new List<string> { "--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "1000" };
             args.AddRange(hostActions);
-            for (int f = 100; f < 900; f += 25) args.AddRange(new[] { "--report-items", f.ToString() });
+            for (int f = 100; f < 1000; f += 25) args.AddRange(new[] { "--report-items", f.ToString() });
             var host = new HostProcess(args.ToArray());
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            return (host, new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400" }.Concat(clientActions).ToArray()));
+            return (host, new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "450" }.Concat(clientActions).ToArray()));
         }
 
         /// <summary>
@@ -34,11 +36,11 @@ namespace Together.Tests
         [Fact]
         public void ADropReachesTheClientAndTheClientsPickUpBagAndWearAreCommittedByTheHost()
         {
-            var (host, client) = Play(new[] { "--drop-item", "10", "--drop-bag", "12" }, "--report-items", "60", "--pick-up", "70", "--to-bag", "100", "--wear", "130", "--report-items", "160");
+            var (host, client) = Play(new[] { "--drop-item", "10", "--drop-bag", "12" }, "--report-items", "150", "--pick-up", "160", "--to-bag", "190", "--wear", "220", "--report-items", "250");
             using var _ = host;
             using var __ = client;
-            Assert.True(client.WaitFor("items@62: rock on the ground at 0", 20000), client.Output);
-            Assert.True(client.WaitFor("items@62: backpack on the ground at 4", 1000), client.Output);
+            Assert.True(client.WaitFor("items@152: rock on the ground at 0", 20000), client.Output);
+            Assert.True(client.WaitFor("items@152: backpack on the ground at 4", 1000), client.Output);
             Assert.True(host.WaitFor("rock held by Bob", 20000), host.Output);
             Assert.True(host.WaitFor("backpack worn by Bob", 20000), host.Output);
             Assert.Contains("rock in backpack", host.Output);
@@ -49,7 +51,7 @@ namespace Together.Tests
         [Fact]
         public void TheClientsFavouriteMarkAndThrowReachTheHost()
         {
-            var (host, client) = Play(new[] { "--drop-item", "10" }, "--pick-up", "70", "--favourite", "100", "--throw", "200");
+            var (host, client) = Play(new[] { "--drop-item", "10" }, "--pick-up", "160", "--favourite", "190", "--throw", "290");
             using var _ = host;
             using var __ = client;
             Assert.True(host.WaitFor("rock held by Bob favourite", 20000), host.Output);
@@ -63,12 +65,66 @@ namespace Together.Tests
         [Fact]
         public void APickUpTheHostRefusesComesBackAndTheRockLiesWhereItWas()
         {
-            var (host, client) = Play(new[] { "--drop-far", "10" }, "--pick-up", "70", "--report-items", "71", "--report-items", "200");
+            var (host, client) = Play(new[] { "--drop-far", "10" }, "--pick-up", "160", "--report-items", "161", "--report-items", "290");
             using var _ = host;
             using var __ = client;
-            Assert.True(client.WaitFor("items@73: rock held by Bob", 20000), client.Output);
-            Assert.True(client.WaitFor("items@202: rock on the ground at 40", 20000), client.Output);
+            Assert.True(client.WaitFor("items@163: rock held by Bob", 20000), client.Output);
+            Assert.True(client.WaitFor("items@292: rock on the ground at 40", 20000), client.Output);
             Assert.DoesNotContain("rock held by Bob", host.Output);
         }
-    }
+    
+        /// <summary>
+        /// The host's checks of a client's move, through its receiver: a rock out of Bob's reach, one Alice holds, or one
+        /// asked into a spent bag stays where it is; a rock in reach goes into the bag.
+        /// </summary>
+        [Fact]
+        public void TheHostRefusesAMoveOutOfReachOfAHeldItemOrIntoASpentBagAndCommitsOneInReach()
+        {
+            Body alice = Game.EnterWorld();
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            var bob = new GameObject("Player Bob").AddComponent<ScavPlayer>();
+            Body bobBody = new GameObject("Body Bob").AddComponent<Body>();
+            try
+            {
+                bob.playerId = 7;
+                bobBody.gameObject.AddComponent<NetBody>();
+                bob.body = bobBody;
+                bob.ApplyNameAndColor("Bob", new Color24(0, 0, 255));
+                Item far = Make("rock", 40f), held = Make("rock", 0f), near = Make("rock", 2f), bag = Make("backpack", 3f), spent = Make("backpack", 4f);
+                alice.PickUpItem(held, 0);
+                spent.condition = 0f;
+                uint attempt = 0;
+                void Ask(Item item, Item into)
+                {
+                    var w = Net.CreateWriter(NetmsgId.SERVER_ItemMove);
+                    w.Put(1u);
+                    w.Put(++attempt);
+                    w.Put((byte)1);
+                    w.Put(NetObjectRegistry.SafeNewGO(item.gameObject).syncId.id);
+                    w.Put((byte)MoveKind.Bag);
+                    w.Put(NetObjectRegistry.SafeNewGO(into.gameObject).syncId.id);
+                    w.Put((byte)0);
+                    Net.ServerReceive(bob.playerId, w.Data, 0, w.Length);
+                }
+
+                Ask(far, bag);
+                Assert.Null(far.container);
+                Ask(held, bag);
+                Assert.True(alice.HoldingItem(held));
+                Ask(near, spent);
+                Assert.Null(near.container);
+                Ask(near, bag);
+                Assert.Same(bag.GetComponent<Container>(), near.container);
+            }
+            finally
+            {
+                Game.Leave();
+                foreach (Item item in Object.FindObjectsOfType<Item>()) Object.DestroyImmediate(item.gameObject);
+                Object.DestroyImmediate(bobBody.gameObject);
+                Object.DestroyImmediate(bob.gameObject);
+            }
+        }
+
+        static Item Make(string id, float x) => Utils.Create(id, new Vector2(x, 0f), 0f).GetComponent<Item>();
+}
 }
