@@ -32,6 +32,12 @@ namespace Host
     /// whose roll is healing), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player); --report-crystals N ("crystals: x y colour light
     /// effects" lines), --touch-crystal N (the body bumps into the nearest crystal), --report-muscle N ("muscle: name total" lines),
     /// --report-enemies N ("enemies: turret x y aim A" and "enemies: drone x y open O" lines).
+    /// Traders and traps (frame N of the world; "trader: ..." and "trap: ..." lines): --trader N (the host
+    /// places a trader 8 units right of its body), --trade N (walks up to the nearest trader and opens its menu), --hug N,
+    /// --threaten N, --rest N, --buy N (the cheapest offer), --sell N (a loose item in reach), --drop N (drops a rope at
+    /// its feet), --trader-swing N (the trader's blow), --report-trader N (its reputation, hostility, hug, value given and
+    /// stock), --trap N (the host places a bear trap 8 units right of its body), --step-trap N (the player's foot steps
+    /// into it), --report-trap N (whether the nearest bear trap is shut).
     /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT.
     /// </summary>
@@ -97,6 +103,19 @@ namespace Host
                     case "--hurt": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Hurt)); break;
                     case "--train": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Train)); break;
                     case "--piggyback": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Piggyback)); break;
+                    case "--trader": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceTrader)); break;
+                    case "--trade": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Trade)); break;
+                    case "--hug": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("hug"))); break;
+                    case "--threaten": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("threaten"))); break;
+                    case "--rest": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("rest"))); break;
+                    case "--buy": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("buy"))); break;
+                    case "--sell": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("sell"))); break;
+                    case "--drop": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.DropItem)); break;
+                    case "--trader-swing": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.TraderSwing)); break;
+                    case "--report-trader": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportTrader)); break;
+                    case "--trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceTrap)); break;
+                    case "--step-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.StepTrap)); break;
+                    case "--report-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportTrap)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(false))); break;
                     case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(true))); break;
