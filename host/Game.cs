@@ -230,13 +230,23 @@ namespace Host
             Console.WriteLine($"world: broke block {TestBlock}");
         }
 
-        /// <summary>Prints the world's solid blocks and the test block.</summary>
+        /// <summary>Prints the world's solid blocks, the test block and the placed block.</summary>
         public static void ReportWorld()
         {
             WorldGeneration world = WorldGeneration.world;
             int solid = 0;
             foreach (ushort b in world.worldBlocks) if (b != 0) solid++;
-            Console.WriteLine($"world: {solid} solid, block {TestBlock} is {world.GetBlock(TestBlock)}");
+            Console.WriteLine($"world: {solid} solid, block {TestBlock} is {world.GetBlock(TestBlock)}, block {PlacedBlock} is {world.GetBlock(PlacedBlock)}");
+        }
+
+        /// <summary>The block the player places (in the air above the ground).</summary>
+        public static readonly Vector2Int PlacedBlock = new Vector2Int(12, 25);
+
+        /// <summary>The player places a block of ground (block 1) in the air.</summary>
+        public static void PlaceBlock()
+        {
+            WorldGeneration.world.SetBlock(PlacedBlock, 1);
+            Console.WriteLine($"world: placed block {PlacedBlock}");
         }
 
         /// <summary>The player holds the key that walks right.</summary>
@@ -355,6 +365,24 @@ namespace Host
             if (body == null) return string.Format(CultureInfo.InvariantCulture, "on the ground at {0:0}{1}", item.transform.position.x, item.rb != null && item.rb.velocity != Vector2.zero ? " flying" : "");
             string who = body.TryGetComponent(out Together.NetBody nb) && nb.plr != null ? nb.plr.playerName : body.name;
             return body.wearables.Contains(item) ? "worn by " + who : "held by " + who;
+        }
+
+        /// <summary>The first recipe's ingredients turn up at the player's feet, as the world's loot does.</summary>
+        public static void Loot()
+        {
+            Vector2 at = PlayerCamera.main.body.transform.position;
+            foreach (RecipeItem ingredient in Recipes.recipes[0].items) Utils.Create(ingredient.specificId, at, 0f);
+            Console.WriteLine("items: loot at " + at);
+        }
+
+        /// <summary>The player opens the crafting panel, picks the first recipe and presses Craft (the button calls the camera's TryCraft).</summary>
+        public static void Craft()
+        {
+            PlayerCamera cam = PlayerCamera.main;
+            if (!cam.craftingPanel.activeSelf) cam.OpenCraftScreen();
+            cam.selectedRecipe = 0;
+            Console.WriteLine("craft: " + Recipes.recipes[0].result);
+            typeof(PlayerCamera).GetMethod("TryCraft", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(cam, null);
         }
 
         /// <summary>Switches an on/off rule on, as the Game Rules panel does.</summary>
