@@ -42,6 +42,8 @@ namespace Host
     /// into it), --report-trap N (whether the nearest bear trap is shut); --hazards N (the host places a fan trap and a radioactive
     /// barrel 40 units right of its body), --break-fan N (smashes the fan's blades),
     /// --report-hazards N ("fan: desired D mult M blade1 B blade2 B" and "radiation: name dosed|none" lines).
+    /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
+    /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT.
     /// </summary>
     public static class Program
     {
@@ -53,6 +55,7 @@ namespace Host
             int hostPort = 0, joinPort = 0, browseFrames = 0;
             string steam = null, steamHost = null, steamJoin = null, transferTo = null, transferAnswer = null;
             bool transferSave = false;
+            string quitOn = null, resumeOn = null;
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
@@ -132,6 +135,9 @@ namespace Host
                     case "--turret": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnTurret)); break;
                     case "--drone": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnDrone)); break;
                     case "--report-enemies": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportEnemies)); break;
+                    case "--rule": string rule = args[i + 1]; actions.Add((0, () => Game.SetRule(rule))); break;
+                    case "--quit-on": quitOn = args[i + 1]; break;
+                    case "--resume-on": resumeOn = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
@@ -170,10 +176,12 @@ namespace Host
                 {
                     foreach (var a in actions) if (a.frame == i) a.act();
                     Frames.Step();
-                    if (menu && !started && WorldGeneration.world != null) { started = true; Console.WriteLine("host: run started"); }
+                    if (menu && !started && WorldGeneration.world != null) { started = true; Game.SpawnLocalPlayer(); Console.WriteLine("host: run started"); }
                     if (skinLock && i == 1) Game.Click("Lock skins");
                     if (transferTo != null) Game.TransferHostTo(transferTo, transferSave);
                     if (transferAnswer != null) Game.AnswerHostTransfer(transferAnswer == "accept");
+                    if (quitOn != null && Game.ConsoleShows(quitOn)) break;
+                    if (resumeOn != null) Game.ResumeExpeditionAfter(resumeOn);
                     System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
                 }
                 Game.Leave();
