@@ -404,10 +404,6 @@ namespace Together
                 bool red = false;
                 CasualtiesTogetherUtils.Util.DoAlert(in txt, in red);
             }
-            else
-            {
-                NoteMade(receipt);
-            }
             RefreshIfOpen();
         }
         /// <summary>

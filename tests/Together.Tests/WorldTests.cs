@@ -148,6 +148,46 @@ namespace Together.Tests
             UnityEngine.Object.DestroyImmediate(world.gameObject);
         }
 
+        /// <summary>
+        /// The host's check of an attempt as its receiver hands it over: too few ingredients, one out of reach and ones
+        /// gone are each refused for their reason; a resent attempt gets its first answer and nothing is made twice.
+        /// </summary>
+        [Fact]
+        public void TheHostRefusesAnAttemptForItsReasonAndAnswersAResentOneOnce()
+        {
+            Body body = Game.EnterWorld();
+            WorldGeneration world = Game.GenerateWorld();
+            Hosted(() =>
+            {
+                Frames.Step();
+                Game.Loot();
+                Frames.Step();
+                Item metal = Item.allItems.FindLast(i => i.id == "scrapmetal"), stick = Item.allItems.FindLast(i => i.id == "stick");
+                ushort m = (ushort)NetObjectRegistry.SyncRegistry[metal.gameObject].syncId, s = (ushort)NetObjectRegistry.SyncRegistry[stick.gameObject].syncId;
+                knetid me = ScavPlayer.LocalPlayer.playerId;
+                int from = TestGame.Log.Count;
+                log.verbose = true;
+                try
+                {
+                    CraftCommit.HandleServer(me, 77, 1, 0, new[] { s });
+                    metal.transform.position = new Vector3(30f, 0f, 0f);
+                    CraftCommit.HandleServer(me, 77, 2, 0, new[] { m, s });
+                    metal.transform.position = body.transform.position;
+                    CraftCommit.HandleServer(me, 77, 3, 0, new[] { m, s });
+                    CraftCommit.HandleServer(me, 77, 3, 0, new[] { m, s });
+                    Frames.Step();
+                    CraftCommit.HandleServer(me, 77, 4, 0, new[] { m, s });
+                }
+                finally { log.verbose = false; }
+                string[] outcomes = TestGame.Log.GetRange(from, TestGame.Log.Count - from).FindAll(l => l.Contains("[craft]")).ConvertAll(l => l.Substring(l.IndexOf("recipe 0 ", StringComparison.Ordinal) + 9)).ToArray();
+                Assert.Equal(new[] { "refused Missing", "refused Unreachable", "ok Ok", "refused Taken" }, outcomes);
+                Assert.Equal("scrapknife", body.GetItem(0)?.id);
+                Assert.Single(body.GetAllItemsThorough());
+            });
+            SharedMain.LocalWorldIsGenerated = false;
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
+
         [Fact]
         public void TheHostWritesAPlayersCheckpointAndLoadsItIntoTheBodyTheyComeBackWith()
         {
