@@ -40,6 +40,8 @@ namespace Host
     /// its feet), --trader-swing N (the trader's blow), --report-trader N (its reputation, hostility, hug, value given and
     /// stock), --trap N (the host places a bear trap 8 units right of its body), --step-trap N (the player's foot steps
     /// into it), --report-trap N (whether the nearest bear trap is shut).
+    /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
+    /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT.
     /// </summary>
     public static class Program
     {
@@ -51,6 +53,7 @@ namespace Host
             int hostPort = 0, joinPort = 0, browseFrames = 0;
             string steam = null, steamHost = null, steamJoin = null, transferTo = null, transferAnswer = null;
             bool transferSave = false;
+            string quitOn = null, resumeOn = null;
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
@@ -127,6 +130,9 @@ namespace Host
                     case "--turret": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnTurret)); break;
                     case "--drone": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnDrone)); break;
                     case "--report-enemies": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportEnemies)); break;
+                    case "--rule": string rule = args[i + 1]; actions.Add((0, () => Game.SetRule(rule))); break;
+                    case "--quit-on": quitOn = args[i + 1]; break;
+                    case "--resume-on": resumeOn = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
@@ -165,10 +171,12 @@ namespace Host
                 {
                     foreach (var a in actions) if (a.frame == i) a.act();
                     Frames.Step();
-                    if (menu && !started && WorldGeneration.world != null) { started = true; Console.WriteLine("host: run started"); }
+                    if (menu && !started && WorldGeneration.world != null) { started = true; Game.SpawnLocalPlayer(); Console.WriteLine("host: run started"); }
                     if (skinLock && i == 1) Game.Click("Lock skins");
                     if (transferTo != null) Game.TransferHostTo(transferTo, transferSave);
                     if (transferAnswer != null) Game.AnswerHostTransfer(transferAnswer == "accept");
+                    if (quitOn != null && Game.ConsoleShows(quitOn)) break;
+                    if (resumeOn != null) Game.ResumeExpeditionAfter(resumeOn);
                     System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
                 }
                 Game.Leave();
