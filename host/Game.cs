@@ -623,8 +623,22 @@ namespace Host
         /// <summary>The host places a trader 8 units right of its body, from the game's prefab (as the world's generation does).</summary>
         public static void PlaceTrader() => Console.WriteLine("trader: placed " + (Utils.Create("trader", (Vector2)PlayerCamera.main.body.transform.position + new Vector2(8f, 0f), 0f) != null));
 
-        /// <summary>The host places a bear trap 8 units right of its body, from the game's prefab.</summary>
-        public static void PlaceTrap() => Console.WriteLine("trap: placed " + (Utils.Create("beartrap", (Vector2)PlayerCamera.main.body.transform.position + new Vector2(8f, 0f), 0f) != null));
+        /// <summary>The host places a bear trap 8 units right of its body and a coil 2 units past it, from the game's prefabs.</summary>
+        public static void PlaceTrap()
+        {
+            Vector2 at = (Vector2)PlayerCamera.main.body.transform.position + new Vector2(8f, 0f);
+            Console.WriteLine("trap: placed " + (Utils.Create("beartrap", at, 0f) != null && Utils.Create("coil", at + new Vector2(2f, 0f), 0f) != null));
+        }
+
+        /// <summary>The player's hand brushes the nearest coil (the physics' collision).</summary>
+        public static void TouchCoil()
+        {
+            CoilScript coil = Nearest<CoilScript>();
+            if (coil == null) { Console.WriteLine("trap: no coil"); return; }
+            Limb hand = PlayerCamera.main.body.LimbByName("HandF") ?? System.Linq.Enumerable.First(PlayerCamera.main.body.limbs, l => l != null);
+            coil.OnCollisionEnter2D(new Collision2D { collider = hand.GetComponent<Collider2D>() ?? hand.gameObject.AddComponent<BoxCollider2D>() });
+            Console.WriteLine("trap: touched the coil");
+        }
 
         /// <summary>The player drops a rope at its feet (a thing to sell).</summary>
         public static void DropItem() => Console.WriteLine("item: dropped " + (Utils.Create("rope", PlayerCamera.main.body.transform.position, 0f) != null));
@@ -721,11 +735,12 @@ namespace Host
                 if (p.body != null) Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "radiation: {0} {1}", p.playerName, p.body.radiationSickness > 0f ? "dosed" : "none"));
         }
 
-        /// <summary>Prints whether the nearest bear trap is shut: one "trap: activated True|False" line.</summary>
+        /// <summary>Prints whether the nearest bear trap is shut and the nearest coil cools down: one "trap: activated B coil cooling C" line.</summary>
         public static void ReportTrap()
         {
             BearTrap trap = Nearest<BearTrap>();
-            Console.WriteLine(trap != null ? "trap: activated " + trap.activated : "trap: none");
+            CoilScript coil = Nearest<CoilScript>();
+            Console.WriteLine((trap != null ? "trap: activated " + trap.activated : "trap: none") + (coil != null ? " coil cooling " + (coil.cooldown > 0f) : ""));
         }
     }
 }

@@ -38,8 +38,9 @@ namespace Host
     /// places a trader 8 units right of its body), --trade N (uses the nearest trader: its menu opens), --hug N,
     /// --threaten N, --rest N, --buy N (the cheapest offer), --sell N (a loose item in reach), --drop N (drops a rope at
     /// its feet), --trader-swing N (the trader's blow), --report-trader N (its reputation, hostility, hug, value given and
-    /// stock), --trap N (the host places a bear trap 8 units right of its body), --step-trap N (the player's foot steps
-    /// into it), --report-trap N (whether the nearest bear trap is shut); --hazards N (the host places a fan trap and a radioactive
+    /// stock), --trap N (the host places a bear trap 8 units right of its body and a coil past it), --step-trap N (the player's
+    /// foot steps into the trap), --touch-coil N (the hand brushes the coil), --report-trap N (whether the trap is shut and the
+    /// coil cools down); --hazards N (the host places a fan trap and a radioactive
     /// barrel 40 units right of its body), --break-fan N (smashes the fan's blades),
     /// --report-hazards N ("fan: desired D mult M blade1 B blade2 B" and "radiation: name dosed|none" lines).
     /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
@@ -122,6 +123,7 @@ namespace Host
                     case "--report-trader": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportTrader)); break;
                     case "--trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceTrap)); break;
                     case "--step-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.StepTrap)); break;
+                    case "--touch-coil": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.TouchCoil)); break;
                     case "--report-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportTrap)); break;
                     case "--hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceHazards)); break;
                     case "--break-fan": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BreakFan)); break;

@@ -9,6 +9,7 @@ public static class GamePrefabs
     {
         Building("trader", 300f, go => go.AddComponent<TraderScript>());
         Building("beartrap", 100f, go => go.AddComponent<BearTrap>());
+        Building("coil", 100f, go => go.AddComponent<CoilScript>());
         Building("fantrap", 100f, go =>
         {
             go.AddComponent<FanTrap>();

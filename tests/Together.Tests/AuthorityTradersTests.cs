@@ -47,21 +47,25 @@ namespace Together.Tests
             Assert.Contains("muscle: Alice 1500", client.Output);
         }
 
-        /// <summary>The client's foot springs the host's bear trap: only the client's body is hurt, as the host decided, and the trap is shut on both.</summary>
+        /// <summary>
+        /// The client's foot springs the host's bear trap and its hand brushes a coil: each is claimed to the host, only the
+        /// client's body is hurt, as the host decided, and the trap is shut and the coil cooling on both.
+        /// </summary>
         [Fact]
-        public void ABearTrapTheClientSetsOffIsClaimedToTheHostWhichPublishesTheHurt()
+        public void TrapsTheClientSetsOffAreClaimedToTheHostWhichPublishesTheHurt()
         {
             int port = HostProcess.FreePort();
             using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "560", "--trap", "60", "--report-trap", "500", "--report-muscle", "500");
             Assert.True(host.WaitFor("trap: placed True", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "1000",
-                "--report-trap", "80", "--step-trap", "120", "--report-trap", "300", "--report-muscle", "300");
+                "--report-trap", "80", "--step-trap", "120", "--touch-coil", "160", "--report-trap", "300", "--report-muscle", "300");
             Assert.True(client.WaitFor("trap: stepped", 30000), client.Output);
             Assert.True(host.WaitFor("muscle: Bob", 20000), host.Output);
             Assert.True(client.WaitFor("muscle: Bob", 20000), client.Output);
 
-            Assert.Contains("trap: activated False", client.Output);
-            Assert.Contains("trap: activated True", host.Output);
+            Assert.Contains("trap: activated False coil cooling False", client.Output);
+            Assert.Equal("trap: activated True coil cooling True", Last(host, "trap: activated"));
+            Assert.Equal("trap: activated True coil cooling True", Last(client, "trap: activated"));
             Assert.Equal(Last(host, "muscle: Bob"), Last(client, "muscle: Bob"));
             Assert.NotEqual("muscle: Bob 1500", Last(host, "muscle: Bob"));
             Assert.Contains("muscle: Alice 1500", host.Output);
