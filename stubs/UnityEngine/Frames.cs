@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's player loop: the frame driver that host/ and tests call. Each Step runs
-// the systems of the player loop once: FixedUpdate, Update, coroutines, LateUpdate, OnGUI and custom systems.
+// the systems of the player loop once: FixedUpdate, Update, coroutines, LateUpdate, OnGUI, the main camera's
+// post-render callback (Camera.onPostRender) and custom systems.
 using System;
 using System.Collections;
 using System.Collections.Generic;
