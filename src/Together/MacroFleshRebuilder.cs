@@ -167,7 +167,7 @@ public static class MacroFleshRebuilderMp
             return false;
         // For the local carrier, any one of the three local flags blocks carrying. The host also
         // blocks players it has accepted. A client never blocks remote players.
-        if (carrier.IsLocal || (carrier.plr != null && carrier.plr.IsLocal))
+        if (carrier.IsBodyLocal() || (carrier.plr != null && carrier.plr.IsLocal))
             return LocallyConsumed || CargoClearedLocally || EscapeGranted;
         if (Net.IsServer && carrier.plr != null)
             return HeartAccepted.Contains(carrier.plr.playerId);

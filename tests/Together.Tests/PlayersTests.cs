@@ -311,5 +311,38 @@ namespace Together.Tests
         }
 
         static string[] Line(string output, string start) => output.Split('\n').First(l => l.StartsWith(start)).Split(' ');
+
+        [Fact]
+        public void ARiderSleepsWellOnTheCarriersBackUntilSheJumpsOffOrTheHostTakesHisHeart()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), bob = Player("Bob", 1, false), cat = Player("Cat", 2, false);
+                try
+                {
+                    MacroFleshRebuilderMp.ResetLayer();
+                    bob.body.transform.position = new Vector3(3f, 0f, 0f);
+                    me.StartPiggyback(bob);
+                    Frames.Step();
+                    Assert.Equal(Body.SleepQuality.High, me.body.curSleep);
+                    Assert.Equal(new Vector3(3f, NetBody.PiggybackHeight, 0f), me.body.transform.position);
+
+                    me.body.Jump();
+                    Assert.False(me.IsPiggybacking());
+                    Assert.Null(bob.carrying_person);
+                    Frames.Step();
+                    Assert.Equal(Body.SleepQuality.Medium, me.body.curSleep);
+
+                    // Once the host has taken Bob's heart out he drops his rider and may carry no one.
+                    cat.StartPiggyback(bob);
+                    MacroFleshRebuilderMp.HostAcceptHeartRemoved(bob.plr);
+                    Assert.False(cat.IsPiggybacking());
+                    Assert.True(EndingCarry.Blocked(cat, bob));
+                    Assert.False(EndingCarry.Blocked(cat, me));
+                }
+                finally { MacroFleshRebuilderMp.ResetLayer(); Forget(me, bob, cat); }
+            });
+        }
     }
 }
