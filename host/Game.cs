@@ -344,14 +344,37 @@ namespace Host
         public static void Piggyback()
         {
             Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
-            Together.NetBody carrier = null;
-            foreach (Together.NetBody nb in Together.NetBody.all_instances)
-                if (nb != me && nb.IsPlayer && (carrier == null || (nb.GetPosition() - me.GetPosition()).sqrMagnitude < (carrier.GetPosition() - me.GetPosition()).sqrMagnitude)) carrier = nb;
+            Together.NetBody carrier = Teammate(me);
             me.StartPiggyback(carrier);
             Console.WriteLine("health: rides " + carrier.plr.playerName);
         }
 
-        /// <summary>Prints each player's body as this side has it: blood, bleeding, pain, broken bones, sleep, strength and whom it rides.</summary>
+        /// <summary>
+        /// The player drops a saw onto the nearest teammate's lower arm in the wound view (the game uses it on the limb:
+        /// the amputation minigame) and saws it through.
+        /// </summary>
+        public static void Amputate()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Together.NetBody other = Teammate(me);
+            if (MinigameBase.main == null) new GameObject("Minigames").AddComponent<MinigameBase>();
+            Item saw = new GameObject("saw").AddComponent<Item>();
+            saw.id = "saw";
+            typeof(PlayerCamera).GetMethod("ApplyWoundItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(PlayerCamera.main, null);
+            Item.DoAmputate(saw, other.body.LimbByName("DownArm"));
+            ((AmputationMinigame)MinigameBase.main.currentMinigame).Saw(1f);
+            Console.WriteLine("health: amputated " + other.plr.playerName);
+        }
+
+        static Together.NetBody Teammate(Together.NetBody me)
+        {
+            Together.NetBody near = null;
+            foreach (Together.NetBody nb in Together.NetBody.all_instances)
+                if (nb != me && nb.IsPlayer && (near == null || (nb.GetPosition() - me.GetPosition()).sqrMagnitude < (near.GetPosition() - me.GetPosition()).sqrMagnitude)) near = nb;
+            return near;
+        }
+
+        /// <summary>Prints each player's body as this side has it: blood, bleeding, pain, broken bones, limbs cut off, sleep, strength and whom it rides.</summary>
         public static void ReportHealth()
         {
             foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
@@ -359,11 +382,11 @@ namespace Host
                 Body b = p.body;
                 if (b == null) continue;
                 float bleed = 0f, pain = 0f;
-                int broken = 0;
-                foreach (Limb l in b.limbs) { bleed += l.bleedAmount; pain += l.pain; if (l.broken) broken++; }
+                int broken = 0, off = 0;
+                foreach (Limb l in b.limbs) { bleed += l.bleedAmount; pain += l.pain; if (l.broken) broken++; if (l.dismembered) off++; }
                 Together.NetBody ride = p.netBody != null ? p.netBody.piggybacking_on : null;
-                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} blood {1:0} bleed {2:0.0} pain {3:0} broken {4} sleep {5} STR {6}{7}",
-                    p.playerName, b.bloodPressure, bleed, pain, broken, b.sleeping ? 1 : 0, b.skills.STR, ride != null && ride.plr != null ? " rides " + ride.plr.playerName : ""));
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} blood {1:0} bleed {2:0.0} pain {3:0} broken {4} off {5} sleep {6} STR {7}{8}",
+                    p.playerName, b.bloodPressure, bleed, pain, broken, off, b.sleeping ? 1 : 0, b.skills.STR, ride != null && ride.plr != null ? " rides " + ride.plr.playerName : ""));
             }
         }
     }

@@ -22,8 +22,9 @@ namespace Host
     /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
     /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows);
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
-    /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back), --report-health N (prints each player's body as this
-    /// side has it, one "health: name blood B bleed X pain P broken K sleep S STR N [rides NAME]" line each).
+    /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back),
+    /// --amputate N (the player saws off the nearest teammate's lower arm), --report-health N (prints each player's body as this
+    /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each).
     /// </summary>
     public static class Program
     {
@@ -77,6 +78,7 @@ namespace Host
                     case "--hurt": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Hurt)); break;
                     case "--train": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Train)); break;
                     case "--piggyback": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Piggyback)); break;
+                    case "--amputate": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Amputate)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }

@@ -147,4 +147,16 @@ public class AmputationMinigame : Minigame
 {
     public Limb limb;
     public AmputationMinigame(Limb limb) { this.limb = limb; body = limb != null ? limb.body : null; }
+    /// <summary>How far the saw is through the limb (1: through).</summary>
+    public float progress;
+
+    /// <summary>A stroke of the saw: once it is through, the limb comes off and the panel closes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Saw(float amount)
+    {
+        progress += amount;
+        if (progress < 1f) return;
+        limb.Dismember();
+        MinigameBase.main.EndMinigame();
+    }
 }

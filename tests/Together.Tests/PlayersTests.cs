@@ -288,8 +288,8 @@ namespace Together.Tests
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "700",
                 "--hurt", "50", "--train", "60", "--report-health", "450");
-            Assert.True(client.WaitFor("health: Alice blood 100 bleed 2.0 pain 40 broken 1 sleep 0 STR 10", 30000), client.Output);
-            Assert.True(host.WaitFor("health: Bob blood 100 bleed 2.0 pain 40 broken 1 sleep 0 STR 11", 30000), host.Output);
+            Assert.True(client.WaitFor("health: Alice blood 100 bleed 2.0 pain 40 broken 1 off 0 sleep 0 STR 10", 30000), client.Output);
+            Assert.True(host.WaitFor("health: Bob blood 100 bleed 2.0 pain 40 broken 1 off 0 sleep 0 STR 11", 30000), host.Output);
         }
 
         /// <summary>Two host/ processes: the host's player rides the client's on his back; the client sees her ride along as he walks.</summary>
@@ -303,11 +303,25 @@ namespace Together.Tests
                 "--walk", "300", "--report-health", "450", "--report-players", "450");
             Assert.True(host.WaitFor("health: rides Bob", 30000), host.Output);
             Assert.True(client.WaitFor("players: Bob", 30000), client.Output);
-            Assert.Contains("health: Alice blood 100 bleed 0.0 pain 0 broken 0 sleep 0 STR 10 rides Bob", client.Output);
+            Assert.Contains("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 0 sleep 0 STR 10 rides Bob", client.Output);
             string[] alice = Line(client.Output, "players: Alice "), bob = Line(client.Output, "players: Bob ");
             Assert.True(float.Parse(bob[2], System.Globalization.CultureInfo.InvariantCulture) > 1f, client.Output);
             Assert.Equal(bob[2], alice[2]);
             Assert.Equal("1.0", alice[3]);
+        }
+
+        /// <summary>Two host/ processes: the client saws off the host's player's arm; the host cuts it off her body, and both sides keep it off.</summary>
+        [Fact]
+        public void AnArmTheClientSawsOffTheHostsPlayerIsOffOnBothSides()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700", "--report-health", "600");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "700",
+                "--amputate", "200", "--report-health", "450");
+            Assert.True(client.WaitFor("health: amputated Alice", 30000), client.Output);
+            Assert.True(host.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 1 ", 30000), host.Output);
+            Assert.True(client.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 1 ", 30000), client.Output);
         }
 
         static string[] Line(string output, string start) => output.Split('\n').First(l => l.StartsWith(start)).Split(' ');
