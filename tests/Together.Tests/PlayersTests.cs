@@ -283,11 +283,8 @@ namespace Together.Tests
         [Fact]
         public void AFallAndATrainingOfOnePlayerShowOnTheOtherSide()
         {
-            int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700", "--hurt", "100", "--report-health", "600");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "700",
-                "--hurt", "50", "--train", "60", "--report-health", "450");
+            (HostProcess host, HostProcess client) = Pair(new[] { "--hurt", "100", "--report-health", "600" }, "700", "--hurt", "50", "--train", "60", "--report-health", "450");
+            using var h = host; using var c = client;
             Assert.True(client.WaitFor("health: Alice blood 100 bleed 2.0 pain 40 broken 1 off 0 sleep 0 STR 10", 30000), client.Output);
             Assert.True(host.WaitFor("health: Bob blood 100 bleed 2.0 pain 40 broken 1 off 0 sleep 0 STR 11", 30000), host.Output);
         }
@@ -296,11 +293,8 @@ namespace Together.Tests
         [Fact]
         public void APlayerOnATeammatesBackGoesWhereHeWalksOnBothSides()
         {
-            int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700", "--piggyback", "250");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "600",
-                "--walk", "300", "--report-health", "450", "--report-players", "450");
+            (HostProcess host, HostProcess client) = Pair(new[] { "--piggyback", "250" }, "600", "--walk", "300", "--report-health", "450", "--report-players", "450");
+            using var h = host; using var c = client;
             Assert.True(host.WaitFor("health: rides Bob", 30000), host.Output);
             Assert.True(client.WaitFor("players: Bob", 30000), client.Output);
             Assert.Contains("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 0 sleep 0 STR 10 rides Bob", client.Output);
@@ -314,14 +308,20 @@ namespace Together.Tests
         [Fact]
         public void AnArmTheClientSawsOffTheHostsPlayerIsOffOnBothSides()
         {
-            int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700", "--report-health", "600");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "700",
-                "--amputate", "200", "--report-health", "450");
+            (HostProcess host, HostProcess client) = Pair(new[] { "--report-health", "600" }, "700", "--amputate", "200", "--report-health", "450");
+            using var h = host; using var c = client;
             Assert.True(client.WaitFor("health: amputated Alice", 30000), client.Output);
             Assert.True(host.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 1 ", 30000), host.Output);
             Assert.True(client.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 1 ", 30000), client.Output);
+        }
+
+        /// <summary>Starts host/ as Alice's host (700 frames) and, once it hosts, as Bob's client for that many frames, each with a world and its actions.</summary>
+        static (HostProcess, HostProcess) Pair(string[] hostActions, string clientFrames, params string[] clientActions)
+        {
+            int port = HostProcess.FreePort();
+            var host = new HostProcess(new[] { "--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700" }.Concat(hostActions).ToArray());
+            if (!host.WaitFor("Hosting as Alice", 20000)) { host.Dispose(); Assert.Fail(host.Output); }
+            return (host, new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", clientFrames }.Concat(clientActions).ToArray()));
         }
 
         static string[] Line(string output, string start) => output.Split('\n').First(l => l.StartsWith(start)).Split(' ');
