@@ -24,7 +24,11 @@ namespace Host
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
     /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back),
     /// --amputate N (the player saws off the nearest teammate's lower arm), --report-health N (prints each player's body as this
-    /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each).
+    /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each);
+    /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
+    /// whose roll is healing), --turret N (a ceiling turret above the player); --report-crystals N ("crystals: x y colour light
+    /// effects" lines), --touch-crystal N (the body bumps into the nearest crystal), --report-muscle N ("muscle: name total" lines),
+    /// --report-enemies N ("enemies: turret x y aim A" lines).
     /// </summary>
     public static class Program
     {
@@ -80,6 +84,13 @@ namespace Host
                     case "--piggyback": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Piggyback)); break;
                     case "--amputate": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Amputate)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
+                    case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(false))); break;
+                    case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(true))); break;
+                    case "--report-crystals": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportCrystals)); break;
+                    case "--touch-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.TouchCrystal)); break;
+                    case "--report-muscle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMuscle)); break;
+                    case "--turret": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnTurret)); break;
+                    case "--report-enemies": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportEnemies)); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
