@@ -478,43 +478,50 @@ namespace Host
 
         /// <summary>
         /// The world generator places a crystal on the ground a few steps right of the player: made from the game's prefab,
-        /// its effects, colour and light rolled when the generation finishes (a healing one when pinned). Prints "crystal: spawned x y".
+        /// its effects, colour and light rolled when the generation finishes (its effect pinned when given). Prints "crystal: spawned x y".
         /// </summary>
-        public static void SpawnCrystal(bool healing)
+        public static void SpawnCrystal(CrystalEffect pinned)
         {
-            Vector2 pos = (Vector2)PlayerCamera.main.body.transform.position + new Vector2(healing ? 2f : 20f, 0f);
+            Vector2 pos = (Vector2)PlayerCamera.main.body.transform.position + new Vector2(pinned is CrystalHealing ? 2f : pinned is CrystalUnstable ? 5f : 20f, 0f);
             CrystalBehaviour crystal = Utils.Create("crystal", pos, 0f).GetComponent<CrystalBehaviour>();
-            if (healing) crystal.effects = new System.Collections.Generic.List<CrystalEffect> { new CrystalHealing { crystal = crystal } };
+            if (pinned != null)
+            {
+                pinned.crystal = crystal;
+                crystal.effects = new System.Collections.Generic.List<CrystalEffect> { pinned };
+            }
             crystal.GenerationFinished();
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "crystal: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
         }
 
-        /// <summary>Prints each crystal in the world: where, its colour, its light and its effects, one "crystals: ..." line each.</summary>
+        /// <summary>Prints each crystal in the world: where, its colour, its light and its effects (* used or armed), one "crystals: ..." line each.</summary>
         public static void ReportCrystals()
         {
             foreach (CrystalBehaviour c in UnityEngine.Object.FindObjectsOfType<CrystalBehaviour>())
             {
                 Color32 sprite = c.sprite != null ? (Color32)c.sprite.color : default;
                 Color32 light = c.light != null ? (Color32)c.light.color : default;
-                string effects = c.effects == null ? "-" : string.Join(",", System.Linq.Enumerable.Select(c.effects, e => e.GetType().Name));
+                string effects = c.effects == null ? "-" : string.Join(",", System.Linq.Enumerable.Select(c.effects,
+                    e => e.GetType().Name + ((e as CrystalHealing)?.activated == true || (e as CrystalUnstable)?.timerStarted == true ? "*" : "")));
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "crystals: {0:0.0} {1:0.0} colour {2:X2}{3:X2}{4:X2} light {5:X2}{6:X2}{7:X2} {8:0.00} {9:0.00} effects {10}",
                     c.transform.position.x, c.transform.position.y, sprite.r, sprite.g, sprite.b, light.r, light.g, light.b,
                     c.light != null ? c.light.intensity : 0f, c.light != null ? c.light.pointLightOuterRadius : 0f, effects));
             }
         }
 
-        /// <summary>The player's body bumps into the nearest crystal (twice, as a body rubbing against it does).</summary>
+        /// <summary>The player's body rubs along the crystals within 6 units (bumping each twice); "crystal: touched N".</summary>
         public static void TouchCrystal()
         {
             Body body = PlayerCamera.main.body;
-            CrystalBehaviour nearest = null;
-            foreach (CrystalBehaviour c in UnityEngine.Object.FindObjectsOfType<CrystalBehaviour>())
-                if (nearest == null || (c.transform.position - body.transform.position).sqrMagnitude < (nearest.transform.position - body.transform.position).sqrMagnitude) nearest = c;
-            if (nearest == null) { Console.WriteLine("crystal: none to touch"); return; }
             Limb limb = System.Linq.Enumerable.First(body.limbs, l => l != null);
             Collider2D col = limb.GetComponent<Collider2D>() ?? limb.gameObject.AddComponent<BoxCollider2D>();
-            for (int i = 0; i < 2; i++) nearest.OnCollisionEnter2D(new Collision2D { collider = col });
-            Console.WriteLine("crystal: touched");
+            int touched = 0;
+            foreach (CrystalBehaviour c in UnityEngine.Object.FindObjectsOfType<CrystalBehaviour>())
+            {
+                if ((c.transform.position - body.transform.position).sqrMagnitude > 36f) continue;
+                for (int i = 0; i < 2; i++) c.OnCollisionEnter2D(new Collision2D { collider = col });
+                touched++;
+            }
+            Console.WriteLine("crystal: touched " + touched);
         }
 
         /// <summary>Prints each player's muscle (the sum of its limbs'), one "muscle: name total" line each.</summary>

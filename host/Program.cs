@@ -29,8 +29,8 @@ namespace Host
     /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K sleep S STR N [rides NAME]" line each).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
-    /// whose roll is healing), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player); --report-crystals N ("crystals: x y colour light
-    /// effects" lines), --touch-crystal N (the body bumps into the nearest crystal), --report-muscle N ("muscle: name total" lines),
+    /// whose roll is healing), --unstable-crystal N (one whose roll is unstable), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player); --report-crystals N ("crystals: x y colour light
+    /// effects" lines, * used or armed), --touch-crystal N (the body bumps into the crystals beside it), --report-muscle N ("muscle: name total" lines),
     /// --report-enemies N ("enemies: turret x y aim A" and "enemies: drone x y open O" lines).
     /// </summary>
     public static class Program
@@ -95,8 +95,9 @@ namespace Host
                     case "--train": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Train)); break;
                     case "--piggyback": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Piggyback)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
-                    case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(false))); break;
-                    case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(true))); break;
+                    case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(null))); break;
+                    case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(new CrystalHealing()))); break;
+                    case "--unstable-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(new CrystalUnstable()))); break;
                     case "--report-crystals": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportCrystals)); break;
                     case "--touch-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.TouchCrystal)); break;
                     case "--report-muscle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMuscle)); break;

@@ -449,8 +449,9 @@ public static class CrystalAuthority
     {
         if (!Net.IsServer || go == null) return;
 
-        HostCapture(go);
-        if (!NetObjectRegistry.TryGetSyncInfo(go, out SyncInfo si) || si == null) return;
+        // A registered crystal is captured by the broadcast itself (capturing first would store the new bytes and leave
+        // nothing "changed" to send).
+        if (!NetObjectRegistry.TryGetSyncInfo(go, out SyncInfo si) || si == null) { HostCapture(go); return; }
         HostCaptureAndBroadcast(go, si);
     }
 

@@ -352,15 +352,16 @@ namespace Together.Tests
         static string[] Lines(HostProcess p, string prefix) => p.Output.Split('\n').Select(l => l.Substring(Math.Max(0, l.IndexOf(prefix)))).Where(l => l.StartsWith(prefix)).ToArray();
 
         /// <summary>
-        /// Two host/ processes: the host's world generator places a healing crystal and a rolled one; the client sees the same
-        /// colours, light and effects; its body bumps the healing crystal twice and is healed once, and the crystal goes dark on both.
+        /// Two host/ processes: the host's world generator places a healing, an unstable and a rolled crystal; the client sees the
+        /// same colours, light and effects; its body rubs along the two beside it: it is healed once, the healing crystal goes dark
+        /// and the unstable one's fuse is armed on both.
         /// </summary>
         [Fact]
-        public void CrystalsRolledOnTheHostLookTheSameAtTheClientAndATouchHealsOnce()
+        public void CrystalsRolledOnTheHostLookTheSameAtTheClientAndATouchActsOnce()
         {
             int port = HostProcess.FreePort();
             using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "800",
-                "--healing-crystal", "50", "--crystal", "51", "--report-crystals", "60", "--report-crystals", "520", "--report-muscle", "520");
+                "--healing-crystal", "50", "--crystal", "51", "--unstable-crystal", "52", "--report-crystals", "60", "--report-crystals", "520", "--report-muscle", "520");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "550",
                 "--report-crystals", "200", "--report-muscle", "200", "--touch-crystal", "220", "--report-crystals", "400", "--report-muscle", "400");
@@ -368,15 +369,16 @@ namespace Together.Tests
             Assert.True(host.WaitFor("host: ran", 30000), host.Output);
 
             string[] hosts = Lines(host, "crystals: "), clients = Lines(client, "crystals: ");
-            Assert.Equal(4, hosts.Length);
-            Assert.Equal(4, clients.Length);
-            Assert.Contains("effects CrystalHealing", hosts[0]);
+            Assert.Equal(6, hosts.Length);
+            Assert.EndsWith("effects CrystalHealing", hosts[0]);
             Assert.DoesNotContain("colour 000000", hosts[0]);
-            Assert.Equal(hosts.Take(2), clients.Take(2));
-            Assert.Contains("colour 000000 light 000000", hosts[2]);
-            Assert.Equal(hosts.Skip(2), clients.Skip(2));
+            Assert.Equal(hosts.Take(3), clients.Take(3));
+            Assert.Contains("colour 000000 light 000000", hosts[3]);
+            Assert.EndsWith("effects CrystalHealing*", hosts[3]);
+            Assert.EndsWith("effects CrystalUnstable*", hosts[5]);
+            Assert.Equal(hosts.Skip(3), clients.Skip(3));
 
-            Assert.Contains("crystal: touched", client.Output);
+            Assert.Contains("crystal: touched 2", client.Output);
             Assert.Equal(new[] { "muscle: Alice 1500", "muscle: Bob 1500", "muscle: Alice 1500", "muscle: Bob 1875" }, Lines(client, "muscle: "));
             Assert.Contains("muscle: Bob 1875", Lines(host, "muscle: "));
         }
