@@ -38,6 +38,7 @@ namespace Host
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(CrystalBehaviour).TypeHandle);
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(CeilingTurret).TypeHandle);
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(LaserDroneScript).TypeHandle);
+            GamePrefabs.Register();
             MainMenu();
             Frames.Step();
         }
@@ -565,6 +566,90 @@ namespace Host
                 float aim = t.upperGun != null ? Mathf.DeltaAngle(0f, t.upperGun.eulerAngles.z) : 0f;
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "enemies: turret {0:0.0} {1:0.0} aim {2:0}", t.transform.position.x, t.transform.position.y, aim));
             }
+        }
+
+        /// <summary>The host places a trader 8 units right of its body, from the game's prefab (as the world's generation does).</summary>
+        public static void PlaceTrader() => Console.WriteLine("trader: placed " + (Utils.Create("trader", (Vector2)PlayerCamera.main.body.transform.position + new Vector2(8f, 0f), 0f) != null));
+
+        /// <summary>The host places a bear trap 8 units right of its body, from the game's prefab.</summary>
+        public static void PlaceTrap() => Console.WriteLine("trap: placed " + (Utils.Create("beartrap", (Vector2)PlayerCamera.main.body.transform.position + new Vector2(8f, 0f), 0f) != null));
+
+        /// <summary>The player drops a rope at its feet (a thing to sell).</summary>
+        public static void DropItem() => Console.WriteLine("item: dropped " + (Utils.Create("rope", PlayerCamera.main.body.transform.position, 0f) != null));
+
+        static T Nearest<T>() where T : Component
+        {
+            Vector2 at = PlayerCamera.main.body.transform.position;
+            return System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(UnityEngine.Object.FindObjectsOfType<T>(), t => ((Vector2)t.transform.position - at).sqrMagnitude));
+        }
+
+        /// <summary>The player walks up to the trader (a step left of it) and opens its trade menu.</summary>
+        public static void Trade()
+        {
+            TraderScript trader = Nearest<TraderScript>();
+            if (trader == null) { Console.WriteLine("trader: none"); return; }
+            PlayerCamera.main.body.transform.position = trader.transform.position - new Vector3(1f, 0f, 0f);
+            trader.OnUse();
+            Console.WriteLine("trader: menu open");
+        }
+
+        /// <summary>What the player presses in the trade menu: hug, threaten, rest, buy (the cheapest offer) or sell (a loose item in reach).</summary>
+        public static void TraderMenu(string what)
+        {
+            TraderScript trader = Nearest<TraderScript>();
+            if (trader == null) { Console.WriteLine("trader: none"); return; }
+            switch (what)
+            {
+                case "hug": trader.TryHug(); break;
+                case "threaten": trader.Threaten(); break;
+                case "rest": trader.DoRest(); break;
+                case "buy":
+                    TraderItem offer = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(trader.items, i => !i.bought), i => i.value));
+                    if (offer != null) trader.TryPurchase(offer);
+                    break;
+                case "sell":
+                    Vector2 at = PlayerCamera.main.body.transform.position;
+                    Item item = System.Linq.Enumerable.FirstOrDefault(UnityEngine.Object.FindObjectsOfType<Item>(), i => i.transform.parent == null && ((Vector2)i.transform.position - at).magnitude < 20f);
+                    if (item != null) trader.GiveItem(item);
+                    break;
+            }
+            Console.WriteLine("trader: pressed " + what);
+        }
+
+        /// <summary>The hostile trader's blow (as its attack fires it) at the body it faces.</summary>
+        public static void TraderSwing()
+        {
+            TraderScript trader = Nearest<TraderScript>();
+            if (trader != null) trader.Swing();
+            Console.WriteLine("trader: swung");
+        }
+
+        /// <summary>Prints the nearest trader's state as this game sees it: one "trader: ..." line.</summary>
+        public static void ReportTrader()
+        {
+            TraderScript t = Nearest<TraderScript>();
+            if (t == null) { Console.WriteLine("trader: none"); return; }
+            string stock = string.Join(",", System.Linq.Enumerable.Select(t.items ?? new System.Collections.Generic.List<TraderItem>(), i => $"{i.id}:{i.value}:{(i.bought ? "bought" : "offered")}"));
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "trader: character {0} reputation {1:0.0} hostility {2:0.0} hug {3} given {4} stock {5}", t.character, t.reputation, t.hostility, t.didHug, t.valueGiven, stock));
+        }
+
+        /// <summary>The player's foot steps into the nearest bear trap (the physics' trigger).</summary>
+        public static void StepTrap()
+        {
+            BearTrap trap = Nearest<BearTrap>();
+            if (trap == null) { Console.WriteLine("trap: none"); return; }
+            Body body = PlayerCamera.main.body;
+            body.transform.position = trap.transform.position;
+            Limb foot = body.LimbByName("Foot") ?? System.Linq.Enumerable.Last(body.limbs, l => l != null);
+            trap.OnTriggerEnter2D(foot.GetComponent<Collider2D>() ?? foot.gameObject.AddComponent<BoxCollider2D>());
+            Console.WriteLine("trap: stepped");
+        }
+
+        /// <summary>Prints whether the nearest bear trap is shut: one "trap: activated True|False" line.</summary>
+        public static void ReportTrap()
+        {
+            BearTrap trap = Nearest<BearTrap>();
+            Console.WriteLine(trap != null ? "trap: activated " + trap.activated : "trap: none");
         }
     }
 }
