@@ -34,10 +34,6 @@ namespace Host
             Chainloader.LoadPlugins(typeof(Together.Plugin).Assembly);
             // The game fills its item and liquid tables once at start.
             Item.SetupItems();
-            // The game's build holds the prefabs of the world's crystals, turrets and drones from the start.
-            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(CrystalBehaviour).TypeHandle);
-            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(CeilingTurret).TypeHandle);
-            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(LaserDroneScript).TypeHandle);
             GamePrefabs.Register();
             MainMenu();
             Frames.Step();

@@ -24,18 +24,6 @@ public class CrystalBehaviour : MonoBehaviour
     public Color color;
     public ChunkScript currentChunk;
 
-    static CrystalBehaviour()
-    {
-        // The crystal prefab the world generator places (Resources "crystal"): a building with a sprite and a light.
-        var prefab = new GameObject("crystal");
-        prefab.AddComponent<BuildingEntity>().id = "crystal";
-        prefab.AddComponent<SpriteRenderer>();
-        prefab.AddComponent<Light2D>();
-        prefab.AddComponent<BoxCollider2D>();
-        prefab.AddComponent<CrystalBehaviour>();
-        Resources.Register("crystal", prefab);
-    }
-
     /// <summary>The prefab's parts.</summary>
     private void Awake()
     {

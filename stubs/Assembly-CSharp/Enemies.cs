@@ -29,19 +29,6 @@ public class CeilingTurret : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnWillRenderObject() { }
 
-    static CeilingTurret()
-    {
-        // The turret prefab hung from cave ceilings (Resources "ceilingturret"): a gun that sees still bodies too.
-        var prefab = new GameObject("ceilingturret");
-        prefab.AddComponent<BuildingEntity>().id = "ceilingturret";
-        prefab.AddComponent<AudioSource>();
-        var upper = new GameObject("UpperGun");
-        upper.transform.SetParent(prefab.transform, false);
-        new GameObject("LowerGun").transform.SetParent(upper.transform, false);
-        prefab.AddComponent<CeilingTurret>().alwaysSee = true;
-        Resources.Register("ceilingturret", prefab);
-    }
-
     /// <summary>The prefab's parts: the turning upper gun, the recoiling barrel below it, the motor's sound.</summary>
     private void Awake()
     {
@@ -61,22 +48,6 @@ public class LaserDroneScript : MonoBehaviour
     public Sprite openSprite;
     private bool overheat;
     public void AddHeat(float amount) { heat += amount; }
-
-    static LaserDroneScript()
-    {
-        // The frost line a drone's shot leaves (Resources "Special/DroneCryoLine").
-        var line = new GameObject("DroneCryoLine");
-        line.AddComponent<LineRenderer>().positionCount = 2;
-        Resources.Register("Special/DroneCryoLine", line);
-        // The drone prefab (Resources "laserdrone"): hidden in the wall until a body comes near, its barrel in front.
-        var prefab = new GameObject("laserdrone");
-        prefab.AddComponent<BuildingEntity>().id = "laserdrone";
-        prefab.AddComponent<SpriteRenderer>();
-        prefab.AddComponent<Rigidbody2D>();
-        new GameObject("Barrel").transform.SetParent(prefab.transform, false);
-        prefab.AddComponent<LaserDroneScript>().hidden = true;
-        Resources.Register("laserdrone", prefab);
-    }
 
     /// <summary>The prefab's parts.</summary>
     private void Awake()

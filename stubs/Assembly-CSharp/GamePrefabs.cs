@@ -1,6 +1,7 @@
 // Stand-in for the game's prefabs in its Resources (what the game's build holds): the world's buildings that
-// host/ places through Utils.Create (a trader, traps) and the items a trader stocks.
+// host/ places through Utils.Create (a trader, traps, crystals, a turret, a drone) and the items a trader stocks.
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 
 public static class GamePrefabs
 {
@@ -12,6 +13,27 @@ public static class GamePrefabs
         Building("beartrap", 100f).AddComponent<BearTrap>();
         Building("fantrap", 100f).AddComponent<FanTrap>();
         Building("radioactivebarrel", 100f).AddComponent<RadioactiveObject>().radAtZero = 10f;
+        // A crystal (its effects, colour and light rolled when the world's generation finishes).
+        Building("crystal", 100f);
+        Add<Light2D>("crystal");
+        Add<CrystalBehaviour>("crystal");
+        // A ceiling turret that sees still bodies too: its upper gun turns, the barrel below it recoils.
+        var turret = new GameObject("ceilingturret");
+        var upper = new GameObject("UpperGun");
+        upper.transform.SetParent(turret.transform, false);
+        new GameObject("LowerGun").transform.SetParent(upper.transform, false);
+        Building(turret, "ceilingturret", 100f);
+        Add<AudioSource>("ceilingturret");
+        Add<CeilingTurret>("ceilingturret").alwaysSee = true;
+        // A laser drone hidden in the wall until a body comes near, its barrel in front; the frost line its shot leaves.
+        var drone = new GameObject("laserdrone");
+        new GameObject("Barrel").transform.SetParent(drone.transform, false);
+        Building(drone, "laserdrone", 100f);
+        Add<Rigidbody2D>("laserdrone");
+        Add<LaserDroneScript>("laserdrone").hidden = true;
+        var line = new GameObject("DroneCryoLine");
+        line.AddComponent<LineRenderer>().positionCount = 2;
+        Resources.Register("Special/DroneCryoLine", line);
         foreach (string id in new[] { "bandage", "painkillers", "water", "flashlight", "rope", "splint" })
         {
             var item = new GameObject(id);
@@ -21,9 +43,12 @@ public static class GamePrefabs
         }
     }
 
-    static GameObject Building(string id, float health)
+    static T Add<T>(string id) where T : Component => Resources.Load<GameObject>(id).AddComponent<T>();
+
+    static GameObject Building(string id, float health) => Building(new GameObject(id), id, health);
+
+    static GameObject Building(GameObject go, string id, float health)
     {
-        var go = new GameObject(id);
         BuildingEntity build = go.AddComponent<BuildingEntity>();
         build.id = id;
         build.health = health;
