@@ -21,13 +21,15 @@ namespace Host
     /// nearest backpack on the ground), --wear N (drags that backpack onto the player), --throw N (throws the held rock),
     /// --favourite N (marks the held rock favourite in the item customizer), --report-items N (one "items@frame: id place" line per item);
     /// --open-inventory N (opens the inventory), --chat N (clicks into the chat box), --report-icons N (prints the status
-    /// icons shown over each other player, one "icons: name kind..." line each).
+    /// icons shown over each other player, one "icons: name kind..." line each);
     /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
     /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
     /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows);
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
     /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K sleep S STR N [rides NAME]" line each).
+    /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
+    /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
     /// whose roll is healing), --unstable-crystal N (one whose roll is unstable), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player); --report-crystals N ("crystals: x y colour light
     /// effects" lines, * used or armed), --touch-crystal N (the body bumps into the crystals beside it), --report-muscle N ("muscle: name total" lines),
@@ -38,6 +40,8 @@ namespace Host
     /// its feet), --trader-swing N (the trader's blow), --report-trader N (its reputation, hostility, hug, value given and
     /// stock), --trap N (the host places a bear trap 8 units right of its body), --step-trap N (the player's foot steps
     /// into it), --report-trap N (whether the nearest bear trap is shut).
+    /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
+    /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT.
     /// </summary>
     public static class Program
     {
@@ -49,6 +53,7 @@ namespace Host
             int hostPort = 0, joinPort = 0, browseFrames = 0;
             string steam = null, steamHost = null, steamJoin = null, transferTo = null, transferAnswer = null;
             bool transferSave = false;
+            string quitOn = null, resumeOn = null;
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
@@ -82,6 +87,9 @@ namespace Host
                     case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
                     case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
+                    case "--loot": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Loot)); break;
+                    case "--craft": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Craft)); break;
+                    case "--place-block": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceBlock)); break;
                     case "--drop-item": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("rock", 0f))); break;
                     case "--drop-far": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("rock", 40f))); break;
                     case "--drop-bag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("backpack", 4f))); break;
@@ -123,6 +131,9 @@ namespace Host
                     case "--turret": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnTurret)); break;
                     case "--drone": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnDrone)); break;
                     case "--report-enemies": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportEnemies)); break;
+                    case "--rule": string rule = args[i + 1]; actions.Add((0, () => Game.SetRule(rule))); break;
+                    case "--quit-on": quitOn = args[i + 1]; break;
+                    case "--resume-on": resumeOn = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
@@ -161,10 +172,12 @@ namespace Host
                 {
                     foreach (var a in actions) if (a.frame == i) a.act();
                     Frames.Step();
-                    if (menu && !started && WorldGeneration.world != null) { started = true; Console.WriteLine("host: run started"); }
+                    if (menu && !started && WorldGeneration.world != null) { started = true; Game.SpawnLocalPlayer(); Console.WriteLine("host: run started"); }
                     if (skinLock && i == 1) Game.Click("Lock skins");
                     if (transferTo != null) Game.TransferHostTo(transferTo, transferSave);
                     if (transferAnswer != null) Game.AnswerHostTransfer(transferAnswer == "accept");
+                    if (quitOn != null && Game.ConsoleShows(quitOn)) break;
+                    if (resumeOn != null) Game.ResumeExpeditionAfter(resumeOn);
                     System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
                 }
                 Game.Leave();
