@@ -8,29 +8,37 @@ public static class GamePrefabs
     /// <summary>Makes the prefabs loadable under their ids (the game loads them from its Resources).</summary>
     public static void Register()
     {
-        GameObject trader = Building("trader", 300f);
-        trader.AddComponent<TraderScript>();
-        Building("beartrap", 100f).AddComponent<BearTrap>();
-        Building("fantrap", 100f).AddComponent<FanTrap>();
-        Building("radioactivebarrel", 100f).AddComponent<RadioactiveObject>().radAtZero = 10f;
+        Building("trader", 300f, go => go.AddComponent<TraderScript>());
+        Building("beartrap", 100f, go => go.AddComponent<BearTrap>());
+        Building("fantrap", 100f, go =>
+        {
+            go.AddComponent<FanTrap>();
+            foreach (string blade in new[] { "Fan1", "Fan2" })
+            {
+                var part = new GameObject(blade);
+                part.transform.SetParent(go.transform, false);
+                part.AddComponent<SpriteRenderer>();
+            }
+        });
+        Building("radioactivebarrel", 100f, go => go.AddComponent<RadioactiveObject>().radAtZero = 10f);
         // A crystal (its effects, colour and light rolled when the world's generation finishes).
-        Building("crystal", 100f);
-        Add<Light2D>("crystal");
-        Add<CrystalBehaviour>("crystal");
+        Building("crystal", 100f, go => { go.AddComponent<Light2D>(); go.AddComponent<CrystalBehaviour>(); });
         // A ceiling turret that sees still bodies too: its upper gun turns, the barrel below it recoils.
-        var turret = new GameObject("ceilingturret");
-        var upper = new GameObject("UpperGun");
-        upper.transform.SetParent(turret.transform, false);
-        new GameObject("LowerGun").transform.SetParent(upper.transform, false);
-        Building(turret, "ceilingturret", 100f);
-        Add<AudioSource>("ceilingturret");
-        Add<CeilingTurret>("ceilingturret").alwaysSee = true;
+        Building("ceilingturret", 100f, go =>
+        {
+            var upper = new GameObject("UpperGun");
+            upper.transform.SetParent(go.transform, false);
+            new GameObject("LowerGun").transform.SetParent(upper.transform, false);
+            go.AddComponent<AudioSource>();
+            go.AddComponent<CeilingTurret>().alwaysSee = true;
+        });
         // A laser drone hidden in the wall until a body comes near, its barrel in front; the frost line its shot leaves.
-        var drone = new GameObject("laserdrone");
-        new GameObject("Barrel").transform.SetParent(drone.transform, false);
-        Building(drone, "laserdrone", 100f);
-        Add<Rigidbody2D>("laserdrone");
-        Add<LaserDroneScript>("laserdrone").hidden = true;
+        Building("laserdrone", 100f, go =>
+        {
+            new GameObject("Barrel").transform.SetParent(go.transform, false);
+            go.AddComponent<Rigidbody2D>();
+            go.AddComponent<LaserDroneScript>().hidden = true;
+        });
         var line = new GameObject("DroneCryoLine");
         line.AddComponent<LineRenderer>().positionCount = 2;
         Resources.Register("Special/DroneCryoLine", line);
@@ -43,18 +51,15 @@ public static class GamePrefabs
         }
     }
 
-    static T Add<T>(string id) where T : Component => Resources.Load<GameObject>(id).AddComponent<T>();
-
-    static GameObject Building(string id, float health) => Building(new GameObject(id), id, health);
-
-    static GameObject Building(GameObject go, string id, float health)
+    static void Building(string id, float health, System.Action<GameObject> parts)
     {
+        var go = new GameObject(id);
         BuildingEntity build = go.AddComponent<BuildingEntity>();
         build.id = id;
         build.health = health;
         go.AddComponent<SpriteRenderer>();
         go.AddComponent<BoxCollider2D>();
+        parts(go);
         Resources.Register(id, go);
-        return go;
     }
 }
