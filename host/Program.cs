@@ -26,8 +26,9 @@ namespace Host
     /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
     /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows);
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
-    /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back), --report-health N (prints each player's body as this
-    /// side has it, one "health: name blood B bleed X pain P broken K sleep S STR N [rides NAME]" line each).
+    /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back),
+    /// --amputate N (the player saws off the nearest teammate's lower arm), --report-health N (prints each player's body as this
+    /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each);
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
@@ -38,8 +39,9 @@ namespace Host
     /// places a trader 8 units right of its body), --trade N (uses the nearest trader: its menu opens), --hug N,
     /// --threaten N, --rest N, --buy N (the cheapest offer), --sell N (a loose item in reach), --drop N (drops a rope at
     /// its feet), --trader-swing N (the trader's blow), --report-trader N (its reputation, hostility, hug, value given and
-    /// stock), --trap N (the host places a bear trap 8 units right of its body), --step-trap N (the player's foot steps
-    /// into it), --report-trap N (whether the nearest bear trap is shut); --hazards N (the host places a fan trap and a radioactive
+    /// stock), --trap N (the host places a bear trap 8 units right of its body and a coil past it), --step-trap N (the player's
+    /// foot steps into the trap), --touch-coil N (the hand brushes the coil), --report-trap N (whether the trap is shut and the
+    /// coil cools down); --hazards N (the host places a fan trap and a radioactive
     /// barrel 40 units right of its body), --break-fan N (smashes the fan's blades),
     /// --report-hazards N ("fan: desired D mult M blade1 B blade2 B" and "radiation: name dosed|none" lines).
     /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
@@ -110,6 +112,7 @@ namespace Host
                     case "--hurt": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Hurt)); break;
                     case "--train": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Train)); break;
                     case "--piggyback": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Piggyback)); break;
+                    case "--amputate": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Amputate)); break;
                     case "--trader": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceTrader)); break;
                     case "--trade": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Trade)); break;
                     case "--hug": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("hug"))); break;
@@ -122,6 +125,7 @@ namespace Host
                     case "--report-trader": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportTrader)); break;
                     case "--trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceTrap)); break;
                     case "--step-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.StepTrap)); break;
+                    case "--touch-coil": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.TouchCoil)); break;
                     case "--report-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportTrap)); break;
                     case "--hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceHazards)); break;
                     case "--break-fan": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BreakFan)); break;

@@ -283,33 +283,80 @@ namespace Together.Tests
         [Fact]
         public void AFallAndATrainingOfOnePlayerShowOnTheOtherSide()
         {
-            int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700", "--hurt", "100", "--report-health", "600");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "700",
-                "--hurt", "50", "--train", "60", "--report-health", "450");
-            Assert.True(client.WaitFor("health: Alice blood 100 bleed 2.0 pain 40 broken 1 sleep 0 STR 10", 30000), client.Output);
-            Assert.True(host.WaitFor("health: Bob blood 100 bleed 2.0 pain 40 broken 1 sleep 0 STR 11", 30000), host.Output);
+            (HostProcess host, HostProcess client) = Pair(new[] { "--hurt", "100", "--report-health", "600" }, "700", "--hurt", "50", "--train", "60", "--report-health", "450");
+            using var h = host; using var c = client;
+            Assert.True(client.WaitFor("health: Alice blood 100 bleed 2.0 pain 40 broken 1 off 0 sleep 0 STR 10", 30000), client.Output);
+            Assert.True(host.WaitFor("health: Bob blood 100 bleed 2.0 pain 40 broken 1 off 0 sleep 0 STR 11", 30000), host.Output);
         }
 
         /// <summary>Two host/ processes: the host's player rides the client's on his back; the client sees her ride along as he walks.</summary>
         [Fact]
         public void APlayerOnATeammatesBackGoesWhereHeWalksOnBothSides()
         {
-            int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700", "--piggyback", "250");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "600",
-                "--walk", "300", "--report-health", "450", "--report-players", "450");
+            (HostProcess host, HostProcess client) = Pair(new[] { "--piggyback", "250" }, "600", "--walk", "300", "--report-health", "450", "--report-players", "450");
+            using var h = host; using var c = client;
             Assert.True(host.WaitFor("health: rides Bob", 30000), host.Output);
             Assert.True(client.WaitFor("players: Bob", 30000), client.Output);
-            Assert.Contains("health: Alice blood 100 bleed 0.0 pain 0 broken 0 sleep 0 STR 10 rides Bob", client.Output);
+            Assert.Contains("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 0 sleep 0 STR 10 rides Bob", client.Output);
             string[] alice = Line(client.Output, "players: Alice "), bob = Line(client.Output, "players: Bob ");
             Assert.True(float.Parse(bob[2], System.Globalization.CultureInfo.InvariantCulture) > 1f, client.Output);
             Assert.Equal(bob[2], alice[2]);
             Assert.Equal("1.0", alice[3]);
         }
 
+        /// <summary>Two host/ processes: the client saws off the host's player's arm; the host cuts it off her body, and both sides keep it off.</summary>
+        [Fact]
+        public void AnArmTheClientSawsOffTheHostsPlayerIsOffOnBothSides()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--report-health", "600" }, "700", "--amputate", "200", "--report-health", "450");
+            using var h = host; using var c = client;
+            Assert.True(client.WaitFor("health: amputated Alice", 30000), client.Output);
+            Assert.True(host.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 1 ", 30000), host.Output);
+            Assert.True(client.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 1 ", 30000), client.Output);
+        }
+
+        /// <summary>Starts host/ as Alice's host (700 frames) and, once it hosts, as Bob's client for that many frames, each with a world and its actions.</summary>
+        static (HostProcess, HostProcess) Pair(string[] hostActions, string clientFrames, params string[] clientActions)
+        {
+            int port = HostProcess.FreePort();
+            var host = new HostProcess(new[] { "--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700" }.Concat(hostActions).ToArray());
+            if (!host.WaitFor("Hosting as Alice", 20000)) { host.Dispose(); Assert.Fail(host.Output); }
+            return (host, new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", clientFrames }.Concat(clientActions).ToArray()));
+        }
+
         static string[] Line(string output, string start) => output.Split('\n').First(l => l.StartsWith(start)).Split(' ');
+
+        [Fact]
+        public void ARiderSleepsWellOnTheCarriersBackUntilSheJumpsOffOrTheHostTakesHisHeart()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), bob = Player("Bob", 1, false), cat = Player("Cat", 2, false);
+                try
+                {
+                    MacroFleshRebuilderMp.ResetLayer();
+                    bob.body.transform.position = new Vector3(3f, 0f, 0f);
+                    me.StartPiggyback(bob);
+                    Frames.Step();
+                    Assert.Equal(Body.SleepQuality.High, me.body.curSleep);
+                    Assert.Equal(new Vector3(3f, NetBody.PiggybackHeight, 0f), me.body.transform.position);
+
+                    me.body.Jump();
+                    Assert.False(me.IsPiggybacking());
+                    Assert.Null(bob.carrying_person);
+                    Frames.Step();
+                    Assert.Equal(Body.SleepQuality.Medium, me.body.curSleep);
+
+                    // Once the host has taken Bob's heart out he drops his rider and may carry no one.
+                    cat.StartPiggyback(bob);
+                    MacroFleshRebuilderMp.HostAcceptHeartRemoved(bob.plr);
+                    Assert.False(cat.IsPiggybacking());
+                    Assert.True(EndingCarry.Blocked(cat, bob));
+                    Assert.False(EndingCarry.Blocked(cat, me));
+                }
+                finally { MacroFleshRebuilderMp.ResetLayer(); Forget(me, bob, cat); }
+            });
+        }
     }
 }
