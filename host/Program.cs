@@ -32,8 +32,8 @@ namespace Host
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
-    /// whose roll is healing), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player); --report-crystals N ("crystals: x y colour light
-    /// effects" lines), --touch-crystal N (the body bumps into the nearest crystal), --report-muscle N ("muscle: name total" lines),
+    /// whose roll is healing), --unstable-crystal N (one whose roll is unstable), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player); --report-crystals N ("crystals: x y colour light
+    /// effects" lines, * used or armed), --touch-crystal N (the body bumps into the crystals beside it), --report-muscle N ("muscle: name total" lines),
     /// --report-enemies N ("enemies: turret x y aim A" and "enemies: drone x y open O" lines).
     /// Traders and traps (frame N of the world; "trader: ..." and "trap: ..." lines): --trader N (the host
     /// places a trader 8 units right of its body), --trade N (uses the nearest trader: its menu opens), --hug N,
@@ -131,8 +131,9 @@ namespace Host
                     case "--break-fan": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BreakFan)); break;
                     case "--report-hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHazards)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
-                    case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(false))); break;
-                    case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(true))); break;
+                    case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(null))); break;
+                    case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(new CrystalHealing()))); break;
+                    case "--unstable-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(new CrystalUnstable()))); break;
                     case "--report-crystals": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportCrystals)); break;
                     case "--touch-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.TouchCrystal)); break;
                     case "--report-muscle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMuscle)); break;

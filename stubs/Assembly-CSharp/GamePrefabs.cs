@@ -1,6 +1,7 @@
 // Stand-in for the game's prefabs in its Resources (what the game's build holds): the world's buildings that
-// host/ places through Utils.Create (a trader, traps) and the items a trader stocks.
+// host/ places through Utils.Create (a trader, traps, crystals, a turret, a drone) and the items a trader stocks.
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 
 public static class GamePrefabs
 {
@@ -21,6 +22,27 @@ public static class GamePrefabs
             }
         });
         Building("radioactivebarrel", 100f, go => go.AddComponent<RadioactiveObject>().radAtZero = 10f);
+        // A crystal (its effects, colour and light rolled when the world's generation finishes).
+        Building("crystal", 100f, go => { go.AddComponent<Light2D>(); go.AddComponent<CrystalBehaviour>(); });
+        // A ceiling turret that sees still bodies too: its upper gun turns, the barrel below it recoils.
+        Building("ceilingturret", 100f, go =>
+        {
+            var upper = new GameObject("UpperGun");
+            upper.transform.SetParent(go.transform, false);
+            new GameObject("LowerGun").transform.SetParent(upper.transform, false);
+            go.AddComponent<AudioSource>();
+            go.AddComponent<CeilingTurret>().alwaysSee = true;
+        });
+        // A laser drone hidden in the wall until a body comes near, its barrel in front; the frost line its shot leaves.
+        Building("laserdrone", 100f, go =>
+        {
+            new GameObject("Barrel").transform.SetParent(go.transform, false);
+            go.AddComponent<Rigidbody2D>();
+            go.AddComponent<LaserDroneScript>().hidden = true;
+        });
+        var line = new GameObject("DroneCryoLine");
+        line.AddComponent<LineRenderer>().positionCount = 2;
+        Resources.Register("Special/DroneCryoLine", line);
         foreach (string id in new[] { "bandage", "painkillers", "water", "flashlight", "rope", "splint" })
         {
             var item = new GameObject(id);
