@@ -45,7 +45,8 @@ namespace Host
     /// barrel 40 units right of its body), --break-fan N (smashes the fan's blades),
     /// --report-hazards N ("fan: desired D mult M blade1 B blade2 B" and "radiation: name dosed|none" lines).
     /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
-    /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT.
+    /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
+    /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
     /// </summary>
     public static class Program
     {
@@ -58,6 +59,7 @@ namespace Host
             string steam = null, steamHost = null, steamJoin = null, transferTo = null, transferAnswer = null;
             bool transferSave = false;
             string quitOn = null, resumeOn = null;
+            int players = 0;
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
@@ -143,6 +145,7 @@ namespace Host
                     case "--rule": string rule = args[i + 1]; actions.Add((0, () => Game.SetRule(rule))); break;
                     case "--quit-on": quitOn = args[i + 1]; break;
                     case "--resume-on": resumeOn = args[i + 1]; break;
+                    case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
@@ -177,8 +180,10 @@ namespace Host
             else
             {
                 bool started = false;
-                for (int i = 0; i < frames; i++)
+                for (int i = 0, waited = 0; i < frames; i++)
                 {
+                    if (players > 0 && Together.ScavPlayer.ClientIdToPlayerDict.Count < players && waited++ < 3000) i = -1;
+                    else players = 0;
                     foreach (var a in actions) if (a.frame == i) a.act();
                     Frames.Step();
                     if (menu && !started && WorldGeneration.world != null) { started = true; Game.SpawnLocalPlayer(); Console.WriteLine("host: run started"); }

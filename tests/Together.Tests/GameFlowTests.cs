@@ -56,7 +56,7 @@ namespace Together.Tests
         public void RunStartsOnBothOnceEveryPlayerIsReady()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "450", "--charselect", "60");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "450", "--charselect", "60", "--players", "2");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "450", "--charselect", "200");
             Assert.True(host.WaitFor("Ready up to start", 20000), host.Output);
@@ -70,7 +70,7 @@ namespace Together.Tests
         public void RunWaitsForAPlayerWhoIsNotReadyAndAClientCannotStartIt()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "300", "--charselect", "120");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "300", "--charselect", "120", "--players", "2");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "300", "--charselect", "40", "--continue", "60");
             Assert.True(client.WaitForExit(30000), client.Output);
