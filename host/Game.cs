@@ -631,12 +631,33 @@ namespace Host
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "drone: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
         }
 
+        /// <summary>The world generator sets a piston into the floor 3 units right of the player.</summary>
+        public static void SpawnPiston()
+        {
+            Vector2 pos = (Vector2)PlayerCamera.main.body.transform.position + new Vector2(3f, -1f);
+            Utils.Create("piston", pos, 0f);
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "piston: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
+        }
+
         /// <summary>
         /// Prints each ceiling turret and laser drone: where it is, where a turret's gun points, whether a drone is open, one
-        /// "enemies: turret x y aim A" or "enemies: drone x y open O" line each.
+        /// "enemies: turret x y aim A" or "enemies: drone x y open O" line each; from then on each piston's
+        /// "enemies: piston x y up U" line whenever it pushes up or retracts.
         /// </summary>
         public static void ReportEnemies()
         {
+            var pistons = new System.Collections.Generic.Dictionary<PistonScript, bool?>();
+            EachFrame(() =>
+            {
+                foreach (PistonScript p in UnityEngine.Object.FindObjectsOfType<PistonScript>())
+                {
+                    bool up = HarmonyLib.Traverse.Create(p).Field("up").GetValue<bool>();
+                    if (pistons.TryGetValue(p, out bool? was) && was == up) continue;
+                    pistons[p] = up;
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "enemies: piston {0:0.0} {1:0.0} up {2}", p.transform.position.x, p.transform.position.y, up ? 1 : 0));
+                }
+                return false;
+            });
             foreach (LaserDroneScript d in UnityEngine.Object.FindObjectsOfType<LaserDroneScript>())
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "enemies: drone {0:0.0} {1:0.0} open {2}", d.transform.position.x, d.transform.position.y, d.open ? 1 : 0));
             foreach (CeilingTurret t in UnityEngine.Object.FindObjectsOfType<CeilingTurret>())

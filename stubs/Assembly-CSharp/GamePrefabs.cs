@@ -1,5 +1,5 @@
 // Stand-in for the game's prefabs in its Resources (what the game's build holds): the world's buildings that
-// host/ places through Utils.Create (a trader, traps, crystals, a turret, a drone) and the items a trader stocks.
+// host/ places through Utils.Create (a trader, traps, crystals, a turret, a drone, a piston) and the items a trader stocks.
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -39,6 +39,19 @@ public static class GamePrefabs
             new GameObject("Barrel").transform.SetParent(go.transform, false);
             go.AddComponent<Rigidbody2D>();
             go.AddComponent<LaserDroneScript>().hidden = true;
+        });
+        // A piston in the floor: its valve (first child) pushes up, the area over it (second child) sees a body standing there.
+        Building("piston", 100f, go =>
+        {
+            var valve = new GameObject("Valve");
+            valve.transform.SetParent(go.transform, false);
+            valve.AddComponent<Rigidbody2D>().isKinematic = true;
+            valve.AddComponent<BoxCollider2D>();
+            var over = new GameObject("Overlap");
+            over.transform.SetParent(go.transform, false);
+            over.transform.localPosition = Vector2.up;
+            over.AddComponent<BoxCollider2D>().isTrigger = true;
+            go.AddComponent<PistonScript>();
         });
         var line = new GameObject("DroneCryoLine");
         line.AddComponent<LineRenderer>().positionCount = 2;

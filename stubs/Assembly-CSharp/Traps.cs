@@ -135,7 +135,34 @@ public class PistonScript : MonoBehaviour
     private bool up;
     private Rigidbody2D piston;
     private Collider2D overlap;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+    private float timer;
+
+    /// <summary>The prefab's parts: the valve that pushes up (first child) and the area over it (second child).</summary>
+    private void Awake()
+    {
+        if (transform.childCount > 0) piston = transform.GetChild(0).GetComponent<Rigidbody2D>();
+        if (transform.childCount > 1) overlap = transform.GetChild(1).GetComponent<Collider2D>();
+    }
+
+    /// <summary>
+    /// Pushes its valve up when a body is over it or every 3 seconds, and retracts it after 1.5 seconds up; the valve
+    /// goes 4 units out along the piston's up (nothing moves by itself here, so it is put there).
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update()
+    {
+        timer += Time.deltaTime;
+        bool over = false;
+        if (!up && overlap != null)
+        {
+            var hits = new Collider2D[1];
+            ContactFilter2D filter = default;
+            filter.SetLayerMask(LayerMask.GetMask("Body"));
+            over = overlap.OverlapCollider(filter, hits) > 0;
+        }
+        if (up ? timer >= 1.5f : over || timer >= 3f) { up = !up; timer = 0f; }
+        if (piston != null)
+            piston.transform.localPosition = Vector2.MoveTowards(piston.transform.localPosition, Vector2.up * (up ? 4f : 0f), (up ? 60f : 18f) * Time.deltaTime);
+    }
 }
 
 public class BloodSuckerScript : MonoBehaviour

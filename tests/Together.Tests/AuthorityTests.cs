@@ -412,6 +412,26 @@ namespace Together.Tests
             Assert.Contains("enemies: drone 6.0 1.0 open 1", client.Output);
         }
 
+        /// <summary>
+        /// Two host/ processes: a piston is set into the host's floor once Bob is in; the host pushes it up and retracts it,
+        /// the client's copy goes up and down with it.
+        /// </summary>
+        [Fact]
+        public void TheHostMovesAPistonAndTheClientFollowsIt()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "3000", "--players", "2",
+                "--piston", "10", "--report-enemies", "10");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "3000",
+                "--report-enemies", "1");
+            string down = "enemies: piston 3.0 -1.0 up 0", up = "enemies: piston 3.0 -1.0 up 1";
+            for (var clock = System.Diagnostics.Stopwatch.StartNew(); Lines(client, "enemies: piston ").Length < 3 && clock.ElapsedMilliseconds < 90000;)
+                System.Threading.Thread.Sleep(100);
+            Assert.Equal(new[] { down, up, down }, Lines(client, "enemies: piston ").Take(3));
+            Assert.Equal(new[] { down, up, down }, Lines(host, "enemies: piston ").Take(3));
+        }
+
         /// <summary>In a world this process hosts, with Bob joined: the action gets the host's and Bob's bodies, and what it made to clean up.</summary>
         static void WithBob(Action<NetBody, NetBody, System.Collections.Generic.List<GameObject>> action)
         {
