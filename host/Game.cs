@@ -531,6 +531,37 @@ namespace Host
             Console.WriteLine("health: amputated " + other.plr.playerName);
         }
 
+        /// <summary>
+        /// The player opens the interaction menu on the nearest teammate (as a right-click in the teammate list does), presses
+        /// Head pat and rubs the head, the button held and the mouse moving each frame, until the pat closes: "pat: done after N frames".
+        /// </summary>
+        public static void HeadPat()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Together.UIInGame.StartPlayerInteractionMenu(Teammate(me));
+            GUI.Press(Together.Lang.Get("interact_headpat"));
+            RunRealTime(1);
+            Input.Press(KeyCode.Mouse0);
+            int frames = 0;
+            for (; Together.HeadpatSession.Open && frames < 600; frames++)
+            {
+                Input.mousePosition = new Vector3(Screen.width * 0.5f + (frames % 2 == 0 ? -30f : 30f), Screen.height * 0.45f, 0f);
+                RunRealTime(1);
+            }
+            Input.Release(KeyCode.Mouse0);
+            Console.WriteLine("pat: done after " + frames + " frames");
+        }
+
+        /// <summary>The game weighs on the player's mind: trauma 10.</summary>
+        public static void Traumatise() => PlayerCamera.main.body.traumaAmount = 10f;
+
+        /// <summary>Prints each player's mood and trauma as this side has them, one "mood: name happiness H trauma T" line each.</summary>
+        public static void ReportMood()
+        {
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+                if (p.body != null) Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "mood: {0} happiness {1:0.0} trauma {2:0.0}", p.playerName, p.body.happiness, p.body.traumaAmount));
+        }
+
         static Together.NetBody Teammate(Together.NetBody me)
         {
             Together.NetBody near = null;

@@ -29,6 +29,8 @@ namespace Host
     /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back),
     /// --amputate N (the player saws off the nearest teammate's lower arm), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each);
+    /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
+    /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
@@ -132,6 +134,9 @@ namespace Host
                     case "--hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceHazards)); break;
                     case "--break-fan": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BreakFan)); break;
                     case "--report-hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHazards)); break;
+                    case "--head-pat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.HeadPat)); break;
+                    case "--trauma": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Traumatise)); break;
+                    case "--report-mood": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMood)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(null))); break;
                     case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(new CrystalHealing()))); break;
