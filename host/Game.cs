@@ -670,16 +670,36 @@ namespace Host
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "piston: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
         }
 
+        /// <summary>The lab's escape is on (as after the scientist is shot) and a guard spawner 12 units right of the player sends one guard.</summary>
+        public static void SpawnGuard()
+        {
+            if (EndLabScript.instance == null) new GameObject("EndLab").AddComponent<EndLabScript>();
+            EndLabScript.instance.doingEscape = true;
+            GuardSpawner spawner = new GameObject("GuardSpawner").AddComponent<GuardSpawner>();
+            spawner.transform.position = PlayerCamera.main.body.transform.position + new Vector3(12f, 0f, 0f);
+            spawner.guardsToSpawn = 1;
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "guard: spawner {0:0.0} {1:0.0}", spawner.transform.position.x, spawner.transform.position.y));
+        }
+
         /// <summary>
         /// Prints each ceiling turret and laser drone: where it is, where a turret's gun points, whether a drone is open, one
         /// "enemies: turret x y aim A" or "enemies: drone x y open O" line each; from then on each piston's
-        /// "enemies: piston x y up U" line whenever it pushes up or retracts.
+        /// "enemies: piston x y up U" line whenever it pushes up or retracts, and each guard's "enemies: guard x y" whenever it
+        /// comes to rest (the same place 10 frames on end).
         /// </summary>
         public static void ReportEnemies()
         {
             var pistons = new System.Collections.Generic.Dictionary<PistonScript, bool?>();
+            var guards = new System.Collections.Generic.Dictionary<GuardScript, (string at, int still)>();
             EachFrame(() =>
             {
+                foreach (GuardScript g in UnityEngine.Object.FindObjectsOfType<GuardScript>())
+                {
+                    string at = string.Format(CultureInfo.InvariantCulture, "{0:0.0} {1:0.0}", g.transform.position.x, g.transform.position.y);
+                    int still = guards.TryGetValue(g, out var was) && was.at == at ? was.still + 1 : 0;
+                    guards[g] = (at, still);
+                    if (still == 10) Console.WriteLine("enemies: guard " + at);
+                }
                 foreach (PistonScript p in UnityEngine.Object.FindObjectsOfType<PistonScript>())
                 {
                     bool up = HarmonyLib.Traverse.Create(p).Field("up").GetValue<bool>();

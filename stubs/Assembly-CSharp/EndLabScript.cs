@@ -66,7 +66,7 @@ public class GuardSpawner : MonoBehaviour
     public float openProgress;
     public float minTimeBetweenSpawn = 5f, minDistanceToSpawn = 5f, maxDistanceToSpawn = 40f;
     public int guardsToSpawn = 3;
-    public GameObject CreateGuard() { guardsToSpawn--; openProgress = 0f; GameObject guard = new GameObject("Guard"); guard.transform.position = transform.position; guard.AddComponent<GuardScript>(); return guard; }
+    public GameObject CreateGuard() { guardsToSpawn--; openProgress = 0f; return Utils.Create("guard", transform.position, 0f); }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Start() { }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

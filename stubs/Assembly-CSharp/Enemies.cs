@@ -14,7 +14,16 @@ public class GuardScript : MonoBehaviour
     public Transform arms, head, barrel;
     public LineRenderer laserLine;
     public bool doingMelee;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+
+    /// <summary>Walks along the ground toward its body at 4 units a second, facing it, and stops 2 units short.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update()
+    {
+        Body target = body;
+        if (target == null) return;
+        float dx = target.transform.position.x - transform.position.x;
+        transform.localScale = new Vector3(dx < 0f ? -1f : 1f, 1f, 1f);
+        if (Mathf.Abs(dx) > 2f) transform.position += Vector3.right * Mathf.Sign(dx) * Mathf.Min(4f * Time.deltaTime, Mathf.Abs(dx) - 2f);
+    }
 }
 
 public class CeilingTurret : MonoBehaviour

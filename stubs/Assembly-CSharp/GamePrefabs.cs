@@ -1,5 +1,5 @@
 // Stand-in for the game's prefabs in its Resources (what the game's build holds): the world's buildings that
-// host/ places through Utils.Create (a trader, traps, crystals, a turret, a drone, a piston) and the items a trader stocks.
+// host/ places through Utils.Create (a trader, traps, crystals, a turret, a drone, a piston, a guard) and the items a trader stocks.
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -53,6 +53,8 @@ public static class GamePrefabs
             over.AddComponent<BoxCollider2D>().isTrigger = true;
             go.AddComponent<PistonScript>();
         });
+        // A guard of the lab's escape, as its spawner sends it out.
+        Building("guard", 100f, go => go.AddComponent<GuardScript>());
         var line = new GameObject("DroneCryoLine");
         line.AddComponent<LineRenderer>().positionCount = 2;
         Resources.Register("Special/DroneCryoLine", line);

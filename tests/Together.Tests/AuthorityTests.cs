@@ -413,23 +413,29 @@ namespace Together.Tests
         }
 
         /// <summary>
-        /// Two host/ processes: a piston is set into the host's floor once Bob is in; the host pushes it up and retracts it,
-        /// the client's copy goes up and down with it.
+        /// Two host/ processes: once Bob is in, a piston is set into the host's floor and the lab's escape sends a guard; the host
+        /// pushes the piston up and retracts it and walks the guard to a player, the client's copies go up and down and walk with them.
         /// </summary>
         [Fact]
-        public void TheHostMovesAPistonAndTheClientFollowsIt()
+        public void TheHostMovesAPistonAndAGuardAndTheClientFollowsThem()
         {
             int port = HostProcess.FreePort();
             using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "3000", "--players", "2",
-                "--piston", "10", "--report-enemies", "10");
+                "--piston", "10", "--guard", "10", "--report-enemies", "10");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "3000",
                 "--report-enemies", "1");
+            bool Until(Func<bool> done) { for (var clock = System.Diagnostics.Stopwatch.StartNew(); !done() && clock.ElapsedMilliseconds < 90000;) System.Threading.Thread.Sleep(100); return done(); }
+
             string down = "enemies: piston 3.0 -1.0 up 0", up = "enemies: piston 3.0 -1.0 up 1";
-            for (var clock = System.Diagnostics.Stopwatch.StartNew(); Lines(client, "enemies: piston ").Length < 3 && clock.ElapsedMilliseconds < 90000;)
-                System.Threading.Thread.Sleep(100);
+            Until(() => Lines(client, "enemies: piston ").Length >= 3);
             Assert.Equal(new[] { down, up, down }, Lines(client, "enemies: piston ").Take(3));
             Assert.Equal(new[] { down, up, down }, Lines(host, "enemies: piston ").Take(3));
+
+            Assert.True(host.WaitFor("enemies: guard ", 60000), host.Output);
+            string guard = Lines(host, "enemies: guard ").Last();
+            Assert.NotEqual("enemies: guard 12.0 0.0", guard);
+            Assert.True(Until(() => Lines(client, "enemies: guard ").LastOrDefault() == guard), guard + " / " + client.Output);
         }
 
         /// <summary>In a world this process hosts, with Bob joined: the action gets the host's and Bob's bodies, and what it made to clean up.</summary>
