@@ -60,6 +60,10 @@ namespace Host
             if (cameraObject.GetComponent<Camera>() == null) cameraObject.AddComponent<Camera>();
             PlayerCamera camera = cameraObject.AddComponent<PlayerCamera>();
             camera.body = body;
+            // The game's song menu of the MP3 player, hidden until one is used.
+            var mp3 = new GameObject("MP3Menu");
+            mp3.AddComponent<MP3Menu>().dropdown = mp3.AddComponent<TMPro.TMP_Dropdown>();
+            mp3.SetActive(false);
             Frames.Step();
             return body;
         }
@@ -560,6 +564,28 @@ namespace Host
         {
             foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
                 if (p.body != null) Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "mood: {0} happiness {1:0.0} trauma {2:0.0}", p.playerName, p.body.happiness, p.body.traumaAmount));
+        }
+
+        /// <summary>Puts a song of that name (a second of silence) in the player's music folder.</summary>
+        public static void AddSong(string name)
+        {
+            string folder = Path.Combine(Application.persistentDataPath, "Music");
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, name + ".wav"), new byte[44100 * 4]);
+        }
+
+        /// <summary>
+        /// The player uses the nearest loose MP3 player: its song menu opens; a moment later they choose the first song and
+        /// press Play: "mp3: chose SONG".
+        /// </summary>
+        public static void PlaySong()
+        {
+            MP3Menu menu = UnityEngine.Object.FindObjectOfType<MP3Menu>(true);
+            menu.Open(Loose("mp3player"));
+            RunRealTime(25);
+            menu.dropdown.value = 0;
+            menu.Play();
+            Console.WriteLine("mp3: chose " + menu.dropdown.options[0].text);
         }
 
         static Together.NetBody Teammate(Together.NetBody me)

@@ -31,6 +31,8 @@ namespace Host
     /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each);
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
+    /// MP3 player: --song NAME (a song of that name is in the player's music folder), --drop-mp3 N (drops an MP3 player where the
+    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the first song and presses Play: "mp3: chose SONG");
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
@@ -62,6 +64,7 @@ namespace Host
             bool transferSave = false;
             string quitOn = null, resumeOn = null;
             int players = 0;
+            var songs = new System.Collections.Generic.List<string>();
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
@@ -137,6 +140,9 @@ namespace Host
                     case "--head-pat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.HeadPat)); break;
                     case "--trauma": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Traumatise)); break;
                     case "--report-mood": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMood)); break;
+                    case "--song": songs.Add(args[i + 1]); break;
+                    case "--drop-mp3": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("mp3player", 0f))); break;
+                    case "--play-song": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaySong)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(null))); break;
                     case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(new CrystalHealing()))); break;
@@ -157,6 +163,7 @@ namespace Host
             if (joinPort != 0 && address == null) { Console.Error.WriteLine("--join needs --address"); return 2; }
             if (steam != null) Steamworks.SteamLoopback.Configure(steam, name);
             Game.Boot(data);
+            foreach (string song in songs) Game.AddSong(song);
             if (browseFrames > 0)
             {
                 foreach (string line in Game.SteamBrowse(browseFrames)) Console.WriteLine("browser: " + line);

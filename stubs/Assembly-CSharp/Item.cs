@@ -88,9 +88,10 @@ public class Item : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void SetupItems()
     {
-        // A few of the game's item kinds (prefabs under their ids): a rock, and a backpack (a bag worn on the back).
+        // A few of the game's item kinds (prefabs under their ids): a rock, a backpack (a bag worn on the back), an MP3 player.
         Kind(new ItemInfo { id = "rock", fullName = "Rock" }, false);
         Kind(new ItemInfo { id = "backpack", fullName = "Backpack", wearable = true, wearSlotId = 3, desiredWearLimb = "UpTorso" }, true);
+        Kind(new ItemInfo { id = "mp3player", fullName = "MP3 player" }, false);
         // The first recipe: a scrap knife of scrap metal and a stick.
         foreach (var (kind, name) in new[] { ("scrapmetal", "Scrap metal"), ("stick", "Stick"), ("scrapknife", "Scrap knife") })
             Kind(new ItemInfo { id = kind, fullName = name }, false);

@@ -21,12 +21,27 @@ public class MP3Menu : MonoBehaviour
         UpdateList();
     }
 
-    /// <summary>Builds the song list from the player's music folder.</summary>
+    /// <summary>
+    /// Builds the song list from the player's music folder (Music in the save folder): a clip per file in name order, named
+    /// after it (its bytes taken as 16-bit stereo samples), shown in the dropdown.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateList()
     {
         clips = new List<AudioClip>();
         dropdownList = new List<TMP_Dropdown.OptionData>();
+        string folder = System.IO.Path.Combine(Application.persistentDataPath, "Music");
+        string[] files = System.IO.Directory.Exists(folder) ? System.IO.Directory.GetFiles(folder) : new string[0];
+        System.Array.Sort(files, System.StringComparer.Ordinal);
+        foreach (string file in files)
+        {
+            string name = System.IO.Path.GetFileNameWithoutExtension(file);
+            clips.Add(AudioClip.Create(name, (int)(new System.IO.FileInfo(file).Length / 4), 2, 44100, false));
+            dropdownList.Add(new TMP_Dropdown.OptionData(name));
+        }
+        if (dropdown == null) return;
+        dropdown.ClearOptions();
+        dropdown.AddOptions(dropdownList);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -299,6 +299,16 @@ namespace Together.Tests
             Assert.True(host.WaitFor("mood: Alice happiness 10.0 trauma 7.5", 30000), host.Output);
         }
 
+        /// <summary>Two host/ processes, both with the song "tune": the client chooses it on the host's MP3 player, and with the rule on the host plays it from that item.</summary>
+        [Fact]
+        public void ASongTheClientChoosesOnAnMp3PlayerPlaysThroughTheHost()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--rule", "EnableMP3Sync", "--song", "tune", "--drop-mp3", "10" }, "400", "--players", "2", "--song", "tune", "--play-song", "150");
+            using var h = host; using var c = client;
+            Assert.True(client.WaitFor("mp3: chose tune", 30000), client.Output);
+            Assert.True(host.WaitFor("MP3: playing tune on SyncInfo(item", 30000), host.Output);
+        }
+
         /// <summary>Two host/ processes: the host's player rides the client's on his back; the client sees her ride along as he walks.</summary>
         [Fact]
         public void APlayerOnATeammatesBackGoesWhereHeWalksOnBothSides()
