@@ -471,6 +471,14 @@ namespace Host
             panel.transform.Find("Continue").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             return true;
         });
+
+        /// <summary>The player's body dies.</summary>
+        public static void Die()
+        {
+            PlayerCamera.main.body.alive = false;
+            Console.WriteLine("layer: died");
+        }
+
         /// <summary>The player opens the inventory (the game's radial menu).</summary>
         public static void OpenInventory() => PlayerCamera.main.radialOpen = true;
 

@@ -351,5 +351,22 @@ namespace Together.Tests
             Assert.True(host.WaitFor("layer: depth 1", 10000), host.Output);
             Assert.True(client.WaitFor("layer: depth 1", 10000), client.Output);
         }
+
+        /// <summary>
+        /// Two host/ processes: Bob gets down to the exit, then Alice (the host) dies; Bob's panel opens, he presses
+        /// Continue for the group and both build the next layer.
+        /// </summary>
+        [Fact]
+        public void WithTheHostDeadTheClientAtTheExitContinuesForBoth()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--players", "2", "--frames", "1500", "--report-layer", "5", "--die", "500");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--players", "2", "--frames", "1400", "--report-layer", "5", "--exit-layer", "60", "--layer-continue", "60");
+            Assert.True(host.WaitFor("layer: died", 60000), host.Output);
+            Assert.True(client.WaitFor("layer: pressed Continue", 30000), client.Output);
+            Assert.True(host.WaitFor("layer: depth 1", 30000), host.Output);
+            Assert.True(client.WaitFor("layer: depth 1", 30000), client.Output);
+        }
     }
 }
