@@ -539,6 +539,37 @@ namespace Host
             Console.WriteLine("health: amputated " + other.plr.playerName);
         }
 
+        /// <summary>
+        /// The player opens the interaction menu on the nearest teammate (as a right-click in the teammate list does), presses
+        /// Head pat and rubs the head, the button held and the mouse moving each frame, until the pat closes: "pat: done after N frames".
+        /// </summary>
+        public static void HeadPat()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Together.UIInGame.StartPlayerInteractionMenu(Teammate(me));
+            GUI.Press(Together.Lang.Get("interact_headpat"));
+            RunRealTime(1);
+            Input.Press(KeyCode.Mouse0);
+            int frames = 0;
+            for (; Together.HeadpatSession.Open && frames < 600; frames++)
+            {
+                Input.mousePosition = new Vector3(Screen.width * 0.5f + (frames % 2 == 0 ? -30f : 30f), Screen.height * 0.45f, 0f);
+                RunRealTime(1);
+            }
+            Input.Release(KeyCode.Mouse0);
+            Console.WriteLine("pat: done after " + frames + " frames");
+        }
+
+        /// <summary>The game weighs on the player's mind: trauma 10.</summary>
+        public static void Traumatise() => PlayerCamera.main.body.traumaAmount = 10f;
+
+        /// <summary>Prints each player's mood and trauma as this side has them, one "mood: name happiness H trauma T" line each.</summary>
+        public static void ReportMood()
+        {
+            foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
+                if (p.body != null) Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "mood: {0} happiness {1:0.0} trauma {2:0.0}", p.playerName, p.body.happiness, p.body.traumaAmount));
+        }
+
         static Together.NetBody Teammate(Together.NetBody me)
         {
             Together.NetBody near = null;
@@ -639,12 +670,33 @@ namespace Host
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "drone: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
         }
 
+        /// <summary>The world generator sets a piston into the floor 3 units right of the player.</summary>
+        public static void SpawnPiston()
+        {
+            Vector2 pos = (Vector2)PlayerCamera.main.body.transform.position + new Vector2(3f, -1f);
+            Utils.Create("piston", pos, 0f);
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "piston: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
+        }
+
         /// <summary>
         /// Prints each ceiling turret and laser drone: where it is, where a turret's gun points, whether a drone is open, one
-        /// "enemies: turret x y aim A" or "enemies: drone x y open O" line each.
+        /// "enemies: turret x y aim A" or "enemies: drone x y open O" line each; from then on each piston's
+        /// "enemies: piston x y up U" line whenever it pushes up or retracts.
         /// </summary>
         public static void ReportEnemies()
         {
+            var pistons = new System.Collections.Generic.Dictionary<PistonScript, bool?>();
+            EachFrame(() =>
+            {
+                foreach (PistonScript p in UnityEngine.Object.FindObjectsOfType<PistonScript>())
+                {
+                    bool up = HarmonyLib.Traverse.Create(p).Field("up").GetValue<bool>();
+                    if (pistons.TryGetValue(p, out bool? was) && was == up) continue;
+                    pistons[p] = up;
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "enemies: piston {0:0.0} {1:0.0} up {2}", p.transform.position.x, p.transform.position.y, up ? 1 : 0));
+                }
+                return false;
+            });
             foreach (LaserDroneScript d in UnityEngine.Object.FindObjectsOfType<LaserDroneScript>())
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "enemies: drone {0:0.0} {1:0.0} open {2}", d.transform.position.x, d.transform.position.y, d.open ? 1 : 0));
             foreach (CeilingTurret t in UnityEngine.Object.FindObjectsOfType<CeilingTurret>())

@@ -30,12 +30,15 @@ namespace Host
     /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back),
     /// --amputate N (the player saws off the nearest teammate's lower arm), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each);
+    /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
+    /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
-    /// whose roll is healing), --unstable-crystal N (one whose roll is unstable), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player); --report-crystals N ("crystals: x y colour light
+    /// whose roll is healing), --unstable-crystal N (one whose roll is unstable), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player), --piston N (a piston in the floor beside the player); --report-crystals N ("crystals: x y colour light
     /// effects" lines, * used or armed), --touch-crystal N (the body bumps into the crystals beside it), --report-muscle N ("muscle: name total" lines),
-    /// --report-enemies N ("enemies: turret x y aim A" and "enemies: drone x y open O" lines).
+    /// --report-enemies N ("enemies: turret x y aim A" and "enemies: drone x y open O" lines; from then on "enemies: piston x y up U"
+    /// whenever a piston pushes up or retracts).
     /// Traders and traps (frame N of the world; "trader: ..." and "trap: ..." lines): --trader N (the host
     /// places a trader 8 units right of its body), --trade N (uses the nearest trader: its menu opens), --hug N,
     /// --threaten N, --rest N, --buy N (the cheapest offer), --sell N (a loose item in reach), --drop N (drops a rope at
@@ -134,6 +137,9 @@ namespace Host
                     case "--hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceHazards)); break;
                     case "--break-fan": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BreakFan)); break;
                     case "--report-hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHazards)); break;
+                    case "--head-pat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.HeadPat)); break;
+                    case "--trauma": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Traumatise)); break;
+                    case "--report-mood": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMood)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(null))); break;
                     case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(new CrystalHealing()))); break;
@@ -143,6 +149,7 @@ namespace Host
                     case "--report-muscle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMuscle)); break;
                     case "--turret": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnTurret)); break;
                     case "--drone": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnDrone)); break;
+                    case "--piston": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnPiston)); break;
                     case "--report-enemies": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportEnemies)); break;
                     case "--rule": string rule = args[i + 1]; actions.Add((0, () => Game.SetRule(rule))); break;
                     case "--quit-on": quitOn = args[i + 1]; break;
