@@ -24,7 +24,8 @@ namespace Host
     /// icons shown over each other player, one "icons: name kind..." line each);
     /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
     /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
-    /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows);
+    /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows), --die N (the player's body dies:
+    /// "layer: died");
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
     /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back),
     /// --amputate N (the player saws off the nearest teammate's lower arm), --report-health N (prints each player's body as this
@@ -36,9 +37,10 @@ namespace Host
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
-    /// whose roll is healing), --unstable-crystal N (one whose roll is unstable), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player); --report-crystals N ("crystals: x y colour light
+    /// whose roll is healing), --unstable-crystal N (one whose roll is unstable), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player), --piston N (a piston in the floor beside the player); --report-crystals N ("crystals: x y colour light
     /// effects" lines, * used or armed), --touch-crystal N (the body bumps into the crystals beside it), --report-muscle N ("muscle: name total" lines),
-    /// --report-enemies N ("enemies: turret x y aim A" and "enemies: drone x y open O" lines).
+    /// --report-enemies N ("enemies: turret x y aim A" and "enemies: drone x y open O" lines; from then on "enemies: piston x y up U"
+    /// whenever a piston pushes up or retracts).
     /// Traders and traps (frame N of the world; "trader: ..." and "trap: ..." lines): --trader N (the host
     /// places a trader 8 units right of its body), --trade N (uses the nearest trader: its menu opens), --hug N,
     /// --threaten N, --rest N, --buy N (the cheapest offer), --sell N (a loose item in reach), --drop N (drops a rope at
@@ -113,6 +115,7 @@ namespace Host
                     case "--exit-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ExitLayer)); break;
                     case "--report-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportLayer)); break;
                     case "--layer-continue": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ContinueLayer)); break;
+                    case "--die": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Die)); break;
                     case "--open-inventory": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.OpenInventory)); break;
                     case "--chat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FocusChat)); break;
                     case "--report-icons": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportIcons)); break;
@@ -152,6 +155,7 @@ namespace Host
                     case "--report-muscle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMuscle)); break;
                     case "--turret": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnTurret)); break;
                     case "--drone": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnDrone)); break;
+                    case "--piston": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnPiston)); break;
                     case "--report-enemies": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportEnemies)); break;
                     case "--rule": string rule = args[i + 1]; actions.Add((0, () => Game.SetRule(rule))); break;
                     case "--quit-on": quitOn = args[i + 1]; break;
