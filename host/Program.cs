@@ -24,13 +24,16 @@ namespace Host
     /// icons shown over each other player, one "icons: name kind..." line each);
     /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
     /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
-    /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows);
+    /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows), --die N (the player's body dies:
+    /// "layer: died");
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
     /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back),
     /// --amputate N (the player saws off the nearest teammate's lower arm), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each);
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
+    /// MP3 player: --song NAME (a song of that name is in the player's music folder), --drop-mp3 N (drops an MP3 player where the
+    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the first song and presses Play: "mp3: chose SONG");
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
@@ -64,6 +67,7 @@ namespace Host
             bool transferSave = false;
             string quitOn = null, resumeOn = null;
             int players = 0;
+            var songs = new System.Collections.Generic.List<string>();
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
@@ -112,6 +116,7 @@ namespace Host
                     case "--exit-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ExitLayer)); break;
                     case "--report-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportLayer)); break;
                     case "--layer-continue": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ContinueLayer)); break;
+                    case "--die": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Die)); break;
                     case "--open-inventory": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.OpenInventory)); break;
                     case "--chat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FocusChat)); break;
                     case "--report-icons": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportIcons)); break;
@@ -139,6 +144,9 @@ namespace Host
                     case "--head-pat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.HeadPat)); break;
                     case "--trauma": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Traumatise)); break;
                     case "--report-mood": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMood)); break;
+                    case "--song": songs.Add(args[i + 1]); break;
+                    case "--drop-mp3": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("mp3player", 0f))); break;
+                    case "--play-song": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaySong)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(null))); break;
                     case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(new CrystalHealing()))); break;
@@ -161,6 +169,7 @@ namespace Host
             if (joinPort != 0 && address == null) { Console.Error.WriteLine("--join needs --address"); return 2; }
             if (steam != null) Steamworks.SteamLoopback.Configure(steam, name);
             Game.Boot(data);
+            foreach (string song in songs) Game.AddSong(song);
             if (browseFrames > 0)
             {
                 foreach (string line in Game.SteamBrowse(browseFrames)) Console.WriteLine("browser: " + line);
