@@ -715,16 +715,25 @@ namespace Host
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "guard: spawner {0:0.0} {1:0.0}", spawner.transform.position.x, spawner.transform.position.y));
         }
 
+        /// <summary>The world generator places a crystal enemy 15 units right of the player and 3 up.</summary>
+        public static void SpawnCrystalEnemy()
+        {
+            Vector2 pos = (Vector2)PlayerCamera.main.body.transform.position + new Vector2(15f, 3f);
+            Utils.Create("crystalenemy", pos, 0f);
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "crystal enemy: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
+        }
+
         /// <summary>
         /// Prints each ceiling turret and laser drone: where it is, where a turret's gun points, whether a drone is open, one
         /// "enemies: turret x y aim A" or "enemies: drone x y open O" line each; from then on each piston's
-        /// "enemies: piston x y up U" line whenever it pushes up or retracts, and each guard's "enemies: guard x y" whenever it
-        /// comes to rest (the same place 10 frames on end).
+        /// "enemies: piston x y up U" line whenever it pushes up or retracts, and each guard's "enemies: guard x y" and crystal
+        /// enemy's "enemies: crystal enemy x y stuck S" whenever it comes to rest (the same place 10 frames on end).
         /// </summary>
         public static void ReportEnemies()
         {
             var pistons = new System.Collections.Generic.Dictionary<PistonScript, bool?>();
             var guards = new System.Collections.Generic.Dictionary<GuardScript, (string at, int still)>();
+            var enemies = new System.Collections.Generic.Dictionary<CrystalEnemy, (string at, int still)>();
             EachFrame(() =>
             {
                 foreach (GuardScript g in UnityEngine.Object.FindObjectsOfType<GuardScript>())
@@ -733,6 +742,14 @@ namespace Host
                     int still = guards.TryGetValue(g, out var was) && was.at == at ? was.still + 1 : 0;
                     guards[g] = (at, still);
                     if (still == 10) Console.WriteLine("enemies: guard " + at);
+                }
+                foreach (CrystalEnemy c in UnityEngine.Object.FindObjectsOfType<CrystalEnemy>())
+                {
+                    string at = string.Format(CultureInfo.InvariantCulture, "{0:0.0} {1:0.0} stuck {2}", c.transform.position.x, c.transform.position.y,
+                        HarmonyLib.Traverse.Create(c).Field("stuck").GetValue<bool>() ? 1 : 0);
+                    int still = enemies.TryGetValue(c, out var was) && was.at == at ? was.still + 1 : 0;
+                    enemies[c] = (at, still);
+                    if (still == 10) Console.WriteLine("enemies: crystal enemy " + at);
                 }
                 foreach (PistonScript p in UnityEngine.Object.FindObjectsOfType<PistonScript>())
                 {

@@ -197,12 +197,47 @@ public class CrystalGravity : CrystalEffect
 
 public class CrystalEnemy : MonoBehaviour
 {
-    private bool stuck;
-    private float timeBeforeAttack;
+    private bool stuck, didAttackWarning;
+    private float timeBeforeAttack = 3f;
+    private Rigidbody2D rb;
+    private BuildingEntity build;
+    private AudioSource source;
+    private LineRenderer rend;
+    private SpriteRenderer sprite;
     public Body body { [MethodImpl(MethodImplOptions.NoInlining)] get => PlayerCamera.main != null ? PlayerCamera.main.body : null; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void FixedUpdate() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Lunge() { }
+
+    /// <summary>The prefab's parts.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Awake()
+    {
+        rb = GetComponent<Rigidbody2D>();
+        build = GetComponent<BuildingEntity>();
+        source = GetComponent<AudioSource>();
+        rend = GetComponent<LineRenderer>();
+        sprite = GetComponent<SpriteRenderer>();
+    }
+
+    /// <summary>While within 8 units of its body and not stuck, the attack timer runs down; half a second past zero (the aim) it lunges.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update()
+    {
+        Body target = body;
+        if (target == null || stuck) return;
+        close = Vector2.Distance(transform.position, target.transform.position) < 8f;
+        if (!close) return;
+        timeBeforeAttack -= Time.deltaTime;
+        if (timeBeforeAttack <= -0.5f) Lunge();
+    }
+
+    /// <summary>Floats toward its body at 5 units a second, pointing at it, and stops 6 units off (nothing moves by itself here, so it is put there).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void FixedUpdate()
+    {
+        Body target = body;
+        if (target == null || stuck) return;
+        Vector2 to = (Vector2)target.transform.position - (Vector2)transform.position;
+        if (to.sqrMagnitude > 0f) transform.up = to;
+        if (to.magnitude > 6f) transform.position = Vector2.MoveTowards(transform.position, target.transform.position, Mathf.Min(5f * Time.fixedDeltaTime, to.magnitude - 6f));
+    }
+
+    /// <summary>Shoots along where it points and lodges there: stuck.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Lunge() { stuck = true; }
     public bool close;
 }

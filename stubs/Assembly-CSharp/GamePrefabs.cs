@@ -1,5 +1,5 @@
 // Stand-in for the game's prefabs in its Resources (what the game's build holds): the world's buildings that
-// host/ places through Utils.Create (a trader, traps, crystals, a turret, a drone, a piston, a guard) and the items a trader stocks.
+// host/ places through Utils.Create (a trader, traps, crystals, a turret, a drone, a piston, a guard, a crystal enemy) and the items a trader stocks.
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -55,6 +55,14 @@ public static class GamePrefabs
         });
         // A guard of the lab's escape, as its spawner sends it out.
         Building("guard", 100f, go => go.AddComponent<GuardScript>());
+        // The crystal enemy: a floating crystal that hunts a body and lunges at it, its aim line drawn by its line renderer.
+        Building("crystalenemy", 450f, go =>
+        {
+            go.AddComponent<Rigidbody2D>().gravityScale = 0f;
+            go.AddComponent<AudioSource>();
+            go.AddComponent<LineRenderer>().positionCount = 2;
+            go.AddComponent<CrystalEnemy>();
+        });
         var line = new GameObject("DroneCryoLine");
         line.AddComponent<LineRenderer>().positionCount = 2;
         Resources.Register("Special/DroneCryoLine", line);

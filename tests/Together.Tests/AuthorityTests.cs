@@ -413,15 +413,16 @@ namespace Together.Tests
         }
 
         /// <summary>
-        /// Two host/ processes: once Bob is in, a piston is set into the host's floor and the lab's escape sends a guard; the host
-        /// pushes the piston up and retracts it and walks the guard to a player, the client's copies go up and down and walk with them.
+        /// Two host/ processes: once Bob is in, a piston is set into the host's floor, the lab's escape sends a guard and a crystal
+        /// enemy is placed; the host pushes the piston up and retracts it, walks the guard to a player and floats the crystal enemy
+        /// to one until it lunges and lodges; the client's copies go up and down, come to rest and lodge with them.
         /// </summary>
         [Fact]
-        public void TheHostMovesAPistonAndAGuardAndTheClientFollowsThem()
+        public void TheHostMovesAPistonAGuardAndACrystalEnemyAndTheClientFollowsThem()
         {
             int port = HostProcess.FreePort();
             using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "3000", "--players", "2",
-                "--piston", "10", "--guard", "10", "--report-enemies", "10");
+                "--piston", "10", "--guard", "10", "--crystal-enemy", "10", "--report-enemies", "10");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "3000",
                 "--report-enemies", "1");
@@ -436,6 +437,11 @@ namespace Together.Tests
             string guard = Lines(host, "enemies: guard ").Last();
             Assert.NotEqual("enemies: guard 12.0 0.0", guard);
             Assert.True(Until(() => Lines(client, "enemies: guard ").LastOrDefault() == guard), guard + " / " + client.Output);
+
+            Assert.True(host.WaitFor("stuck 1", 60000), host.Output);
+            string crystal = Lines(host, "enemies: crystal enemy ").Last();
+            Assert.DoesNotContain("15.0 3.0", crystal);
+            Assert.True(Until(() => Lines(client, "enemies: crystal enemy ").LastOrDefault() == crystal), crystal + " / " + client.Output);
         }
 
         /// <summary>In a world this process hosts, with Bob joined: the action gets the host's and Bob's bodies, and what it made to clean up.</summary>
