@@ -471,6 +471,61 @@ namespace Host
             panel.transform.Find("Continue").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             return true;
         });
+        /// <summary>
+        /// The world is the last layer's end lab (depth 11, the scientist 12 units left of the player). From then on prints the
+        /// ending as this side plays it: "ending: scientist shot, escape|chip detonates" (the ending this player gets), "ending:
+        /// card N" for each ending card shown (1 biopod, 2 escape) and "ending: back to the menu".
+        /// </summary>
+        public static void EndLab()
+        {
+            if (WorldGeneration.world != null) WorldGeneration.world.biomeDepth = 11;
+            EndLabScript lab = new GameObject("EndLab").AddComponent<EndLabScript>();
+            lab.transform.position = PlayerCamera.main.body.transform.position + new Vector3(-12f, 0f, 0f);
+            bool shot = false;
+            int cards = 0;
+            EachFrame(() =>
+            {
+                PlayerCamera cam = PlayerCamera.main;
+                if (!shot && Together.ConcurrentEndings.ScientistDead)
+                {
+                    shot = true;
+                    Console.WriteLine("ending: scientist shot, " + (lab.escapeCoroutine != null ? "escape" : Together.ConcurrentEndings.LocalChipDetonateStarted ? "chip detonates" : "none"));
+                }
+                for (; cards < cam.endSequences.Count; cards++) Console.WriteLine("ending: card " + cam.endSequences[cards]);
+                if (!cam.wentToMainMenu) return false;
+                Console.WriteLine("ending: back to the menu");
+                return true;
+            });
+        }
+
+        /// <summary>The player's chip is out; they fire their gun at the scientist and hit her (the game begins the escape sequence).</summary>
+        public static void ShootScientist()
+        {
+            Body body = PlayerCamera.main.body;
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            me.SetUnchipped(true);
+            EndLabScript lab = EndLabScript.instance;
+            TurretScript.Shoot(new FireInfo { pos = body.transform.position, dir = lab.transform.position - body.transform.position, ignoreTrans = body.transform });
+            lab.BeginEscapeSequence();
+        }
+
+        /// <summary>The unchipped player's surgery takes the cargo out of their body; they climb out through the end lab's pit.</summary>
+        public static void Escape()
+        {
+            Body body = PlayerCamera.main.body;
+            body.RemoveCargo();
+            body.transform.position = new Vector3(300f, 280f, 0f);
+        }
+
+        /// <summary>The player reads the next story note shown (from now on) to its end, which closes it.</summary>
+        public static void CloseNote() => EachFrame(() =>
+        {
+            if (!ScrollableText.textExists) return false;
+            Console.WriteLine("ending: read the note");
+            ScrollableText.ForceClose();
+            return true;
+        });
+
         /// <summary>The player opens the inventory (the game's radial menu).</summary>
         public static void OpenInventory() => PlayerCamera.main.radialOpen = true;
 

@@ -25,6 +25,10 @@ namespace Host
     /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
     /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
     /// --layer-continue N (waits at the layer-finish panel and presses Continue once it shows);
+    /// Endings: --end-lab N (the world is the end lab of the last layer; from then on prints "ending: scientist shot, escape|chip
+    /// detonates", "ending: card N" for each ending card, 1 biopod, 2 escape, and "ending: back to the menu"), --ending N (the
+    /// player's chip is out and they shoot the scientist), --escape N (the surgery takes the player's cargo out and they climb
+    /// into the lab's pit), --close-note N (the player reads the next story note shown to its end);
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
     /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back),
     /// --amputate N (the player saws off the nearest teammate's lower arm), --report-health N (prints each player's body as this
@@ -108,6 +112,10 @@ namespace Host
                     case "--exit-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ExitLayer)); break;
                     case "--report-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportLayer)); break;
                     case "--layer-continue": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ContinueLayer)); break;
+                    case "--end-lab": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.EndLab)); break;
+                    case "--ending": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ShootScientist)); break;
+                    case "--escape": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Escape)); break;
+                    case "--close-note": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.CloseNote)); break;
                     case "--open-inventory": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.OpenInventory)); break;
                     case "--chat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FocusChat)); break;
                     case "--report-icons": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportIcons)); break;

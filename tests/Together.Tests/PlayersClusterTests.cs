@@ -351,5 +351,25 @@ namespace Together.Tests
             Assert.True(host.WaitFor("layer: depth 1", 10000), host.Output);
             Assert.True(client.WaitFor("layer: depth 1", 10000), client.Output);
         }
+
+        /// <summary>
+        /// Two host/ processes in the end lab: the host's unchipped player shoots the scientist and at once each gets their own
+        /// ending, the host the escape, the chipped client the chip's detonation and the biopod card; the host's escape is over
+        /// long before Bob has read his note, yet it goes back to the menu only after Bob's card.
+        /// </summary>
+        [Fact]
+        public void WhenTheHostShootsTheScientistEachPlayerGetsTheirOwnEndingAndTheHostLeavesOnlyAfterTheClientsEnding()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--players", "2", "--frames", "1500", "--end-lab", "1", "--ending", "100", "--escape", "110");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--players", "2", "--frames", "1500", "--end-lab", "1", "--close-note", "600");
+            Assert.True(host.WaitFor("ending: scientist shot, escape", 30000), host.Output);
+            Assert.True(client.WaitFor("ending: scientist shot, chip detonates", 10000), client.Output);
+            Assert.True(host.WaitFor("ending: card 2", 10000), host.Output);
+            Assert.True(host.WaitFor("ending: back to the menu", 40000), host.Output);
+            // Bob's card shows a second before his ending is over.
+            Assert.Contains("ending: card 1", client.Output);
+        }
     }
 }
