@@ -35,14 +35,17 @@ namespace Host
             // The game fills its item and liquid tables once at start.
             Item.SetupItems();
             GamePrefabs.Register();
+            SceneManager.sceneLoaded += (scene, mode) => { if (scene.name == "PreGen") MenuScene(); };
             MainMenu();
             Frames.Step();
         }
 
         /// <summary>The game's first scene: the menu, before a world is generated.</summary>
-        public static void MainMenu()
+        public static void MainMenu() => SceneManager.LoadScene("PreGen");
+
+        /// <summary>What the menu scene holds whenever it loads (at the start, or when the game goes back to the menu).</summary>
+        static void MenuScene()
         {
-            SceneManager.LoadScene("PreGen");
             new GameObject("SettingsMenu").AddComponent<SettingsMenu>();
             PreRunScript.CreateInScene();
             // The menu scene's camera: the world takes it over.
@@ -64,6 +67,8 @@ namespace Host
             var mp3 = new GameObject("MP3Menu");
             mp3.AddComponent<MP3Menu>().dropdown = mp3.AddComponent<TMPro.TMP_Dropdown>();
             mp3.SetActive(false);
+            // The scene's wound view, whose numbers are the run's (its save id goes into the multiplayer save's rules).
+            new GameObject("WoundView").AddComponent<WoundView>();
             Frames.Step();
             return body;
         }
@@ -137,14 +142,20 @@ namespace Host
     
         /// <summary>
         /// The host hands the game to a player, as in the lobby: Transfer host..., the save box when the save goes too, then Transfer to NAME (once
-        /// that player is in the dialog's list).
+        /// that player is in the dialog's list). In a world, at the layer-finish panel: its Transfer host... button, then Transfer to NAME.
         /// </summary>
         public static void TransferHostTo(string name, bool withSave)
         {
             if (transferOffered) return;
             if (withSave) Click("UI_BUTTON_[ ] Send your MP save file to them?");
             if (Click("UI_BUTTON_Transfer to " + name)) { transferOffered = true; return; }
-            if (Time.frameCount % 25 == 0 && System.Linq.Enumerable.Contains(GUI.Shown, "Transfer host...")) GUI.Press("Transfer host...");
+            GameObject panel = WorldGeneration.world != null ? WorldGeneration.world.savePanel : null;
+            if (panel != null && panel.activeSelf)
+            {
+                foreach (UnityEngine.UI.Button b in panel.GetComponentsInChildren<UnityEngine.UI.Button>(true))
+                    if (b.name == "Together_TransferHostAtExit" && b.interactable) b.onClick.Invoke();
+            }
+            else if (Time.frameCount % 25 == 0 && System.Linq.Enumerable.Contains(GUI.Shown, "Transfer host...")) GUI.Press("Transfer host...");
         }
         static bool transferOffered;
 
@@ -420,8 +431,8 @@ namespace Host
                 var go = new GameObject(name);
                 go.transform.SetParent(panel.transform);
                 var button = go.AddComponent<UnityEngine.UI.Button>();
-                if (name == "Continue") button.onClick.AddListener(world.ContinueRun);
-                else button.onClick.AddListener(world.SaveAndExit);
+                // The scene wires them to the world's methods (listeners set up in the scene).
+                button.onClick.AddPersistentListener(name == "Continue" ? (UnityEngine.Events.UnityAction)world.ContinueRun : world.SaveAndExit);
             }
             return panel;
         }
@@ -452,11 +463,14 @@ namespace Host
         public static void ReportLayer()
         {
             string last = null;
-            int alerts = PlayerCamera.main.alerts.Count;
+            PlayerCamera camera = PlayerCamera.main;
+            int alerts = camera.alerts.Count;
             EachFrame(() =>
             {
                 WorldGeneration world = WorldGeneration.world;
-                if (world == null) return false;
+                // Back in the menu there is no camera; a run loaded from it has a new one, with its own alerts.
+                if (world == null || PlayerCamera.main == null) return false;
+                if (PlayerCamera.main != camera) { camera = PlayerCamera.main; alerts = 0; }
                 var at = new System.Collections.Generic.List<string>();
                 foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers) if (p.finishedLayer) at.Add(p.playerName);
                 string line = $"layer: depth {world.biomeDepth}, panel {(world.savePanel != null && world.savePanel.activeSelf ? "shown" : "hidden")}, at the exit: {string.Join(" ", at)}";

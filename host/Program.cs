@@ -56,6 +56,9 @@ namespace Host
     /// coil cools down); --hazards N (the host places a fan trap and a radioactive
     /// barrel 40 units right of its body), --break-fan N (smashes the fan's blades),
     /// --report-hazards N ("fan: desired D mult M blade1 B blade2 B" and "radiation: name dosed|none" lines).
+    /// Host transfer over Steam: --transfer-to NAME (the host hands hosting to that player: in the lobby, its Transfer host... then Transfer
+    /// to NAME; with --world on, at the layer-finish panel, the next layer's checkpoint goes with it), --transfer-with-save NAME (in the lobby,
+    /// the saved expedition goes too), --transfer-answer accept|decline (the player's answer to the offer).
     /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
@@ -200,21 +203,23 @@ namespace Host
                 Console.WriteLine("host: could not start the game");
                 return 1;
             }
-            if (transferTo != null || transferAnswer != null) menu = true;
+            if ((transferTo != null || transferAnswer != null) && !world) menu = true;
             if (!menu) Game.EnterWorld();
             else new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             if (world) Game.GenerateWorld();
             if (!online) Frames.Run(frames);
             else
             {
-                bool started = false;
+                // The world whose run has started here (the one entered at the start; one a run loads from the menu later).
+                WorldGeneration started = menu ? null : WorldGeneration.world;
+                bool runs = menu || started != null;
                 for (int i = 0, waited = 0; i < frames; i++)
                 {
                     if (players > 0 && Together.ScavPlayer.ClientIdToPlayerDict.Count < players && waited++ < 3000) i = -1;
                     else players = 0;
                     foreach (var a in actions) if (a.frame == i) a.act();
                     Frames.Step();
-                    if (menu && !started && WorldGeneration.world != null) { started = true; Game.SpawnLocalPlayer(); Console.WriteLine("host: run started"); }
+                    if (runs && WorldGeneration.world != null && !ReferenceEquals(WorldGeneration.world, started)) { started = WorldGeneration.world; Game.SpawnLocalPlayer(); Console.WriteLine("host: run started"); }
                     if (skinLock && i == 1) Game.Click("Lock skins");
                     if (transferTo != null) Game.TransferHostTo(transferTo, transferSave);
                     if (transferAnswer != null) Game.AnswerHostTransfer(transferAnswer == "accept");

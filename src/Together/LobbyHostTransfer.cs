@@ -201,6 +201,8 @@ internal sealed class LobbyHostTransfer : CasualtiesTogetherSingleton
                 if (!members.Contains(Local) || !members.Contains(target) || !members.Contains(originalHost) || members.Count != count) throw new InvalidDataException("Invalid members.");
                 // Never moves a peer back from Ready or CommitApproved.
                 if (phase < Phase.Preparing) phase = Phase.Preparing;
+                // At a layer exit the client goes back to the lobby too: it gets ready only there.
+                if (mode == TransferMode.NextLayer && CasualtiesTogetherUtils.Util.IsInWorld()) PlayerCamera.main.ToMainMenu();
                 Say(mode == TransferMode.NextLayer ? "Returning to the lobby to transfer hosting and resume the expedition." : "Transferring lobby hosting. Please wait.");
                 return;
             }

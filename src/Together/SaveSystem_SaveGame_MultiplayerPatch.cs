@@ -10,6 +10,12 @@ namespace Together
 
         static bool Prefix() => forcing || !Net.IsClient && !SavesystemPatch.PreserveSave;
 
+        /// <summary>The host's own save at a layer's boundary also writes each player's checkpoint (and the run's rules).</summary>
+        static void Postfix()
+        {
+            if (!forcing && Net.IsServer && WorldGeneration.world != null && WorldGeneration.world.doingRegen) PlayerCheckpoint.WriteLayerTransition();
+        }
+
         /// <summary>Saves with this body as the saved one, whatever body the camera follows.</summary>
         public static void WriteForced(Body body)
         {

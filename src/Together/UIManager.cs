@@ -135,7 +135,8 @@ namespace Together
             button_go = GameObject.Instantiate(template_button.gameObject, parent != null ? parent.transform : null, false);
             button_go.SetActive(true);
             button_go.name = "UI_BUTTON_" + label;
-            text = button_go.GetComponentInChildren<TextMeshProUGUI>();
+            // The parent may be hidden (the layer-finish panel), so the label is found on inactive objects too.
+            text = button_go.GetComponentInChildren<TextMeshProUGUI>(true);
             rt = button_go.GetComponent<RectTransform>();
             button = button_go.GetComponent<Button>();
             image = button_go.GetComponent<Image>();

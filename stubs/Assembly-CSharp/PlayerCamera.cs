@@ -169,9 +169,16 @@ public class PlayerCamera : MonoBehaviour
     public UISoundType lastUISound;
     public void PlayUISound(UISoundType type) { lastUISound = type; }
 
-    /// <summary>Leaves the run for the main menu.</summary>
+    /// <summary>Leaves the run for the main menu: the run's world, the body and this camera go, the game loads its first scene.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void ToMainMenu() { wentToMainMenu = true; }
+    public void ToMainMenu()
+    {
+        wentToMainMenu = true;
+        if (WorldGeneration.world != null) Destroy(WorldGeneration.world.gameObject);
+        if (body != null) Destroy(body.gameObject);
+        Destroy(this);
+        UnityEngine.SceneManagement.SceneManager.LoadScene(0);
+    }
 
     /// <summary>The chip in the head goes off: the body dies after a few seconds.</summary>
     public void StartSelfDestruct()

@@ -41,13 +41,13 @@ public static class SaveSystem
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool HasSave() => File.Exists(GetSavePath());
 
-    /// <summary>Saves the run: the depth and the local body's held and worn items (by id and slot).</summary>
+    /// <summary>Saves the run: the depth ("biome") and the local body's held and worn items (by id and slot).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SaveGame()
     {
         Body body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
         var sb = new StringBuilder("{");
-        sb.Append("\"biomeDepth\":").Append(WorldGeneration.world != null ? WorldGeneration.world.biomeDepth : 0);
+        sb.Append("\"biome\":").Append(WorldGeneration.world != null ? WorldGeneration.world.biomeDepth : 0);
         sb.Append(",\"held\":[");
         if (body != null)
             for (int i = 0; i < body.slots.Length; i++)
@@ -70,7 +70,7 @@ public static class SaveSystem
         File.WriteAllBytes(path, Zip(sb.ToString()));
     }
 
-    /// <summary>Loads the save into the local body: its items are made again and put where they were.</summary>
+    /// <summary>Loads the save: the world's depth, and into the local body its items are made again and put where they were.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void LoadGame()
     {
@@ -79,6 +79,7 @@ public static class SaveSystem
         string json = Unzip(File.ReadAllBytes(GetSavePath()));
         var root = Newtonsoft.Json.Linq.JObject.Parse(json);
         loadedRun = true;
+        if (WorldGeneration.world != null && root["biome"] != null) WorldGeneration.world.biomeDepth = (int)root["biome"];
         if (body == null) return;
         foreach (var h in root["held"] ?? new Newtonsoft.Json.Linq.JArray())
         {

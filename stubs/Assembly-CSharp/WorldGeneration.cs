@@ -101,6 +101,8 @@ public class WorldGeneration : MonoBehaviour
         generatingWorld = true;
         yield return null;
         if (!sameLayer) biomeDepth++;
+        yield return StartCoroutine(Clear());
+        worldExists = true;
         generatingWorld = false;
         doingRegen = false;
     }

@@ -61,6 +61,31 @@ namespace Together.Tests
         }
 
         [Fact]
+        public void AtTheLayerExitTheHostHandsTheRoleToTheClientWhoRunsTheNextLayerWithTheOldHostAsClient()
+        {
+            string steam = SharedSteam();
+            string[] both = { "--steam", steam, "--world", "on", "--players", "2", "--report-layer", "5", "--exit-layer", "100", "--frames", "3000" };
+            using var alice = new HostProcess(both.Concat(new[] { "--steam-host", "AliceGame", "--name", "Alice", "--transfer-to", "Bobby" }).ToArray());
+            Assert.True(alice.WaitFor("Hosting as Alice", 20000), alice.Output);
+            using var bobby = new HostProcess(both.Concat(new[] { "--steam-join", "AliceGame", "--name", "Bobby", "--transfer-answer", "accept" }).ToArray());
+            // Both at the exit, Alice chooses Bobby on the layer's panel; he accepts and gets the next layer's checkpoint.
+            Assert.True(alice.WaitFor("layer: depth 0, panel shown, at the exit: Alice Bobby", 40000), alice.Output);
+            Assert.True(bobby.WaitFor("Checkpoint verified and staged", 30000), bobby.Output);
+            Assert.True(bobby.WaitFor("Hosting as Bobby", 20000), bobby.Output);
+            Assert.True(alice.WaitFor("Host transfer complete. Bobby is now hosting.", 20000), alice.Output);
+            // The run goes on at Bobby's on the next layer, Alice in it as his client.
+            Assert.True(bobby.WaitFor("host: run started", 20000), bobby.Output);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() =>
+            {
+                string o = bobby.Output;
+                return o.IndexOf("layer: depth 1", o.IndexOf("host: run started")) > 0;
+            }, 20000), bobby.Output);
+            Assert.True(alice.WaitFor("host: run started", 20000), alice.Output);
+            Assert.Contains("Player joined: Bobby (id 0, host)", alice.Output);
+            Assert.True(bobby.WaitFor("Restored Alice (1) from the checkpoint", 20000), bobby.Output);
+        }
+
+        [Fact]
         public void AClientWhoDeclinesTheHostRoleLeavesTheOldHostInPlace()
         {
             string steam = SharedSteam();
