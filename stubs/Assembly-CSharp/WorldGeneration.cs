@@ -101,7 +101,7 @@ public class WorldGeneration : MonoBehaviour
         generatingWorld = true;
         yield return null;
         if (!sameLayer) biomeDepth++;
-        yield return StartCoroutine(Clear());
+        yield return Clear();
         worldExists = true;
         generatingWorld = false;
         doingRegen = false;
