@@ -65,7 +65,12 @@ public class NetBody : MonoBehaviour
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void SetUnchipped(bool unchipped) => this.unchipped = unchipped;
+    public void SetUnchipped(bool unchipped)
+    {
+        this.unchipped = unchipped;
+        // The host's value is every client's view of the body (SyncBody.OnUnchippedChange applies it there).
+        if (Net.IsServer && syncBody != null) syncBody.Unchipped.Value = unchipped;
+    }
 
     /// <summary>The host moved or changed this body itself: every client gets its place and health now.</summary>
     public void Server_RemindPlayersCurrentState(bool force)

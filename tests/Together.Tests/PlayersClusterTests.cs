@@ -257,6 +257,8 @@ namespace Together.Tests
                 {
                     ConcurrentEndings.ResetLayerLocalState();
                     me.SetUnchipped(true);
+                    // The host's value goes to every client.
+                    Assert.True(me.syncBody.Unchipped.Value);
                     friend.SetUnchipped(true);
                     ServerMain.ServerCustomCommandsDict["surgery_tp"](friend.plr, "surgery_tp", new[] { "surgery_tp" });
                     var room = new Vector2(287f, 243f);
