@@ -787,6 +787,30 @@ namespace Host
             Console.WriteLine("trap: stepped");
         }
 
+        /// <summary>The host places a landmine 8 units right of its body, from the game's prefab.</summary>
+        public static void PlaceMine() => Console.WriteLine("mine: placed " + (Utils.Create("landmine", (Vector2)PlayerCamera.main.body.transform.position + new Vector2(8f, 0f), 0f) != null));
+
+        /// <summary>The player walks onto the nearest landmine and its foot presses it (the physics' collision).</summary>
+        public static void StepMine()
+        {
+            MineScript mine = Nearest<MineScript>();
+            if (mine == null) { Console.WriteLine("mine: none"); return; }
+            Body body = PlayerCamera.main.body;
+            body.transform.position = mine.transform.position;
+            Limb foot = body.LimbByName("Foot") ?? System.Linq.Enumerable.Last(body.limbs, l => l != null);
+            mine.OnCollisionEnter2D(new Collision2D { collider = foot.GetComponent<Collider2D>() ?? foot.gameObject.AddComponent<BoxCollider2D>() });
+            Console.WriteLine("mine: stepped");
+        }
+
+        /// <summary>Prints the nearest landmine's state and the blasts this game made: one "mine: pressed P sprite S exploded E blasts N" line.</summary>
+        public static void ReportMine()
+        {
+            MineScript mine = Nearest<MineScript>();
+            if (mine == null) { Console.WriteLine("mine: none"); return; }
+            bool shown = mine.GetComponent<SpriteRenderer>().sprite == mine.pressedSprite;
+            Console.WriteLine($"mine: pressed {mine.pressed} sprite {(shown ? "pressed" : "armed")} exploded {mine.exploded} blasts {WorldGeneration.explosions.Count}");
+        }
+
         /// <summary>The host places a fan trap and a radioactive barrel 40 units right of its body (out of its own dose's reach).</summary>
         public static void PlaceHazards()
         {

@@ -44,7 +44,9 @@ namespace Host
     /// its feet), --trader-swing N (the trader's blow), --report-trader N (its reputation, hostility, hug, value given and
     /// stock), --trap N (the host places a bear trap 8 units right of its body and a coil past it), --step-trap N (the player's
     /// foot steps into the trap), --touch-coil N (the hand brushes the coil), --report-trap N (whether the trap is shut and the
-    /// coil cools down); --hazards N (the host places a fan trap and a radioactive
+    /// coil cools down); --mine N (the host places a landmine 8 units right of its body), --step-mine N (the player walks
+    /// onto the nearest landmine and steps on it), --report-mine N ("mine: pressed P sprite S exploded E blasts N": the
+    /// nearest landmine's state and the blasts this game made); --hazards N (the host places a fan trap and a radioactive
     /// barrel 40 units right of its body), --break-fan N (smashes the fan's blades),
     /// --report-hazards N ("fan: desired D mult M blade1 B blade2 B" and "radiation: name dosed|none" lines).
     /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
@@ -132,6 +134,9 @@ namespace Host
                     case "--step-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.StepTrap)); break;
                     case "--touch-coil": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.TouchCoil)); break;
                     case "--report-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportTrap)); break;
+                    case "--mine": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceMine)); break;
+                    case "--step-mine": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.StepMine)); break;
+                    case "--report-mine": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMine)); break;
                     case "--hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceHazards)); break;
                     case "--break-fan": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BreakFan)); break;
                     case "--report-hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHazards)); break;

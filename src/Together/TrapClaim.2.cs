@@ -1,6 +1,7 @@
 using CasualtiesTogetherUtils;
 using HarmonyLib;
 using LiteNetLib;
+using LiteNetLib.Utils;
 using UnityEngine;
 
 namespace Together {
@@ -77,6 +78,36 @@ namespace Together {
         }
         private static void Postfix() {
             TrapClaim.ClearPending();
+        }
+        [ClientReceiver(NetmsgId.CLIENT_MineStepped)]
+        private static void Client_MineStepped(knetid _, NetDataReader reader) {
+            // The host names the mine by where it lies, so the nearest copy here shows pressed.
+            reader.Get(out Vector2 pos);
+            MineScript mine = null;
+            foreach (MineScript m in UnityEngine.Object.FindObjectsOfType<MineScript>())
+                if (mine == null || ((Vector2)m.transform.position - pos).sqrMagnitude < ((Vector2)mine.transform.position - pos).sqrMagnitude) mine = m;
+            if (mine == null) return;
+            mine.pressed = true;
+            Sound.Play("mine", mine.transform.position);
+            if (mine.TryGetComponent<SpriteRenderer>(out var sr)) sr.sprite = mine.pressedSprite;
+        }
+    }
+    [HarmonyPatch(typeof(WorldGeneration), nameof(WorldGeneration.CreateExplosion))]
+    internal static class WorldGeneration_CreateExplosion_TrapClaim {
+        private static void Prefix(ExplosionParams param) {
+            // The host's blast is announced first, and remote bodies sit it out: their owners apply it and claim.
+            if (!Net.IsServer) return;
+            TrapClaim.HostBoom(param);
+            TrapClaim.HideRemoteBodies();
+        }
+        private static void Postfix(ExplosionParams param) {
+            if (!Net.IsServer) return;
+            TrapClaim.ShowRemoteBodies();
+            TrapClaim.PublishLocals(param);
+        }
+        [ClientReceiver(NetmsgId.CreateExplosionEffect)]
+        private static void Client_CreateExplosionEffect(knetid _, NetDataReader reader) {
+            if (TrapClaim.ReadBoom(reader, out var id, out var param)) TrapClaim.ClientSawBoom(id, param);
         }
     }
     [HarmonyPatch(typeof(GunmineScript), "OnWillRenderObject")]

@@ -71,6 +71,29 @@ namespace Together.Tests
             Assert.Contains("muscle: Alice 1500", host.Output);
         }
 
+        /// <summary>
+        /// The client steps on the host's landmine: the host blows it once, announcing the blast, and takes the client's
+        /// claim; only the client's body is hurt, as the host decided, and the mine shows pressed and exploded on both.
+        /// </summary>
+        [Fact]
+        public void AMineTheClientStepsOnIsClaimedToTheHostWhichBlowsItOnce()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "500", "--players", "2",
+                "--mine", "60", "--report-mine", "400", "--report-muscle", "400");
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "700",
+                "--step-mine", "200", "--report-mine", "500", "--report-muscle", "500");
+            Assert.True(client.WaitFor("mine: stepped", 30000), client.Output);
+            Assert.True(host.WaitFor("muscle: Bob", 30000), host.Output);
+            Assert.True(client.WaitFor("muscle: Bob", 20000), client.Output);
+
+            Assert.Equal("mine: pressed True sprite pressed exploded True blasts 1", Last(host, "mine: "));
+            Assert.StartsWith("mine: pressed True sprite pressed exploded True", Last(client, "mine: pressed"));
+            Assert.Equal(Last(host, "muscle: Bob"), Last(client, "muscle: Bob"));
+            Assert.NotEqual("muscle: Bob 1500", Last(host, "muscle: Bob"));
+            Assert.Contains("muscle: Alice 1500", host.Output);
+        }
+
         /// <summary>The host's fan trap breaks and the client's copy follows; the client walks past the host's radioactive barrel and takes the dose the host gives.</summary>
         [Fact]
         public void TheFanTrapsStateAndTheRadiationDoseFollowTheHost()
