@@ -60,6 +60,10 @@ namespace Host
             if (cameraObject.GetComponent<Camera>() == null) cameraObject.AddComponent<Camera>();
             PlayerCamera camera = cameraObject.AddComponent<PlayerCamera>();
             camera.body = body;
+            // The game's song menu of the MP3 player, hidden until one is used.
+            var mp3 = new GameObject("MP3Menu");
+            mp3.AddComponent<MP3Menu>().dropdown = mp3.AddComponent<TMPro.TMP_Dropdown>();
+            mp3.SetActive(false);
             Frames.Step();
             return body;
         }
@@ -471,6 +475,69 @@ namespace Host
             panel.transform.Find("Continue").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             return true;
         });
+        /// <summary>
+        /// The world is the last layer's end lab (depth 11, the scientist 12 units left of the player). From then on prints the
+        /// ending as this side plays it: "ending: scientist shot, escape|chip detonates" (the ending this player gets), "ending:
+        /// card N" for each ending card shown (1 biopod, 2 escape) and "ending: back to the menu".
+        /// </summary>
+        public static void EndLab()
+        {
+            if (WorldGeneration.world != null) WorldGeneration.world.biomeDepth = 11;
+            EndLabScript lab = new GameObject("EndLab").AddComponent<EndLabScript>();
+            lab.transform.position = PlayerCamera.main.body.transform.position + new Vector3(-12f, 0f, 0f);
+            bool shot = false;
+            int cards = 0;
+            EachFrame(() =>
+            {
+                PlayerCamera cam = PlayerCamera.main;
+                if (!shot && Together.ConcurrentEndings.ScientistDead)
+                {
+                    shot = true;
+                    Console.WriteLine("ending: scientist shot, " + (lab.escapeCoroutine != null ? "escape" : Together.ConcurrentEndings.LocalChipDetonateStarted ? "chip detonates" : "none"));
+                }
+                for (; cards < cam.endSequences.Count; cards++) Console.WriteLine("ending: card " + cam.endSequences[cards]);
+                if (!cam.wentToMainMenu) return false;
+                Console.WriteLine("ending: back to the menu");
+                return true;
+            });
+        }
+
+        /// <summary>The player's chip is out; they fire their gun at the scientist and hit her (the game begins the escape sequence).</summary>
+        public static void ShootScientist()
+        {
+            Body body = PlayerCamera.main.body;
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            me.SetUnchipped(true);
+            EndLabScript lab = EndLabScript.instance;
+            TurretScript.Shoot(new FireInfo { pos = body.transform.position, dir = lab.transform.position - body.transform.position, ignoreTrans = body.transform });
+            lab.BeginEscapeSequence();
+        }
+
+        /// <summary>The unchipped player's surgery takes the cargo out of their body; they climb out through the end lab's pit.</summary>
+        public static void Escape()
+        {
+            Body body = PlayerCamera.main.body;
+            body.RemoveCargo();
+            body.transform.position = new Vector3(300f, 280f, 0f);
+        }
+
+        /// <summary>The player reads the next story note shown (from now on) to its end, which closes it.</summary>
+        public static void CloseNote() => EachFrame(() =>
+        {
+            if (!ScrollableText.textExists) return false;
+            Console.WriteLine("ending: read the note");
+            ScrollableText.ForceClose();
+            return true;
+        });
+
+
+        /// <summary>The player's body dies.</summary>
+        public static void Die()
+        {
+            PlayerCamera.main.body.alive = false;
+            Console.WriteLine("layer: died");
+        }
+
         /// <summary>The player opens the inventory (the game's radial menu).</summary>
         public static void OpenInventory() => PlayerCamera.main.radialOpen = true;
 
@@ -560,6 +627,28 @@ namespace Host
         {
             foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
                 if (p.body != null) Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "mood: {0} happiness {1:0.0} trauma {2:0.0}", p.playerName, p.body.happiness, p.body.traumaAmount));
+        }
+
+        /// <summary>Puts a song of that name (a second of silence) in the player's music folder.</summary>
+        public static void AddSong(string name)
+        {
+            string folder = Path.Combine(Application.persistentDataPath, "Music");
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, name + ".wav"), new byte[44100 * 4]);
+        }
+
+        /// <summary>
+        /// The player uses the nearest loose MP3 player: its song menu opens; a moment later they choose the first song and
+        /// press Play: "mp3: chose SONG".
+        /// </summary>
+        public static void PlaySong()
+        {
+            MP3Menu menu = UnityEngine.Object.FindObjectOfType<MP3Menu>(true);
+            menu.Open(Loose("mp3player"));
+            RunRealTime(25);
+            menu.dropdown.value = 0;
+            menu.Play();
+            Console.WriteLine("mp3: chose " + menu.dropdown.options[0].text);
         }
 
         static Together.NetBody Teammate(Together.NetBody me)
@@ -670,16 +759,36 @@ namespace Host
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "piston: spawned {0:0.0} {1:0.0}", pos.x, pos.y));
         }
 
+        /// <summary>The lab's escape is on (as after the scientist is shot) and a guard spawner 12 units right of the player sends one guard.</summary>
+        public static void SpawnGuard()
+        {
+            if (EndLabScript.instance == null) new GameObject("EndLab").AddComponent<EndLabScript>();
+            EndLabScript.instance.doingEscape = true;
+            GuardSpawner spawner = new GameObject("GuardSpawner").AddComponent<GuardSpawner>();
+            spawner.transform.position = PlayerCamera.main.body.transform.position + new Vector3(12f, 0f, 0f);
+            spawner.guardsToSpawn = 1;
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "guard: spawner {0:0.0} {1:0.0}", spawner.transform.position.x, spawner.transform.position.y));
+        }
+
         /// <summary>
         /// Prints each ceiling turret and laser drone: where it is, where a turret's gun points, whether a drone is open, one
         /// "enemies: turret x y aim A" or "enemies: drone x y open O" line each; from then on each piston's
-        /// "enemies: piston x y up U" line whenever it pushes up or retracts.
+        /// "enemies: piston x y up U" line whenever it pushes up or retracts, and each guard's "enemies: guard x y" whenever it
+        /// comes to rest (the same place 10 frames on end).
         /// </summary>
         public static void ReportEnemies()
         {
             var pistons = new System.Collections.Generic.Dictionary<PistonScript, bool?>();
+            var guards = new System.Collections.Generic.Dictionary<GuardScript, (string at, int still)>();
             EachFrame(() =>
             {
+                foreach (GuardScript g in UnityEngine.Object.FindObjectsOfType<GuardScript>())
+                {
+                    string at = string.Format(CultureInfo.InvariantCulture, "{0:0.0} {1:0.0}", g.transform.position.x, g.transform.position.y);
+                    int still = guards.TryGetValue(g, out var was) && was.at == at ? was.still + 1 : 0;
+                    guards[g] = (at, still);
+                    if (still == 10) Console.WriteLine("enemies: guard " + at);
+                }
                 foreach (PistonScript p in UnityEngine.Object.FindObjectsOfType<PistonScript>())
                 {
                     bool up = HarmonyLib.Traverse.Create(p).Field("up").GetValue<bool>();
