@@ -224,6 +224,8 @@ static class Liquids_HighGradeStimulantStep_MultiplayerPatch
         // that body's helper.
         limb.GetCoUtilsInstance().SelectForMPOverride();
     }
+
+    static void Postfix() => CoUtilsMultiplayer.DeselectMPOverride();
 }
 
 [HarmonyPatch(typeof(Liquids), "LowGradeStimulantStep")]
@@ -235,6 +237,8 @@ static class Liquids_LowGradeStimulantStep_MultiplayerPatch
             return;
 		limb.GetCoUtilsInstance().SelectForMPOverride();
 	}
+
+	static void Postfix() => CoUtilsMultiplayer.DeselectMPOverride();
 }
 
 [HarmonyPatch(typeof(CoUtils), "instance", MethodType.Getter)]
@@ -277,6 +281,7 @@ static class CoUtils_DoTimedOp_MultiplayerPatch
         {
             __instance.SelectForMPOverride();
             origOp();
+            CoUtilsMultiplayer.DeselectMPOverride();
         };
         return true;
     }

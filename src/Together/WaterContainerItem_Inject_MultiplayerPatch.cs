@@ -34,5 +34,7 @@ namespace Together
 
             return true;
         }
+
+        static void Postfix() => Together.CoUtilsMultiplayer.DeselectMPOverride();
     }
 }

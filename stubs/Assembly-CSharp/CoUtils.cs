@@ -6,7 +6,7 @@ public class CoUtils : MonoBehaviour
 {
     public static CoUtils _inst;
     public static CoUtils instance { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get => _inst; set => _inst = value; }
-    void Awake() { if (instance == null) instance = this; }
+    void Awake() { if (_inst == null) _inst = this; }
 
     readonly System.Collections.Generic.Dictionary<string, float> opStarted = new System.Collections.Generic.Dictionary<string, float>();
     readonly System.Collections.Generic.Dictionary<string, float> opLength = new System.Collections.Generic.Dictionary<string, float>();

@@ -474,6 +474,18 @@ namespace Together.Tests
             return (crystal, NetObjectRegistry.NewGO(crystal.gameObject));
         }
 
+        /// <summary>A stimulant step the host runs on Bob's limb goes to Bob's body only: the host's own achievement after it is the host's.</summary>
+        [Fact]
+        public void AStimulantStepOnAnotherPlayersLimbLeavesTheHostsOwnAchievementToTheHost() => WithBob((me, bob, made) =>
+        {
+            Limb limb = bob.body.gameObject.AddComponent<Limb>();
+            limb.body = bob.body;
+            Liquids.HighGradeStimulantStep(limb);
+            SteamManager.unlocked.Remove("TOBECONTINUED");
+            SteamManager.TryUnlockAchievement("TOBECONTINUED");
+            Assert.Contains("TOBECONTINUED", SteamManager.unlocked);
+        });
+
         [Fact]
         public void AClientsRequestBreaksAFragileCrystalWithinReachOnlyOnce() => WithBob((me, bob, made) =>
         {
