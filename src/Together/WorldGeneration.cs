@@ -180,7 +180,7 @@ namespace Together
 				NetObjectRegistry.UnregisterAllObjectsButKeepInventory();
 
 				SharedMain.LastWorldgenFinishTime = Time.realtimeSinceStartupAsDouble;
-				// Every player must request a spawn location and load in again for the new world.
+				// Every player must request a spawn location, load in and reach the exit again for the new world.
 				foreach(var scav in ScavPlayer.AllPlayers)
 				{
 					if(scav.ServerPlayerState != null)
@@ -190,6 +190,7 @@ namespace Together
 					}
 					scav.ResetEntropy();
 					scav.levelPlayTime = 0;
+					scav.finishedLayer = false;
 				}
 			}
 			catch (Exception e)

@@ -389,6 +389,8 @@ namespace Together.Tests
             Assert.True(client.WaitFor("layer: pressed Continue", 30000), client.Output);
             Assert.True(host.WaitFor("layer: depth 1", 30000), host.Output);
             Assert.True(client.WaitFor("layer: depth 1", 30000), client.Output);
+            // Building the next layer takes Bob away from the old exit.
+            Assert.Matches("at the exit: \r?\n", client.Output.Substring(client.Output.IndexOf("layer: pressed Continue")));
         }
     }
 }
