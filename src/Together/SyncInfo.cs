@@ -291,6 +291,7 @@ namespace Together
                 {
                     ApplyPacketToObject();
                 }
+                CraftCommit.NoteCarriedSync(item);
                 return true;
             }
             return false;

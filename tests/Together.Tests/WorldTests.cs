@@ -125,7 +125,10 @@ namespace Together.Tests
                 Game.Loot();
                 Game.Craft();
                 Assert.Equal("Still syncing, try again in a moment.", alerts[^1]);
+                body.PickUpItem(Item.allItems.Find(i => i.id == "stick"), 1);
+                int refreshes = PlayerCamera.main.recipeListRefreshes;
                 Frames.Step();
+                Assert.True(PlayerCamera.main.recipeListRefreshes > refreshes, "the open recipe list is refreshed once the carried stick is synced");
                 body.conscious = false;
                 Game.Craft();
                 Assert.Equal("You can't craft while unconscious.", alerts[^1]);
