@@ -205,7 +205,7 @@ namespace Host
 
         /// <summary>
         /// The game's world of a run (two chunks square): ground below row 20 and a liquid pool, generated alike on
-        /// every side, then the game finishes the generation.
+        /// every side under the loading screen, then the game finishes the generation.
         /// </summary>
         public static WorldGeneration GenerateWorld()
         {
@@ -217,6 +217,7 @@ namespace Host
             for (int x = 0; x < world.worldBlocks.GetLength(0); x++)
                 for (int y = 0; y < 20; y++) world.worldBlocks[x, y] = (ushort)(y == 19 ? 3 : 1);
             for (int x = 40; x < 50; x++) fluid.fluid[x, 20] = 6;
+            world.loadingObject = new GameObject("Loading");
             world.generatingWorld = true;
             world.StartCoroutine("FinishWorldGeneration");
             world.savePanel = SavePanel(world);

@@ -53,12 +53,14 @@ public static class WorldMP
     public static LayerModifier GetLayerModifier() => WorldGeneration.world != null ? WorldGeneration.world.layerModifier : null;
 
     /// <summary>
-    /// Replaces the game's end of world generation: the world is marked generated for the session, every
+    /// Replaces the game's end of world generation: a client first makes, under its loading screen, the host's
+    /// objects that came while it loaded; the world is marked generated for the session, every
     /// player's known chunks start over (the new world is sent again), and the listeners run.
     /// </summary>
     public static System.Collections.IEnumerator Patched_FinishWorldGeneration()
     {
         WorldGeneration world = WorldGeneration.world;
+        yield return CrystalAuthority.ClientLoadingScreenStep(world);
         if (world != null)
         {
             world.generatingWorld = false;

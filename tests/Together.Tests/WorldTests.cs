@@ -301,6 +301,39 @@ namespace Together.Tests
             });
         }
 
+        /// <summary>
+        /// A client whose world is still loading when the host's rock reaches it: its loading screen makes the rock before
+        /// its world counts as generated.
+        /// </summary>
+        [Fact]
+        public void AClientsWorldIsDoneOnlyOnceTheHostsObjectsThatCameWhileItLoadedAreMade()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "800", "--drop-item", "10");
+            Assert.True(host.WaitFor("items: dropped rock", 20000), host.Output);
+            Game.EnterWorld();
+            Assert.True(Game.Connect("Bob", "127.0.0.1:" + port, false));
+            SyncInfo Rock() => System.Linq.Enumerable.FirstOrDefault(NetObjectRegistry.NetIdToSyncInfoDict.Values, si => si.resourceId.Value == "rock");
+            bool madeWhenDone = false;
+            void Done() => madeWhenDone = Rock()?.go != null;
+            WorldMP.OnWorldgenFinish += Done;
+            try
+            {
+                Assert.True(RunRealTime(() => Rock() != null, 20), host.Output);
+                Assert.Null(Rock().go);
+                WorldGeneration world = Game.GenerateWorld();
+                Assert.True(RunRealTime(() => SharedMain.LocalWorldIsGenerated, 20));
+                Assert.True(madeWhenDone, "the rock is made before the world is done");
+                UnityEngine.Object.DestroyImmediate(world.gameObject);
+            }
+            finally
+            {
+                WorldMP.OnWorldgenFinish -= Done;
+                Game.Leave();
+                SharedMain.LocalWorldIsGenerated = false;
+            }
+        }
+
         static bool AllKnown(bool[,] known)
         {
             foreach (bool k in known) if (!k) return false;
