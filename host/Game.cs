@@ -599,6 +599,47 @@ namespace Host
             Console.WriteLine("health: amputated " + other.plr.playerName);
         }
 
+        /// <summary>The player's lower arm is a peg limb with torn muscle (40); they patch a hole in it with a repair kit from their pocket and drop the kit at their feet.</summary>
+        public static void PegArm()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Body body = me.body;
+            Limb arm = body.LimbByName("DownArm");
+            arm.AttachProsthetic(Item.PegLimbInfo(), true);
+            arm.muscleHealth = 40f;
+            Item kit = Utils.Create("repairkit", body.transform.position, 0f).GetComponent<Item>();
+            body.PickUpItem(kit, body.handSlot);
+            PatchProsthesis(me, kit);
+            body.DropItem(kit);
+        }
+
+        /// <summary>The player picks up the nearest loose repair kit and patches a hole of the prosthesis on the nearest teammate's lower arm.</summary>
+        public static void RepairProsthesis()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Item kit = Loose("repairkit");
+            PickUp("repairkit");
+            PatchProsthesis(Teammate(me), kit);
+        }
+
+        /// <summary>
+        /// The player holds the kit a moment (half a second), then in the wound view it goes onto that player's lower arm (the game starts the repair minigame with the kit's 4 patches), a click
+        /// over a hole patches it and the panel closes: "prosthesis: patched NAME".
+        /// </summary>
+        static void PatchProsthesis(Together.NetBody player, Item kit)
+        {
+            RunRealTime(30);
+            if (MinigameBase.main == null) new GameObject("Minigames").AddComponent<MinigameBase>();
+            typeof(PlayerCamera).GetMethod("ApplyWoundItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(PlayerCamera.main, null);
+            Item.TryProsthesisRepair(player.body.LimbByName("DownArm"), kit, 4);
+            Input.Press(KeyCode.Mouse0);
+            RunRealTime(1);
+            Input.Release(KeyCode.Mouse0);
+            RunRealTime(1);
+            MinigameBase.main.EndMinigame();
+            Console.WriteLine("prosthesis: patched " + player.plr.playerName);
+        }
+
         /// <summary>
         /// The player opens the interaction menu on the nearest teammate (as a right-click in the teammate list does), presses
         /// Head pat and rubs the head, the button held and the mouse moving each frame, until the pat closes: "pat: done after N frames".

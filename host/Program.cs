@@ -32,7 +32,10 @@ namespace Host
     /// into the lab's pit), --close-note N (the player reads the next story note shown to its end);
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
     /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back),
-    /// --amputate N (the player saws off the nearest teammate's lower arm), --report-health N (prints each player's body as this
+    /// --amputate N (the player saws off the nearest teammate's lower arm), --peg-arm N (the player's lower arm is a peg limb with
+    /// torn muscle; they patch a hole in it with a repair kit from their pocket and drop the kit), --repair-prosthesis N (the player
+    /// picks up the nearest loose repair kit and patches a hole of the prosthesis on the nearest teammate's lower arm: "prosthesis:
+    /// patched NAME"), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each);
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
@@ -135,6 +138,8 @@ namespace Host
                     case "--train": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Train)); break;
                     case "--piggyback": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Piggyback)); break;
                     case "--amputate": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Amputate)); break;
+                    case "--peg-arm": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PegArm)); break;
+                    case "--repair-prosthesis": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.RepairProsthesis)); break;
                     case "--trader": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceTrader)); break;
                     case "--trade": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Trade)); break;
                     case "--hug": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("hug"))); break;

@@ -92,6 +92,8 @@ public class Item : MonoBehaviour
         Kind(new ItemInfo { id = "rock", fullName = "Rock" }, false);
         Kind(new ItemInfo { id = "backpack", fullName = "Backpack", wearable = true, wearSlotId = 3, desiredWearLimb = "UpTorso" }, true);
         Kind(new ItemInfo { id = "mp3player", fullName = "MP3 player" }, false);
+        // A repair kit: its patches go into a prosthesis' holes (TryProsthesisRepair).
+        Kind(new ItemInfo { id = "repairkit", fullName = "Repair kit" }, false);
         // The first recipe: a scrap knife of scrap metal and a stick.
         foreach (var (kind, name) in new[] { ("scrapmetal", "Scrap metal"), ("stick", "Stick"), ("scrapknife", "Scrap knife") })
             Kind(new ItemInfo { id = kind, fullName = name }, false);

@@ -94,6 +94,13 @@ public class MinigameBase : Minigame
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EndMinigame() { currentMinigame = null; }
 
+    /// <summary>Each frame the panel notes whether the hand let go of the mouse button, then runs the repair minigame's frame.</summary>
+    void Update()
+    {
+        handStoppedClicking = Input.GetMouseButtonUp(0);
+        (currentMinigame as ProsthesisRepairMinigame)?.Update();
+    }
+
     /// <summary>The running minigame's physics step.</summary>
     void FixedUpdate()
     {
@@ -137,9 +144,23 @@ public class ProsthesisRepairMinigame : Minigame
     Limb limb;
     public int holeCount;
     public ProsthesisRepairMinigame(Limb limb, int holeCount) { this.limb = limb; this.holeCount = holeCount; body = limb != null ? limb.body : null; }
+    /// <summary>Patches put in so far (the kit holds holeCount).</summary>
+    public int patched;
 
+    /// <summary>
+    /// The frame the hand lets go over a hole, a patch goes in: it mends a share (100 / the prosthesis' holes) of the torn
+    /// muscle, or else of the broken bone's heal time, and wears the kit by one of its patches.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Update() { }
+    internal void Update()
+    {
+        if (!game.handStoppedClicking || patched >= holeCount || limb == null || limb.prostheticInfo.maxHoles < 1) return;
+        patched++;
+        float share = 100f / limb.prostheticInfo.maxHoles;
+        if (limb.muscleHealth < 100f) limb.muscleHealth = Mathf.Min(100f, limb.muscleHealth + share);
+        else if (limb.broken && (limb.boneHealTimer -= share) < 5f) limb.MendBone();
+        if (game.currentItem != null) game.currentItem.condition = Mathf.Max(0f, game.currentItem.condition - 1f / holeCount);
+    }
 }
 
 /// <summary>Cutting a limb off.</summary>

@@ -335,6 +335,20 @@ namespace Together.Tests
             Assert.True(client.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 1 ", 30000), client.Output);
         }
 
+        /// <summary>
+        /// Two host/ processes: the host's player patches her torn peg arm once and drops the kit; the client picks it up and patches
+        /// another hole; the host checks the request and mends her arm, and both sides see it (each arm 100, hers 60).
+        /// </summary>
+        [Fact]
+        public void APatchTheClientPutsIntoTheHostsPlayersProsthesisMendsItOnBothSides()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--peg-arm", "10", "--report-muscle", "450" }, "600", "--players", "2", "--repair-prosthesis", "150", "--report-muscle", "400");
+            using var h = host; using var c = client;
+            Assert.True(client.WaitFor("prosthesis: patched Alice", 30000), client.Output);
+            Assert.True(host.WaitFor("muscle: Alice 1460", 30000), host.Output);
+            Assert.True(client.WaitFor("muscle: Alice 1460", 30000), client.Output);
+        }
+
         /// <summary>Starts host/ as Alice's host (700 frames) and, once it hosts, as Bob's client for that many frames, each with a world and its actions.</summary>
         static (HostProcess, HostProcess) Pair(string[] hostActions, string clientFrames, params string[] clientActions)
         {
