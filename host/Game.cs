@@ -216,7 +216,7 @@ namespace Host
 
         /// <summary>
         /// The game's world of a run (two chunks square): ground below row 20 and a liquid pool, generated alike on
-        /// every side, then the game finishes the generation.
+        /// every side under the loading screen, then the game finishes the generation.
         /// </summary>
         public static WorldGeneration GenerateWorld()
         {
@@ -228,6 +228,7 @@ namespace Host
             for (int x = 0; x < world.worldBlocks.GetLength(0); x++)
                 for (int y = 0; y < 20; y++) world.worldBlocks[x, y] = (ushort)(y == 19 ? 3 : 1);
             for (int x = 40; x < 50; x++) fluid.fluid[x, 20] = 6;
+            world.loadingObject = new GameObject("Loading");
             world.generatingWorld = true;
             world.StartCoroutine("FinishWorldGeneration");
             world.savePanel = SavePanel(world);
@@ -612,6 +613,47 @@ namespace Host
             Console.WriteLine("health: amputated " + other.plr.playerName);
         }
 
+        /// <summary>The player's lower arm is a peg limb with torn muscle (40); they patch a hole in it with a repair kit from their pocket and drop the kit at their feet.</summary>
+        public static void PegArm()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Body body = me.body;
+            Limb arm = body.LimbByName("DownArm");
+            arm.AttachProsthetic(Item.PegLimbInfo(), true);
+            arm.muscleHealth = 40f;
+            Item kit = Utils.Create("repairkit", body.transform.position, 0f).GetComponent<Item>();
+            body.PickUpItem(kit, body.handSlot);
+            PatchProsthesis(me, kit);
+            body.DropItem(kit);
+        }
+
+        /// <summary>The player picks up the nearest loose repair kit and patches a hole of the prosthesis on the nearest teammate's lower arm.</summary>
+        public static void RepairProsthesis()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Item kit = Loose("repairkit");
+            PickUp("repairkit");
+            PatchProsthesis(Teammate(me), kit);
+        }
+
+        /// <summary>
+        /// The player holds the kit a moment (half a second), then in the wound view it goes onto that player's lower arm (the game starts the repair minigame with the kit's 4 patches), a click
+        /// over a hole patches it and the panel closes: "prosthesis: patched NAME".
+        /// </summary>
+        static void PatchProsthesis(Together.NetBody player, Item kit)
+        {
+            RunRealTime(30);
+            if (MinigameBase.main == null) new GameObject("Minigames").AddComponent<MinigameBase>();
+            typeof(PlayerCamera).GetMethod("ApplyWoundItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(PlayerCamera.main, null);
+            Item.TryProsthesisRepair(player.body.LimbByName("DownArm"), kit, 4);
+            Input.Press(KeyCode.Mouse0);
+            RunRealTime(1);
+            Input.Release(KeyCode.Mouse0);
+            RunRealTime(1);
+            MinigameBase.main.EndMinigame();
+            Console.WriteLine("prosthesis: patched " + player.plr.playerName);
+        }
+
         /// <summary>
         /// The player opens the interaction menu on the nearest teammate (as a right-click in the teammate list does), presses
         /// Head pat and rubs the head, the button held and the mouse moving each frame, until the pat closes: "pat: done after N frames".
@@ -925,6 +967,30 @@ namespace Host
             Limb foot = body.LimbByName("Foot") ?? System.Linq.Enumerable.Last(body.limbs, l => l != null);
             trap.OnTriggerEnter2D(foot.GetComponent<Collider2D>() ?? foot.gameObject.AddComponent<BoxCollider2D>());
             Console.WriteLine("trap: stepped");
+        }
+
+        /// <summary>The host places a landmine 8 units right of its body, from the game's prefab.</summary>
+        public static void PlaceMine() => Console.WriteLine("mine: placed " + (Utils.Create("landmine", (Vector2)PlayerCamera.main.body.transform.position + new Vector2(8f, 0f), 0f) != null));
+
+        /// <summary>The player walks onto the nearest landmine and its foot presses it (the physics' collision).</summary>
+        public static void StepMine()
+        {
+            MineScript mine = Nearest<MineScript>();
+            if (mine == null) { Console.WriteLine("mine: none"); return; }
+            Body body = PlayerCamera.main.body;
+            body.transform.position = mine.transform.position;
+            Limb foot = body.LimbByName("Foot") ?? System.Linq.Enumerable.Last(body.limbs, l => l != null);
+            mine.OnCollisionEnter2D(new Collision2D { collider = foot.GetComponent<Collider2D>() ?? foot.gameObject.AddComponent<BoxCollider2D>() });
+            Console.WriteLine("mine: stepped");
+        }
+
+        /// <summary>Prints the nearest landmine's state and the blasts this game made: one "mine: pressed P sprite S exploded E blasts N" line.</summary>
+        public static void ReportMine()
+        {
+            MineScript mine = Nearest<MineScript>();
+            if (mine == null) { Console.WriteLine("mine: none"); return; }
+            bool shown = mine.GetComponent<SpriteRenderer>().sprite == mine.pressedSprite;
+            Console.WriteLine($"mine: pressed {mine.pressed} sprite {(shown ? "pressed" : "armed")} exploded {mine.exploded} blasts {WorldGeneration.explosions.Count}");
         }
 
         /// <summary>The host places a fan trap and a radioactive barrel 40 units right of its body (out of its own dose's reach).</summary>

@@ -32,7 +32,10 @@ namespace Host
     /// into the lab's pit), --close-note N (the player reads the next story note shown to its end);
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
     /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back),
-    /// --amputate N (the player saws off the nearest teammate's lower arm), --report-health N (prints each player's body as this
+    /// --amputate N (the player saws off the nearest teammate's lower arm), --peg-arm N (the player's lower arm is a peg limb with
+    /// torn muscle; they patch a hole in it with a repair kit from their pocket and drop the kit), --repair-prosthesis N (the player
+    /// picks up the nearest loose repair kit and patches a hole of the prosthesis on the nearest teammate's lower arm: "prosthesis:
+    /// patched NAME"), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each);
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
@@ -53,7 +56,9 @@ namespace Host
     /// its feet), --trader-swing N (the trader's blow), --report-trader N (its reputation, hostility, hug, value given and
     /// stock), --trap N (the host places a bear trap 8 units right of its body and a coil past it), --step-trap N (the player's
     /// foot steps into the trap), --touch-coil N (the hand brushes the coil), --report-trap N (whether the trap is shut and the
-    /// coil cools down); --hazards N (the host places a fan trap and a radioactive
+    /// coil cools down); --mine N (the host places a landmine 8 units right of its body), --step-mine N (the player walks
+    /// onto the nearest landmine and steps on it), --report-mine N ("mine: pressed P sprite S exploded E blasts N": the
+    /// nearest landmine's state and the blasts this game made); --hazards N (the host places a fan trap and a radioactive
     /// barrel 40 units right of its body), --break-fan N (smashes the fan's blades),
     /// --report-hazards N ("fan: desired D mult M blade1 B blade2 B" and "radiation: name dosed|none" lines).
     /// Host transfer over Steam: --transfer-to NAME (the host hands hosting to that player: in the lobby, its Transfer host... then Transfer
@@ -136,6 +141,8 @@ namespace Host
                     case "--train": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Train)); break;
                     case "--piggyback": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Piggyback)); break;
                     case "--amputate": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Amputate)); break;
+                    case "--peg-arm": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PegArm)); break;
+                    case "--repair-prosthesis": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.RepairProsthesis)); break;
                     case "--trader": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceTrader)); break;
                     case "--trade": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Trade)); break;
                     case "--hug": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("hug"))); break;
@@ -150,6 +157,9 @@ namespace Host
                     case "--step-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.StepTrap)); break;
                     case "--touch-coil": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.TouchCoil)); break;
                     case "--report-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportTrap)); break;
+                    case "--mine": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceMine)); break;
+                    case "--step-mine": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.StepMine)); break;
+                    case "--report-mine": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMine)); break;
                     case "--hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceHazards)); break;
                     case "--break-fan": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BreakFan)); break;
                     case "--report-hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHazards)); break;
