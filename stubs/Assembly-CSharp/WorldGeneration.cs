@@ -163,8 +163,8 @@ public class WorldGeneration : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public System.Collections.IEnumerator Clear()
     {
-        yield return null;
         worldExists = false;
+        yield break;
     }
 
     /// <summary>Makes an empty world of the given chunks.</summary>
