@@ -349,6 +349,39 @@ namespace Together.Tests
             Assert.True(client.WaitFor("muscle: Alice 1460", 30000), client.Output);
         }
 
+        /// <summary>The host drops a client's patch of its player's prosthesis made with a kit it never saw in a repair, and applies it once it has.</summary>
+        [Fact]
+        public void TheHostAppliesAClientsPatchOnlyWithAKitItRemembersFromARepair()
+        {
+            Body me = Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody alice = Player("Alice", 0, true), bob = Player("Bob", 1, false);
+                Item kit = Utils.Create("repairkit", me.transform.position, 0f).GetComponent<Item>();
+                Limb arm = me.LimbByName("DownArm");
+                try
+                {
+                    arm.AttachProsthetic(Item.PegLimbInfo(), true);
+                    arm.muscleHealth = 40f;
+                    bob.body.PickUpItem(kit, 0);
+                    string[] patch = { "prosthesis_patch", NetObjectRegistry.NewGO(kit.gameObject).syncId.id.ToString(), alice.netId.id.ToString(), CasualtiesTogetherUtils.Util.GetLimbIndex(arm).ToString(), "1" };
+                    ServerMain.ServerCustomCommandsDict["prosthesis_patch"](bob.plr, patch[0], patch);
+                    Assert.Equal(40f, arm.muscleHealth);
+                    Item.TryProsthesisRepair(arm, kit, 4);
+                    ServerMain.ServerCustomCommandsDict["prosthesis_patch"](bob.plr, patch[0], patch);
+                    Assert.Equal(50f, arm.muscleHealth);
+                }
+                finally
+                {
+                    if (MinigameBase.main != null) MinigameBase.main.EndMinigame();
+                    arm.prostheticInfo = default;
+                    arm.muscleHealth = 100f;
+                    UnityEngine.Object.DestroyImmediate(kit.gameObject);
+                    Forget(alice, bob);
+                }
+            });
+        }
+
         /// <summary>Starts host/ as Alice's host (700 frames) and, once it hosts, as Bob's client for that many frames, each with a world and its actions.</summary>
         static (HostProcess, HostProcess) Pair(string[] hostActions, string clientFrames, params string[] clientActions)
         {
