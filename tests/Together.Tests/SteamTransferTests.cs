@@ -130,7 +130,7 @@ namespace Together.Tests
         {
             TestGame.Boot();
             Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
-            Game.EnterWorld();
+            Body mine = Game.EnterWorld();
             WorldGeneration world = Game.GenerateWorld();
             world.savePanel = new GameObject("SavePanel");
             world.savePanel.SetActive(false);
@@ -162,6 +162,8 @@ namespace Together.Tests
                 SharedMain.LocalWorldIsGenerated = false;
                 UnityEngine.Object.DestroyImmediate(world.savePanel);
                 UnityEngine.Object.DestroyImmediate(world.gameObject);
+                // Alice's body keeps its entity id: left behind, a later game's body of that id would be found in its place.
+                UnityEngine.Object.DestroyImmediate(mine.gameObject);
                 Frames.Step();
             }
         }
