@@ -359,6 +359,8 @@ namespace Together.Tests
                 NetBody alice = Player("Alice", 0, true), bob = Player("Bob", 1, false);
                 Item kit = Utils.Create("repairkit", me.transform.position, 0f).GetComponent<Item>();
                 Limb arm = me.LimbByName("DownArm");
+                // A body an earlier in-process game left behind may carry Alice's entity id.
+                foreach (NetBody n in NetBody.all_instances.ToArray()) if (n != null && n != alice && n.netId.id == alice.netId.id) UnityEngine.Object.DestroyImmediate(n.gameObject);
                 try
                 {
                     arm.AttachProsthetic(Item.PegLimbInfo(), true);
