@@ -15,6 +15,14 @@ namespace Together.Tests
 
         static string Last(HostProcess p, string prefix) => p.Output.Split('\n').Last(l => l.StartsWith(prefix));
 
+        /// <summary>Bob's body was hurt, the same on both sides (as the host decided), and Alice's was not.</summary>
+        static void OnlyBobIsHurtAsTheHostDecided(HostProcess host, HostProcess client)
+        {
+            Assert.Equal(Last(host, "muscle: Bob"), Last(client, "muscle: Bob"));
+            Assert.NotEqual("muscle: Bob 1500", Last(host, "muscle: Bob"));
+            Assert.Contains("muscle: Alice 1500", host.Output);
+        }
+
         /// <summary>
         /// The host places a trader; the client sees the stock and reputation the host rolled, hugs, sells, buys, threatens
         /// it hostile, takes its blow and rests: the host applies each and both end with the same trader and the same body.
@@ -39,11 +47,9 @@ namespace Together.Tests
             Assert.Contains(":bought", after);
             Assert.Contains("rope:10:offered", after);
 
-            Assert.Equal(Last(host, "muscle: Bob"), Last(client, "muscle: Bob"));
-            Assert.NotEqual("muscle: Bob 1500", Last(host, "muscle: Bob"));
+            OnlyBobIsHurtAsTheHostDecided(host, client);
             Assert.Contains(" sleep 1 ", Last(host, "health: Bob"));
             Assert.Contains(" sleep 1 ", Last(client, "health: Bob"));
-            Assert.Contains("muscle: Alice 1500", host.Output);
             Assert.Contains("muscle: Alice 1500", client.Output);
         }
 
@@ -66,9 +72,7 @@ namespace Together.Tests
             Assert.Contains("trap: activated False coil cooling False", client.Output);
             Assert.Equal("trap: activated True coil cooling True", Last(host, "trap: activated"));
             Assert.Equal("trap: activated True coil cooling True", Last(client, "trap: activated"));
-            Assert.Equal(Last(host, "muscle: Bob"), Last(client, "muscle: Bob"));
-            Assert.NotEqual("muscle: Bob 1500", Last(host, "muscle: Bob"));
-            Assert.Contains("muscle: Alice 1500", host.Output);
+            OnlyBobIsHurtAsTheHostDecided(host, client);
         }
 
         /// <summary>
@@ -89,9 +93,7 @@ namespace Together.Tests
 
             Assert.Equal("mine: pressed True sprite pressed exploded True blasts 1", Last(host, "mine: "));
             Assert.StartsWith("mine: pressed True sprite pressed exploded True", Last(client, "mine: pressed"));
-            Assert.Equal(Last(host, "muscle: Bob"), Last(client, "muscle: Bob"));
-            Assert.NotEqual("muscle: Bob 1500", Last(host, "muscle: Bob"));
-            Assert.Contains("muscle: Alice 1500", host.Output);
+            OnlyBobIsHurtAsTheHostDecided(host, client);
         }
 
         /// <summary>The host's fan trap breaks and the client's copy follows; the client walks past the host's radioactive barrel and takes the dose the host gives.</summary>
