@@ -100,7 +100,7 @@ internal static class SteamManager_TryUnlockAchievement_LocalOnly_MultiplayerPat
             if (PlayerCamera.main == null || PlayerCamera.main.body == null) return false;
             return true;
         }
-        return body.IsBodyLocal();
+        return Util.IsBodyLocal(body);
 
     }
 
@@ -309,7 +309,7 @@ public static class Skills_CheckForLevelUp_MultiplayerPatch
         {
             if (body.skills == __instance)
             {
-                if (body.IsBodyLocal())
+                if (Util.IsBodyLocal(body))
                 {
                     break;
                 }

@@ -14,8 +14,6 @@ namespace Together;
 /// </summary>
 public class TransportLiteNetLib : NetTransport
 {
-    public const string ConnectionKeyword = "CasualtiesTogether";
-
     public readonly NetManager NetManager;
     private readonly EventBasedNetListener listener = new EventBasedNetListener();
     private readonly bool isServer;

@@ -138,7 +138,6 @@ namespace Together
                     if (x < world.worldBlocks.GetLength(0) && y < world.worldBlocks.GetLength(1) && world.worldBlocks[x, y] != v)
                         world.SetBlock(new Vector2Int(x, y), v);
                 }
-            ChunksReceived++;
         }
 
         [ClientReceiver(NetmsgId.CLIENT_WorldFluidTilemapChunk, needsToBeRegistered: false)]
@@ -178,9 +177,6 @@ namespace Together
             if (world == null) return;
             world.GetBlockDamage(Vector2Int.RoundToInt(pos)).damage = damage;
         }
-
-        /// <summary>Chunks this client has received (a count for the log and tests).</summary>
-        public static int ChunksReceived;
 
         /// <summary>Set when chunks came before this client had a world: once it is generated the host sends them again.</summary>
         static bool missedChunks;

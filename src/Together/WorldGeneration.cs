@@ -212,7 +212,7 @@ namespace Together
 		}
 	}
 	
-	[HarmonyPatch(typeof(WorldGeneration), "Update")]
+	[HarmonyPatch(typeof(WorldGeneration), nameof(WorldGeneration.Update))]
 	static class WorldGeneration_Update_EarthquakeBlocksPatch
 	{
 		const float DiscReachSqr = 60f * 60f;

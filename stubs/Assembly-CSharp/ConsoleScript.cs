@@ -54,7 +54,7 @@ public class Con : MonoBehaviour
     {
         if (!cheatsEnabled && ConsoleScript.instance != null) ConsoleScript.instance.LogToConsole("Cheats are disabled.");
     }
-    public static bool IsConsoleOpen() => false;
+    public static bool IsConsoleOpen() => ConsoleScript.instance != null && ConsoleScript.instance.active;
     public static bool _DEV_TELEKINESIS;
     public static bool _DEV_FREECAM;
     public static GameObject _DEV_TELEKINESIS_OBJECT;

@@ -115,8 +115,10 @@ namespace Together.Tests
             Frames.Step();
             // CulMpMenu, added at start, hides the menu's multiplayer button (it draws its own launcher instead).
             Assert.False(UIManager.MP_MENU_BUTTON.activeSelf);
-            // UIManager's menu-load message reaches NewNewMultiplayerUI, which builds the notice shown while the host pauses.
-            Assert.NotNull(UIManager.modPauseTextObj);
+            // UIManager's menu-load message reaches NewNewMultiplayerUI, which builds the notice shown while the host pauses;
+            // on the menu it stays hidden.
+            Frames.Step();
+            Assert.False(UIManager.modPauseTextObj.activeSelf);
         }
     }
 }

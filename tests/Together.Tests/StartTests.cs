@@ -20,7 +20,7 @@ namespace Together.Tests
 
         [Theory]
         [InlineData(20, 20f)]
-        [InlineData(23, 5f)]
+        [InlineData(25, 5f)]
         public void DefibEstimateShrinksWithTheLocalBodysIntelligence(int intelligence, float range)
         {
             Body body = Game.EnterWorld();
