@@ -167,10 +167,13 @@ public static class Net
     /// <summary>Runs each frame: network events, then the entity managers.</summary>
     internal static void Update()
     {
-        Transport?.PollEvents();
+        using (FindTheBugInator.Time(FindTheBugInator.Transport)) Transport?.PollEvents();
         if (!IsRunning) return;
-        ServerEntityManager?.Update();
-        ClientEntityManager?.Update();
+        using (FindTheBugInator.Time(FindTheBugInator.Les))
+        {
+            ServerEntityManager?.Update();
+            ClientEntityManager?.Update();
+        }
     }
 
     // ---- receiving ----

@@ -77,7 +77,10 @@ public class Plugin : BaseUnityPlugin
     /// <summary>The mod's per-frame parts that belong to no object of their own.</summary>
     private void LateUpdate()
     {
-        FallCatch.Tick();
-        CrystalAuthority.ClientTickBlankResync();
+        using (FindTheBugInator.Time(FindTheBugInator.Late))
+        {
+            FallCatch.Tick();
+            CrystalAuthority.ClientTickBlankResync();
+        }
     }
 }

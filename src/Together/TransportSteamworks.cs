@@ -85,6 +85,7 @@ public class TransportSteamworks : NetTransport
     private static bool Send(SteamConnectionData d, ReadOnlySpan<byte> data, int flags)
     {
         byte[] bytes = data.ToArray();
+        FindTheBugInator.NoteSteamOut(bytes.Length);
         return SteamNetworkingSockets.SendMessageToConnection(d.connection, bytes, (uint)bytes.Length, flags, out _) == EResult.k_EResultOK;
     }
 
@@ -147,6 +148,7 @@ public class TransportSteamworks : NetTransport
                 {
                     byte[] m = received[i];
                     received[i] = null;
+                    FindTheBugInator.NoteSteamIn(m.Length);
                     if (shuttingDown || !byConnection.ContainsKey(d.connection)) return;
                     if (!isServer) Net.ClientReceive(m, 0, m.Length);
                     else if (d.accepted) Net.ServerReceive(d.clientId, m, 0, m.Length);

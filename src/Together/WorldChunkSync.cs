@@ -39,6 +39,7 @@ namespace Together
             timer_TilemapFluidSync += Time.unscaledDeltaTime;
             bool resendFluid = timer_TilemapFluidSync >= FluidSyncInterval;
             if (resendFluid) timer_TilemapFluidSync = 0f;
+            using var charged = FindTheBugInator.Time(FindTheBugInator.Chunks);
             foreach (ScavPlayer plr in ScavPlayer.AllPlayers)
             {
                 if (plr == null || plr.IsLocal || plr.playerId.id == 0) continue;

@@ -96,6 +96,20 @@ namespace Together.Tests
             Assert.Contains("\nopt ", report);
             Assert.Contains("\ngame ", report);
         }
+
+        [Fact]
+        public void ProfilerChargesTheCoresAreasAndSteamBytesOfAGameOverSteam()
+        {
+            string steam = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-steam-" + System.Guid.NewGuid().ToString("N"));
+            using var host = new HostProcess("--steam", steam, "--steam-host", "AliceGame", "--name", "Alice", "--world", "on", "--frames", "1200");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--steam", steam, "--steam-join", "AliceGame", "--name", "Bobby", "--frames", "700");
+            Assert.True(client.WaitForExit(60000), client.Output);
+            // The host's first report with Steam bytes both ways: each area the core charges took time.
+            string report = System.Text.RegularExpressions.Regex.Match(host.Output, @"steamOut=(?!0\.0KB)[^\n]* in=(?!0\.0KB)[^\n]*(\n[^\n]*){15}").Value;
+            foreach (string area in new[] { "transport", "les", "chunks", "late" })
+                Assert.Matches("\n" + area + @" (?!0\.00/0\.00ms)", report);
+        }
     
         static int cachedLookups;
         static void CountCached(bool __runOriginal) { if (!__runOriginal) cachedLookups++; }
