@@ -24,6 +24,10 @@ public class Plugin : BaseUnityPlugin
     {
         main = this;
         log = Logger;
+        // One switch for the extra detail of both logs (Together.log's and the session's).
+        var verbose = Config.Bind("Debug", "Verbose", false, "Extra detail in the log: entity events, item and sleep reports, the evidence loggers.");
+        Together.log.verbose = Multiplayer.verbose = verbose.Value;
+        verbose.SettingChanged += (_, __) => Together.log.verbose = Multiplayer.verbose = verbose.Value;
 
         // Switching the mod off lasts for one start: the flag is cleared as it is read.
         if (PlayerPrefsExtended.GetBool(ForceDisableKey, false))

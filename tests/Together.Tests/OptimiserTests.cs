@@ -74,6 +74,21 @@ namespace Together.Tests
                 Object.Destroy(label.gameObject);
             }
         }
+
+        [Fact]
+        public void VerboseInThePluginsConfigSwitchesBothLogsDetail()
+        {
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-verbose-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(data, "BepInEx", "config"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(data, "BepInEx", "config", "together.multiplayer.cfg"), "[Debug]\nVerbose = true\n");
+            using (var game = new HostProcess("--data", data, "--world", "on", "--frames", "100"))
+            {
+                Assert.True(game.WaitForExit(60000), game.Output);
+                Assert.Contains("Body.Attack cantHit TRANSPILER replaced", game.Output);
+                Assert.Contains("[ItemUpdateInator] dump empty side=offline", game.Output);
+            }
+            System.IO.Directory.Delete(data, true);
+        }
     
         [Fact]
         public void OnlyWallHolesNearTheLocalBodyAreActive()
