@@ -99,6 +99,7 @@ namespace DraraVan
                   " " + EvidenceBag.Evidence() + " " + FixChunkBlock.Evidence() + " " + FixChunkFluid.Evidence() +
                   " decay=" + _decays + " pours=" + _pours);
             _decays = 0;
+            _pours = 0;
         }
 
         internal static void NotePourStart(WaterContainerItem from, WaterContainerItem to)

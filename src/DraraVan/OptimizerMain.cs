@@ -39,7 +39,6 @@ namespace DraraVan
             {
                 // Arms the evidence hooks once they are switched on after the start.
                 FindTheBug.Arm();
-                FindTheBug.Tick();
                 Together.WallholeZones.Tick();
                 Together.ChunkSleep.Tick();
                 Together.BagSleep.Tick();

@@ -131,17 +131,29 @@ namespace Together.Tests
         }
     
         [Fact]
-        public void EvidenceSummaryComesEveryTenSecondsWhileOn()
+        public void EvidenceSummaryComesEveryTenSecondsWhileOnWithEachWindowsPours()
         {
             Assert.True(Plugin.main.Config.TryGetEntry("Probe", "FindTheBug", out ConfigEntry<bool> probe));
+            const string summary = "[findthebuginator] evidence guiHud=";
+            bool Next() { int n = Lines(summary); return Frames.RunUntil(() => Lines(summary) > n, 1100); }
+            string Last() { lock (TestGame.Log) return TestGame.Log.Last(l => l.Contains(summary)); }
             try
             {
                 probe.Value = false;
-                int before = Lines("[findthebuginator] evidence guiHud=");
+                int before = Lines(summary);
                 Frames.Run(600);
-                Assert.Equal(before, Lines("[findthebuginator] evidence guiHud="));
+                Assert.Equal(before, Lines(summary));
                 probe.Value = true;
-                Assert.True(Frames.RunUntil(() => Lines("[findthebuginator] evidence guiHud=") > before, 1100));
+                Assert.True(Next());
+
+                Game.EnterWorld();
+                var jug = new GameObject("jug").AddComponent<WaterContainerItem>();
+                PlayerCamera.main.StartLiquidTransfer(jug, jug);
+                Assert.True(Next());
+                Assert.EndsWith(" pours=1", Last());
+                Assert.True(Next());
+                Assert.EndsWith(" pours=0", Last());
+                Object.Destroy(jug.gameObject);
             }
             finally { probe.Value = true; }
         }
