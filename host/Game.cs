@@ -366,7 +366,7 @@ namespace Host
             foreach (Item item in UnityEngine.Object.FindObjectsOfType<Item>(true))
             {
                 if (!item.gameObject.activeInHierarchy && item.transform.parent == null) continue;
-                Console.WriteLine($"items@{Time.frameCount}: {item.id} {Place(item)}{(item.favourited ? " favourite" : "")}");
+                Console.WriteLine($"items@{Time.frameCount}: {item.id} {Place(item)}{(item.favourited ? " favourite" : "")}{(item.condition < 1f ? string.Format(CultureInfo.InvariantCulture, " worn {0:0.00}", item.condition) : "")}");
             }
         }
 
@@ -1025,6 +1025,14 @@ namespace Host
             BearTrap trap = Nearest<BearTrap>();
             CoilScript coil = Nearest<CoilScript>();
             Console.WriteLine((trap != null ? "trap: activated " + trap.activated : "trap: none") + (coil != null ? " coil cooling " + (coil.cooldown > 0f) : ""));
+        }
+
+        /// <summary>The player clicks to use the item in the hand.</summary>
+        public static void UseItem()
+        {
+            Body body = PlayerCamera.main.body;
+            Console.WriteLine($"items: used {body.GetItem(body.handSlot)?.id}");
+            body.UseItemInHand();
         }
     }
 }

@@ -128,12 +128,14 @@ public static class Body_UseItemInHand_MultiplayerPatch
         HoldState((ushort)si.syncId, (byte)cib.state);
     }
 
-    /// <summary>A client used the item in its hand: the host plays the same use on that body, if it holds the item.</summary>
+    /// <summary>A client used the item in its hand: the host plays the same use on that body, if it holds the item, and acknowledges it.</summary>
     [ServerReceiver(NetmsgId.SERVER_UseItemInHand)]
     static void Server_UseItemInHand(knetid clientId, LiteNetLib.Utils.NetDataReader reader)
     {
         ushort itemId = reader.GetUShort();
         ushort bodyNet = reader.GetUShort();
+        // Acknowledged whether the host plays it or not, so the client's ignore window ends after one round trip.
+        using var ack = UseAck.After(clientId, (knetid)itemId);
         if (!ScavPlayer.TryGetPlayerAndNetBodyFromClientId(clientId, out ScavPlayer plr, out NetBody nb) || nb == null || nb.netId.id != bodyNet) return;
         if (!ItemSync.TryGetItem(itemId, out SyncInfo si, out Item item) || nb.body.GetItem(nb.body.handSlot) != item) return;
         nb.body.UseItemInHand();

@@ -237,8 +237,13 @@ public class Body : MonoBehaviour
             if (slots[i] != null && slots[i].canPickUp && slots[i].item == null) return i;
         return null;
     }
+    /// <summary>Uses the item in the hand (the left mouse button): each use wears a usable item by a tenth.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void UseItemInHand() { }
+    public void UseItemInHand()
+    {
+        Item item = GetItem(handSlot);
+        if (item != null && item.Stats != null && item.Stats.usable) item.condition = Mathf.Max(0f, item.condition - 0.1f);
+    }
 
     /// <summary>The slot of the hand in use.</summary>
     public int handSlot;

@@ -89,7 +89,7 @@ public class Item : MonoBehaviour
     public static void SetupItems()
     {
         // A few of the game's item kinds (prefabs under their ids): a rock, a backpack (a bag worn on the back), an MP3 player.
-        Kind(new ItemInfo { id = "rock", fullName = "Rock" }, false);
+        Kind(new ItemInfo { id = "rock", fullName = "Rock", usable = true, usableWithLMB = true }, false);
         Kind(new ItemInfo { id = "backpack", fullName = "Backpack", wearable = true, wearSlotId = 3, desiredWearLimb = "UpTorso" }, true);
         Kind(new ItemInfo { id = "mp3player", fullName = "MP3 player" }, false);
         // A repair kit: its patches go into a prosthesis' holes (TryProsthesisRepair).

@@ -72,6 +72,20 @@ namespace Together.Tests
             Assert.True(client.WaitFor("items@292: rock on the ground at 40", 20000), client.Output);
             Assert.DoesNotContain("rock held by Bob", host.Output);
         }
+
+        /// <summary>
+        /// The client picks up that rock and uses it at once: the host refuses both and acknowledges the use, so 0.8 s later,
+        /// before an unacknowledged use's 1.5 s, the client's rock lies where the host has it, unworn.
+        /// </summary>
+        [Fact]
+        public void AUseTheHostRefusesIsAcknowledgedAndTheClientFollowsTheHostAgainAfterARoundTrip()
+        {
+            var (host, client) = Play(new[] { "--drop-far", "10" }, "--pick-up", "160", "--use-item", "161", "--report-items", "200");
+            using var _ = host;
+            using var __ = client;
+            Assert.True(client.WaitFor("items@202: rock on the ground at 40", 20000), client.Output);
+            Assert.DoesNotContain("items@202: rock on the ground at 40 worn", client.Output);
+        }
     
         /// <summary>
         /// The host's checks of a client's move, through its receiver: a rock out of Bob's reach, one Alice holds, or one
