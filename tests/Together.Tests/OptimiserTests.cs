@@ -147,13 +147,13 @@ namespace Together.Tests
                 Assert.True(Next());
 
                 Game.EnterWorld();
-                var jug = new GameObject("jug").AddComponent<WaterContainerItem>();
-                PlayerCamera.main.StartLiquidTransfer(jug, jug);
+                var flask = new GameObject("flask").AddComponent<WaterContainerItem>();
+                PlayerCamera.main.StartLiquidTransfer(flask, flask);
                 Assert.True(Next());
                 Assert.EndsWith(" pours=1", Last());
                 Assert.True(Next());
                 Assert.EndsWith(" pours=0", Last());
-                Object.Destroy(jug.gameObject);
+                Object.Destroy(flask.gameObject);
             }
             finally { probe.Value = true; }
         }
