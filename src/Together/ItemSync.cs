@@ -392,7 +392,7 @@ namespace Together
         // ---- the tick ----
 
         /// <summary>
-        /// The host registers new objects in range, sends queued block changes and writes checkpoints; both
+        /// The host stamps its simulated chunks, registers new objects in range, sends queued block changes and writes checkpoints; both
         /// ends keep their link writes of items the local player moved.
         /// </summary>
         void FixedUpdate()
@@ -402,6 +402,7 @@ namespace Together
             if (!Net.IsRunning) { restoreChecked.Clear(); return; }
             if (Net.IsServer)
             {
+                SharedMain.StampSimulatedChunks();
                 NetObjectRegistry.Server_RegisterNewObjects();
                 LayerBuildingStream.HostRegister();
                 WorldGeneration_SetBlock_MultiplayerPatch.FlushChangedBlocks();

@@ -30,7 +30,35 @@ public static class SharedMain
         return !any;
     }
 
-    public static bool PositionIsInSimulatedChunk(Vector2 pos) => WorldInSimRange(pos);
+    /// <summary>The host's simulated chunks: the 3x3 chunks around each player's body and each kept object (SimKeep).</summary>
+    private static bool[,] simulatedChunks;
 
-    public static bool PositionIsInSimulatedChunk_BlockPos(Vector2Int blockPos) => WorldInSimRange(new Vector2(blockPos.x, blockPos.y));
+    /// <summary>The host stamps its simulated chunks afresh (each physics step); expired keeps go.</summary>
+    internal static void StampSimulatedChunks()
+    {
+        WorldGeneration world = WorldGeneration.world;
+        if (world == null) return;
+        if (simulatedChunks == null || simulatedChunks.GetLength(0) != world.chunkWidth || simulatedChunks.GetLength(1) != world.chunkHeight)
+            simulatedChunks = new bool[world.chunkWidth, world.chunkHeight];
+        else System.Array.Clear(simulatedChunks, 0, simulatedChunks.Length);
+        bool any = false;
+        foreach (ScavPlayer p in ScavPlayer.AllPlayers)
+            if (p != null && p.body != null) { any = true; DraraVan.FixSimRange.Mark(simulatedChunks, world, p.body.transform.position); }
+        SimKeep.Stamp(simulatedChunks, world);
+        // With no players everything is simulated, as in WorldInSimRange.
+        if (!any) simulatedChunks = null;
+    }
+
+    /// <summary>On the host, whether the place lies in a simulated chunk; a client, which has no such chunks, goes by the range.</summary>
+    public static bool PositionIsInSimulatedChunk(Vector2 pos)
+        => Net.IsServer && WorldGeneration.world != null ? PositionIsInSimulatedChunk_BlockPos(WorldGeneration.world.WorldToBlockPos(pos)) : WorldInSimRange(pos);
+
+    /// <summary>Before the first stamp, and while no player has a body, every chunk counts as simulated.</summary>
+    public static bool PositionIsInSimulatedChunk_BlockPos(Vector2Int blockPos)
+    {
+        bool[,] t = simulatedChunks;
+        if (t == null || WorldGeneration.world == null) return true;
+        Vector2Int c = WorldGeneration.world.BlockToChunkPos(blockPos);
+        return c.x >= 0 && c.y >= 0 && c.x < t.GetLength(0) && c.y < t.GetLength(1) && t[c.x, c.y];
+    }
 }

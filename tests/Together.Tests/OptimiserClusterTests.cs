@@ -148,6 +148,47 @@ namespace Together.Tests
             }
         }
     
+        static int geyserUpdates;
+        static void CountGeyser(bool __runOriginal) { if (__runOriginal) geyserUpdates++; }
+
+        [Fact]
+        public void TheHostSimulatesTheChunksAroundItsPlayerAndAThrownRockUntilItsKeepExpires()
+        {
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            Body body = Game.EnterWorld();
+            if (WorldGeneration.world == null) new GameObject("World").AddComponent<WorldGeneration>();
+            var harmony = new HarmonyLib.Harmony("tests.optimiser.simkeep");
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(GeyserScript), "Update"),
+                new HarmonyLib.HarmonyMethod(typeof(OptimiserClusterTests), nameof(CountGeyser)) { priority = HarmonyLib.Priority.Low });
+            // 80 units away: in the players' range, but out of the chunks around Alice.
+            var geyser = new GameObject("geyser").AddComponent<GeyserScript>();
+            geyser.transform.position = body.transform.position + new Vector3(80f, 0f, 0f);
+            bool Simulated() { int n = geyserUpdates; Frames.Step(); return geyserUpdates > n; }
+            try
+            {
+                Frames.Step();
+                Assert.False(Simulated());
+                Game.DropItem("rock", 0f);
+                Game.PickUp("rock");
+                Item rock = body.GetItem(0) ?? body.GetItem(1);
+                Game.Throw();
+                rock.transform.position = geyser.transform.position;
+                Assert.True(Simulated());
+
+                Frames.Run(520);
+                Assert.Null(rock.GetComponent<SimKeep>());
+                Assert.False(Simulated());
+                Object.Destroy(rock.gameObject);
+            }
+            finally
+            {
+                harmony.UnpatchAll("tests.optimiser.simkeep");
+                Net.ShutdownReset();
+                Object.Destroy(geyser.gameObject);
+                Frames.Step();
+            }
+        }
+
         [Fact]
         public void BuildingAndPourEvidenceIsLoggedOnlyWhileOn()
         {
