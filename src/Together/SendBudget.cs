@@ -9,8 +9,12 @@ using UnityEngine;
 namespace Together;
 
 // Entity rate cap. Entities that aren't kept are sent to a peer on one tick in four, picked by entity id.
+[HarmonyPatch(typeof(ServerEntityManager), "SendsNow")]
 internal static class SendBudget
 {
+    // The entity library asks, for each entity and player, whether a change goes out on this tick.
+    static void Postfix(InternalEntity entity, NetPlayer player, ref bool __result) => __result = __result && Allow(entity, player);
+
     internal static bool Allow(InternalEntity entity, NetPlayer player)
     {
         if (player == null || entity == null || Keep(entity)) return true;

@@ -489,7 +489,7 @@ namespace LiteEntitySystem
                 int count = 0;
                 foreach (var e in EntitiesList)
                 {
-                    if (e.IsDestroyed || !e.SendsTo(p.Id)) continue;
+                    if (e.IsDestroyed || !e.SendsTo(p.Id) || !SendsNow(e, p)) continue;
                     byte[] s = states[e.Id];
                     if (p.sent.TryGetValue(e.Id, out var last) && Bytes.Same(last, s)) continue;
                     p.sent[e.Id] = s;
@@ -516,6 +516,10 @@ namespace LiteEntitySystem
                 p.Peer.TriggerSend();
             }
         }
+
+        /// <summary>Whether an entity's changed state goes to the player on this tick (always; the mod's rate cap patches it).</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool SendsNow(InternalEntity entity, NetPlayer player) => true;
     }
 
     public sealed class ClientEntityManager : EntityManager

@@ -66,5 +66,50 @@ namespace Together.Tests
             Assert.Equal(server.Tick, client.ServerTick);
             lock (TestGame.Log) Assert.Contains(TestGame.Log, l => l.Contains("state catch-up applied 3"));
         }
+
+        /// <summary>The entity records a player's state packets hold for one entity.</summary>
+        static int Records(List<byte[]> packets, ushort id)
+        {
+            int n = 0;
+            foreach (byte[] p in packets)
+                // Past the 4-byte header: kind 1 (id, class, version, owner, parent, length, state) or kind 2 (id).
+                for (int i = 4; i + 3 <= p.Length; i += p[i] == 2 ? 3 : 11 + (p[i + 9] | p[i + 10] << 8))
+                    if (p[i] == 1 && (p[i + 1] | p[i + 2] << 8) == id) n++;
+            return n;
+        }
+
+        [Fact]
+        public void TheHostSendsAFarLooseItemsChangesOnOneTickInFourAndANearOnesEveryTick()
+        {
+            Assert.True(Host.Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            UnityEngine.Vector2 at = Host.Game.EnterWorld().transform.position;
+            SharedMain.LocalWorldIsGenerated = true;
+            var box = new Mailbox();
+            Net.ServerEntityManager.AddPlayer(box);
+            Item near = Utils.Create("rock", at + new UnityEngine.Vector2(2f, 0f), 0f).GetComponent<Item>();
+            Item far = Utils.Create("rock", at + new UnityEngine.Vector2(20f, 0f), 0f).GetComponent<Item>();
+            try
+            {
+                for (int i = 0; i < 40; i++)
+                {
+                    near.condition -= 0.01f;
+                    far.condition -= 0.01f;
+                    UnityEngine.Frames.Step();
+                    System.Threading.Thread.Sleep(35);
+                }
+                Assert.True(NetObjectRegistry.TryGetSyncInfo(near.gameObject, out SyncInfo n));
+                Assert.True(NetObjectRegistry.TryGetSyncInfo(far.gameObject, out SyncInfo f));
+                int nearSent = Records(box.sent, n.Id), farSent = Records(box.sent, f.Id);
+                Assert.True(nearSent >= 30 && farSent > 0 && farSent * 2 < nearSent, $"near {nearSent} far {farSent}");
+            }
+            finally
+            {
+                SharedMain.LocalWorldIsGenerated = false;
+                Net.ShutdownReset();
+                UnityEngine.Object.Destroy(near.gameObject);
+                UnityEngine.Object.Destroy(far.gameObject);
+                UnityEngine.Frames.Step();
+            }
+        }
     }
 }
