@@ -372,11 +372,12 @@ namespace Together.Tests
             Assert.Equal(6, hosts.Length);
             Assert.EndsWith("effects CrystalHealing", hosts[0]);
             Assert.DoesNotContain("colour 000000", hosts[0]);
-            Assert.Equal(hosts.Take(3), clients.Take(3));
+            // The far crystal's entity may reach the client a few ticks later (the rate cap), so it may be listed later there.
+            Assert.Equal(hosts.Take(3).OrderBy(l => l), clients.Take(3).OrderBy(l => l));
             Assert.Contains("colour 000000 light 000000", hosts[3]);
             Assert.EndsWith("effects CrystalHealing*", hosts[3]);
             Assert.EndsWith("effects CrystalUnstable*", hosts[5]);
-            Assert.Equal(hosts.Skip(3), clients.Skip(3));
+            Assert.Equal(hosts.Skip(3).OrderBy(l => l), clients.Skip(3).OrderBy(l => l));
 
             Assert.Contains("crystal: touched 2", client.Output);
             Assert.Equal(new[] { "muscle: Alice 1500", "muscle: Bob 1500", "muscle: Alice 1500", "muscle: Bob 1875" }, Lines(client, "muscle: "));
