@@ -138,7 +138,6 @@ public class Body : MonoBehaviour
     public bool crouching;
     public Animator bodyAnimator, armsAnimator;
     public float bodyAnimationSpeedAdd;
-    public int screams;
 
     public float averagePain
     {
@@ -210,7 +209,7 @@ public class Body : MonoBehaviour
         return item != null;
     }
 
-    public void Scream() { screams++; }
+    public void Scream() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveCargo()
@@ -403,11 +402,10 @@ public class Body : MonoBehaviour
     public float snowAmount;
     public bool canTakeNap = true, succesfullyRolledLastStand, triedRollingLastStand;
     public SleepQuality forcedSleepQuality;
-    public int eyesRemoved, disfigured;
     public void CreateCloudSmall(Vector2 pos, Vector2 vel) { }
-    public void Disfigure() { disfigured++; }
+    public void Disfigure() { }
     public void DoGoreSound() { }
-    public void RemoveEye() { eyesRemoved++; }
+    public void RemoveEye() { }
     public void StopClimbing() { currentClimbable = null; }
     public void SetLimbCollisionType(CollisionDetectionMode2D mode) { foreach (Limb l in limbs ?? new Limb[0]) if (l != null && l.rb != null) l.rb.collisionDetectionMode = mode; }
     public Limb GetUpperTorso() => LimbByName("UpTorso");

@@ -45,7 +45,6 @@ public class CosmeticDoor : MonoBehaviour
 {
     public bool forceDisable;
     bool open;
-    public bool IsOpen => open;
 }
 
 /// <summary>The surgery table's device: using it starts the cargo surgery.</summary>

@@ -111,5 +111,4 @@ public class MovementCourse : MonoBehaviour
 /// <summary>Turns its object toward a target while enabled.</summary>
 public class LookTarget : MonoBehaviour
 {
-    public Transform target;
 }

@@ -23,7 +23,6 @@ public class Minigame : MonoBehaviour
 
 public class ManualDefibMinigame : Minigame
 {
-    public float estimationRange;
     public bool onTorso;
     public Limb limb;
     public ECG ecg = new ECG();

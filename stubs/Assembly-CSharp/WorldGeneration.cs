@@ -24,11 +24,9 @@ public class WorldGeneration : MonoBehaviour
     public GameObject loadingObject;
     public Light2D ambientLight;
     public Body body => PlayerCamera.main != null ? PlayerCamera.main.body : null;
-    /// <summary>Solid blocks by block position; a missing entry is air (0).</summary>
-    public readonly System.Collections.Generic.Dictionary<Vector2Int, int> blocks = new System.Collections.Generic.Dictionary<Vector2Int, int>();
     public readonly System.Collections.Generic.List<ChunkScript> chunks = new System.Collections.Generic.List<ChunkScript>();
     public static readonly System.Collections.Generic.List<ExplosionParams> explosions = new System.Collections.Generic.List<ExplosionParams>();
-    public int GetBlock(Vector2 pos) => blocks.TryGetValue(WorldToBlockPos(pos), out int b) ? b : 0;
+    public int GetBlock(Vector2 pos) => GetBlock(WorldToBlockPos(pos));
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void DamageBlock(Vector2 pos, float damage, bool createParticles, bool fromExplosion) { }
     public ChunkScript GetClosestChunkScript(Vector2 pos) => chunks.OrderBy(c => ((Vector2)c.transform.position - pos).sqrMagnitude).FirstOrDefault();
@@ -47,19 +45,17 @@ public class WorldGeneration : MonoBehaviour
     public bool doingRegen;
     public bool generatingWorld;
     public bool worldExists = true;
-    public bool gameWon;
     public int saves;
     public SpriteRenderer cutsceneUnder, cutsceneOver;
     public Sprite[] cutsceneImages = new Sprite[12];
     /// <summary>Which ending coroutine ran last (for the stand-in's callers to see).</summary>
     public string lastEnding;
-    public bool lineOfSight = true;
     private Coroutine cutsceneCoroutine;
 
     public bool lineOfSightEnabled
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        get => lineOfSight;
+        get => true;
     }
 
     /// <summary>Shows the chunks in the camera's view; opens the layer-finish panel when the local body reaches the exit (the bottom of the world; the top on the ascent).</summary>
@@ -121,12 +117,11 @@ public class WorldGeneration : MonoBehaviour
     public System.Collections.IEnumerator BiopodEndingAlt2() { lastEnding = "biopodalt2"; yield break; }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void SetGameWon() { gameWon = true; }
+    public void SetGameWon() { }
 
     /// <summary>A run setting by name ("endless", "minigamehandshake", ...).</summary>
-    public static readonly System.Collections.Generic.Dictionary<string, float> runSettingValues = new System.Collections.Generic.Dictionary<string, float>();
-    public static bool GetRunSettingBool(string name) => runSettingValues.TryGetValue(name, out float v) && v != 0f;
-    public static float GetRunSettingFloat(string name) => runSettingValues.TryGetValue(name, out float v) ? v : 1f;
+    public static bool GetRunSettingBool(string name) => false;
+    public static float GetRunSettingFloat(string name) => 1f;
     /// <summary>Blocks along a chunk's side.</summary>
     public static int CHUNKSIZE = 32;
     public float halfWidth = 100f;

@@ -62,12 +62,7 @@ namespace BepInEx
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string CachePath => Path.Combine(BepInExRootPath, "cache");
-        public static string PatcherPluginPath => Path.Combine(BepInExRootPath, "patchers");
-        public static string BepInExConfigPath => Path.Combine(BepInExRootPath, "BepInEx.cfg");
-        public static string ManagedPath => Path.Combine(GameRootPath, "Game_Data", "Managed");
         public static string ExecutablePath => Path.Combine(GameRootPath, "Game.exe");
-        public static string ProcessName => "Game";
         public static void SetRoot(string root)
         {
             GameRootPath = root;
@@ -82,7 +77,6 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static List<BaseUnityPlugin> Plugins => PluginInfos.Values.Select(p => p.Instance).ToList();
         public static GameObject ManagerObject { get; private set; }
 
         /// <summary>Adds each [BepInPlugin] class of the assembly to the manager GameObject, so its Awake runs.</summary>

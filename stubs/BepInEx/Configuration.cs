@@ -122,9 +122,6 @@ namespace BepInEx.Configuration
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers) { keys = new[] { mainKey }.Concat(modifiers ?? Array.Empty<KeyCode>()).ToArray(); }
         public KeyCode MainKey => keys == null || keys.Length == 0 ? KeyCode.None : keys[0];
         public IEnumerable<KeyCode> Modifiers => keys == null ? Enumerable.Empty<KeyCode>() : keys.Skip(1);
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && Modifiers.All(Input.GetKey);
         public string Serialize() => keys == null ? "" : string.Join(" + ", keys.Select(k => k.ToString()));
         public static KeyboardShortcut Deserialize(string s)
         {
@@ -143,7 +140,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler ConfigReloaded;
-        public IEnumerable<ConfigDefinition> Keys => entries.Keys;
         public int Count => entries.Count;
 
         public ConfigFile(string configPath, bool saveOnInit)
@@ -171,7 +167,6 @@ namespace BepInEx.Configuration
         }
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
         public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
         internal void OnSettingChanged(ConfigEntryBase e) { if (SaveOnConfigSet) Save(); }
 
         public void Reload()

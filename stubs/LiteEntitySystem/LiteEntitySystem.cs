@@ -84,7 +84,6 @@ namespace LiteEntitySystem
     {
         public static ILogger LoggerImpl;
         internal static void Error(string s) => LoggerImpl?.LogError(s);
-        internal static void Log(string s) => LoggerImpl?.Log(s);
     }
 
     /// <summary>A rotation in degrees, sent as a float.</summary>
@@ -264,8 +263,6 @@ namespace LiteEntitySystem
                 if (info.ClassId == classId) return info;
             return null;
         }
-
-        internal RegisteredTypeInfo Find(Type t) => RegisteredTypes.TryGetValue(t, out var info) ? info : null;
     }
 
     /// <summary>A player connected to the server, with the peer its packets go through.</summary>
@@ -301,7 +298,6 @@ namespace LiteEntitySystem
         public byte FramesPerSecond { get; }
         public float DeltaTimeF { get; }
         public ushort Tick { get; protected set; }
-        public int EntitiesCount => EntitiesDict.Count;
         public IEnumerable<InternalEntity> AllEntities => EntitiesList;
 
         private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
@@ -722,16 +718,7 @@ namespace LiteEntitySystem
         public T GetParent<T>() where T : EntityLogic
             => ParentId != 0 && EntityManager.TryGetEntityById(ParentId, out T p) ? p : null;
 
-        public void SetParent(EntityLogic parent) => ParentId = parent != null ? parent.Id : (ushort)0;
-
         public bool IsSyncGroupEnabled(SyncGroup group) => (enabledGroups & group) == group;
-
-        public void EnableSyncGroup(SyncGroup group, bool enable)
-        {
-            SyncGroup before = enabledGroups;
-            enabledGroups = enable ? enabledGroups | group : enabledGroups & ~group;
-            if (before != enabledGroups) OnSyncGroupsChanged(enabledGroups);
-        }
 
         protected virtual void OnSyncGroupsChanged(SyncGroup enabledGroups) { }
         protected virtual void OnLagCompensationStart() { }
@@ -827,7 +814,6 @@ namespace LiteEntitySystem.Internal
         public bool IsServer => EntityManager.IsServer;
         public bool IsClient => EntityManager.IsClient;
         public bool IsLocalControlled => OwnerId == EntityManager.PlayerId;
-        public bool IsRemoteControlled => !IsLocalControlled;
         internal bool UpdatesOnClient;
 
         private readonly List<object> vars = new List<object>();
@@ -1016,7 +1002,6 @@ namespace LiteEntitySystem.Transport
         public abstract void SendReliableOrdered(ReadOnlySpan<byte> data);
         public abstract void SendUnreliable(ReadOnlySpan<byte> data);
         public abstract int GetMaxUnreliablePacketSize();
-        public int RoundTripTimeMs { get; set; }
     }
 }
 

@@ -52,12 +52,8 @@ namespace UnityEngine
             return r.handle;
         }
         internal static void StopCoroutine(Coroutine c) => routines.RemoveAll(r => r.handle == c);
-        internal static void StopCoroutine(MonoBehaviour o, IEnumerator e) => routines.RemoveAll(r => r.owner == (object)o && r.body == e);
         internal static void StopAll(MonoBehaviour o) => routines.RemoveAll(r => ReferenceEquals(r.owner, o));
         internal static void Later(float t, Action a) => timers.Add(new Timer { at = Time.time + t, action = a });
-        internal static void Repeat(MonoBehaviour o, string m, float t, float rate) => timers.Add(new Timer { at = Time.time + t, owner = o, method = m, repeat = rate });
-        internal static void CancelRepeats(MonoBehaviour o, string m) => timers.RemoveAll(x => ReferenceEquals(x.owner, o) && (m == null || x.method == m));
-        internal static bool IsRepeating(MonoBehaviour o, string m) => timers.Any(x => ReferenceEquals(x.owner, o) && (m == null || x.method == m));
 
         static void Advance(Routine r)
         {
@@ -200,8 +196,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed { add => value(this); remove { } }
     }
     public abstract class CustomYieldInstruction : IEnumerator

@@ -25,7 +25,6 @@ namespace UnityEngine
     public class GUIContent
     {
         public string text;
-        public Texture image;
         public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
     }
@@ -68,7 +67,6 @@ namespace UnityEngine
         public GUIStyle label { get; set; } = new GUIStyle();
         public GUIStyle button { get; set; } = new GUIStyle();
         public GUIStyle box { get; set; } = new GUIStyle();
-        public GUIStyle textField { get; set; } = new GUIStyle();
         public GUIStyle window { get; set; } = new GUIStyle();
     }
 
@@ -79,10 +77,8 @@ namespace UnityEngine
         public delegate void WindowFunction(int id);
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static GUISkin skin { get; set; } = ScriptableObject.CreateInstance<GUISkin>();
         public static bool enabled { get; set; } = true;
-        public static int depth { get; set; }
         static readonly List<string> shown = new List<string>();
         static readonly HashSet<string> pressed = new HashSet<string>();
         static int shownFrame = -1;
@@ -108,12 +104,10 @@ namespace UnityEngine
         public static bool Button(Rect r, GUIContent content, GUIStyle style) => Clicked(content?.text);
         public static void Label(Rect r, string text) => Show(text);
         public static void Label(Rect r, string text, GUIStyle style) => Show(text);
-        public static void Box(Rect r, string text) => Show(text);
         public static void DrawTexture(Rect r, Texture image) { }
         public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { }
         public static Rect Window(int id, Rect r, WindowFunction func, string title) { Show(title); func?.Invoke(id); return r; }
         public static void DragWindow(Rect r) { }
-        public static string TextField(Rect r, string text) => text;
         public static string TextField(Rect r, string text, int maxLength) => text;
     }
 
@@ -126,13 +120,11 @@ namespace UnityEngine
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(text);
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text);
-        public static string TextField(string text, params GUILayoutOption[] options) => text;
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void EndVertical() { }
-        public static void BeginArea(Rect screenRect) { }
         public static void BeginArea(Rect screenRect, GUIStyle style) { }
         public static void EndArea() { }
     }

@@ -17,7 +17,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; }
         public virtual bool isReadable => true;
     }
 
@@ -26,17 +25,12 @@ namespace UnityEngine
         Color32[] pixels;
         public TextureFormat format { get; }
         public static Texture2D whiteTexture { get; } = Filled(Color.white);
-        public static Texture2D blackTexture { get; } = Filled(Color.black);
         static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(c, 16).ToArray()); return t; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.format = format; Resize(width, height); }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
         public override int width { get => base.width; set => base.width = value; }
-        public int mipmapCount => 1;
-        public bool Reinitialize(int w, int h) { Resize(w, h); return true; }
-        public bool Reinitialize(int w, int h, TextureFormat f, bool mip) { Resize(w, h); return true; }
         public bool Resize(int w, int h) { base.width = Math.Max(0, w); base.height = Math.Max(0, h); pixels = new Color32[base.width * base.height]; return true; }
-        public bool Resize(int w, int h, TextureFormat f, bool mip) => Resize(w, h);
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
@@ -50,9 +44,6 @@ namespace UnityEngine
         public void SetPixels(Color[] c) { for (int i = 0; i < pixels.Length && i < c.Length; i++) pixels[i] = c[i]; }
         public void SetPixels(int x, int y, int w, int h, Color[] c) { for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, c[j * w + i]); }
         public void SetPixels32(Color32[] c) { for (int i = 0; i < pixels.Length && i < c.Length; i++) pixels[i] = c[i]; }
-        public void SetPixels32(int x, int y, int w, int h, Color32[] c) { for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, c[j * w + i]); }
-        public byte[] GetRawTextureData() { var b = new byte[pixels.Length * 4]; for (int i = 0; i < pixels.Length; i++) { b[i * 4] = pixels[i].r; b[i * 4 + 1] = pixels[i].g; b[i * 4 + 2] = pixels[i].b; b[i * 4 + 3] = pixels[i].a; } return b; }
-        public void LoadRawTextureData(byte[] b) { for (int i = 0; i < pixels.Length && i * 4 + 3 < b.Length; i++) pixels[i] = new Color32(b[i * 4], b[i * 4 + 1], b[i * 4 + 2], b[i * 4 + 3]); }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -76,13 +67,9 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; texture = new Texture2D(width, height); }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite rw) : this(width, height, depth) { }
-        public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);
-        public static RenderTexture GetTemporary(int width, int height, int depth) => new RenderTexture(width, height, depth);
-        public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format) => new RenderTexture(width, height, depth);
         public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite rw) => new RenderTexture(width, height, depth);
         public static void ReleaseTemporary(RenderTexture t) { }
         public bool Create() => true;
-        public void Release() { }
     }
 
     public static class Graphics
@@ -94,8 +81,6 @@ namespace UnityEngine
             for (int y = 0; y < dest.height; y++) for (int x = 0; x < dest.width; x++)
                 dest.texture.SetPixel(x, y, src.GetPixel(x * src.width / Math.Max(1, dest.width), y * src.height / Math.Max(1, dest.height)));
         }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void CopyTexture(Texture src, Texture dst) { if (src is Texture2D s && dst is Texture2D d) d.SetPixels32(s.GetPixels32()); }
     }
 
     public sealed class Sprite : Object
@@ -108,9 +93,6 @@ namespace UnityEngine
         public Vector4 border { get; private set; }
         public bool packed => false;
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
-        public Vector2[] vertices => new Vector2[0];
-        public ushort[] triangles => new ushort[0];
-        public Vector2[] uv => new Vector2[0];
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture?.name ?? "" };
@@ -122,7 +104,6 @@ namespace UnityEngine
     public class Shader : Object
     {
         public static Shader Find(string name) => new Shader { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -130,38 +111,21 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
-        public int renderQueue { get; set; }
         readonly System.Collections.Generic.Dictionary<string, object> props = new System.Collections.Generic.Dictionary<string, object>();
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source) { shader = source.shader; color = source.color; mainTexture = source.mainTexture; }
         public void SetFloat(string n, float v) => props[n] = v;
-        public void SetFloat(int n, float v) => props[n.ToString()] = v;
-        public float GetFloat(string n) => props.TryGetValue(n, out object v) ? (float)v : 0f;
-        public void SetInt(string n, int v) => props[n] = v;
         public void SetColor(string n, Color v) => props[n] = v;
         public void SetColor(int n, Color v) => props[n.ToString()] = v;
-        public Color GetColor(string n) => props.TryGetValue(n, out object v) ? (Color)v : Color.white;
         public void SetTexture(string n, Texture v) => props[n] = v;
-        public void SetVector(string n, Vector4 v) => props[n] = v;
-        public bool HasProperty(string n) => props.ContainsKey(n);
-        public void EnableKeyword(string k) { }
-        public void DisableKeyword(string k) { }
     }
 
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
         public Material material { get; set; } = new Material((Shader)null);
-        public Material sharedMaterial { get => material; set => material = value; }
-        public Material[] materials { get => new[] { material }; set => material = value.FirstOrDefault(); }
-        public Material[] sharedMaterials { get => materials; set => materials = value; }
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public bool isVisible => enabled && gameObject.activeInHierarchy;
-        public Bounds bounds => new Bounds(transform.position, Vector3.one);
-        public int renderingLayerMask { get; set; }
-        public bool forceRenderingOff { get; set; }
     }
 
     public class SpriteRenderer : Renderer
@@ -176,8 +140,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
         public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
-        public Vector2 size { get; set; }
     }
 
     public class MeshRenderer : Renderer { }
@@ -195,8 +157,6 @@ namespace UnityEngine
         public int numCornerVertices { get; set; }
         public AnimationCurve widthCurve { get; set; }
         public void SetPosition(int i, Vector3 p) => points[i] = p;
-        public Vector3 GetPosition(int i) => points[i];
-        public void SetPositions(Vector3[] p) { points = (Vector3[])p.Clone(); }
     }
 
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -204,26 +164,13 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.tag == "MainCamera") ?? Object.FindObjectOfType<Camera>();
-        public static Camera current => main;
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPostRender;
-        public static Camera[] allCameras => Object.FindObjectsOfType<Camera>();
         public float orthographicSize { get; set; } = 5f;
         public bool orthographic { get; set; } = true;
-        public float fieldOfView { get; set; } = 60f;
-        public float aspect => pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight;
-        public Color backgroundColor { get; set; }
-        public CameraClearFlags clearFlags { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public RenderTexture targetTexture { get; set; }
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
-        public Rect pixelRect => new Rect(0, 0, pixelWidth, pixelHeight);
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
-        public void Render() { }
         /// <summary>Orthographic mapping around the camera's position: the screen centre is the camera.</summary>
         public Vector3 WorldToScreenPoint(Vector3 p)
         {
@@ -237,27 +184,15 @@ namespace UnityEngine
             Vector3 c = transform.position;
             return new Vector3((s.x - pixelWidth / 2f) / ppu + c.x, (s.y - pixelHeight / 2f) / ppu + c.y, s.z + c.z);
         }
-        public Vector3 WorldToViewportPoint(Vector3 p) { Vector3 s = WorldToScreenPoint(p); return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z); }
-        public Vector3 ViewportToWorldPoint(Vector3 v) => ScreenToWorldPoint(new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z));
-        public Vector3 ScreenToViewportPoint(Vector3 s) => new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z);
-        public Vector3 ViewportToScreenPoint(Vector3 v) => new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public struct Resolution { public int width, height; public int refreshRate; public override string ToString() => width + " x " + height; }
+    public struct Resolution { public int width, height; public override string ToString() => width + " x " + height; }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static Resolution[] resolutions => new[] { currentResolution };
-        public static Rect safeArea => new Rect(0, 0, width, height);
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
-        public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
     }
 
 }

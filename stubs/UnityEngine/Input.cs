@@ -179,15 +179,6 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> pressNext = new HashSet<KeyCode>(), releaseNext = new HashSet<KeyCode>();
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
-        public static string inputString { get; set; } = "";
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => down.Count > 0;
-        public static bool mousePresent => true;
-        public static bool touchSupported => false;
-        public static int touchCount => 0;
-        public static string compositionString => "";
-        public static IMECompositionMode imeCompositionMode { get; set; }
-        public static Vector2 compositionCursorPos { get; set; }
 
         /// <summary>Presses a key: it is down in the next frame and held until Release.</summary>
         public static void Press(KeyCode k) => pressNext.Add(k);
@@ -203,18 +194,9 @@ namespace UnityEngine
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
         public static bool GetKeyUp(KeyCode k) => up.Contains(k);
-        public static bool GetKey(string name) => System.Enum.TryParse(name, true, out KeyCode k) && GetKey(k);
-        public static bool GetKeyDown(string name) => System.Enum.TryParse(name, true, out KeyCode k) && GetKeyDown(k);
-        public static bool GetKeyUp(string name) => System.Enum.TryParse(name, true, out KeyCode k) && GetKeyUp(k);
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
-        public static float GetAxis(string axis) => axis == "Mouse ScrollWheel" ? mouseScrollDelta.y : 0f;
-        public static float GetAxisRaw(string axis) => GetAxis(axis);
-        public static bool GetButton(string b) => false;
-        public static bool GetButtonDown(string b) => false;
-        public static bool GetButtonUp(string b) => false;
-        public static void ResetInputAxes() { held.Clear(); down.Clear(); up.Clear(); }
     }
 
     public enum IMECompositionMode { Auto, On, Off }

@@ -12,7 +12,6 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule();
         public bool isPlaying { get; private set; }
         public void Play() { isPlaying = true; }
-        public void Stop() { isPlaying = false; }
 
         public struct MinMaxCurve
         {

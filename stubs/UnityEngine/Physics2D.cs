@@ -123,11 +123,6 @@ namespace UnityEngine
 
 
         static readonly System.Collections.Generic.HashSet<(int, int)> ignoredLayers = new System.Collections.Generic.HashSet<(int, int)>();
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            var key = layer1 < layer2 ? (layer1, layer2) : (layer2, layer1);
-            if (ignore) ignoredLayers.Add(key); else ignoredLayers.Remove(key);
-        }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => ignoredLayers.Contains(layer1 < layer2 ? (layer1, layer2) : (layer2, layer1));
     }
 
@@ -150,7 +145,6 @@ namespace UnityEngine
         public RigidbodyConstraints2D constraints { get; set; }
         bool sleeping;
         public bool IsSleeping() => sleeping;
-        public void Sleep() => sleeping = true;
         public void WakeUp() => sleeping = false;
         public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) { velocity += mode == ForceMode2D.Impulse ? force / mass : force / mass * Time.fixedDeltaTime; sleeping = false; }
         public void AddForceAtPosition(Vector2 force, Vector2 position, ForceMode2D mode = ForceMode2D.Force) => AddForce(force, mode);
@@ -176,7 +170,6 @@ namespace UnityEngine
         public Vector2 point { get; set; }
         public Vector2 normal { get; set; }
         public float distance { get; set; }
-        public float fraction { get; set; }
         public Transform transform => collider != null ? collider.transform : null;
         public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
         public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
@@ -185,10 +178,8 @@ namespace UnityEngine
     public struct ContactPoint2D
     {
         public Vector2 point { get; set; }
-        public Vector2 normal { get; set; }
         public Collider2D collider { get; set; }
         public Collider2D otherCollider { get; set; }
-        public Vector2 relativeVelocity { get; set; }
     }
 
     public struct ContactFilter2D
@@ -209,7 +200,6 @@ namespace UnityEngine
         public int contactCount => contacts.Length;
         public ContactPoint2D GetContact(int index) => contacts[index];
         public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
         public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 

@@ -16,8 +16,6 @@ namespace UnityEngine.LowLevel
     public static class PlayerLoop
     {
         static PlayerLoopSystem current = Frames.DefaultLoop();
-
-        public static PlayerLoopSystem GetDefaultPlayerLoop() => Frames.DefaultLoop();
         public static PlayerLoopSystem GetCurrentPlayerLoop() => current;
         public static void SetPlayerLoop(PlayerLoopSystem loop) => current = loop;
 

@@ -11,23 +11,16 @@ namespace UnityEngine
     {
         static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         public static float time { get; private set; }
-        public static double timeAsDouble => time;
         public static float unscaledTime { get; private set; }
         public static double unscaledTimeAsDouble => unscaledTime;
         public static float deltaTime => frameStep * timeScale;
         public static float unscaledDeltaTime => frameStep;
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float fixedTime => time;
-        public static float fixedUnscaledTime => unscaledTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float timeSinceLevelLoad => time;
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static bool inFixedTimeStep => false;
         /// <summary>Seconds one frame advances the game clock (the frame driver's fixed step).</summary>
         public static float frameStep = 0.02f;
         internal static void Advance() { frameCount++; time += frameStep * timeScale; unscaledTime += frameStep; }
@@ -47,8 +40,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
-        public static ILogger unityLogger { get; } = new ConsoleLogger();
         internal static void Write(LogType type, object message)
         {
             string text = message?.ToString() ?? "Null";
@@ -56,25 +47,9 @@ namespace UnityEngine
             Application.Raise(text, type);
         }
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception e) => Write(LogType.Exception, e);
-        public static void LogException(Exception e, Object context) => Write(LogType.Exception, e);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
-        public static void DrawLine(Vector3 a, Vector3 b) { }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c) { }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d) { }
-        public static void DrawRay(Vector3 a, Vector3 d) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c, float t) { }
-        public static void Break() { }
     }
 
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
@@ -93,21 +68,9 @@ namespace UnityEngine
         /// <summary>The folder the game keeps its data in; host/ and tests point it at a folder of their own.</summary>
         public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "unity-standin");
         public static string dataPath { get; set; } = Path.Combine(Path.GetTempPath(), "unity-standin", "Game_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => Path.Combine(persistentDataPath, "cache");
         public static string version { get; set; } = "1.0";
-        public static string unityVersion => "2022.3.0f1";
-        public static string productName { get; set; } = "Game";
-        public static string companyName { get; set; } = "";
-        public static string identifier => "com.game";
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
         public static bool isFocused => true;
-        public static bool isBatchMode => true;
-        public static bool runInBackground { get; set; }
-        public static int targetFrameRate { get; set; } = -1;
         public static RuntimePlatform platform => Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static bool isQuitting { get; private set; }
         /// <summary>URLs the game asked the system to open (nothing is opened here).</summary>
         public static readonly List<string> OpenedUrls = new List<string>();
@@ -119,7 +82,6 @@ namespace UnityEngine
             isQuitting = true;
             quitting?.Invoke();
         }
-        internal static void Focus(bool f) => focusChanged?.Invoke(f);
     }
 
     public static class PlayerPrefs
@@ -143,17 +105,10 @@ namespace UnityEngine
         }
         /// <summary>Forgets what is in memory so the next read comes from the file (a new game start).</summary>
         public static void Reload() => values = null;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) { Values.Remove(key); Save(); }
-        public static void DeleteAll() { Values.Clear(); Save(); }
         public static void SetInt(string key, int value) { Values[key] = value.ToString(CultureInfo.InvariantCulture); Save(); }
-        public static void SetFloat(string key, float value) { Values[key] = value.ToString("R", CultureInfo.InvariantCulture); Save(); }
         public static void SetString(string key, string value) { Values[key] = value ?? ""; Save(); }
         public static int GetInt(string key) => GetInt(key, 0);
         public static int GetInt(string key, int defaultValue) => Values.TryGetValue(key, out string v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int r) ? r : defaultValue;
-        public static float GetFloat(string key) => GetFloat(key, 0f);
-        public static float GetFloat(string key, float defaultValue) => Values.TryGetValue(key, out string v) && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float r) ? r : defaultValue;
-        public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out string v) ? v : defaultValue;
         public static void Save()
         {
@@ -172,11 +127,7 @@ namespace UnityEngine.SceneManagement
         internal int handle;
         public string name { get; internal set; }
         public int buildIndex { get; internal set; }
-        public bool isLoaded => handle != 0;
         public bool IsValid() => handle != 0;
-        public string path => name;
-        public int rootCount => GetRootGameObjects().Length;
-        public GameObject[] GetRootGameObjects() => GameObject.All.Where(g => !g.destroyed && g.transform.parent == null).ToArray();
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public bool Equals(Scene o) => handle == o.handle;
@@ -191,12 +142,7 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
-        public static int sceneCount => 1;
-        public static int sceneCountInBuildSettings => 2;
         public static Scene GetActiveScene() => active;
-        public static Scene GetSceneAt(int i) => active;
-        public static Scene GetSceneByName(string name) => active.name == name ? active : default;
-        public static bool SetActiveScene(Scene s) { active = s; return true; }
         /// <summary>Loads a scene: objects of the old one are destroyed (but for DontDestroyOnLoad ones, kept here), the new one is empty.</summary>
         public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
         public static void LoadScene(int index) => LoadScene(index == 0 ? "PreGen" : "Scene" + index, LoadSceneMode.Single);
@@ -208,10 +154,5 @@ namespace UnityEngine.SceneManagement
             activeSceneChanged?.Invoke(old, active);
             sceneLoaded?.Invoke(active, mode);
         }
-        public static AsyncOperation LoadSceneAsync(string name) { LoadScene(name); return new AsyncOperation(); }
-        public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode) { LoadScene(name, mode); return new AsyncOperation(); }
-        public static AsyncOperation LoadSceneAsync(int index) { LoadScene(index); return new AsyncOperation(); }
-        public static AsyncOperation UnloadSceneAsync(string name) => new AsyncOperation();
-        public static AsyncOperation UnloadSceneAsync(Scene s) => new AsyncOperation();
     }
 }

@@ -44,9 +44,6 @@ namespace UnityEngine
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path).OfType<T>().ToArray();
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
-        public static Object[] FindObjectsOfTypeAll(Type t) => Object.FindObjectsOfType(t, true);
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
-        public static void UnloadAsset(Object o) { }
         /// <summary>The engine's built-in assets (fonts): the stand-in has none.</summary>
         public static T GetBuiltinResource<T>(string path) where T : Object => Load<T>(path);
     }

@@ -10,7 +10,6 @@ namespace UnityEngine
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
-        public Vector3 anchoredPosition3D { get => anchoredPosition; set => anchoredPosition = value; }
         public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 offsetMin { get => anchoredPosition - Vector2.Scale(sizeDelta, pivot); set { Vector2 d = value - offsetMin; sizeDelta -= d; anchoredPosition += Vector2.Scale(d, Vector2.one - pivot); } }
@@ -19,19 +18,12 @@ namespace UnityEngine
         public enum Axis { Horizontal, Vertical }
         public enum Edge { Left, Right, Top, Bottom }
         public void SetSizeWithCurrentAnchors(Axis axis, float size) { Vector2 s = sizeDelta; s[(int)axis] = size; sizeDelta = s; }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size) => SetSizeWithCurrentAnchors(edge == Edge.Left || edge == Edge.Right ? Axis.Horizontal : Axis.Vertical, size);
         public void GetWorldCorners(Vector3[] corners)
         {
             Rect r = rect;
             corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
             corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax)); corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
         }
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            Rect r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax); corners[2] = new Vector3(r.xMax, r.yMax); corners[3] = new Vector3(r.xMax, r.yMin);
-        }
-        public void ForceUpdateRectTransforms() { }
         internal override void CopyFrom(Transform t)
         {
             base.CopyFrom(t);
@@ -46,14 +38,8 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public Camera worldCamera { get; set; }
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
-        public Canvas rootCanvas { get { Canvas c = this; foreach (Canvas p in GetComponentsInParent<Canvas>(true)) c = p; return c; } }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public static void ForceUpdateCanvases() { }
         public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
     }
 
@@ -62,33 +48,15 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public static class RectTransformUtility
     {
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? (Vector2)worldPoint : (Vector2)cam.WorldToScreenPoint(worldPoint);
-        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
-        {
-            localPoint = rect.InverseTransformPoint(cam == null ? (Vector3)screenPoint : cam.ScreenToWorldPoint(screenPoint));
-            return true;
-        }
-        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
-        {
-            worldPoint = cam == null ? (Vector3)screenPoint : cam.ScreenToWorldPoint(screenPoint);
-            return true;
-        }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
-        {
-            ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 p);
-            return rect.rect.Contains(p);
-        }
         public static Rect PixelAdjustRect(RectTransform rect, Canvas canvas) => rect.rect;
-        public static Vector2 PixelAdjustPoint(Vector2 point, Transform t, Canvas canvas) => point;
     }
 
-    public class Font : Object { public Font() { } public Font(string name) { this.name = name; } public static string[] GetOSInstalledFontNames() => new string[0]; }
+    public class Font : Object { public Font() { } public Font(string name) { this.name = name; } }
 }
 
 namespace UnityEngine.Rendering { public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly } }
@@ -100,7 +68,6 @@ namespace UnityEngine.Experimental.Rendering.Universal
     {
         public int refResolutionX { get; set; } = 320;
         public int refResolutionY { get; set; } = 180;
-        public int assetsPPU { get; set; } = 100;
     }
 }
 namespace UnityEngine.EventSystems
@@ -125,9 +92,6 @@ namespace UnityEngine.UI
         public virtual bool raycastTarget { get; set; } = true;
         public virtual Material material { get; set; }
         public RectTransform rectTransform => GetComponent<RectTransform>() ?? (RectTransform)transform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { Color c = color; c.a = alpha; color = c; }
-        public void CrossFadeColor(Color target, float duration, bool ignoreTimeScale, bool useAlpha) => color = target;
         public virtual void SetAllDirty() { }
         public virtual void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
@@ -135,7 +99,7 @@ namespace UnityEngine.UI
         public Vector4 raycastPadding { get; set; }
     }
 
-    public abstract class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
@@ -144,30 +108,18 @@ namespace UnityEngine.UI
         public enum OriginHorizontal { Left, Right }
         public enum OriginVertical { Bottom, Top }
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => sprite; set => sprite = value; }
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; }
-        public float fillAmount { get; set; } = 1f;
-        public int fillOrigin { get; set; }
-        public bool fillClockwise { get; set; } = true;
-        public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public Texture mainTexture => sprite?.texture;
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
     }
     /// <summary>A control the player can use; a copy made by Instantiate gets its own listeners (Awake copies them).</summary>
     public class Selectable : EventSystems.UIBehaviour
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
-        public bool IsInteractable() => interactable;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
     }
 
@@ -245,11 +197,8 @@ namespace UnityEngine.UI
     public class ScrollRect : EventSystems.UIBehaviour
     {
         public bool vertical { get; set; } = true;
-        public bool horizontal { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
         public RectTransform viewport { get; set; }
-        public RectTransform content { get; set; }
-        public float verticalNormalizedPosition { get; set; } = 1f;
     }
 }
 
@@ -293,34 +242,13 @@ namespace TMPro
         public virtual string text { get => _text; set => _text = value ?? ""; }
         public TMP_FontAsset font { get; set; }
         public Material fontSharedMaterial { get; set; }
-        public Material fontMaterial { get; set; }
         public float fontSize { get; set; } = 36f;
-        public float fontSizeMin { get; set; }
-        public float fontSizeMax { get; set; }
         public bool enableAutoSizing { get; set; }
-        public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public bool enableWordWrapping { get; set; } = true;
-        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
-        public float characterSpacing { get; set; }
-        public float lineSpacing { get; set; }
-        public float wordSpacing { get; set; }
-        public Vector4 margin { get; set; }
-        public Color faceColor { get; set; } = Color.white;
-        public Color outlineColor { get; set; }
-        public float outlineWidth { get; set; }
-        public bool isTextOverflowing => false;
-        public int maxVisibleCharacters { get; set; } = 99999;
-        public float preferredWidth => text.Length * fontSize * 0.5f;
         public float preferredHeight => fontSize * (1 + text.Split('\n').Length - 1);
-        public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
-        public Vector2 GetPreferredValues(string t) => new Vector2(t.Length * fontSize * 0.5f, fontSize);
-        public Vector2 GetPreferredValues(float w, float h) => GetPreferredValues();
-        public Vector2 GetPreferredValues(string t, float w, float h) => GetPreferredValues(t);
-        public void SetText(string t) => text = t;
-        public void SetText(string format, float arg0) => text = string.Format(format.Replace("{0}", "{0:0.##}"), arg0);
         public void ForceMeshUpdate() => SetArraySizes(text);
         public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing = false) => SetArraySizes(text);
         /// <summary>Sizes the character info for the text being laid out: grown to the next power of two, never shrunk.</summary>
@@ -334,12 +262,11 @@ namespace TMPro
             return count;
         }
         public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
-        public TMP_TextInfo GetTextInfo(string t) => textInfo;
         public bool extraPadding { get; set; }
         public bool isOrthographic { get; set; } = true;
     }
 
-    public struct TMP_CharacterInfo { public char character; public bool isVisible; public int index; }
+    public struct TMP_CharacterInfo { public char character; }
     public class TMP_TextInfo
     {
         public int characterCount;
@@ -366,7 +293,6 @@ namespace TMPro
         public class OptionData
         {
             public string text { get; set; }
-            public Sprite image { get; set; }
             public OptionData() { }
             public OptionData(string text) { this.text = text; }
         }
@@ -376,12 +302,10 @@ namespace TMPro
         public List<OptionData> options { get; set; } = new List<OptionData>();
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
         public void AddOptions(List<OptionData> add) => options.AddRange(add);
-        public void AddOptions(List<string> add) { foreach (string s in add) options.Add(new OptionData(s)); }
         public void ClearOptions() { options.Clear(); _value = 0; }
         int Clamp(int v) => options.Count == 0 ? 0 : Math.Max(0, Math.Min(options.Count - 1, v));
         public int value { get => _value; set { int v = Clamp(value); if (v == _value) return; _value = v; onValueChanged.Invoke(v); } }
         public void SetValueWithoutNotify(int value) => _value = Clamp(value);
-        public void RefreshShownValue() { }
         void Awake()
         {
             if (owner != null && owner != this) { var e = new DropdownEvent(); e.CopyFrom(onValueChanged); onValueChanged = e; options = new List<OptionData>(options); }
@@ -464,7 +388,6 @@ namespace UnityEngine.UI
     public abstract class LayoutGroup : EventSystems.UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
-        public TextAnchor childAlignment { get; set; }
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
