@@ -694,7 +694,7 @@ namespace Host
         }
 
         /// <summary>
-        /// The player uses the nearest loose MP3 player: its song menu opens; a moment later they choose the first song and
+        /// The player uses the nearest loose MP3 player: its song menu opens; a moment later they choose the last song and
         /// press Play: "mp3: chose SONG".
         /// </summary>
         public static void PlaySong()
@@ -702,9 +702,15 @@ namespace Host
             MP3Menu menu = UnityEngine.Object.FindObjectOfType<MP3Menu>(true);
             menu.Open(Loose("mp3player"));
             RunRealTime(25);
-            menu.dropdown.value = 0;
+            menu.dropdown.value = menu.dropdown.options.Count - 1;
             menu.Play();
-            Console.WriteLine("mp3: chose " + menu.dropdown.options[0].text);
+            Console.WriteLine("mp3: chose " + menu.dropdown.options[menu.dropdown.value].text);
+        }
+
+        /// <summary>At the end of a game, what the MP3 players that played here from the host's stream got: "mp3: heard N samples".</summary>
+        public static void ReportAudio()
+        {
+            foreach (var player in UnityEngine.Object.FindObjectsOfType<Together.MP3PlayerAudioStreamPlayer_ClientOnly>()) Console.WriteLine($"mp3: heard {player.received} samples");
         }
 
         static Together.NetBody Teammate(Together.NetBody me)

@@ -40,7 +40,8 @@ namespace Host
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
     /// MP3 player: --song NAME (a song of that name is in the player's music folder), --drop-mp3 N (drops an MP3 player where the
-    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the first song and presses Play: "mp3: chose SONG");
+    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the last song and presses Play: "mp3: chose SONG"; at the
+    /// end, "mp3: heard N samples" for each MP3 player the host streamed here);
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
@@ -237,6 +238,7 @@ namespace Host
                     if (resumeOn != null) Game.ResumeExpeditionAfter(resumeOn);
                     System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
                 }
+                Game.ReportAudio();
                 Game.Leave();
             }
             Console.WriteLine($"host: ran {Time.frameCount} frames");

@@ -52,6 +52,8 @@ public enum NetmsgId : byte
     CLIENT_TraderSnapshot = 71,
     SERVER_TimeScaleVote = 88,
     SERVER_DrinkLiquid = 89,
+    CLIENT_MP3MusicList = 130,
+    CLIENT_MP3Samples = 131,
     SERVER_UseItemInHand = 150,
     SERVER_TraderAskToMove = 196,
     SERVER_TraderThreaten = 197,

@@ -14,6 +14,8 @@ namespace Together
         public bool is_voice = true;
         public int frequency = 48000;
         public float TimeTheBufferEnded;
+        /// <summary>Samples pushed into it since it was made.</summary>
+        public int received;
 
         protected float[] buffer;
         private int readPos;
@@ -37,6 +39,7 @@ namespace Together
                 if (buffered < buffer.Length) buffered++;
                 else readPos = (readPos + 1) % buffer.Length;
             }
+            received += count;
             TimeTheBufferEnded = 0f;
         }
 

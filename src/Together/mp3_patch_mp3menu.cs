@@ -61,13 +61,27 @@ namespace Together
             Server_PlayThisSongOnThisMp3Player(MP3Menu.clips[value], syncInfo.item);
         }
 
-        /// <summary>A client opened its MP3 player: the host builds its own song list, which the client's index points into.</summary>
+        /// <summary>A client opened its MP3 player: the host builds its own song list and answers with its song names.</summary>
         [ServerReceiver(NetmsgId.SERVER_MP3RequestMusicList)]
         private static void Server_MP3RequestMusicList(knetid clientId, NetDataReader reader)
         {
-            if (Multiplayer.rules.EnableMP3Sync == false || MP3Menu.clips != null) return;
+            if (Multiplayer.rules.EnableMP3Sync == false) return;
             MP3Menu menu = UnityEngine.Object.FindObjectOfType<MP3Menu>(true);
-            if (menu != null) menu.UpdateList();
+            if (MP3Menu.clips == null && menu != null) menu.UpdateList();
+            var writer = Net.CreateWriter(NetmsgId.CLIENT_MP3MusicList);
+            writer.PutArray((MP3Menu.clips ?? new System.Collections.Generic.List<AudioClip>()).Select(c => c.name).ToArray());
+            Net.Server_SendTo(DeliveryMethod.ReliableOrdered, writer, clientId);
+        }
+
+        /// <summary>The host's song names: the client's menu lists them, so the index it sends names the host's song.</summary>
+        [ClientReceiver(NetmsgId.CLIENT_MP3MusicList)]
+        private static void Client_MP3MusicList(knetid sender, NetDataReader reader)
+        {
+            MP3Menu.dropdownList = reader.GetStringArray().Select(name => new TMPro.TMP_Dropdown.OptionData(name)).ToList();
+            MP3Menu menu = UnityEngine.Object.FindObjectOfType<MP3Menu>(true);
+            if (menu == null || menu.dropdown == null) return;
+            menu.dropdown.ClearOptions();
+            menu.dropdown.AddOptions(MP3Menu.dropdownList);
         }
 
         /// <summary>

@@ -27,5 +27,18 @@ namespace Together
                 Destroy(this);
             }
         }
+
+        /// <summary>The host's MP3 player plays a part of its song: it plays from the same item here.</summary>
+        [ClientReceiver(NetmsgId.CLIENT_MP3Samples)]
+        private static void Client_MP3Samples(knetid sender, LiteNetLib.Utils.NetDataReader reader)
+        {
+            knetid syncId = reader.GetUShort();
+            int frequency = reader.GetInt();
+            float[] samples = reader.GetFloatArray();
+            if (!NetObjectRegistry.TryGetSyncInfo(syncId, out var syncInfo) || syncInfo == null || syncInfo.item == null) return;
+            var player = syncInfo.item.GetOrAddComponent<MP3PlayerAudioStreamPlayer_ClientOnly>();
+            player.frequency = frequency;
+            player.PushSamples(samples, samples.Length);
+        }
     }
 }

@@ -299,14 +299,19 @@ namespace Together.Tests
             Assert.True(host.WaitFor("mood: Alice happiness 10.0 trauma 7.5", 30000), host.Output);
         }
 
-        /// <summary>Two host/ processes, both with the song "tune": the client chooses it on the host's MP3 player, and with the rule on the host plays it from that item.</summary>
+        /// <summary>
+        /// Two host/ processes, the host with the songs "alpha" and "tune", the client with "tune" alone: the client's menu lists the
+        /// host's songs, the client chooses "tune" on the host's MP3 player, the host plays it from that item and streams all of it
+        /// (a second of stereo) to the client.
+        /// </summary>
         [Fact]
         public void ASongTheClientChoosesOnAnMp3PlayerPlaysThroughTheHost()
         {
-            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--rule", "EnableMP3Sync", "--song", "tune", "--drop-mp3", "10" }, "400", "--players", "2", "--song", "tune", "--play-song", "150");
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--rule", "EnableMP3Sync", "--song", "alpha", "--song", "tune", "--drop-mp3", "10" }, "400", "--players", "2", "--song", "tune", "--play-song", "150");
             using var h = host; using var c = client;
             Assert.True(client.WaitFor("mp3: chose tune", 30000), client.Output);
             Assert.True(host.WaitFor("MP3: playing tune on SyncInfo(item", 30000), host.Output);
+            Assert.True(client.WaitFor("mp3: heard 88200 samples", 30000), client.Output);
         }
 
         /// <summary>Two host/ processes: the host's player rides the client's on his back; the client sees her ride along as he walks.</summary>
