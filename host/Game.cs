@@ -707,10 +707,30 @@ namespace Host
             Console.WriteLine("mp3: chose " + menu.dropdown.options[menu.dropdown.value].text);
         }
 
-        /// <summary>At the end of a game, what the MP3 players that played here from the host's stream got: "mp3: heard N samples".</summary>
+        /// <summary>The player holds the push-to-talk key for a second.</summary>
+        public static void Talk()
+        {
+            KeyCode key = KeyBinds.GetBind(Together.Voicechat.VoicechatKeybind);
+            int until = Time.frameCount + 50;
+            Input.Press(key);
+            EachFrame(() => { if (Time.frameCount < until) return false; Input.Release(key); return true; });
+        }
+
+        static readonly System.Collections.Generic.Dictionary<Together.StreamedAudioOutput, int> heard = new System.Collections.Generic.Dictionary<Together.StreamedAudioOutput, int>();
+
+        /// <summary>
+        /// Each frame of a game: once a stream that plays here has been quiet for a quarter second, what it received: "voice: NAME N
+        /// samples" for another player's voice, "mp3: heard N samples" for an MP3 player that the host streams.
+        /// </summary>
         public static void ReportAudio()
         {
-            foreach (var player in UnityEngine.Object.FindObjectsOfType<Together.MP3PlayerAudioStreamPlayer_ClientOnly>()) Console.WriteLine($"mp3: heard {player.received} samples");
+            foreach (var output in UnityEngine.Object.FindObjectsOfType<Together.StreamedAudioOutput>())
+            {
+                if (output.received == 0 || output.TimeTheBufferEnded < 0.25f || heard.TryGetValue(output, out int n) && n == output.received) continue;
+                heard[output] = output.received;
+                if (output is Together.MP3PlayerAudioStreamPlayer_ClientOnly) Console.WriteLine($"mp3: heard {output.received} samples");
+                else if (output.TryGetComponent(out Body body) && Together.ScavPlayer.BodyToPlayerDict.TryGetValue(body, out var p) && !p.IsLocal) Console.WriteLine($"voice: {p.playerName} {output.received} samples");
+            }
         }
 
         static Together.NetBody Teammate(Together.NetBody me)

@@ -40,8 +40,10 @@ namespace Host
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
     /// MP3 player: --song NAME (a song of that name is in the player's music folder), --drop-mp3 N (drops an MP3 player where the
-    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the last song and presses Play: "mp3: chose SONG"; at the
-    /// end, "mp3: heard N samples" for each MP3 player the host streamed here);
+    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the last song and presses Play: "mp3: chose SONG"; once
+    /// a song the host streamed here ends, "mp3: heard N samples");
+    /// Voice chat: --mic FILE (the machine's microphone hears that WAV file), --talk N (holds the push-to-talk key for a second); once
+    /// another player's voice heard here stops, "voice: NAME N samples";
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
@@ -170,6 +172,8 @@ namespace Host
                     case "--song": songs.Add(args[i + 1]); break;
                     case "--drop-mp3": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("mp3player", 0f))); break;
                     case "--play-song": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaySong)); break;
+                    case "--mic": Microphone.file = args[i + 1]; break;
+                    case "--talk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Talk)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(null))); break;
                     case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(new CrystalHealing()))); break;
@@ -230,6 +234,7 @@ namespace Host
                     else players = 0;
                     foreach (var a in actions) if (a.frame == i) a.act();
                     Frames.Step();
+                    Game.ReportAudio();
                     if (runs && WorldGeneration.world != null && !ReferenceEquals(WorldGeneration.world, started)) { started = WorldGeneration.world; Game.SpawnLocalPlayer(); Console.WriteLine("host: run started"); }
                     if (skinLock && i == 1) Game.Click("Lock skins");
                     if (transferTo != null) Game.TransferHostTo(transferTo, transferSave);
@@ -238,7 +243,6 @@ namespace Host
                     if (resumeOn != null) Game.ResumeExpeditionAfter(resumeOn);
                     System.Threading.Thread.Sleep((int)(Time.frameStep * 1000));
                 }
-                Game.ReportAudio();
                 Game.Leave();
             }
             Console.WriteLine($"host: ran {Time.frameCount} frames");

@@ -54,6 +54,8 @@ public enum NetmsgId : byte
     SERVER_DrinkLiquid = 89,
     CLIENT_MP3MusicList = 130,
     CLIENT_MP3Samples = 131,
+    SERVER_Voice = 132,
+    CLIENT_Voice = 133,
     SERVER_UseItemInHand = 150,
     SERVER_TraderAskToMove = 196,
     SERVER_TraderThreaten = 197,

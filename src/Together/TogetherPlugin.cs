@@ -79,5 +79,6 @@ public class Plugin : BaseUnityPlugin
     {
         FallCatch.Tick();
         CrystalAuthority.ClientTickBlankResync();
+        Voicechat.Tick();
     }
 }

@@ -314,6 +314,40 @@ namespace Together.Tests
             Assert.True(client.WaitFor("mp3: heard 88200 samples", 30000), client.Output);
         }
 
+        /// <summary>Two host/ processes whose microphones hear half a second of voice: each holds the push-to-talk key, and each hears all of the other's.</summary>
+        [Fact]
+        public void WhatAPlayerSaysWhileHoldingTheKeyIsHeardByTheOther()
+        {
+            string mic = Voice();
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--mic", mic, "--talk", "100" }, "400", "--players", "2", "--mic", mic, "--talk", "100");
+            using var h = host; using var c = client;
+            Assert.True(client.WaitFor("voice: Alice 24000 samples", 30000), client.Output);
+            Assert.True(host.WaitFor("voice: Bob 24000 samples", 30000), host.Output);
+        }
+
+        /// <summary>With the rule DeadVoicechat off (as it starts), the host does not pass on the voice of a dead player, but does a living one's.</summary>
+        [Fact]
+        public void TheHostKeepsADeadPlayersVoiceFromTheOthers()
+        {
+            string mic = Voice();
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--mic", mic, "--die", "50", "--talk", "100" }, "400", "--players", "2", "--mic", mic, "--talk", "100");
+            using var h = host; using var c = client;
+            Assert.True(host.WaitFor("voice: Bob 24000 samples", 30000), host.Output);
+            Assert.True(client.WaitFor("host: ran", 30000), client.Output);
+            Assert.DoesNotContain("voice: Alice", client.Output);
+        }
+
+        /// <summary>A WAV file of half a second of a tone at 48 kHz, 16-bit mono.</summary>
+        static string Voice()
+        {
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-voice.wav");
+            using var w = new System.IO.BinaryWriter(System.IO.File.Create(path));
+            w.Write("RIFF"u8); w.Write(36 + 48000); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
+            w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16); w.Write("data"u8); w.Write(48000);
+            for (int i = 0; i < 24000; i++) w.Write((short)(8000 * Math.Sin(i / 20.0)));
+            return path;
+        }
+
         /// <summary>Two host/ processes: the host's player rides the client's on his back; the client sees her ride along as he walks.</summary>
         [Fact]
         public void APlayerOnATeammatesBackGoesWhereHeWalksOnBothSides()
