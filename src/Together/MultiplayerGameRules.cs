@@ -28,7 +28,6 @@ public struct MultiplayerGameRules
     public bool DeadTextchat;
     // Voice
     public bool VoicechatEnabled;
-    public int VoicechatQuality;
     public float ProximityHearDistance;
     public bool SpeechImpairedVC;
     public bool HearingLossVC;
@@ -109,7 +108,6 @@ public struct MultiplayerGameRules
         MindwipeDisablesChat = true;
         DeadTextchat = false;
         VoicechatEnabled = true;
-        VoicechatQuality = 1;
         ProximityHearDistance = 40f;
         SpeechImpairedVC = true;
         HearingLossVC = true;

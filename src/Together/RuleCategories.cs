@@ -66,7 +66,7 @@ namespace Together
                 nameof(MultiplayerGameRules.DeadTextchat)),
             new Category("voice", "Voice and Audio",
                 nameof(MultiplayerGameRules.VoicechatEnabled),
-                nameof(MultiplayerGameRules.VoicechatQuality),
+                "VoicechatQuality",
                 nameof(MultiplayerGameRules.ProximityHearDistance),
                 nameof(MultiplayerGameRules.SpeechImpairedVC),
                 nameof(MultiplayerGameRules.HearingLossVC),
