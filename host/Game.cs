@@ -1026,5 +1026,20 @@ namespace Host
             CoilScript coil = Nearest<CoilScript>();
             Console.WriteLine((trap != null ? "trap: activated " + trap.activated : "trap: none") + (coil != null ? " coil cooling " + (coil.cooldown > 0f) : ""));
         }
+
+        /// <summary>The player aims at the test block and swings at it each frame (the mouse held) until it breaks here.</summary>
+        public static void Swing()
+        {
+            Body body = PlayerCamera.main.body;
+            WorldGeneration world = WorldGeneration.world;
+            body.targetLookPos = new Vector2(TestBlock.x - world.halfWidth + 0.5f, TestBlock.y - world.halfHeight + 0.5f);
+            EachFrame(() =>
+            {
+                body.Attack();
+                if (world.GetBlock(TestBlock) != 0) return false;
+                Console.WriteLine($"world: swung until block {TestBlock} broke");
+                return true;
+            });
+        }
     }
 }

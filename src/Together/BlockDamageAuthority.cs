@@ -1,5 +1,8 @@
+using System.Collections.Generic;
 using System.Globalization;
 using HarmonyLib;
+using LiteNetLib;
+using LiteNetLib.Utils;
 using UnityEngine;
 
 // who decides how much a block loses to a blow, on a connected server.
@@ -83,6 +86,39 @@ namespace Together
             return used;
         }
 
+        // the blocks a swing run only for its attack info would have hit, and how hard.
+        internal static readonly List<(Vector2Int pos, float dmg)> RetrievedHits = new List<(Vector2Int pos, float dmg)>();
+
+        // a client's swing: where it aimed and the damage its blocks took here.
+        public static void SendLocalSwing(Body body)
+        {
+            NetDataWriter w = Multiplayer.CreateNamedWriter(Multiplayer.CustomCommand);
+            w.Put(string.Format(CultureInfo.InvariantCulture, "swing {0:R} {1:R} {2:R}", body.targetLookPos.x, body.targetLookPos.y, TakeLocalBlockDamage()));
+            Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
+        }
+
+        // the host runs the client's swing for its own figure, then deals the chosen one to the blocks it hit.
+        [CTPostInit]
+        static void Init() => ServerMain.ServerCustomCommandsDict["swing"] = (plr, cmd, args) =>
+        {
+            Body body = plr?.body;
+            WorldGeneration world = WorldGeneration.world;
+            if (body == null || world == null || args.Length < 4) return;
+            body.targetLookPos = new Vector2(float.Parse(args[1], CultureInfo.InvariantCulture), float.Parse(args[2], CultureInfo.InvariantCulture));
+            RetrievedHits.Clear();
+            Body_Attack_CantHitPatch.ForceOnlyRetrieveAttackInfo = true;
+            body.Attack();
+            float hostOwn = 0f;
+            foreach (var hit in RetrievedHits) hostOwn += hit.dmg;
+            if (hostOwn <= 0f) return;
+            float used = ChooseBlockDamage(hostOwn, float.Parse(args[3], CultureInfo.InvariantCulture), plr.playerId);
+            ApplyingRelayedDamage = true;
+            WorldGenerationDamageBlockAnnouncePatch.cur_damaging_netbody = plr.netBody;
+            foreach (var hit in RetrievedHits) world.DamageBlock(hit.pos, hit.dmg * used / hostOwn);
+            WorldGenerationDamageBlockAnnouncePatch.cur_damaging_netbody = null;
+            ApplyingRelayedDamage = false;
+        };
+
         /// <summary>
         /// the invariant culture always prints a dot as the decimal point. At most four decimals
         /// are shown and trailing zeros are dropped.
@@ -94,6 +130,14 @@ namespace Together
     [HarmonyPatch(typeof(WorldGeneration), nameof(WorldGeneration.DamageBlock), typeof(Vector2Int), typeof(float), typeof(bool), typeof(bool), typeof(bool))]
     public static class WorldGenerationDamageBlockAuthorityPatch
     {
+        // a swing run only for its attack info notes the hit and leaves the block.
+        public static bool Prefix(Vector2Int pos, float dmg)
+        {
+            if (!Body_Attack_CantHitPatch.ForceOnlyRetrieveAttackInfo) return true;
+            BlockDamageAuthority.RetrievedHits.Add((pos, dmg));
+            return false;
+        }
+
         /// <summary>
         /// Harmony fills dmg by matching the patched method's parameter name. Outside a running
         /// session nothing is counted.

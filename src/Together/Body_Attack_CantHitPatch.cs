@@ -31,6 +31,8 @@ namespace Together
         /// </summary>
         public static bool CantHitForSwing(BuildingEntity building)
         {
+            // A swing that only gathers its attack info hits nothing.
+            if (ForceOnlyRetrieveAttackInfo) return true;
             if (!building.cantHit)
             {
                 // This swing is about to hit it and set the flag: remember whose swing it is.
@@ -48,9 +50,18 @@ namespace Together
             return true;
         }
 
-        private static void Prefix(Body __instance) => LastAttacker = __instance;
+        private static void Prefix(Body __instance)
+        {
+            LastAttacker = __instance;
+            if (Net.IsClient && __instance.IsBodyLocal()) BlockDamageAuthority.BeginLocalSwing();
+        }
 
-        private static void Postfix() => ForceOnlyRetrieveAttackInfo = false;
+        // A client's own swing goes to the host, with the block damage it dealt here.
+        private static void Postfix(Body __instance, bool __runOriginal)
+        {
+            if (__runOriginal && !ForceOnlyRetrieveAttackInfo && Net.IsClient && __instance.IsBodyLocal()) BlockDamageAuthority.SendLocalSwing(__instance);
+            ForceOnlyRetrieveAttackInfo = false;
+        }
 
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {

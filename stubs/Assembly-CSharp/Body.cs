@@ -151,7 +151,7 @@ public class Body : MonoBehaviour
         }
     }
 
-    /// <summary>A swing of the held item or the fist: hits each building in reach once per swing.</summary>
+    /// <summary>A swing of the held item or the fist: hits each building in reach once per swing, and the block the body looks at.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Attack()
     {
@@ -161,6 +161,8 @@ public class Body : MonoBehaviour
             b.health -= 10f + skills.STRFrom10;
             b.cantHit = true;
         }
+        WorldGeneration world = WorldGeneration.world;
+        if (world != null) world.DamageBlock(world.WorldToBlockPos(targetLookPos), 10f + skills.STRFrom10);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -77,6 +77,18 @@ namespace Together.Tests
             Assert.True(client.WaitFor("world: 1280 solid, block (10, 5) is 0, block (12, 25) is 1", 30000), client.Output);
         }
 
+        /// <summary>Two host/ processes: the client swings at a block until it breaks; the host deals the swings and its block breaks too.</summary>
+        [Fact]
+        public void ABlockTheClientSwingsAtIsBrokenByTheHost()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "600", "--players", "2", "--report-world", "250");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400", "--swing", "150");
+            Assert.True(client.WaitFor("world: swung until block (10, 5) broke", 30000), client.Output);
+            Assert.True(host.WaitFor("world: 1279 solid, block (10, 5) is 0", 30000), host.Output);
+        }
+
         /// <summary>Two host/ processes: the host changes its world before anyone joins; the joiner's world is the host's (its chunks, deflated).</summary>
         [Fact]
         public void AClientThatJoinsLaterGetsTheHostsWorld()
