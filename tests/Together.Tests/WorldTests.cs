@@ -121,6 +121,22 @@ namespace Together.Tests
         }
 
         /// <summary>
+        /// Two host/ processes craft from one set at about the same time: one knife is made and the player left without it
+        /// is told why, the client also when the host refuses it (its receipt is not taken for one of the host's own).
+        /// </summary>
+        [Fact]
+        public void WhenHostAndClientCraftFromOneSetThePlayerWithoutTheKnifeIsToldWhy()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "400", "--players", "2", "--loot", "5", "--craft", "150", "--report-items", "300");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400", "--players", "2", "--craft", "145", "--report-items", "300");
+            Assert.True(client.WaitFor(": scrapknife held by", 30000), client.Output);
+            Assert.True(host.WaitFor(": scrapknife held by", 30000), host.Output);
+            Assert.Contains("[alert]", client.Output.Contains("scrapknife held by Bob") ? host.Output : client.Output);
+        }
+
+        /// <summary>
         /// The host's own crafts go through the same check and commit: unsynced ingredients, an unconscious crafter and a
         /// result that cannot be made are each refused with their reason and spend nothing; then the knife is made.
         /// </summary>
