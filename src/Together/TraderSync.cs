@@ -53,6 +53,17 @@ namespace Together
             return false;
         }
 
+        /// <summary>How often the host pushes the traders in range to each client, in seconds.</summary>
+        private const float SendInterval = 1f;
+        private float nextSend;
+
+        private void Update()
+        {
+            if (!Net.IsServer || Time.unscaledTime < nextSend) return;
+            nextSend = Time.unscaledTime + SendInterval;
+            foreach (knetid clientId in ServerMain.AllClientIdsExceptHost) SendTraderState(clientId);
+        }
+
         /// <summary>
         ///     Host side. Pushes the state of every trader in range of the given
         ///     client's body. Distant traders are skipped.

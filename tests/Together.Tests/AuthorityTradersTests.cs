@@ -53,6 +53,20 @@ namespace Together.Tests
             Assert.Contains("muscle: Alice 1500", client.Output);
         }
 
+        /// <summary>Two host/ processes: the host threatens its trader hostile before the client joins; the client gets its state and takes its blow.</summary>
+        [Fact]
+        public void AClientThatJoinsLaterGetsTheTradersStateFromTheHost()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "500", "--trader", "20", "--threaten", "30",
+                "--threaten", "40", "--threaten", "50", "--threaten", "60", "--report-trader", "100");
+            Assert.True(host.WaitFor("trader: character", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300", "--report-trader", "200", "--trader-swing", "210");
+            Assert.True(client.WaitFor("trader: swung", 30000), client.Output);
+            Assert.Equal(Last(host, "trader: character"), Last(client, "trader: character"));
+            Assert.Contains("swing site=client-local", client.Output);
+        }
+
         /// <summary>
         /// The client's foot springs the host's bear trap and its hand brushes a coil: each is claimed to the host, only the
         /// client's body is hurt, as the host decided, and the trap is shut and the coil cooling on both.
