@@ -918,7 +918,7 @@ namespace Host
             Console.WriteLine("trader: menu open");
         }
 
-        /// <summary>What the player presses in the trade menu: hug, threaten, rest, buy (the cheapest offer) or sell (a loose item in reach).</summary>
+        /// <summary>What the player presses in the trade menu: hug, threaten, rest, haggle, recruit, buy (the cheapest offer) or sell (a loose item in reach).</summary>
         public static void TraderMenu(string what)
         {
             TraderScript trader = Nearest<TraderScript>();
@@ -928,6 +928,8 @@ namespace Host
                 case "hug": trader.TryHug(); break;
                 case "threaten": trader.Threaten(); break;
                 case "rest": trader.DoRest(); break;
+                case "haggle": trader.TryHaggle(); break;
+                case "recruit": trader.Recruit(); break;
                 case "buy":
                     TraderItem offer = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(trader.items, i => !i.bought), i => i.value));
                     if (offer != null) trader.TryPurchase(offer);

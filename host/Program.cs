@@ -65,6 +65,7 @@ namespace Host
     /// to NAME; with --world on, at the layer-finish panel, the next layer's checkpoint goes with it), --transfer-with-save NAME (in the lobby,
     /// the saved expedition goes too), --transfer-answer accept|decline (the player's answer to the offer).
     /// --swing N (the player aims at the test block of --report-world and swings at it each frame until it breaks here).
+    /// --haggle N and --recruit N (in the trade menu, as --hug).
     /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
@@ -187,6 +188,8 @@ namespace Host
                     case "--quit-on": quitOn = args[i + 1]; break;
                     case "--resume-on": resumeOn = args[i + 1]; break;
                     case "--swing": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Swing)); break;
+                    case "--haggle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("haggle"))); break;
+                    case "--recruit": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("recruit"))); break;
                     case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }

@@ -60,6 +60,7 @@ public enum NetmsgId : byte
     SERVER_TraderSell = 200,
     SERVER_TraderBuy = 201,
     SERVER_TraderRequest = 202,
+    SERVER_TraderRecruit = 203,
     SERVER_TrapClaim = 214,
     CLIENT_TrapState = 215,
     CLIENT_CraftedBefore = 216,

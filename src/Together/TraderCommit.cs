@@ -427,6 +427,7 @@ internal static partial class TraderCommit
         Op.Hug => (byte)198,
         Op.Move => (byte)196,
         Op.Rest => (byte)225,
+        Op.Recruit => (byte)NetmsgId.SERVER_TraderRecruit,
         _ => (byte)0,
     };
 

@@ -152,3 +152,47 @@ public static class TraderScript_TryHug_MultiplayerPatch
             __originalMethod.DeclaringType);
     }
 }
+
+[HarmonyPatch(typeof(TraderScript), nameof(TraderScript.TryHaggle))]
+public static class TraderScript_TryHaggle_MultiplayerPatch
+{
+    public static bool Prefix(TraderScript __instance) => TraderCommit.LetStock(__instance, TraderCommit.Op.Haggle);
+
+    /// <summary>
+    /// Same shape as the Move receiver, using the Haggle op.
+    /// </summary>
+    [ServerReceiver(NetmsgId.SERVER_TraderHaggle)]
+    static void Server_TraderHaggle(knetid terroristid, NetDataReader reader)
+    {
+        reader.Get(out knetid traderid);
+        if (TraderSync.Server_TraderInteractionCheck(
+                terroristid, traderid, "Haggle",
+                out ScavPlayer player, out SyncInfo trader, out _))
+            TraderCommit.Submit(TraderCommit.Op.Haggle, player.body, trader);
+        else if (NetObjectRegistry.TryGetSyncInfo(traderid, out trader) &&
+                trader.trader != null)
+            TraderCommit.PublishTo(trader.trader, terroristid);
+    }
+}
+
+[HarmonyPatch(typeof(TraderScript), nameof(TraderScript.Recruit))]
+public static class TraderScript_Recruit_MultiplayerPatch
+{
+    public static bool Prefix(TraderScript __instance) => TraderCommit.LetStock(__instance, TraderCommit.Op.Recruit);
+
+    /// <summary>
+    /// Same shape as the Move receiver, using the Recruit op.
+    /// </summary>
+    [ServerReceiver(NetmsgId.SERVER_TraderRecruit)]
+    static void Server_TraderRecruit(knetid terroristid, NetDataReader reader)
+    {
+        reader.Get(out knetid traderid);
+        if (TraderSync.Server_TraderInteractionCheck(
+                terroristid, traderid, "Recruit",
+                out ScavPlayer player, out SyncInfo trader, out _))
+            TraderCommit.Submit(TraderCommit.Op.Recruit, player.body, trader);
+        else if (NetObjectRegistry.TryGetSyncInfo(traderid, out trader) &&
+                trader.trader != null)
+            TraderCommit.PublishTo(trader.trader, terroristid);
+    }
+}

@@ -67,6 +67,22 @@ namespace Together.Tests
             Assert.Contains("swing site=client-local", client.Output);
         }
 
+        /// <summary>Two host/ processes: the client haggles, threatens and recruits the host's trader; the host applies each.</summary>
+        [Fact]
+        public void TheClientsHaggleAndRecruitAreAppliedByTheHost()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "500", "--players", "2", "--trader", "10", "--report-trader", "300");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400", "--players", "2",
+                "--trade", "80", "--report-trader", "100", "--haggle", "110", "--threaten", "120", "--recruit", "160");
+            Assert.True(host.WaitFor("trader: character", 30000), host.Output);
+            float Reputation(string line) => float.Parse(line.Split(' ')[4], System.Globalization.CultureInfo.InvariantCulture);
+            string after = Last(host, "trader: character");
+            Assert.Equal(Reputation(Last(client, "trader: character")) - 15f, Reputation(after), 1);
+            Assert.Contains(" hostility 0.0 ", after);
+        }
+
         /// <summary>
         /// The client's foot springs the host's bear trap and its hand brushes a coil: each is claimed to the host, only the
         /// client's body is hurt, as the host decided, and the trap is shut and the coil cooling on both.
