@@ -68,7 +68,11 @@ public static class ServerMain
         if (ClientNames.TryGetValue(id, out string name)) Multiplayer.DoMultiplayerStatusMessageLog($"{name} left (player {id})");
         ClientNames.Remove(id);
         if (ScavPlayer.TryGetPlayerFromClientId(id, out ScavPlayer plr) && plr.BasePlayer != null)
+        {
+            // What the leaver carries now is kept in their checkpoint, before their body goes.
+            PlayerCheckpoint.WriteOne(plr, false);
             plr.BasePlayer.Destroy();
+        }
     }
 
     /// <summary>Runs a client's custom command line: its first word picks the handler, the words are the args.</summary>

@@ -286,6 +286,22 @@ namespace Together.Tests
             }
         }
 
+        /// <summary>Two host/ processes: Bob picks up the host's rock and leaves before his checkpoint's turn; he joins again holding it.</summary>
+        [Fact]
+        public void APlayerWhoLeavesKeepsWhatTheyCarryInTheCheckpointWrittenAsTheyLeave()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "1000", "--drop-item", "20");
+            Assert.True(host.WaitFor("items: dropped rock", 20000), host.Output);
+            using (var first = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "250", "--pick-up", "120", "--report-items", "150"))
+            {
+                Assert.True(first.WaitFor(": rock held by Bob", 30000), first.Output);
+                Assert.True(first.WaitForExit(30000), first.Output);
+            }
+            using var again = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300", "--report-items", "150");
+            Assert.True(again.WaitFor(": rock held by Bob", 30000), again.Output);
+        }
+
         /// <summary>Runs frames in real time until the condition holds (false after that many seconds).</summary>
         static bool RunRealTime(Func<bool> condition, int seconds)
         {
