@@ -93,7 +93,8 @@ namespace Host
         public static void FastForward() => PlayerCamera.main.SetTimeScale(PlayerCamera.SpeedType.FAST, true, false);
 
         /// <summary>The player types a cheat into the game's console.</summary>
-        public static void Cheat() => ConsoleScript.instance.RunCommand("god");
+        public static void Cheat() => ConsoleScript.instance.RunCommand(Command);
+        public static string Command = "god";
 
         /// <summary>On the main menu: goes to the run's character select (through the presets) and presses Start.</summary>
         public static void CharacterSelectStart()
@@ -1040,6 +1041,35 @@ namespace Host
                 body.Attack();
                 if (world.GetBlock(TestBlock) != 0) return false;
                 Console.WriteLine($"world: swung until block {TestBlock} broke");
+                return true;
+            });
+        }
+
+        /// <summary>
+        /// The player presses the mouse on the nearest other player's body, drags it 5 units up over 50 frames (then prints how that body is:
+        /// "drag: NAME standing S shock K pulled X Y", the held part's motion) and lets go 50 frames later.
+        /// </summary>
+        public static void DragNearestPlayer()
+        {
+            Body me = PlayerCamera.main.body;
+            Body other = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(UnityEngine.Object.FindObjectsOfType<Body>(), b => b != me),
+                b => (b.transform.position - me.transform.position).sqrMagnitude));
+            Limb limb = other != null ? other.GetUpperTorso() : null;
+            if (limb == null) { Console.WriteLine("drag: no one"); return; }
+            if (limb.GetComponent<Collider2D>() == null) limb.gameObject.AddComponent<BoxCollider2D>();
+            Vector3 from = limb.transform.position;
+            Input.mousePosition = Camera.main.WorldToScreenPoint(from);
+            Input.Press(KeyCode.Mouse0);
+            int frame = 0;
+            EachFrame(() =>
+            {
+                Input.mousePosition = Camera.main.WorldToScreenPoint(from + new Vector3(0f, Mathf.Min(++frame, 50) * 0.1f, 0f));
+                if (frame == 50)
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "drag: {0} standing {1} shock {2:0} pulled {3:0.0} {4:0.0}",
+                        Together.ScavPlayer.AllPlayers.Find(p => p.body == other)?.playerName, other.standing, other.shock, limb.rb.velocity.x, limb.rb.velocity.y));
+                if (frame < 100) return false;
+                Input.Release(KeyCode.Mouse0);
+                Console.WriteLine("drag: let go");
                 return true;
             });
         }

@@ -66,6 +66,8 @@ namespace Host
     /// the saved expedition goes too), --transfer-answer accept|decline (the player's answer to the offer).
     /// --swing N (the player aims at the test block of --report-world and swings at it each frame until it breaks here).
     /// --haggle N and --recruit N (in the trade menu, as --hug).
+    /// --command TEXT (what --cheat types: god unless given), --drag N (the mouse presses on the nearest other player's body, drags up for
+    /// 50 frames, prints "drag: NAME standing S shock K pulled X Y" and lets go 50 frames later).
     /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
@@ -190,6 +192,8 @@ namespace Host
                     case "--swing": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Swing)); break;
                     case "--haggle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("haggle"))); break;
                     case "--recruit": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("recruit"))); break;
+                    case "--command": Game.Command = args[i + 1]; break;
+                    case "--drag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.DragNearestPlayer)); break;
                     case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }

@@ -290,6 +290,19 @@ namespace Together.Tests
             });
         }
 
+        /// <summary>Two host/ processes: the host types telekinesis into its console and drags the client's body up with the mouse.</summary>
+        [Fact]
+        public void TheHostTypesTelekinesisAndDragsTheClientsBody()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "300", "--players", "2", "--command", "telekinesis", "--cheat", "50", "--drag", "100");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300", "--players", "2");
+            Assert.True(host.WaitFor("drag: let go", 30000), host.Output);
+            string line = host.Output.Split('\n').First(l => l.StartsWith("drag: Bob standing False shock 100 pulled 0.0 "));
+            Assert.True(float.Parse(line.Split(' ').Last(), System.Globalization.CultureInfo.InvariantCulture) > 0f, line);
+        }
+
         [Fact]
         public void AKineticCrystalShakesOnlyTheScreenOfThePlayerItKnocksBack()
         {
