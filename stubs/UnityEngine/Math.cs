@@ -331,14 +331,12 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random rng = new System.Random(12345);
+        static System.Random rng = new System.Random();
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
         public static Vector2 insideUnitCircle { get { float a = Range(0f, Mathf.PI * 2f), r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); } }
         public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
-        public struct State { }
-        public static State state { get => new State(); set { } }
     }
 
     public static class ColorUtility

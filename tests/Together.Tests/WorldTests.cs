@@ -77,6 +77,18 @@ namespace Together.Tests
             Assert.True(client.WaitFor("world: 1280 solid, block (10, 5) is 0, block (12, 25) is 1", 30000), client.Output);
         }
 
+        /// <summary>Two host/ processes: the client swings at a block until it breaks; the host deals the swings and its block breaks too.</summary>
+        [Fact]
+        public void ABlockTheClientSwingsAtIsBrokenByTheHost()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "600", "--players", "2", "--report-world", "250");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400", "--swing", "150");
+            Assert.True(client.WaitFor("world: swung until block (10, 5) broke", 30000), client.Output);
+            Assert.True(host.WaitFor("world: 1279 solid, block (10, 5) is 0", 30000), host.Output);
+        }
+
         /// <summary>Two host/ processes: the host changes its world before anyone joins; the joiner's world is the host's (its chunks, deflated).</summary>
         [Fact]
         public void AClientThatJoinsLaterGetsTheHostsWorld()
@@ -106,6 +118,22 @@ namespace Together.Tests
             Assert.True(client.WaitFor("[alert] Some ingredients are missing.", 30000), client.Output);
             Assert.True(host.WaitFor(": scrapknife held by Bob", 30000), host.Output);
             Assert.DoesNotContain(": stick ", host.Output);
+        }
+
+        /// <summary>
+        /// Two host/ processes craft from one set at about the same time: one knife is made and the player left without it
+        /// is told why, the client also when the host refuses it (its receipt is not taken for one of the host's own).
+        /// </summary>
+        [Fact]
+        public void WhenHostAndClientCraftFromOneSetThePlayerWithoutTheKnifeIsToldWhy()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "400", "--players", "2", "--loot", "5", "--craft", "150", "--report-items", "300");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400", "--players", "2", "--craft", "145", "--report-items", "300");
+            Assert.True(client.WaitFor(": scrapknife held by", 30000), client.Output);
+            Assert.True(host.WaitFor(": scrapknife held by", 30000), host.Output);
+            Assert.Contains("[alert]", client.Output.Contains("scrapknife held by Bob") ? host.Output : client.Output);
         }
 
         /// <summary>
@@ -256,6 +284,22 @@ namespace Together.Tests
                 SharedMain.LocalWorldIsGenerated = false;
                 UnityEngine.Object.DestroyImmediate(world.gameObject);
             }
+        }
+
+        /// <summary>Two host/ processes: Bob picks up the host's rock and leaves before his checkpoint's turn; he joins again holding it.</summary>
+        [Fact]
+        public void APlayerWhoLeavesKeepsWhatTheyCarryInTheCheckpointWrittenAsTheyLeave()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "1000", "--drop-item", "20");
+            Assert.True(host.WaitFor("items: dropped rock", 20000), host.Output);
+            using (var first = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "250", "--pick-up", "120", "--report-items", "150"))
+            {
+                Assert.True(first.WaitFor(": rock held by Bob", 30000), first.Output);
+                Assert.True(first.WaitForExit(30000), first.Output);
+            }
+            using var again = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300", "--report-items", "150");
+            Assert.True(again.WaitFor(": rock held by Bob", 30000), again.Output);
         }
 
         /// <summary>Runs frames in real time until the condition holds (false after that many seconds).</summary>
