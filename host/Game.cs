@@ -1026,5 +1026,22 @@ namespace Host
             CoilScript coil = Nearest<CoilScript>();
             Console.WriteLine((trap != null ? "trap: activated " + trap.activated : "trap: none") + (coil != null ? " coil cooling " + (coil.cooldown > 0f) : ""));
         }
+
+        /// <summary>Clicks the settings window's tab of that name (its label or its button's name) and prints each row it shows.</summary>
+        public static void OpenSettingsTab(string name)
+        {
+            SettingsMenu menu = SettingsMenu.instance;
+            UnityEngine.UI.Button tab = menu?.buttons.Find(b => b != null && (b.name == name || b.GetComponentInChildren<TMPro.TMP_Text>(true)?.text == name));
+            if (tab == null) { Console.WriteLine("settings: no tab " + name); return; }
+            tab.onClick.Invoke();
+            foreach (Transform row in menu.content)
+            {
+                var shown = new System.Collections.Generic.List<string>();
+                foreach (TMPro.TMP_Text t in row.GetComponentsInChildren<TMPro.TMP_Text>()) if (t.text.Trim() != "") shown.Add(t.text.Trim());
+                foreach (UnityEngine.UI.Toggle t in row.GetComponentsInChildren<UnityEngine.UI.Toggle>()) shown.Add(t.isOn ? "on" : "off");
+                foreach (TMPro.TMP_Dropdown d in row.GetComponentsInChildren<TMPro.TMP_Dropdown>()) if (d.options.Count > 0) shown.Add(d.options[d.value].text);
+                if (shown.Count > 0) Console.WriteLine("settings: " + string.Join(" | ", shown));
+            }
+        }
     }
 }

@@ -67,6 +67,8 @@ namespace Host
     /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
+    /// --settings-tab NAME (before the frames run) clicks the settings window's tab of that name and prints what it shows,
+    /// one "settings: texts | values" line per row.
     /// </summary>
     public static class Program
     {
@@ -84,6 +86,7 @@ namespace Host
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
+            string settingsTab = null;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -186,6 +189,7 @@ namespace Host
                     case "--quit-on": quitOn = args[i + 1]; break;
                     case "--resume-on": resumeOn = args[i + 1]; break;
                     case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
+                    case "--settings-tab": settingsTab = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
@@ -217,6 +221,7 @@ namespace Host
             if (!menu) Game.EnterWorld();
             else new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             if (world) Game.GenerateWorld();
+            if (settingsTab != null) Game.OpenSettingsTab(settingsTab);
             if (!online) Frames.Run(frames);
             else
             {

@@ -200,7 +200,7 @@ public class SettingsMenu : MonoBehaviour
             label.GetComponent<TextMeshProUGUI>().text = c.ToString();
             Setting.SettingCategory tab = c;
             Button button = b.GetComponent<Button>();
-            button.onClick.AddListener(() => SelectTab(tab));
+            button.onClick.AddListener(() => SelectTab((int)tab));
             buttons.Add(button);
         }
         content = new GameObject("Content", typeof(RectTransform)).GetComponent<RectTransform>();

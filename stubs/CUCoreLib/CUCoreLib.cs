@@ -37,6 +37,7 @@ namespace CUCoreLib.Registries
     {
         static readonly List<ModOptionDefinition> RegisteredOptions = new List<ModOptionDefinition>();
         static readonly List<string> Categories = new List<string>();
+        static bool _patched;
 
         public static bool Register(ModOptionDefinition option)
         {
@@ -46,7 +47,28 @@ namespace CUCoreLib.Registries
             RegisteredOptions.Add(option);
             Settings.EnsureLoaded();
             Settings.settings.Add(new SettingFloat { name = option.Id, value = option.DefaultValue, category = option.Category });
+            if (!_patched) new HarmonyLib.Harmony("cucorelib").Patch(HarmonyLib.AccessTools.Method(typeof(SettingsMenu), nameof(SettingsMenu.Start)),
+                postfix: new HarmonyLib.HarmonyMethod(typeof(ModOptionsRegistry), nameof(AddTabs)) { priority = HarmonyLib.Priority.First });
+            _patched = true;
             return true;
+        }
+
+        /// <summary>Gives the settings window a tab per category after the game's own: a copy of its last tab that opens the category.</summary>
+        static void AddTabs(SettingsMenu __instance)
+        {
+            foreach (string category in Categories)
+            {
+                UnityEngine.UI.Button last = __instance.buttons[__instance.buttons.Count - 1];
+                UnityEngine.UI.Button tab = UnityEngine.Object.Instantiate(last, last.transform.parent, false);
+                tab.name = category;
+                tab.onClick.RemoveAllListeners();
+                int index = Enum.GetValues(typeof(Setting.SettingCategory)).Length + Categories.IndexOf(category);
+                tab.onClick.AddListener(() => __instance.SelectTab(index));
+                ((RectTransform)tab.transform).anchoredPosition += new Vector2(((RectTransform)last.transform).sizeDelta.x + 3f, 0f);
+                UnityEngine.Object.Destroy(tab.GetComponentInChildren<UILocalizer>(true));
+                tab.GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text = category;
+                __instance.buttons.Add(tab);
+            }
         }
     }
 }

@@ -181,9 +181,10 @@ namespace Together.Tests
         public void TheBugReportRowShowsOnTheSkinReplacerTabInTheGamesTheme()
         {
             Game.MainMenu();
+            Frames.Step();
             SettingsMenu menu = SettingsMenu.instance;
-            if (menu.content == null) menu.content = new GameObject("Content", typeof(RectTransform)).GetComponent<RectTransform>();
-            menu.SelectTab(CoreLibIntegration.BugReportCategoryIndex);
+            // The settings window's tab of the registered category, as a player clicks it.
+            Game.OpenSettingsTab("Skin Replacer");
 
             Transform row = menu.content.Cast<Transform>().Single(t => t.name == "SpriteReplacerBugReport");
             Button[] buttons = row.GetComponentsInChildren<Button>();
@@ -193,7 +194,7 @@ namespace Together.Tests
             buttons[0].onClick.Invoke();
             Assert.Contains(Application.OpenedUrls, u => u.Contains("/issues"));
 
-            menu.SelectTab(0);
+            Game.OpenSettingsTab("GENERAL");
             Assert.DoesNotContain(menu.content.Cast<Transform>(), t => t.name == "SpriteReplacerBugReport");
         }
 
