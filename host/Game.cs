@@ -1043,5 +1043,32 @@ namespace Host
                 if (shown.Count > 0) Console.WriteLine("settings: " + string.Join(" | ", shown));
             }
         }
+
+        /// <summary>
+        /// The player imports a skin folder from the skin menu: presses Skins and Import a skin folder and chooses the folder in the
+        /// operating system's picker (played here, as on Windows: the picker answers the folder). Prints the menu's status line.
+        /// </summary>
+        public static void ImportSkin(string folder)
+        {
+            pickedFolder = Path.GetFullPath(folder);
+            Application.platform = RuntimePlatform.WindowsPlayer;
+            if (!pickerPlayed) new HarmonyLib.Harmony("host.picker").Patch(HarmonyLib.AccessTools.Method(typeof(Together.Plugin).Assembly.GetType("NativeDialogs"), "PickFolder"),
+                new HarmonyLib.HarmonyMethod(typeof(Game), nameof(PickFolder)));
+            pickerPlayed = true;
+            Click("Skins");
+            Click("Import a skin folder");
+            Transform popup = GameObject.Find("SkinMenuPopup").transform;
+            Console.WriteLine("skins: " + popup.GetChild(popup.childCount - 1).GetComponent<TMPro.TMP_Text>().text);
+        }
+        static string pickedFolder;
+        static bool pickerPlayed;
+
+        /// <summary>The operating system's folder picker: the player chooses the folder and presses OK.</summary>
+        static bool PickFolder(ref string path, ref bool __result)
+        {
+            path = pickedFolder;
+            __result = true;
+            return false;
+        }
     }
 }

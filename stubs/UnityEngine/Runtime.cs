@@ -106,7 +106,8 @@ namespace UnityEngine
         public static bool isBatchMode => true;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
-        public static RuntimePlatform platform => Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
+        /// <summary>The build's platform: this machine's, unless a caller (host/) sets it.</summary>
+        public static RuntimePlatform platform { get; set; } = Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
         public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static bool isQuitting { get; private set; }
         /// <summary>URLs the game asked the system to open (nothing is opened here).</summary>

@@ -82,6 +82,17 @@ namespace Together.Tests
         }
 
         [Fact]
+        public void HostImportsAFolderChosenInTheFolderPickerAndShowsTheChecksMessageForABadOne()
+        {
+            string bad = Folder("bad");
+            Write(bad, "Head/experimentHeadBack.png", new byte[] { 1, 2, 3 });
+            using var good = new HostProcess("--menu", "on", "--import-skin", SkinFolder(), "--frames", "1");
+            using var refused = new HostProcess("--menu", "on", "--import-skin", bad, "--frames", "1");
+            Assert.True(good.WaitFor("host: ran", 30000) && good.Output.Contains("skins: Wearing Slot 1."), good.Output);
+            Assert.True(refused.WaitFor("host: ran", 30000) && refused.Output.Contains("skins: Cannot decode PNG: experimentHeadBack.png"), refused.Output);
+        }
+
+        [Fact]
         public void AFailedImportPutsTheSlotBackFromItsBackup()
         {
             string slot = SpriteReplacerPlugin.SlotDirectory("slot8", 0);
