@@ -326,8 +326,8 @@ internal static class MpBody
         }
     }
 
-    // There are two local ids: GetClientIdFromBody returns the connection ID,
-    // while PlayerId is the Together player ID.
+    // There are two local ids: GetClientIdFromBody returns the player's entity ID (never 0, the same
+    // on every side, the host's too), while PlayerId is the Together player ID (0 for the host).
     internal static bool TryGetLocalIds(out uint networkClientId, out uint playerId)
     {
         // Returns true when either id path worked, so one of the pair can still be 0. Here 0

@@ -215,8 +215,8 @@ public class ScavPlayer : MonoBehaviour
         for (int i = 0; i < _body.slots.Length; i++) _body.DropItem(i);
         foreach (Item w in new List<Item>(_body.GetAllWearables())) _body.DropWearable(w);
     }
-    /// <summary>The client id of the player whose body this is (default when no player plays it).</summary>
-    public static knetid GetClientIdFromBody(Body body) => body != null && BodyToPlayerDict.TryGetValue(body, out ScavPlayer plr) && plr != null ? plr.playerId : default;
+    /// <summary>The entity id of the player whose body this is: non-zero and the same on every side (default when no player plays it).</summary>
+    public static knetid GetClientIdFromBody(Body body) => body != null && BodyToPlayerDict.TryGetValue(body, out ScavPlayer plr) && plr != null && plr.BasePlayer != null ? plr.BasePlayer.Id : default;
 
     /// <summary>The body of the player with that client id, or null.</summary>
     public static Body GetBodyFromClientId(knetid id) => TryGetPlayerFromClientId(id, out ScavPlayer plr) ? plr.body : null;

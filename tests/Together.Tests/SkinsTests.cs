@@ -93,6 +93,17 @@ namespace Together.Tests
         }
 
         [Fact]
+        public void TheHostsOwnSkinReachesAClientOnTheHostsPlayer()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--import-skin", SkinFolder(), "--frames", "600");
+            Assert.True(host.WaitFor("skins: Wearing Slot 1.", 30000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "500");
+            Assert.True(client.WaitFor("set=Slot 1 covered=", 40000), client.Output);
+            Assert.Matches("recv-apply net=[1-9][0-9]* player=0 set=Slot 1", client.Output);
+        }
+
+        [Fact]
         public void AFailedImportPutsTheSlotBackFromItsBackup()
         {
             string slot = SpriteReplacerPlugin.SlotDirectory("slot8", 0);
