@@ -68,7 +68,7 @@ namespace Host
             mp3.AddComponent<MP3Menu>().dropdown = mp3.AddComponent<TMPro.TMP_Dropdown>();
             mp3.SetActive(false);
             // The scene's wound view, whose numbers are the run's (its save id goes into the multiplayer save's rules).
-            new GameObject("WoundView").AddComponent<WoundView>();
+            WoundView.CreateInScene();
             Frames.Step();
             return body;
         }

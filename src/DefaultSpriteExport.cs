@@ -186,8 +186,14 @@ internal static class DefaultSpriteExport
             {
                 continue;
             }
+            // A worn skin's sprite carries the stock name: the game's own sprite is written.
+            Sprite sprite;
+            if (!TryGetStock(image.sprite.name, out sprite))
+            {
+                sprite = image.sprite;
+            }
             // A repeated head image is already covered above.
-            if (IsHeadSprite(view, image.sprite))
+            if (IsHeadSprite(view, sprite))
             {
                 continue;
             }
@@ -195,7 +201,7 @@ internal static class DefaultSpriteExport
             // up to three files.
             for (int reaction = 0; reaction < 3; reaction++)
             {
-                if (WriteNew(reaction, "WoundView", image.sprite))
+                if (WriteNew(reaction, "WoundView", sprite))
                 {
                     written++;
                 }

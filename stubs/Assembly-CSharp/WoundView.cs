@@ -14,6 +14,26 @@ public class WoundView : MonoBehaviour
     /// <summary>One image per limb; its first child is the wound overlay.</summary>
     public Image[] limbImages;
 
+    static readonly string[] Limbs = { "thorax", "abdomen", "arm", "forearm", "hand", "thigh", "crus", "foot" };
+
+    /// <summary>The game scene's wound view: the species' head sprites, and per limb its outline with its wound overlay (the limb's middle) as first child.</summary>
+    public static WoundView CreateInScene()
+    {
+        var view = new GameObject("WoundView", typeof(RectTransform)).AddComponent<WoundView>();
+        view.headCharSprites = System.Array.ConvertAll(new[] { "headoutline", "headMiddle", "milkheadouter", "milkheadmiddle", "headOuterDune", "headMiddleDune" }, CharacterParts.StockSprite);
+        view.limbImages = System.Array.ConvertAll(Limbs, limb =>
+        {
+            var outline = new GameObject(limb, typeof(RectTransform)).AddComponent<Image>();
+            outline.transform.SetParent(view.transform, false);
+            outline.sprite = CharacterParts.StockSprite(limb + "Outline");
+            var wound = new GameObject("Wound", typeof(RectTransform)).AddComponent<Image>();
+            wound.transform.SetParent(outline.transform, false);
+            wound.sprite = CharacterParts.StockSprite(limb + "Middle");
+            return outline;
+        });
+        return view;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake() { view = this; }
 

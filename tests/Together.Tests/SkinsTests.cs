@@ -188,6 +188,9 @@ namespace Together.Tests
             string root = Path.Combine(SpriteReplacerPlugin.SpeciesRoot(0), "default");
             if (Directory.Exists(root)) Directory.Delete(root, true);
             Write(root, "Body/experimentUpTorso.png", new byte[] { 7 });
+            // A worn skin's wound view sprite is no default.
+            Assert.True(SkinImporter.Import(SkinFolder(), "slot3", out _, out string error, 0), error);
+            Assert.True(SpriteReplacerPlugin.SelectSlot("slot3"));
 
             Game.EnterWorld();
 
@@ -195,6 +198,8 @@ namespace Together.Tests
             var exported = new Texture2D(2, 2);
             Assert.True(exported.LoadImage(File.ReadAllBytes(Path.Combine(root, "Body/experimentDownTorso.png"))));
             Assert.Equal(CharacterParts.StockSprite("experimentDownTorso").texture.GetPixels32(), exported.GetPixels32());
+            Assert.True(exported.LoadImage(File.ReadAllBytes(Path.Combine(root, "WoundView/thoraxMiddle.png"))));
+            Assert.Equal(CharacterParts.StockSprite("thoraxMiddle").texture.GetPixels32(), exported.GetPixels32());
             Assert.True(File.Exists(Path.Combine(root, "Head/experimentHeadBack.png")));
             Assert.True(File.Exists(Path.Combine(SpriteReplacerPlugin.SpeciesRoot(2), "default/Body/duneUpTorso.png")));
         }
