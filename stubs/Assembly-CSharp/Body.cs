@@ -384,6 +384,8 @@ public class Body : MonoBehaviour
         Body self = this;
         Painkillers painkillers = self.GetComponent<Painkillers>();
         painRelief = painkillers != null ? painkillers.strength : 0f;
+        // The mood the game shows is the body's happiness.
+        totalHappiness = happiness;
         HandlePeriodicChecks();
     }
 

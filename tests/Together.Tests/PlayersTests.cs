@@ -289,14 +289,16 @@ namespace Together.Tests
             Assert.True(host.WaitFor("health: Bob blood 100 bleed 2.0 pain 40 broken 1 off 0 sleep 0 STR 11", 30000), host.Output);
         }
 
-        /// <summary>Two host/ processes: the client rubs the host's player's head for three seconds; on the host her mood lifts and her trauma eases.</summary>
+        /// <summary>Two host/ processes: the client rubs the host's player's head for three seconds; on the host her mood lifts and her trauma
+        /// eases, and the client's teammate list shows her mood.</summary>
         [Fact]
-        public void AHeadPatTheClientRubsLiftsTheHostsPlayersMoodOnTheHost()
+        public void AHeadPatTheClientRubsLiftsTheHostsPlayersMoodOnBothSides()
         {
-            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--trauma", "0", "--report-mood", "600" }, "500", "--players", "2", "--head-pat", "50");
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--trauma", "0", "--report-mood", "600" }, "500", "--players", "2", "--head-pat", "50", "--screen", "450");
             using var h = host; using var c = client;
             Assert.True(client.WaitFor("pat: done after", 30000), client.Output);
             Assert.True(host.WaitFor("mood: Alice happiness 10.0 trauma 7.5", 30000), host.Output);
+            Assert.True(client.WaitFor("Mood: 10%", 30000), client.Output);
         }
 
         /// <summary>Two host/ processes, both with the song "tune": the client chooses it on the host's MP3 player, and with the rule on the host plays it from that item.</summary>
