@@ -70,7 +70,8 @@ namespace UnityEngine
         public static string dataPath { get; set; } = Path.Combine(Path.GetTempPath(), "unity-standin", "Game_Data");
         public static string version { get; set; } = "1.0";
         public static bool isFocused => true;
-        public static RuntimePlatform platform => Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
+        /// <summary>The build's platform: this machine's, unless a caller (host/) sets it.</summary>
+        public static RuntimePlatform platform { get; set; } = Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
         public static bool isQuitting { get; private set; }
         /// <summary>URLs the game asked the system to open (nothing is opened here).</summary>
         public static readonly List<string> OpenedUrls = new List<string>();
