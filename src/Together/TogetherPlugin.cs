@@ -85,6 +85,7 @@ public class Plugin : BaseUnityPlugin
         {
             FallCatch.Tick();
             CrystalAuthority.ClientTickBlankResync();
+            Voicechat.Tick();
         }
     }
 }

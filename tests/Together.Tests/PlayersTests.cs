@@ -289,24 +289,65 @@ namespace Together.Tests
             Assert.True(host.WaitFor("health: Bob blood 100 bleed 2.0 pain 40 broken 1 off 0 sleep 0 STR 11", 30000), host.Output);
         }
 
-        /// <summary>Two host/ processes: the client rubs the host's player's head for three seconds; on the host her mood lifts and her trauma eases.</summary>
+        /// <summary>Two host/ processes: the client rubs the host's player's head for three seconds; on the host her mood lifts and her trauma
+        /// eases, and the client's teammate list shows her mood.</summary>
         [Fact]
-        public void AHeadPatTheClientRubsLiftsTheHostsPlayersMoodOnTheHost()
+        public void AHeadPatTheClientRubsLiftsTheHostsPlayersMoodOnBothSides()
         {
-            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--trauma", "0", "--report-mood", "600" }, "500", "--players", "2", "--head-pat", "50");
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--trauma", "0", "--report-mood", "600" }, "500", "--players", "2", "--head-pat", "50", "--screen", "450");
             using var h = host; using var c = client;
             Assert.True(client.WaitFor("pat: done after", 30000), client.Output);
             Assert.True(host.WaitFor("mood: Alice happiness 10.0 trauma 7.5", 30000), host.Output);
+            Assert.True(client.WaitFor("Mood: 10%", 30000), client.Output);
         }
 
-        /// <summary>Two host/ processes, both with the song "tune": the client chooses it on the host's MP3 player, and with the rule on the host plays it from that item.</summary>
+        /// <summary>
+        /// Two host/ processes, the host with the songs "alpha" and "tune", the client with "tune" alone: the client's menu lists the
+        /// host's songs, the client chooses "tune" on the host's MP3 player, the host plays it from that item and streams all of it
+        /// (a second of stereo) to the client.
+        /// </summary>
         [Fact]
         public void ASongTheClientChoosesOnAnMp3PlayerPlaysThroughTheHost()
         {
-            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--rule", "EnableMP3Sync", "--song", "tune", "--drop-mp3", "10" }, "400", "--players", "2", "--song", "tune", "--play-song", "150");
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--rule", "EnableMP3Sync", "--song", "alpha", "--song", "tune", "--drop-mp3", "10" }, "400", "--players", "2", "--song", "tune", "--play-song", "150");
             using var h = host; using var c = client;
             Assert.True(client.WaitFor("mp3: chose tune", 30000), client.Output);
             Assert.True(host.WaitFor("MP3: playing tune on SyncInfo(item", 30000), host.Output);
+            Assert.True(client.WaitFor("mp3: heard 88200 samples", 30000), client.Output);
+        }
+
+        /// <summary>Two host/ processes whose microphones hear half a second of voice: each holds the push-to-talk key, and each hears all of the other's.</summary>
+        [Fact]
+        public void WhatAPlayerSaysWhileHoldingTheKeyIsHeardByTheOther()
+        {
+            string mic = Voice();
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--mic", mic, "--talk", "100" }, "400", "--players", "2", "--mic", mic, "--talk", "100");
+            using var h = host; using var c = client;
+            Assert.True(client.WaitFor("voice: Alice 24000 samples", 30000), client.Output);
+            Assert.True(host.WaitFor("voice: Bob 24000 samples", 30000), host.Output);
+        }
+
+        /// <summary>With the rule DeadVoicechat off (as it starts), the host does not pass on the voice of a dead player, but does a living one's.</summary>
+        [Fact]
+        public void TheHostKeepsADeadPlayersVoiceFromTheOthers()
+        {
+            string mic = Voice();
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--mic", mic, "--die", "50", "--talk", "100" }, "400", "--players", "2", "--mic", mic, "--talk", "100");
+            using var h = host; using var c = client;
+            Assert.True(host.WaitFor("voice: Bob 24000 samples", 30000), host.Output);
+            Assert.True(client.WaitFor("host: ran", 30000), client.Output);
+            Assert.DoesNotContain("voice: Alice", client.Output);
+        }
+
+        /// <summary>A WAV file of half a second of a tone at 48 kHz, 16-bit mono.</summary>
+        static string Voice()
+        {
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-voice.wav");
+            using var w = new System.IO.BinaryWriter(System.IO.File.Create(path));
+            w.Write("RIFF"u8); w.Write(36 + 48000); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
+            w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16); w.Write("data"u8); w.Write(48000);
+            for (int i = 0; i < 24000; i++) w.Write((short)(8000 * Math.Sin(i / 20.0)));
+            return path;
         }
 
         /// <summary>Two host/ processes: the host's player rides the client's on his back; the client sees her ride along as he walks.</summary>
