@@ -47,8 +47,8 @@ public static class ServerMain
         bp.player?.CreateCharacter();
     }
 
-    /// <summary>A client was accepted: its player, then the welcome that tells it its id.</summary>
-    internal static knetid OnClientConnected(string name, ulong steamId, Color24 color)
+    /// <summary>A client was accepted: its id, which the transport registers and welcomes it with (then OnClientWelcomed).</summary>
+    internal static knetid OnClientConnected(string name)
     {
         ushort next = 1;
         while (AllClientIdsExceptHost.Contains(next)) next++;
@@ -56,9 +56,14 @@ public static class ServerMain
         AllClientIdsExceptHost.Add(id);
         ClientNames[id] = name;
         Multiplayer.DoMultiplayerStatusMessageLog($"{name} joined (player {id})");
-        BasePlayer bp = BasePlayer.ServerCreatePlayer(name, steamId, color, false);
-        bp.player?.CreateCharacter();
         return id;
+    }
+
+    /// <summary>A client was welcomed: its player, so what its creation sends reaches that client.</summary>
+    internal static void OnClientWelcomed(knetid id, ulong steamId, Color24 color)
+    {
+        BasePlayer bp = BasePlayer.ServerCreatePlayer(ClientNames[id], steamId, color, false);
+        bp.player?.CreateCharacter();
     }
 
     /// <summary>A client left: its player entity goes, and with it its body on every side.</summary>

@@ -122,21 +122,20 @@ public class TransportLiteNetLib : NetTransport
         if (!string.IsNullOrEmpty(Multiplayer.INPUT_PASSWORD) && password != Multiplayer.INPUT_PASSWORD) { Reject(request, "<key:deny_wrong_password>"); return; }
         if (ScavPlayer.AllPlayers.Count >= Multiplayer.rules.PLAYER_COUNT_LIMIT) { Reject(request, "<key:deny_server_full>"); return; }
         NetPeer peer = request.Accept();
-        knetid id;
-        try { id = ServerMain.OnClientConnected(name, steamId, color); }
+        knetid id = ServerMain.OnClientConnected(name);
+        clients[id] = peer;
+        peerIds[peer] = id;
+        NetDataWriter welcome = Net.CreateWriter(NetmsgId.CLIENT_Welcome);
+        welcome.Put((byte)id.id);
+        peer.Send(welcome, DeliveryMethod.ReliableOrdered);
+        try { ServerMain.OnClientWelcomed(id, steamId, color); }
         catch (Exception e)
         {
             log.error("Accepting " + name + ": " + e);
             var w = new NetDataWriter();
             w.Put("Server error.");
             peer.Disconnect(w);
-            return;
         }
-        clients[id] = peer;
-        peerIds[peer] = id;
-        NetDataWriter welcome = Net.CreateWriter(NetmsgId.CLIENT_Welcome);
-        welcome.Put((byte)id.id);
-        peer.Send(welcome, DeliveryMethod.ReliableOrdered);
     }
 
     private static void Reject(ConnectionRequest request, string reason)

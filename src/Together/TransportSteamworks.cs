@@ -224,20 +224,19 @@ public class TransportSteamworks : NetTransport
         if (name.Length < 3 || name.Length > 24) { Reject(d, "<key:deny_name_length>"); return; }
         if (!string.IsNullOrEmpty(Multiplayer.INPUT_PASSWORD) && password != Multiplayer.INPUT_PASSWORD) { Reject(d, "<key:deny_wrong_password>"); return; }
         if (ScavPlayer.AllPlayers.Count >= Multiplayer.rules.PLAYER_COUNT_LIMIT) { Reject(d, "<key:deny_server_full>"); return; }
-        knetid id;
-        try { id = ServerMain.OnClientConnected(name, steamId, color); }
-        catch (Exception e)
-        {
-            log.error("Accepting " + name + ": " + e);
-            Reject(d, "Server error.");
-            return;
-        }
+        knetid id = ServerMain.OnClientConnected(name);
         d.clientId = id;
         d.accepted = true;
         clients[id] = d;
         NetDataWriter welcome = Net.CreateWriter(NetmsgId.CLIENT_Welcome);
         welcome.Put((byte)id.id);
         Send(d, new ReadOnlySpan<byte>(welcome.Data, 0, welcome.Length), Steamworks.Constants.k_nSteamNetworkingSend_Reliable);
+        try { ServerMain.OnClientWelcomed(id, steamId, color); }
+        catch (Exception e)
+        {
+            log.error("Accepting " + name + ": " + e);
+            Reject(d, "Server error.");
+        }
     }
 
     private void Reject(SteamConnectionData d, string reason)

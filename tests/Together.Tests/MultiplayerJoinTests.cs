@@ -1,0 +1,21 @@
+using Xunit;
+
+namespace Together.Tests
+{
+    /// <summary>Players who join a game whose run is being readied or is under way.</summary>
+    public class MultiplayerJoinTests
+    {
+        [Fact]
+        public void APlayerWhoJoinsWhileTheGateIsOpenCanReadyAndTheRunStarts()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "900", "--charselect", "60", "--players", "2");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var bob = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "700", "--charselect", "400");
+            Assert.True(host.WaitFor("Ready up to start", 30000), host.Output);
+            using var carol = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Carol", "--frames", "500", "--charselect", "150");
+            Assert.True(carol.WaitFor("host: run started", 40000), carol.Output + "\n---\n" + host.Output);
+            Assert.True(bob.WaitFor("host: run started", 10000), bob.Output);
+        }
+    }
+}
