@@ -41,6 +41,7 @@ public static class ServerMain
     internal static void OnServerStarted()
     {
         AllClientIdsExceptHost.Clear();
+        RunStartedFromMenu = false;
         string name = UIMainMenu.USERINPUT_NAME;
         Multiplayer.DoMultiplayerStatusMessageLog($"Hosting as {name}");
         BasePlayer bp = BasePlayer.ServerCreatePlayer(name, KSteam.Loaded ? KSteam.GetLocalUserSteamID().m_SteamID : 0UL, ScavPlayer.LocalColor, true);
@@ -59,12 +60,25 @@ public static class ServerMain
         return id;
     }
 
-    /// <summary>A client was welcomed: its player, so what its creation sends reaches that client.</summary>
+    /// <summary>
+    /// A client was welcomed: its player, so what its creation sends reaches that client. Into a run that the host
+    /// started from the menu, it joins late (the rule allowing): with its saved species, else once it picked one.
+    /// </summary>
     internal static void OnClientWelcomed(knetid id, ulong steamId, Color24 color)
     {
         BasePlayer bp = BasePlayer.ServerCreatePlayer(ClientNames[id], steamId, color, false);
-        bp.player?.CreateCharacter();
+        if (!RunStartedFromMenu || !CasualtiesTogetherUtils.Util.IsInWorld() || !Multiplayer.rules.LateJoinAllowed || bp.player == null)
+        {
+            bp.player?.CreateCharacter();
+            return;
+        }
+        CharacterSelectWait.Server_MarkPendingLateJoin(id);
+        if (CharacterSelectWait.TryResolveSavedSpecies(bp.player, out byte chr)) CharacterSelectWait.Server_CompleteLateJoin(id, chr);
+        else Net.Server_SendTo(DeliveryMethod.ReliableOrdered, Net.CreateWriter(NetmsgId.CLIENT_BeginLateJoinCharSelect), id);
     }
+
+    /// <summary>The host started the session's run from the menu (players who join now join it late).</summary>
+    internal static bool RunStartedFromMenu;
 
     /// <summary>A client left: its player entity goes, and with it its body on every side.</summary>
     internal static void OnClientDisconnected(knetid id)
@@ -120,6 +134,7 @@ public static class ServerMain
     /// <summary>The host starts the run: every client starts with it.</summary>
     public static void Server_Announce_GAME_START()
     {
+        RunStartedFromMenu = true;
         NetDataWriter w = Net.CreateWriter(NetmsgId.StartGameAnnouncement);
         w.Put(LastStartGameAnnouncementPacket);
         w.Put(WorldMP.CompileRunSettings(), true);

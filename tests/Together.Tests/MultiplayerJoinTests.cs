@@ -17,5 +17,19 @@ namespace Together.Tests
             Assert.True(carol.WaitFor("host: run started", 40000), carol.Output + "\n---\n" + host.Output);
             Assert.True(bob.WaitFor("host: run started", 10000), bob.Output);
         }
+
+        [Fact]
+        public void APlayerWhoJoinsARunUnderWayPicksASpeciesAndItsWorldLoads()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "700", "--charselect", "20", "--report-players", "650");
+            Assert.True(host.WaitFor("host: run started", 30000), host.Output);
+            using var bob = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "500", "--charselect", "150", "--report-players", "450");
+            Assert.True(bob.WaitFor("Pick a species, then Join", 30000), bob.Output);
+            Assert.True(host.WaitFor("Bob joining as species", 20000), host.Output);
+            Assert.True(bob.WaitFor("host: run started", 10000), bob.Output);
+            Assert.True(bob.WaitFor("players: Bob", 20000), bob.Output);
+            Assert.DoesNotContain("(no body)", bob.Output);
+        }
     }
 }
