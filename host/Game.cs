@@ -1026,5 +1026,12 @@ namespace Host
             CoilScript coil = Nearest<CoilScript>();
             Console.WriteLine((trap != null ? "trap: activated " + trap.activated : "trap: none") + (coil != null ? " coil cooling " + (coil.cooldown > 0f) : ""));
         }
+
+        /// <summary>Prints where this side has the run's start shuttle: one "shuttle: door at X Y" line.</summary>
+        public static void ReportShuttle()
+        {
+            ShuttleStartOpen shuttle = UnityEngine.Object.FindObjectOfType<ShuttleStartOpen>();
+            Console.WriteLine(shuttle == null ? "shuttle: none" : string.Format(CultureInfo.InvariantCulture, "shuttle: door at {0:0.0} {1:0.0}", shuttle.transform.position.x, shuttle.transform.position.y));
+        }
     }
 }

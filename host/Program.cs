@@ -185,6 +185,8 @@ namespace Host
                     case "--rule": string rule = args[i + 1]; actions.Add((0, () => Game.SetRule(rule))); break;
                     case "--quit-on": quitOn = args[i + 1]; break;
                     case "--resume-on": resumeOn = args[i + 1]; break;
+                    // --report-shuttle N prints "shuttle: door at X Y": where this side has the run's start shuttle.
+                    case "--report-shuttle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportShuttle)); break;
                     case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }

@@ -37,7 +37,7 @@ public static class ServerMain
     public static List<knetid> GetListOfClientIdsExceptThis(NetBody nb) => nb != null && nb.plr != null ? GetListOfClientIdsExceptThis(nb.plr.playerId) : new List<knetid>(AllClientIdsExceptHost);
     public static List<knetid> GetListOfClientIdsExceptThisAndHost(NetBody nb) => GetListOfClientIdsExceptThis(nb);
 
-    /// <summary>The hosted game started: the host's own player.</summary>
+    /// <summary>The hosted game started: the host's own player and the world state that clients follow.</summary>
     internal static void OnServerStarted()
     {
         AllClientIdsExceptHost.Clear();
@@ -46,6 +46,7 @@ public static class ServerMain
         Multiplayer.DoMultiplayerStatusMessageLog($"Hosting as {name}");
         BasePlayer bp = BasePlayer.ServerCreatePlayer(name, KSteam.Loaded ? KSteam.GetLocalUserSteamID().m_SteamID : 0UL, ScavPlayer.LocalColor, true);
         bp.player?.CreateCharacter();
+        Net.ServerEntityManager.AddEntity<ServerWorldStateSingleton>();
     }
 
     /// <summary>A client was accepted: its id, which the transport registers and welcomes it with (then OnClientWelcomed).</summary>

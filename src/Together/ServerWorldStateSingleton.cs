@@ -14,8 +14,8 @@ public class ServerWorldStateSingleton : EntityLogic
     protected override void OnConstructed()
     {
         base.OnConstructed();
-        if (Net.IsClient) ClientMain.ServerWorldState = this;
-        else ambientLightIntensity.Value = WorldGeneration_UpdateAmbientLight_MultiplayerPatch.GetRunSettingsAmbientLightIntensity();
+        ClientMain.ServerWorldState = this;
+        if (!Net.IsClient) ambientLightIntensity.Value = WorldGeneration_UpdateAmbientLight_MultiplayerPatch.GetRunSettingsAmbientLightIntensity();
     }
 
     protected override void OnDestroy()

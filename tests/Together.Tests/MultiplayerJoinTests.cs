@@ -31,5 +31,19 @@ namespace Together.Tests
             Assert.True(bob.WaitFor("players: Bob", 20000), bob.Output);
             Assert.DoesNotContain("(no body)", bob.Output);
         }
+
+        [Fact]
+        public void AJoinersStartShuttleStandsWhereTheHostsDoes()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "700", "--charselect", "20", "--report-shuttle", "600");
+            Assert.True(host.WaitFor("host: run started", 30000), host.Output);
+            using var bob = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "400", "--charselect", "150", "--report-shuttle", "350");
+            Assert.True(bob.WaitFor("shuttle: ", 40000), bob.Output);
+            Assert.True(host.WaitFor("shuttle: ", 20000), host.Output);
+            string door = System.Text.RegularExpressions.Regex.Match(host.Output, "shuttle: door at .*").Value;
+            Assert.NotEqual("", door);
+            Assert.Contains(door, bob.Output);
+        }
     }
 }
