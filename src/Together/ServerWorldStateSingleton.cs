@@ -25,4 +25,19 @@ public class ServerWorldStateSingleton : EntityLogic
 
     /// <summary>The ambient light of the host's run settings.</summary>
     public SyncVar<float> ambientLightIntensity;
+
+    /// <summary>The depth of the host's layer, which a client's world takes when its generation finishes or the host's changes.</summary>
+    public SyncVar<int> layerDepth;
+
+    protected override void RegisterRPC(ref RPCRegistrator r)
+    {
+        base.RegisterRPC(ref r);
+        r.BindOnChange(this, ref layerDepth, _ => WorldMP.TakeHostLayerDepth());
+    }
+
+    /// <summary>The host follows its own world's depth.</summary>
+    protected override void Update()
+    {
+        if (WorldGeneration.world != null) layerDepth.Value = WorldGeneration.world.biomeDepth;
+    }
 }

@@ -54,7 +54,7 @@ public static class WorldMP
 
     /// <summary>
     /// Replaces the game's end of world generation: a client first makes, under its loading screen, the host's
-    /// objects that came while it loaded; the world is marked generated for the session, every
+    /// objects that came while it loaded, and takes the host's layer depth; the world is marked generated for the session, every
     /// player's known chunks start over (the new world is sent again), and the listeners run.
     /// </summary>
     public static System.Collections.IEnumerator Patched_FinishWorldGeneration()
@@ -65,6 +65,7 @@ public static class WorldMP
         {
             world.generatingWorld = false;
             world.worldExists = true;
+            TakeHostLayerDepth();
         }
         SharedMain.LocalWorldIsGenerating = false;
         SharedMain.LocalWorldIsGenerated = true;
@@ -74,6 +75,13 @@ public static class WorldMP
             if (plr != null && plr.ServerPlayerState != null) plr.ServerPlayerState.known_chunks = null;
         OnWorldgenFinish?.Invoke();
         yield break;
+    }
+
+    /// <summary>A client's generated world takes the depth of the host's layer.</summary>
+    internal static void TakeHostLayerDepth()
+    {
+        WorldGeneration world = WorldGeneration.world;
+        if (Net.IsClient && world != null && !world.generatingWorld && ClientMain.ServerWorldState != null) world.biomeDepth = ClientMain.ServerWorldState.layerDepth.Value;
     }
 
     /// <summary>

@@ -130,7 +130,10 @@ public class PreRunScript : MonoBehaviour
         StartCoroutine(WaitLoad());
     }
 
-    /// <summary>Covers the menu, waits a frame and loads the game scene with its world and the layer's start shuttle (at a roll of this game's own).</summary>
+    /// <summary>
+    /// Covers the menu, waits a frame and loads the game scene with its world and the layer's start shuttle (at a roll of this
+    /// game's own); the world's generation then finishes.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     IEnumerator WaitLoad()
     {
@@ -139,10 +142,12 @@ public class PreRunScript : MonoBehaviour
         yield return null;
         WorldGeneration.runSettings = runSettings;
         SceneManager.LoadScene("Game");
-        new GameObject("World").AddComponent<WorldGeneration>();
+        WorldGeneration world = new GameObject("World").AddComponent<WorldGeneration>();
         var shuttle = new GameObject("Shuttle");
         shuttle.transform.position = new Vector3((float)new System.Random().NextDouble() * 16f - 8f, 0f, 0f);
         shuttle.AddComponent<ShuttleStartOpen>();
+        world.generatingWorld = true;
+        world.StartCoroutine("FinishWorldGeneration");
     }
 
     /// <summary>The menu's Resume Expedition: the saved run loads into the game scene.</summary>

@@ -45,5 +45,24 @@ namespace Together.Tests
             Assert.NotEqual("", door);
             Assert.Contains(door, bob.Output);
         }
+
+        [Fact]
+        public void APlayerWhoJoinsARunUnderWayIsOnTheHostsLayer()
+        {
+            // Alice resumes her saved expedition, two layers down.
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-mp-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(data, "save", "multiplayer"));
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(data, "save", "multiplayer", "save.sv"), SaveSystem.Zip("{\"biome\":2,\"held\":[]}"));
+            try
+            {
+                int port = HostProcess.FreePort();
+                using var host = new HostProcess("--data", data, "--host", port.ToString(), "--name", "Alice", "--menu", "on", "--resume-on", "Hosting as Alice", "--frames", "800", "--report-layer", "150");
+                Assert.True(host.WaitFor("layer: depth 2", 30000), host.Output);
+                using var bob = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "400", "--charselect", "150", "--report-layer", "300");
+                Assert.True(bob.WaitFor("layer: ", 40000), bob.Output);
+                Assert.Contains("layer: depth 2", bob.Output);
+            }
+            finally { try { System.IO.Directory.Delete(data, true); } catch (System.IO.IOException) { } }
+        }
     }
 }
