@@ -660,11 +660,12 @@ namespace Together
             }
 
             // An automatic host starts the lobby's run once enough players are in, unless a host transfer is under
-            // way or holds it, or the run is already loading.
+            // way or holds it, or the run is already loading: its own player is ready in the gate this opens.
             if (Net.IsServer && !Waiting && Multiplayer.rules.AutoContinue && ScavPlayer.AllPlayers.Count >= Multiplayer.rules.AutoMinPlrsToStart && !LobbyHostTransfer.HoldLobbyAutoStart
                 && !LobbyHostTransfer.HasRequest && !LobbyHostTransfer.Busy && !Traverse.Create(prs).Field<bool>("startedLoading").Value)
             {
                 HostBeginNewRun(SaveSystem.HasSave());
+                if (Waiting) SetLocalReady(true);
                 return;
             }
             if (Net.IsServer && Waiting && Util.IsInMainMenu() && !IsSpeciesSelectPageVisible(prs))

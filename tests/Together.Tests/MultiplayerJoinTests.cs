@@ -64,5 +64,16 @@ namespace Together.Tests
             }
             finally { try { System.IO.Directory.Delete(data, true); } catch (System.IO.IOException) { } }
         }
+
+        [Fact]
+        public void AnAutomaticHostsRunStartsOnceTheOtherPlayerIsReady()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--menu", "on", "--rule", "AutoContinue", "--frames", "700");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var bob = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "500", "--charselect", "100");
+            Assert.True(host.WaitFor("host: run started", 30000), host.Output);
+            Assert.True(bob.WaitFor("host: run started", 10000), bob.Output);
+        }
     }
 }
