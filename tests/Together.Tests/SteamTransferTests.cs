@@ -81,6 +81,7 @@ namespace Together.Tests
                 return o.IndexOf("layer: depth 1", o.IndexOf("host: run started")) > 0;
             }, 20000), bobby.Output);
             Assert.True(alice.WaitFor("host: run started", 20000), alice.Output);
+            Assert.True(alice.WaitFor("layer: depth 1", 20000), alice.Output);
             Assert.Contains("Player joined: Bobby (id 0, host)", alice.Output);
             Assert.True(bobby.WaitFor("Restored Alice (1) from the checkpoint", 20000), bobby.Output);
         }
