@@ -137,6 +137,8 @@ public static class KSteam
             return;
         }
         Net.IsRunning = true;
+        // What the lobby says of itself, which this player's lobby keeps should it take over hosting.
+        Net.CurrentServerInfo = new Net.ServerInfo { name = SteamMatchmaking.GetLobbyData(lobby, "name"), description = SteamMatchmaking.GetLobbyData(lobby, "description") };
         Multiplayer.DoMultiplayerStatusMessageLog($"Entered the Steam lobby of {SteamFriends.GetFriendPersonaName(CURRENT_LOBBY.ownerID)}");
         var intro = Multiplayer.GetClientConnectIntroductionPacket(null);
         transport.SendThroughSteamSocket(CURRENT_LOBBY.ownerID.m_SteamID, new System.ReadOnlySpan<byte>(intro.Data, 0, intro.Length), Steamworks.Constants.k_nSteamNetworkingSend_Reliable);

@@ -75,5 +75,18 @@ namespace Together.Tests
             Assert.True(host.WaitFor("host: run started", 30000), host.Output);
             Assert.True(bob.WaitFor("host: run started", 10000), bob.Output);
         }
+
+        [Fact]
+        public void ALobbyHandedToAnotherHostKeepsItsName()
+        {
+            string steam = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-steam-" + System.Guid.NewGuid().ToString("N"));
+            using var alice = new HostProcess("--steam", steam, "--steam-host", "AliceGame", "--name", "Alice", "--transfer-to", "Bobby", "--frames", "1500");
+            Assert.True(alice.WaitFor("Hosting as Alice", 20000), alice.Output);
+            using var bobby = new HostProcess("--steam", steam, "--steam-join", "AliceGame", "--name", "Bobby", "--transfer-answer", "accept", "--frames", "1500");
+            Assert.True(bobby.WaitFor("Hosting as Bobby", 40000), bobby.Output);
+            using var carol = new HostProcess("--steam", steam, "--name", "Carol", "--steam-browse", "100");
+            Assert.True(carol.WaitForExit(30000), carol.Output);
+            Assert.Contains("browser: AliceGame (2/", carol.Output);
+        }
     }
 }
