@@ -16,6 +16,7 @@ namespace Host
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
+    /// --report-shuttle N (prints where this side has the run's start shuttle: "shuttle: door at X Y");
     /// Items: --drop-item N / --drop-bag N / --drop-far N (drops a rock where the player stands, a backpack 4 units right,
     /// a rock 40 units right), --pick-up N (picks up the nearest loose rock), --to-bag N (drags the held rock onto the
     /// nearest backpack on the ground), --wear N (drags that backpack onto the player), --throw N (throws the held rock),
@@ -185,7 +186,6 @@ namespace Host
                     case "--rule": string rule = args[i + 1]; actions.Add((0, () => Game.SetRule(rule))); break;
                     case "--quit-on": quitOn = args[i + 1]; break;
                     case "--resume-on": resumeOn = args[i + 1]; break;
-                    // --report-shuttle N prints "shuttle: door at X Y": where this side has the run's start shuttle.
                     case "--report-shuttle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportShuttle)); break;
                     case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
