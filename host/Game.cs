@@ -1151,5 +1151,12 @@ namespace Host
             Console.WriteLine($"items: used {body.GetItem(body.handSlot)?.id}");
             body.UseItemInHand();
         }
+
+        /// <summary>Prints where this side has the run's start shuttle: one "shuttle: door at X Y" line.</summary>
+        public static void ReportShuttle()
+        {
+            ShuttleStartOpen shuttle = UnityEngine.Object.FindObjectOfType<ShuttleStartOpen>();
+            Console.WriteLine(shuttle == null ? "shuttle: none" : string.Format(CultureInfo.InvariantCulture, "shuttle: door at {0:0.0} {1:0.0}", shuttle.transform.position.x, shuttle.transform.position.y));
+        }
     }
 }

@@ -37,18 +37,20 @@ public static class ServerMain
     public static List<knetid> GetListOfClientIdsExceptThis(NetBody nb) => nb != null && nb.plr != null ? GetListOfClientIdsExceptThis(nb.plr.playerId) : new List<knetid>(AllClientIdsExceptHost);
     public static List<knetid> GetListOfClientIdsExceptThisAndHost(NetBody nb) => GetListOfClientIdsExceptThis(nb);
 
-    /// <summary>The hosted game started: the host's own player.</summary>
+    /// <summary>The hosted game started: the host's own player and the world state that clients follow.</summary>
     internal static void OnServerStarted()
     {
         AllClientIdsExceptHost.Clear();
+        RunStartedFromMenu = false;
         string name = UIMainMenu.USERINPUT_NAME;
         Multiplayer.DoMultiplayerStatusMessageLog($"Hosting as {name}");
         BasePlayer bp = BasePlayer.ServerCreatePlayer(name, KSteam.Loaded ? KSteam.GetLocalUserSteamID().m_SteamID : 0UL, ScavPlayer.LocalColor, true);
         bp.player?.CreateCharacter();
+        Net.ServerEntityManager.AddEntity<ServerWorldStateSingleton>();
     }
 
-    /// <summary>A client was accepted: its player, then the welcome that tells it its id.</summary>
-    internal static knetid OnClientConnected(string name, ulong steamId, Color24 color)
+    /// <summary>A client was accepted: its id, which the transport registers and welcomes it with (then OnClientWelcomed).</summary>
+    internal static knetid OnClientConnected(string name)
     {
         ushort next = 1;
         while (AllClientIdsExceptHost.Contains(next)) next++;
@@ -56,10 +58,28 @@ public static class ServerMain
         AllClientIdsExceptHost.Add(id);
         ClientNames[id] = name;
         Multiplayer.DoMultiplayerStatusMessageLog($"{name} joined (player {id})");
-        BasePlayer bp = BasePlayer.ServerCreatePlayer(name, steamId, color, false);
-        bp.player?.CreateCharacter();
         return id;
     }
+
+    /// <summary>
+    /// A client was welcomed: its player, so what its creation sends reaches that client. Into a run that the host
+    /// started from the menu, it joins late (the rule allowing): with its saved species, else once it picked one.
+    /// </summary>
+    internal static void OnClientWelcomed(knetid id, ulong steamId, Color24 color)
+    {
+        BasePlayer bp = BasePlayer.ServerCreatePlayer(ClientNames[id], steamId, color, false);
+        if (!RunStartedFromMenu || !CasualtiesTogetherUtils.Util.IsInWorld() || !Multiplayer.rules.LateJoinAllowed || bp.player == null)
+        {
+            bp.player?.CreateCharacter();
+            return;
+        }
+        CharacterSelectWait.Server_MarkPendingLateJoin(id);
+        if (CharacterSelectWait.TryResolveSavedSpecies(bp.player, out byte chr)) CharacterSelectWait.Server_CompleteLateJoin(id, chr);
+        else Net.Server_SendTo(DeliveryMethod.ReliableOrdered, Net.CreateWriter(NetmsgId.CLIENT_BeginLateJoinCharSelect), id);
+    }
+
+    /// <summary>The host started the session's run from the menu (players who join now join it late).</summary>
+    internal static bool RunStartedFromMenu;
 
     /// <summary>A client left: its player entity goes, and with it its body on every side.</summary>
     internal static void OnClientDisconnected(knetid id)
@@ -119,6 +139,7 @@ public static class ServerMain
     /// <summary>The host starts the run: every client starts with it.</summary>
     public static void Server_Announce_GAME_START()
     {
+        RunStartedFromMenu = true;
         NetDataWriter w = Net.CreateWriter(NetmsgId.StartGameAnnouncement);
         w.Put(LastStartGameAnnouncementPacket);
         w.Put(WorldMP.CompileRunSettings(), true);
