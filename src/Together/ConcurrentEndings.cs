@@ -1181,6 +1181,9 @@ namespace Together
             // Set before leaving so that later NoteEnding calls never trigger a second ToMainMenu.
             _lobbyReturnStarted = true;
             FindTheBugInator.Mark("lobby-return");
+            var w = Multiplayer.CreateNamedWriter("CustomCommand");
+            w.Put("lobby_return", 0);
+            Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, ServerMain.AllClientIdsExceptHost);
             if (PlayerCamera.main != null)
                 PlayerCamera.main.ToMainMenu();
         }
@@ -1190,6 +1193,8 @@ namespace Together
         {
             ClientMain.ClientCustomCommandsDict["ascent_go"] =
                 delegate (string cmd, NetDataReader reader) { BeginAscentScroller(); };
+            ClientMain.ClientCustomCommandsDict["lobby_return"] =
+                delegate (string cmd, NetDataReader reader) { if (PlayerCamera.main != null) PlayerCamera.main.ToMainMenu(); };
 
             ServerMain.ServerCustomCommandsDict["endlab_ready"] =
                 delegate (ScavPlayer plr, string cmd, string[] args)

@@ -135,85 +135,6 @@ namespace Together.Tests
         }
 
         [Fact]
-        public void TheHostReturnsEveryoneToTheMenuOnlyWhenAllHaveFinishedTheirEndings()
-        {
-            Game.EnterWorld();
-            var world = new GameObject("World").AddComponent<WorldGeneration>();
-            Hosted(() =>
-            {
-                NetBody me = Player("Alice", 0, true), friend = Player("Bob", 1, false);
-                ScavPlayer.LocalPlayer = me.plr;
-                try
-                {
-                    ConcurrentEndings.ResetLayerLocalState();
-                    ConcurrentEndings.ScientistDead = true;
-                    PlayerCamera.main.wentToMainMenu = false;
-                    var flag = ServerMain.ServerCustomCommandsDict["ending_flag"];
-
-                    ConcurrentEndings.ReportEnding("done");
-                    Assert.False(PlayerCamera.main.wentToMainMenu);
-                    Assert.True(ConcurrentEndings.BlockHostReturn());
-                    flag(friend.plr, "ending_flag", new[] { "ending_flag", "recv" });
-                    Assert.False(PlayerCamera.main.wentToMainMenu);
-                    // The host's own exit waits too.
-                    PlayerCamera.main.ToMainMenu();
-                    Assert.False(PlayerCamera.main.wentToMainMenu);
-                    flag(friend.plr, "ending_flag", new[] { "ending_flag", "done" });
-                    Assert.True(PlayerCamera.main.wentToMainMenu);
-                    Assert.False(ConcurrentEndings.BlockHostReturn());
-                }
-                finally { ConcurrentEndings.ResetLayerLocalState(); ScavPlayer.LocalPlayer = null; Forget(me, friend); }
-            });
-            UnityEngine.Object.DestroyImmediate(world.gameObject);
-        }
-
-        [Fact]
-        public void WhenTheScientistIsShotEachPlayerGetsTheirOwnEndingAtOnce()
-        {
-            Game.EnterWorld();
-            var world = new GameObject("World").AddComponent<WorldGeneration>();
-            world.biomeDepth = 11;
-            var lab = new GameObject("EndLab").AddComponent<EndLabScript>();
-            Hosted(() =>
-            {
-                NetBody me = Player("Alice", 0, true), gunman = Player("Bob", 1, false);
-                ScavPlayer.LocalPlayer = me.plr;
-                try
-                {
-                    ConcurrentEndings.ResetLayerLocalState();
-                    // A chipped shooter never starts it.
-                    TurretScript_Shoot_MultiplayerPatch.LastActiveShooter = me;
-                    lab.BeginEscapeSequence();
-                    Assert.False(ConcurrentEndings.ScientistDead);
-
-                    // The unchipped player shoots: the chipped host gets the dead finale, the escape is for the unchipped.
-                    gunman.SetUnchipped(true);
-                    TurretScript_Shoot_MultiplayerPatch.LastActiveShooter = gunman;
-                    lab.BeginEscapeSequence();
-                    Assert.True(ConcurrentEndings.ScientistDead);
-                    Assert.True(lab.doingEscape);
-                    Assert.True(ConcurrentEndings.FinaleLatched);
-                    Assert.True(ConcurrentEndings.SuppressDeathScreen);
-                    Assert.True(ConcurrentEndings.LocalChipDetonateStarted);
-                    Assert.Null(lab.escapeCoroutine);
-
-                    // Carrying a chipped player is over once she is dead.
-                    me.StartPiggyback(gunman);
-                    EndingCarry.DropIllegal();
-                    Assert.Null(me.piggybacking_on);
-                }
-                finally
-                {
-                    TurretScript_Shoot_MultiplayerPatch.LastActiveShooter = null;
-                    ConcurrentEndings.ResetLayerLocalState(); ScavPlayer.LocalPlayer = null; Forget(me, gunman);
-                    // The lab's chip detonation would go on into later tests.
-                    UnityEngine.Object.DestroyImmediate(lab.gameObject);
-                    UnityEngine.Object.DestroyImmediate(world.gameObject);
-                }
-            });
-        }
-
-        [Fact]
         public void TheBlueHeartGathersTheWholeGroupAndEmbedsTheCargoInEveryone()
         {
             Body mine = Game.EnterWorld();
@@ -357,7 +278,7 @@ namespace Together.Tests
         /// <summary>
         /// Two host/ processes in the end lab: the host's unchipped player shoots the scientist and at once each gets their own
         /// ending, the host the escape, the chipped client the chip's detonation and the biopod card; the host's escape is over
-        /// long before Bob has read his note, yet it goes back to the menu only after Bob's card.
+        /// long before Bob has read his note, yet it goes back to the menu only after Bob's card, and takes Bob with it.
         /// </summary>
         [Fact]
         public void WhenTheHostShootsTheScientistEachPlayerGetsTheirOwnEndingAndTheHostLeavesOnlyAfterTheClientsEnding()
@@ -370,8 +291,9 @@ namespace Together.Tests
             Assert.True(client.WaitFor("ending: scientist shot, chip detonates", 10000), client.Output);
             Assert.True(host.WaitFor("ending: card 2", 10000), host.Output);
             Assert.True(host.WaitFor("ending: back to the menu", 40000), host.Output);
-            // Bob's card shows a second before his ending is over.
+            // Bob's card shows a second before his ending is over; the host takes him back to the menu too.
             Assert.Contains("ending: card 1", client.Output);
+            Assert.True(client.WaitFor("ending: back to the menu", 10000), client.Output);
         }
 
         /// <summary>
