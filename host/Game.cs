@@ -517,12 +517,11 @@ namespace Host
             });
         }
 
-        /// <summary>The player's chip is out; they fire their gun at the scientist and hit her (the game begins the escape sequence).</summary>
+        /// <summary>The game takes the player's chip out; they fire their gun at the scientist and hit her (the game begins the escape sequence).</summary>
         public static void ShootScientist()
         {
             Body body = PlayerCamera.main.body;
-            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
-            me.SetUnchipped(true);
+            WorldGeneration.world.SetUnchipped(true);
             EndLabScript lab = EndLabScript.instance;
             TurretScript.Shoot(new FireInfo { pos = body.transform.position, dir = lab.transform.position - body.transform.position, ignoreTrans = body.transform });
             lab.BeginEscapeSequence();

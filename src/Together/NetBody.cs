@@ -68,8 +68,15 @@ public class NetBody : MonoBehaviour
     public void SetUnchipped(bool unchipped)
     {
         this.unchipped = unchipped;
-        // The host's value is every client's view of the body (SyncBody.OnUnchippedChange applies it there).
+        // The host's value is every client's view of the body (SyncBody.OnUnchippedChange applies it there);
+        // a client's own change, not one applied from the host, goes to the host, which applies it.
         if (Net.IsServer && syncBody != null) syncBody.Unchipped.Value = unchipped;
+        else if (Net.IsClient && IsBodyLocal() && !WorldMP.RunUnchippedLock.ApplyingSynced)
+        {
+            LiteNetLib.Utils.NetDataWriter w = Multiplayer.CreateNamedWriter("CustomCommand");
+            w.Put("unchipped " + (unchipped ? 1 : 0));
+            Net.Client_Send(LiteNetLib.DeliveryMethod.ReliableOrdered, w);
+        }
     }
 
     /// <summary>The host moved or changed this body itself: every client gets its place and health now.</summary>
@@ -93,6 +100,7 @@ public class NetBody : MonoBehaviour
             var p = new Vector2(r.GetFloat(), r.GetFloat());
             if (TryGetNetBodyFromId(id, out NetBody nb)) nb.SetBodyPosition(p);
         });
+        ServerMain.ServerCustomCommandsDict["unchipped"] = (plr, cmd, args) => { if (plr != null && plr.netBody != null) plr.netBody.SetUnchipped(args[1] == "1"); };
     }
 
     private void Awake()

@@ -296,6 +296,16 @@ namespace Together.Tests
             Assert.True(client.WaitFor("ending: back to the menu", 10000), client.Output);
         }
 
+        /// <summary>Two host/ processes in the end lab: the game takes the client's chip out and he shoots the scientist; the host learns it and lets the shot count.</summary>
+        [Fact]
+        public void AClientWhoseChipTheGameTookOutShootsTheScientistForBoth()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--end-lab", "1" }, "700", "--players", "2", "--end-lab", "1", "--ending", "100");
+            using var h = host; using var c = client;
+            Assert.True(client.WaitFor("ending: scientist shot, escape", 30000), client.Output);
+            Assert.True(host.WaitFor("ending: scientist shot, chip detonates", 10000), host.Output);
+        }
+
         /// <summary>
         /// Two host/ processes: Bob gets down to the exit, then Alice (the host) dies; Bob's panel opens, he presses
         /// Continue for the group and both build the next layer.

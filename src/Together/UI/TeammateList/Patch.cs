@@ -20,6 +20,8 @@ internal static class WorldUnchippedChipCachePatch
     private static void Postfix(bool unchipped)
     {
         TeammateListHost.ViewerUnchipped = unchipped;
+        // The game's chip removal is the local player's body's too.
+        if (NetBody.TryGetLocalNetBody(out NetBody me)) me.SetUnchipped(unchipped);
         // The roster then re-reads its flags.
         TeammateListHost.Roster?.ResampleChipFlags();
     }
