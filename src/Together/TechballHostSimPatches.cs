@@ -37,6 +37,13 @@ namespace Together
         }
     }
 
+    /// <summary>Cargo taken out in surgery is not embedded in the local body again.</summary>
+    [HarmonyPatch(typeof(Body), "EmbedCargo")]
+    static class Body_EmbedCargo_BlockReembed_MultiplayerPatch
+    {
+        static bool Prefix(Body __instance) => !MacroFleshRebuilderMp.BlockCargoReembed(__instance);
+    }
+
     [HarmonyPatch(typeof(Body), "RemoveCargo")]
     static class Body_RemoveCargo_MultiplayerPatch
     {

@@ -395,7 +395,7 @@ public class Body : MonoBehaviour
         if (wipe != null) mindwiped = wipe.active;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void EmbedCargo() { }
+    public void EmbedCargo() { hasCargo = true; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnCollisionEnter2D(Collision2D collision) { }
     public float adrenaline, caffeinated, crouchAmount;

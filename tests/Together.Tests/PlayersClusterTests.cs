@@ -191,6 +191,8 @@ namespace Together.Tests
                     mine.hasCargo = true;
                     mine.RemoveCargo();
                     MacroFleshRebuilderMp.NoteLocalCargoRemoved(mine);
+                    mine.EmbedCargo();
+                    Assert.False(mine.hasCargo);
                     Assert.True(MacroFleshRebuilderMp.EscapeGranted);
                     Assert.True(MacroFleshRebuilderMp.HasRemovedHeart(me.plr.playerId));
                     mine.transform.position = new Vector3(300f, 280f, 0f);
