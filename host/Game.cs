@@ -608,7 +608,8 @@ namespace Host
             saw.id = "saw";
             typeof(PlayerCamera).GetMethod("ApplyWoundItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(PlayerCamera.main, null);
             Item.DoAmputate(saw, other.body.LimbByName("DownArm"));
-            ((AmputationMinigame)MinigameBase.main.currentMinigame).Saw(1f);
+            if (!(MinigameBase.main.currentMinigame is AmputationMinigame sawing)) return;
+            sawing.Saw(1f);
             Console.WriteLine("health: amputated " + other.plr.playerName);
         }
 
@@ -637,7 +638,7 @@ namespace Host
 
         /// <summary>
         /// The player holds the kit a moment (half a second), then in the wound view it goes onto that player's lower arm (the game starts the repair minigame with the kit's 4 patches), a click
-        /// over a hole patches it and the panel closes: "prosthesis: patched NAME".
+        /// over a hole patches it and the panel closes: "prosthesis: patched NAME" when a patch went in.
         /// </summary>
         static void PatchProsthesis(Together.NetBody player, Item kit)
         {
@@ -645,12 +646,13 @@ namespace Host
             if (MinigameBase.main == null) new GameObject("Minigames").AddComponent<MinigameBase>();
             typeof(PlayerCamera).GetMethod("ApplyWoundItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(PlayerCamera.main, null);
             Item.TryProsthesisRepair(player.body.LimbByName("DownArm"), kit, 4);
+            var repair = MinigameBase.main.currentMinigame as ProsthesisRepairMinigame;
             Input.Press(KeyCode.Mouse0);
             RunRealTime(1);
             Input.Release(KeyCode.Mouse0);
             RunRealTime(1);
             MinigameBase.main.EndMinigame();
-            Console.WriteLine("prosthesis: patched " + player.plr.playerName);
+            if (repair != null && repair.patched > 0) Console.WriteLine("prosthesis: patched " + player.plr.playerName);
         }
 
         /// <summary>

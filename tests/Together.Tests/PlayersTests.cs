@@ -324,15 +324,21 @@ namespace Together.Tests
             Assert.Equal("1.0", alice[3]);
         }
 
-        /// <summary>Two host/ processes: the client saws off the host's player's arm; the host cuts it off her body, and both sides keep it off.</summary>
+        /// <summary>
+        /// Two host/ processes: the client saws off the host's player's arm; the host cuts it off her body, and both sides keep it off.
+        /// A second saw at the stump and a repair without a kit or a prosthesis do nothing.
+        /// </summary>
         [Fact]
         public void AnArmTheClientSawsOffTheHostsPlayerIsOffOnBothSides()
         {
-            (HostProcess host, HostProcess client) = Pair(new[] { "--report-health", "600" }, "700", "--amputate", "200", "--report-health", "450");
+            (HostProcess host, HostProcess client) = Pair(new[] { "--report-health", "600" }, "700", "--amputate", "200", "--amputate", "300", "--repair-prosthesis", "350", "--report-health", "450");
             using var h = host; using var c = client;
             Assert.True(client.WaitFor("health: amputated Alice", 30000), client.Output);
             Assert.True(host.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 1 ", 30000), host.Output);
             Assert.True(client.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 1 ", 30000), client.Output);
+            Assert.True(client.WaitForExit(30000), client.Output);
+            Assert.Equal(2, client.Output.Split("health: amputated").Length);
+            Assert.DoesNotContain("prosthesis: patched", client.Output);
         }
 
         /// <summary>
