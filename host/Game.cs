@@ -32,6 +32,8 @@ namespace Host
             new GameObject("SteamManager").AddComponent<SteamManager>();
             UnityEngine.Object.DontDestroyOnLoad(new GameObject("Console").AddComponent<ConsoleScript>().gameObject);
             Chainloader.LoadPlugins(typeof(Together.Plugin).Assembly);
+            // The game applies its settings (the key binds among them) once it has started.
+            Settings.ApplyAll();
             // The game fills its item and liquid tables once at start.
             Item.SetupItems();
             GamePrefabs.Register();
@@ -675,6 +677,9 @@ namespace Host
             Input.Release(KeyCode.Mouse0);
             Console.WriteLine("pat: done after " + frames + " frames");
         }
+
+        /// <summary>The player holds the carry key down (braced to catch a teammate who falls onto them).</summary>
+        public static void Brace() => Input.Press(KeyBinds.GetBind("casualtiestogether_carry"));
 
         /// <summary>The game weighs on the player's mind: trauma 10.</summary>
         public static void Traumatise() => PlayerCamera.main.body.traumaAmount = 10f;

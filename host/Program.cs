@@ -37,6 +37,7 @@ namespace Host
     /// picks up the nearest loose repair kit and patches a hole of the prosthesis on the nearest teammate's lower arm: "prosthesis:
     /// patched NAME"), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each);
+    /// --brace N (the player holds the carry key: braced to catch a teammate who falls onto them);
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
     /// MP3 player: --song NAME (a song of that name is in the player's music folder), --drop-mp3 N (drops an MP3 player where the
@@ -169,6 +170,7 @@ namespace Host
                     case "--song": songs.Add(args[i + 1]); break;
                     case "--drop-mp3": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("mp3player", 0f))); break;
                     case "--play-song": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaySong)); break;
+                    case "--brace": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Brace)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(null))); break;
                     case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(new CrystalHealing()))); break;

@@ -38,9 +38,10 @@ public class Plugin : BaseUnityPlugin
         int patched = PatchNamespace(harmony, ns => ns == "Together" || ns.StartsWith("Together.") || ns == "CasualtiesTogetherUtils", log);
         log.LogInfo($"Together {MOD_VERSION} patched the game ({patched} patch classes).");
         Multiplayer.Init();
-        // The chat's and voice chat's key binds, and the teammate list.
+        // The chat's, voice chat's and carry (fall catch) key binds, and the teammate list.
         Chat.RegisterKeybind();
         Voicechat.RegisterKeybind();
+        Settings_DefaultSettings_Patch.AddCustomBind("casualtiestogether_carry", UnityEngine.KeyCode.C);
         UI.TeammateList.TeammateListHost.Create(gameObject, Config, Logger);
         // The mod's own launcher on the main menu and the names over the other players in a world.
         gameObject.AddComponent<CulMpMenu>();

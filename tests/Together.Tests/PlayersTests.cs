@@ -130,6 +130,28 @@ namespace Together.Tests
             UnityEngine.Object.DestroyImmediate(world.gameObject);
         }
 
+        [Fact]
+        public void HoldingTheCarryKeyBracesThePlayerAndATeammateFallingOntoHimKnocksHimDown()
+        {
+            Body me = Game.EnterWorld();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            Hosted(() =>
+            {
+                NetBody catcher = Player("Alice", 0, true), faller = Player("Bob", 1, false);
+                try
+                {
+                    Physics2D.IgnoreCollision(Solid(me), Solid(faller.body));
+                    faller.body.grounded = false;
+                    faller.body.rb.velocity = new Vector2(0f, -60f);
+                    Input.Press(KeyCode.C);
+                    Frames.Step();
+                    Assert.False(me.standing);
+                }
+                finally { Input.Release(KeyCode.C); Frames.Step(); Forget(catcher, faller); }
+            });
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
+
         static Collider2D Solid(Body body)
         {
             if (body.rb == null) body.rb = body.gameObject.AddComponent<Rigidbody2D>();
