@@ -678,6 +678,24 @@ namespace Host
             Console.WriteLine("pat: done after " + frames + " frames");
         }
 
+        /// <summary>The player has lost blood: blood 20.</summary>
+        public static void BloodLoss() => PlayerCamera.main.body.bloodPressure = 20f;
+
+        /// <summary>In the wound view the player puts an AED on the nearest teammate's chest (the game starts its minigame), keeps it there a second and takes it off.</summary>
+        public static void Aed()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Together.NetBody other = Teammate(me);
+            if (MinigameBase.main == null) new GameObject("Minigames").AddComponent<MinigameBase>();
+            AEDMinigame aed = new GameObject("aed").AddComponent<AEDMinigame>();
+            aed.limb = other.body.limbs[1];
+            MinigameBase.main.StartMinigame(aed);
+            Console.WriteLine("health: AED on " + other.plr.playerName);
+            RunRealTime(50);
+            MinigameBase.main.EndMinigame();
+            UnityEngine.Object.Destroy(aed.gameObject);
+        }
+
         /// <summary>The player holds the carry key down (braced to catch a teammate who falls onto them).</summary>
         public static void Brace() => Input.Press(KeyBinds.GetBind("casualtiestogether_carry"));
 

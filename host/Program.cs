@@ -37,6 +37,7 @@ namespace Host
     /// picks up the nearest loose repair kit and patches a hole of the prosthesis on the nearest teammate's lower arm: "prosthesis:
     /// patched NAME"), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each);
+    /// --blood-loss N (the player's blood is down to 20), --aed N (the player puts an AED on the nearest teammate's chest for a second: "health: AED on NAME");
     /// --brace N (the player holds the carry key: braced to catch a teammate who falls onto them);
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
@@ -171,6 +172,8 @@ namespace Host
                     case "--drop-mp3": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("mp3player", 0f))); break;
                     case "--play-song": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaySong)); break;
                     case "--brace": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Brace)); break;
+                    case "--aed": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Aed)); break;
+                    case "--blood-loss": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BloodLoss)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(null))); break;
                     case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(new CrystalHealing()))); break;

@@ -32,7 +32,27 @@ public static class Minigame_PhysicsUpdate_MultiplayerPatch
 			CPRHandler cpr = MinigameBase.main.GetOrAddComponent<CPRHandler>();
 			cpr.pacient = aed.limb.body;
 			cpr.MG_PhysicsUpdate(deltaTime);
+			// The host's copy of the patient is the one that counts: a healer on a client sends it the push.
+			if (!Net.IsServer && aed.limb.body.TryGetNetBody(out NetBody patient))
+			{
+				var w = Multiplayer.CreateNamedWriter("CustomCommand");
+				w.Put("cpr " + patient.netId.id + " " + deltaTime.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+				Net.Client_Send(LiteNetLib.DeliveryMethod.ReliableOrdered, w);
+			}
 		}
 	}
+
+	/// <summary>The host pushes its copy of a patient near the healer by one physics step and sends the patient's health.</summary>
+	[CTPostInit]
+	private static void Init() => ServerMain.ServerCustomCommandsDict["cpr"] = (plr, cmd, args) =>
+	{
+		if (plr == null || plr.body == null || args.Length < 3 || !ushort.TryParse(args[1], out ushort id) || !NetBody.TryGetNetBodyFromId((knetid)id, out NetBody patient)
+			|| !float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float dt) || dt <= 0f || dt > 0.1f
+			|| !KM.DistanceCheck(plr.body, patient.body, SharedMain.max_player_interaction_distance)) return;
+		CPRHandler cpr = patient.GetOrAddComponent<CPRHandler>();
+		cpr.pacient = patient.body;
+		cpr.MG_PhysicsUpdate(dt);
+		MedicalSync.Server_QueueSendCharacterHealth(patient, true);
+	};
 }
 }

@@ -331,6 +331,17 @@ namespace Together.Tests
             Assert.True(host.WaitFor("MP3: playing tune on SyncInfo(item", 30000), host.Output);
         }
 
+        /// <summary>Two host/ processes: the client holds an AED to the chest of the host's player, who has lost blood; the host pushes her blood up and both sides see it.</summary>
+        [Fact]
+        public void AnAedTheClientHoldsToTheHostsPlayerPushesHerBloodOnTheHost()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--blood-loss", "0", "--report-health", "500" }, "500", "--players", "2", "--aed", "100", "--report-health", "400");
+            using var h = host; using var c = client;
+            Assert.True(client.WaitFor("health: AED on Alice", 30000), client.Output);
+            Assert.True(host.WaitFor("health: Alice blood 30 ", 30000), host.Output);
+            Assert.True(client.WaitFor("health: Alice blood 30 ", 30000), client.Output);
+        }
+
         /// <summary>Two host/ processes: the host's player rides the client's on his back; the client sees her ride along as he walks.</summary>
         [Fact]
         public void APlayerOnATeammatesBackGoesWhereHeWalksOnBothSides()
