@@ -588,13 +588,32 @@ namespace Host
             Console.WriteLine("health: trained STR " + skills.STR);
         }
 
-        /// <summary>The host's player climbs onto the back of the nearest teammate.</summary>
+        /// <summary>
+        /// The player opens the interaction menu on the nearest teammate and presses Piggyback; once the game shows them on his back
+        /// (within a second): "health: rides NAME".
+        /// </summary>
         public static void Piggyback()
         {
             Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
             Together.NetBody carrier = Teammate(me);
-            me.StartPiggyback(carrier);
-            Console.WriteLine("health: rides " + carrier.plr.playerName);
+            RightClickTeammate(carrier);
+            GUI.Press(Together.Lang.Get("interact_piggyback"));
+            for (int i = 0; i < 50 && me.piggybacking_on != carrier; i++) RunRealTime(1);
+            if (me.piggybacking_on == carrier) Console.WriteLine("health: rides " + carrier.plr.playerName);
+        }
+
+        /// <summary>The player right-clicks the teammate's row in the teammate list (where his name shows) until the interaction menu opens.</summary>
+        static void RightClickTeammate(Together.NetBody other)
+        {
+            foreach (Rect r in GUI.ShownAt(other.plr.playerName))
+            {
+                Input.mousePosition = new Vector3(r.center.x, Screen.height - r.center.y, 0f);
+                Input.Press(KeyCode.Mouse1);
+                RunRealTime(1);
+                Input.Release(KeyCode.Mouse1);
+                RunRealTime(1);
+                if (System.Linq.Enumerable.Contains(GUI.Shown, Together.Lang.Get("interact_headpat"))) return;
+            }
         }
 
         /// <summary>
@@ -658,13 +677,13 @@ namespace Host
         }
 
         /// <summary>
-        /// The player opens the interaction menu on the nearest teammate (as a right-click in the teammate list does), presses
+        /// The player opens the interaction menu on the nearest teammate (a right-click on his row in the teammate list), presses
         /// Head pat and rubs the head, the button held and the mouse moving each frame, until the pat closes: "pat: done after N frames".
         /// </summary>
         public static void HeadPat()
         {
             Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
-            Together.UIInGame.StartPlayerInteractionMenu(Teammate(me));
+            RightClickTeammate(Teammate(me));
             GUI.Press(Together.Lang.Get("interact_headpat"));
             RunRealTime(1);
             Input.Press(KeyCode.Mouse0);

@@ -31,7 +31,7 @@ namespace Host
     /// player's chip is out and they shoot the scientist), --escape N (the surgery takes the player's cargo out and they climb
     /// into the lab's pit), --close-note N (the player reads the next story note shown to its end);
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
-    /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back),
+    /// strength gains a level), --piggyback N (the player opens the interaction menu on the nearest teammate and presses Piggyback),
     /// --amputate N (the player saws off the nearest teammate's lower arm), --peg-arm N (the player's lower arm is a peg limb with
     /// torn muscle; they patch a hole in it with a repair kit from their pocket and drop the kit), --repair-prosthesis N (the player
     /// picks up the nearest loose repair kit and patches a hole of the prosthesis on the nearest teammate's lower arm: "prosthesis:

@@ -50,7 +50,6 @@ public struct MultiplayerGameRules
     public bool AllowPush;
     public bool AlwaysAllowCarry;
     public int PiggybackMaxStack;
-    public float PiggybackWeightMultiplier;
     public bool NoInventoryLock;
     public bool ConsentForFeeding;
     public int MinigameMaxPlayers;
@@ -129,7 +128,6 @@ public struct MultiplayerGameRules
         AllowPush = true;
         AlwaysAllowCarry = false;
         PiggybackMaxStack = 2;
-        PiggybackWeightMultiplier = 1f;
         NoInventoryLock = false;
         ConsentForFeeding = true;
         MinigameMaxPlayers = 2;

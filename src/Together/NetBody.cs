@@ -58,6 +58,31 @@ public class NetBody : MonoBehaviour
         piggybackStartedUnscaled = Time.unscaledTime;
     }
 
+    /// <summary>The local player asks to ride the other's back: the host checks and starts it (the rider's own side is told).</summary>
+    public static void RequestPiggyback(NetBody rider, NetBody carrier)
+    {
+        if (Net.IsServer) { Server_TryPiggyback(rider, carrier); return; }
+        LiteNetLib.Utils.NetDataWriter w = Multiplayer.CreateNamedWriter("CustomCommand");
+        w.Put("piggyback " + carrier.netId.id);
+        Net.Client_Send(LiteNetLib.DeliveryMethod.ReliableOrdered, w);
+    }
+
+    /// <summary>A ride starts when the carrier is near and carries no one, the endings allow it and the stack stays within the rule.</summary>
+    private static void Server_TryPiggyback(NetBody rider, NetBody carrier)
+    {
+        if (rider == null || carrier == null || rider.body == null || carrier.body == null || carrier.carrying_person != null || EndingCarry.Blocked(rider, carrier)
+            || !KM.DistanceCheck(rider.body, carrier.body, SharedMain.max_player_interaction_distance)) return;
+        int stack = 1;
+        for (NetBody n = carrier; n.piggybacking_on != null; n = n.piggybacking_on) stack++;
+        if (stack > Multiplayer.rules.PiggybackMaxStack) return;
+        rider.StartPiggyback(carrier);
+        if (rider.plr == null || rider.plr.IsLocal) return;
+        LiteNetLib.Utils.NetDataWriter w = Multiplayer.CreateNamedWriter("CustomCommand");
+        w.Put("piggyback");
+        w.Put(carrier.netId.id);
+        Net.Server_SendToClients(LiteNetLib.DeliveryMethod.ReliableOrdered, w, rider.plr.playerId);
+    }
+
     public void StopPiggyback(bool announce = true)
     {
         if (piggybacking_on != null && piggybacking_on.carrying_person == this) piggybacking_on.carrying_person = null;
@@ -100,6 +125,11 @@ public class NetBody : MonoBehaviour
             var p = new Vector2(r.GetFloat(), r.GetFloat());
             if (TryGetNetBodyFromId(id, out NetBody nb)) nb.SetBodyPosition(p);
         });
+        ServerMain.ServerCustomCommandsDict["piggyback"] = (plr, cmd, args) =>
+        {
+            if (plr != null && args.Length > 1 && ushort.TryParse(args[1], out ushort id) && TryGetNetBodyFromId((knetid)id, out NetBody carrier)) Server_TryPiggyback(plr.netBody, carrier);
+        };
+        ClientMain.ClientCustomCommandsDict["piggyback"] = (cmd, r) => { if (TryGetLocalNetBody(out NetBody me) && TryGetNetBodyFromId((knetid)r.GetUShort(), out NetBody carrier)) me.StartPiggyback(carrier); };
         ServerMain.ServerCustomCommandsDict["unchipped"] = (plr, cmd, args) => { if (plr != null && plr.netBody != null) plr.netBody.SetUnchipped(args[1] == "1"); };
     }
 

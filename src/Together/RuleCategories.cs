@@ -88,7 +88,7 @@ namespace Together
                 nameof(MultiplayerGameRules.AllowPush),
                 nameof(MultiplayerGameRules.AlwaysAllowCarry),
                 nameof(MultiplayerGameRules.PiggybackMaxStack),
-                nameof(MultiplayerGameRules.PiggybackWeightMultiplier),
+                "PiggybackWeightMultiplier",
                 nameof(MultiplayerGameRules.NoInventoryLock),
                 nameof(MultiplayerGameRules.ConsentForFeeding),
                 nameof(MultiplayerGameRules.MinigameMaxPlayers)),

@@ -17,7 +17,7 @@ public static class EndingCarry
 {
     public static bool Blocked(NetBody carried, NetBody carrier)
     {
-        if (carried == null || carrier == null)
+        if (carried == null || carrier == null || Multiplayer.rules.AlwaysAllowCarry)
             return false;
         // After the scientist dies, nobody may carry a chipped player, whoever the carrier is.
         if (ConcurrentEndings.ScientistDead && IsChippedPlayer(carried))

@@ -20,6 +20,11 @@ public partial class UIInGame
             if (NetBody.TryGetLocalNetBody(out NetBody self)) HeadpatSession.Request(self, target);
             StopPlayerInteractionMenu();
         }
+        if (GUILayout.Button(Lang.Get("interact_piggyback")))
+        {
+            if (NetBody.TryGetLocalNetBody(out NetBody self)) NetBody.RequestPiggyback(self, target);
+            StopPlayerInteractionMenu();
+        }
         if (GUILayout.Button(Lang.Get("close"))) StopPlayerInteractionMenu();
         GUILayout.EndArea();
     }

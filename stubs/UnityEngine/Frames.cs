@@ -148,13 +148,18 @@ namespace UnityEngine
                     Sys(typeof(PlayerLoop.PostLateUpdate.PlayerSendFrameComplete), () => { RunRoutines(r => r.endOfFrame); Input.EndFrame(); })));
         }
 
-        /// <summary>OnGUI gets a ScrollWheel event while the wheel turns, then the frame's Repaint (mouse in GUI space, y down).</summary>
+        /// <summary>OnGUI gets a ScrollWheel event while the wheel turns, a MouseDown when the right button goes down, then the frame's Repaint (mouse in GUI space, y down).</summary>
         static void SendGUIEvents()
         {
             var mouse = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
             if (Input.mouseScrollDelta != Vector2.zero)
             {
                 Event.current = new Event { type = EventType.ScrollWheel, mousePosition = mouse, delta = new Vector2(Input.mouseScrollDelta.x, -Input.mouseScrollDelta.y) };
+                Send("OnGUI");
+            }
+            if (Input.GetMouseButtonDown(1))
+            {
+                Event.current = new Event { type = EventType.MouseDown, button = 1, mousePosition = mouse };
                 Send("OnGUI");
             }
             Event.current = new Event { type = EventType.Repaint, mousePosition = mouse };

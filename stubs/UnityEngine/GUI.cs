@@ -95,9 +95,16 @@ namespace UnityEngine
 
         internal static void Show(string text)
         {
-            if (shownFrame != Time.frameCount) { shownFrame = Time.frameCount; shown.Clear(); }
+            if (shownFrame != Time.frameCount) { shownFrame = Time.frameCount; shown.Clear(); places.Clear(); }
             if (!string.IsNullOrEmpty(text)) shown.Add(text);
         }
+
+        static readonly List<KeyValuePair<string, Rect>> places = new List<KeyValuePair<string, Rect>>();
+
+        /// <summary>Where the labels with that text were drawn in the current or last run frame (GUI space, y down).</summary>
+        public static List<Rect> ShownAt(string text) => shownFrame == Time.frameCount ? places.FindAll(p => p.Key == text).ConvertAll(p => p.Value) : new List<Rect>();
+
+        static void Show(string text, Rect r) { Show(text); places.Add(new KeyValuePair<string, Rect>(text, r)); }
 
         /// <summary>A disabled control shows, and a press on it is lost.</summary>
         internal static bool Clicked(string text) { Show(text); return text != null && pressed.Remove(text) && enabled; }
@@ -106,8 +113,8 @@ namespace UnityEngine
         public static bool Button(Rect r, string text, GUIStyle style) => Clicked(text);
         public static bool Button(Rect r, Texture image, GUIStyle style) => false;
         public static bool Button(Rect r, GUIContent content, GUIStyle style) => Clicked(content?.text);
-        public static void Label(Rect r, string text) => Show(text);
-        public static void Label(Rect r, string text, GUIStyle style) => Show(text);
+        public static void Label(Rect r, string text) => Show(text, r);
+        public static void Label(Rect r, string text, GUIStyle style) => Show(text, r);
         public static void Box(Rect r, string text) => Show(text);
         public static void DrawTexture(Rect r, Texture image) { }
         public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { }

@@ -357,6 +357,17 @@ namespace Together.Tests
             Assert.Equal("1.0", alice[3]);
         }
 
+        /// <summary>Two host/ processes: the client opens the interaction menu on the host's player and presses Piggyback; the host checks it and he rides her on both sides.</summary>
+        [Fact]
+        public void APiggybackTheClientAsksForInTheMenuStartsOnBothSides()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--report-health", "400" }, "400", "--players", "2", "--piggyback", "100", "--report-health", "300");
+            using var h = host; using var c = client;
+            Assert.True(client.WaitFor("health: rides Alice", 30000), client.Output);
+            Assert.True(host.WaitFor("health: Bob blood 100 bleed 0.0 pain 0 broken 0 off 0 sleep 0 STR 10 rides Alice", 30000), host.Output);
+            Assert.True(client.WaitFor("health: Bob blood 100 bleed 0.0 pain 0 broken 0 off 0 sleep 0 STR 10 rides Alice", 30000), client.Output);
+        }
+
         /// <summary>
         /// Two host/ processes: the client saws off the host's player's arm; the host cuts it off her body, and both sides keep it off.
         /// A second saw at the stump and a repair without a kit or a prosthesis do nothing.
@@ -462,8 +473,31 @@ namespace Together.Tests
                     Assert.False(cat.IsPiggybacking());
                     Assert.True(EndingCarry.Blocked(cat, bob));
                     Assert.False(EndingCarry.Blocked(cat, me));
+                    Multiplayer.rules.AlwaysAllowCarry = true;
+                    Assert.False(EndingCarry.Blocked(cat, bob));
                 }
-                finally { MacroFleshRebuilderMp.ResetLayer(); Forget(me, bob, cat); }
+                finally { Multiplayer.rules.AlwaysAllowCarry = false; MacroFleshRebuilderMp.ResetLayer(); Forget(me, bob, cat); }
+            });
+        }
+
+        [Fact]
+        public void TheHostStartsARideOnlyWhileTheStackStaysWithinTheRule()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), bob = Player("Bob", 1, false), cat = Player("Cat", 2, false);
+                try
+                {
+                    cat.StartPiggyback(bob);
+                    Multiplayer.rules.PiggybackMaxStack = 1;
+                    NetBody.RequestPiggyback(me, cat);
+                    Assert.Null(me.piggybacking_on);
+                    Multiplayer.rules.PiggybackMaxStack = 2;
+                    NetBody.RequestPiggyback(me, cat);
+                    Assert.Same(cat, me.piggybacking_on);
+                }
+                finally { me.StopPiggyback(); cat.StopPiggyback(); Forget(me, bob, cat); }
             });
         }
     }
