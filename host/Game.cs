@@ -111,6 +111,20 @@ namespace Host
             charSelect.Find("Bottom/Start").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         }
 
+        /// <summary>On the main menu: presses Tutorial, a moment later Start in the character select; "tutorial: started" once the tutorial has loaded.</summary>
+        public static void Tutorial()
+        {
+            PreRunScript.instance.transform.Find("Tutorial").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            RunRealTime(10);
+            CharacterSelectStart();
+            EachFrame(() =>
+            {
+                if (UnityEngine.Object.FindObjectOfType<TutorialHandler>() == null) return false;
+                Console.WriteLine("tutorial: started");
+                return true;
+            });
+        }
+
         /// <summary>The player taps the teammate list's key (left Alt) in the next frame.</summary>
         public static void HideTeammates()
         {

@@ -15,7 +15,8 @@ namespace Host
     /// texts shown on the screen, one "screen@N: text" line each), --walk N (holds the key that walks right),
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
-    /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
+    /// "host: run started"); --tutorial N instead presses the main menu's Tutorial button, then Start in the character select, and from then on
+    /// prints "tutorial: started" once the tutorial has loaded; --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
     /// Items: --drop-item N / --drop-bag N / --drop-far N (drops a rock where the player stands, a backpack 4 units right,
     /// a rock 40 units right), --pick-up N (picks up the nearest loose rock), --to-bag N (drags the held rock onto the
     /// nearest backpack on the ground), --wear N (drags that backpack onto the player), --throw N (throws the held rock),
@@ -108,6 +109,7 @@ namespace Host
                     case "--cheat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Cheat)); break;
                     case "--menu": menu = args[i + 1] == "on"; break;
                     case "--continue": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => PreRunScript.instance.ContinueRun())); break;
+                    case "--tutorial": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Tutorial)); break;
                     case "--charselect": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.CharacterSelectStart)); break;
                     case "--hide-teammates": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.HideTeammates)); break;
                     case "--screen": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PrintScreen)); break;

@@ -91,7 +91,7 @@ public static class ClientMain
     }
 
     /// <summary>
-    /// The host started the run: this client takes the host's run settings and its cheat flag, and loads the run too
+    /// The host started the run: this client takes the host's run settings and its cheat flag, and loads the run (or the tutorial) too
     /// (ScavGameStartPatch lets this start through). A late joiner still picking a species holds it back.
     /// </summary>
     [ClientReceiver(NetmsgId.StartGameAnnouncement, true)]
@@ -105,7 +105,9 @@ public static class ClientMain
         }
         AchievementBreakSync.ReadAnnouncementFlag(reader);
         ScavGameStartPatch.starting_game = true;
-        WorldMP.LoadVanillaGeneratedWorld(SaveSystem.loadedRun);
+        // The host's run settings say whether it started the tutorial.
+        if (PreRunScript.instance != null && PreRunScript.instance.runSettings.TryGetValue("tutorial", out object tutorial) && tutorial is true) WorldMP.LoadVanillaTutorialWorld(false);
+        else WorldMP.LoadVanillaGeneratedWorld(SaveSystem.loadedRun);
     }
 
     /// <summary>The host moves on to the next layer: this client builds it too (with the pod when the host used one).</summary>

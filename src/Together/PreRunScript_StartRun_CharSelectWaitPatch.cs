@@ -16,3 +16,15 @@ static class PreRunScript_StartRun_CharSelectWaitPatch
         return false;
     }
 }
+
+/// <summary>In a session the menu's Tutorial button opens the host's tutorial pick (the gate, whose Start begins the tutorial for everyone).</summary>
+[HarmonyPatch(typeof(PreRunScript), nameof(PreRunScript.StartTutorial))]
+static class PreRunScript_StartTutorial_CharSelectWaitPatch
+{
+    static bool Prefix()
+    {
+        if (!Net.IsRunning) return true;
+        CharacterSelectWait.HostBeginTutorialPick();
+        return false;
+    }
+}

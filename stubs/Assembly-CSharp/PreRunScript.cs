@@ -58,6 +58,7 @@ public class PreRunScript : MonoBehaviour
         charSelect.SetActive(false);
         prs.runSettingsScreen.SetActive(false);
         MakeButton(root, "Continue").onClick.AddListener(prs.ContinueRun);
+        MakeButton(root, "Tutorial").onClick.AddListener(prs.StartTutorial);
         Child(root, "Credits");
         prs.contentWarning = Child(root, "ContentWarning");
         prs.contentWarning.SetActive(false);
@@ -122,6 +123,15 @@ public class PreRunScript : MonoBehaviour
         StartCoroutine(WaitLoad());
     }
 
+    /// <summary>The main menu's Tutorial button: the tutorial begins loading.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartTutorial()
+    {
+        if (startedLoading) return;
+        runSettings["tutorial"] = true;
+        StartCoroutine(WaitLoad());
+    }
+
     /// <summary>The main menu's Continue button: the saved run begins loading.</summary>
     public void ContinueRun()
     {
@@ -130,7 +140,7 @@ public class PreRunScript : MonoBehaviour
         StartCoroutine(WaitLoad());
     }
 
-    /// <summary>Covers the menu, waits a frame and loads the game scene with its world.</summary>
+    /// <summary>Covers the menu, waits a frame and loads the game scene with its world (and the tutorial when the settings say so).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     IEnumerator WaitLoad()
     {
@@ -140,6 +150,8 @@ public class PreRunScript : MonoBehaviour
         WorldGeneration.runSettings = runSettings;
         SceneManager.LoadScene("Game");
         new GameObject("World").AddComponent<WorldGeneration>();
+        if (runSettings.TryGetValue("tutorial", out object tutorial) && tutorial is true)
+            new GameObject("Tutorial").AddComponent<TutorialHandler>().courseSelectScreen = new GameObject("CourseSelect");
     }
 
     /// <summary>The menu's Resume Expedition: the saved run loads into the game scene.</summary>

@@ -298,6 +298,18 @@ namespace Together.Tests
             Assert.True(client.WaitFor("ending: back to the menu", 10000), client.Output);
         }
 
+        /// <summary>Two host/ processes on the menu: the host presses Tutorial, then Start in the character select; the tutorial loads on both.</summary>
+        [Fact]
+        public void TheTutorialTheHostStartsLoadsOnTheClientToo()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "400", "--players", "2", "--tutorial", "60");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "400", "--tutorial", "30");
+            Assert.True(host.WaitFor("tutorial: started", 30000), host.Output);
+            Assert.True(client.WaitFor("tutorial: started", 30000), client.Output);
+        }
+
         /// <summary>Two host/ processes in the end lab: the game takes the client's chip out and he shoots the scientist; the host learns it and lets the shot count.</summary>
         [Fact]
         public void AClientWhoseChipTheGameTookOutShootsTheScientistForBoth()
