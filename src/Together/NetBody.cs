@@ -130,7 +130,7 @@ public class NetBody : MonoBehaviour
             if (plr != null && args.Length > 1 && ushort.TryParse(args[1], out ushort id) && TryGetNetBodyFromId((knetid)id, out NetBody carrier)) Server_TryPiggyback(plr.netBody, carrier);
         };
         ClientMain.ClientCustomCommandsDict["piggyback"] = (cmd, r) => { if (TryGetLocalNetBody(out NetBody me) && TryGetNetBodyFromId((knetid)r.GetUShort(), out NetBody carrier)) me.StartPiggyback(carrier); };
-        ServerMain.ServerCustomCommandsDict["unchipped"] = (plr, cmd, args) => { if (plr != null && plr.netBody != null) plr.netBody.SetUnchipped(args[1] == "1"); };
+        ServerMain.ServerCustomCommandsDict["unchipped"] = (plr, cmd, args) => { if (plr != null && plr.netBody != null && args.Length > 1) plr.netBody.SetUnchipped(args[1] == "1"); };
     }
 
     private void Awake()
