@@ -95,7 +95,8 @@ namespace Host
         public static void FastForward() => PlayerCamera.main.SetTimeScale(PlayerCamera.SpeedType.FAST, true, false);
 
         /// <summary>The player types a cheat into the game's console.</summary>
-        public static void Cheat() => ConsoleScript.instance.RunCommand("god");
+        public static void Cheat() => ConsoleScript.instance.RunCommand(Command);
+        public static string Command = "god";
 
         /// <summary>On the main menu: goes to the run's character select (through the presets) and presses Start.</summary>
         public static void CharacterSelectStart()
@@ -751,7 +752,7 @@ namespace Host
         }
 
         /// <summary>
-        /// The player uses the nearest loose MP3 player: its song menu opens; a moment later they choose the first song and
+        /// The player uses the nearest loose MP3 player: its song menu opens; a moment later they choose the last song and
         /// press Play: "mp3: chose SONG".
         /// </summary>
         public static void PlaySong()
@@ -759,9 +760,35 @@ namespace Host
             MP3Menu menu = UnityEngine.Object.FindObjectOfType<MP3Menu>(true);
             menu.Open(Loose("mp3player"));
             RunRealTime(25);
-            menu.dropdown.value = 0;
+            menu.dropdown.value = menu.dropdown.options.Count - 1;
             menu.Play();
-            Console.WriteLine("mp3: chose " + menu.dropdown.options[0].text);
+            Console.WriteLine("mp3: chose " + menu.dropdown.options[menu.dropdown.value].text);
+        }
+
+        /// <summary>The player holds the push-to-talk key for a second.</summary>
+        public static void Talk()
+        {
+            KeyCode key = KeyBinds.GetBind(Together.Voicechat.VoicechatKeybind);
+            int until = Time.frameCount + 50;
+            Input.Press(key);
+            EachFrame(() => { if (Time.frameCount < until) return false; Input.Release(key); return true; });
+        }
+
+        static readonly System.Collections.Generic.Dictionary<Together.StreamedAudioOutput, int> heard = new System.Collections.Generic.Dictionary<Together.StreamedAudioOutput, int>();
+
+        /// <summary>
+        /// Each frame of a game: once a stream that plays here has been quiet for a quarter second, what it received: "voice: NAME N
+        /// samples" for another player's voice, "mp3: heard N samples" for an MP3 player that the host streams.
+        /// </summary>
+        public static void ReportAudio()
+        {
+            foreach (var output in UnityEngine.Object.FindObjectsOfType<Together.StreamedAudioOutput>())
+            {
+                if (output.received == 0 || output.TimeTheBufferEnded < 0.25f || heard.TryGetValue(output, out int n) && n == output.received) continue;
+                heard[output] = output.received;
+                if (output is Together.MP3PlayerAudioStreamPlayer_ClientOnly) Console.WriteLine($"mp3: heard {output.received} samples");
+                else if (output.TryGetComponent(out Body body) && Together.ScavPlayer.BodyToPlayerDict.TryGetValue(body, out var p) && !p.IsLocal) Console.WriteLine($"voice: {p.playerName} {output.received} samples");
+            }
         }
 
         static Together.NetBody Teammate(Together.NetBody me)
@@ -975,7 +1002,7 @@ namespace Host
             Console.WriteLine("trader: menu open");
         }
 
-        /// <summary>What the player presses in the trade menu: hug, threaten, rest, buy (the cheapest offer) or sell (a loose item in reach).</summary>
+        /// <summary>What the player presses in the trade menu: hug, threaten, rest, haggle, recruit, buy (the cheapest offer) or sell (a loose item in reach).</summary>
         public static void TraderMenu(string what)
         {
             TraderScript trader = Nearest<TraderScript>();
@@ -985,6 +1012,8 @@ namespace Host
                 case "hug": trader.TryHug(); break;
                 case "threaten": trader.Threaten(); break;
                 case "rest": trader.DoRest(); break;
+                case "haggle": trader.TryHaggle(); break;
+                case "recruit": trader.Recruit(); break;
                 case "buy":
                     TraderItem offer = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(trader.items, i => !i.bought), i => i.value));
                     if (offer != null) trader.TryPurchase(offer);
@@ -1082,6 +1111,50 @@ namespace Host
             BearTrap trap = Nearest<BearTrap>();
             CoilScript coil = Nearest<CoilScript>();
             Console.WriteLine((trap != null ? "trap: activated " + trap.activated : "trap: none") + (coil != null ? " coil cooling " + (coil.cooldown > 0f) : ""));
+        }
+
+        /// <summary>The player aims at the test block and swings at it each frame (the mouse held) until it breaks here.</summary>
+        public static void Swing()
+        {
+            Body body = PlayerCamera.main.body;
+            WorldGeneration world = WorldGeneration.world;
+            body.targetLookPos = new Vector2(TestBlock.x - world.halfWidth + 0.5f, TestBlock.y - world.halfHeight + 0.5f);
+            EachFrame(() =>
+            {
+                body.Attack();
+                if (world.GetBlock(TestBlock) != 0) return false;
+                Console.WriteLine($"world: swung until block {TestBlock} broke");
+                return true;
+            });
+        }
+
+        /// <summary>
+        /// The player presses the mouse on the nearest other player's body, drags it 5 units up over 50 frames (then prints how that body is:
+        /// "drag: NAME standing S shock K pulled X Y", the held part's motion) and lets go 50 frames later.
+        /// </summary>
+        public static void DragNearestPlayer()
+        {
+            Body me = PlayerCamera.main.body;
+            Body other = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(UnityEngine.Object.FindObjectsOfType<Body>(), b => b != me),
+                b => (b.transform.position - me.transform.position).sqrMagnitude));
+            Limb limb = other != null ? other.GetUpperTorso() : null;
+            if (limb == null) { Console.WriteLine("drag: no one"); return; }
+            if (limb.GetComponent<Collider2D>() == null) limb.gameObject.AddComponent<BoxCollider2D>();
+            Vector3 from = limb.transform.position;
+            Input.mousePosition = Camera.main.WorldToScreenPoint(from);
+            Input.Press(KeyCode.Mouse0);
+            int frame = 0;
+            EachFrame(() =>
+            {
+                Input.mousePosition = Camera.main.WorldToScreenPoint(from + new Vector3(0f, Mathf.Min(++frame, 50) * 0.1f, 0f));
+                if (frame == 50)
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "drag: {0} standing {1} shock {2:0} pulled {3:0.0} {4:0.0}",
+                        Together.ScavPlayer.AllPlayers.Find(p => p.body == other)?.playerName, other.standing, other.shock, limb.rb.velocity.x, limb.rb.velocity.y));
+                if (frame < 100) return false;
+                Input.Release(KeyCode.Mouse0);
+                Console.WriteLine("drag: let go");
+                return true;
+            });
         }
     }
 }

@@ -43,7 +43,10 @@ namespace Host
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
     /// MP3 player: --song NAME (a song of that name is in the player's music folder), --drop-mp3 N (drops an MP3 player where the
-    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the first song and presses Play: "mp3: chose SONG");
+    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the last song and presses Play: "mp3: chose SONG"; once
+    /// a song the host streamed here ends, "mp3: heard N samples");
+    /// Voice chat: --mic FILE (the machine's microphone hears that WAV file), --talk N (holds the push-to-talk key for a second); once
+    /// another player's voice heard here stops, "voice: NAME N samples";
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
@@ -67,6 +70,10 @@ namespace Host
     /// Host transfer over Steam: --transfer-to NAME (the host hands hosting to that player: in the lobby, its Transfer host... then Transfer
     /// to NAME; with --world on, at the layer-finish panel, the next layer's checkpoint goes with it), --transfer-with-save NAME (in the lobby,
     /// the saved expedition goes too), --transfer-answer accept|decline (the player's answer to the offer).
+    /// --swing N (the player aims at the test block of --report-world and swings at it each frame until it breaks here).
+    /// --haggle N and --recruit N (in the trade menu, as --hug).
+    /// --command TEXT (what --cheat types: god unless given), --drag N (the mouse presses on the nearest other player's body, drags up for
+    /// 50 frames, prints "drag: NAME standing S shock K pulled X Y" and lets go 50 frames later).
     /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
@@ -176,6 +183,8 @@ namespace Host
                     case "--brace": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Brace)); break;
                     case "--aed": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Aed)); break;
                     case "--blood-loss": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BloodLoss)); break;
+                    case "--mic": Microphone.file = args[i + 1]; break;
+                    case "--talk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Talk)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(null))); break;
                     case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(new CrystalHealing()))); break;
@@ -192,6 +201,11 @@ namespace Host
                     case "--rule": string rule = args[i + 1]; actions.Add((0, () => Game.SetRule(rule))); break;
                     case "--quit-on": quitOn = args[i + 1]; break;
                     case "--resume-on": resumeOn = args[i + 1]; break;
+                    case "--swing": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Swing)); break;
+                    case "--haggle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("haggle"))); break;
+                    case "--recruit": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("recruit"))); break;
+                    case "--command": Game.Command = args[i + 1]; break;
+                    case "--drag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.DragNearestPlayer)); break;
                     case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
@@ -236,6 +250,7 @@ namespace Host
                     else players = 0;
                     foreach (var a in actions) if (a.frame == i) a.act();
                     Frames.Step();
+                    Game.ReportAudio();
                     if (runs && WorldGeneration.world != null && !ReferenceEquals(WorldGeneration.world, started)) { started = WorldGeneration.world; Game.SpawnLocalPlayer(); Console.WriteLine("host: run started"); }
                     if (skinLock && i == 1) Game.Click("Lock skins");
                     if (transferTo != null) Game.TransferHostTo(transferTo, transferSave);

@@ -80,5 +80,6 @@ public class Plugin : BaseUnityPlugin
     {
         FallCatch.Tick();
         CrystalAuthority.ClientTickBlankResync();
+        Voicechat.Tick();
     }
 }
