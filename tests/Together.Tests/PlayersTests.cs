@@ -400,7 +400,7 @@ namespace Together.Tests
         [Fact]
         public void APiggybackTheClientAsksForInTheMenuStartsOnBothSides()
         {
-            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--report-health", "400" }, "400", "--players", "2", "--piggyback", "100", "--report-health", "300");
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--report-health", "300" }, "500", "--players", "2", "--piggyback", "100", "--report-health", "300");
             using var h = host; using var c = client;
             Assert.True(client.WaitFor("health: rides Alice", 30000), client.Output);
             Assert.True(host.WaitFor("health: Bob blood 100 bleed 0.0 pain 0 broken 0 off 0 sleep 0 STR 10 rides Alice", 30000), host.Output);
