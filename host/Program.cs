@@ -29,7 +29,7 @@ namespace Host
     /// "layer: died");
     /// Endings: --end-lab N (the world is the end lab of the last layer; from then on prints "ending: scientist shot, escape|chip
     /// detonates", "ending: card N" for each ending card, 1 biopod, 2 escape, and "ending: back to the menu"), --ending N (the
-    /// player's chip is out and they shoot the scientist), --escape N (the surgery takes the player's cargo out and they climb
+    /// game takes the player's chip out and they shoot the scientist), --escape N (the surgery takes the player's cargo out and they climb
     /// into the lab's pit), --close-note N (the player reads the next story note shown to its end);
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
     /// strength gains a level), --piggyback N (the player opens the interaction menu on the nearest teammate and presses Piggyback),
