@@ -70,7 +70,7 @@ namespace Host
             mp3.AddComponent<MP3Menu>().dropdown = mp3.AddComponent<TMPro.TMP_Dropdown>();
             mp3.SetActive(false);
             // The scene's wound view, whose numbers are the run's (its save id goes into the multiplayer save's rules).
-            new GameObject("WoundView").AddComponent<WoundView>();
+            WoundView.CreateInScene();
             Frames.Step();
             return body;
         }
@@ -1155,6 +1155,50 @@ namespace Host
                 Console.WriteLine("drag: let go");
                 return true;
             });
+        }
+
+        /// <summary>Clicks the settings window's tab of that name (its label or its button's name) and prints each row it shows.</summary>
+        public static void OpenSettingsTab(string name)
+        {
+            SettingsMenu menu = SettingsMenu.instance;
+            UnityEngine.UI.Button tab = menu?.buttons.Find(b => b != null && (b.name == name || b.GetComponentInChildren<TMPro.TMP_Text>(true)?.text == name));
+            if (tab == null) { Console.WriteLine("settings: no tab " + name); return; }
+            tab.onClick.Invoke();
+            foreach (Transform row in menu.content)
+            {
+                var shown = new System.Collections.Generic.List<string>();
+                foreach (TMPro.TMP_Text t in row.GetComponentsInChildren<TMPro.TMP_Text>()) if (t.text.Trim() != "") shown.Add(t.text.Trim());
+                foreach (UnityEngine.UI.Toggle t in row.GetComponentsInChildren<UnityEngine.UI.Toggle>()) shown.Add(t.isOn ? "on" : "off");
+                foreach (TMPro.TMP_Dropdown d in row.GetComponentsInChildren<TMPro.TMP_Dropdown>()) if (d.options.Count > 0) shown.Add(d.options[d.value].text);
+                if (shown.Count > 0) Console.WriteLine("settings: " + string.Join(" | ", shown));
+            }
+        }
+
+        /// <summary>
+        /// The player imports a skin folder from the skin menu: presses Skins and Import a skin folder and chooses the folder in the
+        /// operating system's picker (played here, as on Windows: the picker answers the folder). Prints the menu's status line.
+        /// </summary>
+        public static void ImportSkin(string folder)
+        {
+            pickedFolder = Path.GetFullPath(folder);
+            Application.platform = RuntimePlatform.WindowsPlayer;
+            if (!pickerPlayed) new HarmonyLib.Harmony("host.picker").Patch(HarmonyLib.AccessTools.Method(typeof(Together.Plugin).Assembly.GetType("NativeDialogs"), "PickFolder"),
+                new HarmonyLib.HarmonyMethod(typeof(Game), nameof(PickFolder)));
+            pickerPlayed = true;
+            Click("Skins");
+            Click("Import a skin folder");
+            Transform popup = GameObject.Find("SkinMenuPopup").transform;
+            Console.WriteLine("skins: " + popup.GetChild(popup.childCount - 1).GetComponent<TMPro.TMP_Text>().text);
+        }
+        static string pickedFolder;
+        static bool pickerPlayed;
+
+        /// <summary>The operating system's folder picker: the player chooses the folder and presses OK.</summary>
+        static bool PickFolder(ref string path, ref bool __result)
+        {
+            path = pickedFolder;
+            __result = true;
+            return false;
         }
     }
 }

@@ -103,6 +103,22 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
 
+        public static GameObject Find(string name)
+        {
+            if (name != null && name.Contains("/"))
+            {
+                string[] parts = name.Trim('/').Split('/');
+                foreach (GameObject root in All.Where(g => !g.destroyed && g.activeInHierarchy && g.transform.parent == null && g.name == parts[0]))
+                {
+                    Transform t = root.transform.Find(string.Join("/", parts.Skip(1)));
+                    if (parts.Length == 1) return root;
+                    if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
+                }
+                return null;
+            }
+            return All.FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.name == name);
+        }
+
         public void SendMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
             foreach (Component c in components.ToArray())
