@@ -32,6 +32,8 @@ namespace Host
             new GameObject("SteamManager").AddComponent<SteamManager>();
             UnityEngine.Object.DontDestroyOnLoad(new GameObject("Console").AddComponent<ConsoleScript>().gameObject);
             Chainloader.LoadPlugins(typeof(Together.Plugin).Assembly);
+            // The game applies its settings (the key binds among them) once it has started.
+            Settings.ApplyAll();
             // The game fills its item and liquid tables once at start.
             Item.SetupItems();
             GamePrefabs.Register();
@@ -108,6 +110,20 @@ namespace Host
                 settings.Find("Presets/Start").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             }
             charSelect.Find("Bottom/Start").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        }
+
+        /// <summary>On the main menu: presses Tutorial, a moment later Start in the character select; "tutorial: started" once the tutorial has loaded.</summary>
+        public static void Tutorial()
+        {
+            PreRunScript.instance.transform.Find("Tutorial").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            RunRealTime(10);
+            CharacterSelectStart();
+            EachFrame(() =>
+            {
+                if (UnityEngine.Object.FindObjectOfType<TutorialHandler>() == null) return false;
+                Console.WriteLine("tutorial: started");
+                return true;
+            });
         }
 
         /// <summary>The player taps the teammate list's key (left Alt) in the next frame.</summary>
@@ -518,12 +534,11 @@ namespace Host
             });
         }
 
-        /// <summary>The player's chip is out; they fire their gun at the scientist and hit her (the game begins the escape sequence).</summary>
+        /// <summary>The game takes the player's chip out; they fire their gun at the scientist and hit her (the game begins the escape sequence).</summary>
         public static void ShootScientist()
         {
             Body body = PlayerCamera.main.body;
-            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
-            me.SetUnchipped(true);
+            WorldGeneration.world.SetUnchipped(true);
             EndLabScript lab = EndLabScript.instance;
             TurretScript.Shoot(new FireInfo { pos = body.transform.position, dir = lab.transform.position - body.transform.position, ignoreTrans = body.transform });
             lab.BeginEscapeSequence();
@@ -588,13 +603,32 @@ namespace Host
             Console.WriteLine("health: trained STR " + skills.STR);
         }
 
-        /// <summary>The host's player climbs onto the back of the nearest teammate.</summary>
+        /// <summary>
+        /// The player opens the interaction menu on the nearest teammate and presses Piggyback; once the game shows them on his back
+        /// (within a second): "health: rides NAME".
+        /// </summary>
         public static void Piggyback()
         {
             Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
             Together.NetBody carrier = Teammate(me);
-            me.StartPiggyback(carrier);
-            Console.WriteLine("health: rides " + carrier.plr.playerName);
+            RightClickTeammate(carrier);
+            GUI.Press(Together.Lang.Get("interact_piggyback"));
+            for (int i = 0; i < 50 && me.piggybacking_on != carrier; i++) RunRealTime(1);
+            if (me.piggybacking_on == carrier) Console.WriteLine("health: rides " + carrier.plr.playerName);
+        }
+
+        /// <summary>The player right-clicks the teammate's row in the teammate list (where his name shows) until the interaction menu opens.</summary>
+        static void RightClickTeammate(Together.NetBody other)
+        {
+            foreach (Rect r in GUI.ShownAt(other.plr.playerName))
+            {
+                Input.mousePosition = new Vector3(r.center.x, Screen.height - r.center.y, 0f);
+                Input.Press(KeyCode.Mouse1);
+                RunRealTime(1);
+                Input.Release(KeyCode.Mouse1);
+                RunRealTime(1);
+                if (System.Linq.Enumerable.Contains(GUI.Shown, Together.Lang.Get("interact_headpat"))) return;
+            }
         }
 
         /// <summary>
@@ -610,7 +644,8 @@ namespace Host
             saw.id = "saw";
             typeof(PlayerCamera).GetMethod("ApplyWoundItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(PlayerCamera.main, null);
             Item.DoAmputate(saw, other.body.LimbByName("DownArm"));
-            ((AmputationMinigame)MinigameBase.main.currentMinigame).Saw(1f);
+            if (!(MinigameBase.main.currentMinigame is AmputationMinigame sawing)) return;
+            sawing.Saw(1f);
             Console.WriteLine("health: amputated " + other.plr.playerName);
         }
 
@@ -639,7 +674,7 @@ namespace Host
 
         /// <summary>
         /// The player holds the kit a moment (half a second), then in the wound view it goes onto that player's lower arm (the game starts the repair minigame with the kit's 4 patches), a click
-        /// over a hole patches it and the panel closes: "prosthesis: patched NAME".
+        /// over a hole patches it and the panel closes: "prosthesis: patched NAME" when a patch went in.
         /// </summary>
         static void PatchProsthesis(Together.NetBody player, Item kit)
         {
@@ -647,22 +682,23 @@ namespace Host
             if (MinigameBase.main == null) new GameObject("Minigames").AddComponent<MinigameBase>();
             typeof(PlayerCamera).GetMethod("ApplyWoundItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(PlayerCamera.main, null);
             Item.TryProsthesisRepair(player.body.LimbByName("DownArm"), kit, 4);
+            var repair = MinigameBase.main.currentMinigame as ProsthesisRepairMinigame;
             Input.Press(KeyCode.Mouse0);
             RunRealTime(1);
             Input.Release(KeyCode.Mouse0);
             RunRealTime(1);
             MinigameBase.main.EndMinigame();
-            Console.WriteLine("prosthesis: patched " + player.plr.playerName);
+            if (repair != null && repair.patched > 0) Console.WriteLine("prosthesis: patched " + player.plr.playerName);
         }
 
         /// <summary>
-        /// The player opens the interaction menu on the nearest teammate (as a right-click in the teammate list does), presses
+        /// The player opens the interaction menu on the nearest teammate (a right-click on his row in the teammate list), presses
         /// Head pat and rubs the head, the button held and the mouse moving each frame, until the pat closes: "pat: done after N frames".
         /// </summary>
         public static void HeadPat()
         {
             Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
-            Together.UIInGame.StartPlayerInteractionMenu(Teammate(me));
+            RightClickTeammate(Teammate(me));
             GUI.Press(Together.Lang.Get("interact_headpat"));
             RunRealTime(1);
             Input.Press(KeyCode.Mouse0);
@@ -675,6 +711,27 @@ namespace Host
             Input.Release(KeyCode.Mouse0);
             Console.WriteLine("pat: done after " + frames + " frames");
         }
+
+        /// <summary>The player has lost blood: blood 20.</summary>
+        public static void BloodLoss() => PlayerCamera.main.body.bloodPressure = 20f;
+
+        /// <summary>In the wound view the player puts an AED on the nearest teammate's chest (the game starts its minigame), keeps it there a second and takes it off.</summary>
+        public static void Aed()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Together.NetBody other = Teammate(me);
+            if (MinigameBase.main == null) new GameObject("Minigames").AddComponent<MinigameBase>();
+            AEDMinigame aed = new GameObject("aed").AddComponent<AEDMinigame>();
+            aed.limb = other.body.limbs[1];
+            MinigameBase.main.StartMinigame(aed);
+            Console.WriteLine("health: AED on " + other.plr.playerName);
+            RunRealTime(50);
+            MinigameBase.main.EndMinigame();
+            UnityEngine.Object.Destroy(aed.gameObject);
+        }
+
+        /// <summary>The player holds the carry key down (braced to catch a teammate who falls onto them).</summary>
+        public static void Brace() => Input.Press(KeyBinds.GetBind("casualtiestogether_carry"));
 
         /// <summary>The game weighs on the player's mind: trauma 10.</summary>
         public static void Traumatise() => PlayerCamera.main.body.traumaAmount = 10f;

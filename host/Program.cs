@@ -15,7 +15,8 @@ namespace Host
     /// texts shown on the screen, one "screen@N: text" line each), --walk N (holds the key that walks right),
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
-    /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
+    /// "host: run started"); --tutorial N instead presses the main menu's Tutorial button, then Start in the character select, and from then on
+    /// prints "tutorial: started" once the tutorial has loaded; --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
     /// --report-shuttle N (prints where this side has the run's start shuttle: "shuttle: door at X Y");
     /// Items: --drop-item N / --drop-bag N / --drop-far N (drops a rock where the player stands, a backpack 4 units right,
     /// a rock 40 units right), --pick-up N (picks up the nearest loose rock), --to-bag N (drags the held rock onto the
@@ -30,15 +31,17 @@ namespace Host
     /// "layer: died");
     /// Endings: --end-lab N (the world is the end lab of the last layer; from then on prints "ending: scientist shot, escape|chip
     /// detonates", "ending: card N" for each ending card, 1 biopod, 2 escape, and "ending: back to the menu"), --ending N (the
-    /// player's chip is out and they shoot the scientist), --escape N (the surgery takes the player's cargo out and they climb
+    /// game takes the player's chip out and they shoot the scientist), --escape N (the surgery takes the player's cargo out and they climb
     /// into the lab's pit), --close-note N (the player reads the next story note shown to its end);
     /// --hurt N (the player falls hard on a leg: a broken, bleeding limb), --train N (the player's
-    /// strength gains a level), --piggyback N (the host's player climbs on the nearest teammate's back),
+    /// strength gains a level), --piggyback N (the player opens the interaction menu on the nearest teammate and presses Piggyback),
     /// --amputate N (the player saws off the nearest teammate's lower arm), --peg-arm N (the player's lower arm is a peg limb with
     /// torn muscle; they patch a hole in it with a repair kit from their pocket and drop the kit), --repair-prosthesis N (the player
     /// picks up the nearest loose repair kit and patches a hole of the prosthesis on the nearest teammate's lower arm: "prosthesis:
     /// patched NAME"), --report-health N (prints each player's body as this
     /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each);
+    /// --blood-loss N (the player's blood is down to 20), --aed N (the player puts an AED on the nearest teammate's chest for a second: "health: AED on NAME");
+    /// --brace N (the player holds the carry key: braced to catch a teammate who falls onto them);
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
     /// MP3 player: --song NAME (a song of that name is in the player's music folder), --drop-mp3 N (drops an MP3 player where the
@@ -119,6 +122,7 @@ namespace Host
                     case "--cheat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Cheat)); break;
                     case "--menu": menu = args[i + 1] == "on"; break;
                     case "--continue": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => PreRunScript.instance.ContinueRun())); break;
+                    case "--tutorial": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Tutorial)); break;
                     case "--charselect": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.CharacterSelectStart)); break;
                     case "--hide-teammates": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.HideTeammates)); break;
                     case "--screen": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PrintScreen)); break;
@@ -183,6 +187,9 @@ namespace Host
                     case "--song": songs.Add(args[i + 1]); break;
                     case "--drop-mp3": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("mp3player", 0f))); break;
                     case "--play-song": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaySong)); break;
+                    case "--brace": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Brace)); break;
+                    case "--aed": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Aed)); break;
+                    case "--blood-loss": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BloodLoss)); break;
                     case "--mic": Microphone.file = args[i + 1]; break;
                     case "--talk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Talk)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;

@@ -49,7 +49,6 @@ public struct MultiplayerGameRules
     public bool AllowPush;
     public bool AlwaysAllowCarry;
     public int PiggybackMaxStack;
-    public float PiggybackWeightMultiplier;
     public bool NoInventoryLock;
     public bool ConsentForFeeding;
     public int MinigameMaxPlayers;
@@ -127,7 +126,6 @@ public struct MultiplayerGameRules
         AllowPush = true;
         AlwaysAllowCarry = false;
         PiggybackMaxStack = 2;
-        PiggybackWeightMultiplier = 1f;
         NoInventoryLock = false;
         ConsentForFeeding = true;
         MinigameMaxPlayers = 2;

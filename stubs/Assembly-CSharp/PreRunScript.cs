@@ -58,6 +58,7 @@ public class PreRunScript : MonoBehaviour
         charSelect.SetActive(false);
         prs.runSettingsScreen.SetActive(false);
         MakeButton(root, "Continue").onClick.AddListener(prs.ContinueRun);
+        MakeButton(root, "Tutorial").onClick.AddListener(prs.StartTutorial);
         Child(root, "Credits");
         prs.contentWarning = Child(root, "ContentWarning");
         prs.contentWarning.SetActive(false);
@@ -122,6 +123,15 @@ public class PreRunScript : MonoBehaviour
         StartCoroutine(WaitLoad());
     }
 
+    /// <summary>The main menu's Tutorial button: the tutorial begins loading.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartTutorial()
+    {
+        if (startedLoading) return;
+        runSettings["tutorial"] = true;
+        StartCoroutine(WaitLoad());
+    }
+
     /// <summary>The main menu's Continue button: the saved run begins loading.</summary>
     public void ContinueRun()
     {
@@ -131,8 +141,8 @@ public class PreRunScript : MonoBehaviour
     }
 
     /// <summary>
-    /// Covers the menu, waits a frame and loads the game scene with its world and the layer's start shuttle (at a roll of this
-    /// game's own); the world's generation then finishes.
+    /// Covers the menu, waits a frame and loads the game scene with its world (and the tutorial when the settings say so) and the
+    /// layer's start shuttle (at a roll of this game's own); the world's generation then finishes.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     IEnumerator WaitLoad()
@@ -143,6 +153,8 @@ public class PreRunScript : MonoBehaviour
         WorldGeneration.runSettings = runSettings;
         SceneManager.LoadScene("Game");
         WorldGeneration world = new GameObject("World").AddComponent<WorldGeneration>();
+        if (runSettings.TryGetValue("tutorial", out object tutorial) && tutorial is true)
+            new GameObject("Tutorial").AddComponent<TutorialHandler>().courseSelectScreen = new GameObject("CourseSelect");
         var shuttle = new GameObject("Shuttle");
         shuttle.transform.position = new Vector3((float)new System.Random().NextDouble() * 16f - 8f, 0f, 0f);
         shuttle.AddComponent<ShuttleStartOpen>();

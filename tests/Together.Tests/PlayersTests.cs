@@ -130,6 +130,28 @@ namespace Together.Tests
             UnityEngine.Object.DestroyImmediate(world.gameObject);
         }
 
+        [Fact]
+        public void HoldingTheCarryKeyBracesThePlayerAndATeammateFallingOntoHimKnocksHimDown()
+        {
+            Body me = Game.EnterWorld();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            Hosted(() =>
+            {
+                NetBody catcher = Player("Alice", 0, true), faller = Player("Bob", 1, false);
+                try
+                {
+                    Physics2D.IgnoreCollision(Solid(me), Solid(faller.body));
+                    faller.body.grounded = false;
+                    faller.body.rb.velocity = new Vector2(0f, -60f);
+                    Input.Press(KeyCode.C);
+                    Frames.Step();
+                    Assert.False(me.standing);
+                }
+                finally { Input.Release(KeyCode.C); Frames.Step(); Forget(catcher, faller); }
+            });
+            UnityEngine.Object.DestroyImmediate(world.gameObject);
+        }
+
         static Collider2D Solid(Body body)
         {
             if (body.rb == null) body.rb = body.gameObject.AddComponent<Rigidbody2D>();
@@ -350,6 +372,17 @@ namespace Together.Tests
             return path;
         }
 
+        /// <summary>Two host/ processes: the client holds an AED to the chest of the host's player, who has lost blood; the host pushes her blood up and both sides see it.</summary>
+        [Fact]
+        public void AnAedTheClientHoldsToTheHostsPlayerPushesHerBloodOnTheHost()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--blood-loss", "0", "--report-health", "500" }, "500", "--players", "2", "--aed", "100", "--report-health", "400");
+            using var h = host; using var c = client;
+            Assert.True(client.WaitFor("health: AED on Alice", 30000), client.Output);
+            Assert.True(host.WaitFor("health: Alice blood 30 ", 30000), host.Output);
+            Assert.True(client.WaitFor("health: Alice blood 30 ", 30000), client.Output);
+        }
+
         /// <summary>Two host/ processes: the host's player rides the client's on his back; the client sees her ride along as he walks.</summary>
         [Fact]
         public void APlayerOnATeammatesBackGoesWhereHeWalksOnBothSides()
@@ -365,15 +398,32 @@ namespace Together.Tests
             Assert.Equal("1.0", alice[3]);
         }
 
-        /// <summary>Two host/ processes: the client saws off the host's player's arm; the host cuts it off her body, and both sides keep it off.</summary>
+        /// <summary>Two host/ processes: the client opens the interaction menu on the host's player and presses Piggyback; the host checks it and he rides her on both sides.</summary>
+        [Fact]
+        public void APiggybackTheClientAsksForInTheMenuStartsOnBothSides()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--report-health", "300" }, "500", "--players", "2", "--piggyback", "100", "--report-health", "300");
+            using var h = host; using var c = client;
+            Assert.True(client.WaitFor("health: rides Alice", 30000), client.Output);
+            Assert.True(host.WaitFor("health: Bob blood 100 bleed 0.0 pain 0 broken 0 off 0 sleep 0 STR 10 rides Alice", 30000), host.Output);
+            Assert.True(client.WaitFor("health: Bob blood 100 bleed 0.0 pain 0 broken 0 off 0 sleep 0 STR 10 rides Alice", 30000), client.Output);
+        }
+
+        /// <summary>
+        /// Two host/ processes: the client saws off the host's player's arm; the host cuts it off her body, and both sides keep it off.
+        /// A second saw at the stump and a repair without a kit or a prosthesis do nothing.
+        /// </summary>
         [Fact]
         public void AnArmTheClientSawsOffTheHostsPlayerIsOffOnBothSides()
         {
-            (HostProcess host, HostProcess client) = Pair(new[] { "--report-health", "600" }, "700", "--amputate", "200", "--report-health", "450");
+            (HostProcess host, HostProcess client) = Pair(new[] { "--report-health", "600" }, "700", "--amputate", "200", "--amputate", "300", "--repair-prosthesis", "350", "--report-health", "450");
             using var h = host; using var c = client;
             Assert.True(client.WaitFor("health: amputated Alice", 30000), client.Output);
             Assert.True(host.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 1 ", 30000), host.Output);
             Assert.True(client.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 1 ", 30000), client.Output);
+            Assert.True(client.WaitForExit(30000), client.Output);
+            Assert.Equal(2, client.Output.Split("health: amputated").Length);
+            Assert.DoesNotContain("prosthesis: patched", client.Output);
         }
 
         /// <summary>
@@ -464,8 +514,31 @@ namespace Together.Tests
                     Assert.False(cat.IsPiggybacking());
                     Assert.True(EndingCarry.Blocked(cat, bob));
                     Assert.False(EndingCarry.Blocked(cat, me));
+                    Multiplayer.rules.AlwaysAllowCarry = true;
+                    Assert.False(EndingCarry.Blocked(cat, bob));
                 }
-                finally { MacroFleshRebuilderMp.ResetLayer(); Forget(me, bob, cat); }
+                finally { Multiplayer.rules.AlwaysAllowCarry = false; MacroFleshRebuilderMp.ResetLayer(); Forget(me, bob, cat); }
+            });
+        }
+
+        [Fact]
+        public void TheHostStartsARideOnlyWhileTheStackStaysWithinTheRule()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), bob = Player("Bob", 1, false), cat = Player("Cat", 2, false);
+                try
+                {
+                    cat.StartPiggyback(bob);
+                    Multiplayer.rules.PiggybackMaxStack = 1;
+                    NetBody.RequestPiggyback(me, cat);
+                    Assert.Null(me.piggybacking_on);
+                    Multiplayer.rules.PiggybackMaxStack = 2;
+                    NetBody.RequestPiggyback(me, cat);
+                    Assert.Same(cat, me.piggybacking_on);
+                }
+                finally { me.StopPiggyback(); cat.StopPiggyback(); Forget(me, bob, cat); }
             });
         }
     }
