@@ -264,6 +264,9 @@ namespace Host
         /// <summary>The player holds the key that walks right.</summary>
         public static void Walk() => PlayerCamera.main.body.moveDir = Vector2.right;
 
+        /// <summary>The player lets the walking key go.</summary>
+        public static void Stop() => PlayerCamera.main.body.moveDir = Vector2.zero;
+
         /// <summary>Prints each player the game knows and where its body stands, one "players: name x y" line each.</summary>
         public static void ReportPlayers()
         {

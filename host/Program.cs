@@ -12,7 +12,7 @@ namespace Host
     /// from the skin menu). In a game, frames keep real time (one frame step each).
     /// What the player does at a frame of the world: --fast-forward N (presses the game's fast-forward), --cheat N
     /// (types a cheat into the console), --hide-teammates N (presses the teammate list's key), --screen N (prints the
-    /// texts shown on the screen, one "screen@N: text" line each), --walk N (holds the key that walks right),
+    /// texts shown on the screen, one "screen@N: text" line each), --walk N (holds the key that walks right), --stop N (lets it go),
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
@@ -112,6 +112,7 @@ namespace Host
                     case "--world": world = args[i + 1] == "on"; break;
                     case "--break-block": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BreakBlock)); break;
                     case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
+                    case "--stop": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Stop)); break;
                     case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
                     case "--loot": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Loot)); break;

@@ -593,8 +593,9 @@ public class SyncBody : PredictableEntityLogic
 
     protected override void VisualUpdate()
     {
-        // Every body not controlled here gets the synced state applied each visual frame.
-        if (this.CreateCharacter() && !nb.IsBodyLocal()) { // ReadClientData
+        // Every body not controlled here gets the synced state applied each visual frame; the host simulates every body
+        // itself (a client's by its input) and writes their state once a tick, so it applies none back.
+        if (!IsServer && this.CreateCharacter() && !nb.IsBodyLocal()) { // ReadClientData
             this.ApplyDataToBody();
         }
     }

@@ -36,6 +36,20 @@ namespace Together.Tests
             Assert.True(X(host.Output, "Bob") > 1f, host.Output);
         }
 
+        [Fact]
+        public void AfterAClientWalksAndStopsItsBodyStandsAtOnePlaceOnEverySide()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--players", "2", "--frames", "520", "--report-players", "420");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--players", "2", "--frames", "600", "--walk", "10", "--stop", "310", "--report-players", "400");
+            Assert.True(client.WaitFor("players: Bob", 40000), client.Output);
+            Assert.True(host.WaitFor("players: Bob", 20000), host.Output);
+            // About 300 frames of walking (60 units), and both sides have the body at one place.
+            Assert.InRange(X(client.Output, "Bob"), 54f, 66f);
+            Assert.Equal(X(host.Output, "Bob"), X(client.Output, "Bob"));
+        }
+
         private static float X(string output, string name)
         {
             var m = System.Text.RegularExpressions.Regex.Match(output, "players: " + name + " (\\S+) ");
