@@ -93,7 +93,7 @@ public class WorldGeneration : MonoBehaviour
         if (savePanel != null) savePanel.SetActive(false);
     }
 
-    /// <summary>Builds the next layer (or this one again): the old one goes, a new one is generated.</summary>
+    /// <summary>Builds the next layer (or this one again): the old one goes, a new one is generated, and the bodies are at its start (the world's middle).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public System.Collections.IEnumerator RegenerateWorld(bool sameLayer)
     {
@@ -102,6 +102,7 @@ public class WorldGeneration : MonoBehaviour
         yield return null;
         if (!sameLayer) biomeDepth++;
         yield return Clear();
+        foreach (Body b in FindObjectsOfType<Body>()) b.transform.position = Vector3.zero;
         worldExists = true;
         generatingWorld = false;
         doingRegen = false;

@@ -50,6 +50,16 @@ namespace Together.Tests
             Assert.Equal(X(host.Output, "Bob"), X(client.Output, "Bob"));
         }
 
+        [Fact]
+        public void AnAutomaticHostAtTheLayerExitGoesOnOneLayerAndStartsItAtItsStart()
+        {
+            using var host = new HostProcess("--host", HostProcess.FreePort().ToString(), "--name", "Alice", "--world", "on", "--rule", "AutoContinue",
+                "--exit-layer", "20", "--report-layer", "10", "--frames", "250");
+            Assert.True(host.WaitForExit(60000), host.Output);
+            Assert.Contains("layer: depth 1,", host.Output);
+            Assert.DoesNotContain("layer: depth 2,", host.Output);
+        }
+
         private static float X(string output, string name)
         {
             var m = System.Text.RegularExpressions.Regex.Match(output, "players: " + name + " (\\S+) ");

@@ -71,6 +71,7 @@ namespace Together.Tests
 
                     friend.body.transform.position = new Vector3(2f, -world.halfHeight + 1f, 0f);
                     Frames.Step();
+                    Frames.Step();
                     Assert.True(world.savePanel.activeSelf);
 
                     friend.body.transform.position = Vector3.zero;
@@ -96,6 +97,7 @@ namespace Together.Tests
                     mine.transform.position = new Vector3(0f, -world.halfHeight + 1f, 0f);
                     friend.body.transform.position = new Vector3(2f, -world.halfHeight + 1f, 0f);
                     Frames.Step();
+                    Frames.Step();
 
                     // While the host lives, the command does nothing.
                     ServerMain.ServerCustomCommandsDict["layer_continue"](friend.plr, "layer_continue", new[] { "layer_continue" });
@@ -108,6 +110,9 @@ namespace Together.Tests
                     Frames.Step(); Frames.Step();
                     Assert.Equal(1, world.biomeDepth);
 
+                    // The new layer starts its bodies away from its exit: Bob gets down to it.
+                    friend.body.transform.position = new Vector3(2f, -world.halfHeight + 1f, 0f);
+                    Frames.Step();
                     ServerMain.ServerCustomCommandsDict["layer_save"](friend.plr, "layer_save", new[] { "layer_save" });
                     Assert.Equal(1, world.saves);
                 }
