@@ -64,7 +64,7 @@ namespace Host
     /// Host transfer over Steam: --transfer-to NAME (the host hands hosting to that player: in the lobby, its Transfer host... then Transfer
     /// to NAME; with --world on, at the layer-finish panel, the next layer's checkpoint goes with it), --transfer-with-save NAME (in the lobby,
     /// the saved expedition goes too), --transfer-answer accept|decline (the player's answer to the offer).
-    /// --rule NAME switches an on/off rule of the Game Rules panel on (in the main menu, before the game starts); --quit-on TEXT closes the game once its console
+    /// --rule NAME switches an on/off rule of the Game Rules panel on, --rule-off NAME off (in the main menu, before the game starts); --quit-on TEXT closes the game once its console
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
     /// </summary>
@@ -81,7 +81,7 @@ namespace Host
             string quitOn = null, resumeOn = null;
             int players = 0;
             var songs = new System.Collections.Generic.List<string>();
-            var rules = new System.Collections.Generic.List<string>();
+            var rules = new System.Collections.Generic.List<(string name, bool on)>();
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
@@ -184,7 +184,8 @@ namespace Host
                     case "--guard": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnGuard)); break;
                     case "--crystal-enemy": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnCrystalEnemy)); break;
                     case "--report-enemies": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportEnemies)); break;
-                    case "--rule": rules.Add(args[i + 1]); break;
+                    case "--rule": rules.Add((args[i + 1], true)); break;
+                    case "--rule-off": rules.Add((args[i + 1], false)); break;
                     case "--quit-on": quitOn = args[i + 1]; break;
                     case "--resume-on": resumeOn = args[i + 1]; break;
                     case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
@@ -195,7 +196,7 @@ namespace Host
             if (steam != null) Steamworks.SteamLoopback.Configure(steam, name);
             Game.Boot(data);
             foreach (string song in songs) Game.AddSong(song);
-            foreach (string rule in rules) Game.SetRule(rule);
+            foreach (var rule in rules) Game.SetRule(rule.name, rule.on);
             if (browseFrames > 0)
             {
                 foreach (string line in Game.SteamBrowse(browseFrames)) Console.WriteLine("browser: " + line);

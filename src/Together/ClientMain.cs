@@ -65,6 +65,7 @@ public static class ClientMain
         byte id = reader.GetByte();
         Net.OnClientAccepted(id);
         Multiplayer.DoMultiplayerStatusMessageLog($"Joined the game as player {id}");
+        GameRulesSync.Client_Ask();
     }
 
     [ClientReceiver(NetmsgId.CLIENT_AnnounceSound, true)]

@@ -14,6 +14,8 @@ namespace Together
             __state = SteamManager.disableAchievements;
             if(!Net.IsRunning)
                 return;
+            // The host's rules: sv_cheats lets the host cheat, and a client too when AllowClientCheatCommands is on.
+            Con.cheatsEnabled = Multiplayer.rules.sv_cheats && (Net.IsServer || Multiplayer.rules.AllowClientCheatCommands);
             Con.ConFailIfCheatsDisabled();
         }
 

@@ -41,6 +41,7 @@ public class CulMpOverlay : MonoBehaviour
 
     private void DrawRemoteNames()
     {
+        if (!Multiplayer.rules.EnableNametags) return;
         var cam = Camera.main;
         // Falls back to the game camera when no camera is tagged main.
         if (cam == null && PlayerCamera.main != null) cam = PlayerCamera.main.GetComponent<Camera>();

@@ -15,10 +15,12 @@ public class ConsoleScript : MonoBehaviour
 
     public void LogToConsole(string text) { lines.Add(text); Debug.Log("[console] " + text); }
 
-    /// <summary>Runs a command typed into the console: each command is a cheat, and the check follows.</summary>
+    /// <summary>Runs a command typed into the console: each command is a cheat, which runs only while cheats are on (the check says so first), and the check follows.</summary>
     public void RunCommand(string command)
     {
         LogToConsole("> " + command);
+        CheckForCheats();
+        if (!Con.CanCheat()) return;
         usedCheats = true;
         CheckForCheats();
         // The developer's telekinesis: on, the mouse takes hold of what it presses on.

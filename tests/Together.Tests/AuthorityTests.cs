@@ -70,7 +70,8 @@ namespace Together.Tests
                 Input.mousePosition = new Vector3(cam.pixelWidth / 2f, cam.pixelHeight / 2f, 0f);
                 try
                 {
-                    // The developer turns telekinesis on in the console and presses the mouse on the prop.
+                    // The developer, whose game allows cheats, turns telekinesis on in the console and presses the mouse on the prop.
+                    Multiplayer.rules.sv_cheats = true;
                     ConsoleScript.instance.RunCommand("telekinesis");
                     Input.mousePosition = cam.WorldToScreenPoint(prop.transform.position);
                     Input.Press(KeyCode.Mouse0);
@@ -90,6 +91,7 @@ namespace Together.Tests
                     Input.Release(KeyCode.Mouse0);
                     Con._DEV_TELEKINESIS = false;
                     Con._DEV_TELEKINESIS_OBJECT = null;
+                    Multiplayer.rules.sv_cheats = false;
                     ConsoleScript.instance.usedCheats = false;
                     SteamManager.disableAchievements = false;
                     Frames.Step();

@@ -86,7 +86,7 @@ namespace Together.Tests
         public void CheatOnTheHostTurnsAchievementsOffOnTheClient()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "500", "--cheat", "350");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--rule", "sv_cheats", "--frames", "500", "--cheat", "350");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "500");
             Assert.True(client.WaitFor("Achievements disabled (multiplayer cheat/save)", 20000), client.Output);

@@ -60,6 +60,30 @@ namespace Together.Tests
             Assert.DoesNotContain("layer: depth 2,", host.Output);
         }
 
+        [Fact]
+        public void CheatsFollowTheHostsRulesAndAPlayerWhoJoinsAfterACheatHasAchievementsOff()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--rule", "sv_cheats", "--cheat", "5", "--frames", "600");
+            Assert.True(host.WaitFor("> god", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--players", "2", "--cheat", "50", "--frames", "100");
+            // sv_cheats lets the host cheat; a client's cheat needs AllowClientCheatCommands too.
+            Assert.True(client.WaitFor("Cheats are disabled.", 30000), client.Output);
+            Assert.Contains("Achievements disabled (multiplayer cheat/save)", client.Output);
+            Assert.DoesNotContain("Cheats are disabled.", host.Output);
+        }
+
+        [Fact]
+        public void WithNameTagsOffAClientShowsTheHostsNameOnlyInTheTeammateList()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--rule-off", "EnableNametags", "--players", "2", "--frames", "300");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--players", "2", "--screen", "100", "--frames", "150");
+            Assert.True(client.WaitFor("screen@", 30000), client.Output);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(client.Output, "screen@\\d+: Alice\n"));
+        }
+
         private static float X(string output, string name)
         {
             var m = System.Text.RegularExpressions.Regex.Match(output, "players: " + name + " (\\S+) ");
