@@ -618,7 +618,8 @@ namespace Host
             saw.id = "saw";
             typeof(PlayerCamera).GetMethod("ApplyWoundItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(PlayerCamera.main, null);
             Item.DoAmputate(saw, other.body.LimbByName("DownArm"));
-            ((AmputationMinigame)MinigameBase.main.currentMinigame).Saw(1f);
+            if (!(MinigameBase.main.currentMinigame is AmputationMinigame amputation)) { Console.WriteLine("health: cannot amputate " + other.plr.playerName); return; }
+            amputation.Saw(1f);
             Console.WriteLine("health: amputated " + other.plr.playerName);
         }
 

@@ -13,8 +13,13 @@ namespace Together
     [HarmonyPatch(typeof(MinigameBase), nameof(MinigameBase.EndMinigame))]
     public static class MinigameBase_EndMinigame_MultiplayerPatch
     {
-        /// <summary>A limb can be cut off when it is still attached to a living body.</summary>
-        public static bool CanAmputate(Limb limb) => limb != null && !limb.dismembered && limb.body != null && limb.body.alive;
+        /// <summary>
+        /// A limb can be cut off when it is still attached to a living body; a player's limb with nothing wrong with it (not
+        /// broken, out of joint, infected or torn) only when the rule AmputateHealthyPlayers allows it.
+        /// </summary>
+        public static bool CanAmputate(Limb limb) => limb != null && !limb.dismembered && limb.body != null && limb.body.alive
+            && (Multiplayer.rules.AmputateHealthyPlayers || !ScavPlayer.BodyToPlayerDict.ContainsKey(limb.body)
+                || limb.broken || limb.dislocated || limb.infectionAmount > 0f || limb.muscleHealth < 100f || limb.skinHealth < 100f);
 
         private static void Prefix(MinigameBase __instance)
         {

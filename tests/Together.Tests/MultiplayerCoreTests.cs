@@ -84,6 +84,16 @@ namespace Together.Tests
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(client.Output, "screen@\\d+: Alice\n"));
         }
 
+        [Fact]
+        public void AHealthyArmOfAPlayerCannotBeSawnOffUnlessTheRuleAllowsIt()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300", "--amputate", "200");
+            Assert.True(client.WaitFor("health: cannot amputate Alice", 30000), client.Output);
+        }
+
         private static float X(string output, string name)
         {
             var m = System.Text.RegularExpressions.Regex.Match(output, "players: " + name + " (\\S+) ");

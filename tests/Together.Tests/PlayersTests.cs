@@ -328,7 +328,7 @@ namespace Together.Tests
         [Fact]
         public void AnArmTheClientSawsOffTheHostsPlayerIsOffOnBothSides()
         {
-            (HostProcess host, HostProcess client) = Pair(new[] { "--report-health", "600" }, "700", "--amputate", "200", "--report-health", "450");
+            (HostProcess host, HostProcess client) = Pair(new[] { "--rule", "AmputateHealthyPlayers", "--report-health", "600" }, "700", "--amputate", "200", "--report-health", "450");
             using var h = host; using var c = client;
             Assert.True(client.WaitFor("health: amputated Alice", 30000), client.Output);
             Assert.True(host.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 1 ", 30000), host.Output);
