@@ -19,7 +19,8 @@ namespace Host
     /// Items: --drop-item N / --drop-bag N / --drop-far N (drops a rock where the player stands, a backpack 4 units right,
     /// a rock 40 units right), --pick-up N (picks up the nearest loose rock), --to-bag N (drags the held rock onto the
     /// nearest backpack on the ground), --wear N (drags that backpack onto the player), --throw N (throws the held rock),
-    /// --favourite N (marks the held rock favourite in the item customizer), --report-items N (one "items@frame: id place" line per item);
+    /// --favourite N (marks the held rock favourite in the item customizer), --use-item N (clicks to use the item in the hand: a use wears a
+    /// rock by a tenth), --report-items N (one "items@frame: id place" line per item, "worn C" after a worn one);
     /// --open-inventory N (opens the inventory), --chat N (clicks into the chat box), --report-icons N (prints the status
     /// icons shown over each other player, one "icons: name kind..." line each);
     /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
@@ -40,7 +41,10 @@ namespace Host
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
     /// MP3 player: --song NAME (a song of that name is in the player's music folder), --drop-mp3 N (drops an MP3 player where the
-    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the first song and presses Play: "mp3: chose SONG");
+    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the last song and presses Play: "mp3: chose SONG"; once
+    /// a song the host streamed here ends, "mp3: heard N samples");
+    /// Voice chat: --mic FILE (the machine's microphone hears that WAV file), --talk N (holds the push-to-talk key for a second); once
+    /// another player's voice heard here stops, "voice: NAME N samples";
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
@@ -64,9 +68,16 @@ namespace Host
     /// Host transfer over Steam: --transfer-to NAME (the host hands hosting to that player: in the lobby, its Transfer host... then Transfer
     /// to NAME; with --world on, at the layer-finish panel, the next layer's checkpoint goes with it), --transfer-with-save NAME (in the lobby,
     /// the saved expedition goes too), --transfer-answer accept|decline (the player's answer to the offer).
+    /// --swing N (the player aims at the test block of --report-world and swings at it each frame until it breaks here).
+    /// --haggle N and --recruit N (in the trade menu, as --hug).
+    /// --command TEXT (what --cheat types: god unless given), --drag N (the mouse presses on the nearest other player's body, drags up for
+    /// 50 frames, prints "drag: NAME standing S shock K pulled X Y" and lets go 50 frames later).
     /// --rule NAME switches an on/off rule of the Game Rules panel on, --rule-off NAME off (in the main menu, before the game starts); --quit-on TEXT closes the game once its console
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
+    /// --settings-tab NAME (before the frames run) clicks the settings window's tab of that name and prints what it shows,
+    /// one "settings: texts | values" line per row. --import-skin DIR (before the frames run, as on Windows) presses Skins and
+    /// Import a skin folder, chooses DIR in the operating system's folder picker and prints the menu's status line ("skins: TEXT").
     /// </summary>
     public static class Program
     {
@@ -85,6 +96,7 @@ namespace Host
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
+            string settingsTab = null, importSkin = null;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -127,6 +139,7 @@ namespace Host
                     case "--wear": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Wear)); break;
                     case "--throw": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Throw)); break;
                     case "--favourite": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Favourite)); break;
+                    case "--use-item": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.UseItem)); break;
                     case "--report-items": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportItems)); break;
                     case "--exit-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ExitLayer)); break;
                     case "--report-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportLayer)); break;
@@ -171,6 +184,8 @@ namespace Host
                     case "--song": songs.Add(args[i + 1]); break;
                     case "--drop-mp3": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("mp3player", 0f))); break;
                     case "--play-song": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaySong)); break;
+                    case "--mic": Microphone.file = args[i + 1]; break;
+                    case "--talk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Talk)); break;
                     case "--report-health": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportHealth)); break;
                     case "--crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(null))); break;
                     case "--healing-crystal": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.SpawnCrystal(new CrystalHealing()))); break;
@@ -188,7 +203,14 @@ namespace Host
                     case "--rule-off": rules.Add((args[i + 1], false)); break;
                     case "--quit-on": quitOn = args[i + 1]; break;
                     case "--resume-on": resumeOn = args[i + 1]; break;
+                    case "--swing": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Swing)); break;
+                    case "--haggle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("haggle"))); break;
+                    case "--recruit": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("recruit"))); break;
+                    case "--command": Game.Command = args[i + 1]; break;
+                    case "--drag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.DragNearestPlayer)); break;
                     case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
+                    case "--settings-tab": settingsTab = args[i + 1]; break;
+                    case "--import-skin": importSkin = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
             }
@@ -221,6 +243,8 @@ namespace Host
             if (!menu) Game.EnterWorld();
             else new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             if (world) Game.GenerateWorld();
+            if (settingsTab != null) Game.OpenSettingsTab(settingsTab);
+            if (importSkin != null) Game.ImportSkin(importSkin);
             if (!online) Frames.Run(frames);
             else
             {
@@ -233,6 +257,7 @@ namespace Host
                     else players = 0;
                     foreach (var a in actions) if (a.frame == i) a.act();
                     Frames.Step();
+                    Game.ReportAudio();
                     if (runs && WorldGeneration.world != null && !ReferenceEquals(WorldGeneration.world, started)) { started = WorldGeneration.world; Game.SpawnLocalPlayer(); Console.WriteLine("host: run started"); }
                     if (skinLock && i == 1) Game.Click("Lock skins");
                     if (transferTo != null) Game.TransferHostTo(transferTo, transferSave);

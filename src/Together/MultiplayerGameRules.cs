@@ -18,7 +18,6 @@ public struct MultiplayerGameRules
     public bool DeadTextchat;
     // Voice
     public bool VoicechatEnabled;
-    public int VoicechatQuality;
     public bool DeadVoicechat;
     public bool CharacterYapPublic;
     public bool EnableMP3Sync;
@@ -56,7 +55,6 @@ public struct MultiplayerGameRules
         EnableChatbox = true;
         DeadTextchat = false;
         VoicechatEnabled = true;
-        VoicechatQuality = 1;
         DeadVoicechat = false;
         CharacterYapPublic = true;
         EnableMP3Sync = true;

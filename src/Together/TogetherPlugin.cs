@@ -24,6 +24,10 @@ public class Plugin : BaseUnityPlugin
     {
         main = this;
         log = Logger;
+        // One switch for the extra detail of both logs (Together.log's and the session's).
+        var verbose = Config.Bind("Debug", "Verbose", false, "Extra detail in the log: entity events, item and sleep reports, the evidence loggers.");
+        Together.log.verbose = Multiplayer.verbose = verbose.Value;
+        verbose.SettingChanged += (_, __) => Together.log.verbose = Multiplayer.verbose = verbose.Value;
 
         // Switching the mod off lasts for one start: the flag is cleared as it is read.
         if (PlayerPrefsExtended.GetBool(ForceDisableKey, false))
@@ -77,7 +81,11 @@ public class Plugin : BaseUnityPlugin
     /// <summary>The mod's per-frame parts that belong to no object of their own.</summary>
     private void LateUpdate()
     {
-        FallCatch.Tick();
-        CrystalAuthority.ClientTickBlankResync();
+        using (FindTheBugInator.Time(FindTheBugInator.Late))
+        {
+            FallCatch.Tick();
+            CrystalAuthority.ClientTickBlankResync();
+            Voicechat.Tick();
+        }
     }
 }

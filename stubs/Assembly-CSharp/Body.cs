@@ -138,7 +138,6 @@ public class Body : MonoBehaviour
     public bool crouching;
     public Animator bodyAnimator, armsAnimator;
     public float bodyAnimationSpeedAdd;
-    public int screams;
 
     public float averagePain
     {
@@ -151,7 +150,7 @@ public class Body : MonoBehaviour
         }
     }
 
-    /// <summary>A swing of the held item or the fist: hits each building in reach once per swing.</summary>
+    /// <summary>A swing of the held item or the fist: hits each building in reach once per swing, and the block the body looks at.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Attack()
     {
@@ -161,6 +160,8 @@ public class Body : MonoBehaviour
             b.health -= 10f + skills.STRFrom10;
             b.cantHit = true;
         }
+        WorldGeneration world = WorldGeneration.world;
+        if (world != null) world.DamageBlock(world.WorldToBlockPos(targetLookPos), 10f + skills.STRFrom10);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -210,7 +211,7 @@ public class Body : MonoBehaviour
         return item != null;
     }
 
-    public void Scream() { screams++; }
+    public void Scream() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveCargo()
@@ -237,8 +238,13 @@ public class Body : MonoBehaviour
             if (slots[i] != null && slots[i].canPickUp && slots[i].item == null) return i;
         return null;
     }
+    /// <summary>Uses the item in the hand (the left mouse button): each use wears a usable item by a tenth.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void UseItemInHand() { }
+    public void UseItemInHand()
+    {
+        Item item = GetItem(handSlot);
+        if (item != null && item.Stats != null && item.Stats.usable) item.condition = Mathf.Max(0f, item.condition - 0.1f);
+    }
 
     /// <summary>The slot of the hand in use.</summary>
     public int handSlot;
@@ -384,6 +390,8 @@ public class Body : MonoBehaviour
         Body self = this;
         Painkillers painkillers = self.GetComponent<Painkillers>();
         painRelief = painkillers != null ? painkillers.strength : 0f;
+        // The mood the game shows is the body's happiness.
+        totalHappiness = happiness;
         HandlePeriodicChecks();
     }
 
@@ -403,11 +411,10 @@ public class Body : MonoBehaviour
     public float snowAmount;
     public bool canTakeNap = true, succesfullyRolledLastStand, triedRollingLastStand;
     public SleepQuality forcedSleepQuality;
-    public int eyesRemoved, disfigured;
     public void CreateCloudSmall(Vector2 pos, Vector2 vel) { }
-    public void Disfigure() { disfigured++; }
+    public void Disfigure() { }
     public void DoGoreSound() { }
-    public void RemoveEye() { eyesRemoved++; }
+    public void RemoveEye() { }
     public void StopClimbing() { currentClimbable = null; }
     public void SetLimbCollisionType(CollisionDetectionMode2D mode) { foreach (Limb l in limbs ?? new Limb[0]) if (l != null && l.rb != null) l.rb.collisionDetectionMode = mode; }
     public Limb GetUpperTorso() => LimbByName("UpTorso");

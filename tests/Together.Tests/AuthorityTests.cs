@@ -292,6 +292,19 @@ namespace Together.Tests
             });
         }
 
+        /// <summary>Two host/ processes: the host types telekinesis into its console and drags the client's body up with the mouse.</summary>
+        [Fact]
+        public void TheHostTypesTelekinesisAndDragsTheClientsBody()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "300", "--players", "2", "--rule", "sv_cheats", "--command", "telekinesis", "--cheat", "50", "--drag", "100");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300", "--players", "2");
+            Assert.True(host.WaitFor("drag: let go", 30000), host.Output);
+            string line = host.Output.Split('\n').First(l => l.StartsWith("drag: Bob standing False shock 100 pulled 0.0 "));
+            Assert.True(float.Parse(line.Split(' ').Last(), System.Globalization.CultureInfo.InvariantCulture) > 0f, line);
+        }
+
         [Fact]
         public void AKineticCrystalShakesOnlyTheScreenOfThePlayerItKnocksBack()
         {
@@ -374,11 +387,12 @@ namespace Together.Tests
             Assert.Equal(6, hosts.Length);
             Assert.EndsWith("effects CrystalHealing", hosts[0]);
             Assert.DoesNotContain("colour 000000", hosts[0]);
-            Assert.Equal(hosts.Take(3), clients.Take(3));
+            // The far crystal's entity may reach the client a few ticks later (the rate cap), so it may be listed later there.
+            Assert.Equal(hosts.Take(3).OrderBy(l => l), clients.Take(3).OrderBy(l => l));
             Assert.Contains("colour 000000 light 000000", hosts[3]);
             Assert.EndsWith("effects CrystalHealing*", hosts[3]);
             Assert.EndsWith("effects CrystalUnstable*", hosts[5]);
-            Assert.Equal(hosts.Skip(3), clients.Skip(3));
+            Assert.Equal(hosts.Skip(3).OrderBy(l => l), clients.Skip(3).OrderBy(l => l));
 
             Assert.Contains("crystal: touched 2", client.Output);
             Assert.Equal(new[] { "muscle: Alice 1500", "muscle: Bob 1500", "muscle: Alice 1500", "muscle: Bob 1875" }, Lines(client, "muscle: "));

@@ -74,6 +74,21 @@ namespace Together.Tests
                 Object.Destroy(label.gameObject);
             }
         }
+
+        [Fact]
+        public void VerboseInThePluginsConfigSwitchesBothLogsDetail()
+        {
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-verbose-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(data, "BepInEx", "config"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(data, "BepInEx", "config", "together.multiplayer.cfg"), "[Debug]\nVerbose = true\n");
+            using (var game = new HostProcess("--data", data, "--world", "on", "--frames", "100"))
+            {
+                Assert.True(game.WaitForExit(60000), game.Output);
+                Assert.Contains("Body.Attack cantHit TRANSPILER replaced", game.Output);
+                Assert.Contains("[ItemUpdateInator] dump empty side=offline", game.Output);
+            }
+            System.IO.Directory.Delete(data, true);
+        }
     
         [Fact]
         public void OnlyWallHolesNearTheLocalBodyAreActive()
@@ -116,17 +131,29 @@ namespace Together.Tests
         }
     
         [Fact]
-        public void EvidenceSummaryComesEveryTenSecondsWhileOn()
+        public void EvidenceSummaryComesEveryTenSecondsWhileOnWithEachWindowsPours()
         {
             Assert.True(Plugin.main.Config.TryGetEntry("Probe", "FindTheBug", out ConfigEntry<bool> probe));
+            const string summary = "[findthebuginator] evidence guiHud=";
+            bool Next() { int n = Lines(summary); return Frames.RunUntil(() => Lines(summary) > n, 1100); }
+            string Last() { lock (TestGame.Log) return TestGame.Log.Last(l => l.Contains(summary)); }
             try
             {
                 probe.Value = false;
-                int before = Lines("[findthebuginator] evidence guiHud=");
+                int before = Lines(summary);
                 Frames.Run(600);
-                Assert.Equal(before, Lines("[findthebuginator] evidence guiHud="));
+                Assert.Equal(before, Lines(summary));
                 probe.Value = true;
-                Assert.True(Frames.RunUntil(() => Lines("[findthebuginator] evidence guiHud=") > before, 1100));
+                Assert.True(Next());
+
+                Game.EnterWorld();
+                var flask = new GameObject("flask").AddComponent<WaterContainerItem>();
+                PlayerCamera.main.StartLiquidTransfer(flask, flask);
+                Assert.True(Next());
+                Assert.EndsWith(" pours=1", Last());
+                Assert.True(Next());
+                Assert.EndsWith(" pours=0", Last());
+                Object.Destroy(flask.gameObject);
             }
             finally { probe.Value = true; }
         }
