@@ -291,6 +291,8 @@ public static class PlayerCheckpoint
     public static void WriteOne(ScavPlayer plr, bool nextLayer)
     {
         if (SavesystemPatch.PreserveSave) return;
+        // The rule SavePlayerState keeps the players' checkpoints (off while a host transfer resets the network).
+        if (!Multiplayer.rules.SavePlayerState) return;
         // The _writing check stops a second write from starting while one is still running.
         if (_writing || plr == null || plr.body == null || PlayerCamera.main == null) return;
         // Server only; a client never saves through here.

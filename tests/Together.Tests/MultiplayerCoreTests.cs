@@ -94,6 +94,23 @@ namespace Together.Tests
             Assert.True(client.WaitFor("health: cannot amputate Alice", 30000), client.Output);
         }
 
+        [Fact]
+        public void WithSavePlayerStateOffAPlayerWhoLeavesAndJoinsAgainGetsNothingBackFromACheckpoint()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--rule-off", "SavePlayerState", "--world", "on", "--frames", "1000", "--drop-item", "20");
+            Assert.True(host.WaitFor("items: dropped rock", 20000), host.Output);
+            using (var first = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "250", "--pick-up", "120", "--report-items", "150"))
+            {
+                Assert.True(first.WaitFor(": rock held by Bob", 30000), first.Output);
+                Assert.True(first.WaitForExit(30000), first.Output);
+            }
+            using var again = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300", "--report-items", "150");
+            Assert.True(again.WaitForExit(40000), again.Output);
+            Assert.Contains("Joined the game as player", again.Output);
+            Assert.DoesNotContain(": rock held by Bob", again.Output);
+        }
+
         private static float X(string output, string name)
         {
             var m = System.Text.RegularExpressions.Regex.Match(output, "players: " + name + " (\\S+) ");
