@@ -36,8 +36,6 @@ public struct MultiplayerGameRules
     public bool EnableTimeManipulation;
     // Saving
     public bool SavePlayerState;
-    public bool SavePlayerInventory;
-    public bool SavePlayerPosition;
     // Cheats and debugging
     public bool sv_cheats;
     public bool AllowClientCheatCommands;
@@ -68,8 +66,6 @@ public struct MultiplayerGameRules
         EnableSleep = true;
         EnableTimeManipulation = false;
         SavePlayerState = true;
-        SavePlayerInventory = true;
-        SavePlayerPosition = true;
         sv_cheats = false;
         AllowClientCheatCommands = false;
         AutoContinue = false;
