@@ -281,6 +281,9 @@ namespace Host
         /// <summary>The player holds the key that walks right.</summary>
         public static void Walk() => PlayerCamera.main.body.moveDir = Vector2.right;
 
+        /// <summary>The player lets the walking key go.</summary>
+        public static void Stop() => PlayerCamera.main.body.moveDir = Vector2.zero;
+
         /// <summary>Prints each player the game knows and where its body stands, one "players: name x y" line each.</summary>
         public static void ReportPlayers()
         {
@@ -414,12 +417,18 @@ namespace Host
             typeof(PlayerCamera).GetMethod("TryCraft", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(cam, null);
         }
 
-        /// <summary>Switches an on/off rule on, as the Game Rules panel does.</summary>
-        public static void SetRule(string name)
+        /// <summary>On the main menu, the player opens the mod's menu, its Game rules tab and every category, switches the on/off rule on (or off) and closes the menu.</summary>
+        public static void SetRule(string name, bool on)
         {
-            object rules = Together.Multiplayer.rules;
-            typeof(Together.MultiplayerGameRules).GetField(name).SetValue(rules, true);
-            Together.Multiplayer.rules = (Together.MultiplayerGameRules)rules;
+            for (int i = 0; i < 100 && !Click("UI_BUTTON_mainmenu_mainbutton"); i++) Frames.Step();
+            GUI.Press("Game rules");
+            Frames.Step();
+            foreach (string shown in System.Linq.Enumerable.ToArray(GUI.Shown)) if (shown.StartsWith("+ ")) GUI.Press(shown);
+            Frames.Run(2);
+            foreach (string shown in System.Linq.Enumerable.ToArray(GUI.Shown)) if (shown.StartsWith(name + (on ? ": False" : ": True"))) GUI.Press(shown);
+            Frames.Step();
+            GUI.Press("Close");
+            Frames.Step();
         }
 
         /// <summary>The game's console has shown a line with this text.</summary>
@@ -644,8 +653,8 @@ namespace Host
             saw.id = "saw";
             typeof(PlayerCamera).GetMethod("ApplyWoundItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(PlayerCamera.main, null);
             Item.DoAmputate(saw, other.body.LimbByName("DownArm"));
-            if (!(MinigameBase.main.currentMinigame is AmputationMinigame sawing)) return;
-            sawing.Saw(1f);
+            if (!(MinigameBase.main.currentMinigame is AmputationMinigame amputation)) { Console.WriteLine("health: cannot amputate " + other.plr.playerName); return; }
+            amputation.Saw(1f);
             Console.WriteLine("health: amputated " + other.plr.playerName);
         }
 

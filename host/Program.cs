@@ -12,7 +12,7 @@ namespace Host
     /// from the skin menu). In a game, frames keep real time (one frame step each).
     /// What the player does at a frame of the world: --fast-forward N (presses the game's fast-forward), --cheat N
     /// (types a cheat into the console), --hide-teammates N (presses the teammate list's key), --screen N (prints the
-    /// texts shown on the screen, one "screen@N: text" line each), --walk N (holds the key that walks right),
+    /// texts shown on the screen, one "screen@N: text" line each), --walk N (holds the key that walks right), --stop N (lets it go),
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --tutorial N instead presses the main menu's Tutorial button, then Start in the character select, and from then on
@@ -76,7 +76,7 @@ namespace Host
     /// --haggle N and --recruit N (in the trade menu, as --hug).
     /// --command TEXT (what --cheat types: god unless given), --drag N (the mouse presses on the nearest other player's body, drags up for
     /// 50 frames, prints "drag: NAME standing S shock K pulled X Y" and lets go 50 frames later).
-    /// --rule NAME switches an on/off rule of the Game Rules panel on; --quit-on TEXT closes the game once its console
+    /// --rule NAME switches an on/off rule of the Game Rules panel on, --rule-off NAME off (in the main menu, before the game starts); --quit-on TEXT closes the game once its console
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
     /// --settings-tab NAME (before the frames run) clicks the settings window's tab of that name and prints what it shows,
@@ -96,6 +96,7 @@ namespace Host
             string quitOn = null, resumeOn = null;
             int players = 0;
             var songs = new System.Collections.Generic.List<string>();
+            var rules = new System.Collections.Generic.List<(string name, bool on)>();
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
@@ -129,6 +130,7 @@ namespace Host
                     case "--world": world = args[i + 1] == "on"; break;
                     case "--break-block": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BreakBlock)); break;
                     case "--walk": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Walk)); break;
+                    case "--stop": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Stop)); break;
                     case "--report-players": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportPlayers)); break;
                     case "--report-world": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportWorld)); break;
                     case "--loot": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Loot)); break;
@@ -205,7 +207,8 @@ namespace Host
                     case "--guard": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnGuard)); break;
                     case "--crystal-enemy": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnCrystalEnemy)); break;
                     case "--report-enemies": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportEnemies)); break;
-                    case "--rule": string rule = args[i + 1]; actions.Add((0, () => Game.SetRule(rule))); break;
+                    case "--rule": rules.Add((args[i + 1], true)); break;
+                    case "--rule-off": rules.Add((args[i + 1], false)); break;
                     case "--quit-on": quitOn = args[i + 1]; break;
                     case "--resume-on": resumeOn = args[i + 1]; break;
                     case "--swing": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Swing)); break;
@@ -224,6 +227,7 @@ namespace Host
             if (steam != null) Steamworks.SteamLoopback.Configure(steam, name);
             Game.Boot(data);
             foreach (string song in songs) Game.AddSong(song);
+            foreach (var rule in rules) Game.SetRule(rule.name, rule.on);
             if (browseFrames > 0)
             {
                 foreach (string line in Game.SteamBrowse(browseFrames)) Console.WriteLine("browser: " + line);
