@@ -62,12 +62,13 @@ public static class KSteam
         }
     }
 
-    /// <summary>Hosts over Steam, as the menu's Steam host button does: a public lobby, then the server in it.</summary>
+    /// <summary>Hosts over Steam, as the menu's Steam host button does: a public lobby (its name through the filter), then the server in it.</summary>
     public static bool HostLobby()
     {
         if (!Loaded) { Multiplayer.DoMultiplayerStatusMessageError("Steam is not running."); return false; }
         LeaveLobbyAndResetNet(false);
         Multiplayer.DoMultiplayerStatusMessageLog("Creating a Steam lobby...");
+        NsfwContentFilter.RejectCreateIfBlocked();
         SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypePublic, Multiplayer.rules.PLAYER_COUNT_LIMIT);
         return true;
     }

@@ -130,6 +130,27 @@ namespace Together.Tests
         }
 
         [Fact]
+        public void RefusalsAndHostAlertsHaveTheirTextInEnglishAndGerman()
+        {
+            try
+            {
+                foreach (string key in new[] { "species_forced", "object_not_registered", "deny_name_length", "deny_wrong_password", "deny_server_full" })
+                {
+                    Lang.SetSelectedLocale("EN");
+                    string en = Lang.Get(key, true);
+                    Lang.SetSelectedLocale("DE");
+                    Assert.NotNull(en);
+                    Assert.NotEqual(en, Lang.Get(key, true));
+                }
+                Assert.Equal("Das Spiel ist voll.", Lang.ParseDisconnectReason("<key:deny_server_full>"));
+            }
+            finally
+            {
+                Lang.SetSelectedLocale(null);
+            }
+        }
+
+        [Fact]
         public void TaggedAndFormattedMessagesAreExpanded()
         {
             var bob = new GameObject("Bob").AddComponent<ScavPlayer>();

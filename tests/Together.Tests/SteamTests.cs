@@ -65,6 +65,17 @@ namespace Together.Tests
             }
         }
 
+        [Fact]
+        public void SteamLobbyWithABlockedWordInItsNameIsListedUnderTheSafeName()
+        {
+            string steam = SharedSteam();
+            using var host = new HostProcess("--steam", steam, "--steam-host", "Sh1t Hole", "--name", "Alice", "--frames", "600");
+            Assert.True(host.WaitFor("Steam lobby", 20000) && host.WaitFor("open", 5000), host.Output);
+            using var browser = new HostProcess("--steam", steam, "--name", "Carol", "--steam-browse", "60");
+            Assert.True(browser.WaitForExit(30000), browser.Output);
+            Assert.Contains("browser: Expedition Redacted (1/", browser.Output);
+        }
+
         // ---- host transfer: the checkpoint archive ----
 
         static string Expedition()
