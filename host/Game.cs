@@ -81,12 +81,32 @@ namespace Host
             cameraObject.AddComponent<PlayerCamera>().body = new GameObject("Body").AddComponent<Body>();
         }
 
-        /// <summary>What a player does in the mod's menu: types a name and hosts on "0.0.0.0:port" or joins "address:port".</summary>
+        /// <summary>What a player does in the mod's menu: types a name and "0.0.0.0:port" and presses Host, or "address:port" and Join (true once the menu closes).</summary>
         public static bool Connect(string name, string ipport, bool host)
         {
-            Together.UIMainMenu.USERINPUT_NAME = name;
-            Together.UIMainMenu.USERINPUT_IPPORT = ipport;
-            return Together.TransportLiteNetLib.OnWantToConnect(ipport, host ? Together.Net.NetType.Server : Together.Net.NetType.Client);
+            OpenMultiplayerMenu("离线联机（IP 地址）");
+            GUI.Type("Your name", name);
+            GUI.Type("Address:port", ipport);
+            GUI.Press(host ? "Host" : "Join");
+            Frames.Step();
+            return !Together.UIMainMenu.IsOpen();
+        }
+
+        /// <summary>
+        /// On the main menu, the player clicks the mod's launcher, then the mode of play (the menu window opens); in a world, the
+        /// Multiplayer button of the paused game.
+        /// </summary>
+        static void OpenMultiplayerMenu(string mode)
+        {
+            if (SceneManager.GetActiveScene().name != "PreGen")
+            {
+                if (!Together.UIMainMenu.IsOpen()) Click(Together.UIManager.MP_MENU_BUTTON.name);
+                return;
+            }
+            GUI.Press("联机");
+            Frames.Step();
+            GUI.Press(mode);
+            Frames.Step();
         }
 
         /// <summary>The player presses the game's fast-forward.</summary>
@@ -122,11 +142,8 @@ namespace Host
             foreach (string text in GUI.Shown) Console.WriteLine($"screen@{Time.frameCount}: {text}");
         }
 
-        /// <summary>Leaves the game (the others are told).</summary>
-        public static void Leave()
-        {
-            if (Together.Net.IsRunning) Together.Net.ShutdownReset();
-        }
+        /// <summary>The player quits the game (the others are told).</summary>
+        public static void Leave() => Application.Quit();
 
         /// <summary>Clicks the button of that name (shown or not, as a player reaches it through its menu).</summary>
         public static bool Click(string name)
@@ -167,37 +184,44 @@ namespace Host
         }
         static bool transferAnswered;
 
-        /// <summary>What a player does in the mod's Steam menu to host: types a name and the lobby's name, hosts.</summary>
+        /// <summary>What a player does in the mod's Steam menu to host: types a name and the lobby's name, presses Host.</summary>
         public static bool SteamHost(string name, string lobbyName)
         {
-            Together.UIMainMenu.USERINPUT_NAME = name;
-            Together.Multiplayer.SetServerName(lobbyName);
-            return Together.KSteam.HostLobby();
+            OpenMultiplayerMenu("在线联机（Steam 好友）");
+            GUI.Type("Your name", name);
+            GUI.Type("Lobby name", lobbyName);
+            GUI.Press("Host");
+            Frames.Step();
+            return !Together.UIMainMenu.IsOpen();
         }
 
-        /// <summary>Joins over Steam as the browser does: lists the lobbies until one has that name, then joins it.</summary>
+        /// <summary>Joins over Steam from the browser: types a name, presses Refresh until a lobby of that name is listed, then presses it.</summary>
         public static bool SteamJoin(string name, string lobbyName)
         {
-            Together.UIMainMenu.USERINPUT_NAME = name;
-            for (int tries = 0; tries < 20; tries++)
+            OpenMultiplayerMenu("在线联机（Steam 好友）");
+            GUI.Type("Your name", name);
+            for (int tries = 0; tries < 20 && Together.UIMainMenu.IsOpen(); tries++)
             {
-                Together.KSteam.RequestLobbyList();
                 RunRealTime(10);
-                foreach (var info in Together.KSteam.LobbyBrowser)
-                    if (info.name == lobbyName) return Together.KSteam.JoinLobby(info.steam_lobby_info.lobby_steamID);
+                string shown = System.Linq.Enumerable.FirstOrDefault(GUI.Shown, t => t.StartsWith(lobbyName + "  "));
+                GUI.Press(shown ?? "Refresh");
             }
-            Console.WriteLine("host: no Steam lobby named " + lobbyName);
-            return false;
+            Frames.Step();
+            if (Together.UIMainMenu.IsOpen()) Console.WriteLine("host: no Steam lobby named " + lobbyName);
+            return !Together.UIMainMenu.IsOpen();
         }
 
-        /// <summary>The lobby browser: lists the lobbies, runs frames while it pings their owners, then what it shows.</summary>
+        /// <summary>The lobby browser: opens it, runs frames while it pings the lobbies' owners, then each lobby it shows as "name (players/max) ping P".</summary>
         public static System.Collections.Generic.List<string> SteamBrowse(int frames)
         {
-            Together.KSteam.RequestLobbyList();
+            OpenMultiplayerMenu("在线联机（Steam 好友）");
             RunRealTime(frames);
             var lines = new System.Collections.Generic.List<string>();
-            foreach (var info in Together.KSteam.LobbyBrowser)
-                lines.Add($"{info.name} ({info.players}/{info.maxPlayers}) ping {Together.SteamLobbyMenu.PingText(info)}");
+            foreach (string text in GUI.Shown)
+            {
+                var m = System.Text.RegularExpressions.Regex.Match(text, @"^(.*)  (\d+/\d+)  (.*)$");
+                if (m.Success) lines.Add($"{m.Groups[1].Value} ({m.Groups[2].Value}) ping {m.Groups[3].Value}");
+            }
             return lines;
         }
 
@@ -556,8 +580,25 @@ namespace Host
         /// <summary>The player opens the inventory (the game's radial menu).</summary>
         public static void OpenInventory() => PlayerCamera.main.radialOpen = true;
 
-        /// <summary>The player clicks into the chat box to type.</summary>
-        public static void FocusChat() => Together.Chat.CHAT_textbox_input_focused = true;
+        /// <summary>The player presses the chat key (T unless they bound another): the chat box opens to type into.</summary>
+        public static void FocusChat()
+        {
+            Input.Press(KeyCode.T);
+            Input.Release(KeyCode.T);
+        }
+
+        /// <summary>The player presses the chat key, types the text into the box in the next frame and presses Enter in the one after.</summary>
+        public static void Say(string text)
+        {
+            FocusChat();
+            int frame = 0;
+            EachFrame(() =>
+            {
+                if (++frame == 2) Input.inputString = text;
+                if (frame == 3) { Input.Press(KeyCode.Return); Input.Release(KeyCode.Return); }
+                return frame == 3;
+            });
+        }
 
         /// <summary>Prints the status icons shown over each other player's body, one "icons: name kind..." line each.</summary>
         public static void ReportIcons()

@@ -14,11 +14,18 @@ public sealed class SteamLobbyMenu : CasualtiesTogetherSingleton
     /// <summary>The browser's lobbies already probed (a probe that timed out is not started again).</summary>
     private readonly HashSet<NetPublicServerInfo> probed = new HashSet<NetPublicServerInfo>();
 
+    /// <summary>The mod's menu is open as the Steam menu, out of a lobby: the browser shows.</summary>
+    private static bool Browsing => UIMainMenu._USE_STEAM_MENU && UIMainMenu.IsOpen() && !KSteam.IS_IN_LOBBY;
+    private bool wasBrowsing;
+
     private void Awake() => KSteam.Init();
 
     private void Update()
     {
         if (!KSteam.Loaded) return;
+        // The browser asks for the lobbies when it opens.
+        if (Browsing && !wasBrowsing) KSteam.RequestLobbyList();
+        wasBrowsing = Browsing;
         if (Net.IsRunningSteam && Net.IsHost) BrowserSteamPing.EnsureHostListen();
         else BrowserSteamPing.CloseHostListen();
         // In a lobby the browser is gone: its probes end.
@@ -48,11 +55,11 @@ public sealed class SteamLobbyMenu : CasualtiesTogetherSingleton
             HostTransferUI.DrawLobbyAction();
             if (GUILayout.Button("Leave lobby")) KSteam.LeaveLobbyAndResetNet(true);
         }
-        else if (KSteam.LobbyBrowser.Count > 0)
+        else if (Browsing)
         {
             foreach (NetPublicServerInfo info in KSteam.LobbyBrowser)
-                if (GUILayout.Button($"{info.name}  {info.players}/{info.maxPlayers}  {PingText(info)}"))
-                    KSteam.JoinLobby(info.steam_lobby_info.lobby_steamID);
+                if (GUILayout.Button($"{info.name}  {info.players}/{info.maxPlayers}  {PingText(info)}") && KSteam.JoinLobby(info.steam_lobby_info.lobby_steamID))
+                    UIMainMenu.SetOpen(false);
             if (GUILayout.Button("Refresh")) KSteam.RequestLobbyList();
         }
         GUILayout.EndVertical();

@@ -35,7 +35,7 @@ namespace Together
         /// <summary>The last outcome of Host or Join, shown under the buttons.</summary>
         public static string status = "";
 
-        /// <summary>Hosts a game on the port of the typed address, under the typed lobby name (checked by the filter).</summary>
+        /// <summary>Hosts a game on the port of the typed address, or a Steam lobby from the Steam menu, under the typed lobby name (checked by the filter).</summary>
         public static void Host() => Start(true);
 
         /// <summary>Joins the game at the typed address.</summary>
@@ -51,8 +51,9 @@ namespace Together
             }
             USERINPUT_NAME = name;
             string address = (USERINPUT_IPPORT ?? "").Trim();
-            int colon = address.LastIndexOf(':');
-            if (colon < 0 || !int.TryParse(address.Substring(colon + 1), out int port) || port < 1 || port > 65535)
+            int colon = address.LastIndexOf(':'), port = 0;
+            // The Steam menu needs no address: its games are lobbies (hosted here, joined from the browser).
+            if (!_USE_STEAM_MENU && (colon < 0 || !int.TryParse(address.Substring(colon + 1), out port) || port < 1 || port > 65535))
             {
                 status = Lang.Get("mainmenu_bad_address");
                 return;
@@ -61,9 +62,9 @@ namespace Together
             {
                 // The lobby is named here: a name with a blocked word is replaced, and the player told.
                 Multiplayer.SetServerName(string.IsNullOrWhiteSpace(USERINPUT_LOBBYNAME) ? name : USERINPUT_LOBBYNAME.Trim());
-                NsfwContentFilter.RejectCreateIfBlocked();
+                if (!_USE_STEAM_MENU) NsfwContentFilter.RejectCreateIfBlocked();
             }
-            bool started = TransportLiteNetLib.OnWantToConnect(host ? "0.0.0.0:" + port : address, host ? Net.NetType.Server : Net.NetType.Client);
+            bool started = _USE_STEAM_MENU ? KSteam.HostLobby() : TransportLiteNetLib.OnWantToConnect(host ? "0.0.0.0:" + port : address, host ? Net.NetType.Server : Net.NetType.Client);
             status = Lang.Get(started ? (host ? "mainmenu_hosting" : "mainmenu_joining") : "mainmenu_start_failed");
             if (started) mainmenu_open = false;
         }
@@ -98,14 +99,17 @@ namespace Together
                         GUI.Label(new Rect(10f, y, 160f, 24f), Lang.Get("mainmenu_name"));
                         USERINPUT_NAME = GUI.TextField(new Rect(170f, y, w - 180f, 24f), USERINPUT_NAME ?? "", 24);
                         y += 30f;
-                        GUI.Label(new Rect(10f, y, 160f, 24f), Lang.Get("mainmenu_address"));
-                        USERINPUT_IPPORT = GUI.TextField(new Rect(170f, y, w - 180f, 24f), USERINPUT_IPPORT ?? "", 64);
-                        y += 30f;
+                        if (!_USE_STEAM_MENU)
+                        {
+                            GUI.Label(new Rect(10f, y, 160f, 24f), Lang.Get("mainmenu_address"));
+                            USERINPUT_IPPORT = GUI.TextField(new Rect(170f, y, w - 180f, 24f), USERINPUT_IPPORT ?? "", 64);
+                            y += 30f;
+                        }
                         GUI.Label(new Rect(10f, y, 160f, 24f), Lang.Get("mainmenu_lobbyname"));
                         USERINPUT_LOBBYNAME = GUI.TextField(new Rect(170f, y, w - 180f, 24f), USERINPUT_LOBBYNAME ?? "", 48);
                         y += 40f;
                         if (GUI.Button(new Rect(10f, y, (w - 30f) / 2f, 32f), Lang.Get("mainmenu_host"))) Host();
-                        if (GUI.Button(new Rect(20f + (w - 30f) / 2f, y, (w - 30f) / 2f, 32f), Lang.Get("mainmenu_join"))) Join();
+                        if (!_USE_STEAM_MENU && GUI.Button(new Rect(20f + (w - 30f) / 2f, y, (w - 30f) / 2f, 32f), Lang.Get("mainmenu_join"))) Join();
                         y += 40f;
                         GUI.Label(new Rect(10f, y, w - 20f, 48f), status ?? "");
                         break;

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's immediate-mode GUI (IMGUI): the skin and its styles, the current event that the
 // frame driver sets while it sends OnGUI, and the drawing calls, which draw nothing but keep the texts shown in the
-// frame (GUI.Shown); a button is pressed when a caller named it with GUI.Press; text fields keep their text.
+// frame (GUI.Shown); a button is pressed when a caller named it with GUI.Press; text fields keep their text, take what a
+// caller typed into the field drawn after a label (GUI.Type), and the field with the keyboard focus takes Input.inputString.
 using System;
 using System.Collections.Generic;
 
@@ -86,6 +87,8 @@ namespace UnityEngine
         static readonly List<string> shown = new List<string>();
         static readonly HashSet<string> pressed = new HashSet<string>();
         static int shownFrame = -1;
+        static readonly Dictionary<string, string> typed = new Dictionary<string, string>();
+        static string lastShown, nextName, focused;
 
         /// <summary>The texts drawn (labels, buttons, window titles) in the current or last run frame.</summary>
         public static IReadOnlyList<string> Shown => shownFrame == Time.frameCount ? shown : (IReadOnlyList<string>)Array.Empty<string>();
@@ -93,11 +96,26 @@ namespace UnityEngine
         /// <summary>The player clicks the button with that text the next time it is drawn.</summary>
         public static void Press(string text) => pressed.Add(text);
 
+        /// <summary>The player clicks into the text field drawn after the text label and types text over what it held.</summary>
+        public static void Type(string label, string text) => typed[label] = text;
+
         internal static void Show(string text)
         {
             if (shownFrame != Time.frameCount) { shownFrame = Time.frameCount; shown.Clear(); }
             if (!string.IsNullOrEmpty(text)) shown.Add(text);
+            lastShown = text;
         }
+
+        internal static string Field(string text)
+        {
+            bool focus = nextName != null && nextName == focused;
+            nextName = null;
+            if (focus) return (text ?? "") + Input.inputString;
+            return lastShown != null && typed.Remove(lastShown, out string t) ? t : text;
+        }
+
+        public static void SetNextControlName(string name) => nextName = name;
+        public static void FocusControl(string name) => focused = name;
 
         /// <summary>A disabled control shows, and a press on it is lost.</summary>
         internal static bool Clicked(string text) { Show(text); return text != null && pressed.Remove(text) && enabled; }
@@ -113,8 +131,7 @@ namespace UnityEngine
         public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { }
         public static Rect Window(int id, Rect r, WindowFunction func, string title) { Show(title); func?.Invoke(id); return r; }
         public static void DragWindow(Rect r) { }
-        public static string TextField(Rect r, string text) => text;
-        public static string TextField(Rect r, string text, int maxLength) => text;
+        public static string TextField(Rect r, string text, int maxLength) => Field(text);
     }
 
     public static class GUILayout
@@ -126,8 +143,7 @@ namespace UnityEngine
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(text);
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text);
-        public static string TextField(string text, params GUILayoutOption[] options) => text;
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.Field(text);
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: keys and mouse, which a caller (host/, a test) can press.
+// Stand-in for the Unity engine: keys and mouse, which a caller (host/, a test) can press, and the text typed in a frame.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -198,7 +198,7 @@ namespace UnityEngine
             foreach (KeyCode k in releaseNext) if (held.Remove(k)) up.Add(k);
             pressNext.Clear(); releaseNext.Clear();
         }
-        internal static void EndFrame() { down.Clear(); up.Clear(); }
+        internal static void EndFrame() { down.Clear(); up.Clear(); inputString = ""; }
 
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);

@@ -118,6 +118,7 @@ namespace UnityEngine
             if (wantsToQuit != null && wantsToQuit.GetInvocationList().Any(d => !((Func<bool>)d)())) return;
             isQuitting = true;
             quitting?.Invoke();
+            foreach (GameObject g in Object.FindObjectsOfType<GameObject>()) g.SendMessage("OnApplicationQuit", null, SendMessageOptions.DontRequireReceiver);
         }
         internal static void Focus(bool f) => focusChanged?.Invoke(f);
     }

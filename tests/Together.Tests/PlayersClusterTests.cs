@@ -219,6 +219,8 @@ namespace Together.Tests
             Body mine = Game.EnterWorld();
             var world = new GameObject("World").AddComponent<WorldGeneration>();
             var heart = new GameObject("BlueHeart").AddComponent<BlueHeart>();
+            // Out of the heart's reach while the game is hosted from the menu (a frame of its own).
+            mine.transform.position = heart.transform.position + new Vector3(40f, 0f, 0f);
             Hosted(() =>
             {
                 NetBody me = Player("Alice", 0, true), friend = Player("Bob", 1, false);

@@ -32,7 +32,7 @@ namespace Together.Tests
         public void ClientOfASteamGameWhoseHostLeavesIsToldSo()
         {
             string steam = SharedSteam();
-            using var host = new HostProcess("--steam", steam, "--steam-host", "AliceGame", "--name", "Alice", "--frames", "150");
+            using var host = new HostProcess("--steam", steam, "--steam-host", "AliceGame", "--name", "Alice", "--frames", "300");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--steam", steam, "--steam-join", "AliceGame", "--name", "Bobby", "--frames", "1500");
             Assert.True(client.WaitFor("Joined the game as player 1", 20000), client.Output);

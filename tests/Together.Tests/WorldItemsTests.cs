@@ -39,8 +39,8 @@ namespace Together.Tests
             var (host, client) = Play(new[] { "--drop-item", "10", "--drop-bag", "12" }, "--report-items", "150", "--pick-up", "160", "--to-bag", "190", "--wear", "220", "--report-items", "250");
             using var _ = host;
             using var __ = client;
-            Assert.True(client.WaitFor("items@152: rock on the ground at 0", 20000), client.Output);
-            Assert.True(client.WaitFor("items@152: backpack on the ground at 4", 1000), client.Output);
+            Assert.True(client.WaitFor("items@155: rock on the ground at 0", 20000), client.Output);
+            Assert.True(client.WaitFor("items@155: backpack on the ground at 4", 1000), client.Output);
             Assert.True(host.WaitFor("rock held by Bob", 20000), host.Output);
             Assert.True(host.WaitFor("backpack worn by Bob", 20000), host.Output);
             Assert.Contains("rock in backpack", host.Output);
@@ -68,8 +68,8 @@ namespace Together.Tests
             var (host, client) = Play(new[] { "--drop-far", "10" }, "--pick-up", "160", "--report-items", "161", "--report-items", "290");
             using var _ = host;
             using var __ = client;
-            Assert.True(client.WaitFor("items@163: rock held by Bob", 20000), client.Output);
-            Assert.True(client.WaitFor("items@292: rock on the ground at 40", 20000), client.Output);
+            Assert.True(client.WaitFor("items@166: rock held by Bob", 20000), client.Output);
+            Assert.True(client.WaitFor("items@295: rock on the ground at 40", 20000), client.Output);
             Assert.DoesNotContain("rock held by Bob", host.Output);
         }
     
