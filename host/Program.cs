@@ -20,7 +20,8 @@ namespace Host
     /// a rock 40 units right), --pick-up N (picks up the nearest loose rock), --to-bag N (drags the held rock onto the
     /// nearest backpack on the ground), --wear N (drags that backpack onto the player), --throw N (throws the held rock),
     /// --favourite N (marks the held rock favourite in the item customizer), --report-items N (one "items@frame: id place" line per item);
-    /// --open-inventory N (opens the inventory), --chat N (clicks into the chat box), --report-icons N (prints the status
+    /// --open-inventory N (opens the inventory), --chat N (presses the chat key: the chat box opens), --say N TEXT (presses the chat key, types
+    /// TEXT and presses Enter: "[chat] NAME: TEXT" on each side the host passes it to), --report-icons N (prints the status
     /// icons shown over each other player, one "icons: name kind..." line each);
     /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
     /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
@@ -136,6 +137,7 @@ namespace Host
                     case "--die": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Die)); break;
                     case "--open-inventory": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.OpenInventory)); break;
                     case "--chat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FocusChat)); break;
+                    case "--say": string said = args[i + 2]; actions.Add((int.Parse(args[i++ + 1], CultureInfo.InvariantCulture), () => Game.Say(said))); break;
                     case "--report-icons": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportIcons)); break;
                     case "--hurt": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Hurt)); break;
                     case "--train": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Train)); break;

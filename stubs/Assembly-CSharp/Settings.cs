@@ -102,7 +102,8 @@ public static class KeyBinds
 {
     static readonly Dictionary<string, KeyCode> cache = new Dictionary<string, KeyCode>();
     public static void CacheBind(SettingKeybind bind) { if (bind?.name != null) cache[bind.name] = bind.value; }
-    public static KeyCode GetBind(string name) => cache.TryGetValue(name, out KeyCode k) ? k : KeyCode.None;
+    /// <summary>A bind's key: the one applied, else the one the settings hold (a bind a mod added).</summary>
+    public static KeyCode GetBind(string name) => cache.TryGetValue(name, out KeyCode k) ? k : Settings.settings?.OfType<SettingKeybind>().FirstOrDefault(s => s.name == name)?.value ?? KeyCode.None;
     public static void Clear() => cache.Clear();
 }
 

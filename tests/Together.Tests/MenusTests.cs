@@ -127,6 +127,43 @@ namespace Together.Tests
         }
 
         [Fact]
+        public void AChatLineTypedByEitherPlayerReachesBothThroughTheHost()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "300", "--players", "2", "--say", "100", "hi Bob");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "400", "--say", "60", "hello all");
+            Assert.True(client.WaitFor("[chat] Bob: hello all", 20000) && client.WaitFor("[chat] Alice: hi Bob", 20000), client.Output);
+            Assert.True(host.WaitFor("[chat] Bob: hello all", 5000), host.Output);
+        }
+
+        [Fact]
+        public void TheHostPassesOnNoChatWithoutTheChatBoxAndADeadPlayersLineOnlyToTheDead()
+        {
+            InHostedGame(1, mates =>
+            {
+                MultiplayerGameRules rules = Multiplayer.rules;
+                int Heard() => Chat.lines.Count(l => l == "Mate1: psst");
+                try
+                {
+                    Chat.Server_Relay(mates[0], "psst");
+                    Assert.Equal(1, Heard());
+                    Multiplayer.rules.EnableChatbox = false;
+                    Chat.Server_Relay(mates[0], "psst");
+                    Assert.Equal(1, Heard());
+                    Multiplayer.rules.EnableChatbox = true;
+                    mates[0].body.alive = false;
+                    Chat.Server_Relay(mates[0], "psst");
+                    Assert.Equal(1, Heard());
+                    Multiplayer.rules.DeadTextchat = true;
+                    Chat.Server_Relay(mates[0], "psst");
+                    Assert.Equal(2, Heard());
+                }
+                finally { Multiplayer.rules = rules; }
+            });
+        }
+
+        [Fact]
         public void StatusIconsShowOverAPlayerInTheirInventoryOrChat()
         {
             InHostedGame(1, mates =>
