@@ -138,7 +138,6 @@ public class Body : MonoBehaviour
     public bool crouching;
     public Animator bodyAnimator, armsAnimator;
     public float bodyAnimationSpeedAdd;
-    public int screams;
 
     public float averagePain
     {
@@ -151,7 +150,7 @@ public class Body : MonoBehaviour
         }
     }
 
-    /// <summary>A swing of the held item or the fist: hits each building in reach once per swing.</summary>
+    /// <summary>A swing of the held item or the fist: hits each building in reach once per swing, and the block the body looks at.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Attack()
     {
@@ -161,6 +160,8 @@ public class Body : MonoBehaviour
             b.health -= 10f + skills.STRFrom10;
             b.cantHit = true;
         }
+        WorldGeneration world = WorldGeneration.world;
+        if (world != null) world.DamageBlock(world.WorldToBlockPos(targetLookPos), 10f + skills.STRFrom10);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -210,7 +211,7 @@ public class Body : MonoBehaviour
         return item != null;
     }
 
-    public void Scream() { screams++; }
+    public void Scream() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveCargo()
@@ -384,6 +385,8 @@ public class Body : MonoBehaviour
         Body self = this;
         Painkillers painkillers = self.GetComponent<Painkillers>();
         painRelief = painkillers != null ? painkillers.strength : 0f;
+        // The mood the game shows is the body's happiness.
+        totalHappiness = happiness;
         HandlePeriodicChecks();
     }
 
@@ -403,11 +406,10 @@ public class Body : MonoBehaviour
     public float snowAmount;
     public bool canTakeNap = true, succesfullyRolledLastStand, triedRollingLastStand;
     public SleepQuality forcedSleepQuality;
-    public int eyesRemoved, disfigured;
     public void CreateCloudSmall(Vector2 pos, Vector2 vel) { }
-    public void Disfigure() { disfigured++; }
+    public void Disfigure() { }
     public void DoGoreSound() { }
-    public void RemoveEye() { eyesRemoved++; }
+    public void RemoveEye() { }
     public void StopClimbing() { currentClimbable = null; }
     public void SetLimbCollisionType(CollisionDetectionMode2D mode) { foreach (Limb l in limbs ?? new Limb[0]) if (l != null && l.rb != null) l.rb.collisionDetectionMode = mode; }
     public Limb GetUpperTorso() => LimbByName("UpTorso");

@@ -26,7 +26,6 @@ namespace UnityEngine
     public class GUIContent
     {
         public string text;
-        public Texture image;
         public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
     }
@@ -69,7 +68,6 @@ namespace UnityEngine
         public GUIStyle label { get; set; } = new GUIStyle();
         public GUIStyle button { get; set; } = new GUIStyle();
         public GUIStyle box { get; set; } = new GUIStyle();
-        public GUIStyle textField { get; set; } = new GUIStyle();
         public GUIStyle window { get; set; } = new GUIStyle();
     }
 
@@ -80,10 +78,8 @@ namespace UnityEngine
         public delegate void WindowFunction(int id);
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static GUISkin skin { get; set; } = ScriptableObject.CreateInstance<GUISkin>();
         public static bool enabled { get; set; } = true;
-        public static int depth { get; set; }
         static readonly List<string> shown = new List<string>();
         static readonly HashSet<string> pressed = new HashSet<string>();
         static int shownFrame = -1;
@@ -126,7 +122,6 @@ namespace UnityEngine
         public static bool Button(Rect r, GUIContent content, GUIStyle style) => Clicked(content?.text);
         public static void Label(Rect r, string text) => Show(text);
         public static void Label(Rect r, string text, GUIStyle style) => Show(text);
-        public static void Box(Rect r, string text) => Show(text);
         public static void DrawTexture(Rect r, Texture image) { }
         public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { }
         public static Rect Window(int id, Rect r, WindowFunction func, string title) { Show(title); func?.Invoke(id); return r; }
@@ -148,7 +143,6 @@ namespace UnityEngine
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void EndVertical() { }
-        public static void BeginArea(Rect screenRect) { }
         public static void BeginArea(Rect screenRect, GUIStyle style) { }
         public static void EndArea() { }
     }

@@ -82,6 +82,28 @@ namespace Together.Tests
         }
 
         [Fact]
+        public void HostImportsAFolderChosenInTheFolderPickerAndShowsTheChecksMessageForABadOne()
+        {
+            string bad = Folder("bad");
+            Write(bad, "Head/experimentHeadBack.png", new byte[] { 1, 2, 3 });
+            using var good = new HostProcess("--menu", "on", "--import-skin", SkinFolder(), "--frames", "1");
+            using var refused = new HostProcess("--menu", "on", "--import-skin", bad, "--frames", "1");
+            Assert.True(good.WaitFor("host: ran", 30000) && good.Output.Contains("skins: Wearing Slot 1."), good.Output);
+            Assert.True(refused.WaitFor("host: ran", 30000) && refused.Output.Contains("skins: Cannot decode PNG: experimentHeadBack.png"), refused.Output);
+        }
+
+        [Fact]
+        public void TheHostsOwnSkinReachesAClientOnTheHostsPlayer()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--import-skin", SkinFolder(), "--frames", "600");
+            Assert.True(host.WaitFor("skins: Wearing Slot 1.", 30000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "500");
+            Assert.True(client.WaitFor("set=Slot 1 covered=", 40000), client.Output);
+            Assert.Matches("recv-apply net=[1-9][0-9]* player=0 set=Slot 1", client.Output);
+        }
+
+        [Fact]
         public void AFailedImportPutsTheSlotBackFromItsBackup()
         {
             string slot = SpriteReplacerPlugin.SlotDirectory("slot8", 0);
@@ -166,6 +188,9 @@ namespace Together.Tests
             string root = Path.Combine(SpriteReplacerPlugin.SpeciesRoot(0), "default");
             if (Directory.Exists(root)) Directory.Delete(root, true);
             Write(root, "Body/experimentUpTorso.png", new byte[] { 7 });
+            // A worn skin's wound view sprite is no default.
+            Assert.True(SkinImporter.Import(SkinFolder(), "slot3", out _, out string error, 0), error);
+            Assert.True(SpriteReplacerPlugin.SelectSlot("slot3"));
 
             Game.EnterWorld();
 
@@ -173,6 +198,8 @@ namespace Together.Tests
             var exported = new Texture2D(2, 2);
             Assert.True(exported.LoadImage(File.ReadAllBytes(Path.Combine(root, "Body/experimentDownTorso.png"))));
             Assert.Equal(CharacterParts.StockSprite("experimentDownTorso").texture.GetPixels32(), exported.GetPixels32());
+            Assert.True(exported.LoadImage(File.ReadAllBytes(Path.Combine(root, "WoundView/thoraxMiddle.png"))));
+            Assert.Equal(CharacterParts.StockSprite("thoraxMiddle").texture.GetPixels32(), exported.GetPixels32());
             Assert.True(File.Exists(Path.Combine(root, "Head/experimentHeadBack.png")));
             Assert.True(File.Exists(Path.Combine(SpriteReplacerPlugin.SpeciesRoot(2), "default/Body/duneUpTorso.png")));
         }
@@ -181,9 +208,10 @@ namespace Together.Tests
         public void TheBugReportRowShowsOnTheSkinReplacerTabInTheGamesTheme()
         {
             Game.MainMenu();
+            Frames.Step();
             SettingsMenu menu = SettingsMenu.instance;
-            if (menu.content == null) menu.content = new GameObject("Content", typeof(RectTransform)).GetComponent<RectTransform>();
-            menu.SelectTab(CoreLibIntegration.BugReportCategoryIndex);
+            // The settings window's tab of the registered category, as a player clicks it.
+            Game.OpenSettingsTab("Skin Replacer");
 
             Transform row = menu.content.Cast<Transform>().Single(t => t.name == "SpriteReplacerBugReport");
             Button[] buttons = row.GetComponentsInChildren<Button>();
@@ -193,7 +221,7 @@ namespace Together.Tests
             buttons[0].onClick.Invoke();
             Assert.Contains(Application.OpenedUrls, u => u.Contains("/issues"));
 
-            menu.SelectTab(0);
+            Game.OpenSettingsTab("GENERAL");
             Assert.DoesNotContain(menu.content.Cast<Transform>(), t => t.name == "SpriteReplacerBugReport");
         }
 
