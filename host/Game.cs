@@ -48,6 +48,8 @@ namespace Host
         {
             new GameObject("SettingsMenu").AddComponent<SettingsMenu>();
             PreRunScript.CreateInScene();
+            // The game's HUD, which its scenes hold (the mod's settings tab draws into it).
+            if (UIBullshit.main == null) new GameObject("HUD").AddComponent<UIBullshit>();
             // The menu scene's camera: the world takes it over.
             if (Camera.main == null) new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         }
@@ -1155,6 +1157,18 @@ namespace Host
                 foreach (UnityEngine.UI.Toggle t in row.GetComponentsInChildren<UnityEngine.UI.Toggle>()) shown.Add(t.isOn ? "on" : "off");
                 foreach (TMPro.TMP_Dropdown d in row.GetComponentsInChildren<TMPro.TMP_Dropdown>()) if (d.options.Count > 0) shown.Add(d.options[d.value].text);
                 if (shown.Count > 0) Console.WriteLine("settings: " + string.Join(" | ", shown));
+            }
+        }
+
+        /// <summary>The player clicks the on/off box of the open settings tab's row with that label.</summary>
+        public static void ToggleSetting(string label)
+        {
+            foreach (Transform row in SettingsMenu.instance.content)
+            {
+                UnityEngine.UI.Toggle toggle = row.GetComponentInChildren<UnityEngine.UI.Toggle>();
+                if (toggle == null || !System.Linq.Enumerable.Any(row.GetComponentsInChildren<TMPro.TMP_Text>(), t => t.text.Trim() == label)) continue;
+                toggle.isOn = !toggle.isOn;
+                Console.WriteLine($"settings: {label} switched {(toggle.isOn ? "on" : "off")}");
             }
         }
 

@@ -76,7 +76,8 @@ namespace Host
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
     /// --settings-tab NAME (before the frames run) clicks the settings window's tab of that name and prints what it shows,
-    /// one "settings: texts | values" line per row. --import-skin DIR (before the frames run, as on Windows) presses Skins and
+    /// one "settings: texts | values" line per row; --settings-toggle LABEL then clicks the on/off box of that row (the choice is saved for
+    /// the next start). --import-skin DIR (before the frames run, as on Windows) presses Skins and
     /// Import a skin folder, chooses DIR in the operating system's folder picker and prints the menu's status line ("skins: TEXT").
     /// </summary>
     public static class Program
@@ -95,7 +96,7 @@ namespace Host
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
-            string settingsTab = null, importSkin = null;
+            string settingsTab = null, importSkin = null, settingsToggle = null;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -207,6 +208,7 @@ namespace Host
                     case "--drag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.DragNearestPlayer)); break;
                     case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--settings-tab": settingsTab = args[i + 1]; break;
+                    case "--settings-toggle": settingsToggle = args[i + 1]; break;
                     case "--import-skin": importSkin = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
@@ -240,6 +242,7 @@ namespace Host
             else new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             if (world) Game.GenerateWorld();
             if (settingsTab != null) Game.OpenSettingsTab(settingsTab);
+            if (settingsToggle != null) Game.ToggleSetting(settingsToggle);
             if (importSkin != null) Game.ImportSkin(importSkin);
             if (!online) Frames.Run(frames);
             else

@@ -57,7 +57,6 @@ namespace Together.Tests
         [Fact]
         public void MultiplayerSettingsTabBuildsRowsFromTheDeclaredSettingsSavesThemAndResetsThem()
         {
-            var hud = new GameObject("HUD").AddComponent<UIBullshit>();
             var menu = new GameObject("SettingsMenu").AddComponent<SettingsMenu>();
             Frames.Step();
             try
@@ -94,8 +93,23 @@ namespace Together.Tests
             finally
             {
                 Object.Destroy(menu.gameObject);
-                Object.Destroy(hud.gameObject);
             }
+        }
+
+        [Fact]
+        public void TheSettingsTabOpenedInTheMenuShowsAChoiceSavedAtTheLastStart()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "together-settings-" + System.Guid.NewGuid().ToString("N"));
+            try
+            {
+                using var first = new HostProcess("--data", data, "--menu", "on", "--settings-tab", "Multiplayer", "--settings-toggle", "Custom skins", "--frames", "5");
+                Assert.True(first.WaitForExit(30000), first.Output);
+                Assert.Contains("settings: Custom skins | on", first.Output);
+                using var second = new HostProcess("--data", data, "--menu", "on", "--settings-tab", "Multiplayer", "--frames", "5");
+                Assert.True(second.WaitForExit(30000), second.Output);
+                Assert.Contains("settings: Custom skins | off", second.Output);
+            }
+            finally { Directory.Delete(data, true); }
         }
 
         [Fact]

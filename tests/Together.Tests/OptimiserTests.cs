@@ -14,11 +14,12 @@ namespace Together.Tests
         [Fact]
         public void OnlyTheFirstHudDrawsEachFrame()
         {
-            var first = new GameObject("hud1").AddComponent<UIBullshit>();
+            // The scene's HUD and a second one.
+            UIBullshit first = UIBullshit.main;
+            int before = first.hudDraws;
             var second = new GameObject("hud2").AddComponent<UIBullshit>();
             Frames.Run(3);
-            Assert.Equal(3, first.hudDraws + second.hudDraws);
-            Object.Destroy(first.gameObject);
+            Assert.Equal(3, first.hudDraws - before + second.hudDraws);
             Object.Destroy(second.gameObject);
         }
 
