@@ -393,7 +393,7 @@ namespace Host
             foreach (Item item in UnityEngine.Object.FindObjectsOfType<Item>(true))
             {
                 if (!item.gameObject.activeInHierarchy && item.transform.parent == null) continue;
-                Console.WriteLine($"items@{Time.frameCount}: {item.id} {Place(item)}{(item.favourited ? " favourite" : "")}");
+                Console.WriteLine($"items@{Time.frameCount}: {item.id} {Place(item)}{(item.favourited ? " favourite" : "")}{(item.condition < 1f ? string.Format(CultureInfo.InvariantCulture, " worn {0:0.00}", item.condition) : "")}");
             }
         }
 
@@ -1197,6 +1197,21 @@ namespace Host
             path = pickedFolder;
             __result = true;
             return false;
+        }
+
+        /// <summary>The player clicks to use the item in the hand.</summary>
+        public static void UseItem()
+        {
+            Body body = PlayerCamera.main.body;
+            Console.WriteLine($"items: used {body.GetItem(body.handSlot)?.id}");
+            body.UseItemInHand();
+        }
+
+        /// <summary>Prints where this side has the run's start shuttle: one "shuttle: door at X Y" line.</summary>
+        public static void ReportShuttle()
+        {
+            ShuttleStartOpen shuttle = UnityEngine.Object.FindObjectOfType<ShuttleStartOpen>();
+            Console.WriteLine(shuttle == null ? "shuttle: none" : string.Format(CultureInfo.InvariantCulture, "shuttle: door at {0:0.0} {1:0.0}", shuttle.transform.position.x, shuttle.transform.position.y));
         }
     }
 }

@@ -16,10 +16,12 @@ namespace Host
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"); --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
+    /// --report-shuttle N (prints where this side has the run's start shuttle: "shuttle: door at X Y");
     /// Items: --drop-item N / --drop-bag N / --drop-far N (drops a rock where the player stands, a backpack 4 units right,
     /// a rock 40 units right), --pick-up N (picks up the nearest loose rock), --to-bag N (drags the held rock onto the
     /// nearest backpack on the ground), --wear N (drags that backpack onto the player), --throw N (throws the held rock),
-    /// --favourite N (marks the held rock favourite in the item customizer), --report-items N (one "items@frame: id place" line per item);
+    /// --favourite N (marks the held rock favourite in the item customizer), --use-item N (clicks to use the item in the hand: a use wears a
+    /// rock by a tenth), --report-items N (one "items@frame: id place" line per item, "worn C" after a worn one);
     /// --open-inventory N (opens the inventory), --chat N (presses the chat key: the chat box opens), --say N TEXT (presses the chat key, types
     /// TEXT and presses Enter: "[chat] NAME: TEXT" on each side the host passes it to), --report-icons N (prints the status
     /// icons shown over each other player, one "icons: name kind..." line each);
@@ -138,6 +140,7 @@ namespace Host
                     case "--wear": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Wear)); break;
                     case "--throw": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Throw)); break;
                     case "--favourite": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Favourite)); break;
+                    case "--use-item": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.UseItem)); break;
                     case "--report-items": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportItems)); break;
                     case "--exit-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ExitLayer)); break;
                     case "--report-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportLayer)); break;
@@ -206,6 +209,7 @@ namespace Host
                     case "--recruit": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.TraderMenu("recruit"))); break;
                     case "--command": Game.Command = args[i + 1]; break;
                     case "--drag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.DragNearestPlayer)); break;
+                    case "--report-shuttle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportShuttle)); break;
                     case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--settings-tab": settingsTab = args[i + 1]; break;
                     case "--settings-toggle": settingsToggle = args[i + 1]; break;

@@ -96,6 +96,20 @@ namespace Together.Tests
             Assert.Contains("\nopt ", report);
             Assert.Contains("\ngame ", report);
         }
+
+        [Fact]
+        public void ProfilerChargesTheCoresAreasAndSteamBytesOfAGameOverSteam()
+        {
+            string steam = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-steam-" + System.Guid.NewGuid().ToString("N"));
+            using var host = new HostProcess("--steam", steam, "--steam-host", "AliceGame", "--name", "Alice", "--world", "on", "--frames", "1200");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--steam", steam, "--steam-join", "AliceGame", "--name", "Bobby", "--frames", "700");
+            Assert.True(client.WaitForExit(60000), client.Output);
+            // The host's first report with Steam bytes both ways: each area the core charges took time.
+            string report = System.Text.RegularExpressions.Regex.Match(host.Output, @"steamOut=(?!0\.0KB)[^\n]* in=(?!0\.0KB)[^\n]*(\n[^\n]*){15}").Value;
+            foreach (string area in new[] { "transport", "les", "chunks", "late" })
+                Assert.Matches("\n" + area + @" (?!0\.00/0\.00ms)", report);
+        }
     
         static int cachedLookups;
         static void CountCached(bool __runOriginal) { if (!__runOriginal) cachedLookups++; }
@@ -134,6 +148,47 @@ namespace Together.Tests
             }
         }
     
+        static int geyserUpdates;
+        static void CountGeyser(bool __runOriginal) { if (__runOriginal) geyserUpdates++; }
+
+        [Fact]
+        public void TheHostSimulatesTheChunksAroundItsPlayerAndAThrownRockUntilItsKeepExpires()
+        {
+            Assert.True(Game.Connect("Alice", "0.0.0.0:" + HostProcess.FreePort(), true));
+            Body body = Game.EnterWorld();
+            if (WorldGeneration.world == null) new GameObject("World").AddComponent<WorldGeneration>();
+            var harmony = new HarmonyLib.Harmony("tests.optimiser.simkeep");
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(GeyserScript), "Update"),
+                new HarmonyLib.HarmonyMethod(typeof(OptimiserClusterTests), nameof(CountGeyser)) { priority = HarmonyLib.Priority.Low });
+            // 80 units away: in the players' range, but out of the chunks around Alice.
+            var geyser = new GameObject("geyser").AddComponent<GeyserScript>();
+            geyser.transform.position = body.transform.position + new Vector3(80f, 0f, 0f);
+            bool Simulated() { int n = geyserUpdates; Frames.Step(); return geyserUpdates > n; }
+            try
+            {
+                Frames.Step();
+                Assert.False(Simulated());
+                Game.DropItem("rock", 0f);
+                Game.PickUp("rock");
+                Item rock = body.GetItem(0) ?? body.GetItem(1);
+                Game.Throw();
+                rock.transform.position = geyser.transform.position;
+                Assert.True(Simulated());
+
+                Frames.Run(520);
+                Assert.Null(rock.GetComponent<SimKeep>());
+                Assert.False(Simulated());
+                Object.Destroy(rock.gameObject);
+            }
+            finally
+            {
+                harmony.UnpatchAll("tests.optimiser.simkeep");
+                Net.ShutdownReset();
+                Object.Destroy(geyser.gameObject);
+                Frames.Step();
+            }
+        }
+
         [Fact]
         public void BuildingAndPourEvidenceIsLoggedOnlyWhileOn()
         {
