@@ -23,7 +23,8 @@ namespace Host
     /// nearest backpack on the ground), --wear N (drags that backpack onto the player), --throw N (throws the held rock),
     /// --favourite N (marks the held rock favourite in the item customizer), --use-item N (clicks to use the item in the hand: a use wears a
     /// rock by a tenth), --report-items N (one "items@frame: id place" line per item, "worn C" after a worn one);
-    /// --open-inventory N (opens the inventory), --chat N (clicks into the chat box), --report-icons N (prints the status
+    /// --open-inventory N (opens the inventory), --chat N (presses the chat key: the chat box opens), --say N TEXT (presses the chat key, types
+    /// TEXT and presses Enter: "[chat] NAME: TEXT" on each side the host passes it to), --report-icons N (prints the status
     /// icons shown over each other player, one "icons: name kind..." line each);
     /// Layers: --exit-layer N (the player gets down to the layer's exit), --report-layer N (from then on prints
     /// "layer: depth D, panel shown|hidden, at the exit: NAMES" on each change and "alert: TEXT" for each alert),
@@ -80,7 +81,8 @@ namespace Host
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
     /// --settings-tab NAME (before the frames run) clicks the settings window's tab of that name and prints what it shows,
-    /// one "settings: texts | values" line per row. --import-skin DIR (before the frames run, as on Windows) presses Skins and
+    /// one "settings: texts | values" line per row; --settings-toggle LABEL then clicks the on/off box of that row (the choice is saved for
+    /// the next start). --import-skin DIR (before the frames run, as on Windows) presses Skins and
     /// Import a skin folder, chooses DIR in the operating system's folder picker and prints the menu's status line ("skins: TEXT").
     /// </summary>
     public static class Program
@@ -100,7 +102,7 @@ namespace Host
             bool skinLock = false, world = false;
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
-            string settingsTab = null, importSkin = null;
+            string settingsTab = null, importSkin = null, settingsToggle = null;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -156,6 +158,7 @@ namespace Host
                     case "--die": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Die)); break;
                     case "--open-inventory": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.OpenInventory)); break;
                     case "--chat": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FocusChat)); break;
+                    case "--say": string said = args[i + 2]; actions.Add((int.Parse(args[i++ + 1], CultureInfo.InvariantCulture), () => Game.Say(said))); break;
                     case "--report-icons": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportIcons)); break;
                     case "--hurt": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Hurt)); break;
                     case "--train": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Train)); break;
@@ -219,6 +222,7 @@ namespace Host
                     case "--report-shuttle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportShuttle)); break;
                     case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--settings-tab": settingsTab = args[i + 1]; break;
+                    case "--settings-toggle": settingsToggle = args[i + 1]; break;
                     case "--import-skin": importSkin = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
@@ -253,6 +257,7 @@ namespace Host
             else new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             if (world) Game.GenerateWorld();
             if (settingsTab != null) Game.OpenSettingsTab(settingsTab);
+            if (settingsToggle != null) Game.ToggleSetting(settingsToggle);
             if (importSkin != null) Game.ImportSkin(importSkin);
             if (!online) Frames.Run(frames);
             else

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: keys and mouse, which a caller (host/, a test) can press.
+// Stand-in for the Unity engine: keys and mouse, which a caller (host/, a test) can press, and the text typed in a frame.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -179,6 +179,7 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> pressNext = new HashSet<KeyCode>(), releaseNext = new HashSet<KeyCode>();
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
+        public static string inputString { get; set; } = "";
 
         /// <summary>Presses a key: it is down in the next frame and held until Release.</summary>
         public static void Press(KeyCode k) => pressNext.Add(k);
@@ -189,7 +190,7 @@ namespace UnityEngine
             foreach (KeyCode k in releaseNext) if (held.Remove(k)) up.Add(k);
             pressNext.Clear(); releaseNext.Clear();
         }
-        internal static void EndFrame() { down.Clear(); up.Clear(); }
+        internal static void EndFrame() { down.Clear(); up.Clear(); inputString = ""; }
 
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);

@@ -82,6 +82,7 @@ namespace UnityEngine
             if (wantsToQuit != null && wantsToQuit.GetInvocationList().Any(d => !((Func<bool>)d)())) return;
             isQuitting = true;
             quitting?.Invoke();
+            foreach (GameObject g in Object.FindObjectsOfType<GameObject>()) g.SendMessage("OnApplicationQuit", null, SendMessageOptions.DontRequireReceiver);
         }
     }
 

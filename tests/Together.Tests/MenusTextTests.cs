@@ -57,7 +57,6 @@ namespace Together.Tests
         [Fact]
         public void MultiplayerSettingsTabBuildsRowsFromTheDeclaredSettingsSavesThemAndResetsThem()
         {
-            var hud = new GameObject("HUD").AddComponent<UIBullshit>();
             var menu = new GameObject("SettingsMenu").AddComponent<SettingsMenu>();
             Frames.Step();
             try
@@ -94,8 +93,23 @@ namespace Together.Tests
             finally
             {
                 Object.Destroy(menu.gameObject);
-                Object.Destroy(hud.gameObject);
             }
+        }
+
+        [Fact]
+        public void TheSettingsTabOpenedInTheMenuShowsAChoiceSavedAtTheLastStart()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "together-settings-" + System.Guid.NewGuid().ToString("N"));
+            try
+            {
+                using var first = new HostProcess("--data", data, "--menu", "on", "--settings-tab", "Multiplayer", "--settings-toggle", "Custom skins", "--frames", "5");
+                Assert.True(first.WaitForExit(30000), first.Output);
+                Assert.Contains("settings: Custom skins | on", first.Output);
+                using var second = new HostProcess("--data", data, "--menu", "on", "--settings-tab", "Multiplayer", "--frames", "5");
+                Assert.True(second.WaitForExit(30000), second.Output);
+                Assert.Contains("settings: Custom skins | off", second.Output);
+            }
+            finally { Directory.Delete(data, true); }
         }
 
         [Fact]
@@ -126,6 +140,27 @@ namespace Together.Tests
                 Locale.currentLang.other.Remove("casualtiestogether_mainmenu_host");
                 Lang.SetSelectedLocale(null);
                 Lang.SaveSelectedLocale();
+            }
+        }
+
+        [Fact]
+        public void RefusalsAndHostAlertsHaveTheirTextInEnglishAndGerman()
+        {
+            try
+            {
+                foreach (string key in new[] { "species_forced", "object_not_registered", "deny_name_length", "deny_wrong_password", "deny_server_full" })
+                {
+                    Lang.SetSelectedLocale("EN");
+                    string en = Lang.Get(key, true);
+                    Lang.SetSelectedLocale("DE");
+                    Assert.NotNull(en);
+                    Assert.NotEqual(en, Lang.Get(key, true));
+                }
+                Assert.Equal("Das Spiel ist voll.", Lang.ParseDisconnectReason("<key:deny_server_full>"));
+            }
+            finally
+            {
+                Lang.SetSelectedLocale(null);
             }
         }
 

@@ -32,7 +32,7 @@ namespace Together.Tests
         public void ClientOfASteamGameWhoseHostLeavesIsToldSo()
         {
             string steam = SharedSteam();
-            using var host = new HostProcess("--steam", steam, "--steam-host", "AliceGame", "--name", "Alice", "--frames", "150");
+            using var host = new HostProcess("--steam", steam, "--steam-host", "AliceGame", "--name", "Alice", "--frames", "300");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--steam", steam, "--steam-join", "AliceGame", "--name", "Bobby", "--frames", "1500");
             Assert.True(client.WaitFor("Joined the game as player 1", 20000), client.Output);
@@ -63,6 +63,17 @@ namespace Together.Tests
                 SteamAPI.Shutdown();
                 SteamLoopback.Configure(null, null);
             }
+        }
+
+        [Fact]
+        public void SteamLobbyWithABlockedWordInItsNameIsListedUnderTheSafeName()
+        {
+            string steam = SharedSteam();
+            using var host = new HostProcess("--steam", steam, "--steam-host", "Sh1t Hole", "--name", "Alice", "--frames", "600");
+            Assert.True(host.WaitFor("Steam lobby", 20000) && host.WaitFor("open", 5000), host.Output);
+            using var browser = new HostProcess("--steam", steam, "--name", "Carol", "--steam-browse", "60");
+            Assert.True(browser.WaitForExit(30000), browser.Output);
+            Assert.Contains("browser: Expedition Redacted (1/", browser.Output);
         }
 
         // ---- host transfer: the checkpoint archive ----
