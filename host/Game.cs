@@ -827,18 +827,23 @@ namespace Host
         }
 
         static readonly System.Collections.Generic.Dictionary<Together.StreamedAudioOutput, int> heard = new System.Collections.Generic.Dictionary<Together.StreamedAudioOutput, int>();
+        /// <summary>The highest the mic test's visualizer has drawn its trace.</summary>
+        static int trace;
 
         /// <summary>
         /// Each frame of a game: once a stream that plays here has been quiet for a quarter second, what it received: "voice: NAME N
-        /// samples" for another player's voice, "mp3: heard N samples" for an MP3 player that the host streams.
+        /// samples" for another player's voice, "mp3: heard N samples" for an MP3 player that the host streams, "mic test: heard N
+        /// samples, trace H" for the player's own voice in the mic test (H: the highest its visualizer drew).
         /// </summary>
         public static void ReportAudio()
         {
+            if (UIBullshit.main != null && UIBullshit.main.egg != null) trace = Math.Max(trace, UIBullshit.main.egg.writeHeight);
             foreach (var output in UnityEngine.Object.FindObjectsOfType<Together.StreamedAudioOutput>())
             {
                 if (output.received == 0 || output.TimeTheBufferEnded < 0.25f || heard.TryGetValue(output, out int n) && n == output.received) continue;
                 heard[output] = output.received;
                 if (output is Together.MP3PlayerAudioStreamPlayer_ClientOnly) Console.WriteLine($"mp3: heard {output.received} samples");
+                else if (output.TryGetComponent(out Together.Plugin _)) Console.WriteLine($"mic test: heard {output.received} samples, trace {trace}");
                 else if (output.TryGetComponent(out Body body) && Together.ScavPlayer.BodyToPlayerDict.TryGetValue(body, out var p) && !p.IsLocal) Console.WriteLine($"voice: {p.playerName} {output.received} samples");
             }
         }
@@ -1226,13 +1231,16 @@ namespace Host
             }
         }
 
-        /// <summary>The player clicks the on/off box of the open settings tab's row with that label.</summary>
+        /// <summary>The player clicks the on/off box (or the button) of the open settings tab's row with that label.</summary>
         public static void ToggleSetting(string label)
         {
             foreach (Transform row in SettingsMenu.instance.content)
             {
                 UnityEngine.UI.Toggle toggle = row.GetComponentInChildren<UnityEngine.UI.Toggle>();
-                if (toggle == null || !System.Linq.Enumerable.Any(row.GetComponentsInChildren<TMPro.TMP_Text>(), t => t.text.Trim() == label)) continue;
+                UnityEngine.UI.Button button = row.GetComponent<UnityEngine.UI.Button>();
+                TMPro.TMP_Text text = System.Linq.Enumerable.FirstOrDefault(row.GetComponentsInChildren<TMPro.TMP_Text>(), t => t.text.Trim() == label);
+                if (text == null || toggle == null && button == null) continue;
+                if (toggle == null) { button.onClick.Invoke(); Console.WriteLine($"settings: {label} pressed: {text.text.Trim()}"); continue; }
                 toggle.isOn = !toggle.isOn;
                 Console.WriteLine($"settings: {label} switched {(toggle.isOn ? "on" : "off")}");
             }

@@ -49,7 +49,7 @@ namespace Host
     /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the last song and presses Play: "mp3: chose SONG"; once
     /// a song the host streamed here ends, "mp3: heard N samples");
     /// Voice chat: --mic FILE (the machine's microphone hears that WAV file), --talk N (holds the push-to-talk key for a second); once
-    /// another player's voice heard here stops, "voice: NAME N samples";
+    /// another player's voice heard here stops, "voice: NAME N samples" (the mic test's own, "mic test: heard N samples, trace H");
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
@@ -81,7 +81,7 @@ namespace Host
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
     /// --settings-tab NAME (before the frames run) clicks the settings window's tab of that name and prints what it shows,
-    /// one "settings: texts | values" line per row; --settings-toggle LABEL then clicks the on/off box of that row (the choice is saved for
+    /// one "settings: texts | values" line per row; --settings-toggle LABEL then clicks the on/off box of that row, or its button (the choice is saved for
     /// the next start). --import-skin DIR (before the frames run, as on Windows) presses Skins and
     /// Import a skin folder, chooses DIR in the operating system's folder picker and prints the menu's status line ("skins: TEXT").
     /// </summary>
@@ -259,7 +259,7 @@ namespace Host
             if (settingsTab != null) Game.OpenSettingsTab(settingsTab);
             if (settingsToggle != null) Game.ToggleSetting(settingsToggle);
             if (importSkin != null) Game.ImportSkin(importSkin);
-            if (!online) Frames.Run(frames);
+            if (!online) for (int i = 0; i < frames; i++) { Frames.Step(); Game.ReportAudio(); }
             else
             {
                 // The world whose run has started here (the one entered at the start; one a run loads from the menu later).

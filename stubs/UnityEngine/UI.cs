@@ -14,7 +14,15 @@ namespace UnityEngine
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 offsetMin { get => anchoredPosition - Vector2.Scale(sizeDelta, pivot); set { Vector2 d = value - offsetMin; sizeDelta -= d; anchoredPosition += Vector2.Scale(d, Vector2.one - pivot); } }
         public Vector2 offsetMax { get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot); set { Vector2 d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); } }
-        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
+        /// <summary>Its size is its anchors' share of its parent's size, plus sizeDelta.</summary>
+        public Rect rect
+        {
+            get
+            {
+                Vector2 size = sizeDelta + (parent is RectTransform p ? Vector2.Scale(p.rect.size, anchorMax - anchorMin) : Vector2.zero);
+                return new Rect(-size.x * pivot.x, -size.y * pivot.y, size.x, size.y);
+            }
+        }
         public enum Axis { Horizontal, Vertical }
         public enum Edge { Left, Right, Top, Bottom }
         public void SetSizeWithCurrentAnchors(Axis axis, float size) { Vector2 s = sizeDelta; s[(int)axis] = size; sizeDelta = s; }
@@ -130,7 +138,7 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
         void Awake()
         {
-            if (owner != null && owner != this) { var e = new ButtonClickedEvent(); e.CopyFrom(onClick); onClick = e; }
+            if (owner != this) { var e = new ButtonClickedEvent(); e.CopyFrom(onClick); onClick = e; }
             owner = this;
         }
     }

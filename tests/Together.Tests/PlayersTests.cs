@@ -361,6 +361,16 @@ namespace Together.Tests
             Assert.DoesNotContain("voice: Alice", client.Output);
         }
 
+        /// <summary>host/ on the main menu: the player presses Test microphone in the mod's settings tab; their own voice plays back and the visualizer draws it.</summary>
+        [Fact]
+        public void TheMicrophoneTestPlaysThePlayersOwnVoiceBackAndDrawsIt()
+        {
+            using var host = new HostProcess("--menu", "on", "--mic", Voice(), "--settings-tab", "Multiplayer", "--settings-toggle", "Test microphone", "--frames", "100");
+            Assert.True(host.WaitForExit(30000), host.Output);
+            Assert.Contains("settings: Test microphone pressed: Testing... (click to stop)", host.Output);
+            Assert.Matches(@"mic test: heard 24000 samples, trace [1-9]", host.Output);
+        }
+
         /// <summary>A WAV file of half a second of a tone at 48 kHz, 16-bit mono.</summary>
         static string Voice()
         {
