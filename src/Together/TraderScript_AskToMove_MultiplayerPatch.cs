@@ -158,17 +158,19 @@ public static class TraderScript_TryHaggle_MultiplayerPatch
 {
     public static bool Prefix(TraderScript __instance) => TraderCommit.LetStock(__instance, TraderCommit.Op.Haggle);
 
-    /// <summary>
-    /// Same shape as the Move receiver, using the Haggle op.
-    /// </summary>
     [ServerReceiver(NetmsgId.SERVER_TraderHaggle)]
-    static void Server_TraderHaggle(knetid terroristid, NetDataReader reader)
+    static void Server_TraderHaggle(knetid terroristid, NetDataReader reader) => Server_TraderOp(TraderCommit.Op.Haggle, terroristid, reader);
+
+    /// <summary>
+    /// Same shape as the Move receiver, using the given op (Haggle, Recruit).
+    /// </summary>
+    internal static void Server_TraderOp(TraderCommit.Op op, knetid terroristid, NetDataReader reader)
     {
         reader.Get(out knetid traderid);
         if (TraderSync.Server_TraderInteractionCheck(
-                terroristid, traderid, "Haggle",
+                terroristid, traderid, op.ToString(),
                 out ScavPlayer player, out SyncInfo trader, out _))
-            TraderCommit.Submit(TraderCommit.Op.Haggle, player.body, trader);
+            TraderCommit.Submit(op, player.body, trader);
         else if (NetObjectRegistry.TryGetSyncInfo(traderid, out trader) &&
                 trader.trader != null)
             TraderCommit.PublishTo(trader.trader, terroristid);
@@ -180,19 +182,7 @@ public static class TraderScript_Recruit_MultiplayerPatch
 {
     public static bool Prefix(TraderScript __instance) => TraderCommit.LetStock(__instance, TraderCommit.Op.Recruit);
 
-    /// <summary>
-    /// Same shape as the Move receiver, using the Recruit op.
-    /// </summary>
     [ServerReceiver(NetmsgId.SERVER_TraderRecruit)]
-    static void Server_TraderRecruit(knetid terroristid, NetDataReader reader)
-    {
-        reader.Get(out knetid traderid);
-        if (TraderSync.Server_TraderInteractionCheck(
-                terroristid, traderid, "Recruit",
-                out ScavPlayer player, out SyncInfo trader, out _))
-            TraderCommit.Submit(TraderCommit.Op.Recruit, player.body, trader);
-        else if (NetObjectRegistry.TryGetSyncInfo(traderid, out trader) &&
-                trader.trader != null)
-            TraderCommit.PublishTo(trader.trader, terroristid);
-    }
+    static void Server_TraderRecruit(knetid terroristid, NetDataReader reader) =>
+        TraderScript_TryHaggle_MultiplayerPatch.Server_TraderOp(TraderCommit.Op.Recruit, terroristid, reader);
 }
