@@ -158,7 +158,6 @@ public class PlayerCamera : MonoBehaviour
     public GameObject endScreen;
     public GameObject LOSHole;
     public Vector2 customLookPos;
-    public float happiness;
     public bool selfDestructStarted;
     public bool wentToMainMenu;
     /// <summary>The ending cards shown, by type (0 death, 1 biopod, 2 escape).</summary>
