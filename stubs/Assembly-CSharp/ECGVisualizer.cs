@@ -1,7 +1,6 @@
 // Stand-in for the game's own classes (Assembly-CSharp): the HUD's heart monitor, a scrolling trace drawn column by
-// column into a texture shown by the RawImage beside it, over the body it follows.
+// column into a texture, over the body it follows.
 using UnityEngine;
-using UnityEngine.UI;
 
 public class ECGVisualizer : MonoBehaviour
 {
@@ -23,8 +22,6 @@ public class ECGVisualizer : MonoBehaviour
             tex = new Texture2D(w, h, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point };
             writeX = 0;
         }
-        RawImage image = GetComponent<RawImage>();
-        if (image != null) image.texture = tex;
 
         writeX = (writeX + 1) % w;
         int mid = h / 2;

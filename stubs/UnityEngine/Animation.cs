@@ -8,7 +8,6 @@ namespace UnityEngine
     public struct AnimatorClipInfo
     {
         public AnimationClip clip { get; set; }
-        public float weight { get; set; }
     }
 
     public struct AnimatorStateInfo
@@ -28,10 +27,9 @@ namespace UnityEngine
 
         public void Play(string stateName) => currentState = stateName;
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) =>
-            currentState == null ? new AnimatorClipInfo[0] : new[] { new AnimatorClipInfo { clip = new AnimationClip { name = currentState }, weight = 1f } };
+            currentState == null ? new AnimatorClipInfo[0] : new[] { new AnimatorClipInfo { clip = new AnimationClip { name = currentState } } };
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { speed = speed };
-        public float normalizedTime;
-        public void Play(string stateName, int layer, float normalizedTime) { currentState = stateName; this.normalizedTime = normalizedTime; }
+        public void Play(string stateName, int layer, float normalizedTime) { currentState = stateName; }
     }
 
     public struct Keyframe

@@ -47,7 +47,7 @@ namespace UnityEngine
             Bounds x = a.bounds, y = b.bounds;
             float dx = Mathf.Max(x.min.x - y.max.x, y.min.x - x.max.x);
             float dy = Mathf.Max(x.min.y - y.max.y, y.min.y - x.max.y);
-            return new ColliderDistance2D { distance = Mathf.Max(dx, dy), isValid = true };
+            return new ColliderDistance2D { distance = Mathf.Max(dx, dy) };
         }
 
         /// <summary>The enabled colliders on the mask's layers whose box touches the area between the corners.</summary>
@@ -92,7 +92,7 @@ namespace UnityEngine
             var hits = new System.Collections.Generic.List<RaycastHit2D>();
             foreach (Collider2D c in Colliders(layerMask))
                 if (HitBox(origin, dir, distance, c, out float along))
-                    hits.Add(new RaycastHit2D { collider = c, point = origin + dir * along, distance = along, normal = -dir });
+                    hits.Add(new RaycastHit2D { collider = c, point = origin + dir * along, distance = along });
             return hits.OrderBy(h => h.distance).ToArray();
         }
 
@@ -154,7 +154,6 @@ namespace UnityEngine
     public struct ColliderDistance2D
     {
         public float distance { get; set; }
-        public bool isValid { get; set; }
         public bool isOverlapped => distance < 0f;
     }
 
@@ -168,7 +167,6 @@ namespace UnityEngine
     {
         public Collider2D collider { get; set; }
         public Vector2 point { get; set; }
-        public Vector2 normal { get; set; }
         public float distance { get; set; }
         public Transform transform => collider != null ? collider.transform : null;
         public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;

@@ -72,7 +72,6 @@ namespace UnityEngine
         public static bool isFocused => true;
         /// <summary>The build's platform: this machine's, unless a caller (host/) sets it.</summary>
         public static RuntimePlatform platform { get; set; } = Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
-        public static bool isQuitting { get; private set; }
         /// <summary>URLs the game asked the system to open (nothing is opened here).</summary>
         public static readonly List<string> OpenedUrls = new List<string>();
         public static void OpenURL(string url) { OpenedUrls.Add(url); Debug.Log("OpenURL " + url); }
@@ -80,7 +79,6 @@ namespace UnityEngine
         public static void Quit(int exitCode)
         {
             if (wantsToQuit != null && wantsToQuit.GetInvocationList().Any(d => !((Func<bool>)d)())) return;
-            isQuitting = true;
             quitting?.Invoke();
             foreach (GameObject g in Object.FindObjectsOfType<GameObject>()) g.SendMessage("OnApplicationQuit", null, SendMessageOptions.DontRequireReceiver);
         }
@@ -128,7 +126,6 @@ namespace UnityEngine.SceneManagement
     {
         internal int handle;
         public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
         public bool IsValid() => handle != 0;
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
@@ -139,7 +136,7 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        static Scene active = new Scene { handle = 1, name = "PreGen", buildIndex = 0 };
+        static Scene active = new Scene { handle = 1, name = "PreGen" };
         static int next = 2;
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
@@ -151,7 +148,7 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string name, LoadSceneMode mode)
         {
             Scene old = active;
-            active = new Scene { handle = next++, name = name, buildIndex = name == "PreGen" ? 0 : 1 };
+            active = new Scene { handle = next++, name = name };
             sceneUnloaded?.Invoke(old);
             activeSceneChanged?.Invoke(old, active);
             sceneLoaded?.Invoke(active, mode);

@@ -13,7 +13,6 @@ namespace UnityEngine
         Vector3 _localPosition;
         Quaternion _localRotation = Quaternion.identity;
         Vector3 _localScale = Vector3.one;
-        public bool hasChanged { get; set; }
 
         internal virtual void CopyFrom(Transform t) { _localPosition = t._localPosition; _localRotation = t._localRotation; _localScale = t._localScale; }
 
@@ -53,7 +52,6 @@ namespace UnityEngine
                 Vector3 ps = p == null ? Vector3.one : p.lossyScale;
                 _localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
-            hasChanged = true;
             if (gameObject.activeSelf && wasActive != gameObject.activeInHierarchy) gameObject.HierarchyActiveChanged(!wasActive);
         }
         static float Div(float a, float b) => b == 0f ? a : a / b;
@@ -72,9 +70,9 @@ namespace UnityEngine
             return cur;
         }
 
-        public Vector3 localPosition { get => _localPosition; set { _localPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => _localRotation; set { _localRotation = value; hasChanged = true; } }
-        public Vector3 localScale { get => _localScale; set { _localScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
+        public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
+        public Vector3 localScale { get => _localScale; set => _localScale = value; }
         public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale { get { Vector3 s = _localScale; for (Transform t = _parent; t != null; t = t._parent) s = Vector3.Scale(s, t._localScale); return s; } }

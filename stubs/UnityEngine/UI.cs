@@ -119,10 +119,7 @@ namespace UnityEngine.UI
         public Type type { get; set; }
     }
 
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
-    }
+    public class RawImage : MaskableGraphic { }
     /// <summary>A control the player can use; a copy made by Instantiate gets its own listeners (Awake copies them).</summary>
     public class Selectable : EventSystems.UIBehaviour
     {
@@ -264,7 +261,6 @@ namespace TMPro
         internal virtual int SetArraySizes(string chars)
         {
             int count = chars.Length;
-            textInfo.characterCount = count;
             if (textInfo.characterInfo.Length <= count)
                 System.Array.Resize(ref textInfo.characterInfo, Mathf.NextPowerOfTwo(count + 1));
             return count;
@@ -277,7 +273,6 @@ namespace TMPro
     public struct TMP_CharacterInfo { public char character; }
     public class TMP_TextInfo
     {
-        public int characterCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
     }
 
