@@ -16,7 +16,6 @@ public class BlueHeart : MonoBehaviour
     float timeSincePulsed;
     float pulseTime = 1f;
     Material mat;
-    public int pulses;
 
     void Awake()
     {
@@ -40,7 +39,6 @@ public class BlueHeart : MonoBehaviour
 
     public void Pulse()
     {
-        pulses++;
         pulseTime = 1f;
     }
 

@@ -67,10 +67,9 @@ public class Body : MonoBehaviour
     public bool alive = true;
     public float shock, hearingLoss, consciousness = 100f, energy = 100f, strokeAmount, brainHealth = 100f;
     public bool sleeping;
-    public bool ragdolled;
     public bool mindwiped;
 
-    public void Ragdoll() { ragdolled = true; standing = false; }
+    public void Ragdoll() { standing = false; }
     public bool IsMindwiped() => mindwiped;
     public bool HasWearable(string id) => wearables.Any(w => w != null && w.id == id);
 
@@ -199,7 +198,7 @@ public class Body : MonoBehaviour
         if (!standing && conscious && grounded && shock < 10f && (rb == null || rb.velocity.magnitude < maxSpeed * 0.1f)) Stand(false);
     }
 
-    public void Stand(bool skipAnimation) { standing = true; ragdolled = false; }
+    public void Stand(bool skipAnimation) { standing = true; }
 
     /// <summary>The heart trace's height at a time, for the defibrillator's screen.</summary>
     public float GetECGHeight(float time) => alive ? Mathf.Sin(time * Mathf.PI * 2f) * bloodPressure * 0.01f : 0f;
@@ -552,9 +551,8 @@ public class Limb : MonoBehaviour
 public class PantSound : MonoBehaviour
 {
     public Body body;
-    public int barks;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Bark() { barks++; }
+    public void Bark() { }
 }
 
 

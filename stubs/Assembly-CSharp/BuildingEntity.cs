@@ -19,7 +19,6 @@ public class BuildingEntity : MonoBehaviour
     public bool animal;
     /// <summary>Set while a swing already hit this building, so one swing hits it once.</summary>
     public bool cantHit;
-    public bool backgroundified;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update() { CheckDamage(); }
@@ -32,7 +31,7 @@ public class BuildingEntity : MonoBehaviour
 
     /// <summary>Puts the building behind the world: it no longer collides.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Backgroundify() { backgroundified = true; }
+    public void Backgroundify() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckSeating() { }

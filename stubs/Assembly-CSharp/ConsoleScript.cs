@@ -78,6 +78,5 @@ public class Con : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     void LateUpdate() { }
 
-    public static bool noclip;
-    public static void UnNoclip() { noclip = false; }
+    public static void UnNoclip() { }
 }

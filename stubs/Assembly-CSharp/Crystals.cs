@@ -22,7 +22,6 @@ public class CrystalBehaviour : MonoBehaviour
     public BuildingEntity build;
     public float crystalSize = 1f;
     public Color color;
-    public ChunkScript currentChunk;
 
     /// <summary>The prefab's parts.</summary>
     private void Awake()
@@ -64,7 +63,7 @@ public class CrystalBehaviour : MonoBehaviour
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void BuildingHit(AttackInfo atk) { foreach (CrystalEffect effect in effects ?? new List<CrystalEffect>()) effect.Hit(atk); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnUse() { }
-    public void CheckCurrentChunk(ChunkScript chunk) { currentChunk = chunk; }
+    public void CheckCurrentChunk(ChunkScript chunk) { }
     public void ChunkUpdate() { if (effects != null) foreach (CrystalEffect effect in effects) effect.Update(); }
 }
 
@@ -143,8 +142,7 @@ public class CrystalElectric : CrystalEffect
 
 public class CrystalEMP : CrystalEffect
 {
-    public bool oneShot;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void TryEMP() { oneShot = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void TryEMP() { }
 }
 
 public class CrystalKinetic : CrystalEffect

@@ -4,9 +4,7 @@ using UnityEngine;
 public class GlobalDark : MonoBehaviour
 {
     public static GlobalDark main;
-    public float darkAmount;
     public float speedMultiplier = 1f;
-    public bool stayDark;
     float darkenLeft;
 
     void Awake() { main = this; }
@@ -15,8 +13,8 @@ public class GlobalDark : MonoBehaviour
     public void Darken() { darkenLeft = 1f; }
     public bool IsDarkening() => darkenLeft > 0f;
     public void SetSpeedMultiplier(float mult) { speedMultiplier = mult; }
-    public void SetDarkAmount(float amount) { darkAmount = amount; }
-    public void SetStayDark(bool stay) { stayDark = stay; }
+    public void SetDarkAmount(float amount) { }
+    public void SetStayDark(bool stay) { }
 
     void Update()
     {

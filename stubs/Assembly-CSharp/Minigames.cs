@@ -117,11 +117,9 @@ public class AEDMinigame : Minigame
 public class CPRHandler : MonoBehaviour
 {
     public Body pacient;
-    public int steps;
     public void MG_PhysicsUpdate(float deltaTime)
     {
         if (pacient == null) return;
-        steps++;
         pacient.bloodPressure = Mathf.Min(100f, pacient.bloodPressure + deltaTime * 10f);
     }
 }

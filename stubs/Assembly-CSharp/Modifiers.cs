@@ -4,9 +4,8 @@ using UnityEngine;
 
 public class RichModifier
 {
-    public bool initialized;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Initialize() { initialized = true; }
+    public void Initialize() { }
 }
 
 public class TurbulentModifier
@@ -58,9 +57,8 @@ public class LayerModifier
 /// <summary>The run modifier that starts every character without a chip.</summary>
 public class UnchippedModifier
 {
-    public bool active;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Initialize() { active = true; }
+    public void Initialize() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Disable() { active = false; }
+    public void Disable() { }
 }

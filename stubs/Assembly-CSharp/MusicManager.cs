@@ -6,17 +6,16 @@ public class MusicManager : MonoBehaviour
 {
     public static MusicManager main;
     public float cutsceneVolMult = 1f;
-    public string playing;
 
     void Awake() { main = this; }
 
 
-    public void StopSong() { playing = null; }
+    public void StopSong() { }
 
     public bool specialLoop;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlaySong(AudioClip song) { playing = song != null ? song.name : null; }
+    public void PlaySong(AudioClip song) { }
 
-    public System.Collections.IEnumerator EscapeMusic() { playing = "escape"; yield break; }
+    public System.Collections.IEnumerator EscapeMusic() { yield break; }
 }

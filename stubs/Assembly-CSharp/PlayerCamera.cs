@@ -131,9 +131,8 @@ public class PlayerCamera : MonoBehaviour
     public Shaker shaker => _shaker != null ? _shaker : (_shaker = GetComponent<Shaker>() ?? gameObject.AddComponent<Shaker>());
     public void RefreshTraderInventories() { }
     public void UpdateTradeTexts() { }
-    public float irradiateIntensity;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetIrradiateIntensity(float intensity) { irradiateIntensity = intensity; }
+    public void SetIrradiateIntensity(float intensity) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void HandleScreenShaders() { }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -164,8 +163,7 @@ public class PlayerCamera : MonoBehaviour
     public readonly System.Collections.Generic.List<int> endSequences = new System.Collections.Generic.List<int>();
 
     public enum UISoundType { click, doorDenied, doorOpen, Success2, MouseClick, Deny }
-    public UISoundType lastUISound;
-    public void PlayUISound(UISoundType type) { lastUISound = type; }
+    public void PlayUISound(UISoundType type) { }
 
     /// <summary>Leaves the run for the main menu: the run's world, the body and this camera go, the game loads its first scene.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -62,7 +62,6 @@ public class SurvivorNote : MonoBehaviour
 
 public class ScrollableText : MonoBehaviour
 {
-    public static TMP_FontAsset lastFont;
     /// <summary>The scrolling intro text; null once it is gone.</summary>
     public static GameObject textObj;
 
@@ -71,14 +70,11 @@ public class ScrollableText : MonoBehaviour
     public static TextCloseType closeType;
     public static bool textExists;
     public static bool onLastPanel;
-    public static string shownText;
 
     /// <summary>Shows a story text over the screen (in a note font, or the default) until the player closes it (or it is forced closed).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void CreateText(string text, bool cover, TMP_FontAsset font = null)
     {
-        lastFont = font;
-        shownText = text;
         textExists = true;
         onLastPanel = true;
     }

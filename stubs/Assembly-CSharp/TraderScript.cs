@@ -74,8 +74,7 @@ public class TraderScript : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void DoRest() { Body b = body; if (b != null) { b.sleeping = true; b.consciousness = 30f; } }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnWillRenderObject() { hostile = hostility >= 100f; }
 
-    public bool recruited;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Recruit() { recruited = true; hostility = 0f; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Recruit() { hostility = 0f; }
     /// <summary>Buys an offer with the value the body gave: the item appears at the body.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public void TryPurchase(TraderItem item)
     {

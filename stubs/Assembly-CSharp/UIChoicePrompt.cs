@@ -15,8 +15,6 @@ public class UIChoicePrompt : MonoBehaviour
     }
 
     public static UIChoicePrompt instance;
-    /// <summary>The prompt showing now, or null.</summary>
-    public static Prompt current;
 
     public class Prompt
     {
@@ -38,7 +36,6 @@ public class UIChoicePrompt : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void ShowPrompt(Prompt prompt)
     {
-        current = prompt;
         prompt_show_progress = 1f;
         Debug.Log("[prompt] " + prompt.name + ": " + prompt.text);
     }
