@@ -25,31 +25,23 @@ namespace BepInEx
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
         public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; Flags = flags; }
-        public BepInDependency(string guid, string minimumVersion) { DependencyGUID = guid; Flags = DependencyFlags.HardDependency; }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; }
+        public BepInDependency(string guid, string minimumVersion) { DependencyGUID = guid; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInProcess : Attribute { public string ProcessName { get; } public BepInProcess(string name) { ProcessName = name; } }
+    public class BepInProcess : Attribute { public BepInProcess(string name) { } }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
-    }
+    public class PluginInfo { }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
 
         protected BaseUnityPlugin()
         {
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta?.Name ?? GetType().Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (meta?.GUID ?? GetType().FullName) + ".cfg"), true);
         }
@@ -101,10 +93,9 @@ namespace BepInEx.Bootstrap
                 pending.Remove(t);
                 BepInPlugin meta = t.GetCustomAttribute<BepInPlugin>();
                 if (PluginInfos.ContainsKey(meta.GUID)) continue;
-                var info = new PluginInfo { Metadata = meta, Location = assembly.Location };
-                PluginInfos[meta.GUID] = info;
+                PluginInfos[meta.GUID] = new PluginInfo();
                 Logger.ChainloaderLog.LogInfo($"Loading [{meta.Name} {meta.Version}]");
-                info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(t);
+                ManagerObject.AddComponent(t);
             }
         }
     }

@@ -22,8 +22,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type t) { ValueType = t; }
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
     }
@@ -31,7 +29,7 @@ namespace BepInEx.Configuration
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public virtual T[] AcceptableValues { get; }
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
+        public AcceptableValueList(params T[] acceptableValues) { AcceptableValues = acceptableValues; }
         public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
         public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
     }
@@ -40,7 +38,7 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T min, T max) : base(typeof(T)) { MinValue = min; MaxValue = max; }
+        public AcceptableValueRange(T min, T max) { MinValue = min; MaxValue = max; }
         public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
         public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
     }
@@ -49,8 +47,7 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) { Description = description; AcceptableValues = acceptableValues; Tags = tags; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) { Description = description; AcceptableValues = acceptableValues; }
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
@@ -60,10 +57,9 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition def, Type type, object defaultValue, ConfigDescription desc)
-        { ConfigFile = file; Definition = def; SettingType = type; DefaultValue = defaultValue; Description = desc ?? ConfigDescription.Empty; }
+        protected ConfigEntryBase(ConfigFile file, ConfigDefinition def, Type type, ConfigDescription desc)
+        { ConfigFile = file; Definition = def; SettingType = type; Description = desc ?? ConfigDescription.Empty; }
         public string GetSerializedValue() => TomlTypeConverter.ToText(BoxedValue);
         public void SetSerializedValue(string text)
         {
@@ -77,7 +73,7 @@ namespace BepInEx.Configuration
     {
         T _value;
         public event EventHandler SettingChanged;
-        internal ConfigEntry(ConfigFile file, ConfigDefinition def, T defaultValue, ConfigDescription desc) : base(file, def, typeof(T), defaultValue, desc) { _value = (T)ClampValue(defaultValue); }
+        internal ConfigEntry(ConfigFile file, ConfigDefinition def, T defaultValue, ConfigDescription desc) : base(file, def, typeof(T), desc) { _value = (T)ClampValue(defaultValue); }
         public T Value
         {
             get => _value;
