@@ -62,8 +62,7 @@ namespace LiteEntitySystem
     [AttributeUsage(AttributeTargets.Field)]
     public class SyncVarFlagsAttribute : Attribute
     {
-        public readonly SyncFlags Flags;
-        public SyncVarFlagsAttribute(SyncFlags flags) { Flags = flags; }
+        public SyncVarFlagsAttribute(SyncFlags flags) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -225,8 +224,6 @@ namespace LiteEntitySystem
     /// <summary>Binds the callbacks an entity wants when a synced var changes on a client.</summary>
     public ref struct RPCRegistrator
     {
-        internal InternalEntity entity;
-
         public void BindOnChange<TEntity, T>(TEntity self, ref SyncVar<T> syncVar, Action<T> onChangedAction, BindOnChangeFlags flags = BindOnChangeFlags.ExecuteOnSync)
             where TEntity : InternalEntity where T : unmanaged
         {
@@ -270,7 +267,6 @@ namespace LiteEntitySystem
     {
         public readonly byte Id;
         public readonly AbstractNetPeer Peer;
-        public ushort LastReceivedTick;
         internal readonly Dictionary<ushort, byte[]> sent = new Dictionary<ushort, byte[]>();
 
         internal NetPlayer(AbstractNetPeer peer, byte id) { Peer = peer; Id = id; }
@@ -295,7 +291,6 @@ namespace LiteEntitySystem
         public bool IsServer => Mode == NetworkMode.Server;
         public bool IsClient => Mode == NetworkMode.Client;
         public abstract byte PlayerId { get; }
-        public byte FramesPerSecond { get; }
         public float DeltaTimeF { get; }
         public ushort Tick { get; protected set; }
         public IEnumerable<InternalEntity> AllEntities => EntitiesList;
@@ -308,7 +303,6 @@ namespace LiteEntitySystem
         {
             TypesMap = typesMap;
             Mode = mode;
-            FramesPerSecond = framesPerSecond;
             DeltaTimeF = 1f / framesPerSecond;
         }
 
@@ -331,7 +325,7 @@ namespace LiteEntitySystem
             InternalEntity e = info.Constructor(new EntityParams(id, classId, version, this));
             EntitiesDict[id] = e;
             EntitiesList.Add(e);
-            var r = new RPCRegistrator { entity = e };
+            var r = new RPCRegistrator();
             e.CallRegisterRPC(ref r);
             return e;
         }
@@ -372,7 +366,6 @@ namespace LiteEntitySystem
         private ushort nextId = 1;
         private byte sendRate;
         public override byte PlayerId => ServerPlayerId;
-        public int PlayersCount { get; private set; }
 
         private ServerEntityManager(EntityTypesMap typesMap, byte framesPerSecond, byte sendRate)
             : base(typesMap, NetworkMode.Server, framesPerSecond)
@@ -390,7 +383,6 @@ namespace LiteEntitySystem
                 if (players[i] != null) continue;
                 var p = new NetPlayer(peer, (byte)i);
                 players[i] = p;
-                PlayersCount++;
                 return p;
             }
             return null;
@@ -403,7 +395,6 @@ namespace LiteEntitySystem
         {
             if (player == null || players[player.Id] != player) return false;
             players[player.Id] = null;
-            PlayersCount--;
             foreach (var e in EntitiesList.ToArray())
                 if (e.OwnerId == player.Id && !e.IsDestroyed) e.Destroy();
             return true;
@@ -445,8 +436,7 @@ namespace LiteEntitySystem
             if (data.Length < 4 || data[0] != HeaderByte || data[1] != PacketInput) return;
             byte[] b = data.ToArray();
             int pos = 2;
-            player.LastReceivedTick = (ushort)(b[pos] | (b[pos + 1] << 8));
-            pos += 2;
+            pos += 2; // past the client's tick
             while (pos + 4 <= b.Length)
             {
                 ushort id = (ushort)(b[pos] | (b[pos + 1] << 8));
