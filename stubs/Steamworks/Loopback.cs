@@ -279,10 +279,10 @@ namespace Steamworks
                 seenLobby[id] = l;
                 if (before != null && l != null)
                 {
-                    foreach (ulong m in l.members.Except(before.members)) SteamLoopback.Post(new LobbyChatUpdate_t { m_ulSteamIDLobby = id, m_ulSteamIDUserChanged = m, m_rgfChatMemberStateChange = (uint)EChatMemberStateChange.k_EChatMemberStateChangeEntered });
-                    foreach (ulong m in before.members.Except(l.members)) SteamLoopback.Post(new LobbyChatUpdate_t { m_ulSteamIDLobby = id, m_ulSteamIDUserChanged = m, m_rgfChatMemberStateChange = (uint)EChatMemberStateChange.k_EChatMemberStateChangeLeft });
+                    foreach (ulong m in l.members.Except(before.members)) SteamLoopback.Post(new LobbyChatUpdate_t { m_ulSteamIDLobby = id });
+                    foreach (ulong m in before.members.Except(l.members)) SteamLoopback.Post(new LobbyChatUpdate_t { m_ulSteamIDLobby = id });
                 }
-                SteamLoopback.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = id, m_ulSteamIDMember = id, m_bSuccess = (byte)(l != null ? 1 : 0) });
+                SteamLoopback.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = id, m_bSuccess = (byte)(l != null ? 1 : 0) });
             }
         }
     }

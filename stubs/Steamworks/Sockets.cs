@@ -25,7 +25,6 @@ namespace Steamworks
             public int ping = -1;
             /// <summary>Bytes sent that the other end's game has not taken yet (it acknowledges what it takes).</summary>
             public long unacked;
-            public int endReason;
             public string endDebug = "";
             public double helloAt;
             public TcpClient tcp;
@@ -35,13 +34,11 @@ namespace Steamworks
 
             public void SetState(ESteamNetworkingConnectionState next)
             {
-                ESteamNetworkingConnectionState old;
-                lock (this) { old = state; if (old == next) return; state = next; }
+                lock (this) { if (state == next) return; state = next; }
                 if (!All.ContainsKey(handle)) return;
                 SteamLoopback.Post(new SteamNetConnectionStatusChangedCallback_t
                 {
                     m_hConn = new HSteamNetConnection(handle),
-                    m_eOldState = old,
                     m_info = Info(),
                 });
             }
@@ -55,7 +52,6 @@ namespace Steamworks
                     m_identityRemote = id,
                     m_hListenSocket = new HSteamListenSocket(listen),
                     m_eState = state,
-                    m_eEndReason = endReason,
                     m_szEndDebug = endDebug,
                 };
             }
@@ -206,7 +202,6 @@ namespace Steamworks
                     SteamLoopback.Post(new SteamNetConnectionStatusChangedCallback_t
                     {
                         m_hConn = new HSteamNetConnection(c.handle),
-                        m_eOldState = ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_None,
                         m_info = c.Info(),
                     });
                     return true;

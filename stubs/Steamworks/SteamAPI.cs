@@ -14,8 +14,6 @@ namespace Steamworks
 
     public enum EChatRoomEnterResponse { k_EChatRoomEnterResponseSuccess = 1, k_EChatRoomEnterResponseDoesntExist = 2 }
 
-    public enum EChatMemberStateChange { k_EChatMemberStateChangeEntered = 1, k_EChatMemberStateChangeLeft = 2 }
-
     public enum ESteamNetworkingConnectionState
     {
         k_ESteamNetworkingConnectionState_None = 0,
@@ -73,7 +71,6 @@ namespace Steamworks
         public SteamNetworkingIdentity m_identityRemote;
         public HSteamListenSocket m_hListenSocket;
         public ESteamNetworkingConnectionState m_eState;
-        public int m_eEndReason;
         public string m_szEndDebug;
     }
 
@@ -81,12 +78,10 @@ namespace Steamworks
     {
         public HSteamNetConnection m_hConn;
         public SteamNetConnectionInfo_t m_info;
-        public ESteamNetworkingConnectionState m_eOldState;
     }
 
     public struct SteamNetConnectionRealTimeStatus_t
     {
-        public ESteamNetworkingConnectionState m_eState;
         /// <summary>Round trip in ms; -1 while unknown.</summary>
         public int m_nPing;
         public int m_cbPendingReliable;
@@ -95,10 +90,10 @@ namespace Steamworks
 
     public struct SteamNetConnectionRealTimeLaneStatus_t { }
 
-    public struct LobbyCreated_t { public EResult m_eResult; public ulong m_ulSteamIDLobby; }
+    public struct LobbyCreated_t { }
     public struct LobbyEnter_t { public ulong m_ulSteamIDLobby; public uint m_EChatRoomEnterResponse; }
-    public struct LobbyDataUpdate_t { public ulong m_ulSteamIDLobby; public ulong m_ulSteamIDMember; public byte m_bSuccess; }
-    public struct LobbyChatUpdate_t { public ulong m_ulSteamIDLobby; public ulong m_ulSteamIDUserChanged; public uint m_rgfChatMemberStateChange; }
+    public struct LobbyDataUpdate_t { public ulong m_ulSteamIDLobby; public byte m_bSuccess; }
+    public struct LobbyChatUpdate_t { public ulong m_ulSteamIDLobby; }
     public struct LobbyMatchList_t { public uint m_nLobbiesMatching; }
 
     /// <summary>A registered handler of one kind of Steam callback; handlers run in SteamAPI.RunCallbacks.</summary>
@@ -151,7 +146,7 @@ namespace Steamworks
         public static SteamAPICall_t CreateLobby(ELobbyType type, int maxMembers)
         {
             ulong id = Lobbies.Create(maxMembers);
-            SteamLoopback.Post(new LobbyCreated_t { m_eResult = EResult.k_EResultOK, m_ulSteamIDLobby = id });
+            SteamLoopback.Post(new LobbyCreated_t());
             SteamLoopback.Post(new LobbyEnter_t { m_ulSteamIDLobby = id, m_EChatRoomEnterResponse = (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess });
             return new SteamAPICall_t { m_SteamAPICall = id };
         }
@@ -258,7 +253,6 @@ namespace Steamworks
         public static EResult GetConnectionRealTimeStatus(HSteamNetConnection conn, ref SteamNetConnectionRealTimeStatus_t pStatus, int nLanes, ref SteamNetConnectionRealTimeLaneStatus_t pLanes)
         {
             if (!Sockets.All.TryGetValue(conn.m_HSteamNetConnection, out var c)) return EResult.k_EResultNoConnection;
-            pStatus.m_eState = c.state;
             pStatus.m_nPing = c.ping;
             lock (c) pStatus.m_cbPendingReliable = c.waiting.Sum(m => m.Length);
             pStatus.m_cbSentUnackedReliable = (int)System.Threading.Interlocked.Read(ref c.unacked);
