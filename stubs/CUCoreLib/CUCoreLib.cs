@@ -14,17 +14,13 @@ namespace CUCoreLib.Data
     {
         public string Id { get; private set; }
         public string Name { get; private set; }
-        public string Description { get; private set; }
         public string CategoryName { get; private set; }
         public int DefaultValue { get; private set; }
-        public int Min { get; private set; }
-        public int Max { get; private set; }
-        public Action<int> OnChanged { get; private set; }
         /// <summary>The settings tab the option shows on, given by the registry.</summary>
         public Setting.SettingCategory Category { get; internal set; }
 
         public static ModOptionDefinition Int(string id, string name, string description, string category, int defaultValue, int min, int max, Action<int> onChanged) =>
-            new ModOptionDefinition { Id = id, Name = name, Description = description, CategoryName = category, DefaultValue = defaultValue, Min = min, Max = max, OnChanged = onChanged };
+            new ModOptionDefinition { Id = id, Name = name, CategoryName = category, DefaultValue = defaultValue };
     }
 }
 
