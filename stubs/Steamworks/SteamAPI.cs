@@ -90,7 +90,6 @@ namespace Steamworks
 
     public struct SteamNetConnectionRealTimeLaneStatus_t { }
 
-    public struct LobbyCreated_t { }
     public struct LobbyEnter_t { public ulong m_ulSteamIDLobby; public uint m_EChatRoomEnterResponse; }
     public struct LobbyDataUpdate_t { public ulong m_ulSteamIDLobby; public byte m_bSuccess; }
     public struct LobbyChatUpdate_t { public ulong m_ulSteamIDLobby; }
@@ -142,11 +141,10 @@ namespace Steamworks
 
     public static class SteamMatchmaking
     {
-        /// <summary>Creates a lobby owned by this user and enters it (LobbyCreated_t, then LobbyEnter_t).</summary>
+        /// <summary>Creates a lobby owned by this user and enters it (LobbyEnter_t).</summary>
         public static SteamAPICall_t CreateLobby(ELobbyType type, int maxMembers)
         {
             ulong id = Lobbies.Create(maxMembers);
-            SteamLoopback.Post(new LobbyCreated_t());
             SteamLoopback.Post(new LobbyEnter_t { m_ulSteamIDLobby = id, m_EChatRoomEnterResponse = (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess });
             return new SteamAPICall_t { m_SteamAPICall = id };
         }
