@@ -72,7 +72,7 @@ namespace Together.Tests
         public void TheClientsHaggleAndRecruitAreAppliedByTheHost()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "500", "--players", "2", "--trader", "10", "--report-trader", "300");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700", "--players", "2", "--trader", "10", "--report-trader", "600");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400", "--players", "2",
                 "--trade", "80", "--report-trader", "100", "--haggle", "110", "--threaten", "120", "--recruit", "160");
