@@ -1191,9 +1191,9 @@ namespace Host
         /// </summary>
         public static void DragNearestPlayer()
         {
-            Body me = PlayerCamera.main.body;
-            Body other = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(UnityEngine.Object.FindObjectsOfType<Body>(), b => b != me),
-                b => (b.transform.position - me.transform.position).sqrMagnitude));
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Together.NetBody teammate = Teammate(me);
+            Body other = teammate != null ? teammate.body : null;
             Limb limb = other != null ? other.GetUpperTorso() : null;
             if (limb == null) { Console.WriteLine("drag: no one"); return; }
             if (limb.GetComponent<Collider2D>() == null) limb.gameObject.AddComponent<BoxCollider2D>();
@@ -1206,7 +1206,7 @@ namespace Host
                 Input.mousePosition = Camera.main.WorldToScreenPoint(from + new Vector3(0f, Mathf.Min(++frame, 50) * 0.1f, 0f));
                 if (frame == 50)
                     Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "drag: {0} standing {1} shock {2:0} pulled {3:0.0} {4:0.0}",
-                        Together.ScavPlayer.AllPlayers.Find(p => p.body == other)?.playerName, other.standing, other.shock, limb.rb.velocity.x, limb.rb.velocity.y));
+                        teammate.plr.playerName, other.standing, other.shock, limb.rb.velocity.x, limb.rb.velocity.y));
                 if (frame < 100) return false;
                 Input.Release(KeyCode.Mouse0);
                 Console.WriteLine("drag: let go");
