@@ -111,8 +111,9 @@ namespace Together
                     }
                     return;
                 }
-                if (Input.GetKeyDown(KeyCode.Return)) Send(input);
-                if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.Escape) || !Net.IsRunning)
+                bool enter = Input.GetKeyDown(KeyCode.Return);
+                if (enter) Send(input);
+                if (enter || Input.GetKeyDown(KeyCode.Escape) || !Net.IsRunning)
                 {
                     CHAT_textbox_input_focused = false;
                     ShowChat();
