@@ -89,11 +89,20 @@ namespace Host
         public static bool Connect(string name, string ipport, bool host)
         {
             OpenMultiplayerMenu("离线联机（IP 地址）");
-            GUI.Type("Your name", name);
-            GUI.Type("Address:port", ipport);
-            GUI.Press(host ? "Host" : "Join");
+            GUI.Type(Together.Lang.Get("mainmenu_name"), name);
+            GUI.Type(Together.Lang.Get("mainmenu_address"), ipport);
+            GUI.Press(Together.Lang.Get(host ? "mainmenu_host" : "mainmenu_join"));
             Frames.Step();
             return !Together.UIMainMenu.IsOpen();
+        }
+
+        /// <summary>The menu window's status line, the text it shows under its Host and Join buttons ("menu: TEXT"), while the window is open.</summary>
+        public static void PrintMenuStatus()
+        {
+            if (!Together.UIMainMenu.IsOpen()) return;
+            var shown = System.Linq.Enumerable.ToList(GUI.Shown);
+            int buttons = Math.Max(shown.LastIndexOf(Together.Lang.Get("mainmenu_host")), shown.LastIndexOf(Together.Lang.Get("mainmenu_join")));
+            if (buttons >= 0 && buttons + 1 < shown.LastIndexOf(Together.Lang.Get("mainmenu_close"))) Console.WriteLine("menu: " + shown[buttons + 1]);
         }
 
         /// <summary>
@@ -207,9 +216,9 @@ namespace Host
         public static bool SteamHost(string name, string lobbyName)
         {
             OpenMultiplayerMenu("在线联机（Steam 好友）");
-            GUI.Type("Your name", name);
-            GUI.Type("Lobby name", lobbyName);
-            GUI.Press("Host");
+            GUI.Type(Together.Lang.Get("mainmenu_name"), name);
+            GUI.Type(Together.Lang.Get("mainmenu_lobbyname"), lobbyName);
+            GUI.Press(Together.Lang.Get("mainmenu_host"));
             Frames.Step();
             return !Together.UIMainMenu.IsOpen();
         }
@@ -218,7 +227,7 @@ namespace Host
         public static bool SteamJoin(string name, string lobbyName)
         {
             OpenMultiplayerMenu("在线联机（Steam 好友）");
-            GUI.Type("Your name", name);
+            GUI.Type(Together.Lang.Get("mainmenu_name"), name);
             for (int tries = 0; tries < 20 && Together.UIMainMenu.IsOpen(); tries++)
             {
                 RunRealTime(10);

@@ -8,7 +8,7 @@ namespace Host
     /// The start: boots the game with the plugins, enters a world and runs frames.
     /// Arguments: --data DIR (the game's folder), --frames N (stop after N frames; default 100),
     /// --name NAME (the player's name), --host PORT (host a game on the port, as the mod's menu does),
-    /// --join PORT with --address ADDR (join a game there), --skin-lock on (the host locks the players' skins
+    /// --join PORT with --address ADDR (join a game there; when the window stays open, its status line: "menu: TEXT"), --skin-lock on (the host locks the players' skins
     /// from the skin menu). In a game, frames keep real time (one frame step each).
     /// What the player does at a frame of the world: --fast-forward N (presses the game's fast-forward), --cheat N
     /// (types a cheat into the console), --hide-teammates N (presses the teammate list's key), --screen N (prints the
@@ -241,6 +241,7 @@ namespace Host
             {
                 if (!(steamHost != null ? Game.SteamHost(name, steamHost) : Game.SteamJoin(name, steamJoin)))
                 {
+                    Game.PrintMenuStatus();
                     Console.WriteLine("host: could not start the game");
                     return 1;
                 }
@@ -249,6 +250,7 @@ namespace Host
             bool online = hostPort != 0 || joinPort != 0;
             if (online && hostPort != -1 && !Game.Connect(name, hostPort != 0 ? "0.0.0.0:" + hostPort : address + ":" + joinPort, hostPort != 0))
             {
+                Game.PrintMenuStatus();
                 Console.WriteLine("host: could not start the game");
                 return 1;
             }
