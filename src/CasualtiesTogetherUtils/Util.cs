@@ -76,9 +76,10 @@ namespace CasualtiesTogetherUtils
             action();
         }
 
+        /// <summary>Shows an alert, its tags (such as "&lt;key:pat_far&gt;") translated.</summary>
         public static void DoAlert(in string text, in bool important)
         {
-            if (PlayerCamera.main != null) PlayerCamera.main.DoAlert(text, important);
+            if (PlayerCamera.main != null) PlayerCamera.main.DoAlert(Together.Lang.ParseTaggedString(text), important);
         }
 
         public static bool IsFinite(float f) => !float.IsNaN(f) && !float.IsInfinity(f);

@@ -82,6 +82,7 @@ public static class ClientMain
         string msg = reader.GetString();
         bool important = reader.GetBool();
         bool translate = reader.GetBool();
+        if (translate) Lang.MsgTryParse(ref msg);
         PlayerCamera.main?.DoAlert(msg, important);
     }
 

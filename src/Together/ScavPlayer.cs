@@ -143,7 +143,7 @@ public class ScavPlayer : MonoBehaviour
     /// <summary>Shows an alert to this player only (a locale tag such as "&lt;key:pat_far&gt;" is translated there).</summary>
     public void Server_DoAlertSingle(string msg, bool important)
     {
-        if (IsLocal) { PlayerCamera.main?.DoAlert(msg, important); return; }
+        if (IsLocal) { CasualtiesTogetherUtils.Util.DoAlert(msg, important); return; }
         ServerMain.Server_AnnounceAlert(msg, important, true, new List<knetid> { playerId });
     }
 

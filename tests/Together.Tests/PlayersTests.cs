@@ -239,6 +239,23 @@ namespace Together.Tests
             Assert.Single(PlayerCamera.main.alerts);
             Assert.Contains("music/levelup", Sound.played);
         }
+
+        [Fact]
+        public void AnAlertWithAKeyIsShownTranslatedHereAndWhenTheHostSendsIt()
+        {
+            Game.EnterWorld();
+            var alerts = PlayerCamera.main.alerts;
+            NetObjectRegistry.AlertObjectNotRegistered(true);
+            Assert.Equal(Lang.Get("object_not_registered"), alerts[^1]);
+
+            var w = new LiteNetLib.Utils.NetDataWriter();
+            w.Put("<key:pat_far>");
+            w.Put(true);
+            w.Put(true);
+            typeof(ClientMain).GetMethod("Client_AnnounceAlert", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .Invoke(null, new object[] { default(knetid), new LiteNetLib.Utils.NetDataReader(w.CopyData()) });
+            Assert.Equal(Lang.Get("pat_far"), alerts[^1]);
+        }
     
         [Fact]
         public void TheStartShuttlesDoorsGoOnceTheLocalPlayerHasBeenFarForFiveSeconds()
