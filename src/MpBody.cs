@@ -147,8 +147,8 @@ internal static class MpBody
     }
 
     /// <summary>
-    /// Defers when the body is missing or not ready. Resets to stock for the default slot or an
-    /// empty set. Otherwise binds the sprites and the face.
+    /// Defers when the body is missing or not ready. Resets to stock for the default slot, an
+    /// empty set or custom skins switched off. Otherwise binds the sprites and the face.
     /// </summary>
     internal static void ApplyLocalSkin(IReadOnlyDictionary<string, Sprite> sprites)
     {
@@ -166,7 +166,7 @@ internal static class MpBody
         }
 
         if (SpriteReplacerPlugin.IsDefaultSlotName(SpriteReplacerPlugin.ActiveSlot)
-            || sprites == null || sprites.Count == 0)
+            || sprites == null || sprites.Count == 0 || !Together.SkinSettings.skinsEnable)
         {
             SkinTrace.Event(
                 "apply-local-stock",
@@ -512,6 +512,8 @@ internal static class MpBody
 
         Body target = ResolveRemoteBody(networkClientId, playerId);
         if (target == null || !IsBodyFullyReady(target)) { return false; }
+        // With custom skins switched off, the body shows the game's own sprites.
+        if (!Together.SkinSettings.skinsEnable) { ResetBodyToStock(target); return true; }
 
         uint owner = GetNetworkIdForBody(target);
         // Checked only when both ids are known; an unknown side does not block.

@@ -18,6 +18,8 @@ namespace Together
             Lang.InternalLoadLocale();
             Lang.InitializeLanguageConfig(Plugin.main.Config);
             _language_setting_tab.on_reset = () => { Lang.SetSelectedLocale(null); Lang.SaveSelectedLocale(); };
+            // The saved settings (chat time, skins, voice) are in effect from the start, not only once their tab opens.
+            foreach (SettingsTab tab in SettingsTab.tabs) GetSettingsFromStaticClass(tab.settings_origin);
             Plugin.main.gameObject.AddComponent<Window>();
         }
 

@@ -103,6 +103,23 @@ namespace Together.Tests
             Assert.Matches("recv-apply net=[1-9][0-9]* player=0 set=Slot 1", client.Output);
         }
 
+        /// <summary>Custom skins switched off in the Multiplayer tab stay off at the next start: the host's skin arrives, its body shows the game's sprites.</summary>
+        [Fact]
+        public void CustomSkinsSwitchedOffAndSavedShowTheGamesSpritesFromTheNextStart()
+        {
+            string data = Folder("data");
+            using (var settings = new HostProcess("--data", data, "--menu", "on", "--settings-tab", "Multiplayer", "--settings-toggle", "Custom skins", "--frames", "1"))
+                Assert.True(settings.WaitFor("settings: Custom skins switched off", 30000) && settings.WaitForExit(30000), settings.Output);
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--import-skin", SkinFolder(), "--frames", "600");
+            Assert.True(host.WaitFor("skins: Wearing Slot 1.", 30000), host.Output);
+            using var client = new HostProcess("--data", data, "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300");
+            Assert.True(client.WaitFor("set=Slot 1 species", 40000), client.Output);
+            Assert.True(client.WaitFor("host: ran", 40000), client.Output);
+            Assert.DoesNotContain("set=Slot 1 covered=", client.Output);
+            Assert.Contains("reset-stock", client.Output);
+        }
+
         [Fact]
         public void AFailedImportPutsTheSlotBackFromItsBackup()
         {
