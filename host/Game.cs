@@ -1240,19 +1240,27 @@ namespace Host
             }
         }
 
-        /// <summary>The player clicks the on/off box (or the button) of the open settings tab's row with that label.</summary>
+        /// <summary>
+        /// The player clicks the on/off box of the open settings tab's row with that label, the row's button, or the button of that label
+        /// inside a row ("settings: no row LABEL" when no row shows it).
+        /// </summary>
         public static void ToggleSetting(string label)
         {
+            bool found = false;
             foreach (Transform row in SettingsMenu.instance.content)
             {
                 UnityEngine.UI.Toggle toggle = row.GetComponentInChildren<UnityEngine.UI.Toggle>();
-                UnityEngine.UI.Button button = row.GetComponent<UnityEngine.UI.Button>();
                 TMPro.TMP_Text text = System.Linq.Enumerable.FirstOrDefault(row.GetComponentsInChildren<TMPro.TMP_Text>(), t => t.text.Trim() == label);
-                if (text == null || toggle == null && button == null) continue;
-                if (toggle == null) { button.onClick.Invoke(); Console.WriteLine($"settings: {label} pressed: {text.text.Trim()}"); continue; }
+                if (text == null) continue;
+                found = true;
+                UnityEngine.UI.Button button = null;
+                for (Transform t = text.transform; button == null && t != null && t != row.parent; t = t.parent) button = t.GetComponent<UnityEngine.UI.Button>();
+                if (button == null && toggle == null) continue;
+                if (toggle == null || button != null && button.transform != row) { button.onClick.Invoke(); Console.WriteLine($"settings: {label} pressed: {text.text.Trim()}"); continue; }
                 toggle.isOn = !toggle.isOn;
                 Console.WriteLine($"settings: {label} switched {(toggle.isOn ? "on" : "off")}");
             }
+            if (!found) Console.WriteLine("settings: no row " + label);
         }
 
         /// <summary>

@@ -81,8 +81,8 @@ namespace Host
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
     /// --settings-tab NAME (before the frames run) clicks the settings window's tab of that name and prints what it shows,
-    /// one "settings: texts | values" line per row; --settings-toggle LABEL then clicks the on/off box of that row, or its button (the choice is saved for
-    /// the next start). --import-skin DIR (before the frames run, as on Windows) presses Skins and
+    /// one "settings: texts | values" line per row; --settings-toggle LABEL then clicks the on/off box of that row, or its button, or a button of that label
+    /// inside a row (the choice is saved for the next start; "settings: no row LABEL" when no row shows it). --import-skin DIR (before the frames run, as on Windows) presses Skins and
     /// Import a skin folder, chooses DIR in the operating system's folder picker and prints the menu's status line ("skins: TEXT").
     /// </summary>
     public static class Program
