@@ -33,6 +33,14 @@ public class ServerWorldStateSingleton : EntityLogic
     {
         base.RegisterRPC(ref r);
         r.BindOnChange(this, ref layerDepth, _ => WorldMP.TakeHostLayerDepth());
+        r.BindOnChange(this, ref shuttleDoorPosition, _ => TakeHostShuttleDoor());
+    }
+
+    /// <summary>A client's start shuttle, loaded before the host's door arrived, moves to where the host has it.</summary>
+    void TakeHostShuttleDoor()
+    {
+        ShuttleStartOpen shuttle = UnityEngine.Object.FindObjectOfType<ShuttleStartOpen>();
+        if (Net.IsClient && shuttle != null) shuttle.transform.position = shuttleDoorPosition.Value;
     }
 
     /// <summary>The host follows its own world's depth.</summary>

@@ -33,12 +33,18 @@ namespace Together.Tests
         }
 
         [Fact]
-        public void AJoinersStartShuttleStandsWhereTheHostsDoes()
+        public void AJoinersStartShuttleStandsWhereTheHostsDoes() => BobsShuttleStandsWhereAlicesDoes(false);
+
+        /// <summary>The host announces a lobby start before its own run has loaded: Bob's door moves once the host's arrives.</summary>
+        [Fact]
+        public void AfterALobbyStartTheShuttleStandsWhereTheHostsDoes() => BobsShuttleStandsWhereAlicesDoes(true);
+
+        static void BobsShuttleStandsWhereAlicesDoes(bool lobbyStart)
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "700", "--charselect", "20", "--report-shuttle", "600");
-            Assert.True(host.WaitFor("host: run started", 30000), host.Output);
-            using var bob = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "400", "--charselect", "150", "--report-shuttle", "350");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "700", "--charselect", lobbyStart ? "60" : "20", "--players", lobbyStart ? "2" : "0", "--report-shuttle", lobbyStart ? "500" : "600");
+            Assert.True(host.WaitFor(lobbyStart ? "Hosting as Alice" : "host: run started", 30000), host.Output);
+            using var bob = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", lobbyStart ? "600" : "400", "--charselect", lobbyStart ? "200" : "150", "--report-shuttle", lobbyStart ? "450" : "350");
             Assert.True(bob.WaitFor("shuttle: ", 40000), bob.Output);
             Assert.True(host.WaitFor("shuttle: ", 20000), host.Output);
             string door = System.Text.RegularExpressions.Regex.Match(host.Output, "shuttle: door at .*").Value;
