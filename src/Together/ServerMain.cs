@@ -81,6 +81,9 @@ public static class ServerMain
     /// <summary>The host started the session's run from the menu (players who join now join it late).</summary>
     internal static bool RunStartedFromMenu;
 
+    /// <summary>A run is under way and the rule LateJoinAllowed is off: the join check refuses a player.</summary>
+    internal static bool RefusesLateJoin => RunStartedFromMenu && CasualtiesTogetherUtils.Util.IsInWorld() && !Multiplayer.rules.LateJoinAllowed;
+
     /// <summary>A client left: its player entity goes, and with it its body on every side.</summary>
     internal static void OnClientDisconnected(knetid id)
     {

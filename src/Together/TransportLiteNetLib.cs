@@ -102,7 +102,7 @@ public class TransportLiteNetLib : NetTransport
         NetManager.Stop(notify);
     }
 
-    /// <summary>The host checks a joining client's introduction: protocol, name, password, room.</summary>
+    /// <summary>The host checks a joining client's introduction: protocol, name, password, room, a run under way.</summary>
     private void OnConnectionRequest(ConnectionRequest request)
     {
         NetDataReader r = request.Data;
@@ -121,6 +121,7 @@ public class TransportLiteNetLib : NetTransport
         if (name.Length < 3 || name.Length > 24) { Reject(request, "<key:deny_name_length>"); return; }
         if (!string.IsNullOrEmpty(Multiplayer.INPUT_PASSWORD) && password != Multiplayer.INPUT_PASSWORD) { Reject(request, "<key:deny_wrong_password>"); return; }
         if (ScavPlayer.AllPlayers.Count >= Multiplayer.rules.PLAYER_COUNT_LIMIT) { Reject(request, "<key:deny_server_full>"); return; }
+        if (ServerMain.RefusesLateJoin) { Reject(request, "<key:deny_late_join>"); return; }
         NetPeer peer = request.Accept();
         knetid id = ServerMain.OnClientConnected(name);
         clients[id] = peer;

@@ -206,7 +206,7 @@ public class TransportSteamworks : NetTransport
         ServerMain.OnClientDisconnected(d.clientId);
     }
 
-    /// <summary>The host checks a joining member's introduction: protocol, name, password, room.</summary>
+    /// <summary>The host checks a joining member's introduction: protocol, name, password, room, a run under way.</summary>
     private void OnIntroduction(SteamConnectionData d, byte[] data)
     {
         var r = new NetDataReader(data);
@@ -226,6 +226,7 @@ public class TransportSteamworks : NetTransport
         if (name.Length < 3 || name.Length > 24) { Reject(d, "<key:deny_name_length>"); return; }
         if (!string.IsNullOrEmpty(Multiplayer.INPUT_PASSWORD) && password != Multiplayer.INPUT_PASSWORD) { Reject(d, "<key:deny_wrong_password>"); return; }
         if (ScavPlayer.AllPlayers.Count >= Multiplayer.rules.PLAYER_COUNT_LIMIT) { Reject(d, "<key:deny_server_full>"); return; }
+        if (ServerMain.RefusesLateJoin) { Reject(d, "<key:deny_late_join>"); return; }
         knetid id = ServerMain.OnClientConnected(name);
         d.clientId = id;
         d.accepted = true;

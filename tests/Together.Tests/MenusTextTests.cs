@@ -148,7 +148,7 @@ namespace Together.Tests
         {
             try
             {
-                foreach (string key in new[] { "species_forced", "object_not_registered", "deny_name_length", "deny_wrong_password", "deny_server_full" })
+                foreach (string key in new[] { "species_forced", "object_not_registered", "deny_name_length", "deny_wrong_password", "deny_server_full", "deny_late_join" })
                 {
                     Lang.SetSelectedLocale("EN");
                     string en = Lang.Get(key, true);

@@ -33,6 +33,17 @@ namespace Together.Tests
         }
 
         [Fact]
+        public void WithLateJoinsOffAPlayerWhoJoinsARunUnderWayIsRefusedInWords()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--rule-off", "LateJoinAllowed", "--frames", "500", "--charselect", "20");
+            Assert.True(host.WaitFor("host: run started", 30000), host.Output);
+            using var bob = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "200", "--menu", "on");
+            Assert.True(bob.WaitFor("Disconnected: The run has started and the host lets no one join it late.", 30000), bob.Output);
+            Assert.DoesNotContain("Joined the game", bob.Output);
+        }
+
+        [Fact]
         public void AJoinersStartShuttleStandsWhereTheHostsDoes() => BobsShuttleStandsWhereAlicesDoes(false);
 
         /// <summary>The host announces a lobby start before its own run has loaded: Bob's door moves once the host's arrives.</summary>
