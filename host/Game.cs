@@ -443,7 +443,7 @@ namespace Host
             typeof(PlayerCamera).GetMethod("TryCraft", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(cam, null);
         }
 
-        /// <summary>On the main menu, the player opens the mod's menu, its Game rules tab and every category, switches the on/off rule on (or off) and closes the menu.</summary>
+        /// <summary>On the main menu, the player opens the mod's menu, its Game rules tab and every category, switches the on/off rule on (or off), or with no name prints what the panel shows ("rules: TEXT" lines), and closes the menu.</summary>
         public static void SetRule(string name, bool on)
         {
             for (int i = 0; i < 100 && !Click("UI_BUTTON_mainmenu_mainbutton"); i++) Frames.Step();
@@ -451,7 +451,9 @@ namespace Host
             Frames.Step();
             foreach (string shown in System.Linq.Enumerable.ToArray(GUI.Shown)) if (shown.StartsWith("+ ")) GUI.Press(shown);
             Frames.Run(2);
-            foreach (string shown in System.Linq.Enumerable.ToArray(GUI.Shown)) if (shown.StartsWith(name + (on ? ": False" : ": True"))) GUI.Press(shown);
+            foreach (string shown in System.Linq.Enumerable.ToArray(GUI.Shown))
+                if (name == null) Console.WriteLine("rules: " + shown);
+                else if (shown.StartsWith(name + (on ? ": False" : ": True"))) GUI.Press(shown);
             Frames.Step();
             GUI.Press("Close");
             Frames.Step();

@@ -77,7 +77,7 @@ namespace Host
     /// --haggle N and --recruit N (in the trade menu, as --hug).
     /// --command TEXT (what --cheat types: god unless given), --drag N (the mouse presses on the nearest other player's body, drags up for
     /// 50 frames, prints "drag: NAME standing S shock K pulled X Y" and lets go 50 frames later).
-    /// --rule NAME switches an on/off rule of the Game Rules panel on, --rule-off NAME off (in the main menu, before the game starts); --quit-on TEXT closes the game once its console
+    /// --rule NAME switches an on/off rule of the Game Rules panel on, --rule-off NAME off, --report-rules on prints what the panel shows, one "rules: TEXT" line each (in the main menu, before the game starts); --quit-on TEXT closes the game once its console
     /// shows TEXT; --resume-on TEXT presses Resume Expedition a second after the console shows TEXT; --players N counts the
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
     /// --settings-tab NAME (before the frames run) clicks the settings window's tab of that name and prints what it shows,
@@ -212,6 +212,7 @@ namespace Host
                     case "--report-enemies": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportEnemies)); break;
                     case "--rule": rules.Add((args[i + 1], true)); break;
                     case "--rule-off": rules.Add((args[i + 1], false)); break;
+                    case "--report-rules": rules.Add((null, true)); break;
                     case "--quit-on": quitOn = args[i + 1]; break;
                     case "--resume-on": resumeOn = args[i + 1]; break;
                     case "--swing": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Swing)); break;

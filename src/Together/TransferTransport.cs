@@ -33,7 +33,7 @@ namespace Together {
                 // Saving of player state, inventory and position is off while the network resets
                 // and remote bodies are destroyed. The earlier rules are restored in finally, even
                 // if shutdown throws.
-                var temp = rules; temp.SavePlayerState = false;
+                var temp = rules; temp.SavePlayerState = temp.SavePlayerInventory = temp.SavePlayerPosition = false;
                 Multiplayer.rules = temp;
                 Net.ShutdownReset();
                 foreach (var body in bodies) if (body != null) UnityEngine.Object.Destroy(body.gameObject);

@@ -54,6 +54,15 @@ namespace Together.Tests
             Assert.False(UIMainMenu.IsOpen());
         }
 
+        /// <summary>Each name of the panel's tables is a rule, shown in its category; no rule is left for "Other".</summary>
+        [Fact]
+        public void TheGameRulesPanelShowsEveryListedRuleInItsCategoryAndNoOther()
+        {
+            var groups = RuleCategories.Group(typeof(MultiplayerGameRules).GetFields());
+            Assert.Equal(RuleCategories.All.Select(c => c.id + ": " + string.Join(" ", c.ruleNames)),
+                groups.Select(g => g.category.id + ": " + string.Join(" ", g.fields.Select(f => f.Name))));
+        }
+
         [Fact]
         public void MultiplayerSettingsTabBuildsRowsFromTheDeclaredSettingsSavesThemAndResetsThem()
         {
