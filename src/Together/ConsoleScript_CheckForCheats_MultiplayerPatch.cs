@@ -15,12 +15,18 @@ namespace Together
             if(!Net.IsRunning)
                 return;
             // The host's rules: sv_cheats lets the host cheat, and a client too when AllowClientCheatCommands is on.
+            // The game's own value comes back when the check is done.
+            gameCheatsEnabled = Con.cheatsEnabled;
             Con.cheatsEnabled = Multiplayer.rules.sv_cheats && (Net.IsServer || Multiplayer.rules.AllowClientCheatCommands);
             Con.ConFailIfCheatsDisabled();
         }
 
+        static bool gameCheatsEnabled;
+
         private static void Postfix(bool __state)
         {
+            if(Net.IsRunning)
+                Con.cheatsEnabled = gameCheatsEnabled;
             if(!Net.IsRunning || !Net.IsServer)
                 return;
             // The host broadcasts only on the false-to-true edge, so repeated checks never resend

@@ -15,26 +15,25 @@ public class ConsoleScript : MonoBehaviour
 
     public void LogToConsole(string text) { lines.Add(text); Debug.Log("[console] " + text); }
 
-    /// <summary>Runs a command typed into the console: each command is a cheat, which runs only while cheats are on (the check says so first), and the check follows.</summary>
+    /// <summary>Runs a command typed into the console: each command is a cheat, which runs only when the check finds cheats on (else the console says they are off), and the check follows.</summary>
     public void RunCommand(string command)
     {
         LogToConsole("> " + command);
         CheckForCheats();
-        if (!Con.CanCheat()) return;
+        if (!cheatsOnAtCheck) { Con.ConFailIfCheatsDisabled(); return; }
         usedCheats = true;
         CheckForCheats();
         // The developer's telekinesis: on, the mouse takes hold of what it presses on.
-        if (command == "telekinesis")
-        {
-            if (!Con.CanCheat()) { Con.ConFailIfCheatsDisabled(); return; }
-            Con._DEV_TELEKINESIS = !Con._DEV_TELEKINESIS;
-        }
+        if (command == "telekinesis") Con._DEV_TELEKINESIS = !Con._DEV_TELEKINESIS;
     }
 
-    /// <summary>A run that used cheats loses its achievements.</summary>
+    bool cheatsOnAtCheck;
+
+    /// <summary>The cheat check: whether cheats are on; a run that used cheats loses its achievements.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckForCheats()
     {
+        cheatsOnAtCheck = Con.CanCheat();
         if (usedCheats) SteamManager.disableAchievements = true;
     }
     public bool fullBright;

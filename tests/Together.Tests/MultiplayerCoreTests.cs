@@ -74,6 +74,20 @@ namespace Together.Tests
         }
 
         [Fact]
+        public void AfterLeavingAGameWithoutCheatsTheConsoleCheatsAgain()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--players", "2", "--frames", "150");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--players", "2", "--cheat", "20", "--cheat", "300", "--frames", "400");
+            Assert.True(client.WaitForExit(40000), client.Output);
+            string[] halves = client.Output.Split("Multiplayer session ended");
+            Assert.Contains("Cheats are disabled.", halves[0]);
+            Assert.Contains("> god", halves[^1]);
+            Assert.DoesNotContain("Cheats are disabled.", halves[^1]);
+        }
+
+        [Fact]
         public void WithNameTagsOffAClientShowsTheHostsNameOnlyInTheTeammateList()
         {
             int port = HostProcess.FreePort();
