@@ -92,8 +92,9 @@ public static class ServerMain
         ClientNames.Remove(id);
         if (ScavPlayer.TryGetPlayerFromClientId(id, out ScavPlayer plr) && plr.BasePlayer != null)
         {
-            // What the leaver carries now is kept in their checkpoint, before their body goes.
+            // What the leaver carries now is kept in their checkpoint, before their body goes; their species stays for a rejoin.
             PlayerCheckpoint.WriteOne(plr, false);
+            Server_LastPlayerStates[plr.GetPersistentId()] = new PlayerSavedState { charType = plr.selectedCharacter };
             plr.BasePlayer.Destroy();
         }
     }

@@ -32,6 +32,21 @@ namespace Together.Tests
             Assert.DoesNotContain("(no body)", bob.Output);
         }
 
+        /// <summary>With no checkpoints, the species the host kept when Bob left is what a rejoin takes: no second pick.</summary>
+        [Fact]
+        public void APlayerWhoRejoinsARunTakesTheSpeciesTheHostKeptWhenTheyLeft()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--rule-off", "SavePlayerState", "--frames", "1500", "--charselect", "20");
+            Assert.True(host.WaitFor("host: run started", 30000), host.Output);
+            using (var bob = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "300", "--charselect", "100"))
+                Assert.True(bob.WaitFor("Pick a species", 30000) && bob.WaitForExit(30000), bob.Output);
+            Assert.True(host.WaitFor("Bob left", 20000), host.Output);
+            using var again = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "300", "--menu", "on");
+            Assert.True(again.WaitFor("host: run started", 30000), again.Output);
+            Assert.DoesNotContain("Pick a species", again.Output);
+        }
+
         [Fact]
         public void WithLateJoinsOffAPlayerWhoJoinsARunUnderWayIsRefusedInWords()
         {
