@@ -81,6 +81,9 @@ public static class ServerMain
     /// <summary>The host started the session's run from the menu (players who join now join it late).</summary>
     internal static bool RunStartedFromMenu;
 
+    /// <summary>A run is under way and the rule LateJoinAllowed is off: the join check refuses a player.</summary>
+    internal static bool RefusesLateJoin => RunStartedFromMenu && CasualtiesTogetherUtils.Util.IsInWorld() && !Multiplayer.rules.LateJoinAllowed;
+
     /// <summary>A client left: its player entity goes, and with it its body on every side.</summary>
     internal static void OnClientDisconnected(knetid id)
     {
@@ -89,8 +92,9 @@ public static class ServerMain
         ClientNames.Remove(id);
         if (ScavPlayer.TryGetPlayerFromClientId(id, out ScavPlayer plr) && plr.BasePlayer != null)
         {
-            // What the leaver carries now is kept in their checkpoint, before their body goes.
+            // What the leaver carries now is kept in their checkpoint, before their body goes; their species stays for a rejoin.
             PlayerCheckpoint.WriteOne(plr, false);
+            Server_LastPlayerStates[plr.GetPersistentId()] = new PlayerSavedState { charType = plr.selectedCharacter };
             plr.BasePlayer.Destroy();
         }
     }

@@ -54,6 +54,15 @@ namespace Together.Tests
             Assert.False(UIMainMenu.IsOpen());
         }
 
+        /// <summary>Each name of the panel's tables is a rule, shown in its category; no rule is left for "Other".</summary>
+        [Fact]
+        public void TheGameRulesPanelShowsEveryListedRuleInItsCategoryAndNoOther()
+        {
+            var groups = RuleCategories.Group(typeof(MultiplayerGameRules).GetFields());
+            Assert.Equal(RuleCategories.All.Select(c => c.id + ": " + string.Join(" ", c.ruleNames)),
+                groups.Select(g => g.category.id + ": " + string.Join(" ", g.fields.Select(f => f.Name))));
+        }
+
         [Fact]
         public void MultiplayerSettingsTabBuildsRowsFromTheDeclaredSettingsSavesThemAndResetsThem()
         {
@@ -148,7 +157,7 @@ namespace Together.Tests
         {
             try
             {
-                foreach (string key in new[] { "species_forced", "object_not_registered", "deny_name_length", "deny_wrong_password", "deny_server_full" })
+                foreach (string key in new[] { "species_forced", "object_not_registered", "deny_name_length", "deny_wrong_password", "deny_server_full", "deny_late_join" })
                 {
                     Lang.SetSelectedLocale("EN");
                     string en = Lang.Get(key, true);

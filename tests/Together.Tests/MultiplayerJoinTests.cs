@@ -32,13 +32,45 @@ namespace Together.Tests
             Assert.DoesNotContain("(no body)", bob.Output);
         }
 
+        /// <summary>With no checkpoints, the species the host kept when Bob left is what a rejoin takes: no second pick.</summary>
         [Fact]
-        public void AJoinersStartShuttleStandsWhereTheHostsDoes()
+        public void APlayerWhoRejoinsARunTakesTheSpeciesTheHostKeptWhenTheyLeft()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "700", "--charselect", "20", "--report-shuttle", "600");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--rule-off", "SavePlayerState", "--frames", "1500", "--charselect", "20");
             Assert.True(host.WaitFor("host: run started", 30000), host.Output);
-            using var bob = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "400", "--charselect", "150", "--report-shuttle", "350");
+            using (var bob = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "300", "--charselect", "100"))
+                Assert.True(bob.WaitFor("Pick a species", 30000) && bob.WaitForExit(30000), bob.Output);
+            Assert.True(host.WaitFor("Bob left", 20000), host.Output);
+            using var again = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "300", "--menu", "on");
+            Assert.True(again.WaitFor("host: run started", 30000), again.Output);
+            Assert.DoesNotContain("Pick a species", again.Output);
+        }
+
+        [Fact]
+        public void WithLateJoinsOffAPlayerWhoJoinsARunUnderWayIsRefusedInWords()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--rule-off", "LateJoinAllowed", "--frames", "500", "--charselect", "20");
+            Assert.True(host.WaitFor("host: run started", 30000), host.Output);
+            using var bob = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "200", "--menu", "on");
+            Assert.True(bob.WaitFor("Disconnected: The run has started and the host lets no one join it late.", 30000), bob.Output);
+            Assert.DoesNotContain("Joined the game", bob.Output);
+        }
+
+        [Fact]
+        public void AJoinersStartShuttleStandsWhereTheHostsDoes() => BobsShuttleStandsWhereAlicesDoes(false);
+
+        /// <summary>The host announces a lobby start before its own run has loaded: Bob's door moves once the host's arrives.</summary>
+        [Fact]
+        public void AfterALobbyStartTheShuttleStandsWhereTheHostsDoes() => BobsShuttleStandsWhereAlicesDoes(true);
+
+        static void BobsShuttleStandsWhereAlicesDoes(bool lobbyStart)
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "700", "--charselect", lobbyStart ? "60" : "20", "--players", lobbyStart ? "2" : "0", "--report-shuttle", lobbyStart ? "500" : "600");
+            Assert.True(host.WaitFor(lobbyStart ? "Hosting as Alice" : "host: run started", 30000), host.Output);
+            using var bob = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", lobbyStart ? "600" : "400", "--charselect", lobbyStart ? "200" : "150", "--report-shuttle", lobbyStart ? "450" : "350");
             Assert.True(bob.WaitFor("shuttle: ", 40000), bob.Output);
             Assert.True(host.WaitFor("shuttle: ", 20000), host.Output);
             string door = System.Text.RegularExpressions.Regex.Match(host.Output, "shuttle: door at .*").Value;
