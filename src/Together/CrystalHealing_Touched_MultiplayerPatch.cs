@@ -72,7 +72,7 @@ internal static class CrystalHealing_Touched_MultiplayerPatch
 			__instance.crystal.SetColor(Color.black);
 			if (Util_MPExtensions.TryGetNetBody(body, out NetBody netBody) && netBody != null)
 			{
-				MedicalSync.Server_QueueSendCharacterHealth(netBody, true);
+				MedicalSync.Server_QueueSendCharacterHealth(netBody, includeBlood: true);
 			}
 			CrystalAuthority.HostCaptureAndBroadcast(__instance.crystal.gameObject);
 		}
@@ -131,7 +131,7 @@ internal static class CrystalHealing_Touched_MultiplayerPatch
 				CrystalMpGates.MarkActivated(healing);
 				if (Util_MPExtensions.TryGetNetBody(plr.body, out NetBody netBody) && netBody != null)
 				{
-					MedicalSync.Server_QueueSendCharacterHealth(netBody, true);
+					MedicalSync.Server_QueueSendCharacterHealth(netBody, includeBlood: true);
 				}
 				CrystalAuthority.HostCaptureAndBroadcast(cb.gameObject);
 				return;

@@ -65,7 +65,7 @@ internal static class CrystalSeptic_Update_MultiplayerPatch
 			}
 
 			nextHealthSend[nid] = now + 0.5f;
-			MedicalSync.Server_QueueSendCharacterHealth(netBody, true);
+			MedicalSync.Server_QueueSendCharacterHealth(netBody, includeBlood: true);
 		}
 
 		return false;

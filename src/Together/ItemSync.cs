@@ -395,7 +395,7 @@ namespace Together
         /// The host stamps its simulated chunks, registers new objects in range, sends queued block changes and writes checkpoints; both
         /// ends keep their link writes of items the local player moved.
         /// </summary>
-        void FixedUpdate()
+        internal void FixedUpdate()
         {
             MoveCommit.Tick();
             CraftCommit.Tick();

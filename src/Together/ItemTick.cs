@@ -129,7 +129,7 @@ internal static class ItemUpdateInatorCollect
 /// <summary>
 /// Drives the item-update dump and the bug reports once per physics step.
 /// </summary>
-[HarmonyPatch(typeof(ItemSync), "FixedUpdate")]
+[HarmonyPatch(typeof(ItemSync), nameof(ItemSync.FixedUpdate))]
 internal static class ItemUpdateInatorTick
 {
     static void Postfix()

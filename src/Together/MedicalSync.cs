@@ -9,8 +9,8 @@ namespace Together;
 /// <summary>
 /// Keeps each body's health the same on every side. The machine that simulates a body sends its state (a
 /// client its own body, to the host; the host every body, to the clients): vitals, sleep, mood, cargo, each
-/// limb's wounds and the skills. A send the host queues with force also goes to the body's owner, so a change
-/// the host made to a client's body (a head-pat, a catch, the cargo) reaches that client.
+/// limb's wounds and the skills. A send the host queues with includeBlood also goes to the body's owner, so a
+/// change the host made to a client's body (a head-pat, a catch, the cargo) reaches that client.
 /// </summary>
 public partial class MedicalSync : CasualtiesTogetherSingleton
 {
@@ -20,11 +20,11 @@ public partial class MedicalSync : CasualtiesTogetherSingleton
     private static readonly Dictionary<NetBody, bool> queued = new Dictionary<NetBody, bool>();
     private static float nextSend;
 
-    /// <summary>Queues a body's health for the next frame's send; force also sends it to the body's owner.</summary>
-    public static void Server_QueueSendCharacterHealth(NetBody nb, bool force)
+    /// <summary>Queues a body's health for the next frame's send; includeBlood also sends it to the body's owner.</summary>
+    public static void Server_QueueSendCharacterHealth(NetBody nb, bool includeBlood)
     {
         if (!Net.IsServer || nb == null) return;
-        queued[nb] = (queued.TryGetValue(nb, out bool was) && was) || force;
+        queued[nb] = (queued.TryGetValue(nb, out bool was) && was) || includeBlood;
     }
 
     [CTPostInit]
