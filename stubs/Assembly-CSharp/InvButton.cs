@@ -8,5 +8,6 @@ public class InvButton : MonoBehaviour
     /// <summary>The item the button shows.</summary>
     public Item item;
     public Item GetItem() => item;
-    public bool Overlaps(List<RaycastResult> casts) => false;
+    /// <summary>Whether the pointer's UI casts hold this button.</summary>
+    public bool Overlaps(List<RaycastResult> casts) => casts.Exists(c => c.gameObject == gameObject);
 }

@@ -40,7 +40,10 @@ public class Item : MonoBehaviour
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public static void DoAmputate(Item item, Limb limb) { }
+    public static void DoAmputate(Item item, Limb limb)
+    {
+        if (limb != null && !limb.dismembered && MinigameBase.main != null) MinigameBase.main.StartMinigame(new AmputationMinigame(limb), item);
+    }
 
     /// <summary>Every item kind by id (a battery kind is a BatteryInfo).</summary>
     public static System.Collections.Generic.Dictionary<string, ItemInfo> GlobalItems = new System.Collections.Generic.Dictionary<string, ItemInfo>();

@@ -121,8 +121,8 @@ public class WorldGeneration : MonoBehaviour
     public void SetGameWon() { }
 
     /// <summary>A run setting by name ("endless", "minigamehandshake", ...).</summary>
-    public static bool GetRunSettingBool(string name) => false;
-    public static float GetRunSettingFloat(string name) => 1f;
+    public static bool GetRunSettingBool(string name) => runSettings.TryGetValue(name, out object v) && System.Convert.ToBoolean(v, System.Globalization.CultureInfo.InvariantCulture);
+    public static float GetRunSettingFloat(string name) => System.Convert.ToSingle(runSettings[name], System.Globalization.CultureInfo.InvariantCulture);
     /// <summary>Blocks along a chunk's side.</summary>
     public static int CHUNKSIZE = 32;
     public float halfWidth = 100f;

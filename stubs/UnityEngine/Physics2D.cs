@@ -68,9 +68,8 @@ namespace UnityEngine
             Object.FindObjectsOfType<Collider2D>().Where(c => c.enabled && c.gameObject.activeInHierarchy && ((1 << c.gameObject.layer) & mask) != 0);
 
         // Where a ray enters a collider's box (slab test), if it does within the distance.
-        static bool HitBox(Vector2 origin, Vector2 dir, float distance, Collider2D c, out float along)
+        internal static bool HitBox(Vector2 origin, Vector2 dir, float distance, Bounds b, out float along)
         {
-            Bounds b = c.bounds;
             float tmin = 0f, tmax = distance;
             for (int axis = 0; axis < 2; axis++)
             {
@@ -91,7 +90,7 @@ namespace UnityEngine
             Vector2 dir = direction.normalized;
             var hits = new System.Collections.Generic.List<RaycastHit2D>();
             foreach (Collider2D c in Colliders(layerMask))
-                if (HitBox(origin, dir, distance, c, out float along))
+                if (HitBox(origin, dir, distance, c.bounds, out float along))
                     hits.Add(new RaycastHit2D { collider = c, point = origin + dir * along, distance = along });
             return hits.OrderBy(h => h.distance).ToArray();
         }
@@ -135,8 +134,30 @@ namespace UnityEngine
         public float drag { get; set; }
         public Vector2 position { get => transform.position; set => transform.position = value; }
         public RigidbodyInterpolation2D interpolation { get; set; }
-        /// <summary>No shapes are simulated: a cast hits nothing.</summary>
-        public int Cast(Vector2 direction, RaycastHit2D[] results, float distance) => 0;
+        /// <summary>
+        /// Sweeps each of this body's colliders along the direction: the other colliders whose box the swept box
+        /// touches within the distance, nearest first (a ray from the box's centre against their box grown by its size).
+        /// </summary>
+        public int Cast(Vector2 direction, RaycastHit2D[] results, float distance)
+        {
+            Vector2 dir = direction.normalized;
+            var hits = new System.Collections.Generic.List<RaycastHit2D>();
+            foreach (Collider2D own in GetComponentsInChildren<Collider2D>())
+            {
+                if (!own.enabled || own.attachedRigidbody != this) continue;
+                Bounds box = own.bounds;
+                foreach (Collider2D c in Object.FindObjectsOfType<Collider2D>())
+                {
+                    if (!c.enabled || !c.gameObject.activeInHierarchy || c.attachedRigidbody == this) continue;
+                    var grown = new Bounds(c.bounds.center, c.bounds.size + box.size);
+                    if (Physics2D.HitBox(box.center, dir, distance, grown, out float along))
+                        hits.Add(new RaycastHit2D { collider = c, point = (Vector2)box.center + dir * along, distance = along });
+                }
+            }
+            int n = Mathf.Min(hits.Count, results.Length);
+            hits.OrderBy(h => h.distance).Take(n).ToArray().CopyTo(results, 0);
+            return n;
+        }
         public bool isKinematic { get; set; }
         public bool simulated { get; set; } = true;
         public float gravityScale { get; set; } = 1f;

@@ -88,10 +88,11 @@ namespace Together.Tests
         public void AHealthyArmOfAPlayerCannotBeSawnOffUnlessTheRuleAllowsIt()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700", "--players", "2", "--report-health", "400");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "300", "--amputate", "200");
-            Assert.True(client.WaitFor("health: cannot amputate Alice", 30000), client.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "500", "--players", "2", "--amputate", "100", "--report-health", "400");
+            Assert.True(host.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 0 ", 30000), host.Output);
+            Assert.True(client.WaitFor("health: Alice blood 100 bleed 0.0 pain 0 broken 0 off 0 ", 30000), client.Output);
         }
 
         [Fact]
