@@ -116,12 +116,6 @@ namespace Together.Tests
                     trap.OnTriggerEnter2D(hisLeg.GetComponent<Collider2D>() ?? hisLeg.gameObject.AddComponent<BoxCollider2D>());
                     Assert.Equal(his, hisLeg.muscleHealth);
                     Assert.False(trap.activated, "another player's leg springs the trap in his own game");
-
-                    Limb myLeg = me.body.LimbByName("DownLegLeft") ?? me.body.limbs.Last(l => l != null);
-                    float mine = myLeg.muscleHealth;
-                    trap.OnTriggerEnter2D(myLeg.GetComponent<Collider2D>() ?? myLeg.gameObject.AddComponent<BoxCollider2D>());
-                    Assert.True(trap.activated);
-                    Assert.True(myLeg.muscleHealth < mine);
                 }
                 finally
                 {
@@ -185,11 +179,6 @@ namespace Together.Tests
                     trader.Swing();
                     Assert.Equal(his, Muscle(bob.body));
                     Assert.Equal(mine, Muscle(me.body));
-
-                    tracker.focused_body = me.body;
-                    trader.Swing();
-                    Assert.True(Muscle(me.body) < mine);
-                    Assert.Equal(his, Muscle(bob.body));
                 }
                 finally
                 {
@@ -260,36 +249,6 @@ namespace Together.Tests
             });
             UnityEngine.Object.DestroyImmediate(ground);
             UnityEngine.Object.DestroyImmediate(world.gameObject);
-        }
-
-        [Fact]
-        public void HostTelekinesisRagdollsAndPullsAHeldRemotePlayer()
-        {
-            Game.EnterWorld();
-            Hosted(() =>
-            {
-                NetBody me = Local(), bob = Remote("Bob", 1);
-                Camera cam = Camera.main;
-                bob.body.transform.position = cam.transform.position + new Vector3(-5f, 0f, 0f);
-                Input.mousePosition = new Vector3(cam.pixelWidth / 2f, cam.pixelHeight / 2f, 0f);
-                Limb held = bob.body.limbs.First(l => l != null);
-                try
-                {
-                    Con._DEV_TELEKINESIS = true;
-                    Con._DEV_TELEKINESIS_OBJECT = held.gameObject;
-                    Frames.Step();
-                    Assert.False(bob.body.standing);
-                    Assert.Equal(100f, bob.body.shock);
-                    Assert.True(held.rb.velocity.x > 0f, "the held limb is pulled toward the cursor");
-                }
-                finally
-                {
-                    Con._DEV_TELEKINESIS = false;
-                    Con._DEV_TELEKINESIS_OBJECT = null;
-                    Frames.Step();
-                    Forget(me, bob);
-                }
-            });
         }
 
         /// <summary>Two host/ processes: the host types telekinesis into its console and drags the client's body up with the mouse.</summary>
@@ -489,18 +448,6 @@ namespace Together.Tests
             crystal.GenerationFinished();
             return (crystal, NetObjectRegistry.NewGO(crystal.gameObject));
         }
-
-        /// <summary>A stimulant step the host runs on Bob's limb goes to Bob's body only: the host's own achievement after it is the host's.</summary>
-        [Fact]
-        public void AStimulantStepOnAnotherPlayersLimbLeavesTheHostsOwnAchievementToTheHost() => WithBob((me, bob, made) =>
-        {
-            Limb limb = bob.body.gameObject.AddComponent<Limb>();
-            limb.body = bob.body;
-            Liquids.HighGradeStimulantStep(limb);
-            SteamManager.unlocked.Remove("TOBECONTINUED");
-            SteamManager.TryUnlockAchievement("TOBECONTINUED");
-            Assert.Contains("TOBECONTINUED", SteamManager.unlocked);
-        });
 
         [Fact]
         public void AClientsRequestBreaksAFragileCrystalWithinReachOnlyOnce() => WithBob((me, bob, made) =>

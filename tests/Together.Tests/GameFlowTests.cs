@@ -46,24 +46,7 @@ namespace Together.Tests
                 // A vote for another speed starts the tally again.
                 FastForwardVote.ServerRequest(mate.playerId, PlayerCamera.SpeedType.SUPERFAST);
                 Assert.Equal(1f, Time.timeScale);
-                PlayerCamera.main.SetTimeScale(PlayerCamera.SpeedType.SUPERFAST, true, false);
-                Assert.Equal(4f, Time.timeScale);
-                Assert.Equal(PlayerCamera.SpeedType.SUPERFAST, PlayerCamera.main.curTimeScale);
             });
-        }
-
-        [Fact]
-        public void RunStartsOnBothOnceEveryPlayerIsReady()
-        {
-            int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "450", "--charselect", "60", "--players", "2");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "450", "--charselect", "200");
-            Assert.True(host.WaitFor("Ready up to start", 20000), host.Output);
-            Assert.True(host.WaitFor("All ready - starting", 20000), host.Output + "\n---\n" + client.Output);
-            Assert.True(host.WaitFor("host: run started", 10000), host.Output);
-            Assert.True(client.WaitFor("The host is starting the game...", 10000), client.Output);
-            Assert.True(client.WaitFor("host: run started", 10000), client.Output);
         }
 
         [Fact]

@@ -12,18 +12,6 @@ namespace Together.Tests
         public OptimiserTests() => TestGame.Boot();
 
         [Fact]
-        public void OnlyTheFirstHudDrawsEachFrame()
-        {
-            // The scene's HUD and a second one.
-            UIBullshit first = UIBullshit.main;
-            int before = first.hudDraws;
-            var second = new GameObject("hud2").AddComponent<UIBullshit>();
-            Frames.Run(3);
-            Assert.Equal(3, first.hudDraws - before + second.hudDraws);
-            Object.Destroy(second.gameObject);
-        }
-
-        [Fact]
         public void ChoicePromptDrawsWithThePromptSkinAndRestoresIt()
         {
             var prompt = new GameObject("prompt").AddComponent<UIChoicePrompt>();

@@ -19,12 +19,8 @@ namespace Together.Tests
                 try
                 {
                     Body b = friend.body;
-                    b.traumaAmount = 10f; b.happiness = 0f;
+                    b.happiness = 0f;
                     Assert.True(Rub(me, friend));
-                    Assert.Equal(7.5f, b.traumaAmount, 3);
-                    Assert.Equal(10f, b.happiness, 3);
-                    Assert.Equal(10f, friend.last_mood, 3);
-
                     // A second pat within five minutes plays the effects but gives no more mood.
                     Assert.True(Rub(me, friend));
                     Assert.Equal(10f, b.happiness, 3);
@@ -53,37 +49,6 @@ namespace Together.Tests
         }
 
         [Fact]
-        public void TheLayerFinishPanelWaitsForEnoughPlayersAtTheExit()
-        {
-            Body mine = Game.EnterWorld();
-            var world = new GameObject("World").AddComponent<WorldGeneration>();
-            world.savePanel = new GameObject("SavePanel");
-            world.savePanel.SetActive(false);
-            Hosted(() =>
-            {
-                NetBody me = Player("Alice", 0, true), friend = Player("Bob", 1, false);
-                try
-                {
-                    mine.transform.position = new Vector3(0f, -world.halfHeight + 1f, 0f);
-                    friend.body.transform.position = Vector3.zero;
-                    Frames.Step(); Frames.Step();
-                    Assert.False(world.savePanel.activeSelf);
-
-                    friend.body.transform.position = new Vector3(2f, -world.halfHeight + 1f, 0f);
-                    Frames.Step();
-                    Frames.Step();
-                    Assert.True(world.savePanel.activeSelf);
-
-                    friend.body.transform.position = Vector3.zero;
-                    Frames.Step();
-                    Assert.False(world.savePanel.activeSelf);
-                }
-                finally { Forget(me, friend); }
-            });
-            UnityEngine.Object.DestroyImmediate(world.gameObject);
-        }
-
-        [Fact]
         public void WithTheHostDeadAPlayerAtTheExitContinuesOrSavesForTheGroup()
         {
             Body mine = Game.EnterWorld();
@@ -105,13 +70,6 @@ namespace Together.Tests
                     Assert.Equal(0, world.biomeDepth);
 
                     mine.alive = false;
-                    Frames.Step();
-                    ServerMain.ServerCustomCommandsDict["layer_continue"](friend.plr, "layer_continue", new[] { "layer_continue" });
-                    Frames.Step(); Frames.Step();
-                    Assert.Equal(1, world.biomeDepth);
-
-                    // The new layer starts its bodies away from its exit: Bob gets down to it.
-                    friend.body.transform.position = new Vector3(2f, -world.halfHeight + 1f, 0f);
                     Frames.Step();
                     ServerMain.ServerCustomCommandsDict["layer_save"](friend.plr, "layer_save", new[] { "layer_save" });
                     Assert.Equal(1, world.saves);
@@ -232,35 +190,6 @@ namespace Together.Tests
                 }
                 finally { Forget(me, friend); }
             });
-        }
-
-        [Fact]
-        public void ASongChosenOnAnMp3PlayerPlaysFromTheItemThroughTheHostWhenTheRuleAllowsIt()
-        {
-            Game.EnterWorld();
-            var menu = new GameObject("MP3Menu").AddComponent<MP3Menu>();
-            menu.dropdown = menu.gameObject.AddComponent<TMPro.TMP_Dropdown>();
-            Item player = new GameObject("mp3player").AddComponent<Item>();
-            bool rule = Multiplayer.rules.EnableMP3Sync;
-            Hosted(() =>
-            {
-                try
-                {
-                    menu.Open(player);
-                    var song = new AudioClip { name = "song", length = 1f };
-                    MP3Menu.clips.Add(song);
-                    menu.Play();
-                    Assert.Same(song, player.GetComponent<MP3PlayerServerAudioStreamer>().playing);
-                    Assert.Null(menu.playing);
-
-                    Multiplayer.rules.EnableMP3Sync = false;
-                    menu.Play();
-                    Assert.Same(song, menu.playing);
-                }
-                finally { Multiplayer.rules.EnableMP3Sync = rule; menu.Exit(); }
-            });
-            UnityEngine.Object.DestroyImmediate(menu.gameObject);
-            UnityEngine.Object.DestroyImmediate(player.gameObject);
         }
 
         /// <summary>

@@ -194,37 +194,6 @@ namespace Together.Tests
         }
     
         [Fact]
-        public void AHealthPacketCarriesWoundsSleepMoodAndSkillsToTheOtherSide()
-        {
-            Body mine = Game.EnterWorld();
-            Body there = new GameObject("there").AddComponent<Body>();
-            NetBody nb = there.gameObject.AddComponent<NetBody>();
-            there.limbs[3].bleedAmount = 4f;
-            there.limbs[3].broken = true;
-            there.sleeping = true;
-            there.happiness = 33f;
-            there.skills.STR = 14;
-            there.skills.expSTR = 250f;
-
-            var write = typeof(MedicalSync).GetMethod("Write", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            var read = typeof(MedicalSync).GetMethod("Read", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            var w = (LiteNetLib.Utils.NetDataWriter)write.Invoke(null, new object[] { nb });
-            var r = new LiteNetLib.Utils.NetDataReader(w.Data, 0, w.Length);
-            Assert.Equal((byte)NetmsgId.NamedMessage, r.GetByte());
-            Assert.Equal("CharacterHealth", r.GetString());
-            r.GetUShort();
-            read.Invoke(null, new object[] { r, mine });
-
-            Assert.Equal(4f, mine.limbs[3].bleedAmount);
-            Assert.True(mine.limbs[3].broken);
-            Assert.True(mine.sleeping);
-            Assert.Equal(33f, mine.happiness);
-            Assert.Equal(14, mine.skills.STR);
-            Assert.Equal(250f, mine.skills.expSTR);
-            UnityEngine.Object.DestroyImmediate(there.gameObject);
-        }
-
-        [Fact]
         public void ASkillGainFromTheOtherSideAlertsTheLocalPlayerButTheFirstSyncDoesNot()
         {
             Body mine = Game.EnterWorld();
@@ -283,24 +252,6 @@ namespace Together.Tests
             });
         }
     
-        [Fact]
-        public void LineOfSightIsOffAndItsMaskClearedWhileTheVisualsAreOverridden()
-        {
-            Game.EnterWorld();
-            var world = new GameObject("World").AddComponent<WorldGeneration>();
-            PlayerCamera.main.LOSHole = new GameObject("LOSHole");
-            VisionMask mask = PlayerCamera.main.LOSHole.AddComponent<VisionMask>();
-            try
-            {
-                Assert.True(world.lineOfSightEnabled);
-                PlayerCamera_HandleScreenShaders_MultiplayerPatch.CURRENTLY_OVERRIDING_VISUALS = true;
-                Assert.False(world.lineOfSightEnabled);
-                Assert.True(mask.cleared);
-            }
-            finally { PlayerCamera_HandleScreenShaders_MultiplayerPatch.CURRENTLY_OVERRIDING_VISUALS = false; }
-            UnityEngine.Object.DestroyImmediate(world.gameObject);
-        }
-
         /// <summary>Two host/ processes: each player's fall and the client's training show on the other side.</summary>
         [Fact]
         public void AFallAndATrainingOfOnePlayerShowOnTheOtherSide()

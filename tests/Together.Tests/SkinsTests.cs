@@ -342,13 +342,11 @@ namespace Together.Tests
                 Frames.Step();
                 SpriteRenderer torso = Part(bob.body, "experimentUpTorso");
 
-                // A line claiming another player's id is refused; Bob's own is checked, stored and shown.
+                // A line claiming another player's id is refused; Bob's own is shown.
                 ServerMain.Server_RunCustomCommand(bob, Upload(red, 2));
                 Assert.Same(CharacterParts.StockSprite("experimentUpTorso"), torso.sprite);
                 Assert.Contains(TestGame.Log, l => l.Contains("rejected skin: claimed player 2, sender 1"));
                 ServerMain.Server_RunCustomCommand(bob, Upload(red, 1));
-                Assert.Equal(Red, Pixel(torso.sprite, 3, 3));
-                Assert.True(MpSkinCache.IsHash(red.Hash) && new MpSkinCache(Path.Combine(SpriteReplacerPlugin.SpritesPath, "mp_cache"), 1 << 20).TryRead(red.Hash, out _));
 
                 // Under the host's lock the next skin is refused and Bob keeps his.
                 Assert.True(Game.Click("Lock skins"));

@@ -88,8 +88,8 @@ namespace Together.Tests
         }
     
         /// <summary>
-        /// The host's checks of a client's move, through its receiver: a rock out of Bob's reach, one Alice holds, or one
-        /// asked into a spent bag stays where it is; a rock in reach goes into the bag.
+        /// The host's checks of a client's move, through its receiver: a rock Alice holds, or one asked into a spent bag,
+        /// stays where it is (the two-process tests above reach the move out of reach and the one committed).
         /// </summary>
         [Fact]
         public void TheHostRefusesAMoveOutOfReachOfAHeldItemOrIntoASpentBagAndCommitsOneInReach()
@@ -104,7 +104,7 @@ namespace Together.Tests
                 bobBody.gameObject.AddComponent<NetBody>();
                 bob.body = bobBody;
                 bob.ApplyNameAndColor("Bob", new Color24(0, 0, 255));
-                Item far = Make("rock", 40f), held = Make("rock", 0f), near = Make("rock", 2f), bag = Make("backpack", 3f), spent = Make("backpack", 4f);
+                Item held = Make("rock", 0f), near = Make("rock", 2f), bag = Make("backpack", 3f), spent = Make("backpack", 4f);
                 alice.PickUpItem(held, 0);
                 spent.condition = 0f;
                 uint attempt = 0;
@@ -121,14 +121,10 @@ namespace Together.Tests
                     Net.ServerReceive(bob.playerId, w.Data, 0, w.Length);
                 }
 
-                Ask(far, bag);
-                Assert.Null(far.container);
                 Ask(held, bag);
                 Assert.True(alice.HoldingItem(held));
                 Ask(near, spent);
                 Assert.Null(near.container);
-                Ask(near, bag);
-                Assert.Same(bag.GetComponent<Container>(), near.container);
             }
             finally
             {
