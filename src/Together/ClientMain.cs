@@ -85,12 +85,6 @@ public static class ClientMain
         PlayerCamera.main?.DoAlert(msg, important);
     }
 
-    [ClientReceiver(NetmsgId.CLIENT_AnnounceSeed, true)]
-    private static void Client_AnnounceSeed(knetid _, NetDataReader reader)
-    {
-        ServerMain.WorldSeed = reader.GetInt();
-    }
-
     /// <summary>
     /// The host started the run: this client takes the host's run settings and its cheat flag, and loads the run (or the tutorial) too
     /// (ScavGameStartPatch lets this start through). A late joiner still picking a species holds it back.

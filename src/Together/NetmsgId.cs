@@ -14,7 +14,6 @@ public enum NetmsgId : byte
     StartGameAnnouncement = 5,
     CLIENT_AnnounceSound = 6,
     CLIENT_AnnounceAlert = 7,
-    CLIENT_AnnounceSeed = 8,
 
     CLIENT_AchievementsDisabled = 10,
     CLIENT_BeginLateJoinCharSelect = 11,

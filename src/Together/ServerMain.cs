@@ -125,16 +125,8 @@ public static class ServerMain
         Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, targets ?? AllClientIdsExceptHost);
     }
 
-    /// <summary>The world seed, so clients generate the same layer.</summary>
-    public static void Server_AnnounceSeed(List<knetid> targets)
-    {
-        NetDataWriter w = Net.CreateWriter(NetmsgId.CLIENT_AnnounceSeed);
-        w.Put(WorldSeed);
-        Net.Server_SendToClientsVeryReliable(w, targets);
-    }
-
-    /// <summary>The seed of the hosted layer.</summary>
-    public static int WorldSeed;
+    /// <summary>No seed goes to the clients: the host sends them the layer's chunks and the run settings.</summary>
+    public static void Server_AnnounceSeed(List<knetid> targets) { }
 
     /// <summary>The host starts the run: every client starts with it.</summary>
     public static void Server_Announce_GAME_START()
@@ -145,7 +137,6 @@ public static class ServerMain
         w.Put(WorldMP.CompileRunSettings(), true);
         AchievementBreakSync.WriteAnnouncementFlag(w);
         Net.Server_SendToClientsVeryReliable(w, AllClientIdsExceptHost);
-        Server_AnnounceSeed(AllClientIdsExceptHost);
     }
 
     // ---- checks over all players ----

@@ -33,8 +33,7 @@ public class Observer : MonoBehaviour
 /// <summary>The mask that hides what the local body cannot see.</summary>
 public class VisionMask : MonoBehaviour
 {
-    public bool cleared;
-    public void ClearMask() { cleared = true; }
+    public void ClearMask() { }
 }
 
 /// <summary>The game's easing curves on a 0..1 value.</summary>

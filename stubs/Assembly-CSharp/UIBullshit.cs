@@ -5,8 +5,6 @@ public class UIBullshit : MonoBehaviour
 {
     /// <summary>The button textures of the game's skin: the plain one, and the one prompts draw with.</summary>
     public static Texture2D buttonTexture = new Texture2D(2, 2), promptButtonTexture = new Texture2D(2, 2);
-    /// <summary>How many times this HUD drew itself.</summary>
-    public int hudDraws;
 
     public static void _GUI_SetButtonSkinTexture(GUIStyle style, bool normal)
     {
@@ -14,7 +12,7 @@ public class UIBullshit : MonoBehaviour
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void OnGUI() { hudDraws++; }
+    private void OnGUI() { }
 
     public static UIBullshit main;
     /// <summary>The heart monitor of the HUD.</summary>

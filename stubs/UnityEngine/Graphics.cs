@@ -17,7 +17,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public virtual bool isReadable => true;
     }
 
     public class Texture2D : Texture

@@ -62,7 +62,6 @@ namespace UnityEngine
         public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
         public static event Func<bool> wantsToQuit;
-        public static event Action<bool> focusChanged;
         internal static void Raise(string text, LogType type) { logMessageReceived?.Invoke(text, "", type); logMessageReceivedThreaded?.Invoke(text, "", type); }
 
         /// <summary>The folder the game keeps its data in; host/ and tests point it at a folder of their own.</summary>

@@ -100,9 +100,6 @@ namespace UnityEngine.UI
         public virtual bool raycastTarget { get; set; } = true;
         public virtual Material material { get; set; }
         public RectTransform rectTransform => GetComponent<RectTransform>() ?? (RectTransform)transform;
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
         public virtual void SetNativeSize() { }
         public Vector4 raycastPadding { get; set; }
     }
