@@ -334,28 +334,30 @@ namespace Together.Tests
         public void CrystalsRolledOnTheHostLookTheSameAtTheClientAndATouchActsOnce()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "800",
-                "--healing-crystal", "50", "--crystal", "51", "--unstable-crystal", "52", "--report-crystals", "60", "--report-crystals", "520", "--report-muscle", "520");
+            using var host = new HostProcess(new[] { "--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "3000",
+                "--healing-crystal", "50", "--crystal", "51", "--unstable-crystal", "52", "--report-crystals", "60" }
+                .Concat(HostProcess.Every("--report-crystals", 300, 2900, 25)).Concat(HostProcess.Every("--report-muscle", 300, 2900, 25)).ToArray());
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "550",
-                "--report-crystals", "200", "--report-muscle", "200", "--touch-crystal", "220", "--report-crystals", "400", "--report-muscle", "400");
-            Assert.True(client.WaitFor("host: ran", 40000), client.Output);
-            Assert.True(host.WaitFor("host: ran", 30000), host.Output);
+            using var client = new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "3000", "--players", "2",
+                "--report-crystals", "200", "--report-muscle", "200", "--touch-crystal", "220" }
+                .Concat(HostProcess.Every("--report-crystals", 250, 2900, 25)).Concat(HostProcess.Every("--report-muscle", 250, 2900, 25)).ToArray());
+            // Each side's latest crystals, as it reports them until the touch has reached both.
+            string[] Latest(HostProcess p) => Lines(p, "crystals: ").TakeLast(3).OrderBy(l => l).ToArray();
+            bool Touched(HostProcess p) => Latest(p).Any(l => l.EndsWith("effects CrystalHealing*")) && Latest(p).Any(l => l.EndsWith("effects CrystalUnstable*"))
+                && Lines(p, "muscle: Bob").LastOrDefault() == "muscle: Bob 1875";
+            Assert.True(HostProcess.Until(() => Touched(host) && Touched(client) && Latest(host).SequenceEqual(Latest(client)), 60000), host.Output + "\n---\n" + client.Output);
 
-            string[] hosts = Lines(host, "crystals: "), clients = Lines(client, "crystals: ");
-            Assert.Equal(6, hosts.Length);
+            string[] hosts = Lines(host, "crystals: ");
             Assert.EndsWith("effects CrystalHealing", hosts[0]);
             Assert.DoesNotContain("colour 000000", hosts[0]);
             // The far crystal's entity may reach the client a few ticks later (the rate cap), so it may be listed later there.
-            Assert.Equal(hosts.Take(3).OrderBy(l => l), clients.Take(3).OrderBy(l => l));
-            Assert.Contains("colour 000000 light 000000", hosts[3]);
-            Assert.EndsWith("effects CrystalHealing*", hosts[3]);
-            Assert.EndsWith("effects CrystalUnstable*", hosts[5]);
-            Assert.Equal(hosts.Skip(3).OrderBy(l => l), clients.Skip(3).OrderBy(l => l));
+            Assert.Equal(hosts.Take(3).OrderBy(l => l), Lines(client, "crystals: ").Take(3).OrderBy(l => l));
+            Assert.Contains(Latest(host), l => l.Contains("colour 000000 light 000000") && l.EndsWith("effects CrystalHealing*"));
 
             Assert.Contains("crystal: touched 2", client.Output);
-            Assert.Equal(new[] { "muscle: Alice 1500", "muscle: Bob 1500", "muscle: Alice 1500", "muscle: Bob 1875" }, Lines(client, "muscle: "));
-            Assert.Contains("muscle: Bob 1875", Lines(host, "muscle: "));
+            Assert.Equal(new[] { "muscle: Alice 1500", "muscle: Bob 1500" }, Lines(client, "muscle: ").Take(2));
+            Assert.Equal(new[] { "muscle: Bob 1500", "muscle: Bob 1875" }, Lines(client, "muscle: Bob").Distinct());
+            Assert.DoesNotContain(Lines(client, "muscle: Alice"), l => l != "muscle: Alice 1500");
         }
 
         /// <summary>

@@ -72,15 +72,19 @@ namespace Together.Tests
         public void TheClientsHaggleAndRecruitAreAppliedByTheHost()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "700", "--players", "2", "--trader", "10", "--report-trader", "600");
+            using var host = new HostProcess(new[] { "--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "3000", "--players", "2", "--trader", "10" }
+                .Concat(HostProcess.Every("--report-trader", 200, 2900, 25)).ToArray());
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "400", "--players", "2",
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "3000", "--players", "2",
                 "--trade", "80", "--report-trader", "100", "--haggle", "110", "--threaten", "120", "--recruit", "160");
-            Assert.True(host.WaitFor("trader: character", 30000), host.Output);
-            float Reputation(string line) => float.Parse(line.Split(' ')[4], System.Globalization.CultureInfo.InvariantCulture);
-            string after = Last(host, "trader: character");
-            Assert.Equal(Reputation(Last(client, "trader: character")) - 15f, Reputation(after), 1);
-            Assert.Contains(" hostility 0.0 ", after);
+            Assert.True(client.WaitFor("trader: character", 30000), client.Output);
+            // "trader: character C reputation R hostility H ...": the field at that index.
+            float Field(string line, int index) => float.Parse(line.Split(' ')[index], System.Globalization.CultureInfo.InvariantCulture);
+            float before = Field(Last(client, "trader: character"), 4);
+            // The host reports its trader until the client's haggle and threat (15 reputation down) and the recruit that ends the threat's
+            // hostility (25) are applied there; a trader below 30 reputation grows hostile again at 5 a second while a body is near.
+            Assert.True(HostProcess.Until(() => host.Output.Contains("trader: character") && Math.Abs(before - 15f - Field(Last(host, "trader: character"), 4)) < 0.05f
+                && Field(Last(host, "trader: character"), 6) < 25f, 60000), host.Output);
         }
 
         /// <summary>
@@ -113,13 +117,16 @@ namespace Together.Tests
         public void AMineTheClientStepsOnIsClaimedToTheHostWhichBlowsItOnce()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "500", "--players", "2",
-                "--mine", "60", "--report-mine", "400", "--report-muscle", "400");
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "700",
-                "--step-mine", "200", "--report-mine", "500", "--report-muscle", "500");
+            using var host = new HostProcess(new[] { "--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "3000", "--players", "2", "--mine", "60" }
+                .Concat(HostProcess.Every("--report-mine", 250, 2900, 25)).Concat(HostProcess.Every("--report-muscle", 250, 2900, 25)).ToArray());
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "3000",
+                "--step-mine", "200" }.Concat(HostProcess.Every("--report-mine", 250, 2900, 25)).Concat(HostProcess.Every("--report-muscle", 250, 2900, 25)).ToArray());
             Assert.True(client.WaitFor("mine: stepped", 30000), client.Output);
-            Assert.True(host.WaitFor("muscle: Bob", 30000), host.Output);
-            Assert.True(client.WaitFor("muscle: Bob", 20000), client.Output);
+            // Both report until the blast the host decided has reached each side.
+            bool Blown(HostProcess p) => p.Output.Contains("mine: pressed True sprite pressed exploded True") && p.Output.Contains("muscle: Bob")
+                && Last(p, "muscle: Bob") != "muscle: Bob 1500";
+            Assert.True(HostProcess.Until(() => Blown(host) && Blown(client) && Last(host, "muscle: Bob") == Last(client, "muscle: Bob"), 60000), host.Output + "\n---\n" + client.Output);
 
             Assert.Equal("mine: pressed True sprite pressed exploded True blasts 1", Last(host, "mine: "));
             Assert.StartsWith("mine: pressed True sprite pressed exploded True", Last(client, "mine: pressed"));

@@ -41,6 +41,26 @@ namespace Together.Tests
             return ((IPEndPoint)s.LocalEndPoint).Port;
         }
 
+        /// <summary>The option at every step frames from first to last: a report repeated until the state a test waits for shows.</summary>
+        public static string[] Every(string option, int first, int last, int step)
+        {
+            var args = new List<string>();
+            for (int f = first; f <= last; f += step) { args.Add(option); args.Add(f.ToString()); }
+            return args.ToArray();
+        }
+
+        /// <summary>Waits until the condition holds (false at the time limit).</summary>
+        public static bool Until(Func<bool> condition, int milliseconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (clock.ElapsedMilliseconds > milliseconds) return false;
+                System.Threading.Thread.Sleep(100);
+            }
+            return true;
+        }
+
         /// <summary>What it printed so far, one string.</summary>
         public string Output { get { lock (lines) return string.Join("\n", lines); } }
 
