@@ -58,6 +58,7 @@ namespace Together
 
         private void LateUpdate()
         {
+            using var charged = FindTheBugInator.Time(FindTheBugInator.Icons);
             if (sprites[0] == null) return;
             bool on = Net.IsRunning && netbody != null && body != null && Multiplayer.rules.EnableStatusIcons;
             int count = 0;

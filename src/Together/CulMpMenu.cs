@@ -96,6 +96,7 @@ public class CulMpMenu : MonoBehaviour
 
     void Update()
     {
+        using var charged = FindTheBugInator.Time(FindTheBugInator.Plugin);
         // The anchor search runs at most once per 1.5 s and stops once a match is found. It uses
         // unscaled time so it keeps running when timeScale is 0. A destroyed anchor compares equal
         // to null, so the search resumes.

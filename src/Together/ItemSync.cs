@@ -402,7 +402,7 @@ namespace Together
             if (!Net.IsRunning) { restoreChecked.Clear(); return; }
             if (Net.IsServer)
             {
-                SharedMain.StampSimulatedChunks();
+                using (FindTheBugInator.Time(FindTheBugInator.Shared)) SharedMain.StampSimulatedChunks();
                 NetObjectRegistry.Server_RegisterNewObjects();
                 LayerBuildingStream.HostRegister();
                 WorldGeneration_SetBlock_MultiplayerPatch.FlushChangedBlocks();

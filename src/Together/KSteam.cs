@@ -35,11 +35,17 @@ public static class KSteam
     public static void Init()
     {
         if (!Loaded || lobbyEnter != null) return;
-        lobbyEnter = Callback<LobbyEnter_t>.Create(OnLobbyEnter);
-        lobbyDataUpdate = Callback<LobbyDataUpdate_t>.Create(OnLobbyDataUpdate);
-        lobbyChatUpdate = Callback<LobbyChatUpdate_t>.Create(OnLobbyChatUpdate);
-        lobbyMatchList = Callback<LobbyMatchList_t>.Create(OnLobbyMatchList);
+        lobbyEnter = Callback<LobbyEnter_t>.Create(Charged<LobbyEnter_t>(OnLobbyEnter));
+        lobbyDataUpdate = Callback<LobbyDataUpdate_t>.Create(Charged<LobbyDataUpdate_t>(OnLobbyDataUpdate));
+        lobbyChatUpdate = Callback<LobbyChatUpdate_t>.Create(Charged<LobbyChatUpdate_t>(OnLobbyChatUpdate));
+        lobbyMatchList = Callback<LobbyMatchList_t>.Create(Charged<LobbyMatchList_t>(OnLobbyMatchList));
     }
+
+    /// <summary>A Steam callback whose time the profiler charges to its Steam callbacks.</summary>
+    private static Callback<T>.DispatchDelegate Charged<T>(Callback<T>.DispatchDelegate handler) => cb =>
+    {
+        using (FindTheBugInator.Time(FindTheBugInator.SteamCb)) handler(cb);
+    };
 
     public static CSteamID GetLocalUserSteamID() => Loaded ? SteamUser.GetSteamID() : CSteamID.Nil;
 

@@ -149,6 +149,7 @@ public class NetBody : MonoBehaviour
 
     private void Update()
     {
+        using var charged = FindTheBugInator.Time(FindTheBugInator.Players);
         // The host moves a remote player's body by that player's input; where it stops is where it stands on every side.
         if (!Net.IsServer || plr == null || plr.IsLocal || plr.BasePlayer == null || body == null) return;
         if (plr.BasePlayer.Move.Value == Vector2.zero && body.moveDir != Vector2.zero) Server_RemindPlayersCurrentState(false);

@@ -123,6 +123,7 @@ public class SyncInfoGameObjectTracker : MonoBehaviour {
 	}
 
 	private void FixedUpdate() {
+		using var charged = FindTheBugInator.Time(FindTheBugInator.FixedStep);
 		TickSync();
 	}
 

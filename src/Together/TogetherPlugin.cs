@@ -85,8 +85,8 @@ public class Plugin : BaseUnityPlugin
         using (FindTheBugInator.Time(FindTheBugInator.Late))
         {
             FallCatch.Tick();
-            CrystalAuthority.ClientTickBlankResync();
             Voicechat.Tick();
         }
+        using (FindTheBugInator.Time(FindTheBugInator.Crystals)) CrystalAuthority.ClientTickBlankResync();
     }
 }

@@ -8,6 +8,7 @@ public partial class UIInGame
 
     private void OnGUI()
     {
+        using var charged = FindTheBugInator.Time(FindTheBugInator.Ui);
         HeadpatSession.Draw();
         NetBody target = interaction_menu_target_body;
         if (target == null) return;

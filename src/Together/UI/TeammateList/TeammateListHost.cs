@@ -32,7 +32,7 @@ namespace Together.UI.TeammateList
 
         private void Update()
         {
-            Roster.Tick();
+            using (FindTheBugInator.Time(FindTheBugInator.Roster)) Roster.Tick();
         }
 
         private void OnGUI()
