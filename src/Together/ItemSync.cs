@@ -395,14 +395,14 @@ namespace Together
         /// The host stamps its simulated chunks, registers new objects in range, sends queued block changes and writes checkpoints; both
         /// ends keep their link writes of items the local player moved.
         /// </summary>
-        void FixedUpdate()
+        internal void FixedUpdate()
         {
             MoveCommit.Tick();
             CraftCommit.Tick();
             if (!Net.IsRunning) { restoreChecked.Clear(); return; }
             if (Net.IsServer)
             {
-                SharedMain.StampSimulatedChunks();
+                using (FindTheBugInator.Time(FindTheBugInator.Shared)) SharedMain.StampSimulatedChunks();
                 NetObjectRegistry.Server_RegisterNewObjects();
                 LayerBuildingStream.HostRegister();
                 WorldGeneration_SetBlock_MultiplayerPatch.FlushChangedBlocks();
