@@ -32,8 +32,10 @@ public static class Minigame_PhysicsUpdate_MultiplayerPatch
 			CPRHandler cpr = MinigameBase.main.GetOrAddComponent<CPRHandler>();
 			cpr.pacient = aed.limb.body;
 			cpr.MG_PhysicsUpdate(deltaTime);
-			// The host's copy of the patient is the one that counts: a healer on a client sends it the push.
-			if (!Net.IsServer && aed.limb.body.TryGetNetBody(out NetBody patient))
+			// The host's copy of the patient is the one that counts: a healer on a client sends it the push; the host's own push goes to the patient's owner too.
+			if (!aed.limb.body.TryGetNetBody(out NetBody patient)) return;
+			if (Net.IsServer) MedicalSync.Server_QueueSendCharacterHealth(patient, true);
+			else
 			{
 				var w = Multiplayer.CreateNamedWriter("CustomCommand");
 				w.Put("cpr " + patient.netId.id + " " + deltaTime.ToString("R", System.Globalization.CultureInfo.InvariantCulture));

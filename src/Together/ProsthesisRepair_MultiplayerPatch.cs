@@ -44,14 +44,14 @@ namespace Together
         }
 
         /// <summary>
-        /// The snapshot is taken only on a client, and only in the frame the hand stops clicking.
+        /// The snapshot is taken only in the frame the hand stops clicking.
         /// Ok tells the postfix whether to compare.
         /// </summary>
         static void Prefix(out Before __state)
         {
             __state = default;
 
-            if (!Net.IsRunning || Net.IsServer)
+            if (!Net.IsRunning)
                 return;
 
             if (Minigame.game == null || !Minigame.game.handStoppedClicking)
@@ -100,6 +100,14 @@ namespace Together
 
             if (mask == 0)
                 return;
+
+            // The host patched another machine's body itself: its owner gets the body back.
+            if (Net.IsServer)
+            {
+                if (!limb.IsBodyLocal() && limb.body.TryGetNetBody(out var patched))
+                    MedicalSync.Server_QueueSendCharacterHealth(patched, true);
+                return;
+            }
 
             if (!NetObjectRegistry.TryGetSyncInfo(Minigame.game.currentItem.gameObject, out var sync) || sync == null)
                 return;

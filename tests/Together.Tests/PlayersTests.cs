@@ -393,6 +393,17 @@ namespace Together.Tests
             Assert.True(client.WaitFor("health: Alice blood 30 ", 30000), client.Output);
         }
 
+        /// <summary>Two host/ processes: the host holds an AED to the chest of the client's player, who has lost blood; his blood rises and stays up on both sides.</summary>
+        [Fact]
+        public void AnAedTheHostHoldsToAClientsPlayerRaisesHisBloodOnBothSides()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--aed", "200", "--report-health", "400" }, "600", "--players", "2", "--blood-loss", "0", "--report-health", "500");
+            using var h = host; using var c = client;
+            Assert.True(host.WaitFor("health: AED on Bob", 30000), host.Output);
+            Assert.True(client.WaitFor("health: Bob blood 30 ", 30000), client.Output);
+            Assert.True(host.WaitFor("health: Bob blood 30 ", 30000), host.Output);
+        }
+
         /// <summary>Two host/ processes: the host's player rides the client's on his back; the client sees her ride along as he walks.</summary>
         [Fact]
         public void APlayerOnATeammatesBackGoesWhereHeWalksOnBothSides()
@@ -448,6 +459,17 @@ namespace Together.Tests
             Assert.True(client.WaitFor("prosthesis: patched Alice", 30000), client.Output);
             Assert.True(host.WaitFor("muscle: Alice 1460", 30000), host.Output);
             Assert.True(client.WaitFor("muscle: Alice 1460", 30000), client.Output);
+        }
+
+        /// <summary>Two host/ processes, each player with a peg arm patched once: the host's player patches the client's arm too, and it stays mended on both sides.</summary>
+        [Fact]
+        public void APatchTheHostPutsIntoAClientsProsthesisMendsItOnBothSides()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--peg-arm", "10", "--repair-prosthesis", "150", "--report-muscle", "450" }, "600", "--players", "2", "--peg-arm", "10", "--report-muscle", "500");
+            using var h = host; using var c = client;
+            Assert.True(host.WaitFor("prosthesis: patched Bob", 30000), host.Output);
+            Assert.True(client.WaitFor("muscle: Bob 1460", 30000), client.Output);
+            Assert.True(host.WaitFor("muscle: Bob 1460", 30000), host.Output);
         }
 
         /// <summary>The host drops a client's patch of its player's prosthesis made with a kit it never saw in a repair, and applies it once it has.</summary>
