@@ -785,6 +785,38 @@ namespace Host
         /// <summary>The player holds the carry key down (braced to catch a teammate who falls onto them).</summary>
         public static void Brace() => Input.Press(KeyBinds.GetBind("casualtiestogether_carry"));
 
+        /// <summary>
+        /// The player's body is lifted 8 units above the nearest teammate and falls onto him as the engine moves a falling body: in
+        /// the air at 30 units a second (its terminal speed), a step each physics step until level with him, where it lands.
+        /// </summary>
+        public static void Fall()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Together.NetBody other = Teammate(me);
+            if (other == null) { Console.WriteLine("fall: no one below"); return; }
+            me.body.transform.position = other.body.transform.position + new Vector3(0f, 8f, 0f);
+            me.body.grounded = false;
+            me.body.gameObject.AddComponent<Falling>().onto = other.body;
+            Console.WriteLine("fall: onto " + other.plr.playerName);
+        }
+
+        /// <summary>The engine's physics step for a falling body: 30 units a second down until it is level with the body below, where it lands.</summary>
+        sealed class Falling : MonoBehaviour
+        {
+            public Body onto;
+            void FixedUpdate()
+            {
+                Body body = GetComponent<Body>();
+                float y = transform.position.y - 30f * Time.fixedDeltaTime, floor = onto.transform.position.y;
+                transform.position = new Vector3(transform.position.x, Mathf.Max(y, floor), transform.position.z);
+                body.rb.velocity = new Vector2(body.rb.velocity.x, y > floor ? -30f : 0f);
+                if (y > floor) return;
+                body.grounded = true;
+                Console.WriteLine("fall: landed");
+                Destroy(this);
+            }
+        }
+
         /// <summary>The game weighs on the player's mind: trauma 10.</summary>
         public static void Traumatise() => PlayerCamera.main.body.traumaAmount = 10f;
 
@@ -856,7 +888,7 @@ namespace Host
             return near;
         }
 
-        /// <summary>Prints each player's body as this side has it: blood, bleeding, pain, broken bones, limbs cut off, sleep, strength and whom it rides.</summary>
+        /// <summary>Prints each player's body as this side has it: blood, bleeding, pain, broken bones, limbs cut off, sleep, strength, whom it rides and whether it lies ragdolled.</summary>
         public static void ReportHealth()
         {
             foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
@@ -867,8 +899,8 @@ namespace Host
                 int broken = 0, off = 0;
                 foreach (Limb l in b.limbs) { bleed += l.bleedAmount; pain += l.pain; if (l.broken) broken++; if (l.dismembered) off++; }
                 Together.NetBody ride = p.netBody != null ? p.netBody.piggybacking_on : null;
-                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} blood {1:0} bleed {2:0.0} pain {3:0} broken {4} off {5} sleep {6} STR {7}{8}",
-                    p.playerName, b.bloodPressure, bleed, pain, broken, off, b.sleeping ? 1 : 0, b.skills.STR, ride != null && ride.plr != null ? " rides " + ride.plr.playerName : ""));
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} blood {1:0} bleed {2:0.0} pain {3:0} broken {4} off {5} sleep {6} STR {7}{8}{9}",
+                    p.playerName, b.bloodPressure, bleed, pain, broken, off, b.sleeping ? 1 : 0, b.skills.STR, ride != null && ride.plr != null ? " rides " + ride.plr.playerName : "", b.standing ? "" : " ragdoll"));
             }
         }
 
@@ -1186,7 +1218,7 @@ namespace Host
         }
 
         /// <summary>
-        /// The player presses the mouse on the nearest other player's body, drags it 5 units up over 50 frames (then prints how that body is:
+        /// The player (stepping aside if standing on him) presses the mouse on the nearest other player's body, drags it 5 units up over 50 frames (then prints how that body is:
         /// "drag: NAME standing S shock K pulled X Y", the held part's motion) and lets go 50 frames later.
         /// </summary>
         public static void DragNearestPlayer()
@@ -1196,7 +1228,8 @@ namespace Host
             Body other = teammate != null ? teammate.body : null;
             Limb limb = other != null ? other.GetUpperTorso() : null;
             if (limb == null) { Console.WriteLine("drag: no one"); return; }
-            if (limb.GetComponent<Collider2D>() == null) limb.gameObject.AddComponent<BoxCollider2D>();
+            // Standing on him, the player steps 2 units aside first, so the mouse is on his body alone.
+            if (Vector2.Distance(me.body.transform.position, other.transform.position) < 2f) me.body.transform.position = other.transform.position + new Vector3(-2f, 0f, 0f);
             Vector3 from = limb.transform.position;
             Input.mousePosition = Camera.main.WorldToScreenPoint(from);
             Input.Press(KeyCode.Mouse0);

@@ -40,9 +40,10 @@ namespace Host
     /// torn muscle; they patch a hole in it with a repair kit from their pocket and drop the kit), --repair-prosthesis N (the player
     /// picks up the nearest loose repair kit and patches a hole of the prosthesis on the nearest teammate's lower arm: "prosthesis:
     /// patched NAME"), --report-health N (prints each player's body as this
-    /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each);
+    /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME] [ragdoll]" line each);
     /// --blood-loss N (the player's blood is down to 20), --aed N (the player puts an AED on the nearest teammate's chest for a second: "health: AED on NAME");
-    /// --brace N (the player holds the carry key: braced to catch a teammate who falls onto them);
+    /// --brace N (the player holds the carry key: braced to catch a teammate who falls onto them), --fall N (the player's body is lifted 8
+    /// units above the nearest teammate and falls onto him at 30 units a second: "fall: onto NAME", then "fall: landed");
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
     /// MP3 player: --song NAME (a song of that name is in the player's music folder), --drop-mp3 N (drops an MP3 player where the
@@ -192,6 +193,7 @@ namespace Host
                     case "--song": songs.Add(args[i + 1]); break;
                     case "--drop-mp3": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("mp3player", 0f))); break;
                     case "--play-song": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaySong)); break;
+                    case "--fall": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Fall)); break;
                     case "--brace": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Brace)); break;
                     case "--aed": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Aed)); break;
                     case "--blood-loss": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BloodLoss)); break;

@@ -185,6 +185,8 @@ public class Body : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleGroundedState()
     {
+        // The ground check: a body on its feet does not move down; one that does is in the air.
+        grounded = rb == null || rb.velocity.y > -1f;
         curSleep = grounded ? SleepQuality.Medium : SleepQuality.Low;
     }
 
@@ -253,6 +255,11 @@ public class Body : MonoBehaviour
     {
         if (rb == null) rb = GetComponent<Rigidbody2D>() ?? gameObject.AddComponent<Rigidbody2D>();
         if (limbs == null || limbs.Length == 0) limbs = CharacterParts.Build(gameObject, charType);
+        // Bodies pass through each other: no limb of this body collides with another body's.
+        foreach (Body other in FindObjectsOfType<Body>())
+            if (other != this)
+                foreach (Collider2D mine in GetComponentsInChildren<Collider2D>(true))
+                    foreach (Collider2D theirs in other.GetComponentsInChildren<Collider2D>(true)) Physics2D.IgnoreCollision(mine, theirs);
         if (talker == null) { talker = gameObject.AddComponent<Talker>(); talker.body = this; }
         if (slots.Length > 0) return;
         slots = new InventorySlot[2];

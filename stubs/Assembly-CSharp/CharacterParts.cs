@@ -1,4 +1,4 @@
-// Stand-in for the game's own classes (Assembly-CSharp): a body's tail, and the parts a character is built of (its species' stock sprites on SpriteRenderers).
+// Stand-in for the game's own classes (Assembly-CSharp): a body's tail, and the parts a character is built of (its species' stock sprites on SpriteRenderers, each limb with its collider).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -74,6 +74,12 @@ public static class CharacterParts
         // The back arm and leg (the hands are already front and back): the game's bodies have 15 limbs.
         foreach (int i in new[] { 2, 3, 6, 7, 8 })
             limbs.Add(Part(root.transform, Limbs[species][i], Limbs[species][i]).AddComponent<Limb>());
+        // Each limb is a solid box on the Limb layer.
+        foreach (Limb limb in limbs)
+        {
+            limb.gameObject.AddComponent<BoxCollider2D>();
+            limb.gameObject.layer = LayerMask.NameToLayer("Limb");
+        }
         Part(root.transform, "Tail", Tails[species]).AddComponent<TailScript>();
         return limbs.ToArray();
     }

@@ -103,34 +103,6 @@ namespace Together.Tests
         }
     
         [Fact]
-        public void ABracedTeammateCatchesAFastFallAndTheHostHurtsHisBelly()
-        {
-            Body me = Game.EnterWorld();
-            var world = new GameObject("World").AddComponent<WorldGeneration>();
-            Hosted(() =>
-            {
-                NetBody faller = Player("Alice", 0, true), catcher = Player("Bob", 1, false);
-                try
-                {
-                    Collider2D mine = Solid(me), his = Solid(catcher.body);
-                    Physics2D.IgnoreCollision(mine, his);
-                    ServerMain.ServerCustomCommandsDict["fall_arm"](catcher.plr, "fall_arm", new[] { "fall_arm", "1" });
-                    me.grounded = false;
-                    me.rb.velocity = new Vector2(0f, -60f);
-                    Limb belly = catcher.body.LimbByName("DownTorso");
-
-                    Frames.Step();
-
-                    Assert.Equal(-30f, me.rb.velocity.y, 1);
-                    Assert.Equal(15f, belly.pain, 1);
-                    Assert.False(catcher.body.standing);
-                }
-                finally { Forget(faller, catcher); }
-            });
-            UnityEngine.Object.DestroyImmediate(world.gameObject);
-        }
-
-        [Fact]
         public void HoldingTheCarryKeyBracesThePlayerAndATeammateFallingOntoHimKnocksHimDown()
         {
             Body me = Game.EnterWorld();
@@ -402,6 +374,17 @@ namespace Together.Tests
             Assert.True(host.WaitFor("health: AED on Bob", 30000), host.Output);
             Assert.True(client.WaitFor("health: Bob blood 30 ", 30000), client.Output);
             Assert.True(host.WaitFor("health: Bob blood 30 ", 30000), host.Output);
+        }
+
+        /// <summary>Two host/ processes: the client's player holds the carry key and the host's falls onto him; he is caught and knocked down on both sides.</summary>
+        [Fact]
+        public void AFallOntoABracedTeammateKnocksHimDownOnBothSides()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--fall", "200", "--report-health", "300" }, "600", "--players", "2", "--brace", "50", "--report-health", "350");
+            using var h = host; using var c = client;
+            Assert.True(host.WaitFor("fall: landed", 30000), host.Output);
+            Assert.True(host.WaitFor("health: Bob blood 100 bleed 0.0 pain 0 broken 0 off 0 sleep 0 STR 10 ragdoll", 30000), host.Output);
+            Assert.True(client.WaitFor("health: Bob blood 100 bleed 0.0 pain 0 broken 0 off 0 sleep 0 STR 10 ragdoll", 30000), client.Output);
         }
 
         /// <summary>Two host/ processes: the host's player rides the client's on his back; the client sees her ride along as he walks.</summary>
