@@ -129,7 +129,7 @@ public partial class MedicalSync : CasualtiesTogetherSingleton
         bool cargo = r.GetBool();
         if (cargo != b.hasCargo)
         {
-            if (cargo) b.hasCargo = true;
+            if (cargo) b.EmbedCargo();
             else b.RemoveCargo();
         }
         int n = r.GetByte();

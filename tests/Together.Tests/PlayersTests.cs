@@ -196,6 +196,29 @@ namespace Together.Tests
             UnityEngine.Object.DestroyImmediate(there.gameObject);
         }
 
+        /// <summary>Cargo the surgery took out of the local body is not put back by a health packet that still carries it.</summary>
+        [Fact]
+        public void AHealthPacketDoesNotPutBackCargoTheSurgeryTookOut()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), bob = Player("Bob", 1, false);
+                try
+                {
+                    me.body.EmbedCargo();
+                    me.body.RemoveCargo();
+                    bob.body.EmbedCargo();
+                    var w = (LiteNetLib.Utils.NetDataWriter)typeof(MedicalSync).GetMethod("Write", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { bob });
+                    var r = new LiteNetLib.Utils.NetDataReader(w.Data, 0, w.Length);
+                    r.GetByte(); r.GetString(); r.GetUShort();
+                    typeof(MedicalSync).GetMethod("Read", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { r, me.body });
+                    Assert.False(me.body.hasCargo);
+                }
+                finally { MacroFleshRebuilderMp.ResetLayer(); Forget(me, bob); }
+            });
+        }
+
         [Fact]
         public void ASkillGainFromTheOtherSideAlertsTheLocalPlayerButTheFirstSyncDoesNot()
         {
