@@ -684,16 +684,21 @@ namespace Host
         }
 
         /// <summary>
-        /// The player drops a saw onto the nearest teammate's lower arm in the wound view (the game uses it on the limb:
-        /// the amputation minigame) and saws it through.
+        /// The player takes a saw out of their pocket (or the one in their hand), drops it onto the nearest teammate's lower arm in the
+        /// wound view (the game uses it on the limb: the amputation minigame) and saws it through.
         /// </summary>
         public static void Amputate()
         {
             Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
             Together.NetBody other = Teammate(me);
             if (MinigameBase.main == null) new GameObject("Minigames").AddComponent<MinigameBase>();
-            Item saw = new GameObject("saw").AddComponent<Item>();
-            saw.id = "saw";
+            Item saw = Held("saw");
+            if (saw == null)
+            {
+                Body body = PlayerCamera.main.body;
+                saw = Utils.Create("saw", body.transform.position, 0f).GetComponent<Item>();
+                body.PickUpItem(saw, body.GetItem(body.handSlot) == null ? body.handSlot : 1 - body.handSlot);
+            }
             typeof(PlayerCamera).GetMethod("ApplyWoundItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(PlayerCamera.main, null);
             Item.DoAmputate(saw, other.body.LimbByName("DownArm"));
             if (!(MinigameBase.main.currentMinigame is AmputationMinigame amputation)) { Console.WriteLine("health: cannot amputate " + other.plr.playerName); return; }
@@ -844,6 +849,7 @@ namespace Host
             MP3Menu menu = UnityEngine.Object.FindObjectOfType<MP3Menu>(true);
             menu.Open(Loose("mp3player"));
             RunRealTime(25);
+            if (menu.dropdown.options.Count == 0) { Console.WriteLine("mp3: no song to choose"); return; }
             menu.dropdown.value = menu.dropdown.options.Count - 1;
             menu.Play();
             Console.WriteLine("mp3: chose " + menu.dropdown.options[menu.dropdown.value].text);

@@ -47,7 +47,7 @@ namespace Host
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
     /// MP3 player: --song NAME (a song of that name is in the player's music folder), --drop-mp3 N (drops an MP3 player where the
-    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the last song and presses Play: "mp3: chose SONG"; once
+    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the last song and presses Play: "mp3: chose SONG", or "mp3: no song to choose" when the list is empty; once
     /// a song the host streamed here ends, "mp3: heard N samples");
     /// Voice chat: --mic FILE (the machine's microphone hears that WAV file), --talk N (holds the push-to-talk key for a second); once
     /// another player's voice heard here stops, "voice: NAME N samples" (the mic test's own, "mic test: heard N samples, trace H");

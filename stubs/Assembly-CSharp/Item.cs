@@ -94,6 +94,8 @@ public class Item : MonoBehaviour
         Kind(new ItemInfo { id = "mp3player", fullName = "MP3 player" }, false);
         // A repair kit: its patches go into a prosthesis' holes (TryProsthesisRepair).
         Kind(new ItemInfo { id = "repairkit", fullName = "Repair kit" }, false);
+        // A saw: used on a limb, it cuts it off (the amputation minigame).
+        Kind(new ItemInfo { id = "saw", fullName = "Saw", useLimbAction = (saw, limb) => DoAmputate(saw, limb) }, false);
         // The first recipe: a scrap knife of scrap metal and a stick.
         foreach (var (kind, name) in new[] { ("scrapmetal", "Scrap metal"), ("stick", "Stick"), ("scrapknife", "Scrap knife") })
             Kind(new ItemInfo { id = kind, fullName = name }, false);
