@@ -865,24 +865,32 @@ namespace Host
         }
 
         static readonly System.Collections.Generic.Dictionary<Together.StreamedAudioOutput, int> heard = new System.Collections.Generic.Dictionary<Together.StreamedAudioOutput, int>();
-        /// <summary>The highest the mic test's visualizer has drawn its trace.</summary>
+        /// <summary>The highest the mic test's visualizer has drawn its trace (read from its texture).</summary>
         static int trace;
 
         /// <summary>
-        /// Each frame of a game: once a stream that plays here has been quiet for a quarter second, what it received: "voice: NAME N
+        /// Each frame of a game: once a stream that plays here has been quiet for a quarter second, what its audio source read: "voice: NAME N
         /// samples" for another player's voice, "mp3: heard N samples" for an MP3 player that the host streams, "mic test: heard N
         /// samples, trace H" for the player's own voice in the mic test (H: the highest its visualizer drew).
         /// </summary>
         public static void ReportAudio()
         {
-            if (UIBullshit.main != null && UIBullshit.main.egg != null) trace = Math.Max(trace, UIBullshit.main.egg.writeHeight);
+            ECGVisualizer egg = UIBullshit.main != null ? UIBullshit.main.egg : null;
+            if (egg != null && egg.tex != null)
+            {
+                // The column drawn last: how far its lit pixels reach above and below the middle.
+                int lit = 0;
+                for (int y = 0; y < egg.tex.height; y++) if (egg.tex.GetPixel(egg.writeX, y).a > 0f) lit++;
+                trace = Math.Max(trace, (lit - 1) / 2);
+            }
             foreach (var output in UnityEngine.Object.FindObjectsOfType<Together.StreamedAudioOutput>())
             {
-                if (output.received == 0 || output.TimeTheBufferEnded < 0.25f || heard.TryGetValue(output, out int n) && n == output.received) continue;
-                heard[output] = output.received;
-                if (output is Together.MP3PlayerAudioStreamPlayer_ClientOnly) Console.WriteLine($"mp3: heard {output.received} samples");
-                else if (output.TryGetComponent(out Together.Plugin _)) Console.WriteLine($"mic test: heard {output.received} samples, trace {trace}");
-                else if (output.TryGetComponent(out Body body) && Together.ScavPlayer.BodyToPlayerDict.TryGetValue(body, out var p) && !p.IsLocal) Console.WriteLine($"voice: {p.playerName} {output.received} samples");
+                int played = output.source != null ? output.source.samplesRead : 0;
+                if (played == 0 || output.TimeTheBufferEnded < 0.25f || heard.TryGetValue(output, out int n) && n == played) continue;
+                heard[output] = played;
+                if (output is Together.MP3PlayerAudioStreamPlayer_ClientOnly) Console.WriteLine($"mp3: heard {played} samples");
+                else if (output.TryGetComponent(out Together.Plugin _)) Console.WriteLine($"mic test: heard {played} samples, trace {trace}");
+                else if (output.TryGetComponent(out Body body) && Together.ScavPlayer.BodyToPlayerDict.TryGetValue(body, out var p) && !p.IsLocal) Console.WriteLine($"voice: {p.playerName} {played} samples");
             }
         }
 

@@ -50,7 +50,8 @@ namespace Host
     /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the last song and presses Play: "mp3: chose SONG", or "mp3: no song to choose" when the list is empty; once
     /// a song the host streamed here ends, "mp3: heard N samples");
     /// Voice chat: --mic FILE (the machine's microphone hears that WAV file), --talk N (holds the push-to-talk key for a second); once
-    /// another player's voice heard here stops, "voice: NAME N samples" (the mic test's own, "mic test: heard N samples, trace H");
+    /// another player's voice heard here stops, "voice: NAME N samples" (the mic test's own, "mic test: heard N samples, trace H"; N: the
+    /// samples its audio source played, H: how high the visualizer's texture was drawn);
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one

@@ -5,8 +5,9 @@ namespace Together
 {
     /// <summary>
     /// Plays a stream of samples (a voice or music) at its GameObject's place: samples are pushed into a ring
-    /// buffer and drained at the stream's rate; the local body hears it within max_hear_distance.
-    /// TimeTheBufferEnded counts the seconds since the buffer ran dry.
+    /// buffer, which an AudioSource of its own plays through a streamed clip at the stream's rate, at the volume
+    /// the local body hears it with (within max_hear_distance). TimeTheBufferEnded counts the seconds since the
+    /// buffer ran dry.
     /// </summary>
     public class StreamedAudioOutput : MonoBehaviour
     {
@@ -20,6 +21,8 @@ namespace Together
         protected float[] buffer;
         private int readPos;
         private int buffered;
+        /// <summary>Plays the buffer (its clip's reader takes from it).</summary>
+        public AudioSource source;
 
         protected void Awake()
         {
@@ -41,6 +44,21 @@ namespace Together
             }
             received += count;
             TimeTheBufferEnded = 0f;
+            if (source == null) source = gameObject.AddComponent<AudioSource>();
+            if (source.clip == null || source.clip.frequency != frequency) source.clip = AudioClip.Create("stream", frequency, 1, frequency, true, Read);
+            if (!source.isPlaying) source.Play();
+        }
+
+        /// <summary>The streamed clip's reader: the buffer's next samples, silence once it is dry.</summary>
+        private void Read(float[] data)
+        {
+            for (int i = 0; i < data.Length; i++)
+            {
+                if (buffered == 0) { data[i] = 0f; continue; }
+                data[i] = buffer[readPos];
+                readPos = (readPos + 1) % buffer.Length;
+                buffered--;
+            }
         }
 
         /// <summary>0 (out of range) to 1 (at the listener), falling off linearly with the distance to the local body.</summary>
@@ -57,14 +75,10 @@ namespace Together
 
         protected virtual void Update()
         {
-            if (buffered == 0)
-            {
-                TimeTheBufferEnded += Time.unscaledDeltaTime;
-                return;
-            }
-            int n = Mathf.Min(buffered, Mathf.CeilToInt(frequency * Time.unscaledDeltaTime));
-            readPos = (readPos + n) % buffer.Length;
-            buffered -= n;
+            if (source != null) source.volume = Volume;
+            if (buffered > 0) return;
+            TimeTheBufferEnded += Time.unscaledDeltaTime;
+            if (source != null && source.isPlaying) source.Stop();
         }
     }
 }

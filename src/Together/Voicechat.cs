@@ -75,12 +75,26 @@ namespace Together
             }
         }
 
-        /// <summary>The mic test: the player's own voice plays back here and raises the visualizer's trace.</summary>
+        /// <summary>The loudest the player's own voice was since the visualizer last drew (0 to 1).</summary>
+        private static float loopbackLevel;
+
+        /// <summary>The mic test: the player's own voice plays back here and raises the visualizer's trace at its next column.</summary>
         private static void Loopback(float[] samples)
         {
             Plugin.main.gameObject.GetOrAddComponent<StreamedAudioOutput>().PushSamples(samples, samples.Length);
-            ECGVisualizer egg = UIBullshit.main != null ? UIBullshit.main.egg : null;
-            if (egg != null) egg.writeHeight = Mathf.Max(egg.writeHeight, Mathf.RoundToInt(samples.Max(Mathf.Abs) * egg.textureSize.y / 2f));
+            loopbackLevel = Mathf.Max(loopbackLevel, samples.Max(Mathf.Abs));
+        }
+
+        /// <summary>The mic test's visualizer draws its next column as high as the voice was loud since the last one.</summary>
+        [HarmonyLib.HarmonyPatch(typeof(ECGVisualizer), "Update")]
+        private static class ECGVisualizer_Update_MicTestPatch
+        {
+            private static void Prefix(ECGVisualizer __instance)
+            {
+                if (UIBullshit.main == null || UIBullshit.main.egg != __instance) return;
+                __instance.writeHeight = Mathf.Max(__instance.writeHeight, Mathf.RoundToInt(loopbackLevel * __instance.textureSize.y / 2f));
+                loopbackLevel = 0f;
+            }
         }
 
         [ServerReceiver(NetmsgId.SERVER_Voice)]

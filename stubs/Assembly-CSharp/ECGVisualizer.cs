@@ -14,6 +14,7 @@ public class ECGVisualizer : MonoBehaviour
     /// <summary>The level drawn next, 0 to 1.</summary>
     public float level;
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Update()
     {
         int w = Mathf.Max(1, textureSize.x), h = Mathf.Max(1, textureSize.y);

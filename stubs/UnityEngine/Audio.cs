@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's audio module: clips with a name, a length and samples, and the machine's one microphone,
-// which hears a WAV file that host/ is given (--mic FILE); nothing is heard.
+// which hears a WAV file that host/ is given (--mic FILE), and audio sources that read their clips as time passes; nothing is heard.
 namespace UnityEngine
 {
     public class AudioClip : Object
@@ -20,6 +20,18 @@ namespace UnityEngine
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, channels = channels, frequency = frequency, length = (float)lengthSamples / frequency };
+
+        /// <summary>Fills the array with the clip's next samples, channels interleaved.</summary>
+        public delegate void PCMReaderCallback(float[] data);
+        internal PCMReaderCallback reader;
+
+        /// <summary>A streamed clip: what plays it asks the reader for its samples as it needs them.</summary>
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback)
+        {
+            AudioClip clip = Create(name, lengthSamples, channels, frequency, stream);
+            clip.reader = pcmreadercallback;
+            return clip;
+        }
     }
 
     /// <summary>
@@ -70,13 +82,29 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>Plays its clip: while playing, it reads the clip's samples (from a streamed clip's reader) as time passes.</summary>
     public class AudioSource : Behaviour
     {
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool isPlaying { get; private set; }
+        public AudioClip clip { get; set; }
+        /// <summary>The samples it has read from its clips (what the speaker played; nothing is heard).</summary>
+        public int samplesRead { get; private set; }
+        float due;
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
+
+        void Update()
+        {
+            if (!isPlaying || clip == null) return;
+            due += clip.frequency * clip.channels * Time.unscaledDeltaTime;
+            var data = new float[(int)due];
+            due -= data.Length;
+            if (clip.reader != null) clip.reader(data);
+            else clip.GetData(data, samplesRead / clip.channels);
+            samplesRead += data.Length;
+        }
     }
 }

@@ -330,7 +330,8 @@ namespace Together.Tests
             using var h = host; using var c = client;
             Assert.True(client.WaitFor("mp3: chose tune", 30000), client.Output);
             Assert.True(host.WaitFor("MP3: playing tune on SyncInfo(item", 30000), host.Output);
-            Assert.True(client.WaitFor("mp3: heard 88200 samples", 30000), client.Output);
+            Assert.True(client.WaitFor("mp3: heard ", 30000), client.Output);
+            Assert.Matches(@"mp3: heard (88[2-9]\d\d|89\d{3}|9\d{4}) samples", client.Output);
         }
 
         /// <summary>Two host/ processes whose microphones hear half a second of voice: each holds the push-to-talk key, and each hears all of the other's.</summary>
@@ -340,8 +341,10 @@ namespace Together.Tests
             string mic = Voice();
             (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--mic", mic, "--talk", "100" }, "400", "--players", "2", "--mic", mic, "--talk", "100");
             using var h = host; using var c = client;
-            Assert.True(client.WaitFor("voice: Alice 24000 samples", 30000), client.Output);
-            Assert.True(host.WaitFor("voice: Bob 24000 samples", 30000), host.Output);
+            Assert.True(client.WaitFor("voice: Alice ", 30000), client.Output);
+            Assert.True(host.WaitFor("voice: Bob ", 30000), host.Output);
+            Assert.Matches(@"voice: Alice 2[4-9]\d{3} samples", client.Output);
+            Assert.Matches(@"voice: Bob 2[4-9]\d{3} samples", host.Output);
         }
 
         /// <summary>With the rule DeadVoicechat off (as it starts), the host does not pass on the voice of a dead player, but does a living one's.</summary>
@@ -351,29 +354,35 @@ namespace Together.Tests
             string mic = Voice();
             (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--mic", mic, "--die", "50", "--talk", "100" }, "400", "--players", "2", "--mic", mic, "--talk", "100");
             using var h = host; using var c = client;
-            Assert.True(host.WaitFor("voice: Bob 24000 samples", 30000), host.Output);
+            Assert.True(host.WaitFor("voice: Bob ", 30000), host.Output);
             Assert.True(client.WaitFor("host: ran", 30000), client.Output);
             Assert.DoesNotContain("voice: Alice", client.Output);
         }
 
-        /// <summary>host/ on the main menu: the player presses Test microphone in the mod's settings tab; their own voice plays back and the visualizer draws it.</summary>
+        /// <summary>
+        /// host/ on the main menu: the player presses Test microphone in the mod's settings tab; their own voice plays back and the
+        /// visualizer draws it, higher than a silent microphone's.
+        /// </summary>
         [Fact]
         public void TheMicrophoneTestPlaysThePlayersOwnVoiceBackAndDrawsIt()
         {
-            using var host = new HostProcess("--menu", "on", "--mic", Voice(), "--settings-tab", "Multiplayer", "--settings-toggle", "Test microphone", "--frames", "100");
-            Assert.True(host.WaitForExit(30000), host.Output);
-            Assert.Contains("settings: Test microphone pressed: Testing... (click to stop)", host.Output);
-            Assert.Matches(@"mic test: heard 24000 samples, trace [1-9]", host.Output);
+            using var voice = new HostProcess("--menu", "on", "--mic", Voice(), "--settings-tab", "Multiplayer", "--settings-toggle", "Test microphone", "--frames", "100");
+            using var silence = new HostProcess("--menu", "on", "--mic", Voice(0), "--settings-tab", "Multiplayer", "--settings-toggle", "Test microphone", "--frames", "100");
+            Assert.True(voice.WaitForExit(30000), voice.Output);
+            Assert.True(silence.WaitForExit(30000), silence.Output);
+            Assert.Contains("settings: Test microphone pressed: Testing... (click to stop)", voice.Output);
+            Assert.Matches(@"mic test: heard 2[4-9]\d{3} samples, trace [1-9]", voice.Output);
+            Assert.Matches(@"mic test: heard 2[4-9]\d{3} samples, trace 0", silence.Output);
         }
 
-        /// <summary>A WAV file of half a second of a tone at 48 kHz, 16-bit mono.</summary>
-        static string Voice()
+        /// <summary>A WAV file of half a second of a tone (silence at amplitude 0) at 48 kHz, 16-bit mono.</summary>
+        static string Voice(int amplitude = 8000)
         {
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-voice.wav");
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-voice-" + amplitude + ".wav");
             using var w = new System.IO.BinaryWriter(System.IO.File.Create(path));
             w.Write("RIFF"u8); w.Write(36 + 48000); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
             w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16); w.Write("data"u8); w.Write(48000);
-            for (int i = 0; i < 24000; i++) w.Write((short)(8000 * Math.Sin(i / 20.0)));
+            for (int i = 0; i < 24000; i++) w.Write((short)(amplitude * Math.Sin(i / 20.0)));
             return path;
         }
 
