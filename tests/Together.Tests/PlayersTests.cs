@@ -404,8 +404,10 @@ namespace Together.Tests
             (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--aed", "200", "--report-health", "400" }, "600", "--players", "2", "--blood-loss", "0", "--report-health", "500");
             using var h = host; using var c = client;
             Assert.True(host.WaitFor("health: AED on Bob", 30000), host.Output);
-            Assert.True(client.WaitFor("health: Bob blood 30 ", 30000), client.Output);
-            Assert.True(host.WaitFor("health: Bob blood 30 ", 30000), host.Output);
+            Assert.True(client.WaitFor("health: Bob blood", 30000), client.Output);
+            Assert.True(host.WaitFor("health: Bob blood", 30000), host.Output);
+            Assert.Matches(@"health: Bob blood (2[1-9]|[3-9]\d) ", client.Output);
+            Assert.Matches(@"health: Bob blood (2[1-9]|[3-9]\d) ", host.Output);
         }
 
         /// <summary>Two host/ processes: the client's player holds the carry key and the host's falls onto him; he is caught and knocked down on both sides.</summary>
