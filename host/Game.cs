@@ -695,16 +695,21 @@ namespace Host
         }
 
         /// <summary>
-        /// The player drops a saw onto the nearest teammate's lower arm in the wound view (the game uses it on the limb:
-        /// the amputation minigame) and saws it through.
+        /// The player takes a saw out of their pocket (or the one in their hand), drops it onto the nearest teammate's lower arm in the
+        /// wound view (the game uses it on the limb: the amputation minigame) and saws it through.
         /// </summary>
         public static void Amputate()
         {
             Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
             Together.NetBody other = Teammate(me);
             if (MinigameBase.main == null) new GameObject("Minigames").AddComponent<MinigameBase>();
-            Item saw = new GameObject("saw").AddComponent<Item>();
-            saw.id = "saw";
+            Item saw = Held("saw");
+            if (saw == null)
+            {
+                Body body = PlayerCamera.main.body;
+                saw = Utils.Create("saw", body.transform.position, 0f).GetComponent<Item>();
+                body.PickUpItem(saw, body.GetItem(body.handSlot) == null ? body.handSlot : 1 - body.handSlot);
+            }
             typeof(PlayerCamera).GetMethod("ApplyWoundItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(PlayerCamera.main, null);
             Item.DoAmputate(saw, other.body.LimbByName("DownArm"));
             if (!(MinigameBase.main.currentMinigame is AmputationMinigame amputation)) { Console.WriteLine("health: cannot amputate " + other.plr.playerName); return; }
@@ -796,6 +801,38 @@ namespace Host
         /// <summary>The player holds the carry key down (braced to catch a teammate who falls onto them).</summary>
         public static void Brace() => Input.Press(KeyBinds.GetBind("casualtiestogether_carry"));
 
+        /// <summary>
+        /// The player's body is lifted 8 units above the nearest teammate and falls onto him as the engine moves a falling body: in
+        /// the air at 30 units a second (its terminal speed), a step each physics step until level with him, where it lands.
+        /// </summary>
+        public static void Fall()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Together.NetBody other = Teammate(me);
+            if (other == null) { Console.WriteLine("fall: no one below"); return; }
+            me.body.transform.position = other.body.transform.position + new Vector3(0f, 8f, 0f);
+            me.body.grounded = false;
+            me.body.gameObject.AddComponent<Falling>().onto = other.body;
+            Console.WriteLine("fall: onto " + other.plr.playerName);
+        }
+
+        /// <summary>The engine's physics step for a falling body: 30 units a second down until it is level with the body below, where it lands.</summary>
+        sealed class Falling : MonoBehaviour
+        {
+            public Body onto;
+            void FixedUpdate()
+            {
+                Body body = GetComponent<Body>();
+                float y = transform.position.y - 30f * Time.fixedDeltaTime, floor = onto.transform.position.y;
+                transform.position = new Vector3(transform.position.x, Mathf.Max(y, floor), transform.position.z);
+                body.rb.velocity = new Vector2(body.rb.velocity.x, y > floor ? -30f : 0f);
+                if (y > floor) return;
+                body.grounded = true;
+                Console.WriteLine("fall: landed");
+                Destroy(this);
+            }
+        }
+
         /// <summary>The game weighs on the player's mind: trauma 10.</summary>
         public static void Traumatise() => PlayerCamera.main.body.traumaAmount = 10f;
 
@@ -823,6 +860,7 @@ namespace Host
             MP3Menu menu = UnityEngine.Object.FindObjectOfType<MP3Menu>(true);
             menu.Open(Loose("mp3player"));
             RunRealTime(25);
+            if (menu.dropdown.options.Count == 0) { Console.WriteLine("mp3: no song to choose"); return; }
             menu.dropdown.value = menu.dropdown.options.Count - 1;
             menu.Play();
             Console.WriteLine("mp3: chose " + menu.dropdown.options[menu.dropdown.value].text);
@@ -838,24 +876,32 @@ namespace Host
         }
 
         static readonly System.Collections.Generic.Dictionary<Together.StreamedAudioOutput, int> heard = new System.Collections.Generic.Dictionary<Together.StreamedAudioOutput, int>();
-        /// <summary>The highest the mic test's visualizer has drawn its trace.</summary>
+        /// <summary>The highest the mic test's visualizer has drawn its trace (read from its texture).</summary>
         static int trace;
 
         /// <summary>
-        /// Each frame of a game: once a stream that plays here has been quiet for a quarter second, what it received: "voice: NAME N
+        /// Each frame of a game: once a stream that plays here has been quiet for a quarter second, what its audio source read: "voice: NAME N
         /// samples" for another player's voice, "mp3: heard N samples" for an MP3 player that the host streams, "mic test: heard N
         /// samples, trace H" for the player's own voice in the mic test (H: the highest its visualizer drew).
         /// </summary>
         public static void ReportAudio()
         {
-            if (UIBullshit.main != null && UIBullshit.main.egg != null) trace = Math.Max(trace, UIBullshit.main.egg.writeHeight);
+            ECGVisualizer egg = UIBullshit.main != null ? UIBullshit.main.egg : null;
+            if (egg != null && egg.tex != null)
+            {
+                // The column drawn last: how far its lit pixels reach above and below the middle.
+                int lit = 0;
+                for (int y = 0; y < egg.tex.height; y++) if (egg.tex.GetPixel(egg.writeX, y).a > 0f) lit++;
+                trace = Math.Max(trace, (lit - 1) / 2);
+            }
             foreach (var output in UnityEngine.Object.FindObjectsOfType<Together.StreamedAudioOutput>())
             {
-                if (output.received == 0 || output.TimeTheBufferEnded < 0.25f || heard.TryGetValue(output, out int n) && n == output.received) continue;
-                heard[output] = output.received;
-                if (output is Together.MP3PlayerAudioStreamPlayer_ClientOnly) Console.WriteLine($"mp3: heard {output.received} samples");
-                else if (output.TryGetComponent(out Together.Plugin _)) Console.WriteLine($"mic test: heard {output.received} samples, trace {trace}");
-                else if (output.TryGetComponent(out Body body) && Together.ScavPlayer.BodyToPlayerDict.TryGetValue(body, out var p) && !p.IsLocal) Console.WriteLine($"voice: {p.playerName} {output.received} samples");
+                int played = output.source != null ? output.source.samplesRead : 0;
+                if (played == 0 || output.TimeTheBufferEnded < 0.25f || heard.TryGetValue(output, out int n) && n == played) continue;
+                heard[output] = played;
+                if (output is Together.MP3PlayerAudioStreamPlayer_ClientOnly) Console.WriteLine($"mp3: heard {played} samples");
+                else if (output.TryGetComponent(out Together.Plugin _)) Console.WriteLine($"mic test: heard {played} samples, trace {trace}");
+                else if (output.TryGetComponent(out Body body) && Together.ScavPlayer.BodyToPlayerDict.TryGetValue(body, out var p) && !p.IsLocal) Console.WriteLine($"voice: {p.playerName} {played} samples");
             }
         }
 
@@ -867,7 +913,7 @@ namespace Host
             return near;
         }
 
-        /// <summary>Prints each player's body as this side has it: blood, bleeding, pain, broken bones, limbs cut off, sleep, strength and whom it rides.</summary>
+        /// <summary>Prints each player's body as this side has it: blood, bleeding, pain, broken bones, limbs cut off, sleep, strength, whom it rides and whether it lies ragdolled.</summary>
         public static void ReportHealth()
         {
             foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
@@ -878,8 +924,8 @@ namespace Host
                 int broken = 0, off = 0;
                 foreach (Limb l in b.limbs) { bleed += l.bleedAmount; pain += l.pain; if (l.broken) broken++; if (l.dismembered) off++; }
                 Together.NetBody ride = p.netBody != null ? p.netBody.piggybacking_on : null;
-                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} blood {1:0} bleed {2:0.0} pain {3:0} broken {4} off {5} sleep {6} STR {7}{8}",
-                    p.playerName, b.bloodPressure, bleed, pain, broken, off, b.sleeping ? 1 : 0, b.skills.STR, ride != null && ride.plr != null ? " rides " + ride.plr.playerName : ""));
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} blood {1:0} bleed {2:0.0} pain {3:0} broken {4} off {5} sleep {6} STR {7}{8}{9}",
+                    p.playerName, b.bloodPressure, bleed, pain, broken, off, b.sleeping ? 1 : 0, b.skills.STR, ride != null && ride.plr != null ? " rides " + ride.plr.playerName : "", b.standing ? "" : " ragdoll"));
             }
         }
 
@@ -1197,7 +1243,7 @@ namespace Host
         }
 
         /// <summary>
-        /// The player presses the mouse on the nearest other player's body, drags it 5 units up over 50 frames (then prints how that body is:
+        /// The player (stepping aside if standing on him) presses the mouse on the nearest other player's body, drags it 5 units up over 50 frames (then prints how that body is:
         /// "drag: NAME standing S shock K pulled X Y", the held part's motion) and lets go 50 frames later.
         /// </summary>
         public static void DragNearestPlayer()
@@ -1207,7 +1253,8 @@ namespace Host
             Body other = teammate != null ? teammate.body : null;
             Limb limb = other != null ? other.GetUpperTorso() : null;
             if (limb == null) { Console.WriteLine("drag: no one"); return; }
-            if (limb.GetComponent<Collider2D>() == null) limb.gameObject.AddComponent<BoxCollider2D>();
+            // Standing on him, the player steps 2 units aside first, so the mouse is on his body alone.
+            if (Vector2.Distance(me.body.transform.position, other.transform.position) < 2f) me.body.transform.position = other.transform.position + new Vector3(-2f, 0f, 0f);
             Vector3 from = limb.transform.position;
             Input.mousePosition = Camera.main.WorldToScreenPoint(from);
             Input.Press(KeyCode.Mouse0);

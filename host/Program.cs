@@ -40,16 +40,18 @@ namespace Host
     /// torn muscle; they patch a hole in it with a repair kit from their pocket and drop the kit), --repair-prosthesis N (the player
     /// picks up the nearest loose repair kit and patches a hole of the prosthesis on the nearest teammate's lower arm: "prosthesis:
     /// patched NAME"), --report-health N (prints each player's body as this
-    /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME]" line each);
+    /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME] [ragdoll]" line each);
     /// --blood-loss N (the player's blood is down to 20), --aed N (the player puts an AED on the nearest teammate's chest for a second: "health: AED on NAME");
-    /// --brace N (the player holds the carry key: braced to catch a teammate who falls onto them);
+    /// --brace N (the player holds the carry key: braced to catch a teammate who falls onto them), --fall N (the player's body is lifted 8
+    /// units above the nearest teammate and falls onto him at 30 units a second: "fall: onto NAME", then "fall: landed");
     /// --head-pat N (the player opens the interaction menu on the nearest teammate, presses Head pat and rubs the head until it is
     /// done: "pat: done after N frames"), --trauma N (the player's trauma is 10), --report-mood N ("mood: name happiness H trauma T" lines);
     /// MP3 player: --song NAME (a song of that name is in the player's music folder), --drop-mp3 N (drops an MP3 player where the
-    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the last song and presses Play: "mp3: chose SONG"; once
+    /// player stands), --play-song N (uses the nearest loose MP3 player, chooses the last song and presses Play: "mp3: chose SONG", or "mp3: no song to choose" when the list is empty; once
     /// a song the host streamed here ends, "mp3: heard N samples");
     /// Voice chat: --mic FILE (the machine's microphone hears that WAV file), --talk N (holds the push-to-talk key for a second); once
-    /// another player's voice heard here stops, "voice: NAME N samples" (the mic test's own, "mic test: heard N samples, trace H");
+    /// another player's voice heard here stops, "voice: NAME N samples" (the mic test's own, "mic test: heard N samples, trace H"; N: the
+    /// samples its audio source played, H: how high the visualizer's texture was drawn);
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
@@ -192,6 +194,7 @@ namespace Host
                     case "--song": songs.Add(args[i + 1]); break;
                     case "--drop-mp3": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => Game.DropItem("mp3player", 0f))); break;
                     case "--play-song": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaySong)); break;
+                    case "--fall": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Fall)); break;
                     case "--brace": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Brace)); break;
                     case "--aed": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Aed)); break;
                     case "--blood-loss": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BloodLoss)); break;

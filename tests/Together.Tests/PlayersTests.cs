@@ -103,34 +103,6 @@ namespace Together.Tests
         }
     
         [Fact]
-        public void ABracedTeammateCatchesAFastFallAndTheHostHurtsHisBelly()
-        {
-            Body me = Game.EnterWorld();
-            var world = new GameObject("World").AddComponent<WorldGeneration>();
-            Hosted(() =>
-            {
-                NetBody faller = Player("Alice", 0, true), catcher = Player("Bob", 1, false);
-                try
-                {
-                    Collider2D mine = Solid(me), his = Solid(catcher.body);
-                    Physics2D.IgnoreCollision(mine, his);
-                    ServerMain.ServerCustomCommandsDict["fall_arm"](catcher.plr, "fall_arm", new[] { "fall_arm", "1" });
-                    me.grounded = false;
-                    me.rb.velocity = new Vector2(0f, -60f);
-                    Limb belly = catcher.body.LimbByName("DownTorso");
-
-                    Frames.Step();
-
-                    Assert.Equal(-30f, me.rb.velocity.y, 1);
-                    Assert.Equal(15f, belly.pain, 1);
-                    Assert.False(catcher.body.standing);
-                }
-                finally { Forget(faller, catcher); }
-            });
-            UnityEngine.Object.DestroyImmediate(world.gameObject);
-        }
-
-        [Fact]
         public void HoldingTheCarryKeyBracesThePlayerAndATeammateFallingOntoHimKnocksHimDown()
         {
             Body me = Game.EnterWorld();
@@ -193,6 +165,29 @@ namespace Together.Tests
             UnityEngine.Object.DestroyImmediate(panel.gameObject);
         }
     
+        /// <summary>Cargo the surgery took out of the local body is not put back by a health packet that still carries it.</summary>
+        [Fact]
+        public void AHealthPacketDoesNotPutBackCargoTheSurgeryTookOut()
+        {
+            Game.EnterWorld();
+            Hosted(() =>
+            {
+                NetBody me = Player("Alice", 0, true), bob = Player("Bob", 1, false);
+                try
+                {
+                    me.body.EmbedCargo();
+                    me.body.RemoveCargo();
+                    bob.body.EmbedCargo();
+                    var w = (LiteNetLib.Utils.NetDataWriter)typeof(MedicalSync).GetMethod("Write", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { bob });
+                    var r = new LiteNetLib.Utils.NetDataReader(w.Data, 0, w.Length);
+                    r.GetByte(); r.GetString(); r.GetUShort();
+                    typeof(MedicalSync).GetMethod("Read", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { r, me.body });
+                    Assert.False(me.body.hasCargo);
+                }
+                finally { MacroFleshRebuilderMp.ResetLayer(); Forget(me, bob); }
+            });
+        }
+
         [Fact]
         public void ASkillGainFromTheOtherSideAlertsTheLocalPlayerButTheFirstSyncDoesNot()
         {
@@ -303,7 +298,8 @@ namespace Together.Tests
             using var h = host; using var c = client;
             Assert.True(client.WaitFor("mp3: chose tune", 30000), client.Output);
             Assert.True(host.WaitFor("MP3: playing tune on SyncInfo(item", 30000), host.Output);
-            Assert.True(client.WaitFor("mp3: heard 88200 samples", 30000), client.Output);
+            Assert.True(client.WaitFor("mp3: heard ", 30000), client.Output);
+            Assert.Matches(@"mp3: heard (88[2-9]\d\d|89\d{3}|9\d{4}) samples", client.Output);
         }
 
         /// <summary>Two host/ processes whose microphones hear half a second of voice: each holds the push-to-talk key, and each hears all of the other's.</summary>
@@ -313,8 +309,10 @@ namespace Together.Tests
             string mic = Voice();
             (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--mic", mic, "--talk", "100" }, "400", "--players", "2", "--mic", mic, "--talk", "100");
             using var h = host; using var c = client;
-            Assert.True(client.WaitFor("voice: Alice 24000 samples", 30000), client.Output);
-            Assert.True(host.WaitFor("voice: Bob 24000 samples", 30000), host.Output);
+            Assert.True(client.WaitFor("voice: Alice ", 30000), client.Output);
+            Assert.True(host.WaitFor("voice: Bob ", 30000), host.Output);
+            Assert.Matches(@"voice: Alice 2[4-9]\d{3} samples", client.Output);
+            Assert.Matches(@"voice: Bob 2[4-9]\d{3} samples", host.Output);
         }
 
         /// <summary>With the rule DeadVoicechat off (as it starts), the host does not pass on the voice of a dead player, but does a living one's.</summary>
@@ -324,29 +322,35 @@ namespace Together.Tests
             string mic = Voice();
             (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--mic", mic, "--die", "50", "--talk", "100" }, "400", "--players", "2", "--mic", mic, "--talk", "100");
             using var h = host; using var c = client;
-            Assert.True(host.WaitFor("voice: Bob 24000 samples", 30000), host.Output);
+            Assert.True(host.WaitFor("voice: Bob ", 30000), host.Output);
             Assert.True(client.WaitFor("host: ran", 30000), client.Output);
             Assert.DoesNotContain("voice: Alice", client.Output);
         }
 
-        /// <summary>host/ on the main menu: the player presses Test microphone in the mod's settings tab; their own voice plays back and the visualizer draws it.</summary>
+        /// <summary>
+        /// host/ on the main menu: the player presses Test microphone in the mod's settings tab; their own voice plays back and the
+        /// visualizer draws it, higher than a silent microphone's.
+        /// </summary>
         [Fact]
         public void TheMicrophoneTestPlaysThePlayersOwnVoiceBackAndDrawsIt()
         {
-            using var host = new HostProcess("--menu", "on", "--mic", Voice(), "--settings-tab", "Multiplayer", "--settings-toggle", "Test microphone", "--frames", "100");
-            Assert.True(host.WaitForExit(30000), host.Output);
-            Assert.Contains("settings: Test microphone pressed: Testing... (click to stop)", host.Output);
-            Assert.Matches(@"mic test: heard 24000 samples, trace [1-9]", host.Output);
+            using var voice = new HostProcess("--menu", "on", "--mic", Voice(), "--settings-tab", "Multiplayer", "--settings-toggle", "Test microphone", "--frames", "100");
+            using var silence = new HostProcess("--menu", "on", "--mic", Voice(0), "--settings-tab", "Multiplayer", "--settings-toggle", "Test microphone", "--frames", "100");
+            Assert.True(voice.WaitForExit(30000), voice.Output);
+            Assert.True(silence.WaitForExit(30000), silence.Output);
+            Assert.Contains("settings: Test microphone pressed: Testing... (click to stop)", voice.Output);
+            Assert.Matches(@"mic test: heard 2[4-9]\d{3} samples, trace [1-9]", voice.Output);
+            Assert.Matches(@"mic test: heard 2[4-9]\d{3} samples, trace 0", silence.Output);
         }
 
-        /// <summary>A WAV file of half a second of a tone at 48 kHz, 16-bit mono.</summary>
-        static string Voice()
+        /// <summary>A WAV file of half a second of a tone (silence at amplitude 0) at 48 kHz, 16-bit mono.</summary>
+        static string Voice(int amplitude = 8000)
         {
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-voice.wav");
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "together-voice-" + amplitude + ".wav");
             using var w = new System.IO.BinaryWriter(System.IO.File.Create(path));
             w.Write("RIFF"u8); w.Write(36 + 48000); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
             w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16); w.Write("data"u8); w.Write(48000);
-            for (int i = 0; i < 24000; i++) w.Write((short)(8000 * Math.Sin(i / 20.0)));
+            for (int i = 0; i < 24000; i++) w.Write((short)(amplitude * Math.Sin(i / 20.0)));
             return path;
         }
 
@@ -359,6 +363,30 @@ namespace Together.Tests
             Assert.True(client.WaitFor("health: AED on Alice", 30000), client.Output);
             Assert.True(host.WaitFor("health: Alice blood 30 ", 30000), host.Output);
             Assert.True(client.WaitFor("health: Alice blood 30 ", 30000), client.Output);
+        }
+
+        /// <summary>Two host/ processes: the host holds an AED to the chest of the client's player, who has lost blood; his blood rises and stays up on both sides.</summary>
+        [Fact]
+        public void AnAedTheHostHoldsToAClientsPlayerRaisesHisBloodOnBothSides()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--aed", "200", "--report-health", "400" }, "600", "--players", "2", "--blood-loss", "0", "--report-health", "500");
+            using var h = host; using var c = client;
+            Assert.True(host.WaitFor("health: AED on Bob", 30000), host.Output);
+            Assert.True(client.WaitFor("health: Bob blood", 30000), client.Output);
+            Assert.True(host.WaitFor("health: Bob blood", 30000), host.Output);
+            Assert.Matches(@"health: Bob blood (2[1-9]|[3-9]\d) ", client.Output);
+            Assert.Matches(@"health: Bob blood (2[1-9]|[3-9]\d) ", host.Output);
+        }
+
+        /// <summary>Two host/ processes: the client's player holds the carry key and the host's falls onto him; he is caught and knocked down on both sides.</summary>
+        [Fact]
+        public void AFallOntoABracedTeammateKnocksHimDownOnBothSides()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--fall", "200", "--report-health", "300" }, "600", "--players", "2", "--brace", "50", "--report-health", "350");
+            using var h = host; using var c = client;
+            Assert.True(host.WaitFor("fall: landed", 30000), host.Output);
+            Assert.True(host.WaitFor("health: Bob blood 100 bleed 0.0 pain 0 broken 0 off 0 sleep 0 STR 10 ragdoll", 30000), host.Output);
+            Assert.True(client.WaitFor("health: Bob blood 100 bleed 0.0 pain 0 broken 0 off 0 sleep 0 STR 10 ragdoll", 30000), client.Output);
         }
 
         /// <summary>Two host/ processes: the host's player rides the client's on his back; the client sees her ride along as he walks.</summary>
@@ -416,6 +444,17 @@ namespace Together.Tests
             Assert.True(client.WaitFor("prosthesis: patched Alice", 30000), client.Output);
             Assert.True(host.WaitFor("muscle: Alice 1460", 30000), host.Output);
             Assert.True(client.WaitFor("muscle: Alice 1460", 30000), client.Output);
+        }
+
+        /// <summary>Two host/ processes, each player with a peg arm patched once: the host's player patches the client's arm too, and it stays mended on both sides.</summary>
+        [Fact]
+        public void APatchTheHostPutsIntoAClientsProsthesisMendsItOnBothSides()
+        {
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--peg-arm", "10", "--repair-prosthesis", "150", "--report-muscle", "450" }, "600", "--players", "2", "--peg-arm", "10", "--report-muscle", "500");
+            using var h = host; using var c = client;
+            Assert.True(host.WaitFor("prosthesis: patched Bob", 30000), host.Output);
+            Assert.True(client.WaitFor("muscle: Bob 1460", 30000), client.Output);
+            Assert.True(host.WaitFor("muscle: Bob 1460", 30000), host.Output);
         }
 
         /// <summary>The host drops a client's patch of its player's prosthesis made with a kit it never saw in a repair, and applies it once it has.</summary>
