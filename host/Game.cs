@@ -415,6 +415,20 @@ namespace Host
             Console.WriteLine($"items: marked rock favourite");
         }
 
+        /// <summary>The player opens the inventory, puts the mouse over the slot of the rock they hold and presses the favourite key.</summary>
+        public static void FavouriteKey()
+        {
+            OpenInventory();
+            RunRealTime(1);
+            InvButton slot = PlayerCamera.main.invButtons.Find(b => b.GetItem() == Held("rock"));
+            Input.mousePosition = ((RectTransform)slot.transform).anchoredPosition;
+            KeyCode key = KeyBinds.GetBind("favourite");
+            Input.Press(key);
+            Input.Release(key);
+            RunRealTime(1);
+            Console.WriteLine($"items: pressed {key} over the rock's slot");
+        }
+
         /// <summary>Prints every item in the world and where it is, one "items: id place" line each.</summary>
         public static void ReportItems()
         {

@@ -21,7 +21,8 @@ namespace Host
     /// Items: --drop-item N / --drop-bag N / --drop-far N (drops a rock where the player stands, a backpack 4 units right,
     /// a rock 40 units right), --pick-up N (picks up the nearest loose rock), --to-bag N (drags the held rock onto the
     /// nearest backpack on the ground), --wear N (drags that backpack onto the player), --throw N (throws the held rock),
-    /// --favourite N (marks the held rock favourite in the item customizer), --use-item N (clicks to use the item in the hand: a use wears a
+    /// --favourite N (marks the held rock favourite in the item customizer), --favourite-key N (opens the inventory, puts the mouse over the
+    /// held rock's slot and presses the favourite key: "items: pressed KEY over the rock's slot"), --use-item N (clicks to use the item in the hand: a use wears a
     /// rock by a tenth), --report-items N (one "items@frame: id place" line per item, "worn C" after a worn one);
     /// --open-inventory N (opens the inventory), --chat N (presses the chat key: the chat box opens), --say N TEXT (presses the chat key, types
     /// TEXT and presses Enter: "[chat] NAME: TEXT" on each side the host passes it to), --report-icons N (prints the status
@@ -148,6 +149,7 @@ namespace Host
                     case "--wear": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Wear)); break;
                     case "--throw": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Throw)); break;
                     case "--favourite": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Favourite)); break;
+                    case "--favourite-key": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.FavouriteKey)); break;
                     case "--use-item": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.UseItem)); break;
                     case "--report-items": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportItems)); break;
                     case "--exit-layer": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ExitLayer)); break;

@@ -1,6 +1,8 @@
 // Stand-in for the game's own classes (Assembly-CSharp): the player's camera, which knows the local body.
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 public class PlayerCamera : MonoBehaviour
 {
@@ -77,7 +79,39 @@ public class PlayerCamera : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void CloseItemCustomizer() { customizedItem = null; if (itemCustomizer != null) itemCustomizer.SetActive(false); }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void HandleWhileDragging(System.Collections.Generic.List<UnityEngine.EventSystems.RaycastResult> uiCasts) { }
+    private void HandleWhileDragging(List<RaycastResult> uiCasts)
+    {
+        // The favourite key over a slot's button marks its item favourite, or unmarks it.
+        if (!Input.GetKeyDown(KeyBinds.GetBind("favourite"))) return;
+        foreach (RaycastResult cast in uiCasts)
+            if (cast.gameObject.TryGetComponent(out InvButton b) && b.GetItem() != null) { b.GetItem().favourited = !b.GetItem().favourited; return; }
+    }
+
+    /// <summary>The open inventory's buttons, one per slot of the body in a row along the bottom of the screen, each showing its slot's item.</summary>
+    public readonly List<InvButton> invButtons = new List<InvButton>();
+
+    /// <summary>The inventory's buttons under the mouse.</summary>
+    List<RaycastResult> InventoryCasts()
+    {
+        var casts = new List<RaycastResult>();
+        for (int i = 0; body != null && i < body.slots.Length; i++)
+        {
+            if (invButtons.Count == i)
+            {
+                var go = new GameObject("InvButton", typeof(RectTransform));
+                go.transform.SetParent(transform);
+                ((RectTransform)go.transform).anchoredPosition = new Vector2(60f + 80f * i, 60f);
+                ((RectTransform)go.transform).sizeDelta = new Vector2(64f, 64f);
+                invButtons.Add(go.AddComponent<InvButton>());
+            }
+            invButtons[i].item = body.GetItem(i);
+            var rt = (RectTransform)invButtons[i].transform;
+            Rect r = rt.rect;
+            r.position += rt.anchoredPosition;
+            if (r.Contains(Input.mousePosition)) casts.Add(new RaycastResult { gameObject = rt.gameObject });
+        }
+        return casts;
+    }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void HandleReleaseDragging()
     {
@@ -88,7 +122,7 @@ public class PlayerCamera : MonoBehaviour
         dragItem = null;
     }
 
-    /// <summary>Pressing the mouse button on an item begins a drag; letting go ends it.</summary>
+    /// <summary>Pressing the mouse button on an item begins a drag; letting go ends it. While the inventory is open, its buttons under the mouse are handled.</summary>
     void Update()
     {
         if (dragItem == null && Input.GetMouseButtonDown(0))
@@ -97,6 +131,7 @@ public class PlayerCamera : MonoBehaviour
             if (hit != null && hit.TryGetComponent(out dragItem)) clickPos = Input.mousePosition;
         }
         if (dragItem != null && Input.GetMouseButtonUp(0)) HandleReleaseDragging();
+        if (radialOpen) HandleWhileDragging(InventoryCasts());
     }
 
     /// <summary>Opens the item customizer on an item: its Favourite button marks it, CloseCustomizer closes it.</summary>

@@ -51,7 +51,7 @@ public static class Settings
         return new List<Setting>
         {
             Key("up", KeyCode.W), Key("down", KeyCode.S), Key("left", KeyCode.A), Key("right", KeyCode.D),
-            Key("jump", KeyCode.Space), Key("pause", KeyCode.Escape), Key("inventory", KeyCode.Tab), Key("interact", KeyCode.E),
+            Key("jump", KeyCode.Space), Key("pause", KeyCode.Escape), Key("inventory", KeyCode.Tab), Key("interact", KeyCode.E), Key("favourite", KeyCode.F),
             new SettingFloat { name = "volume", value = 1f, category = Setting.SettingCategory.AUDIO },
         };
     }

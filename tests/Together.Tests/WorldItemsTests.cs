@@ -58,6 +58,16 @@ namespace Together.Tests
             Assert.True(host.WaitFor("rock on the ground at 0 flying favourite", 20000), host.Output);
         }
 
+        /// <summary>The client presses the favourite key over its rock's slot in the inventory: the host marks the rock favourite.</summary>
+        [Fact]
+        public void TheClientsFavouriteKeyOverAnInventorySlotReachesTheHost()
+        {
+            var (host, client) = Play(new[] { "--drop-item", "10" }, "--pick-up", "160", "--favourite-key", "190");
+            using var _ = host;
+            using var __ = client;
+            Assert.True(host.WaitFor("rock held by Bob favourite", 20000), host.Output);
+        }
+
         /// <summary>
         /// The client picks up a rock lying 40 units away, out of its reach at the host: the host refuses, its receipt
         /// puts the rock back on the ground at the client.
