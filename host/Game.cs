@@ -1033,18 +1033,57 @@ namespace Host
         }
 
         /// <summary>
+        /// The world generator places a spider 8 units right of the nearest teammate ("spider: at NAME"); a second later it leaps
+        /// at him, as the engine moves a leaping body: 30 units a second, a step each physics step, until it lands on him ("spider: landed").
+        /// </summary>
+        public static void SpawnSpider()
+        {
+            Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
+            Together.NetBody other = Teammate(me);
+            if (other == null) { Console.WriteLine("spider: no one"); return; }
+            Utils.Create("spider", (Vector2)other.body.transform.position + new Vector2(8f, 0f), 0f).AddComponent<Leaping>().onto = other.body;
+            Console.WriteLine("spider: at " + other.plr.playerName);
+        }
+
+        /// <summary>The spider's leap: after a second, the engine's physics step for it, 30 units a second toward the body until it is on him.</summary>
+        sealed class Leaping : MonoBehaviour
+        {
+            public Body onto;
+            float wait = 1f;
+            void FixedUpdate()
+            {
+                if ((wait -= Time.fixedDeltaTime) > 0f) return;
+                Vector2 to = (Vector2)onto.transform.position - (Vector2)transform.position;
+                float step = 30f * Time.fixedDeltaTime;
+                transform.position = Vector2.MoveTowards(transform.position, onto.transform.position, step);
+                GetComponent<Rigidbody2D>().velocity = to.magnitude > step ? to.normalized * 30f : Vector2.zero;
+                if (to.magnitude > step) return;
+                Console.WriteLine("spider: landed");
+                Destroy(this);
+            }
+        }
+
+        /// <summary>
         /// Prints each ceiling turret and laser drone: where it is, where a turret's gun points, whether a drone is open, one
         /// "enemies: turret x y aim A" or "enemies: drone x y open O" line each; from then on each piston's
         /// "enemies: piston x y up U" line whenever it pushes up or retracts, and each guard's "enemies: guard x y" and crystal
-        /// enemy's "enemies: crystal enemy x y stuck S" whenever it comes to rest (the same place 10 frames on end).
+        /// enemy's "enemies: crystal enemy x y stuck S" whenever it comes to rest (the same place 10 frames on end), and each spider's
+        /// "enemies: spider x y" whenever it moved since the last frame.
         /// </summary>
         public static void ReportEnemies()
         {
             var pistons = new System.Collections.Generic.Dictionary<PistonScript, bool?>();
             var guards = new System.Collections.Generic.Dictionary<GuardScript, (string at, int still)>();
             var enemies = new System.Collections.Generic.Dictionary<CrystalEnemy, (string at, int still)>();
+            var spiders = new System.Collections.Generic.Dictionary<SpiderHandler, Vector3>();
             EachFrame(() =>
             {
+                foreach (SpiderHandler s in UnityEngine.Object.FindObjectsOfType<SpiderHandler>())
+                {
+                    if (spiders.TryGetValue(s, out Vector3 was) && was == s.transform.position) continue;
+                    spiders[s] = s.transform.position;
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "enemies: spider {0:0.000} {1:0.000}", s.transform.position.x, s.transform.position.y));
+                }
                 foreach (GuardScript g in UnityEngine.Object.FindObjectsOfType<GuardScript>())
                 {
                     string at = string.Format(CultureInfo.InvariantCulture, "{0:0.0} {1:0.0}", g.transform.position.x, g.transform.position.y);

@@ -56,11 +56,12 @@ namespace Host
     /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
     /// whose roll is healing), --unstable-crystal N (one whose roll is unstable), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player), --piston N (a piston in the floor beside the player), --guard N (the lab's escape is on and a
-    /// guard spawner beside the player sends a guard), --crystal-enemy N (a crystal enemy up and to the right of the player); --report-crystals N ("crystals: x y colour light
+    /// guard spawner beside the player sends a guard), --crystal-enemy N (a crystal enemy up and to the right of the player), --spider N (the host: a spider 8 units right of the nearest
+    /// teammate, which a second later leaps onto him: "spider: at NAME", "spider: landed"); --report-crystals N ("crystals: x y colour light
     /// effects" lines, * used or armed), --touch-crystal N (the body bumps into the crystals beside it), --report-muscle N ("muscle: name total" lines),
     /// --report-enemies N ("enemies: turret x y aim A" and "enemies: drone x y open O" lines; from then on "enemies: piston x y up U"
     /// whenever a piston pushes up or retracts, "enemies: guard x y" and "enemies: crystal enemy x y stuck S" whenever a guard or
-    /// crystal enemy comes to rest).
+    /// crystal enemy comes to rest, "enemies: spider x y" whenever a spider moved).
     /// Traders and traps (frame N of the world; "trader: ..." and "trap: ..." lines): --trader N (the host
     /// places a trader 8 units right of its body), --trade N (uses the nearest trader: its menu opens), --hug N,
     /// --threaten N, --rest N, --buy N (the cheapest offer), --sell N (a loose item in reach), --drop N (drops a rope at
@@ -211,6 +212,7 @@ namespace Host
                     case "--drone": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnDrone)); break;
                     case "--piston": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnPiston)); break;
                     case "--guard": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnGuard)); break;
+                    case "--spider": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnSpider)); break;
                     case "--crystal-enemy": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnCrystalEnemy)); break;
                     case "--report-enemies": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportEnemies)); break;
                     case "--rule": rules.Add((args[i + 1], true)); break;

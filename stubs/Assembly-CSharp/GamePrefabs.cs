@@ -1,5 +1,5 @@
 // Stand-in for the game's prefabs in its Resources (what the game's build holds): the world's buildings that
-// host/ places through Utils.Create (a trader, traps, a landmine, crystals, a turret, a drone, a piston, a guard, a crystal enemy) and the items a trader stocks.
+// host/ places through Utils.Create (a trader, traps, a landmine, crystals, a turret, a drone, a piston, a guard, a crystal enemy, a spider) and the items a trader stocks.
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -65,6 +65,8 @@ public static class GamePrefabs
             go.AddComponent<LineRenderer>().positionCount = 2;
             go.AddComponent<CrystalEnemy>();
         });
+        // A spider: a creature with a body of its own.
+        Building("spider", 250f, go => { go.AddComponent<Rigidbody2D>(); go.AddComponent<SpiderHandler>(); });
         var line = new GameObject("DroneCryoLine");
         line.AddComponent<LineRenderer>().positionCount = 2;
         Resources.Register("Special/DroneCryoLine", line);

@@ -421,6 +421,33 @@ namespace Together.Tests
             Assert.True(Until(() => Lines(client, "enemies: crystal enemy ").LastOrDefault() == crystal), crystal + " / " + client.Output);
         }
 
+        /// <summary>
+        /// Two host/ processes: Bob walks a few steps, the host's world places a spider beside him and it leaps onto him; Bob's side
+        /// does not shove it into his body at the host's pace, it eases onto him: its last moves there shrink one after another.
+        /// </summary>
+        [Fact]
+        public void ASpiderLeapingOntoTheClientEasesOntoHimOnHisSide()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "400", "--players", "2",
+                "--spider", "150");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "900",
+                "--walk", "10", "--stop", "40", "--report-enemies", "1");
+            Assert.True(host.WaitFor("spider: landed", 90000), host.Output);
+            Assert.True(client.WaitFor("host: ran", 90000), client.Output);
+
+            float[] xs = Lines(client, "enemies: spider ").Select(l => float.Parse(l.Split(' ')[2], System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            int run = 0, longest = 0;
+            for (int i = 2; i < xs.Length; i++)
+            {
+                float shrink = Math.Abs(xs[i] - xs[i - 1]) / Math.Abs(xs[i - 1] - xs[i - 2]);
+                run = shrink > 0.75f && shrink < 0.85f ? run + 1 : 0;
+                longest = Math.Max(longest, run);
+            }
+            Assert.True(longest >= 5, string.Join("\n", Lines(client, "enemies: spider ")));
+        }
+
         /// <summary>In a world this process hosts, with Bob joined: the action gets the host's and Bob's bodies, and what it made to clean up.</summary>
         static void WithBob(Action<NetBody, NetBody, System.Collections.Generic.List<GameObject>> action)
         {
