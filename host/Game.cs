@@ -129,7 +129,10 @@ namespace Host
         public static void Cheat() => ConsoleScript.instance.RunCommand(Command);
         public static string Command = "god";
 
-        /// <summary>On the main menu: goes to the run's character select (through the presets) and presses Start.</summary>
+        /// <summary>The custom run settings the player slides to a value on the way to the character select.</summary>
+        public static readonly System.Collections.Generic.List<(string name, string value)> RunSettings = new System.Collections.Generic.List<(string, string)>();
+
+        /// <summary>On the main menu: goes to the run's character select (through the presets, setting the custom run settings) and presses Start.</summary>
         public static void CharacterSelectStart()
         {
             PreRunScript prs = PreRunScript.instance;
@@ -138,6 +141,12 @@ namespace Host
             if (!charSelect.gameObject.activeInHierarchy)
             {
                 prs.OpenRunSettings();
+                foreach (var (setting, value) in RunSettings)
+                {
+                    Transform row = settings.Find("CustomSettings/" + setting);
+                    if (row == null) Console.WriteLine("run settings: no row " + setting);
+                    else row.GetComponent<UnityEngine.UI.Slider>().value = float.Parse(value, CultureInfo.InvariantCulture);
+                }
                 settings.Find("Presets/Start").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             }
             charSelect.Find("Bottom/Start").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();

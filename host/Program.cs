@@ -15,7 +15,7 @@ namespace Host
     /// texts shown on the screen, one "screen@N: text" line each), --walk N (holds the key that walks right), --stop N (lets it go),
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
-    /// "host: run started"); --tutorial N instead presses the main menu's Tutorial button, then Start in the character select, and from then on
+    /// "host: run started"; before, --run-setting NAME VALUE slides that custom run setting there to the value, e.g. minigamehandshake 10); --tutorial N instead presses the main menu's Tutorial button, then Start in the character select, and from then on
     /// prints "tutorial: started" once the tutorial has loaded; --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
     /// --report-shuttle N (prints where this side has the run's start shuttle: "shuttle: door at X Y");
     /// Items: --drop-item N / --drop-bag N / --drop-far N (drops a rock where the player stands, a backpack 4 units right,
@@ -128,6 +128,7 @@ namespace Host
                     case "--menu": menu = args[i + 1] == "on"; break;
                     case "--continue": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), () => PreRunScript.instance.ContinueRun())); break;
                     case "--tutorial": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.Tutorial)); break;
+                    case "--run-setting": Game.RunSettings.Add((args[i + 1], args[i++ + 2])); break;
                     case "--charselect": menu = true; actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.CharacterSelectStart)); break;
                     case "--hide-teammates": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.HideTeammates)); break;
                     case "--screen": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PrintScreen)); break;

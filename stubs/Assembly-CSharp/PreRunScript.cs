@@ -26,8 +26,8 @@ public class PreRunScript : MonoBehaviour
     static readonly string[] CharNames = { "Experiment", "Milky", "Dune" };
 
     /// <summary>
-    /// Builds the menu as the game's scene holds it: RunSettings (Presets with Start/Cancel, CustomSettings,
-    /// CharSelect with the character images, Name and Bottom/Start, Bottom/Back), Credits and the cover.
+    /// Builds the menu as the game's scene holds it: RunSettings (Presets with Start/Cancel, CustomSettings with the
+    /// minigame hand shake slider that writes into runSettings, CharSelect with the character images, Name and Bottom/Start, Bottom/Back), Credits and the cover.
     /// </summary>
     public static PreRunScript CreateInScene()
     {
@@ -40,7 +40,11 @@ public class PreRunScript : MonoBehaviour
         GameObject presets = Child(prs.runSettingsScreen, "Presets");
         Button next = MakeButton(presets, "Start");
         MakeButton(presets, "Cancel").onClick.AddListener(() => prs.runSettingsScreen.SetActive(false));
-        Child(prs.runSettingsScreen, "CustomSettings");
+        GameObject custom = Child(prs.runSettingsScreen, "CustomSettings");
+        Slider handShake = Child(custom, "minigamehandshake").AddComponent<Slider>();
+        handShake.maxValue = 10f;
+        handShake.SetValueWithoutNotify(1f);
+        handShake.onValueChanged.AddListener(v => prs.runSettings["minigamehandshake"] = v);
         GameObject charSelect = Child(prs.runSettingsScreen, "CharSelect");
         for (int i = 0; i < CharNames.Length; i++)
         {

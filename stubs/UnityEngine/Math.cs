@@ -326,7 +326,23 @@ namespace UnityEngine
         public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Abs(t - length); }
         public static float DeltaAngle(float c, float t) { float d = Repeat(t - c, 360f); if (d > 180f) d -= 360f; return d; }
         public static int NextPowerOfTwo(int v) { int p = 1; while (p < v) p <<= 1; return p; }
-        public static float PerlinNoise(float x, float y) => (Sin(x * 12.9898f + y * 78.233f) + 1f) * 0.5f;
+        /// <summary>Smooth gradient noise around 0.5: near points give near values, a unit apart they change.</summary>
+        public static float PerlinNoise(float x, float y)
+        {
+            int ix = FloorToInt(x), iy = FloorToInt(y);
+            float fx = x - ix, fy = y - iy, u = fx * fx * (3f - 2f * fx), v = fy * fy * (3f - 2f * fy);
+            float bottom = Lerp(Gradient(ix, iy, fx, fy), Gradient(ix + 1, iy, fx - 1f, fy), u);
+            float top = Lerp(Gradient(ix, iy + 1, fx, fy - 1f), Gradient(ix + 1, iy + 1, fx - 1f, fy - 1f), u);
+            return Clamp01(0.5f + Lerp(bottom, top, v));
+        }
+
+        static float Gradient(int ix, int iy, float dx, float dy)
+        {
+            int h = ix * 374761393 + iy * 668265263;
+            h = (h ^ (h >> 13)) * 1274126177;
+            float angle = (h & 1023) / 1024f * 2f * PI;
+            return Cos(angle) * dx + Sin(angle) * dy;
+        }
     }
 
     public static class Random
