@@ -286,6 +286,21 @@ namespace Together.Tests
             Assert.True(client.WaitFor("Mood: 10%", 30000), client.Output);
         }
 
+        /// <summary>Two host/ processes: the host slides the run's minigame hand shake to 10 before it starts the run; the client, badly
+        /// hurt, gets the setting with the run, and its shaking hand slips off the host's player's head: the pat takes longer than a steady
+        /// hand's three seconds (about 150 frames).</summary>
+        [Fact]
+        public void TheHostsHandShakeSettingLengthensAHurtClientsHeadPat()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "900", "--players", "2", "--run-setting", "minigamehandshake", "10", "--charselect", "60");
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            string[] hurts = Enumerable.Range(300, 8).SelectMany(f => new[] { "--hurt", f.ToString() }).ToArray();
+            using var client = new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "800", "--players", "2", "--charselect", "100", "--head-pat", "350" }.Concat(hurts).ToArray());
+            Assert.True(client.WaitFor("pat: done after", 40000), client.Output);
+            Assert.True(int.Parse(Line(client.Output, "pat: done after")[3]) > 170, client.Output);
+        }
+
         /// <summary>
         /// Two host/ processes, the host with the songs "alpha" and "tune", the client with "tune" alone: the client's menu lists the
         /// host's songs, the client chooses "tune" on the host's MP3 player, the host plays it from that item and streams all of it
