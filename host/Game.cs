@@ -1415,5 +1415,19 @@ namespace Host
             ShuttleStartOpen shuttle = UnityEngine.Object.FindObjectOfType<ShuttleStartOpen>();
             Console.WriteLine(shuttle == null ? "shuttle: none" : string.Format(CultureInfo.InvariantCulture, "shuttle: door at {0:0.0} {1:0.0}", shuttle.transform.position.x, shuttle.transform.position.y));
         }
+
+        /// <summary>From now on prints the world's ambient light intensity whenever it changes: "light: ambient I".</summary>
+        public static void ReportLight()
+        {
+            string last = null;
+            EachFrame(() =>
+            {
+                WorldGeneration world = WorldGeneration.world;
+                if (world == null || world.ambientLight == null) return false;
+                string line = "light: ambient " + world.ambientLight.intensity.ToString("0.##", CultureInfo.InvariantCulture);
+                if (line != last) Console.WriteLine(last = line);
+                return false;
+            });
+        }
     }
 }

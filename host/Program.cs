@@ -17,7 +17,8 @@ namespace Host
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
     /// "host: run started"; before, --run-setting NAME VALUE slides that custom run setting there to the value, e.g. minigamehandshake 10); --tutorial N instead presses the main menu's Tutorial button, then Start in the character select, and from then on
     /// prints "tutorial: started" once the tutorial has loaded; --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
-    /// --report-shuttle N (prints where this side has the run's start shuttle: "shuttle: door at X Y");
+    /// --report-shuttle N (prints where this side has the run's start shuttle: "shuttle: door at X Y"); --report-light N (from then on prints
+    /// the world's ambient light whenever it changes: "light: ambient I", e.g. 0.12 by default, 0.4 with --run-setting ambientlight 2);
     /// Items: --drop-item N / --drop-bag N / --drop-far N (drops a rock where the player stands, a backpack 4 units right,
     /// a rock 40 units right), --pick-up N (picks up the nearest loose rock), --to-bag N (drags the held rock onto the
     /// nearest backpack on the ground), --wear N (drags that backpack onto the player), --throw N (throws the held rock),
@@ -229,6 +230,7 @@ namespace Host
                     case "--command": Game.Command = args[i + 1]; break;
                     case "--drag": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.DragNearestPlayer)); break;
                     case "--report-shuttle": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportShuttle)); break;
+                    case "--report-light": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportLight)); break;
                     case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--settings-tab": settingsTab = args[i + 1]; break;
                     case "--settings-toggle": settingsToggle = args[i + 1]; break;

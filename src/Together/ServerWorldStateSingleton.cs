@@ -15,7 +15,6 @@ public class ServerWorldStateSingleton : EntityLogic
     {
         base.OnConstructed();
         ClientMain.ServerWorldState = this;
-        if (!Net.IsClient) ambientLightIntensity.Value = WorldGeneration_UpdateAmbientLight_MultiplayerPatch.GetRunSettingsAmbientLightIntensity();
     }
 
     protected override void OnDestroy()
@@ -43,9 +42,10 @@ public class ServerWorldStateSingleton : EntityLogic
         if (Net.IsClient && shuttle != null) shuttle.transform.position = shuttleDoorPosition.Value;
     }
 
-    /// <summary>The host follows its own world's depth.</summary>
+    /// <summary>The host follows its own world's depth and its run settings' ambient light (chosen in the menu after hosting began).</summary>
     protected override void Update()
     {
         if (WorldGeneration.world != null) layerDepth.Value = WorldGeneration.world.biomeDepth;
+        ambientLightIntensity.Value = WorldGeneration_UpdateAmbientLight_MultiplayerPatch.GetRunSettingsAmbientLightIntensity();
     }
 }

@@ -12,8 +12,7 @@ public static class WorldMP
     /// <summary>The run settings of the run about to start, as JSON (what clients and saves get).</summary>
     public static string CompileRunSettings()
     {
-        Dictionary<string, object> settings = PreRunScript.instance != null ? PreRunScript.instance.runSettings : WorldGeneration.runSettings;
-        return JsonConvert.SerializeObject(settings);
+        return JsonConvert.SerializeObject(runSettings);
     }
 
     /// <summary>Starts the game's load of a generated run (a new one, or the saved one when loadSave).</summary>
@@ -44,8 +43,8 @@ public static class WorldMP
         prs.cover.color = c;
     }
 
-    /// <summary>The run's settings by name (what the host chose for this run).</summary>
-    public static System.Collections.Generic.Dictionary<string, object> runSettings = new System.Collections.Generic.Dictionary<string, object>();
+    /// <summary>The run's settings by name (what the host chose for this run): the menu's for the run about to start, else the world's.</summary>
+    public static Dictionary<string, object> runSettings => PreRunScript.instance != null ? PreRunScript.instance.runSettings : WorldGeneration.runSettings;
     /// <summary>Runs when this machine's world has finished generating (host and clients).</summary>
     public static event System.Action OnWorldgenFinish;
 
@@ -103,7 +102,7 @@ public static class WorldMP
         if (string.IsNullOrEmpty(runSettings)) return;
         string json = runSettings.TrimStart().StartsWith("{") ? runSettings : Unpack(runSettings);
         if (!json.TrimStart().StartsWith("{")) return;
-        Dictionary<string, object> settings = PreRunScript.instance != null ? PreRunScript.instance.runSettings : WorldGeneration.runSettings;
+        Dictionary<string, object> settings = WorldMP.runSettings;
         foreach (var kv in JsonConvert.DeserializeObject<Dictionary<string, object>>(json)) settings[kv.Key] = kv.Value;
     }
 

@@ -27,7 +27,7 @@ public class PreRunScript : MonoBehaviour
 
     /// <summary>
     /// Builds the menu as the game's scene holds it: RunSettings (Presets with Start/Cancel, CustomSettings with the
-    /// minigame hand shake slider that writes into runSettings, CharSelect with the character images, Name and Bottom/Start, Bottom/Back), Credits and the cover.
+    /// minigame hand shake slider and the ambient light choice (0..2) that write into runSettings, CharSelect with the character images, Name and Bottom/Start, Bottom/Back), Credits and the cover.
     /// </summary>
     public static PreRunScript CreateInScene()
     {
@@ -45,6 +45,11 @@ public class PreRunScript : MonoBehaviour
         handShake.maxValue = 10f;
         handShake.SetValueWithoutNotify(1f);
         handShake.onValueChanged.AddListener(v => prs.runSettings["minigamehandshake"] = v);
+        Slider ambientLight = Child(custom, "ambientlight").AddComponent<Slider>();
+        ambientLight.wholeNumbers = true;
+        ambientLight.maxValue = 2f;
+        ambientLight.SetValueWithoutNotify(1f);
+        ambientLight.onValueChanged.AddListener(v => prs.runSettings["ambientlight"] = (int)v);
         GameObject charSelect = Child(prs.runSettingsScreen, "CharSelect");
         for (int i = 0; i < CharNames.Length; i++)
         {

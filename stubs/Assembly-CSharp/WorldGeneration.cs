@@ -16,7 +16,7 @@ public class WorldGeneration : MonoBehaviour
     public int endlessLoops;
     public bool allowEarthquakes = true;
 
-    void Awake() { world = this; }
+    void Awake() { world = this; ambientLight = new GameObject("Ambient Light").AddComponent<Light2D>(); }
     void OnDestroy() { if (world == this) world = null; }
 
     public enum OverrideSceneType { None, BiomeCave }
@@ -58,12 +58,13 @@ public class WorldGeneration : MonoBehaviour
         get => true;
     }
 
-    /// <summary>Shows the chunks in the camera's view; opens the layer-finish panel when the local body reaches the exit (the bottom of the world; the top on the ascent).</summary>
+    /// <summary>Shows the chunks in the camera's view; updates the ambient light while the local body is in the world; opens the layer-finish panel when the local body reaches the exit (the bottom of the world; the top on the ascent).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Update()
     {
         UpdateChunkVisibility();
         Body body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
+        if (body != null) UpdateAmbientLight();
         if (savePanel == null || savePanel.activeSelf || body == null || !worldExists || generatingWorld) return;
         float y = body.transform.position.y;
         if (biomeDepth == 10 ? y > halfHeight - 5f : y < -halfHeight + 3.1f)
