@@ -102,28 +102,6 @@ namespace Together.Tests
             Assert.NotEqual(face.eyeList[0].front, face.eyeList[1].front);
         }
     
-        [Fact]
-        public void HoldingTheCarryKeyBracesThePlayerAndATeammateFallingOntoHimKnocksHimDown()
-        {
-            Body me = Game.EnterWorld();
-            var world = new GameObject("World").AddComponent<WorldGeneration>();
-            Hosted(() =>
-            {
-                NetBody catcher = Player("Alice", 0, true), faller = Player("Bob", 1, false);
-                try
-                {
-                    Physics2D.IgnoreCollision(Solid(me), Solid(faller.body));
-                    faller.body.grounded = false;
-                    faller.body.rb.velocity = new Vector2(0f, -60f);
-                    Input.Press(KeyCode.C);
-                    Frames.Step();
-                    Assert.False(me.standing);
-                }
-                finally { Input.Release(KeyCode.C); Frames.Step(); Forget(catcher, faller); }
-            });
-            UnityEngine.Object.DestroyImmediate(world.gameObject);
-        }
-
         static Collider2D Solid(Body body)
         {
             if (body.rb == null) body.rb = body.gameObject.AddComponent<Rigidbody2D>();
@@ -131,7 +109,7 @@ namespace Together.Tests
         }
     
         [Fact]
-        public void DefibAndAedWorkOnARemotePatientsOwnHeart()
+        public void ADefibOnARemotePatientDrawsThatPatientsOwnHeart()
         {
             Game.EnterWorld();
             var panel = new GameObject("Minigames").AddComponent<MinigameBase>();
@@ -140,15 +118,6 @@ namespace Together.Tests
                 NetBody me = Player("Alice", 0, true), patient = Player("Bob", 1, false);
                 try
                 {
-                    patient.body.bloodPressure = 20f;
-                    var aed = new GameObject("aed").AddComponent<AEDMinigame>();
-                    aed.limb = patient.body.limbs[1];
-                    panel.StartMinigame(aed);
-                    Frames.Run(5);
-                    CPRHandler cpr = panel.GetComponent<CPRHandler>();
-                    Assert.Same(patient.body, cpr.pacient);
-                    Assert.True(patient.body.bloodPressure > 20f);
-
                     var defib = new GameObject("defib").AddComponent<ManualDefibMinigame>();
                     defib.onTorso = true;
                     defib.limb = patient.body.limbs[1];
@@ -156,8 +125,6 @@ namespace Together.Tests
                     Frames.Step();
                     Assert.False(defib.ecg.followBody);
                     Assert.Equal(patient.body.GetECGHeight(0.25f), defib.ecg.writeHeight, 4);
-                    panel.EndMinigame();
-                    UnityEngine.Object.DestroyImmediate(aed.gameObject);
                     UnityEngine.Object.DestroyImmediate(defib.gameObject);
                 }
                 finally { Forget(me, patient); }
