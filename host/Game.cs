@@ -129,7 +129,7 @@ namespace Host
         public static void Cheat() => ConsoleScript.instance.RunCommand(Command);
         public static string Command = "god";
 
-        /// <summary>The custom run settings the player slides to a value on the way to the character select.</summary>
+        /// <summary>The custom run settings the player slides to a value (or switches on or off) on the way to the character select.</summary>
         public static readonly System.Collections.Generic.List<(string name, string value)> RunSettings = new System.Collections.Generic.List<(string, string)>();
 
         /// <summary>On the main menu: goes to the run's character select (through the presets, setting the custom run settings) and presses Start.</summary>
@@ -145,6 +145,7 @@ namespace Host
                 {
                     Transform row = settings.Find("CustomSettings/" + setting);
                     if (row == null) Console.WriteLine("run settings: no row " + setting);
+                    else if (row.GetComponent<UnityEngine.UI.Toggle>() is UnityEngine.UI.Toggle toggle) toggle.isOn = value == "on" || value == "1";
                     else row.GetComponent<UnityEngine.UI.Slider>().value = float.Parse(value, CultureInfo.InvariantCulture);
                 }
                 settings.Find("Presets/Start").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
@@ -1233,6 +1234,31 @@ namespace Host
 
         /// <summary>The host places a landmine 8 units right of its body, from the game's prefab.</summary>
         public static void PlaceMine() => Console.WriteLine("mine: placed " + (Utils.Create("landmine", (Vector2)PlayerCamera.main.body.transform.position + new Vector2(8f, 0f), 0f) != null));
+
+        /// <summary>
+        /// The host's world is the ascent layer (depth 10), with the game's blue heart 3 units right of its body; on either side,
+        /// from then on "heart: cargo NAMES" whenever who carries the cargo changes, and "heart: gone" once the heart here is gone.
+        /// </summary>
+        public static void BlueHeartBeside()
+        {
+            if (Together.Net.IsServer)
+            {
+                WorldGeneration.world.biomeDepth = 10;
+                Utils.Create("blueheart", (Vector2)PlayerCamera.main.body.transform.position + new Vector2(3f, 0f), 0f);
+            }
+            bool seen = false;
+            string cargo = "";
+            EachFrame(() =>
+            {
+                if (UnityEngine.Object.FindObjectOfType<BlueHeart>() != null) seen = true;
+                else if (seen) { seen = false; Console.WriteLine("heart: gone"); }
+                var carriers = new System.Collections.Generic.List<string>();
+                foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers) if (p.body != null && p.body.hasCargo) carriers.Add(p.playerName);
+                string now = string.Join(" ", carriers);
+                if (now != cargo) Console.WriteLine("heart: cargo " + (cargo = now));
+                return false;
+            });
+        }
 
         /// <summary>The player walks onto the nearest landmine and its foot presses it (the physics' collision).</summary>
         public static void StepMine()

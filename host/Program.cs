@@ -15,7 +15,7 @@ namespace Host
     /// texts shown on the screen, one "screen@N: text" line each), --walk N (holds the key that walks right), --stop N (lets it go),
     /// --report-players N (prints each player and where its body is, one "players: name x y" line each); --charselect N instead stays on the main menu and
     /// at frame N goes to the run's character select and presses Start (the run starts when the game loads it:
-    /// "host: run started"; before, --run-setting NAME VALUE slides that custom run setting there to the value, e.g. minigamehandshake 10); --tutorial N instead presses the main menu's Tutorial button, then Start in the character select, and from then on
+    /// "host: run started"; before, --run-setting NAME VALUE slides that custom run setting there to the value, e.g. minigamehandshake 10, or switches it on|off, e.g. endless on); --tutorial N instead presses the main menu's Tutorial button, then Start in the character select, and from then on
     /// prints "tutorial: started" once the tutorial has loaded; --continue N (on the main menu) presses Continue; --menu on stays on the main menu;
     /// --report-shuttle N (prints where this side has the run's start shuttle: "shuttle: door at X Y"); --report-light N (from then on prints
     /// the world's ambient light whenever it changes: "light: ambient I", e.g. 0.12 by default, 0.4 with --run-setting ambientlight 2);
@@ -75,6 +75,8 @@ namespace Host
     /// nearest landmine's state and the blasts this game made); --hazards N (the host places a fan trap and a radioactive
     /// barrel 40 units right of its body), --break-fan N (smashes the fan's blades),
     /// --report-hazards N ("fan: desired D mult M blade1 B blade2 B" and "radiation: name dosed|none" lines).
+    /// --blue-heart N (the host's world is the ascent layer, depth 10, with the blue heart 3 units right of its body; on either side, from
+    /// then on "heart: cargo NAMES" whenever who carries the cargo changes and "heart: gone" once the heart is gone).
     /// Host transfer over Steam: --transfer-to NAME (the host hands hosting to that player: in the lobby, its Transfer host... then Transfer
     /// to NAME; with --world on, at the layer-finish panel, the next layer's checkpoint goes with it), --transfer-with-save NAME (in the lobby,
     /// the saved expedition goes too), --transfer-answer accept|decline (the player's answer to the offer).
@@ -189,6 +191,7 @@ namespace Host
                     case "--report-trap": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportTrap)); break;
                     case "--mine": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceMine)); break;
                     case "--step-mine": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.StepMine)); break;
+                    case "--blue-heart": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BlueHeartBeside)); break;
                     case "--report-mine": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportMine)); break;
                     case "--hazards": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.PlaceHazards)); break;
                     case "--break-fan": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.BreakFan)); break;

@@ -17,11 +17,10 @@ public class BlueHeart : MonoBehaviour
     float pulseTime = 1f;
     Material mat;
 
-    void Awake()
-    {
-        main = this;
-        origPos = transform.position;
-    }
+    void Awake() { main = this; }
+
+    /// <summary>Where the heart was placed (a copy of the prefab is placed after it wakes).</summary>
+    void Start() { origPos = transform.position; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()

@@ -1,5 +1,5 @@
 // Stand-in for the game's prefabs in its Resources (what the game's build holds): the world's buildings that
-// host/ places through Utils.Create (a trader, traps, a landmine, crystals, a turret, a drone, a piston, a guard, a crystal enemy, a spider) and the items a trader stocks.
+// host/ places through Utils.Create (a trader, traps, a landmine, the blue heart, crystals, a turret, a drone, a piston, a guard, a crystal enemy, a spider) and the items a trader stocks.
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -13,6 +13,7 @@ public static class GamePrefabs
         Building("coil", 100f, go => go.AddComponent<CoilScript>());
         // A landmine, with the sprite it shows once pressed.
         Building("landmine", 100f, go => go.AddComponent<MineScript>().pressedSprite = CharacterParts.StockSprite("minePressed"));
+        Building("blueheart", 100f, go => go.AddComponent<BlueHeart>());
         Building("fantrap", 100f, go =>
         {
             go.AddComponent<FanTrap>();

@@ -27,7 +27,7 @@ public class PreRunScript : MonoBehaviour
 
     /// <summary>
     /// Builds the menu as the game's scene holds it: RunSettings (Presets with Start/Cancel, CustomSettings with the
-    /// minigame hand shake slider and the ambient light choice (0..2) that write into runSettings, CharSelect with the character images, Name and Bottom/Start, Bottom/Back), Credits and the cover.
+    /// minigame hand shake slider, the ambient light choice (0..2) and the endless on/off toggle that write into runSettings, CharSelect with the character images, Name and Bottom/Start, Bottom/Back), Credits and the cover.
     /// </summary>
     public static PreRunScript CreateInScene()
     {
@@ -50,6 +50,7 @@ public class PreRunScript : MonoBehaviour
         ambientLight.maxValue = 2f;
         ambientLight.SetValueWithoutNotify(1f);
         ambientLight.onValueChanged.AddListener(v => prs.runSettings["ambientlight"] = (int)v);
+        Child(custom, "endless").AddComponent<Toggle>().onValueChanged.AddListener(on => prs.runSettings["endless"] = on);
         GameObject charSelect = Child(prs.runSettingsScreen, "CharSelect");
         for (int i = 0; i < CharNames.Length; i++)
         {

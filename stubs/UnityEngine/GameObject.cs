@@ -194,7 +194,8 @@ namespace UnityEngine
             if (this is Transform && go != null && !go.dying) { go.OnDestroyed(); return; }
             if (this is Behaviour b) b.Removed();
             base.OnDestroyed();
-            go?.components.Remove(this);
+            // The game destroys at the frame's end: until then a destroyed object's transform still reads where it was.
+            if (!(this is Transform)) go?.components.Remove(this);
         }
     }
 
