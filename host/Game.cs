@@ -836,23 +836,31 @@ namespace Host
             if (other == null) { Console.WriteLine("fall: no one below"); return; }
             me.body.transform.position = other.body.transform.position + new Vector3(0f, 8f, 0f);
             me.body.grounded = false;
-            me.body.gameObject.AddComponent<Falling>().onto = other.body;
+            Landing fall = me.body.gameObject.AddComponent<Landing>();
+            fall.onto = other.body;
+            fall.landed = "fall: landed";
             Console.WriteLine("fall: onto " + other.plr.playerName);
         }
 
-        /// <summary>The engine's physics step for a falling body: 30 units a second down until it is level with the body below, where it lands.</summary>
-        sealed class Falling : MonoBehaviour
+        /// <summary>
+        /// The engine's physics step for a body that falls or leaps onto another: after the wait, 30 units a second (its terminal
+        /// speed) toward him, a step each physics step, until it is on him, where it lands.
+        /// </summary>
+        sealed class Landing : MonoBehaviour
         {
             public Body onto;
+            public float wait;
+            public string landed;
             void FixedUpdate()
             {
-                Body body = GetComponent<Body>();
-                float y = transform.position.y - 30f * Time.fixedDeltaTime, floor = onto.transform.position.y;
-                transform.position = new Vector3(transform.position.x, Mathf.Max(y, floor), transform.position.z);
-                body.rb.velocity = new Vector2(body.rb.velocity.x, y > floor ? -30f : 0f);
-                if (y > floor) return;
-                body.grounded = true;
-                Console.WriteLine("fall: landed");
+                if ((wait -= Time.fixedDeltaTime) > 0f) return;
+                Vector2 to = (Vector2)onto.transform.position - (Vector2)transform.position;
+                float step = 30f * Time.fixedDeltaTime;
+                transform.position = Vector2.MoveTowards(transform.position, onto.transform.position, step);
+                GetComponent<Rigidbody2D>().velocity = to.magnitude > step ? to.normalized * 30f : Vector2.zero;
+                if (to.magnitude > step) return;
+                if (TryGetComponent(out Body body)) body.grounded = true;
+                Console.WriteLine(landed);
                 Destroy(this);
             }
         }
@@ -1065,26 +1073,11 @@ namespace Host
             Together.NetBody.TryGetLocalNetBody(out Together.NetBody me);
             Together.NetBody other = Teammate(me);
             if (other == null) { Console.WriteLine("spider: no one"); return; }
-            Utils.Create("spider", (Vector2)other.body.transform.position + new Vector2(8f, 0f), 0f).AddComponent<Leaping>().onto = other.body;
+            Landing leap = Utils.Create("spider", (Vector2)other.body.transform.position + new Vector2(8f, 0f), 0f).AddComponent<Landing>();
+            leap.onto = other.body;
+            leap.wait = 1f;
+            leap.landed = "spider: landed";
             Console.WriteLine("spider: at " + other.plr.playerName);
-        }
-
-        /// <summary>The spider's leap: after a second, the engine's physics step for it, 30 units a second toward the body until it is on him.</summary>
-        sealed class Leaping : MonoBehaviour
-        {
-            public Body onto;
-            float wait = 1f;
-            void FixedUpdate()
-            {
-                if ((wait -= Time.fixedDeltaTime) > 0f) return;
-                Vector2 to = (Vector2)onto.transform.position - (Vector2)transform.position;
-                float step = 30f * Time.fixedDeltaTime;
-                transform.position = Vector2.MoveTowards(transform.position, onto.transform.position, step);
-                GetComponent<Rigidbody2D>().velocity = to.magnitude > step ? to.normalized * 30f : Vector2.zero;
-                if (to.magnitude > step) return;
-                Console.WriteLine("spider: landed");
-                Destroy(this);
-            }
         }
 
         /// <summary>

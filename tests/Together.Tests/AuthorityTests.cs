@@ -403,22 +403,21 @@ namespace Together.Tests
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "3000",
                 "--report-enemies", "1");
-            bool Until(Func<bool> done) { for (var clock = System.Diagnostics.Stopwatch.StartNew(); !done() && clock.ElapsedMilliseconds < 90000;) System.Threading.Thread.Sleep(100); return done(); }
 
             string down = "enemies: piston 3.0 -1.0 up 0", up = "enemies: piston 3.0 -1.0 up 1";
-            Until(() => Lines(client, "enemies: piston ").Length >= 3);
+            HostProcess.Until(() => Lines(client, "enemies: piston ").Length >= 3, 90000);
             Assert.Equal(new[] { down, up, down }, Lines(client, "enemies: piston ").Take(3));
             Assert.Equal(new[] { down, up, down }, Lines(host, "enemies: piston ").Take(3));
 
             Assert.True(host.WaitFor("enemies: guard ", 60000), host.Output);
             string guard = Lines(host, "enemies: guard ").Last();
             Assert.NotEqual("enemies: guard 12.0 0.0", guard);
-            Assert.True(Until(() => Lines(client, "enemies: guard ").LastOrDefault() == guard), guard + " / " + client.Output);
+            Assert.True(HostProcess.Until(() => Lines(client, "enemies: guard ").LastOrDefault() == guard, 90000), guard + " / " + client.Output);
 
             Assert.True(host.WaitFor("stuck 1", 60000), host.Output);
             string crystal = Lines(host, "enemies: crystal enemy ").Last();
             Assert.DoesNotContain("15.0 3.0", crystal);
-            Assert.True(Until(() => Lines(client, "enemies: crystal enemy ").LastOrDefault() == crystal), crystal + " / " + client.Output);
+            Assert.True(HostProcess.Until(() => Lines(client, "enemies: crystal enemy ").LastOrDefault() == crystal, 90000), crystal + " / " + client.Output);
         }
 
         /// <summary>

@@ -67,14 +67,9 @@ namespace Together.Tests
         /// <summary>Waits until a printed line contains text (false at the time limit).</summary>
         public bool WaitFor(string text, int milliseconds)
         {
-            var clock = Stopwatch.StartNew();
-            while (clock.ElapsedMilliseconds < milliseconds)
-            {
-                if (Output.Contains(text)) return true;
-                if (process.HasExited) { process.WaitForExit(); return Output.Contains(text); }
-                System.Threading.Thread.Sleep(50);
-            }
-            return false;
+            Until(() => Output.Contains(text) || process.HasExited, milliseconds);
+            if (process.HasExited) process.WaitForExit();
+            return Output.Contains(text);
         }
 
         /// <summary>Waits for the process to end (killing it at the time limit); true when it ended by itself with code 0.</summary>

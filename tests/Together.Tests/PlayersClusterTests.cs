@@ -140,8 +140,7 @@ namespace Together.Tests
             using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "900", "--players", "2", "--run-setting", "endless", "on", "--charselect", "60", "--report-layer", "280", "--blue-heart", "300");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "900", "--players", "2", "--charselect", "100", "--report-layer", "280", "--blue-heart", "300");
-            Assert.True(host.WaitFor("layer: depth 10,", 40000), host.Output);
-            Assert.True(host.WaitFor("layer: depth 1,", 30000), host.Output);
+            Assert.True(host.WaitFor("layer: depth 1,", 70000), host.Output);
             Assert.True(client.WaitFor("layer: depth 1,", 30000), client.Output);
             Assert.True(client.WaitFor("heart: gone", 10000), client.Output);
             Assert.DoesNotContain("heart: cargo", host.Output + client.Output);

@@ -145,10 +145,11 @@ namespace Together.Tests
                     me.body.EmbedCargo();
                     me.body.RemoveCargo();
                     bob.body.EmbedCargo();
-                    var w = (LiteNetLib.Utils.NetDataWriter)typeof(MedicalSync).GetMethod("Write", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { bob });
+                    var hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+                    var w = (LiteNetLib.Utils.NetDataWriter)typeof(MedicalSync).GetMethod("Write", hidden).Invoke(null, new object[] { bob });
                     var r = new LiteNetLib.Utils.NetDataReader(w.Data, 0, w.Length);
                     r.GetByte(); r.GetString(); r.GetUShort();
-                    typeof(MedicalSync).GetMethod("Read", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { r, me.body });
+                    typeof(MedicalSync).GetMethod("Read", hidden).Invoke(null, new object[] { r, me.body });
                     Assert.False(me.body.hasCargo);
                 }
                 finally { MacroFleshRebuilderMp.ResetLayer(); Forget(me, bob); }
@@ -253,19 +254,20 @@ namespace Together.Tests
             Assert.True(client.WaitFor("Mood: 10%", 30000), client.Output);
         }
 
-        /// <summary>Two host/ processes: the host slides the run's minigame hand shake to 10 before it starts the run; the client, badly
-        /// hurt, gets the setting with the run, and its shaking hand slips off the host's player's head: the pat takes longer than a steady
-        /// hand's three seconds (about 150 frames).</summary>
+        /// <summary>Two host/ processes: the host slides the run's minigame hand shake to 10 and its ambient light to 2 before it starts
+        /// the run; the client gets both with the run: its world is lit as the host's (0.4, not the default 0.12), and, badly hurt, its
+        /// shaking hand slips off the host's player's head: the pat takes longer than a steady hand's three seconds (about 150 frames).</summary>
         [Fact]
-        public void TheHostsHandShakeSettingLengthensAHurtClientsHeadPat()
+        public void TheHostsRunSettingsShakeAHurtClientsHeadPatAndLightHisWorld()
         {
             int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "900", "--players", "2", "--run-setting", "minigamehandshake", "10", "--charselect", "60");
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "900", "--players", "2", "--run-setting", "minigamehandshake", "10", "--run-setting", "ambientlight", "2", "--charselect", "60");
             Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
             string[] hurts = Enumerable.Range(300, 8).SelectMany(f => new[] { "--hurt", f.ToString() }).ToArray();
-            using var client = new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "800", "--players", "2", "--charselect", "100", "--head-pat", "350" }.Concat(hurts).ToArray());
+            using var client = new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "800", "--players", "2", "--charselect", "100", "--head-pat", "350", "--report-light", "10" }.Concat(hurts).ToArray());
             Assert.True(client.WaitFor("pat: done after", 40000), client.Output);
             Assert.True(int.Parse(Line(client.Output, "pat: done after")[3]) > 170, client.Output);
+            Assert.Contains("light: ambient 0.4", client.Output);
         }
 
         /// <summary>
@@ -316,8 +318,9 @@ namespace Together.Tests
         [Fact]
         public void TheMicrophoneTestPlaysThePlayersOwnVoiceBackAndDrawsIt()
         {
-            using var voice = new HostProcess("--menu", "on", "--mic", Voice(), "--settings-tab", "Multiplayer", "--settings-toggle", "Test microphone", "--frames", "100");
-            using var silence = new HostProcess("--menu", "on", "--mic", Voice(0), "--settings-tab", "Multiplayer", "--settings-toggle", "Test microphone", "--frames", "100");
+            HostProcess MicTest(string wav) => new HostProcess("--menu", "on", "--mic", wav, "--settings-tab", "Multiplayer", "--settings-toggle", "Test microphone", "--frames", "100");
+            using var voice = MicTest(Voice());
+            using var silence = MicTest(Voice(0));
             Assert.True(voice.WaitForExit(30000), voice.Output);
             Assert.True(silence.WaitForExit(30000), silence.Output);
             Assert.Contains("settings: Test microphone pressed: Testing... (click to stop)", voice.Output);

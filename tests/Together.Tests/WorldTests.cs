@@ -89,17 +89,6 @@ namespace Together.Tests
             Assert.True(host.WaitFor("world: 1279 solid, block (10, 5) is 0", 30000), host.Output);
         }
 
-        /// <summary>Two host/ processes: the host slides the ambient light run setting to 2 before the run starts; the client's world is lit as the host's (0.4, not the default 0.12).</summary>
-        [Fact]
-        public void TheHostsAmbientLightSettingLightsTheClientsWorld()
-        {
-            int port = HostProcess.FreePort();
-            using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--frames", "600", "--players", "2", "--run-setting", "ambientlight", "2", "--charselect", "60");
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--frames", "500", "--players", "2", "--charselect", "100", "--report-light", "10");
-            Assert.True(client.WaitFor("light: ambient 0.4", 40000), client.Output);
-        }
-
         /// <summary>Two host/ processes: the host changes its world before anyone joins; the joiner's world is the host's (its chunks, deflated).</summary>
         [Fact]
         public void AClientThatJoinsLaterGetsTheHostsWorld()
