@@ -1393,6 +1393,22 @@ namespace Host
             if (!found) Console.WriteLine("settings: no row " + label);
         }
 
+        /// <summary>The player opens the drop-down list of the open settings tab's row with that label and picks the choice of that text.</summary>
+        public static void ChooseSetting(string label, string choice)
+        {
+            foreach (Transform row in SettingsMenu.instance.content)
+            {
+                TMPro.TMP_Dropdown list = row.GetComponentInChildren<TMPro.TMP_Dropdown>();
+                if (list == null || !System.Linq.Enumerable.Any(row.GetComponentsInChildren<TMPro.TMP_Text>(), t => t.text.Trim() == label)) continue;
+                int index = list.options.FindIndex(o => o.text == choice);
+                if (index < 0) { Console.WriteLine($"settings: {label} has no choice {choice}"); return; }
+                list.value = index;
+                Console.WriteLine($"settings: {label} chose {choice}");
+                return;
+            }
+            Console.WriteLine("settings: no row " + label);
+        }
+
         /// <summary>
         /// The player imports a skin folder from the skin menu: presses Skins and Import a skin folder and chooses the folder in the
         /// operating system's picker (played here, as on Windows: the picker answers the folder). Prints the menu's status line.

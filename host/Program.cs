@@ -89,7 +89,8 @@ namespace Host
     /// frames of the actions from when N players are in the game (at most 3000 frames of waiting).
     /// --settings-tab NAME (before the frames run) clicks the settings window's tab of that name and prints what it shows,
     /// one "settings: texts | values" line per row; --settings-toggle LABEL then clicks the on/off box of that row, or its button, or a button of that label
-    /// inside a row (the choice is saved for the next start; "settings: no row LABEL" when no row shows it). --import-skin DIR (before the frames run, as on Windows) presses Skins and
+    /// inside a row (the choice is saved for the next start; "settings: no row LABEL" when no row shows it); --settings-choose LABEL CHOICE
+    /// then picks CHOICE in that row's drop-down list ("settings: LABEL chose CHOICE", saved as well). --import-skin DIR (before the frames run, as on Windows) presses Skins and
     /// Import a skin folder, chooses DIR in the operating system's folder picker and prints the menu's status line ("skins: TEXT").
     /// </summary>
     public static class Program
@@ -110,6 +111,7 @@ namespace Host
             var actions = new System.Collections.Generic.List<(int frame, Action act)>();
             bool menu = false;
             string settingsTab = null, importSkin = null, settingsToggle = null;
+            (string label, string choice)? settingsChoose = null;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -237,6 +239,7 @@ namespace Host
                     case "--players": players = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--settings-tab": settingsTab = args[i + 1]; break;
                     case "--settings-toggle": settingsToggle = args[i + 1]; break;
+                    case "--settings-choose": settingsChoose = (args[i + 1], args[i++ + 2]); break;
                     case "--import-skin": importSkin = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
                 }
@@ -274,6 +277,7 @@ namespace Host
             if (world) Game.GenerateWorld();
             if (settingsTab != null) Game.OpenSettingsTab(settingsTab);
             if (settingsToggle != null) Game.ToggleSetting(settingsToggle);
+            if (settingsChoose != null) Game.ChooseSetting(settingsChoose.Value.label, settingsChoose.Value.choice);
             if (importSkin != null) Game.ImportSkin(importSkin);
             if (!online) for (int i = 0; i < frames; i++) { Frames.Step(); Game.ReportAudio(); }
             else

@@ -21,7 +21,6 @@ public partial class SpriteReplacerPlugin : BaseUnityPlugin
     /// <summary>The previous slot's PNG sprites, destroyed once the bodies no longer show them.</summary>
     private static readonly List<UnityEngine.Object> RetiredAssets = new List<UnityEngine.Object>();
 
-    private static ConfigEntry<string>[] _slots;
     private static ConfigEntry<int> _backupCount;
     private static ConfigEntry<int> _maxSkinCacheMB;
     private static ConfigEntry<bool> _shareSkins;
@@ -39,7 +38,9 @@ public partial class SpriteReplacerPlugin : BaseUnityPlugin
 
     /// <summary>The species of the local character (0 Experiment, 1 Milky, 2 Dune), whose slot is loaded.</summary>
     internal static int ActiveSpecies { get; private set; }
-    internal static string ActiveSlot => _slots == null ? SlotFolders.Default : _slots[ActiveSpecies].Value;
+    /// <summary>The skin folder that the active species' row of the Skins settings holds.</summary>
+    internal static string ActiveSlot => Together.SkinSettings.Folder(ActiveSpecies == 1 ? Together.SkinSettings.milkySkin
+        : ActiveSpecies == 2 ? Together.SkinSettings.duneSkin : Together.SkinSettings.experimentSkin);
 
     internal static bool IsDefaultSlotName(string slot)
     {
@@ -50,9 +51,6 @@ public partial class SpriteReplacerPlugin : BaseUnityPlugin
     {
         Log = Logger;
         harmony = new Harmony("spritereplacer");
-        _slots = new ConfigEntry<string>[SpeciesFolders.Length];
-        for (int i = 0; i < SpeciesFolders.Length; i++)
-            _slots[i] = Config.Bind("Skins", "Slot" + SpeciesFolders[i], SlotFolders.Default, "The skin slot worn by " + SpeciesFolders[i] + " characters (default, slot1 to slot9).");
         _backupCount = Config.Bind("Skins", "BackupCount", 5, "Backups kept per slot when a skin is imported over another.");
         _shareSkins = Config.Bind("Multiplayer", "ShareSkins", true, "Send your skin to the other players.");
         _downloadSkins = Config.Bind("Multiplayer", "DownloadSkins", true, "Show the other players' skins.");
@@ -65,6 +63,7 @@ public partial class SpriteReplacerPlugin : BaseUnityPlugin
         KeybindRecovery.Apply();
         CoreLibIntegration.TryRegister();
         BuildInfo.Log(Log);
+        Together.SkinSettings.EnsureLoaded();
         LoadActiveSlot();
         gameObject.AddComponent<SkinMenuUI>();
         Log.LogInfo("Skin Replacer patched the game.");
@@ -160,7 +159,7 @@ public partial class SpriteReplacerPlugin : BaseUnityPlugin
             Log.LogInfo("The host's skin lock keeps the current skin.");
             return false;
         }
-        _slots[ActiveSpecies].Value = IsDefaultSlotName(slot) ? SlotFolders.Default : slot;
+        Together.SkinSettings.Remember(ActiveSpecies, IsDefaultSlotName(slot) ? SlotFolders.Default : slot);
         LoadActiveSlot();
         ApplyToLocalBodies();
         ReleaseRetired();

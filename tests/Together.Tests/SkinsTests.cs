@@ -120,6 +120,18 @@ namespace Together.Tests
             Assert.Contains("reset-stock", client.Output);
         }
 
+        /// <summary>Slot 1 chosen in the Experiment skin row of the Multiplayer tab is worn from the next start.</summary>
+        [Fact]
+        public void ASlotChosenInASpeciesSkinRowIsWornFromTheNextStart()
+        {
+            string data = Folder("data");
+            Write(data, "BepInEx/plugins/SpriteReplacer/Experiment/slot1/Body/experimentUpTorso.png", Png(8, 8, Red));
+            using (var settings = new HostProcess("--data", data, "--menu", "on", "--settings-tab", "Multiplayer", "--settings-choose", "Experiment skin", "Slot 1", "--frames", "1"))
+                Assert.True(settings.WaitFor("settings: Experiment skin chose Slot 1", 30000) && settings.WaitForExit(30000), settings.Output);
+            using var next = new HostProcess("--data", data, "--menu", "on", "--frames", "1");
+            Assert.True(next.WaitFor("Loaded 1 sprites from Slot 1 (Experiment).", 30000), next.Output);
+        }
+
         [Fact]
         public void AFailedImportPutsTheSlotBackFromItsBackup()
         {
