@@ -278,7 +278,7 @@ namespace Host
 
         /// <summary>
         /// The game's world of a run (two chunks square): ground below row 20 and a liquid pool, generated alike on
-        /// every side under the loading screen, then the game finishes the generation.
+        /// every side under the loading screen, its chunks drawn (UpdateWorld), then the game finishes the generation.
         /// </summary>
         public static WorldGeneration GenerateWorld()
         {
@@ -292,6 +292,7 @@ namespace Host
             for (int x = 40; x < 50; x++) fluid.fluid[x, 20] = 6;
             world.loadingObject = new GameObject("Loading");
             world.generatingWorld = true;
+            world.UpdateWorld();
             world.StartCoroutine("FinishWorldGeneration");
             world.savePanel = SavePanel(world);
             return world;
@@ -304,13 +305,14 @@ namespace Host
             Console.WriteLine($"world: broke block {TestBlock}");
         }
 
-        /// <summary>Prints the world's solid blocks, the test block and the placed block.</summary>
+        /// <summary>Prints the world's solid blocks, the test block and the placed block, and how many of its chunks are drawn.</summary>
         public static void ReportWorld()
         {
             WorldGeneration world = WorldGeneration.world;
             int solid = 0;
             foreach (ushort b in world.worldBlocks) if (b != 0) solid++;
             Console.WriteLine($"world: {solid} solid, block {TestBlock} is {world.GetBlock(TestBlock)}, block {PlacedBlock} is {world.GetBlock(PlacedBlock)}");
+            Console.WriteLine($"world: drawn {world.drawnChunks.Count} of {world.chunkWidth * world.chunkHeight} chunks");
         }
 
         /// <summary>The block the player places (in the air above the ground).</summary>

@@ -55,7 +55,7 @@ namespace Host
     /// another player's voice heard here stops, "voice: NAME N samples" (the mic test's own, "mic test: heard N samples, trace H"; N: the
     /// samples its audio source played, H: how high the visualizer's texture was drawn);
     /// --loot N (the first recipe's ingredients turn up at the player's feet), --craft N (the player presses Craft on the
-    /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one).
+    /// first recipe: "craft: result"), --place-block N (places a block in the air; --report-world N prints it and the broken one, and "world: drawn D of N chunks").
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
     /// whose roll is healing), --unstable-crystal N (one whose roll is unstable), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player), --piston N (a piston in the floor beside the player), --guard N (the lab's escape is on and a
     /// guard spawner beside the player sends a guard), --crystal-enemy N (a crystal enemy up and to the right of the player), --spider N (the host: a spider 8 units right of the nearest

@@ -53,13 +53,14 @@ public static class WorldMP
 
     /// <summary>
     /// Replaces the game's end of world generation: a client first makes, under its loading screen, the host's
-    /// objects that came while it loaded, and takes the host's layer depth; the world is marked generated for the session, every
+    /// objects that came while it loaded, draws the tiles its generation skipped, and takes the host's layer depth; the world is marked generated for the session, every
     /// player's known chunks start over (the new world is sent again), and the listeners run.
     /// </summary>
     public static System.Collections.IEnumerator Patched_FinishWorldGeneration()
     {
         WorldGeneration world = WorldGeneration.world;
         yield return CrystalAuthority.ClientLoadingScreenStep(world);
+        if (Net.IsClient) yield return FrameBuckets.ClientFlushWorldTilemaps(world);
         if (world != null)
         {
             world.generatingWorld = false;

@@ -195,8 +195,13 @@ public class WorldGeneration : MonoBehaviour
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void GenerateEntityAtPos(Vector2 pos, GameObject basObj) { }
+    /// <summary>Redraws every chunk's tiles (the end of a world's generation).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void UpdateWorld() { }
+    public void UpdateWorld()
+    {
+        for (int x = 0; x < chunkWidth; x++)
+            for (int y = 0; y < chunkHeight; y++) UpdateChunk(new Vector2Int(x, y));
+    }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void PlaceLiquids(float perChunk, byte type, int maxFill) { }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -252,9 +257,12 @@ public class WorldGeneration : MonoBehaviour
         return Mathf.Abs(chunk.x - seen.x) <= 1 && Mathf.Abs(chunk.y - seen.y) <= 1;
     }
 
+    /// <summary>The chunks whose tiles have been drawn.</summary>
+    public readonly System.Collections.Generic.HashSet<Vector2Int> drawnChunks = new System.Collections.Generic.HashSet<Vector2Int>();
+
     /// <summary>Redraws one chunk's tiles.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void UpdateChunk(Vector2Int chunk) { }
+    public void UpdateChunk(Vector2Int chunk) { drawnChunks.Add(chunk); }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public System.Collections.IEnumerator WorldGenerateTerrain() { yield break; }

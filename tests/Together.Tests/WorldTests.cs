@@ -89,15 +89,17 @@ namespace Together.Tests
             Assert.True(host.WaitFor("world: 1279 solid, block (10, 5) is 0", 30000), host.Output);
         }
 
-        /// <summary>Two host/ processes: the host changes its world before anyone joins; the joiner's world is the host's (its chunks, deflated).</summary>
+        /// <summary>Two host/ processes: the host changes its world before anyone joins; the joiner's world is the host's (its chunks, deflated), and each side's chunks are drawn (the client's once its generation is done).</summary>
         [Fact]
         public void AClientThatJoinsLaterGetsTheHostsWorld()
         {
             int port = HostProcess.FreePort();
             using var host = new HostProcess("--host", port.ToString(), "--name", "Alice", "--world", "on", "--frames", "400", "--break-block", "5", "--place-block", "5", "--report-world", "10");
             Assert.True(host.WaitFor("world: 1280 solid, block (10, 5) is 0, block (12, 25) is 1", 20000), host.Output);
+            Assert.True(host.WaitFor("world: drawn 4 of 4 chunks", 20000), host.Output);
             using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--frames", "200", "--report-world", "150");
             Assert.True(client.WaitFor("world: 1280 solid, block (10, 5) is 0, block (12, 25) is 1", 30000), client.Output);
+            Assert.True(client.WaitFor("world: drawn 4 of 4 chunks", 30000), client.Output);
         }
     
         /// <summary>
