@@ -945,7 +945,7 @@ namespace Host
             return near;
         }
 
-        /// <summary>Prints each player's body as this side has it: blood, bleeding, pain, broken bones, limbs cut off, sleep, strength, whom it rides and whether it lies ragdolled.</summary>
+        /// <summary>Prints each player's body as this side has it: blood, bleeding, pain, broken bones, limbs cut off, sleep, strength, whom it rides and whether it lies ragdolled; then its experience per skill.</summary>
         public static void ReportHealth()
         {
             foreach (Together.ScavPlayer p in Together.ScavPlayer.AllPlayers)
@@ -958,6 +958,7 @@ namespace Host
                 Together.NetBody ride = p.netBody != null ? p.netBody.piggybacking_on : null;
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health: {0} blood {1:0} bleed {2:0.0} pain {3:0} broken {4} off {5} sleep {6} STR {7}{8}{9}",
                     p.playerName, b.bloodPressure, bleed, pain, broken, off, b.sleeping ? 1 : 0, b.skills.STR, ride != null && ride.plr != null ? " rides " + ride.plr.playerName : "", b.standing ? "" : " ragdoll"));
+                Console.WriteLine($"skills: {p.playerName} strength {(int)b.skills.expSTR} resilience {(int)b.skills.expRES} intelligence {(int)b.skills.expINT}");
             }
         }
 
@@ -1078,6 +1079,21 @@ namespace Host
             leap.wait = 1f;
             leap.landed = "spider: landed";
             Console.WriteLine("spider: at " + other.plr.playerName);
+        }
+
+        /// <summary>The player looks at the nearest spider and swings at it each frame (the mouse held) until its health is 0: "spider: killed".</summary>
+        public static void KillSpider()
+        {
+            Body body = PlayerCamera.main.body;
+            BuildingEntity spider = Nearest<SpiderHandler>().GetComponent<BuildingEntity>();
+            EachFrame(() =>
+            {
+                body.targetLookPos = spider.transform.position;
+                body.Attack();
+                if (spider.health > 0f) return false;
+                Console.WriteLine("spider: killed");
+                return true;
+            });
         }
 
         /// <summary>

@@ -42,7 +42,8 @@ namespace Host
     /// torn muscle; they patch a hole in it with a repair kit from their pocket and drop the kit), --repair-prosthesis N (the player
     /// picks up the nearest loose repair kit and patches a hole of the prosthesis on the nearest teammate's lower arm: "prosthesis:
     /// patched NAME"), --report-health N (prints each player's body as this
-    /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME] [ragdoll]" line each);
+    /// side has it, one "health: name blood B bleed X pain P broken K off L sleep S STR N [rides NAME] [ragdoll]" line each, then
+    /// "skills: name strength XP resilience XP intelligence XP");
     /// --blood-loss N (the player's blood is down to 20), --aed N (the player puts an AED on the nearest teammate's chest for a second: "health: AED on NAME");
     /// --brace N (the player holds the carry key: braced to catch a teammate who falls onto them), --fall N (the player's body is lifted 8
     /// units above the nearest teammate and falls onto him at 30 units a second: "fall: onto NAME", then "fall: landed");
@@ -59,7 +60,7 @@ namespace Host
     /// Crystals and enemies (the world generator places them at frame N): --crystal N (a crystal with rolled effects), --healing-crystal N (one
     /// whose roll is healing), --unstable-crystal N (one whose roll is unstable), --turret N (a ceiling turret above the player), --drone N (a laser drone in the wall beside the player), --piston N (a piston in the floor beside the player), --guard N (the lab's escape is on and a
     /// guard spawner beside the player sends a guard), --crystal-enemy N (a crystal enemy up and to the right of the player), --spider N (the host: a spider 8 units right of the nearest
-    /// teammate, which a second later leaps onto him: "spider: at NAME", "spider: landed"); --report-crystals N ("crystals: x y colour light
+    /// teammate, which a second later leaps onto him: "spider: at NAME", "spider: landed"), --kill-spider N (the player swings at the nearest spider until its health is 0: "spider: killed"); --report-crystals N ("crystals: x y colour light
     /// effects" lines, * used or armed), --touch-crystal N (the body bumps into the crystals beside it), --report-muscle N ("muscle: name total" lines),
     /// --report-enemies N ("enemies: turret x y aim A" and "enemies: drone x y open O" lines; from then on "enemies: piston x y up U"
     /// whenever a piston pushes up or retracts, "enemies: guard x y" and "enemies: crystal enemy x y stuck S" whenever a guard or
@@ -220,6 +221,7 @@ namespace Host
                     case "--piston": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnPiston)); break;
                     case "--guard": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnGuard)); break;
                     case "--spider": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnSpider)); break;
+                    case "--kill-spider": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.KillSpider)); break;
                     case "--crystal-enemy": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.SpawnCrystalEnemy)); break;
                     case "--report-enemies": actions.Add((int.Parse(args[i + 1], CultureInfo.InvariantCulture), Game.ReportEnemies)); break;
                     case "--rule": rules.Add((args[i + 1], true)); break;

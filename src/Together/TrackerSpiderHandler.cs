@@ -30,6 +30,7 @@ public class TrackerSpiderHandler : BaseComponentTracker<SpiderHandler>
             {
                 // Give them xp
                 player.body.skills.AddExp(1, og.maxHealth / 100f);
+                MedicalSync.Server_QueueSendCharacterHealth(player, true);
             }
         }
     }
@@ -44,6 +45,22 @@ internal static class SpiderHandler_Start_Tracker_MultiplayerPatch
         if (Net.IsRunning && __instance.GetComponent<TrackerSpiderHandler>() == null)
         {
             __instance.gameObject.AddComponent<TrackerSpiderHandler>();
+        }
+    }
+}
+
+/// <summary>The host rewards the players near a spider it simulates once, when its damage check finds it dead.</summary>
+[HarmonyLib.HarmonyPatch(typeof(BuildingEntity), "CheckDamage")]
+internal static class BuildingEntity_CheckDamage_SpiderDeath_MultiplayerPatch
+{
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TrackerSpiderHandler, object> dead = new();
+
+    private static void Prefix(BuildingEntity __instance)
+    {
+        if (Net.IsServer && __instance.GetHealth() <= 0f && __instance.TryGetComponent(out TrackerSpiderHandler spider) && !dead.TryGetValue(spider, out _))
+        {
+            dead.Add(spider, null);
+            spider.AnimalDeath();
         }
     }
 }

@@ -149,15 +149,27 @@ public class Body : MonoBehaviour
         }
     }
 
-    /// <summary>A swing of the held item or the fist: hits each building in reach once per swing, and the block the body looks at.</summary>
+    readonly List<BuildingEntity> swingHits = new List<BuildingEntity>();
+    float swingEnd;
+
+    /// <summary>A swing of the held item or the fist (a tenth of a second): hits each building in reach once per swing, which checks its damage, and the block the body looks at.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Attack()
     {
+        if (Time.time >= swingEnd)
+        {
+            // A new swing: what the last one hit can be hit again.
+            foreach (BuildingEntity b in swingHits) if (b != null) b.cantHit = false;
+            swingHits.Clear();
+            swingEnd = Time.time + 0.1f;
+        }
         foreach (BuildingEntity b in FindObjectsOfType<BuildingEntity>())
         {
             if (b.cantHit || Vector2.Distance(b.transform.position, transform.position) > 3f) continue;
             b.health -= 10f + skills.STRFrom10;
             b.cantHit = true;
+            swingHits.Add(b);
+            b.CheckDamage();
         }
         WorldGeneration world = WorldGeneration.world;
         if (world != null) world.DamageBlock(world.WorldToBlockPos(targetLookPos), 10f + skills.STRFrom10);

@@ -24,7 +24,7 @@ public class BuildingEntity : MonoBehaviour
     private void Update() { CheckDamage(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void CheckDamage()
+    internal void CheckDamage()
     {
         if (health <= 0f) Destroy(gameObject);
     }

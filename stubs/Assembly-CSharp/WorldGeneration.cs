@@ -97,7 +97,7 @@ public class WorldGeneration : MonoBehaviour
         doingRegen = true;
         generatingWorld = true;
         yield return null;
-        if (!sameLayer) biomeDepth++;
+        if (!sameLayer) IncreaseDepthByLayer();
         yield return Clear();
         foreach (Body b in FindObjectsOfType<Body>()) b.transform.position = Vector3.zero;
         worldExists = true;

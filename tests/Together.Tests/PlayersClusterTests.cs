@@ -231,6 +231,29 @@ namespace Together.Tests
         }
 
         /// <summary>
+        /// Two host/ processes: the host's player kills the spider that leapt onto Bob, who gets its experience on both sides; then
+        /// both go down a layer and Bob gets the layer's 80 on both sides. The host's own player gets neither.
+        /// </summary>
+        [Fact]
+        public void TheClientGetsExperienceForAKilledSpiderAndForTheNextLayerOnBothSides()
+        {
+            int port = HostProcess.FreePort();
+            string[] both = HostProcess.Every("--report-health", 300, 980, 10);
+            using var host = new HostProcess(new[] { "--host", port.ToString(), "--name", "Alice", "--world", "on", "--players", "2", "--frames", "1000",
+                "--spider", "100", "--kill-spider", "200", "--exit-layer", "400", "--layer-continue", "400" }.Concat(both).ToArray());
+            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
+            using var client = new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--players", "2",
+                "--frames", "1000", "--exit-layer", "400" }.Concat(both).ToArray());
+            Assert.True(host.WaitFor("spider: killed", 60000), host.Output);
+            foreach (HostProcess side in new[] { host, client })
+            {
+                Assert.True(side.WaitFor("skills: Bob strength 0 resilience 2 intelligence 0", 20000), side.Output);
+                Assert.True(side.WaitFor("skills: Bob strength 0 resilience 2 intelligence 80", 30000), side.Output);
+            }
+            Assert.All(host.Output.Split('\n').Where(l => l.StartsWith("skills: Alice")), l => Assert.Equal("skills: Alice strength 0 resilience 0 intelligence 0", l));
+        }
+
+        /// <summary>
         /// Two host/ processes in the end lab: the host's unchipped player shoots the scientist and at once each gets their own
         /// ending, the host the escape, the chipped client the chip's detonation and the biopod card; the host's escape is over
         /// long before Bob has read his note, yet it goes back to the menu only after Bob's card, and takes Bob with it.
