@@ -198,6 +198,7 @@ namespace Together
 
             plr.selectedCharacter = (byte)CharacterSpawn.ClampChar(character);
             plr.CreateCharacter();
+            BlueHeartMp.Server_TryApplyCargoToLateJoiner(plr);
 
             var announce = Net.CreateWriter(NetmsgId.StartGameAnnouncement);
             announce.Put(ServerMain.LastStartGameAnnouncementPacket);

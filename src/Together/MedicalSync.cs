@@ -19,6 +19,8 @@ public partial class MedicalSync : CasualtiesTogetherSingleton
 
     private static readonly Dictionary<NetBody, bool> queued = new Dictionary<NetBody, bool>();
     private static float nextSend;
+    /// <summary>Clients' bodies whose owner has sent its state, and those the host changed for their owner before that.</summary>
+    private static readonly HashSet<NetBody> reported = new HashSet<NetBody>(), changedUnseen = new HashSet<NetBody>();
 
     /// <summary>Queues a body's health for the next frame's send; includeBlood also sends it to the body's owner.</summary>
     public static void Server_QueueSendCharacterHealth(NetBody nb, bool includeBlood)
@@ -35,6 +37,8 @@ public partial class MedicalSync : CasualtiesTogetherSingleton
         {
             knetid id = reader.GetUShort();
             if (plr == null || plr.netBody == null || plr.netBody.netId != id) return;
+            // The host changed this body before its owner had it (a late joiner's cargo): the owner gets the host's state instead.
+            if (reported.Add(plr.netBody) && changedUnseen.Remove(plr.netBody)) { Server_QueueSendCharacterHealth(plr.netBody, true); return; }
             Read(reader, plr.netBody.body);
             Server_QueueSendCharacterHealth(plr.netBody, false);
         });
@@ -66,6 +70,7 @@ public partial class MedicalSync : CasualtiesTogetherSingleton
         {
             NetBody nb = q.Key;
             if (nb == null || nb.body == null || nb.netId.id == 0) continue;
+            if (q.Value && !reported.Contains(nb)) changedUnseen.Add(nb);
             // The owner simulates its own body: it gets its state back only when the host changed it.
             List<knetid> to = q.Value || nb.plr == null ? ServerMain.AllClientIdsExceptHost : ServerMain.GetListOfClientIdsExceptThis(nb);
             if (to.Count > 0) Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, Write(nb), to);

@@ -172,6 +172,8 @@ public class Body : MonoBehaviour
     {
         if (!alive) return;
         float dt = Time.deltaTime;
+        // Shock is the time left on the ground: it wears off, and below 10 a fallen body gets up.
+        shock = Mathf.Max(0f, shock - dt * 10f);
         if (sleeping)
         {
             sleepCycle += dt * sleepCycleSpeed;
@@ -261,6 +263,8 @@ public class Body : MonoBehaviour
                 foreach (Collider2D mine in GetComponentsInChildren<Collider2D>(true))
                     foreach (Collider2D theirs in other.GetComponentsInChildren<Collider2D>(true)) Physics2D.IgnoreCollision(mine, theirs);
         if (talker == null) { talker = gameObject.AddComponent<Talker>(); talker.body = this; }
+        // The cargo the blue heart embeds: a hidden child until then.
+        if (cargo == null) { cargo = new GameObject("Cargo"); cargo.transform.SetParent(transform, false); cargo.SetActive(false); }
         if (slots.Length > 0) return;
         slots = new InventorySlot[2];
         for (int i = 0; i < 2; i++)

@@ -146,6 +146,18 @@ namespace Together.Tests
             Assert.DoesNotContain("heart: cargo", host.Output + client.Output);
         }
 
+        /// <summary>Two host/ processes: once the blue heart on the ascent layer is gone, a player who joins late and picks a species carries the cargo on both sides.</summary>
+        [Fact]
+        public void ALateJoinerOnTheAscentLayerCarriesTheCargo()
+        {
+            int port = HostProcess.FreePort();
+            using var host = new HostProcess("--host", port.ToString(), "--name", "Ada", "--frames", "3000", "--charselect", "20", "--blue-heart", "100");
+            Assert.True(host.WaitFor("heart: gone", 60000), host.Output);
+            using var client = new HostProcess("--join", port.ToString(), "--address", "127.0.0.1", "--name", "Ben", "--frames", "1000", "--charselect", "100", "--blue-heart", "200");
+            Assert.True(host.WaitFor("heart: cargo Ada Ben", 30000), host.Output);
+            Assert.True(client.WaitFor("heart: cargo Ada Ben", 30000), client.Output);
+        }
+
         [Fact]
         public void OnTheSurgeryLayerTheHostPullsTheUnchippedIntoSurgeryAndGrantsTheirEscape()
         {
