@@ -249,13 +249,10 @@ namespace Together.Tests
         [Fact]
         public void TheClientGetsExperienceForAKilledSpiderAndForTheNextLayerOnBothSides()
         {
-            int port = HostProcess.FreePort();
             string[] both = HostProcess.Every("--report-health", 300, 980, 10);
-            using var host = new HostProcess(new[] { "--host", port.ToString(), "--name", "Alice", "--world", "on", "--players", "2", "--frames", "1000",
-                "--spider", "100", "--kill-spider", "200", "--exit-layer", "400", "--layer-continue", "400" }.Concat(both).ToArray());
-            Assert.True(host.WaitFor("Hosting as Alice", 20000), host.Output);
-            using var client = new HostProcess(new[] { "--join", port.ToString(), "--address", "127.0.0.1", "--name", "Bob", "--world", "on", "--players", "2",
-                "--frames", "1000", "--exit-layer", "400" }.Concat(both).ToArray());
+            (HostProcess host, HostProcess client) = Pair(new[] { "--frames", "1000", "--players", "2", "--spider", "100", "--kill-spider", "200",
+                "--exit-layer", "400", "--layer-continue", "400" }.Concat(both).ToArray(), "1000", new[] { "--players", "2", "--exit-layer", "400" }.Concat(both).ToArray());
+            using var h = host; using var c = client;
             Assert.True(host.WaitFor("spider: killed", 60000), host.Output);
             foreach (HostProcess side in new[] { host, client })
             {
