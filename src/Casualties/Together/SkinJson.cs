@@ -182,8 +182,8 @@ internal static class SkinJson
     {
         // w and h are read as numbers and truncated, so 3.9 gives 3. A missing value gives 0, and
         // the grid is rejected.
-        int width = (int)((JToken)packed).Value<double?>("w").GetValueOrDefault();
-        int height = (int)((JToken)packed).Value<double?>("h").GetValueOrDefault();
+        int width = (int)NumberOf(packed["w"]).GetValueOrDefault();
+        int height = (int)NumberOf(packed["h"]).GetValueOrDefault();
         if (width < 1 || height < 1 || width > MaxSide || height > MaxSide) return null;
         SkinGrid grid = NewGrid(width, height);
         JArray changes = packed["c"] as JArray;
@@ -192,14 +192,21 @@ internal static class SkinJson
         foreach (JToken change in changes)
         {
             if (!(change is JArray c) || c.Count < 3) continue;
-            int x = (int)c[0].Value<double?>().GetValueOrDefault(-1);
-            int y = (int)c[1].Value<double?>().GetValueOrDefault(-1);
+            int x = (int)NumberOf(c[0]).GetValueOrDefault(-1);
+            int y = (int)NumberOf(c[1]).GetValueOrDefault(-1);
             // Out-of-range or missing coordinates are dropped silently and are not counted in
             // BadColors.
             if (x < 0 || y < 0 || x >= width || y >= height) continue;
             SetPixel(grid, x, y, c[2], counters);
         }
         return grid;
+    }
+
+    // A value that cannot be read as a number counts as missing.
+    static double? NumberOf(JToken token)
+    {
+        try { return token?.Value<double?>(); }
+        catch (System.Exception) { return null; }
     }
 
     static SkinGrid NewGrid(int width, int height)
