@@ -113,7 +113,7 @@ internal static class DefaultSpriteExport
             {
                 continue;
             }
-            byte[] png = Encode(pair.Value);
+            byte[] png = pair.Value != null ? Encode(pair.Value) : null;
             if (png == null)
             {
                 continue;
