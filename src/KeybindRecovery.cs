@@ -81,12 +81,14 @@ internal static class KeybindRecovery
             List<SettingSaveData> saved = Newtonsoft.Json.JsonConvert.DeserializeObject<List<SettingSaveData>>(File.ReadAllText(path));
             if (saved == null) return 0;
 
+            HashSet<string> bindNames = new HashSet<string>(Settings.DefaultSettings().OfType<SettingKeybind>().Select(b => b.name));
+
             int n = 0;
             foreach (SettingSaveData s in saved)
             {
-                if (s == null || string.IsNullOrEmpty(s.name)) continue;
+                if (s == null || string.IsNullOrEmpty(s.name) || !bindNames.Contains(s.name)) continue;
                 int code;
-                // Any named entry whose value converts to Int32 is cached as a bind; entries that
+                // Any entry named as a default key bind whose value converts to Int32 is cached as a bind; entries that
                 // fail conversion are skipped.
                 try { code = Convert.ToInt32(s.value); } catch { continue; }
 
