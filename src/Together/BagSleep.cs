@@ -606,6 +606,8 @@ internal static class Container_UnloadItem_RefreshOpen
 [HarmonyPatch(typeof(PlayerCamera), "CloseContainer")]
 internal static class PlayerCamera_CloseContainer_SleepBag
 {
+    private static Container _closing;
+
     private static void Prefix(PlayerCamera __instance)
     {
         if (__instance == null)
@@ -613,6 +615,13 @@ internal static class PlayerCamera_CloseContainer_SleepBag
             return;
         }
 
-        BagSleep.SleepContents(__instance.currentContainer);
+        _closing = __instance.currentContainer;
+    }
+
+    private static void Postfix()
+    {
+        Container box = _closing;
+        _closing = null;
+        BagSleep.SleepContents(box);
     }
 }
