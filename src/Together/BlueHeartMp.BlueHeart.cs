@@ -120,6 +120,8 @@ static class BlueHeart_MultiplayerPatch {
         // units right and above, keeping cargo drill pods.
         if (!tr.Field<bool>("didTrapRemoval").Value) {
             tr.Field<bool>("didTrapRemoval").Value = true;
+            _clientHasPulse = false;
+            _clientHasHeartPos = false;
             foreach (Collider2D col in Physics2D.OverlapAreaAll(
                 __instance.transform.position + new Vector3(-64f, -64f),
                 __instance.transform.position + new Vector3(32f, 32f),
@@ -287,7 +289,8 @@ static class BlueHeart_MultiplayerPatch {
             }
             WorldGeneration.world.biomeDepth = 0;
             WorldGeneration.world.StartCoroutine(WorldGeneration.world.RegenerateWorld(false));
-            Body plrBody = PlayerCamera.main.body;
+            Body? plrBody = PlayerCamera.main != null ? PlayerCamera.main.body : null;
+            if (plrBody != null)
             switch (WorldGeneration.world.endlessLoops) {
                 case 0:
                     plrBody.talker.TalkDelayed(12f, Locale.GetCharacter("endlessloop0"), null, false, true, -1);
