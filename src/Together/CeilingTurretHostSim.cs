@@ -244,10 +244,10 @@ namespace Together
                 writer.Put(shotDir);
             }
 
-            // Shots go reliable so every bang arrives. Aim goes unreliable since each update
-            // replaces the last. A shot carries its own position and direction, so order does not
-            // matter.
-            var method = fired ? DeliveryMethod.ReliableUnordered : DeliveryMethod.Unreliable;
+            // Shots and the loss of sight go reliable so every bang and the resting state arrive.
+            // Aim goes unreliable since each update replaces the last. A shot carries its own
+            // position and direction, so order does not matter.
+            var method = (fired || sighted) ? DeliveryMethod.ReliableUnordered : DeliveryMethod.Unreliable;
             IEnumerable<knetid> receivers = ServerMain.AllClientIdsExceptHost;
             Net.Server_SendToClients(in method, in writer, in receivers);
         }
