@@ -396,6 +396,7 @@ namespace Together
             LocalConfirmed = false;
             _speciesLocked = false;
             _pendingLoadSave = true;
+            _pendingTutorial = false;
             Waiting = true;
             SeedSavedCharacters();
             _selections.Clear();
