@@ -35,12 +35,12 @@ namespace Together {
         /// definition of T.
         /// </summary>
         public static T GetReflected<T>(this NetDataReader reader) where T : new() {
-            var ins = new T();
+            object ins = new T();
             foreach (var field in GetCachedFields(typeof(T))) {
                 reader.GetAny(out var value, field.FieldType);
                 field.SetValue(ins, value);
             }
-            return ins;
+            return (T)ins;
         }
         public static void GetReflected<T>(this NetDataReader reader, out T obj) where T : new() {
             obj = reader.GetReflected<T>();
