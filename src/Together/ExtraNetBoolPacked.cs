@@ -80,7 +80,7 @@ public static class ExtraNetBoolPacked
     }
 
     public static T GetReflected<T>(NetDataReader reader) where T : new() {
-        var obj = new T();
+        object obj = new T();
         var fs = GetCached(typeof(T));
 
         foreach (var fieldInfo in fs.OtherFields) {
@@ -91,11 +91,11 @@ public static class ExtraNetBoolPacked
         if (fs.BoolFields.Length > 0)
             GetPackedBits(reader, fs.BoolFields, obj);
 
-        return obj;
+        return (T)obj;
     }
 
     public static void GetReflected<T>(NetDataReader reader, out T obj) where T : new() {
-        obj = ExtraNet.GetReflected<T>(reader);
+        obj = GetReflected<T>(reader);
     }
 
     public static void GetReflected<T>(NetDataReader reader, T obj, IEnumerable<FieldInfo> fields) {
