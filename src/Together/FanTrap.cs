@@ -226,7 +226,8 @@ internal static class FanTrap_OnWillRenderObject_HostSim_MultiplayerPatch
                     for(int j = 0; j < hitLimb.connectedLimbs.Length; j++)
                         if(hitLimb.connectedLimbs[j] != null && hitLimb.connectedLimbs[j].rb != null) hitLimb.connectedLimbs[j].rb.velocity = dir * fan.spinSpeed * 5f;
                 if(body.limbs != null)
-                    for(int l = 0; l < body.limbs.Length; l++) hitLimb.rb.velocity += dir * fan.spinSpeed * 2.5f;
+                    for(int l = 0; l < body.limbs.Length; l++)
+                        if(body.limbs[l] != null && body.limbs[l].rb != null) body.limbs[l].rb.velocity += dir * fan.spinSpeed * 2.5f;
             }
 
             // The loud stab sound plays only above spin 2.25.
