@@ -142,9 +142,15 @@ namespace Together
             // The session is a random non-zero value for this run. It lets the host tell a
             // restarted client's attempt ids apart from old ones.
             if (_session == 0) { _session = (uint) UnityEngine.Random.Range(1, int.MaxValue); }
-            // The host commits its own requests locally and never resends.
-            if (Net.IsServer) { return; }
             float now = Time.realtimeSinceStartup;
+            // The host commits its own requests locally and retries those left waiting on sync.
+            if (Net.IsServer)
+            {
+                List<Attempt> due = new List<Attempt>();
+                foreach (KeyValuePair<uint, Attempt> kv in Attempts) { if (now - kv.Value.sentAt >= ResendSeconds) { due.Add(kv.Value); } }
+                for (int i = 0; i < due.Count; i++) { if (Attempts.ContainsKey(due[i].id)) { FinishLocal(due[i]); } }
+                return;
+            }
             foreach (KeyValuePair<uint, Attempt> kv in Attempts)
             {
                 Attempt attempt = kv.Value;
@@ -439,6 +445,7 @@ namespace Together
                     terminal = false;
                     return new Receipt { session = session, attempt = attempt, accepted = false, reason = MoveReason.StillSyncing, rows = new List<Row>() };
                 }
+                if (check == MoveReason.Missing) { return Refuse(session, attempt, check, new List<Move>(1) { moves[i] }); }
                 if (check != MoveReason.Ok) { return Refuse(session, attempt, check, moves); }
             }
             List<ushort> touched = new List<ushort>(moves.Count + 2);
