@@ -15,7 +15,7 @@ namespace Together
 	[JsonObject(MemberSerialization.OptIn)]
 	public class SaveDataComponent : MonoBehaviour
 	{
-		private static ulong IdCounter = 0;
+		private static ulong IdCounter = 1;
 
 		[JsonProperty]
 		public ulong persistentId { get; private set; }
