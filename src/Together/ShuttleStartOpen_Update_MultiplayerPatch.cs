@@ -31,7 +31,12 @@ namespace Together
 							GameObject.Destroy(door); 
 						
 						GameObject.Destroy(__instance); 
+						timer = 0f;
 					}
+				}
+				else
+				{
+					timer = 0f;
 				}
 			}
 			else // reset state
