@@ -746,7 +746,7 @@ public class SyncBody : PredictableEntityLogic
                         else
                         {
                             body.climbVelocity = _velocity.Value.y;
-                            body.climbableProgress = Mathf.Clamp01(cgi.pathDistance);
+                            body.climbableProgress = new_progress;
                         }
                     }
                     else if (cgi.distanceToPlayer > 2f)
