@@ -51,6 +51,8 @@ public static class TalkerPixelExempt
         }
 
         EnsureCanvas();
+        if (_canvas == null)
+            return;
         // At most one mirror per talker; repeated calls are no-ops.
         var existing = _mirrors.FirstOrDefault(x => x.talker == talker);
         if (existing != null)
