@@ -1846,6 +1846,7 @@ namespace Together
             if ((UnityEngine.Object)nb.body == (UnityEngine.Object)null || !KM.DistanceCheck(drone.transform.position, nb.body.transform.position, CryoReach)) return false;
             if (!TakeWindow(KindCryo, id, nb.netId, false, 0.4f)) return false;
 
+            ApplyCryoLimbHit(nb.body, nb.body.transform.position, Random.Range(0.85f, 1.15f) * 15f);
             Publish(nb);
             return true;
         }
