@@ -216,6 +216,19 @@ namespace Together.Tests
             });
         }
 
+        /// <summary>A laser drone's cryo hit that the client claims hurts its body on the host too, so the state the host sends back keeps the hurt.</summary>
+        [Fact]
+        public void ACryoClaimHurtsTheClientsBodyOnTheHost()
+        {
+            HostedWithBob("laserdrone", (bob, go, si) =>
+            {
+                bob.body.transform.position = go.transform.position;
+                float whole = Muscle(bob.body);
+                Receive(typeof(TrapClaim), "Recv", bob, w => { w.Put((byte)9); w.Put((ushort)si.syncId); w.Put((ushort)0); w.Put(0f); });
+                Assert.True(Muscle(bob.body) < whole);
+            });
+        }
+
         /// <summary>
         /// The host refuses a trader request from a player out of reach or knocked out, and a purchase whose offer no longer
         /// matches or is already bought; the same requests in order are applied.
