@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Together.Tests
 {
-    /// <summary>Host authority in the world (issue 6): traders, traps, crystals, enemies, host telekinesis.</summary>
+    /// <summary>Host authority in the world: traders, traps, crystals, enemies, host telekinesis.</summary>
     public class AuthorityTests
     {
         public AuthorityTests() => TestGame.Boot();

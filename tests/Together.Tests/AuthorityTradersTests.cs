@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Together.Tests
 {
-    /// <summary>Host authority over traders and traps (issue 6): two host/ processes, and the claim rules they rest on.</summary>
+    /// <summary>Host authority over traders and traps: two host/ processes, and the claim rules they rest on.</summary>
     public class AuthorityTradersTests
     {
         public AuthorityTradersTests() => TestGame.Boot();

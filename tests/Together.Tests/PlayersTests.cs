@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Together.Tests
 {
-    /// <summary>Players together (issue 7): health, interactions, layers and endings.</summary>
+    /// <summary>Players together: health, interactions, layers and endings.</summary>
     public partial class PlayersTests
     {
         public PlayersTests() => TestGame.Boot();

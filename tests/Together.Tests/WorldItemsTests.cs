@@ -7,7 +7,7 @@ using Xunit;
 namespace Together.Tests
 {
     /// <summary>
-    /// Items between host and client (issue 4): a drop on the host reaches the client, the client's item moves go through
+    /// Items between host and client: a drop on the host reaches the client, the client's item moves go through
     /// the host, a move the host refuses comes back and the client's view returns.
     /// </summary>
     public class WorldItemsTests

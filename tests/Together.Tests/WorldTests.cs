@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Together.Tests
 {
-    /// <summary>World and item sync (issue 4): objects, inventories, crafting, blocks, checkpoints.</summary>
+    /// <summary>World and item sync: objects, inventories, crafting, blocks, checkpoints.</summary>
     public class WorldTests
     {
         public WorldTests() => TestGame.Boot();
