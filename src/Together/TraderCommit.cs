@@ -422,11 +422,11 @@ internal static partial class TraderCommit
 
     private static byte OpMessage(Op op) => op switch
     {
-        Op.Haggle => (byte)199,
-        Op.Threaten => (byte)197,
-        Op.Hug => (byte)198,
-        Op.Move => (byte)196,
-        Op.Rest => (byte)225,
+        Op.Haggle => (byte)NetmsgId.SERVER_TraderHaggle,
+        Op.Threaten => (byte)NetmsgId.SERVER_TraderThreaten,
+        Op.Hug => (byte)NetmsgId.SERVER_TraderTryHug,
+        Op.Move => (byte)NetmsgId.SERVER_TraderAskToMove,
+        Op.Rest => (byte)NetmsgId.SERVER_TraderRest,
         Op.Recruit => (byte)NetmsgId.SERVER_TraderRecruit,
         _ => (byte)0,
     };
