@@ -1306,7 +1306,7 @@ namespace Together
             bool found = false;
             for (int i = 0; i < stack.Count; i++)
             {
-                if (reg[(string)stack[i].liquidId] == id)
+                if (reg[stack[i].liquidId] == id)
                 {
                     ml = stack[i].amount;
                     if (ml < 0) ml = 0;

@@ -381,8 +381,8 @@ internal static partial class TraderCommit
         writer.Put(trader.character);
         writer.Put(trader.desiredPos.x);
         writer.Put(trader.desiredPos.y);
-        writer.Put((float)trader.MoveRange.min);
-        writer.Put((float)trader.MoveRange.max);
+        writer.Put(trader.MoveRange.min);
+        writer.Put(trader.MoveRange.max);
         writer.Put(trader.didMove);
         writer.Put(trader.reputation);
         writer.Put(trader.hostility);
