@@ -23,14 +23,14 @@ internal static class CrystalEnemy_Lunge_VictimAuth_MultiplayerPatch
 		{
 			return false;
 		}
-		Traverse trS = Traverse.Create(__instance).Field("stuck");
-		Traverse trM = Traverse.Create(__instance).Field("didAttackWarning");
+		Traverse stuck = Traverse.Create(__instance).Field("stuck");
+		Traverse attackWarning = Traverse.Create(__instance).Field("didAttackWarning");
 		LineRenderer rend = Traverse.Create(__instance).Field("rend").GetValue<LineRenderer>();
 		Rigidbody2D rb = Traverse.Create(__instance).Field("rb").GetValue<Rigidbody2D>();
 		Traverse.Create(__instance).Field("build").GetValue<BuildingEntity>();
 		// The enemy is marked stuck and its warning flag is cleared before the ray is cast.
-		trS.SetValue(value: true);
-		trM.SetValue(value: false);
+		stuck.SetValue(value: true);
+		attackWarning.SetValue(value: false);
 		// The start colour moves to the end of the line and the start turns clear.
 		if (rend != null)
 		{
