@@ -31,16 +31,16 @@ public struct PlayerInputPacket {
         }
         LookPos = Util.GetCursorWorldPos();
         CameraPos = (Vector2_4byte_512)(Vector2)Camera.main.transform.position;
-        Vector2 wrldpos = Util.GetCursorPos();
+        Vector2 cursor = Util.GetCursorPos();
         Vector2 resolution = Util.GetResolution();
         // Centres the cursor on the screen and scales it by screen height. For example, at
         // 1920x1080 the centre maps to (0,0) and the bottom-right pixel maps to (1.78,1). Y stays
         // within -1..1 and X grows with the aspect ratio.
-        wrldpos -= resolution * .5f;
-        wrldpos /= resolution.y;
-        wrldpos *= 2;
+        cursor -= resolution * .5f;
+        cursor /= resolution.y;
+        cursor *= 2;
 
-        CursorPos = (ShortScalarVec2)wrldpos;
+        CursorPos = (ShortScalarVec2)cursor;
         IsInConsole = Con.IsConsoleOpen();
         IsWindowFocused = Application.isFocused;
         IsChatFocused = Chat.CHAT_textbox_input_focused;
