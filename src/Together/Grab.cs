@@ -140,10 +140,10 @@ internal static class Grab
       if (entity != null)
          WeighBuilding(go, rb);
 
-      int mover = LayerMask.NameToLayer("Ground");
+      int groundLayer = LayerMask.NameToLayer("Ground");
       // NameToLayer gives -1 when no "Ground" layer exists, and the layer is left alone; otherwise
       // an object that ignores the ground is moved to layer 0.
-      if (mover >= 0 && Physics2D.GetIgnoreLayerCollision(go.layer, mover))
+      if (groundLayer >= 0 && Physics2D.GetIgnoreLayerCollision(go.layer, groundLayer))
          go.layer = 0;
 
       if (entity != null)
