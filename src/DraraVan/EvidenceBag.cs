@@ -96,15 +96,15 @@ namespace DraraVan
         {
             StringBuilder sb = new StringBuilder();
             ItemDrop[] roll = be.itemsDropOnDestroy;
-            int roller = roll != null ? roll.Length : 0;
-            sb.Append("roll=").Append(roller);
-            if (roller > 0)
+            int rollCount = roll != null ? roll.Length : 0;
+            sb.Append("roll=").Append(rollCount);
+            if (rollCount > 0)
             {
                 sb.Append('[');
                 // At most 8 entries are listed so the line stays bounded. The count before the
                 // list is still the full length.
-                int rn = roller < 8 ? roller : 8;
-                for (int i = 0; i < rn; i++)
+                int rollShown = rollCount < 8 ? rollCount : 8;
+                for (int i = 0; i < rollShown; i++)
                 {
                     if (i > 0) sb.Append(',');
                     ItemDrop d = roll[i];
@@ -114,13 +114,13 @@ namespace DraraVan
                 sb.Append(']');
             }
             ItemDrop[] always = be.alwaysDrop;
-            int alw = always != null ? always.Length : 0;
-            sb.Append(" always=").Append(alw);
-            if (alw > 0)
+            int alwaysCount = always != null ? always.Length : 0;
+            sb.Append(" always=").Append(alwaysCount);
+            if (alwaysCount > 0)
             {
                 sb.Append('[');
-                int an = alw < 8 ? alw : 8;
-                for (int i = 0; i < an; i++)
+                int alwaysShown = alwaysCount < 8 ? alwaysCount : 8;
+                for (int i = 0; i < alwaysShown; i++)
                 {
                     if (i > 0) sb.Append(',');
                     ItemDrop d = always[i];
