@@ -3,7 +3,6 @@ using HarmonyLib;
 using LiteEntitySystem;
 using LiteNetLib;
 using LiteNetLib.Utils;
-using LiteNetLib.Utils;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using CasualtiesTogetherUtils;
