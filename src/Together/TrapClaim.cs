@@ -127,18 +127,18 @@ namespace Together
         internal static bool SkipRemote(Component hit)
         {
             // Offline, or with nothing hit, this returns false, so the normal path runs.
-            if (!Net.IsRunning || (UnityEngine.Object)hit == (UnityEngine.Object)null) return false;
+            if (!Net.IsRunning || hit == null) return false;
             Body body;
-            if (!Util.TryGetBodyFromObject(hit, out body) || (UnityEngine.Object)body == (UnityEngine.Object)null) return false;
+            if (!Util.TryGetBodyFromObject(hit, out body) || body == null) return false;
             return !Util.IsBodyLocal(body);
         }
 
         internal static bool IsLocal(Component hit, out Body body)
         {
             body = null;
-            if ((UnityEngine.Object)hit == (UnityEngine.Object)null
+            if (hit == null
                 || !Util.TryGetBodyFromObject(hit, out body)
-                || (UnityEngine.Object)body == (UnityEngine.Object)null) return false;
+                || body == null) return false;
             return Util.IsBodyLocal(body);
         }
 
@@ -180,21 +180,21 @@ namespace Together
         private static void RelayOf(byte kind, Component trap, float cooldown)
         {
             SyncInfo si;
-            if ((UnityEngine.Object)trap == (UnityEngine.Object)null || !NetObjectRegistry.TryGetSyncInfo(trap, out si)) return;
+            if (trap == null || !NetObjectRegistry.TryGetSyncInfo(trap, out si)) return;
             Relay(kind, si.syncId, cooldown);
         }
 
         private static void Ignore(Body body)
         {
             NetBody nb;
-            if ((UnityEngine.Object)body != (UnityEngine.Object)null && body.TryGetNetBody(out nb))
+            if (body != null && body.TryGetNetBody(out nb))
                 nb.SetNetHealthSyncIgnoreTime(0f);
         }
 
         internal static void Publish(NetBody nb)
         {
             // Only the host publishes. On a client this does nothing.
-            if ((UnityEngine.Object)nb == (UnityEngine.Object)null || !Net.IsServer) return;
+            if (nb == null || !Net.IsServer) return;
             MedicalSync.Server_QueueSendCharacterHealth(nb, true);
         }
 
@@ -203,7 +203,7 @@ namespace Together
         private static bool Near(Component trap, Body body)
         {
             // Both positions are flattened to 2D before the 32-unit reach check.
-            if ((UnityEngine.Object)trap == (UnityEngine.Object)null || (UnityEngine.Object)body == (UnityEngine.Object)null) return false;
+            if (trap == null || body == null) return false;
             Vector2 a = trap.transform.position;
             Vector2 b = body.transform.position;
             return KM.DistanceCheck(in a, in b, ContactReach);
@@ -250,15 +250,15 @@ namespace Together
         private static void Hurt(Component src, Body body)
         {
             NetBody nb;
-            if ((UnityEngine.Object)src == (UnityEngine.Object)null || (UnityEngine.Object)body == (UnityEngine.Object)null
+            if (src == null || body == null
                 || !body.TryGetNetBody(out nb)) return;
 
             // The damage event needs the trap's BuildingEntity, found on the source or its parent.
             // Without one, no event is raised.
             BuildingEntity be = src.GetComponent<BuildingEntity>();
-            if ((UnityEngine.Object)be == (UnityEngine.Object)null) be = src.GetComponentInParent<BuildingEntity>();
+            if (be == null) be = src.GetComponentInParent<BuildingEntity>();
 
-            if ((UnityEngine.Object)be != (UnityEngine.Object)null)
+            if (be != null)
                 nb.OnDamageEvent(new BodyDamageEvent(be, nb, 1f));
         }
 
@@ -273,7 +273,7 @@ namespace Together
 
         private static void Each(Body body, ushort mask, Action<Limb> fn)
         {
-            if ((UnityEngine.Object)body == (UnityEngine.Object)null || body.limbs == null) return;
+            if (body == null || body.limbs == null) return;
 
             // Bit i stands for the i-th entry of body.limbs, and null entries count too, so a mask
             // read here lines up with the masks ApplyBoomLocal and AcceptBoom build.
@@ -281,7 +281,7 @@ namespace Together
             foreach (var limb in body.limbs)
             {
                 if (index > 15) break;
-                if ((UnityEngine.Object)limb != (UnityEngine.Object)null && (mask & (1 << index)) != 0) fn(limb);
+                if (limb != null && (mask & (1 << index)) != 0) fn(limb);
                 index++;
             }
         }
@@ -290,7 +290,7 @@ namespace Together
 
         internal static void AfterLocalBear(BearTrap trap, Limb limb)
         {
-            if ((UnityEngine.Object)trap == (UnityEngine.Object)null || (UnityEngine.Object)limb == (UnityEngine.Object)null) return;
+            if (trap == null || limb == null) return;
             // Only the owner of the caught body reports it.
             if (!limb.IsBodyLocal()) return;
 
@@ -319,7 +319,7 @@ namespace Together
 
         private static void ApplyBear(BearTrap trap, Limb limb)
         {
-            if ((UnityEngine.Object)trap == (UnityEngine.Object)null || (UnityEngine.Object)limb == (UnityEngine.Object)null) return;
+            if (trap == null || limb == null) return;
 
             Hurt(trap, limb.body);
 
@@ -351,7 +351,7 @@ namespace Together
             if (Util.IsBodyLocal(limb.body))
             {
                 limb.body.Ragdoll();
-                if ((UnityEngine.Object)limb.rb != (UnityEngine.Object)null)
+                if (limb.rb != null)
                     limb.rb.constraints = RigidbodyConstraints2D.FreezeAll;
                 PlayerCamera.main.shaker.Shake(50f);
             }
@@ -369,12 +369,12 @@ namespace Together
         internal static void SpendBear(BearTrap trap)
         {
             // activated is the guard, so the sprite swap and child destruction run once per trap.
-            if ((UnityEngine.Object)trap == (UnityEngine.Object)null || trap.activated) return;
+            if (trap == null || trap.activated) return;
 
             trap.activated = true;
 
             SpriteRenderer sr = trap.GetComponent<SpriteRenderer>();
-            if ((UnityEngine.Object)sr != (UnityEngine.Object)null && (UnityEngine.Object)trap.closeSprite != (UnityEngine.Object)null)
+            if (sr != null && trap.closeSprite != null)
                 sr.sprite = trap.closeSprite;
 
             if (trap.transform.childCount > 0)
@@ -385,7 +385,7 @@ namespace Together
 
         internal static void SpikeNow(SpikeStabberScript spike, Component hit, Body body)
         {
-            if ((UnityEngine.Object)spike == (UnityEngine.Object)null || (UnityEngine.Object)body == (UnityEngine.Object)null) return;
+            if (spike == null || body == null) return;
             if (!Util.IsBodyLocal(body)) return;
 
             RollSpike(spike, body, hit);
@@ -395,10 +395,10 @@ namespace Together
         {
             // Run from the stab animation. It can only check the camera's own body, with no
             // touched collider.
-            if (!Net.IsRunning || (UnityEngine.Object)spike == (UnityEngine.Object)null) return;
+            if (!Net.IsRunning || spike == null) return;
 
             PlayerCamera cam = PlayerCamera.main;
-            if ((UnityEngine.Object)cam != (UnityEngine.Object)null && (UnityEngine.Object)cam.body != (UnityEngine.Object)null
+            if (cam != null && cam.body != null
                 && Util.IsBodyLocal(cam.body))
             {
                 RollSpike(spike, cam.body, null);
@@ -426,10 +426,10 @@ namespace Together
             }
 
             // When the ray kept no limb, the limb the spike touched is taken.
-            if (mask == 0 && (UnityEngine.Object)touch != (UnityEngine.Object)null)
+            if (mask == 0 && touch != null)
             {
                 Limb limb;
-                if (touch.TryGetComponent<Limb>(out limb) && limb.body == (UnityEngine.Object)body)
+                if (touch.TryGetComponent<Limb>(out limb) && limb.body == body)
                     mask = Bit(limb);
             }
 
@@ -456,7 +456,7 @@ namespace Together
             Each(body, mask, limb => ApplySpikeLimb(spike, limb));
             Sound.Play("loudStab", spike.transform.position);
 
-            if ((UnityEngine.Object)spike.spikeRenderer != (UnityEngine.Object)null)
+            if (spike.spikeRenderer != null)
                 spike.spikeRenderer.sprite = spike.hitSpikeSprite;
 
             Scare(spike.transform.position);
@@ -477,7 +477,7 @@ namespace Together
 
             NetBody nb;
             // The host publishes only when a limb was hit, and relays the stab either way.
-            if (mask != 0 && (UnityEngine.Object)body != (UnityEngine.Object)null && body.TryGetNetBody(out nb)) Publish(nb);
+            if (mask != 0 && body != null && body.TryGetNetBody(out nb)) Publish(nb);
             Relay(KindSpike, si.syncId, 0f);
         }
 
@@ -490,7 +490,7 @@ namespace Together
             float dmg = spike.damageMult;
 
             // The push is applied only on the owner's side.
-            if (Util.IsBodyLocal(limb.body) && (UnityEngine.Object)limb.rb != (UnityEngine.Object)null)
+            if (Util.IsBodyLocal(limb.body) && limb.rb != null)
                 limb.rb.AddForce(spike.transform.up * (300f * dmg), ForceMode2D.Impulse);
 
             limb.skinHealth -= Random.Range(50f, 80f) / armor * dmg;
@@ -565,8 +565,8 @@ namespace Together
         {
             // A finish for any coil other than the armed one is ignored. The armed coil is cleared
             // before the checks below, so it reports once.
-            if (armedCoil != coil || (UnityEngine.Object)coil == (UnityEngine.Object)null
-                || (UnityEngine.Object)limb == (UnityEngine.Object)null) return;
+            if (armedCoil != coil || coil == null
+                || limb == null) return;
             armedCoil = null;
 
             if (!limb.IsBodyLocal()) return;
@@ -593,8 +593,8 @@ namespace Together
 
         private static void ApplyCoil(CoilScript coil, Limb limb)
         {
-            if ((UnityEngine.Object)coil == (UnityEngine.Object)null || (UnityEngine.Object)limb == (UnityEngine.Object)null
-                || (UnityEngine.Object)limb.body == (UnityEngine.Object)null) return;
+            if (coil == null || limb == null
+                || limb.body == null) return;
 
             Hurt(coil, limb.body);
 
@@ -604,13 +604,13 @@ namespace Together
 
             foreach (var bodyLimb in limb.body.limbs)
             {
-                if ((UnityEngine.Object)bodyLimb == (UnityEngine.Object)null) continue;
+                if (bodyLimb == null) continue;
 
                 bodyLimb.muscleHealth -= Random.Range(0f, 40f);
                 bodyLimb.skinHealth -= Random.Range(0f, 25f);
                 bodyLimb.pain = 100f;
 
-                if (mine && (UnityEngine.Object)bodyLimb.rb != (UnityEngine.Object)null)
+                if (mine && bodyLimb.rb != null)
                     bodyLimb.rb.velocity = ((Vector2)bodyLimb.transform.position - (Vector2)coil.transform.position).normalized * 30f;
             }
 
@@ -622,7 +622,7 @@ namespace Together
             limb.body.fibrillationProgress = 0f;
 
             coil.cooldown = 30f;
-            if ((UnityEngine.Object)coil.light != (UnityEngine.Object)null) coil.light.intensity = 1f;
+            if (coil.light != null) coil.light.intensity = 1f;
 
             if (Net.IsServer) RelayOf(KindCoil, coil, 30f);
 
@@ -634,7 +634,7 @@ namespace Together
 
         internal static void JumpFired(JumpPadScript pad, float cooldownBefore)
         {
-            if (!Net.IsRunning || (UnityEngine.Object)pad == (UnityEngine.Object)null) return;
+            if (!Net.IsRunning || pad == null) return;
             if (cooldownBefore > 0f || pad.cooldown <= 0f) return;
 
             SyncInfo si;
@@ -652,29 +652,29 @@ namespace Together
 
         internal static void PlayJump(JumpPadScript pad)
         {
-            if ((UnityEngine.Object)pad == (UnityEngine.Object)null) return;
+            if (pad == null) return;
 
-            if ((UnityEngine.Object)pad.light != (UnityEngine.Object)null) pad.light.intensity = 1f;
+            if (pad.light != null) pad.light.intensity = 1f;
             Sound.Play("jumppad", pad.transform.position);
         }
 
         internal static void RaiseIfIdle(JumpPadScript pad, byte seconds)
         {
             // A pad already cooling keeps its own time, and 0 seconds changes nothing.
-            if ((UnityEngine.Object)pad != (UnityEngine.Object)null && seconds > 0 && pad.cooldown <= 0f)
+            if (pad != null && seconds > 0 && pad.cooldown <= 0f)
                 pad.cooldown = seconds;
         }
 
         internal static void RaiseIfIdle(CoilScript coil, byte seconds)
         {
-            if ((UnityEngine.Object)coil != (UnityEngine.Object)null && seconds > 0 && coil.cooldown <= 0f)
+            if (coil != null && seconds > 0 && coil.cooldown <= 0f)
                 coil.cooldown = seconds;
         }
 
         internal static void RaiseGun(GunmineScript gun, byte seconds)
         {
             // A gun already cooling keeps its cooldown.
-            if ((UnityEngine.Object)gun == (UnityEngine.Object)null || seconds == 0 || gun.cooldown > 0f) return;
+            if (gun == null || seconds == 0 || gun.cooldown > 0f) return;
 
             gun.cooldown = seconds;
             // Cleared so the reload sound plays again when the cooldown drops under 1.
@@ -683,12 +683,12 @@ namespace Together
 
         internal static void PlayGun(GunmineScript gun)
         {
-            if ((UnityEngine.Object)gun == (UnityEngine.Object)null) return;
+            if (gun == null) return;
 
             Sound.Play("rifleshot", gun.transform.position);
 
             ParticleSystem flash = gun.GetComponentInChildren<ParticleSystem>();
-            if ((UnityEngine.Object)flash != (UnityEngine.Object)null) flash.Play();
+            if (flash != null) flash.Play();
         }
 
         // The host runs every gun. A client checks whether its own body is in the line:
@@ -696,7 +696,7 @@ namespace Together
         // is told to the host, which applies the same cooldown on every client.
         internal static void TickClientGun(GunmineScript gun)
         {
-            if (!Net.IsClient || (UnityEngine.Object)gun == (UnityEngine.Object)null) return;
+            if (!Net.IsClient || gun == null) return;
 
             // Only a body within 1 unit of the muzzle counts.
             RaycastHit2D hit = Physics2D.Raycast(gun.transform.position, gun.transform.up, 1f,
@@ -705,7 +705,7 @@ namespace Together
             bool mine;
             Body body;
             mine = hit && Util.TryGetBodyFromObject(hit.collider, out body)
-                && (UnityEngine.Object)body != (UnityEngine.Object)null && Util.IsBodyLocal(body);
+                && body != null && Util.IsBodyLocal(body);
 
             // The cooldown only runs down while no local body is in front of the gun.
             if (!mine) gun.cooldown -= Time.deltaTime;
@@ -748,7 +748,7 @@ namespace Together
 
         internal static void NoteTurret(Body body, Limb limb)
         {
-            if (!Net.IsRunning || (UnityEngine.Object)body == (UnityEngine.Object)null) return;
+            if (!Net.IsRunning || body == null) return;
             if (!Util.IsBodyLocal(body)) return;
 
             NetBody nb;
@@ -758,7 +758,7 @@ namespace Together
             // turret.
             FireInfo fi = TurretScript_Shoot_MultiplayerPatch.last_fire_info;
             GunmineScript gun = null;
-            bool mounted = (UnityEngine.Object)fi.ignoreTrans != (UnityEngine.Object)null
+            bool mounted = fi.ignoreTrans != null
                 && fi.ignoreTrans.TryGetComponent<GunmineScript>(out gun);
 
             // The host applies its own hits directly. It only remembers its body and, for a
@@ -791,7 +791,7 @@ namespace Together
             }
 
             TurretScript turret;
-            if ((UnityEngine.Object)fi.ignoreTrans == (UnityEngine.Object)null
+            if (fi.ignoreTrans == null
                 || !fi.ignoreTrans.TryGetComponent<TurretScript>(out turret)) return;
 
             SyncInfo si;
@@ -806,7 +806,7 @@ namespace Together
         internal static void EndShot()
         {
             // The host's own body hit by the shot is published once the shot is done.
-            if ((UnityEngine.Object)turretLocal != (UnityEngine.Object)null)
+            if (turretLocal != null)
                 Publish(turretLocal);
 
             if (gunShot && Net.IsServer && gunId.id != 0) Relay(KindGun, gunId, 6f);
@@ -825,7 +825,7 @@ namespace Together
         internal static void ArmMine(MineScript mine, Component hit)
         {
             Body body;
-            if ((UnityEngine.Object)mine == (UnityEngine.Object)null || mine.exploded || !IsLocal(hit, out body)) return;
+            if (mine == null || mine.exploded || !IsLocal(hit, out body)) return;
 
             int id = mine.GetInstanceID();
             // A mine already armed keeps its first body and deadline.
@@ -839,7 +839,7 @@ namespace Together
 
         internal static void TickMine(MineScript mine)
         {
-            if ((UnityEngine.Object)mine == (UnityEngine.Object)null) return;
+            if (mine == null) return;
 
             int id = mine.GetInstanceID();
             ArmedMine armed;
@@ -848,7 +848,7 @@ namespace Together
 
             // Removed before firing, so the mine goes off once from this side.
             armedMines.Remove(id);
-            if ((UnityEngine.Object)armed.body == (UnityEngine.Object)null) return;
+            if (armed.body == null) return;
             ClientMine(mine, armed.body);
         }
 
@@ -857,7 +857,7 @@ namespace Together
         internal static void ClientMine(MineScript mine, Component hit)
         {
             Body body;
-            if ((UnityEngine.Object)mine == (UnityEngine.Object)null || !IsLocal(hit, out body)) return;
+            if (mine == null || !IsLocal(hit, out body)) return;
 
             SyncInfo si;
             if (!NetObjectRegistry.TryGetSyncInfo(mine, out si)) return;
@@ -882,7 +882,7 @@ namespace Together
             if (param == null || !FreshBoom(param.position)) return;
 
             PlayerCamera cam = PlayerCamera.main;
-            if ((UnityEngine.Object)cam == (UnityEngine.Object)null || (UnityEngine.Object)cam.body == (UnityEngine.Object)null
+            if (cam == null || cam.body == null
                 || !Util.IsBodyLocal(cam.body)) return;
 
             ushort mask = ApplyBoomLocal(cam.body, param);
@@ -916,14 +916,14 @@ namespace Together
         private static ushort ApplyBoomLocal(Body body, ExplosionParams param)
         {
             ushort mask = 0;
-            if ((UnityEngine.Object)body == (UnityEngine.Object)null || body.limbs == null) return 0;
+            if (body == null || body.limbs == null) return 0;
 
             int index = 0;
             foreach (var limb in body.limbs)
             {
                 // A null limb still uses up its index, so the bits keep their positions in
                 // body.limbs and match what Each reads on the host.
-                if ((UnityEngine.Object)limb == (UnityEngine.Object)null) { index++; continue; }
+                if (limb == null) { index++; continue; }
                 if (index > 15) break;
 
                 // The ground between the blast and the limb takes the shard, so a wall keeps
@@ -1149,13 +1149,13 @@ namespace Together
 
             foreach (NetBody nb in NetBody.all_instances)
             {
-                if ((UnityEngine.Object)nb == (UnityEngine.Object)null || (UnityEngine.Object)nb.body == (UnityEngine.Object)null) continue;
+                if (nb == null || nb.body == null) continue;
                 // The local body is hidden too when the blast began inside ground.
                 if (nb.IsBodyLocal() && !blastInGround) continue;
                 foreach (Collider2D c in nb.body.GetComponentsInChildren<Collider2D>(true))
                 {
                     // Colliders under an Item stay on.
-                    if ((UnityEngine.Object)c == (UnityEngine.Object)null || c.GetComponentInParent<Item>() != null) continue;
+                    if (c == null || c.GetComponentInParent<Item>() != null) continue;
                     hidden.Add(c);
                     // The earlier enabled state is kept, so each collider is restored exactly as
                     // it was.
@@ -1174,7 +1174,7 @@ namespace Together
             for (int i = 0; i < hidden.Count; i++)
             {
                 // Colliders destroyed in the meantime are skipped.
-                if ((UnityEngine.Object)hidden[i] != (UnityEngine.Object)null) hidden[i].enabled = hiddenWas[i];
+                if (hidden[i] != null) hidden[i].enabled = hiddenWas[i];
             }
             hidden.Clear();
             hiddenWas.Clear();
@@ -1186,7 +1186,7 @@ namespace Together
 
             foreach (NetBody nb in NetBody.all_instances)
             {
-                if ((UnityEngine.Object)nb == (UnityEngine.Object)null || (UnityEngine.Object)nb.body == (UnityEngine.Object)null) continue;
+                if (nb == null || nb.body == null) continue;
                 if (!KM.DistanceCheck(in param.position, nb.body.transform.position, param.range)) continue;
                 if (!nb.IsBodyLocal()) continue;
 
@@ -1231,11 +1231,11 @@ namespace Together
             mine.pressed = true;
             mine.exploded = true;
 
-            if ((UnityEngine.Object)mine.build != (UnityEngine.Object)null)
+            if (mine.build != null)
                 BuildingEntityGetters.SetHealth(mine.build, 0f, true);
 
             SpriteRenderer sr = mine.GetComponent<SpriteRenderer>();
-            if ((UnityEngine.Object)sr != (UnityEngine.Object)null && (UnityEngine.Object)mine.pressedSprite != (UnityEngine.Object)null)
+            if (sr != null && mine.pressedSprite != null)
                 sr.sprite = mine.pressedSprite;
 
             // Clients are told where the mine was stepped on. The blast itself is announced
@@ -1257,7 +1257,7 @@ namespace Together
         // everyone, and a client asks the host to do so instead of chilling on its own.
         internal static bool ColdPuffBlowLocal(ColdPuffScript puff)
         {
-            if ((UnityEngine.Object)puff == (UnityEngine.Object)null) return true;
+            if (puff == null) return true;
 
             // The private blown flag is read and set first, so a second call for the same puff
             // stops here.
@@ -1290,21 +1290,21 @@ namespace Together
                 // A client snows its own body at once. On the host, ChillBodies has already done
                 // it.
                 if (Net.IsRunning && Net.IsClient) body.snowAmount = 100f;
-                if ((UnityEngine.Object)body.talker != (UnityEngine.Object)null)
+                if (body.talker != null)
                     body.talker.Talk("...", null, false, false);
-                if ((UnityEngine.Object)body.rb != (UnityEngine.Object)null)
+                if (body.rb != null)
                     body.rb.velocity += Vector2.up * 12f;
             }
 
             BuildingEntity be = puff.GetComponent<BuildingEntity>();
-            if ((UnityEngine.Object)be != (UnityEngine.Object)null)
+            if (be != null)
                 be.description = Locale.GetBuilding("coldpuffdsc2");
 
             UnityEngine.Object.Destroy(Utils.Create("Special/ColdPuffParticle", puff.transform.position, 0f), 10f);
             Sound.Play("puff", puff.transform.position);
 
             SpriteRenderer sr = puff.GetComponent<SpriteRenderer>();
-            if ((UnityEngine.Object)sr != (UnityEngine.Object)null && (UnityEngine.Object)puff.openSprite != (UnityEngine.Object)null)
+            if (sr != null && puff.openSprite != null)
                 sr.sprite = puff.openSprite;
 
             // Every path except a null puff returns false.
@@ -1314,7 +1314,7 @@ namespace Together
         // Also run for "coldpuff_blow <entity_sync_id>" sent by a client.
         internal static void ChillBodies(ColdPuffScript puff, Vector2 puffPos, float coolRadius)
         {
-            if ((UnityEngine.Object)puff == (UnityEngine.Object)null) return;
+            if (puff == null) return;
             StaleIds.Prune<ColdPuffScript>(chilledPuffs, ref _chilledPruneAt);
             // Keyed by instance id, so one puff chills only once on this side.
             if (!chilledPuffs.Add(puff.GetInstanceID())) return;
@@ -1322,7 +1322,7 @@ namespace Together
             bool alive = false;
             foreach (NetBody nb in NetBody.GetBodiesInRadius(puffPos, coolRadius))
             {
-                Body body = (UnityEngine.Object)nb != (UnityEngine.Object)null ? nb.body : null;
+                Body body = nb != null ? nb.body : null;
                 if (body == null) continue;
                 alive = true;
                 body.temperature -= 8f;
@@ -1338,18 +1338,18 @@ namespace Together
         // The puff's own state when the host has already blown it and this copy is still behind.
         internal static void ApplyColdPuffBlown(ColdPuffScript puff)
         {
-            if ((UnityEngine.Object)puff == (UnityEngine.Object)null) return;
+            if (puff == null) return;
 
             Traverse t = Traverse.Create(puff).Field("blown");
             if (t.GetValue<bool>()) return;
             t.SetValue(true);
 
             BuildingEntity be = puff.GetComponent<BuildingEntity>();
-            if ((UnityEngine.Object)be != (UnityEngine.Object)null)
+            if (be != null)
                 be.description = Locale.GetBuilding("coldpuffdsc2");
 
             SpriteRenderer sr = puff.GetComponent<SpriteRenderer>();
-            if ((UnityEngine.Object)sr != (UnityEngine.Object)null && (UnityEngine.Object)puff.openSprite != (UnityEngine.Object)null)
+            if (sr != null && puff.openSprite != null)
                 sr.sprite = puff.openSprite;
         }
 
@@ -1360,7 +1360,7 @@ namespace Together
         internal static void ClientPistonFollowHost(PistonScript piston)
         {
             SyncInfo si;
-            if ((UnityEngine.Object)piston == (UnityEngine.Object)null
+            if (piston == null
                 || !NetObjectRegistry.TryGetSyncInfo(piston, out si) || si == null) return;
 
             // specialdata1 carries the host's up state, and any nonzero value means up.
@@ -1442,7 +1442,7 @@ namespace Together
         // The host names who a lunge goes to, so only the owner of that body throws it.
         internal static void HostManifestLunged(CrystalEnemy enemy, knetid victim)
         {
-            if (!Net.IsServer || (UnityEngine.Object)enemy == (UnityEngine.Object)null) return;
+            if (!Net.IsServer || enemy == null) return;
 
             SyncInfo si;
             if (!NetObjectRegistry.TryGetSyncInfo(enemy, out si)) return;
@@ -1467,15 +1467,15 @@ namespace Together
         internal static bool ManifestMayHurt(CrystalEnemy enemy, Body body)
         {
             // Offline or with a missing enemy or body, the game's own hit runs.
-            if (!Net.IsRunning || (UnityEngine.Object)enemy == (UnityEngine.Object)null
-                || (UnityEngine.Object)body == (UnityEngine.Object)null) return true;
+            if (!Net.IsRunning || enemy == null
+                || body == null) return true;
 
             return Util.IsBodyLocal(body);
         }
 
         internal static void ManifestHurtLocal(CrystalEnemy enemy, Body body)
         {
-            if ((UnityEngine.Object)enemy == (UnityEngine.Object)null || (UnityEngine.Object)body == (UnityEngine.Object)null) return;
+            if (enemy == null || body == null) return;
             if (!Util.IsBodyLocal(body)) return;
 
             SyncInfo si;
@@ -1507,14 +1507,14 @@ namespace Together
             HitManifestLimb(pick);
 
             // Only the host lowers the enemy's health, so the 100 comes off once.
-            if (Net.IsServer && (UnityEngine.Object)enemy != (UnityEngine.Object)null)
+            if (Net.IsServer && enemy != null)
             {
                 BuildingEntity be = enemy.GetComponent<BuildingEntity>();
-                if ((UnityEngine.Object)be != (UnityEngine.Object)null)
+                if (be != null)
                     BuildingEntityGetters.SetHealth(be, BuildingEntityGetters.GetHealth(be) - 100f, true);
             }
 
-            if ((UnityEngine.Object)enemy != (UnityEngine.Object)null && (!Net.IsRunning || Net.IsServer))
+            if (enemy != null && (!Net.IsRunning || Net.IsServer))
                 Sound.Play("crystalenemylaugh", enemy.transform.position, false, false, null);
 
             return pick;
@@ -1522,14 +1522,14 @@ namespace Together
 
         private static Limb PickManifestLimb(Body body)
         {
-            if ((UnityEngine.Object)body == (UnityEngine.Object)null || body.limbs == null) return null;
+            if (body == null || body.limbs == null) return null;
 
             List<Limb> available = new List<Limb>();
             for (int i = 0; i < body.limbs.Length; i++)
             {
                 Limb limb = body.limbs[i];
                 // Dismembered limbs are never picked, and null comes back when none remain.
-                if ((UnityEngine.Object)limb != (UnityEngine.Object)null && !limb.dismembered) available.Add(limb);
+                if (limb != null && !limb.dismembered) available.Add(limb);
             }
             if (available.Count == 0) return null;
             return available[UnityEngine.Random.Range(0, available.Count)];
@@ -1537,7 +1537,7 @@ namespace Together
 
         private static void HitManifestLimb(Limb pick)
         {
-            if ((UnityEngine.Object)pick == (UnityEngine.Object)null || (UnityEngine.Object)pick.body == (UnityEngine.Object)null) return;
+            if (pick == null || pick.body == null) return;
 
             float armor = pick.GetArmorReduction();
             pick.DamageWearables(0.4f);
@@ -1561,7 +1561,7 @@ namespace Together
         private static bool AcceptManifest(knetid id, NetBody nb, ushort mask)
         {
             SyncInfo si;
-            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || (UnityEngine.Object)si.go == (UnityEngine.Object)null) return false;
+            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || si.go == null) return false;
 
             CrystalEnemy enemy;
             if (!si.go.TryGetComponent<CrystalEnemy>(out enemy)) return false;
@@ -1576,14 +1576,14 @@ namespace Together
             if (mask == 0)
             {
                 Limb pick = PickManifestLimb(nb.body);
-                if ((UnityEngine.Object)pick != (UnityEngine.Object)null) mask = Bit(pick);
+                if (pick != null) mask = Bit(pick);
             }
 
             Each(nb.body, mask, HitManifestLimb);
 
             BuildingEntity be = enemy.GetComponent<BuildingEntity>();
             // Health only comes off while it is above 0.5.
-            if ((UnityEngine.Object)be != (UnityEngine.Object)null && BuildingEntityGetters.GetHealth(be) > 0.5f)
+            if (be != null && BuildingEntityGetters.GetHealth(be) > 0.5f)
                 BuildingEntityGetters.SetHealth(be, BuildingEntityGetters.GetHealth(be) - 100f, true);
 
             Publish(nb);
@@ -1598,7 +1598,7 @@ namespace Together
         internal static void ClientCryoFollowHost(LaserDroneScript drone)
         {
             SyncInfo si;
-            if ((UnityEngine.Object)drone == (UnityEngine.Object)null || !NetObjectRegistry.TryGetSyncInfo(drone, out si)) return;
+            if (drone == null || !NetObjectRegistry.TryGetSyncInfo(drone, out si)) return;
 
             // The drone's rigidbody is turned off, so physics does not move it away from the
             // host's position.
@@ -1622,17 +1622,17 @@ namespace Together
         // Flips the drone out of its hidden state, with no heat and no line.
         private static void ApplyCryoOpenVisual(LaserDroneScript drone, bool open)
         {
-            if ((UnityEngine.Object)drone == (UnityEngine.Object)null) return;
+            if (drone == null) return;
 
             // The change from hidden to open runs one way. Closing only clears open.
             if (open && drone.hidden)
             {
                 drone.hidden = false;
-                if ((UnityEngine.Object)drone.render != (UnityEngine.Object)null && (UnityEngine.Object)drone.openSprite != (UnityEngine.Object)null)
+                if (drone.render != null && drone.openSprite != null)
                     drone.render.sprite = drone.openSprite;
 
                 BuildingEntity building = drone.GetComponent<BuildingEntity>();
-                if ((UnityEngine.Object)building != (UnityEngine.Object)null)
+                if (building != null)
                 {
                     building.ignoreBodyOptimize = true;
                     building.fullName = Locale.GetBuilding("laserdrone2");
@@ -1640,7 +1640,7 @@ namespace Together
                 }
 
                 LookTarget look = drone.GetComponent<LookTarget>();
-                if ((UnityEngine.Object)look != (UnityEngine.Object)null) look.enabled = true;
+                if (look != null) look.enabled = true;
             }
 
             drone.open = open;
@@ -1650,7 +1650,7 @@ namespace Together
         // is hurt here; a body another client owns is hurt by that client from the relayed shot.
         internal static void HostCryoFire(LaserDroneScript drone)
         {
-            if ((UnityEngine.Object)drone == (UnityEngine.Object)null || (UnityEngine.Object)drone.barrel == (UnityEngine.Object)null) return;
+            if (drone == null || drone.barrel == null) return;
 
             Traverse overheatField = Traverse.Create(drone).Field("overheat");
             // An overheated drone does not fire, and each shot adds 30 heat.
@@ -1730,7 +1730,7 @@ namespace Together
         // The cryo hit on a body, run on the body's own owner and claimed once per shot.
         internal static void ApplyCryoHurtLocal(LaserDroneScript drone, Body body, Vector2 hitPoint, float limbDmg)
         {
-            if ((UnityEngine.Object)drone == (UnityEngine.Object)null || (UnityEngine.Object)body == (UnityEngine.Object)null) return;
+            if (drone == null || body == null) return;
             if (!Util.IsBodyLocal(body)) return;
 
             SyncInfo drSi;
@@ -1757,12 +1757,12 @@ namespace Together
 
         private static void ApplyCryoLimbHit(Body body, Vector2 hitPoint, float limbDmg)
         {
-            if ((UnityEngine.Object)body == (UnityEngine.Object)null) return;
+            if (body == null) return;
             body.DoGoreSound();
 
             // Only the limb nearest the hit point takes the damage.
             Limb limb = body.GetClosestLimb(hitPoint);
-            if ((UnityEngine.Object)limb == (UnityEngine.Object)null) return;
+            if (limb == null) return;
 
             float armorRed = limb.GetArmorReduction();
             limb.pain += limbDmg / armorRed;
@@ -1779,10 +1779,10 @@ namespace Together
         private static void SpawnCryoLine(Vector2 start, Vector2 end)
         {
             GameObject line = (GameObject)UnityEngine.Object.Instantiate(Resources.Load("Special/DroneCryoLine"), Vector2.zero, Quaternion.identity);
-            if ((UnityEngine.Object)line == (UnityEngine.Object)null) return;
+            if (line == null) return;
 
             LineRenderer renderer = line.GetComponent<LineRenderer>();
-            if ((UnityEngine.Object)renderer != (UnityEngine.Object)null)
+            if (renderer != null)
             {
                 renderer.SetPosition(0, start);
                 renderer.SetPosition(1, end);
@@ -1798,7 +1798,7 @@ namespace Together
         // ends the line, and only a body this client owns is hurt.
         private static void ClientCryoShotCue(LaserDroneScript drone)
         {
-            if ((UnityEngine.Object)drone == (UnityEngine.Object)null || (UnityEngine.Object)drone.barrel == (UnityEngine.Object)null) return;
+            if (drone == null || drone.barrel == null) return;
 
             Vector2 origin = drone.barrel.position;
             Vector2 dir = drone.barrel.up;
@@ -1837,13 +1837,13 @@ namespace Together
         private static bool AcceptCryo(knetid id, NetBody nb)
         {
             SyncInfo si;
-            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || (UnityEngine.Object)si.go == (UnityEngine.Object)null) return false;
+            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || si.go == null) return false;
 
             LaserDroneScript drone;
             if (!si.go.TryGetComponent<LaserDroneScript>(out drone)) return false;
             // The body must be within 64 units of the drone, and each player is served once per
             // 0.4-second window.
-            if ((UnityEngine.Object)nb.body == (UnityEngine.Object)null || !KM.DistanceCheck(drone.transform.position, nb.body.transform.position, CryoReach)) return false;
+            if (nb.body == null || !KM.DistanceCheck(drone.transform.position, nb.body.transform.position, CryoReach)) return false;
             if (!TakeWindow(KindCryo, id, nb.netId, false, 0.4f)) return false;
 
             ApplyCryoLimbHit(nb.body, nb.body.transform.position, Random.Range(0.85f, 1.15f) * 15f);
@@ -1872,7 +1872,7 @@ namespace Together
             NetBody nb;
             ScavPlayer player;
             if (!ScavPlayer.TryGetPlayerAndNetBodyFromClientId(clientId, out player, out nb)
-                || (UnityEngine.Object)nb == (UnityEngine.Object)null || (UnityEngine.Object)nb.body == (UnityEngine.Object)null) return;
+                || nb == null || nb.body == null) return;
 
             // A jump carries no injury, so it is never published, whether accepted or not.
             if (kind == KindJump)
@@ -1915,7 +1915,7 @@ namespace Together
         // do not both report. The host destroys the shard, so every client ends up without it.
         internal static void GlassHitLocal(GroundGlass shard, Body body)
         {
-            if ((UnityEngine.Object)shard == (UnityEngine.Object)null || (UnityEngine.Object)body == (UnityEngine.Object)null) return;
+            if (shard == null || body == null) return;
             if (!Util.IsBodyLocal(body)) return;
             // Only a shard below the body's position counts as stepped on.
             if (shard.transform.position.y >= body.transform.position.y) return;
@@ -1940,10 +1940,10 @@ namespace Together
                 Limb limb = Random.value > 0.5f ? body.limbs[11] : body.limbs[14];
                 // A dismembered limb passes the hit on to its first connected limb, repeated until
                 // a limb that is still attached is found.
-                while ((UnityEngine.Object)limb != (UnityEngine.Object)null && limb.dismembered && limb.connectedLimbs != null && limb.connectedLimbs.Length != 0)
+                while (limb != null && limb.dismembered && limb.connectedLimbs != null && limb.connectedLimbs.Length != 0)
                     limb = limb.connectedLimbs[0];
 
-                if ((UnityEngine.Object)limb != (UnityEngine.Object)null)
+                if (limb != null)
                 {
                     ApplyGlassLimb(limb);
                     mask = Bit(limb);
@@ -1975,7 +1975,7 @@ namespace Together
         // A shard the host saw a remote body step on goes on the host's side too.
         internal static void GlassHostSawRemote(GroundGlass shard)
         {
-            if (!Net.IsServer || (UnityEngine.Object)shard == (UnityEngine.Object)null) return;
+            if (!Net.IsServer || shard == null) return;
 
             knetid id;
             SyncInfo si;
@@ -1987,17 +1987,17 @@ namespace Together
         {
             id = default(knetid);
             si = null;
-            if ((UnityEngine.Object)shard == (UnityEngine.Object)null) return false;
+            if (shard == null) return false;
             // The GlassSpent marker makes a shard count once. Its colliders are switched off at
             // the same time.
-            if ((UnityEngine.Object)shard.GetComponent<GlassSpent>() != (UnityEngine.Object)null) return false;
+            if (shard.GetComponent<GlassSpent>() != null) return false;
 
             shard.gameObject.AddComponent<GlassSpent>();
 
             Collider2D[] cols = shard.GetComponents<Collider2D>();
             for (int i = 0; i < cols.Length; i++)
             {
-                if ((UnityEngine.Object)cols[i] != (UnityEngine.Object)null) cols[i].enabled = false;
+                if (cols[i] != null) cols[i].enabled = false;
             }
 
             TryShard(shard, out id, out si);
@@ -2011,7 +2011,7 @@ namespace Together
 
             // Only the host destroys the synced object. Every side removes its own copy.
             if (Net.IsServer && si != null && !si.IsDestroyed) si.Destroy();
-            if ((UnityEngine.Object)shard != (UnityEngine.Object)null) UnityEngine.Object.Destroy(shard.gameObject);
+            if (shard != null) UnityEngine.Object.Destroy(shard.gameObject);
 
             // Past 2000 shards, both sets are emptied.
             if (glassGone.Count > 2000)
@@ -2033,7 +2033,7 @@ namespace Together
             id = default(knetid);
             si = null;
             // The id comes from the shard or its nearest synced parent.
-            for (Transform t = shard.transform; t != (UnityEngine.Object)null; t = t.parent)
+            for (Transform t = shard.transform; t != null; t = t.parent)
             {
                 if (NetObjectRegistry.TryGetSyncInfo(t.gameObject, out si) && si != null)
                 {
@@ -2046,7 +2046,7 @@ namespace Together
 
         private static void ApplyGlassLimb(Limb limb)
         {
-            if ((UnityEngine.Object)limb == (UnityEngine.Object)null) return;
+            if (limb == null) return;
 
             limb.skinHealth -= Random.Range(25f, 40f);
             limb.muscleHealth -= 20f;
@@ -2058,19 +2058,19 @@ namespace Together
             // shrapnel.
             limb.CreateTemporarySprite(Resources.Load<Sprite>("Special/footglass"), 0f, null, false, 60f, x => !x.hasShrapnel);
 
-            if ((UnityEngine.Object)WoundView.view != (UnityEngine.Object)null)
+            if (WoundView.view != null)
                 WoundView.view.AddImageToLimb(limb, Resources.Load<Sprite>("Special/footglasshealthpanel"), false, x => !x.hasShrapnel || x.dismembered);
 
             Sound.Play("glassshard", limb.transform.position);
             limb.body.DoGoreSound();
-            if ((UnityEngine.Object)limb.body.talker != (UnityEngine.Object)null)
+            if (limb.body.talker != null)
                 limb.body.talker.Invoke("TalkGlass", 30f);
         }
 
         private static bool AcceptGlass(knetid id, NetBody nb, ushort mask)
         {
             // Glass claims always count as kept, so Recv never publishes for them on its own.
-            if (id.id == 0 || (UnityEngine.Object)nb == (UnityEngine.Object)null || (UnityEngine.Object)nb.body == (UnityEngine.Object)null)
+            if (id.id == 0 || nb == null || nb.body == null)
                 return true;
 
             bool fresh = NoteGlassHurtOnce(id, nb.netId);
@@ -2078,7 +2078,7 @@ namespace Together
             SyncInfo si;
             // The shard is finished on the host even when the claim brings no injury.
             if (NetObjectRegistry.TryGetSyncInfo(id, out si))
-                FinishGlass(si.go != (UnityEngine.Object)null ? si.go.GetComponent<GroundGlass>() : null, id, si);
+                FinishGlass(si.go != null ? si.go.GetComponent<GroundGlass>() : null, id, si);
             else
                 glassGone.Add(id.id);
 
@@ -2087,7 +2087,7 @@ namespace Together
             Each(nb.body, mask, limb =>
             {
                 // A limb that already has shrapnel is not hurt again.
-                if ((UnityEngine.Object)limb != (UnityEngine.Object)null && !limb.hasShrapnel) ApplyGlassLimb(limb);
+                if (limb != null && !limb.hasShrapnel) ApplyGlassLimb(limb);
             });
             Publish(nb);
             return true;
@@ -2103,7 +2103,7 @@ namespace Together
         {
             SyncInfo si;
             JumpPadScript pad;
-            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || (UnityEngine.Object)si.go == (UnityEngine.Object)null
+            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || si.go == null
                 || !si.go.TryGetComponent<JumpPadScript>(out pad)) return;
 
             // A pad already cooling ignores the claim.
@@ -2133,7 +2133,7 @@ namespace Together
             reader.Get(out seconds);
 
             SyncInfo si;
-            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || (UnityEngine.Object)si.go == (UnityEngine.Object)null) return;
+            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || si.go == null) return;
 
             JumpPadScript pad;
             if (kind == KindJump && si.go.TryGetComponent<JumpPadScript>(out pad))
@@ -2200,7 +2200,7 @@ namespace Together
         internal static void AfterLocalTrader(TraderScript trader, ushort limbBit)
         {
             // Only clients report a trader hit, and a zero mask is never sent.
-            if ((UnityEngine.Object)trader == (UnityEngine.Object)null || limbBit == 0 || !Net.IsClient) return;
+            if (trader == null || limbBit == 0 || !Net.IsClient) return;
 
             SyncInfo si;
             if (!NetObjectRegistry.TryGetSyncInfo(trader, out si)) return;
@@ -2214,11 +2214,11 @@ namespace Together
 
         private static bool AcceptTrader(knetid id, NetBody nb, ushort mask)
         {
-            if (mask == 0 || (UnityEngine.Object)nb == (UnityEngine.Object)null || (UnityEngine.Object)nb.body == (UnityEngine.Object)null || nb.body.limbs == null) return false;
+            if (mask == 0 || nb == null || nb.body == null || nb.body.limbs == null) return false;
 
             SyncInfo si;
             TraderScript trader;
-            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || (UnityEngine.Object)si.go == (UnityEngine.Object)null || !si.go.TryGetComponent<TraderScript>(out trader)) return false;
+            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || si.go == null || !si.go.TryGetComponent<TraderScript>(out trader)) return false;
             // Only a hostile trader can land a claim.
             if (!trader.hostile) return false;
 
@@ -2273,7 +2273,7 @@ namespace Together
             BuildingEntity hitter = trader.GetComponent<BuildingEntity>();
 
             NetBody nb;
-            if (hitter != (UnityEngine.Object)null && limb.body.TryGetNetBody(out nb))
+            if (hitter != null && limb.body.TryGetNetBody(out nb))
                 nb.OnDamageEvent(new BodyDamageEvent(hitter, nb, 10f));
         }
 
@@ -2283,7 +2283,7 @@ namespace Together
         {
             SyncInfo si;
             BearTrap trap;
-            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || (UnityEngine.Object)si.go == (UnityEngine.Object)null
+            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || si.go == null
                 || !si.go.TryGetComponent<BearTrap>(out trap)) return false;
 
             if (!Near(trap, nb.body)) return false;
@@ -2294,7 +2294,7 @@ namespace Together
             Limb limb = null;
             // When the mask names several limbs, the last one is kept.
             Each(nb.body, mask, l => limb = l);
-            if ((UnityEngine.Object)limb == (UnityEngine.Object)null) return false;
+            if (limb == null) return false;
 
             ApplyBear(trap, limb);
             Publish(nb);
@@ -2305,7 +2305,7 @@ namespace Together
         {
             SyncInfo si;
             SpikeStabberScript spike;
-            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || (UnityEngine.Object)si.go == (UnityEngine.Object)null
+            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || si.go == null
                 || !si.go.TryGetComponent<SpikeStabberScript>(out spike)) return false;
 
             if (!Near(spike, nb.body)) return false;
@@ -2326,7 +2326,7 @@ namespace Together
 
             Each(nb.body, mask, limb => ApplySpikeLimb(spike, limb));
 
-            if ((UnityEngine.Object)spike.spikeRenderer != (UnityEngine.Object)null)
+            if (spike.spikeRenderer != null)
                 spike.spikeRenderer.sprite = spike.hitSpikeSprite;
 
             Publish(nb);
@@ -2337,7 +2337,7 @@ namespace Together
         {
             SyncInfo si;
             CoilScript coil;
-            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || (UnityEngine.Object)si.go == (UnityEngine.Object)null
+            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || si.go == null
                 || !si.go.TryGetComponent<CoilScript>(out coil)) return false;
 
             // A coil still cooling refuses the claim.
@@ -2348,18 +2348,18 @@ namespace Together
             Each(nb.body, mask, l => limb = l);
 
             // With no limb named, the first limb of the body takes the zap.
-            if ((UnityEngine.Object)limb == (UnityEngine.Object)null && nb.body.limbs != null)
+            if (limb == null && nb.body.limbs != null)
             {
                 foreach (Limb bodyLimb in nb.body.limbs)
                 {
-                    if ((UnityEngine.Object)bodyLimb != (UnityEngine.Object)null)
+                    if (bodyLimb != null)
                     {
                         limb = bodyLimb;
                         break;
                     }
                 }
             }
-            if ((UnityEngine.Object)limb == (UnityEngine.Object)null) return false;
+            if (limb == null) return false;
 
             ApplyCoil(coil, limb);
             Publish(nb);
@@ -2373,7 +2373,7 @@ namespace Together
 
             SyncInfo si;
             TurretScript turret;
-            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || (UnityEngine.Object)si.go == (UnityEngine.Object)null
+            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || si.go == null
                 || !si.go.TryGetComponent<TurretScript>(out turret)) return false;
 
             // Per turret and player. A second burst within 0.15 seconds is refused.
@@ -2396,7 +2396,7 @@ namespace Together
 
             SyncInfo si;
             GunmineScript gun;
-            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || (UnityEngine.Object)si.go == (UnityEngine.Object)null
+            if (!NetObjectRegistry.TryGetSyncInfo(id, out si) || si.go == null
                 || !si.go.TryGetComponent<GunmineScript>(out gun)) return false;
 
             // The first accepted claim starts the 6-second cooldown, so other claims within it are
@@ -2422,7 +2422,7 @@ namespace Together
             // A report that names a live mine with no blast on record blows that mine first. The
             // blast it raises carries the mine's id, so it is then found under that id.
             if (boom == null && id.id != 0 && NetObjectRegistry.TryGetSyncInfo(id, out si)
-                && (UnityEngine.Object)si.go != (UnityEngine.Object)null && si.go.TryGetComponent<MineScript>(out mine) && !mine.exploded)
+                && si.go != null && si.go.TryGetComponent<MineScript>(out mine) && !mine.exploded)
             {
                 ConsumeMine(mine, id);
                 boom = FindBoom(id);
@@ -2441,7 +2441,7 @@ namespace Together
                 foreach (Limb limb in nb.body.limbs)
                 {
                     if (index > 15) break;
-                    if ((UnityEngine.Object)limb != (UnityEngine.Object)null) mask |= (ushort)(1 << index);
+                    if (limb != null) mask |= (ushort)(1 << index);
                     index++;
                 }
             }
