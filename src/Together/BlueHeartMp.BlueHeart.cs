@@ -57,7 +57,7 @@ static class BlueHeart_MultiplayerPatch {
         Net.Server_SendToClients(DeliveryMethod.Unreliable, w, ServerMain.AllClientIdsExceptHost);
     }
 
-    [ClientReceiver(246, true)]
+    [ClientReceiver(NetmsgId.CLIENT_BlueHeartCutscene, true)]
     static void Client_BlueHeartCutscene(knetid _src, NetDataReader reader) {
         reader.Get(out bool start);
         var heart = BlueHeart.main;
@@ -78,7 +78,7 @@ static class BlueHeart_MultiplayerPatch {
         heart.StartCoroutine(heart.Cutscene());
     }
 
-    [ClientReceiver(251, true)]
+    [ClientReceiver(NetmsgId.CLIENT_BlueHeartPulse, true)]
     static void Client_BlueHeartPulse(knetid _src, NetDataReader reader) {
         reader.Get(out float timeSincePulsed);
         reader.Get(out float rate);

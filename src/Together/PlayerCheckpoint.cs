@@ -185,7 +185,7 @@ public static class PlayerCheckpoint
         Net.Server_SendTo(DeliveryMethod.ReliableOrdered, writer, (knetid)nb.plr.playerId);
     }
 
-    [ClientReceiver(216, true)]
+    [ClientReceiver(NetmsgId.CLIENT_CraftedBefore, true)]
     private static void Client_CraftedBefore(knetid sender, NetDataReader reader)
     {
         reader.Get(out ushort count);

@@ -43,7 +43,7 @@ public static class TraderScript_TryPurchase_MultiplayerPatch
         return false;
     }
 
-    [ServerReceiver(201)]
+    [ServerReceiver(NetmsgId.SERVER_TraderBuy)]
     private static void Server_TraderBuy(knetid clientId, NetDataReader reader)
     {
         reader.Get(out knetid traderId);

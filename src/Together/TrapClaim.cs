@@ -1853,7 +1853,7 @@ namespace Together
 
         // --- wire ---------------------------------------------------------------
 
-        [ServerReceiverAttribute((byte)214)]
+        [ServerReceiverAttribute(NetmsgId.SERVER_TrapClaim)]
         private static void Recv(knetid clientId, NetDataReader reader)
         {
             byte kind;
@@ -2118,7 +2118,7 @@ namespace Together
             Relay(KindJump, id, pad.cooldown);
         }
 
-        [ClientReceiverAttribute((byte)215, true)]
+        [ClientReceiverAttribute(NetmsgId.CLIENT_TrapState, true)]
         // The client's own cooldown is raised too, so its copy of a pad or coil does not
         // stay open after another client already set it off.
         private static void RecvState(knetid sender, NetDataReader reader)
