@@ -1195,7 +1195,7 @@ namespace Together
         /// ready. The clamp runs before the byte cast so out-of-range values saturate instead of
         /// wrapping: 300 gives 255 and -1 gives 0.
         /// </summary>
-        [ServerReceiver((byte)NetmsgId.SERVER_CharSelect)]
+        [ServerReceiver(NetmsgId.SERVER_CharSelect)]
         private static void Server_SelectChar(knetid clientId, NetDataReader reader)
         {
             bool ready = true;
@@ -1224,7 +1224,7 @@ namespace Together
         /// Species and locked are read only if bytes remain, so a message with just the two counts
         /// still works, defaulting to species 0 and unlocked.
         /// </summary>
-        [ClientReceiver((byte)NetmsgId.CLIENT_CharSelectWait, true)]
+        [ClientReceiver(NetmsgId.CLIENT_CharSelectWait, true)]
         private static void Client_CharSelectWait(knetid _, NetDataReader reader)
         {
             reader.Get(out int ready);
@@ -1236,14 +1236,14 @@ namespace Together
             Client_EnterWait(ready, max, chr, locked);
         }
 
-        [ClientReceiver((byte)NetmsgId.CLIENT_CharSelectProgress, true)]
+        [ClientReceiver(NetmsgId.CLIENT_CharSelectProgress, true)]
         private static void Client_CharSelectProgress(knetid _, NetDataReader reader)
         {
             reader.Get(out int ready); reader.Get(out int max);
             Client_UpdateProgress(ready, max);
         }
 
-        [ClientReceiver((byte)NetmsgId.CLIENT_BeginLateJoinCharSelect, true)]
+        [ClientReceiver(NetmsgId.CLIENT_BeginLateJoinCharSelect, true)]
         private static void Client_LateJoinCharSelect(knetid _, NetDataReader reader)
         {
             Client_EnterLateJoinPick();

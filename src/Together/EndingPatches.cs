@@ -114,7 +114,7 @@ internal static class EndLabScript_BeginEscapeSequence_MultiplayerPatch
         Net.Server_SendToClientsVeryReliable(w, ServerMain.AllClientIdsExceptHost);
     }
 
-    [ServerReceiver((byte)NetmsgId.SERVER_ScientistShot)]
+    [ServerReceiver(NetmsgId.SERVER_ScientistShot)]
     private static void Server_ScientistShot(knetid clientId, NetDataReader reader)
     {
         // The host checks before relaying. The shot is ignored once she is dead, and it only
@@ -130,7 +130,7 @@ internal static class EndLabScript_BeginEscapeSequence_MultiplayerPatch
         finally { ConcurrentEndings.ApplyingScientistShot = false; }
     }
 
-    [ClientReceiver((byte)NetmsgId.CLIENT_ScientistShot, true)]
+    [ClientReceiver(NetmsgId.CLIENT_ScientistShot, true)]
     private static void Client_ScientistShot(knetid _, NetDataReader reader)
     {
         // Clients apply the shot without checking it again, because only the host relays it.
@@ -362,7 +362,7 @@ internal static class UIInGame_StopSpectatorMode_KeepFinale_MultiplayerPatch
 [HarmonyPatch]
 internal static class EndingCredit_MultiplayerPatch
 {
-    [ServerReceiver((byte)NetmsgId.SERVER_EndingCredit)]
+    [ServerReceiver(NetmsgId.SERVER_EndingCredit)]
     private static void Server_EndingCredit(knetid clientId, NetDataReader reader)
     {
         ConcurrentEndings.GrantWoncharForLocalCharacter();
@@ -380,7 +380,7 @@ internal static class EndingCredit_MultiplayerPatch
         ConcurrentEndings.SendEndingCredit(green);
     }
 
-    [ClientReceiver((byte)NetmsgId.CLIENT_EndingCredit, true)]
+    [ClientReceiver(NetmsgId.CLIENT_EndingCredit, true)]
     private static void Client_EndingCredit(knetid _, NetDataReader reader)
     {
         ConcurrentEndings.GrantWoncharForLocalCharacter();
