@@ -20,13 +20,13 @@ namespace Together {
                     ogBag = true;
                 }
             }
-            var _dragDistanceVar = Vector2.Distance(Input.mousePosition, __instance.clickPos);
-            var _is_holdingVar = __instance.body.HoldingItem(item);
-            if (_is_holdingVar && __instance.woundView.activeSelf == false && _dragDistanceVar > 10)
+            var dragDistance = Vector2.Distance(Input.mousePosition, __instance.clickPos);
+            var isHolding = __instance.body.HoldingItem(item);
+            if (isHolding && __instance.woundView.activeSelf == false && dragDistance > 10)
                 __instance.body.DropItem(item);
-            var item_isobjecthistransformparent = item.transform.parent != null && item.transform.parent.GetComponent<Limb>() != null;
-            if (item.Stats != null && item.Stats.wearable && _dragDistanceVar > 10) {
-                if (item_isobjecthistransformparent || __instance.body.GetWearable(item.id)) {
+            var wornOnLimb = item.transform.parent != null && item.transform.parent.GetComponent<Limb>() != null;
+            if (item.Stats != null && item.Stats.wearable && dragDistance > 10) {
+                if (wornOnLimb || __instance.body.GetWearable(item.id)) {
                     __instance.body.DropWearable(item);
                     if (item.transform.parent != null && item.transform.parent.GetComponent<Limb>() != null)
                         HeldSeat.Detach(item);
@@ -37,14 +37,14 @@ namespace Together {
             // A drop above may have pulled the item out, so it no longer counts as bag-held.
             if (ogBag && item.transform.parent != ogContainer.transform)
                 ogBag = false;
-            var _hit2dVar = Physics2D.OverlapPoint(Camera.main.ScreenToWorldPoint(Input.mousePosition), LayerMask.GetMask("Item"));
+            var hit = Physics2D.OverlapPoint(Camera.main.ScreenToWorldPoint(Input.mousePosition), LayerMask.GetMask("Item"));
             // Bags are never loaded into another bag.
-            if (_hit2dVar && _hit2dVar.TryGetComponent<Container>(out var _containerVar) && !item.TryGetComponent<Container>(out var _containerTag)) {
-                var __cp_t1 = item.transform.parent;
-                _containerVar.LoadItem(item);
+            if (hit && hit.TryGetComponent<Container>(out var container) && !item.TryGetComponent<Container>(out _)) {
+                var parentBefore = item.transform.parent;
+                container.LoadItem(item);
                 // The sound plays only if LoadItem really moved the item into a different bag;
                 // dropping it back on its own bag stays silent.
-                if (item.transform.parent == _containerVar.transform && __cp_t1 != _containerVar.transform) {
+                if (item.transform.parent == container.transform && parentBefore != container.transform) {
                     __instance.PlayBackpackSound();
                     return false;
                 } else if (ogBag && item.transform.parent == ogContainer.transform) {
