@@ -9,27 +9,27 @@ namespace DraraVan
         /// <summary>
         /// Set only when Begin swapped the skin, so End restores only after a matching swap.
         /// </summary>
-        private static bool _sized;
+        private static bool _swapped;
 
         internal static void Begin()
         {
-            _sized = false;
+            _swapped = false;
             // Zero progress means no prompt is showing, so the skin stays as is.
             if (UIChoicePrompt.prompt_show_progress == 0f || GUI.skin == null || GUI.skin.button == null)
             {
                 return;
             }
             UIBullshit._GUI_SetButtonSkinTexture(GUI.skin.button, false);
-            _sized = true;
+            _swapped = true;
         }
 
         internal static void End()
         {
-            if (!_sized || GUI.skin == null || GUI.skin.button == null)
+            if (!_swapped || GUI.skin == null || GUI.skin.button == null)
             {
                 return;
             }
-            _sized = false;
+            _swapped = false;
             UIBullshit._GUI_SetButtonSkinTexture(GUI.skin.button, true);
         }
     }
