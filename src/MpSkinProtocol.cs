@@ -9,13 +9,13 @@ internal static class MpSkinProtocol
     internal const string Current = "2";
 
     /// <summary>
-    /// False for a version this build cannot read. globalPresent is true when the file carries the "left" section
+    /// False for a version this build cannot read. leftPresent is true when the file carries the "left" section
     /// that its version allows.
     /// </summary>
-    internal static bool TryReadVersion(JObject root, out string version, out bool globalPresent)
+    internal static bool TryReadVersion(JObject root, out string version, out bool leftPresent)
     {
         version = "1";
-        globalPresent = false;
+        leftPresent = false;
         if (root == null) return false;
         JToken declared = root["skinProtocol"];
         if (declared != null && declared.Type != JTokenType.Null)
@@ -23,7 +23,7 @@ internal static class MpSkinProtocol
             version = declared.ToString().Trim();
         }
         if (version != "1" && version != "2") return false;
-        globalPresent = version == "2" && root["left"] is JObject;
+        leftPresent = version == "2" && root["left"] is JObject;
         return true;
     }
 }

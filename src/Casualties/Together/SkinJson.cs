@@ -68,8 +68,8 @@ internal static class SkinJson
         // reports that first.
         if (!TryParseV1(json, species, out set, out root, out error)) return false;
         string version;
-        bool globalPresent;
-        if (!MpSkinProtocol.TryReadVersion(root, out version, out globalPresent))
+        bool leftPresent;
+        if (!MpSkinProtocol.TryReadVersion(root, out version, out leftPresent))
         {
             set = null;
             error = "Skin file has protocol '" + root["skinProtocol"] + "' this build cannot read.";
@@ -77,7 +77,7 @@ internal static class SkinJson
         }
         // The "left" section is read only when the protocol reports it present. Otherwise Left
         // stays empty.
-        if (globalPresent)
+        if (leftPresent)
             ReadSection(root["left"] as JObject, SpeciesId(species), species, set.Left, set);
         return true;
     }
