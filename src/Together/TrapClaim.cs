@@ -1487,7 +1487,7 @@ namespace Together
 
             float last;
             if (manifestClaimed.TryGetValue(key, out last) && now < last) return;
-            manifestClaimed[key] = now + 1.25f;
+            manifestClaimed[key] = now + ManifestWindow;
             if (manifestClaimed.Count > 400) manifestClaimed.Clear();
 
             Limb pick = ApplyManifestLunge(enemy, body);
@@ -1571,7 +1571,7 @@ namespace Together
             bool told = manifestVictim != 0 && nb.netId.id == manifestVictim && Time.unscaledTime <= manifestUntil;
             if (!told && !Near(enemy, nb.body)) return false;
             // One lunge per player per 1.25-second window.
-            if (!TakeWindow(KindManifest, id, nb.netId, false, 1.25f)) return false;
+            if (!TakeWindow(KindManifest, id, nb.netId, false, ManifestWindow)) return false;
 
             if (mask == 0)
             {
@@ -1742,7 +1742,7 @@ namespace Together
             float now = Time.unscaledTime;
             float last;
             if (cryoClaimed.TryGetValue(key, out last) && now < last) return;
-            cryoClaimed[key] = now + 0.4f;
+            cryoClaimed[key] = now + CryoWindow;
             if (cryoClaimed.Count > 400) cryoClaimed.Clear();
 
             ApplyCryoLimbHit(body, hitPoint, limbDmg);
@@ -1844,7 +1844,7 @@ namespace Together
             // The body must be within 64 units of the drone, and each player is served once per
             // 0.4-second window.
             if (nb.body == null || !KM.DistanceCheck(drone.transform.position, nb.body.transform.position, CryoReach)) return false;
-            if (!TakeWindow(KindCryo, id, nb.netId, false, 0.4f)) return false;
+            if (!TakeWindow(KindCryo, id, nb.netId, false, CryoWindow)) return false;
 
             ApplyCryoLimbHit(nb.body, nb.body.transform.position, Random.Range(0.85f, 1.15f) * 15f);
             Publish(nb);
