@@ -111,14 +111,14 @@ namespace Together
 
 
 		/// <summary>
-		/// Lays out every settings group top to bottom. num aliases contentHeight, each
+		/// Lays out every settings group top to bottom. total aliases contentHeight, each
 		/// SetupSetting call adds its row height to it, and the total becomes the scroll content
 		/// height.
 		/// </summary>
 		private static void BuildMPSettingsUI()
 		{
 			contentHeight = 0f;
-			ref float num = ref contentHeight;
+			ref float total = ref contentHeight;
 
 			// This object's Update drives the voice visualizer and the deactivate button state
 			// while the tab is shown.
@@ -133,7 +133,7 @@ namespace Together
 				var fields = UIMainMenu.GetSettingsFromStaticClass(tab.settings_origin);
 
 				string text = "     " + Lang.Get(in tab.name);
-				CreateSettingButton(in text, ref num, out var header, out var button, out var txt);
+				CreateSettingButton(in text, ref total, out var header, out var button, out var txt);
 				if (txt != null)
 				{
 					txt.fontSize += 10f;
@@ -152,12 +152,12 @@ namespace Together
 					Component.Destroy(button);
 				}
 
-				CreateSettingFields(fields, ref num);
+				CreateSettingFields(fields, ref total);
 
 				if (tab == UIMainMenu._chat_setting_tab)
 				{
 					Chat.ShowChat();
-					CreateKeybindSetting("casualtiestogether_chat", "mmst_chatkeybind", ref num);
+					CreateKeybindSetting("casualtiestogether_chat", "mmst_chatkeybind", ref total);
 				}
 				else if (tab == UIMainMenu._voip_setting_tab)
 				{
@@ -199,7 +199,7 @@ namespace Together
 					rect.offsetMin = new Vector2(0f, rect.offsetMin.y);
 					rect.anchorMin = new Vector2(0.5f, rect.anchorMin.y);
 
-					SetupSetting(dropdown, Lang.Get("mmst_mike"), null, ref num);
+					SetupSetting(dropdown, Lang.Get("mmst_mike"), null, ref total);
 
 					var scrollrect = rect.GetComponentInChildren<ScrollRect>(true);
 					if (scrollrect != null)
@@ -215,11 +215,11 @@ namespace Together
 						}
 					}
 
-					CreateKeybindSetting("casualtiestogether_voicechat", "mmst_vckeybind", ref num);
+					CreateKeybindSetting("casualtiestogether_voicechat", "mmst_vckeybind", ref total);
 
 
 
-					CreateSettingButton("     " + Lang.Get("mmst_mike_test"), ref num,
+					CreateSettingButton("     " + Lang.Get("mmst_mike_test"), ref total,
 						out var gobj, out var buttonthing, out var mikeTestText);
 
 					// This is declared before the listener but assigned below. The lambda captures
@@ -269,7 +269,7 @@ namespace Together
 				{
 					string text2 = Lang.Get("mmst_button_deactivate_mp");
 
-					CreateSettingButton(in text2, ref num, out DeactivateButton, out var butt, out _);
+					CreateSettingButton(in text2, ref total, out DeactivateButton, out var butt, out _);
 
 					butt.onClick.AddListener(() =>
 					{
@@ -294,14 +294,14 @@ namespace Together
 				}
 
 				// This leaves a 60-unit gap after each group.
-				num += 60f;
+				total += 60f;
 			}
 
 			var c = SettingsMenu.instance.content;
-			c.sizeDelta = new Vector2(c.sizeDelta.x, num);
+			c.sizeDelta = new Vector2(c.sizeDelta.x, total);
 		}
 
-		private static void CreateKeybindSetting(in string setting, in string text, ref float num)
+		private static void CreateKeybindSetting(in string setting, in string text, ref float total)
 		{
 			var keybind = Settings.Get<SettingKeybind>(setting);
 			GameObject test = Utils.Create("Special/GameSettingInput", content);
@@ -319,10 +319,10 @@ namespace Together
 				Util.PlayUISound(PlayerCamera.UISoundType.Success2, 1);
 			});
 
-			SetupSetting(test, Lang.Get(in text), null, ref num);
+			SetupSetting(test, Lang.Get(in text), null, ref total);
 		}
 
-		public static void CreateSettingButton(in string str, ref float num, out GameObject g, out Button button, out TextMeshProUGUI text)
+		public static void CreateSettingButton(in string str, ref float total, out GameObject g, out Button button, out TextMeshProUGUI text)
 		{
 			g = Utils.Create("Special/GameSettingLanguage", content);
 			if (g.TryGetComponent(out button))
@@ -332,10 +332,10 @@ namespace Together
 
 			text = g.transform.GetChild(0).GetComponent<TextMeshProUGUI>();
 
-			SetupSetting(g, str, null, ref num);
+			SetupSetting(g, str, null, ref total);
 		}
 
-		private static void CreateSettingFields(List<FieldInfo> fields, ref float num)
+		private static void CreateSettingFields(List<FieldInfo> fields, ref float total)
 		{
 			foreach (FieldInfo field in fields)
 			{
@@ -412,7 +412,7 @@ namespace Together
 
 				test.name = name;
 
-				SetupSetting(test, in text, in tooltip, ref num);
+				SetupSetting(test, in text, in tooltip, ref total);
 			}
 		}
 
@@ -429,14 +429,14 @@ namespace Together
 			if (setDesc != null) tt.tipDesc = setDesc;
 		}
 
-		public static void SetupSetting(GameObject g, in string setName, in string setDesc, ref float num)
+		public static void SetupSetting(GameObject g, in string setName, in string setDesc, ref float total)
 		{
 			SetSettingNameAndTooltip(g, in setName, in setDesc);
 
-			// The row's center is placed half a height below the running total. For example, num
-			// 120 and height 50 give y -145 and num 170.
-			g.GetComponent<RectTransform>().anchoredPosition = new Vector2(0f, -num - g.GetComponent<RectTransform>().sizeDelta.y * 0.5f);
-			num = num + g.GetComponent<RectTransform>().sizeDelta.y;
+			// The row's center is placed half a height below the running total. For example, total
+			// 120 and height 50 give y -145 and total 170.
+			g.GetComponent<RectTransform>().anchoredPosition = new Vector2(0f, -total - g.GetComponent<RectTransform>().sizeDelta.y * 0.5f);
+			total = total + g.GetComponent<RectTransform>().sizeDelta.y;
 
 			spawnedSettings.Add(g);
 		}
