@@ -463,14 +463,14 @@ namespace Together
 			{
 				// Deactivating is allowed only with no network session and outside a world. The
 				// tooltip explains which case applies, and both are refreshed every frame.
-				bool activePogg = Net.IsRunning == false && Util.IsInWorld() == false;
+				bool canDeactivate = Net.IsRunning == false && Util.IsInWorld() == false;
 
 				var butt = SettingsMenu_Start_MultiplayerPatch.DeactivateButton.GetComponent<Button>();
-				if (butt != null) butt.interactable = activePogg;
+				if (butt != null) butt.interactable = canDeactivate;
 
 				var tooltip = SettingsMenu_Start_MultiplayerPatch.DeactivateButton.GetComponentInChildren<UITooltip>();
 				if (tooltip != null) tooltip.tipDesc = 
-						Lang.GetNoError(activePogg ? "mmst_button_deactivate_mp_desc" : "mmst_button_deactivate_mp_desc_disabled");
+						Lang.GetNoError(canDeactivate ? "mmst_button_deactivate_mp_desc" : "mmst_button_deactivate_mp_desc_disabled");
 			}
 		}
 	}
