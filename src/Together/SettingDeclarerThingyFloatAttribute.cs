@@ -4,16 +4,16 @@ using System.Reflection;
 
 namespace Together
 {
-    /// <summary>A number setting shown as a slider from mi to ma.</summary>
+    /// <summary>A number setting shown as a slider from min to max.</summary>
     public class SettingDeclarerThingyFloatAttribute : SettingDeclarerThingyBaseAttribute
     {
-        public readonly float mi;
-        public readonly float ma;
+        public readonly float min;
+        public readonly float max;
 
-        public SettingDeclarerThingyFloatAttribute(string n, float mi, float ma) : base(n)
+        public SettingDeclarerThingyFloatAttribute(string n, float min, float max) : base(n)
         {
-            this.mi = mi;
-            this.ma = ma;
+            this.min = min;
+            this.max = max;
         }
 
         /// <summary>The value as the row shows it, e.g. 0.75 as "0.75".</summary>

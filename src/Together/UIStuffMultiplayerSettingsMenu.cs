@@ -359,8 +359,8 @@ namespace Together
 					test = Utils.Create("Special/GameSettingFloat", content);
 
 					Slider s = test.transform.GetChild(1).GetComponent<Slider>();
-					s.minValue = setfloat.mi;
-					s.maxValue = setfloat.ma;
+					s.minValue = setfloat.min;
+					s.maxValue = setfloat.max;
 					s.SetValueWithoutNotify(val);
 
 					test.transform.GetChild(2).GetComponent<TextMeshProUGUI>().text = setfloat.GetDisplayString(field);
