@@ -301,11 +301,11 @@ internal static class SkinFace
         // gives 1, and -1 on either side gives 0.
         int headClash = headSpecies >= 0 && bodySpecies >= 0 && bodySpecies <= 2 && headSpecies != bodySpecies ? 1 : 0;
 
-        string event0Name = "face-applied " + (face.body != null ? face.body.GetInstanceID() : 0);
+        string problemKey = "face-applied " + (face.body != null ? face.body.GetInstanceID() : 0);
         // stockMiss is 0 only when the map is non-empty and has a key equal to the old head name.
         // That name is "-" when there was no head.
-        string event0Detail = "beforeHead=" + oldHeadName + " afterHead=" + newName + " stockMiss=" + (sprites.Count > 0 && sprites.ContainsKey(oldHeadName) ? 0 : 1) + " headSpecies=" + headSpecies + " headClash=" + headClash + " map=" + sprites.Count + " " + SkinTrace.BodyState(face.body);
-        SkinTrace.Problem(event0Name, event0Detail);
+        string detail = "beforeHead=" + oldHeadName + " afterHead=" + newName + " stockMiss=" + (sprites.Count > 0 && sprites.ContainsKey(oldHeadName) ? 0 : 1) + " headSpecies=" + headSpecies + " headClash=" + headClash + " map=" + sprites.Count + " " + SkinTrace.BodyState(face.body);
+        SkinTrace.Problem(problemKey, detail);
     }
 
     private static Sprite ReplaceSprite(Sprite s)
