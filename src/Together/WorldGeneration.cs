@@ -348,10 +348,10 @@ namespace Together
 
 			// The loop compares an int to a float, so a fraction rounds up. For example, 2.5 gives
 			// 3 fills.
-			float num = __instance.chunkWidth * __instance.chunkHeight * perChunk;
+			float fills = __instance.chunkWidth * __instance.chunkHeight * perChunk;
 			float yMax = __instance.halfHeight - sBand;
 
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < fills; i++)
 			{
 				Vector2 vector = new Vector2(
 					UnityEngine.Random.Range(-__instance.halfWidth, __instance.halfWidth),
