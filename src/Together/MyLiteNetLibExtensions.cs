@@ -70,7 +70,7 @@ public static class MyLiteNetLibExtensions
             case Vector2 v: writer.Put(v.x); writer.Put(v.y); break;
             case Vector3 v: writer.Put(v.x); writer.Put(v.y); writer.Put(v.z); break;
             case Enum e: writer.PutAny(Convert.ChangeType(e, Enum.GetUnderlyingType(e.GetType()))); break;
-            default: Bytes(value.GetType()).Invoke(null, new object[] { writer, value }); break;
+            default: PutBoxedFor(value.GetType()).Invoke(null, new object[] { writer, value }); break;
         }
     }
 
@@ -103,7 +103,7 @@ public static class MyLiteNetLibExtensions
         }
     }
 
-    private static System.Reflection.MethodInfo Bytes(Type t)
+    private static System.Reflection.MethodInfo PutBoxedFor(Type t)
         => typeof(MyLiteNetLibExtensions).GetMethod(nameof(PutBoxed), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).MakeGenericMethod(t);
 
     private static void PutBoxed<T>(NetDataWriter writer, object value) where T : unmanaged, INetSerializeByMemcpy => writer.Put((T)value);
