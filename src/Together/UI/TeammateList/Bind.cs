@@ -146,9 +146,9 @@ internal static class Bind
 
         // When the config still holds the default, a different key saved in the
         // game's settings wins.
-        if ((int)configured.MainKey == (int)KeyCode.LeftAlt &&
+        if (configured.MainKey == KeyCode.LeftAlt &&
             ModifierCount(configured) == 0 &&
-            (int)row.value != (int)KeyCode.LeftAlt &&
+            row.value != KeyCode.LeftAlt &&
             row.value != KeyCode.None)
         {
             TeammateListHost.CollapseKey.Value = new KeyboardShortcut(row.value);
