@@ -64,8 +64,7 @@ public static class Body_UseItemInHand_MultiplayerPatch
             if (isync.item != null && isync.item.TryGetComponent(out CustomItemBehaviour hb) && ItemSync.CustomItemBehaviourStateCanBeJustByte(isync.item))
                 HoldState(itemId, (byte)hb.state);
         }
-        byte b = 150;
-        Client_SendSimpleMessageToServer(in b, itemId, (ushort)bodyNet, serverReliability: true);
+        Client_SendSimpleMessageToServer((byte)NetmsgId.SERVER_UseItemInHand, itemId, (ushort)bodyNet, serverReliability: true);
     }
     public static bool Prefix(Body __instance)
     {

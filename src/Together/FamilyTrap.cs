@@ -141,7 +141,7 @@ internal static class BloodSuckerScript_BeginSucc_Relay_MultiplayerPatch
     /// Reads the fields in the order the host writes them. The local grip lasts 1.25 s before Tick
     /// releases it.
     /// </summary>
-    [ClientReceiver(255, false)]
+    [ClientReceiver(NetmsgId.CLIENT_BloodSuckerSucc, false)]
     private static void Client_BloodSuckerSucc(knetid sender, NetDataReader reader)
     {
         reader.Get(out knetid suckerId);

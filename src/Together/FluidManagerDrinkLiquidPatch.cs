@@ -19,8 +19,7 @@ namespace Together
 					DebugHelp.OnNetEvent(body.transform.position, "C: PlayerDrinkLiquid");
 				}
 				
-				byte msg = 89;
-				Multiplayer.Client_SendSimpleMessageToServer(msg);
+				Multiplayer.Client_SendSimpleMessageToServer((byte)NetmsgId.SERVER_DrinkLiquid);
 			}
 		}
 	}

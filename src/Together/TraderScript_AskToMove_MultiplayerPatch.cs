@@ -34,7 +34,7 @@ public static class TraderScript_AskToMove_MultiplayerPatch
     /// Receiver ids 196, 197, 198 and 200 in these patches must stay distinct. The payload is a
     /// single trader knetid; the sender's id comes in as the first parameter.
     /// </summary>
-    [ServerReceiver(196)]
+    [ServerReceiver(NetmsgId.SERVER_TraderAskToMove)]
     static void Server_TraderAskToMove(knetid terroristid, NetDataReader reader)
     {
         reader.Get(out knetid traderid);
@@ -78,7 +78,7 @@ public static class TraderScript_Threaten_MultiplayerPatch
     /// <summary>
     /// Same shape as the Move receiver, using the Threaten op.
     /// </summary>
-    [ServerReceiver(197)]
+    [ServerReceiver(NetmsgId.SERVER_TraderThreaten)]
     static void Server_TraderThreaten(knetid terroristid, NetDataReader reader)
     {
         reader.Get(out knetid traderid);
@@ -131,7 +131,7 @@ public static class TraderScript_TryHug_MultiplayerPatch
     /// <summary>
     /// Same shape as the Move receiver, using the Hug op.
     /// </summary>
-    [ServerReceiver(198)]
+    [ServerReceiver(NetmsgId.SERVER_TraderTryHug)]
     static void Server_TraderTryHug(knetid terroristid, NetDataReader reader)
     {
         reader.Get(out knetid traderid);
