@@ -35,19 +35,19 @@ public static class TraderScript_AskToMove_MultiplayerPatch
     /// single trader knetid; the sender's id comes in as the first parameter.
     /// </summary>
     [ServerReceiver(NetmsgId.SERVER_TraderAskToMove)]
-    static void Server_TraderAskToMove(knetid terroristid, NetDataReader reader)
+    static void Server_TraderAskToMove(knetid clientId, NetDataReader reader)
     {
         reader.Get(out knetid traderid);
         // A passing check makes the checked player's body the commit's actor. On a refusal the
         // sender is resynced only if the trader is still registered and still has a TraderScript;
         // otherwise nothing is sent.
         if (TraderSync.Server_TraderInteractionCheck(
-                terroristid, traderid, "AskToMove",
+                clientId, traderid, "AskToMove",
                 out ScavPlayer player, out SyncInfo trader, out _))
             TraderCommit.Submit(TraderCommit.Op.Move, player.body, trader);
         else if (NetObjectRegistry.TryGetSyncInfo(traderid, out trader) &&
                 trader.trader != null)
-            TraderCommit.PublishTo(trader.trader, terroristid);
+            TraderCommit.PublishTo(trader.trader, clientId);
     }
 
     public static IEnumerable<CodeInstruction> Transpiler(
@@ -79,16 +79,16 @@ public static class TraderScript_Threaten_MultiplayerPatch
     /// Same shape as the Move receiver, using the Threaten op.
     /// </summary>
     [ServerReceiver(NetmsgId.SERVER_TraderThreaten)]
-    static void Server_TraderThreaten(knetid terroristid, NetDataReader reader)
+    static void Server_TraderThreaten(knetid clientId, NetDataReader reader)
     {
         reader.Get(out knetid traderid);
         if (TraderSync.Server_TraderInteractionCheck(
-                terroristid, traderid, "Threaten",
+                clientId, traderid, "Threaten",
                 out ScavPlayer player, out SyncInfo trader, out _))
             TraderCommit.Submit(TraderCommit.Op.Threaten, player.body, trader);
         else if (NetObjectRegistry.TryGetSyncInfo(traderid, out trader) &&
                 trader.trader != null)
-            TraderCommit.PublishTo(trader.trader, terroristid);
+            TraderCommit.PublishTo(trader.trader, clientId);
     }
 
     public static IEnumerable<CodeInstruction> Transpiler(
@@ -132,16 +132,16 @@ public static class TraderScript_TryHug_MultiplayerPatch
     /// Same shape as the Move receiver, using the Hug op.
     /// </summary>
     [ServerReceiver(NetmsgId.SERVER_TraderTryHug)]
-    static void Server_TraderTryHug(knetid terroristid, NetDataReader reader)
+    static void Server_TraderTryHug(knetid clientId, NetDataReader reader)
     {
         reader.Get(out knetid traderid);
         if (TraderSync.Server_TraderInteractionCheck(
-                terroristid, traderid, "Hug",
+                clientId, traderid, "Hug",
                 out ScavPlayer player, out SyncInfo trader, out _))
             TraderCommit.Submit(TraderCommit.Op.Hug, player.body, trader);
         else if (NetObjectRegistry.TryGetSyncInfo(traderid, out trader) &&
                 trader.trader != null)
-            TraderCommit.PublishTo(trader.trader, terroristid);
+            TraderCommit.PublishTo(trader.trader, clientId);
     }
 
     public static IEnumerable<CodeInstruction> Transpiler(
@@ -159,21 +159,21 @@ public static class TraderScript_TryHaggle_MultiplayerPatch
     public static bool Prefix(TraderScript __instance) => TraderCommit.LetStock(__instance, TraderCommit.Op.Haggle);
 
     [ServerReceiver(NetmsgId.SERVER_TraderHaggle)]
-    static void Server_TraderHaggle(knetid terroristid, NetDataReader reader) => Server_TraderOp(TraderCommit.Op.Haggle, terroristid, reader);
+    static void Server_TraderHaggle(knetid clientId, NetDataReader reader) => Server_TraderOp(TraderCommit.Op.Haggle, clientId, reader);
 
     /// <summary>
     /// Same shape as the Move receiver, using the given op (Haggle, Recruit).
     /// </summary>
-    internal static void Server_TraderOp(TraderCommit.Op op, knetid terroristid, NetDataReader reader)
+    internal static void Server_TraderOp(TraderCommit.Op op, knetid clientId, NetDataReader reader)
     {
         reader.Get(out knetid traderid);
         if (TraderSync.Server_TraderInteractionCheck(
-                terroristid, traderid, op.ToString(),
+                clientId, traderid, op.ToString(),
                 out ScavPlayer player, out SyncInfo trader, out _))
             TraderCommit.Submit(op, player.body, trader);
         else if (NetObjectRegistry.TryGetSyncInfo(traderid, out trader) &&
                 trader.trader != null)
-            TraderCommit.PublishTo(trader.trader, terroristid);
+            TraderCommit.PublishTo(trader.trader, clientId);
     }
 }
 
@@ -183,6 +183,6 @@ public static class TraderScript_Recruit_MultiplayerPatch
     public static bool Prefix(TraderScript __instance) => TraderCommit.LetStock(__instance, TraderCommit.Op.Recruit);
 
     [ServerReceiver(NetmsgId.SERVER_TraderRecruit)]
-    static void Server_TraderRecruit(knetid terroristid, NetDataReader reader) =>
-        TraderScript_TryHaggle_MultiplayerPatch.Server_TraderOp(TraderCommit.Op.Recruit, terroristid, reader);
+    static void Server_TraderRecruit(knetid clientId, NetDataReader reader) =>
+        TraderScript_TryHaggle_MultiplayerPatch.Server_TraderOp(TraderCommit.Op.Recruit, clientId, reader);
 }
