@@ -475,7 +475,7 @@ namespace Together
 
                         if (template_button != null)
                         {
-                            UIManager.CreateButton(PreRunScript, "mainmenu_mainbutton", null, null, out MP_MENU_BUTTON, out var tmnpro123, out var rt, out var btn, out var img);
+                            UIManager.CreateButton(PreRunScript, "mainmenu_mainbutton", null, null, out MP_MENU_BUTTON, out var text, out var rt, out var btn, out var img);
 
                             if (credits != null)
                             {
