@@ -52,7 +52,7 @@ namespace DraraVan
             Vector2 target = si._position.Value;
             // Compares the shown position with the synced target, so err is how far the display
             // trails.
-            Note(si, (Vector2)si.go.transform.position, target, false);
+            Note(si, si.go.transform.position, target, false);
         }
 
         private static void Note(SyncInfo si, Vector2 pos, Vector2 raw, bool host)

@@ -87,8 +87,8 @@ internal static class FrameBuckets
         FlushingClientTilemaps = true;
         try
         {
-            int w = (int)world.chunkWidth;
-            int h = (int)world.chunkHeight;
+            int w = world.chunkWidth;
+            int h = world.chunkHeight;
             double last = Time.realtimeSinceStartupAsDouble;
             for (int cx = 0; cx < w; cx++)
                 for (int cy = 0; cy < h; cy++)

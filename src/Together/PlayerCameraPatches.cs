@@ -343,7 +343,7 @@ namespace Together
                 return;
             PlayerCamera _this = __instance;
             Body ActiveBody = _this.body;
-            if ((bool)_this.dragItem)
+            if (_this.dragItem)
             {
                 if (ItemSync.TryGetSyncInfo(_this.dragItem, out SyncInfo info))
                 {
