@@ -213,9 +213,9 @@ public static class MindwipeScript_WipeRoutine_MultiplayerPatch
             timer += Time.deltaTime;
             yield return null;
         }
-        foreach (Limb limb2 in body.limbs)
+        foreach (Limb limb in body.limbs)
         {
-            limb2.pain = 0f;
+            limb.pain = 0f;
         }
         body.consciousness = 0f;
         body.energy = 0f;
