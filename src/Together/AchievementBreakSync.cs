@@ -159,8 +159,7 @@ public static class MindwipeScript_Start_MultiplayerPatch
     private static bool Prefix(MindwipeScript __instance)
     {
         if (!Net.IsRunning) return true;
-        var isbodylocal = __instance.GetComponent<Body>().IsBodyLocal();
-        if (isbodylocal)
+        if (__instance.GetComponent<Body>().IsBodyLocal())
         {
             if (ScavPlayer.LocalPlayer != null && ScavPlayer.LocalPlayer.TryGetNetBody(out var def_localbody))
             {

@@ -572,8 +572,7 @@ namespace Together
             // The pause notice shows only while IsServerGameplayPaused is true.
             if(modPauseTextObj != null)
             {
-                bool state = IsServerGameplayPaused;
-                modPauseTextObj.SetActive(state);
+                modPauseTextObj.SetActive(IsServerGameplayPaused);
             }
 
             // Retries menu setup while the menu button is missing and the player is not in a
