@@ -445,7 +445,7 @@ namespace Together
             float k = 0.25f * consciousness;
             float speedForce = (4f + me.skills.STRFrom10 * 0.3f) * consciousness;
 
-            float period = 1f / 60f;
+            float period = 1f / HandRate;
             _handSteps += dt * HandRate;
             // Fixed 60 Hz substeps make the hand's motion independent of frame rate. At most 8
             // steps run per call, and any fraction left over carries into the next call.
