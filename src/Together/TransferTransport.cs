@@ -71,7 +71,7 @@ namespace Together {
             Net.OnTransportConnected();
             if (host) { KSteam.Server_UpdateLobbyData(); return; }
             var intro = Multiplayer.GetClientConnectIntroductionPacket(null);
-            transport.SendThroughSteamSocket(owner, new ReadOnlySpan<byte>(intro.Data, 0, intro.Length), 8);
+            transport.SendThroughSteamSocket(owner, new ReadOnlySpan<byte>(intro.Data, 0, intro.Length), Steamworks.Constants.k_nSteamNetworkingSend_Reliable);
         }
 
         internal static bool SkipTransferredRootBody() {
