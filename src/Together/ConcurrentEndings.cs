@@ -964,13 +964,13 @@ namespace Together
             FindTheBugInator.Mark("ascent-go");
             BeginAscentScroller();
 
-            var w2 = Multiplayer.CreateNamedWriter("CustomCommand");
-            w2.Put("ascent_go", 0);
+            var writer = Multiplayer.CreateNamedWriter("CustomCommand");
+            writer.Put("ascent_go", 0);
             // The host starts its own scroller directly and sends "ascent_go" only to the other
             // clients.
             Net.Server_SendToClients(
                 LiteNetLib.DeliveryMethod.ReliableOrdered,
-                w2,
+                writer,
                 ServerMain.AllClientIdsExceptHost);
         }
 
