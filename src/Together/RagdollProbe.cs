@@ -223,11 +223,11 @@ internal static class RagdollProbe
             if (body.TryGetNetBody(out var nb) && nb != null)
             {
                 piggyback = nb.IsPiggybacking();
-                var sb = nb.syncBody;
-                if (sb != null)
+                var syncBody = nb.syncBody;
+                if (syncBody != null)
                 {
-                    synced = sb.Id;
-                    readRagdoll = sb.readingRagdollData;
+                    synced = syncBody.Id;
+                    readRagdoll = syncBody.readingRagdollData;
                 }
             }
             if (ScavPlayer.BodyToPlayerDict != null &&
