@@ -246,45 +246,45 @@ internal static class RagdollProbe
 
         var anim = AnimText(body);
 
-        var sb2 = new StringBuilder(256);
-        sb2.Append("[ragdoll] ").Append(why);
-        sb2.Append(" name=").Append(role);
-        sb2.Append(" net=").Append(synced);
-        sb2.Append(" side=").Append(Net.IsServer ? "host" : "client");
-        sb2.Append(" local=").Append(body.IsBodyLocal() ? 1 : 0);
-        sb2.Append(" stand=").Append(body.standing ? 1 : 0);
-        sb2.Append(" shock=").Append(body.shock.ToString("0.0"));
-        sb2.Append(" conscious=").Append(body.conscious ? 1 : 0);
-        sb2.Append(" alive=").Append(body.alive ? 1 : 0);
-        sb2.Append(" sleep=").Append(body.sleeping ? 1 : 0);
-        sb2.Append(" piggy=").Append(piggyback ? 1 : 0);
-        sb2.Append(" sim=").Append(inSim ? 1 : 0);
-        sb2.Append(" read=").Append(readRagdoll ? 1 : 0);
-        sb2.Append(" kin=").Append(kin).Append('/').Append(total);
-        sb2.Append(" unsim=").Append(unsim);
-        sb2.Append(" maxSpd=").Append(speed.ToString("0.00"));
-        sb2.Append(" poseDt=").Append(moved.ToString("0.000"));
-        sb2.Append(" paste=").Append(prev.Pastes);
-        sb2.Append(" write=").Append(prev.Writes);
+        var sb = new StringBuilder(256);
+        sb.Append("[ragdoll] ").Append(why);
+        sb.Append(" name=").Append(role);
+        sb.Append(" net=").Append(synced);
+        sb.Append(" side=").Append(Net.IsServer ? "host" : "client");
+        sb.Append(" local=").Append(body.IsBodyLocal() ? 1 : 0);
+        sb.Append(" stand=").Append(body.standing ? 1 : 0);
+        sb.Append(" shock=").Append(body.shock.ToString("0.0"));
+        sb.Append(" conscious=").Append(body.conscious ? 1 : 0);
+        sb.Append(" alive=").Append(body.alive ? 1 : 0);
+        sb.Append(" sleep=").Append(body.sleeping ? 1 : 0);
+        sb.Append(" piggy=").Append(piggyback ? 1 : 0);
+        sb.Append(" sim=").Append(inSim ? 1 : 0);
+        sb.Append(" read=").Append(readRagdoll ? 1 : 0);
+        sb.Append(" kin=").Append(kin).Append('/').Append(total);
+        sb.Append(" unsim=").Append(unsim);
+        sb.Append(" maxSpd=").Append(speed.ToString("0.00"));
+        sb.Append(" poseDt=").Append(moved.ToString("0.000"));
+        sb.Append(" paste=").Append(prev.Pastes);
+        sb.Append(" write=").Append(prev.Writes);
         if (root != null)
         {
-            sb2.Append(" rootKin=").Append(root.isKinematic ? 1 : 0);
-            sb2.Append(" rootSim=").Append(root.simulated ? 1 : 0);
-            sb2.Append(" grav=").Append(root.gravityScale.ToString("0.00"));
-            sb2.Append(" rootVel=").Append(root.velocity.x.ToString("0.00")).Append(',')
+            sb.Append(" rootKin=").Append(root.isKinematic ? 1 : 0);
+            sb.Append(" rootSim=").Append(root.simulated ? 1 : 0);
+            sb.Append(" grav=").Append(root.gravityScale.ToString("0.00"));
+            sb.Append(" rootVel=").Append(root.velocity.x.ToString("0.00")).Append(',')
                .Append(root.velocity.y.ToString("0.00"));
-            sb2.Append(" body=").Append(root.bodyType);
+            sb.Append(" body=").Append(root.bodyType);
         }
         if (prev.HavePack)
         {
-            sb2.Append(" packVel=").Append(prev.PackVel.x.ToString("0.00")).Append(',')
+            sb.Append(" packVel=").Append(prev.PackVel.x.ToString("0.00")).Append(',')
                .Append(prev.PackVel.y.ToString("0.00"));
         }
-        sb2.Append(" camDist=").Append(camDist < 0f ? "-" : camDist.ToString("0.0"));
-        sb2.Append(' ');
-        sb2.Append(anim);
-        if (!string.IsNullOrEmpty(extra)) sb2.Append(extra);
-        return sb2.ToString();
+        sb.Append(" camDist=").Append(camDist < 0f ? "-" : camDist.ToString("0.0"));
+        sb.Append(' ');
+        sb.Append(anim);
+        if (!string.IsNullOrEmpty(extra)) sb.Append(extra);
+        return sb.ToString();
     }
 
     /// <summary>
