@@ -161,9 +161,9 @@ public static class MindwipeScript_Start_MultiplayerPatch
         if (!Net.IsRunning) return true;
         if (__instance.GetComponent<Body>().IsBodyLocal())
         {
-            if (ScavPlayer.LocalPlayer != null && ScavPlayer.LocalPlayer.TryGetNetBody(out var def_localbody))
+            if (ScavPlayer.LocalPlayer != null && ScavPlayer.LocalPlayer.TryGetNetBody(out var localNetBody))
             {
-                def_localbody.SetNetHealthSyncIgnoreTime(1f);
+                localNetBody.SetNetHealthSyncIgnoreTime(1f);
             }
             return true;
         }
