@@ -143,7 +143,7 @@ namespace Together
             }
         }
 
-        [ServerReceiver(245)]
+        [ServerReceiver((byte)NetmsgId.SERVER_CargoDrillPodOnUse)]
         static void Server_CargoDrillPodOnUse(knetid clientId, NetDataReader reader)
         {
             // Reads the AnyObjectNetId written by StartPrefix. Requests from a client with no body

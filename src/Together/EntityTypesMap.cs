@@ -68,7 +68,7 @@ public sealed class ScavEntityTypesMap : EntityTypesMap
             .Register(i++, t => new ServerWorldStateSingleton(t));
     }
 
-    [ServerReceiver(224)]
+    [ServerReceiver((byte)NetmsgId.LiteEntitySystem)]
     private static void ServerReceiver__LiteEntitySystem(knetid clientId, LiteNetLib.Utils.NetDataReader reader) {
         // Only the low 8 bits of the id are used, and packets from unknown players are dropped.
         NetPlayer? player = Net.ServerEntityManager.GetPlayer((byte)(ushort)clientId);
@@ -80,7 +80,7 @@ public sealed class ScavEntityTypesMap : EntityTypesMap
         Net.ServerEntityManager.Deserialize(player, b);
     }
 
-    [ClientReceiver(224, true)]
+    [ClientReceiver((byte)NetmsgId.LiteEntitySystem, true)]
     private static void ClientReceiver__LiteEntitySystem(knetid _, LiteNetLib.Utils.NetDataReader reader) {
         reader.SkipBytes(-1);
         byte[] b = reader.GetRemainingBytes();

@@ -389,7 +389,7 @@ namespace Together
             attempt.sentAt = Time.realtimeSinceStartup;
         }
 
-        [ServerReceiver((byte) 228)]
+        [ServerReceiver((byte) NetmsgId.SERVER_ItemMove)]
         private static void Server_ItemMove(knetid clientId, NetDataReader reader)
         {
             uint session = reader.GetUInt();
@@ -421,7 +421,7 @@ namespace Together
             SendReceipt(player.playerId, receipt);
         }
 
-        [ClientReceiver((byte) 226, true)]
+        [ClientReceiver((byte) NetmsgId.CLIENT_ItemMoveReceipt, true)]
         private static void Client_ItemMoveReceipt(knetid sender, NetDataReader reader)
         {
             Apply(ReadReceipt(reader));

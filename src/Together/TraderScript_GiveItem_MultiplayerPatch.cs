@@ -38,12 +38,12 @@ public static class TraderScript_GiveItem_MultiplayerPatch
         // Message 200 carries the trader id, then the item id; Server_TraderSell reads them back
         // in that order.
         Multiplayer.Client_SendSimpleMessageToServer(
-            200,
+            (byte)NetmsgId.SERVER_TraderSell,
             (ushort)obj.si.syncId, (ushort)si.syncId, true);
         return false;
     }
 
-    [ServerReceiver(200)]
+    [ServerReceiver((byte)NetmsgId.SERVER_TraderSell)]
     private static void Server_TraderSell(knetid clientId, NetDataReader reader)
     {
         // The read order must match the send order in Prefix.
