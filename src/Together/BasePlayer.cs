@@ -54,7 +54,7 @@ public class BasePlayer : PawnLogic {
         player.ButtonIteminteract = ButtonIteminteract.Value;
         player.IsInTradingMenu = IsInTradingMenu.Value;
         player.IsInInventory = IsInInventory.Value;
-        player.WoundviewTargetNetBodyId = (ushort)WoundviewTargetNetBodyId.Value;
+        player.WoundviewTargetNetBodyId = WoundviewTargetNetBodyId.Value;
         player.DragItemId = DragItemId.Value;
     }
     protected override void RegisterRPC(ref RPCRegistrator r) {

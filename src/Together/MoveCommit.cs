@@ -119,7 +119,7 @@ namespace Together
         {
             SyncInfo si;
             if (item == null || !ItemSync.TryGetSyncInfo(item, out si) || si == null) { return false; }
-            ushort id = (ushort) si.syncId;
+            ushort id = si.syncId;
             return id != 0 && Exclusive.Contains(id);
         }
 
@@ -128,7 +128,7 @@ namespace Together
             if (Held(item)) { return true; }
             SyncInfo si;
             if (item == null || !ItemSync.TryGetSyncInfo(item, out si) || si == null) { return false; }
-            ushort id = (ushort) si.syncId;
+            ushort id = si.syncId;
             // A latch counts here until it is removed, even after its time has passed.
             return id != 0 && Latches.ContainsKey(id);
         }
@@ -251,22 +251,22 @@ namespace Together
             // Sync id 0 means the item is not networked.
             if (!has || si == null || si.syncId.id == 0) { return false; }
             ItemSync.ItemsContainerInfo where = ItemSync.ItemGetContainerInfo(item);
-            move.item = (ushort) si.syncId;
+            move.item = si.syncId;
             if (where.is_wearing)
             {
                 move.kind = MoveKind.Worn;
-                move.destNet = (ushort) where.body_netid;
+                move.destNet = where.body_netid;
             }
             else if (where.is_in_surface_inv)
             {
                 move.kind = MoveKind.Slot;
-                move.destNet = (ushort) where.body_netid;
+                move.destNet = where.body_netid;
                 move.destSlot = where.inv_slot_number;
             }
             else if (where.has_container && where.container_si != null)
             {
                 move.kind = MoveKind.Bag;
-                move.destNet = (ushort) where.container_si.syncId;
+                move.destNet = where.container_si.syncId;
             }
             else { move.kind = MoveKind.World; }
             return true;
@@ -572,7 +572,7 @@ namespace Together
         {
             SyncInfo si;
             if (item == null || !ItemSync.TryGetSyncInfo(item, out si) || si == null) { return; }
-            ushort id = (ushort) si.syncId;
+            ushort id = si.syncId;
             if (id == 0 || touched.Contains(id)) { return; }
             touched.Add(id);
         }
@@ -620,7 +620,7 @@ namespace Together
             if (!ItemSync.TryGetItemSyncInfo(id, out si) || si == null || si.item == null) { return row; }
             ItemSync.ItemsContainerInfo where = ItemSync.ItemGetContainerInfo(si.item);
             row.data = where.containerExtraData1;
-            row.net = (ushort) where.knetid;
+            row.net = where.knetid;
             return row;
         }
 
@@ -660,7 +660,7 @@ namespace Together
         internal static bool StaleContainer(SyncInfo si)
         {
             if (si == null) { return false; }
-            ushort id = (ushort) si.syncId;
+            ushort id = si.syncId;
             Latch latch;
             if (id == 0 || !Latches.TryGetValue(id, out latch)) { return false; }
             // The latch ends early once the synced state matches what the host answered, or once
