@@ -43,7 +43,7 @@ public static class FastForwardVote
         // Clients only forward the speed; only the host keeps the tally.
         if (Net.IsClient)
         {
-            byte rt = 88;
+            byte rt = (byte)NetmsgId.SERVER_TimeScaleVote;
             Multiplayer.Client_SendSimpleMessageToServer(in rt, (ushort)speed, true);
             Alert("已请求快进，等待所有玩家一起按下");
             return true;
@@ -114,7 +114,7 @@ public static class FastForwardVote
             PlayerCamera.main.SetTimeScale(speed, true, false);
             if (Net.IsServer)
             {
-                byte rt = 69;
+                byte rt = (byte)NetmsgId.CLIENT_TimeScaleRelay;
                 Multiplayer.Server_SendRelayMessageToClients(in rt, (ushort)speed, true, false);
             }
             PlayerCamera.main.DoAlert("所有玩家同意，快进：" + SpeedLabel(speed), false);
