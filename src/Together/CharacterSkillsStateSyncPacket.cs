@@ -40,11 +40,11 @@ namespace Together
         {
             Skills skills = body.skills;
             // Old levels are read before being overwritten so Notice can compare them.
-            int sTR = skills.STR;
-            int rES = skills.RES;
-            int iNT = skills.INT;
+            int oldSTR = skills.STR;
+            int oldRES = skills.RES;
+            int oldINT = skills.INT;
             // The first packet for a Skills instance only sets its baseline and raises no alerts.
-            bool flag = FirstApply(skills);
+            bool first = FirstApply(skills);
             skills.STR = skill_STR;
             skills.RES = skill_RES;
             skills.INT = skill_INT;
@@ -52,11 +52,11 @@ namespace Together
             skills.expRES = skill_exp_RES;
             skills.expINT = skill_exp_INT;
             skills.UpdateExpBoundaries();
-            if (!flag && Util.IsBodyLocal(body))
+            if (!first && Util.IsBodyLocal(body))
             {
-                Notice(sTR, skills.STR, "strength");
-                Notice(rES, skills.RES, "resilience");
-                Notice(iNT, skills.INT, "intelligence");
+                Notice(oldSTR, skills.STR, "strength");
+                Notice(oldRES, skills.RES, "resilience");
+                Notice(oldINT, skills.INT, "intelligence");
             }
         }
 

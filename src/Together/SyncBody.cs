@@ -786,11 +786,11 @@ public class SyncBody : PredictableEntityLogic
         // Both animators are disabled while limbs come from sync, so they do not fight the pasted
         // pose. They are re-enabled as soon as reading stops. Each flag is written only when it
         // actually changes.
-        var flag = !readingRagdollData;
-        if (body.bodyAnimator != null && body.bodyAnimator.enabled != flag)
-            body.bodyAnimator.enabled = flag;
-        if (body.armsAnimator != null && body.armsAnimator.enabled != flag)
-            body.armsAnimator.enabled = flag;
+        var animate = !readingRagdollData;
+        if (body.bodyAnimator != null && body.bodyAnimator.enabled != animate)
+            body.bodyAnimator.enabled = animate;
+        if (body.armsAnimator != null && body.armsAnimator.enabled != animate)
+            body.armsAnimator.enabled = animate;
 
         if (!Util_BodyExtensions.IsBodyLocal(body)) {
             // A sleeping remote body is woken once it has a non-zero move direction, so synced
