@@ -39,7 +39,6 @@ namespace Together
             return TranspilerHelpers.PatchShakers(BodyGetterOverrider.TranspileAll(instructions, generator, __originalMethod.DeclaringType), generator, __originalMethod);
         }
 
-        // CODEX_ENEMY_CRYSTAL_MP_V13
         // Clients skip the original Update and only drive the threat music, hum and aim streak locally.
         // The host attaches a BodyGetterUpdater with a 5s cooldown and a condition that checks the ground
         // between the target's lower torso and the enemy.

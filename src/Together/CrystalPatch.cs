@@ -7,7 +7,6 @@ using CasualtiesTogetherUtils;
 
 namespace Together
 {
-    // CODEX_CRYSTAL_MULTIPLAYER
     // Crystals are ecosystem objects, not normal player-owned FSL entities. The host owns the actual
     // simulation/effect list, while clients keep a render-only replica plus per-crystal effects.
     // This lets everyone see abilities without running duplicate host simulations.
@@ -97,7 +96,7 @@ namespace Together
         }
     }
 
-    // CODEX_CRYSTAL_EXAMINE_GATE: multiplayer clients can receive a render stub before the host bag.
+    // Multiplayer clients can receive a render stub before the host bag.
     // Making an empty stub examineable lets the original hover/use path fire OnUse without effects, so
     // the hover is cleared at the hover boundary unless the crystal is under local authority.
     [HarmonyPatch(typeof(PlayerCamera), "HandleBuildingHover")]
