@@ -72,11 +72,11 @@ namespace Together
             // Checked first so repeated Updates attach only one updater per enemy.
             if (__instance.GetComponent<BodyGetterUpdater>() == null)
             {
-                var fslBGUpdater = __instance.AddComponent<BodyGetterUpdater>();
-                fslBGUpdater.cooldown = 5f;
+                var updater = __instance.AddComponent<BodyGetterUpdater>();
+                updater.cooldown = 5f;
                 // When the enemy is close, the condition is true only if ground lies on the line
                 // from the target's lower torso to the enemy. Otherwise it is always true.
-                fslBGUpdater.condition = g =>
+                updater.condition = g =>
                 {
                     if (g.TryGetComponent<CrystalEnemy>(out var ce))
                     {

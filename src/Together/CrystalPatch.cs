@@ -122,10 +122,10 @@ namespace Together
             }
             // Once effects exist, the crystal's own UsableObject is re-enabled and becomes the
             // hover target, replacing what the original picked.
-            if (build.TryGetComponent<UsableObject>(out var usable1) && usable1 != null)
+            if (build.TryGetComponent<UsableObject>(out var usable) && usable != null)
             {
-                usable1.enabled = true;
-                usableObject = usable1;
+                usable.enabled = true;
+                usableObject = usable;
             }
         }
     }
