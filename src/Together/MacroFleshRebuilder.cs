@@ -14,7 +14,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Random = UnityEngine.Random;
 using Object = UnityEngine.Object;
-using Debug = Together.FindTheBugInator;
 
 namespace Together;
 
@@ -70,7 +69,7 @@ public static class MacroFleshRebuilderMp
         // further.
         if (!HeartAccepted.Add(plr.playerId)) return;
 
-        Debug.Mark("blueheartremoved", plr.playerName ?? "?");
+        FindTheBugInator.Mark("blueheartremoved", plr.playerName ?? "?");
 
         if (plr.body != null)
         {
@@ -126,7 +125,7 @@ public static class MacroFleshRebuilderMp
             lab.thoughtUi.text = Locale.GetOther("cargosurgery6");
         if (MusicManager.main != null && lab.end2 != null)
             MusicManager.main.PlaySong(lab.end2);
-        Debug.Mark("surgery-exit");
+        FindTheBugInator.Mark("surgery-exit");
     }
 
     public static void NoteLocalCargoRemoved(Body body)
