@@ -173,9 +173,9 @@ namespace Together
 
                 hit = true;
                 catcher = id;
-                Share(body.charType, other.body.charType, out keep, out float catcherKeep);
+                Share(body.charType, other.body.charType, out keep, out float catcherTake);
                 // Falling at -40 with a take share of 0.75 gives 30.
-                took = Mathf.Abs(fall) * catcherKeep;
+                took = Mathf.Abs(fall) * catcherTake;
                 break;
             }
 

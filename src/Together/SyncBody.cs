@@ -470,8 +470,8 @@ public class SyncBody : PredictableEntityLogic
         byte idx = (byte)CharacterSpawn.ClampChar(characterSelected.Value);
         // The player's selected character is updated even in the main menu, before the early
         // return.
-        if (GetParent<BasePlayer>() is BasePlayer botBp && botBp.player != null)
-            botBp.player.selectedCharacter = idx;
+        if (GetParent<BasePlayer>() is BasePlayer owner && owner.player != null)
+            owner.player.selectedCharacter = idx;
         if (Util.IsInMainMenu()) return;
         ScavPlayer p = GetParent<BasePlayer>()?.player;
         if (p != null && Net.IsServer) {
