@@ -1135,27 +1135,27 @@ public static class CrystalAuthority
             {
                 // Vanilla / cosmetic (no live effects). Still apply sprite+light+flip,
                 // without adding a CrystalBehaviour.
-                reader.Get(out Color24 _a0);
-                reader.Get(out byte _a1);
-                reader.Get(out Color24 _a4);
-                reader.Get(out byte _a2);
-                reader.Get(out float _a3);
+                reader.Get(out Color24 spriteColor);
+                reader.Get(out byte spriteAlpha);
+                reader.Get(out Color24 lightColor);
+                reader.Get(out byte lightAlpha);
+                reader.Get(out float lightIntensity);
                 // Only the first five fields are read here. The floats after intensity are ignored
                 // for objects without CrystalBehaviour.
                 SpriteRenderer sr = go.GetComponent<SpriteRenderer>();
                 Light2D light = go.GetComponent<Light2D>();
                 if (sr != null)
                 {
-                    Color32 sc = (Color32)_a0;
-                    sc.a = _a1;
+                    Color32 sc = (Color32)spriteColor;
+                    sc.a = spriteAlpha;
                     sr.color = sc;
                 }
                 if (light != null)
                 {
-                    Color32 lc = (Color32)_a4;
-                    lc.a = _a2;
+                    Color32 lc = (Color32)lightColor;
+                    lc.a = lightAlpha;
                     light.color = lc;
-                    light.intensity = _a3;
+                    light.intensity = lightIntensity;
                 }
                 Vector3 vs = go.transform.localScale;
                 // Keep the scale magnitude and set only its sign from FlagFlip, turning a
