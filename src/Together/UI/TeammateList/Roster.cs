@@ -45,7 +45,7 @@ namespace Together.UI.TeammateList
         /// <summary>
         /// One hit rect per visible row, filled on repaint.
         /// </summary>
-        private readonly Rect[] _hit = new Rect[4];
+        private readonly Rect[] _hit = new Rect[PageSize];
 
         private int _rosterCount = -1;
         private float _nextRoster;
