@@ -24,9 +24,9 @@ public static class BagSleep
         if (item.TryGetComponent(out Container pack))
         {
             // The child count is read once before the loop starts.
-            for (int pi = pack.transform.childCount, pn = 0; pn < pi; pn++)
+            for (int count = pack.transform.childCount, i = 0; i < count; i++)
             {
-                Item kept = pack.transform.GetChild(pn).GetComponent<Item>();
+                Item kept = pack.transform.GetChild(i).GetComponent<Item>();
                 if (kept != null)
                 {
                     Track(kept);

@@ -1324,8 +1324,8 @@ public static class CrystalAuthority
             return;
         }
 
-        if (go.TryGetComponent(out UsableObject groupUse) && groupUse != null)
-            groupUse.enabled = true;
+        if (go.TryGetComponent(out UsableObject usable) && usable != null)
+            usable.enabled = true;
 
         // Chunk registration needs the effects in place, so it follows the rebuild.
         TryRegisterChunk(crystal);
