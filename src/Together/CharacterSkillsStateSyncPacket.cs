@@ -62,8 +62,7 @@ namespace Together
 
         private static bool FirstApply(Skills skills)
         {
-            Skills value = default(Skills);
-            if (skills == null || _applied.TryGetValue(skills, out value))
+            if (skills == null || _applied.TryGetValue(skills, out _))
             {
                 return false;
             }

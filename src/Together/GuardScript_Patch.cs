@@ -112,8 +112,7 @@ namespace Together
             // null means no living player.
             float best = float.MaxValue;
             var gp = (Vector2)guard.transform.position;
-            var list = ScavPlayer.AllLivingPlayers;
-            foreach (var p in list) {
+            foreach (var p in ScavPlayer.AllLivingPlayers) {
                 if (p == null || p.body == null || !p.body.alive) {
                     continue;
                 }

@@ -76,9 +76,8 @@ internal static class MusicManager_PlaySong_EndingAudible
             return;
         }
 
-        int d = WorldGeneration.world.biomeDepth;
         // From depth 10 on, the multiplier is forced to 1 after every song starts.
-        if (d >= 10)
+        if (WorldGeneration.world.biomeDepth >= 10)
         {
             MusicManager.main.cutsceneVolMult = 1f;
         }

@@ -65,7 +65,6 @@ public class SyncBody : PredictableEntityLogic
     internal void WriteRagdollData()
     {
         RagdollProbe.MarkWrite(nb?.body);
-        Limb[] limbs = nb.body.limbs;
 
         Limb limb;
 

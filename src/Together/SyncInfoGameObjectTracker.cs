@@ -199,8 +199,7 @@ public class SyncInfoGameObjectTracker : MonoBehaviour {
 		if (syncInfo != null && Net.IsServer) {
 			// If the far mesh is kept, both links are cut so syncInfo outlives this object without
 			// pointing at it. Otherwise it is destroyed with the object.
-			var kept = NetObjectRegistry.KeepFarMesh(syncInfo, gameObject);
-			if (kept) {
+			if (NetObjectRegistry.KeepFarMesh(syncInfo, gameObject)) {
 				syncInfo.tracker = null;
 				syncInfo.go = null;
 				syncInfo = null;
