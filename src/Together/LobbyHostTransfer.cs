@@ -222,7 +222,7 @@ internal sealed class LobbyHostTransfer : CasualtiesTogetherSingleton
                 expectedBytes = r.GetInt(); expectedHash = ReadText(r);
                 // The accepted size is 1 byte to 64 MiB, and the hash text must be exactly 64
                 // characters.
-                if (expectedBytes is < 1 or > 64 * 1024 * 1024 || expectedHash.Length != 64) throw new InvalidDataException("Invalid checkpoint size/hash.");
+                if (expectedBytes is < 1 or > TransferArchive.MaxBytes || expectedHash.Length != 64) throw new InvalidDataException("Invalid checkpoint size/hash.");
                 incoming = new byte[expectedBytes]; received = 0; return;
             }
             if (msg == Message.Chunk)
