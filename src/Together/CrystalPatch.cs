@@ -386,7 +386,7 @@ namespace Together
             var timer = tr.Field("timerStarted");
             if (timer.FieldExists()) timer.SetValue(true);
             if (playTick)
-                Sound.Play("crystaltick", (Vector2)unstable.crystal.transform.position, true, false, unstable.crystal.transform, 1f, 1f, false, false);
+                Sound.Play("crystaltick", unstable.crystal.transform.position, true, false, unstable.crystal.transform, 1f, 1f, false, false);
         }
 
         internal static void ClearArmBroadcasts() => _armBroadcast.Clear();

@@ -57,7 +57,7 @@ namespace Together
                 }
                 // Item2 is a squared distance, hence the square root before comparing it with the
                 // spawn range.
-                float distance = Mathf.Sqrt(NetBody.GetNearestBody((Vector2)guardSpawner.transform.position, true, false).Item2);
+                float distance = Mathf.Sqrt(NetBody.GetNearestBody(guardSpawner.transform.position, true, false).Item2);
                 // The range check is inclusive at both ends. openProgress only grows during the
                 // escape, so no spawns happen before it.
                 if (distance >= guardSpawner.minDistanceToSpawn && distance <= guardSpawner.maxDistanceToSpawn && guardSpawner.guardsToSpawn > 0 && guardSpawner.openProgress >= guardSpawner.minTimeBetweenSpawn) {
