@@ -367,7 +367,7 @@ namespace Together.Tests
         [Fact]
         public void AFallOntoABracedTeammateKnocksHimDownOnBothSides()
         {
-            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--fall", "200", "--report-health", "300" }, "600", "--players", "2", "--brace", "50", "--report-health", "350");
+            (HostProcess host, HostProcess client) = Pair(new[] { "--players", "2", "--fall", "200", "--report-health", "300" }, "600", "--players", "2", "--brace", "50", "--report-health", "500");
             using var h = host; using var c = client;
             Assert.True(host.WaitFor("fall: landed", 30000), host.Output);
             Assert.True(host.WaitFor("health: Bob blood 100 bleed 0.0 pain 0 broken 0 off 0 sleep 0 STR 10 ragdoll", 30000), host.Output);
