@@ -606,22 +606,19 @@ internal static class Container_UnloadItem_RefreshOpen
 [HarmonyPatch(typeof(PlayerCamera), "CloseContainer")]
 internal static class PlayerCamera_CloseContainer_SleepBag
 {
-    private static Container _closing;
-
-    private static void Prefix(PlayerCamera __instance)
+    private static void Prefix(PlayerCamera __instance, out Container __state)
     {
+        __state = null;
         if (__instance == null)
         {
             return;
         }
 
-        _closing = __instance.currentContainer;
+        __state = __instance.currentContainer;
     }
 
-    private static void Postfix()
+    private static void Postfix(Container __state)
     {
-        Container box = _closing;
-        _closing = null;
-        BagSleep.SleepContents(box);
+        BagSleep.SleepContents(__state);
     }
 }
