@@ -164,6 +164,8 @@ namespace Together
             }
             code[loadArg0].opcode = OpCodes.Ldc_I4_1;
             code.RemoveRange(loadArg0 + 1, endIdx - 1 - loadArg0);
+            // A load after the removed range moved back with it; one inside it is gone.
+            if (ibodyIdx > loadArg0) ibodyIdx = ibodyIdx < endIdx ? -1 : ibodyIdx - (endIdx - 1 - loadArg0);
             // Removing everything between the brtrue after the ignoreBodyOptimize load and its
             // target makes both outcomes continue at the target.
             if (ibodyIdx >= 0 && ibodyIdx + 1 < code.Count &&

@@ -16,6 +16,7 @@ internal static class Loose
         public Rigidbody2D rb;
         public int layer;
         public bool added;
+        public bool bodyAdded;
         public BuildingEntity building;
         public bool optimize;
         public bool missile;
@@ -25,7 +26,7 @@ internal static class Loose
 
     private static readonly List<Loan> loans = new List<Loan>();
 
-    internal static void Lend(GameObject go, Rigidbody2D rb, int layer, BuildingEntity building, bool optimize)
+    internal static void Lend(GameObject go, Rigidbody2D rb, int layer, BuildingEntity building, bool optimize, bool bodyAdded)
     {
         Loan loan = Find(go);
         if (loan == null)
@@ -37,6 +38,7 @@ internal static class Loose
         loan.rb = rb;
         loan.layer = layer;
         loan.added = true;
+        loan.bodyAdded = bodyAdded;
         loan.building = building;
         loan.optimize = optimize;
         loan.missile = true;
@@ -179,8 +181,9 @@ internal static class Loose
                 }
                 loan.crateOwned = false;
             }
-            // Layer, body-optimize flag and rigidbody are restored only for loans made by Lend. A
-            // loan created only by Arm is dropped without touching them.
+            // Layer and body-optimize flag are restored only for loans made by Lend, and the
+            // rigidbody destroyed only if Lend's caller added it. A loan created only by Arm is
+            // dropped without touching them.
             if (loan.added)
             {
                 loan.go.layer = loan.layer;
@@ -188,7 +191,7 @@ internal static class Loose
                 {
                     loan.building.ignoreBodyOptimize = loan.optimize;
                 }
-                if (loan.rb != null)
+                if (loan.rb != null && loan.bodyAdded)
                 {
                     UnityEngine.Object.Destroy(loan.rb);
                 }

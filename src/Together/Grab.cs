@@ -107,8 +107,8 @@ internal static class Grab
 
    /// <summary>
    /// Finds the rigidbody to pull, walking up to the building root when there is one. A building
-   /// without a rigidbody is given one, which is lent together with its previous layer and optimize
-   /// flag so they can be restored. A building is weighed by its footprint, moved off a layer that
+   /// without a rigidbody is given one; that body and a changed layer or optimize flag are lent, so
+   /// they can be removed and restored. A building is weighed by its footprint, moved off a layer that
    /// ignores the ground, and kept out of body optimization while held.
    /// </summary>
    internal static bool TryPull(GameObject go, out Rigidbody2D rb)
@@ -149,9 +149,10 @@ internal static class Grab
       if (entity != null)
          entity.ignoreBodyOptimize = true;
 
-      // Only a rigidbody added here is lent; an existing one stays on the object as it was.
-      if (fullyAdopted)
-         Loose.Lend(go, rb, restoreLayer, entity, restoreIgnore);
+      // A changed layer or optimize flag is lent to be restored; only a rigidbody added here is
+      // destroyed then, an existing one stays on the object.
+      if (fullyAdopted || go.layer != restoreLayer || (entity != null && !restoreIgnore))
+         Loose.Lend(go, rb, restoreLayer, entity, restoreIgnore, fullyAdopted);
 
       Loose.Listen(go);
       return rb != null;

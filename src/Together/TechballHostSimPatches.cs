@@ -27,8 +27,8 @@ namespace Together
     {
         static void Postfix(Body __instance)
         {
-            // This queues on every side while networked. RemoveCargo below queues on the host
-            // only.
+            // This is called on every side while networked, but the queue takes the host's
+            // calls only. RemoveCargo below checks for the host itself.
             if (!Net.IsRunning || __instance == null)
                 return;
 
